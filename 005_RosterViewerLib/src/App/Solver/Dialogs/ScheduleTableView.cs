@@ -1,0 +1,1025 @@
+using B;
+using b;
+using C;
+using CoverGrid;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Optimization;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Media;
+using NORRELIX.ScheduleSolver.Core;
+
+namespace App.Solver.Dialogs;
+
+internal partial class ScheduleTableView : ActionQueue
+{
+	private ScheduleHost GetHost()
+	{
+		return host;
+	}
+
+	private ScheduleDocument GetDocument()
+	{
+		return GetHost().g();
+	}
+
+	protected override int GetRowCount()
+	{
+		return GetDocument().D().oZ.Length;
+	}
+
+	protected override int GetColumnCount()
+	{
+		return GetDocument().D().A().oQ;
+	}
+
+	private ShiftList GetShiftList()
+	{
+		return GetDocument().D().A();
+	}
+
+	internal ScheduleTableView(ScheduleHost scheduleHost)
+	{
+		host = scheduleHost;
+		ShiftList shiftList = scheduleHost.g().D().A();
+		shiftBrushes = new SBrush[shiftList.a()];
+		for (int i = 0; i < shiftBrushes.Length; i++)
+		{
+			SSolidColorBrush brush = new SSolidColorBrush(MiscUtilities.ParseColorSafe(shiftList.B(i).ql));
+			shiftBrushes[i] = brush;
+		}
+		defaultBrush = new SSolidColorBrush(SKnownColor.SkyBlue);
+		Initialize((GridBuilder)scheduleHost);
+	}
+
+	protected override bool IsOverResizeHandle(SPoint point)
+	{
+		double offsetX = point.X - MouseDownPoint.X;
+		double offsetY = point.Y - MouseDownPoint.Y;
+		SPoint scrollTarget = default(SPoint);
+		double left = PressedItem.ReadLeft() + offsetX;
+		double top = PressedItem.ReadTop() + offsetY;
+		// The scroll target is pushed one spacing beyond the dragged item's edge in the direction
+		// of travel, so the neighbouring cell scrolls into view before the item reaches it.
+		if (point.X < LastMousePosition.X)
+		{
+			scrollTarget.X = left - GetDocument().RowSpacing;
+		}
+		else if (point.X > LastMousePosition.X)
+		{
+			scrollTarget.X = left + GetDocument().MaxLabelWidth + GetDocument().RowSpacing;
+		}
+		else
+		{
+			scrollTarget.X = point.X;
+		}
+		if (point.Y < LastMousePosition.Y)
+		{
+			scrollTarget.Y = top - GetDocument().RowSpacing;
+		}
+		else if (point.Y > LastMousePosition.Y)
+		{
+			scrollTarget.Y = top + GetDocument().ColumnWidth + GetDocument().RowSpacing;
+		}
+		else
+		{
+			scrollTarget.Y = point.Y;
+		}
+		Delta2D scrolled = ScrollTowardsPoint(scrollTarget, false);
+		// The return value reports whether auto-scroll moved the view, not whether a drop
+		// happened.
+		bool result = scrolled.X != 0.0 || scrolled.Y != 0.0;
+		DragVisual.Transform = GraphicsInterface.Current.CreateTranslateTransform(offsetX, offsetY);
+		// The anchor gets the same offset so it stays aligned with the dragged visual.
+		if (DragVisual.Anchor != null)
+		{
+			DragVisual.Anchor.Transform = GraphicsInterface.Current.CreateTranslateTransform(offsetX, offsetY);
+		}
+		// Outside the visible area only scrolling happens; no target row or column is tested.
+		if (!IsPointVisible(point))
+		{
+			return result;
+		}
+		int column = ((ITableLayout)GetDocument()).GetRowIndexFromY(point.X);
+		RowObject targetRow = GetDocument().a(point.Y);
+		HighlightRow(targetRow);
+		SetHoveredColumn(((ITableLayout)GetDocument()).GetRowIndexFromY(point.X));
+		if (targetRow == null || column < 0)
+		{
+			return result;
+		}
+		// Hovering over the cell the item came from needs no detach and reattach.
+		if (targetRow.Index == SourceRowIndex && column == SourceColumnIndex)
+		{
+			return result;
+		}
+		CoverRowItem targetItem = (CoverRowItem)(object)targetRow;
+		ConstraintBlock targetRecord = targetItem.Record;
+		CoverRowItem sourceItem = GetHost().afk.aFu[SourceRowIndex];
+		ConstraintBlock sourceRecord = sourceItem.Record;
+		object content = HitItem.Content;
+		Shift shift = null;
+		Shift2 shiftBlock;
+		if (content is Shift draggedShift)
+		{
+			shift = draggedShift;
+			shiftBlock = sourceRecord.B(shift);
+			// The shift is in no block of the source record; the drag is left as is.
+			if (shiftBlock == null)
+			{
+				Console.WriteLine("Warning: Unexpected null shift @SDM");
+				return result;
+			}
+		}
+		else
+		{
+			shiftBlock = (Shift2)content;
+		}
+		// A move is only applied when the dragged item's Pi (or the block's oU) equals the hovered
+		// column; over any other column the visual follows the mouse but the roster is left
+		// unchanged.
+		if (((shift != null) ? shift.Pi : shiftBlock.oU) != column)
+		{
+			return result;
+		}
+		if (shift != null)
+		{
+			DetachShift(sourceRecord, shiftBlock, shift);
+			RemoveAssignment(targetRecord, shift);
+		}
+		else
+		{
+			DetachShiftBlock(sourceRecord, shiftBlock);
+			AddShiftBlock(targetRecord, shiftBlock);
+		}
+		int[] columns = new int[1] { column };
+		RefreshRows((IEnumerable<int>)columns);
+		// The move is applied live while hovering, so the target becomes the new source; later
+		// hover moves compare against it and an unchanged cell returns at the check above.
+		SourceRowIndex = targetRow.Index;
+		SourceColumnIndex = column;
+		RebuildTiles();
+		// HitItem is re-pointed at the visual in the target row, because RevertPendingMove reads
+		// HitItem.RowIndex to find the record holding the moved item.
+		SplitCell visual = FindItemVisual(targetItem.Index, column, content);
+		HitItem = visual;
+		// One row index when source and target are the same row, so it is not refreshed twice.
+		int[] rows = (((object)sourceItem != targetRow) ? new int[2] { targetItem.Index, sourceItem.Index } : new int[1] { targetItem.Index });
+		RedrawChanges(columns, rows, targetRecord);
+		HidePopup();
+		ShowPopup(visual.Content, column, SourceRowIndex);
+		return result;
+	}
+
+	protected override double GetRowOffset(int column)
+	{
+		return GetDocument().b(column);
+	}
+
+	protected override (double, double) GetRowVerticalBounds(int index)
+	{
+		double top = GetDocument().B(index);
+		double height = GetDocument().C(index);
+		return (top, height);
+	}
+
+	protected override CellVisual CreateRowVisual(RowObject row, int column)
+	{
+		ShiftFilter filter = ((CoverRowItem)(object)row).Record.A();
+		int index = row.Index;
+		bool drawn = false;
+		CellVisual visual = new CellVisual(index, column, 1);
+		IDrawingContext context = visual.RenderOpen();
+		double top = ((ITableLayout)GetDocument()).GetColumnX(index);
+		if (filter.A(column))
+		{
+			double left = ((ITableLayout)GetDocument()).GetRowTop(column);
+			double width = left + GetDocument().RowHeight - left;
+			if (width > 0.0)
+			{
+				SRect rect = new SRect(left, top, width, GetDocument().ColumnWidth - 1.0);
+				DrawingHelper.A(context, Theme.Current.FrozenBrush, null, rect);
+				drawn = true;
+			}
+		}
+		// Returns null when the filter does not match or the width is not positive, so such cells
+		// get no background visual.
+		context.Close();
+		if (drawn)
+		{
+			return visual;
+		}
+		return null;
+	}
+
+	protected override SplitCell CreateDragVisual(object item, bool isFrozen, RowObject row, bool isVisible, bool withAnchor, int layer, bool isPreview)
+	{
+		CoverRowItem rowItem = (CoverRowItem)(object)row;
+		// In SearchScopeKind.One items are Shift2 blocks, otherwise single Shift objects; an item
+		// of the other kind fails the cast with InvalidCastException.
+		if (GetHost().afM == SearchScopeKind.One)
+		{
+			return CreateShiftBlockVisual((Shift2)item, isFrozen, rowItem, isVisible, withAnchor, layer, isPreview);
+		}
+		return CreateShiftVisual((Shift)item, isFrozen, rowItem, isVisible, withAnchor, layer, isPreview);
+	}
+
+	private SplitCell CreateShiftVisual(Shift shift, bool isFrozen, CoverRowItem rowItem, bool isVisible, bool withAnchor, int layer, bool isPreview)
+	{
+		ConstraintBlock record = rowItem.Record;
+		int index = rowItem.Index;
+		double left = GetDocument().b(shift.Pi);
+		var (top, height) = GetDocument().A(index, shift, record);
+		SplitCell cell = new SplitCell(shift, isFrozen, index, shift.Pi, layer);
+		IDrawingContext context = cell.RenderOpen();
+		double width = GetDocument().MaxLabelWidth;
+		SRect bounds = new SRect(left, top, width, height);
+		cell.Bounds = bounds;
+		Shift2 shiftBlock = record.B(shift);
+		if (shiftBlock == null)
+		{
+			Console.WriteLine("Warning: Unexpected null shift @ CTV");
+		}
+		int category = ((shiftBlock != null) ? ((ShiftCategory)(object)GetHost().afk.c().aFX.PG.A(shiftBlock)).A() : (-1));
+		// A missing block gives category -1; any category outside the brush array falls back to
+		// the default sky-blue brush.
+		SBrush brush = ((category >= 0 && category < shiftBrushes.Length) ? shiftBrushes[category] : defaultBrush);
+		DrawingHelper.A(context, brush, null, bounds, GetDocument().CornerRadius);
+		// The overlay covers only the top part of the cell: a height of 28 gives an overlay 10
+		// high.
+		bounds.Height /= 2.8;
+		if (!isFrozen)
+		{
+			DrawingHelper.A(context, Theme.Current.ShiftOverlayBrush, null, bounds, GetDocument().CornerRadius);
+		}
+		int blockSize = 1;
+		int position = 1;
+		if (shiftBlock != null)
+		{
+			// GetShiftPosition is zero-based, so one is added for display: the second shift of a
+			// three-shift block reads "2/3".
+			position = GetShiftPosition(shiftBlock, shift) + 1;
+			blockSize = shiftBlock.B();
+		}
+		string text = shift.B().ToString("HHmm") + "-" + shift.b().ToString("HHmm");
+		if (blockSize > 1)
+		{
+			text = text + " " + position + "/" + blockSize;
+		}
+		SimpleFormattedText formattedText = new SimpleFormattedText(text, Theme.Current.Culture, Theme.Current.DefaultGlyphTypeface, 11.0);
+		double textWidth = formattedText.Width;
+		double textHeight = formattedText.Height;
+		double offsetY = (height - textHeight) / 2.0;
+		double offsetX = (width - textWidth) / 2.0;
+		SPoint origin = new SPoint(left + offsetX, top + offsetY);
+		DrawingHelper.A(context, formattedText, SBrushes.Black, origin);
+		context.Close();
+		if (withAnchor)
+		{
+			CellVisual anchor = new CellVisual(cell.RowIndex, cell.ColumnIndex, 2);
+			IDrawingContext anchorContext = anchor.RenderOpen();
+			SRect rect = new SRect(left + 1.0, top + 1.0, width - 2.0, height - 2.0);
+			DrawingHelper.A(anchor, SColors.Black, 4, 0.7);
+			DrawingHelper.A(anchorContext, SBrushes.Black, null, rect, GetDocument().CornerRadius);
+			anchorContext.Close();
+			cell.Anchor = anchor;
+		}
+		return cell;
+	}
+
+	private int GetShiftPosition(Shift2 shiftBlock, Shift shift)
+	{
+		int position = 0;
+		for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+		{
+			if (node.Item == shift)
+			{
+				return position;
+			}
+			position++;
+		}
+		// Not found: returns the node count, one past the last index, so the label shows count+1.
+		return position;
+	}
+
+	private SplitCell CreateShiftBlockVisual(Shift2 shiftBlock, bool isFrozen, CoverRowItem rowItem, bool isVisible, bool withAnchor, int layer, bool isPreview)
+	{
+		ConstraintBlock record = rowItem.Record;
+		int index = rowItem.Index;
+		double left = GetDocument().b(shiftBlock.oU);
+		var (top, height) = GetDocument().A(index, (object)shiftBlock, record);
+		SplitCell cell = new SplitCell(shiftBlock, isFrozen, index, shiftBlock.oU, layer);
+		IDrawingContext context = cell.RenderOpen();
+		double width = GetDocument().MaxLabelWidth;
+		SRect bounds = new SRect(left, top, width, height);
+		cell.Bounds = bounds;
+		int category = ((ShiftCategory)(object)GetHost().afk.c().aFX.PG.A(shiftBlock)).A();
+		SBrush brush = ((category >= 0 && category < shiftBrushes.Length) ? shiftBrushes[category] : defaultBrush);
+		DrawingHelper.A(context, brush, null, bounds, GetDocument().CornerRadius);
+		bounds.Height /= 2.8;
+		if (!isFrozen)
+		{
+			DrawingHelper.A(context, Theme.Current.ShiftOverlayBrush, null, bounds, GetDocument().CornerRadius);
+		}
+		// Category indexes both shiftBrushes and the shift list, which have the same length; out
+		// of range gives no prefix.
+		ShiftType shiftType = ((category >= 0 && category < GetShiftList().a()) ? GetShiftList().B(category) : null);
+		string prefix;
+		// Prefix is the first two characters of qM, or the only one: "Night" gives "Ni". An empty
+		// prefix still leaves the leading space.
+		if (shiftType == null || string.IsNullOrEmpty(shiftType.qM))
+		{
+			prefix = "";
+		}
+		else if (shiftType.qM.Length > 1)
+		{
+			prefix = shiftType.qM.Substring(0, 2);
+		}
+		else
+		{
+			prefix = shiftType.qM.Substring(0, 1);
+		}
+		// c() and C() are passed as ticks to DateTime(long); "HHmm" is 24-hour, so 07:30 to 15:00
+		// reads "0730-1500".
+		string timeRange = new DateTime(shiftBlock.c()).ToString("HHmm") + "-" + new DateTime(shiftBlock.C()).ToString("HHmm");
+		SimpleFormattedText formattedText = new SimpleFormattedText(prefix + " " + timeRange, Theme.Current.Culture, Theme.Current.DefaultGlyphTypeface, 11.0);
+		double textWidth = formattedText.Width;
+		double textHeight = formattedText.Height;
+		double offsetY = (height - textHeight) / 2.0;
+		double offsetX = (width - textWidth) / 2.0;
+		SPoint origin = new SPoint(left + offsetX, top + offsetY);
+		DrawingHelper.A(context, formattedText, SBrushes.Black, origin);
+		context.Close();
+		if (withAnchor)
+		{
+			CellVisual anchor = new CellVisual(cell.RowIndex, cell.ColumnIndex, 2);
+			IDrawingContext anchorContext = anchor.RenderOpen();
+			SRect rect = new SRect(left + 1.0, top + 1.0, width - 2.0, height - 2.0);
+			DrawingHelper.A(anchor, SColors.Black, 4, 0.7);
+			DrawingHelper.A(anchorContext, SBrushes.White, null, rect, GetDocument().CornerRadius);
+			anchorContext.Close();
+			cell.Anchor = anchor;
+		}
+		return cell;
+	}
+
+	internal override void ClearDragState()
+	{
+		ClonedRosterState.A(GetHost().afk.c());
+		GetHost().afk.F();
+	}
+
+	/// <summary>
+	/// Needs HitItem set by a drag; it is cleared at the end, so a second call has nothing to
+	/// revert.
+	/// </summary>
+	internal void RevertPendingMove()
+	{
+		object content = HitItem.Content;
+		CoverRowItem rowItem = GetHost().afk.aFu[HitItem.RowIndex];
+		Shift shift = null;
+		Shift2 shiftBlock;
+		if (content is Shift draggedShift)
+		{
+			shift = draggedShift;
+			shiftBlock = rowItem.Record.B(shift);
+		}
+		else
+		{
+			shiftBlock = (Shift2)content;
+		}
+		int column = ((shift != null) ? shift.Pi : shiftBlock.oU);
+		if (shift != null)
+		{
+			DetachShift(rowItem.Record, shiftBlock, shift);
+		}
+		else
+		{
+			DetachShiftBlock(rowItem.Record, shiftBlock);
+		}
+		OnTileRefresh(rowItem.Index);
+		int[] columns = new int[1] { column };
+		RefreshRows((IEnumerable<int>)columns);
+		RedrawChanges(columns, new int[1] { rowItem.Index }, rowItem.Record);
+		HitItem = null;
+		HidePopup();
+	}
+
+	protected override string GetCellValue(int row, int column)
+	{
+		CoverRowItem rowItem = (CoverRowItem)(object)((ITableLayout)GetDocument()).GetRowByIndex(row);
+		ConstraintBlock record = rowItem.Record;
+		bool blockWritten = false;
+		StringBuilder stringBuilder = new StringBuilder();
+		List<Shift2> shiftBlocks = record.Ob[column];
+		// Blocks are joined with ';' and shifts within a block with '|': blocks [a,b] and [c] give
+		// "a|b;c". An empty cell gives "".
+		for (int i = 0; i < shiftBlocks.Count; i++)
+		{
+			if (blockWritten)
+			{
+				stringBuilder.Append(';');
+			}
+			else
+			{
+				blockWritten = true;
+			}
+			Shift2 shiftBlock = shiftBlocks[i];
+			bool shiftWritten = false;
+			for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+			{
+				if (shiftWritten)
+				{
+					stringBuilder.Append('|');
+				}
+				else
+				{
+					shiftWritten = true;
+				}
+				Shift shift = node.Item;
+				stringBuilder.Append(shift.Ph);
+			}
+		}
+		return stringBuilder.ToString();
+	}
+
+	internal void ClearSelectedCells()
+	{
+		if (!SelectionBoxManager.Current.IsVisible)
+		{
+			return;
+		}
+		TableSelectionBox selection = SelectionBoxManager.Current.Box as TableSelectionBox;
+		if (selection == null || selection.Rows == null || selection.Rows.Count == 0)
+		{
+			return;
+		}
+		// The selection box is removed before editing; its rows and columns were read into
+		// selection first.
+		SelectionBoxManager.Current.RemoveSelectionBox();
+		int firstColumn = selection.FirstColumn;
+		int lastColumn = selection.LastColumn;
+		foreach (int row in selection.Rows)
+		{
+			CoverRowItem rowItem = (CoverRowItem)(object)((ITableLayout)GetDocument()).GetRowByIndex(row);
+			ConstraintBlock record = rowItem.Record;
+			for (int i = firstColumn; i <= lastColumn; i++)
+			{
+				List<Shift2> shiftBlocks = record.Ob[i];
+				for (int j = 0; j < shiftBlocks.Count; j++)
+				{
+					Shift2 shiftBlock = shiftBlocks[j];
+					if (record.B(shiftBlock))
+					{
+						DetachShiftBlock(record, shiftBlock);
+						// Stepping back re-reads slot j, which the next block fills when the
+						// detach removes this one from shiftBlocks; without it every second block
+						// would be skipped. Blocks for which record.B returns false stay and are
+						// stepped over.
+						j--;
+					}
+				}
+			}
+			OnTileRefresh(rowItem.Index);
+		}
+		int[] columns = new int[lastColumn - firstColumn + 1];
+		for (int k = 0; k < columns.Length; k++)
+		{
+			columns[k] = firstColumn + k;
+		}
+		RefreshRows((IEnumerable<int>)columns);
+		// The record of the first selected row is the one handed on for the redraw.
+		RedrawChanges(columns, selection.Rows.ToArray(), ((CoverRowItem)(object)((ITableLayout)GetDocument()).GetRowByIndex(selection.Rows[0])).Record);
+	}
+
+	internal override void ResetVisualState()
+	{
+		if (!SelectionBoxManager.Current.IsVisible)
+		{
+			return;
+		}
+		TableSelectionBox selection = SelectionBoxManager.Current.Box as TableSelectionBox;
+		if (selection == null || selection.Rows == null || selection.Rows.Count == 0)
+		{
+			return;
+		}
+		SelectionBoxManager.Current.RemoveSelectionBox();
+		int firstColumn = selection.FirstColumn;
+		int lastColumn = selection.LastColumn;
+		FreezeCells(selection.Rows, firstColumn, lastColumn);
+	}
+
+	private void FreezeCells(List<int> rows, int firstColumn, int lastColumn)
+	{
+		ShiftList shiftList = GetDocument().c().c().A();
+		foreach (int row in rows)
+		{
+			CoverRowItem rowItem = (CoverRowItem)(object)((ITableLayout)GetDocument()).GetRowByIndex(row);
+			ConstraintBlock record = rowItem.Record;
+			for (int i = firstColumn; i <= lastColumn; i++)
+			{
+				List<Shift2> shiftBlocks = record.Ob[i];
+				for (int j = 0; j < shiftBlocks.Count; j++)
+				{
+					Shift2 shiftBlock = shiftBlocks[j];
+					for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+					{
+						Shift shift = node.Item;
+						record.A().A(shift, (string)null);
+					}
+				}
+			}
+			// Second pass: every shift in shiftList whose Pi falls in the range and is not yet a
+			// key of OW is passed to record.A().A as well.
+			Shift[] shifts = shiftList.oe;
+			foreach (Shift candidate in shifts)
+			{
+				if (!record.A().OW.ContainsKey(candidate) && candidate.Pi >= firstColumn && candidate.Pi <= lastColumn)
+				{
+					record.A().A(candidate);
+				}
+			}
+			OnTileRefresh(rowItem.Index);
+		}
+	}
+
+	internal override void RedrawVisuals()
+	{
+		if (!SelectionBoxManager.Current.IsVisible)
+		{
+			return;
+		}
+		TableSelectionBox selection = SelectionBoxManager.Current.Box as TableSelectionBox;
+		if (selection == null || selection.Rows == null || selection.Rows.Count == 0)
+		{
+			return;
+		}
+		SelectionBoxManager.Current.RemoveSelectionBox();
+		int firstColumn = selection.FirstColumn;
+		int lastColumn = selection.LastColumn;
+		UnfreezeCells(selection.Rows, firstColumn, lastColumn);
+	}
+
+	private void UnfreezeCells(List<int> rows, int firstColumn, int lastColumn)
+	{
+		foreach (int row in rows)
+		{
+			CoverRowItem rowItem = (CoverRowItem)(object)((ITableLayout)GetDocument()).GetRowByIndex(row);
+			ConstraintBlock record = rowItem.Record;
+			for (int i = firstColumn; i <= lastColumn; i++)
+			{
+				List<Shift2> shiftBlocks = record.Ob[i];
+				for (int j = 0; j < shiftBlocks.Count; j++)
+				{
+					Shift2 shiftBlock = shiftBlocks[j];
+					for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+					{
+						Shift shift = node.Item;
+						// Shifts of the cell's blocks leave OW, and any Ov entry whose Pi lies in
+						// the range is removed below.
+						record.A().OW.Remove(shift);
+					}
+				}
+			}
+			// Copied to an array so Ov can be changed inside the loop; removing from a standard
+			// collection while enumerating it throws InvalidOperationException.
+			Shift[] pending = record.A().Ov.ToArray();
+			foreach (Shift candidate in pending)
+			{
+				if (candidate.Pi >= firstColumn && candidate.Pi <= lastColumn)
+				{
+					record.A().Ov.Remove(candidate);
+				}
+			}
+			OnTileRefresh(rowItem.Index);
+		}
+	}
+
+	protected override List<SplitCell> GetCellItems(RowObject row, int column)
+	{
+		CoverRowItem rowItem = (CoverRowItem)(object)row;
+		ConstraintBlock record = rowItem.Record;
+		List<SplitCell> list = new List<SplitCell>();
+		if (GetHost().afM == SearchScopeKind.One)
+		{
+			foreach (Shift2 shiftBlock in record.Ob[column])
+			{
+				// A block counts as frozen when any one of its shifts is a key of OW; frozen items
+				// get no anchor.
+				bool isFrozen = false;
+				Shift[] shifts = shiftBlock.ot;
+				foreach (Shift shift in shifts)
+				{
+					if (record.A().OW.ContainsKey(shift))
+					{
+						isFrozen = true;
+						break;
+					}
+				}
+				bool withAnchor = !isFrozen && AllowColumnDrag;
+				SplitCell cell = CreateShiftBlockVisual(shiftBlock, isFrozen, rowItem, isVisible: true, withAnchor, 2, isPreview: false);
+				list.Add(cell);
+			}
+			return list;
+		}
+		// Walks back from this column to 0 because a block stored under an earlier column can hold
+		// a shift whose Pi is this column; only those matching shifts are drawn here.
+		for (int i = column; i >= 0; i--)
+		{
+			foreach (Shift2 shiftBlock in record.Ob[i])
+			{
+				Shift[] shifts = shiftBlock.ot;
+				foreach (Shift shift in shifts)
+				{
+					if (shift.Pi == column)
+					{
+						bool isFrozen = record.A().OW.ContainsKey(shift);
+						bool withAnchor = !isFrozen && AllowColumnDrag;
+						SplitCell cell = CreateShiftVisual(shift, isFrozen, rowItem, isVisible: true, withAnchor, 2, isPreview: false);
+						list.Add(cell);
+					}
+				}
+			}
+		}
+		return list;
+	}
+
+	protected override List<LabeledCell> GetCellLabels(RowObject row, int column)
+	{
+		CoverRowItem rowItem = (CoverRowItem)(object)row;
+		ConstraintBlock record = rowItem.Record;
+		List<LabeledCell> list = new List<LabeledCell>();
+		if (GetHost().afM == SearchScopeKind.One)
+		{
+			foreach (Shift2 shiftBlock in record.Ob[column])
+			{
+				LabeledCell label = CreateViolationCell(shiftBlock, null, rowItem);
+				if (label != null)
+				{
+					list.Add(label);
+				}
+			}
+			return list;
+		}
+		for (int i = column; i >= 0; i--)
+		{
+			foreach (Shift2 shiftBlock in record.Ob[i])
+			{
+				for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+				{
+					Shift shift = node.Item;
+					if (shift.Pi == column)
+					{
+						LabeledCell label = CreateViolationCell(shiftBlock, shift, rowItem);
+						if (label != null)
+						{
+							list.Add(label);
+						}
+					}
+				}
+			}
+		}
+		return list;
+	}
+
+	private void RedrawChanges(int[] columns, int[] rows, ConstraintBlock record)
+	{
+		((GridBuilder)GetHost()).GetScrollFrame().Body.RedrawCanvas();
+		GetHost().afk.C().A((IRosterProgress)GetHost().afk.c());
+		GetHost().afk.C().aiT.Refresh();
+		GetHost().afk.abO.A((object)record, true);
+	}
+
+	private LabeledCell CreateViolationCell(Shift2 shiftBlock, Shift shift, CoverRowItem rowItem)
+	{
+		ConstraintBlock record = rowItem.Record;
+		StringBuilder tooltip = new StringBuilder();
+		Header header = BuildViolationHeader(GetHost().afk.c().aFX, shiftBlock, shift, record);
+		if (header != null)
+		{
+			tooltip.Append(header.Title);
+		}
+		if (tooltip.Length == 0)
+		{
+			return null;
+		}
+		int index = rowItem.Index;
+		double marginX = 3.0;
+		double marginY = 3.0;
+		double top;
+		double height;
+		int column;
+		object content;
+		if (GetHost().afM == SearchScopeKind.One)
+		{
+			var (itemTop, itemHeight) = GetDocument().A(index, shiftBlock, record);
+			top = itemTop;
+			height = itemHeight;
+			column = shiftBlock.oU;
+			content = shiftBlock;
+		}
+		else
+		{
+			var (itemTop, itemHeight) = GetDocument().A(index, shift, record);
+			top = itemTop;
+			height = itemHeight;
+			column = shift.Pi;
+			content = shift;
+		}
+		LabeledCell label = new LabeledCell(tooltip.ToString(), rowItem.Index, column, 2)
+		{
+			Tag = content
+		};
+		IDrawingContext context = label.RenderOpen();
+		double left = GetDocument().b(column);
+		double width = GetDocument().MaxLabelWidth;
+		// The outline grows by 3 on each side: an item 80 wide and 30 high gets an 86 by 35 rect,
+		// the last pixel trimmed from the height.
+		SRect rect = new SRect(left - marginX, top - marginY, width + marginX + marginX, height + marginY + marginY - 1.0);
+		// header is non-null here, since a null header leaves the tooltip empty and returns above.
+		// Large gets the violation pen; Small and Medium get the warning pen.
+		Pen pen = ((header.Kind != Header.HeaderKind.Large) ? Theme.Current.WarningHighlightPenTasksView : Theme.Current.ViolationHighlightPenShiftsView);
+		DrawingHelper.A(context, null, pen, rect, GetDocument().CornerRadius);
+		context.Close();
+		return label;
+	}
+
+	internal void MoveShift(AssignmentChange change, CoverRowItem rowItem, Shift shift)
+	{
+		ApplyAssignment(change, rowItem.Record, shift);
+		OnTileRefresh(rowItem.Index);
+		int[] columns = new int[1] { shift.Pi };
+		RefreshRows((IEnumerable<int>)columns);
+		RedrawChanges(columns, new int[1] { rowItem.Index }, rowItem.Record);
+	}
+
+	private static void AddShiftBlock(ConstraintBlock record, Shift2 shiftBlock)
+	{
+		record.OD.A(record, shiftBlock, record.D(shiftBlock.oU));
+		record.a(shiftBlock.oU, shiftBlock.oU, true);
+		record.OD.a(record, shiftBlock.oU, shiftBlock.oU, true);
+		RecalculateColumn(record, shiftBlock.oU);
+	}
+
+	internal static void RemoveAssignment(ConstraintBlock record, Shift shift)
+	{
+		ApplyAssignment(ScheduleEditor.A(record, shift, false, 0.0, 0, false), record, shift);
+	}
+
+	internal static void ApplyAssignment(AssignmentChange change, ConstraintBlock record, Shift shift)
+	{
+		// When Ll is set, the change is applied through ScheduleEditor and the column is taken
+		// from pF's oU, or pe's Pi when pF is null.
+		if (((ScheduledEntry)change).Ll)
+		{
+			ScheduleEditor.A(change, ((ScheduledEntry)change).Lk, ((ScheduledEntry)change).LL);
+			RecalculateColumn(((ScheduledEntry)change).LK, (change.pF != null) ? change.pF.oU : change.pe.Pi);
+			return;
+		}
+		Shift2 shiftBlock;
+		// Otherwise the shift joins the first block in its column, or a new block is created when
+		// the column has none.
+		if (record.Ob[shift.Pi].Count > 0)
+		{
+			shiftBlock = record.Ob[shift.Pi][0];
+		}
+		else
+		{
+			shiftBlock = new Shift2(shift.Pi, (string)null);
+			record.Ob[shift.Pi].Add(shiftBlock);
+		}
+		record.OD.A(record, shiftBlock, shift);
+		record.a(shift.Pi, shift.Pi, true);
+		record.OD.a(record, shift.Pi, shift.Pi, true);
+		RecalculateColumn(record, shiftBlock.oU);
+	}
+
+	internal static void RecalculateRoster(Roster roster)
+	{
+		for (int i = 0; i < roster.oZ.Length; i++)
+		{
+			ConstraintBlock record = roster.oZ[i];
+			for (int j = 0; j < record.Ob.Length; j++)
+			{
+				// Every column of every record is recalculated, not only the changed ones.
+				RecalculateColumn(record, j);
+			}
+		}
+	}
+
+	private static void RecalculateColumn(ConstraintBlock record, int column)
+	{
+		Roster.A(record.Ob[column]);
+	}
+
+	private static void DetachShift(ConstraintBlock record, Shift2 shiftBlock, Shift shift)
+	{
+		record.OD.a(record, shiftBlock, shift);
+		record.a(shiftBlock.oU, shiftBlock.oU, true);
+		record.OD.a(record, shiftBlock.oU, shiftBlock.oU, true);
+	}
+
+	private static void DetachShiftBlock(ConstraintBlock record, Shift2 shiftBlock)
+	{
+		record.OD.A(record, shiftBlock);
+		record.a(shiftBlock.oU, shiftBlock.oU, true);
+		record.OD.a(record, shiftBlock.oU, shiftBlock.oU, true);
+	}
+
+	private static Header BuildViolationHeader(RuleSet ruleSet, Shift2 shiftBlock, Shift shift, ConstraintBlock record)
+	{
+		// Kind only rises: a non-empty record message or a "Constraint" range (case-insensitive)
+		// makes it Large, and any other matching range or rule raises Small to Medium but never
+		// lowers Large.
+		Header.HeaderKind kind = Header.HeaderKind.Small;
+		StringBuilder stringBuilder;
+		int column;
+		if (shift == null)
+		{
+			stringBuilder = record.A(shiftBlock);
+			column = shiftBlock.oU;
+		}
+		else
+		{
+			stringBuilder = record.A(shiftBlock, shift);
+			column = shift.Pi;
+		}
+		if (stringBuilder.Length > 0)
+		{
+			kind = Header.HeaderKind.Large;
+		}
+		RuleGroup group = ruleSet.A(record.A().A());
+		if (group != null)
+		{
+			for (int i = 0; i < group.D().Length; i++)
+			{
+				bz entry = group.D()[i];
+				for (int j = 0; j < entry.b().Length; j++)
+				{
+					RuleRange range = entry.b()[j];
+					// A range applies only when the column lies within A()..a() inclusive and is
+					// also listed in B().
+					if (column >= range.A() && column <= range.a() && range.B().Contains(column))
+					{
+						stringBuilder.Append(entry.a() + " : " + range.c());
+						if (double.TryParse(range.E(), out var assigned))
+						{
+							stringBuilder.Append(". Assigned : " + bm.A(assigned));
+						}
+						stringBuilder.AppendLine();
+						if (range.b().Equals("Constraint", StringComparison.InvariantCultureIgnoreCase))
+						{
+							kind = Header.HeaderKind.Large;
+						}
+						else if (kind != Header.HeaderKind.Large)
+						{
+							kind = Header.HeaderKind.Medium;
+						}
+					}
+				}
+			}
+		}
+		Rule[] rules = ruleSet.a(record.A().A());
+		if (rules != null)
+		{
+			for (int k = 0; k < rules.Length; k++)
+			{
+				Rule rule = rules[k];
+				if (rule.H() != null && rule.H().Contains(column))
+				{
+					stringBuilder.Append(rule.B() + " : " + rule.E());
+					if (!string.IsNullOrEmpty(rule.a()))
+					{
+						stringBuilder.Append(" ID : " + rule.a());
+					}
+					stringBuilder.Append(" Penalty : " + RosterViewerWindow.A(rule.G()));
+					stringBuilder.AppendLine();
+					if (kind != Header.HeaderKind.Large)
+					{
+						kind = Header.HeaderKind.Medium;
+					}
+				}
+			}
+		}
+		// Null when neither the record, the ranges nor the rules wrote anything, so
+		// CreateViolationCell draws no label.
+		if (stringBuilder.Length == 0)
+		{
+			return null;
+		}
+		return new Header(stringBuilder.ToString(), kind);
+	}
+
+	internal void ApplyColumnChange(int column, CoverRowItem rowItem)
+	{
+		FreezeCells(new List<int> { rowItem.Index }, column, column);
+	}
+
+	internal void ApplyColumnRemoval(int column, CoverRowItem rowItem)
+	{
+		UnfreezeCells(new List<int> { rowItem.Index }, column, column);
+	}
+
+	internal static AssignmentChange BuildAssignmentChange(ConstraintBlock record, Shift shift)
+	{
+		return ScheduleEditor.A(record, shift, false, 0.0, 0, false);
+	}
+
+	private static string DescribeChange(RuleSet ruleSet, AssignmentChange change)
+	{
+		// Worked example: Lk 120, ruleSet.B() 100, LL 3, ruleSet.b() 5 gives "Penalty change = +20
+		// [Violation change = -2]". Zero has no sign; negatives carry their own minus.
+		if (((ScheduledEntry)change).Ll)
+		{
+			double penaltyChange = ((ScheduledEntry)change).Lk - ruleSet.B();
+			string penaltySign = ((penaltyChange > 0.0) ? "+" : "");
+			int violationChange = ((ScheduledEntry)change).LL - ruleSet.b();
+			string violationSign = ((violationChange > 0) ? "+" : "");
+			return "Penalty change = " + penaltySign + penaltyChange + " [Violation change = " + violationSign + violationChange + "]";
+		}
+		return "Infeasible";
+	}
+
+	protected override void ShowContextMenu(bool hasSelection, int column, RowObject row, bool useFrozenMenu)
+	{
+		if (useFrozenMenu)
+		{
+			ShowFrozenContextMenu(hasSelection, column, row);
+		}
+		else
+		{
+			ShowCellContextMenu(hasSelection, column, row);
+		}
+	}
+
+	protected void ShowFrozenContextMenu(bool hasSelection, int column, RowObject row)
+	{
+		SimpleContextMenu menu = new SimpleContextMenu(this)
+		{
+			Items = 
+			{
+				(SimpleMenuItem)new eL(this),
+				(SimpleMenuItem)new SimpleMenuSeparator(),
+				(SimpleMenuItem)new FreezeMenuItem(this),
+				(SimpleMenuItem)new UnfreezeMenuItem(this),
+				(SimpleMenuItem)new SimpleMenuSeparator(),
+				(SimpleMenuItem)new en(GetHost().afk, column),
+				(SimpleMenuItem)new ClearRosterMenuItem(this)
+			}
+		};
+		menu.Open();
+	}
+
+	protected void ShowCellContextMenu(bool hasSelection, int column, RowObject row)
+	{
+		CoverRowItem rowItem = (CoverRowItem)(object)row;
+		SimpleContextMenu menu = new SimpleContextMenu(this);
+		if (hasSelection)
+		{
+			menu.Items.Add(new eM(this));
+			menu.Items.Add(new SimpleMenuSeparator());
+			menu.Items.Add(new em(this, column, rowItem));
+			menu.Items.Add(new eN(this, column, rowItem));
+			menu.Items.Add(new SimpleMenuSeparator());
+			menu.Items.Add(new en(GetHost().afk, column));
+			menu.Items.Add(new ClearRosterMenuItem(this));
+		}
+		else
+		{
+			menu.Items.Add(new em(this, column, rowItem));
+			menu.Items.Add(new eN(this, column, rowItem));
+			menu.Items.Add(new SimpleMenuSeparator());
+			menu.Items.Add(new en(GetHost().afk, column));
+			menu.Items.Add(new ClearRosterMenuItem(this));
+			bool separatorAdded = false;
+			RuleSet ruleSet = GetHost().afk.c().aFX;
+			ShiftList shiftList = GetHost().afk.c().c().A();
+			for (int i = 0; i < shiftList.oe.Length; i++)
+			{
+				Shift shift = shiftList.oe[i];
+				// Only shifts of this column are offered, skipping those for which OD.B(shift.PK)
+				// is true.
+				if (shift.Pi != column || rowItem.Record.OD.B(shift.PK))
+				{
+					continue;
+				}
+				// Each candidate builds its AssignmentChange while the menu is built, so the menu
+				// shows the effect before anything is applied.
+				AssignmentChange change = BuildAssignmentChange(rowItem.Record, shift);
+				// The separator is added before the first offered shift only, so a cell with no
+				// candidates gets no trailing separator.
+				if (!separatorAdded)
+				{
+					menu.Items.Add(new SimpleMenuSeparator());
+					separatorAdded = true;
+				}
+				menu.Items.Add(new el(this, DescribeChange(ruleSet, change), change, rowItem, shift));
+			}
+		}
+		menu.Open();
+	}
+}

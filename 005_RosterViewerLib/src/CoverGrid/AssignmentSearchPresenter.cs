@@ -1,0 +1,132 @@
+using System;
+using C;
+using ScheduleSolver;
+using Optimization;
+using System.Threading.Tasks;
+using RosterViewerLib;
+
+namespace CoverGrid{
+    class AssignmentSearchPresenter : IHost{
+        internal AssignmentHost host;
+        internal CoverRowItem[] rows;
+        private readonly ClonedRosterState rosterState;
+        internal ClonedRosterState Content(){ return rosterState;}
+        internal override IRosterProgress Model(){
+            return Content();
+        }
+        internal new Roster InitializeLayout(){
+            return Content().c();
+        }
+        internal override RosterViewerLib.RosterViewerWindow Window() {
+            return host.abL;
+        }
+        internal AssignmentSearchPresenter(AssignmentHost rSS, ClonedRosterState ROB) : base(){
+            this.host = rSS;
+            this.rosterState = ROB;
+            base.InitializeLayout();
+        }
+
+        /// <summary>
+        /// Rows start in roster order. When sorting by name is on, Index is reset to the sorted
+        /// position so it matches the list order.
+        /// </summary>
+        protected override void OnViewLoaded(){
+            Roster RoR = this.Content().aFX.PG;
+            rows = new CoverRowItem[RoR.oZ.Length];
+            for(int i = 0; i<rows.Length; i++){
+                rows[i] = new CoverRowItem(RoR.oZ[i],i);
+            }
+            if(RosterViewerLib.RosterViewerWindow.aiN.SortEmployeesByName){
+                Array.Sort(rows,(CoverRowItem X, CoverRowItem Y)=>{ return string.Compare(X.Record.A().OU,Y.Record.A().OU);});
+                for(int i = 0; i<rows.Length; i++){
+                    rows[i].Index = i;
+                };
+            }
+            foreach(CoverRowItem u in rows){
+                this.DataPanel.aaR!.Items.Add(u.Record);
+            }
+        }       
+
+        /// <summary>
+        /// Only Two gets its own view; every other scope falls back to One.
+        /// </summary>
+        internal override GridBuilder CreateView(SearchScopeKind ES){
+            if(ES == SearchScopeKind.Two){
+                GridBuilder r = new ScheduleHost(this,SearchScopeKind.Two);
+                return r;
+            } else {
+                GridBuilder r = new ScheduleHost(this,SearchScopeKind.One);
+                return r;
+            }
+        }
+
+        /// <summary>
+        /// The tab is saved so GetDefaultTab can reopen the same one, cast back from the stored
+        /// int.
+        /// </summary>
+        protected override void OnClose(){
+            RosterViewerLib.RosterViewerWindow.aiN.ScheduleSolverViewLevel = (int)this.CurrentTab;
+        }
+        internal override SearchScopeKind GetDefaultTab(){
+            return (SearchScopeKind)RosterViewerLib.RosterViewerWindow.aiN.ScheduleSolverViewLevel;
+        }
+
+        internal async void SearchAsync(int x){
+            // A negative value means nothing is selected, so the search does nothing.
+            if(x < 0){
+                return;
+            }
+            RosterViewerLib.RosterViewerWindow MainWindow = this.Window();
+            App.Solver.Dialogs.ProgressDialog WaitFormLocals = new App.Solver.Dialogs.ProgressDialog(MainWindow);
+            WaitFormLocals.aJM = "Searching for assignments...";
+            WaitFormLocals.Show(); 
+            AssignmentSearchPresenter qSS = this;
+            // The scan runs off the UI thread while the progress dialog stays up.
+            TopNCollector PossibleMoves = await Task.Run(()=>{
+                Roster ROS = qSS.Content().c();
+                ShiftList SCH = qSS.Content().c().A();
+                bool NoOptionalStaff = ROS.d();
+                double Sd = ROS.E();
+                int ShD = ROS.ov;
+                // Each shift and person pair is offered at most once, so people × shifts is enough
+                // capacity.
+                TopNCollector IAs = new TopNCollector(ROS.oZ.Length*SCH.oe.Length);
+                for(int i = 0; i<SCH.oe.Length; i++){
+                    Shift T = SCH.oe[i];
+                    // Only shifts whose Pi matches the requested value and for which B(PK) is
+                    // false are considered.
+                    if(T.Pi == x && !ROS.B(T.PK)){
+                        for(int n = 0; n<ROS.oZ.Length; n++){
+                            AssignmentChange A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(ROS.oZ[n],T);
+                            // When d() is true, only changes with Ll set are kept.
+                            if(((B.ScheduledEntry)A).Ll || !NoOptionalStaff){
+                                int ShiftDifference = ((B.ScheduledEntry)A).LL - ShD;
+                                double SeriousnessDifference = ((B.ScheduledEntry)A).Lk - Sd;
+                                AssignmentCandidate r = new AssignmentCandidate(A,SeriousnessDifference,ShiftDifference,1);
+                                IAs.Offer(r);
+                            }
+                        }
+                    }
+                }
+                return IAs;
+            });
+            WaitFormLocals.Close();
+            // Window size is kept within 10 and 840×680, leaving 100 of margin: a width of 1000
+            // gives 840, a width of 50 gives 10.
+            App.Solver.Dialogs.AssignmentsWindow FWPM = new App.Solver.Dialogs.AssignmentsWindow(MainWindow,this){
+                WindowSize = new RosterViewerLib.SimpleFramework.SSize(Math.Max(10,Math.Min(840,MainWindow.Container.Width-100)),Math.Max(10,Math.Min(680,MainWindow.Container.Height-100))),
+            };
+            FWPM.CenterOnParent();
+            FWPM.PopulateTable(PossibleMoves, 10000);
+            FWPM.Show();
+        }
+        internal override async void OnNotified(ICommand q){
+            AssignmentCandidate Candidate = (AssignmentCandidate)q;
+            // The move is applied to a fresh clone so the current state stays untouched. Both
+            // states then go to the host for comparison.
+            ClonedRosterState Clone = this.Content().C();
+            Candidate.Apply(Clone);
+            await AssignmentHost.A(this.Content().aFX,Clone.aFX,this.Window());
+        }
+    }
+}

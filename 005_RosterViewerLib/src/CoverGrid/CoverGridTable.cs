@@ -1,0 +1,109 @@
+using App.Solver.Dialogs;
+using D;
+using Optimization;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework.Controls;
+
+namespace CoverGrid
+{
+    internal class CoverGridTable : CoverGridBase
+    {
+        private int[] columnSpans;
+        private readonly int totalColumnIndex;
+        private readonly CoverGridOwner owner;
+        private readonly RowSet[] rowSets;
+
+        internal override int[] GetColumnSpans() => columnSpans;
+
+        internal override void SetColumnSpans(int[] spans)
+        {
+            columnSpans = spans;
+        }
+
+        internal override RowSet[] GetRowSets() => rowSets;
+
+        internal CoverGridTable(CoverGridOwner owner)
+        {
+            // The summary row's first column spans two columns.
+            columnSpans = new int[] { 2 };
+            totalColumnIndex = 3;
+            this.owner = owner;
+            BuildRows();
+            InitializeColumns();
+            // Two row sets: the day header sized by the top margin, then the body rows sized by
+            // the row height.
+            rowSets = new RowSet[2] { new DayRowSet(this, owner.Layout.TopMargin), new TileRowSet(this, owner.Layout.RowHeight) };
+        }
+
+        internal void InitializeColumns()
+        {
+            columnLayout = GridBuilder.CreateColumns(RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+        }
+
+        protected override int GetColumnCount()
+        {
+            return totalColumnIndex;
+        }
+
+        internal override int GetCellIndex(int rowIndex)
+        {
+            // The cell index is stored in the slot after the last visible column, so each row
+            // array must hold one more element than the column count.
+            return (int)rows[rowIndex][GetColumnCount()];
+        }
+
+        internal void BuildRows()
+        {
+            var mdl = owner.Model.GetDataSet();
+
+            // A single summary row: label, empty second column, hour total, then the cell index 0
+            // read by GetCellIndex.
+            rows = new object[][] {
+                new object[] { "All", "", new HourTotal(mdl.HourSets), 0 }
+            };
+
+            // One style slot per row, left null for the summary row.
+            cellStyles = new CellStyle[1][];
+        }
+
+        internal override void ApplyColumnSettings(CellSource grid)
+        {
+            GridBuilder.ApplyColumns(grid, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+        }
+
+        /// <summary>
+        /// The total is computed each time ToString runs, so the displayed value follows the
+        /// current contents of the hour sets.
+        /// </summary>
+        private class HourTotal
+        {
+            private readonly HourSet[] hourSets;
+
+            internal HourTotal(HourSet[] hourSets)
+            {
+                this.hourSets = hourSets;
+            }
+
+            public override string ToString()
+            {
+                double total = 0;
+                foreach (HourSet hourSet in hourSets)
+                {
+                    for (int j = 0; j < hourSet.Hours.Length; j++)
+                    {
+                        double[] hours = hourSet.Hours[j];
+                        // Days with no hour array are skipped and add nothing to the total.
+                        if (hours != null)
+                        {
+                            for (int k = 0; k < hours.Length; k++)
+                            {
+                                total += hours[k];
+                            }
+                        }
+                    }
+                }
+                return RosterViewerWindow.FormatHours(total);
+            }
+        }
+    }
+}

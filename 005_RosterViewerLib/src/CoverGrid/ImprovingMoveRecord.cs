@@ -1,0 +1,631 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using A;
+using a;
+using Optimization;
+
+namespace CoverGrid
+{
+	/// <summary>
+	/// A candidate roster change that can be applied to another roster, done and undone on its own
+	/// roster, described as HTML list items, and summarised once by ComputeInfo.
+	/// </summary>
+	internal class ImprovingMoveRecord : ICommand
+	{
+		internal enum ImprovingMoveKind
+		{
+			Single, Shifted, Swapped, Composite
+		}
+
+		internal Roster roster;
+		internal ConstraintGroup employee;
+		internal ConstraintGroup secondEmployee;
+		internal int[] newShifts;
+		internal int[] oldShifts;
+		internal int startDay;
+		internal int altDay;
+		double score;
+		int level;
+		readonly ImprovingMoveKind kind;
+		List<ImprovingMoveRecord> children;
+		bool done;
+
+		internal ImprovingMoveRecord(Roster roster, ImprovingMoveKind kind, double score, int level)
+		{
+			this.roster = roster;
+			this.kind = kind;
+			this.score = score;
+			this.level = level;
+
+			// Only composites get a child list, and AddChild ignores the call for every other
+			// kind.
+			if (this.kind == ImprovingMoveKind.Composite)
+			{
+				children = new List<ImprovingMoveRecord>();
+			}
+		}
+
+		internal override int GetCategory()
+		{
+			return 0;
+		}
+
+		internal override double GetScore()
+		{
+			return score;
+		}
+
+		internal override int GetLevel()
+		{
+			return level;
+		}
+
+		/// <summary>
+		/// Works on the roster held by progress rather than this.roster, so employees are looked up
+		/// there by cC.cj. If an employee is missing there, the change is skipped without error.
+		/// The done flag is left untouched.
+		/// </summary>
+		internal override void Apply(IRosterProgress progress)
+		{
+			Roster target = ((SearchSpaceItem)progress).roster;
+
+			if (kind == ImprovingMoveKind.Composite)
+			{
+				if (children != null)
+				{
+					// Children run from last added to first. Undo walks them forward, so nested
+					// moves are reversed in the opposite order from the one they were done in.
+					for (int index = (children.Count - 1); index >= 0; index--)
+					{
+						children[index].Apply(progress);
+					}
+				}
+			}
+			else if (this.kind == ImprovingMoveKind.Single)
+			{
+				ConstraintGroup current = target.A(employee.cC.cj);
+
+				if (current != null)
+				{
+					target.A(current, startDay, newShifts);
+					target.A(current, oldShifts, startDay);
+					target.A(current);
+				}
+			}
+			else if (this.kind == ImprovingMoveKind.Shifted)
+			{
+				var current = target.A(employee.cC.cj);
+
+				if (current != null)
+				{
+					target.A(current, startDay, newShifts);
+					target.A(current, altDay, oldShifts);
+					target.A(current, newShifts, altDay);
+					target.A(current, oldShifts, startDay);
+					target.A(current);
+				}
+			}
+			else if (this.kind == ImprovingMoveKind.Swapped)
+			{
+				ConstraintGroup first = target.A(employee.cC.cj);
+				ConstraintGroup second = target.A(this.secondEmployee.cC.cj);
+
+				if (first != null && second != null)
+				{
+					target.A(first, startDay, newShifts);
+					target.A(second, startDay, oldShifts);
+					target.A(second, newShifts, startDay);
+					target.A(first, oldShifts, startDay);
+					target.A(first);
+					target.A(second);
+				}
+			}
+			else
+			{
+				Log2.A("Warning: Unknown MType @ M.DoMoveStatic()");
+			}
+		}
+
+		internal void DoMove()
+		{
+			done = true;
+
+			if (kind == ImprovingMoveKind.Composite)
+			{
+				if (children != null)
+				{
+					for (int index = (children.Count - 1); index >= 0; index--)
+					{
+						children[index].DoMove();
+					}
+				}
+			}
+			else if (kind == ImprovingMoveKind.Single)
+			{
+				roster.A(employee, startDay, newShifts);
+				roster.A(employee, oldShifts, startDay);
+				roster.A(employee);
+			}
+			else if (kind == ImprovingMoveKind.Shifted)
+			{
+				roster.A(employee, startDay, newShifts);
+				roster.A(employee, altDay, oldShifts);
+				roster.A(employee, newShifts, altDay);
+				roster.A(employee, oldShifts, startDay);
+				roster.A(employee);
+			}
+			else if (kind == ImprovingMoveKind.Swapped)
+			{
+				roster.A(employee, startDay, newShifts);
+				roster.A(this.secondEmployee, this.startDay, this.oldShifts);
+				roster.A(this.secondEmployee, this.newShifts, this.startDay);
+				roster.A(employee, oldShifts, startDay);
+				roster.A(employee);
+				roster.A(secondEmployee);
+			}
+			else
+			{
+				Log2.A("Warning: Unknown MType @ M.DoMove()");
+			}
+		}
+
+		/// <summary>
+		/// Returns at once unless DoMove ran since the last Undo, so a second Undo leaves the
+		/// roster unchanged.
+		/// </summary>
+		internal void Undo()
+		{
+			if (!done)
+			{
+				return;
+			}
+			done = false;
+
+			if (kind == ImprovingMoveKind.Composite)
+			{
+				if (children == null)
+				{
+					return;
+				}
+				for (int index = 0; index < children.Count; index++)
+				{
+					children[index].Undo();
+				}
+			}
+			else if (kind == ImprovingMoveKind.Single)
+			{
+				// These are the same calls as DoMove with newShifts and oldShifts exchanged.
+				roster.A(employee, startDay, oldShifts);
+				roster.A(employee, newShifts, startDay);
+				roster.A(employee);
+			}
+			else if (kind == ImprovingMoveKind.Shifted)
+			{
+				roster.A(employee, startDay, oldShifts);
+				roster.A(employee, altDay, newShifts);
+				roster.A(employee, oldShifts, altDay);
+				roster.A(employee, newShifts, startDay);
+				roster.A(employee);
+			}
+			else if (kind == ImprovingMoveKind.Swapped)
+			{
+				// Relative to DoMove, both the two arrays and the roles of the two employees are
+				// exchanged.
+				roster.A(secondEmployee, startDay, newShifts);
+				roster.A(employee, startDay, oldShifts);
+				roster.A(secondEmployee, oldShifts, startDay);
+				roster.A(employee, newShifts, startDay);
+				roster.A(employee);
+				roster.A(secondEmployee);
+			}
+			else
+			{
+				Log2.A("Warning: Unknown MType @ M.Execute()");
+			}
+		}
+
+		internal void AddChild(ImprovingMoveRecord child)
+		{
+			if ((kind != ImprovingMoveKind.Composite) || (children == null))
+			{
+				return;
+			}
+			children.Add(child);
+		}
+
+		/// <summary>
+		/// Entries of newShifts are reported as unassigned and entries of oldShifts as assigned,
+		/// each compared against roster.DO. Indexes where both values are equal print nothing.
+		/// </summary>
+		internal string Describe()
+		{
+			if (this.kind == ImprovingMoveKind.Single)
+			{
+				var ans = new StringBuilder("<li><b>" + employee.cC.cK + "</b> (N)");
+
+				for (int i = 0; i < newShifts.Length; i++)
+				{
+					int newShift = newShifts[i];
+					int oldShift = oldShifts[i];
+					int day = startDay + i;
+
+					if (newShift != oldShift)
+					{
+						if (newShift != roster.DO)
+						{
+							ans.Append("<br/>Unassign " + roster.Dw.a(newShift).ES + " on day " + day);
+
+							if (oldShift != roster.DO)
+							{
+								ans.Append(" and assign " + roster.Dw.a(oldShift).ES);
+							}
+						}
+						else
+						{
+							ans.Append("<br/>Assign " + roster.Dw.a(oldShift).ES + " on day " + day);
+						}
+					}
+				}
+
+				ans.Append("</li>");
+				return ans.ToString();
+			}
+			else if (this.kind == ImprovingMoveKind.Shifted)
+			{
+				var ans = new StringBuilder("<li><b>" + employee.cC.cK + "</b> (H)");
+
+				for (int i = 0; i < this.newShifts.Length; i++)
+				{
+					int newShift = newShifts[i];
+					int oldShift = oldShifts[i];
+					int day = this.startDay + i;
+					int otherDay = this.altDay + i;
+
+					if (newShift != oldShift)
+					{
+						if (newShift != this.roster.DO)
+						{
+							ans.Append("<br/>Unassign " + this.roster.Dw.a(newShift).ES + " on day " + day);
+
+							if (oldShift != this.roster.DO)
+							{
+								ans.Append(" and assign " + roster.Dw.a(oldShift).ES);
+							}
+						}
+						else
+						{
+							ans.Append("<br/>Assign " + this.roster.Dw.a(oldShift).ES + " on day " + day);
+						}
+
+						// Each changed index also prints a line for altDay + i with the two shifts
+						// in reverse roles. For example, startDay 3, altDay 5 and i 1 print days 4
+						// and 6.
+						if (oldShift != this.roster.DO)
+						{
+							ans.Append("<br/>Unassign " + this.roster.Dw.a(oldShift).ES + " on day " + otherDay);
+
+							if (newShift != this.roster.DO)
+							{
+								ans.Append(" and assign " + this.roster.Dw.a(newShift).ES);
+							}
+						}
+						else
+						{
+							ans.Append("<br/>Assign " + this.roster.Dw.a(newShift).ES + " on day " + otherDay);
+						}
+					}
+				}
+
+				ans.Append("</li>");
+				return ans.ToString();
+			}
+			else if (this.kind == ImprovingMoveKind.Swapped)
+			{
+				var ans = new StringBuilder("<li><b>" + this.employee.cC.cK + "</b>  (V)");
+
+				for (int i = 0; i < this.newShifts.Length; i++)
+				{
+					int newShift = this.newShifts[i];
+					int oldShift = this.oldShifts[i];
+					int day = this.startDay + i;
+
+					if (newShift != oldShift)
+					{
+						if (newShift != this.roster.DO)
+						{
+							ans.Append("<br/>Unassign " + this.roster.Dw.a(newShift).ES + " on day " + day);
+
+							if (oldShift != this.roster.DO)
+							{
+								ans.Append(" and assign " + this.roster.Dw.a(oldShift).ES);
+							}
+						}
+						else
+						{
+							ans.Append("<br/>Assign " + this.roster.Dw.a(oldShift).ES + " on day " + day);
+						}
+					}
+				}
+
+				// The second employee gets the reverse of the first employee's lines on the same
+				// days.
+				ans.Append("<br/><b>" + this.secondEmployee.cC.cK + "</b>");
+
+				for (int i = 0; i < this.newShifts.Length; i++)
+				{
+					int newShift = this.newShifts[i];
+					int oldShift = this.oldShifts[i];
+					int day = this.startDay + i;
+
+					if (newShift != oldShift)
+					{
+						if (oldShift != this.roster.DO)
+						{
+							ans.Append("<br/>Unassign " + this.roster.Dw.a(oldShift).ES + " on day " + day);
+
+							if (newShift != this.roster.DO)
+							{
+								ans.Append(" and assign " + this.roster.Dw.a(newShift).ES);
+							}
+						}
+						else
+						{
+							ans.Append("<br/>Assign " + this.roster.Dw.a(newShift).ES + " on day " + day);
+						}
+					}
+				}
+
+				ans.Append("</li>");
+				return ans.ToString();
+			}
+			else if (this.kind == ImprovingMoveKind.Composite)
+			{
+				var ans = new StringBuilder();
+
+				// An empty composite returns an empty string, not an empty list item.
+				if ((this.children == null) || (this.children.Count == 0))
+				{
+					return "";
+				}
+
+				for (int i = this.children.Count - 1; i >= 0; i--)
+				{
+					ImprovingMoveRecord child = this.children[i];
+					ans.Append(child.Describe());
+				}
+
+				return ans.ToString();
+			}
+
+			return "<li>Other move " + this.kind.ToString() + "</li>";
+		}
+
+		/// <summary>
+		/// Computed once and cached, so the result reflects the roster as it stood on the first
+		/// call.
+		/// </summary>
+		internal override ScanOptions ComputeInfo()
+		{
+			if (this.info == null)
+			{
+				this.info = this.BuildInfo();
+			}
+
+			return this.info;
+		}
+
+		ScanOptions info;
+
+		/// <summary>
+		/// Does the move, reads feasibility and objective, then undoes it. The score reported is
+		/// the objective change, e.g. 120 before and 113 after gives -7.
+		/// </summary>
+		ScanOptions BuildInfo()
+		{
+			double scoreBefore = this.roster.b();
+			List<ConstraintGroup> affected = this.GetEmployees2();
+
+			// Sorting fixes the order in which employees appear in the text.
+			affected.Sort(ConstraintGroup.A);
+
+			int[][] savedShifts = new int[affected.Count][];
+			bool[][] savedFlags = new bool[affected.Count][];
+			int[][] savedCounts = new int[affected.Count][];
+
+			for (int k = 0; k < affected.Count; k++)
+			{
+				var group = affected[k];
+			
+				// Employees use one of two layouts. One is Cy, with one value per index. The other
+				// is CZ, with flags laid out as day * shiftCount + shift, plus a per-day count
+				// from b. Only the layout in use is saved.
+				if (!group.cC.A())
+				{
+					savedShifts[k] = (int[])group.Cy.Clone();
+				}
+				else
+				{
+					savedFlags[k] = (bool[])group.CZ.Clone();
+
+					int[] counts = new int[this.roster.Dw.dl];
+
+					for (int n = 0; n < counts.Length; n++)
+					{
+						counts[n] = group.b(n);
+					}
+
+					savedCounts[k] = counts;
+				}
+			}
+
+			this.DoMove();
+			this.roster.B(false);
+
+			int changes = 0;
+			var text = new StringBuilder();
+
+			for (int n = 0; n < affected.Count; n++)
+			{
+				var group = affected[n];
+
+				if (!group.cC.A())
+				{
+					int[] before = savedShifts[n];
+					bool headerWritten = false;
+
+					for (int index = 0; index < before.Length; index++)
+					{
+						int oldShift = before[index];
+						int newShift = group.Cy[index];
+
+						if (oldShift != newShift)
+						{
+							changes++;
+
+							if (!headerWritten)
+							{
+								text.Append("<b>" + group.cC.cK + "</b><br/>");
+								headerWritten = true;
+							}
+
+							string day = FormatDay(index);
+
+							if (oldShift == this.roster.DO)
+							{
+								text.Append("Assign " + this.roster.Dw.a(newShift).ES + " on " + day + "<br/>");
+							}
+							else if (newShift == this.roster.DO)
+							{
+								text.Append("Unassign " + this.roster.Dw.a(oldShift).ES + " on " + day + "<br/>");
+							}
+							else
+							{
+								text.Append("Unassign " + this.roster.Dw.a(oldShift).ES + " on " + day + " and assign " + this.roster.Dw.a(newShift).ES + "<br/>");
+							}
+						}
+					}
+				}
+				else
+				{
+					int dayCount = this.roster.Dw.dl;
+					int shiftCount = this.roster.Dw.A();
+
+					bool[] before = savedFlags[n];
+					bool headerWritten = false;
+
+					for (int dayIndex = 0; dayIndex < dayCount; dayIndex++)
+					{
+						int offset = dayIndex * shiftCount;
+						bool dayChanged = false;
+
+						for (int shiftIndex = 0; shiftIndex < shiftCount; shiftIndex++)
+						{
+							if (group.CZ[(offset + shiftIndex)] != before[(offset + shiftIndex)])
+							{
+								dayChanged = true;
+								
+								if (!headerWritten)
+								{
+									text.Append("<b>" + group.cC.cK + "</b><br/>");
+									headerWritten = true;
+								}
+
+								bool wasAssigned = before[(offset + shiftIndex)];
+								string day = FormatDay(dayIndex);
+
+								if (wasAssigned)
+								{
+									text.Append("Unassign " + this.roster.Dw.a(shiftIndex).ES + " on " + day + "<br/>");
+								}
+								else
+								{
+									text.Append("Assign " + this.roster.Dw.a(shiftIndex).ES + " on " + day + "<br/>");
+								}
+							}
+						}
+
+						// A changed day adds the absolute change in its count, with a minimum of
+						// 1. For example, replacing one shift with another keeps the count at 1
+						// yet counts one change, while going from 1 to 3 counts two.
+						if (dayChanged)
+						{
+							int difference = savedCounts[n][dayIndex] - group.b(dayIndex);
+
+							if (difference < 0)
+							{
+								difference = -difference;
+							}
+							else if (difference == 0)
+							{
+								difference = 1;
+							}
+
+							changes += difference;
+						}
+					}
+				}
+			}
+
+			bool feasibility = this.roster.F();
+			double objective = this.roster.b();
+
+			this.Undo();
+			this.roster.B(false);
+
+			// Drops the trailing "<br/>" (five characters) after the last line. Text shorter than
+			// that, including empty text, is left as is.
+			if (text.Length >= 5)
+			{
+				text.Remove(text.Length - 5, 5);
+			}
+
+			return new ScanOptions(feasibility, objective - scoreBefore, 0, changes, text.ToString());
+		}
+
+		string FormatDay(int day)
+		{
+			return this.roster.Dw.D(day).ToString("d");
+		}
+
+		internal List<ConstraintGroup> GetEmployees2()
+		{
+			var ans = new List<ConstraintGroup>();
+
+			if (kind == ImprovingMoveKind.Composite)
+			{
+				for (int i = 0; i < this.children.Count; i++)
+				{
+					ImprovingMoveRecord child = this.children[i];
+
+					foreach (ConstraintGroup group in child.GetEmployees2())
+					{
+						if (!ans.Contains(group))
+						{
+							ans.Add(group);
+						}
+					}
+				}
+			}
+			else if (this.kind == ImprovingMoveKind.Single)
+			{
+				ans.Add(employee);
+			}
+			else if (this.kind == ImprovingMoveKind.Shifted)
+			{
+				ans.Add(employee);
+			}
+			else if (this.kind == ImprovingMoveKind.Swapped)
+			{
+				ans.Add(employee);
+				ans.Add(secondEmployee);
+			}
+			else
+			{
+				Log2.A("Warning: Unknown MType @ GetEmployees()");
+			}
+
+			return ans;
+		}
+	}
+}

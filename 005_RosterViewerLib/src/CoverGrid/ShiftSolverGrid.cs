@@ -1,0 +1,375 @@
+namespace CoverGrid
+{
+    using A;
+    using RosterViewerLib;
+    using RosterViewerLib.SimpleFramework;
+    using RosterViewerLib.SimpleFramework.Controls;
+    using RosterViewerLib.SimpleFramework.Media;
+    using Optimization;
+    using D;
+    using App.Solver.Dialogs;
+
+    /// <summary>
+    /// Employee grid: one row per employee, then a totals row at the end.
+    /// </summary>
+    internal class ShiftSolverGrid : SortableTableSource
+    {
+        private readonly GridBuilder builder;
+        private readonly RosterDataSet dataSet;
+        private readonly RowSet[] rowSets;
+
+        internal override RowSet[] GetRowSets() {
+            return rowSets;
+        }
+
+        internal ShiftSolverGrid(GridBuilder builder, RosterDataSet dataSet)
+        {
+            this.builder = builder;
+            this.dataSet = dataSet;
+            // Rows are built before the columns are loaded and before the row sets are created.
+            this.BuildRows();
+            this.LoadColumns();
+            rowSets = new RowSet[]
+            {
+                new w(this, this.CreateRows().A()),
+                new z(this, this.CreateRows().abx)
+            };
+        }
+
+        internal void LoadColumns()
+        {
+            columns2 = GridBuilder.A(RosterViewerWindow.aiN.ShiftSolverEmployeeGridColumns);
+        }
+
+        protected override ITableLayout CreateRows()
+        {
+            return this.builder.A();
+        }
+
+        private void BuildRows()
+        {
+            var v = this.builder.A();
+            // One slot more than the employee count to hold the totals row.
+            this.rowArray = new object[v.a().Length + 1][];
+            for (int i = 0; i < v.a().Length; i++)
+            {
+                var emp = ((ShiftRowObject)v.a()[i]).aer;
+                string eid = emp.Vy.vi;
+                // Called before reading the group and the last display value, which may depend on
+                // it.
+                emp.Vy.A();
+                string grp = "";
+                // An employee without a group shows an empty group cell.
+                if (emp.Vy.vj != null)
+                {
+                    grp = emp.Vy.vj.tD;
+                }
+
+                // Cells after the id are objects whose ToString computes the value when shown, so
+                // they reflect the data at display time; the last cell keeps the source row
+                // object.
+                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Vy.k(), grp, v.a()[i] };
+            }
+
+            // The totals row goes at the dataset's employee count, which must equal the row count
+            // above, or it lands inside or past the array.
+            int j = this.dataSet.Wf.Length;
+            // Columns with no total are blank; the row keeps the nine-cell shape of employee rows.
+            this.rowArray[j] = new object[] { "Totals", new TotalHoursText(this.dataSet), new FilledSlotTotalText(this.dataSet), new EmptySlotTotalText(this.dataSet), new TotalCostText(this.dataSet), new TotalCostDetailText(this.dataSet), "", "" ,""};
+        }
+
+        /// <summary>
+        /// Counts slots in Vu that are null.
+        /// </summary>
+        class EmptySlotCountText
+        {
+            private readonly RuleSet rule;
+
+             internal EmptySlotCountText(RuleSet p_sej)
+            {
+                this.rule = p_sej;
+
+            }
+
+            public override string ToString()
+            {
+                int cnt = 0;
+                // For example, Vu of length 5 with 2 nulls shows "2"; an empty Vu shows "0".
+                for (int i = 0; i < rule.Vu.Length; i++)
+                {
+                    if (rule.Vu[i] == null)
+                    {
+                        cnt++;
+                    }
+                }
+                return cnt.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Counts slots in Vu that are not null; with EmptySlotCountText it adds up to Vu.Length.
+        /// </summary>
+        class FilledSlotCountText
+        {
+            private readonly RuleSet rule;
+
+            internal FilledSlotCountText(RuleSet p_sej)
+            {
+                this.rule = p_sej;
+
+            }
+
+            public override string ToString()
+            {
+                int cnt = 0;
+                for (int i = 0; i < rule.Vu.Length; i++)
+                {
+                    if (rule.Vu[i] != null)
+                    {
+                        cnt++;
+                    }
+                }
+                return cnt.ToString();
+            }
+        }
+
+        class HoursText
+        {
+            private readonly RuleSet rule;
+
+            internal HoursText(RuleSet p_sej)
+            {
+                this.rule = p_sej;
+            }
+
+            public override string ToString()
+        {
+            // Hours are the sum of Vz and vf, formatted by the window.
+            return RosterViewerWindow.A(this.rule.Vz + this.rule.vf);
+        }
+        }
+
+        class CostText
+        {
+            private readonly RuleSet rule;
+
+            internal CostText(RuleSet p_sej)
+            {
+                this.rule = p_sej;
+
+            }
+
+            /// <summary>
+            /// Adds each filled slot's a() times the shared length uh; for example, two slots with
+            /// a() 10 and 12 and uh 4 give 88.
+            /// </summary>
+            public override string ToString()
+            {
+                int len = this.rule.A().A().uh;
+                double res = 0.0;
+                for (int i = 0; i < this.rule.Vu.Length; i++)
+                {
+                    var sh = this.rule.Vu[i];
+                    if (sh != null)
+                    {
+                        res += sh.a() * len;
+                    }
+                }
+                return Schedule.a(res);
+            }
+        }
+
+        class CostDetailText
+        {
+            private readonly RuleSet rule;
+
+            internal CostDetailText(RuleSet p_sej)
+            {
+                this.rule = p_sej;
+            }
+
+            /// <summary>
+            /// Like CostText, but each slot works out its own amount from the length and the
+            /// employee's Vy.
+            /// </summary>
+            public override string ToString()
+            {
+                int len = this.rule.A().A().uh;
+                double res = 0.0;
+                for (int i = 0; i < this.rule.Vu.Length; i++)
+                {
+                    var sh = this.rule.Vu[i];
+                    if (sh != null)
+                    {
+                        res += sh.A(len,this.rule.Vy);
+                    }
+                }
+                return Schedule.a(res);
+            }
+        }
+        /// <summary>
+        /// Always shows "0"; the rule it is given is not read.
+        /// </summary>
+        class ZeroText
+        {
+            private readonly RuleSet rule;
+
+            internal ZeroText(RuleSet p_sej)
+            {
+                this.rule = p_sej;
+            }
+
+            public override string ToString()
+            {
+                return "0";
+            }
+        }
+
+        /// <summary>
+        /// Same count as EmptySlotCountText, over every employee in Wf.
+        /// </summary>
+        class EmptySlotTotalText
+        {
+            private readonly RosterDataSet data;
+
+            internal EmptySlotTotalText(RosterDataSet p_sec)
+            {
+                this.data = p_sec;
+            }
+
+            public override string ToString()
+            {
+                int cnt = 0;
+                foreach (var sej in this.data.Wf)
+                {for (int i = 0; i < sej.Vu.Length; i++)
+                    {
+                        if (sej.Vu[i] == null)
+                        {
+                            cnt++;
+                        }
+                    }
+                }
+                return cnt.ToString();
+            }
+        }
+
+        class FilledSlotTotalText
+        {
+            private readonly RosterDataSet data;
+
+            internal FilledSlotTotalText(RosterDataSet p_sec)
+            {
+                this.data = p_sec;
+            }
+
+            public override string ToString()
+            {
+                int cnt = 0;
+                foreach (var sej in this.data.Wf)
+                {
+                    for (int i = 0; i < sej.Vu.Length; i++)
+                    {
+                        if (sej.Vu[i] != null)
+                        {
+                            cnt++;
+                        }
+                    }
+                }
+                return cnt.ToString();
+            }
+        }
+
+        class TotalHoursText
+        {
+            private readonly RosterDataSet data;
+
+            internal TotalHoursText(RosterDataSet p_sec)
+        {
+            this.data = p_sec;
+        }
+
+            /// <summary>
+            /// Sum of Vz and vf over all employees; an empty Wf shows the formatted value of zero.
+            /// </summary>
+            public override string ToString()
+            {
+                double res = 0.0;
+                foreach (var sej in this.data.Wf)
+                {
+                    res += sej.Vz + sej.vf;
+                }
+                return RosterViewerWindow.A(res);
+            }
+        }
+
+        class TotalCostText
+        {
+            private readonly RosterDataSet data;
+
+            internal TotalCostText(RosterDataSet p_sec)
+            {
+                this.data = p_sec;
+            }
+
+            /// <summary>
+            /// Same formula as CostText over all employees, so it matches the sum of the per-row
+            /// cost cells.
+            /// </summary>
+            public override string ToString()
+            {
+                int len = this.data.A().uh;
+                double res = 0.0;
+                foreach (var sej in this.data.Wf)
+                {
+                    for (int i = 0; i < sej.Vu.Length; i++)
+                    {
+                        var sh = sej.Vu[i];
+                        if (sh != null)
+                        {
+                            res += sh.a() * len;
+                        }
+                    }
+                }
+                return Schedule.a(res);
+            }
+        }
+
+        class TotalCostDetailText
+        {
+            private readonly RosterDataSet data;
+
+            internal TotalCostDetailText(RosterDataSet p_sec)
+            {
+                this.data = p_sec;
+            }
+
+            /// <summary>
+            /// Passes each employee's own Vy, matching the per-row CostDetailText values.
+            /// </summary>
+            public override string ToString()
+            {
+                int len = this.data.A().uh;
+                double res = 0.0;
+                foreach (var sej in this.data.Wf)
+                {
+                    for (int i = 0; i < sej.Vu.Length; i++)
+                    {
+                        var sh = sej.Vu[i];
+                        if (sh != null)
+                        {
+                            res += sh.A(len,sej.Vy);
+                        }
+                    }
+                }
+                return Schedule.a(res);
+            }
+        }
+
+        internal override void ApplyRow(RowItem reporttable)
+        {
+            // The column layout comes from the same configured column list used by LoadColumns.
+            GridBuilder.A((ReadOnlyTable)reporttable, RosterViewerWindow.aiN.ShiftSolverEmployeeGridColumns);
+        }
+
+    }
+}

@@ -1,0 +1,630 @@
+using A;
+using App.Solver.Dialogs;
+using c;
+using ConstraintsBrowser;
+using D;
+using Optimization;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Media;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CoverGrid
+{
+    /// <summary>
+    /// Roster tab with one sub-tab per view. The roster view is built in the constructor. Staff,
+    /// tasks, shift types and cover fill on first selection. Violations and XML rebuild on every
+    /// selection. The tab can also record a solution, compare against it, and run the solver.
+    /// </summary>
+    internal class SolutionComparison : RosterTabBase
+    {
+        private RosterDataSet recordedSolution;
+        private RosterViewModel rosterView;
+        SimpleTabItem xmlPageTabItem;
+        SimpleTabItem rosterPageTabItem;
+        SimpleTabItem violationsListPageTabItem;
+
+        /// <summary>
+        /// The XML tab serves as the content tab and the roster tab as the selectable one.
+        /// </summary>
+        protected override SimpleTabItem GetContentTab() => xmlPageTabItem;
+        protected override SimpleTabItem GetSelectableTab() => rosterPageTabItem;
+
+        internal SolutionComparison(RosterViewerWindow mainWindow, SolverAdapter solverAdapter, SearchModeKind searchMode) : base(mainWindow, searchMode)
+        {
+            rosterPageTabItem = new SimpleTabItem() { Header = "Roster" };
+            Tabs.AddTab(rosterPageTabItem);
+            SimpleTabItem staffPageTabItem = new SimpleTabItem() { Header = "Staff" };
+            staffPageTabItem.Selected += StaffOnSelected;
+            Tabs.AddTab(staffPageTabItem);
+            SimpleTabItem tasksPageTabItem = new SimpleTabItem() { Header = "Tasks" };
+            tasksPageTabItem.Selected += TasksOnSelected;
+            Tabs.AddTab(tasksPageTabItem);
+            SimpleTabItem shiftTypesPageTabItem = new SimpleTabItem() { Header = "ShiftTypes" };
+            shiftTypesPageTabItem.Selected += ShiftsOnSelected;
+            Tabs.AddTab(shiftTypesPageTabItem);
+            SimpleTabItem coverPageTabItem = new SimpleTabItem() { Header = "Cover" };
+            coverPageTabItem.Selected += CoverOnSelected;
+            Tabs.AddTab(coverPageTabItem);
+            violationsListPageTabItem = new SimpleTabItem() { Header = "Violations" };
+            violationsListPageTabItem.Selected += OnViolationsTabSelected;
+            Tabs.AddTab(violationsListPageTabItem);
+            xmlPageTabItem = new SimpleTabItem() { Header = "XML" };
+            xmlPageTabItem.Selected += RefreshXmlPreviewAsync;
+            Tabs.AddTab(xmlPageTabItem);
+            rosterView = new RosterViewModel(this, solverAdapter);
+            // Only the roster tab gets content up front. The other tabs wait for their Selected
+            // handlers.
+            rosterPageTabItem.AddChild(((IHost)rosterView).Content());
+            Window.b(true);
+        }
+
+        private void CoverOnSelected(object sender, SimpleSelectionChangedEventArgs e)
+        {
+            SimpleTabItem item = (SimpleTabItem)e.NewItem;
+            // Each sub-tab is filled once. A second selection finds children already present and
+            // keeps the existing grid.
+            if (item.ChildCount != 0)
+                return; //already added
+            TextTableDataSource tableDataSource = new(new TableColumn("Index", 70, 0), new TableColumn("Skill(s)", 100, 1), new TableColumn("Tasks", 110, 2), new TableColumn("Requirement", 70, 3), new TableColumn(string.Empty, 20, 4), new TableColumn("Function", 70, 5), new TableColumn("Weight", 60, 6) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right }, new TableColumn("Label", 100, 7));
+            int numShownConditions = 0;
+            int maxShownConditions = 10000;
+            foreach (dg coverConstraint in Days.ui)
+            {
+                numShownConditions++;
+                // The cap is checked against the rows actually added, but the counter above keeps
+                // running. This lets the header and the info row report the full total. For
+                // example, 10250 conditions give 10000 rows, then an info row saying 250 more are
+                // hidden.
+                if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
+                {
+                    string indexText = coverConstraint.xm + "-" + coverConstraint.xN;
+                    string functionText = Schedule.a(((cQ)coverConstraint).SR);
+                    SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.xL, coverConstraint.xk);
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.xM, coverConstraint.xl)), new(Days.A(coverConstraint.xL, coverConstraint.xk), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.xJ)), new(Schedule.a(coverConstraint.xj)), new(RosterDays.A(((cQ)coverConstraint).Sr)), new(functionText), new(coverConstraint.xK));
+                }
+            }
+            foreach (dH staffCoverConstraint in Days.uJ)
+            {
+                numShownConditions++;
+                if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
+                {
+                    // A fixed yyyy-MM-dd pattern keeps the date range independent of the user's
+                    // regional date format.
+                    string indexText = Days.G(staffCoverConstraint.xr).ToString("yyyy-MM-dd", co.SJ) + " to " + Days.G(staffCoverConstraint.xS).ToString("yyyy-MM-dd", co.SJ);
+                    string functionText = Schedule.a(((cQ)staffCoverConstraint).SR);
+                    SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.xQ, staffCoverConstraint.xp);
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.xR, staffCoverConstraint.xq)), new(Days.A(staffCoverConstraint.xQ, staffCoverConstraint.xp), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.xO)), new(Schedule.a(staffCoverConstraint.xo)), new(RosterDays.A(((cQ)staffCoverConstraint).Sr)), new(functionText), new(staffCoverConstraint.xP + (staffCoverConstraint.xT ? " [by shift end time]" : "")));
+                }
+            }
+            foreach (dh skillCoverConstraint in Days.uj)
+            {
+                numShownConditions++;
+                if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
+                {
+                    string indexText = skillCoverConstraint.xX.ToString() + "-" + skillCoverConstraint.xx.ToString();
+                    string functionText = Schedule.a(((cQ)skillCoverConstraint).SR);
+                    SColor requirementBackColor = GetBackgroundColorForLine(skillCoverConstraint.xv, skillCoverConstraint.xV);
+                    string skillsText;
+                    // The consecutive marker is always shown, after the skills text when there is
+                    // one.
+                    if (string.IsNullOrEmpty(skillCoverConstraint.xu))
+                        skillsText = "[Consecutive]";
+                    else
+                        skillsText = skillCoverConstraint.xu + " [Consecutive]";
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.xw, skillCoverConstraint.xW)), new(Days.A(skillCoverConstraint.xv, skillCoverConstraint.xV), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.xt)), new(Schedule.a(skillCoverConstraint.xU)), new(RosterDays.A(((cQ)skillCoverConstraint).Sr)), new(functionText), new(skillsText));
+                }
+            }
+            // Min/max texts and the row colour are worked out once per time period and shared by
+            // all its condition rows.
+            for (int dateIndex = 0; dateIndex < Days.uK.tU.Length; dateIndex++)
+            {
+                CellReference timePeriod = Days.uK.tU[dateIndex];
+                string requiredMinText = Dw.A(Days, timePeriod.tq, timePeriod.tR);
+                string requiredMaxText = Dw.A(Days, timePeriod.tp, timePeriod.tQ);
+                SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.tQ, timePeriod.tp);
+                for (int mealIndex = 0; mealIndex < timePeriod.to.Length; mealIndex++)
+                {
+                    ShiftCell[]? mealConditions = timePeriod.to[mealIndex];
+                    // Null slots are skipped, both in the outer array and inside it, and are not
+                    // counted.
+                    if (mealConditions != null)
+                    {
+                        for (int conditionIndex = 0; conditionIndex < mealConditions.Length; conditionIndex++)
+                        {
+                            ShiftCell? condition = mealConditions[conditionIndex];
+                            // Conditions failing this check are neither counted nor listed.
+                            if (condition != null && !DA.B(condition.tv, 0))
+                            {
+                                numShownConditions++;
+                                if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
+                                {
+                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(condition.tW)), new(Schedule.a(condition.tv)), new(RosterDays.A(condition.tx)), new(Schedule.a(condition.tX)), new(string.Empty));
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            // This runs after all four loops so the info row is not counted in RowCount when the
+            // hidden number is worked out. It is never added when everything fitted.
+            if (numShownConditions > tableDataSource.bodyRowSet.RowCount)
+            {
+                int hiddenConditionCount = numShownConditions - tableDataSource.bodyRowSet.RowCount;
+                string infoMessage = "...only the first " + maxShownConditions.ToString() + " constraints are listed here. There are also another " + hiddenConditionCount.ToString() + " cover constraints not listed here. They can be seen in the 'Roster' tab.";
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(infoMessage), new(string.Empty), new(string.Empty), new(string.Empty), new(string.Empty), new(string.Empty), new(string.Empty), new(string.Empty));
+            }
+            string functionHelpText = "Cover constraints are used to specify the min/max numbers of employees required during each shift (or time of day)." +
+                Environment.NewLine + Environment.NewLine + "See the online documentation (https://help.example/support) for more information on this constraint.";
+            // This total is the full count, including rows left out by the cap.
+            SimpleGrid simpleGrid = CreateTableGrid(tableDataSource, "(Total: " + numShownConditions.ToString() + ")", functionHelpText);
+            item.AddChild(simpleGrid);
+        }
+
+        private void ShiftsOnSelected(object sender, SimpleSelectionChangedEventArgs e)
+        {
+            SimpleTabItem shiftsItem = (SimpleTabItem)e.NewItem;
+            if (shiftsItem.ChildCount != 0)
+                return; //already added
+            TextTableDataSource tableDataSource = new(new TableColumn("ID", 80, 0), new TableColumn("Label", 130, 1), new TableColumn("Min Start", 60, 2), new TableColumn("Max Start", 60, 3), new TableColumn("Min End", 60, 4), new TableColumn("Max End", 60, 5), new TableColumn("Min Length", 80, 6) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right }, new TableColumn("Max Length", 80, 7) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right });
+            for (int shiftIndex = 0; shiftIndex < Days.c(); shiftIndex++)
+            {
+                ShiftInfo s = Days.g(shiftIndex);
+                Dn shiftTimes = null;
+                // Only this shift kind carries time bounds. Other shifts leave all six time
+                // columns blank.
+                if (s is dP timedShift)
+                    shiftTimes = timedShift.ZG;
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(s.Yh), new(s.Yi, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(s.YI) }), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VF)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vf)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VG)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vg)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.VH)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.Vh)));
+            }
+            // The header total comes from the current roster's count, not from the rows added in
+            // the loop.
+            SimpleGrid shiftTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.A().c().ToString() + ")", null);
+            shiftsItem.AddChild(shiftTableGrid);
+        }
+
+        private void TasksOnSelected(object sender, SimpleSelectionChangedEventArgs e)
+        {
+            SimpleTabItem tasksItem = (SimpleTabItem)e.NewItem;
+            if (tasksItem.ChildCount != 0)
+                return; //already added
+            TextTableDataSource tableDataSource = new(new TableColumn("Task", 60, 0), new TableColumn("Label", 160, 1), new TableColumn("Auto-assign", 170, 2));
+            for (int taskIndex = 0; taskIndex < Days.A(); taskIndex++)
+            {
+                Activity task = Days.a(taskIndex);
+                // The auto-assign flag is shown as the literal text True or False.
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(task.vU, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(task.vT) }), new(task.vt), new(task.vV ? "True" : "False"));
+            }
+            SimpleGrid taskTableGrid = CreateTableGrid(tableDataSource, "(Tasks: " + CurrentRoster.A().A().ToString() + ", Shifts: " + CurrentRoster.A().F().ToString() + ")", null);
+            tasksItem.AddChild(taskTableGrid);
+        }
+
+        private void StaffOnSelected(object sender, SimpleSelectionChangedEventArgs e)
+        {
+            SimpleTabItem staffItem = (SimpleTabItem)e.NewItem;
+            if (staffItem.ChildCount != 0)
+                return; //already added
+            TextTableDataSource tableDataSource = new(new TableColumn("Name", 150, 0), new TableColumn("Skill(s)", 220, 1), new TableColumn("Contract", 170, 2) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Left });
+            // The staff list reads through the schedule held by the roster view.
+            RosterDataSet roster = Reset().c().Schedule;
+            for (int employeeIndex = 0; employeeIndex < roster.A().a(); employeeIndex++)
+            {
+                RowFlagSet employee = roster.A().A(employeeIndex);
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(employee.vi), new(employee.k()), new(employee.K()));
+            }
+            SimpleGrid staffTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.A().a().ToString() + ")", null);
+            staffItem.AddChild(staffTableGrid);
+        }
+
+        internal override IRosterProgress GetSettings() => Reset().c();
+        private RosterDataSet CurrentRoster => Reset().D();
+
+        internal RosterDays Save() => Reset().c().Schedule.A();
+        internal RosterDataSet Refresh2() => Reset().c().Schedule;
+
+        internal RosterViewModel Reset() => rosterView;
+        internal override IHost GetDocument() => Reset();
+        private RosterDays Days => CurrentRoster.A();
+
+        /// <summary>
+        /// Returns null when there is no current roster. When this value is null, the name shows
+        /// the date range. Otherwise it shows the file name without extension.
+        /// </summary>
+        internal override string GetDisplayName()
+        {
+            string displayName = null;
+            if (CurrentRoster != null)
+            {
+                if (CurrentRoster.A().uo == null)
+                    displayName = "Roster : " + CurrentRoster.A().uP.ToString("dd MMM yyyy") + " - " + CurrentRoster.A().up.ToString("dd MMM yyyy");
+                else
+                    displayName = "Roster : " + Path.GetFileNameWithoutExtension(CurrentRoster.A().uo);
+            }
+            return displayName;
+        }
+
+        internal void RecordSolution()
+        {
+            // The menu item is enabled only once something has been recorded, since comparison
+            // needs a recorded solution.
+            recordedSolution = Refresh2().g();
+            Window.aiS.compareToRecordedSolutionMenuItem.IsEnabled = true;
+        }
+        internal async Task<bool> ClearSelectionBoxes()
+        {
+            // Nothing is compared without a recorded solution. The user is told and false is
+            // returned.
+            if (recordedSolution == null)
+            {
+                MessageDialog msgStoredSolution1 = new(MessageDialog.aJU, 0, 0);
+                msgStoredSolution1.A("No recorded solution");
+                msgStoredSolution1.a("No recorded solution to compare to. Record a solution to compare to first.");
+                msgStoredSolution1.Show();
+                return false;
+            }
+
+            return await CompareSolutionsAsync(recordedSolution, Refresh2(), Window);
+        }
+
+        /// <summary>
+        /// Static, so any two rosters can be compared. Returns true once the differences window has
+        /// been shown.
+        /// </summary>
+        internal static async Task<bool> CompareSolutionsAsync(RosterDataSet roster1, RosterDataSet roster2, MainSimpleWindow parent)
+        {
+            ProgressDialog waitForm = new(parent);
+            waitForm.aJM = "Comparing solutions...";
+            waitForm.Show();
+            SolverInput left = new SolverInput(roster1), right = new SolverInput(roster2);
+
+            // The comparison runs off the UI thread while the wait dialog stays up. The dialog
+            // closes once it completes.
+            ComparisonResult differences = await Task.Run(() => cf.A(left, right));
+
+            waitForm.Close();
+
+            //update display solutions to show the differences
+            SimpleFrameworkElement shiftChanges = GetDifferencesSimpleUI(differences);
+            // -1 lifts the row limit, so both violation lists in the comparison are complete.
+            SimpleFrameworkElement firstViolations = CreateReadOnlyTable(BuildViolationsTable(differences.UU, differences.UT, -1).tableDataSource);
+            SimpleFrameworkElement secondViolations = CreateReadOnlyTable(BuildViolationsTable(differences.Ut, differences.Us, -1).tableDataSource);
+
+            // The value passed is right minus left, that is, current minus recorded.
+            SolutionDifferencesWindow splitForm = new(parent, right.b() - left.b(), shiftChanges, firstViolations, secondViolations)
+            {
+                WindowSize = new SSize(Math.Max(10, parent.Container.Width - 100), Math.Max(10, parent.Container.Height - 100))
+            };
+            splitForm.CenterOnParent();
+            splitForm.Show();
+
+            return true;
+        }
+        private static SimpleFrameworkElement GetDifferencesSimpleUI(ComparisonResult differences)
+        {
+            TableColumn[] columns = [new TableColumn("Employee", 90, 0)
+                , new TableColumn("Day", 250, 0)
+                , new TableColumn("Previous shift", 270, 0)
+                , new TableColumn("New shift", 270, 0)];
+            // All columns are created with index 0 and then numbered by their position in the
+            // array.
+            for (int i = 0; i < columns.Length; i++)
+                columns[i].Index = i;
+
+            TextTableDataSource ds = new TextTableDataSource(columns);
+
+            foreach (Dh difference in differences.Uu)
+            {
+                string previous = difference.c();
+                string after = difference.D();
+                // An empty shift string on either side is shown as "No shift".
+                ds.bodyRowSet.AddRow(new ContentAndStyle(difference.B()), new ContentAndStyle(difference.C() + " (" + difference.b().ToString("yyyy-MM-dd", co.SJ) + ")"), new ContentAndStyle(previous == string.Empty ? "No shift" : previous), new ContentAndStyle(after == string.Empty ? "No shift" : after));
+            }
+            return CreateReadOnlyTable(ds);
+        }
+
+        private SColor GetBackgroundColorForLine(CellReference.CellKind lineType, int lineIndex)
+        {
+            // Only task lines take a colour, the task's own. Shift lines, other kinds, and task
+            // lookups returning null fall back to white.
+            if (lineType == CellReference.CellKind.Shift)
+                return SColors.White;
+            if (lineType == CellReference.CellKind.Task)
+            {
+                Activity task = Days.a(lineIndex);
+                if (task != null)
+                    return MiscUtilities.ParseColorSafe(task.vT);
+            }
+            return SColors.White;
+        }
+
+        internal override async Task ReloadAsync()
+        {
+            SolverSettingsDialog settingsDialog = new SolverSettingsDialog(Window);
+            if (await settingsDialog.ShowAwaitClose() != WindowResult.OK)
+                return;
+
+            // The title is saved here so both exit paths below can restore it after the solver
+            // changes it.
+            string windowTitle = Window.Title;
+            string lastSummary = "";
+            DateTime lastReportTime = DateTime.UtcNow;
+            // Passing true forces a full collection first, so the starting figure given to the
+            // progress window is not inflated by garbage.
+            float memoryAtStart = GC.GetTotalMemory(true);
+            CancellationTokenSource cancellation = new CancellationTokenSource();
+            SolverProgressWindow progressWindow = new SolverProgressWindow(Window, cancellation, memoryAtStart);
+            progressWindow.ajI.Text = "Initialising...";
+            progressWindow.Show();
+
+            // Input preparation and shift validation run off the UI thread, after the progress
+            // window is already showing.
+            SolverInput solverInput = await Task.Run(() =>
+            {
+                SolverInput preparedInput = new SolverInput(Reset().c().Schedule.g());
+                RowProvider.ValidateAllShifts(preparedInput);
+                return preparedInput;
+            });
+
+            DW solver = null;
+            try
+            {
+                solver = new DW();
+                solver.Wn = false;
+                solver.WO = false;
+                solver.a(-1);
+                // The box holds seconds and the solver takes milliseconds. For example, 30 becomes
+                // 30000.
+                solver.WP = int.Parse(settingsDialog.TimeLimitBox.Text) * 1000;
+                solver.Wp = int.Parse(settingsDialog.MaxShiftLengthBox.Text);
+                solver.A(int.Parse(settingsDialog.SeedBox.Text));
+            }
+            catch (Exception)
+            {
+            }
+
+            // Progress<T> captures the synchronization context current when it is created. The
+            // solver's status updates are therefore posted there, not applied on the thread that
+            // raises the event.
+            IProgress<string> reporter = new Progress<string>(status =>
+            {
+                progressWindow.ajI.Text = status;
+                progressWindow.ajI.Refresh();
+                SimpleGraphicsManager.Current.Render();
+            });
+            solver.A(new EventHandler<cj>((progressSender, progressArgs) =>
+            {
+                string status = progressArgs.A();
+                // The summary is only attempted when this label value is non-null. That matches
+                // BuildPenaltySummary, which returns null otherwise.
+                if (progressArgs.a().a().A().Uy != null)
+                {
+                    TimeSpan sinceLastReport = DateTime.UtcNow.Subtract(lastReportTime);
+                    // The penalty summary is rebuilt at most once a second, because it walks every
+                    // employee's violations. Between rebuilds, the last summary text is reused, so
+                    // the status line always carries one.
+                    if (sinceLastReport.TotalMilliseconds >= 1000)
+                    {
+                        lastReportTime = DateTime.UtcNow;
+                        ValueLabel penaltySummary = BuildPenaltySummary(progressArgs.a());
+                        lastSummary = penaltySummary.label;
+                    }
+                    status = status + "\n" + lastSummary;
+                }
+                reporter.Report(status);
+            }));
+
+            string resultMessage = await solver.A(solverInput, cancellation.Token);
+            cancellation.Dispose();
+            // When this returns true, the solver's result is dropped. The window closes and the
+            // title is restored, but nothing is written back to the schedule.
+            if (progressWindow.a())
+            {
+                progressWindow.Close();
+                Window.Title = windowTitle;
+            }
+            else
+            {
+                // The result is written into the schedule before the views refresh, so the
+                // refreshed views show the solved roster.
+                Reset().c().Schedule.a(solverInput.a());
+                Reset().f();
+                Window.A(GetSettings());
+                Window.aiT.Refresh();
+                Reset().F();
+                progressWindow.Close();
+                Window.Title = windowTitle;
+                // Built from the schedule after the write-back, so the appended totals describe
+                // the final roster. The summary may be null, which is why the message is extended
+                // only conditionally.
+                ValueLabel finalSummary = BuildPenaltySummary(new SolverInput(Reset().c().Schedule));
+                if (finalSummary != null)
+                    resultMessage += finalSummary.label;
+                MessageDialog finishedDialog = new MessageDialog(new string[] { "Close" }, 0, 0);
+                finishedDialog.A("Solver finished");
+                finishedDialog.a(resultMessage);
+                // A fixed-width typeface is needed because BuildPenaltySummary lines up its
+                // columns with spaces.
+                finishedDialog.A(Theme.Current.FixedWidthGlyphTypeface);
+                finishedDialog.A(12);
+                finishedDialog.Show();
+            }
+        }
+
+        internal override string GetProblemPath() => CurrentRoster.A().uo;
+
+        internal override void ExportSolution(string fileName, string fileFormat)
+        {
+            cI.A(new SolverInput(Refresh2()), fileName, fileFormat);
+            Window.AddRecentRoster(new DiskFile(fileName), RecentInstance.InstanceType.ShiftSolver);
+        }
+
+        internal static ValueLabel BuildPenaltySummary(SolverInput solverInput)
+        {
+            if (solverInput.a().A().Uy == null)
+                return null;
+            string labelPrefix = solverInput.a().A().Uy;
+            double totalPenalty = 0;
+            StringBuilder summary = new StringBuilder();
+            Dictionary<string, double> penaltyByLabel = new Dictionary<string, double>();
+            string[] employeeIds = solverInput.E();
+            foreach (string employeeId in employeeIds)
+            {
+                DG lineAndViolations = solverInput.c(employeeId);
+                foreach (Df coverViolations in lineAndViolations.D())
+                {
+                    foreach (DH coverViolation in coverViolations.b())
+                    {
+                        // Only violations whose label starts with the prefix are counted. The
+                        // prefix is stripped, and penalties are summed per remaining label.
+                        if (!coverViolation.C().StartsWith(labelPrefix))
+                            continue;
+                        totalPenalty += coverViolation.e();
+                        string label = coverViolation.C().Substring(labelPrefix.Length);
+                        if (penaltyByLabel.ContainsKey(label))
+                            penaltyByLabel[label] += coverViolation.e();
+                        else
+                            penaltyByLabel.Add(label, coverViolation.e());
+                    }
+                }
+            }
+
+            // One row per distinct label, plus one extra row for the total, which is always placed
+            // last.
+            int rowCount = penaltyByLabel.Keys.Count + 1;
+            const int columnCount = 2;
+            const int columnGap = 2;
+            int[] columnWidths = new int[columnCount];
+            string[,] cells = new string[rowCount, columnCount];
+            int row = 0;
+            foreach (KeyValuePair<string, double> entry in penaltyByLabel)
+            {
+                cells[row, 0] = entry.Key;
+                cells[row, 1] = "£" + entry.Value.ToString("#,##0.00");
+                row++;
+            }
+            cells[rowCount - 1, 0] = "Total";
+            cells[rowCount - 1, 1] = "£" + totalPenalty.ToString("#,##0.00");
+
+            // First pass: find the widest cell in each column, so every line pads to the same
+            // widths.
+            for (int r = 0; r < rowCount; r++)
+                for (int column = 0; column < columnCount; column++)
+                    columnWidths[column] = Math.Max(columnWidths[column], cells[r, column].Length);
+
+            for (int r = 0; r < rowCount; r++)
+            {
+                summary.Append(cells[r, 0]);
+                // The label is left-aligned, then padded to the widest label plus a two-space gap.
+                summary.Append(' ', columnGap + columnWidths[0] - cells[r, 0].Length);
+                // Amounts are right-aligned by padding in front. For example, with widths 5 and 6,
+                // the row "A" / "£1.00" becomes "A" followed by 6 spaces, then 1 space, then
+                // "£1.00".
+                summary.Append(' ', columnWidths[1] - cells[r, 1].Length);
+                summary.Append(cells[r, 1]);
+                summary.AppendLine();
+            }
+            return new ValueLabel(totalPenalty, summary.ToString());
+        }
+
+        protected void OnViolationsTabSelected(object sender, SimpleSelectionChangedEventArgs e)
+        {
+            SimpleTabItem violationsItem = (SimpleTabItem)e.NewItem;
+            // Unlike the other sub-tabs, this is cleared and rebuilt on every selection, so it
+            // reflects the schedule as it is now.
+            violationsItem.ClearChildren();
+            SolverInput solverInput = new SolverInput(Reset().c().Schedule);
+            string[] employeeIds = solverInput.E();
+            DG[] employeeViolations = new DG[employeeIds.Length];
+            for (int i = 0; i < employeeIds.Length; i++)
+                employeeViolations[i] = solverInput.c(employeeIds[i]);
+            Dg[] otherViolations = solverInput.e();
+            // The limit applies only to the 'Other' violations. Employee violations are always
+            // listed in full.
+            int maxOtherViolations = 10000;
+            (TextTableDataSource tableDataSource, bool more) = BuildViolationsTable(employeeViolations, otherViolations, maxOtherViolations);
+            // A header note appears only when the limit cut the list short.
+            string headerText = more ? "(Only the first " + maxOtherViolations.ToString() + " 'Other' violations are listed here)" : "";
+            SimpleGrid violationsGrid = CreateTableGrid(tableDataSource, headerText, null);
+            violationsItem.AddChild(violationsGrid);
+        }
+
+        internal static (TextTableDataSource tableDataSource, bool more) BuildViolationsTable(IEnumerable<DG> employeeViolations, IEnumerable<Dg> otherViolations, int maxRows = -1)
+        {
+            TableColumn[] columns = [new TableColumn("Employee(s)", 90, 0)
+                        , new TableColumn("Constraint ID", 115, 0)
+                        , new TableColumn("Total Penalty", 100, 0) { DefaultAlignment = ColumnHorizontalAlignment.Right }
+                        , new TableColumn("Days/Times", 250, 0)
+                        , new TableColumn("Penalty", 95, 0) { DefaultAlignment = ColumnHorizontalAlignment.Right }
+                        , new TableColumn("Min/Max", 50, 0)
+                        , new TableColumn("Target", 50, 0) { DefaultAlignment = ColumnHorizontalAlignment.Right }
+                        , new TableColumn("Provided", 50, 0) { DefaultAlignment = ColumnHorizontalAlignment.Right }
+                        , new TableColumn("Unit", 210, 0)
+                        , new TableColumn("Weight", 70, 0) { DefaultAlignment = ColumnHorizontalAlignment.Right }
+                        , new TableColumn("Function", 60, 0)
+                        , new TableColumn("Label", 270, 0)];
+            // Same scheme as the differences table: indexes follow array position.
+            for (int i = 0; i < columns.Length; i++)
+                columns[i].Index = i;
+
+            TextTableDataSource ds = new TextTableDataSource(columns);
+            foreach (var lineAndViolations in employeeViolations)
+            {
+                for (int lineTypeIndex = 0; lineTypeIndex < lineAndViolations.D().Length; lineTypeIndex++)
+                {
+                    Df coverViolations = lineAndViolations.D()[lineTypeIndex];
+                    for (int violationIndex = 0; violationIndex < coverViolations.b().Length; violationIndex++)
+                    {
+                        DH coverViolation = coverViolations.b()[violationIndex];
+                        // A single day shows as "Day 3". A span shows as, for example, "Days 3-5".
+                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.a()), new(coverViolations.a()), new(RosterViewerWindow.A(coverViolations.B())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.A(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.A(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
+                    }
+                }
+            }
+            bool moreRowsExist = false;
+            int rowCount = 0;
+            foreach (var violation in otherViolations)
+            {
+                // A negative maxRows means no limit, and the && stops rowCount from being
+                // incremented in that case. With a limit, the loop breaks on item maxRows + 1, so
+                // exactly maxRows rows are added. moreRowsExist becomes true only if at least one
+                // further item really exists. For example, with a limit of 10000, the 10001st item
+                // sets the flag and is not listed.
+                if (maxRows >= 0 && ++rowCount > maxRows)
+                {
+                    moreRowsExist = true;
+                    break;
+                }
+                StringBuilder sb = new();
+                // Task and skill parts are added only when non-empty.
+                if (!string.IsNullOrEmpty(violation.c()))
+                    sb.Append("Task: " + violation.c());
+                if (!string.IsNullOrEmpty(violation.D()))
+                    sb.Append(", Skill: " + violation.D());
+                ds.bodyRowSet.AddRow(new ContentAndStyle("-"), new(violation.B()), new(RosterViewerWindow.A(violation.g())), new(violation.b().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.C().ToString("yyyy-MM-dd'T'HH:mm:ss")), new(RosterViewerWindow.A(violation.g())), new(violation.F()), new(violation.f()), new(violation.G()), new(sb.ToString()), new(RosterViewerWindow.A(violation.E())), new(violation.d()), new(violation.e()));
+            }
+
+            return (ds, moreRowsExist);
+        }
+
+        protected override string BuildXml(bool forDownloads)
+        {
+            try
+            {
+                // Any failure while building the XML is shown as the exception message in its
+                // place, so the XML tab still has text to display.
+                return CurrentRoster.a(true);
+            }
+            catch (Exception exc)
+            {
+                return exc.Message;
+            }
+        }
+    }
+}

@@ -1,0 +1,584 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace CoverGrid
+{
+	internal class SolverAdapter : Optimization.IRosterProgress
+	{
+		internal D.RosterDataSet Schedule;
+		internal SolverAdapter(D.RosterDataSet dataSet)
+		{
+			this.Schedule = dataSet;
+		}
+		internal D.RosterDataSet GetSchedule()
+		{
+			return this.Schedule;
+		}
+		public double GetTimeLimitSeconds()
+		{
+			return this.Schedule.K();
+		}
+		public bool IsStopRequested()
+		{
+			return true;
+		}
+		public void Reset()
+		{
+			this.Schedule.J();
+		}
+		public string GetLabel()
+		{
+			return "";
+		}
+		internal static void RebalanceRow(D.RuleSet rule, Int32 day)
+		{
+			if (rule == null)
+			{
+				return;
+			}
+			// The List copy constructor copies the day's entries, so the ShiftSet does not share
+			// rule.vF[day]'s list.
+			D.ShiftSet dobreak = new D.ShiftSet(new List<Int32>(rule.vF[day]));
+			// With no assignment on this day, D.ShiftSet.Vl is used in its place.
+			D.ShiftSet dofinalBreak = (rule.Vu[day] != null) ? rule.Vu[day].VB : D.ShiftSet.Vl;
+			// Returns early whenever D.ShiftSet.A holds for the two sets; otherwise each non-empty
+			// set is processed in turn.
+			if (D.ShiftSet.A(dofinalBreak, dobreak))
+			{
+				return;
+			}
+			
+			if (dobreak.VM > 0)
+			{
+				D.ShiftSet[] intervals = new D.ShiftSet[] { dobreak };
+				rule.A().A(rule, day, intervals);
+				rule.A().vz += rule.A().A(intervals, day, rule, true);
+				rule.b(day, day, true);
+			}
+			if (dofinalBreak.VM > 0)
+			{
+				D.ShiftSet[] intervals2 = new D.ShiftSet[] { dofinalBreak };
+				rule.A().A(rule, intervals2, day);
+				rule.A().vz += rule.A().A(intervals2, day, rule, true);
+				rule.b(day, day, true);
+			}
+		}
+		/// <summary>
+		/// vK is allocated on first use with days.uI entries, and every write below relies on that
+		/// length.
+		/// </summary>
+		internal static void AssignEmployee(D.RuleSet rule, D.Assignment assignment, Int32 day)
+		{
+			D.RowFlagSet flags = rule.Vy;
+			D.RosterDays days = flags.vJ;
+			if (flags.vK == null)
+			{
+				flags.vK = new Boolean[days.uI];
+			}
+			D.RosterDay rosterDay = days.UZ[day];
+			Int32 end = rosterDay.UA + rosterDay.b();
+			// Flags every slot of the day, from UA up to but not including UA + b(), before any
+			// assignment-specific slot.
+			for (Int32 i = rosterDay.UA; i < end; i++)
+			{
+				flags.vK[i] = true;
+			}
+			if (assignment != null)
+			{
+				flags.vk[day] = assignment;
+				assignment.Vc = D.AssignmentState.Assigned;
+				assignment.VD = false;
+				for (Int32 j = 0; j < assignment.a(); j++)
+				{
+					flags.vK[assignment.A() + j] = true;
+				}
+				// Runs only when an assignment is given; a null assignment leaves vk and vL for
+				// the day untouched.
+				flags.vL[day] = null;
+			}
+		}
+		/// <summary>
+		/// vk[day] is cleared even when assignment is null; the day's slot range is then cleared
+		/// only if vK already exists.
+		/// </summary>
+		internal static void UnassignEmployee(D.RuleSet rule, D.Assignment assignment, Int32 day)
+		{
+			D.RowFlagSet flags = rule.Vy;
+			D.RosterDays days = flags.vJ;
+			flags.vk[day] = null;
+			if (assignment != null)
+			{
+				if (flags.vK == null)
+				{
+					flags.vK = new Boolean[days.uI];
+				}
+				for (Int32 i = 0; i < assignment.a(); i++)
+				{
+					flags.vK[assignment.A() + i] = false;
+				}
+				assignment.Vc = D.AssignmentState.Unassigned;
+				assignment.VD = true;
+			}
+			// Runs after the assignment's own slots are cleared, so every slot of this day ends
+			// false even where the two ranges overlap.
+			if (flags.vK != null)
+			{
+				D.RosterDay rosterDay = days.UZ[day];
+				Int32 end = rosterDay.UA + rosterDay.b();
+				for (Int32 i = rosterDay.UA; i < end; i++)
+				{
+					flags.vK[i] = false;
+				}
+			}
+		}
+		/// <summary>
+		/// Two passes per rule: the first reads Vu for every day before the second nulls Vu on days
+		/// with no vk entry, so those days are still walked with their old assignment.
+		/// </summary>
+		internal static void ValidateSolution(SolverAdapter adapter)
+		{
+			D.RosterDataSet dataSet = adapter.GetSchedule();
+			Int32 dayCount = dataSet.A().uQ;
+			for (Int32 i = 0; i < dataSet.Wf.Length; i++)
+			{
+				D.RuleSet rule = dataSet.Wf[i];
+				for (Int32 dayIndex = 0; dayIndex < dayCount; dayIndex++)
+				{
+					D.Assignment assignment = rule.Vu[dayIndex];
+					if (assignment != null)
+					{
+
+						foreach (D.ShiftRequirements requirements in assignment.VC)
+						{
+							if (requirements != null)
+							{
+								// Covers slots WI through WI + Wi - 1; with WI 10 and Wi 3 that is
+								// slots 10, 11 and 12.
+								for (Int32 offset = 0; offset < requirements.Wi; offset++)
+								{
+									Int32 slot = requirements.WI + offset;
+									// Calls rule.A only for slots that are not flagged in vK and
+									// whose VU value differs from rule.A().vx; a null vK counts as
+									// nothing flagged.
+									if ((rule.Vy.vK == null || rule.Vy.vK[slot] == false) && rule.VU[slot] != rule.A().vx)
+									{
+										rule.A(slot, 1, dayIndex);
+									}
+								}
+							}
+						}
+					}
+				}
+				for (Int32 j = 0; j < dayCount; j++)
+				{
+					if (rule.Vy.vk[j] == null)
+					{
+						rule.Vu[j] = null;
+						if (rule.vF[j].Count > 0)
+						{
+							dataSet.A(rule, j, 1);
+						}
+					}
+				}
+			}
+			// Runs once, after every rule has been handled, and calls Schedule.J().
+			adapter.Reset();
+		}
+		/// <summary>
+		/// Keeps the time of day and moves it to toDay's date, e.g. a slot at 09:30 maps to
+		/// whichever slot holds 09:30 on toDay. Returns -1 when that time cannot be resolved.
+		/// </summary>
+		internal static Int32 ResolveTimeOffset(Int32 fromDay, Int32 toDay, Int32 slot, D.RosterDays days)
+		{
+			if (toDay == fromDay)
+			{
+				return slot;
+			}
+			DateTime sourceTime = days.d(slot);
+			DateTime targetDay = days.G(toDay);
+			// The time of day is taken from sourceTime whatever its Kind; only the date comes from
+			// targetDay.
+			DateTime targetDate = new DateTime(targetDay.Year, targetDay.Month, targetDay.Day, 0, 0, 0, 0, DateTimeKind.Utc);
+			DateTime time = targetDate.Add(sourceTime.TimeOfDay);
+			D.ShiftResult result = days.A(time);
+			if (result.uu != D.ShiftResult.ResultCode.Success)
+			{
+				return -1;
+			}
+			return result.uV;
+		}
+	}
+	internal class EmployeeRow2 : RosterViewerLib.SimpleFramework.Controls.RowObject
+	{
+
+		internal D.RuleSet Employee;
+		internal EmployeeRow2(D.RuleSet employee, Int32 index)
+		{
+			this.Employee = employee;
+			this.Index = index;
+		}
+	}
+	internal partial class ShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
+	{
+		private D.Activity activity;
+		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage AsTableImage()
+		{
+			return this;
+		}
+		internal ShiftMenuItem2(App.Solver.Dialogs.RowProvider provider, D.Activity activity)
+		{
+			this.activity = activity;
+			this.aeS = provider;
+			Header = activity.vU;
+			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
+		}
+		/// <summary>
+		/// Returns false with the required size when the icon and margins do not fit; otherwise
+		/// centres it, e.g. width 40 and ail 22 give posx 9.
+		/// </summary>
+		public Optimization.CellLayoutResult DrawContent(RosterViewerLib.SimpleFramework.Media.IDrawingContext context, double left, double top, double width, RosterViewerLib.SimpleFramework.Controls.ColumnHorizontalAlignment alignment, double height, double marginLeft, double marginRight, bool measureOnly, double marginTop, double marginBottom, RosterViewerLib.SimpleFramework.Controls.CellStyle style)
+		{
+			var sizeofRowCol = RosterViewerLib.RosterViewerWindow.aiM;
+			var sizeofRowRow = RosterViewerLib.RosterViewerWindow.ail;
+			var requiredWidth = sizeofRowRow + marginLeft + marginRight;
+			var requiredHeight = sizeofRowCol + marginTop + marginBottom;
+
+			if (requiredWidth > width || requiredHeight > height)
+			{
+				return new Optimization.CellLayoutResult(false, default(RosterViewerLib.SimpleFramework.SPoint), sizeofRowRow, requiredWidth, sizeofRowCol, requiredHeight);
+			}
+
+
+			var posx = (width - sizeofRowRow) / 2;
+			var posy = (height - sizeofRowCol) / 2;
+			var point = new RosterViewerLib.SimpleFramework.SPoint(left + posx, top + posy);
+			// With measureOnly set, the position is still computed but nothing is drawn.
+			if (!measureOnly)
+			{
+				var squares = new RosterViewerLib.SimpleFramework.SRect(point, new RosterViewerLib.SimpleFramework.SSize(sizeofRowRow, sizeofRowCol));
+				var gbrush = this.aeS.alY[this.activity.vu];
+				Optimization.DrawingHelper.A(context, gbrush, null, squares, 2, 2);
+				// Each further bar is drawn from the same top at the previous height divided by
+				// 2.5, e.g. 20, then 8, then 3.2.
+				squares.Height = squares.Height / 2.5;
+				Optimization.DrawingHelper.A(context, RosterViewerLib.SimpleFramework.Theme.Current.MenuItemShiftBrush, null, squares, 2, 2);
+				squares.Height = squares.Height / 2.5;
+				Optimization.DrawingHelper.A(context, RosterViewerLib.SimpleFramework.Theme.Current.MenuItemShiftBrush, null, squares, 2, 2);
+			}
+			return new Optimization.CellLayoutResult(true, point, sizeofRowRow, requiredWidth, sizeofRowCol, requiredHeight);
+		}
+		private void OnClick(object sender, RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs e)
+		{
+			this.aeS.AssignActivityToSelection(this.activity);
+		}
+	}
+	internal partial class NoActivityMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
+	{
+
+		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage AsTableImage()
+		{
+			return this;
+		}
+		internal NoActivityMenuItem(App.Solver.Dialogs.RowProvider provider)
+		{
+			this.aeT = provider;
+			Header = "No activity";
+			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
+		}
+		public Optimization.CellLayoutResult DrawContent(RosterViewerLib.SimpleFramework.Media.IDrawingContext context, double left, double top, double width, RosterViewerLib.SimpleFramework.Controls.ColumnHorizontalAlignment alignment, double height, double marginLeft, double marginRight, bool measureOnly, double marginTop, double marginBottom, RosterViewerLib.SimpleFramework.Controls.CellStyle style)
+		{
+			var sizeofRowCol = RosterViewerLib.RosterViewerWindow.aiM;
+			var sizeofRowRow = RosterViewerLib.RosterViewerWindow.ail;
+			var requiredWidth = sizeofRowRow + marginLeft + marginRight;
+			var requiredHeight = sizeofRowCol + marginTop + marginBottom;
+
+			if (requiredWidth > width || requiredHeight > height)
+			{
+				return new Optimization.CellLayoutResult(false, default(RosterViewerLib.SimpleFramework.SPoint), sizeofRowRow, requiredWidth, sizeofRowCol, requiredHeight);
+			}
+
+
+			var posx = (width - sizeofRowRow) / 2;
+			var posy = (height - sizeofRowCol) / 2;
+			var point = new RosterViewerLib.SimpleFramework.SPoint(left + posx, top + posy);
+			if (!measureOnly)
+			{
+				var squares = new RosterViewerLib.SimpleFramework.SRect(point, new RosterViewerLib.SimpleFramework.SSize(sizeofRowRow, sizeofRowCol));
+				// Draws a square in the background brush where activity items draw their coloured
+				// square.
+				Optimization.DrawingHelper.A(context, RosterViewerLib.SimpleFramework.Theme.Current.BackgroundBrush, null, squares, 2, 2);
+			}
+			return new Optimization.CellLayoutResult(true, point, sizeofRowRow, requiredWidth, sizeofRowCol, requiredHeight);
+		}
+		private void OnClick(object sender, RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs e)
+		{
+			this.aeT.TableContext();
+		}
+	}
+	internal partial class RemoveShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
+	{
+		internal RemoveShiftMenuItem2(App.Solver.Dialogs.RowProvider provider)
+		{
+			this.aet = provider;
+			Header = "Remove shift";
+			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
+		}
+		private void OnClick(object sender, RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs e)
+		{
+			this.aet.CancelDrag();
+		}
+	}
+
+	internal class CoverRequirementRow : Optimization.SegmentReader
+	{
+		private ShiftTimelineLayout layout;
+		private readonly Int32 length;
+		internal override Int32 Length()
+		{
+			return this.length;
+		}
+		internal CoverRequirementRow(ShiftTimelineLayout layout, Optimization.CoverGridBase grid)
+			: base(grid)
+		{
+			this.layout = layout;
+			this.length = layout.GetSource().WE.Length;
+		}
+
+		/// <summary>
+		/// Indexes WE with no range check on the offset, so row must map to an entry that exists.
+		/// </summary>
+		internal override string ReadText(Int32 row, Int32 column)
+		{
+			Int32 offset = this.GetOffset(row);
+			D.RosterRow rosterRow = layout.GetSource().WE[offset];
+			StringBuilder builder = new StringBuilder("Cover requirement on ");
+			builder.Append(this.layout.SlotLabels[column] + " " + Environment.NewLine);
+			string text = "";
+			// A FilterKind other than the three handled leaves text empty, and ". " is still
+			// appended.
+			if (rosterRow.te == D.CellReference.FilterKind.Any)
+			{
+				text = "Skill: Any";
+			}
+			else if (rosterRow.te == D.CellReference.FilterKind.Single)
+			{
+				D.LookupItem item = this.layout.GetSource().A().C(rosterRow.tF);
+				if (item != null)
+				{
+					text = "Skill: " + item.VP;
+				}
+				else
+				{
+					// Falls back to the raw tF value when the lookup finds nothing.
+					text = "Skill: " + rosterRow.tF;
+				}
+			}
+			else if (rosterRow.te == D.CellReference.FilterKind.Multiple)
+			{
+				text = "Skills: " + this.layout.GetSource().A().c(rosterRow.tF).a();
+			}
+			builder.Append(text + ". ");
+			if (rosterRow.tE == D.CellReference.CellKind.Single)
+			{
+				builder.Append("Task: " + this.layout.GetSource().A().a(rosterRow.tG).vt + Environment.NewLine);
+			}
+			else if (rosterRow.tE == D.CellReference.CellKind.Multiple)
+			{
+				builder.Append("Tasks: " + this.layout.GetSource().A().B(rosterRow.tG).A() + Environment.NewLine);
+			}
+			for (Int32 i = 0; i < rosterRow.tg.Length; i++)
+			{
+				D.ShiftCell[] cells = rosterRow.tg[i].to[column];
+				if (cells != null)
+				{
+					for (Int32 j = 0; j < cells.Length; j++)
+					{
+						D.ShiftCell cell = cells[j];
+						// Cells with a negative value are left out of the tooltip.
+						if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.tv, 0))
+						{
+							if (cell.tW == D.TermKind.Min)
+							{
+								builder.AppendLine("Min: " + global::A.Schedule.a(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
+							}
+							else
+							{
+								builder.AppendLine("Max: " + global::A.Schedule.a(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
+							}
+						}
+					}
+				}
+			}
+			// The Assigned line appears only when the amount is zero or more.
+			double assigned = rosterRow.td[column];
+			if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(assigned, 0))
+			{
+				builder.Append(Environment.NewLine + "Assigned: " + global::A.Schedule.a(assigned));
+			}
+			return builder.ToString();
+		}
+		internal override ValueTuple<string, bool> TryReadText(Int32 row, Int32 column)
+		{
+			return new ValueTuple<string, bool>(global::A.Schedule.a(this.GetAssignedAmount(row, column)), this.IsViolated(row, column));
+		}
+		/// <summary>
+		/// Returns on the first violating cell. A Min term is violated when its value exceeds the
+		/// assigned amount, e.g. Min 3 with 2 assigned; a Max term when it is non-negative and
+		/// below it, e.g. Max 2 with 3 assigned. Cells with a weight of zero or less never count.
+		/// </summary>
+		private Boolean IsViolated(Int32 row, Int32 column)
+		{
+			Int32 offset = this.GetOffset(row);
+			// Offsets past the end of WE count as not violated, matching GetAssignedAmount
+			// returning 0.
+			if (offset >= layout.GetSource().WE.Length)
+			{
+				return false;
+			}
+			D.RosterRow rosterRow = layout.GetSource().WE[offset];
+			for (Int32 i = 0; i < rosterRow.tg.Length; i++)
+			{
+				D.ShiftCell[] cells = rosterRow.tg[i].to[column];
+				if (cells != null)
+				{
+					for (Int32 j = 0; j < cells.Length; j++)
+					{
+						D.ShiftCell cell = cells[j];
+						double assigned = rosterRow.td[column];
+						if (cell.tW == D.TermKind.Min)
+						{
+							if (ConstraintsBrowser.DoubleTolerance.IsGreater(cell.tv, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.tX, 0))
+							{
+								return true;
+							}
+						}
+						else if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.tv, 0) && ConstraintsBrowser.DoubleTolerance.IsLess(cell.tv, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.tX, 0))
+						{
+							return true;
+						}
+					}
+				}
+			}
+			return false;
+		}
+		internal double GetAssignedAmount(Int32 row, Int32 column)
+		{
+			Int32 offset = this.GetOffset(row);
+
+			if (offset < layout.GetSource().WE.Length)
+			{
+				D.RosterRow rosterRow = layout.GetSource().WE[offset];
+				return rosterRow.td[column];
+			}
+
+			return 0;
+		}
+	}
+
+	internal partial class ShiftSolverPanel2 : Optimization.GridBuilder
+	{
+		private readonly ShiftHeaderLayout headerLayout;
+		internal ShiftHeaderLayout GetScrollFrame()
+		{
+			return this.headerLayout;
+		}
+		internal override Optimization.ITableLayout GetMetrics()
+		{
+			return this.GetScrollFrame();
+		}
+		internal RosterViewModel SolverView;
+		private App.Solver.Dialogs.ShiftMenuActions GetMenuActions()
+		{
+			return this.aFm;
+		}
+		internal override App.Solver.Dialogs.ActionQueue GetPane()
+		{
+			return this.GetMenuActions();
+		}
+		private App.Solver.Dialogs.InteractionHandler GetInteraction()
+		{
+			return this.aFN;
+		}
+		internal override App.Solver.Dialogs.InteractionHandler GetCommands()
+		{
+			return this.GetInteraction();
+		}
+		internal override Optimization.CoverGridBase GetSelection()
+		{
+			return this.aFP;
+		}
+		internal override Optimization.SortableTableSource GetNavigator()
+		{
+			return this.aFp;
+		}
+		internal override App.Solver.Dialogs.ActionSet GetPlanBinding()
+		{
+			return this.aFn;
+		}
+		internal override App.Solver.Dialogs.CellSource GetFixedFrame()
+		{
+			return this.cellSource;
+		}
+		private readonly App.Solver.Dialogs.CellSource cellSource;
+		internal override RosterViewerLib.RosterViewerWindow GetWindow()
+		{
+			return this.SolverView.Window();
+		}
+		internal override Optimization.IHost GetPresenter()
+		{
+			return this.SolverView;
+		}
+		internal readonly Optimization.SearchScopeKind Mode;
+		/// <summary>
+		/// Order matters: headerLayout must exist before GetMetrics is used, aFm before Bind, aFP
+		/// before cellSource and aFn take it, and Build runs last once every field is set.
+		/// </summary>
+		internal ShiftSolverPanel2(RosterViewModel model, Optimization.SearchScopeKind mode)
+		{
+			this.Mode = mode;
+			this.headerLayout = new ShiftHeaderLayout(model);
+			// Compact sizes are applied only in mode One; other modes keep the layout defaults.
+			if (mode == Optimization.SearchScopeKind.One)
+			{
+				this.GetMetrics().ColumnWidth = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsY(28);
+				this.GetMetrics().RowHeight = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsX(32);
+				this.GetMetrics().MinColumnWidth = 20;
+				this.GetMetrics().MaxLabelWidth = 22;
+			}
+			this.SolverView = model;
+			this.aFm = new App.Solver.Dialogs.ShiftMenuActions(this);
+			this.aFN = new App.Solver.Dialogs.InteractionHandler();
+			this.GetInteraction().Bind(this.GetMenuActions(), this.GetScrollFrame());
+			this.aFP = new CoverGridTable(this);
+			this.aFp = new ShiftSolverGrid(this, this.GetScrollFrame().GetSchedule());
+			this.cellSource = new App.Solver.Dialogs.CellSource(this, this.aFP);
+			this.aFn = new App.Solver.Dialogs.ActionSet(this, new CoverGridModel(this.GetScrollFrame(), this.aFP));
+			this.Build();
+		}
+		protected override void RefreshLayout()
+		{
+			// Uses the base class's scroll frame, not this class's headerLayout.
+			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame(), RosterViewerLib.RosterViewerWindow.aiN.ShiftSolverEmployeeGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(this.GetFixedFrame(), RosterViewerLib.RosterViewerWindow.aiN.ShiftSolverCoverGridColumns);
+		}
+		internal override void ApplyRow(RosterViewerLib.SimpleFramework.Controls.RowObject row)
+		{
+			if (row != null)
+			{
+				// Any non-null row that is not an EmployeeRow2 throws InvalidCastException here.
+				D.RuleSet rule = ((EmployeeRow2)row).Employee;
+				this.SolverView.DataPanel.A(rule, false);
+			}
+		}
+	}
+	internal class CoverRowItem : RosterViewerLib.SimpleFramework.Controls.RowObject
+	{
+		internal C.ConstraintBlock Record;
+		internal CoverRowItem(C.ConstraintBlock record, Int32 index)
+		{
+			this.Record = record;
+			this.Index = index;
+		}
+	}
+}

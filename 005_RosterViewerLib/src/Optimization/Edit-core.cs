@@ -1,0 +1,417 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Input;
+using SimpleFramework = RosterViewerLib.SimpleFramework;
+using FW3 = RosterViewerLib.SimpleFramework.Controls;
+using System.Xml.Serialization;
+using App.Solver.Dialogs;
+using CoverGrid;
+using Optimization;
+
+
+
+namespace Optimization
+{
+	class TilePair
+	{
+		internal TileVisual First, Second;
+
+		internal TilePair(TileVisual first, TileVisual second)
+		{
+			this.First = first;
+			this.Second = second;
+		}
+	}
+}
+
+namespace App.Solver.Dialogs
+{
+	class ClickableCell : CellVisual
+	{
+		internal object Content;
+		internal SRect Bounds;
+	
+		internal double ReadLeft { get { return Bounds.Left; } }
+		internal double ReadTop { get { return Bounds.Top; } }
+		internal double ReadWidth { get { return Bounds.Width; } }
+		internal double ReadHeight { get { return Bounds.Height; } }
+
+		internal ClickableCell(object content, int row, int col, int layer) : base(row, col, layer)
+		{
+			this.Content = content;
+		}
+
+	
+	}
+
+
+
+	class SplitCell : ClickableCell
+	{
+		internal bool IsCollapsed;
+		internal CellVisual Anchor;
+		internal Segment[] Segments;
+		
+		internal SplitCell(object content, bool isCollapsed, int row, int col, int layer) : base(content, row, col, layer)
+		{
+			this.IsCollapsed = isCollapsed;
+		}
+
+	}
+}
+
+
+
+namespace CoverGrid
+{
+	///TileVisual that has a row, a column and a layer (stacking).
+	public class CellVisual : TileVisual
+	{
+		internal int RowIndex, ColumnIndex;
+	
+
+		internal CellVisual(int row, int col, int layer) : base(layer)
+		{
+			this.RowIndex = row;
+			this.ColumnIndex = col;
+		}
+	}
+}
+
+namespace Optimization
+{
+	class Segment
+	{
+		internal SegmentKind Kind;
+		internal double Offset;
+		internal int Length;
+
+		internal Segment(SegmentKind kind, double offset, int length)
+		{
+			this.Kind = kind;
+			this.Offset = offset;
+			this.Length = length;
+		}
+
+		internal enum SegmentKind
+		{
+			Start, Middle, End
+		}
+	}
+}
+		
+namespace App.Solver.Dialogs
+{
+	class LabeledCell : CellVisual
+	{
+		internal string Label;
+		internal int Span;
+		internal object Tag;
+
+		internal LabeledCell(string label, int row, int col, int layer) : base(row, col, layer)
+		{
+			this.Label = label;
+		}
+
+		internal LabeledCell(string label, int span, int row, int col, int layer) : base(row, col, layer)
+		{
+			this.Label = label;
+			this.Span = span;
+		}
+
+	}
+}
+
+
+namespace Optimization
+{
+	class Header
+	{
+		internal string Title;
+		internal HeaderKind Kind;
+
+		internal Header(string title, Header.HeaderKind kind)
+		{
+			this.Title = title;
+			this.Kind = kind;
+		}
+
+		internal enum HeaderKind
+		{
+			Small, Medium, Large
+		}
+	}
+
+	struct Spacing
+		{
+			internal int Offset, Size, Gap;
+			internal Spacing(int offset, int size, int gap)
+			{
+				this.Offset = offset;
+				this.Size = size;
+				this.Gap = gap;
+			}
+		}
+
+	abstract class GridBuilder
+	{
+		RowItem _tileControl;
+		TrackPair _rosterTable;
+		TrackPair _statusGrid;
+		SimpleGrid _allGrid;
+		/// <summary>
+		/// Only read when Build creates the grids, so it must be set before Build runs.
+		/// </summary>
+		internal bool ShowGridLines = false;//Set to true if you want to see the grid lines
+        
+		internal abstract void ApplyRow(RosterViewerLib.SimpleFramework.Controls.RowObject children);
+		
+		
+		
+		internal abstract ITableLayout GetMetrics { get; }
+		internal abstract ActionQueue GetPane { get; }
+		
+		internal abstract CoverGridBase GetSelection { get; }
+		internal abstract SortableTableSource GetNavigator { get; }
+		internal abstract RosterViewerWindow GetWindow { get; }
+		internal abstract IHost GetPresenter { get; }
+		protected abstract void RefreshLayout();
+		internal abstract CellSource GetFixedFrame { get; } 
+		
+
+
+
+
+		internal RowItem GetScrollFrame { get { return _tileControl; } private set { _tileControl = value; } }
+		internal TrackPair GetColumnTracks { get { return _statusGrid; } private set { _statusGrid = value; } }
+		internal TrackPair GetRowTracks { get { return _rosterTable; } private set { _rosterTable = value; } }
+		internal SimpleGrid GetGrid { get { return _allGrid; } }
+
+		/// <summary>
+		/// Derived classes must have every abstract getter ready before calling this. The scroll
+		/// frame is created first because the row tracks take its Body. ShowGridLines is read only
+		/// here, so setting it later has no effect.
+		/// </summary>
+		protected void Build()
+		{
+			GetScrollFrame = new RowItem(this, GetNavigator);
+			GetRowTracks = new TrackPair(new List<VirtualTable> { GetPane, GetSelection, GetNavigator }, new List<VirtualTable> { GetPane, GetScrollFrame.Body });
+			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetSelection, GetFixedFrame.Body });
+
+			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
+			
+			
+			_allGrid.SetColWidth(0, 0, new SimpleGridLength(RosterViewerWindow.Data.LeftColumnWidth));
+			_allGrid.SetColWidth(1, 0, new SimpleGridLength(SimpleFramework.Theme.Current.GridSplitterThickness));
+			_allGrid.SetColWidth(2, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			// Example: a total height of 60 gives z = 59. Row 0 of sg1 gets exactly z, and its row
+			// 2 gets the scrollbar thickness.
+			double z = GetMetrics.GetTotalHeight() - 1;
+			// The minimum equals sg1's two fixed rows (z plus the scrollbar thickness), so the
+			// splitter cannot shrink this row below the fixed band and the scrollbar.
+			_allGrid.SetRowHeight(0, z + GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			_allGrid.SetRowHeight(1, 0, new SimpleGridLength(SimpleFramework.Theme.Current.GridSplitterThickness));
+			// The minimum of 20 matches the floor SaveLayout applies when it stores this height.
+			_allGrid.SetRowHeight(2, 20, new SimpleGridLength(RosterViewerWindow.Data.CoverGridHeight));
+
+			GetPane.MouseWheel += OnRowTracksWheel;
+			
+			SimpleGrid sg1 = new SimpleGrid(2, 3) { ShowGridLines = ShowGridLines };
+            
+			sg1.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			sg1.SetColWidth(1, GetRowTracks.HorizontalScrollbar.TrackThickness, new SimpleGridLength(GetRowTracks.HorizontalScrollbar.TrackThickness));
+			sg1.SetRowHeight(0, z, new SimpleGridLength(z));
+			sg1.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			sg1.SetRowHeight(2, GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(GetRowTracks.VerticalScrollbar.TrackThickness));
+			SimpleBorder adr1 = new SimpleBorder();
+			adr1.Child = sg1;
+
+
+			sg1.SetCellContent(0, 0, GetNavigator, null);
+			sg1.SetCellContent(0, 1, GetPane, null);
+			sg1.SetCellContent(1, 1, GetRowTracks.HorizontalScrollbar, null);
+			sg1.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);
+
+
+			GetFixedFrame.Body.MouseWheel += OnColumnTracksWheel;
+			SimpleBorder brColCover = new SimpleBorder() { Child = GetFixedFrame };
+			SimpleGrid sgC = new SimpleGrid(2, 2) { ShowGridLines = ShowGridLines };
+			sgC.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			sgC.SetColWidth(1, 0, new SimpleGridLength(GetColumnTracks.HorizontalScrollbar.TrackThickness));
+			sgC.SetRowHeight(0, GetMetrics.RowLabelHeight, new SimpleGridLength(GetMetrics.RowLabelHeight));
+			sgC.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			
+			GetSelection.MouseWheel += OnColumnTracksWheel;
+
+
+			SimpleBorder brRosterSB = new SimpleBorder() { Child = sgC };
+			SimpleLabel l = new SimpleLabel() { Text = "Cover", FontSize = 11, Margin = new SimpleThickness(4, 4, 4, 4), Foreground = SimpleFramework.Theme.Current.ForegroundBrush };
+			// The label spans both columns of the top row, which is sized to RowLabelHeight.
+			sgC.SetCellContent(0, 0, l, new CellProperties { ColSpan = 2, RowSpan = 1 });
+			sgC.SetCellContent(0, 1, GetSelection, null);
+			sgC.SetCellContent(1, 1, GetColumnTracks.HorizontalScrollbar, null);
+
+			GetScrollFrame.Body.MouseWheel += OnRowTracksWheel;
+
+			// The top padding lines the scroll frame's header up with the end of sg1's fixed row.
+			// Example: a total of 60 and a header of 20 give a padding of 39, so the header spans
+			// 39 to 59, which is z.
+			SimpleBorder brStatus = new SimpleBorder { Child = GetScrollFrame, Padding = new SimpleThickness(0, GetMetrics.GetTotalHeight() - GetMetrics.GetHeaderHeight() - 1, 0, 0) };
+			VerticalGridSplitter vgs = new VerticalGridSplitter(SimpleFramework.Theme.Current.GridSplitterBrush, SimpleFramework.Theme.Current.GridSplitterThickness);
+			// Cell arguments here are column first, then row. Column 1 is the splitter column, so
+			// this splitter spans all three rows.
+			_allGrid.SetCellContent(1, 0,vgs, new CellProperties { ColSpan =1, RowSpan = 3 });
+			HorizontalGridSplitter hgs = new HorizontalGridSplitter(SimpleFramework.Theme.Current.GridSplitterBrush, SimpleFramework.Theme.Current.GridSplitterThickness);
+
+			_allGrid.SetCellContent(0, 1, hgs, new CellProperties { ColSpan = 3, RowSpan = 1 });
+			_allGrid.SetCellContent(0, 0, brStatus, null);
+			_allGrid.SetCellContent(2, 0, adr1, null);
+			_allGrid.SetCellContent(0, 2, brColCover, null);
+			_allGrid.SetCellContent(2, 2, brRosterSB, null);
+
+	
+			
+		}
+
+
+		internal void ResetColumnTracks()
+		{
+			GetColumnTracks.AdjustHeaderPad();
+		}
+
+		private void OnRowTracksWheel(object sender, SimpleMouseWheelEventArgs e)
+		{
+			// Only the sign is used, so each event scrolls one step whatever its magnitude. A
+			// delta of zero passes 0 to ScrollBy.
+			var sign = Math.Sign(e.Delta);
+			GetRowTracks.ScrollBy(sign);
+			// Marking the event handled stops it from also reaching enclosing controls.
+			e.Handled = true;
+		}
+
+		private void OnColumnTracksWheel(object sender, SimpleMouseWheelEventArgs e)
+		{
+			var sign = Math.Sign(e.Delta);
+			GetColumnTracks.ScrollBy(sign);
+			e.Handled = true;
+		}
+
+		internal void ResetRowTracks()
+		{
+			GetRowTracks.AdjustHeaderPad();
+			GetRowTracks.AdjustScrollbars();
+		}
+
+		internal void RedrawAll()
+		{
+			GetPane.RebuildTiles();
+			GetSelection.Redraw();
+			GetFixedFrame.Body.RedrawCanvas();
+			GetScrollFrame.Body.RedrawCanvas();
+		}
+
+		internal void ApplySelection()
+		{
+			GetSelection.Apply(GetFixedFrame);
+		}
+
+		internal void ApplyNavigation()
+		{
+			GetNavigator.ApplyRow(GetScrollFrame);
+		}
+
+		internal virtual object ScaleValue(double p)
+		{
+			return GetMetrics.GetRowAtPosition(p);
+		}
+
+		internal virtual int GetOffset() { return 0; }
+
+		internal virtual void OnLoaded() { }
+
+		internal virtual void OnUnloaded() { }
+
+		internal void SaveLayout()
+		{
+			if (_allGrid != null)
+			{
+				// Sizes are floored at 20 so a pane dragged shut can still be reopened next
+				// session.
+				RosterViewerWindow.Data.CoverGridHeight = Math.Max(20, _allGrid.GetRowHeight(2));
+				RosterViewerWindow.Data.LeftColumnWidth = Math.Max(20, _allGrid.GetColWidth(0));
+			}
+			GetScrollFrame.SaveLayout();
+			GetFixedFrame.SaveLayout();
+			RefreshLayout();
+		}
+
+		internal void ResetPaneOffset()
+		{
+			GetPane.ClearDragState();
+		}
+
+		/// <summary>
+		/// columns must be in the same order as table.ColumnSet, as BuildColumnSet produces. The
+		/// loop indexes columns and checkBoxes by the table's column index, so a table with more
+		/// columns than the array throws.
+		/// </summary>
+		internal static void ShowColumnPicker(ReadOnlyTable table, ColumnDef[] columns)
+		{
+			SimpleCheckBox[] checkBoxes = new SimpleCheckBox[columns.Length];
+			for (int i = 0; i < columns.Length; i++)
+			{
+				ColumnDef column = columns[i];
+				// An empty or null header gets a placeholder label so the checkbox stays
+				// identifiable.
+				checkBoxes[i] = new SimpleCheckBox() { IsChecked = column.Visible, Label = string.IsNullOrEmpty(column.Header) ? "(No header)" : column.Header };
+			}
+			ColumnPickerWindow window = new ColumnPickerWindow(MainSimpleWindow.Current, checkBoxes);
+			// The window is not modal, so changes are applied only when it closes. Any result
+			// other than OK leaves the table and columns unchanged.
+			window.Closed += (s, e) =>
+			{
+				if (window.CloseResult == WindowResult.OK)
+				{
+					TableColumn[] tableColumns = table.ColumnSet.Columns;
+					for (int c = 0; c < tableColumns.Length; c++)
+					{
+						// Both the live table and the definitions are updated, so a rebuilt
+						// ColumnSet keeps the choice.
+						tableColumns[c].Visible = columns[c].Visible = checkBoxes[c].IsChecked;
+					}
+					table.Refresh();
+				}
+			};
+			window.Show();
+		}
+
+		internal static ColumnSet BuildColumnSet(ColumnDef[] columns)
+		{
+			TableColumn[] tableColumns = new TableColumn[columns.Length];
+			for (int i = 0; i < columns.Length; i++)
+			{
+				ColumnDef column = columns[i];
+				// Passing i keeps each table column tied back to columns[i].
+				tableColumns[i] = new TableColumn(column.Header, column.Width, column.Visible, column.HeaderHorizontalAlignment, column.ContentHorizontalAlignment, i);
+			}
+			return new ColumnSet(tableColumns);
+		}
+
+		internal static void ApplyColumnWidths(ReadOnlyTable table, ColumnDef[] columns)
+		{
+			if (table != null)
+			{
+				for (int i = 0; i < columns.Length; i++)
+				{
+					// The cast truncates: a width of 120.7 is stored as 120. A null table leaves
+					// the widths untouched.
+					columns[i].Width = (int)table.ColumnSet.Columns[i].Width;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Optimization
+{
+    internal class ScanOptions
+    {
+        internal readonly bool Enabled;
+        internal readonly double Weight;
+        internal readonly int Limit;
+        internal readonly int Offset;
+        internal readonly string Label;
+        internal ScanOptions(bool enabled, double weight, int limit, int offset, string label)
+        {
+            this.Enabled = enabled;
+            this.Weight = weight;
+            this.Limit = limit;
+            this.Offset = offset;
+            this.Label = label;
+        }
+    }
+    internal class TopNCollector
+    {
+        internal List<ICommand> Items;
+        private int worstIndex = -1;
+        private int capacity;
+        private double worstTie;
+        private double worstScore;
+        internal double BestTie;
+        internal int BestScore;
+        internal int Reserved;
+        internal TopNCollector(int capacity)
+        {
+            this.Items = new List<ICommand>();
+            this.capacity = capacity;
+        }
+        internal void SortItems()
+        {
+            this.Items.Sort(delegate(ICommand a, ICommand b)
+            {
+                return ICommand.A(a, b);
+            });
+        }
+        internal bool CanAccept(double tie, int score = 0)
+        {
+            if (this.capacity <= 0) return false;
+            if (this.Items.Count < this.capacity) return true;
+            // Lower is better. Only a strict improvement on the worst entry is accepted. With
+            // worst (7, tie 2), score 7 with tie 3 is rejected, and score 6 is accepted.
+            if (score < this.worstScore || (score == this.worstScore && tie < this.worstTie)) return true;
+            return false;
+        }
+        internal void Offer(ICommand candidate)
+        {
+            // The best is tracked whether or not the candidate is stored.
+            if ((this.Items.Count == 0) || (candidate.B() < this.BestScore) || ((candidate.B() == this.BestScore) && (candidate.a() < this.BestTie)))
+            {
+                this.BestScore = candidate.B();
+                this.BestTie = candidate.a();
+            }
+            if (this.Items.Count < this.capacity)
+            {
+                this.Items.Add(candidate);
+                // The first entry sets the worst, because worstScore starts at zero.
+                if ((this.Items.Count == 1) || (candidate.B() > this.worstScore) || ((candidate.B() == this.worstScore) && (candidate.a() > this.worstTie)))
+                {
+                    this.worstScore = candidate.B();
+                    this.worstTie = candidate.a();
+                    this.worstIndex = this.Items.Count - 1;
+                }
+            }
+            else
+            {
+                // Once full, this overwrites the worst entry without comparing it to the
+                // candidate, so callers are expected to check CanAccept first.
+                this.Items[this.worstIndex] = candidate;
+                this.worstTie = candidate.a();
+                this.worstScore = candidate.B();
+                // The new entry may not be the new worst, so every entry is rescanned. The largest
+                // B(), then the largest a() on a tie, becomes the worst.
+                for (int i = 0; i < this.Items.Count; i++)
+                {
+                    ICommand item = this.Items[i];
+                    if ((item.B() > this.worstScore) || ((item.B() == this.worstScore) && (item.a() > this.worstTie)))
+                    {
+                        this.worstIndex = i;
+                        this.worstTie = item.a();
+                        this.worstScore = item.B();
+                    }
+                }
+            }
+        }
+    }
+}

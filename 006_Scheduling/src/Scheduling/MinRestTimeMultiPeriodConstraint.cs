@@ -1,0 +1,288 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using NORRELIX.ScheduleSolver.Core;
+using App.Rules;
+
+namespace Scheduling
+{
+    /// <summary>
+    /// Requires that the rest accumulated over RequiredPeriodCount consecutive rest periods after a
+    /// day's work reaches MinRestTicks; only violation counts are produced, never penalty.
+    /// </summary>
+    internal class MinRestTimeMultiPeriodConstraint : ConstraintBase
+    {
+        internal override string ConstraintNameAccessor() { return "MinRestTimeMultiPeriod"; }
+
+        internal override string ConstraintNameText() { return "MinRestTimeMultiPeriod"; }
+
+        internal void AddPeriod(MinRestTimeMultiPeriodParams period)
+        {
+            Array.Resize<MinRestTimeMultiPeriodParams>(ref MinRestPeriods, MinRestPeriods.Length + 1);
+            MinRestPeriods[MinRestPeriods.Length - 1] = period;
+        }
+
+        internal MinRestTimeMultiPeriodParams[] MinRestPeriods = new MinRestTimeMultiPeriodParams[] { };
+
+        internal MinRestTimeMultiPeriodConstraint() { }
+
+        internal override string GetHtmlReport(Employee employee)
+        {
+            if (MinRestPeriods.Length == 0) { return ""; }
+
+            // Refreshes the stored violation grid before it is read.
+            EvaluateFull(employee);
+
+            ViolationState bds = employee.RestViolations;
+
+            StringBuilder s = new StringBuilder();
+            s.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
+            s.Append("<tr class=\"cnstHdr\">");
+            s.Append(" <td>Satisfied</td>");
+            s.Append(" <td class=\"cnstHdrCell\">Constraint</td>");
+            s.Append("</tr>");
+
+            for (int pd = 0; pd < MinRestPeriods.Length; pd++)
+            {
+                MinRestTimeMultiPeriodParams ct = MinRestPeriods[pd];
+                s.Append("<tr>");
+
+                // "satisfied" is true when any day is violated, so the cross and tick cells follow
+                // that inverted meaning.
+                bool satisfied = false;
+                for (int cd = 0; cd < employee.DayChains.Length; cd++)
+                {
+                    if (bds.ViolationGrid[pd, cd])
+                    {
+                        satisfied = true;
+                        break;
+                    }
+                }
+
+                if (satisfied)
+                {
+                    s.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstCross\"></span></td>");
+                }
+                else
+                {
+                    s.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\"><span class=\"cnstTick\"></span></td>");
+                }
+
+                s.Append("<td class=\"ptrnTblCell\">");
+                s.Append(ct.Describe(employee.Solution.Problem()));
+                s.Append("</td>");
+
+                s.Append("</tr>");
+            }
+
+            s.Append("</table>");
+            return s.ToString();
+        }
+
+        internal override Constraint GetViolation(Employee employee, bool includeAll)
+        {
+            ComputeResult c = EvaluateFull(employee);
+            if (!includeAll && FloatComparer.AreEqual(c.Penalty(), 0.0) && c.Violations() == 0) { return null; }
+
+            List<SessionRecord> l = new List<SessionRecord>();
+
+            MinRestTimeMultiPeriodParams[] csa = MinRestPeriods;
+
+            ViolationState bds = employee.RestViolations;
+
+            for (int pd = 0; pd < csa.Length; pd++)
+            {
+                MinRestTimeMultiPeriodParams cs = csa[pd];
+                for (int day = 0; day < employee.DayChains.Length; day++)
+                {
+                    if (bds.ViolationGrid[pd, day])
+                    {
+                        long s = employee.GetRestWindow(day, cs.RestShiftTypes, cs.AppliesToShifts).Item2;
+
+                        System.ValueTuple<long, bool> valsTuple = EvaluateFrom(s, day, cs, employee);
+                        long tv = valsTuple.Item1;
+                        if (valsTuple.Item2 == false)
+                        {
+                            // The recomputed result should match the stored grid; a mismatch is
+                            // only logged and the record is still emitted.
+                            System.Console.WriteLine("Warning: vals.Violations[c,day]!=violation @ MRTMP:CV");
+                        }
+
+                        SessionRecord t = new SessionRecord();
+                        t.SetStartDay(day);
+                        t.SetEndDay(day);
+                        t.SetDays(new int[] { day });
+                        t.SetWeight(0);
+                        t.SetKind("Constraint");
+                        t.SetNote("");
+                        t.SetLabel(Format.Name(TaskLabel.Unassigned));
+                        t.SetRequired(Format.Number(cs.MinRestHours));
+                        t.SetActual(Format.Number(tv / (double)TimeSpan.TicksPerMinute));
+                        t.SetDetail("");
+                        t.SetPenalty(0);
+
+                        l.Add(t);
+                    }
+                }
+            }
+
+            Constraint blk = null;
+
+            if (l.Count != 0)
+            {
+                blk = new Constraint(ConstraintNameText(), c.Penalty(), l.ToArray());
+            }
+
+            return blk;
+        }
+
+        internal override ComputeResult EvaluateFull(Employee employee)
+        {
+            return EvaluateRange(employee, 0, employee.Solution.Problem().DayCount - 1, true);
+        }
+
+        internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool store)
+        {
+            return EvaluateRangeDetailed(employee, firstDay, lastDay, store, false, 0, 0);
+        }
+
+        internal override ComputeResult EvaluateRangeDetailed(Employee employee, int firstDay, int lastDay, bool store, bool stopEarly, double bestPenalty, int bestViolations)
+        {
+            MinRestTimeMultiPeriodParams[] csa = MinRestPeriods;
+            ViolationState bds = employee.RestViolations;
+
+            int vio = 0;
+
+            for (int pd = 0; pd < csa.Length; pd++)
+            {
+                MinRestTimeMultiPeriodParams cs = csa[pd];
+
+                int c1 = firstDay;
+                int vioIdx = 0;
+                // Walks back up to RequiredPeriodCount working days before firstDay, because a
+                // change in range can alter whether those earlier days meet the rule.
+                for (int c = firstDay - 1; c >= 0; c--)
+                {
+                    if (employee.DayChains[c].Count == 0)
+                    {
+                        continue;
+                    }
+
+                    if (cs.RestShiftTypes != null && !employee.HasWorkOn(c, cs.RestShiftTypes))
+                    {
+                        continue;	// ignore shift, as it is a rest shift
+                    }
+
+                    c1 = c;
+
+                    if (++vioIdx == cs.RequiredPeriodCount)
+                    {
+                        break;
+                    }
+                }
+
+                for (int c = c1; c <= lastDay; c++)
+                {
+                    long s = employee.GetRestWindow(c, cs.RestShiftTypes, cs.AppliesToShifts).Item2;
+
+                    // A negative rest start means there is no qualifying work that day, so any
+                    // stored violation there is cleared.
+                    if (s < 0)
+                    {
+                        // Only days inside the range adjust the count; earlier days are only
+                        // rechecked.
+                        if (c >= firstDay && bds.ViolationGrid[pd, c])
+                        {
+                            vio--;
+                            if (store)
+                            {
+                                bds.ViolationGrid[pd, c] = false;
+                            }
+                        }
+
+                        continue;
+                    }
+
+                    System.ValueTuple<long, bool> valsTuple = EvaluateFrom(s, c, cs, employee);
+
+                    bool isSat = valsTuple.Item2;
+                    if (bds.ViolationGrid[pd, c] != isSat)
+                    {
+                        // vio is a delta against the stored count, so grid entries and
+                        // ViolationCount must be updated together whenever store is true.
+                        vio += (isSat ? 1 : -1);
+                        if (store)
+                        {
+                            bds.ViolationGrid[pd, c] = isSat;
+                        }
+                    }
+                }
+            }
+
+            // When store is false, the stored count stays unchanged and only the projected total
+            // is returned.
+            int vio1 = bds.ViolationCount + vio;
+            if (store)
+            {
+                bds.ViolationCount = vio1;
+            }
+
+            return new ComputeResult(0, vio1, false);
+        }
+
+        /// <summary>
+        /// Returns the rest accumulated after restStart and whether the rule is broken. The rule is
+        /// broken when RequiredPeriodCount rest periods pass without the total reaching
+        /// MinRestTicks.
+        /// </summary>
+        private System.ValueTuple<long, bool> EvaluateFrom(long restStart, int day, MinRestTimeMultiPeriodParams period, Employee employee)
+        {
+            long val = 0;
+
+            int streak = 1;
+
+            for (int j = day + 1; j < employee.DayChains.Length; j++)
+            {
+                System.ValueTuple<long, long> valsTuple = employee.GetRestWindow(j, period.RestShiftTypes, null);
+
+                long ee = valsTuple.Item1;
+                long st = valsTuple.Item2;
+
+                if (st < 0)
+                {
+                    continue;
+                }
+
+                // Only positive gaps add to the total; overlapping work contributes nothing.
+                long vali = ee - restStart;
+                if (vali > 0)
+                {
+                    val += vali;
+                }
+
+                if (val >= period.MinRestTicks)
+                {
+                    return new System.ValueTuple<long, bool>(val, false);
+                }
+
+                if (streak >= period.RequiredPeriodCount)
+                {
+                    return new System.ValueTuple<long, bool>(val, true);
+                }
+
+                streak++;
+
+                // The next gap is measured from the later work end, so time is never counted
+                // twice.
+                if (st > restStart)
+                {
+                    restStart = st;
+                }
+            }
+
+            // Reaching the last day without enough periods is not treated as a violation.
+            return new System.ValueTuple<long, bool>(val, false);
+        }
+    }
+}
