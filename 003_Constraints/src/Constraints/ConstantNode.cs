@@ -31,12 +31,12 @@ namespace Constraints
  }
 
  /// <summary>
- /// NumberFormatter decides the text form, so the printed value may not show every digit of the
+ /// Calendar decides the text form, so the printed value may not show every digit of the
  /// double.
  /// </summary>
  public override string ToString()
     {
-     return NumberFormatter.Format(value);
+     return Calendar.Format(value);
  }
 }
 }

@@ -66,7 +66,7 @@ namespace Constraints
           if (i > 0) {
             sb.Append(", ");
           }
-          sb.Append(calendar.a(RestShifts[i]).Code);
+          sb.Append(calendar.GetShiftType(RestShifts[i]).Code);
         }
         sb.Append("')");
       }
@@ -76,13 +76,13 @@ namespace Constraints
           if (i > 0) {
             sb.Append(", ");
           }
-          // Code equal to calendar.A() is printed as "DayOff" instead of being looked up as a
+          // Code equal to calendar.ShiftTypeCount() is printed as "DayOff" instead of being looked up as a
           // shift.
-          if (NextDayExceptions[i] == calendar.A()) {
+          if (NextDayExceptions[i] == calendar.ShiftTypeCount()) {
             sb.Append("DayOff");
           }
           else {
-            sb.Append(calendar.a(NextDayExceptions[i]).Code);
+            sb.Append(calendar.GetShiftType(NextDayExceptions[i]).Code);
           }
         }
         sb.Append("')");

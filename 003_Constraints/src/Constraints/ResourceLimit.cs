@@ -35,7 +35,7 @@ namespace Constraints
 		}
 
 		internal double Weight = 1000.0;
-		internal ConstraintKind Kind = ConstraintKind.Hard;
+		internal ConstraintKind Kind = ConstraintKind.Constraint;
 		internal OptimizationSense Comparison;
 		internal double Threshold;
 		internal string Label = "";
@@ -60,7 +60,7 @@ namespace Constraints
 		/// </summary>
 		internal override bool Relax(double weight)
 		{
-			if (Kind == ConstraintKind.Hard)
+			if (Kind == ConstraintKind.Constraint)
 			{
 				Kind = ConstraintKind.Linear;
 				Weight = weight;
@@ -88,7 +88,7 @@ namespace Constraints
 					|| Kind == ConstraintKind.Linear
 					|| Kind == ConstraintKind.Constant)
 				{
-					Kind = ConstraintKind.Hard;
+					Kind = ConstraintKind.Constraint;
 					return true;
 				}
 			}
@@ -105,7 +105,7 @@ namespace Constraints
 		{
 			if (relaxed)
 			{
-				Kind = ConstraintKind.Hard;
+				Kind = ConstraintKind.Constraint;
 			}
 		}
 

@@ -1,6 +1,7 @@
 namespace Constraints {
     using System;
     using System.Text;
+    using Rostering;
 
     /// <summary>
     /// A rest requirement over days FromDay..ToDay. StartTime and EndTime are offsets from the

@@ -40,7 +40,7 @@ namespace Rostering
             {
                 numImprovingMovesThisIteration = 0;
 
-                if ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches()))
+                if ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches()))
                 {
                     break;
                 }
@@ -73,7 +73,7 @@ namespace Rostering
             {
                 numImprovingMovesThisIteration = 0;
 
-                if ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches()))
+                if ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches()))
                 {
                     break;
                 }
@@ -96,21 +96,21 @@ namespace Rostering
         {
             int movesDone = 0;
             // Nothing is tried unless the problem uses cover requirements.
-            if (para_roster.problem.UseCoverRequirements)
+            if (para_roster.problem.HasBlockCover)
             {
-                for (int i = 0; i < para_roster.problem.CoverRequirements.Length; i++)
+                for (int i = 0; i < para_roster.problem.BlockRequirements.Length; i++)
                 {
-                    CoverRequirement cover = para_roster.problem.CoverRequirements[i];
+                    CoverRequirement cover = para_roster.problem.BlockRequirements[i];
                     double covered = para_roster.coverCounts[cover.Index];
                     // Requirements without a minimum are always tried; those with one only while
                     // Dbl.GE finds coverCounts below it.
                     if (!cover.HasMinimum || !ELTERO.NRP.Core.Dbl.GE(covered, cover.Minimum))
                     {
                         List<int>[] chunks = this.GetConsecutiveChunks(cover);
-                        movesDone += this.Optimize_Chunk(cover.StartDay, chunks, para_schedule);
+                        movesDone += this.Optimize_Chunk(cover.Day, chunks, para_schedule);
                     }
                 }
-                if (!this.keepState && this.mConstraints != null && !this.mConstraints.Active())
+                if (!this.keepState && this.mConstraints != null && !this.mConstraints.Active)
                 {
                     this.mConstraints.Matches();
                 }
@@ -136,8 +136,8 @@ namespace Rostering
 
             Roster roster = para_schedule.Context;
             int unassigned = roster.unassignedShift;
-            int numberShifts = roster.problem.ShiftCount();
-            bool hasCombinationRules = para_schedule.Person.HasCombinationRules();
+            int numberShifts = roster.problem.ShiftTypeCount();
+            bool hasCombinationRules = para_schedule.Person.HasCombinationRules;
 
             // Without combination rules an employee holds one shift a day, so a pattern with
             // several shifts on one day is rejected.
@@ -166,7 +166,7 @@ namespace Rostering
                     if (!hasCombinationRules)
                     {
                         int shift = para_schedule.Assignments[para_startDay + d];
-                        if (!roster.problem.GetShift(shift).IsActive)
+                        if (!roster.problem.GetShiftType(shift).IsActive)
                             return 0;
                         shifts.Add(shift);
                     }
@@ -179,7 +179,7 @@ namespace Rostering
                         {
                             if (para_schedule.AssignedFlags[offset + shift])
                             {
-                                if (!roster.problem.GetShift(shift).IsActive)
+                                if (!roster.problem.GetShiftType(shift).IsActive)
                                     return 0;
                                 shifts.Add(shift);
                             }
@@ -238,7 +238,7 @@ namespace Rostering
                 para_schedule.ApplyWithBudget(oldPenalty, para_startDay, para_startDay + blockSize - 1, false);
 
                 this.ls_Time++;
-                ls.SetEvaluationCount(ls.EvaluationCount() + 1L);
+                ls.EvaluationCount = ls.EvaluationCount + 1L;
 
                 // Strict decrease only; an equal penalty falls through to the restore.
                 if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))
@@ -264,10 +264,10 @@ namespace Rostering
         /// </summary>
         private List<int>[] GetConsecutiveChunks(CoverRequirement para_cover)
         {
-            List<int>[] chunks = new List<int>[para_cover.Pattern.Days.Length];
-            for (int d = 0; d < para_cover.Pattern.Days.Length; d++)
+            List<int>[] chunks = new List<int>[para_cover.Block.ShiftsByDay.Length];
+            for (int d = 0; d < para_cover.Block.ShiftsByDay.Length; d++)
             {
-                Employee2[] shifts = para_cover.Pattern.Days[d];
+                Employee2[] shifts = para_cover.Block.ShiftsByDay[d];
                 List<int> shiftIds = new List<int>(shifts.Length);
                 for (int i = 0; i < shifts.Length; i++)
                 {

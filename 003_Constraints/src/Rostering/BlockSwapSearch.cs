@@ -32,8 +32,8 @@ namespace Rostering {
 
 			// maxBlockSize is capped by the horizon, and the cap persists in the field for later
 			// runs.
-			if ( this.maxBlockSize > calendar.dl ) {
-				this.maxBlockSize = calendar.dl;
+			if ( this.maxBlockSize > calendar.DayCount ) {
+				this.maxBlockSize = calendar.DayCount;
 			}
 
 			int totalMoves = 0;
@@ -44,18 +44,18 @@ namespace Rostering {
 			this.cycleDetected = false;
 			this.iteration = 0;
 			this.employeeLastChanged = new int[roster.employees.Length];
-			this.dayLastChanged = new int[calendar.dl];
+			this.dayLastChanged = new int[calendar.DayCount];
 			this.lastEmployee = -1;
 			this.lastSecondDay = -1;
 			this.lastFirstDay = -1;
 			this.lastBlockSize = -1;
 			this.blockImprovements = new int[this.maxBlockSize];
-			int shiftCount = calendar.A();
+			int shiftCount = calendar.ShiftTypeCount();
 			this.shiftAllowed = new bool[shiftCount + 1];
 			this.shiftAllowed[roster.unassignedShift] = true;
 
 			for ( int shift = 0; shift < shiftCount; ++shift ) {
-				this.shiftAllowed[shift] = calendar.a( shift ).IsActive;
+				this.shiftAllowed[shift] = calendar.GetShiftType( shift ).IsActive;
 			}
 
 			if ( this.maxBlockSize > this.blockEnabled.Length ) {
@@ -93,7 +93,7 @@ namespace Rostering {
 			while ( enabledCount > 0 & keepGoing ) {
 				int moves = 0;
 
-				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 					break;
 				}
 
@@ -146,7 +146,7 @@ namespace Rostering {
 		/// </summary>
 		internal void RunBlockSearchOnAssignment( EmployeeSchedule schedule ) {
 			Roster roster = schedule.Context;
-			int dayCount = roster.problem.dl;
+			int dayCount = roster.problem.DayCount;
 
 			if ( this.useTimeLimit ) {
 				this.deadline = DateTime.UtcNow.AddSeconds( this.timeLimitSeconds );
@@ -171,12 +171,12 @@ namespace Rostering {
 			this.lastBlockSize = -1;
 			this.blockImprovements = new int[this.maxBlockSize];
 			Calendar calendar = roster.problem;
-			int shiftCount = calendar.A();
+			int shiftCount = calendar.ShiftTypeCount();
 			this.shiftAllowed = new bool[shiftCount + 1];
 			this.shiftAllowed[roster.unassignedShift] = true;
 
 			for ( int shift = 0; shift < shiftCount; ++shift ) {
-				this.shiftAllowed[shift] = calendar.a( shift ).IsActive;
+				this.shiftAllowed[shift] = calendar.GetShiftType( shift ).IsActive;
 			}
 
 			if ( this.maxBlockSize > this.blockEnabled.Length ) {
@@ -214,7 +214,7 @@ namespace Rostering {
 			while ( enabledCount > 0 & keepGoing ) {
 				int moves = 0;
 
-				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 					break;
 				}
 
@@ -257,7 +257,7 @@ namespace Rostering {
 		/// swap is taken per first block.
 		/// </summary>
 		private int SwapBlocks( Roster roster, EmployeeSchedule schedule, int blockSize ) {
-			int dayCount = roster.problem.dl;
+			int dayCount = roster.problem.DayCount;
 			// The second block must start within 42 days of the first block's start.
 			int window = 42;
 			int improvements = 0;
@@ -350,12 +350,12 @@ namespace Rostering {
 						// Blocks whose first or last shift is equal are skipped, because swapping
 						// them would change less at the edges.
 						if ( firstBlock[0] != secondBlock[0] && firstBlock[blockSize - 1] != secondBlock[blockSize - 1] ) {
-							if ( !schedule.Person.HasCombinationRules() || !schedule.CanAssignAll( first, secondBlock ) ) {
+							if ( !schedule.Person.HasCombinationRules || !schedule.CanAssignAll( first, secondBlock ) ) {
 								roster.ReleaseAssignments( schedule, second, secondBlock );
 
 								// If combination rules allow the first block's shifts at second,
 								// the second block is simply put back and no swap is tried.
-								if ( schedule.Person.HasCombinationRules() && schedule.CanAssignAll( second, firstBlock ) ) {
+								if ( schedule.Person.HasCombinationRules && schedule.CanAssignAll( second, firstBlock ) ) {
 									roster.ApplyAssignments( schedule, secondBlock, second );
 								} else {
 									roster.rulePenalty += roster.ComputeDelta( secondBlock, second, schedule, true );
@@ -435,7 +435,7 @@ namespace Rostering {
 					roster.rulePenalty += roster.ComputeDelta( firstBlock, first, schedule, true );
 				}
 
-				if ( this.searchAborted || this.cycleDetected || ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) ) {
+				if ( this.searchAborted || this.cycleDetected || ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) ) {
 					return improvements;
 				}
 			}

@@ -6,7 +6,7 @@ namespace Rostering
 
     /// <summary>
     /// Local search that swaps a block of consecutive days between two employees, where each day
-    /// may hold several shifts. It only considers employees for whom HasCombinationRules() is true,
+    /// may hold several shifts. It only considers employees for whom HasCombinationRules is true,
     /// and it keeps a swap only when the roster's total penalty strictly falls.
     /// </summary>
     class CombinedSwapOptimizer
@@ -82,9 +82,9 @@ namespace Rostering
             Calendar problem = roster.problem;
             // A block cannot span more days than the calendar has. For example, with 5 days and
             // maxBlockSize 7, the maximum becomes 5.
-            if (maxBlockSize > problem.dl)
+            if (maxBlockSize > problem.DayCount)
             {
-                maxBlockSize = problem.dl;
+                maxBlockSize = problem.DayCount;
             }
 
             stopSearch = false;
@@ -102,9 +102,9 @@ namespace Rostering
             // incremented before the first SwapBlocks call. So in the first maxBlockSize
             // iterations every day counts as recent and every pair is tried.
             employeeLastImproved = new int[roster.employees.Length];
-            dayLastImproved = new int[problem.dl];
+            dayLastImproved = new int[problem.DayCount];
             improvementsByBlockSize = new int[maxBlockSize];
-            int shiftCount = problem.A();
+            int shiftCount = problem.ShiftTypeCount();
             // There is one extra slot so that the unassigned shift index can be looked up. This
             // assumes that the index equals the shift count, and that slot is always editable.
             shiftEditable = new bool[shiftCount + 1];
@@ -112,7 +112,7 @@ namespace Rostering
             int enabledCount, round;
             for (int shift = 0; shift < shiftCount; shift++)
             {
-                if (!problem.a(shift).Et)
+                if (!problem.GetShiftType(shift).IsActive)
                 {
                     shiftEditable[shift] = false;
                 }
@@ -162,7 +162,7 @@ namespace Rostering
             // result is the same as &&.
             while (enabledCount > 0 & keepGoing)
             {
-                if (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active() || filter.Matches()))
+                if (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active || filter.Matches()))
                 {
                     break;
                 }
@@ -226,18 +226,18 @@ namespace Rostering
         /// </summary>
         private int SwapBlocks(Roster roster, int blockSize)
         {
-            int dayCount = roster.problem.dl;
+            int dayCount = roster.problem.DayCount;
             if (blockSize < 1 || blockSize > dayCount)
             {
                 return 0;
             }
             int improvements = 0;
             int unassigned = roster.unassignedShift;
-            int shiftCount = roster.problem.A();
+            int shiftCount = roster.problem.ShiftTypeCount();
             for (int first = 0; first < roster.employees.Length; first++)
             {
                 EmployeeSchedule firstSchedule = roster.employees[first];
-                if (firstSchedule.Person.HasCombinationRules())
+                if (firstSchedule.Person.HasCombinationRules)
                 {
                     // The last start day is dayCount minus blockSize, so day + offset always stays
                     // inside the calendar.
@@ -331,7 +331,7 @@ namespace Rostering
                                 // parts of the roster that have not changed.
                                 if (recentDay || iteration - employeeLastImproved[firstSchedule.Order] <= maxBlockSize || iteration - employeeLastImproved[secondSchedule.Order] <= maxBlockSize)
                                 {
-                                    if (secondSchedule.Person.HasCombinationRules())
+                                    if (secondSchedule.Person.HasCombinationRules)
                                     {
                                         bool secondHasMultiple;
                                         bool rejected = false;
@@ -510,7 +510,7 @@ namespace Rostering
                                                     firstSchedule.ApplyWithBudget(penaltyBefore + secondSchedule.Cost, day, day + blockSize - 1, false);
                                                     secondSchedule.ApplyWithBudget(penaltyBefore, day, day + blockSize - 1, false);
                                                     movesTested++;
-                                                    localSearch.SetEvaluationCount(localSearch.EvaluationCount() + 1);
+                                                    localSearch.EvaluationCount = localSearch.EvaluationCount + 1;
                                                     // Dbl.LT is the comparison helper used to decide
                                                     // improvement. Only a strictly lower total is
                                                     // accepted, so a tie is undone.
@@ -575,7 +575,7 @@ namespace Rostering
                             firstSchedule.Cost = firstCost;
                             roster.totalPenalty = totalPenalty;
                         }
-                        if (stopSearch || cycleDetected || (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active() || filter.Matches())))
+                        if (stopSearch || cycleDetected || (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active || filter.Matches())))
                         {
                             return improvements;
                         }

@@ -12,7 +12,7 @@ namespace Rostering {
     internal double[][] Values;
     internal CoverWeightMatrix(Calendar c, Objective s, Employee s_0) {
       int qty_days = c.DayCount;
-      int qty_shifts = c.ShiftCount();
+      int qty_shifts = c.ShiftTypeCount();
       for (int i = 0; i < qty_days; i++) {
         string cr_0 = s.GetTag(i);
         if (cr_0 != null) {

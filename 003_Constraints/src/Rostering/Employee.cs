@@ -33,7 +33,7 @@ namespace Rostering {
     internal Employee(string id, Calendar calendar) {
       Id = id;
       Calendar = calendar;
-      FixedShifts = new bool[calendar.DayCount * calendar.ShiftCount()];
+      FixedShifts = new bool[calendar.DayCount * calendar.ShiftTypeCount()];
       for (int i = 0; i < FixedShifts.Length; i++) {
         FixedShifts[i] = false;
       }
@@ -68,7 +68,7 @@ namespace Rostering {
         string s = "";
         int i = 0;
         foreach (string skillId in SkillNames) {
-          Skill skill = Calendar.GetSkill(skillId);
+          Skill skill = Calendar.FindSkill(skillId);
           if (skill == null) {
             s += skillId;
           }
@@ -118,7 +118,7 @@ namespace Rostering {
         Array.Resize(ref ShiftsByDay[di], ShiftsByDay[di].Length + 1);
         ShiftsByDay[di][ShiftsByDay[di].Length - 1] = shift;
       }
-      Calendar.GetSkill(shift.Weight);
+      Calendar.RegisterWeight(shift.Weight);
     }
     /// <summary>
     /// Scoring rules are built in a fixed order: the goal term, then shifts, variables,
@@ -220,7 +220,7 @@ namespace Rostering {
       for (int i = 0; i < s.Length; i++) {
         List<int> di_0 = s[i];
         if (di_0 != null) {
-          int t = (di + i) * Calendar.ShiftCount();
+          int t = (di + i) * Calendar.ShiftTypeCount();
           for (int f = 0; f < di_0.Count; f++) {
             int s_1 = di_0[f];
             if (!Constraints.IsAllowed(s_1) && !FixedShifts[t + s_1]) {

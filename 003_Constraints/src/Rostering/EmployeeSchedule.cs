@@ -48,7 +48,7 @@ namespace Rostering {
         Assignments[i] = roster.unassignedShift;
       }
       // Flat grid indexed as day * ShiftCount + shift; with 5 shifts, day 2 shift 3 is slot 13.
-      AssignedFlags = new bool[roster.problem.DayCount * roster.problem.ShiftCount()];
+      AssignedFlags = new bool[roster.problem.DayCount * roster.problem.ShiftTypeCount()];
       RuleFlags = new bool[employee.Constraints.VariableIndex.Count];
       if (employee.GoalTerm != null) {
         SpanTracker = new Rostering2.ScoreTracker(roster.problem);
@@ -68,9 +68,9 @@ namespace Rostering {
       if (employee.Constraints.GoalSection != null) {
         OtherCosts = new Rostering2.RestState(employee.Constraints);
       }
-      if (roster.problem.UsesPeriods) {
-        LockedDays = new bool[roster.problem.Periods.Length];
-        PinnedDays = new bool[roster.problem.Periods.Length];
+      if (roster.problem.HasBlockCover) {
+        LockedDays = new bool[roster.problem.BlockRequirements.Length];
+        PinnedDays = new bool[roster.problem.BlockRequirements.Length];
       }
     }
     /// <summary>
@@ -213,7 +213,7 @@ namespace Rostering {
         PenaltyTotal += PatternCosts.ViolationCount;
       }
       if (WorkloadCosts != null) {
-        PenaltyTotal += WorkloadCosts.ViolationCount;
+        PenaltyTotal += WorkloadCosts.HardViolations;
       }
       if (TimeOffCosts != null) {
         PenaltyTotal += TimeOffCosts.HardViolationCount;
@@ -484,7 +484,7 @@ namespace Rostering {
     internal int CountShiftsOnDay(int day) {
       if (Person.HasCombinationRules) {
         int count = 0;
-        int qty_shifts = Context.problem.ShiftCount();
+        int qty_shifts = Context.problem.ShiftTypeCount();
         int x = day * qty_shifts;
         for (int i = x; i < x + qty_shifts; i++) {
           if (AssignedFlags[i]) {
@@ -513,7 +513,7 @@ namespace Rostering {
         }
       }
       else {
-        if (AssignedFlags[day * Context.problem.ShiftCount() + shift]) {
+        if (AssignedFlags[day * Context.problem.ShiftTypeCount() + shift]) {
           return true;
         }
         if (!CanAddShift(day, shift)) {
@@ -530,7 +530,7 @@ namespace Rostering {
     /// entry instead requires the existing combination on that day to be valid.
     /// </summary>
     internal bool CanAssignAll(int startDay, int[] shifts) {
-      int qty_shifts = Context.problem.ShiftCount();
+      int qty_shifts = Context.problem.ShiftTypeCount();
       for (int i_1 = 0; i_1 < shifts.Length; i_1++) {
         int _s = shifts[i_1];
         int day = startDay + i_1;
@@ -559,7 +559,7 @@ namespace Rostering {
       if (Person.Constraints.IsEnabled) {
         return true;
       }
-      int qty_shifts = Context.problem.ShiftCount();
+      int qty_shifts = Context.problem.ShiftTypeCount();
       int t = day * qty_shifts;
       if (Person.Constraints.Exclusions != null) {
         int count = 0;
@@ -614,7 +614,7 @@ namespace Rostering {
         return true;
       }
       if (Person.Constraints.Exclusions != null) {
-        int qty_shifts = Context.problem.ShiftCount();
+        int qty_shifts = Context.problem.ShiftTypeCount();
         int x = day * qty_shifts;
         int key = Assignments[day];
         foreach (int[] array_0 in Person.Constraints.Exclusions[key]) {
@@ -634,7 +634,7 @@ namespace Rostering {
         }
       }
       if (Person.Constraints.CompatibilityReady) {
-        int qty_shifts = Context.problem.ShiftCount();
+        int qty_shifts = Context.problem.ShiftTypeCount();
         int t = day * qty_shifts;
         for (int end = t + qty_shifts, x = t; x < end; x++) {
           if (AssignedFlags[x]) {
@@ -667,7 +667,7 @@ namespace Rostering {
       for (int i = 0; i < Context.problem.DayCount; i++) {
         if (!DayComboValid(i)) {
           Rostering2.Logger.Log("Warning: Shift combo on day '" + i.ToString() + "' for employee '" + Person.Id + "' is not valid. Unassigning non-fixed shifts...");
-          int qty_shifts = Context.problem.ShiftCount();
+          int qty_shifts = Context.problem.ShiftTypeCount();
           int[] sid = new int[1];
           for (int s = 0; s < qty_shifts; s++) {
             if (AssignedFlags[i * qty_shifts + s] && !Person.FixedShifts[i * qty_shifts + s]) {
@@ -684,7 +684,7 @@ namespace Rostering {
     /// </summary>
     internal void SetFixed(int dayIndex, bool isFixed) {
       Person.FixedDays[dayIndex] = isFixed;
-      int qty_shifts = Context.problem.ShiftCount();
+      int qty_shifts = Context.problem.ShiftTypeCount();
       if (isFixed) {
         if (Assignments[dayIndex] == Context.unassignedShift) {
           Person.FixedUnassigned[dayIndex] = true;
@@ -723,7 +723,7 @@ namespace Rostering {
         SetFixed(i, false);
       }
       if (!keepUnfixed) {
-        int qty_shifts = Context.problem.ShiftCount();
+        int qty_shifts = Context.problem.ShiftTypeCount();
         for (int i = 0; i < Context.problem.DayCount; i++) {
           if (!Person.HasCombinationRules) {
             int _si = Assignments[i];
@@ -749,7 +749,7 @@ namespace Rostering {
     /// length within range.
     /// </summary>
     internal bool MatchesPattern(int day, ShiftBlock block) {
-      Employee2[][] array = block.DayShifts;
+      Employee2[][] array = block.ShiftsByDay;
       if (!Person.HasCombinationRules) {
         for (int j = 0; j < array.Length; j++) {
           Employee2[] array_0 = array[j];
@@ -766,7 +766,7 @@ namespace Rostering {
         }
       }
       else {
-        int qty_shifts = Context.problem.ShiftCount();
+        int qty_shifts = Context.problem.ShiftTypeCount();
         for (int j = 0; j < array.Length; j++) {
           Employee2[] array_0 = array[j];
           int x = day * qty_shifts;

@@ -116,7 +116,7 @@ namespace Rostering {
       if (IsHard) {
         sb.Append(" Hard constraint.");
       } else {
-        sb.Append(" Soft constraint, weight=" + NumberFormatter.Format(this.Weight) + ".");
+        sb.Append(" Soft constraint, weight=" + Calendar.Format(this.Weight) + ".");
       }
       if (Label != null && Label != "") {
         sb.Append(" (" + Label + ").");
@@ -184,7 +184,7 @@ namespace Rostering {
 
   internal class Condition2 {
     internal Employee Subject;
-    private NumberFormatter calendar;
+    private Calendar calendar;
     internal bool IsAnyShift;
     internal ShiftTerm[] ShiftTerms = new ShiftTerm[0];
     internal GroupTerm[] GroupTerms = new GroupTerm[0];
@@ -244,11 +244,11 @@ namespace Rostering {
         if (assigned == schedule.Context.unassignedShift) {
           continue;
         }
-        if (!schedule.Person.HasCombinationRules()) {
+        if (!schedule.Person.HasCombinationRules) {
           if (term.ShiftType.Index == assigned) {
             return TriState.Satisfied;
           }
-        } else if (schedule.AssignedFlags[target * schedule.Context.problem.ShiftCount() + term.ShiftType.Index]) {
+        } else if (schedule.AssignedFlags[target * schedule.Context.problem.ShiftTypeCount() + term.ShiftType.Index]) {
           return TriState.Satisfied;
         }
       }
@@ -262,13 +262,13 @@ namespace Rostering {
         if (assigned == schedule.Context.unassignedShift) {
           continue;
         }
-        if (!schedule.Person.HasCombinationRules()) {
-          if (calendar.IsShiftInGroup(term.Group.Id, assigned)) {
+        if (!schedule.Person.HasCombinationRules) {
+          if (calendar.IsInGroup(term.Group.Index, assigned)) {
             return TriState.Satisfied;
           }
         } else {
-          int shiftCount = schedule.Context.problem.ShiftCount();
-          foreach (Employee2 shift in term.Group.Shifts) {
+          int shiftCount = schedule.Context.problem.ShiftTypeCount();
+          foreach (Employee2 shift in term.Group.ShiftTypes) {
             if (schedule.AssignedFlags[target * shiftCount + shift.Index]) {
               return TriState.Satisfied;
             }

@@ -170,7 +170,7 @@ namespace Rostering {
                 if (Function == FunctionKind.Constraint) {
                     text = sense + "=Hard constraint. ";
                 } else {
-                    text = sense + "=Soft constraint [weight=" + NumberFormatter.Format(this.Value) + ", function=" + FunctionName(Function) + "]. ";
+                    text = sense + "=Soft constraint [weight=" + Calendar.Format(this.Value) + ", function=" + FunctionName(Function) + "]. ";
                 }
                 return text;
             }
@@ -218,13 +218,13 @@ namespace Rostering {
                 return "";
             }
             if (Source == ArgumentSource.Variable) {
-                return calendar.GetEmployee(SourceIndex).DisplayName;
+                return calendar.GetShiftType(SourceIndex).DisplayName;
             }
             if (Source == ArgumentSource.VariableList) {
                 ShiftGroup group = calendar.GetShiftGroup(SourceIndex);
-                string text = group.Employees[0].DisplayName;
-                for (int index = 1; index < group.Employees.Length; index++) {
-                    text = text + ", " + group.Employees[index].DisplayName;
+                string text = group.ShiftTypes[0].DisplayName;
+                for (int index = 1; index < group.ShiftTypes.Length; index++) {
+                    text = text + ", " + group.ShiftTypes[index].DisplayName;
                 }
                 return text;
             }

@@ -39,7 +39,7 @@ namespace Rostering
                                 if (line.TargetSort == Objective.Scope.Global) {
                                     // The name lookups are assumed to succeed; a missing name
                                     // throws when Index is read.
-                                    position = calendar.FindEmployee(line.TargetName).Index;
+                                    position = calendar.FindShiftType(line.TargetName).Index;
                                 } else if (line.TargetSort == Objective.Scope.Personal) {
                                     position = calendar.FindShiftGroup(line.TargetName).Index;
                                 } else if (line.TargetSort == Objective.Scope.Daily) {
@@ -72,7 +72,7 @@ namespace Rostering
                         int position = 0;
                         int sourceIndex = -1;
                         if (line.TargetSort == Objective.Scope.Global) {
-                            position = calendar.FindEmployee(line.TargetName).Index;
+                            position = calendar.FindShiftType(line.TargetName).Index;
                         } else if (line.TargetSort == Objective.Scope.Personal) {
                             position = calendar.FindShiftGroup(line.TargetName).Index;
                         } else if (line.TargetSort == Objective.Scope.Daily) {
@@ -141,7 +141,7 @@ namespace Rostering
         /// </summary>
         private int ResolveSourceIndex(RequirementLine line) {
             if (line.RangeBound == Objective.ArgumentSource.Variable) {
-                return calendar.FindEmployee(line.TargetName).Index;
+                return calendar.FindShiftType(line.TargetName).Index;
             }
             if (line.RangeBound == Objective.ArgumentSource.VariableList) {
                 return calendar.FindShiftGroup(line.TargetName).Index;

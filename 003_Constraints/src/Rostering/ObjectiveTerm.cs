@@ -26,7 +26,7 @@ namespace Rostering {
             Values = new double[calendar.DayCount];
             // Baselines exist only when the calendar has them; NetValue then returns the raw
             // value.
-            if (calendar.HasBaselines) {
+            if (calendar.HasBlockCover) {
                 Baselines = new double[calendar.DayCount];
             }
         }

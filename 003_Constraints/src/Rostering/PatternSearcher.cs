@@ -177,7 +177,7 @@ namespace Rostering
 		{
 			var calendar = this.employee.Calendar;
 			// The extra last shift index stands for a day off.
-			var shiftCount = calendar.ShiftCount() + 1;
+			var shiftCount = calendar.ShiftTypeCount() + 1;
 			var dayCount = calendar.DayCount;
 			var evaluations = 0;
 			var moveCapacity = 0;
@@ -211,7 +211,7 @@ namespace Rostering
 			if (this.useRules)
 			{
 				variableCount = this.employee.Constraints.VariableIndex.Count;
-				ruleCount = this.employee.Constraints.ConstraintCount();
+				ruleCount = this.employee.Constraints.ConstraintCount;
 
 				if (root.outcomeFlags == null)
 				{
@@ -323,13 +323,13 @@ namespace Rostering
 						var windows = this.windowsByDay[day];
 						if (fixedShift != shiftCount - 1)
 						{
-							var shiftInfo = calendar.GetShift(fixedShift);
+							var shiftInfo = calendar.GetShiftType(fixedShift);
 							for (var w = 0; w < windows.Length; w++)
 							{
 								var window = windows[w];
 								var column = window.ColumnIndex;
 								var amount = 0.0;
-								if (window.Mode == FilterMode2.All)
+								if (window.Mode == FilterMode2.AllShifts)
 								{
 									var row = shiftInfo.ColumnMap[window.ResourceId];
 									if (row >= 0)
@@ -383,7 +383,7 @@ namespace Rostering
 						{
 							var term = window.Terms[t];
 							var resourceLimit = term.Rule;
-							if (resourceLimit.Comparison == OptimizationSense.Maximum)
+							if (resourceLimit.Comparison == OptimizationSense.Maximize)
 							{
 								if (Dbl.GT(value, resourceLimit.Threshold))
 								{
@@ -400,7 +400,7 @@ namespace Rostering
 									{
 										coverPenalty += resourceLimit.Weight;
 									}
-									else if (resourceLimit.Kind == ConstraintKind.Conditional)
+									else if (resourceLimit.Kind == ConstraintKind.ConditionalVar)
 									{
 										if (this.useRules && root.statusFlags[term.RowIndex] == TriState.Undetermined)
 										{
@@ -408,7 +408,7 @@ namespace Rostering
 											changed = true;
 										}
 									}
-									else if (resourceLimit.Kind == ConstraintKind.Hard)
+									else if (resourceLimit.Kind == ConstraintKind.Constraint)
 									{
 										// A Hard limit already broken by fixed days makes every
 										// schedule infeasible.
@@ -416,7 +416,7 @@ namespace Rostering
 									}
 								}
 							}
-							else if (resourceLimit.Kind == ConstraintKind.Conditional && Dbl.GE(value, resourceLimit.Threshold) && this.useRules && root.statusFlags[term.RowIndex] == TriState.Undetermined)
+							else if (resourceLimit.Kind == ConstraintKind.ConditionalVar && Dbl.GE(value, resourceLimit.Threshold) && this.useRules && root.statusFlags[term.RowIndex] == TriState.Undetermined)
 							{
 								root.statusFlags[term.RowIndex] = TriState.Satisfied;
 								changed = true;
@@ -578,15 +578,15 @@ namespace Rostering
 						var requirement = this.employee.Constraints.GetVariable(r);
 						if (count > 0)
 						{
-							if (requirement.MatchMode == OptimizationSense.Maximum)
+							if (requirement.MatchMode == OptimizationSense.Maximize)
 							{
 								if (count > requirement.MatchCount)
 								{
-									if (requirement.Function == ConstraintKind.Hard)
+									if (requirement.Function == ConstraintKind.Constraint)
 									{
 										return null;
 									}
-									if (requirement.Function == ConstraintKind.Conditional)
+									if (requirement.Function == ConstraintKind.ConditionalVar)
 									{
 										var ruleVariable = this.requirementRuleVariable[r];
 										if (this.useRules && root.statusFlags[ruleVariable] == TriState.Undetermined)
@@ -601,7 +601,7 @@ namespace Rostering
 									}
 								}
 							}
-							else if (requirement.Function == ConstraintKind.Conditional)
+							else if (requirement.Function == ConstraintKind.ConditionalVar)
 							{
 								var ruleVariable = this.requirementRuleVariable[r];
 								if (this.useRules && root.statusFlags[ruleVariable] == TriState.Undetermined && count >= requirement.MatchCount)
@@ -618,7 +618,7 @@ namespace Rostering
 
 				if (changed && this.useRules)
 				{
-					for (var r = 0; r < this.employee.Constraints.ConstraintCount(); r++)
+					for (var r = 0; r < this.employee.Constraints.ConstraintCount; r++)
 					{
 						if (root.outcomeFlags[r] == TriState.Undetermined)
 						{
@@ -912,7 +912,7 @@ namespace Rostering
 												next.moves[next.moveCount++] = list;
 												// XOR makes the signature independent of the order
 												// of the move lists.
-												next.signature ^= cache.Signatures[list.Id];
+												next.signature ^= cache.StateKeys[list.Id];
 											}
 										}
 									}
@@ -928,7 +928,7 @@ namespace Rostering
 									// the limit costs the same, which keeps more states equal.
 									if (count > requirement.MatchCount)
 									{
-										if (requirement.MatchMode == OptimizationSense.Minimum)
+										if (requirement.MatchMode == OptimizationSense.Minimize)
 										{
 											count = requirement.MatchCount;
 										}
@@ -940,16 +940,16 @@ namespace Rostering
 
 									if (count > 0)
 									{
-										if (requirement.MatchMode == OptimizationSense.Maximum)
+										if (requirement.MatchMode == OptimizationSense.Maximize)
 										{
 											if (count > requirement.MatchCount)
 											{
-												if (requirement.Function == ConstraintKind.Hard)
+												if (requirement.Function == ConstraintKind.Constraint)
 												{
 													rejected = true;
 													break;
 												}
-												if (requirement.Function == ConstraintKind.Conditional)
+												if (requirement.Function == ConstraintKind.ConditionalVar)
 												{
 													var ruleVariable = this.requirementRuleVariable[r];
 													if (this.useRules && state.statusFlags[ruleVariable] == TriState.Undetermined)
@@ -972,7 +972,7 @@ namespace Rostering
 												}
 											}
 										}
-										else if (requirement.Function == ConstraintKind.Conditional)
+										else if (requirement.Function == ConstraintKind.ConditionalVar)
 										{
 											var ruleVariable = this.requirementRuleVariable[r];
 											if (this.useRules && state.statusFlags[ruleVariable] == TriState.Undetermined && count >= requirement.MatchCount)
@@ -986,7 +986,7 @@ namespace Rostering
 									}
 
 									//*	Lower bound for minimum requirements that are not yet reached
-									if (requirement.MatchMode == OptimizationSense.Minimum && day != requirement.LastDay)
+									if (requirement.MatchMode == OptimizationSense.Minimize && day != requirement.LastDay)
 									{
 										var needed = requirement.MatchCount;
 										if (count < needed)
@@ -999,12 +999,12 @@ namespace Rostering
 											var reachable = needed + (this.potentialMatches[nextDay, r] - this.fixedMatches[nextDay, r]);
 											if (reachable < needed)
 											{
-												if (requirement.Function == ConstraintKind.Hard)
+												if (requirement.Function == ConstraintKind.Constraint)
 												{
 													rejected = true;
 													break;
 												}
-												if (requirement.Function == ConstraintKind.Conditional)
+												if (requirement.Function == ConstraintKind.ConditionalVar)
 												{
 													var ruleVariable = this.requirementRuleVariable[r];
 													if (this.useRules && state.statusFlags[ruleVariable] == TriState.Undetermined)
@@ -1035,7 +1035,7 @@ namespace Rostering
 									var count = next.counts[r];
 									if (count < requirement.MatchCount)
 									{
-										if (requirement.Function == ConstraintKind.Hard)
+										if (requirement.Function == ConstraintKind.Constraint)
 										{
 											rejected = true;
 											break;
@@ -1069,7 +1069,7 @@ namespace Rostering
 										if (next.statusFlags[ruleVariable] == TriState.Undetermined)
 										{
 											var count = next.counts[r];
-											if (requirement.MatchMode == OptimizationSense.Maximum)
+											if (requirement.MatchMode == OptimizationSense.Maximize)
 											{
 												if (count > requirement.MatchCount)
 												{
@@ -1103,7 +1103,7 @@ namespace Rostering
 								Employee2 shiftInfo = null;
 								if (!offShift)
 								{
-									shiftInfo = calendar.GetShift(shift);
+									shiftInfo = calendar.GetShiftType(shift);
 								}
 
 								for (var w = 0; w < windows.Length; w++)
@@ -1115,7 +1115,7 @@ namespace Rostering
 									next.costs[column] = state.costs[column];
 									if (!isFixedDay && !offShift)
 									{
-										if (window.Mode == FilterMode2.All)
+										if (window.Mode == FilterMode2.AllShifts)
 										{
 											var row = shiftInfo.ColumnMap[window.ResourceId];
 											if (row >= 0)
@@ -1185,7 +1185,7 @@ namespace Rostering
 										{
 											// An exceeded Hard limit rejects the state;
 											// Conditional only marks its rule variable.
-											if (resourceLimit.Kind != ConstraintKind.Conditional)
+											if (resourceLimit.Kind != ConstraintKind.ConditionalVar)
 											{
 												rejected = true;
 												break;
@@ -1257,7 +1257,7 @@ namespace Rostering
 										if (next.statusFlags[row] == TriState.Undetermined)
 										{
 											var value = next.costs[term.GroupIndex];
-											if (resourceLimit.Comparison == OptimizationSense.Maximum)
+											if (resourceLimit.Comparison == OptimizationSense.Maximize)
 											{
 												if (Dbl.GT(value, resourceLimit.Threshold))
 												{
@@ -1288,7 +1288,7 @@ namespace Rostering
 								// Rules are evaluated again only if a rule variable changed;
 								// violated soft rules add their weight once, because the outcome
 								// is then stored.
-								for (var r = 0; r < this.employee.Constraints.ConstraintCount(); r++)
+								for (var r = 0; r < this.employee.Constraints.ConstraintCount; r++)
 								{
 									if (next.outcomeFlags[r] == TriState.Undetermined)
 									{
@@ -1596,7 +1596,7 @@ namespace Rostering
 						// a long day.
 						if ((evaluations = evaluations + 1) > 5000)
 						{
-							if (this.filter.Matches() || this.filter.Active())
+							if (this.filter.Matches() || this.filter.Active)
 							{
 								// A stopped search yields an empty, non-repeatable result; with
 								// Strict false the round loop goes on to the next stack size, and
@@ -1630,7 +1630,7 @@ namespace Rostering
 
 					if (!lastDay)
 					{
-						if (this.filter.Matches() || this.filter.Active())
+						if (this.filter.Matches() || this.filter.Active)
 						{
 							result = new Individual(0, false, false);
 							stopped = true;
@@ -2003,7 +2003,7 @@ namespace Rostering
 		private void Initialize(StatusCode mode)
 		{
 			var dayCount = this.employee.Calendar.DayCount;
-			var shiftCount = this.employee.Calendar.ShiftCount();
+			var shiftCount = this.employee.Calendar.ShiftTypeCount();
 
 			this.useRequirements = false;
 			this.useCoverage = false;
@@ -2021,7 +2021,7 @@ namespace Rostering
 				{
 					for (var s = 0; s < shiftCount + 1; s++)
 					{
-						this.dayShiftCosts[day][s] = this.employee.GoalTerm.DayCosts[day][s];
+						this.dayShiftCosts[day][s] = this.employee.GoalTerm.Penalties[day][s];
 					}
 				}
 			}
@@ -2071,11 +2071,11 @@ namespace Rostering
 				this.lowerTermsEndingOnDay[day] = new WindowTerm[0];
 			}
 
-			if (model.VariableCount() > 0
+			if (model.VariableCount > 0
 			    && this.employee.Constraints.Variables != null)
 			{
 				this.useRequirements = true;
-				this.requirementCount = model.VariableCount();
+				this.requirementCount = model.VariableCount;
 				this.potentialMatches = new int[dayCount, this.requirementCount];
 				for (var r = 0; r < this.requirementCount; r++)
 				{
@@ -2102,11 +2102,11 @@ namespace Rostering
 				for (var r = 0; r < this.requirementCount; r++)
 				{
 					var requirement = this.employee.Constraints.GetVariable(r);
-					if (requirement.Function == ConstraintKind.Conditional)
+					if (requirement.Function == ConstraintKind.ConditionalVar)
 					{
 						var variable = this.employee.Constraints.FindVariableIndex(requirement.Notes);
 						this.requirementRuleVariable[r] = variable;
-						for (var c = 0; c < this.employee.Constraints.ConstraintCount(); c++)
+						for (var c = 0; c < this.employee.Constraints.ConstraintCount; c++)
 						{
 							if (this.employee.Constraints.GetConstraint(c).Condition.UsesVariable(variable))
 							{
@@ -2115,7 +2115,7 @@ namespace Rostering
 							}
 						}
 
-						for (var c = 0; c < this.employee.Constraints.ConstraintCount(); c++)
+						for (var c = 0; c < this.employee.Constraints.ConstraintCount; c++)
 						{
 							if (this.employee.Constraints.GetConstraint(c).Consequence.UsesVariable(variable))
 							{
@@ -2134,7 +2134,7 @@ namespace Rostering
 					// condition flips.
 					var exact = new StackLimit(index, requirement.MatchCount, requirement.Function);
 					var shifted = new StackLimit(index, requirement.MatchCount, requirement.Function);
-					if (requirement.MatchMode == OptimizationSense.Minimum)
+					if (requirement.MatchMode == OptimizationSense.Minimize)
 					{
 						// A minimum of 3 gives a shifted limit of 2, and a maximum of 3 gives 4.
 						shifted.Limit--;
@@ -2151,9 +2151,9 @@ namespace Rostering
 						ArrayHelper<int>.AddToJaggedRow(this.requirementsActiveOnDay, day, index);
 						if (requirement.LastDay != day)
 						{
-							if (requirement.Function != ConstraintKind.Conditional)
+							if (requirement.Function != ConstraintKind.ConditionalVar)
 							{
-								if (requirement.MatchMode == OptimizationSense.Minimum)
+								if (requirement.MatchMode == OptimizationSense.Minimize)
 								{
 									ArrayHelper<StackLimit>.AddToJaggedRow(this.countLowerChecks, day, exact);
 								}
@@ -2162,7 +2162,7 @@ namespace Rostering
 									ArrayHelper<StackLimit>.AddToJaggedRow(this.countUpperChecks, day, exact);
 								}
 							}
-							else if (requirement.MatchMode == OptimizationSense.Minimum)
+							else if (requirement.MatchMode == OptimizationSense.Minimize)
 							{
 								if (usedInCondition)
 								{
@@ -2189,14 +2189,14 @@ namespace Rostering
 						}
 						else
 						{
-							if (requirement.MatchMode == OptimizationSense.Minimum && requirement.Function != ConstraintKind.Conditional)
+							if (requirement.MatchMode == OptimizationSense.Minimize && requirement.Function != ConstraintKind.ConditionalVar)
 							{
 								ArrayHelper<int>.AddToJaggedRow(this.minRequirementsEndingOnDay, day, index);
 							}
 
-							if (requirement.Function == ConstraintKind.Conditional)
+							if (requirement.Function == ConstraintKind.ConditionalVar)
 							{
-								if (requirement.MatchMode == OptimizationSense.Minimum)
+								if (requirement.MatchMode == OptimizationSense.Minimize)
 								{
 									if (usedInCondition)
 									{
@@ -2229,14 +2229,14 @@ namespace Rostering
 				{
 					var index = r;
 					var requirement = this.employee.Constraints.GetVariable(r);
-					if (requirement.Function == ConstraintKind.Conditional)
+					if (requirement.Function == ConstraintKind.ConditionalVar)
 					{
 						ArrayHelper<int>.AddToJaggedRow(this.conditionalRequirementsEndingOnDay, requirement.LastDay, index);
 					}
 				}
 			}
 
-			if (model.BoundVariableCount() > 0
+			if (model.BoundVariableCount > 0
 			    && this.employee.Constraints.Shifts != null)
 			{
 				this.useCoverage = true;
@@ -2253,7 +2253,7 @@ namespace Rostering
 					for (var s = 0; s < shiftCount; s++)
 					{
 						if (window.ShiftGroup == null
-						    || this.employee.Calendar.IsInGroup(window.ShiftGroup.GroupId, s))
+						    || this.employee.Calendar.IsInGroup(window.ShiftGroup.Index, s))
 						{
 							this.windowCoversShift[w][s] = true;
 						}
@@ -2277,7 +2277,7 @@ namespace Rostering
 					this.windowsByDay[day] = windows.ToArray();
 				}
 
-				var termCount = this.employee.Constraints.BoundVariableCount();
+				var termCount = this.employee.Constraints.BoundVariableCount;
 				var inCondition = new bool[termCount];
 				var inConsequence = new bool[termCount];
 				var termIndex = 0;
@@ -2289,13 +2289,13 @@ namespace Rostering
 					{
 						var term = window.Terms[t];
 						var resourceLimit = term.Rule;
-						if (resourceLimit.Kind == ConstraintKind.Conditional)
+						if (resourceLimit.Kind == ConstraintKind.ConditionalVar)
 						{
 							ArrayHelper<WindowTerm>.AddToJaggedRow(this.conditionalTermsByDay, resourceLimit.ToDay, term);
 
 							var variable = this.employee.Constraints.FindVariableIndex(resourceLimit.VariableId);
 
-							for (var c = 0; c < this.employee.Constraints.ConstraintCount(); c++)
+							for (var c = 0; c < this.employee.Constraints.ConstraintCount; c++)
 							{
 								if (this.employee.Constraints.GetConstraint(c).Condition.UsesVariable(variable))
 								{
@@ -2303,7 +2303,7 @@ namespace Rostering
 									break;
 								}
 							}
-							for (var c = 0; c < this.employee.Constraints.ConstraintCount(); c++)
+							for (var c = 0; c < this.employee.Constraints.ConstraintCount; c++)
 							{
 								if (this.employee.Constraints.GetConstraint(c).Consequence.UsesVariable(variable))
 								{
@@ -2334,16 +2334,16 @@ namespace Rostering
 
 						for (var day = resourceLimit.FromDay; day <= resourceLimit.ToDay && day < dayCount; day++)
 						{
-							if (resourceLimit.Comparison == OptimizationSense.Maximum)
+							if (resourceLimit.Comparison == OptimizationSense.Maximize)
 							{
 								ArrayHelper<WindowTerm>.AddToJaggedRow(this.upperTermsByDay, day, term);
 							}
 
 							if (resourceLimit.ToDay != day)
 							{
-								if (resourceLimit.Kind != ConstraintKind.Conditional)
+								if (resourceLimit.Kind != ConstraintKind.ConditionalVar)
 								{
-									if (resourceLimit.Comparison == OptimizationSense.Minimum)
+									if (resourceLimit.Comparison == OptimizationSense.Minimize)
 									{
 										ArrayHelper<ValueBound>.AddToJaggedRow(this.coverLowerChecks, day, exact);
 									}
@@ -2352,7 +2352,7 @@ namespace Rostering
 										ArrayHelper<ValueBound>.AddToJaggedRow(this.coverUpperChecks, day, exact);
 									}
 								}
-								else if (resourceLimit.Comparison == OptimizationSense.Minimum)
+								else if (resourceLimit.Comparison == OptimizationSense.Minimize)
 								{
 									if (usedInConsequence)
 									{
@@ -2377,14 +2377,14 @@ namespace Rostering
 							}
 							else
 							{
-								if (resourceLimit.Comparison == OptimizationSense.Minimum && resourceLimit.Kind != ConstraintKind.Conditional)
+								if (resourceLimit.Comparison == OptimizationSense.Minimize && resourceLimit.Kind != ConstraintKind.ConditionalVar)
 								{
 									ArrayHelper<WindowTerm>.AddToJaggedRow(this.lowerTermsEndingOnDay, day, term);
 								}
 
-								if (resourceLimit.Kind == ConstraintKind.Conditional)
+								if (resourceLimit.Kind == ConstraintKind.ConditionalVar)
 								{
-									if (resourceLimit.Comparison == OptimizationSense.Minimum)
+									if (resourceLimit.Comparison == OptimizationSense.Minimize)
 									{
 										if (usedInConsequence)
 										{
@@ -2422,10 +2422,10 @@ namespace Rostering
 					{
 						var resourceLimit = window.Terms[t].Rule;
 						this.remainingCoverBound[termIndex] = new double[dayCount + 1];
-						if (resourceLimit.Comparison == OptimizationSense.Maximum)
+						if (resourceLimit.Comparison == OptimizationSense.Maximize)
 						{
 							var resource = resourceLimit.ResourceId;
-							if (resourceLimit.FilterMode == FilterMode2.All)
+							if (resourceLimit.FilterMode == FilterMode2.AllShifts)
 							{
 								for (var firstDay = resourceLimit.FromDay; firstDay <= resourceLimit.ToDay; firstDay++)
 								{
@@ -2460,7 +2460,7 @@ namespace Rostering
 				}
 			}
 
-			if (this.employee.Constraints.ConstraintCount() > 0
+			if (this.employee.Constraints.ConstraintCount > 0
 			    && this.employee.Constraints.ConstraintSection != null)
 			{
 				this.useRules = true;
@@ -2594,15 +2594,15 @@ namespace Rostering
 		/// <param name="day">the day</param>
 		/// <param name="group">optional shift group the shifts must belong to</param>
 		/// <returns>the largest coverage</returns>
-		private double MaxCover(Calendar calendar, int resource, int day, ShiftDefinition group)
+		private double MaxCover(Calendar calendar, int resource, int day, ShiftGroup group)
 		{
 			var found = false;
 			var maximum = 0.0;
-			for (var s = 0; s < calendar.ShiftCount(); s++)
+			for (var s = 0; s < calendar.ShiftTypeCount(); s++)
 			{
-				var shiftInfo = calendar.GetShift(s);
+				var shiftInfo = calendar.GetShiftType(s);
 				if (group == null
-				    || calendar.IsInGroup(group.GroupId, s))
+				    || calendar.IsInGroup(group.Index, s))
 				{
 					var row = shiftInfo.ColumnMap[resource];
 					if (row >= 0)

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Xml;
 using Rostering2;
+using XmlText = Rostering2.XmlText;
 using Core = ELTERO.NRP.Core;
 
 namespace Rostering
@@ -230,7 +231,7 @@ namespace Rostering
 						// Without combination rules a fixed shift is only placed on an empty day.
 						// With combination rules it is added unless that exact shift is already
 						// flagged.
-						if (!schedule.Person.HasCombinationRules())
+						if (!schedule.Person.HasCombinationRules)
 						{
 							if (schedule.Assignments[day] != unassignedShift)
 							{
@@ -258,7 +259,7 @@ namespace Rostering
 					// An existing term is reused only when it is not fixed and matches on level,
 					// position, mode and name. Time-period objectives must also match on argument
 					// source and index. Objectives with annotations always get their own term.
-					if (!(!term.IsFixed && term.Level == objective.ScopeLevel && term.Position == objective.ContractIndex && term.CouplingMode == objective.Mode && term.Label == objective.Name) || (objective.ScopeLevel == Objective.Scope.TimePeriod && (objective.Source != term.ArgSource || objective.SourceIndex != term.ArgIndex)))
+					if (!(!term.IsFixed && term.Level == objective.ScopeLevel && term.Position == objective.ContractIndex && term.CouplingMode == objective.Mode && term.Label == objective.Name) || (objective.ScopeLevel == Objective.Scope.Daily && (objective.Source != term.ArgSource || objective.SourceIndex != term.ArgIndex)))
 					{
 						continue;
 					}
@@ -304,7 +305,7 @@ namespace Rostering
 				{
 					continue;
 				}
-				if (schedule.Person.HasCombinationRules())
+				if (schedule.Person.HasCombinationRules)
 				{
 					int shiftCount = source.problem.ShiftTypeCount();
 					for (int day = 0; day < source.problem.DayCount; day++)
@@ -380,7 +381,7 @@ namespace Rostering
 
 		internal void ApplyAssignments(EmployeeSchedule schedule, int[] shifts, int startDay)
 		{
-			if (!schedule.Person.HasCombinationRules())
+			if (!schedule.Person.HasCombinationRules)
 			{
 				for (int i = 0; i < shifts.Length; i++)
 				{
@@ -519,7 +520,7 @@ namespace Rostering
 
 		internal void ReleaseAssignments(EmployeeSchedule schedule, int startDay, int[] shifts)
 		{
-			if (!schedule.Person.HasCombinationRules())
+			if (!schedule.Person.HasCombinationRules)
 			{
 				for (int i = 0; i < shifts.Length; i++)
 				{
@@ -573,7 +574,7 @@ namespace Rostering
 
 		internal void ClearAssignments(EmployeeSchedule schedule, int startDay, int length)
 		{
-			if (!schedule.Person.HasCombinationRules())
+			if (!schedule.Person.HasCombinationRules)
 			{
 				for (int i = 0; i < length; i++)
 				{
@@ -829,7 +830,7 @@ namespace Rostering
 					// Baselines move only while the count is within the limit. Example: with limit
 					// 2, the third active block raises the count to 3 but adds no baseline, and
 					// removing it (3 to 2) subtracts none.
-					if (Core.Dbl.LE(coverCounts[requirement.Index], requirement.Limit))
+					if (Core.Dbl.LE(coverCounts[requirement.Index], requirement.Minimum))
 					{
 						AdjustBaselines(schedule, requirement, 1.0);
 					}
@@ -837,7 +838,7 @@ namespace Rostering
 				else
 				{
 					coverCounts[requirement.Index]--;
-					if (Core.Dbl.LT(coverCounts[requirement.Index], requirement.Limit))
+					if (Core.Dbl.LT(coverCounts[requirement.Index], requirement.Minimum))
 					{
 						AdjustBaselines(schedule, requirement, -1.0);
 					}
@@ -865,7 +866,7 @@ namespace Rostering
 						{
 							ObjectiveTerm term = required[k];
 							// Fixed terms and coupled terms are never given baselines.
-							if (term.IsFixed || term.CouplingMode != Objective.Coupling.None)
+							if (term.IsFixed || term.CouplingMode != Objective.Coupling.Independent)
 							{
 								continue;
 							}
@@ -884,7 +885,7 @@ namespace Rostering
 					for (int l = 0; l < limits.Length; l++)
 					{
 						ObjectiveTerm term = limits[l];
-						if (!term.IsFixed && term.CouplingMode == Objective.Coupling.None)
+						if (!term.IsFixed && term.CouplingMode == Objective.Coupling.Independent)
 						{
 							term.Baselines[day + 1] += amount;
 						}
@@ -990,7 +991,7 @@ namespace Rostering
 						double value = term.Values[day];
 						double previous = group.Totals[day];
 						double change;
-						if (objective.Direction == Objective.Bound.Lower)
+						if (objective.Direction == Objective.Sense.Minimum)
 						{
 							// Example for a lower bound: bound 3, value 1, weight 2 gives 4 linear
 							// or 8 quadratic.
@@ -1068,7 +1069,7 @@ namespace Rostering
 					Objective objective = optional[j];
 					// A next-day objective is skipped when the following shift in the same move
 					// already satisfies it, so its contribution is not counted twice.
-					if (nextShiftType != null && nextShiftType.Availability[objective.ContractIndex] && (objective.Source == Objective.ArgumentSource.Any || (objective.Source == Objective.ArgumentSource.VariableList && problem.IsInShiftList(objective.SourceIndex, nextShift)) || (objective.Source != Objective.ArgumentSource.VariableList && objective.SourceIndex == nextShift)))
+					if (nextShiftType != null && nextShiftType.Availability[objective.ContractIndex] && (objective.Source == Objective.ArgumentSource.None || (objective.Source == Objective.ArgumentSource.VariableList && problem.IsInGroup(objective.SourceIndex, nextShift)) || (objective.Source != Objective.ArgumentSource.VariableList && objective.SourceIndex == nextShift)))
 					{
 						continue;
 					}
@@ -1078,7 +1079,7 @@ namespace Rostering
 					double value = term.Values[nextDay];
 					double previous = group.Totals[nextDay];
 					double change;
-					if (objective.Direction == Objective.Bound.Lower)
+					if (objective.Direction == Objective.Sense.Minimum)
 					{
 						double bound = objective.Weights[nextDay];
 						if (Core.Dbl.GT(bound, value))
@@ -1189,7 +1190,7 @@ namespace Rostering
 					double value = term.NetValue(day);
 					double previous = group.Totals[day];
 					double change;
-					if (objective.Direction == Objective.Bound.Lower)
+					if (objective.Direction == Objective.Sense.Minimum)
 					{
 						double bound = objective.Weights[day];
 						if (Core.Dbl.GT(bound, value))
@@ -1396,7 +1397,7 @@ namespace Rostering
 						{
 							continue;
 						}
-						writer.Write("<Violation><Label>" + XmlText.EscapeXml(rule.description) + "</Label><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty>");
+						writer.Write("<Violation><Label>" + XmlText.EscapeXml(rule.description) + "</Label><Penalty>" + Calendar.Format(penalty) + "</Penalty>");
 						for (int k = 0; k < rule.dimensions.Length; k++)
 						{
 							Employee employee = rule.dimensions[k];
@@ -1499,7 +1500,7 @@ namespace Rostering
 					{
 						writer.Write("<Employee>" + evaluator.Constraint.Workers[k].Id + "</Employee>");
 					}
-					writer.Write("<Label>" + XmlText.EscapeXml(evaluator.Constraint.Label) + "</Label><Count>" + hits + "</Count><Penalty>" + NumberFormatter.Format(pairPenalty) + "</Penalty><Cells>");
+					writer.Write("<Label>" + XmlText.EscapeXml(evaluator.Constraint.Label) + "</Label><Count>" + hits + "</Count><Penalty>" + Calendar.Format(pairPenalty) + "</Penalty><Cells>");
 					for (int k = 0; k < cells.Count; k++)
 					{
 						writer.Write("<Cell>" + cells[k] + "</Cell>");
@@ -1574,7 +1575,7 @@ namespace Rostering
 				TermGroup group = ruleStates[i];
 				ObjectiveTerm term = group.Term;
 				group.Size = 0;
-				if (objective.Direction == Objective.Bound.Lower)
+				if (objective.Direction == Objective.Sense.Minimum)
 				{
 					for (int day = 0; day < problem.DayCount; day++)
 					{
@@ -1676,9 +1677,9 @@ namespace Rostering
 			{
 				writer.Write("<Shift>" + problem.GetShiftType(index).Code + "</Shift>");
 			}
-			else if (objective.ScopeLevel == Objective.Scope.TimePeriod)
+			else if (objective.ScopeLevel == Objective.Scope.Daily)
 			{
-				writer.Write("<TimePeriod>" + problem.GetTimePeriod(index).Describe() + "</TimePeriod>");
+				writer.Write("<TimePeriod>" + problem.GetTimePeriod(index).ToXml() + "</TimePeriod>");
 			}
 			else if (objective.ScopeLevel == Objective.Scope.Personal)
 			{
@@ -1692,7 +1693,7 @@ namespace Rostering
 			{
 				writer.Write("<Label>" + XmlText.EscapeXml(label) + "</Label>");
 			}
-			writer.Write("<Count>" + NumberFormatter.Format(count) + "</Count><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+			writer.Write("<Count>" + Calendar.Format(count) + "</Count><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
 		}
 
 		private void WriteBlockViolation(TextWriter writer, CoverRequirement requirement, double count, double penalty, int day, string label)
@@ -1715,7 +1716,7 @@ namespace Rostering
 			{
 				writer.Write("<Label>" + XmlText.EscapeXml(label) + "</Label>");
 			}
-			writer.Write("<Count>" + NumberFormatter.Format(count) + "</Count><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+			writer.Write("<Count>" + Calendar.Format(count) + "</Count><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
 		}
 
 		internal void WriteRoster(TextWriter writer)
@@ -1740,7 +1741,7 @@ namespace Rostering
 				}
 				for (int day = 0; day < problem.DayCount; day++)
 				{
-					if (schedule.Person.HasCombinationRules())
+					if (schedule.Person.HasCombinationRules)
 					{
 						int offset = day * shiftCount;
 						for (int shift = 0; shift < shiftCount; shift++)
@@ -1911,7 +1912,7 @@ namespace Rostering
 				for (int day = 0; day < problem.DayCount; day++)
 				{
 					double value = term.NetValue(day);
-					if (objective.Direction == Objective.Bound.Lower)
+					if (objective.Direction == Objective.Sense.Minimum)
 					{
 						double bound = objective.Weights[day];
 						if (Core.Dbl.GT(bound, value))
@@ -2250,7 +2251,7 @@ namespace Rostering
 				EmployeeSchedule schedule = FindEmployee(other.Person.Id);
 				// This assumes every source employee exists here. A missing id makes schedule
 				// null.
-				if (!schedule.Person.HasCombinationRules())
+				if (!schedule.Person.HasCombinationRules)
 				{
 					// The whole Assignments array is passed starting at day 0. Unassigned entries
 					// are skipped inside ApplyAssignments.

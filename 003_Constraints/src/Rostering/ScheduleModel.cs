@@ -51,14 +51,14 @@ namespace Rostering {
             Calendar = calendar;
             // One extra slot past the last employee; SetFilter sets it to true on every path that
             // reaches it.
-            Allowed = new bool[calendar.GetEmployeeCount() + 1];
+            Allowed = new bool[calendar.ShiftTypeCount() + 1];
         }
         internal void AddVariable(PatternRequirement variable) {
             // Weighted kinds only register their weight; kind One is a named variable and must
             // have a unique name in VariableIndex.
-            if (variable.Function == RosterConstraint.ConstraintKind.None || variable.Function == RosterConstraint.ConstraintKind.Hourly || variable.Function == RosterConstraint.ConstraintKind.Daily) {
+            if (variable.Function == RosterConstraint.ConstraintKind.Linear || variable.Function == RosterConstraint.ConstraintKind.Quadratic || variable.Function == RosterConstraint.ConstraintKind.Constant) {
                 Calendar.RegisterWeight(variable.Weight);
-            } else if (variable.Function == RosterConstraint.ConstraintKind.One) {
+            } else if (variable.Function == RosterConstraint.ConstraintKind.ConditionalVar) {
                 if (VariableIndex.ContainsKey(variable.Notes)) {
                     Logger.Log("Warning: Unable to add variable '" + variable.Notes + "' because a variable with the same name already exists.");
                     return;
@@ -75,9 +75,9 @@ namespace Rostering {
             return variables[index];
         }
         internal void AddBoundVariable(ResourceLimit variable) {
-            if (variable.Kind == RosterConstraint.ConstraintKind.None || variable.Kind == RosterConstraint.ConstraintKind.Hourly || variable.Kind == RosterConstraint.ConstraintKind.Daily) {
+            if (variable.Kind == RosterConstraint.ConstraintKind.Linear || variable.Kind == RosterConstraint.ConstraintKind.Quadratic || variable.Kind == RosterConstraint.ConstraintKind.Constant) {
                 Calendar.RegisterWeight(variable.Weight);
-            } else if (variable.Kind == RosterConstraint.ConstraintKind.One) {
+            } else if (variable.Kind == RosterConstraint.ConstraintKind.ConditionalVar) {
                 if (VariableIndex.ContainsKey(variable.VariableId)) {
                     Logger.Log("Warning: Unable to add variable '" + variable.VariableId + "' because a variable with the same name already exists.");
                     return;
@@ -148,7 +148,7 @@ namespace Rostering {
                     target++;
                 } else {
                     PatternRequirement removed = variables[index];
-                    if (removed.Function == RosterConstraint.ConstraintKind.One && VariableIndex.ContainsKey(removed.Notes)) {
+                    if (removed.Function == RosterConstraint.ConstraintKind.ConditionalVar && VariableIndex.ContainsKey(removed.Notes)) {
                         VariableIndex.Remove(removed.Notes);
                     }
                 }
@@ -166,7 +166,7 @@ namespace Rostering {
                     target++;
                 } else {
                     ResourceLimit removed = boundVariables[index];
-                    if (removed.Kind == RosterConstraint.ConstraintKind.One && VariableIndex.ContainsKey(removed.VariableId)) {
+                    if (removed.Kind == RosterConstraint.ConstraintKind.ConditionalVar && VariableIndex.ContainsKey(removed.VariableId)) {
                         VariableIndex.Remove(removed.VariableId);
                     }
                 }
@@ -192,8 +192,8 @@ ref GroupSets, count + 1);
                 GroupSets[count] = group.ToArray();
             }
             if (Exclusions == null) {
-                Exclusions = new int[Calendar.GetEmployeeCount()][][];
-                for (int index = 0; index < Calendar.GetEmployeeCount(); index++) {
+                Exclusions = new int[Calendar.ShiftTypeCount()][][];
+                for (int index = 0; index < Calendar.ShiftTypeCount(); index++) {
                     Exclusions[index] = new int[0][];
                 }
             }
@@ -253,7 +253,7 @@ RestConstraint first, RestConstraint second) {
             int index = 0;
             while (index < variables.Length) {
                 PatternRequirement variable = variables[index];
-                if (variable.Function != RosterConstraint.ConstraintKind.One) {
+                if (variable.Function != RosterConstraint.ConstraintKind.ConditionalVar) {
                     index++;
                 } else {
                     bool used = false;
@@ -280,7 +280,7 @@ RestConstraint first, RestConstraint second) {
             index = 0;
             while (index < boundVariables.Length) {
                 ResourceLimit boundVariable = boundVariables[index];
-                if (boundVariable.Kind != RosterConstraint.ConstraintKind.One) {
+                if (boundVariable.Kind != RosterConstraint.ConstraintKind.ConditionalVar) {
                     index++;
                 } else {
                     bool used = false;
@@ -306,14 +306,14 @@ RestConstraint first, RestConstraint second) {
                 int next = 0;
                 for (int position = 0; position < variables.Length; position++) {
                     PatternRequirement variable = variables[position];
-                    if (variable.Function == RosterConstraint.ConstraintKind.One) {
+                    if (variable.Function == RosterConstraint.ConstraintKind.ConditionalVar) {
                         VariableIndex[variable.Notes] = next;
                         next++;
                     }
                 }
                 for (int position = 0; position < boundVariables.Length; position++) {
                     ResourceLimit boundVariable = boundVariables[position];
-                    if (boundVariable.Kind == RosterConstraint.ConstraintKind.One) {
+                    if (boundVariable.Kind == RosterConstraint.ConstraintKind.ConditionalVar) {
                         VariableIndex[boundVariable.VariableId] = next;
                         next++;
                     }
@@ -337,7 +337,7 @@ RestConstraint first, RestConstraint second) {
         internal void ComputeCompatibility(
 ResourceAssignment[] assignments) {
             CompatibilityReady = true;
-            int count = Calendar.GetEmployeeCount();
+            int count = Calendar.ShiftTypeCount();
             bool[][] matrix = new bool[count][];
             for (int index = 0; index < count; index++) {
                 matrix[index] = new bool[count];
@@ -345,10 +345,10 @@ ResourceAssignment[] assignments) {
             for (int first = 0; first < count; first++) {
                 ResourceAssignment assignment = assignments[first];
                 if (assignment != null) {
-                    Employee2 firstEmployee = Calendar.GetEmployee(first);
+                    Employee2 firstEmployee = Calendar.GetShiftType(first);
                     double minimumGap = assignment.Cost;
                     for (int second = first + 1; second < count; second++) {
-                        Employee2 secondEmployee = Calendar.GetEmployee(second);
+                        Employee2 secondEmployee = Calendar.GetShiftType(second);
                         if (HasEnoughGap(firstEmployee, secondEmployee, minimumGap)) {
                             matrix[first][second] = true;
                             matrix[second][first] = true;
@@ -367,30 +367,30 @@ ResourceAssignment[] assignments) {
         internal void GenerateRosterVariables(
 ResourceAssignment[] assignments) {
             TimeSpan oneDay = new TimeSpan(24, 0, 0);
-            for (int index = 0; index < Calendar.GetEmployeeCount(); index++) {
+            for (int index = 0; index < Calendar.ShiftTypeCount(); index++) {
                 ResourceAssignment assignment = assignments[index];
                 if (assignment != null) {
-                    Employee2 employee = Calendar.GetEmployee(index);
+                    Employee2 employee = Calendar.GetShiftType(index);
                     TimeSpan lastEnd = employee.GetLastEnd();
                     PatternRequirement variable = new PatternRequirement(0, Calendar.DayCount - 1);
                     // Default weight used unless the assignment's Title supplies one as a number.
                     variable.Weight = 10000d;
-                    variable.Function = RosterConstraint.ConstraintKind.Other;
-                    variable.MatchMode = RosterConstraint.OptimizationSense.One;
+                    variable.Function = RosterConstraint.ConstraintKind.Constraint;
+                    variable.MatchMode = RosterConstraint.OptimizationSense.Maximize;
                     variable.MatchCount = 0;
                     variable.Notes = null;
                     if (assignment.Title != null) {
                         // Parsed with RosterParser.Culture; text that does not parse throws here.
                         variable.Weight = double.Parse(
 assignment.Title, RosterParser.Culture);
-                        variable.Function = RosterConstraint.ConstraintKind.Number;
+                        variable.Function = RosterConstraint.ConstraintKind.Linear;
                     }
                     if (assignment.Key != null) {
                         variable.Description = assignment.Key;
                     }
                     List<DayPattern> patterns = new List<DayPattern>();
-                    for (int next = 0; next < Calendar.GetEmployeeCount(); next++) {
-                        Employee2 nextEmployee = Calendar.GetEmployee(next);
+                    for (int next = 0; next < Calendar.ShiftTypeCount(); next++) {
+                        Employee2 nextEmployee = Calendar.GetShiftType(next);
                         TimeSpan start;
                         TimeSpan firstStart = nextEmployee.GetFirstStart();
                         // The next shift starts one day later. For example, a last end of 22:00
@@ -459,7 +459,7 @@ ELTERO.NRP.Core.Dbl
                 for (int index = 0; index < Allowed.Length; index++) {
                     Allowed[index] = false;
                 }
-                Allowed[Calendar.GetEmployeeCount()] = true;
+                Allowed[Calendar.ShiftTypeCount()] = true;
                 foreach (Employee2 employee in included) {
                     Allowed[employee.Index] = true;
                 }
@@ -467,7 +467,7 @@ ELTERO.NRP.Core.Dbl
                 for (int index = 0; index < Allowed.Length; index++) {
                     Allowed[index] = true;
                 }
-                Allowed[Calendar.GetEmployeeCount()] = true;
+                Allowed[Calendar.ShiftTypeCount()] = true;
                 foreach (Employee2 employee in excluded) {
                     Allowed[employee.Index] = false;
                 }

@@ -34,19 +34,19 @@ namespace Rostering {
 			this.cycleDetected = false;
 			this.iteration = 0;
 			this.employeeLastChanged = new int[roster.employees.Length];
-			this.dayLastChanged = new int[calendar.dl];
+			this.dayLastChanged = new int[calendar.DayCount];
 			this.lastEmployee = -1;
 			this.lastPattern = -1;
 			this.lastStartDay = -1;
 			this.lastLength = -1;
-			int shiftCount = calendar.A();
+			int shiftCount = calendar.ShiftTypeCount();
 			// Sized one past the shift count so the unassigned shift index can be marked allowed.
 			// Inactive shifts are disallowed, and days holding them are never touched.
 			this.shiftAllowed = new bool[shiftCount + 1];
 			this.shiftAllowed[roster.unassignedShift] = true;
 
 			for ( int shift = 0; shift < shiftCount; ++shift ) {
-				if ( !calendar.a( shift ).IsActive ) {
+				if ( !calendar.GetShiftType( shift ).IsActive ) {
 					this.shiftAllowed[shift] = false;
 				} else {
 					this.shiftAllowed[shift] = true;
@@ -55,14 +55,14 @@ namespace Rostering {
 
 			// Each employee's requirements are sorted once up front and indexed by EmployeeIndex,
 			// not by the employee's position in the roster.
-			PatternRequirement[][] requirements = new PatternRequirement[calendar.a()][];
+			PatternRequirement[][] requirements = new PatternRequirement[calendar.EmployeeCount()][];
 
-			for ( int index = 0; index < calendar.a(); ++index ) {
-				Employee employee = calendar.A( index );
-				PatternRequirement[] sorted = new PatternRequirement[employee.Constraints.a()];
+			for ( int index = 0; index < calendar.EmployeeCount(); ++index ) {
+				Employee employee = calendar.GetEmployee( index );
+				PatternRequirement[] sorted = new PatternRequirement[employee.Constraints.VariableCount];
 
-				for ( int i = 0; i < employee.Constraints.a(); ++i ) {
-					sorted[i] = employee.Constraints.A( i );
+				for ( int i = 0; i < employee.Constraints.VariableCount; ++i ) {
+					sorted[i] = employee.Constraints.GetVariable( i );
 				}
 
 				Array.Sort( sorted, new Comparison<PatternRequirement>( PatternRequirement.Compare ) );
@@ -76,7 +76,7 @@ namespace Rostering {
 
 				// Checked only at the start of a round. ImproveEmployee also checks after each
 				// attempt so it can stop mid-round.
-				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 					break;
 				}
 
@@ -111,7 +111,7 @@ namespace Rostering {
 			}
 
 			Calendar calendar = roster.problem;
-			int dayCount = calendar.dl;
+			int dayCount = calendar.DayCount;
 			int totalMoves = 0;
 			this.movesTested = 0;
 			this.readyToSearch = false;
@@ -123,18 +123,18 @@ namespace Rostering {
 			this.lastPattern = -1;
 			this.lastStartDay = -1;
 			this.lastLength = -1;
-			int shiftCount = calendar.A();
+			int shiftCount = calendar.ShiftTypeCount();
 			this.shiftAllowed = new bool[shiftCount + 1];
 			this.shiftAllowed[roster.unassignedShift] = true;
 
 			for ( int shift = 0; shift < shiftCount; ++shift ) {
-				this.shiftAllowed[shift] = calendar.a( shift ).IsActive;
+				this.shiftAllowed[shift] = calendar.GetShiftType( shift ).IsActive;
 			}
 
-			PatternRequirement[] requirements = new PatternRequirement[schedule.Person.Constraints.a()];
+			PatternRequirement[] requirements = new PatternRequirement[schedule.Person.Constraints.VariableCount];
 
-			for ( int i = 0; i < schedule.Person.Constraints.a(); ++i ) {
-				requirements[i] = schedule.Person.Constraints.A( i );
+			for ( int i = 0; i < schedule.Person.Constraints.VariableCount; ++i ) {
+				requirements[i] = schedule.Person.Constraints.GetVariable( i );
 			}
 
 			Array.Sort( requirements, new Comparison<PatternRequirement>( PatternRequirement.Compare ) );
@@ -143,7 +143,7 @@ namespace Rostering {
 			do {
 				moves = 0;
 
-				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+				if ( this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 					break;
 				}
 
@@ -175,7 +175,7 @@ namespace Rostering {
 				return 0;
 			}
 
-			int dayCount = roster.problem.dl;
+			int dayCount = roster.problem.DayCount;
 			int[] savedDays = new int[dayCount];
 			bool[] savedFlags = new bool[schedule.AssignedFlags.Length];
 			double startPenalty = roster.GetTotalPenalty();
@@ -190,7 +190,7 @@ namespace Rostering {
 
 					// Only requirements of one matching mode and not of the excluded kind are used
 					// as sources of patterns.
-					if ( requirement.MatchMode == RosterConstraint.OptimizationSense.iI && requirement.Function != RosterConstraint.ConstraintKind.iH ) {
+					if ( requirement.MatchMode == RosterConstraint.OptimizationSense.Minimize && requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar ) {
 						int firstDay = requirement.FirstDay;
 						int lastDay = requirement.LastDay;
 
@@ -207,7 +207,7 @@ namespace Rostering {
 
 									// An early return skips the best-state bookkeeping below, so
 									// moves already applied by TryPattern stay in place.
-									if ( this.readyToSearch || this.cycleDetected || this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+									if ( this.readyToSearch || this.cycleDetected || this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 										return moves;
 									}
 								}
@@ -218,7 +218,7 @@ namespace Rostering {
 									moves += this.TryPattern( day, shifts, roster, schedule, p );
 								}
 
-								if ( this.readyToSearch || this.cycleDetected || this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+								if ( this.readyToSearch || this.cycleDetected || this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 									return moves;
 								}
 							} else if ( dayPattern.StartType == DayPattern.StartDayType.Weekday ) {
@@ -229,7 +229,7 @@ namespace Rostering {
 									if ( day >= firstDay ) {
 										moves += this.TryPattern( day, shifts, roster, schedule, p );
 
-										if ( this.readyToSearch || this.cycleDetected || this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active() || this.filter.Matches() ) ) {
+										if ( this.readyToSearch || this.cycleDetected || this.useTimeLimit && DateTime.UtcNow > this.deadline || this.filter != null && ( this.filter.Active || this.filter.Matches() ) ) {
 											return moves;
 										}
 									}
@@ -266,9 +266,9 @@ namespace Rostering {
 		/// </summary>
 		private void SaveState( EmployeeSchedule schedule, int[] days, bool[] flags ) {
 			Roster roster = schedule.Context;
-			int dayCount = roster.problem.dl;
+			int dayCount = roster.problem.DayCount;
 
-			if ( !schedule.Person.HasCombinationRules() ) {
+			if ( !schedule.Person.HasCombinationRules ) {
 				for ( int day = 0; day < dayCount; ++day ) {
 					days[day] = schedule.Assignments[day];
 				}
@@ -280,7 +280,7 @@ namespace Rostering {
 				flags[i] = false;
 			}
 
-			int shiftCount = roster.problem.A();
+			int shiftCount = roster.problem.ShiftTypeCount();
 
 			for ( int day = 0; day < dayCount; ++day ) {
 				int offset = day * shiftCount;
@@ -300,9 +300,9 @@ namespace Rostering {
 		/// </summary>
 		private void RestoreState( EmployeeSchedule schedule, int[] days, bool[] flags ) {
 			Roster roster = schedule.Context;
-			int dayCount = roster.problem.dl;
+			int dayCount = roster.problem.DayCount;
 
-			if ( !schedule.Person.HasCombinationRules() ) {
+			if ( !schedule.Person.HasCombinationRules ) {
 				int[] current = new int[dayCount];
 
 				for ( int day = 0; day < dayCount; ++day ) {
@@ -317,7 +317,7 @@ namespace Rostering {
 				return;
 			}
 
-			int shiftCount = roster.problem.A();
+			int shiftCount = roster.problem.ShiftTypeCount();
 			int[] single = new int[1];
 
 			for ( int day = 0; day < dayCount; ++day ) {
@@ -392,7 +392,7 @@ namespace Rostering {
 			// shifts are reapplied and nothing is scored.
 			roster.ReleaseAssignments( schedule, start, current );
 
-			if ( schedule.Person.HasCombinationRules() && schedule.CanAssignAll( start, pattern ) ) {
+			if ( schedule.Person.HasCombinationRules && schedule.CanAssignAll( start, pattern ) ) {
 				roster.ApplyAssignments( schedule, current, start );
 				return 0;
 			}
@@ -469,7 +469,7 @@ namespace Rostering {
 					shift = roster.unassignedShift;
 				} else if ( state == DayPattern.DayState.On ) {
 					if ( onShift < 0 ) {
-						List<int> candidates = new List<int>( roster.problem.A() );
+						List<int> candidates = new List<int>( roster.problem.ShiftTypeCount() );
 
 						// The bound excludes the last slot of shiftAllowed, which exists only for
 						// the unassigned shift.
@@ -499,10 +499,10 @@ namespace Rostering {
 					shift = roster.unassignedShift;
 				} else if ( state == DayPattern.DayState.AnyOf ) {
 					ShiftGroup group = dayPattern.Groups[i];
-					List<int> candidates = new List<int>( group.Ej.Length );
+					List<int> candidates = new List<int>( group.ShiftTypes.Length );
 
-					for ( int g = 0; g < group.Ej.Length; ++g ) {
-						Employee2 member = group.Ej[g];
+					for ( int g = 0; g < group.ShiftTypes.Length; ++g ) {
+						Employee2 member = group.ShiftTypes[g];
 
 						if ( member.IsActive && schedule.Person.CanWorkDay( member.Index ) ) {
 							candidates.Add( member.Index );

@@ -22,10 +22,10 @@ namespace Rostering
         internal bool hasNonEditableDays;
         internal SwapFeasibilityChecker(Calendar calendar)
         {
-            employeeHasLockedDays = new bool[calendar.a()];
-            for (int index = 0; index < calendar.a(); index++)
+            employeeHasLockedDays = new bool[calendar.EmployeeCount()];
+            for (int index = 0; index < calendar.EmployeeCount(); index++)
             {
-                Employee employee = calendar.A(index);
+                Employee employee = calendar.GetEmployee(index);
                 for (int day = 0; day < employee.FixedDays.Length; day++)
                 {
                     if (employee.FixedDays[day])
@@ -35,12 +35,12 @@ namespace Rostering
                     }
                 }
             }
-            dayIsEditable = new bool[calendar.A() + 1];
-            dayIsEditable[calendar.A()] = true;
+            dayIsEditable = new bool[calendar.ShiftTypeCount() + 1];
+            dayIsEditable[calendar.ShiftTypeCount()] = true;
             hasNonEditableDays = false;
-            for (int shift = 0; shift < calendar.A(); shift++)
+            for (int shift = 0; shift < calendar.ShiftTypeCount(); shift++)
             {
-                if (!calendar.a(shift).Et)
+                if (!calendar.GetShiftType(shift).IsActive)
                 {
                     hasNonEditableDays = true;
                     dayIsEditable[shift] = false;
@@ -51,18 +51,18 @@ namespace Rostering
                 }
             }
             anyEmployeeFlagged = false;
-            for (int index = 0; index < calendar.a(); index++)
+            for (int index = 0; index < calendar.EmployeeCount(); index++)
             {
-                if (calendar.A(index).HasCombinationRules())
+                if (calendar.GetEmployee(index).HasCombinationRules)
                 {
                     anyEmployeeFlagged = true;
                     break;
                 }
             }
             List<int> editable = new List<int>();
-            for (int shift = 0; shift < calendar.A(); shift++)
+            for (int shift = 0; shift < calendar.ShiftTypeCount(); shift++)
             {
-                if (calendar.a(shift).Et)
+                if (calendar.GetShiftType(shift).IsActive)
                 {
                     editable.Add(shift);
                 }
@@ -78,8 +78,8 @@ namespace Rostering
         internal bool CanMoveOne(EmployeeSchedule schedule, int shift, int startDay, int length)
         {
             Roster roster = schedule.Context;
-            int shiftCount = roster.problem.A();
-            if (hasNonEditableDays && shift != roster.unassignedShift && !roster.problem.a(shift).Et)
+            int shiftCount = roster.problem.ShiftTypeCount();
+            if (hasNonEditableDays && shift != roster.unassignedShift && !roster.problem.GetShiftType(shift).IsActive)
             {
                 return false;
             }
@@ -122,13 +122,13 @@ namespace Rostering
         /// </summary>
         internal bool CanMoveGroup(int[] shifts, EmployeeSchedule schedule, int startDay, int length)
         {
-            int shiftCount = schedule.Context.problem.A();
+            int shiftCount = schedule.Context.problem.ShiftTypeCount();
             if (hasNonEditableDays)
             {
                 for (int index = 0; index < shifts.Length; index++)
                 {
                     int shift = shifts[index];
-                    if (!schedule.Context.problem.a(shift).Et)
+                    if (!schedule.Context.problem.GetShiftType(shift).IsActive)
                     {
                         return false;
                     }

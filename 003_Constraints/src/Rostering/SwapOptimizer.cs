@@ -59,9 +59,9 @@ namespace Rostering
                 deadline = DateTime.UtcNow.AddSeconds(timeLimitSeconds);
             }
             Calendar problem = roster.problem;
-            if (maxBlockSize > problem.dl)
+            if (maxBlockSize > problem.DayCount)
             {
-                maxBlockSize = problem.dl;
+                maxBlockSize = problem.DayCount;
             }
             stopSearch = false;
             movesTested = 0;
@@ -75,9 +75,9 @@ namespace Rostering
             bool keepGoing = true;
             iteration = 0;
             employeeLastImproved = new int[roster.employees.Length];
-            dayLastImproved = new int[problem.dl];
+            dayLastImproved = new int[problem.DayCount];
             improvementsByBlockSize = new int[maxBlockSize];
-            int shiftCount = problem.A();
+            int shiftCount = problem.ShiftTypeCount();
             // One extra slot makes shiftEditable[unassignedShift] valid, because Assignments can
             // hold the unassigned index.
             shiftEditable = new bool[shiftCount + 1];
@@ -86,7 +86,7 @@ namespace Rostering
             int enabledCount, round;
             for (int shift = 0; shift < shiftCount; shift++)
             {
-                if (!problem.a(shift).Et)
+                if (!problem.GetShiftType(shift).IsActive)
                 {
                     hasLockedShifts = true;
                     shiftEditable[shift] = false;
@@ -130,7 +130,7 @@ namespace Rostering
             round = 0;
             while (enabledCount > 0 & keepGoing)
             {
-                if (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active() || filter.Matches()))
+                if (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active || filter.Matches()))
                 {
                     break;
                 }
@@ -192,7 +192,7 @@ namespace Rostering
         /// </summary>
         private int SwapBlocks(Roster roster, int blockSize)
         {
-            if (blockSize < 1 || blockSize > roster.problem.dl)
+            if (blockSize < 1 || blockSize > roster.problem.DayCount)
             {
                 return 0;
             }
@@ -200,7 +200,7 @@ namespace Rostering
             for (int first = 0; first < roster.employees.Length; first++)
             {
                 EmployeeSchedule firstSchedule = roster.employees[first];
-                for (int day = 0; day < roster.problem.dl - blockSize + 1; day++)
+                for (int day = 0; day < roster.problem.DayCount - blockSize + 1; day++)
                 {
                     localSearch.AdaptStep(roster, false);
                     if (verboseLogging)
@@ -316,7 +316,7 @@ namespace Rostering
                                         // CanAssignAll is true for the partner's shifts, the pair
                                         // is skipped. In that case this optimizer does not try the
                                         // swap.
-                                        if (!(firstSchedule.Person.HasCombinationRules() && firstSchedule.CanAssignAll(day, secondShifts)))
+                                        if (!(firstSchedule.Person.HasCombinationRules && firstSchedule.CanAssignAll(day, secondShifts)))
                                         {
 
                                             roster.ReleaseAssignments(secondSchedule, day, secondShifts);
@@ -324,7 +324,7 @@ namespace Rostering
                                             // combination-rule check passes for the first
                                             // employee's shifts, its own block is re-applied and
                                             // the pair is skipped.
-                                            if (secondSchedule.Person.HasCombinationRules() && secondSchedule.CanAssignAll(day, firstShifts))
+                                            if (secondSchedule.Person.HasCombinationRules && secondSchedule.CanAssignAll(day, firstShifts))
                                             {
                                                 roster.ApplyAssignments(secondSchedule, secondShifts, day);
                                             }
@@ -347,7 +347,7 @@ namespace Rostering
                                                 firstSchedule.ApplyWithBudget(penaltyBefore + secondSchedule.Cost, day, day + blockSize - 1, false);
                                                 secondSchedule.ApplyWithBudget(penaltyBefore, day, day + blockSize - 1, false);
                                                 movesTested++;
-                                                localSearch.SetEvaluationCount(localSearch.EvaluationCount() + 1);
+                                                localSearch.EvaluationCount = localSearch.EvaluationCount + 1;
                                                 if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), penaltyBefore))
                                                 {
                                                     improved = true;
@@ -415,7 +415,7 @@ namespace Rostering
                         firstSchedule.Cost = firstCost;
                         roster.totalPenalty = totalPenalty;
                     }
-                    if (stopSearch || cycleDetected || (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active() || filter.Matches())))
+                    if (stopSearch || cycleDetected || (useTimeLimit && DateTime.UtcNow > deadline || filter != null && (filter.Active || filter.Matches())))
                     {
                         return improvements;
                     }

@@ -139,7 +139,7 @@ namespace Rostering
 
                 // Checked at the start of each pass; within a pass, Optimize_ResourceSwap checks
                 // the same conditions after each rolled-back block.
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
                 {
                     break;
                 }
@@ -205,7 +205,7 @@ namespace Rostering
         /// </summary>
         internal void RunOnRoster(EmployeeSchedule para_schedule)
         {
-            if (!para_schedule.Person.HasCombinationRules())
+            if (!para_schedule.Person.HasCombinationRules)
                 return;
 
             if (this.useTimeLimit)
@@ -268,7 +268,7 @@ namespace Rostering
             {
                 int numImprovingMovesThisIteration = 0;
 
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
                 {
                     break;
                 }
@@ -322,7 +322,7 @@ namespace Rostering
         /// </summary>
         private int Optimize_ResourceSwap(EmployeeSchedule para_schedule, int para_BlockSize)
         {
-            if (!para_schedule.Person.HasCombinationRules())
+            if (!para_schedule.Person.HasCombinationRules)
                 return 0;
             // With skipZeroPenalty set, an employee whose cost is already zero is not searched.
             if (this.skipZeroPenalty && ELTERO.NRP.Core.Dbl.EQ(para_schedule.Cost, 0d))
@@ -331,7 +331,7 @@ namespace Rostering
             Roster roster = para_schedule.Context;
             int movesDone = 0;
             int unassigned = roster.unassignedShift;
-            int numberShifts = roster.problem.ShiftCount();
+            int numberShifts = roster.problem.ShiftTypeCount();
             int numberDays = roster.problem.DayCount;
             // Reused for every single-shift move in this call; every entry is overwritten before
             // use.
@@ -391,7 +391,7 @@ namespace Rostering
                             if (para_schedule.AssignedFlags[offset + shift])
                             {
                                 clashList.Add(shift);
-                                if (!roster.problem.GetShift(shift).IsActive)
+                                if (!roster.problem.GetShiftType(shift).IsActive)
                                 {
                                     inactiveShiftFound = true;
                                     break;
@@ -435,7 +435,7 @@ namespace Rostering
                 bool repeatedMove = false;
 
                 //Try each shift group of the employee on the block
-                int[][] shiftGroups = para_schedule.Person.Constraints.Combinations;
+                int[][] shiftGroups = para_schedule.Person.Constraints.GroupSets;
                 if (shiftGroups != null)
                 {
                     for (int o = 0; o < shiftGroups.Length; o++)
@@ -466,7 +466,7 @@ namespace Rostering
 
                             //Count this move
                             this.ls_Time++;
-                            ls.SetEvaluationCount(ls.EvaluationCount() + 1L);
+                            ls.EvaluationCount = ls.EvaluationCount + 1L;
 
                             // Strict decrease only: a move that leaves the penalty equal is rolled
                             // back, so the search cannot wander through rosters of equal penalty.
@@ -542,7 +542,7 @@ namespace Rostering
 
                             //Count this move
                             this.ls_Time++;
-                            ls.SetEvaluationCount(ls.EvaluationCount() + 1L);
+                            ls.EvaluationCount = ls.EvaluationCount + 1L;
 
                             if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))
                             {
@@ -603,7 +603,7 @@ namespace Rostering
 
                 // Reached only for rolled-back blocks, so locked, skipped and accepted blocks move
                 // on without checking the time limit or the filter.
-                if (this.didAnImprovingMove || this.searchComplete || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches())))
+                if (this.didAnImprovingMove || this.searchComplete || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
                 {
                     return movesDone;
                 }

@@ -100,7 +100,7 @@ namespace Rostering
             {
                 int numImprovingMovesThisIteration = 0;
 
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
                 {
                     break;
                 }
@@ -197,7 +197,7 @@ namespace Rostering
             {
                 int numImprovingMovesThisIteration = 0;
 
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
                 {
                     break;
                 }
@@ -245,7 +245,7 @@ namespace Rostering
         private void MarkActiveShifts(Roster para_roster)
         {
             Calendar calendar = para_roster.problem;
-            int numberShifts = calendar.ShiftCount();
+            int numberShifts = calendar.ShiftTypeCount();
             // The extra slot is for the unassigned index, which is marked active so that empty
             // days are not skipped.
             this.shiftIsActive = new bool[numberShifts + 1];
@@ -253,7 +253,7 @@ namespace Rostering
             this.hasInactiveShifts = false;
             for (int shift = 0; shift < numberShifts; shift++)
             {
-                if (!calendar.GetShift(shift).IsActive)
+                if (!calendar.GetShiftType(shift).IsActive)
                 {
                     this.hasInactiveShifts = true;
                     this.shiftIsActive[shift] = false;
@@ -298,7 +298,7 @@ namespace Rostering
             // are dropped.
             for (int shift = 0; shift <= para_roster.unassignedShift; shift++)
             {
-                if (!this.hasInactiveShifts || shift == para_roster.unassignedShift || para_roster.problem.GetShift(shift).IsActive)
+                if (!this.hasInactiveShifts || shift == para_roster.unassignedShift || para_roster.problem.GetShiftType(shift).IsActive)
                 {
                     candidateShifts.Add(shift);
                 }
@@ -410,7 +410,7 @@ namespace Rostering
 
                             // With combination rules, targets for which CanAssignAll returns true
                             // are skipped; without them every target is tried.
-                            if (!para_schedule.Person.HasCombinationRules() || !para_schedule.CanAssignAll(day, targets))
+                            if (!para_schedule.Person.HasCombinationRules || !para_schedule.CanAssignAll(day, targets))
                             {
                                 if (target != unassigned)
                                 {
@@ -424,7 +424,7 @@ namespace Rostering
                                 para_schedule.ApplyWithBudget(oldPenalty, day, day + para_BlockSize - 1, false);
 
                                 this.ls_Time++;
-                                ls.SetEvaluationCount(ls.EvaluationCount() + 1L);
+                                ls.EvaluationCount = ls.EvaluationCount + 1L;
 
                                 // Strict decrease only; an equal penalty is rolled back.
                                 if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))
@@ -487,7 +487,7 @@ namespace Rostering
                     }
 
                     // Checked only for blocks that passed the recency filter.
-                    if (this.searchComplete || this.didAnImprovingMove || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active() || this.mConstraints.Matches())))
+                    if (this.searchComplete || this.didAnImprovingMove || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
                     {
                         return movesDone;
                     }

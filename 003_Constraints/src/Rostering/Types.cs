@@ -30,7 +30,7 @@ namespace Rostering {
 		internal List<Assignment> Assignments = new List<Assignment>();
 		internal double[][] SkillDayValues;
 		internal int[] ColumnMap;
-		private NumberFormatter calendar;
+		private Calendar calendar;
 		public readonly string Code = "";
 		public string Color = "#FFFFFF";
 		internal bool[] Availability = new bool[0];
@@ -43,7 +43,7 @@ namespace Rostering {
 		internal bool IsActive = true;
 
 		internal Employee2(string code,
-		        NumberFormatter calendar
+		        Calendar calendar
 		        ) {
 			Code = code;
 			DisplayName = code;
@@ -84,9 +84,9 @@ namespace Rostering {
 					dayString = assignment.Day.ToString();
 				}
 				else if (assignment.Kind == Assignment.AssignmentKind.ByDate) {
-					dayString = calendar.D(assignment.DayIndex).ToString("d");
+					dayString = calendar.GetDate(assignment.DayIndex).ToString("d");
 				}
-				sb.Append(assignment.SkillName + "=" + NumberFormatter.a(assignment.Amount) +
+				sb.Append(assignment.SkillName + "=" + Calendar.Format(assignment.Amount) +
 					" (" + dayString + ")");
 				if ((i + 1) < Assignments.Count
 
@@ -150,13 +150,13 @@ namespace Rostering {
 			int rows = SkillIndex.Count;
 			SkillDayValues = new double[rows][];
 			for (int i = 0; i < rows; i++) {
-				SkillDayValues[i] = new double[calendar.dl];
+				SkillDayValues[i] = new double[calendar.DayCount];
 			}
 			for (int i = 0; i < Assignments.Count; ++i) {
 				Assignment cc = Assignments[i];
 				if (cc.Kind == Assignment.AssignmentKind.AllDays) {
 					int skID = SkillIndex[cc.SkillName];
-					for (int j = 0; j < calendar.dl; ++j) {
+					for (int j = 0; j < calendar.DayCount; ++j) {
 						SkillDayValues[skID][j] = cc.Amount;
 					}
 				}
@@ -167,7 +167,7 @@ namespace Rostering {
 					int skID = SkillIndex[cc.SkillName];
 					// FirstDayIndex must be the first day in the range that falls on the weekday;
 					// stepping by 7 then hits every later one.
-					for (int j = cc.FirstDayIndex; j < calendar.dl; j += 7) {
+					for (int j = cc.FirstDayIndex; j < calendar.DayCount; j += 7) {
 						SkillDayValues[skID][j] = cc.Amount;
 					}
 				}
@@ -176,14 +176,14 @@ namespace Rostering {
 				Assignment cc = Assignments[i];
 				if (cc.Kind == Assignment.AssignmentKind.ByDate) {
 					int skID = SkillIndex[cc.SkillName];
-					// DayIndex must be within 0 up to calendar.dl - 1, or this throws.
+					// DayIndex must be within 0 up to calendar.DayCount - 1, or this throws.
 					SkillDayValues[skID][cc.DayIndex] = cc.Amount;
 				}
 			}
 			// Values in df must be 0 up to Count - 1; a column whose skill the employee lacks maps
 			// to -1.
-			ColumnMap = new int[calendar.df.Count];
-			foreach (KeyValuePair<string, int> set in calendar.df)
+			ColumnMap = new int[calendar.Resources.Count];
+			foreach (KeyValuePair<string, int> set in calendar.Resources)
 			{
 				string s = set.Key;
 				int d = set.Value;
@@ -203,11 +203,11 @@ namespace Rostering {
 			}
 			if (intervals.Length != 0) {
 				Array.Sort(intervals);
-				firstStart = intervals[0].Start();
-				TimeSpan tsp = intervals[intervals.Length - 1].End();
+				firstStart = intervals[0].Start;
+				TimeSpan tsp = intervals[intervals.Length - 1].End;
 				for (int i = intervals.Length - 2; i >= 0; --i) {
-					if (intervals[i].End() > tsp)
-						tsp = intervals[i].End();
+					if (intervals[i].End > tsp)
+						tsp = intervals[i].End;
 				}
 				lastEnd = tsp;
 			} else {

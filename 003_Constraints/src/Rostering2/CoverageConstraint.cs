@@ -46,14 +46,14 @@ namespace Rostering2
 			Windows = new CoverageWindow[0];
 			hasVariables = false;
 
-            for (int i = 0; i < target.BoundVariableCount(); ++i)
+            for (int i = 0; i < target.BoundVariableCount; ++i)
             {
                 ResourceLimit con = target.GetBoundVariable(i);
 
                 // Non-variable limits keep index 0 here, so their RowIndex says nothing about a
                 // variable slot.
                 int varSqIndex = 0;
-				if (con.Kind == RosterConstraint.ConstraintKind.Variable)
+				if (con.Kind == RosterConstraint.ConstraintKind.ConditionalVar)
 				{
 					varSqIndex = target.FindVariableIndex(con.VariableId);
 					hasVariables = true;
@@ -144,7 +144,7 @@ namespace Rostering2
 		/// </summary>
 		internal override string RenderHtml(EmployeeSchedule parameter)
 		{
-			if (model.BoundVariableCount() == 0)
+			if (model.BoundVariableCount == 0)
 			{
 				return "";
 			}
@@ -173,14 +173,14 @@ namespace Rostering2
 					bool cross = false;
 					// Only Max and Min are checked; a limit with any other comparison is shown as
 					// satisfied.
-					if (cn.Comparison == RosterConstraint.OptimizationSense.Max)
+					if (cn.Comparison == RosterConstraint.OptimizationSense.Maximize)
 					{
 						if (Dbl.GT(val, cn.Threshold))
 						{
 							cross = true;
 						}
 					}
-					else if (cn.Comparison == RosterConstraint.OptimizationSense.Min)
+					else if (cn.Comparison == RosterConstraint.OptimizationSense.Minimize)
 					{
 						if (Dbl.LT(val, cn.Threshold))
 						{
@@ -206,7 +206,7 @@ namespace Rostering2
 						sb.Append("<i>" + cn.Label + "</i><br/>");
 					}
 
-					if (cn.Comparison == RosterConstraint.OptimizationSense.Max)
+					if (cn.Comparison == RosterConstraint.OptimizationSense.Maximize)
 					{
 						sb.Append("Max ");
 					}
@@ -215,7 +215,7 @@ namespace Rostering2
 						sb.Append("Min ");
 					}
 
-					sb.Append(NumberFormatter.Format(cn.Threshold) + " of resource <i>" + cn.ResourceName + "</i> between days ");
+					sb.Append(Calendar.Format(cn.Threshold) + " of resource <i>" + cn.ResourceName + "</i> between days ");
 					sb.Append(cn.FromDay.ToString() + "-" + cn.ToDay.ToString());
 
 					if (cn.IsRelaxed() != null)
@@ -223,23 +223,23 @@ namespace Rostering2
 						sb.Append(" only counting resource from shifts [" + cn.IsRelaxed().Describe() + "]");
 					}
 
-					if (cn.Kind == RosterConstraint.ConstraintKind.Hard)
+					if (cn.Kind == RosterConstraint.ConstraintKind.Constraint)
 					{
 						sb.Append("<br/>[Hard constraint].");
 					}
-					else if (cn.Kind == RosterConstraint.ConstraintKind.Variable)
+					else if (cn.Kind == RosterConstraint.ConstraintKind.ConditionalVar)
 					{
 						sb.Append("<br/>[Variable, ID=<span class=\"var\">" + cn.VariableId + "</span>].");
 					}
 					else
 					{
-						sb.Append("<br/>[Soft constraint, weight=" + NumberFormatter.Format(cn.Weight)
+						sb.Append("<br/>[Soft constraint, weight=" + Calendar.Format(cn.Weight)
 							+ ", function=" + RosterConstraint.DescribeKind(cn.Kind) + "].");
 					}
 
 					sb.Append("</td>");
 
-					sb.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + NumberFormatter.Format(val) + "</td>");
+					sb.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Calendar.Format(val) + "</td>");
 					sb.Append("</tr>");
 				}
 			}
@@ -253,7 +253,7 @@ namespace Rostering2
 		/// </summary>
 		internal override double Penalty(EmployeeSchedule parameter)
 		{
-			return this.PenaltyForRange(parameter, 0, parameter.Person.Horizon.DayCount - 1, true);
+			return this.PenaltyForRange(parameter, 0, parameter.Person.Calendar.DayCount - 1, true);
 		}
 
 		internal override double PenaltyForRange(EmployeeSchedule parameter, int start, int end, bool perm)
@@ -271,7 +271,7 @@ namespace Rostering2
 
 			// This index marks an unassigned day, which adds nothing to any window.
 			int shiftLength = parameter.Context.unassignedShift;
-			NumberFormatter target = model.Calendar;
+			Calendar target = model.Calendar;
 			EvaluationState2 permObj = parameter.PatternCosts;
 
 			for (int i = 0; i < Windows.Length; ++i)
@@ -305,7 +305,7 @@ namespace Rostering2
 
 								bool ctFailed = false;
 
-								if (cn.Comparison == RosterConstraint.OptimizationSense.Max)
+								if (cn.Comparison == RosterConstraint.OptimizationSense.Maximize)
 								{
 									if (Dbl.GT(ctVal, cn.Threshold))
 									{
@@ -355,12 +355,12 @@ namespace Rostering2
 						// With single shifts the day's one assigned shift is read from
 						// Assignments; with multiple shifts each shift's flag is read at
 						// AssignedFlags[j * ShiftCount + k].
-						if (!parameter.Person.AllowsMultipleShifts())
+						if (!parameter.Person.HasCombinationRules)
 						{
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength)
 							{
-								Employee2 tsk = target.GetShift(shift);
+								Employee2 tsk = target.GetShiftType(shift);
 								// A negative column index means the shift carries none of this
 								// resource, so the day adds nothing.
 								int ind = tsk.ColumnMap[resourceId];
@@ -374,12 +374,12 @@ namespace Rostering2
 						{
 							if (parameter.Assignments[j] != shiftLength)
 							{
-								int sch = target.ShiftCount();
+								int sch = target.ShiftTypeCount();
 								for (int k = 0; k < sch; ++k)
 								{
 									if (parameter.AssignedFlags[j * sch + k])
 									{
-										Employee2 tsk = target.GetShift(k);
+										Employee2 tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -396,13 +396,13 @@ namespace Rostering2
 						// the total.
 						bool[] logArray = target.ShiftGroupMasks[ctInfo.ShiftGroup.Index];
 
-						if (!parameter.Person.AllowsMultipleShifts())
+						if (!parameter.Person.HasCombinationRules)
 						{
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength
 								&& logArray[shift])
 							{
-								Employee2 tsk = target.GetShift(shift);
+								Employee2 tsk = target.GetShiftType(shift);
 								int ind = tsk.ColumnMap[resourceId];
 								if (ind >= 0)
 								{
@@ -414,13 +414,13 @@ namespace Rostering2
 						{
 							if (parameter.Assignments[j] != shiftLength)
 							{
-								int sch = target.ShiftCount();
+								int sch = target.ShiftTypeCount();
 								for (int k = 0; k < sch; ++k)
 								{
 									if (logArray[k]
 										&& parameter.AssignedFlags[j * sch + k])
 									{
-										Employee2 tsk = target.GetShift(k);
+										Employee2 tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -462,7 +462,7 @@ namespace Rostering2
 					// weight, and Constant is the weight. For example, a Max of 5 with a total of
 					// 7 and a weight of 10 gives 20 for Linear, 40 for Quadratic and 10 for
 					// Constant.
-					if (cn.Comparison == RosterConstraint.OptimizationSense.Max)
+					if (cn.Comparison == RosterConstraint.OptimizationSense.Maximize)
 					{
 						if (Dbl.GT(newVal, cn.Threshold))
 						{
@@ -484,7 +484,7 @@ namespace Rostering2
 							penalted = true;
 						}
 					}
-					else if (cn.Comparison == RosterConstraint.OptimizationSense.Min)
+					else if (cn.Comparison == RosterConstraint.OptimizationSense.Minimize)
 					{
 						if (Dbl.LT(newVal, cn.Threshold))
 						{
@@ -529,7 +529,7 @@ namespace Rostering2
 					}
 
 					// A variable limit's flag is true when the window currently satisfies it.
-					if (cn.Kind == RosterConstraint.ConstraintKind.Variable)
+					if (cn.Kind == RosterConstraint.ConstraintKind.ConditionalVar)
 					{
 						parameter.RuleFlags[tmInfo.RowIndex] = !penalted;
 					}
@@ -549,7 +549,7 @@ namespace Rostering2
 			EvaluationState2 permObj = parameter.PatternCosts;
 			permObj.ViolationCount = 0;
 
-			NumberFormatter target = model.Calendar;
+			Calendar target = model.Calendar;
 
 			StringBuilder sb = null;
 			if (report)
@@ -566,14 +566,14 @@ namespace Rostering2
 
 				if (ctInfo.Mode == ResourceLimit.FilterMode2.AllShifts)
 				{
-					if (!parameter.Person.AllowsMultipleShifts())
+					if (!parameter.Person.HasCombinationRules)
 					{
 						for (int j = ctInfo.StartDay; j <= ctInfo.EndDay; ++j)
 						{
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength)
 							{
-								Employee2 tsk = target.GetShift(shift);
+								Employee2 tsk = target.GetShiftType(shift);
 								int ind = tsk.ColumnMap[resourceId];
 								if (ind >= 0)
 								{
@@ -584,7 +584,7 @@ namespace Rostering2
 					}
 					else
 					{
-						int stn = target.ShiftCount();
+						int stn = target.ShiftTypeCount();
 						for (int j = ctInfo.StartDay; j <= ctInfo.EndDay; ++j)
 						{
 							if (parameter.Assignments[j] != shiftLength)
@@ -594,7 +594,7 @@ namespace Rostering2
 								{
 									if (parameter.AssignedFlags[sch + k])
 									{
-										Employee2 tsk = target.GetShift(k);
+										Employee2 tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -609,14 +609,14 @@ namespace Rostering2
 				else if (ctInfo.Mode == ResourceLimit.FilterMode2.ShiftFiltered)
 				{
 					bool[] logArray = target.ShiftGroupMasks[ctInfo.ShiftGroup.Index];
-					if (!parameter.Person.AllowsMultipleShifts())
+					if (!parameter.Person.HasCombinationRules)
 					{
 						for (int j = ctInfo.StartDay; j <= ctInfo.EndDay; ++j)
 						{
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength && logArray[shift])
 							{
-								Employee2 tsk = target.GetShift(shift);
+								Employee2 tsk = target.GetShiftType(shift);
 								int ind = tsk.ColumnMap[resourceId];
 								if (ind >= 0)
 								{
@@ -627,7 +627,7 @@ namespace Rostering2
 					}
 					else
 					{
-						int stn = target.ShiftCount();
+						int stn = target.ShiftTypeCount();
 						for (int j = ctInfo.StartDay; j <= ctInfo.EndDay; ++j)
 						{
 							if (parameter.Assignments[j] != shiftLength)
@@ -637,7 +637,7 @@ namespace Rostering2
 								{
 									if (logArray[k] && parameter.AssignedFlags[sch + k])
 									{
-										Employee2 tsk = target.GetShift(k);
+										Employee2 tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -660,9 +660,9 @@ namespace Rostering2
 					WindowTerm tmInfo = ctInfo.Terms[j];
 					ResourceLimit cn = tmInfo.Rule;
 					// Variable limits add no violations and no report entries.
-					if (cn.Kind != RosterConstraint.ConstraintKind.Variable)
+					if (cn.Kind != RosterConstraint.ConstraintKind.ConditionalVar)
 					{
-						if (cn.Comparison == RosterConstraint.OptimizationSense.Max)
+						if (cn.Comparison == RosterConstraint.OptimizationSense.Maximize)
 						{
 							if (Dbl.GT(ctVal, cn.Threshold))
 							{
@@ -673,14 +673,14 @@ namespace Rostering2
 
 								if (ctInfo.Mode == ResourceLimit.FilterMode2.AllShifts)
 								{
-									if (!parameter.Person.AllowsMultipleShifts())
+									if (!parameter.Person.HasCombinationRules)
 									{
 										for (int j2 = ctInfo.StartDay; j2 <= ctInfo.EndDay; ++j2)
 										{
 											int shift = parameter.Assignments[j2];
 											if (shift != shiftLength)
 											{
-												Employee2 tsk = target.GetShift(shift);
+												Employee2 tsk = target.GetShiftType(shift);
 												int ind = tsk.ColumnMap[resourceId];
 												if (ind >= 0)
 												{
@@ -694,7 +694,7 @@ namespace Rostering2
 									}
 									else
 									{
-										int stn = target.ShiftCount();
+										int stn = target.ShiftTypeCount();
 										for (int j2 = ctInfo.StartDay; j2 <= ctInfo.EndDay; ++j2)
 										{
 											if (parameter.Assignments[j2] != shiftLength)
@@ -704,7 +704,7 @@ namespace Rostering2
 												{
 													if (parameter.AssignedFlags[sch + k])
 													{
-														Employee2 tsk = target.GetShift(k);
+														Employee2 tsk = target.GetShiftType(k);
 														int ind = tsk.ColumnMap[resourceId];
 														if (ind >= 0)
 														{
@@ -722,7 +722,7 @@ namespace Rostering2
 								else if (ctInfo.Mode == ResourceLimit.FilterMode2.ShiftFiltered)
 								{
 									bool[] ols = target.ShiftGroupMasks[ctInfo.ShiftGroup.Index];
-									if (!parameter.Person.AllowsMultipleShifts())
+									if (!parameter.Person.HasCombinationRules)
 									{
 										for (int j2 = ctInfo.StartDay; j2 <= ctInfo.EndDay; ++j2)
 										{
@@ -730,7 +730,7 @@ namespace Rostering2
 											if (shift != shiftLength
 												&& ols[shift])
 											{
-												Employee2 tsk = target.GetShift(shift);
+												Employee2 tsk = target.GetShiftType(shift);
 												int ind = tsk.ColumnMap[resourceId];
 												if (ind >= 0)
 												{
@@ -744,7 +744,7 @@ namespace Rostering2
 									}
 									else
 									{
-										int stn = target.ShiftCount();
+										int stn = target.ShiftTypeCount();
 										for (int j2 = ctInfo.StartDay; j2 <= ctInfo.EndDay; ++j2)
 										{
 											if (parameter.Assignments[j2] != shiftLength)
@@ -755,7 +755,7 @@ namespace Rostering2
 													if (ols[k]
 														&& parameter.AssignedFlags[sch + k])
 													{
-														Employee2 tsk = target.GetShift(k);
+														Employee2 tsk = target.GetShiftType(k);
 														int ind = tsk.ColumnMap[resourceId];
 														if (ind >= 0)
 														{
@@ -773,7 +773,7 @@ namespace Rostering2
 
 								// A Hard breach increments ViolationCount and reports a penalty of
 								// 0.
-								if (cn.Kind == RosterConstraint.ConstraintKind.Hard)
+								if (cn.Kind == RosterConstraint.ConstraintKind.Constraint)
 								{
 									permObj.ViolationCount += 1;
 								}
@@ -793,7 +793,7 @@ namespace Rostering2
 
 								if (report)
 								{
-									sb.Append("<Violation><Label>" + XmlText.EscapeXml(cn.Label) + "</Label><Count>" + NumberFormatter.Format(ctVal) + "</Count><WeightFunction>" + RosterConstraint.DescribeKind(cn.Kind) + "</WeightFunction><Penalty>" + NumberFormatter.Format(val) + "</Penalty><Cells>");
+									sb.Append("<Violation><Label>" + XmlText.EscapeXml(cn.Label) + "</Label><Count>" + Calendar.Format(ctVal) + "</Count><WeightFunction>" + RosterConstraint.DescribeKind(cn.Kind) + "</WeightFunction><Penalty>" + Calendar.Format(val) + "</Penalty><Cells>");
 									for (int j2 = 0; j2 < logArray.Length; ++j2)
 									{
 										if (logArray[j2])
@@ -805,11 +805,11 @@ namespace Rostering2
 								}
 							}
 						}
-						else if (cn.Comparison == RosterConstraint.OptimizationSense.Min)
+						else if (cn.Comparison == RosterConstraint.OptimizationSense.Minimize)
 						{
 							if (Dbl.LT(ctVal, cn.Threshold))
 							{
-								if (cn.Kind == RosterConstraint.ConstraintKind.Hard)
+								if (cn.Kind == RosterConstraint.ConstraintKind.Constraint)
 								{
 									permObj.ViolationCount += 1;
 								}
@@ -829,7 +829,7 @@ namespace Rostering2
 
 								if (report)
 								{
-									sb.Append("<Violation><Label>" + XmlText.EscapeXml(cn.Label) + "</Label><Count>" + NumberFormatter.Format(ctVal) + "</Count><WeightFunction>" + RosterConstraint.DescribeKind(cn.Kind) + "</WeightFunction><Penalty>" + NumberFormatter.Format(val) + "</Penalty><Cells>");
+									sb.Append("<Violation><Label>" + XmlText.EscapeXml(cn.Label) + "</Label><Count>" + Calendar.Format(ctVal) + "</Count><WeightFunction>" + RosterConstraint.DescribeKind(cn.Kind) + "</WeightFunction><Penalty>" + Calendar.Format(val) + "</Penalty><Cells>");
 									// For a Min breach, every day in the window is listed, because
 									// any of them could have supplied the missing amount.
 									for (int j2 = ctInfo.StartDay; j2 <= ctInfo.EndDay; ++j2)
@@ -880,7 +880,7 @@ namespace Rostering2
 			{
 				WindowTerm term = new WindowTerm(rowIndex, position, rule, groupIndex);
 				ArrayHelper<WindowTerm>.AppendItem(ref Terms, term);
-				if (rule.Kind == RosterConstraint.ConstraintKind.Variable)
+				if (rule.Kind == RosterConstraint.ConstraintKind.ConditionalVar)
 				{
 					if (VariableTerms == null)
 					{

@@ -19,7 +19,7 @@ namespace Rostering2
 
     internal RestState(ScheduleModel model)
     {
-      PenaltyPerDay = new double[model.Calendar.dl];
+      PenaltyPerDay = new double[model.Calendar.DayCount];
       ViolationsPerConstraint = new int[model.GoalList.Length];
       DailyRestRule[] rules = model.GoalList;
       // Any rule with a non-midnight day start sets the flag. That widens rescoring to the day
@@ -67,7 +67,7 @@ namespace Rostering2
 
     internal override string RenderHtml(EmployeeSchedule schedule)
     {
-      ScheduleModel model = schedule.Person.cL;
+      ScheduleModel model = schedule.Person.Constraints;
       if (model.GoalList.Length == 0) {
         return "";
       }
@@ -108,7 +108,7 @@ namespace Rostering2
           sb.Append("<br/>[Hard constraint].");
         }
         else {
-          sb.Append("<br/>[Soft constraint, weight=" + NumberFormatter.a(rule.Weight) + "].");
+          sb.Append("<br/>[Soft constraint, weight=" + Calendar.Format(rule.Weight) + "].");
         }
         sb.Append("</td>");
 
@@ -122,7 +122,7 @@ namespace Rostering2
 
     internal override double Penalty(EmployeeSchedule schedule)
     {
-      return this.PenaltyForRange(schedule, 0, schedule.Person.ck.dl - 1, true);
+      return this.PenaltyForRange(schedule, 0, schedule.Person.Calendar.DayCount - 1, true);
     }
 
     internal override double PenaltyForRange(EmployeeSchedule schedule, int iFromDI, int iToDI, bool bSet)
@@ -139,16 +139,16 @@ namespace Rostering2
                                          int iFromDI, int iToDI,
                                          bool bSet, bool bThreshold, double fThreshold)
     {
-      DailyRestRule[] rules = schedule.Person.cL.GoalList;
+      DailyRestRule[] rules = schedule.Person.Constraints.GoalList;
       RestState state = schedule.OtherCosts;
-      Calendar calendar = schedule.Person.ck;
-      bool multipleShifts = schedule.Person.A();
+      Calendar calendar = schedule.Person.Calendar;
+      bool multipleShifts = schedule.Person.HasCombinationRules;
 
       // A day start other than midnight lets a day's rest reach into its neighbours
       int fromDay = state.UsesDayStart && iFromDI > 0 ? iFromDI - 1 : iFromDI;
       // A day's rest can depend on the following day's shifts, so one extra day is rescored when
       // it exists.
-      int toDay = iToDI + 1 < calendar.dl ? iToDI + 1 : iToDI;
+      int toDay = iToDI + 1 < calendar.DayCount ? iToDI + 1 : iToDI;
 
       // When bSet is false, the stored total and per-day values are left unchanged. The result is
       // then a what-if figure.
@@ -182,24 +182,24 @@ namespace Rostering2
     {
       // 1. An excepted assignment on the next day satisfies the rule
 
-      if (rule.NextDayExceptions.Length != 0 && day + 1 < calendar.dl) {
+      if (rule.NextDayExceptions.Length != 0 && day + 1 < calendar.DayCount) {
         int nextShift = schedule.Assignments[day + 1];
         if (!multipleShifts) {
           if (rule.IsNextDayException(nextShift)) {
             return true;
           }
         }
-        else if (nextShift == schedule.Context.DO) {
+        else if (nextShift == schedule.Context.unassignedShift) {
           if (rule.IsNextDayException(nextShift)) {
             return true;
           }
         }
         else {
-          // AssignedFlags is laid out day by day, with calendar.A() flags per day.
-          int offset = (day + 1) * calendar.A();
+          // AssignedFlags is laid out day by day, with calendar.ShiftTypeCount() flags per day.
+          int offset = (day + 1) * calendar.ShiftTypeCount();
           for (int i = 0; i < rule.NextDayExceptions.Length; i++) {
             int shift = rule.NextDayExceptions[i];
-            if (shift != schedule.Context.DO && schedule.AssignedFlags[offset + shift]) {
+            if (shift != schedule.Context.unassignedShift && schedule.AssignedFlags[offset + shift]) {
               return true;
             }
           }
@@ -212,22 +212,22 @@ namespace Rostering2
       int prevDay = day - 1;
       if (prevDay >= 0) {
         int prevShift = schedule.Assignments[prevDay];
-        if (prevShift != schedule.Context.DO) {
+        if (prevShift != schedule.Context.unassignedShift) {
           if (!multipleShifts) {
             if (!rule.IsRestShift(prevShift)) {
-              long end = calendar.a(prevShift).GetLastEnd().Ticks - TimeSpan.TicksPerDay;
+              long end = calendar.GetShiftType(prevShift).GetLastEnd().Ticks - TimeSpan.TicksPerDay;
               if (end > restStart) {
                 restStart = end;
               }
             }
           }
           else {
-            int offset = prevDay * calendar.A();
+            int offset = prevDay * calendar.ShiftTypeCount();
             // Scanning from the highest index down, the first non-rest shift found is the one
             // taken as ending last. The break depends on that ordering.
-            for (int s = calendar.A() - 1; s >= 0; s--) {
+            for (int s = calendar.ShiftTypeCount() - 1; s >= 0; s--) {
               if (schedule.AssignedFlags[offset + s] && !rule.IsRestShift(s)) {
-                long end = calendar.a(s).GetLastEnd().Ticks - TimeSpan.TicksPerDay;
+                long end = calendar.GetShiftType(s).GetLastEnd().Ticks - TimeSpan.TicksPerDay;
                 if (end > restStart) {
                   restStart = end;
                 }
@@ -241,25 +241,25 @@ namespace Rostering2
       // 3. Look for a long enough gap before each shift of the day
 
       int shiftOfDay = schedule.Assignments[day];
-      if (shiftOfDay != schedule.Context.DO) {
+      if (shiftOfDay != schedule.Context.unassignedShift) {
         if (!multipleShifts) {
           if (!rule.IsRestShift(shiftOfDay)) {
             // This checks the gap from the current rest start to the shift's start. If it is too
             // short, rest resumes after the shift ends.
-            if (calendar.a(shiftOfDay).GetFirstStart().Ticks - restStart >= rule.MinRestTicks) {
+            if (calendar.GetShiftType(shiftOfDay).GetFirstStart().Ticks - restStart >= rule.MinRestTicks) {
               return true;
             }
-            restStart = calendar.a(shiftOfDay).GetLastEnd().Ticks;
+            restStart = calendar.GetShiftType(shiftOfDay).GetLastEnd().Ticks;
           }
         }
         else {
-          int offset = day * calendar.A();
-          for (int s = 0; s < calendar.A(); s++) {
+          int offset = day * calendar.ShiftTypeCount();
+          for (int s = 0; s < calendar.ShiftTypeCount(); s++) {
             if (schedule.AssignedFlags[offset + s] && !rule.IsRestShift(s)) {
-              if (calendar.a(s).GetFirstStart().Ticks - restStart >= rule.MinRestTicks) {
+              if (calendar.GetShiftType(s).GetFirstStart().Ticks - restStart >= rule.MinRestTicks) {
                 return true;
               }
-              restStart = calendar.a(s).GetLastEnd().Ticks;
+              restStart = calendar.GetShiftType(s).GetLastEnd().Ticks;
             }
           }
         }
@@ -269,17 +269,17 @@ namespace Rostering2
 
       long dayEnd = rule.DayStart.Ticks + TimeSpan.TicksPerDay;
       int nextDay = day + 1;
-      if (nextDay < calendar.dl && rule.DayStart.Ticks != 0L) {
+      if (nextDay < calendar.DayCount && rule.DayStart.Ticks != 0L) {
         int nextShift = schedule.Assignments[nextDay];
-        if (nextShift != schedule.Context.DO) {
+        if (nextShift != schedule.Context.unassignedShift) {
           if (!multipleShifts) {
             if (!rule.IsRestShift(nextShift)) {
-              long start = calendar.a(nextShift).GetFirstStart().Ticks + TimeSpan.TicksPerDay;
+              long start = calendar.GetShiftType(nextShift).GetFirstStart().Ticks + TimeSpan.TicksPerDay;
               if (start <= dayEnd) {
                 if (start - restStart >= rule.MinRestTicks) {
                   return true;
                 }
-                long end = calendar.a(nextShift).GetLastEnd().Ticks + TimeSpan.TicksPerDay;
+                long end = calendar.GetShiftType(nextShift).GetLastEnd().Ticks + TimeSpan.TicksPerDay;
                 if (end > restStart) {
                   restStart = end;
                 }
@@ -287,10 +287,10 @@ namespace Rostering2
             }
           }
           else {
-            int offset = nextDay * calendar.A();
-            for (int s = 0; s < calendar.A(); s++) {
+            int offset = nextDay * calendar.ShiftTypeCount();
+            for (int s = 0; s < calendar.ShiftTypeCount(); s++) {
               if (schedule.AssignedFlags[offset + s] && !rule.IsRestShift(s)) {
-                long start = calendar.a(s).GetFirstStart().Ticks + TimeSpan.TicksPerDay;
+                long start = calendar.GetShiftType(s).GetFirstStart().Ticks + TimeSpan.TicksPerDay;
                 // Shifts are taken in index order, so the first one starting after the day's end
                 // stops the scan.
                 if (start > dayEnd) {
@@ -299,7 +299,7 @@ namespace Rostering2
                 if (start - restStart >= rule.MinRestTicks) {
                   return true;
                 }
-                long end = calendar.a(s).GetLastEnd().Ticks + TimeSpan.TicksPerDay;
+                long end = calendar.GetShiftType(s).GetLastEnd().Ticks + TimeSpan.TicksPerDay;
                 if (end > restStart) {
                   restStart = end;
                 }
@@ -320,10 +320,10 @@ namespace Rostering2
     /// </summary>
     internal override string CollectViolations(EmployeeSchedule schedule, bool bVerbose)
     {
-      DailyRestRule[] rules = schedule.Person.cL.GoalList;
+      DailyRestRule[] rules = schedule.Person.Constraints.GoalList;
       RestState state = schedule.OtherCosts;
-      Calendar calendar = schedule.Person.ck;
-      bool multipleShifts = schedule.Person.A();
+      Calendar calendar = schedule.Person.Calendar;
+      bool multipleShifts = schedule.Person.HasCombinationRules;
 
       StringBuilder sb = new StringBuilder();
 
@@ -332,7 +332,7 @@ namespace Rostering2
         state.ViolationsPerConstraint[i] = 0;
       }
 
-      for (int day = 0; day < calendar.dl; day++) {
+      for (int day = 0; day < calendar.DayCount; day++) {
         for (int k = 0; k < rules.Length; k++) {
           DailyRestRule rule = rules[k];
           if (!this.IsSatisfied(schedule, rule, day, multipleShifts, calendar)) {
@@ -350,7 +350,7 @@ namespace Rostering2
                                ? RosterConstraint.DescribeKind(RosterConstraint.ConstraintKind.Constraint)
                                : RosterConstraint.DescribeKind(RosterConstraint.ConstraintKind.Constant)) +
                             "</WeightFunction>" +
-                            "<Penalty>" + NumberFormatter.a(rule.Weight) + "</Penalty>" +
+                            "<Penalty>" + Calendar.Format(rule.Weight) + "</Penalty>" +
                             "<Cells><Cell>" + day.ToString() + "</Cell></Cells>" +
                             "</Violation>");
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Rostering;
+using Calendar = Rostering.Calendar;
 
 namespace Rostering2 {
         /// <summary>
@@ -11,7 +12,7 @@ namespace Rostering2 {
         /// malformed text.
         /// </summary>
         internal class ExpressionParser {
-                internal static RuleNode ParseFormula(RosterModel model, string formula)
+                internal static RuleNode ParseFormula(Calendar model, string formula)
                 {
                         if (formula == null)
                         {
@@ -127,7 +128,7 @@ namespace Rostering2 {
                 /// operand stack. Returns null for an empty range, an unknown token, a type
                 /// mismatch or unbalanced brackets. Only some of these failures are logged.
                 /// </summary>
-                private static RuleNode ParseRange(RosterModel model, Token[] tokens, int first, int last)
+                private static RuleNode ParseRange(Calendar model, Token[] tokens, int first, int last)
                 {
                         // Example: first 3 and last 2 give a count of 0, which is an empty range.
                         int count = last - first + 1;
@@ -381,7 +382,7 @@ namespace Rostering2 {
                                 RuleNode left = operands.Pop();
                                 // These type checks run before the switch, so the casts in the
                                 // switch cannot fail for operators of the matching kind.
-                                if (operandKind == Operator.OperandKind.Boolean)
+                                if (operandKind == Operator.OperandKind.Logical)
                                 {
                                         if (!(right is Constraints.BoolNode) || !(left is Constraints.BoolNode))
                                         {
@@ -497,7 +498,7 @@ namespace Rostering2 {
                                         return false;
                                 }
                                 RuleNode operand = operands.Pop();
-                                if (operandKind == Operator.OperandKind.Boolean)
+                                if (operandKind == Operator.OperandKind.Logical)
                                 {
                                         if (!(operand is Constraints.BoolNode))
                                         {
@@ -769,29 +770,29 @@ namespace Rostering2 {
                 /// when an employee, day or shift list ends up empty, or when a resource is given
                 /// that the model does not define.
                 /// </summary>
-                private static SchedulePattern CreateVariable(VarSpec spec, RosterModel model)
+                private static SchedulePattern CreateVariable(VarSpec spec, Calendar model)
                 {
                         List<Employee> employees = new List<Employee>();
                         List<int> days = new List<int>();
-                        List<ShiftType> shiftTypes = new List<ShiftType>();
+                        List<Employee2> shiftTypes = new List<Employee2>();
                         for (int i = 0; i < spec.Employees.Count; i++)
                         {
                                 string item = spec.Employees[i];
                                 // A name is tried as an employee first and only then as a skill. A
                                 // skill name adds every employee in the model who has that skill.
-                                Employee employee = model.A(item);
+                                Employee employee = model.FindEmployee(item);
                                 if (employee == null)
                                 {
-                                        Skill skill = model.c(item);
+                                        Skill skill = model.FindSkill(item);
                                         if (skill == null)
                                         {
                                                 Logger.Log(string.Concat("Warning: Undefined Employee/Skill '", item, "' in var."));
                                         }
                                         else
                                         {
-                                                for (int j = 0; j < model.a(); j++)
+                                                for (int j = 0; j < model.EmployeeCount(); j++)
                                                 {
-                                                        Employee candidate = model.A(j);
+                                                        Employee candidate = model.GetEmployee(j);
                                                         // A name that matches both directly and through a
                                                         // skill still adds the employee only once.
                                                         if (candidate.HasSkill(skill.Code) && !employees.Contains(candidate))
@@ -811,7 +812,7 @@ namespace Rostering2 {
                                 int day = spec.Days[k];
                                 // Days rejected by the model's check are dropped with a warning
                                 // rather than failing the whole selection.
-                                if (model.c(day))
+                                if (model.IsValidDay(day))
                                 {
                                         if (days.Contains(day))
                                         {
@@ -830,19 +831,19 @@ namespace Rostering2 {
                                 // A name is tried as a shift type first and only then as a shift
                                 // group. A group expands to each of its members, without
                                 // duplicates.
-                                ShiftType shiftType = model.a(item);
+                                Employee2 shiftType = model.FindShiftType(item);
                                 if (shiftType == null)
                                 {
-                                        ShiftGroup group = model.b(item);
+                                        ShiftGroup group = model.FindShiftGroup(item);
                                         if (group == null)
                                         {
                                                 Logger.Log(string.Concat("Warning: Undefined ShiftType/ShiftGroup '", item, "' in var."));
                                         }
                                         else
                                         {
-                                                for (int m = 0; m < group.Ej.Length; m++)
+                                                for (int m = 0; m < group.ShiftTypes.Length; m++)
                                                 {
-                                                        shiftType = group.Ej[m];
+                                                        shiftType = group.ShiftTypes[m];
                                                         if (shiftTypes.Contains(shiftType))
                                                         {
                                                                 continue;
@@ -875,12 +876,12 @@ namespace Rostering2 {
                         }
                         // The resource is optional. When one is given, it is rejected only if both
                         // lookups return a negative value.
-                        if (spec.Resource != null && model.E(spec.Resource) < 0 && model.F(spec.Resource) < 0)
+                        if (spec.Resource != null && model.GetResourceIndex(spec.Resource) < 0 && model.GetCoverResourceIndex(spec.Resource) < 0)
                         {
                                 Logger.Log(string.Concat(new string[] { "Warning: Var resource '", spec.Resource, "' is not defined in any Shift Resources or Cover Resources." }));
                                 return null;
                         }
-                        return model.A(employees, days, shiftTypes, spec.Resource);
+                        return model.AddVariable(employees, days, shiftTypes, spec.Resource);
                 }
 
                 /// <summary>

@@ -32,7 +32,7 @@ namespace Rostering2
     {
       StringBuilder sb = new StringBuilder();
 
-      if (schedule.Person.A()) {
+      if (schedule.Person.HasCombinationRules) {
         sb.Append("<p>Multiple shifts per day are allowed</p>");
       }
       else {
@@ -46,7 +46,7 @@ namespace Rostering2
     {
       // Covers the whole calendar, days 0 to dl-1 inclusive, and asks for stored state to be
       // updated.
-      return this.PenaltyForRange(schedule, 0, schedule.Person.ck.dl-1, true);
+      return this.PenaltyForRange(schedule, 0, schedule.Person.Calendar.DayCount-1, true);
     }
 
     internal override double PenaltyForRange(EmployeeSchedule schedule, int iFromDI, int iToDI, bool bSet)

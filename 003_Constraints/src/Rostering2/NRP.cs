@@ -267,7 +267,7 @@ namespace Rostering2
 
 		public Roster ParseProblem(string path)
 		{
-			NumberFormatter problem = null;
+			Calendar problem = null;
 			try
 			{
 				RosterParser parser = new RosterParser();
@@ -291,7 +291,7 @@ namespace Rostering2
 			try
 			{
 				RosterParser parser = new RosterParser();
-				NumberFormatter problem = parser.LoadFromString(xml);
+				Calendar problem = parser.LoadFromString(xml);
 				if (problem == null)
 				{
 					Logger.Log("Error : Problem parsing.");
@@ -316,7 +316,7 @@ namespace Rostering2
 			try
 			{
 				RosterParser parser = new RosterParser();
-				NumberFormatter problem = parser.LoadFromFile(problemPath);
+				Calendar problem = parser.LoadFromFile(problemPath);
 				if (problem == null)
 				{
 					Logger.Log("Error: Problem parsing : " + problemPath);
@@ -350,7 +350,7 @@ namespace Rostering2
 			try
 			{
 				RosterParser parser = new RosterParser();
-				NumberFormatter problem = parser.LoadFromString(problemXml);
+				Calendar problem = parser.LoadFromString(problemXml);
 				if (problem == null)
 				{
 					Logger.Log("Error : Problem parsing the problem XML string.");
@@ -478,7 +478,7 @@ namespace Rostering2
 				{
 					streamWriter.WriteLine(" <SchedulingPeriodFile>" + XmlText.EscapeXml(periodFile) + "</SchedulingPeriodFile>");
 				}
-				streamWriter.WriteLine(" <Penalty>" + NumberFormatter.FormatNumber(roster.GetTotalPenalty()) + "</Penalty>");
+				streamWriter.WriteLine(" <Penalty>" + Calendar.Format(roster.GetTotalPenalty()) + "</Penalty>");
 				if (dateFound != null && dateFound != "")
 				{
 					streamWriter.WriteLine(" <DateFound>" + XmlText.EscapeXml(dateFound) + "</DateFound>");
@@ -537,14 +537,14 @@ namespace Rostering2
 		internal static string GroupRequestNotes(EmployeeSchedule schedule, int day)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			if (schedule.Person.GroupRequests == null)
+			if (schedule.Person.Shifts == null)
 			{
 				return null;
 			}
-			for (int i = 0; i < schedule.Person.GroupRequests.Length; i++)
+			for (int i = 0; i < schedule.Person.Shifts.Length; i++)
 			{
-				ShiftGroup group = schedule.Person.GroupRequests[i].Group;
-				if (schedule.Person.GroupRequests[i].Day == day)
+				ShiftGroup group = schedule.Person.Shifts[i].Shift;
+				if (schedule.Person.Shifts[i].Slot == day)
 				{
 					stringBuilder.Append("Requests shift from group (");
 					if (group.ShiftTypes.Length != 0)
@@ -555,7 +555,7 @@ namespace Rostering2
 					{
 						stringBuilder.Append("," + group.ShiftTypes[j].DisplayName);
 					}
-					stringBuilder.AppendLine(") [weight=" + NumberFormatter.FormatNumber(schedule.Person.GroupRequests[i].Weight) + "]. ");
+					stringBuilder.AppendLine(") [weight=" + Calendar.Format(schedule.Person.Shifts[i].Weight) + "]. ");
 				}
 			}
 			return stringBuilder.ToString();
@@ -798,13 +798,13 @@ namespace Rostering2
 			// Element 0 is overwritten before each use.
 			int[] shifts = new int[1];
 			int dayCount = schedule.Context.problem.DayCount;
-			if (schedule.Person.ShiftOnRequests != null)
+			if (schedule.Person.MinDays != null)
 			{
 				Roster roster = schedule.Context;
-				int shiftTypeCount = roster.problem.GetShiftTypeCount();
+				int shiftTypeCount = roster.problem.ShiftTypeCount();
 				for (int i = 0; i < dayCount; i++)
 				{
-					if (!schedule.Person.FixedDaysOff[i])
+					if (!schedule.Person.FixedUnassigned[i])
 					{
 						for (int j = 0; j < shiftTypeCount; j++)
 						{
@@ -813,7 +813,7 @@ namespace Rostering2
 							// positive or negative, counts as a request. The shift is committed at
 							// once without comparing alternatives. A true result from CanAssign
 							// skips the shift.
-							if (ELTERO.NRP.Core.Dbl.NE(schedule.Person.ShiftOnRequests[i * shiftTypeCount + j], 0.0) && roster.problem.GetShiftType(j).IsActive && schedule.Person.CanWorkShift(j) && !schedule.CanAssign(i, j))
+							if (ELTERO.NRP.Core.Dbl.NE(schedule.Person.MinDays[i * shiftTypeCount + j], 0.0) && roster.problem.GetShiftType(j).IsActive && schedule.Person.CanWorkDay(j) && !schedule.CanAssign(i, j))
 							{
 								shifts[0] = j;
 								roster.ApplyAssignments(schedule, shifts, i);
@@ -821,22 +821,22 @@ namespace Rostering2
 								// trials below pass false.
 								roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(shifts, i, schedule, true);
 								LocalSearch counter = this.search;
-								long count = counter.EvaluationCount();
-								counter.SetEvaluationCount(count + 1);
+								long count = counter.EvaluationCount;
+								counter.EvaluationCount = count + 1;
 							}
 						}
 					}
 				}
 			}
-			if (schedule.Person.GroupRequests != null)
+			if (schedule.Person.Shifts != null)
 			{
 				Roster roster = schedule.Context;
-				for (int k = 0; k < schedule.Person.GroupRequests.Length; k++)
+				for (int k = 0; k < schedule.Person.Shifts.Length; k++)
 				{
-					int day = schedule.Person.GroupRequests[k].Day;
-					if (!schedule.Person.FixedDaysOff[day])
+					int day = schedule.Person.Shifts[k].Slot;
+					if (!schedule.Person.FixedUnassigned[day])
 					{
-						ShiftGroup group = schedule.Person.GroupRequests[k].Group;
+						ShiftGroup group = schedule.Person.Shifts[k].Shift;
 						// unassigned also means "no candidate yet". The first feasible shift is
 						// always taken as best, even if it raises the penalty. Later shifts
 						// replace it only with a strictly lower rulePenalty.
@@ -846,15 +846,15 @@ namespace Rostering2
 						for (int l = 0; l < group.ShiftTypes.Length; l++)
 						{
 							int shift = group.ShiftTypes[l].Index;
-							if (roster.problem.GetShiftType(shift).IsActive && schedule.Person.CanWorkShift(shift) && !schedule.CanAssign(day, shift))
+							if (roster.problem.GetShiftType(shift).IsActive && schedule.Person.CanWorkDay(shift) && !schedule.CanAssign(day, shift))
 							{
 								shifts[0] = shift;
 								roster.ApplyAssignments(schedule, shifts, day);
 								double delta = roster.ComputeDelta(shifts, day, schedule, false);
 								roster.rulePenalty = roster.rulePenalty + delta;
 								LocalSearch counter = this.search;
-								long count = counter.EvaluationCount();
-								counter.SetEvaluationCount(count + 1);
+								long count = counter.EvaluationCount;
+								counter.EvaluationCount = count + 1;
 								if (bestShift == unassigned || ELTERO.NRP.Core.Dbl.LT(roster.rulePenalty, bestPenalty))
 								{
 									bestShift = shift;
@@ -877,13 +877,13 @@ namespace Rostering2
 					}
 				}
 			}
-			if (schedule.Person.DayOnRequests != null)
+			if (schedule.Person.MinTotals != null)
 			{
 				Roster roster = schedule.Context;
-				roster.problem.GetShiftTypeCount();
+				roster.problem.ShiftTypeCount();
 				for (int day = 0; day < dayCount; day++)
 				{
-					if (!schedule.Person.FixedDaysOff[day] && ELTERO.NRP.Core.Dbl.NE(schedule.Person.DayOnRequests[day], 0.0))
+					if (!schedule.Person.FixedUnassigned[day] && ELTERO.NRP.Core.Dbl.NE(schedule.Person.MinTotals[day], 0.0))
 					{
 						// Day-on requests are filled only on days that have no assignment yet. The
 						// candidates come from checker.editableDayIndices, which are used here as
@@ -896,15 +896,15 @@ namespace Rostering2
 							for (int n = 0; n < checker.editableDayIndices.Length; n++)
 							{
 								int shift = checker.editableDayIndices[n];
-								if (schedule.Person.CanWorkShift(shift) && !schedule.CanAssign(day, shift))
+								if (schedule.Person.CanWorkDay(shift) && !schedule.CanAssign(day, shift))
 								{
 									shifts[0] = shift;
 									roster.ApplyAssignments(schedule, shifts, day);
 									double delta = roster.ComputeDelta(shifts, day, schedule, false);
 									roster.rulePenalty = roster.rulePenalty + delta;
 									LocalSearch counter = this.search;
-									long count = counter.EvaluationCount();
-									counter.SetEvaluationCount(count + 1);
+									long count = counter.EvaluationCount;
+									counter.EvaluationCount = count + 1;
 									if (bestShift == unassigned || ELTERO.NRP.Core.Dbl.LT(roster.rulePenalty, bestPenalty))
 									{
 										bestShift = shift;
@@ -949,7 +949,7 @@ namespace Rostering2
 			while (improved)
 			{
 				improved = false;
-				if (this.filter.Active() || this.filter.Matches())
+				if (this.filter.Active || this.filter.Matches())
 				{
 					break;
 				}
@@ -963,7 +963,7 @@ namespace Rostering2
 					for (int j = 0; j < this.checker.editableDayIndices.Length; j++)
 					{
 						int shift = this.checker.editableDayIndices[j];
-						if (schedule.Person.CanWorkShift(shift))
+						if (schedule.Person.CanWorkDay(shift))
 						{
 							// k is the block length. With the bound fixed at 1, every candidate
 							// covers a single day.
@@ -983,12 +983,12 @@ namespace Rostering2
 									// shifts per day and the day is not a fixed day off. The
 									// per-employee flag spares the day scan for employees with no
 									// locked days.
-									if (this.checker.employeeHasLockedDays[schedule.Person.Index])
+									if (this.checker.employeeHasLockedDays[schedule.Person.EmployeeIndex])
 									{
 										bool locked = false;
 										for (int n = 0; n < k; n++)
 										{
-											if (schedule.Person.LockedDays[l + n] && (!schedule.Person.AllowsMultipleShifts() || schedule.Person.FixedDaysOff[l + n]))
+											if (schedule.Person.FixedDays[l + n] && (!schedule.Person.HasCombinationRules || schedule.Person.FixedUnassigned[l + n]))
 											{
 												locked = true;
 												break;
@@ -1030,8 +1030,8 @@ namespace Rostering2
 									roster.rulePenalty = roster.rulePenalty + delta;
 									schedule.ApplyWithBudget(bestPenalty, l, l + k - 1, false);
 									LocalSearch counter = this.search;
-									long count = counter.EvaluationCount();
-									counter.SetEvaluationCount(count + 1);
+									long count = counter.EvaluationCount;
+									counter.EvaluationCount = count + 1;
 									if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty))
 									{
 										if (bestShifts == null || bestShifts.Length != candidate.Length)
@@ -1126,9 +1126,9 @@ namespace Rostering2
 		/// An unknown skill key returns the key itself, and an unknown group returns "SkillGroup: "
 		/// plus the key. A null key or any other coupling returns "".
 		/// </summary>
-		internal static string DescribeValue(Objective.Coupling coupling, string key, NumberFormatter problem)
+		internal static string DescribeValue(Objective.Coupling coupling, string key, Calendar problem)
 		{
-			if (coupling == Objective.Coupling.None)
+			if (coupling == Objective.Coupling.Independent)
 			{
 				return "";
 			}
@@ -1175,7 +1175,7 @@ namespace Rostering2
 		/// Period targets as their range with its source. Other scopes, or a missing range, give
 		/// "".
 		/// </summary>
-		internal string Describe(NumberFormatter problem)
+		internal string Describe(Calendar problem)
 		{
 			if (this.TargetSort == Objective.Scope.Global)
 			{
@@ -1185,7 +1185,7 @@ namespace Rostering2
 			{
 				return RequirementLine.DescribeShiftGroup(problem, this.TargetName);
 			}
-			if (this.TargetSort != Objective.Scope.Period)
+			if (this.TargetSort != Objective.Scope.Daily)
 			{
 				return "";
 			}
@@ -1193,7 +1193,7 @@ namespace Rostering2
 			{
 				return "";
 			}
-			string text = string.Concat(this.Range.Start().ToString(), " - ", this.Range.End().ToString());
+			string text = string.Concat(this.Range.Start.ToString(), " - ", this.Range.End.ToString());
 			if (this.RangeBound == Objective.ArgumentSource.Variable)
 			{
 				text = string.Concat(text, " from ", RequirementLine.DescribeShiftType(problem, this.TargetName));
@@ -1205,7 +1205,7 @@ namespace Rostering2
 			return text;
 		}
 
-		private static string DescribeShiftGroup(NumberFormatter problem, string key)
+		private static string DescribeShiftGroup(Calendar problem, string key)
 		{
 			if (key == null)
 			{
@@ -1222,7 +1222,7 @@ namespace Rostering2
 			}
 		}
 
-		private static string DescribeShiftType(NumberFormatter problem, string key)
+		private static string DescribeShiftType(Calendar problem, string key)
 		{
 			if (key == null)
 			{
@@ -1274,7 +1274,7 @@ namespace Rostering2
 
 	public class EmployeeData
 	{
-		internal NumberFormatter Source;
+		internal Calendar Source;
 
 		internal bool AllowOverlap = false;
 
@@ -1308,7 +1308,7 @@ namespace Rostering2
 
 		internal List<RestConstraint> PatternSets = new List<RestConstraint>();
 
-		internal EmployeeData(string name, NumberFormatter source)
+		internal EmployeeData(string name, Calendar source)
 		{
 			this.Name = name;
 			this.Source = source;
@@ -1321,7 +1321,7 @@ namespace Rostering2
 				return false;
 			}
 			// A non-preference "at least 0" requirement is always met, so it is not stored.
-			if (requirement.Function != RosterConstraint.ConstraintKind.Preference && requirement.MatchMode == RosterConstraint.OptimizationSense.AtLeast && requirement.MatchCount == 0)
+			if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar && requirement.MatchMode == RosterConstraint.OptimizationSense.Minimize && requirement.MatchCount == 0)
 			{
 				return false;
 			}
@@ -1347,7 +1347,7 @@ namespace Rostering2
 			requirement.NarrowDays(this.Source);
 			// An "at most n" requirement over n days or fewer can never be broken, so it is
 			// dropped. For example, at most 5 over 5 days.
-			if (requirement.Function != RosterConstraint.ConstraintKind.Preference && requirement.MatchMode == RosterConstraint.OptimizationSense.AtMost && requirement.MatchCount >= requirement.CountDays())
+			if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar && requirement.MatchMode == RosterConstraint.OptimizationSense.Maximize && requirement.MatchCount >= requirement.CountDays())
 			{
 				return false;
 			}
@@ -1364,7 +1364,7 @@ namespace Rostering2
 			}
 			// A non-preference "at least 0" limit is always met and is not stored. The threshold
 			// is compared through Dbl.EQ.
-			if (limit.Kind != RosterConstraint.ConstraintKind.Preference && limit.Comparison == RosterConstraint.OptimizationSense.AtLeast && ELTERO.NRP.Core.Dbl.EQ(limit.Threshold, 0.0))
+			if (limit.Kind != RosterConstraint.ConstraintKind.ConditionalVar && limit.Comparison == RosterConstraint.OptimizationSense.Minimize && ELTERO.NRP.Core.Dbl.EQ(limit.Threshold, 0.0))
 			{
 				return;
 			}
@@ -1460,7 +1460,7 @@ namespace Rostering2
 		/// Invalid combinations are cleared before Recalculate, so the penalties reflect the final
 		/// assignments.
 		/// </summary>
-		internal void Apply(NumberFormatter problem)
+		internal void Apply(Calendar problem)
 		{
 			this.roster = new Roster(problem);
 			foreach (ShiftAssignment assignment in this.ShiftList())
@@ -1501,10 +1501,10 @@ namespace Rostering2
 					return false;
 				}
 				allAssigned = true;
-				for (i = 0; i < block.Days.Length; i++)
+				for (i = 0; i < block.ShiftsByDay.Length; i++)
 				{
 					int day = assignment.Day + i;
-					Employee2[] shiftTypes = block.Days[i];
+					Employee2[] shiftTypes = block.ShiftsByDay[i];
 					for (int j = 0; j < shiftTypes.Length; j++)
 					{
 						Employee2 shiftType = shiftTypes[j];
@@ -1536,24 +1536,24 @@ namespace Rostering2
 			Roster roster = schedule.Context;
 			// The range check must come first, because the later checks index per-day arrays with
 			// day.
-			if (!roster.problem.IsDayInRange(day))
+			if (!roster.problem.IsValidDay(day))
 			{
 				Logger.Log(string.Concat("Warning: Unable to assign shift. Day : '", day.ToString(), "' outside of scheduling range."));
 				return false;
 			}
-			if (schedule.Person.FixedDaysOff[day])
+			if (schedule.Person.FixedUnassigned[day])
 			{
 				Logger.Log(string.Concat("Warning: Unable to assign shift on day ", day.ToString(), " to employee ", schedule.Person.Id, " because the day is a fixed day off."));
 				return false;
 			}
 			// On a locked day the shift is accepted even when the employee may not normally work
 			// it.
-			if (!schedule.Person.LockedDays[day] && !schedule.Person.CanWorkShift(shiftType.Index))
+			if (!schedule.Person.FixedDays[day] && !schedule.Person.CanWorkDay(shiftType.Index))
 			{
 				Logger.Log(string.Concat("Warning: Unable to assign shift on day ", day.ToString(), " to employee ", schedule.Person.Id, " because the employee is not allowed to work ShiftType: ", shiftType.Code, "."));
 				return false;
 			}
-			if (!schedule.Person.AllowsMultipleShifts())
+			if (!schedule.Person.HasCombinationRules)
 			{
 				// For single-shift employees an occupied day rejects the shift. A repeat of the
 				// same shift is rejected without a warning; a different shift is rejected with
@@ -1567,7 +1567,7 @@ namespace Rostering2
 					return false;
 				}
 			}
-			else if (schedule.AssignedFlags[day * roster.problem.GetShiftTypeCount() + shiftType.Index])
+			else if (schedule.AssignedFlags[day * roster.problem.ShiftTypeCount() + shiftType.Index])
 			{
 				// For multi-shift employees the flags form a flat day-by-shift array. A shift
 				// already set on that day is rejected without a warning.

@@ -202,7 +202,7 @@ namespace Rostering2 {
             double total;
             int day;
             // With one assignment per day, the table lookup gives the full day penalty.
-            if (!schedule.Person.HasCombinationRules()) {
+            if (!schedule.Person.HasCombinationRules) {
                 total = tracker.TotalPenalty;
                 for (day = firstDay; day <= lastDay; ++day) {
                     int assigned = schedule.Assignments[day];
@@ -219,7 +219,7 @@ namespace Rostering2 {
                 }
                 return total;
             } else {
-                int shiftCount = schedule.Context.Calendar.ShiftTypeCount();
+                int shiftCount = schedule.Context.problem.ShiftTypeCount();
                 double rangeTotal = tracker.TotalPenalty;
                 for (day = firstDay; day <= lastDay; ++day) {
                     double dayPenalty = 0.0D;
@@ -298,8 +298,8 @@ namespace Rostering2 {
             if (!collect) {
                 return null;
             } else {
-                int shiftCount = schedule.Context.Calendar.ShiftTypeCount();
-                int offIndex = schedule.Context.DayOffIndex;
+                int shiftCount = schedule.Context.problem.ShiftTypeCount();
+                int offIndex = schedule.Context.unassignedShift;
                 int dayCount = schedule.Person.Calendar.DayCount;
                 StringBuilder stringBuilder = new StringBuilder();
 
@@ -308,24 +308,24 @@ namespace Rostering2 {
                     // CellOff means the employee was asked to be off this day but is working.
                     if (schedule.Person.TargetTotals != null && Dbl.NE(schedule.Person.TargetTotals[day], 0.0D) && schedule.Assignments[day] != offIndex) {
                         penalty = schedule.Person.TargetTotals[day];
-                        stringBuilder.AppendLine("<Violation><ID></ID><Label>CellOff</Label><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+                        stringBuilder.AppendLine("<Violation><ID></ID><Label>CellOff</Label><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
                     }
 
                     if (schedule.Person.MinTotals != null && Dbl.NE(schedule.Person.MinTotals[day], 0.0D) && schedule.Assignments[day] == offIndex) {
                         penalty = schedule.Person.MinTotals[day];
-                        stringBuilder.AppendLine("<Violation><ID></ID><Label>CellOn</Label><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+                        stringBuilder.AppendLine("<Violation><ID></ID><Label>CellOn</Label><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
                     }
 
                     // ShiftOff means a shift the employee asked not to work was assigned. With
                     // combination rules, every flagged shift on the day is checked.
                     if (schedule.Person.TargetDays != null && schedule.Assignments[day] != offIndex) {
-                        if (!schedule.Person.HasCombinationRules()) {
+                        if (!schedule.Person.HasCombinationRules) {
                             int assigned = schedule.Assignments[day];
                             int cell = day * shiftCount + assigned;
                             if (Dbl.NE(schedule.Person.TargetDays[cell], 0.0D)) {
                                 penalty = schedule.Person.TargetDays[cell];
-                                string id = schedule.Context.Calendar.GetShiftType(assigned).Code;
-                                stringBuilder.AppendLine("<Violation><ID>" + id + "</ID><Label>ShiftOff</Label><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+                                string id = schedule.Context.problem.GetShiftType(assigned).Code;
+                                stringBuilder.AppendLine("<Violation><ID>" + id + "</ID><Label>ShiftOff</Label><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
                             }
                         } else {
                             int offset = day * shiftCount;
@@ -333,8 +333,8 @@ namespace Rostering2 {
                                 int cell = offset + shift;
                                 if (schedule.AssignedFlags[cell] && Dbl.NE(schedule.Person.TargetDays[cell], 0.0D)) {
                                     penalty = schedule.Person.TargetDays[cell];
-                                    string id = schedule.Context.Calendar.GetShiftType(shift).Code;
-                                    stringBuilder.AppendLine("<Violation><ID>" + id + "</ID><Label>ShiftOff</Label><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+                                    string id = schedule.Context.problem.GetShiftType(shift).Code;
+                                    stringBuilder.AppendLine("<Violation><ID>" + id + "</ID><Label>ShiftOff</Label><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
                                 }
                             }
                         }
@@ -349,7 +349,7 @@ namespace Rostering2 {
                                 // single assignment or the flag for that shift decides.
                                 if (schedule.Assignments[day] == offIndex) {
                                     violated = true;
-                                } else if (!schedule.Person.HasCombinationRules()) {
+                                } else if (!schedule.Person.HasCombinationRules) {
                                     if (schedule.Assignments[day] != shift) {
                                         violated = true;
                                     }
@@ -359,8 +359,8 @@ namespace Rostering2 {
 
                                 if (violated) {
                                     penalty = schedule.Person.MinDays[cell];
-                                    string id = schedule.Context.Calendar.GetShiftType(shift).Code;
-                                    stringBuilder.AppendLine("<Violation><ID>" + id + "</ID><Label>ShiftOn</Label><Penalty>" + NumberFormatter.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
+                                    string id = schedule.Context.problem.GetShiftType(shift).Code;
+                                    stringBuilder.AppendLine("<Violation><ID>" + id + "</ID><Label>ShiftOn</Label><Penalty>" + Calendar.Format(penalty) + "</Penalty><Cell>" + day + "</Cell></Violation>");
                                 }
                             }
                         }
@@ -374,10 +374,10 @@ namespace Rostering2 {
                         int day = schedule.Person.Shifts[request].Slot;
                         string entry;
                         double weight;
-                        if (!schedule.Person.HasCombinationRules()) {
+                        if (!schedule.Person.HasCombinationRules) {
                             if (schedule.Assignments[day] == offIndex || !group.ContainsShiftIndex(schedule.Assignments[day])) {
                                 weight = schedule.Person.Shifts[request].Weight;
-                                entry = "<Violation><ID>" + group.Id + "</ID><Label>ShiftGroupOn</Label><Penalty>" + NumberFormatter.Format(weight) + "</Penalty><Cell>" + day + "</Cell></Violation>";
+                                entry = "<Violation><ID>" + group.Id + "</ID><Label>ShiftGroupOn</Label><Penalty>" + Calendar.Format(weight) + "</Penalty><Cell>" + day + "</Cell></Violation>";
                                 stringBuilder.AppendLine(entry);
                             }
                         } else {
@@ -394,7 +394,7 @@ namespace Rostering2 {
 
                             if (!worked) {
                                 weight = schedule.Person.Shifts[request].Weight;
-                                entry = "<Violation><ID>" + group.Id + "</ID><Label>ShiftGroupOn</Label><Penalty>" + NumberFormatter.Format(weight) + "</Penalty><Cell>" + day + "</Cell></Violation>";
+                                entry = "<Violation><ID>" + group.Id + "</ID><Label>ShiftGroupOn</Label><Penalty>" + Calendar.Format(weight) + "</Penalty><Cell>" + day + "</Cell></Violation>";
                                 stringBuilder.AppendLine(entry);
                             }
                         }

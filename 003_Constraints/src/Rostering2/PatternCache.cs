@@ -48,9 +48,9 @@ namespace Rostering2
 		internal PatternCache(ScheduleModel model)
 		{
 			this.Source = model;
-			this.shiftCount = model.Calendar.A();
-			this.dayCount = model.Calendar.dl;
-			int requirementCount = model.VariableCount();
+			this.shiftCount = model.Calendar.ShiftTypeCount();
+			this.dayCount = model.Calendar.DayCount;
+			int requirementCount = model.VariableCount;
 			this.RequirementCount = requirementCount;
 			this.rootState = new State(0, this.dayCount);
 			this.stateCount = 1;
@@ -61,11 +61,11 @@ namespace Rostering2
 			// Requirements of kind Variable are counted first so the binding array can be
 			// allocated at its exact size.
 			int variableCount = 0;
-			for (int i = 0; i < model.VariableCount(); i++)
+			for (int i = 0; i < model.VariableCount; i++)
 			{
 				PatternRequirement requirement = model.GetVariable(i);
 				this.AddRequirement(i);
-				if (requirement.Function == RosterConstraint.ConstraintKind.Variable)
+				if (requirement.Function == RosterConstraint.ConstraintKind.ConditionalVar)
 				{
 					variableCount++;
 				}
@@ -75,10 +75,10 @@ namespace Rostering2
 			{
 				this.variableBindings = new VariableBinding[variableCount];
 				int bindingIndex = 0;
-				for (int i = 0; i < model.VariableCount(); i++)
+				for (int i = 0; i < model.VariableCount; i++)
 				{
 					PatternRequirement requirement = model.GetVariable(i);
-					if (requirement.Function == RosterConstraint.ConstraintKind.Variable)
+					if (requirement.Function == RosterConstraint.ConstraintKind.ConditionalVar)
 					{
 						// Each Variable requirement is tied to the rule whose index matches its
 						// Notes, so its outcome can be written into RuleFlags after scoring.
@@ -94,7 +94,7 @@ namespace Rostering2
 				// Each reachable state gets a random key, and a frontier's StateHash is the XOR of
 				// the keys of the states it holds, so two frontiers holding the same states
 				// usually hash alike.
-				this.StateKeys[i] = NumberFormatter.dk.Next(0, int.MaxValue);
+				this.StateKeys[i] = Calendar.Rng.Next(0, int.MaxValue);
 			}
 			// Two scratch frontiers sized to the final state count, used alternately when a range
 			// is scored without storing; one day's result is read while the other is overwritten.
@@ -132,7 +132,7 @@ namespace Rostering2
 			{
 				DayPattern pattern = requirement.Patterns[i];
 				int length = pattern.DayCount;
-				if (pattern.StartType == DayPattern.StartDayType.Any)
+				if (pattern.StartType == DayPattern.StartDayType.AnyDay)
 				{
 					for (int day = firstDay; day + length - 1 <= lastDay; day++)
 					{
@@ -181,11 +181,11 @@ namespace Rostering2
 				int value;
 				if (pattern.Days[offset] == DayPattern.DayState.Single || pattern.Days[offset] == DayPattern.DayState.NotSingle)
 				{
-					value = pattern.Singles[offset].ET;
+					value = pattern.Singles[offset].Index;
 				}
 				else if (pattern.Days[offset] == DayPattern.DayState.AnyOf || pattern.Days[offset] == DayPattern.DayState.NoneOf)
 				{
-					value = pattern.Groups[offset].EJ;
+					value = pattern.Groups[offset].Index;
 				}
 				else
 				{
@@ -342,7 +342,7 @@ namespace Rostering2
 
 		internal override double Penalty(EmployeeSchedule schedule)
 		{
-			return this.PenaltyUpTo(schedule, 0, schedule.Person.ck.dl - 1, true, false, 0.0);
+			return this.PenaltyUpTo(schedule, 0, schedule.Person.Calendar.DayCount - 1, true, false, 0.0);
 		}
 
 		internal override double PenaltyForRange(EmployeeSchedule schedule, int firstDay, int lastDay, bool store)
@@ -359,8 +359,8 @@ namespace Rostering2
 		/// </summary>
 		internal override double PenaltyUpTo(EmployeeSchedule schedule, int firstDay, int lastDay, bool store, bool stopEarly, double limit)
 		{
-			Calendar calendar = schedule.Person.ck;
-			bool multipleShifts = schedule.Person.A();
+			Calendar calendar = schedule.Person.Calendar;
+			bool multipleShifts = schedule.Person.HasCombinationRules;
 			int shiftCount = this.shiftCount;
 			Frontier[] frontiers = schedule.WorkloadCosts.Frontiers;
 			Frontier current = frontiers[firstDay];
@@ -471,7 +471,7 @@ namespace Rostering2
 								{
 									if (!multipleShifts)
 									{
-										if (calendar.A(transition.Value, shift))
+										if (calendar.IsInGroup(transition.Value, shift))
 										{
 											matched = true;
 										}
@@ -487,7 +487,7 @@ namespace Rostering2
 										}
 										for (int a = 0; a < active.Shifts.Count; a++)
 										{
-											if (calendar.A(transition.Value, active.Shifts[a]))
+											if (calendar.IsInGroup(transition.Value, active.Shifts[a]))
 											{
 												matched = true;
 												break;
@@ -503,7 +503,7 @@ namespace Rostering2
 								}
 								else if (!multipleShifts)
 								{
-									if (!calendar.A(transition.Value, shift))
+									if (!calendar.IsInGroup(transition.Value, shift))
 									{
 										matched = true;
 									}
@@ -517,7 +517,7 @@ namespace Rostering2
 									bool inGroup = false;
 									for (int a = 0; a < active.Shifts.Count; a++)
 									{
-										if (calendar.A(transition.Value, active.Shifts[a]))
+										if (calendar.IsInGroup(transition.Value, active.Shifts[a]))
 										{
 											inGroup = true;
 											break;
@@ -546,7 +546,7 @@ namespace Rostering2
 											// For a Variable requirement scored against a Max,
 											// counting stops once the count passes MatchCount,
 											// which keeps Seeds and Scores indexes bounded.
-											if (requirement.Function != RosterConstraint.ConstraintKind.Variable || requirement.MatchMode != RosterConstraint.ObjectiveKind.Max || count <= requirement.MatchCount)
+											if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar || requirement.MatchMode != RosterConstraint.OptimizationSense.Maximize || count <= requirement.MatchCount)
 											{
 												if (count > 0)
 												{
@@ -571,7 +571,7 @@ namespace Rostering2
 												// old count's score for the new one; once it reaches
 												// the limit the partial penalty is returned, since
 												// the schedule cannot beat the limit.
-												if (stopEarly && requirement.MatchMode == RosterConstraint.ObjectiveKind.Max)
+												if (stopEarly && requirement.MatchMode == RosterConstraint.OptimizationSense.Maximize)
 												{
 													if (count > 0)
 													{
@@ -619,7 +619,7 @@ namespace Rostering2
 			{
 				final = current;
 			}
-			for (int i = 0; i < this.Source.VariableCount(); i++)
+			for (int i = 0; i < this.Source.VariableCount; i++)
 			{
 				int count = final.GetCount(i);
 				total += this.Source.GetVariable(i).Scores[count];
@@ -645,10 +645,10 @@ namespace Rostering2
 		internal override string CollectViolations(EmployeeSchedule schedule, bool withDetails)
 		{
 			this.Penalty(schedule);
-			Calendar calendar = schedule.Person.ck;
-			bool multipleShifts = schedule.Person.A();
-			int shiftCount = calendar.A();
-			int dayCount = calendar.dl;
+			Calendar calendar = schedule.Person.Calendar;
+			bool multipleShifts = schedule.Person.HasCombinationRules;
+			int shiftCount = calendar.ShiftTypeCount();
+			int dayCount = calendar.DayCount;
 			WorkloadCostTracker costs = schedule.WorkloadCosts;
 			Frontier[] frontiers = costs.Frontiers;
 			int startDay = 0;
@@ -657,7 +657,7 @@ namespace Rostering2
 			// IsCountSatisfied returning true is treated as a violation here and in the HTML
 			// table; a Hard requirement adds one to the count for each such requirement.
 			costs.HardViolations = 0;
-			int requirementCount = this.Source.VariableCount();
+			int requirementCount = this.Source.VariableCount;
 			System.Text.StringBuilder[] matchCells = null;
 			if (withDetails)
 			{
@@ -741,17 +741,17 @@ namespace Rostering2
 								{
 									if (!multipleShifts)
 									{
-										if (calendar.A(transition.Value, shift))
+										if (calendar.IsInGroup(transition.Value, shift))
 										{
 											matched = true;
 										}
 									}
 									else
 									{
-										ShiftGroup group = calendar.B(transition.Value);
-										for (int g = 0; g < group.Ej.Length; g++)
+										ShiftGroup group = calendar.GetShiftGroup(transition.Value);
+										for (int g = 0; g < group.ShiftTypes.Length; g++)
 										{
-											if (schedule.AssignedFlags[day * shiftCount + group.Ej[g].ET])
+											if (schedule.AssignedFlags[day * shiftCount + group.ShiftTypes[g].Index])
 											{
 												matched = true;
 												break;
@@ -767,18 +767,18 @@ namespace Rostering2
 								}
 								else if (!multipleShifts)
 								{
-									if (!calendar.A(transition.Value, shift))
+									if (!calendar.IsInGroup(transition.Value, shift))
 									{
 										matched = true;
 									}
 								}
 								else
 								{
-									ShiftGroup group = calendar.B(transition.Value);
+									ShiftGroup group = calendar.GetShiftGroup(transition.Value);
 									bool inGroup = false;
-									for (int g = 0; g < group.Ej.Length; g++)
+									for (int g = 0; g < group.ShiftTypes.Length; g++)
 									{
-										if (schedule.AssignedFlags[day * shiftCount + group.Ej[g].ET])
+										if (schedule.AssignedFlags[day * shiftCount + group.ShiftTypes[g].Index])
 										{
 											inGroup = true;
 											break;
@@ -803,7 +803,7 @@ namespace Rostering2
 										{
 											Match match = matches[mi];
 											PatternRequirement requirement = match.Requirement;
-											if (requirement.Function != RosterConstraint.ConstraintKind.Variable)
+											if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar)
 											{
 												// Cells are listed only for requirements that end up
 												// violated, using the final count of the whole
@@ -845,10 +845,10 @@ namespace Rostering2
 				}
 			}
 			Frontier final = frontiers[frontiers.Length - 1];
-			for (int r = 0; r < this.Source.VariableCount(); r++)
+			for (int r = 0; r < this.Source.VariableCount; r++)
 			{
 				PatternRequirement requirement = this.Source.GetVariable(r);
-				if (requirement.Function == RosterConstraint.ConstraintKind.Hard)
+				if (requirement.Function == RosterConstraint.ConstraintKind.Constraint)
 				{
 					int count = final.GetCount(r);
 					if (requirement.IsCountSatisfied(count))
@@ -860,10 +860,10 @@ namespace Rostering2
 			if (withDetails)
 			{
 				System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-				for (int r = 0; r < this.Source.VariableCount(); r++)
+				for (int r = 0; r < this.Source.VariableCount; r++)
 				{
 					PatternRequirement requirement = this.Source.GetVariable(r);
-					if (requirement.Function != RosterConstraint.ConstraintKind.Variable)
+					if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar)
 					{
 						int count = final.GetCount(r);
 						if (requirement.IsCountSatisfied(count))
@@ -872,13 +872,13 @@ namespace Rostering2
 							stringBuilder.Append("<Violation><Label>" + XmlText.EscapeXml(requirement.Description) + "</Label><Count minmax=\"" + minMax + "\" tgt=\"" + requirement.MatchCount.ToString() + "\">" + count.ToString() + "</Count>");
 							double penalty = 0.0;
 							// Hard requirements report zero penalty and zero weight.
-							if (requirement.Function != RosterConstraint.ConstraintKind.Hard)
+							if (requirement.Function != RosterConstraint.ConstraintKind.Constraint)
 							{
 								penalty = requirement.Scores[count];
 							}
-							double weight = (requirement.Function != RosterConstraint.ConstraintKind.Hard) ? requirement.Weight : 0.0;
-							stringBuilder.Append("<WeightFunction weight=\"" + NumberFormatter.a(weight) + "\">" + RosterConstraint.DescribeKind(requirement.Function) + "</WeightFunction>");
-							stringBuilder.Append("<Penalty>" + NumberFormatter.a(penalty) + "</Penalty>");
+							double weight = (requirement.Function != RosterConstraint.ConstraintKind.Constraint) ? requirement.Weight : 0.0;
+							stringBuilder.Append("<WeightFunction weight=\"" + Calendar.Format(weight) + "\">" + RosterConstraint.DescribeKind(requirement.Function) + "</WeightFunction>");
+							stringBuilder.Append("<Penalty>" + Calendar.Format(penalty) + "</Penalty>");
 							stringBuilder.Append("<Matches>");
 							if (matchCells[r].Length > 0)
 							{
@@ -900,13 +900,13 @@ namespace Rostering2
 
 		internal override string RenderHtml(EmployeeSchedule schedule)
 		{
-			if (this.Source.VariableCount() == 0)
+			if (this.Source.VariableCount == 0)
 			{
 				return "";
 			}
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 			int maxLength = 0;
-			for (int i = 0; i < this.Source.VariableCount(); i++)
+			for (int i = 0; i < this.Source.VariableCount; i++)
 			{
 				PatternRequirement requirement = this.Source.GetVariable(i);
 				for (int k = 0; k < requirement.Patterns.Count; k++)
@@ -929,7 +929,7 @@ namespace Rostering2
 			stringBuilder.Append("</tr>");
 			Frontier[] frontiers = schedule.WorkloadCosts.Frontiers;
 			Frontier final = frontiers[frontiers.Length - 1];
-			for (int i = 0; i < this.Source.VariableCount(); i++)
+			for (int i = 0; i < this.Source.VariableCount; i++)
 			{
 				PatternRequirement requirement = this.Source.GetVariable(i);
 				int patternCount = requirement.Patterns.Count;
@@ -947,7 +947,7 @@ namespace Rostering2
 				}
 				stringBuilder.Append("<tr>");
 				string limitLabel;
-				if (requirement.MatchMode == RosterConstraint.ObjectiveKind.Max)
+				if (requirement.MatchMode == RosterConstraint.OptimizationSense.Maximize)
 				{
 					limitLabel = "Max";
 				}
@@ -967,11 +967,11 @@ namespace Rostering2
 				}
 				description.Append(limitLabel + " <span>" + requirement.MatchCount.ToString() + "</span> " + matchLabel + " between days <span>");
 				description.Append(requirement.FirstDay.ToString() + "</span>-<span>" + requirement.LastDay.ToString() + "</span> " + patternLabel + "<br/>");
-				if (requirement.Function == RosterConstraint.ConstraintKind.Hard)
+				if (requirement.Function == RosterConstraint.ConstraintKind.Constraint)
 				{
 					description.Append("[Hard constraint].");
 				}
-				else if (requirement.Function == RosterConstraint.ConstraintKind.Variable)
+				else if (requirement.Function == RosterConstraint.ConstraintKind.ConditionalVar)
 				{
 					description.Append("[Variable, ID=<span class=\"var\">" + requirement.Notes + "</span>, Value=");
 					if (violated)
@@ -986,10 +986,10 @@ namespace Rostering2
 				}
 				else
 				{
-					description.Append("[Soft constraint, weight=" + NumberFormatter.a(requirement.Weight) + ", function=" + RosterConstraint.DescribeKind(requirement.Function) + "].");
+					description.Append("[Soft constraint, weight=" + Calendar.Format(requirement.Weight) + ", function=" + RosterConstraint.DescribeKind(requirement.Function) + "].");
 				}
 				stringBuilder.Append("<td style=\"text-align : center;\" class=\"ptrnTblCell\" " + rowSpan + ">");
-				if (requirement.Function != RosterConstraint.ConstraintKind.Variable)
+				if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar)
 				{
 					if (violated)
 					{
@@ -1003,11 +1003,11 @@ namespace Rostering2
 				stringBuilder.Append("</td><td class=\"ptrnTblCell\" " + rowSpan + ">" + description.ToString() + "</td>");
 				stringBuilder.Append(requirement.Patterns[0].RenderRow(maxLength));
 				string matchedText = count.ToString();
-				if (requirement.Function == RosterConstraint.ConstraintKind.Variable || requirement.Function == RosterConstraint.ConstraintKind.Threshold)
+				if (requirement.Function == RosterConstraint.ConstraintKind.ConditionalVar || requirement.Function == RosterConstraint.ConstraintKind.Constant)
 				{
 					// Counts for Variable and Threshold requirements may be capped at MatchCount
 					// in Max mode, so a count at or above it is shown as a lower bound.
-					if (requirement.MatchMode == RosterConstraint.ObjectiveKind.Max && count >= requirement.MatchCount)
+					if (requirement.MatchMode == RosterConstraint.OptimizationSense.Maximize && count >= requirement.MatchCount)
 					{
 						matchedText = "&gt;= " + matchedText;
 					}

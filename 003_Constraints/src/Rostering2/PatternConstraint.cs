@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using ELTERO.NRP.Core;
+using Rostering;
 
 namespace Rostering2
 {
@@ -17,7 +18,7 @@ namespace Rostering2
         }
         internal int StartValue;
         internal DayState[] Days;
-        internal ShiftType[] Singles;
+        internal Employee2[] Singles;
         internal ShiftGroup[] Groups;
         internal StartDayType StartType;
         internal int DayCount;
@@ -28,7 +29,7 @@ namespace Rostering2
         /// by the same day position, so they are expected to be at least as long wherever a day
         /// needs them.
         /// </summary>
-        internal DayPattern(int day, StartDayType startType, DayState[] type, System.DayOfWeek dayOfWeek, ShiftType[] singles, ShiftGroup[] groups)
+        internal DayPattern(int day, StartDayType startType, DayState[] type, System.DayOfWeek dayOfWeek, Employee2[] singles, ShiftGroup[] groups)
         {
             this.StartValue = day;
             this.StartType = startType;
@@ -46,7 +47,7 @@ namespace Rostering2
         {
             DayState[] type = new DayState[this.Days.Length];
             System.Array.Copy(this.Days, type, type.Length);
-            ShiftType[] singles = new ShiftType[this.Singles.Length];
+            Employee2[] singles = new Employee2[this.Singles.Length];
             System.Array.Copy(this.Singles, singles, singles.Length);
             ShiftGroup[] groups = new ShiftGroup[this.Groups.Length];
             System.Array.Copy(this.Groups, groups, groups.Length);
@@ -76,12 +77,12 @@ namespace Rostering2
                 }
                 else if (type == DayState.Single)
                 {
-                    ShiftType r = this.Singles[Day];
+                    Employee2 r = this.Singles[Day];
                     numRowsHTML.Append(r.DisplayName);
                 }
                 else if (type == DayState.NotSingle)
                 {
-                    ShiftType r = this.Singles[Day];
+                    Employee2 r = this.Singles[Day];
                     numRowsHTML.Append("<nobr>Not " + r.DisplayName + "</nobr>");
                 }
                 else if (type == DayState.AnyOf)
@@ -173,13 +174,13 @@ namespace Rostering2
                 }
                 else if (type == DayState.Single)
                 {
-                    ShiftType rea = this.Singles[x];
+                    Employee2 rea = this.Singles[x];
                     defn.Append(rea.DisplayName);
 
                 }
                 else if (type == DayState.NotSingle)
                 {
-                    ShiftType rea = this.Singles[x];
+                    Employee2 rea = this.Singles[x];
                     defn.Append("Not " + rea.DisplayName);
                 }
                 else if (type == DayState.AnyOf)
@@ -214,7 +215,7 @@ namespace Rostering2
       internal double Weight = 1000;
       internal String Description = "";
       internal String Notes = String.Empty;
-      internal RosterConstraint.ConstraintKind Function = RosterConstraint.ConstraintKind.Hard;
+      internal RosterConstraint.ConstraintKind Function = RosterConstraint.ConstraintKind.Constraint;
       private bool relaxed;
       private RosterConstraint.ConstraintKind previousFunction;
       internal PatternRequirement(int minDay, int maxDay)
@@ -232,7 +233,7 @@ namespace Rostering2
         this.Seeds = new int[n + 1];
         for (int i = 0; i < this.Seeds.Length; i++)
         {
-          this.Seeds[i] = Rostering.NumberFormatter.Rng.Next(0, 2147483647);
+          this.Seeds[i] = Rostering.Calendar.Rng.Next(0, 2147483647);
         }
       }
       private void PreCalculateScores()
@@ -244,14 +245,14 @@ namespace Rostering2
           int num = 0;
           // In Min mode only counts below MatchCount deviate. For example, with MatchCount 4 and i
           // = 1, the deviation is 3.
-          if (this.MatchMode == RosterConstraint.OptimizationSense.Min)
+          if (this.MatchMode == RosterConstraint.OptimizationSense.Minimize)
           {
             if (i < this.MatchCount)
             {
               num = this.MatchCount - i;
             }
           }
-          else if (this.MatchMode == RosterConstraint.OptimizationSense.Max && i > this.MatchCount)
+          else if (this.MatchMode == RosterConstraint.OptimizationSense.Maximize && i > this.MatchCount)
           {
             num = i - this.MatchCount;
           }
@@ -264,11 +265,11 @@ namespace Rostering2
               num2 = Weight * num;
             else if (Function == RosterConstraint.ConstraintKind.Quadratic)
               num2 = this.Weight * num * num;
-            else if (Function == RosterConstraint.ConstraintKind.Step)
+            else if (Function == RosterConstraint.ConstraintKind.Constant)
               num2 = Weight;
-            else if (Function == RosterConstraint.ConstraintKind.Hard)
+            else if (Function == RosterConstraint.ConstraintKind.Constraint)
               num2 = 0.0;
-            else if (Function == RosterConstraint.ConstraintKind.Disabled)
+            else if (Function == RosterConstraint.ConstraintKind.ConditionalVar)
               num2 = 0.0;
             else
               ConsoleWriter.WriteLine("Warning: Unknown Function '" + Function.ToString() + "' @ PreCalculateScores()");
@@ -312,7 +313,7 @@ namespace Rostering2
       {
         // Only a Hard requirement can be relaxed. It becomes Exponential with weight d, and
         // relaxed records that Restore should return it to Hard.
-        if (this.Function == RosterConstraint.ConstraintKind.Hard)
+        if (this.Function == RosterConstraint.ConstraintKind.Constraint)
         {
           this.Function = RosterConstraint.ConstraintKind.Exponential;
           this.Weight = d;
@@ -333,9 +334,9 @@ namespace Rostering2
           // Exponential, Hard and Disabled are never tightened here.
           if (Dbl.GT(this.Weight, d))
           {
-              if (this.Function == RosterConstraint.ConstraintKind.Linear || Function == RosterConstraint.ConstraintKind.Quadratic || this.Function == RosterConstraint.ConstraintKind.Step)
+              if (this.Function == RosterConstraint.ConstraintKind.Linear || Function == RosterConstraint.ConstraintKind.Quadratic || this.Function == RosterConstraint.ConstraintKind.Constant)
               {
-                  this.Function = RosterConstraint.ConstraintKind.Hard;
+                  this.Function = RosterConstraint.ConstraintKind.Constraint;
                   this.PreCalculateScores();
                   return true;
               }
@@ -356,13 +357,13 @@ namespace Rostering2
           // Restore resets to Hard without touching Weight, and only after a successful Relax.
           if (this.relaxed)
           {
-              this.Function = RosterConstraint.ConstraintKind.Hard;
+              this.Function = RosterConstraint.ConstraintKind.Constraint;
               this.PreCalculateScores();
           }
       }
       internal bool IsCountSatisfied(int n)
       {
-        if (this.MatchMode == RosterConstraint.OptimizationSense.Max)
+        if (this.MatchMode == RosterConstraint.OptimizationSense.Maximize)
         {
           // The comparisons are strict. In Max mode n equal to MatchCount returns false, and in
           // Min mode any n below MatchCount returns true.
@@ -379,11 +380,11 @@ namespace Rostering2
             return 8;
           case RosterConstraint.ConstraintKind.Exponential:
             return 6;
-          case RosterConstraint.ConstraintKind.Step:
+          case RosterConstraint.ConstraintKind.Constant:
             return 4;
-          case RosterConstraint.ConstraintKind.Hard:
+          case RosterConstraint.ConstraintKind.Constraint:
             return 2;
-          case RosterConstraint.ConstraintKind.Disabled:
+          case RosterConstraint.ConstraintKind.ConditionalVar:
             return 1;
           default:
             return 0;
@@ -426,7 +427,7 @@ namespace Rostering2
           return num4 - num3;
         }
       }
-      internal bool NarrowDays(RosterModel u)
+      internal bool NarrowDays(Calendar u)
       {
         // num tracks the earliest start and num2 the latest end day over all patterns, with -1
         // meaning none found yet.
@@ -496,11 +497,11 @@ namespace Rostering2
         // The text gives the description, the mode, the count and the day range, then one line per
         // pattern.
         StringBuilder stringBuilder = new StringBuilder(this.Description + System.Environment.NewLine + "Requires ");
-        if (this.MatchMode == RosterConstraint.OptimizationSense.Max)
+        if (this.MatchMode == RosterConstraint.OptimizationSense.Maximize)
         {
           stringBuilder.Append("max ");
         }
-        else if (this.MatchMode == RosterConstraint.OptimizationSense.Min)
+        else if (this.MatchMode == RosterConstraint.OptimizationSense.Minimize)
         {
           stringBuilder.Append("min ");
         }

@@ -69,7 +69,7 @@ namespace Rostering2 {
                     if (rule.IsHard) {
                         stringBuilder.Append("<br/>[Hard constraint].");
                     } else {
-                        stringBuilder.Append("<br/>[Soft constraint, weight=" + NumberFormatter.Format(rule.Weight) + "].<br/>");
+                        stringBuilder.Append("<br/>[Soft constraint, weight=" + Calendar.Format(rule.Weight) + "].<br/>");
                     }
 
                     stringBuilder.Append("</td>");
@@ -100,7 +100,7 @@ namespace Rostering2 {
             ConstraintResults results = schedule.CoverCosts;
             double total = 0.0D;
             Calendar calendar = schedule.Person.Calendar;
-            bool multiShift = schedule.Person.HasCombinationRules();
+            bool multiShift = schedule.Person.HasCombinationRules;
 
             for (int index = 0; index < rules.Length; ++index) {
                 RestConstraint rule = rules[index];
@@ -115,7 +115,7 @@ namespace Rostering2 {
                     long lastEnd = rule.StartTime.Ticks;
                     if (previousDay >= 0) {
                         int assigned = schedule.Assignments[previousDay];
-                        if (assigned != schedule.Context.DayOffIndex) {
+                        if (assigned != schedule.Context.unassignedShift) {
                             if (!multiShift) {
                                 if (!rule.ContainsRestShift(assigned)) {
                                     long end = calendar.GetShiftType(assigned).GetLastEnd().Ticks + TimeSpan.TicksPerDay * (long)previousDay;
@@ -150,7 +150,7 @@ namespace Rostering2 {
 
                     for (; day < endDay && !satisfied; ++day) {
                         int assigned = schedule.Assignments[day];
-                        if (assigned != schedule.Context.DayOffIndex) {
+                        if (assigned != schedule.Context.unassignedShift) {
                             if (!multiShift) {
                                 if (!rule.ContainsRestShift(assigned)) {
                                     // Rest is measured as the gap from the latest end so far to
@@ -179,7 +179,7 @@ namespace Rostering2 {
                         }
                     }
 
-                    if (!satisfied && rule.ToDay < calendar.DayCount && schedule.Assignments[rule.ToDay] != schedule.Context.DayOffIndex) {
+                    if (!satisfied && rule.ToDay < calendar.DayCount && schedule.Assignments[rule.ToDay] != schedule.Context.unassignedShift) {
                         if (!multiShift) {
                             int assigned = schedule.Assignments[rule.ToDay];
                             if (!rule.ContainsRestShift(assigned)) {
@@ -258,7 +258,7 @@ namespace Rostering2 {
                 for (int i = 0; i < rules.Length; ++i) {
                     RestConstraint rule = rules[i];
                     if (results.Satisfied[i]) {
-                        builder.Append("<Violation><Constraint>" + this.Name() + "</Constraint><Label>" + XmlText.EscapeXml(rule.Label) + "</Label><Count>1</Count><WeightFunction>" + (rule.IsHard ? RosterConstraint.DescribeKind(RosterConstraint.ConstraintKind.Hard) : RosterConstraint.DescribeKind(RosterConstraint.ConstraintKind.Soft)) + "</WeightFunction><Penalty>" + NumberFormatter.Format(results.Penalties[i]) + "</Penalty><Cells>");
+                        builder.Append("<Violation><Constraint>" + this.Name() + "</Constraint><Label>" + XmlText.EscapeXml(rule.Label) + "</Label><Count>1</Count><WeightFunction>" + (rule.IsHard ? RosterConstraint.DescribeKind(RosterConstraint.ConstraintKind.Constraint) : RosterConstraint.DescribeKind(RosterConstraint.ConstraintKind.Constant)) + "</WeightFunction><Penalty>" + Calendar.Format(results.Penalties[i]) + "</Penalty><Cells>");
                         // The listed cells are clamped to the last calendar day.
                         int lastCell = rule.ToDay < calendar.DayCount ? rule.ToDay : calendar.DayCount - 1;
 

@@ -63,6 +63,7 @@ namespace Rostering2
       Constant = 2,
       Constraint = 3,
       ConditionalVar = 4,
+      Exponential = 5,
     }
 
     internal enum OptimizationSense

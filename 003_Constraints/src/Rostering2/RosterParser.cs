@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using Constraints;
 using Rostering;
+using Calendar = Rostering.Calendar;
 
 namespace Rostering2
 {
@@ -111,7 +112,7 @@ namespace Rostering2
         /// Employees with the same set of contracts share one group. The group bundles every rule
         /// of those contracts and is cached in contractGroups.
         /// </summary>
-        internal ScheduleModel GetOrCreateContractGroup(List<string> contractIds, NumberFormatter roster)
+        internal ScheduleModel GetOrCreateContractGroup(List<string> contractIds, Calendar roster)
         {
             // Without contracts, a group is created with a fresh random label and is not cached.
             // Every employee without a contract therefore gets a separate group.
@@ -279,11 +280,11 @@ namespace Rostering2
         }
 
         /// <summary>
-        /// A single ID is tried as a shift group first. If it names a shift type instead, roster.a
-        /// is called with the one-element list. Several IDs always go to roster.a with the whole
+        /// A single ID is tried as a shift group first. If it names a shift type instead, roster.GetShiftGroup
+        /// is called with the one-element list. Several IDs always go to roster.GetShiftGroup with the whole
         /// list. Empty text or an unknown ID returns null after a warning.
         /// </summary>
-        private static ShiftGroup ResolveShiftGroup(string text, NumberFormatter roster, XmlReader reader)
+        private static ShiftGroup ResolveShiftGroup(string text, Calendar roster, XmlReader reader)
         {
             List<string> ids = RosterParser.SplitList(text);
             if (ids.Count == 0)
@@ -294,21 +295,21 @@ namespace Rostering2
             if (ids.Count == 1)
             {
                 string id = ids[0];
-                ShiftGroup group = roster.b(id);
+                ShiftGroup group = roster.FindShiftGroup(id);
                 if (group != null)
                 {
                     return group;
                 }
-                if (roster.a(id) != null)
+                if (roster.FindShiftType(id) != null)
                 {
-                    return roster.a(ids);
+                    return roster.GetShiftGroup(ids);
                 }
                 Logger.Log("Warning: '" + id + "' is not a defined ShiftGroup or ShiftType ID (" + RosterParser.DescribePosition(reader) + ").");
                 return null;
             }
             else
             {
-                ShiftGroup group = roster.a(ids);
+                ShiftGroup group = roster.GetShiftGroup(ids);
                 if (group != null)
                 {
                     return group;
@@ -323,7 +324,7 @@ namespace Rostering2
         /// group's shifts. With several IDs, only shift types are accepted; unknown and repeated
         /// IDs are warned about and dropped. Returns null when nothing is left.
         /// </summary>
-        internal static List<Employee2> ResolveShiftTypes(List<string> ids, NumberFormatter roster, XmlReader reader)
+        internal static List<Employee2> ResolveShiftTypes(List<string> ids, Calendar roster, XmlReader reader)
         {
             if (ids.Count == 0)
             {
@@ -332,12 +333,12 @@ namespace Rostering2
             if (ids.Count == 1)
             {
                 string id = ids[0];
-                ShiftGroup group = roster.b(id);
+                ShiftGroup group = roster.FindShiftGroup(id);
                 if (group != null)
                 {
-                    return new List<Employee2>(group.Ej);
+                    return new List<Employee2>(group.ShiftTypes);
                 }
-                Employee2 shift = roster.a(id);
+                Employee2 shift = roster.FindShiftType(id);
                 if (shift != null)
                 {
                     return new List<Employee2>
@@ -353,7 +354,7 @@ namespace Rostering2
                 List<Employee2> list = new List<Employee2>(ids.Count);
                 foreach (string id in ids)
                 {
-                    Employee2 shift = roster.a(id);
+                    Employee2 shift = roster.FindShiftType(id);
                     // Repeats are detected with List.Contains on Employee2, so "E,E" keeps one
                     // entry and logs the second.
                     if (shift != null && !list.Contains(shift))
@@ -377,7 +378,7 @@ namespace Rostering2
         /// The path is stored on the result only when parsing succeeded. On any failure null is
         /// returned and the error is logged rather than thrown.
         /// </summary>
-        public NumberFormatter LoadFromFile(string path)
+        public Calendar LoadFromFile(string path)
         {
             FileStream stream = null;
             try
@@ -385,8 +386,8 @@ namespace Rostering2
                 // FileShare.Read lets other readers open the file while it is loaded.
                 stream = new FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 StreamReader streamReader = new StreamReader(stream);
-                NumberFormatter roster = this.ParseRoster(streamReader);
-                roster.DZ = path;
+                Calendar roster = this.ParseRoster(streamReader);
+                roster.FilePath = path;
                 if (stream != null)
                 {
                     stream.Dispose();
@@ -404,15 +405,15 @@ namespace Rostering2
             }
         }
 
-        internal NumberFormatter LoadFromString(string xml)
+        internal Calendar LoadFromString(string xml)
         {
             StreamReader streamReader = null;
             try
             {
                 streamReader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
-                NumberFormatter roster = this.ParseRoster(streamReader);
+                Calendar roster = this.ParseRoster(streamReader);
                 // A model loaded from a string has no file path.
-                roster.DZ = null;
+                roster.FilePath = null;
                 if (streamReader != null)
                 {
                     streamReader.Dispose();
@@ -430,7 +431,7 @@ namespace Rostering2
             }
         }
 
-        internal NumberFormatter ParseRoster(StreamReader streamReader)
+        internal Calendar ParseRoster(StreamReader streamReader)
         {
             XmlReader reader = null;
             try
@@ -466,7 +467,7 @@ namespace Rostering2
                     Logger.Log("Error: End date is earlier than start date (" + DescribePosition(reader) + ").");
                     return null;
                 }
-                NumberFormatter roster = new NumberFormatter(firstDay, lastDay);
+                Calendar roster = new Calendar(firstDay, lastDay);
 
                 if (this.MoveToSection(ref reader, streamReader, "Skills"))
                 {
@@ -576,7 +577,7 @@ namespace Rostering2
                 this.ApplyCoverWeights(roster);
                 // Cover that targets shift blocks is kept separately in shiftBlockCover and handed
                 // over only after everything is parsed.
-                roster.A(this.shiftBlockCover);
+                roster.Complete(this.shiftBlockCover);
                 return roster;
             }
             catch (Exception ex)
@@ -665,7 +666,7 @@ namespace Rostering2
         /// A contract rejected as a duplicate has still been read completely, so the reader stays
         /// on the next sibling.
         /// </summary>
-        private void ParseContracts(XmlReader reader, NumberFormatter roster)
+        private void ParseContracts(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -684,7 +685,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        private EmployeeData ParseContract(XmlReader reader, NumberFormatter roster)
+        private EmployeeData ParseContract(XmlReader reader, Calendar roster)
         {
             // A missing ID attribute gives a null name, and AddContract would then throw on the
             // null key, failing the whole load.
@@ -739,7 +740,7 @@ namespace Rostering2
                             List<string> ids = RosterParser.SplitList(shiftAttribute);
                             if (ids.Count == 1)
                             {
-                                Employee2 found = roster.a(ids[0]);
+                                Employee2 found = roster.FindShiftType(ids[0]);
                                 if (found == null)
                                 {
                                     Logger.Log("Warning: ShiftType '" + shiftAttribute + "' in constraint MinRestTime is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -817,7 +818,7 @@ namespace Rostering2
                             if (ids.Count == 1)
                             {
                                 string restShiftId = ids[0];
-                                Employee2 restShift = roster.a(restShiftId);
+                                Employee2 restShift = roster.FindShiftType(restShiftId);
                                 if (restShift != null)
                                 {
                                     restShifts = new List<Employee2>
@@ -827,10 +828,10 @@ namespace Rostering2
                                 }
                                 else
                                 {
-                                    ShiftGroup restGroup = roster.b(restShiftId);
+                                    ShiftGroup restGroup = roster.FindShiftGroup(restShiftId);
                                     if (restGroup != null)
                                     {
-                                        restShifts = new List<Employee2>(restGroup.Ej);
+                                        restShifts = new List<Employee2>(restGroup.ShiftTypes);
                                     }
                                     else
                                     {
@@ -855,11 +856,11 @@ namespace Rostering2
                             List<int> exceptionIds = new List<int>();
                             List<string> exceptionNames = RosterParser.SplitList(nextDayExceptionAttribute);
                             // "-" is taken out before ResolveShiftTypes, so it is not logged as an
-                            // undefined shift type. It is recorded as the value roster.A()
+                            // undefined shift type. It is recorded as the value roster.ShiftTypeCount()
                             // instead.
                             if (exceptionNames.RemoveAll((string s) => s.Equals("-", StringComparison.Ordinal)) > 0)
                             {
-                                exceptionIds.Add(roster.A());
+                                exceptionIds.Add(roster.ShiftTypeCount());
                             }
                             // An unresolvable name here only produces the warning from
                             // ResolveShiftTypes. Unlike restShifts, it does not invalidate the
@@ -934,7 +935,7 @@ namespace Rostering2
                             if (ids.Count == 1)
                             {
                                 string restShiftId = ids[0];
-                                Employee2 restShift = roster.a(restShiftId);
+                                Employee2 restShift = roster.FindShiftType(restShiftId);
                                 if (restShift != null)
                                 {
                                     restShifts = new List<Employee2>
@@ -944,10 +945,10 @@ namespace Rostering2
                                 }
                                 else
                                 {
-                                    ShiftGroup restGroup = roster.b(restShiftId);
+                                    ShiftGroup restGroup = roster.FindShiftGroup(restShiftId);
                                     if (restGroup != null)
                                     {
-                                        restShifts = new List<Employee2>(restGroup.Ej);
+                                        restShifts = new List<Employee2>(restGroup.ShiftTypes);
                                     }
                                     else
                                     {
@@ -972,22 +973,22 @@ namespace Rostering2
                         long restTicks = (long)(6.0E+08 * restMinutes);
                         if (valid)
                         {
-                            int startIndex = roster.a(start);
-                            int endIndex = roster.a(end);
+                            int startIndex = roster.GetDayIndex(start);
+                            int endIndex = roster.GetDayIndex(end);
 
-                            // The rule is dropped only if it lies wholly before roster.d() or
-                            // starts at or beyond roster.dl. Partial overlap is kept, with offsets
-                            // measured from roster.d().
-                            if (end <= roster.d() || startIndex >= roster.dl)
+                            // The rule is dropped only if it lies wholly before roster.GetStartDate() or
+                            // starts at or beyond roster.DayCount. Partial overlap is kept, with offsets
+                            // measured from roster.GetStartDate().
+                            if (end <= roster.GetStartDate() || startIndex >= roster.DayCount)
                             {
                                 // The rest period lies completely outside of the planning period
                                 Logger.Log("Warning: Not adding RestBetweenDates constraint. Start and end times are outside planning horizon (start=" + start.ToString("G") + " end=" + end.ToString("G") + ") (" + RosterParser.DescribePosition(reader) + ").");
                             }
                             else
                             {
-                                // The offsets can be negative when start lies before roster.d().
-                                TimeSpan startOffset = start - roster.d();
-                                TimeSpan endOffset = end - roster.d();
+                                // The offsets can be negative when start lies before roster.GetStartDate().
+                                TimeSpan startOffset = start - roster.GetStartDate();
+                                TimeSpan endOffset = end - roster.GetStartDate();
 
                                 int[] restShiftTypeIds;
                                 if (restShifts == null)
@@ -1039,7 +1040,7 @@ namespace Rostering2
                                         List<string> ids = RosterParser.SplitList(shiftAttribute);
                                         if (ids.Count == 1)
                                         {
-                                            Employee2 found = roster.a(ids[0]);
+                                            Employee2 found = roster.FindShiftType(ids[0]);
                                             if (found == null)
                                             {
                                                 Logger.Log("Warning: ShiftType '" + shiftAttribute + "' in constraint MinRestTime (MultipleShiftsPerDay) is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -1086,7 +1087,7 @@ namespace Rostering2
                                     while (!reader.Name.Equals("ValidGroup"))
                                     {
                                         string name = reader.ReadElementContentAsString("Shift", "");
-                                        Employee2 shift = roster.a(name);
+                                        Employee2 shift = roster.FindShiftType(name);
                                         if (shift == null)
                                         {
                                             Logger.Log("Warning: Undefined ShiftType: '" + name + "' in ValidGroup (" + RosterParser.DescribePosition(reader) + ").");
@@ -1116,27 +1117,27 @@ namespace Rostering2
                     }
                     else if (reader.Name.Equals("MinTot"))
                     {
-                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.iI, false);
+                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.Minimize, false);
                     }
                     else if (reader.Name.Equals("MaxTot"))
                     {
-                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.ih, false);
+                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.Maximize, false);
                     }
                     else if (reader.Name.Equals("MinSeq"))
                     {
-                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.iI, true);
+                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.Minimize, true);
                     }
                     else if (reader.Name.Equals("MaxSeq"))
                     {
-                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.ih, true);
+                        RosterParser.ParseTotalConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.Maximize, true);
                     }
                     else if (reader.Name.Equals("MinWeekends"))
                     {
-                        RosterParser.ParseSequenceConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.iI);
+                        RosterParser.ParseSequenceConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.Minimize);
                     }
                     else if (reader.Name.Equals("MaxWeekends"))
                     {
-                        RosterParser.ParseSequenceConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.ih);
+                        RosterParser.ParseSequenceConstraint(reader, roster, contract, RosterConstraint.OptimizationSense.Maximize);
                     }
                     else if (reader.Name.Equals("ValidShifts"))
                     {
@@ -1159,28 +1160,28 @@ namespace Rostering2
                         {
                             foreach (string shiftId in RosterParser.SplitList(shiftAttribute))
                             {
-                                Employee2 shift = roster.a(shiftId);
+                                Employee2 shift = roster.FindShiftType(shiftId);
                                 if (shift != null)
                                 {
                                     contract.ShiftTypes.Add(shift);
                                 }
                                 else
                                 {
-                                    ShiftGroup group = roster.b(shiftId);
+                                    ShiftGroup group = roster.FindShiftGroup(shiftId);
                                     if (group != null)
                                     {
                                         // A group's shifts are added without a duplicate check,
                                         // unlike shifts taken from a block.
-                                        contract.ShiftTypes.AddRange(group.Ej);
+                                        contract.ShiftTypes.AddRange(group.ShiftTypes);
                                     }
                                     else
                                     {
-                                        ShiftBlock block = roster.C(shiftId);
+                                        ShiftBlock block = roster.FindShiftBlock(shiftId);
                                         if (block != null)
                                         {
-                                            for (int i = 0; i < block.dY.Length; i++)
+                                            for (int i = 0; i < block.ShiftsByDay.Length; i++)
                                             {
-                                                foreach (Employee2 blockShift in block.dY[i])
+                                                foreach (Employee2 blockShift in block.ShiftsByDay[i])
                                                 {
                                                     if (blockShift != null && !contract.ShiftTypes.Contains(blockShift))
                                                     {
@@ -1216,26 +1217,26 @@ namespace Rostering2
                         {
                             foreach (string shiftId in RosterParser.SplitList(shiftAttribute))
                             {
-                                Employee2 shift = roster.a(shiftId);
+                                Employee2 shift = roster.FindShiftType(shiftId);
                                 if (shift != null)
                                 {
                                     contract.AllowedShiftTypes.Add(shift);
                                 }
                                 else
                                 {
-                                    ShiftGroup group = roster.b(shiftId);
+                                    ShiftGroup group = roster.FindShiftGroup(shiftId);
                                     if (group != null)
                                     {
-                                        contract.AllowedShiftTypes.AddRange(group.Ej);
+                                        contract.AllowedShiftTypes.AddRange(group.ShiftTypes);
                                     }
                                     else
                                     {
-                                        ShiftBlock block = roster.C(shiftId);
+                                        ShiftBlock block = roster.FindShiftBlock(shiftId);
                                         if (block != null)
                                         {
-                                            for (int j = 0; j < block.dY.Length; j++)
+                                            for (int j = 0; j < block.ShiftsByDay.Length; j++)
                                             {
-                                                foreach (Employee2 blockShift in block.dY[j])
+                                                foreach (Employee2 blockShift in block.ShiftsByDay[j])
                                                 {
                                                     if (blockShift != null && !contract.AllowedShiftTypes.Contains(blockShift))
                                                     {
@@ -1265,10 +1266,10 @@ namespace Rostering2
             return contract;
         }
 
-        private ResourceAssignment[] BuildRestTable(NumberFormatter roster, List<ResourceAssignment> rules)
+        private ResourceAssignment[] BuildRestTable(Calendar roster, List<ResourceAssignment> rules)
         {
-            // One slot per index returned by roster.A(). Slots no rule reaches stay null.
-            ResourceAssignment[] table = new ResourceAssignment[roster.A()];
+            // One slot per index returned by roster.ShiftTypeCount(). Slots no rule reaches stay null.
+            ResourceAssignment[] table = new ResourceAssignment[roster.ShiftTypeCount()];
             // Only the first rule that names neither a single shift nor a list fills every slot.
             // The break means any later catch-all rule is ignored.
             foreach (ResourceAssignment rule in rules)
@@ -1306,7 +1307,7 @@ namespace Rostering2
             return table;
         }
 
-        private void ParseCoverRequirements(XmlReader reader, NumberFormatter roster)
+        private void ParseCoverRequirements(XmlReader reader, Calendar roster)
         {
             // The first child of each cover element chooses how the day is given: a <Date>, a day
             // number, or a weekday name. Any other first child is read as a number or weekday from
@@ -1340,9 +1341,9 @@ namespace Rostering2
                 if (byDate)
                 {
                     DateTime date = DateTime.Parse(dayText, RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        day = roster.a(date);
+                        day = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -1352,7 +1353,7 @@ namespace Rostering2
                 }
                 else if (int.TryParse(dayText, NumberStyles.Integer, RosterParser.Culture, out day))
                 {
-                    if (!roster.c(day))
+                    if (!roster.IsValidDay(day))
                     {
                         Logger.Log("Warning: Cover for day : " + day.ToString() + " not in scheduling period range (" + RosterParser.DescribePosition(reader) + ").");
                         inRange = false;
@@ -1411,7 +1412,7 @@ namespace Rostering2
                     // than skipped, so the loop ends on this element's end tag.
                     if (inRange)
                     {
-                        roster.dp.A(cover);
+                        roster.Cover.AddRequest(cover);
                         this.shiftBlockCover.Add(blockCover);
                     }
                 }
@@ -1425,7 +1426,7 @@ namespace Rostering2
                     }
                     if (inRange)
                     {
-                        roster.dp.A(cover);
+                        roster.Cover.AddRequest(cover);
                         this.shiftBlockCover.Add(blockCover);
                     }
                 }
@@ -1438,7 +1439,7 @@ namespace Rostering2
         /// blockCover and all others to shiftCover. A &lt;Cover&gt; without a target, or with an
         /// unknown one, adds nothing.
         /// </summary>
-        private void ParseCover(XmlReader reader, List<RequirementLine> shiftCover, List<RequirementLine> blockCover, NumberFormatter roster)
+        private void ParseCover(XmlReader reader, List<RequirementLine> shiftCover, List<RequirementLine> blockCover, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -1566,7 +1567,7 @@ namespace Rostering2
             }
             if (isShiftBlock)
             {
-                if (roster.C(shiftId) == null)
+                if (roster.FindShiftBlock(shiftId) == null)
                 {
                     Logger.Log("Warning: Unknown ShiftBlock: " + shiftId + ". Unable to add cover constraint for this ShiftBlock (" + RosterParser.DescribePosition(reader) + ").");
                     return;
@@ -1588,7 +1589,7 @@ namespace Rostering2
                     string id = ids[0];
                     if (scope == Objective.Scope.Global || source == Objective.ArgumentSource.Variable)
                     {
-                        if (roster.a(id) == null)
+                        if (roster.FindShiftType(id) == null)
                         {
                             Logger.Log("Warning: Unknown ShiftType: " + id + ". Unable to add cover constraint for this ShiftType (" + RosterParser.DescribePosition(reader) + ").");
                             return;
@@ -1596,9 +1597,9 @@ namespace Rostering2
                     }
                     else if (scope == Objective.Scope.Personal || source == Objective.ArgumentSource.VariableList)
                     {
-                        if (roster.b(id) == null)
+                        if (roster.FindShiftGroup(id) == null)
                         {
-                            if (roster.a(id) != null)
+                            if (roster.FindShiftType(id) != null)
                             {
                                 shiftId = id;
                                 if (scope == Objective.Scope.Personal)
@@ -1624,10 +1625,10 @@ namespace Rostering2
                 }
                 else
                 {
-                    ShiftGroup group = roster.a(ids);
+                    ShiftGroup group = roster.GetShiftGroup(ids);
                     if (group != null)
                     {
-                        shiftId = group.Ei;
+                        shiftId = group.Id;
                         if (scope == Objective.Scope.Global)
                         {
                             scope = Objective.Scope.Personal;
@@ -1645,7 +1646,7 @@ namespace Rostering2
                 }
             }
             // A <Skill> with a comma list becomes a skill group. A <SkillGroup> whose single ID is
-            // not known to roster.D is treated as a single skill.
+            // not known to roster.FindSkillGroup is treated as a single skill.
             if (coupling == Objective.Coupling.Shared)
             {
                 List<string> skillIds = RosterParser.SplitList(skillId);
@@ -1655,7 +1656,7 @@ namespace Rostering2
                 }
                 else if (skillIds.Count > 1)
                 {
-                    SkillGroup skillGroup = roster.b(skillIds);
+                    SkillGroup skillGroup = roster.GetSkillGroup(skillIds);
                     if (skillGroup != null)
                     {
                         skillId = skillGroup.GroupName;
@@ -1674,14 +1675,14 @@ namespace Rostering2
                 if (skillIds.Count == 1)
                 {
                     skillId = skillIds[0];
-                    if (roster.D(skillId) == null)
+                    if (roster.FindSkillGroup(skillId) == null)
                     {
                         coupling = Objective.Coupling.Shared;
                     }
                 }
                 else if (skillIds.Count > 1)
                 {
-                    SkillGroup skillGroup = roster.b(skillIds);
+                    SkillGroup skillGroup = roster.GetSkillGroup(skillIds);
                     if (skillGroup != null)
                     {
                         skillId = skillGroup.GroupName;
@@ -1831,7 +1832,7 @@ namespace Rostering2
         /// takes the under-staffing setting and Maximum takes the over-staffing setting. Plain
         /// lines take the min-under or max-over setting.
         /// </summary>
-        private void ApplyCoverWeights(NumberFormatter roster)
+        private void ApplyCoverWeights(Calendar roster)
         {
             // Without a <CoverWeights> section, lines keep the Constraint function and zero weight
             // from CoverSpec.
@@ -1839,7 +1840,7 @@ namespace Rostering2
             {
                 return;
             }
-            foreach (DayRule day in roster.dp.Cw)
+            foreach (DayRule day in roster.Cover.Requests)
             {
                 foreach (RequirementLine line in day.Entries)
                 {
@@ -1920,10 +1921,10 @@ namespace Rostering2
         /// period, if the region is reversed, or if the resource has no ID in the roster. In those
         /// cases both limits are dropped.
         /// </summary>
-        private static ResourceLimit[] ParseTimeUnitsLimits(XmlReader reader, NumberFormatter roster)
+        private static ResourceLimit[] ParseTimeUnitsLimits(XmlReader reader, Calendar roster)
         {
             int regionStart = 0;
-            int regionEnd = roster.dl - 1;
+            int regionEnd = roster.DayCount - 1;
             ResourceLimit minimum = null;
             ResourceLimit maximum = null;
             ResourceLimit[] result = new ResourceLimit[2];
@@ -1944,17 +1945,17 @@ namespace Rostering2
                 if (reader.Name.Equals("Min"))
                 {
                     minimum = RosterParser.ParseResourceLimit(reader, roster);
-                    minimum.Comparison = RosterConstraint.OptimizationSense.iI;
+                    minimum.Comparison = RosterConstraint.OptimizationSense.Minimize;
                 }
                 else if (reader.Name.Equals("Max"))
                 {
                     maximum = RosterParser.ParseResourceLimit(reader, roster);
-                    maximum.Comparison = RosterConstraint.OptimizationSense.ih;
+                    maximum.Comparison = RosterConstraint.OptimizationSense.Maximize;
                 }
                 else if (reader.Name.Equals("RegionStart"))
                 {
                     int day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (day >= 0 && day < roster.dl)
+                    if (day >= 0 && day < roster.DayCount)
                     {
                         regionStart = day;
                     }
@@ -1967,9 +1968,9 @@ namespace Rostering2
                 else if (reader.Name.Equals("RegionStartDate"))
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        regionStart = roster.a(date);
+                        regionStart = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -1980,7 +1981,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("RegionEnd"))
                 {
                     int day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (day >= 0 && day < roster.dl)
+                    if (day >= 0 && day < roster.DayCount)
                     {
                         regionEnd = day;
                     }
@@ -1993,9 +1994,9 @@ namespace Rostering2
                 else if (reader.Name.Equals("RegionEndDate"))
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        regionEnd = roster.a(date);
+                        regionEnd = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -2033,7 +2034,7 @@ namespace Rostering2
                 Logger.Log("Warning: Workload end region '" + regionEnd.ToString() + "' is before start region '" + regionStart.ToString() + "' (" + RosterParser.DescribePosition(reader) + ").");
                 return null;
             }
-            int resourceId = roster.E(resource);
+            int resourceId = roster.GetResourceIndex(resource);
             if (resourceId < 0)
             {
                 Logger.Log("Warning: Workload resource '" + resource + "' is not defined in any shift types (" + RosterParser.DescribePosition(reader) + ").");
@@ -2069,15 +2070,15 @@ namespace Rostering2
         }
 
         /// <summary>
-        /// Defaults are weight 10000, kind ig, threshold 0 and the whole period. A &lt;Weight&gt;
-        /// without a function switches to kind iF, and a &lt;Var&gt; switches to kind iH.
+        /// Defaults are weight 10000, kind Constraint, threshold 0 and the whole period. A &lt;Weight&gt;
+        /// without a function switches to kind Linear, and a &lt;Var&gt; switches to kind ConditionalVar.
         /// </summary>
-        private static ResourceLimit ParseResourceLimit(XmlReader reader, NumberFormatter roster)
+        private static ResourceLimit ParseResourceLimit(XmlReader reader, Calendar roster)
         {
-            var limit = new ResourceLimit(0, roster.dl - 1);
+            var limit = new ResourceLimit(0, roster.DayCount - 1);
             reader.ReadStartElement();
             limit.Weight = 10000.0;
-            limit.Kind = RosterConstraint.ConstraintKind.ig;
+            limit.Kind = RosterConstraint.ConstraintKind.Constraint;
             limit.Threshold = 0.0;
             limit.VariableId = null;
             // The loop stops at either closing tag, so the same code serves <Min> and <Max>. A
@@ -2095,19 +2096,19 @@ namespace Rostering2
                     {
                         if (functionAttribute.Equals("Linear", StringComparison.OrdinalIgnoreCase))
                         {
-                            limit.Kind = RosterConstraint.ConstraintKind.iF;
+                            limit.Kind = RosterConstraint.ConstraintKind.Linear;
                         }
                         else if (functionAttribute.Equals("Quadratic", StringComparison.OrdinalIgnoreCase))
                         {
-                            limit.Kind = RosterConstraint.ConstraintKind.@if;
+                            limit.Kind = RosterConstraint.ConstraintKind.Quadratic;
                         }
                         else if (functionAttribute.Equals("Constant", StringComparison.OrdinalIgnoreCase))
                         {
-                            limit.Kind = RosterConstraint.ConstraintKind.iG;
+                            limit.Kind = RosterConstraint.ConstraintKind.Constant;
                         }
                         else if (functionAttribute.Equals("Constraint", StringComparison.OrdinalIgnoreCase))
                         {
-                            limit.Kind = RosterConstraint.ConstraintKind.ig;
+                            limit.Kind = RosterConstraint.ConstraintKind.Constraint;
                         }
                         else
                         {
@@ -2116,7 +2117,7 @@ namespace Rostering2
                     }
                     else
                     {
-                        limit.Kind = RosterConstraint.ConstraintKind.iF;
+                        limit.Kind = RosterConstraint.ConstraintKind.Linear;
                     }
                     limit.Weight = double.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
                 }
@@ -2127,7 +2128,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("Var"))
                 {
                     limit.VariableId = reader.ReadElementContentAsString();
-                    limit.Kind = RosterConstraint.ConstraintKind.iH;
+                    limit.Kind = RosterConstraint.ConstraintKind.ConditionalVar;
                 }
                 else
                 {
@@ -2139,7 +2140,7 @@ namespace Rostering2
             return limit;
         }
 
-        private void ParseEmployees(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private void ParseEmployees(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             if (reader.IsEmptyElement)
             {
@@ -2154,7 +2155,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        private void ParseEmployee(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private void ParseEmployee(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             string id = reader.GetAttribute("ID");
             bool inRoster = true;
@@ -2250,7 +2251,7 @@ namespace Rostering2
                                         else
                                         {
                                             double value = double.Parse(reader.ReadElementContentAsString("Shift", ""), RosterParser.Culture);
-                                            Employee2 shift = roster.a(shiftId);
+                                            Employee2 shift = roster.FindShiftType(shiftId);
                                             if (shift == null)
                                             {
                                                 Logger.Log("Warning: Shift '" + shiftId + "', in CoverResource not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -2298,9 +2299,9 @@ namespace Rostering2
             {
                 // Skills not declared in <Skills> are created on first use, with the ID also used
                 // as the label.
-                if (roster.c(skill) == null)
+                if (roster.FindSkill(skill) == null)
                 {
-                    roster.A(new Skill(skill, skill));
+                    roster.AddSkill(new Skill(skill, skill));
                 }
                 employee.AddSkill(skill);
             }
@@ -2310,13 +2311,13 @@ namespace Rostering2
                 // it.
                 if (employee.AddCoverResource(resource))
                 {
-                    roster.e(resource.ResourceId);
+                    roster.AddCoverResource(resource.ResourceId);
                 }
             }
-            roster.A(employee);
+            roster.AddEmployee(employee);
         }
 
-        internal static void ParseRulesSection(XmlReader reader, NumberFormatter roster)
+        internal static void ParseRulesSection(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -2333,7 +2334,7 @@ namespace Rostering2
         /// and the penalty a NumberNode, otherwise only an error is logged. An unexpected element
         /// returns at once and leaves the reader inside &lt;Rules&gt;.
         /// </summary>
-        private static void ParseRuleList(XmlReader reader, NumberFormatter roster)
+        private static void ParseRuleList(XmlReader reader, Calendar roster)
         {
             while (!reader.Name.Equals("Rules"))
             {
@@ -2367,7 +2368,7 @@ namespace Rostering2
                             {
                                 ruleConstraint.description = label;
                             }
-                            roster.A(ruleConstraint);
+                            roster.AddRule(ruleConstraint);
                         }
                     }
                 }
@@ -2379,7 +2380,7 @@ namespace Rostering2
             }
         }
 
-        private static void ParsePairings(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private static void ParsePairings(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             while (!reader.Name.Equals("EmployeePairings"))
             {
@@ -2408,7 +2409,7 @@ namespace Rostering2
         /// minus (Excludes entries). With no Day or Days entries, the start is every day, and
         /// Excludes are taken from that.
         /// </summary>
-        private static void ParsePairConstraint(XmlReader reader, bool isNotPair, string elementName, NumberFormatter roster, bool warnObsolete)
+        private static void ParsePairConstraint(XmlReader reader, bool isNotPair, string elementName, Calendar roster, bool warnObsolete)
         {
             string label = "";
             double weight = 0.0;
@@ -2438,7 +2439,7 @@ namespace Rostering2
                             string employeeId = reader.ReadElementContentAsString("Employee", "");
                             // An unknown employee is warned about, but the <Assignment> is still
                             // read so the reader stays aligned. It is then left out of the match.
-                            Employee employee = roster.A(employeeId);
+                            Employee employee = roster.FindEmployee(employeeId);
                             if (employee == null)
                             {
                                 Logger.Log("Warning: Employee '" + employeeId + "', in constraint EmployeePair not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -2468,7 +2469,7 @@ namespace Rostering2
                                         List<string> ids = RosterParser.SplitList(value);
                                         if (ids.Count == 1)
                                         {
-                                            Employee2 shift = roster.a(ids[0]);
+                                            Employee2 shift = roster.FindShiftType(ids[0]);
                                             if (shift == null)
                                             {
                                                 Logger.Log("Warning: Shift '" + value + "', in constraint EmployeePair not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -2481,7 +2482,7 @@ namespace Rostering2
                                         }
                                         else if (ids.Count > 1)
                                         {
-                                            ShiftGroup group = roster.a(ids);
+                                            ShiftGroup group = roster.GetShiftGroup(ids);
                                             if (group == null)
                                             {
                                                 Logger.Log("Warning: '" + value + "' is not a valid list of shift type IDs (" + RosterParser.DescribePosition(reader) + ").");
@@ -2507,7 +2508,7 @@ namespace Rostering2
                                         if (ids.Count == 1)
                                         {
                                             string id = ids[0];
-                                            ShiftGroup group = roster.b(id);
+                                            ShiftGroup group = roster.FindShiftGroup(id);
                                             if (group != null)
                                             {
                                                 assignment.AddGroupTerm(group, offset);
@@ -2515,7 +2516,7 @@ namespace Rostering2
                                             }
                                             else
                                             {
-                                                Employee2 shift = roster.a(id);
+                                                Employee2 shift = roster.FindShiftType(id);
                                                 if (shift == null)
                                                 {
                                                     Logger.Log("Warning: '" + value + "' is not a defined ShiftType or ShiftGroup in constraint EmployeePair (" + RosterParser.DescribePosition(reader) + ").");
@@ -2529,7 +2530,7 @@ namespace Rostering2
                                         }
                                         else if (ids.Count > 1)
                                         {
-                                            ShiftGroup group = roster.a(ids);
+                                            ShiftGroup group = roster.GetShiftGroup(ids);
                                             if (group == null)
                                             {
                                                 Logger.Log("Warning: '" + value + "' is not a valid list of ShiftType IDs (" + RosterParser.DescribePosition(reader) + ").");
@@ -2579,7 +2580,7 @@ namespace Rostering2
                     int day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
                     // An out-of-range <Day> marks the whole pairing invalid. The same problem
                     // inside <Days> or <Excludes> only drops that entry.
-                    if (!roster.c(day))
+                    if (!roster.IsValidDay(day))
                     {
                         Logger.Log("Warning: Day '" + day.ToString() + "' in constraint EmployeePair outside of scheduling range (" + RosterParser.DescribePosition(reader) + ").");
                         valid = false;
@@ -2589,9 +2590,9 @@ namespace Rostering2
                         allDays = false;
                         if (days == null)
                         {
-                            days = new bool[roster.dl];
+                            days = new bool[roster.DayCount];
                         }
-                        // Days are indexed from 0 up to roster.dl - 1, as checked by roster.c
+                        // Days are indexed from 0 up to roster.DayCount - 1, as checked by roster.IsValidDay
                         // above.
                         days[day] = true;
                     }
@@ -2608,7 +2609,7 @@ namespace Rostering2
                     }
                     else
                     {
-                        bool[] listed = new bool[roster.dl];
+                        bool[] listed = new bool[roster.DayCount];
                         bool anyListed = false;
                         string listName = reader.Name;
                         reader.ReadStartElement(listName);
@@ -2662,7 +2663,7 @@ namespace Rostering2
                             allDays = false;
                             if (days == null)
                             {
-                                days = new bool[roster.dl];
+                                days = new bool[roster.DayCount];
                             }
                             for (int i = 0; i < listed.Length; i++)
                             {
@@ -2682,7 +2683,7 @@ namespace Rostering2
                     }
                     else
                     {
-                        bool[] listed = new bool[roster.dl];
+                        bool[] listed = new bool[roster.DayCount];
                         bool anyListed = false;
                         reader.ReadStartElement("Excludes");
                         while (!reader.Name.Equals("Excludes"))
@@ -2735,7 +2736,7 @@ namespace Rostering2
                             allDays = false;
                             if (excludedDays == null)
                             {
-                                excludedDays = new bool[roster.dl];
+                                excludedDays = new bool[roster.DayCount];
                             }
                             for (int i = 0; i < listed.Length; i++)
                             {
@@ -2763,7 +2764,7 @@ namespace Rostering2
             {
                 if (days == null)
                 {
-                    days = new bool[roster.dl];
+                    days = new bool[roster.DayCount];
                     for (int i = 0; i < days.Length; i++)
                     {
                         days[i] = true;
@@ -2772,7 +2773,7 @@ namespace Rostering2
                 // With allDays, every index is listed and the days array stays all true.
                 if (allDays)
                 {
-                    dayIndices = new int[roster.dl];
+                    dayIndices = new int[roster.DayCount];
                     for (int i = 0; i < dayIndices.Length; i++)
                     {
                         dayIndices[i] = i;
@@ -2800,7 +2801,7 @@ namespace Rostering2
                     }
                     dayIndices = selectedDays.ToArray();
                 }
-                roster.A(label, matches.ToArray(), weight, isNotPair, isHard, allDays, dayIndices, days);
+                roster.AddPairing(label, matches.ToArray(), weight, isNotPair, isHard, allDays, dayIndices, days);
             }
         }
 
@@ -2808,7 +2809,7 @@ namespace Rostering2
         /// Start and End default to 00:00 when absent. TimeSpan.Parse uses the current culture
         /// here.
         /// </summary>
-        private static TimeWindow ParseTimePeriod(XmlReader reader, NumberFormatter roster)
+        private static TimeWindow ParseTimePeriod(XmlReader reader, Calendar roster)
         {
             TimeSpan start = default(TimeSpan);
             TimeSpan end = default(TimeSpan);
@@ -2838,7 +2839,7 @@ namespace Rostering2
         /// Each &lt;Match&gt; can give a Min and a Max requirement. A requirement that
         /// TryAddAssignment turns down is only reported with a warning.
         /// </summary>
-        internal static void ParsePatternsSection(XmlReader reader, NumberFormatter roster, EmployeeData contract, bool warnObsolete)
+        internal static void ParsePatternsSection(XmlReader reader, Calendar roster, EmployeeData contract, bool warnObsolete)
         {
             if (reader.IsEmptyElement)
             {
@@ -2866,10 +2867,10 @@ namespace Rostering2
         /// <summary>
         /// Handles &lt;MinTot&gt;, &lt;MaxTot&gt;, &lt;MinSeq&gt; and &lt;MaxSeq&gt;. The element's
         /// content is ignored; everything comes from attributes. The default is a constraint of
-        /// kind ig with weight 100000 over the whole period. A weight attribute switches to kind
-        /// iF, and a function attribute overrides both.
+        /// kind Constraint with weight 100000 over the whole period. A weight attribute switches to kind
+        /// Linear, and a function attribute overrides both.
         /// </summary>
-        internal static void ParseTotalConstraint(XmlReader reader, NumberFormatter roster, EmployeeData contract, RosterConstraint.OptimizationSense sense, bool isSequence)
+        internal static void ParseTotalConstraint(XmlReader reader, Calendar roster, EmployeeData contract, RosterConstraint.OptimizationSense sense, bool isSequence)
         {
             string weightAttribute = reader.GetAttribute("weight");
             string functionAttribute = reader.GetAttribute("function");
@@ -2889,10 +2890,10 @@ namespace Rostering2
             }
             int count = 0;
             double weight = 100000.0;
-            RosterConstraint.ConstraintKind kind = RosterConstraint.ConstraintKind.ig;
+            RosterConstraint.ConstraintKind kind = RosterConstraint.ConstraintKind.Constraint;
             string label = (labelAttribute != null) ? labelAttribute : "";
             int regionStart = 0;
-            int regionEnd = roster.dl - 1;
+            int regionEnd = roster.DayCount - 1;
             DayPattern.DayState state = DayPattern.DayState.On;
             Employee2 shift = null;
             ShiftGroup group = null;
@@ -2904,7 +2905,7 @@ namespace Rostering2
             if (weightAttribute != null)
             {
                 weight = double.Parse(weightAttribute, RosterParser.Culture);
-                kind = RosterConstraint.ConstraintKind.iF;
+                kind = RosterConstraint.ConstraintKind.Linear;
             }
             if (functionAttribute != null)
             {
@@ -2923,7 +2924,7 @@ namespace Rostering2
             {
                 if (!RosterParser.TryParseDay(reader, endAttribute, roster, out regionEnd))
                 {
-                    regionEnd = roster.dl - 1;
+                    regionEnd = roster.DayCount - 1;
                 }
             }
             if (shiftAttribute != null)
@@ -2944,14 +2945,14 @@ namespace Rostering2
                     }
                     else
                     {
-                        shift = roster.a(id);
+                        shift = roster.FindShiftType(id);
                         if (shift != null)
                         {
                             state = DayPattern.DayState.Single;
                         }
                         else
                         {
-                            group = roster.b(id);
+                            group = roster.FindShiftGroup(id);
                             if (group != null)
                             {
                                 state = DayPattern.DayState.AnyOf;
@@ -2966,7 +2967,7 @@ namespace Rostering2
                 }
                 else if (ids.Count > 1)
                 {
-                    group = roster.a(ids);
+                    group = roster.GetShiftGroup(ids);
                     if (group != null)
                     {
                         state = DayPattern.DayState.AnyOf;
@@ -3019,11 +3020,11 @@ namespace Rostering2
             }
             else
             {
-                // Run forms are expressed as patterns that must never occur: mode ih with a limit
+                // Run forms are expressed as patterns that must never occur: mode Maximize with a limit
                 // of 0.
-                requirement.MatchMode = RosterConstraint.OptimizationSense.ih;
+                requirement.MatchMode = RosterConstraint.OptimizationSense.Maximize;
                 requirement.MatchCount = 0;
-                if (sense == RosterConstraint.OptimizationSense.iI)
+                if (sense == RosterConstraint.OptimizationSense.Minimize)
                 {
                     // a run of count + 1 days is one too many
                     DayPattern.DayState[] states = new DayPattern.DayState[count + 1];
@@ -3118,7 +3119,7 @@ namespace Rostering2
         /// isSeq, only the minimum form is supported. It becomes one requirement for each sliding
         /// block of count + 1 anchored weekends, and previousSeq adds shorter blocks at the start.
         /// </summary>
-        internal static void ParseSequenceConstraint(XmlReader reader, NumberFormatter roster, EmployeeData contract, RosterConstraint.OptimizationSense sense)
+        internal static void ParseSequenceConstraint(XmlReader reader, Calendar roster, EmployeeData contract, RosterConstraint.OptimizationSense sense)
         {
             string weightAttribute = reader.GetAttribute("weight");
             string functionAttribute = reader.GetAttribute("function");
@@ -3146,10 +3147,10 @@ namespace Rostering2
             }
             int count = 0;
             double weight = 100000.0;
-            RosterConstraint.ConstraintKind kind = RosterConstraint.ConstraintKind.ig;
+            RosterConstraint.ConstraintKind kind = RosterConstraint.ConstraintKind.Constraint;
             string label = (labelAttribute != null) ? labelAttribute : "";
             int regionStart = 0;
-            int regionEnd = roster.dl - 1;
+            int regionEnd = roster.DayCount - 1;
             bool valid = true;
             DayOfWeek startDay = DayOfWeek.Saturday;
             TimeSpan startTime = new TimeSpan(0, 0, 0);
@@ -3183,7 +3184,7 @@ namespace Rostering2
             if (weightAttribute != null)
             {
                 weight = double.Parse(weightAttribute, RosterParser.Culture);
-                kind = RosterConstraint.ConstraintKind.iF;
+                kind = RosterConstraint.ConstraintKind.Linear;
             }
             if (functionAttribute != null)
             {
@@ -3200,7 +3201,7 @@ namespace Rostering2
             {
                 if (!RosterParser.TryParseDay(reader, regionEndAttribute, roster, out regionEnd))
                 {
-                    regionEnd = roster.dl - 1;
+                    regionEnd = roster.DayCount - 1;
                 }
             }
             if (startTimeAttribute != null)
@@ -3258,10 +3259,10 @@ namespace Rostering2
             }
             // Every shift type known to the roster, except those ignored, is tested against the
             // window.
-            List<Employee2> consideredShifts = new List<Employee2>(roster.A());
-            for (int i = 0; i < roster.A(); i++)
+            List<Employee2> consideredShifts = new List<Employee2>(roster.ShiftTypeCount());
+            for (int i = 0; i < roster.ShiftTypeCount(); i++)
             {
-                Employee2 shift = roster.a(i);
+                Employee2 shift = roster.GetShiftType(i);
                 if (!RosterParser.ContainsShift(ignoredShifts, shift))
                 {
                     consideredShifts.Add(shift);
@@ -3296,7 +3297,7 @@ namespace Rostering2
                 // previous day plus every day of the window.
                 for (int day = 0; day <= spanDays; day++)
                 {
-                    List<Employee2> dayShifts = new List<Employee2>(roster.A());
+                    List<Employee2> dayShifts = new List<Employee2>(roster.ShiftTypeCount());
                     foreach (Employee2 shift in consideredShifts)
                     {
                         TimeSpan shiftStart = shift.GetFirstStart() + new TimeSpan(day * 24, 0, 0);
@@ -3332,7 +3333,7 @@ namespace Rostering2
                             firstDay = day;
                             firstWeekday = weekday;
                         }
-                        ShiftGroup group = roster.A(dayShifts);
+                        ShiftGroup group = roster.GetShiftGroup(dayShifts);
                         dayGroups.Add(group);
                         // Pattern k covers firstDay..day. The earlier positions hold NoneOf their
                         // own day's group and the last position holds AnyOf. A weekend therefore
@@ -3351,7 +3352,7 @@ namespace Rostering2
                         states[last] = DayPattern.DayState.AnyOf;
                         // Every pattern is anchored on firstWeekday, not on its own last day, so
                         // all patterns of one window start on the same weekday.
-                        DayPattern pattern = new DayPattern(roster.A(firstWeekday), DayPattern.StartDayType.Weekday, states, firstWeekday, new Employee2[length], groups);
+                        DayPattern pattern = new DayPattern(roster.FirstDayIndex(firstWeekday), DayPattern.StartDayType.Weekday, states, firstWeekday, new Employee2[length], groups);
                         patterns.Add(pattern);
                         if (length > longestPattern)
                         {
@@ -3364,7 +3365,7 @@ namespace Rostering2
             else
             {
                 DayOfWeek weekday = RosterParser.PreviousDay(startDay);
-                patterns = new List<DayPattern>(spanDays * roster.A());
+                patterns = new List<DayPattern>(spanDays * roster.ShiftTypeCount());
                 // With countShifts, each shift in the window on each day becomes its own
                 // single-day pattern. A weekend with two shifts worked then matches twice.
                 for (int day = 0; day <= spanDays; day++)
@@ -3387,7 +3388,7 @@ namespace Rostering2
                         }
                         if (inWindow)
                         {
-                            DayPattern pattern = new DayPattern(roster.A(weekday), DayPattern.StartDayType.Weekday, new DayPattern.DayState[]
+                            DayPattern pattern = new DayPattern(roster.FirstDayIndex(weekday), DayPattern.StartDayType.Weekday, new DayPattern.DayState[]
                             {
                                 DayPattern.DayState.Single
                             }, weekday, new Employee2[]
@@ -3420,14 +3421,14 @@ namespace Rostering2
                     return;
                 }
             }
-            else if (sense == RosterConstraint.OptimizationSense.iI)
+            else if (sense == RosterConstraint.OptimizationSense.Minimize)
             {
                 // First day inside the region that falls on the weekday the patterns are anchored
                 // to. The 7-day steps below rely on this alignment.
                 int firstMatch = -1;
                 for (int day = regionStart; day <= regionEnd; day++)
                 {
-                    if (roster.D(day).DayOfWeek == patterns[0].StartWeekday)
+                    if (roster.GetDate(day).DayOfWeek == patterns[0].StartWeekday)
                     {
                         firstMatch = day;
                         break;
@@ -3454,7 +3455,7 @@ namespace Rostering2
                     {
                         blockPatterns = patterns;
                     }
-                    PatternRequirement requirement = new PatternRequirement(blockStart, Math.Min(roster.dl - 1, patternEnd));
+                    PatternRequirement requirement = new PatternRequirement(blockStart, Math.Min(roster.DayCount - 1, patternEnd));
                     requirement.Weight = weight;
                     requirement.Function = kind;
                     requirement.Description = label;
@@ -3489,7 +3490,7 @@ namespace Rostering2
                             {
                                 blockPatterns = patterns;
                             }
-                            PatternRequirement requirement = new PatternRequirement(blockStart, Math.Min(roster.dl - 1, patternEnd));
+                            PatternRequirement requirement = new PatternRequirement(blockStart, Math.Min(roster.DayCount - 1, patternEnd));
                             requirement.Weight = weight;
                             requirement.Function = kind;
                             requirement.Description = label;
@@ -3528,7 +3529,7 @@ namespace Rostering2
         /// One ID may name a shift type or a shift group. Several IDs must all be shift types. A
         /// null text gives a valid result with null Shifts.
         /// </summary>
-        private static ShiftFilterResult ParseShiftFilter(string text, NumberFormatter roster, XmlReader reader)
+        private static ShiftFilterResult ParseShiftFilter(string text, Calendar roster, XmlReader reader)
         {
             List<Employee2> shifts = null;
             bool valid = true;
@@ -3538,7 +3539,7 @@ namespace Rostering2
                 if (ids.Count == 1)
                 {
                     string id = ids[0];
-                    Employee2 shift = roster.a(id);
+                    Employee2 shift = roster.FindShiftType(id);
                     if (shift != null)
                     {
                         shifts = new List<Employee2>
@@ -3548,10 +3549,10 @@ namespace Rostering2
                     }
                     else
                     {
-                        ShiftGroup group = roster.b(id);
+                        ShiftGroup group = roster.FindShiftGroup(id);
                         if (group != null)
                         {
-                            shifts = new List<Employee2>(group.Ej);
+                            shifts = new List<Employee2>(group.ShiftTypes);
                         }
                         else
                         {
@@ -3581,14 +3582,14 @@ namespace Rostering2
         /// A value that is not an integer is parsed as a date and converted to a day index. A date
         /// that cannot be parsed throws instead of returning false.
         /// </summary>
-        private static bool TryParseDay(XmlReader reader, string text, NumberFormatter roster, out int day)
+        private static bool TryParseDay(XmlReader reader, string text, Calendar roster, out int day)
         {
             if (!int.TryParse(text, out day))
             {
                 DateTime date = DateTime.Parse(text, RosterParser.Culture);
-                if (roster.A(date))
+                if (roster.IsDateInRange(date))
                 {
-                    day = roster.a(date);
+                    day = roster.GetDayIndex(date);
                     return true;
                 }
                 Logger.Log("Warning: Date '" + date.ToString(RosterParser.DateFormat, RosterParser.Culture) + "' is outside of the planning period (" + RosterParser.DescribePosition(reader) + ").");
@@ -3596,7 +3597,7 @@ namespace Rostering2
             }
             else
             {
-                if (day >= 0 && day < roster.dl)
+                if (day >= 0 && day < roster.DayCount)
                 {
                     return true;
                 }
@@ -3606,36 +3607,36 @@ namespace Rostering2
         }
 
         /// <summary>
-        /// An unknown name gives iF after a warning, matching the default for a weight without a
+        /// An unknown name gives Linear after a warning, matching the default for a weight without a
         /// function.
         /// </summary>
         private static RosterConstraint.ConstraintKind ParseConstraintKind(string function, XmlReader reader)
         {
             if (function.Equals("Linear", StringComparison.OrdinalIgnoreCase))
             {
-                return RosterConstraint.ConstraintKind.iF;
+                return RosterConstraint.ConstraintKind.Linear;
             }
             if (function.Equals("Quadratic", StringComparison.OrdinalIgnoreCase))
             {
-                return RosterConstraint.ConstraintKind.@if;
+                return RosterConstraint.ConstraintKind.Quadratic;
             }
             if (function.Equals("Constant", StringComparison.OrdinalIgnoreCase))
             {
-                return RosterConstraint.ConstraintKind.iG;
+                return RosterConstraint.ConstraintKind.Constant;
             }
             if (function.Equals("Constraint", StringComparison.OrdinalIgnoreCase))
             {
-                return RosterConstraint.ConstraintKind.ig;
+                return RosterConstraint.ConstraintKind.Constraint;
             }
             Logger.Log("Warning: Unknown function attribute '" + function + "' (" + RosterParser.DescribePosition(reader) + ").");
-            return RosterConstraint.ConstraintKind.iF;
+            return RosterConstraint.ConstraintKind.Linear;
         }
 
         /// <summary>
         /// Each child is read as a &lt;TimeUnits&gt; block. Its Min and Max limits are added when
         /// present; a block rejected by ParseTimeUnitsLimits adds nothing.
         /// </summary>
-        private static void ParseWorkload(XmlReader reader, NumberFormatter roster, EmployeeData contract)
+        private static void ParseWorkload(XmlReader reader, Calendar roster, EmployeeData contract)
         {
             if (reader.IsEmptyElement)
             {
@@ -3664,44 +3665,44 @@ namespace Rostering2
         /// Besides the weekday, returns the offset that the roster keeps for it.
         /// ParseWeekdayReference uses that offset as the first day index of the weekday.
         /// </summary>
-        private static DayOfWeekOffset ParseDayOfWeek(string text, string elementName, XmlReader reader, NumberFormatter roster)
+        private static DayOfWeekOffset ParseDayOfWeek(string text, string elementName, XmlReader reader, Calendar roster)
         {
             DayOfWeek day;
             int offset = 0;
             if (text.Equals("Monday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Monday;
-                offset = roster.dM;
+                offset = roster.FirstDayIndex(DayOfWeek.Monday);
             }
             else if (text.Equals("Tuesday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Tuesday;
-                offset = roster.dm;
+                offset = roster.FirstDayIndex(DayOfWeek.Tuesday);
             }
             else if (text.Equals("Wednesday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Wednesday;
-                offset = roster.dN;
+                offset = roster.FirstDayIndex(DayOfWeek.Wednesday);
             }
             else if (text.Equals("Thursday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Thursday;
-                offset = roster.dn;
+                offset = roster.FirstDayIndex(DayOfWeek.Thursday);
             }
             else if (text.Equals("Friday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Friday;
-                offset = roster.dO;
+                offset = roster.FirstDayIndex(DayOfWeek.Friday);
             }
             else if (text.Equals("Saturday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Saturday;
-                offset = roster.@do;
+                offset = roster.FirstDayIndex(DayOfWeek.Saturday);
             }
             else if (text.Equals("Sunday", StringComparison.OrdinalIgnoreCase))
             {
                 day = DayOfWeek.Sunday;
-                offset = roster.dP;
+                offset = roster.FirstDayIndex(DayOfWeek.Sunday);
             }
             else
             {
@@ -3715,7 +3716,7 @@ namespace Rostering2
         /// Undefined shift IDs are left out with a warning. ParseShiftGroups later drops a group
         /// that ends up empty.
         /// </summary>
-        private static ShiftGroup ParseShiftGroup(XmlReader reader, NumberFormatter roster)
+        private static ShiftGroup ParseShiftGroup(XmlReader reader, Calendar roster)
         {
             string id = reader.GetAttribute("ID");
             reader.ReadStartElement("ShiftGroup");
@@ -3723,14 +3724,14 @@ namespace Rostering2
             while (!reader.Name.Equals("ShiftGroup"))
             {
                 string shiftId = reader.ReadElementContentAsString("Shift", "");
-                Employee2 shift = roster.a(shiftId);
+                Employee2 shift = roster.FindShiftType(shiftId);
                 if (shift == null)
                 {
                     Logger.Log("Warning: Unable to add ShiftType: '" + shiftId + "' to ShiftGroup '" + id + "' because the ShiftType is not defined (" + RosterParser.DescribePosition(reader) + ").");
                 }
                 else
                 {
-                    group.A(shift);
+                    group.AddShiftType(shift);
                 }
             }
             reader.ReadEndElement();
@@ -3743,7 +3744,7 @@ namespace Rostering2
         /// lists only undefined shifts, the whole block is rejected; if some of its shifts are
         /// known, the known ones are kept.
         /// </summary>
-        private static ShiftBlock ParseShiftBlock(XmlReader reader, NumberFormatter roster)
+        private static ShiftBlock ParseShiftBlock(XmlReader reader, Calendar roster)
         {
             string id = reader.GetAttribute("ID");
             reader.ReadStartElement("ShiftBlock");
@@ -3759,7 +3760,7 @@ namespace Rostering2
                 {
                     if (!shiftId.Equals("-"))
                     {
-                        Employee2 shift = roster.a(shiftId);
+                        Employee2 shift = roster.FindShiftType(shiftId);
                         if (shift == null)
                         {
                             Logger.Log("Warning: ShiftType: '" + shiftId + "' in ShiftBlock '" + id + "' is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -3787,14 +3788,14 @@ namespace Rostering2
             reader.ReadEndElement();
             if (valid)
             {
-                block.A(days);
+                block.SetDays(days);
                 return block;
             }
             Logger.Log("Warning: ShiftBlock '" + id + "' was not created because of an undefined shift (" + RosterParser.DescribePosition(reader) + ").");
             return null;
         }
 
-        private static Skill ParseSkill(XmlReader reader, NumberFormatter roster)
+        private static Skill ParseSkill(XmlReader reader, Calendar roster)
         {
             string id = reader.GetAttribute("ID");
             reader.ReadStartElement("Skill");
@@ -3819,7 +3820,7 @@ namespace Rostering2
         /// Skills named in a group but not declared earlier are created, with their ID also used as
         /// the label.
         /// </summary>
-        private static SkillGroup ParseSkillGroup(XmlReader reader, NumberFormatter roster)
+        private static SkillGroup ParseSkillGroup(XmlReader reader, Calendar roster)
         {
             string id = reader.GetAttribute("ID");
             reader.ReadStartElement("SkillGroup");
@@ -3827,11 +3828,11 @@ namespace Rostering2
             while (!reader.Name.Equals("SkillGroup"))
             {
                 string skillId = reader.ReadElementContentAsString("Skill", "");
-                Skill skill = roster.c(skillId);
+                Skill skill = roster.FindSkill(skillId);
                 if (skill == null)
                 {
                     skill = new Skill(skillId, skillId);
-                    roster.A(skill);
+                    roster.AddSkill(skill);
                 }
                 group.AddSkill(skill);
             }
@@ -3843,10 +3844,10 @@ namespace Rostering2
         /// Slot 0 holds the Min requirement and slot 1 the Max requirement. Null is returned if a
         /// region value is out of range, the region is reversed, or no pattern is usable.
         /// </summary>
-        private static PatternRequirement[] ParseMatch(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private static PatternRequirement[] ParseMatch(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             int regionStart = 0;
-            int regionEnd = roster.dl - 1;
+            int regionEnd = roster.DayCount - 1;
             PatternRequirement minimum = null;
             PatternRequirement maximum = null;
             List<DayPattern> patterns = new List<DayPattern>();
@@ -3863,17 +3864,17 @@ namespace Rostering2
                 if (reader.Name.Equals("Min"))
                 {
                     minimum = RosterParser.ParseMatchLimit(reader, roster);
-                    minimum.MatchMode = RosterConstraint.OptimizationSense.iI;
+                    minimum.MatchMode = RosterConstraint.OptimizationSense.Minimize;
                 }
                 else if (reader.Name.Equals("Max"))
                 {
                     maximum = RosterParser.ParseMatchLimit(reader, roster);
-                    maximum.MatchMode = RosterConstraint.OptimizationSense.ih;
+                    maximum.MatchMode = RosterConstraint.OptimizationSense.Maximize;
                 }
                 else if (reader.Name.Equals("RegionStart"))
                 {
                     int day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (day >= 0 && day < roster.dl)
+                    if (day >= 0 && day < roster.DayCount)
                     {
                         regionStart = day;
                     }
@@ -3886,9 +3887,9 @@ namespace Rostering2
                 else if (reader.Name.Equals("RegionStartDate"))
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        regionStart = roster.a(date);
+                        regionStart = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -3899,7 +3900,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("RegionEnd"))
                 {
                     int day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (day >= 0 && day < roster.dl)
+                    if (day >= 0 && day < roster.DayCount)
                     {
                         regionEnd = day;
                     }
@@ -3912,9 +3913,9 @@ namespace Rostering2
                 else if (reader.Name.Equals("RegionEndDate"))
                 {
                     DateTime date = DateTime.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        regionEnd = roster.a(date);
+                        regionEnd = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -3981,7 +3982,7 @@ namespace Rostering2
         }
 
         // Used for <Pattern> elements only
-        private static DayPattern[] ParsePattern(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private static DayPattern[] ParsePattern(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             bool valid = true;
             List<string> values = new List<string>();
@@ -3997,7 +3998,7 @@ namespace Rostering2
                 {
                     if (startDays == null)
                     {
-                        startDays = new bool[roster.dl];
+                        startDays = new bool[roster.DayCount];
                     }
                     DayReference start = RosterParser.ParseDayIndexReference(reader, roster);
                     if (start != null)
@@ -4010,7 +4011,7 @@ namespace Rostering2
                 {
                     if (startDays == null)
                     {
-                        startDays = new bool[roster.dl];
+                        startDays = new bool[roster.DayCount];
                     }
                     DayReference start = RosterParser.ParseDateReference(reader, roster);
                     if (start != null)
@@ -4023,7 +4024,7 @@ namespace Rostering2
                 {
                     if (startDays == null)
                     {
-                        startDays = new bool[roster.dl];
+                        startDays = new bool[roster.DayCount];
                     }
                     DayReference start = RosterParser.ParseWeekdayReference(reader, roster);
                     if (start != null)
@@ -4045,7 +4046,7 @@ namespace Rostering2
                     {
                         if (startDays == null)
                         {
-                            startDays = new bool[roster.dl];
+                            startDays = new bool[roster.DayCount];
                         }
                         reader.ReadStartElement("Starts");
                         while (!reader.Name.Equals("Starts"))
@@ -4112,7 +4113,7 @@ namespace Rostering2
                     {
                         if (excludedStarts == null)
                         {
-                            excludedStarts = new bool[roster.dl];
+                            excludedStarts = new bool[roster.DayCount];
                         }
                         reader.ReadStartElement("StartExcludes");
                         while (!reader.Name.Equals("StartExcludes"))
@@ -4220,7 +4221,7 @@ namespace Rostering2
                     }
                     else if (ids.Count > 1)
                     {
-                        ShiftGroup group = roster.a(ids);
+                        ShiftGroup group = roster.GetShiftGroup(ids);
                         if (group != null)
                         {
                             groups[l] = group;
@@ -4244,14 +4245,14 @@ namespace Rostering2
                         string id = ids[0];
                         if (state == DayPattern.DayState.Single || state == DayPattern.DayState.NotSingle)
                         {
-                            Employee2 shift = roster.a(id);
+                            Employee2 shift = roster.FindShiftType(id);
                             if (shift != null)
                             {
                                 shifts[l] = shift;
                             }
                             else
                             {
-                                ShiftGroup group = roster.b(id);
+                                ShiftGroup group = roster.FindShiftGroup(id);
                                 if (group != null)
                                 {
                                     groups[l] = group;
@@ -4273,14 +4274,14 @@ namespace Rostering2
                         }
                         else if (state == DayPattern.DayState.AnyOf || state == DayPattern.DayState.NoneOf)
                         {
-                            ShiftGroup group = roster.b(id);
+                            ShiftGroup group = roster.FindShiftGroup(id);
                             if (group != null)
                             {
                                 groups[l] = group;
                             }
                             else
                             {
-                                Employee2 shift = roster.a(id);
+                                Employee2 shift = roster.FindShiftType(id);
                                 if (shift != null)
                                 {
                                     shifts[l] = shift;
@@ -4311,7 +4312,7 @@ namespace Rostering2
                 starts.Clear();
                 if (startDays == null)
                 {
-                    startDays = new bool[roster.dl];
+                    startDays = new bool[roster.DayCount];
                     for (int m = 0; m < startDays.Length; m++)
                     {
                         startDays[m] = true;
@@ -4360,20 +4361,20 @@ namespace Rostering2
 
         /// <summary>
         /// The element's content is ignored; everything comes from attributes. The default is a
-        /// single pattern of "On", kind iG with weight 100000, that may match zero times over the
+        /// single pattern of "On", kind Constant with weight 100000, that may match zero times over the
         /// whole period. shift takes precedence over shiftGroup when both are given. If a date
         /// attribute is given as well as an index attribute, the date wins, because it is read
         /// second.
         /// </summary>
-        internal static PatternRequirement ParseUseIfNeeded(XmlReader reader, NumberFormatter roster, EmployeeData contract)
+        internal static PatternRequirement ParseUseIfNeeded(XmlReader reader, Calendar roster, EmployeeData contract)
         {
             int regionStart = 0;
-            int regionEnd = roster.dl - 1;
+            int regionEnd = roster.DayCount - 1;
             bool outOfRange = false;
             PatternRequirement requirement = new PatternRequirement(regionStart, regionEnd);
-            requirement.MatchMode = RosterConstraint.OptimizationSense.ih;
+            requirement.MatchMode = RosterConstraint.OptimizationSense.Maximize;
             requirement.Weight = 100000.0;
-            requirement.Function = RosterConstraint.ConstraintKind.iG;
+            requirement.Function = RosterConstraint.ConstraintKind.Constant;
             requirement.MatchCount = 0;
             requirement.Notes = null;
             string weightAttribute = reader.GetAttribute("weight");
@@ -4406,19 +4407,19 @@ namespace Rostering2
             {
                 if (functionAttribute.Equals("Linear", StringComparison.OrdinalIgnoreCase))
                 {
-                    requirement.Function = RosterConstraint.ConstraintKind.iF;
+                    requirement.Function = RosterConstraint.ConstraintKind.Linear;
                 }
                 else if (functionAttribute.Equals("Quadratic", StringComparison.OrdinalIgnoreCase))
                 {
-                    requirement.Function = RosterConstraint.ConstraintKind.@if;
+                    requirement.Function = RosterConstraint.ConstraintKind.Quadratic;
                 }
                 else if (functionAttribute.Equals("Constant", StringComparison.OrdinalIgnoreCase))
                 {
-                    requirement.Function = RosterConstraint.ConstraintKind.iG;
+                    requirement.Function = RosterConstraint.ConstraintKind.Constant;
                 }
                 else if (functionAttribute.Equals("Constraint", StringComparison.OrdinalIgnoreCase))
                 {
-                    requirement.Function = RosterConstraint.ConstraintKind.ig;
+                    requirement.Function = RosterConstraint.ConstraintKind.Constraint;
                 }
                 else
                 {
@@ -4428,7 +4429,7 @@ namespace Rostering2
             if (startAttribute != null)
             {
                 int day = int.Parse(startAttribute, RosterParser.Culture);
-                if (day >= 0 && day < roster.dl)
+                if (day >= 0 && day < roster.DayCount)
                 {
                     regionStart = day;
                 }
@@ -4441,9 +4442,9 @@ namespace Rostering2
             if (startDateAttribute != null)
             {
                 DateTime date = DateTime.Parse(startDateAttribute, RosterParser.Culture);
-                if (roster.A(date))
+                if (roster.IsDateInRange(date))
                 {
-                    regionStart = roster.a(date);
+                    regionStart = roster.GetDayIndex(date);
                 }
                 else
                 {
@@ -4454,7 +4455,7 @@ namespace Rostering2
             if (endAttribute != null)
             {
                 int day = int.Parse(endAttribute, RosterParser.Culture);
-                if (day >= 0 && day < roster.dl)
+                if (day >= 0 && day < roster.DayCount)
                 {
                     regionEnd = day;
                 }
@@ -4467,9 +4468,9 @@ namespace Rostering2
             if (endDateAttribute != null)
             {
                 DateTime date = DateTime.Parse(endDateAttribute, RosterParser.Culture);
-                if (roster.A(date))
+                if (roster.IsDateInRange(date))
                 {
-                    regionEnd = roster.a(date);
+                    regionEnd = roster.GetDayIndex(date);
                 }
                 else
                 {
@@ -4486,7 +4487,7 @@ namespace Rostering2
                 List<string> ids = RosterParser.SplitList(shiftAttribute);
                 if (ids.Count == 1)
                 {
-                    Employee2 shift = roster.a(ids[0]);
+                    Employee2 shift = roster.FindShiftType(ids[0]);
                     if (shift == null)
                     {
                         Logger.Log("Warning: ShiftType '" + shiftAttribute + "', in constraint UseIfNeeded is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4500,7 +4501,7 @@ namespace Rostering2
                 }
                 else if (ids.Count > 1)
                 {
-                    ShiftGroup group = roster.a(ids);
+                    ShiftGroup group = roster.GetShiftGroup(ids);
                     if (group == null)
                     {
                         Logger.Log("Warning: ShiftGroup '" + shiftAttribute + "', in constraint UseIfNeeded is not valid (" + RosterParser.DescribePosition(reader) + ").");
@@ -4525,7 +4526,7 @@ namespace Rostering2
                 if (ids.Count == 1)
                 {
                     string id = ids[0];
-                    ShiftGroup group = roster.b(id);
+                    ShiftGroup group = roster.FindShiftGroup(id);
                     if (group != null)
                     {
                         states[0] = DayPattern.DayState.AnyOf;
@@ -4533,7 +4534,7 @@ namespace Rostering2
                     }
                     else
                     {
-                        Employee2 shift = roster.a(id);
+                        Employee2 shift = roster.FindShiftType(id);
                         if (shift == null)
                         {
                             Logger.Log("Warning: ShiftType or ShiftGroup '" + shiftGroupAttribute + "', in constraint UseIfNeeded is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4548,7 +4549,7 @@ namespace Rostering2
                 }
                 else if (ids.Count > 1)
                 {
-                    ShiftGroup group = roster.a(ids);
+                    ShiftGroup group = roster.GetShiftGroup(ids);
                     if (group == null)
                     {
                         Logger.Log("Warning: ShiftGroup '" + shiftGroupAttribute + "', in constraint UseIfNeeded not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4593,15 +4594,15 @@ namespace Rostering2
             return requirement;
         }
 
-        private static DayReference ParseDateReference(XmlReader reader, NumberFormatter roster)
+        private static DayReference ParseDateReference(XmlReader reader, Calendar roster)
         {
             string name = reader.Name;
             string text = reader.ReadElementContentAsString();
             DateTime date = DateTime.Parse(text, RosterParser.Culture);
-            if (roster.A(date))
+            if (roster.IsDateInRange(date))
             {
                 DayReference reference = new DayReference();
-                reference.DayIndex = roster.a(date);
+                reference.DayIndex = roster.GetDayIndex(date);
                 reference.ReferenceKind = DayPattern.StartDayType.Date;
                 reference.DateValue = date;
                 return reference;
@@ -4610,7 +4611,7 @@ namespace Rostering2
             return null;
         }
 
-        private static DayReference ParseWeekdayReference(XmlReader reader, NumberFormatter roster)
+        private static DayReference ParseWeekdayReference(XmlReader reader, Calendar roster)
         {
             string name = reader.Name;
             string text = reader.ReadElementContentAsString();
@@ -4626,11 +4627,11 @@ namespace Rostering2
             return reference;
         }
 
-        private static DayReference ParseDayIndexReference(XmlReader reader, NumberFormatter roster)
+        private static DayReference ParseDayIndexReference(XmlReader reader, Calendar roster)
         {
             string name = reader.Name;
             int day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-            if (day >= 0 && day < roster.dl)
+            if (day >= 0 && day < roster.DayCount)
             {
                 DayReference reference = new DayReference();
                 reference.DayIndex = day;
@@ -4641,14 +4642,14 @@ namespace Rostering2
             return null;
         }
 
-        private static PatternRequirement ParseMatchLimit(XmlReader reader, NumberFormatter roster)
+        private static PatternRequirement ParseMatchLimit(XmlReader reader, Calendar roster)
         {
-            // Defaults are weight 10000, kind ig, count 0 and the whole period. A <Weight> without
-            // a function sets kind iF, and a <Var> sets kind iH with the variable name in Notes.
-            PatternRequirement requirement = new PatternRequirement(0, roster.dl - 1);
+            // Defaults are weight 10000, kind Constraint, count 0 and the whole period. A <Weight> without
+            // a function sets kind Linear, and a <Var> sets kind ConditionalVar with the variable name in Notes.
+            PatternRequirement requirement = new PatternRequirement(0, roster.DayCount - 1);
             reader.ReadStartElement();
             requirement.Weight = 10000.0;
-            requirement.Function = RosterConstraint.ConstraintKind.ig;
+            requirement.Function = RosterConstraint.ConstraintKind.Constraint;
             requirement.MatchCount = 0;
             requirement.Notes = null;
             while (!reader.Name.Equals("Max") && !reader.Name.Equals("Min"))
@@ -4666,7 +4667,7 @@ namespace Rostering2
                     }
                     else
                     {
-                        requirement.Function = RosterConstraint.ConstraintKind.iF;
+                        requirement.Function = RosterConstraint.ConstraintKind.Linear;
                     }
                     requirement.Weight = double.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
                 }
@@ -4677,7 +4678,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("Var"))
                 {
                     requirement.Notes = reader.ReadElementContentAsString();
-                    requirement.Function = RosterConstraint.ConstraintKind.iH;
+                    requirement.Function = RosterConstraint.ConstraintKind.ConditionalVar;
                 }
                 else
                 {
@@ -4694,7 +4695,7 @@ namespace Rostering2
         /// fails. If several days are given, the last one wins, but one out-of-range day drops the
         /// request even if a later one is valid.
         /// </summary>
-        private static void ParseDayOff(XmlReader reader, NumberFormatter roster)
+        private static void ParseDayOff(XmlReader reader, Calendar roster)
         {
             double weight = double.Parse(reader.GetAttribute("weight"), RosterParser.Culture);
             string employeeId = null;
@@ -4710,7 +4711,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("Day") || reader.Name.Equals("Cell"))
                 {
                     day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (!roster.c(day))
+                    if (!roster.IsValidDay(day))
                     {
                         Logger.Log("Warning: Unable to request day off. Day : " + day.ToString() + " outside of scheduling range (" + RosterParser.DescribePosition(reader) + ").");
                         inRange = false;
@@ -4720,9 +4721,9 @@ namespace Rostering2
                 {
                     string dateText = reader.ReadElementContentAsString();
                     DateTime date = DateTime.Parse(dateText, RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        day = roster.a(date);
+                        day = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -4740,11 +4741,11 @@ namespace Rostering2
             // A request without an employee ID or a day is dropped without a warning.
             if (inRange && day >= 0 && employeeId != null)
             {
-                roster.A(employeeId, day, weight);
+                roster.AddDayOffRequest(employeeId, day, weight);
             }
         }
 
-        private static void ParseDayOn(XmlReader reader, NumberFormatter roster)
+        private static void ParseDayOn(XmlReader reader, Calendar roster)
         {
             double weight = double.Parse(reader.GetAttribute("weight"), RosterParser.Culture);
             string employeeId = null;
@@ -4760,7 +4761,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("Day") || reader.Name.Equals("Cell"))
                 {
                     day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (!roster.c(day))
+                    if (!roster.IsValidDay(day))
                     {
                         Logger.Log("Warning: Unable to request day on. Day : " + day.ToString() + " outside of scheduling range (" + RosterParser.DescribePosition(reader) + ").");
                         inRange = false;
@@ -4770,9 +4771,9 @@ namespace Rostering2
                 {
                     string dateText = reader.ReadElementContentAsString();
                     DateTime date = DateTime.Parse(dateText, RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        day = roster.a(date);
+                        day = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -4789,11 +4790,11 @@ namespace Rostering2
             reader.ReadEndElement();
             if (inRange && day >= 0 && employeeId != null)
             {
-                roster.a(employeeId, day, weight);
+                roster.AddDayOnRequest(employeeId, day, weight);
             }
         }
 
-        private static void ParseShiftOff(XmlReader reader, NumberFormatter roster)
+        private static void ParseShiftOff(XmlReader reader, Calendar roster)
         {
             double weight = double.Parse(reader.GetAttribute("weight"), RosterParser.Culture);
             string employeeId = null;
@@ -4814,7 +4815,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("Day") || reader.Name.Equals("Cell"))
                 {
                     day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (!roster.c(day))
+                    if (!roster.IsValidDay(day))
                     {
                         Logger.Log("Warning: Unable to request shift off. Day : " + day.ToString() + " outside of scheduling range (" + RosterParser.DescribePosition(reader) + ").");
                         inRange = false;
@@ -4824,9 +4825,9 @@ namespace Rostering2
                 {
                     string dateText = reader.ReadElementContentAsString();
                     DateTime date = DateTime.Parse(dateText, RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        day = roster.a(date);
+                        day = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -4843,7 +4844,7 @@ namespace Rostering2
             reader.ReadEndElement();
             if (inRange && day >= 0 && employeeId != null && shiftId != null)
             {
-                roster.A(employeeId, shiftId, day, weight);
+                roster.AddShiftOffRequest(employeeId, shiftId, day, weight);
             }
         }
 
@@ -4852,7 +4853,7 @@ namespace Rostering2
         /// named group. An inline &lt;ShiftGroup&gt; asks for the listed shifts. The last of these
         /// elements decides the request type.
         /// </summary>
-        private static void ParseShiftOn(XmlReader reader, NumberFormatter roster)
+        private static void ParseShiftOn(XmlReader reader, Calendar roster)
         {
             double weight = double.Parse(reader.GetAttribute("weight"), RosterParser.Culture);
             string employeeId = null;
@@ -4880,7 +4881,7 @@ namespace Rostering2
                     while (!reader.Name.Equals("ShiftGroup"))
                     {
                         string name = reader.ReadElementContentAsString("Shift", "");
-                        Employee2 shift = roster.a(name);
+                        Employee2 shift = roster.FindShiftType(name);
                         if (shift == null)
                         {
                             Logger.Log("Warning: ShiftType: '" + name + " not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4895,7 +4896,7 @@ namespace Rostering2
                 else if (reader.Name.Equals("Day") || reader.Name.Equals("Cell"))
                 {
                     day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                    if (!roster.c(day))
+                    if (!roster.IsValidDay(day))
                     {
                         Logger.Log("Warning: Unable to request shift on. Day : " + day.ToString() + " outside of scheduling range (" + RosterParser.DescribePosition(reader) + ").");
                         inRange = false;
@@ -4905,9 +4906,9 @@ namespace Rostering2
                 {
                     string dateText = reader.ReadElementContentAsString();
                     DateTime date = DateTime.Parse(dateText, RosterParser.Culture);
-                    if (roster.A(date))
+                    if (roster.IsDateInRange(date))
                     {
-                        day = roster.a(date);
+                        day = roster.GetDayIndex(date);
                     }
                     else
                     {
@@ -4926,17 +4927,17 @@ namespace Rostering2
             {
                 if (requestType.Equals("ShiftTypeID", StringComparison.Ordinal) || requestType.Equals("Shift", StringComparison.Ordinal))
                 {
-                    roster.a(employeeId, shiftId, day, weight);
+                    roster.AddShiftOnRequest(employeeId, shiftId, day, weight);
                     return;
                 }
                 if (requestType.Equals("ShiftGroupID", StringComparison.Ordinal))
                 {
-                    roster.B(employeeId, shiftId, day, weight);
+                    roster.AddShiftGroupRequest(employeeId, shiftId, day, weight);
                     return;
                 }
                 if (requestType.Equals("ShiftGroup", StringComparison.Ordinal))
                 {
-                    roster.A(employeeId, shifts, day, weight);
+                    roster.AddShiftGroupRequest(employeeId, shifts, day, weight);
                 }
             }
         }
@@ -4945,11 +4946,11 @@ namespace Rostering2
         /// An unknown employee is warned about once, but all of its &lt;Assign&gt; entries are
         /// still read so the reader stays aligned.
         /// </summary>
-        private static void ParseFixedAssignment(XmlReader reader, NumberFormatter roster)
+        private static void ParseFixedAssignment(XmlReader reader, Calendar roster)
         {
             reader.ReadStartElement("Employee");
             string employeeId = reader.ReadElementContentAsString("EmployeeID", "");
-            Employee employee = roster.A(employeeId);
+            Employee employee = roster.FindEmployee(employeeId);
             if (employee == null)
             {
                 Logger.Log("Warning: Employee ID: '" + employeeId + "' in FixedAssignments not defined in employees (" + RosterParser.DescribePosition(reader) + ").");
@@ -4970,7 +4971,7 @@ namespace Rostering2
                         // type.
                         if (!shiftId.Equals("-"))
                         {
-                            shift = roster.a(shiftId);
+                            shift = roster.FindShiftType(shiftId);
                             if (shift == null)
                             {
                                 Logger.Log("Warning: ShiftType ID: '" + shiftId + "' in FixedAssignments not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4981,7 +4982,7 @@ namespace Rostering2
                     else if (reader.Name.Equals("Day") || reader.Name.Equals("Cell"))
                     {
                         day = int.Parse(reader.ReadElementContentAsString(), RosterParser.Culture);
-                        if (!roster.c(day))
+                        if (!roster.IsValidDay(day))
                         {
                             Logger.Log("Warning: Unable to make pre-assignment. Day : " + day.ToString() + " outside of scheduling range (" + RosterParser.DescribePosition(reader) + ").");
                             valid = false;
@@ -4991,9 +4992,9 @@ namespace Rostering2
                     {
                         string dateText = reader.ReadElementContentAsString();
                         DateTime date = DateTime.Parse(dateText, RosterParser.Culture);
-                        if (roster.A(date))
+                        if (roster.IsDateInRange(date))
                         {
-                            day = roster.a(date);
+                            day = roster.GetDayIndex(date);
                         }
                         else
                         {
@@ -5014,7 +5015,7 @@ namespace Rostering2
                     {
                         // Shifts are stored flat, one row per day. With 3 shift types, day 4 and
                         // shift index 2 give slot 4 * 3 + 2 = 14.
-                        employee.FixedShifts[day * roster.A() + shift.Index] = true;
+                        employee.FixedShifts[day * roster.ShiftTypeCount() + shift.Index] = true;
                     }
                     else
                     {
@@ -5027,7 +5028,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        internal static void ParseShiftGroups(XmlReader reader, NumberFormatter roster)
+        internal static void ParseShiftGroups(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5039,15 +5040,15 @@ namespace Rostering2
             {
                 ShiftGroup group = RosterParser.ParseShiftGroup(reader, roster);
                 // Groups left empty after undefined shifts were removed are not added.
-                if (group.Ej.Length != 0)
+                if (group.ShiftTypes.Length != 0)
                 {
-                    roster.A(group);
+                    roster.AddShiftGroup(group);
                 }
             }
             reader.ReadEndElement();
         }
 
-        private void ParseShiftBlocks(XmlReader reader, NumberFormatter roster)
+        private void ParseShiftBlocks(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5060,13 +5061,13 @@ namespace Rostering2
                 ShiftBlock block = RosterParser.ParseShiftBlock(reader, roster);
                 if (block != null)
                 {
-                    roster.A(block);
+                    roster.AddShiftBlock(block);
                 }
             }
             reader.ReadEndElement();
         }
 
-        private static void ParseSkills(XmlReader reader, NumberFormatter roster)
+        private static void ParseSkills(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5077,12 +5078,12 @@ namespace Rostering2
             while (!reader.Name.Equals("Skills"))
             {
                 Skill skill = RosterParser.ParseSkill(reader, roster);
-                roster.A(skill);
+                roster.AddSkill(skill);
             }
             reader.ReadEndElement();
         }
 
-        private static void ParseSkillGroups(XmlReader reader, NumberFormatter roster)
+        private static void ParseSkillGroups(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5093,16 +5094,16 @@ namespace Rostering2
             while (!reader.Name.Equals("SkillGroups"))
             {
                 SkillGroup group = RosterParser.ParseSkillGroup(reader, roster);
-                roster.A(group);
+                roster.AddSkillGroup(group);
             }
             reader.ReadEndElement();
         }
 
         /// <summary>
-        /// roster.e() is called once, and only if at least one shift type was accepted, after the
+        /// roster.SortShiftTypes() is called once, and only if at least one shift type was accepted, after the
         /// whole list is read.
         /// </summary>
-        internal static void ParseShiftTypes(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        internal static void ParseShiftTypes(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             if (reader.IsEmptyElement)
             {
@@ -5114,14 +5115,14 @@ namespace Rostering2
             while (!reader.Name.Equals("ShiftTypes"))
             {
                 Employee2 shift = RosterParser.ParseShiftType(reader, roster, warnObsolete);
-                if (shift != null && roster.A(shift))
+                if (shift != null && roster.AddShiftType(shift))
                 {
                     added = true;
                 }
             }
             if (added)
             {
-                roster.e();
+                roster.SortShiftTypes();
             }
             reader.ReadEndElement();
         }
@@ -5132,7 +5133,7 @@ namespace Rostering2
         /// StartTime to EndTime. A shift type without its own TimeUnits gets one equal to its total
         /// interval length in minutes.
         /// </summary>
-        private static Employee2 ParseShiftType(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private static Employee2 ParseShiftType(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             string id = reader.GetAttribute("ID");
             Employee2 shift = new Employee2(id, roster);
@@ -5168,7 +5169,7 @@ namespace Rostering2
                             shift.AddAssignment(timeUnitsAssignment);
                             // The TimeUnits resource is registered with the roster whenever a
                             // shift type uses it, whether the value is explicit or derived.
-                            roster.d(TimeUnitsElementName);
+                            roster.AddResource(TimeUnitsElementName);
                             break;
                         case "StartTime":
                             startTime = TimeSpan.Parse(reader.ReadElementContentAsString());
@@ -5259,12 +5260,12 @@ namespace Rostering2
                 for (int i = 0; i < shift.GetIntervalCount(); i++)
                 {
                     TimeWindow period = shift.GetInterval(i);
-                    TimeSpan length = period.End().Subtract(period.Start());
+                    TimeSpan length = period.End.Subtract(period.Start);
                     totalMinutes += length.TotalMinutes;
                 }
                 var defaultAssignment = new Assignment(TimeUnitsElementName, totalMinutes, Assignment.AssignmentKind.AllDays, DayOfWeek.Sunday, 0, 0);
                 shift.AddAssignment(defaultAssignment);
-                roster.d(TimeUnitsElementName);
+                roster.AddResource(TimeUnitsElementName);
             }
             return shift;
         }
@@ -5275,7 +5276,7 @@ namespace Rostering2
         /// several entries. Only a Resource with none of them applies to all days. An out-of-range
         /// day is warned about, and that entry is skipped.
         /// </summary>
-        internal static void ParseResources(XmlReader reader, NumberFormatter roster, Employee2 shift, bool warnObsolete)
+        internal static void ParseResources(XmlReader reader, Calendar roster, Employee2 shift, bool warnObsolete)
         {
             while (!reader.Name.Equals("Resources"))
             {
@@ -5308,7 +5309,7 @@ namespace Rostering2
                     }
                     restricted = true;
                     int cell = int.Parse(cellAttribute, RosterParser.Culture);
-                    if (cell < 0 || cell >= roster.dl)
+                    if (cell < 0 || cell >= roster.DayCount)
                     {
                         Logger.Log("Warning: Cell '" + cell.ToString() + "' is outside of the planning period (" + RosterParser.DescribePosition(reader) + ").");
                     }
@@ -5322,7 +5323,7 @@ namespace Rostering2
                 {
                     restricted = true;
                     int day = int.Parse(dayAttribute, RosterParser.Culture);
-                    if (day < 0 || day >= roster.dl)
+                    if (day < 0 || day >= roster.DayCount)
                     {
                         Logger.Log("Warning: Day '" + day.ToString() + "' is outside of the planning period (" + RosterParser.DescribePosition(reader) + ").");
                     }
@@ -5336,13 +5337,13 @@ namespace Rostering2
                 {
                     restricted = true;
                     DateTime date = DateTime.Parse(dateAttribute, RosterParser.Culture);
-                    if (!roster.A(date))
+                    if (!roster.IsDateInRange(date))
                     {
                         Logger.Log("Warning: Date '" + dateAttribute + "' is outside of the planning period (" + RosterParser.DescribePosition(reader) + ").");
                     }
                     else
                     {
-                        int day = roster.a(date);
+                        int day = roster.GetDayIndex(date);
                         var assignment = new Assignment(resourceId, amount, Assignment.AssignmentKind.ByDate, DayOfWeek.Sunday, 0, day);
                         shift.AddAssignment(assignment);
                     }
@@ -5353,11 +5354,11 @@ namespace Rostering2
                     shift.AddAssignment(assignment);
                 }
                 // The resource is registered even when every restricted entry was rejected.
-                roster.d(resourceId);
+                roster.AddResource(resourceId);
             }
         }
 
-        private static void ParseEmployeePairings(XmlReader reader, NumberFormatter roster, bool warnObsolete)
+        private static void ParseEmployeePairings(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             if (reader.IsEmptyElement)
             {
@@ -5369,7 +5370,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        internal static void ParseDayOffRequests(XmlReader reader, NumberFormatter roster)
+        internal static void ParseDayOffRequests(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5384,7 +5385,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        internal static void ParseDayOnRequests(XmlReader reader, NumberFormatter roster)
+        internal static void ParseDayOnRequests(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5399,7 +5400,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        internal static void ParseShiftOffRequests(XmlReader reader, NumberFormatter roster)
+        internal static void ParseShiftOffRequests(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5414,7 +5415,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        internal static void ParseShiftOnRequests(XmlReader reader, NumberFormatter roster)
+        internal static void ParseShiftOnRequests(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5429,7 +5430,7 @@ namespace Rostering2
             reader.ReadEndElement();
         }
 
-        internal static void ParseFixedAssignments(XmlReader reader, NumberFormatter roster)
+        internal static void ParseFixedAssignments(XmlReader reader, Calendar roster)
         {
             if (reader.IsEmptyElement)
             {
@@ -5442,7 +5443,7 @@ namespace Rostering2
                 RosterParser.ParseFixedAssignment(reader, roster);
                 // The flag is set for each <Employee> entry, even one whose employee or
                 // assignments are rejected.
-                roster.dr = true;
+                roster.HasFixedAssignments = true;
             }
             reader.ReadEndElement();
         }

@@ -1,3 +1,5 @@
+using Rostering;
+
 namespace Rostering2 {
     /// <summary>
     /// Per-employee cache of the penalty for each day and their sum, used to score ranges

@@ -8,7 +8,7 @@ namespace Rostering2
 	{
 		internal WorkloadCostTracker(PatternCache cache)
 		{
-			this.Frontiers = new PatternCache.Frontier[cache.Source.Calendar.dl + 1];
+			this.Frontiers = new PatternCache.Frontier[cache.Source.Calendar.DayCount + 1];
 			for (int i = 0; i < this.Frontiers.Length; i++)
 			{
 				// Each frontier starts holding only the root state.

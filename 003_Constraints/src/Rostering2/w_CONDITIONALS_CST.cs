@@ -32,7 +32,7 @@ namespace Rostering2
     /// </summary>
     internal EvaluationState(ScheduleModel constraints)
     {
-      this.SatisfiedFlags = new bool[constraints.ConstraintCount()];
+      this.SatisfiedFlags = new bool[constraints.ConstraintCount];
     }
 
     #endregion Class EvaluationState constructor
@@ -71,7 +71,7 @@ namespace Rostering2
     internal override string RenderHtml(EmployeeSchedule schedule)
     {
       ScheduleModel cst = this.model;
-      if (cst.ConstraintCount() == 0) {
+      if (cst.ConstraintCount == 0) {
         return "";
       }
 
@@ -87,7 +87,7 @@ namespace Rostering2
       sb.Append("<td style=\"border-width: 1px; border-style: solid; border-color: #E0E0E0; text-align:center\">Vars</td>");
       sb.Append("</tr>");
 
-      for (int i = 0; i < cst.ConstraintCount(); i++) {
+      for (int i = 0; i < cst.ConstraintCount; i++) {
         ConditionalRule cond = cst.GetConstraint(i);
         sb.Append("<tr>");
 
@@ -115,7 +115,7 @@ namespace Rostering2
           sb.Append("<br/>[Hard constraint].");
         }
         else {
-          sb.Append("<br/>[Soft constraint, weight=" + NumberFormatter.a(cond.Weight) + "].<br/>");
+          sb.Append("<br/>[Soft constraint, weight=" + Calendar.Format(cond.Weight) + "].<br/>");
         }
 
         sb.Append("</td>");
@@ -123,7 +123,7 @@ namespace Rostering2
         // 3. Write the variable bindings, only in the first row
 
         if (0 == i) {
-          int numConds = cst.ConstraintCount();
+          int numConds = cst.ConstraintCount;
           string sRowSpan = "";
           if (numConds > 1) {
             sRowSpan = " rowspan=\"" + numConds.ToString() + "\" ";
@@ -154,7 +154,7 @@ namespace Rostering2
 
     internal override double Penalty(EmployeeSchedule schedule)
     {
-      return this.PenaltyForRange(schedule, 0, schedule.Person.ck.dl-1, true);
+      return this.PenaltyForRange(schedule, 0, schedule.Person.Calendar.DayCount-1, true);
     }
 
     internal override double PenaltyForRange(EmployeeSchedule schedule,
@@ -173,7 +173,7 @@ namespace Rostering2
                                     bool bSet, bool bThreshold, double fThreshold)
     {
       double fCost = 0.0;
-      for (int j = 0; j < this.model.ConstraintCount(); j++) {
+      for (int j = 0; j < this.model.ConstraintCount; j++) {
         ConditionalRule cond = this.model.GetConstraint(j);
         bool b = cond.Evaluate(schedule.RuleFlags);
         if (b == false) {
@@ -205,7 +205,7 @@ namespace Rostering2
         sb = new StringBuilder();
       }
 
-      for (int j = 0; j < this.model.ConstraintCount(); j++) {
+      for (int j = 0; j < this.model.ConstraintCount; j++) {
         ConditionalRule cond = this.model.GetConstraint(j);
         bool b = cond.Evaluate(schedule.RuleFlags);
         data.SatisfiedFlags[j] = b;
@@ -217,7 +217,7 @@ namespace Rostering2
           // Soft and hard failures are both listed. The label is inserted without XML escaping.
           sb.Append("<Violation>" +
                     "<Label>" + cond.Label + "</Label>" +
-                    "<Penalty>" + NumberFormatter.a(cond.Weight) + "</Penalty>" +
+                    "<Penalty>" + Calendar.Format(cond.Weight) + "</Penalty>" +
                     "</Violation>");
         }
       }
