@@ -63,7 +63,7 @@ namespace Candidates
 					IndexGroup curBranch = Groups[i];
 					for (int j = 0; j < curBranch.PrimaryIds.Length; j++)
 					{
-						uniqueTasksUsed.Add(solution.Problem().b(curBranch.PrimaryIds[j]).A()); 
+						uniqueTasksUsed.Add(solution.Problem.EmployeeAt(curBranch.PrimaryIds[j]).Id); 
 					}
 					for (int o = 0; o < curBranch.SecondaryIds.Length; o++)
 					{
@@ -73,15 +73,15 @@ namespace Candidates
 
 				SectionRecord penalty = new SectionRecord();
 
-				penalty.A(Id);
-				penalty.C(Title);
-				penalty.a("Expression");
-				penalty.a(value);
-				penalty.d("false");
-				penalty.D(Description);
-				penalty.b(Category);
-				penalty.A(uniqueTasksUsed.ToArray()); 
-				penalty.A(uniqueIntegersUsed.ToArray());
+				penalty.SetDepartment(Id);
+				penalty.SetInstructor(Title);
+				penalty.SetTitle("Expression");
+				penalty.SetCredits(value);
+				penalty.SetRoom("false");
+				penalty.SetSection(Description);
+				penalty.SetSubject(Category);
+				penalty.SetTags(uniqueTasksUsed.ToArray()); 
+				penalty.SetDayIndexes(uniqueIntegersUsed.ToArray());
 				return penalty;
 			}
 

@@ -318,7 +318,7 @@ namespace Candidates
                 // distinct method. Otherwise Add throws on the duplicate key.
                 statsByOperator.Add(entry.Operator.Method.Name, new HeuristicStats());
             }
-            if (current.Employees.Length == 0 || current.Problem().Tasks.Length == 0 || current.Problem().DayCount == 0)
+            if (current.Employees.Length == 0 || current.Problem.Tasks.Length == 0 || current.Problem.DayCount == 0)
             {
                 bestSolution = current.Clone();
                 SetLabel(BuildFinalReport(true));
@@ -327,10 +327,10 @@ namespace Candidates
             }
             validity = new ValidityCheck(current);
             current.Clone();
-            if (current.Summarize().ErrorCount() > 0)
+            if (current.Summarize().Number > 0)
             {
                 RepairSolution(current);
-                if (current.Summarize().ErrorCount() > 0)
+                if (current.Summarize().Number > 0)
                 {
                     // The repair could not remove all errors, so the search starts from fixed
                     // assignments only. Evaluate runs around ApplyFixedAssignments so that the
@@ -375,7 +375,7 @@ namespace Candidates
                 bestFit = !bestFit;
                 iteration++;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("\nIteration finished. Total moves tested=" + movesTested.ToString());
+                    Log.Write("\nIteration finished. Total moves tested=" + movesTested.ToString());
                 CheckpointRoster(current);
                 if (IsBetter(current, iterationBest))
                 {
@@ -394,10 +394,10 @@ namespace Candidates
             if (IsBetter(bestSolution, current))
                 current = bestSolution.Clone();
             if ((int)verbosity >= 1)
-                Console.WriteLine("Search finished. Total moves tested = " + movesTested.ToString() + " solution.Penalty = " + current.Score().ToString());
+                Console.WriteLine("Search finished. Total moves tested = " + movesTested.ToString() + " solution.Penalty = " + current.Score.ToString());
             // Optimal means the best penalty equals the target within FloatComparer tolerance and
             // no violations remain.
-            bool optimal = FloatComparer.AreEqual(bestSolution.Score(), target) && bestSolution.ViolationCount == 0;
+            bool optimal = FloatComparer.AreEqual(bestSolution.Score, target) && bestSolution.ViolationCount == 0;
             SetLabel(BuildFinalReport(optimal));
             SetState(ViewMode.Default);
             return new Solution(current);
@@ -463,7 +463,7 @@ namespace Candidates
             List<ShiftInterval> windows = new List<ShiftInterval>();
             for (int k = 0; k < solution.Employees.Length; k++)
             {
-                ModelContext context = solution.Employees[k].GetContext();
+                ModelContext context = solution.Employees[k].Definition;
                 if (context.GetShiftWindows() != null)
                 {
                     foreach (ShiftInterval[] dayWindows in context.GetShiftWindows().ByDay)
@@ -486,17 +486,17 @@ namespace Candidates
                     }
                 }
             }
-            for (int t = 0; t < solution.Problem().ShiftTypeCount(); t++)
+            for (int t = 0; t < solution.Problem.ShiftTypeCount; t++)
             {
-                ShiftTimeLimits limits = solution.Problem().ShiftTypeAt(t).TimeLimits;
+                ShiftTimeLimits limits = solution.Problem.ShiftTypeAt(t).TimeLimits;
                 // The limits are read as an offset range from the start of the day. The window
                 // starts between MinLength and MaxLength after midnight and ends between MinRest
                 // and MaxRest. Its span is measured from MinLength to MaxRest.
                 if (limits != null && limits.MaxRestTicks - limits.MinLengthTicks <= MaxWindowTicks)
                 {
-                    for (int day = 0; day < solution.Problem().DayCount; day++)
+                    for (int day = 0; day < solution.Problem.DayCount; day++)
                     {
-                        DateTime date = solution.Problem().GetDate(day);
+                        DateTime date = solution.Problem.GetDate(day);
                         ShiftInterval window = new ShiftInterval(date.AddTicks(limits.MinLengthTicks), date.AddTicks(limits.MaxLengthTicks), date.AddTicks(limits.MinRestTicks), date.AddTicks(limits.MaxRestTicks));
                         if (!ContainsWindow(windows, window))
                             windows.Add(window);
@@ -505,16 +505,16 @@ namespace Candidates
             }
             for (int k = 0; k < solution.Employees.Length; k++)
             {
-                solution.Employees[k].GetContext();
+                _ = solution.Employees[k].Definition;
             }
             if ((int)verbosity >= 2)
                 ConsoleLog.LogSuccess("Number of possible shifts = " + windows.Count.ToString());
 
             Interval[] intervals = new Interval[0];
-            for (int t = 0; t < solution.Problem().Tasks.Length; t++)
+            for (int t = 0; t < solution.Problem.Tasks.Length; t++)
             {
-                TimeBlock task = solution.Problem().Tasks[t];
-                if (task.IsLocked())
+                TimeBlock task = solution.Problem.Tasks[t];
+                if (task.IsLocked)
                     continue;
                 bool merged = false;
                 // Tasks with the same start tick and the same length share one Interval, so the
@@ -538,7 +538,7 @@ namespace Candidates
             // time.
             Array.Sort(intervals, (x, y) => Interval.Compare(x, y));
 
-            Interval[][] intervalsByDay = new Interval[solution.Problem().DayCount][];
+            Interval[][] intervalsByDay = new Interval[solution.Problem.DayCount][];
             for (int day = 0; day < intervalsByDay.Length; day++)
             {
                 List<Interval> dayIntervals = new List<Interval>();
@@ -552,7 +552,7 @@ namespace Candidates
             // firstIndex[day] is the first position in the sorted intervals whose day index is at
             // least day. Each search starts where the previous day's ended. If no interval reaches
             // a day, the entry stays 0 and the search for that day scans from the start.
-            int[] firstIndex = new int[solution.Problem().DayCount];
+            int[] firstIndex = new int[solution.Problem.DayCount];
             // DayCount is non-zero here, because the empty-problem case returns early in
             // SolveWithBudget.
             firstIndex[0] = 0;
@@ -580,7 +580,7 @@ namespace Candidates
                 ShiftInterval window = windows[w];
                 // A window is looked up by the day of its earliest start. GetDayIndex is expected
                 // to return an index within DayCount.
-                int day = solution.Problem().GetDayIndex(window.EarliestStart);
+                int day = solution.Problem.GetDayIndex(window.EarliestStart);
                 Interval[] dayIntervals = intervalsByDay[day];
                 List<IntervalSet> starts = new List<IntervalSet>();
                 for (int k = 0; k < dayIntervals.Length; k++)
@@ -765,12 +765,12 @@ namespace Candidates
         /// </summary>
         private bool TryPlaceChain(ScheduleSolution solution, TaskChain chain, bool realPenalty, bool allowIdle, double target, bool[] allowed)
         {
-            for (Node<TimeBlock> node = chain.FirstNode(); node != null; node = node.Next)
+            for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next)
             {
                 if (solution.IsAssigned(node.Item.Rank))
                     return false;
             }
-            double penalty = solution.Score();
+            double penalty = solution.Score;
             int violations = solution.ViolationCount;
             // The search is not bounded. Every allowed employee is evaluated, and the best result
             // is kept.
@@ -799,7 +799,7 @@ namespace Candidates
         /// </summary>
         private static string Summary(ScheduleSolution solution)
         {
-            return "emp:" + solution.CountInactiveEmployees().ToString() + " una:" + solution.UnassignedCount().ToString() + " vio:" + solution.ViolationCount.ToString() + " pen=" + solution.Score().ToString("0.00");
+            return "emp:" + solution.CountInactiveEmployees.ToString() + " una:" + solution.UnassignedCount.ToString() + " vio:" + solution.ViolationCount.ToString() + " pen=" + solution.Score.ToString("0.00");
         }
 
         /// <summary>
@@ -875,7 +875,7 @@ namespace Candidates
         /// </summary>
         private string Describe(ScheduleSolution solution, bool realPenalty)
         {
-            return "\n       " + solution.CountInactiveEmployees().ToString() + " staff used\n       " + solution.UnassignedCount().ToString() + " task" + (solution.UnassignedCount() != 1 ? "s" : "") + " not assigned\n       " + solution.ViolationCount.ToString() + " violations\n       " + solution.Score().ToString("0.00", CultureInfo.InvariantCulture) + " penalty" + (realPenalty ? "" : " (artificial)");
+            return "\n       " + solution.CountInactiveEmployees.ToString() + " staff used\n       " + solution.UnassignedCount.ToString() + " task" + (solution.UnassignedCount != 1 ? "s" : "") + " not assigned\n       " + solution.ViolationCount.ToString() + " violations\n       " + solution.Score.ToString("0.00", CultureInfo.InvariantCulture) + " penalty" + (realPenalty ? "" : " (artificial)");
         }
 
         /// <summary>
@@ -916,7 +916,7 @@ namespace Candidates
             report.Append("ViolationCount : ");
             report.AppendLine(bestSolution.ViolationCount.ToString());
             report.Append("Penalty : ");
-            report.AppendLine(bestSolution.Score().ToString("G", CultureInfo.InvariantCulture));
+            report.AppendLine(bestSolution.Score.ToString("G", CultureInfo.InvariantCulture));
             return report.ToString();
         }
 
@@ -930,7 +930,7 @@ namespace Candidates
         /// </summary>
         internal bool ReachedTarget(ScheduleSolution solution, double target)
         {
-            return FloatComparer.IsLessOrEqual(solution.Score(), target) && solution.IsFeasible();
+            return FloatComparer.IsLessOrEqual(solution.Score, target) && solution.IsFeasible();
         }
 
         /// <summary>
@@ -954,7 +954,7 @@ namespace Candidates
                     for (int c = 0; c < chains.Length; c++)
                     {
                         TaskChain chain = chains[c];
-                        Node<TimeBlock> node = chain.FirstNode();
+                        Node<TimeBlock> node = chain.FirstNode;
                         while (node != null)
                         {
                             TimeBlock task = node.Item;
@@ -1013,7 +1013,7 @@ namespace Candidates
 
         private void RemoveFromPool(ScheduleSolution solution, TaskChain chain, Dictionary<Shift, List<TimeBlock>>[] pool)
         {
-            for (Node<TimeBlock> node = chain.FirstNode(); node != null; node = node.Next)
+            for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next)
             {
                 TimeBlock task = node.Item;
                 Shift shift = solution.GetTaskShift(task);
@@ -1043,7 +1043,7 @@ namespace Candidates
 
         private void ReturnToPool(ScheduleSolution solution, TaskChain chain, Dictionary<Shift, List<TimeBlock>>[] pool)
         {
-            for (Node<TimeBlock> node = chain.FirstNode(); node != null; node = node.Next)
+            for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next)
             {
                 TimeBlock task = node.Item;
                 Shift shift = solution.GetTaskShift(task);
@@ -1106,7 +1106,7 @@ namespace Candidates
                 return false;
             if (employee.FixedChains != null && employee.FixedChains[chain.Index] != null)
                 return false;
-            double penalty = solution.Score();
+            double penalty = solution.Score;
             int violations = solution.ViolationCount;
             if (!ApplyInsertionAt(employee, chain, position, task, true))
                 return false;
@@ -1114,14 +1114,14 @@ namespace Candidates
             {
                 // If the removal emptied the chain, it is put back at its old position before the
                 // task is appended. Otherwise the task would have no chain to return to.
-                if (chain.Count() == 0)
+                if (chain.Count == 0)
                     employee.DayChains[chain.Index].Insert(position, chain);
                 solution.AppendTask(employee, chain, task);
                 solution.EvaluateDelta(employee, chain.Index, chain.Index, true);
                 employee.RefreshDays(chain.Index, chain.Index, true);
                 return false;
             }
-            solution.Score();
+            _ = solution.Score;
             Assignment candidate = EvaluateInsertion(receiver, task, false, 0d, 0, false);
             movesTested += candidate.Offset;
             // Only violations are limited here. The penalty may rise, which is the point of a
@@ -1131,7 +1131,7 @@ namespace Candidates
                 CommitCandidate(candidate, candidate.Weight, candidate.Priority);
                 return true;
             }
-            if (chain.Count() == 0)
+            if (chain.Count == 0)
             {
                 chain = new TaskChain(task.Index, (string)null);
                 employee.DayChains[chain.Index].Insert(position, chain);
@@ -1167,10 +1167,10 @@ namespace Candidates
                 return false;
             if (second.FixedChains != null && second.FixedChains[secondChain.Index] != null)
                 return false;
-            double penalty = solution.Score();
+            double penalty = solution.Score;
             int violations = solution.ViolationCount;
             ApplyInsertionAt(first, firstChain, firstPosition, firstTask, false);
-            double midPenalty = solution.Score();
+            double midPenalty = solution.Score;
             int midViolations = solution.ViolationCount;
             ApplyInsertionAt(second, secondChain, secondPosition, secondTask, false);
             Assignment toFirst = EvaluateInsertion(first, secondTask, false, 0d, 0, false);
@@ -1189,13 +1189,13 @@ namespace Candidates
                 // returned.
                 ApplyInsertionAt(first, placed, -1, secondTask, false);
             }
-            if (secondChain.Count() == 0)
+            if (secondChain.Count == 0)
             {
                 secondChain = new TaskChain(secondTask.Index, (string)null);
                 second.DayChains[secondChain.Index].Insert(secondPosition, secondChain);
             }
             CommitPlacement(second, secondChain, secondTask, midPenalty, midViolations);
-            if (firstChain.Count() == 0)
+            if (firstChain.Count == 0)
             {
                 firstChain = new TaskChain(firstTask.Index, (string)null);
                 first.DayChains[firstChain.Index].Insert(firstPosition, firstChain);
@@ -1210,7 +1210,7 @@ namespace Candidates
         /// </summary>
         private static bool IsBetter(ScheduleSolution candidate, ScheduleSolution reference)
         {
-            return candidate.ViolationCount < reference.ViolationCount || (candidate.ViolationCount == reference.ViolationCount && FloatComparer.IsLessThan(candidate.Score(), reference.Score()));
+            return candidate.ViolationCount < reference.ViolationCount || (candidate.ViolationCount == reference.ViolationCount && FloatComparer.IsLessThan(candidate.Score, reference.Score));
         }
 
         /// <summary>
@@ -1233,7 +1233,7 @@ namespace Candidates
             for (int k = 1; k < chains.Count; k++)
             {
                 TaskChain chain = chains[k];
-                if (chain.LastEnd() > latest.LastEnd())
+                if (chain.LastEnd > latest.LastEnd)
                     latest = chain;
             }
             return latest;
@@ -1265,12 +1265,12 @@ namespace Candidates
         /// </summary>
         private void ConstructAssignments(ScheduleSolution solution, bool realPenalty, bool allowIdle, double target, bool bestFit)
         {
-            SchedulingPeriod problem = solution.Problem();
+            SchedulingPeriod problem = solution.Problem;
             List<TimeBlock> open = new List<TimeBlock>(problem.Tasks.Length);
             for (int t = 0; t < problem.Tasks.Length; t++)
             {
                 TimeBlock task = problem.Tasks[t];
-                if ((!task.IsLocked() || task.GetPriority() == 0) && !solution.IsAssigned(task.Rank))
+                if ((!task.IsLocked || task.GetPriority == 0) && !solution.IsAssigned(task.Rank))
                     open.Add(task);
             }
             Shuffle(open, random);
@@ -1286,14 +1286,14 @@ namespace Candidates
                     return;
                 ReportProgress("Stage : C (i=" + iterationCount.ToString() + ", d=" + sinceImprovement.ToString() + ", l=" + restarts.ToString() + ")", solution, solution, realPenalty, -1d, false);
                 TimeBlock task = open[t];
-                double penalty = solution.Score();
+                double penalty = solution.Score;
                 int violations = solution.ViolationCount;
                 // With best fit, every employee is scanned from the start. With first fit, the
                 // scan resumes after the employee found last time and stops at the first
                 // acceptable one, which spreads work over the shuffled list.
                 if (bestFit)
                     next = 0;
-                if (!task.IsLocked())
+                if (!task.IsLocked)
                 {
                     Assignment best = FindBestEmployee(solution, task, employees, allowIdle, !bestFit, ref next);
                     if (best.IsActive && IsImprovement(best.Weight, best.Priority, penalty, violations))
@@ -1301,7 +1301,7 @@ namespace Candidates
                 }
                 else
                 {
-                    TimeBlock2 block = task.GetCrew();
+                    TimeBlock2 block = task.GetCrew;
                     Grouping best = FindBestEmployeeForBlock(solution, block, employees, allowIdle, !bestFit, ref next);
                     if (best.IsActive && IsImprovement(best.Weight, best.Priority, penalty, violations))
                         CommitBlock(best, best.Weight, best.Priority);
@@ -1320,7 +1320,7 @@ namespace Candidates
             bool bounded = false;
             double bestPenalty = 0d;
             int bestViolations = 0;
-            solution.Score();
+            _ = solution.Score;
             Assignment best = new Assignment { IsActive = false };
             int tried = 0;
             while (tried < employees.Length)
@@ -1357,7 +1357,7 @@ namespace Candidates
             bool bounded = false;
             double bestPenalty = 0d;
             int bestViolations = 0;
-            solution.Score();
+            _ = solution.Score;
             Grouping best = new Grouping { IsActive = false };
             int tried = 0;
             while (tried < employees.Length)
@@ -1391,7 +1391,7 @@ namespace Candidates
         /// </summary>
         private Allocation FindBestAllocation(ScheduleSolution solution, TaskChain chain, bool[] allowed, bool allowIdle, bool bounded, double bestPenalty, int bestViolations)
         {
-            solution.Score();
+            _ = solution.Score;
             Allocation best = new Allocation { IsActive = false };
             for (int k = 0; k < solution.Employees.Length; k++)
             {
@@ -1423,15 +1423,15 @@ namespace Candidates
         private static bool RemoveTaskAt(Employee employee, TaskChain chain, int position, Node<TimeBlock> previous, TimeBlock task, bool requireValid)
         {
             int day = chain.Index;
-            employee.Roster.RemoveTaskAfter(employee, chain, previous, task);
-            employee.Roster.EvaluateDelta(employee, day, day, true);
+            employee.Solution.RemoveTaskAfter(employee, chain, previous, task);
+            employee.Solution.EvaluateDelta(employee, day, day, true);
             employee.RefreshDays(day, day, true);
             if (requireValid && !employee.IsChainValid(chain))
             {
-                if (chain.Count() == 0)
+                if (chain.Count == 0)
                     employee.DayChains[chain.Index].Insert(position, chain);
-                employee.Roster.AppendTask(employee, chain, task);
-                employee.Roster.EvaluateDelta(employee, day, day, true);
+                employee.Solution.AppendTask(employee, chain, task);
+                employee.Solution.EvaluateDelta(employee, day, day, true);
                 employee.RefreshDays(day, day, true);
                 return false;
             }
@@ -1455,11 +1455,11 @@ namespace Candidates
         /// </summary>
         internal static void CommitPlacement(Employee employee, TaskChain chain, TimeBlock task, double penalty, int violations)
         {
-            employee.Roster.AppendTask(employee, chain, task);
+            employee.Solution.AppendTask(employee, chain, task);
             int lastDay = chain.Index;
             if (task.Index > chain.Index)
                 lastDay = task.Index;
-            employee.Roster.EvaluateDelta(employee, chain.Index, lastDay, true);
+            employee.Solution.EvaluateDelta(employee, chain.Index, lastDay, true);
             employee.RefreshDays(chain.Index, lastDay, true);
         }
 
@@ -1494,13 +1494,13 @@ namespace Candidates
         /// </summary>
         internal static Assignment EvaluateInsertion(Employee employee, TimeBlock task, bool bounded, double budget, int budgetViolations, bool spanNextDay)
         {
-            if (!employee.CanWork(task))
+            if (!employee.CanTakeTask(task))
                 return new Assignment { IsActive = false };
-            ScheduleSolution solution = employee.Roster;
+            ScheduleSolution solution = employee.Solution;
             double bestPenalty = 0d;
             int bestViolations = 0;
             bool found = false;
-            solution.Score();
+            _ = solution.Score;
             double savedPenalty = employee.Penalty;
             int savedViolations = employee.Violations;
             double savedCost = solution.EmployeeCost;
@@ -1519,7 +1519,7 @@ namespace Candidates
                     if (employee.FixedChains == null || employee.FixedChains[task.Index - 1] == null)
                     {
                         TaskChain chain = LatestChain(previousDay);
-                        if (employee.CanInsert(chain, task, null))
+                        if (employee.CanAssignTask(chain, task, null))
                         {
                             solution.AppendTask(employee, chain, task);
                             // With spanNextDay set, the constraint check also covers the following
@@ -1527,11 +1527,11 @@ namespace Candidates
                             // appending to yesterday's chain reaches into the task's day.
                             int lastDay = spanNextDay ? chain.Index + 1 : chain.Index;
                             double delta = solution.EvaluateDelta(employee, chain.Index, chain.Index + 1, false);
-                            ConflictCheck check = employee.CheckConstraints(bounded, limit - delta, limitViolations, chain.Index, lastDay, false);
+                            ComputeResult check = employee.CheckConstraints(bounded, limit - delta, limitViolations, chain.Index, lastDay, false);
                             evaluated++;
                             if (!check.IsExceeded() && employee.IsChainValid(chain))
                             {
-                                bestPenalty = solution.Score() + delta;
+                                bestPenalty = solution.Score + delta;
                                 bestViolations = solution.ViolationCount;
                                 found = true;
                                 bestChain = chain;
@@ -1561,17 +1561,17 @@ namespace Candidates
                 // chains in one day.
                 if (chains.Count == 0 || employee.AllowsMultipleChains())
                 {
-                    if (employee.CanInsert(null, task, null))
+                    if (employee.CanAssignTask(null, task, null))
                     {
                         TaskChain chain = new TaskChain(task.Index, (string)null);
                         employee.DayChains[task.Index].Add(chain);
                         solution.AppendTask(employee, chain, task);
                         double delta = solution.EvaluateDelta(employee, task.Index, task.Index, false);
-                        ConflictCheck check = employee.CheckConstraints(bounded, limit - delta, limitViolations, task.Index, task.Index, false);
+                        ComputeResult check = employee.CheckConstraints(bounded, limit - delta, limitViolations, task.Index, task.Index, false);
                         evaluated++;
                         if (!check.IsExceeded() && employee.IsChainValid(chain))
                         {
-                            double penalty = solution.Score() + delta;
+                            double penalty = solution.Score + delta;
                             if (!found || IsImprovement(penalty, solution.ViolationCount, bestPenalty, bestViolations))
                             {
                                 bestPenalty = penalty;
@@ -1599,15 +1599,15 @@ namespace Candidates
                 for (int c = 0; c < chains.Count; c++)
                 {
                     TaskChain chain = chains[c];
-                    if (employee.CanInsert(chain, task, null))
+                    if (employee.CanAssignTask(chain, task, null))
                     {
                         solution.AppendTask(employee, chain, task);
                         double delta = solution.EvaluateDelta(employee, task.Index, task.Index, false);
-                        ConflictCheck check = employee.CheckConstraints(bounded, limit - delta, limitViolations, task.Index, task.Index, false);
+                        ComputeResult check = employee.CheckConstraints(bounded, limit - delta, limitViolations, task.Index, task.Index, false);
                         evaluated++;
                         if (!check.IsExceeded() && employee.IsChainValid(chain))
                         {
-                            double penalty = solution.Score() + delta;
+                            double penalty = solution.Score + delta;
                             if (!found || IsImprovement(penalty, solution.ViolationCount, bestPenalty, bestViolations))
                             {
                                 bestPenalty = penalty;
@@ -1638,7 +1638,7 @@ namespace Candidates
         /// </summary>
         internal static Grouping EvaluateBlock(Employee employee, TimeBlock2 block, bool bounded, double budget, int budgetViolations)
         {
-            ScheduleSolution solution = employee.Roster;
+            ScheduleSolution solution = employee.Solution;
             int firstDay = block.StartPeriod;
             // The range is inclusive. For example, StartPeriod 3 and EndPeriod 5 give a length of
             // 3, covering days 3 to 5.
@@ -1672,7 +1672,7 @@ namespace Candidates
                 double delta = solution.EvaluateDelta(employee, firstDay, firstDay + length - 1, false);
                 if (!employee.CheckConstraints(bounded, budget - delta, budgetViolations, firstDay, firstDay + length - 1, false).IsExceeded())
                 {
-                    bestPenalty = solution.Score() + delta;
+                    bestPenalty = solution.Score + delta;
                     bestViolations = solution.ViolationCount;
                     placed = chains;
                     found = true;
@@ -1697,13 +1697,13 @@ namespace Candidates
         /// </summary>
         internal static Allocation EvaluateSingle(Employee employee, TaskChain chain, bool bounded, double budget, int budgetViolations)
         {
-            if (!employee.CanAddChain(chain, null))
+            if (!employee.CanAssignShift(chain, null))
                 return new Allocation { IsActive = false };
             int day = chain.Index;
             if (employee.FixedChains != null && employee.FixedChains[day] != null)
                 return new Allocation { IsActive = false };
-            ScheduleSolution solution = employee.Roster;
-            solution.Score();
+            ScheduleSolution solution = employee.Solution;
+            _ = solution.Score;
             double savedPenalty = employee.Penalty;
             int savedViolations = employee.Violations;
             double savedCost = solution.EmployeeCost;
@@ -1715,7 +1715,7 @@ namespace Candidates
             double delta = solution.EvaluateDelta(employee, day, day, false);
             employee.CheckConstraints(bounded, budget - delta, budgetViolations, day, day, false);
             bool valid = employee.IsChainValid(chain);
-            double penalty = solution.Score() + delta;
+            double penalty = solution.Score + delta;
             int violations = solution.ViolationCount;
             solution.RemoveShift(employee, chain);
             employee.Penalty = savedPenalty;
@@ -1731,7 +1731,7 @@ namespace Candidates
         /// </summary>
         internal bool TryMoveChain(Employee employee, TaskChain chain, int position, bool requireValid)
         {
-            ScheduleSolution solution = employee.Roster;
+            ScheduleSolution solution = employee.Solution;
             int day = chain.Index;
             solution.RemoveShift(employee, chain);
             solution.EvaluateDelta(employee, day, day, true);
@@ -1750,7 +1750,7 @@ namespace Candidates
         {
             foreach (TaskChain chain in chains)
             {
-                employee.Roster.RemoveShift(employee, chain);
+                employee.Solution.RemoveShift(employee, chain);
             }
         }
 
@@ -1762,7 +1762,7 @@ namespace Candidates
         internal static void CommitBlock(Grouping block, double penalty, int violations)
         {
             Employee employee = block.Calendar;
-            ScheduleSolution solution = employee.Roster;
+            ScheduleSolution solution = employee.Solution;
             int firstDay = int.MaxValue;
             int lastDay = 0;
             foreach (TaskChain chain in block.Employees)
@@ -1786,14 +1786,14 @@ namespace Candidates
         /// </summary>
         internal static bool TryMoveChains(Employee employee, List<TaskChain> chains, bool checkEach)
         {
-            ScheduleSolution solution = employee.Roster;
+            ScheduleSolution solution = employee.Solution;
             List<TaskChain> inserted = null;
             if (checkEach)
                 inserted = new List<TaskChain>(chains.Count);
             bool failed = false;
             foreach (TaskChain chain in chains)
             {
-                if (checkEach && !employee.CanAddChain(chain, null))
+                if (checkEach && !employee.CanAssignShift(chain, null))
                 {
                     failed = true;
                     break;
@@ -1831,7 +1831,7 @@ namespace Candidates
         /// </summary>
         internal static void MoveChain(Employee employee, TaskChain chain, int slot, double penalty, int violations)
         {
-            ScheduleSolution solution = employee.Roster;
+            ScheduleSolution solution = employee.Solution;
             int day = chain.Index;
             solution.InsertShiftAt(employee, chain, slot);
             solution.EvaluateDelta(employee, day, day, true);
@@ -1851,7 +1851,7 @@ namespace Candidates
         /// </summary>
         private void RunLateAcceptance(ScheduleSolution solution, double target, bool realPenalty)
         {
-            SchedulingPeriod problem = solution.Problem();
+            SchedulingPeriod problem = solution.Problem;
             // Blocks are at most 5 days long, and never longer than the planning period.
             int maxBlock = Math.Min(5, problem.DayCount);
             int improvingMoves = 0;
@@ -1879,7 +1879,7 @@ namespace Candidates
                 // test against that score.
                 for (int h = 0; h < history.Length; h++)
                 {
-                    history[h] = new ValueTuple<double, int>(solution.Score(), solution.ViolationCount);
+                    history[h] = new ValueTuple<double, int>(solution.Score, solution.ViolationCount);
                 }
                 int historyIndex = 0;
                 List<TaskChain> removed = new List<TaskChain>(maxBlock * 2);
@@ -1904,7 +1904,7 @@ namespace Candidates
                         for (int a = 0; a < employees.Length; a++)
                         {
                             Employee first = employees[a];
-                            for (int day = 0; day < solution.Problem().DayCount - size + 1; day++)
+                            for (int day = 0; day < solution.Problem.DayCount - size + 1; day++)
                             {
                                 CheckpointRoster(solution);
                                 if (!CanLiftDays(first, day, size))
@@ -1971,7 +1971,7 @@ namespace Candidates
                                         // to the combined total.
                                         first.CheckConstraints(historyPenalty - delta + second.Penalty, historyViolations + second.Violations, day, day + size - 1, false);
                                         second.CheckConstraints(historyPenalty - delta, historyViolations, day, day + size - 1, false);
-                                        double penalty = solution.Score() + delta;
+                                        double penalty = solution.Score + delta;
                                         int violations = solution.ViolationCount;
                                         if (IsImprovement(penalty, violations, historyPenalty, historyViolations))
                                         {
@@ -1982,7 +1982,7 @@ namespace Candidates
                                             first.RefreshDays(day, day + size - 1, true);
                                             second.RefreshDays(day, day + size - 1, true);
                                             history[slot] = new ValueTuple<double, int>(penalty, violations);
-                                            if (IsImprovement(penalty, violations, best.Score(), best.ViolationCount))
+                                            if (IsImprovement(penalty, violations, best.Score, best.ViolationCount))
                                             {
                                                 best.CopyFrom(solution);
                                                 // Setting repeat to 0 restarts the repeat count
@@ -2037,7 +2037,7 @@ namespace Candidates
                         for (int a = 0; a < employees.Length; a++)
                         {
                             Employee employee = employees[a];
-                            for (int day = 0; day < solution.Problem().DayCount - size + 1; day++)
+                            for (int day = 0; day < solution.Problem.DayCount - size + 1; day++)
                             {
                                 CheckpointRoster(solution);
                                 if (!CanLiftDays(employee, day, size))
@@ -2054,12 +2054,12 @@ namespace Candidates
                                 // The extra index equal to ShiftTypeCount means an empty
                                 // replacement, which simply removes the block. An empty day that
                                 // would stay empty at either end is skipped.
-                                for (int t = 0; t <= problem.ShiftTypeCount(); t++)
+                                for (int t = 0; t <= problem.ShiftTypeCount; t++)
                                 {
                                     incoming.Clear();
                                     bool noStart = true;
                                     bool noEnd = true;
-                                    if (t != problem.ShiftTypeCount())
+                                    if (t != problem.ShiftTypeCount)
                                     {
                                         Shift shift = problem.ShiftTypeAt(t);
                                         for (int k = 0; k < size; k++)
@@ -2091,14 +2091,14 @@ namespace Candidates
                                     int solutionViolations = solution.ViolationCount;
                                     double delta = solution.EvaluateDelta(employee, day, day + size - 1, false);
                                     employee.CheckConstraints(historyPenalty - delta, historyViolations, day, day + size - 1, false);
-                                    double penalty = solution.Score() + delta;
+                                    double penalty = solution.Score + delta;
                                     int violations = solution.ViolationCount;
                                     if (IsImprovement(penalty, violations, historyPenalty, historyViolations))
                                     {
                                         solution.EvaluateDelta(employee, day, day + size - 1, true);
                                         employee.RefreshDays(day, day + size - 1, true);
                                         history[slot] = new ValueTuple<double, int>(penalty, violations);
-                                        if (IsImprovement(penalty, violations, best.Score(), best.ViolationCount))
+                                        if (IsImprovement(penalty, violations, best.Score, best.ViolationCount))
                                         {
                                             best.CopyFrom(solution);
                                             repeat = 0;
@@ -2143,13 +2143,13 @@ namespace Candidates
                     for (int a = 0; a < employees.Length; a++)
                     {
                         Employee employee = employees[a];
-                        for (int day = 0; day < solution.Problem().DayCount; day++)
+                        for (int day = 0; day < solution.Problem.DayCount; day++)
                         {
                             // Recalculate is throttled. It re-evaluates in full only after enough
                             // moves have been tested.
                             Recalculate(solution, false);
                             bool committed = false;
-                            for (int t = 0; t < problem.ShiftTypeCount(); t++)
+                            for (int t = 0; t < problem.ShiftTypeCount; t++)
                             {
                                 List<TimeBlock> tasks = pool[day][problem.ShiftTypeAt(t)];
                                 for (int k = 0; k < tasks.Count; k++)
@@ -2172,7 +2172,7 @@ namespace Candidates
                                         {
                                             CommitCandidate(candidate, candidate.Weight, candidate.Priority);
                                             history[slot] = new ValueTuple<double, int>(penalty, violations);
-                                            if (IsImprovement(penalty, violations, best.Score(), best.ViolationCount))
+                                            if (IsImprovement(penalty, violations, best.Score, best.ViolationCount))
                                             {
                                                 best.CopyFrom(solution);
                                                 repeat = 0;
@@ -2207,7 +2207,7 @@ namespace Candidates
                                             {
                                                 CommitCandidate(candidate, candidate.Weight, candidate.Priority);
                                                 history[slot] = new ValueTuple<double, int>(penalty, violations);
-                                                if (IsImprovement(penalty, violations, best.Score(), best.ViolationCount))
+                                                if (IsImprovement(penalty, violations, best.Score, best.ViolationCount))
                                                 {
                                                     best.CopyFrom(solution);
                                                     repeat = 0;
@@ -2245,7 +2245,7 @@ namespace Candidates
                     break;
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("LAHC finished. Total moves tested=" + GetMovesTested().ToString() + ", totalImprovingMoves=" + improvingMoves.ToString() + " best pen= " + best.Score().ToString() + " vios=" + best.ViolationCount.ToString());
+                Log.Write("LAHC finished. Total moves tested=" + GetMovesTested().ToString() + ", totalImprovingMoves=" + improvingMoves.ToString() + " best pen= " + best.Score.ToString() + " vios=" + best.ViolationCount.ToString());
             // The best state of this run is always written back, so the caller never receives a
             // worse state than late acceptance found.
             solution.CopyFrom(best);
@@ -2257,18 +2257,18 @@ namespace Candidates
         /// </summary>
         private void BuildTaskPool(ScheduleSolution solution, Dictionary<Shift, List<TimeBlock>>[] pool)
         {
-            SchedulingPeriod problem = solution.Problem();
+            SchedulingPeriod problem = solution.Problem;
             for (int day = 0; day < pool.Length; day++)
             {
-                Dictionary<Shift, List<TimeBlock>> byShift = new Dictionary<Shift, List<TimeBlock>>(problem.ShiftTypeCount());
-                for (int t = 0; t < problem.ShiftTypeCount(); t++)
+                Dictionary<Shift, List<TimeBlock>> byShift = new Dictionary<Shift, List<TimeBlock>>(problem.ShiftTypeCount);
+                for (int t = 0; t < problem.ShiftTypeCount; t++)
                     byShift.Add(problem.ShiftTypeAt(t), new List<TimeBlock>());
                 pool[day] = byShift;
             }
             for (int t = 0; t < problem.Tasks.Length; t++)
             {
                 TimeBlock task = problem.Tasks[t];
-                if (!solution.IsAssigned(task.Rank) && !task.IsLocked())
+                if (!solution.IsAssigned(task.Rank) && !task.IsLocked)
                 {
                     Shift shift = solution.GetTaskShift(task);
                     pool[task.Index][shift].Add(task);
@@ -2313,7 +2313,7 @@ namespace Candidates
                 for (int o = 0; o < operators.Length; o++)
                 {
                     watch.Start();
-                    double before = solution.Score();
+                    double before = solution.Score;
                     int beforeViolations = solution.ViolationCount;
                     HeuristicEntry entry = operators[o];
                     if ((int)verbosity >= 2)
@@ -2322,7 +2322,7 @@ namespace Candidates
                     // afterwards, so the after-score can be trusted.
                     int found = entry.Operator(solution, changed, realPenalty, allowIdle, target, entry.OperatorId);
                     Recalculate(solution, false);
-                    double after = solution.Score();
+                    double after = solution.Score;
                     int afterViolations = solution.ViolationCount;
                     if ((int)verbosity >= 2)
                         Console.WriteLine(" Finished N" + entry.OperatorId.ToString() + " initialpen=" + before.ToString() + " finalpen=" + after.ToString() + " initialVios=" + beforeViolations.ToString() + " finalVios=" + afterViolations.ToString());
@@ -2378,7 +2378,7 @@ namespace Candidates
         /// </summary>
         internal int RunAddMoves(ScheduleSolution solution, bool[] changed, bool realPenalty, bool allowIdle, double target, int operatorId)
         {
-            SchedulingPeriod problem = solution.Problem();
+            SchedulingPeriod problem = solution.Problem;
             int tested = 0;
             int totalMoves = 0;
             int round = 0;
@@ -2399,13 +2399,13 @@ namespace Candidates
                 for (int a = 0; a < solution.Employees.Length; a++)
                 {
                     Employee employee = solution.Employees[a];
-                    for (int day = 0; day < solution.Problem().DayCount; day++)
+                    for (int day = 0; day < solution.Problem.DayCount; day++)
                     {
                         Recalculate(solution, false);
-                        double penalty = solution.Score();
+                        double penalty = solution.Score;
                         int violations = solution.ViolationCount;
                         bool committed = false;
-                        for (int t = 0; t < problem.ShiftTypeCount(); t++)
+                        for (int t = 0; t < problem.ShiftTypeCount; t++)
                         {
                             List<TimeBlock> tasks = pool[day][problem.ShiftTypeAt(t)];
                             for (int k = 0; k < tasks.Count; k++)
@@ -2466,16 +2466,16 @@ namespace Candidates
                 if (stopped)
                     break;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("After AddS (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score().ToString());
+                    Log.Write("After AddS (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score.ToString());
                 totalMoves += moves;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("AddT Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                    Log.Write("AddT Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("AddT. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                Log.Write("AddT. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             CheckpointRoster(solution);
             if ((int)verbosity >= 1)
-                DebugLog.Write("Roster.Penalty = " + solution.Score().ToString() + " (real=" + realPenalty.ToString() + ") Roster.Violations=" + solution.ViolationCount.ToString());
+                Log.Write("Roster.Penalty = " + solution.Score.ToString() + " (real=" + realPenalty.ToString() + ") Roster.Violations=" + solution.ViolationCount.ToString());
             return totalMoves;
         }
 
@@ -2489,7 +2489,7 @@ namespace Candidates
         {
             if (!validity.HasViolation)
                 return 0;
-            solution.Problem();
+            _ = solution.Problem;
             int tested = 0;
             int totalMoves = 0;
             int round = 0;
@@ -2508,12 +2508,12 @@ namespace Candidates
                 {
                     ReportProgress("Stage : N" + operatorId.ToString() + " (i=" + iterationCount.ToString() + ", d=" + sinceImprovement.ToString() + ", l=" + restarts.ToString() + ")", solution, solution, realPenalty, -1d, false);
                     Employee employee = solution.Employees[a];
-                    for (int day = 0; day < solution.Problem().DayCount; day++)
+                    for (int day = 0; day < solution.Problem.DayCount; day++)
                     {
                         if (employee.FixedChains != null && employee.FixedChains[day] != null)
                             continue;
                         Recalculate(solution, false);
-                        double penalty = solution.Score();
+                        double penalty = solution.Score;
                         int violations = solution.ViolationCount;
                         List<TaskChain> chains = employee.DayChains[day];
                         bool committed = false;
@@ -2521,7 +2521,7 @@ namespace Candidates
                         {
                             TaskChain chain = chains[c];
                             Node<TimeBlock> previous = null;
-                            Node<TimeBlock> node = chain.FirstNode();
+                            Node<TimeBlock> node = chain.FirstNode;
                             while (node != null)
                             {
                                 TimeBlock task = node.Item;
@@ -2538,7 +2538,7 @@ namespace Candidates
                                     node = node.Next;
                                     continue;
                                 }
-                                if (IsImprovement(solution.Score(), solution.ViolationCount, penalty, violations))
+                                if (IsImprovement(solution.Score, solution.ViolationCount, penalty, violations))
                                 {
                                     moves++;
                                     lastChanged[employee.Index] = round;
@@ -2575,7 +2575,7 @@ namespace Candidates
                                     break;
                                 // If the removal emptied the chain, the chain is reinserted at its
                                 // old index before the task returns.
-                                if (chain.Count() == 0)
+                                if (chain.Count == 0)
                                     chains.Insert(c, chain);
                                 solution.InsertTaskAfter(employee, chain, previous, node);
                                 solution.EvaluateDelta(employee, day, day, true);
@@ -2601,16 +2601,16 @@ namespace Candidates
                 if (stopped)
                     break;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("After MveT (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score().ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
+                    Log.Write("After MveT (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score.ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
                 totalMoves += moves;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("MveT Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                    Log.Write("MveT Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("MveT. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                Log.Write("MveT. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             CheckpointRoster(solution);
             if ((int)verbosity >= 1)
-                DebugLog.Write("Roster.Penalty = " + solution.Score().ToString() + " (real=" + realPenalty.ToString() + ") roster.Vios = " + solution.ViolationCount.ToString());
+                Log.Write("Roster.Penalty = " + solution.Score.ToString() + " (real=" + realPenalty.ToString() + ") roster.Vios = " + solution.ViolationCount.ToString());
             return totalMoves;
         }
 
@@ -2625,7 +2625,7 @@ namespace Candidates
         {
             if (!validity.HasViolation)
                 return 0;
-            solution.Problem();
+            _ = solution.Problem;
             int tested = 0;
             int totalMoves = 0;
             int round = 0;
@@ -2644,12 +2644,12 @@ namespace Candidates
                 {
                     ReportProgress("Stage : N" + operatorId.ToString() + " (i=" + iterationCount.ToString() + ", d=" + sinceImprovement.ToString() + ", l=" + restarts.ToString() + ")", solution, solution, realPenalty, -1d, false);
                     Employee employee = solution.Employees[a];
-                    for (int day = 0; day < solution.Problem().DayCount; day++)
+                    for (int day = 0; day < solution.Problem.DayCount; day++)
                     {
                         if (employee.FixedChains != null && employee.FixedChains[day] != null)
                             continue;
                         Recalculate(solution, false);
-                        double penalty = solution.Score();
+                        double penalty = solution.Score;
                         int violations = solution.ViolationCount;
                         List<TaskChain> chains = employee.DayChains[day];
                         bool committed = false;
@@ -2657,7 +2657,7 @@ namespace Candidates
                         {
                             TaskChain chain = chains[c];
                             Node<TimeBlock> previous = null;
-                            Node<TimeBlock> node = chain.FirstNode();
+                            Node<TimeBlock> node = chain.FirstNode;
                             while (node != null)
                             {
                                 TimeBlock task = node.Item;
@@ -2671,7 +2671,7 @@ namespace Candidates
                                 movesTested++;
                                 // Here the removal runs without the validity requirement, so
                                 // validity is checked explicitly before the removal alone is kept.
-                                if (employee.IsChainValid(chain) && IsImprovement(solution.Score(), solution.ViolationCount, penalty, violations))
+                                if (employee.IsChainValid(chain) && IsImprovement(solution.Score, solution.ViolationCount, penalty, violations))
                                 {
                                     moves++;
                                     lastChanged[employee.Index] = round;
@@ -2692,7 +2692,7 @@ namespace Candidates
                                     {
                                         TaskChain otherChain = otherChains[oc];
                                         Node<TimeBlock> otherPrevious = null;
-                                        Node<TimeBlock> otherNode = otherChain.FirstNode();
+                                        Node<TimeBlock> otherNode = otherChain.FirstNode;
                                         while (otherNode != null)
                                         {
                                             TimeBlock otherTask = otherNode.Item;
@@ -2725,7 +2725,7 @@ namespace Candidates
                                                 }
                                                 ApplyInsertionAt(employee, placed, -1, otherTask, false);
                                             }
-                                            if (otherChain.Count() == 0)
+                                            if (otherChain.Count == 0)
                                                 otherChains.Insert(oc, otherChain);
                                             solution.InsertTaskAfter(other, otherChain, otherPrevious, otherNode);
                                             solution.EvaluateDelta(other, day, day, true);
@@ -2743,7 +2743,7 @@ namespace Candidates
                                 }
                                 if (committed)
                                     break;
-                                if (chain.Count() == 0)
+                                if (chain.Count == 0)
                                     chains.Insert(c, chain);
                                 solution.InsertTaskAfter(employee, chain, previous, node);
                                 solution.EvaluateDelta(employee, day, day, true);
@@ -2769,16 +2769,16 @@ namespace Candidates
                 if (stopped)
                     break;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("After SwpT (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score().ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
+                    Log.Write("After SwpT (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score.ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
                 totalMoves += moves;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("SwpT Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                    Log.Write("SwpT Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("SwpT. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                Log.Write("SwpT. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             CheckpointRoster(solution);
             if ((int)verbosity >= 1)
-                DebugLog.Write("Roster.Penalty = " + solution.Score().ToString() + " (real=" + realPenalty.ToString() + ") roster.Vios = " + solution.ViolationCount.ToString());
+                Log.Write("Roster.Penalty = " + solution.Score.ToString() + " (real=" + realPenalty.ToString() + ") roster.Vios = " + solution.ViolationCount.ToString());
             return totalMoves;
         }
 
@@ -2791,7 +2791,7 @@ namespace Candidates
         /// </summary>
         internal int RunBlockSwapNew(ScheduleSolution solution, bool[] changed, bool realPenalty, bool allowIdle, double target, int operatorId)
         {
-            SchedulingPeriod problem = solution.Problem();
+            SchedulingPeriod problem = solution.Problem;
             int maxBlock = Math.Min(5, problem.DayCount);
             int tested = 0;
             int lastEmployee = -1;
@@ -2814,21 +2814,21 @@ namespace Candidates
                 {
                     ReportProgress("Stage : N" + operatorId.ToString() + " (i=" + iterationCount.ToString() + ", d=" + sinceImprovement.ToString() + ", l=" + restarts.ToString() + ")", solution, solution, realPenalty, -1d, false);
                     round++;
-                    double startPenalty = solution.Score();
+                    double startPenalty = solution.Score;
                     int moves = 0;
                     List<TaskChain> removed = new List<TaskChain>(size * 2);
                     List<TaskChain> incoming = new List<TaskChain>(size * 2);
                     for (int a = 0; a < solution.Employees.Length; a++)
                     {
                         Employee employee = solution.Employees[a];
-                        for (int day = 0; day < solution.Problem().DayCount - size + 1; day++)
+                        for (int day = 0; day < solution.Problem.DayCount - size + 1; day++)
                         {
                             CheckpointRoster(solution);
                             if (!CanLiftDays(employee, day, size))
                                 continue;
                             if (problem.Contracts.Length != 0 && (employee.IsContractBound(day - 1) || employee.IsContractBound(day + size - 1)))
                                 continue;
-                            double penalty = solution.Score();
+                            double penalty = solution.Score;
                             int violations = solution.ViolationCount;
                             bool recent = false;
                             removed.Clear();
@@ -2848,12 +2848,12 @@ namespace Candidates
                             bool endEmpty = employee.DayChains[day + size - 1].Count == 0;
                             RemoveChains(employee, removed);
                             bool committed = false;
-                            for (int t = 0; t <= problem.ShiftTypeCount(); t++)
+                            for (int t = 0; t <= problem.ShiftTypeCount; t++)
                             {
                                 incoming.Clear();
                                 bool noStart = true;
                                 bool noEnd = true;
-                                if (t != problem.ShiftTypeCount())
+                                if (t != problem.ShiftTypeCount)
                                 {
                                     Shift shift = problem.ShiftTypeAt(t);
                                     for (int k = 0; k < size; k++)
@@ -2882,7 +2882,7 @@ namespace Candidates
                                 int solutionViolations = solution.ViolationCount;
                                 double delta = solution.EvaluateDelta(employee, day, day + size - 1, false);
                                 employee.CheckConstraints(penalty - delta, violations, day, day + size - 1, false);
-                                if (IsImprovement(solution.Score() + delta, solution.ViolationCount, penalty, violations))
+                                if (IsImprovement(solution.Score + delta, solution.ViolationCount, penalty, violations))
                                 {
                                     moves++;
                                     movesBySize[size - 1]++;
@@ -2924,11 +2924,11 @@ namespace Candidates
                     if (finished)
                         break;
                     if ((int)verbosity >= 1)
-                        DebugLog.Write("After BlkSwpN (blockSize=" + size.ToString() + ") (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score().ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
+                        Log.Write("After BlkSwpN (blockSize=" + size.ToString() + ") (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score.ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
                     Recalculate(solution, false);
                     // Only the penalty is compared here, not the violation count. A size round
                     // that removes violations without lowering the penalty counts as a failure.
-                    if (!FloatComparer.IsLessThan(solution.Score(), startPenalty))
+                    if (!FloatComparer.IsLessThan(solution.Score, startPenalty))
                     {
                         if (++failures != maxBlock)
                             continue;
@@ -2941,18 +2941,18 @@ namespace Candidates
                 if (finished)
                     break;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("BlkNewN Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                    Log.Write("BlkNewN Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("BlkNewN. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                Log.Write("BlkNewN. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             CheckpointRoster(solution);
             if ((int)verbosity >= 1)
             {
                 for (int k = 0; k < movesBySize.Length; k++)
-                    DebugLog.Write("BlkNewN : BlockSize=" + (k + 1).ToString() + " Moves=" + movesBySize[k].ToString());
+                    Log.Write("BlkNewN : BlockSize=" + (k + 1).ToString() + " Moves=" + movesBySize[k].ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("Roster.Penalty = " + solution.Score().ToString() + " (real=" + realPenalty.ToString() + ")");
+                Log.Write("Roster.Penalty = " + solution.Score.ToString() + " (real=" + realPenalty.ToString() + ")");
             return totalMoves;
         }
 
@@ -2963,7 +2963,7 @@ namespace Candidates
         /// </summary>
         internal int RunBlockSwap(ScheduleSolution solution, bool[] changed, bool realPenalty, bool allowIdle, double target, int operatorId)
         {
-            SchedulingPeriod problem = solution.Problem();
+            SchedulingPeriod problem = solution.Problem;
             int maxBlock = Math.Min(5, problem.DayCount);
             int tested = 0;
             int lastFirst = -1;
@@ -2985,7 +2985,7 @@ namespace Candidates
                 {
                     ReportProgress("Stage : N" + operatorId.ToString() + " (i=" + iterationCount.ToString() + ", d=" + sinceImprovement.ToString() + ", l=" + restarts.ToString() + ")", solution, solution, realPenalty, -1d, false);
                     round++;
-                    double startPenalty = solution.Score();
+                    double startPenalty = solution.Score;
                     int moves = 0;
                     List<TaskChain> removed = new List<TaskChain>(size * 2);
                     List<TaskChain> incoming = new List<TaskChain>(size * 2);
@@ -2993,14 +2993,14 @@ namespace Candidates
                     for (int a = 0; a < solution.Employees.Length; a++)
                     {
                         Employee first = solution.Employees[a];
-                        for (int day = 0; day < solution.Problem().DayCount - size + 1; day++)
+                        for (int day = 0; day < solution.Problem.DayCount - size + 1; day++)
                         {
                             CheckpointRoster(solution);
                             if (!CanLiftDays(first, day, size))
                                 continue;
                             if (problem.Contracts.Length != 0 && (first.IsContractBound(day - 1) || first.IsContractBound(day + size - 1)))
                                 continue;
-                            double penalty = solution.Score();
+                            double penalty = solution.Score;
                             int violations = solution.ViolationCount;
                             double savedPenalty = first.Penalty;
                             int savedViolations = first.Violations;
@@ -3056,7 +3056,7 @@ namespace Candidates
                                     double delta = solution.ComputeDelta(first, second, day, day + size - 1, false);
                                     first.CheckConstraints(penalty - delta + second.Penalty, violations + second.Violations, day, day + size - 1, false);
                                     second.CheckConstraints(penalty - delta, violations, day, day + size - 1, false);
-                                    if (IsImprovement(solution.Score() + delta, solution.ViolationCount, penalty, violations))
+                                    if (IsImprovement(solution.Score + delta, solution.ViolationCount, penalty, violations))
                                     {
                                         moves++;
                                         movesBySize[size - 1]++;
@@ -3124,9 +3124,9 @@ namespace Candidates
                     if (finished)
                         break;
                     if ((int)verbosity >= 1)
-                        DebugLog.Write("After BlkSwpN (blockSize=" + size.ToString() + ") (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score().ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
+                        Log.Write("After BlkSwpN (blockSize=" + size.ToString() + ") (" + moves.ToString() + " moves), roster.Penalty = " + solution.Score.ToString() + " roster.Vios = " + solution.ViolationCount.ToString());
                     Recalculate(solution, false);
-                    if (!FloatComparer.IsLessThan(solution.Score(), startPenalty))
+                    if (!FloatComparer.IsLessThan(solution.Score, startPenalty))
                     {
                         if (++failures != maxBlock)
                             continue;
@@ -3139,18 +3139,18 @@ namespace Candidates
                 if (finished)
                     break;
                 if ((int)verbosity >= 1)
-                    DebugLog.Write("BlkSwpN Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                    Log.Write("BlkSwpN Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("BlkSwpN. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
+                Log.Write("BlkSwpN. Total moves tested=" + tested.ToString() + ", totalImprovingMoves=" + totalMoves.ToString());
             CheckpointRoster(solution);
             if ((int)verbosity >= 1)
             {
                 for (int k = 0; k < movesBySize.Length; k++)
-                    DebugLog.Write("BlkSwpN : BlockSize=" + (k + 1).ToString() + " Moves=" + movesBySize[k].ToString());
+                    Log.Write("BlkSwpN : BlockSize=" + (k + 1).ToString() + " Moves=" + movesBySize[k].ToString());
             }
             if ((int)verbosity >= 1)
-                DebugLog.Write("Roster.Penalty = " + solution.Score().ToString() + " (real=" + realPenalty.ToString() + ") roster.Vios = " + solution.ViolationCount.ToString());
+                Log.Write("Roster.Penalty = " + solution.Score.ToString() + " (real=" + realPenalty.ToString() + ") roster.Vios = " + solution.ViolationCount.ToString());
             return totalMoves;
         }
 
@@ -3206,9 +3206,9 @@ namespace Candidates
             if (!force && movesTested - lastMovesTested < checkInterval)
                 return;
             lastMovesTested = movesTested;
-            double before = solution.Score();
+            double before = solution.Score;
             solution.Evaluate();
-            double after = solution.Score();
+            double after = solution.Score;
             if (!force)
             {
                 if (FloatComparer.AreNotEqual(after, before))

@@ -18,7 +18,7 @@ namespace Constraints
         private SchedulingPeriod period;
         private System.Collections.Generic.HashSet<SortedIndexKey> validGroups;
         [global::System.Runtime.CompilerServices.SpecialName]
-        internal override string Caption()
+        internal override string Title()
         {
             return "MultipleShiftsPerDayValidGroups";
         }
@@ -37,7 +37,7 @@ namespace Constraints
         }
         #endregion Public Constructors
 
-        internal override string RenderHtml(Employee employee)
+        internal override string GetHtmlReport(Employee employee)
         {
             StringBuilder htmlResult = new StringBuilder();
 
@@ -63,7 +63,7 @@ namespace Constraints
             htmlResult.Append(@"<td class=""ptrnTblCell"">");
             foreach (SortedIndexKey group in this.validGroups)
             {
-                htmlResult.Append(ShiftSet.DescribeShifts(employee.Schedule.GetPeriod(), group.Indices.ToArray()) + "<br/>");
+                htmlResult.Append(ShiftSet.DescribeShifts(employee.Solution.Problem, group.Indices.ToArray()) + "<br/>");
             }
             htmlResult.Append("</td>");
             htmlResult.Append("</tr>");
@@ -73,10 +73,10 @@ namespace Constraints
             return htmlResult.ToString();
         }
 
-        internal override Constraint CreateItems(Employee employee, bool includeAll)
+        internal override Constraint GetViolation(Employee employee, bool includeAll)
         {
-            ComputeResult result = this.EvaluateAll(employee);
-            if (!includeAll && FloatComparer.AreEqual(result.GetCost(), 0) && result.GetHardCount() == 0)
+            ComputeResult result = this.Evaluate(employee);
+            if (!includeAll && FloatComparer.AreEqual(result.GetPenalty(), 0) && result.GetHardCount() == 0)
             {
                 return null;
             }
@@ -93,31 +93,31 @@ namespace Constraints
                     record.SetSequence(day);
                     record.SetDays(new[] { day });
                     record.SetWeight(0);
-                    record.SetCategory("Constraint");
+                    record.SetCode("Constraint");
                     record.SetKind("Multiple Shifts Per Day Valid Groups");
-                    record.SetLabel(Format.Describe(TaskLabel.Unassigned));
-                    record.SetLimit(string.Empty);
-                    record.SetActual(string.Empty);
-                    record.SetNote(string.Empty);
-                    record.SetPenalty(0);
+                    record.SetLabel(Format.Text(TaskLabel.Unassigned));
+                    record.SetBuilding(string.Empty);
+                    record.SetOrigin(string.Empty);
+                    record.SetNotes(string.Empty);
+                    record.SetLimit(0);
                     diagnosisCommon.Add(record);
                 }
             }
 
-            return diagnosisCommon.Count == 0 ? null : new Constraint(this.Name(), result.GetCost(), diagnosisCommon.ToArray());
+            return diagnosisCommon.Count == 0 ? null : new Constraint(this.Name(), result.GetPenalty(), diagnosisCommon.ToArray());
         }
 
-        override internal ComputeResult EvaluateAll(Employee employee)
+        override internal ComputeResult Evaluate(Employee employee)
         {
-            return this.EvaluateRange(employee, 0, employee.Schedule.GetPeriod().DayCount - 1, true);
+            return this.EvaluateRange(employee, 0, employee.Solution.Problem.DayCount - 1, true);
         }
 
         override internal ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit)
         {
-            return this.EvaluateRangeFull(employee, first, last, commit, false, 0, 0);
+            return this.EvaluateRange(employee, first, last, commit, false, 0, 0);
         }
 
-        override internal ComputeResult EvaluateRangeFull(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
+        override internal ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
         {
             ScoreCounters v = employee.Counters;
             double unmet = 0.0;

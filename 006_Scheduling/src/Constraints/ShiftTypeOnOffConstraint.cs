@@ -55,7 +55,7 @@ namespace Constraints
             this.CostMatrix = new double[period.DayCount][];
             for (int row = 0; row < this.CostMatrix.Length; row++)
             {
-                this.CostMatrix[row] = new double[period.ShiftTypeCount()];
+                this.CostMatrix[row] = new double[period.ShiftTypeCount];
             }
 
             this.DayCosts = new double[period.DayCount];
@@ -94,7 +94,7 @@ namespace Constraints
         /// </summary>
         private void AccumulateGroups(SchedulingPeriod period)
         {
-            int numberOfSchedulingPeriods = period.ShiftTypeCount();
+            int numberOfSchedulingPeriods = period.ShiftTypeCount;
             for (int x = 0; x < this.Groups.Length; x++)
             {
                 ShiftSet shiftGroup = this.Groups[x].Group;
@@ -121,7 +121,7 @@ namespace Constraints
         /// </summary>
         private void AccumulateShiftOff(SchedulingPeriod period)
         {
-            int numberOfSchedulingPeriods = period.ShiftTypeCount();
+            int numberOfSchedulingPeriods = period.ShiftTypeCount;
             for (int row = 0; row < period.DayCount; row++)
             {
                 double total = 0;
@@ -160,7 +160,7 @@ namespace Constraints
                 return;
             }
 
-            int numberOfSchedulingPeriods = period.ShiftTypeCount();
+            int numberOfSchedulingPeriods = period.ShiftTypeCount;
             for (int row = 0; row < period.DayCount; row++)
             {
                 for (int day = 0; day < numberOfSchedulingPeriods; day++)
@@ -204,7 +204,7 @@ namespace Constraints
                 return;
             }
 
-            int numberOfSchedulingPeriods = period.ShiftTypeCount();
+            int numberOfSchedulingPeriods = period.ShiftTypeCount;
             for (int row = 0; row < period.DayCount; row++)
             {
                 if (FloatComparer.AreNotEqual(this.DayOnCosts[row], 0))
@@ -220,13 +220,13 @@ namespace Constraints
 
         #region Interface Implementations
 
-        internal override string RenderHtml(Employee employee)
+        internal override string GetHtmlReport(Employee employee)
         {
             return "";
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
-        internal override string Caption()
+        internal override string Title()
         {
             return "ShiftTypes on and off constraints";
         }
@@ -234,9 +234,9 @@ namespace Constraints
         /// <summary>
         /// Commits, so the employee's stored per-day and total penalties are replaced.
         /// </summary>
-        internal override ComputeResult EvaluateAll(Employee employee)
+        internal override ComputeResult Evaluate(Employee employee)
         {
-            return this.EvaluateRange(employee, 0, employee.GetContext().Period.DayCount - 1, true);
+            return this.EvaluateRange(employee, 0, employee.Definition.Period.DayCount - 1, true);
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace Constraints
         internal override ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit)
         {
             CostAccumulator shiftTypesOnOffDeviation = employee.OnOffCosts;
-            int numberOfShiftTypes = employee.Schedule.GetPeriod().ShiftTypeCount();
+            int numberOfShiftTypes = employee.Solution.Problem.ShiftTypeCount;
             double total = shiftTypesOnOffDeviation.TotalPenalty;
             for (int i = first; i <= last; i++)
             {
@@ -308,7 +308,7 @@ namespace Constraints
                             // A group is met if any worked type on the day belongs to it.
                             for (var k = 0; k < group.Group.Shifts.Length; k++)
                             {
-                                int shiftId = group.Group.Shifts[k].Index();
+                                int shiftId = group.Group.Shifts[k].Index;
                                 if (shiftTypes.Contains(shiftId))
                                 {
                                     requested = true;
@@ -342,24 +342,24 @@ namespace Constraints
             return new ComputeResult(total, 0, false);
         }
 
-        internal override ComputeResult EvaluateRangeFull(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
+        internal override ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
         {
             return this.EvaluateRange(employee, first, last, commit);
         }
 
-        internal override Constraint CreateItems(Employee employee, bool includeAll)
+        internal override Constraint GetViolation(Employee employee, bool includeAll)
         {
             // Full evaluation commits, which refreshes the stored penalties before the records are
             // built.
-            double minUnmet = this.EvaluateAll(employee).GetCost();
+            double minUnmet = this.Evaluate(employee).GetPenalty();
             if (!includeAll && FloatComparer.AreEqual(minUnmet, 0))
             {
                 return null;
             }
 
             var diagnosisCommon = new List<SessionRecord>();
-            int numberOfShiftTypes = employee.Schedule.GetPeriod().ShiftTypeCount();
-            int dayCount = employee.GetContext().Period.DayCount;
+            int numberOfShiftTypes = employee.Solution.Problem.ShiftTypeCount;
+            int dayCount = employee.Definition.Period.DayCount;
             for (var day = 0; day < dayCount; day++)
             {
                 List<int> types = employee.ShiftTypesByDay[day];
@@ -373,13 +373,13 @@ namespace Constraints
                     record.SetSequence(day);
                     record.SetDays(new[] { day });
                     record.SetWeight(penalty);
-                    record.SetCategory(Format.Describe(TaskCategory.Highlight));
+                    record.SetCode(Format.Text(TaskCategory.Highlight));
                     record.SetKind("DayOff");
-                    record.SetLabel(Format.Describe(TaskLabel.Unassigned));
-                    record.SetLimit("0");
-                    record.SetActual("1");
-                    record.SetNote("");
-                    record.SetPenalty(penalty);
+                    record.SetLabel(Format.Text(TaskLabel.Unassigned));
+                    record.SetBuilding("0");
+                    record.SetOrigin("1");
+                    record.SetNotes("");
+                    record.SetLimit(penalty);
                     diagnosisCommon.Add(record);
                 }
 
@@ -391,13 +391,13 @@ namespace Constraints
                     record.SetSequence(day);
                     record.SetDays(new[] { day });
                     record.SetWeight(penalty);
-                    record.SetCategory(Format.Describe(TaskCategory.Highlight));
+                    record.SetCode(Format.Text(TaskCategory.Highlight));
                     record.SetKind("DayOn");
-                    record.SetLabel(Format.Describe(TaskLabel.Unassigned));
-                    record.SetLimit("1");
-                    record.SetActual("0");
-                    record.SetNote("");
-                    record.SetPenalty(penalty);
+                    record.SetLabel(Format.Text(TaskLabel.Unassigned));
+                    record.SetBuilding("1");
+                    record.SetOrigin("0");
+                    record.SetNotes("");
+                    record.SetLimit(penalty);
                     diagnosisCommon.Add(record);
                 }
 
@@ -416,13 +416,13 @@ namespace Constraints
                             record.SetSequence(day);
                             record.SetDays(new[] { day });
                             record.SetWeight(penalty);
-                            record.SetCategory(Format.Describe(TaskCategory.Highlight));
+                            record.SetCode(Format.Text(TaskCategory.Highlight));
                             record.SetKind("ShiftOff");
-                            record.SetLabel(Format.Describe(TaskLabel.Unassigned));
-                            record.SetLimit("0");
-                            record.SetActual("1");
-                            record.SetNote("");
-                            record.SetPenalty(penalty);
+                            record.SetLabel(Format.Text(TaskLabel.Unassigned));
+                            record.SetBuilding("0");
+                            record.SetOrigin("1");
+                            record.SetNotes("");
+                            record.SetLimit(penalty);
                             diagnosisCommon.Add(record);
                         }
                     }
@@ -444,13 +444,13 @@ namespace Constraints
                             record.SetSequence(day);
                             record.SetDays(new[] { day });
                             record.SetWeight(penalty);
-                            record.SetCategory(Format.Describe(TaskCategory.Highlight));
+                            record.SetCode(Format.Text(TaskCategory.Highlight));
                             record.SetKind("ShiftOn");
-                            record.SetLabel(Format.Describe(TaskLabel.Unassigned));
-                            record.SetLimit("0");
-                            record.SetActual("1");
-                            record.SetNote("");
-                            record.SetPenalty(penalty);
+                            record.SetLabel(Format.Text(TaskLabel.Unassigned));
+                            record.SetBuilding("0");
+                            record.SetOrigin("1");
+                            record.SetNotes("");
+                            record.SetLimit(penalty);
                             diagnosisCommon.Add(record);
                         }
                     }
@@ -472,7 +472,7 @@ namespace Constraints
                     {
                         for (var at = 0; at < shiftGroup.Shifts.Length; at++)
                         {
-                            int id = shiftGroup.Shifts[at].Index();
+                            int id = shiftGroup.Shifts[at].Index;
                             if (types.Contains(id))
                             {
                                 requested = true;
@@ -492,13 +492,13 @@ namespace Constraints
                     record.SetSequence(employeeIndex);
                     record.SetDays(new[] { employeeIndex });
                     record.SetWeight(penalty);
-                    record.SetCategory(Format.Describe(TaskCategory.Highlight));
+                    record.SetCode(Format.Text(TaskCategory.Highlight));
                     record.SetKind("ShiftGroupOn");
-                    record.SetLabel(Format.Describe(TaskLabel.Unassigned));
-                    record.SetLimit("1");
-                    record.SetActual("0");
-                    record.SetNote("");
-                    record.SetPenalty(penalty);
+                    record.SetLabel(Format.Text(TaskLabel.Unassigned));
+                    record.SetBuilding("1");
+                    record.SetOrigin("0");
+                    record.SetNotes("");
+                    record.SetLimit(penalty);
                     diagnosisCommon.Add(record);
                 }
             }
@@ -606,12 +606,12 @@ namespace Constraints
 
             ShiftTypeOnOffConstraint constraint = context.GetOnOffConstraint();
             // Uses the same flattened index as the cost arrays: day * type count + shift index.
-            int index = dayIndex * context.Period.ShiftTypeCount() + shift.Index();
+            int index = dayIndex * context.Period.ShiftTypeCount + shift.Index;
             if (constraint.ShiftOnCosts == null || FloatComparer.AreEqual(constraint.ShiftOnCosts[index], 0))
             {
                 if (constraint.ShiftOnCosts == null)
                 {
-                    constraint.ShiftOnCosts = new double[context.Period.DayCount * context.Period.ShiftTypeCount()];
+                    constraint.ShiftOnCosts = new double[context.Period.DayCount * context.Period.ShiftTypeCount];
                 }
 
                 constraint.ShiftOnCosts[index] = weight;
@@ -641,12 +641,12 @@ namespace Constraints
             }
 
             ShiftTypeOnOffConstraint constraint = context.GetOnOffConstraint();
-            int index = dayIndex * context.Period.ShiftTypeCount() + shift.Index();
+            int index = dayIndex * context.Period.ShiftTypeCount + shift.Index;
             if (constraint.ShiftOffCosts == null || FloatComparer.AreEqual(constraint.ShiftOffCosts[index], 0))
             {
                 if (constraint.ShiftOffCosts == null)
                 {
-                    constraint.ShiftOffCosts = new double[context.Period.DayCount * context.Period.ShiftTypeCount()];
+                    constraint.ShiftOffCosts = new double[context.Period.DayCount * context.Period.ShiftTypeCount];
                 }
 
                 constraint.ShiftOffCosts[index] = weight;

@@ -21,7 +21,7 @@ namespace Constraints
         #endregion Internal Methods
 
         #region Interface Implementations
-        internal override string RenderHtml(Employee employee)
+        internal override string GetHtmlReport(Employee employee)
         {
             if (this.Constraints.Count == 0)
             {
@@ -42,28 +42,28 @@ namespace Constraints
             return htmlResult.ToString();
         }
 
-        internal override Constraint CreateItems(Employee employee, bool includeAll)
+        internal override Constraint GetViolation(Employee employee, bool includeAll)
         {
             return null;
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
-        internal override string Caption()
+        internal override string Title()
         {
             return "UseIfNeeded";
         }
 
-        internal override ComputeResult EvaluateAll(Employee employee)
+        internal override ComputeResult Evaluate(Employee employee)
         {
-            return this.EvaluateRange(employee, 0, employee.Schedule.GetPeriod().DayCount - 1, true);
+            return this.EvaluateRange(employee, 0, employee.Solution.Problem.DayCount - 1, true);
         }
 
         internal override ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit)
         {
-            return this.EvaluateRangeFull(employee, first, last, commit, false, 0, 0);
+            return this.EvaluateRange(employee, first, last, commit, false, 0, 0);
         }
 
-        internal override ComputeResult EvaluateRangeFull(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
+        internal override ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
         {
             return new ComputeResult(0, 0, false);
         }

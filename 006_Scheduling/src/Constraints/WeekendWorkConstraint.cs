@@ -52,7 +52,7 @@ namespace Constraints
 		/// </summary>
 		/// <param name="sol">Schedule object.</param>
 		/// <returns> HTML text (inside span and div tags). </returns>
-		internal override string Describe(Employee sol)
+		internal override string GetHtmlReport(Employee sol)
 		{
 			if (WeekendRules == null || WeekendRules.Length == 0)
 			{
@@ -91,11 +91,11 @@ namespace Constraints
 
 				// Constraint description
 				sb.Append("<td class=\"ptrnTblCell\">");
-				if (!string.IsNullOrEmpty(rule.Description))
+				if (!string.IsNullOrEmpty(rule.Label))
 				{
-					sb.Append("<i>" + rule.Description + "</i><br/>");
+					sb.Append("<i>" + rule.Label + "</i><br/>");
 				}
-				if (rule.LimitKind == TaskLabel.Maximum)
+				if (rule.LimitKind == TaskLabel.Assigned)
 				{
 					sb.Append("Max ");
 				}
@@ -119,7 +119,7 @@ namespace Constraints
 
 				sb.Append(" weekends worked between ");
 				sb.Append(period.GetDate(rule.FromDay).ToString("yyyy-MM-dd") + " to " + period.GetDate(rule.ToDay).ToString("yyyy-MM-dd"));
-				sb.Append("<br/>Soft constraint, weight=" + Format.Number(rule.Weight) + ", function=" + Format.Text(rule.CostFunction));
+				sb.Append("<br/>Soft constraint, weight=" + Format.Number(rule.Weight) + ", function=" + Format.Text(rule.Function));
 				if (rule.StartsWithinWeekend)
 				{
 					sb.Append("<br/>[Only count shifts which start within the weekend]. ");
@@ -134,7 +134,7 @@ namespace Constraints
 
 				if (rule.RestShiftTypes != null && rule.RestShiftTypes.Length > 0)
 				{
-					sb.Append("<br/>[The following shift types are considered as rest: " + DescribeRestShifts(sol.Data.GetPeriod(), rule.RestShiftTypes) + "]. ");
+					sb.Append("<br/>[The following shift types are considered as rest: " + DescribeRestShifts(sol.Solution.Problem, rule.RestShiftTypes) + "]. ");
 				}
 
 				sb.Append("<br/>[Weekend definition: StartTime=" + rule.StartTime + " StartDay=" + rule.StartDay + ", EndTime=" + rule.EndTime + " EndDay=" + rule.EndDay + "]. ");
@@ -164,20 +164,20 @@ namespace Constraints
 			return ShiftSet.DescribeShifts(timeline, shiftTypes);
 		}
 
-		internal override Constraint BuildResult(Employee sol, bool includeAll)
+		internal override Constraint GetViolation(Employee sol, bool includeAll)
 		{
 			// Penalty recomputes the whole period and applies the result, which also refreshes the
 			// flags read below.
-			ComputeResult cost = Penalty(sol);
+			ComputeResult cost = Evaluate(sol);
 			// Important!!
-			if (!includeAll && FloatComparer.AreEqual(cost.TotalPenalty(), 0.0) && cost.ViolationCount() == 0)
+			if (!includeAll && FloatComparer.AreEqual(cost.GetPenalty(), 0.0) && cost.GetHardCount() == 0)
 			{
 				return null;
 			}
 
 			List<SessionRecord> items = new List<SessionRecord>();
 			ConstraintState state = sol.WeekendState;
-			SchedulingPeriod timeline = sol.Data.GetPeriod();
+			SchedulingPeriod timeline = sol.Solution.Problem;
 
 			for (int i = 0; i < WeekendRules.Length; i++)
 			{
@@ -215,7 +215,7 @@ namespace Constraints
 					// The first run continues a run from before the period; for example
 					// PreviousWeekends=2 and one worked weekend gives a run of 3.
 					int weekendsWorked = rule.PreviousWeekends;
-					if (rule.LimitKind == TaskLabel.Maximum)
+					if (rule.LimitKind == TaskLabel.Assigned)
 					{
 						for (int weekend = 0; weekend < rule.Weekends.Length; weekend++)
 						{
@@ -235,7 +235,7 @@ namespace Constraints
 								// is charged Cost(1).
 								if (weekendsWorked > rule.Limit)
 								{
-									double penalty = rule.Cost(weekendsWorked - rule.Limit);
+									double penalty = rule.ComputePenalty(weekendsWorked - rule.Limit);
 									AddItem(items, rule, penalty, weekendsWorked, indices);
 								}
 								weekendsWorked = 0;
@@ -246,7 +246,7 @@ namespace Constraints
 						// weekend closed it.
 						if (weekendsWorked > rule.Limit)
 						{
-							double penalty = rule.Cost(weekendsWorked - rule.Limit);
+							double penalty = rule.ComputePenalty(weekendsWorked - rule.Limit);
 							AddItem(items, rule, penalty, weekendsWorked, indices);
 						}
 					}
@@ -268,7 +268,7 @@ namespace Constraints
 							{
 								if (weekendsWorked < rule.Limit)
 								{
-									double penalty = rule.Cost(rule.Limit - weekendsWorked);
+									double penalty = rule.ComputePenalty(rule.Limit - weekendsWorked);
 									AddItem(items, rule, penalty, weekendsWorked, indices);
 								}
 								weekendsWorked = 0;
@@ -283,7 +283,7 @@ namespace Constraints
 			{
 				return null;
 			}
-			return new Constraint(Name(), cost.TotalPenalty(),
+			return new Constraint(Name(), cost.GetPenalty(),
 				items.ToArray());
 		}
 
@@ -296,34 +296,34 @@ namespace Constraints
 			int[] indices = rippledIndices.ToArray();
 			Array.Sort(indices);
 			SessionRecord item = new SessionRecord();
-			item.SetFirstDay(rule.FromDay);
-			item.SetLastDay(rule.ToDay);
+			item.SetIndex(rule.FromDay);
+			item.SetSequence(rule.ToDay);
 			item.SetDays(indices);
 			item.SetWeight(rule.Weight);
-			item.SetFunction(Format.Text(rule.CostFunction));
-			item.SetDescription(rule.Description == null ? "" : rule.Description);
-			item.SetLimitKind(Format.Text(rule.LimitKind));
-			item.SetLimit(Format.Number(rule.Limit));
-			item.SetValue(Format.Number(weekendsWorked));
-			item.SetPenalty(costIncrement);
+			item.SetCode(Format.Text(rule.Function));
+			item.SetLabel(rule.Label == null ? "" : rule.Label);
+			item.SetKind(Format.Text(rule.LimitKind));
+			item.SetBuilding(Format.Number(rule.Limit));
+			item.SetOrigin(Format.Number(weekendsWorked));
+			item.SetLimit(costIncrement);
 			list.Add(item);
 		}
 
-		internal override ComputeResult Penalty(Employee sol)
+		internal override ComputeResult Evaluate(Employee sol)
 		{
-			return EvaluateRange(sol, 0, sol.Data.GetPeriod().DayCount - 1, true);
+			return EvaluateRange(sol, 0, sol.Solution.Problem.DayCount - 1, true);
 		}
 
 		internal override ComputeResult EvaluateRange(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges)
 		{
-			return EvaluateRangeCore(sol, startIndex, endIndex, forceApplyCostChanges, false, 0.0, 0);
+			return EvaluateRange(sol, startIndex, endIndex, forceApplyCostChanges, false, 0.0, 0);
 		}
 
 		/// <summary>
 		/// Every weekend of every rule is re-evaluated whatever the day range, since runs and
 		/// totals span the whole rule; the range and early-exit arguments are ignored.
 		/// </summary>
-		internal override ComputeResult EvaluateRangeCore(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
+		internal override ComputeResult EvaluateRange(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
 		{
 			ConstraintState costs = sol.WeekendState;
 
@@ -355,7 +355,7 @@ namespace Constraints
 					// This loop must stay in step with the run logic in BuildResult, or the
 					// records would not add up to the penalty.
 					int weekendsWorked = weekendWorkConstraint.PreviousWeekends;
-					if (weekendWorkConstraint.LimitKind == TaskLabel.Maximum)
+					if (weekendWorkConstraint.LimitKind == TaskLabel.Assigned)
 					{
 						// Max
 						for (int weekend = 0; weekend < weekendWorkConstraint.Weekends.Length; weekend++)
@@ -368,14 +368,14 @@ namespace Constraints
 							{
 								if (weekendsWorked > weekendWorkConstraint.Limit)
 								{
-									newCost += weekendWorkConstraint.Cost(weekendsWorked - weekendWorkConstraint.Limit);
+									newCost += weekendWorkConstraint.ComputePenalty(weekendsWorked - weekendWorkConstraint.Limit);
 								}
 								weekendsWorked = 0;
 							}
 						}
 						if (weekendsWorked > weekendWorkConstraint.Limit)
 						{
-							newCost += weekendWorkConstraint.Cost(weekendsWorked - weekendWorkConstraint.Limit);
+							newCost += weekendWorkConstraint.ComputePenalty(weekendsWorked - weekendWorkConstraint.Limit);
 						}
 					}
 					else
@@ -392,7 +392,7 @@ namespace Constraints
 								// Weekend finished
 								if (weekendsWorked < weekendWorkConstraint.Limit)
 								{
-									newCost += weekendWorkConstraint.Cost(weekendWorkConstraint.Limit - weekendsWorked);
+									newCost += weekendWorkConstraint.ComputePenalty(weekendWorkConstraint.Limit - weekendsWorked);
 								}
 								weekendsWorked = 0;
 							}
@@ -449,7 +449,7 @@ namespace Constraints
 			{
 				// A non-rest shift from an earlier day still running after the weekend starts
 				// counts as weekend work.
-				if (sol.LastWorkEnd(weekend.FirstDay, shortCut.RestShiftTypes) > weekend.StartTicks)
+				if (sol.GetLastWorkEnd(weekend.FirstDay, shortCut.RestShiftTypes) > weekend.StartTicks)
 				{
 					return true;
 				}
@@ -466,14 +466,14 @@ namespace Constraints
 					// Only shifts which start within the weekend?
 					if (shortCut.StartsWithinWeekend)
 					{
-						if (chain.FirstStart() >= weekend.StartTicks)
+						if (chain.FirstStart >= weekend.StartTicks)
 						{
 							return true;
 						}
 					}
 					else
 					{
-						if (chain.LastEnd() > weekend.StartTicks)
+						if (chain.LastEnd > weekend.StartTicks)
 						{
 							return true;
 						}
@@ -501,7 +501,7 @@ namespace Constraints
 				for (int i = 0; i < chains.Count; i++)
 				{
 					TaskChain chain = chains[i];
-					if (!shortCut.IsRest(sol, chain) && chain.FirstStart() < weekend.EndTicks)
+					if (!shortCut.IsRest(sol, chain) && chain.FirstStart < weekend.EndTicks)
 					{
 						return true;
 					}
@@ -518,18 +518,18 @@ namespace Constraints
 		/// <returns>Cost.</returns>
 		private double WeekendPenalty(int nWeekends, WeekendRule shortCut)
 		{
-			if (shortCut.LimitKind == TaskLabel.Maximum)
+			if (shortCut.LimitKind == TaskLabel.Assigned)
 			{
 				if (nWeekends > shortCut.Limit)
 				{
-					return shortCut.Cost(nWeekends - shortCut.Limit);
+					return shortCut.ComputePenalty(nWeekends - shortCut.Limit);
 				}
 			}
 			else
 			{
 				if (nWeekends < shortCut.Limit)
 				{
-					return shortCut.Cost(shortCut.Limit - nWeekends);
+					return shortCut.ComputePenalty(shortCut.Limit - nWeekends);
 				}
 			}
 			return 0;

@@ -32,7 +32,7 @@ namespace Constraints
 		/// </summary>
 		/// <param name="scheduleSolution">Schedule object.</param>
 		/// <returns> HTML text (inside span and div tags). </returns>
-		internal override string Describe(Employee scheduleSolution)
+		internal override string GetHtmlReport(Employee scheduleSolution)
 		{
 			StringBuilder sb = new StringBuilder();
 			sb.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
@@ -45,7 +45,7 @@ namespace Constraints
 			sb.Append("</tr>");
 
 			// Each constraint on a single row
-			foreach (KeyValuePair<int, ResourceEntry> entry in scheduleSolution.GetContext().GetSkills())
+			foreach (KeyValuePair<int, ResourceEntry> entry in scheduleSolution.Definition.GetSkills())
 			{
 				ResourceEntry skillDef = entry.Value;
 
@@ -71,11 +71,11 @@ namespace Constraints
 		/// </summary>
 		/// <param name="sol">Schedule object.</param>
 		/// <returns> cost array.</returns>
-		internal override Constraint BuildResult(Employee sol, bool includeAll)
+		internal override Constraint GetViolation(Employee sol, bool includeAll)
 		{
-			ComputeResult cost = Penalty(sol);
+			ComputeResult cost = Evaluate(sol);
 			// Important!!
-			if (!includeAll && FloatComparer.AreEqual(cost.TotalPenalty(), 0.0) && cost.ViolationCount() == 0)
+			if (!includeAll && FloatComparer.AreEqual(cost.GetPenalty(), 0.0) && cost.GetHardCount() == 0)
 			{
 				return null;
 			}
@@ -83,7 +83,7 @@ namespace Constraints
 			List<SessionRecord> items = new List<SessionRecord>();
 
 			// Cycle through shifts ...
-			int ts = sol.GetContext().Period.DayCount;
+			int ts = sol.Definition.Period.DayCount;
 			// Scans every day and ignores the stored day costs, so the records come straight from
 			// the current chains.
 			for (int shiftDutyIndex = 0; shiftDutyIndex < ts; shiftDutyIndex++)
@@ -105,17 +105,17 @@ namespace Constraints
 
 							// Generate a cost item
 							SessionRecord item = new SessionRecord();
-							item.SetFirstDay(shiftDutyIndex);
-							item.SetLastDay(shiftDutyIndex);
+							item.SetIndex(shiftDutyIndex);
+							item.SetSequence(shiftDutyIndex);
 							item.SetDays(new int[] { shiftDutyIndex });
 							item.SetWeight(cst);
-							item.SetFunction("Constant");
-							item.SetDescription("Penalty for using skill " + skillDef.ResourceName);
-							item.SetLimitKind(Format.Text(TaskLabel.Unassigned));
-							item.SetLimit("0");
-							item.SetValue("");
-							item.SetMeasure("");
-							item.SetPenalty(cst2);
+							item.SetCode("Constant");
+							item.SetLabel("Penalty for using skill " + skillDef.ResourceName);
+							item.SetKind(Format.Text(TaskLabel.Unassigned));
+							item.SetBuilding("0");
+							item.SetOrigin("");
+							item.SetKey("");
+							item.SetLimit(cst2);
 							items.Add(item);
 							// Only the first matching skill is charged per shift, matching the
 							// break in EvaluateRangeCore; with usingPenalties sorted highest
@@ -138,17 +138,17 @@ namespace Constraints
 
 							// Generate a cost item
 							SessionRecord item = new SessionRecord();
-							item.SetFirstDay(shiftDutyIndex);
-							item.SetLastDay(shiftDutyIndex);
+							item.SetIndex(shiftDutyIndex);
+							item.SetSequence(shiftDutyIndex);
 							item.SetDays(new int[] { shiftDutyIndex });
 							item.SetWeight(cst);
-							item.SetFunction("Constant");
-							item.SetDescription("Penalty for not using skill " + skillDef.ResourceName);
-							item.SetLimitKind(Format.Text(TaskLabel.Unassigned));
-							item.SetLimit("0");
-							item.SetValue("");
-							item.SetMeasure("");
-							item.SetPenalty(cst2);
+							item.SetCode("Constant");
+							item.SetLabel("Penalty for not using skill " + skillDef.ResourceName);
+							item.SetKind(Format.Text(TaskLabel.Unassigned));
+							item.SetBuilding("0");
+							item.SetOrigin("");
+							item.SetKey("");
+							item.SetLimit(cst2);
 							items.Add(item);
 						}
 					}
@@ -159,7 +159,7 @@ namespace Constraints
 			{
 				return null;
 			}
-			return new Constraint(Name(), cost.TotalPenalty(), items.ToArray());
+			return new Constraint(Name(), cost.GetPenalty(), items.ToArray());
 		}
 
 		/// <summary>
@@ -167,14 +167,14 @@ namespace Constraints
 		///  Schedule.
 		/// </summary>
 		/// <returns>Cost.</returns>
-		internal override ComputeResult Penalty(Employee sol)
+		internal override ComputeResult Evaluate(Employee sol)
 		{
-			return EvaluateRange(sol, 0, sol.Data.GetPeriod().DayCount - 1, true);
+			return EvaluateRange(sol, 0, sol.Solution.Problem.DayCount - 1, true);
 		}
 
 		internal override ComputeResult EvaluateRange(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges)
 		{
-			return EvaluateRangeCore(sol, startIndex, endIndex, forceApplyCostChanges, false, 0.0, 0);
+			return EvaluateRange(sol, startIndex, endIndex, forceApplyCostChanges, false, 0.0, 0);
 		}
 
 		/// <summary>
@@ -196,7 +196,7 @@ namespace Constraints
 		/// <returns>
 		///         cost object.
 		/// </returns>
-		internal override ComputeResult EvaluateRangeCore(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
+		internal override ComputeResult EvaluateRange(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
 		{
 			SkillState costs = sol.SkillCosts;
 

@@ -69,7 +69,7 @@ namespace Constraints
         #endregion Internal Methods
 
         #region Interface Implementations
-        internal override string RenderHtml(Employee employee)
+        internal override string GetHtmlReport(Employee employee)
         {
             StringBuilder htmlResult = new StringBuilder();
 
@@ -84,7 +84,7 @@ namespace Constraints
                 {
                     // Constraints are only judged on days with at least one chain; other days
                     // always show as satisfied.
-                    int shiftTypeCount = employee.ChainsByDay[employeeIndex].Count;
+                    int shiftTypeCount = employee.DayChains[employeeIndex].Count;
                     for (int c = 0; c < constraints.Length; c++)
                     {
                         LengthConstraint t = constraints[c];
@@ -97,7 +97,7 @@ namespace Constraints
                         {
                             // Only Max and Unassigned are checked here. Unassigned is treated as a
                             // minimum limit, matching the "Min" label below.
-                            if (t.LimitKind == TaskLabel.Max)
+                            if (t.LimitKind == TaskLabel.Assigned)
                             {
                                 if (FloatComparer.IsGreaterThan(guaranteedWorked, t.Limit))
                                 {
@@ -122,11 +122,11 @@ namespace Constraints
                         }
 
                         htmlResult.Append(@"<td class=""ptrnTblCell"">");
-                        if (!String.IsNullOrEmpty(t.Source))
+                        if (!String.IsNullOrEmpty(t.Label))
                         {
-                            htmlResult.Append("<i>" + t.Source + " (Date=" + this.period.GetDate(employeeIndex).ToString("yyyy-MM-dd") + ")</i><br/>");
+                            htmlResult.Append("<i>" + t.Label + " (Date=" + this.period.GetDate(employeeIndex).ToString("yyyy-MM-dd") + ")</i><br/>");
                         }
-                        if (t.LimitKind == TaskLabel.Max)
+                        if (t.LimitKind == TaskLabel.Assigned)
                         {
                             htmlResult.Append("Max ");
                         }
@@ -141,10 +141,10 @@ namespace Constraints
                         }
                         else
                         {
-                            htmlResult.Append("<br/>[Soft constraint, weight=" + Format.Number(t.Weight) + ", function=" + Format.Describe(t.Category) + "].");
+                            htmlResult.Append("<br/>[Soft constraint, weight=" + Format.Number(t.Weight) + ", function=" + Format.Text(t.Function) + "].");
                         }
                         htmlResult.Append("</td>");
-                        htmlResult.Append(@"<td style=""text-align : right;"" class=""ptrnTblCell"">" + Format.Number(guaranteedWorked) + " [" + Format.Describe(guaranteedWorked));
+                        htmlResult.Append(@"<td style=""text-align : right;"" class=""ptrnTblCell"">" + Format.Number(guaranteedWorked) + " [" + Format.Duration(guaranteedWorked));
                         htmlResult.Append("]</td>");
 
                         // Close table row.
@@ -157,24 +157,24 @@ namespace Constraints
             return htmlResult.ToString();
         }
 
-        internal override Constraint CreateItems(Employee employee, bool includeAll)
+        internal override Constraint GetViolation(Employee employee, bool includeAll)
         {
-            ComputeResult result = this.EvaluateAll(employee);
-            if (!includeAll && FloatComparer.AreEqual(result.GetCost(), 0) && result.GetHardCount() == 0)
+            ComputeResult result = this.Evaluate(employee);
+            if (!includeAll && FloatComparer.AreEqual(result.GetPenalty(), 0) && result.GetHardCount() == 0)
             {
                 return null;
             }
 
             var diagnosisCommon = new List<SessionRecord>();
 
-            int employeeCount = employee.GetContext().Period.DayCount;
+            int employeeCount = employee.Definition.Period.DayCount;
             for (int employeeIndex = 0; employeeIndex < employeeCount; employeeIndex++)
             {
                 LengthConstraint[] constraints = employee.WorkTimeState.Constraints[employeeIndex];
 
                 // Days with no chains produce no records, which matches the zero cost
                 // EvaluateRangeFull gives them.
-                if (constraints != null && employee.ChainsByDay[employeeIndex].Count != 0)
+                if (constraints != null && employee.DayChains[employeeIndex].Count != 0)
                 {
                     double guaranteedWorked = employee.GetWorkedTime(employeeIndex);
                     for (int i = 0; i < constraints.Length; i++)
@@ -182,7 +182,7 @@ namespace Constraints
                         LengthConstraint t = constraints[i];
                         bool penal = false;
                         double penalty = 0;
-                        if (t.LimitKind == TaskLabel.Max)
+                        if (t.LimitKind == TaskLabel.Assigned)
                         {
                             if (FloatComparer.IsGreaterThan(guaranteedWorked, t.Limit))
                             {
@@ -203,24 +203,24 @@ namespace Constraints
                             record.SetSequence(employeeIndex);
                             record.SetDays(new[] { employeeIndex });
                             record.SetWeight(t.Weight);
-                            record.SetCategory(t.IsHard ? "Constraint" : Format.Describe(t.Category));
-                            record.SetKind(t.Source == null ? string.Empty : t.Source);
-                            record.SetLabel(Format.Describe(t.LimitKind));
-                            record.SetLimit(Format.Number(t.Limit));
-                            record.SetActual(Format.Number(guaranteedWorked));
-                            record.SetNote("");
-                            record.SetPenalty(penalty);
+                            record.SetCode(t.IsHard ? "Constraint" : Format.Text(t.Function));
+                            record.SetKind(t.Label == null ? string.Empty : t.Label);
+                            record.SetLabel(Format.Text(t.LimitKind));
+                            record.SetBuilding(Format.Number(t.Limit));
+                            record.SetOrigin(Format.Number(guaranteedWorked));
+                            record.SetNotes("");
+                            record.SetLimit(penalty);
                             diagnosisCommon.Add(record);
                         }
                     }
                 }
             }
 
-            return diagnosisCommon.Count == 0 ? null : new Constraint(this.Name(), result.GetCost(), diagnosisCommon.ToArray());
+            return diagnosisCommon.Count == 0 ? null : new Constraint(this.Name(), result.GetPenalty(), diagnosisCommon.ToArray());
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
-        internal override string Caption()
+        internal override string Title()
         {
             return "ShiftWorkTime";
         }
@@ -231,14 +231,14 @@ namespace Constraints
             return "ShiftWorkTime";
         }
 
-        internal override ComputeResult EvaluateAll(Employee employee)
+        internal override ComputeResult Evaluate(Employee employee)
         {
-            return this.EvaluateRange(employee, 0, employee.Schedule.GetPeriod().DayCount - 1, true);
+            return this.EvaluateRange(employee, 0, employee.Solution.Problem.DayCount - 1, true);
         }
 
         internal override ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit)
         {
-            return this.EvaluateRangeFull(employee, first, last, commit, false, 0, 0);
+            return this.EvaluateRange(employee, first, last, commit, false, 0, 0);
         }
 
         /// <summary>
@@ -246,14 +246,14 @@ namespace Constraints
         /// each day's change and written back only when commit is true. incremental, bound and step
         /// are not used.
         /// </summary>
-        internal override ComputeResult EvaluateRangeFull(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
+        internal override ComputeResult EvaluateRange(Employee employee, int first, int last, bool commit, bool incremental, double bound, int step)
         {
             var v = employee.WorkTimeState;
             double unmet = v.TotalCost;
             int unmethard = v.TotalCount;
             for (int management = first; management <= last; management++)
             {
-                List<TaskChain> shiftTypes = employee.ChainsByDay[management];
+                List<TaskChain> shiftTypes = employee.DayChains[management];
                 double u = 0;
                 int unmethardu = 0;
                 if (shiftTypes.Count > 0)
@@ -273,7 +273,7 @@ namespace Constraints
                     for (int x = 0; x < constraints.Length; x++)
                     {
                         LengthConstraint constraint = constraints[x];
-                        if (constraint.LimitKind == TaskLabel.Max)
+                        if (constraint.LimitKind == TaskLabel.Assigned)
                         {
                             if (FloatComparer.IsGreaterThan(guaranteedWorked, constraint.Limit))
                             {

@@ -41,10 +41,10 @@ namespace Constraints
 		/// <param name="workload">Constraint object</param>
 		internal void AddRule(WorkloadRule workload)
 		{
-			TaskCategory unit = workload.CostFunction;
+			TaskCategory unit = workload.Function;
 
 			// Only these cost functions widen the period's weight range.
-			if (unit == TaskCategory.Warning || unit == TaskCategory.Highlight || unit == TaskCategory.Default)
+			if (unit == TaskCategory.Warning || unit == TaskCategory.Highlight || unit == TaskCategory.Neutral)
 			{
 				period.UpdateWeightRange(workload.Weight);
 			}
@@ -59,7 +59,7 @@ namespace Constraints
 		/// </summary>
 		/// <param name="scheduleSolution">Schedule object.</param>
 		/// <returns>HTML text.</returns>
-		internal override string Describe(Employee scheduleSolution)
+		internal override string GetHtmlReport(Employee scheduleSolution)
 		{
 			if (rules.Length == 0)
 			{
@@ -90,7 +90,7 @@ namespace Constraints
 
 					// Constraint failed?
 					bool failed = false;
-					if (cond.Kind == TaskLabel.Maximum)
+					if (cond.Kind == TaskLabel.Assigned)
 					{
 						if (FloatComparer.IsGreaterThan(cst, cond.Limit))
 						{
@@ -116,11 +116,11 @@ namespace Constraints
 
 					// Constraint description
 					sb.Append("<td class=\"ptrnTblCell\">");
-					if (!string.IsNullOrEmpty(cond.Description))
+					if (!string.IsNullOrEmpty(cond.Label))
 					{
-						sb.Append("<i>" + cond.Description + "</i><br/>");
+						sb.Append("<i>" + cond.Label + "</i><br/>");
 					}
-					if (cond.Kind == TaskLabel.Maximum)
+					if (cond.Kind == TaskLabel.Assigned)
 					{
 						sb.Append("Max ");
 					}
@@ -129,11 +129,11 @@ namespace Constraints
 						sb.Append("Min ");
 					}
 
-					sb.Append(Format.Number(cond.Limit) + " [" + Format.Time(cond.Limit) + "] workload");
+					sb.Append(Format.Number(cond.Limit) + " [" + Format.Duration(cond.Limit) + "] workload");
 
 					if (cond.ResourceIndex >= 0)
 					{
-						sb.Append(" (ResourceID='" + scheduleSolution.Data.GetPeriod().GetResourceName(cond.ResourceIndex) + "')");
+						sb.Append(" (ResourceID='" + scheduleSolution.Solution.Problem.GetResourceName(cond.ResourceIndex) + "')");
 					}
 
 					sb.Append("<br/>between " + period.GetDate(cond.FirstDay).ToString("yyyy-MM-dd") + " to " + period.GetDate(cond.LastDay).ToString("yyyy-MM-dd"));
@@ -144,7 +144,7 @@ namespace Constraints
 					}
 					else
 					{
-						sb.Append("<br/>Soft constraint, weight=" + Format.Number(cond.Weight) + ", func.=" + Format.Text(cond.CostFunction));
+						sb.Append("<br/>Soft constraint, weight=" + Format.Number(cond.Weight) + ", func.=" + Format.Text(cond.Function));
 					}
 					if (cond.ByShiftEnd)
 					{
@@ -153,7 +153,7 @@ namespace Constraints
 					sb.Append("</td>");
 
 					// Cost
-					sb.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Format.Number(cst) + " [" + Format.Time(cst) + "]</td>");
+					sb.Append("<td style=\"text-align : right;\" class=\"ptrnTblCell\">" + Format.Number(cst) + " [" + Format.Duration(cst) + "]</td>");
 					sb.Append("</tr>");
 				}
 			}
@@ -168,17 +168,17 @@ namespace Constraints
 		/// </summary>
 		/// <param name="schedule">Schedule object.</param>
 		/// <returns>Detailed constraint costs.</returns>
-		internal override Constraint BuildResult(Employee schedule, bool includeAll)
+		internal override Constraint GetViolation(Employee schedule, bool includeAll)
 		{
-			ComputeResult cost = Penalty(schedule);
+			ComputeResult cost = Evaluate(schedule);
 			// Important!!
-			if (!includeAll && FloatComparer.AreEqual(cost.TotalPenalty(), 0.0) && cost.ViolationCount() == 0)
+			if (!includeAll && FloatComparer.AreEqual(cost.GetPenalty(), 0.0) && cost.GetHardCount() == 0)
 			{
 				return null;
 			}
 
 			List<SessionRecord> items = new List<SessionRecord>();
-			SchedulingPeriod timeline = schedule.Data.GetPeriod();
+			SchedulingPeriod timeline = schedule.Solution.Problem;
 			GroupTable subTot = schedule.WorkloadTable;
 
 			for (int i = 0; i < schedule.WorkloadTable.Groups.Length; i++)
@@ -192,11 +192,11 @@ namespace Constraints
 
 					double cst = 0.0;
 					bool failed = false;
-					if (cond.Kind == TaskLabel.Maximum)
+					if (cond.Kind == TaskLabel.Assigned)
 					{
 						if (FloatComparer.IsGreaterThan(units, cond.Limit))
 						{
-							cst = cond.Cost(units - cond.Limit);
+							cst = cond.ComputePenalty(units - cond.Limit);
 							failed = true;
 							for (int index = cond.FirstDay; index <= cond.LastDay; index++)
 							{
@@ -213,7 +213,7 @@ namespace Constraints
 					{
 						if (FloatComparer.IsLessThan(units, cond.Limit))
 						{
-							cst = cond.Cost(cond.Limit - units);
+							cst = cond.ComputePenalty(cond.Limit - units);
 							failed = true;
 							// For a minimum every day in range is listed, clipped to the schedule,
 							// since no single day is to blame for too little work.
@@ -228,18 +228,18 @@ namespace Constraints
 					{
 						// Generate a cost item
 						SessionRecord item = new SessionRecord();
-						item.SetFirstDay(cond.FirstDay);
-						item.SetLastDay(cond.LastDay);
+						item.SetIndex(cond.FirstDay);
+						item.SetSequence(cond.LastDay);
 						item.SetDays(indices.ToArray());
 						item.SetWeight(cond.Weight);
-						item.SetFunction(cond.IsHard ? "Constraint" : Format.Text(cond.CostFunction));
-						item.SetDescription(cond.Description == null ? "" : cond.Description);
-						item.SetLimitKind(Format.Text(cond.Kind));
-						item.SetLimit(Format.Number(cond.Limit));
-						item.SetValue(Format.Number(units));
-						item.SetMeasure(WorkloadRule.MeasureName(cond.Measure));
-						item.SetPenalty(cst);
-						item.SetNote(cond.Note);
+						item.SetCode(cond.IsHard ? "Constraint" : Format.Text(cond.Function));
+						item.SetLabel(cond.Label == null ? "" : cond.Label);
+						item.SetKind(Format.Text(cond.Kind));
+						item.SetBuilding(Format.Number(cond.Limit));
+						item.SetOrigin(Format.Number(units));
+						item.SetKey(WorkloadRule.MeasureName(cond.Measure));
+						item.SetLimit(cst);
+						item.SetNotes(cond.Note);
 						items.Add(item);
 					}
 				}
@@ -249,20 +249,20 @@ namespace Constraints
 			{
 				return null;
 			}
-			return new Constraint(Name(), cost.TotalPenalty(), items.ToArray());
+			return new Constraint(Name(), cost.GetPenalty(), items.ToArray());
 		}
 
-		internal override ComputeResult Penalty(Employee schedule)
+		internal override ComputeResult Evaluate(Employee schedule)
 		{
-			return EvaluateRange(schedule, 0, schedule.Data.GetPeriod().DayCount - 1, true);
+			return EvaluateRange(schedule, 0, schedule.Solution.Problem.DayCount - 1, true);
 		}
 
 		internal override ComputeResult EvaluateRange(Employee schedule, int startIndex, int endIndex, bool forceApplyCostChanges)
 		{
-			return EvaluateRangeCore(schedule, startIndex, endIndex, forceApplyCostChanges, false, 0.0, 0);
+			return EvaluateRange(schedule, startIndex, endIndex, forceApplyCostChanges, false, 0.0, 0);
 		}
 
-		internal override ComputeResult EvaluateRangeCore(Employee schedule, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
+		internal override ComputeResult EvaluateRange(Employee schedule, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
 		{
 			double cost = 0.0;
 			int noOfUnitsExceeded = 0;
@@ -275,7 +275,7 @@ namespace Constraints
 				int endInd = endIndex;
 				// For such groups the range is widened by one day, when one exists, so a change
 				// can reach the following day's workload.
-				if (ws.ExtendsToNextDay && (endInd + 1) < schedule.Data.GetPeriod().DayCount)
+				if (ws.ExtendsToNextDay && (endInd + 1) < schedule.Solution.Problem.DayCount)
 				{
 					endInd++;
 				}
@@ -316,7 +316,7 @@ namespace Constraints
 					double nat;
 					if (ws.ResourceIndex < 0)
 					{
-						nat = schedule.GetWorkload(index);
+						nat = schedule.GetWorkedTime(index);
 					}
 					else
 					{
@@ -356,12 +356,12 @@ namespace Constraints
 					WorkloadRule cond = ws.Rules[conInd];
 
 					bool failed = false;
-					if (cond.Kind == TaskLabel.Maximum)
+					if (cond.Kind == TaskLabel.Assigned)
 					{
 						if (FloatComparer.IsGreaterThan(workload, cond.Limit))
 						{
 							// Constraint failed, compute increment ...
-							newCost = cond.Cost(workload - cond.Limit);
+							newCost = cond.ComputePenalty(workload - cond.Limit);
 							failed = true;
 							if (cond.IsHard)
 							{
@@ -376,7 +376,7 @@ namespace Constraints
 						if (FloatComparer.IsLessThan(workload, cond.Limit))
 						{
 							// Constraint failed, compute increment ...
-							newCost = cond.Cost(cond.Limit - workload);
+							newCost = cond.ComputePenalty(cond.Limit - workload);
 							failed = true;
 							if (cond.IsHard)
 							{

@@ -14,7 +14,7 @@ namespace Scheduling {
         /// </summary>
         internal void Build() {
             System.Collections.Generic.List<App.Rules.Constraint> results = new System.Collections.Generic.List<App.Rules.Constraint>(32);
-            foreach (ConstraintBase definition in employee.GetDefinition().Constraints) {
+            foreach (ConstraintDefinitionBase definition in employee.Definition.Constraints) {
                 // A null result means this constraint raised no violation for the employee.
                 App.Rules.Constraint result = definition.GetViolation(employee, false);
                 if (result != null) {
@@ -32,24 +32,24 @@ namespace Scheduling {
         }
 
         public string GetName() {
-            return employee.GetDefinition().GetName();
+            return employee.Definition.Name;
         }
 
         public double GetWeight() {
-            return employee.Weight;
+            return employee.Penalty;
         }
 
         public string GetDescription() {
             // Gives an empty string when the definition has no context.
-            return employee.GetDefinition().Context != null ? employee.GetDefinition().Context.description : "";
+            return employee.Definition.Context != null ? employee.Definition.Context.description : "";
         }
 
         public string GetCode() {
-            return employee.GetDefinition().Code;
+            return employee.Definition.Id;
         }
 
         public string GetTerm() {
-            return employee.GetDefinition().GetTerm();
+            return employee.Definition.ContractIds;
         }
 
         public App.Rules.Constraint[] GetConstraints() {

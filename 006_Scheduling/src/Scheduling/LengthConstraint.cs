@@ -61,9 +61,9 @@ namespace Scheduling
         {
             this.DayIndex = dayIndex;
             this.Weight = penaltyCost;
-            this.Category = category;
+            this.Function = category;
             this.Limit = valueToTest;
-            this.Source = source;
+            this.Label = source;
             this.LimitKind = maxOrMin;
             this.IsHard = internalConstraint;
         }
@@ -72,7 +72,7 @@ namespace Scheduling
         /// </summary>
         internal LengthConstraint Clone()
         {
-            return new LengthConstraint(this.DayIndex, this.Limit, this.LimitKind, this.Weight, this.Category, this.Source, this.IsHard);
+            return new LengthConstraint(this.DayIndex, this.Limit, this.LimitKind, this.Weight, this.Function, this.Label, this.IsHard);
         }
         #endregion
     }

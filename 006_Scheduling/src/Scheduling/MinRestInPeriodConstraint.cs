@@ -15,8 +15,8 @@ namespace Scheduling
     {
         private SchedulingPeriod schedulingPeriod;
 
-        internal override string ConstraintNameAccessor() { return "MinRestInPeriod"; }
-        internal override string ConstraintNameText() { return "MinRestInPeriod"; }
+        internal override string Name() { return "MinRestInPeriod"; }
+        internal override string Title() { return "MinRestInPeriod"; }
 
         /// <summary>
         /// Grows by one element per AddRestPeriod call; its indices line up with the arrays in the
@@ -33,7 +33,7 @@ namespace Scheduling
         {
             // Only these three categories feed the period's weight range; other categories are
             // added without touching it.
-            if (restPeriod.Category == TaskCategory.Neutral || restPeriod.Category == TaskCategory.Warning || restPeriod.Category == TaskCategory.Highlight)
+            if (restPeriod.Function == TaskCategory.Neutral || restPeriod.Function == TaskCategory.Warning || restPeriod.Function == TaskCategory.Highlight)
             {
                 schedulingPeriod.UpdateWeightRange(restPeriod.Weight);
             }
@@ -79,10 +79,10 @@ namespace Scheduling
                 }
 
                 s.Append("<td class=\"ptrnTblCell\">");
-                s.Append(cns.Describe(employee.Solution.Problem()));
-                if (!String.IsNullOrEmpty(cns.Note))
+                s.Append(cns.Describe(employee.Solution.Problem));
+                if (!String.IsNullOrEmpty(cns.Label))
                 {
-                    s.Append("<br/><i>" + cns.Note + "</i>");
+                    s.Append("<br/><i>" + cns.Label + "</i>");
                 }
                 s.Append("</td>");
 
@@ -108,8 +108,8 @@ namespace Scheduling
 
         internal override Constraint GetViolation(Employee employee, bool includeAll)
         {
-            ComputeResult c = EvaluateFull(employee);
-            if (!includeAll && FloatComparer.AreEqual(c.Penalty(), 0.0) && c.Violations() == 0) { return null; }
+            ComputeResult c = Evaluate(employee);
+            if (!includeAll && FloatComparer.AreEqual(c.GetPenalty(), 0.0) && c.GetHardCount() == 0) { return null; }
 
             List<SessionRecord> l = new List<SessionRecord>();
 
@@ -134,17 +134,17 @@ namespace Scheduling
                     }
 
                     SessionRecord t = new SessionRecord();
-                    t.SetStartDay(cs.StartDay);
-                    t.SetEndDay(cs.EndDay);
+                    t.SetIndex(cs.StartDay);
+                    t.SetSequence(cs.EndDay);
                     t.SetDays(days);
                     t.SetWeight(cs.Weight);
-                    t.SetKind(cs.IsHardConstraint ? "Constraint" : Format.Name(cs.Category));
-                    t.SetNote(cs.Note ?? "");
-                    t.SetLabel(Format.Name(TaskLabel.Unassigned));
-                    t.SetRequired(Format.Number(cs.Duration.TotalMinutes));
-                    t.SetActual(Format.Number(lr / (double)TimeSpan.TicksPerMinute));
-                    t.SetDetail("");
-                    t.SetPenalty(b.Penalties[pd]);
+                    t.SetKind(cs.IsHardConstraint ? "Constraint" : Format.Text(cs.Function));
+                    t.SetNotes(cs.Label ?? "");
+                    t.SetLabel(Format.Text(TaskLabel.Unassigned));
+                    t.SetBuilding(Format.Number(cs.Duration.TotalMinutes));
+                    t.SetOrigin(Format.Number(lr / (double)TimeSpan.TicksPerMinute));
+                    t.SetNotes("");
+                    t.SetLimit(b.Penalties[pd]);
 
                     l.Add(t);
                 }
@@ -154,25 +154,25 @@ namespace Scheduling
 
             if (l.Count != 0)
             {
-                blk = new Constraint(ConstraintNameText(), c.Penalty(), l.ToArray());
+                blk = new Constraint(Title(), c.GetPenalty(), l.ToArray());
             }
 
             return blk;
         }
 
-        internal override ComputeResult EvaluateFull(Employee employee)
+        internal override ComputeResult Evaluate(Employee employee)
         {
             // Evaluates every day and stores the results, so the per-period arrays are refreshed
             // before reports read them.
-            return EvaluateRange(employee, 0, employee.Solution.Problem().DayCount - 1, true);
+            return EvaluateRange(employee, 0, employee.Solution.Problem.DayCount - 1, true);
         }
 
         internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool store)
         {
-            return EvaluateRangeDetailed(employee, firstDay, lastDay, store, false, 0, 0);
+            return EvaluateRange(employee, firstDay, lastDay, store, false, 0, 0);
         }
 
-        internal override ComputeResult EvaluateRangeDetailed(Employee employee, int firstDay, int lastDay, bool store, bool stopEarly, double bestPenalty, int bestViolations)
+        internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool store, bool stopEarly, double bestPenalty, int bestViolations)
         {
             RestPeriodConstraint[] csa = RestPeriods;
             ConstraintResults b = employee.RestResults;
@@ -227,7 +227,7 @@ namespace Scheduling
                         for (int j = 0; j < sa.Count && !fail; j++)
                         {
                             TaskChain ss = sa[j];
-                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index()))
+                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index))
                             {
                                 continue; // ignore shift, as it is a rest shift
                             }
@@ -237,7 +237,7 @@ namespace Scheduling
                                 // The gap is the time from the latest work end seen so far to this
                                 // shift's start; reaching Duration means the rest rule is met and
                                 // scanning stops.
-                                long s = ss.FirstStart() - ac;
+                                long s = ss.FirstStart - ac;
                                 if (s >= cs.Duration.Ticks)
                                 {
                                     fail = true;
@@ -246,11 +246,11 @@ namespace Scheduling
                                 if (s > vlr) { vlr = s; }
                                 // ac only moves forward, so overlapping or nested shifts never
                                 // shorten the next gap.
-                                if (ss.LastEnd() > ac) { ac = ss.LastEnd(); }
+                                if (ss.LastEnd > ac) { ac = ss.LastEnd; }
                             }
                             else
                             {
-                                Node<TimeBlock> w = ss.FirstNode();
+                                Node<TimeBlock> w = ss.FirstNode;
                                 do
                                 {
                                     long s = w.Item.startTicks - ac;
@@ -284,14 +284,14 @@ namespace Scheduling
                         for (int j = 0; j < sa.Count && !fail; j++)
                         {
                             TaskChain ss = sa[j];
-                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index()))
+                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index))
                             {
                                 continue; // ignore shift, as it is a rest shift
                             }
 
                             if (!hc)
                             {
-                                long sst = ss.FirstStart();
+                                long sst = ss.FirstStart;
                                 if (sst < cs.EndTime.Ticks)
                                 {
                                     long s = sst - ac;
@@ -301,12 +301,12 @@ namespace Scheduling
                                         break;
                                     }
                                     if (s > vlr) { vlr = s; }
-                                    if (ss.LastEnd() > ac) { ac = ss.LastEnd(); }
+                                    if (ss.LastEnd > ac) { ac = ss.LastEnd; }
                                 }
                             }
                             else
                             {
-                                Node<TimeBlock> w = ss.FirstNode();
+                                Node<TimeBlock> w = ss.FirstNode;
                                 do
                                 {
                                     long sz = w.Item.startTicks;
@@ -344,7 +344,7 @@ namespace Scheduling
 
                             // The penalty is based on the shortfall in minutes, for example
                             // Duration 11 hours and best gap 9 hours give 120.
-                            cval = cs.PenaltyFor((cs.Duration.Ticks - vlr) / (double)TimeSpan.TicksPerMinute);
+                            cval = cs.ComputePenalty((cs.Duration.Ticks - vlr) / (double)TimeSpan.TicksPerMinute);
                             val += cval;
 
                             // Soft periods add only penalty; hard periods also add one violation.
@@ -398,8 +398,8 @@ namespace Scheduling
         {
             StartDay = startDay; EndDay = endDay; StartTime = startTime; EndTime = endTime; Duration = duration;
             Weight = weight;
-            Note = note;
-            Category = TaskCategory.Neutral;
+            Label = note;
+            Function = TaskCategory.Neutral;
             UsesLinkedTasks = usesLinkedTasks; IsHardConstraint = isHardConstraint; AllowedShiftTypes = allowedShiftTypes;
         }
 

@@ -14,9 +14,9 @@ namespace Scheduling
 
         internal readonly long MinRestTicks;
 
-        internal override string ConstraintNameAccessor() { return "MinRestTime"; }
+        internal override string Name() { return "MinRestTime"; }
 
-        internal override string ConstraintNameText() { return "MinRestTime"; }
+        internal override string Title() { return "MinRestTime"; }
 
         internal MinRestTimeConstraint(double minutes)
         {

@@ -13,9 +13,9 @@ namespace Scheduling
     /// </summary>
     internal class MinRestTimeMultiPeriodConstraint : ConstraintBase
     {
-        internal override string ConstraintNameAccessor() { return "MinRestTimeMultiPeriod"; }
+        internal override string Name() { return "MinRestTimeMultiPeriod"; }
 
-        internal override string ConstraintNameText() { return "MinRestTimeMultiPeriod"; }
+        internal override string Title() { return "MinRestTimeMultiPeriod"; }
 
         internal void AddPeriod(MinRestTimeMultiPeriodParams period)
         {
@@ -32,7 +32,7 @@ namespace Scheduling
             if (MinRestPeriods.Length == 0) { return ""; }
 
             // Refreshes the stored violation grid before it is read.
-            EvaluateFull(employee);
+            Evaluate(employee);
 
             ViolationState bds = employee.RestViolations;
 
@@ -70,7 +70,7 @@ namespace Scheduling
                 }
 
                 s.Append("<td class=\"ptrnTblCell\">");
-                s.Append(ct.Describe(employee.Solution.Problem()));
+                s.Append(ct.Describe(employee.Solution.Problem));
                 s.Append("</td>");
 
                 s.Append("</tr>");
@@ -82,8 +82,8 @@ namespace Scheduling
 
         internal override Constraint GetViolation(Employee employee, bool includeAll)
         {
-            ComputeResult c = EvaluateFull(employee);
-            if (!includeAll && FloatComparer.AreEqual(c.Penalty(), 0.0) && c.Violations() == 0) { return null; }
+            ComputeResult c = Evaluate(employee);
+            if (!includeAll && FloatComparer.AreEqual(c.GetPenalty(), 0.0) && c.GetHardCount() == 0) { return null; }
 
             List<SessionRecord> l = new List<SessionRecord>();
 
@@ -110,17 +110,17 @@ namespace Scheduling
                         }
 
                         SessionRecord t = new SessionRecord();
-                        t.SetStartDay(day);
-                        t.SetEndDay(day);
+                        t.SetIndex(day);
+                        t.SetSequence(day);
                         t.SetDays(new int[] { day });
                         t.SetWeight(0);
                         t.SetKind("Constraint");
-                        t.SetNote("");
-                        t.SetLabel(Format.Name(TaskLabel.Unassigned));
-                        t.SetRequired(Format.Number(cs.MinRestHours));
-                        t.SetActual(Format.Number(tv / (double)TimeSpan.TicksPerMinute));
-                        t.SetDetail("");
-                        t.SetPenalty(0);
+                        t.SetNotes("");
+                        t.SetLabel(Format.Text(TaskLabel.Unassigned));
+                        t.SetBuilding(Format.Number(cs.MinRestHours));
+                        t.SetOrigin(Format.Number(tv / (double)TimeSpan.TicksPerMinute));
+                        t.SetNotes("");
+                        t.SetLimit(0);
 
                         l.Add(t);
                     }
@@ -131,23 +131,23 @@ namespace Scheduling
 
             if (l.Count != 0)
             {
-                blk = new Constraint(ConstraintNameText(), c.Penalty(), l.ToArray());
+                blk = new Constraint(Title(), c.GetPenalty(), l.ToArray());
             }
 
             return blk;
         }
 
-        internal override ComputeResult EvaluateFull(Employee employee)
+        internal override ComputeResult Evaluate(Employee employee)
         {
-            return EvaluateRange(employee, 0, employee.Solution.Problem().DayCount - 1, true);
+            return EvaluateRange(employee, 0, employee.Solution.Problem.DayCount - 1, true);
         }
 
         internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool store)
         {
-            return EvaluateRangeDetailed(employee, firstDay, lastDay, store, false, 0, 0);
+            return EvaluateRange(employee, firstDay, lastDay, store, false, 0, 0);
         }
 
-        internal override ComputeResult EvaluateRangeDetailed(Employee employee, int firstDay, int lastDay, bool store, bool stopEarly, double bestPenalty, int bestViolations)
+        internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool store, bool stopEarly, double bestPenalty, int bestViolations)
         {
             MinRestTimeMultiPeriodParams[] csa = MinRestPeriods;
             ViolationState bds = employee.RestViolations;

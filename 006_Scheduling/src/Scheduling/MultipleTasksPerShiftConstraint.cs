@@ -4,16 +4,16 @@ namespace Scheduling
 {
     internal class MultipleTasksPerShiftConstraint : ConstraintDefinitionBase
     {
-        internal override string ConstraintNameAccessor() { return "MultipleTasksPerShift"; }
+        internal override string Name() { return "MultipleTasksPerShift"; }
 
-        internal override string ConstraintNameText() { return "MultipleTasksPerShift"; }
+        internal override string Title() { return "MultipleTasksPerShift"; }
 
         internal MultipleTasksPerShiftConstraint() { }
 
         internal override string GetHtmlReport(Employee employee)
         {
             // Shows the employee's settings flag; nothing is evaluated here.
-            return "<p style=\"padding-top:2px;\">Multiple tasks per shift allowed = " + employee.GetSettings().Options.AllowMultipleTasksPerShift.ToString() + "</p>";
+            return "<p style=\"padding-top:2px;\">Multiple tasks per shift allowed = " + employee.Definition.Context.IsValid.ToString() + "</p>";
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Scheduling {
                 var personkey = period.EmployeeAt(j);
                 var person = new Employee(this, personkey, j);
                 // Dictionary.Add throws if two employees share an id.
-                employeesById.Add(personkey.A(), person);
+                employeesById.Add(personkey.Id, person);
                 Employees[j] = person;
             }
             // AssignTask counts down from here. UnassignedHours and AssignedHours start at 0 and
@@ -120,9 +120,9 @@ namespace Scheduling {
             int nextLabel = 1;
             HashSet<string> usedLabels = new HashSet<string>();
             foreach (Employee emp in Employees) {
-                if (emp.A().OW.Count == 0) { continue; }
+                if (emp.Definition.FixedAssignments.Count == 0) { continue; }
                 Dictionary<string, List<TimeBlock>> groups = new Dictionary<string, List<TimeBlock>>();
-                foreach (KeyValuePair<TimeBlock, string> pair in emp.A().OW) {
+                foreach (KeyValuePair<TimeBlock, string> pair in emp.Definition.FixedAssignments) {
                     TimeBlock task = pair.Key;
                     string label = pair.Value;
                     // Tasks without a shift id are handled in the second pass below.
@@ -143,9 +143,9 @@ namespace Scheduling {
                         // A task that is already assigned is only logged and left where it is.
                         if (this.IsAssigned(task.Rank)) {
                             if (this.EmployeeForTask(task) != emp) {
-                                Log.A("Warning: Task already assigned to another person at MFA (1)");
+                                Log.Write("Warning: Task already assigned to another person at MFA (1)");
                             } else {
-                                Log.A("Warning: Task ID=" + task.Name + " is part of more than one fixed assignment.");
+                                Log.Write("Warning: Task ID=" + task.Name + " is part of more than one fixed assignment.");
                             }
                         } else {
                             free.Add(task);
@@ -155,33 +155,33 @@ namespace Scheduling {
                     if (free.Count > 0) {
                         TaskChain chain = new TaskChain(day, group.Key);
                         for (int k = 0; k < free.Count; k++) { chain.InsertSorted(free[k]); }
-                        this.InsertShiftAt(emp, chain, emp.D(chain.Index));
+                        this.InsertShiftAt(emp, chain, emp.GetInsertIndex(chain.Index));
                         // Only groups that produced a shift count towards the uniqueness check.
                         if (!usedLabels.Contains(group.Key)) {
                             usedLabels.Add(group.Key);
                         } else {
-                            Log.A("Warning: Multiple employees have FixedAssignments with the same shiftID (" + group.Key + "). FixedAssignment shiftID's must be unique across all employees.");
+                            Log.Write("Warning: Multiple employees have FixedAssignments with the same shiftID (" + group.Key + "). FixedAssignment shiftID's must be unique across all employees.");
                         }
                     }
                 }
-                foreach (KeyValuePair<TimeBlock, string> pair in emp.A().OW) {
+                foreach (KeyValuePair<TimeBlock, string> pair in emp.Definition.FixedAssignments) {
                     TimeBlock task = pair.Key;
                     if (pair.Value != null) { continue; }
                     if (this.IsAssigned(task.Rank)) {
                         if (this.EmployeeForTask(task) != emp) {
-                            Log.A("Warning: Task already assigned to another person at MFA (2)");
+                            Log.Write("Warning: Task already assigned to another person at MFA (2)");
                         } else {
-                            Log.A("Warning: Task ID=" + task.Name + " is part of more than one fixed assignment.");
+                            Log.Write("Warning: Task ID=" + task.Name + " is part of more than one fixed assignment.");
                         }
                     } else {
                         TaskChain chain;
                         // Unlabelled fixed tasks join the first shift already on that day, so they
                         // share one chain per day.
-                        if (emp.Ob[task.Index].Count > 0) {
-                            chain = emp.Ob[task.Index][0];
+                        if (emp.DayChains[task.Index].Count > 0) {
+                            chain = emp.DayChains[task.Index][0];
                         } else {
                             chain = new TaskChain(task.Index, (string)null);
-                            emp.Ob[task.Index].Add(chain);
+                            emp.DayChains[task.Index].Add(chain);
                         }
                         this.AppendTask(emp, chain, task);
                         // An existing label is kept. Only a chain that still has none gets a
@@ -217,11 +217,11 @@ namespace Scheduling {
             for (int i1 = 0; i1 < other.Employees.Length; i1++) {
                 Employee j = other.Employees[i1];
                 Employee k = this.Employees[i1];
-                this.LoadShifts(k, j.Ob);
+                this.LoadShifts(k, j.DayChains);
             }
             Evaluate();
             // A score mismatch is only logged, never thrown.
-            if (FloatComparer.AreNotEqual(this.Score, other.Score)) { DebugLog.A("Warning: P != r2.P @ SetR(). " + this.Score.ToString() + " != " + other.Score.ToString()); }
+            if (FloatComparer.AreNotEqual(this.Score, other.Score)) { Log.Write("Warning: P != r2.P @ SetR(). " + this.Score.ToString() + " != " + other.Score.ToString()); }
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace Scheduling {
         internal List<int> GetDayTaskIds(Employee emp, int day) {
             // Returns a new list each call. RefreshDayTaskIds fills the employee's stored list in
             // place instead.
-            List<TaskChain> j = emp.Ob[day];
+            List<TaskChain> j = emp.DayChains[day];
             List<int> k = new List<int>();
             if (j.Count == 0) { return k; }
             if (j.Count == 1) {
@@ -254,8 +254,8 @@ namespace Scheduling {
         internal void RefreshDayTaskIds(Employee emp, int day) {
             // Overwrites whatever list currently sits in emp.OC[day]; RefreshDay relies on this
             // when it swaps lists.
-            List<TaskChain> j = emp.Ob[day];
-            List<int> k = emp.OC[day];
+            List<TaskChain> j = emp.DayChains[day];
+            List<int> k = emp.ShiftTypesByDay[day];
             k.Clear();
             if (j.Count == 0) { return; }
             if (j.Count == 1) {
@@ -284,7 +284,7 @@ namespace Scheduling {
         /// </summary>
         /// <param name="task"></param>
         /// <returns></returns>
-        internal Shift GetTaskShift(TimeBlock task) { return task.GetLocation(); }
+        internal Shift GetTaskShift(TimeBlock task) { return task.GetLocation; }
 
         /// <summary>
         /// Returns true if there are no violations, regardless of costs.
@@ -323,7 +323,7 @@ namespace Scheduling {
             Dictionary<string, TaskChain> labels = new Dictionary<string, TaskChain>();
             foreach (Employee emp in Employees) {
                 for (int day = 0; day < this.Problem.DayCount; day++) {
-                    foreach (TaskChain chain in emp.Ob[day]) {
+                    foreach (TaskChain chain in emp.DayChains[day]) {
                         if (chain.Label == null) { continue; }
                         if (!labels.ContainsKey(chain.Label)) {
                             labels.Add(chain.Label, chain);
@@ -336,9 +336,9 @@ namespace Scheduling {
             // Shared across employees, so each generated label is unique in the whole output.
             int next = 1;
             foreach (Employee emp in Employees) {
-                writer.Write("<Employee ID=\"" + emp.A().A() + "\">");
+                writer.Write("<Employee ID=\"" + emp.Definition.Id + "\">");
                 for (int day = 0; day < this.Problem.DayCount; day++) {
-                    foreach (TaskChain chain in emp.Ob[day]) {
+                    foreach (TaskChain chain in emp.DayChains[day]) {
                         string label = this.GetShiftLabel(labels, chain, ref next);
                         for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next) {
                             writer.Write("<Shift ID=\"" + node.Item.Name + "\" shiftID=\"" + label + "\"/>");
@@ -364,7 +364,7 @@ namespace Scheduling {
             writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + Environment.NewLine + "<Schedule xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:noNamespaceSchemaLocation=\"Schedule.xsd\">");
             this.WriteXml(writer);
             writer.Write("</Schedule>");
-            if (compact) { return Compactor.a(writer.ToString()); }
+            if (compact) { return Compactor.Compact(writer.ToString()); }
             return writer.ToString();
         }
 
@@ -380,23 +380,23 @@ namespace Scheduling {
         /// <summary>
         /// Evaluate every employee from scratch and recalculate the totals.
         /// </summary>
-        internal ConflictCheck Evaluate() {
+        internal ComputeResult Evaluate() {
             double cost = 0d;
             int violations = 0;
             for (int i = 0; i < Employees.Length; i++) {
                 Employee emp = Employees[i];
                 // Each employee's cost and violation count are cached on the employee and summed
                 // here.
-                ConflictCheck result = emp.D();
-                emp.Oe = result.A();
-                emp.OF = result.a();
-                cost += emp.Oe;
-                violations += emp.OF;
+                ComputeResult result = emp.Evaluate();
+                emp.Penalty = result.GetPenalty();
+                emp.Violations = result.GetHardCount();
+                cost += emp.Penalty;
+                violations += emp.Violations;
             }
             EmployeeCost = cost;
             ViolationCount = violations;
             UpdateTotals();
-            return new ConflictCheck(this.Score, ViolationCount, false);
+            return new ComputeResult(this.Score, ViolationCount, false);
         }
 
         internal void CopyAssignments(ScheduleSolution other) {
@@ -407,8 +407,8 @@ namespace Scheduling {
             for (int i = 0; i < other.Employees.Length; i++) {
                 Employee source = other.Employees[i];
                 // Matched by id, not by index. Employees missing from this solution are skipped.
-                Employee target = this.FindEmployee(source.A().A());
-                if (target != null) { this.LoadShifts(target, source.Ob); }
+                Employee target = this.FindEmployee(source.Definition.Id);
+                if (target != null) { this.LoadShifts(target, source.DayChains); }
             }
         }
 
@@ -464,7 +464,7 @@ namespace Scheduling {
             sh.Tasks.RemoveAfter(previous);
             // An emptied chain is taken off its day, so days never keep empty chains.
             if (sh.Count == 0) {
-                List<TaskChain> list = emp.Ob[sh.Index];
+                List<TaskChain> list = emp.DayChains[sh.Index];
                 int at = IndexOfShift(list, sh);
                 list.RemoveAt(at);
             }
@@ -501,12 +501,12 @@ namespace Scheduling {
         private void RefreshDay(Employee emp, int day) {
             // Without group terms, only the ids need refreshing.
             if (this.TermValues == null) { RefreshDayTaskIds(emp, day); return; }
-            List<int> oldConstraints = emp.OC[day];
+            List<int> oldConstraints = emp.ShiftTypesByDay[day];
             // Swaps the spare list in, so the old ids stay readable and no list is allocated. The
             // old list then becomes the spare.
-            emp.OC[day] = this.spareTaskIds;
+            emp.ShiftTypesByDay[day] = this.spareTaskIds;
             this.RefreshDayTaskIds(emp, day);
-            List<int> constraints = emp.OC[day];
+            List<int> constraints = emp.ShiftTypesByDay[day];
             this.spareTaskIds = oldConstraints;
             if (oldConstraints != null) {
                 if (constraints == null) {
@@ -566,7 +566,7 @@ namespace Scheduling {
         /// </summary>
         internal void InsertShiftAt(Employee emp, TaskChain sh, int i) {
             int day = sh.Index;
-            emp.Ob[day].Insert(i, sh);
+            emp.DayChains[day].Insert(i, sh);
             Node<TimeBlock> node = sh.FirstNode;
             do {
                 AssignTask(emp, node.Item);
@@ -588,7 +588,7 @@ namespace Scheduling {
 
         internal void RemoveShift(Employee emp, TaskChain sh) {
             int day = sh.Index;
-            List<TaskChain> list = emp.Ob[sh.Index];
+            List<TaskChain> list = emp.DayChains[sh.Index];
             int k = IndexOfShift(list, sh);
             list.RemoveAt(k);
             Node<TimeBlock> node = sh.FirstNode;
@@ -603,7 +603,7 @@ namespace Scheduling {
             // j is a number of days counted from day i. Shifts are removed from the end of each
             // day's list.
             for (int i1 = 0; i1 < j; i1++) {
-                List<TaskChain> list = emp.Ob[i + i1];
+                List<TaskChain> list = emp.DayChains[i + i1];
                 while (list.Count > 0) {
                     TaskChain sh = list[list.Count - 1];
                     this.RemoveShift(emp, sh);
@@ -614,16 +614,16 @@ namespace Scheduling {
         private void AssignTask(Employee emp, TimeBlock task) {
             // Nothing here checks for a prior assignment. The counters stay right only if assign
             // and unassign calls pair up.
-            this.TaskEmployee[task.Rank] = emp.OE;
+            this.TaskEmployee[task.Rank] = emp.Index;
             int s = this.UnassignedCount;
             this.UnassignedCount = s - 1;
-            this.UnassignedHours = this.UnassignedHours - task.GetCost();
-            this.AssignedHours = this.AssignedHours + task.GetWeight();
-            emp.OO++;
+            this.UnassignedHours = this.UnassignedHours - task.GetCost;
+            this.AssignedHours = this.AssignedHours + task.GetWeight;
+            emp.TaskCount++;
             // A locked task with priority 0 marks its crew on every index in the crew's range.
             // UnassignTask clears the same range.
-            if (task.IsLocked() && task.GetPriority() == 0) {
-                for (int i = task.GetCrew().OA; i <= task.GetCrew().Oa; i++) { emp.Oc[i] = task.GetCrew(); }
+            if (task.IsLocked && task.GetPriority == 0) {
+                for (int i = task.GetCrew.StartPeriod; i <= task.GetCrew.EndPeriod; i++) { emp.FixedChains[i] = task.GetCrew; }
             }
         }
 
@@ -631,11 +631,11 @@ namespace Scheduling {
             this.TaskEmployee[task.Rank] = -1;
             int s = this.UnassignedCount;
             this.UnassignedCount = s + 1;
-            this.UnassignedHours = this.UnassignedHours + task.GetCost();
-            this.AssignedHours = this.AssignedHours - task.GetWeight();
-            emp.OO--;
-            if (task.IsLocked() && task.GetPriority() == 0) {
-                for (int i = task.GetCrew().OA; i <= task.GetCrew().Oa; i++) { emp.Oc[i] = null; }
+            this.UnassignedHours = this.UnassignedHours + task.GetCost;
+            this.AssignedHours = this.AssignedHours - task.GetWeight;
+            emp.TaskCount--;
+            if (task.IsLocked && task.GetPriority == 0) {
+                for (int i = task.GetCrew.StartPeriod; i <= task.GetCrew.EndPeriod; i++) { emp.FixedChains[i] = null; }
             }
         }
 
@@ -659,9 +659,9 @@ namespace Scheduling {
             for (int i = 0; i < this.Problem.Tasks.Length; i++) {
                 TimeBlock task = this.Problem.Tasks[i];
                 if (!this.IsAssigned(task.Rank)) {
-                    UnassignedHours = this.UnassignedHours + task.GetCost();
+                    UnassignedHours = this.UnassignedHours + task.GetCost;
                 } else {
-                    AssignedHours = this.AssignedHours + task.GetWeight();
+                    AssignedHours = this.AssignedHours + task.GetWeight;
                 }
             }
         }
@@ -692,7 +692,7 @@ namespace Scheduling {
         internal int CountInactiveEmployees {
             get {
                 int v = 0;
-                for (int i = 0; i < Employees.Length; i++) { if (!Employees[i].b()) { v++; } }
+                for (int i = 0; i < Employees.Length; i++) { if (!Employees[i].IsIdle()) { v++; } }
                 return v;
             }
         }
@@ -761,8 +761,8 @@ namespace Scheduling {
             Revision list = stats;
             for (int i = 0; i < Employees.Length; i++) {
                 Employee emp = Employees[i];
-                for (int i1 = 0; i1 < emp.Ob.Length; i1++) {
-                    if (emp.C(i1).Length > 0) {
+                for (int i1 = 0; i1 < emp.DayChains.Length; i1++) {
+                    if (emp.GetDayViolations(i1).Length > 0) {
                         list.Number = list.Number + 1;
                     }
                 }
@@ -795,7 +795,7 @@ namespace Scheduling {
 
         private void CollectDelta(Employee emp, int from, int to, bool commit, ref double delta) {
             for (int day = from; day <= to; day++) {
-                RuleTemplate[] periods = this.Problem.GetEmployeeDayWorkPeriods(emp.A(), day);
+                RuleTemplate[] periods = this.Problem.GetEmployeeDayWorkPeriods(emp.Definition, day);
                 if (periods == null) { continue; }
                 for (int k = 0; k < periods.Length; k++) {
                     RuleTemplate period = periods[k];

@@ -367,7 +367,7 @@ namespace Scheduling
 		/// </returns>
 		internal bool AddEmployee(ModelContext employee)
 		{
-			string id = employee.GetId();
+			string id = employee.Id;
 			if (employeesById.ContainsKey(id))
 			{
 				Log.Write("Warning: Unable to add Employee : " + id + " because employeeDescription with same ID already exists.");
@@ -375,7 +375,7 @@ namespace Scheduling
 			}
 
 			employee.Index = EmployeeCount;
-			employeesById.Add(employee.GetId(), employee);
+			employeesById.Add(employee.Id, employee);
 			Array.Resize(ref employees, employees.Length + 1);
 			employees[employees.Length - 1] = employee;
 			return true;
@@ -420,8 +420,8 @@ namespace Scheduling
 			Tasks[Tasks.Length - 1] = task;
 			// Only positive cost or weight widens the range, so zero-weight tasks leave it
 			// untouched.
-			if (task.GetCost() > 0) UpdateWeightRange(task.GetCost());
-			if (task.GetWeight() > 0) UpdateWeightRange(task.GetWeight());
+			if (task.GetCost > 0) UpdateWeightRange(task.GetCost);
+			if (task.GetWeight > 0) UpdateWeightRange(task.GetWeight);
 			return true;
 		}
 
@@ -461,9 +461,9 @@ namespace Scheduling
 			for (int i = 0; i < Tasks.Length; i++)
 			{
 				TimeBlock task = Tasks[i];
-				if (task.GetLocation() == null)
+				if (task.GetLocation == null)
 				{
-					task.SetLocation(SelectShiftOption(task.startTicks, task.endTicks, task.Index));
+					task.GetLocation = SelectShiftOption(task.startTicks, task.endTicks, task.Index);
 				}
 			}
 
@@ -472,6 +472,8 @@ namespace Scheduling
 			{
 				// Skills must be initialized before fixed placements are applied below.
 				EmployeeAt(i).InitializeSkills();
+				// The request tables are built once all requests are read.
+				if (EmployeeAt(i).GetOnOffConstraint() != null) EmployeeAt(i).GetOnOffConstraint().Accumulate(this);
 			}
 
 
@@ -487,7 +489,7 @@ namespace Scheduling
 			{
 				if (placement.Task.IsLocked)
 				{
-					TimeBlock2 crew = placement.Task.GetCrew();
+					TimeBlock2 crew = placement.Task.GetCrew;
 					for (int i = 0; i < crew.Blocks.Count; i++)
 					{
 						placement.Scope.Assign(crew.Blocks[i], null);
@@ -507,7 +509,7 @@ namespace Scheduling
 				{
 					if (Tasks[t].OverlapsPeriod(window.Start, window.End))
 					{
-						roster.AddTask(Tasks[t]);
+						roster.AddBlockedTask(Tasks[t]);
 					}
 				}
 			}
@@ -523,9 +525,9 @@ namespace Scheduling
 					for (int e = 0; e < employees.Length; e++)
 					{
 						ModelContext employee = employees[e];
-						if (!employee.HasTask(task))
+						if (!employee.HasSkillsFor(task))
 						{
-							employee.AddTask(task);
+							employee.AddBlockedTask(task);
 						}
 					}
 				}
@@ -561,7 +563,7 @@ namespace Scheduling
 					// per-context score instead.
 					if (term.Text == null)
 					{
-						task.SetScore(term.Value);
+						task.GetScore = term.Value;
 						continue;
 					}
 					List<ScheduleContext> contexts = FindContexts(term.Text, contextsByLabel);
@@ -571,26 +573,26 @@ namespace Scheduling
 						continue;
 					}
 
-					if (task.GetScoreByKey() == null)
+					if (task.GetScoreByKey == null)
 					{
-						task.SetScoreByKey(new Dictionary<ScheduleContext, double>(task.Segments.Count));
+						task.GetScoreByKey = new Dictionary<ScheduleContext, double>(task.Segments.Count);
 					}
 					foreach (ScheduleContext context in contexts)
 					{
-						if (task.GetScoreByKey().ContainsKey(context))
+						if (task.GetScoreByKey.ContainsKey(context))
 						{
 							Log.Write("Warning: More than one Worktime definition for a shift assigned to an employee (shift ID '"
 								+ task.Name + "'). Employee may be assigned multiple Contracts in the XML?");
 						}
 						else
 						{
-							task.GetScoreByKey().Add(context, term.Value);
+							task.GetScoreByKey.Add(context, term.Value);
 						}
 					}
 				}
 				// Segments are consumed here; calling BuildSchedule again finds none and keeps the
 				// scores from this run.
-				task.SetSegments(null);
+				task.Segments = null;
 			}
 
 
@@ -751,14 +753,14 @@ namespace Scheduling
 			{
 				savedWeights[i] = new ShiftWeightSnapshot
 				{
-					FirstWeight = Tasks[i].GetCost(),
-					SecondWeight = Tasks[i].GetWeight()
+					FirstWeight = Tasks[i].GetCost,
+					SecondWeight = Tasks[i].GetWeight
 				};
 				// Only positive values are replaced, so tasks without cost or weight stay at zero.
-				if (Tasks[i].GetCost() > 0)
-					Tasks[i].SetCost(weight);
-				if (Tasks[i].GetWeight() > 0)
-					Tasks[i].SetWeight(weight);
+				if (Tasks[i].GetCost > 0)
+					Tasks[i].GetCost = weight;
+				if (Tasks[i].GetWeight > 0)
+					Tasks[i].GetWeight = weight;
 			}
 		}
 
@@ -771,8 +773,8 @@ namespace Scheduling
 			}
 			for (int i = 0; i < Tasks.Length; i++)
 			{
-				Tasks[i].SetCost(savedWeights[i].FirstWeight);
-				Tasks[i].SetWeight(savedWeights[i].SecondWeight);
+				Tasks[i].GetCost = savedWeights[i].FirstWeight;
+				Tasks[i].GetWeight = savedWeights[i].SecondWeight;
 			}
 		}
 

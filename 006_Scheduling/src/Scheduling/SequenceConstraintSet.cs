@@ -40,12 +40,12 @@ namespace Scheduling
 			columnOffset = value;
 		}
 
-		internal override string GetTitle()
+		internal override string Title()
 		{
 			return "Sequences";
 		}
 
-		internal override string GetKind()
+		internal override string Name()
 		{
 			return "Sequences";
 		}
@@ -150,7 +150,7 @@ namespace Scheduling
 				}
 				else
 				{
-					Log2.Write("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
+					Log.Write("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
 				}
 			}
 		}
@@ -232,26 +232,26 @@ namespace Scheduling
 		#endregion
 
 		#region Methods
-		internal override ComputeResult ComputeDefault(Assignment assignment)
+		internal override ComputeResult Evaluate(Employee assignment)
 		{
-			return this.Compute(assignment, 0, assignment.GetSchedule().Period.DayCount - 1, true);
+			return this.EvaluateRange(assignment, 0, assignment.Definition.Period.DayCount - 1, true);
 		}
 
-		internal override ComputeResult Compute(Assignment assignment, int fromDay, int toDay, bool commit)
+		internal override ComputeResult EvaluateRange(Employee assignment, int fromDay, int toDay, bool commit)
 		{
 			return this.ComputeRange(assignment, fromDay, toDay, commit, false, 0.0, 0, null);
 		}
 
-		internal override ComputeResult ComputeWithBound(Assignment assignment, int fromDay, int toDay, bool commit, bool useInitial, double lowerBound, int lowerBoundHard)
+		internal override ComputeResult EvaluateRange(Employee assignment, int fromDay, int toDay, bool commit, bool useInitial, double lowerBound, int lowerBoundHard)
 		{
 			return this.ComputeRange(assignment, fromDay, toDay, commit, useInitial, lowerBound, lowerBoundHard, null);
 		}
 
 		/// <param name="seqSetsFoundPositions">(Out)</param>
-		internal ComputeResult ComputeRange(Assignment assignment, int fromDay, int toDay, bool commit, bool useInitial, double lowerBound, int lowerBoundHard,
+		internal ComputeResult ComputeRange(Employee assignment, int fromDay, int toDay, bool commit, bool useInitial, double lowerBound, int lowerBoundHard,
 			List<(int Item1, int Item2)>[] seqSetsFoundPositions)
 		{
-			SchedulingPeriod period = assignment.Schedule.GetPeriod();
+			SchedulingPeriod period = assignment.Solution.Problem;
 			StateBuffer[] buffers = assignment.StateBuffers.Buffers;
 			StateBuffer current = buffers[fromDay];
 			// The walk goes to the period's end even for a short range. It stops early only
@@ -291,7 +291,7 @@ namespace Scheduling
 						current.CountArray[j] = previous.CountArray[j];
 					}
 				}
-				List<int> shifts = assignment.ShiftsByDay[day];
+				List<int> shifts = assignment.ShiftTypesByDay[day];
 				int count = shifts.Count;
 				bool isEmpty = count == 0;
 				int firstShift = isEmpty ? 0 : shifts[0];
@@ -532,7 +532,7 @@ namespace Scheduling
 		}
 
 		/// <param name="always">True if some results should always be returned (when detailed printout is desired).</param>
-		internal override App.Rules.Constraint BuildResult(Assignment assignment, bool always)
+		internal override App.Rules.Constraint GetViolation(Employee assignment, bool always)
 		{
 			StateBuffer[] buffers = assignment.StateBuffers.Buffers;
 			StateBuffer last = buffers[buffers.Length - 1];
@@ -545,7 +545,7 @@ namespace Scheduling
 			}
 			// Re-walks the whole period with commit=true to collect match positions. This also
 			// rewrites the stored buffers.
-			double penalty = this.ComputeRange(assignment, 0, assignment.GetSchedule().Period.DayCount - 1, true, false, 0.0, 0, seqSetsFoundPositions).GetPenalty();
+			double penalty = this.ComputeRange(assignment, 0, assignment.Definition.Period.DayCount - 1, true, false, 0.0, 0, seqSetsFoundPositions).GetPenalty();
 			if (!always && FloatComparer.AreEqual(penalty, 0.0))
 			{
 				return null;
@@ -573,17 +573,17 @@ namespace Scheduling
 						}
 					}
 					SessionRecord record = new SessionRecord();
-					record.SetFirstDay(constraint.FirstDay);
-					record.SetLastDay(constraint.LastDay);
+					record.SetIndex(constraint.FirstDay);
+					record.SetSequence(constraint.LastDay);
 					record.SetDays(days.ToArray<int>());
 					record.SetWeight(constraint.Weight);
-					record.SetFunction(Format.Text(constraint.Function));
+					record.SetCode(Format.Text(constraint.Function));
 					record.SetLabel((constraint.Label == null) ? "" : constraint.Label);
 					record.SetKind(Format.Text(constraint.Kind));
-					record.SetLimit(constraint.Limit.ToString());
-					record.SetActual(matches.ToString());
-					record.SetNote("");
-					record.SetPenalty(constraintPenalty);
+					record.SetBuilding(constraint.Limit.ToString());
+					record.SetOrigin(matches.ToString());
+					record.SetNotes("");
+					record.SetLimit(constraintPenalty);
 					records.Add(record);
 				}
 			}
@@ -591,12 +591,12 @@ namespace Scheduling
 			{
 				return null;
 			}
-			return new App.Rules.Constraint(this.GetTitle(), penalty, records.ToArray());
+			return new App.Rules.Constraint(this.Title(), penalty, records.ToArray());
 		}
 		#endregion
 
 		#region String method
-		internal override string BuildHtmlReport(Assignment assignment)
+		internal override string GetHtmlReport(Employee assignment)
 		{
 			if (this.CountSequences() == 0)
 			{

@@ -40,9 +40,9 @@ namespace Scheduling
 		#endregion
 
 		#region String method
-		internal override string BuildHtmlReport(Assignment assignment)
+		internal override string GetHtmlReport(Employee assignment)
 		{
-			SchedulingPeriod period = assignment.GetSchedule().Period;
+			SchedulingPeriod period = assignment.Definition.Period;
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.Append("<table cellpadding=\"2\" cellspacing=\"0\" border=\"0\" class=\"cnstTbl\">");
 			stringBuilder.Append("<tr class=\"cnstHdr\">");
@@ -56,7 +56,7 @@ namespace Scheduling
 				TimeConstraint[] constraints = this.constraintsByDay[i];
 				if (constraints != null)
 				{
-					bool isEmpty = assignment.DayAssignments[i].Count == 0;
+					bool isEmpty = assignment.DayChains[i].Count == 0;
 					for (int j = 0; j < constraints.Length; j++)
 					{
 						TimeConstraint constraint = constraints[j];
@@ -115,19 +115,19 @@ namespace Scheduling
 		#endregion
 
 		#region Methods
-		internal override App.Rules.Constraint BuildResult(Assignment assignment, bool always)
+		internal override App.Rules.Constraint GetViolation(Employee assignment, bool always)
 		{
-			ComputeResult result = this.ComputeDefault(assignment);
+			ComputeResult result = this.Evaluate(assignment);
 			if (!always && FloatComparer.AreEqual(result.GetPenalty(), 0.0) && result.GetHardCount() == 0)
 			{
 				return null;
 			}
 			List<SessionRecord> records = new List<SessionRecord>();
-			int dayCount = assignment.GetSchedule().Period.DayCount;
+			int dayCount = assignment.Definition.Period.DayCount;
 			for (int i = 0; i < dayCount; i++)
 			{
 				TimeConstraint[] constraints = this.constraintsByDay[i];
-				if (constraints != null && assignment.DayAssignments[i].Count != 0)
+				if (constraints != null && assignment.DayChains[i].Count != 0)
 				{
 					for (int j = 0; j < constraints.Length; j++)
 					{
@@ -136,20 +136,20 @@ namespace Scheduling
 						if (check.Violated)
 						{
 							SessionRecord record = new SessionRecord();
-							record.SetFirstDay(i);
-							record.SetLastDay(i);
+							record.SetIndex(i);
+							record.SetSequence(i);
 							record.SetDays(new int[]
 							{
 								i
 							});
 							record.SetWeight(constraint.Weight);
-							record.SetFunction(constraint.IsHard ? "Constraint" : Format.Text(constraint.Function));
+							record.SetCode(constraint.IsHard ? "Constraint" : Format.Text(constraint.Function));
 							record.SetLabel((constraint.Label == null) ? "" : constraint.Label);
 							record.SetKind(Format.Text(constraint.Kind));
-							record.SetLimit(constraint.EndTime.ToString("HH:mm:ss"));
-							record.SetActual(new DateTime(assignment.GetEndTicks(i)).ToString("HH:mm:ss"));
-							record.SetNote("");
-							record.SetPenalty(check.Penalty);
+							record.SetBuilding(constraint.EndTime.ToString("HH:mm:ss"));
+							record.SetOrigin(new DateTime(assignment.GetEndTicks(i)).ToString("HH:mm:ss"));
+							record.SetNotes("");
+							record.SetLimit(check.Penalty);
 							records.Add(record);
 						}
 					}
@@ -157,22 +157,22 @@ namespace Scheduling
 			}
 			if (records.Count != 0)
 			{
-				return new App.Rules.Constraint(this.GetTitle(), result.GetPenalty(), records.ToArray());
+				return new App.Rules.Constraint(this.Title(), result.GetPenalty(), records.ToArray());
 			}
 			return null;
 		}
 
-		internal override ComputeResult ComputeDefault(Assignment assignment)
+		internal override ComputeResult Evaluate(Employee assignment)
 		{
-			return this.Compute(assignment, 0, assignment.Schedule.GetPeriod().DayCount - 1, true);
+			return this.EvaluateRange(assignment, 0, assignment.Solution.Problem.DayCount - 1, true);
 		}
 
-		internal override ComputeResult Compute(Assignment assignment, int fromDay, int toDay, bool commit)
+		internal override ComputeResult EvaluateRange(Employee assignment, int fromDay, int toDay, bool commit)
 		{
-			return this.ComputeWithBound(assignment, fromDay, toDay, commit, false, 0.0, 0);
+			return this.EvaluateRange(assignment, fromDay, toDay, commit, false, 0.0, 0);
 		}
 
-		internal override ComputeResult ComputeWithBound(Assignment assignment, int fromDay, int toDay, bool commit, bool useInitial, double lowerBound, int lowerBoundHard)
+		internal override ComputeResult EvaluateRange(Employee assignment, int fromDay, int toDay, bool commit, bool useInitial, double lowerBound, int lowerBoundHard)
 		{
 			// The totals are changed by a delta: each day's old stored value is swapped for the
 			// new one, so days outside the range keep their cached values.
@@ -183,7 +183,7 @@ namespace Scheduling
 			{
 				double dayPenalty = 0.0;
 				int dayHard = 0;
-				if (assignment.DayAssignments[i].Count > 0)
+				if (assignment.DayChains[i].Count > 0)
 				{
 					TimeConstraint[] constraints = this.constraintsByDay[i];
 					if (constraints == null)
@@ -223,7 +223,7 @@ namespace Scheduling
 			return new ComputeResult(totalPenalty, totalHard, false);
 		}
 
-		private TimeCheck Check(int day, TimeConstraint constraint, Assignment assignment)
+		private TimeCheck Check(int day, TimeConstraint constraint, Employee assignment)
 		{
 			bool violated = false;
 			double penalty = 0.0;
@@ -267,12 +267,12 @@ namespace Scheduling
 			return true;
 		}
 
-		internal override string GetKind()
+		internal override string Name()
 		{
 			return "ShiftEndTime";
 		}
 
-		internal override string GetTitle()
+		internal override string Title()
 		{
 			return "ShiftEndTime";
 		}

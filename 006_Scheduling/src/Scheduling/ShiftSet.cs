@@ -15,10 +15,10 @@ namespace Scheduling {
 
         internal void AddShift(Shift task) {
             if (this.Contains(task)) {
-                Log.A("Warning: ShiftSet: '" + this.Name + "' already contains Shift " + task.Name + ".");
+                Log.Write("Warning: ShiftSet: '" + this.Name + "' already contains Shift " + task.Name + ".");
             } else {
                 // The label is rebuilt on each add, so it lists all shifts, for example "E or L".
-                ArrayHelper.A<Shift>(ref this.Shifts, task);
+                ArrayHelper.Append<Shift>(ref this.Shifts, task);
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(this.Shifts[0].ShortName);
                 for (int i = 1; i < this.Shifts.Length; i++) {
                     stringBuilder.Append(" or " + this.Shifts[i].ShortName);

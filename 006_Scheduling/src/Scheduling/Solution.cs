@@ -25,7 +25,7 @@ namespace Scheduling {
             // Scores are doubles, so they are compared through FloatComparer rather than with
             // exact equality.
             if (FloatComparer.AreNotEqual(other.Penalty, this.Penalty)) {
-                App.Rules.DebugLog.A("Warning: sol.Penalty != this.Penalty @ CLONE1");
+                App.Rules.Log.Write("Warning: sol.Penalty != this.Penalty @ CLONE1");
             }
             return other;
         }
@@ -38,7 +38,7 @@ namespace Scheduling {
         /// Recomputed by Score() on each read rather than cached.
         /// </summary>
         public double Penalty {
-            get { return this.Solver.Score(); }
+            get { return this.Solver.Score; }
         }
 
         internal int Overlaps {
@@ -55,7 +55,7 @@ namespace Scheduling {
         public string[] GetTaskNames() {
             string[] solID = new string[this.Solver.Employees.Length];
             for (int i = 0; i < solID.Length; i++) {
-                solID[i] = this.Solver.Employees[i].A().A();
+                solID[i] = this.Solver.Employees[i].Definition.Id;
             }
             return solID;
         }
@@ -88,8 +88,8 @@ namespace Scheduling {
             List<SectionRecord> ret = new List<SectionRecord>();
 
             // add in assignments
-            if (this.ReportEnabled && this.Solver.Problem().WorkPeriods != null && this.Solver.Problem().WorkPeriods.Length > 0) {
-                Candidates.RuleTemplate[] assigns = this.Solver.Problem().GetEmployeeWorkPeriods(assignment.A());
+            if (this.ReportEnabled && this.Solver.Problem.WorkPeriods != null && this.Solver.Problem.WorkPeriods.Length > 0) {
+                Candidates.RuleTemplate[] assigns = this.Solver.Problem.GetEmployeeWorkPeriods(assignment.Definition);
                 if (assigns != null) {
                     for (int i = 0; i < assigns.Length; i++) {
                         SectionRecord a = assigns[i].BuildResult(this.Solver);
@@ -117,9 +117,9 @@ namespace Scheduling {
             List<SectionRecord> ret = new List<SectionRecord>();
 
             // add in assignments
-            if (this.Solver.Problem().WorkPeriods != null && this.Solver.Problem().WorkPeriods.Length > 0) {
-                for (int i = 0; i < this.Solver.Problem().WorkPeriods.Length; i++) {
-                    SectionRecord a = this.Solver.Problem().WorkPeriods[i].BuildResult(this.Solver);
+            if (this.Solver.Problem.WorkPeriods != null && this.Solver.Problem.WorkPeriods.Length > 0) {
+                for (int i = 0; i < this.Solver.Problem.WorkPeriods.Length; i++) {
+                    SectionRecord a = this.Solver.Problem.WorkPeriods[i].BuildResult(this.Solver);
                     if (a != null) {
                         ret.Add(a);
                     }
@@ -127,8 +127,8 @@ namespace Scheduling {
             }
 
             // add in all tasks
-            for (int i = 0; i < this.Solver.Problem().Tasks.Length; i++) {
-                TimeBlock task = this.Solver.Problem().Tasks[i];
+            for (int i = 0; i < this.Solver.Problem.Tasks.Length; i++) {
+                TimeBlock task = this.Solver.Problem.Tasks[i];
                 // IsAssigned is indexed by position in Tasks, so Tasks must stay in the solver's
                 // order.
                 if (!this.Solver.IsAssigned(i)) {
@@ -136,22 +136,21 @@ namespace Scheduling {
                     // output unassigned tasks
                     if (FloatComparer.IsGreaterThan(task.GetCost, 0)) {
                         SectionRecord a = new SectionRecord();
-                        a.Title = "Task Unassigned";
-                        a.Description = task.GetCost;
-                        // ShowAt and Glyph are swapped between the unassigned ("0","1") and
+                        a.SetTitle("Task Unassigned");
+                        a.SetCredits(task.GetCost);
+                        // Room and Instructor are swapped between the unassigned ("0","1") and
                         // assigned ("1","0") branches.
-                        a.ShowAt = "0";
-                        a.Glyph = "1";
-                        a.Color = App.Rules.Format.A(TaskLabel.Unassigned);
-                        a.Link = "";
-                        // The task's start time goes into AssignmentType and its end time into
-                        // Priority.
-                        a.AssignmentType = task.Start;
+                        a.SetRoom("0");
+                        a.SetInstructor("1");
+                        a.SetTerm(App.Rules.Format.Text(TaskLabel.Unassigned));
+                        a.SetCampus("");
+                        // The task's start and end times are the row's start and end times.
+                        a.SetStartTime(task.Start);
 
-                        a.Priority = task.End;
-                        a.Duration = task.GetCost;
-                        a.Category = App.Rules.Format.A(TaskCategory.Highlight);
-                        a.Tooltip = "Task not assigned : " + task.GetDisplayName() + " (" + task.Duration + ")";
+                        a.SetEndTime(task.End);
+                        a.SetHours(task.GetCost);
+                        a.SetSubject(App.Rules.Format.Text(TaskCategory.Highlight));
+                        a.SetSection("Task not assigned : " + task.GetDisplayName() + " (" + task.Duration + ")");
                         ret.Add(a);
                     }
                 } else {
@@ -159,18 +158,18 @@ namespace Scheduling {
                     // output assigned tasks
                     if (FloatComparer.IsGreaterThan(task.GetWeight, 0)) {
                         SectionRecord a = new SectionRecord();
-                        a.Title = "Task assigned";
-                        a.Description = task.GetWeight;
-                        a.ShowAt = "1";
-                        a.Glyph = "0";
-                        a.Color = App.Rules.Format.A(TaskLabel.Assigned);
-                        a.Link = "";
-                        a.AssignmentType = task.Start;
+                        a.SetTitle("Task assigned");
+                        a.SetCredits(task.GetWeight);
+                        a.SetRoom("1");
+                        a.SetInstructor("0");
+                        a.SetTerm(App.Rules.Format.Text(TaskLabel.Assigned));
+                        a.SetCampus("");
+                        a.SetStartTime(task.Start);
 
-                        a.Priority = task.End;
-                        a.Duration = task.GetWeight;
-                        a.Category = App.Rules.Format.A(TaskCategory.Highlight);
-                        a.Tooltip = "Task is assigned : " + task.GetDisplayName() + " (" + task.Duration + ")";
+                        a.SetEndTime(task.End);
+                        a.SetHours(task.GetWeight);
+                        a.SetSubject(App.Rules.Format.Text(TaskCategory.Highlight));
+                        a.SetSection("Task is assigned : " + task.GetDisplayName() + " (" + task.Duration + ")");
                         ret.Add(a);
                     }
                 }
@@ -186,9 +185,9 @@ namespace Scheduling {
         private class DescendingComparer : IComparer<Employee> {
             internal DescendingComparer(Solution owner) {}
             public int Compare(Employee a, Employee b) {
-                    if (FloatComparer.IsGreaterThan(a.Oe, b.Oe)) {
+                    if (FloatComparer.IsGreaterThan(a.Penalty, b.Penalty)) {
                         return -1;
-                    } else if (FloatComparer.AreEqual(a.Oe, b.Oe)) {
+                    } else if (FloatComparer.AreEqual(a.Penalty, b.Penalty)) {
                         return 0;
                     } else {
                         return 1;

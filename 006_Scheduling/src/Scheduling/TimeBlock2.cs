@@ -29,8 +29,8 @@ namespace Scheduling {
             ScheduleSolution.SortShiftsByStart(blocks);
             for (int position = 0; position < blocks.Count; position++) {
                 TimeBlock block = blocks[position];
-                block.SetOwner(this);
-                block.SetPosition(position);
+                block.GetCrew = this;
+                block.GetPriority = position;
             }
 
             // blocks[0] requires at least one block; an empty list throws here after the earlier

@@ -130,7 +130,7 @@ namespace Scheduling
 			{
 				return false;
 			}
-			return System.Linq.Enumerable.Contains(RestShiftTypes, sol.Data.GetShiftType(chain).Index());
+			return System.Linq.Enumerable.Contains(RestShiftTypes, sol.Solution.ResolveShift(chain).Index);
 		}
 
 		internal bool IsRestType(Employee sol, int shiftType)

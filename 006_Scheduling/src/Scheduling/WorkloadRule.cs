@@ -30,9 +30,9 @@ namespace Scheduling
 			wkload.Kind = this.Kind;
 			wkload.ByShiftEnd = this.ByShiftEnd;
 			wkload.Measure = this.Measure;
-			wkload.Description = this.Description;
+			wkload.Label = this.Label;
 			wkload.Weight = this.Weight;
-			wkload.CostFunction = this.CostFunction;
+			wkload.Function = this.Function;
 			wkload.IsHard = this.IsHard;
 			wkload.ResourceIndex = this.ResourceIndex;
 			return wkload;

@@ -33,11 +33,11 @@ namespace Scheduling {
 
         internal String FirstName() {
             // Reads firstEmployee without a null check, so the first employee must be set.
-            return firstEmployee.GetDefinition().GetName();
+            return firstEmployee.Definition.Name;
         }
 
         internal DateTime FirstDate() {
-            return firstEmployee.Solution.Problem().GetDate(day);
+            return firstEmployee.Solution.Problem.GetDate(day);
         }
 
         internal int GetPosition() {

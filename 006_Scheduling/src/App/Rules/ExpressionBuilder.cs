@@ -207,7 +207,7 @@ namespace App.Rules
                ModelContext employee = _period.FindEmployee( name );
                if( employee != null )
                {
-                  employees.Add( employee.Id );
+                  employees.Add( employee.Index );
                   found = true;
                }
                else
@@ -217,7 +217,7 @@ namespace App.Rules
                   {
                      foreach( ModelContext match in matches )
                      {
-                        employees.Add( match.Id );
+                        employees.Add( match.Index );
                      }
                      found = true;
                   }
@@ -228,7 +228,7 @@ namespace App.Rules
                      {
                         foreach( ModelContext match in matches )
                         {
-                           employees.Add( match.Id );
+                           employees.Add( match.Index );
                         }
                         found = true;
                      }
@@ -430,7 +430,7 @@ namespace App.Rules
          int skillId;
          if( period.SkillIds.TryGetValue( skill, out skillId ) )
          {
-            for( int ix = 0; ix < period.EmployeeCount(); ++ix )
+            for( int ix = 0; ix < period.EmployeeCount; ++ix )
             {
                ModelContext employee = period.EmployeeAt( ix );
                if( employee.GetSkills().ContainsKey( skillId ) )
@@ -457,12 +457,12 @@ namespace App.Rules
          }
 
          var result = new List<ModelContext>();
-         for( int ix = 0; ix < period.EmployeeCount(); ++ix )
+         for( int ix = 0; ix < period.EmployeeCount; ++ix )
          {
             ModelContext employee = period.EmployeeAt( ix );
             // Contract names are matched by exact ordinal comparison, unlike the case-insensitive
             // sum keyword.
-            if( employee.Contract.Names.Any( n => n.Equals( name, StringComparison.Ordinal ) ) )
+            if( employee.Context.Labels.Any( n => n.Equals( name, StringComparison.Ordinal ) ) )
             {
                result.Add( employee );
             }

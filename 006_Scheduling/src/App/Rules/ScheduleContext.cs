@@ -11,13 +11,13 @@ namespace App.Rules {
         internal Scheduling.MinRestInPeriodConstraint Courses;
         internal Scheduling.MinRestTimeMultiPeriodConstraint Periods;
         internal Scheduling.MinRestTimeConstraint Teachers;
-        internal Scheduling.SubjectConstraint Subjects;
+        internal Scheduling.ShiftLengthConstraint Subjects;
         internal Constraints.WorkTimeConstraint Sections;
-        internal Scheduling.TermConstraint Terms;
+        internal Scheduling.DailyRestConstraint Terms;
         internal Constraints.UseIfNeededConstraint Slots;
-        internal Constraints.ShiftConstraint Shifts;
+        internal Constraints.ShiftStartConstraints Shifts;
         internal Scheduling.ShiftEndConstraints Rules;
-        internal Constraints.BlockConstraint Blocks;
+        internal Constraints.ShiftStartEndConstraint Blocks;
         internal Scheduling.SequenceConstraintSet Campuses;
         internal Constraints.MultipleShiftsPerDayConstraint Buildings;
         internal readonly string[] Labels;

@@ -301,7 +301,7 @@ namespace App.Rules
 			catch (Exception ex)
 			{
 				Log.Write("Error: " + ex.Message);
-				DebugLog.Write(ex.StackTrace);
+				Log.Write(ex.StackTrace);
 				return null;
 			}
 		}
@@ -1407,7 +1407,7 @@ namespace App.Rules
 		/// Handles Min, Max and the obsolete Range. Any other element is neither read nor skipped,
 		/// so the caller's loop would see it again.
 		/// </summary>
-		internal static void ReadTimeRangeElement(XmlReader reader, SchedulingPeriod period, List<Constraint> constraints, bool isStart, bool warnObsolete, string parentName)
+		internal static void ReadTimeRangeElement(XmlReader reader, SchedulingPeriod period, List<TimeConstraintInput> constraints, bool isStart, bool warnObsolete, string parentName)
 		{
 			if (reader.Name.Equals("Min", StringComparison.Ordinal))
 			{
@@ -1430,7 +1430,7 @@ namespace App.Rules
 			}
 		}
 
-		private static void ReadTimeRange(XmlReader reader, SchedulingPeriod period, List<Constraint> constraints, bool isStart)
+		private static void ReadTimeRange(XmlReader reader, SchedulingPeriod period, List<TimeConstraintInput> constraints, bool isStart)
 		{
 			if (reader.IsEmptyElement)
 			{
@@ -1506,16 +1506,16 @@ namespace App.Rules
 				{
 					// Range limits are always hard with weight 0, and each bound is added only if
 					// it was given.
-					constraints.Add(new Constraint(dayIndex, minTime, TaskLabel.Unassigned, 0.0, TaskCategory.Neutral, "", true));
+					constraints.Add(new TimeConstraintInput(dayIndex, minTime, TaskLabel.Unassigned, 0.0, TaskCategory.Neutral, "", true));
 				}
 				if (hasMax)
 				{
-					constraints.Add(new Constraint(dayIndex, maxTime, TaskLabel.Assigned, 0.0, TaskCategory.Neutral, "", true));
+					constraints.Add(new TimeConstraintInput(dayIndex, maxTime, TaskLabel.Assigned, 0.0, TaskCategory.Neutral, "", true));
 				}
 			}
 		}
 
-		private static void ReadTimeLimit(XmlReader reader, SchedulingPeriod period, List<Constraint> constraints, TaskLabel limitKind)
+		private static void ReadTimeLimit(XmlReader reader, SchedulingPeriod period, List<TimeConstraintInput> constraints, TaskLabel limitKind)
 		{
 			bool valid = true;
 			string label = "";
@@ -1577,7 +1577,7 @@ namespace App.Rules
 			reader.ReadEndElement();
 			if (valid)
 			{
-				constraints.Add(new Constraint(dayIndex, time, limitKind, weight, function, label, isHard));
+				constraints.Add(new TimeConstraintInput(dayIndex, time, limitKind, weight, function, label, isHard));
 			}
 		}
 
@@ -1678,7 +1678,7 @@ namespace App.Rules
 			}
 			ScheduleContext contractGroup = GetContractGroup(contractIds, period);
 			ModelContext employee = new ModelContext(employeeId, period, contractGroup);
-			employee.DisplayName = employeeName;
+			employee.Name = employeeName;
 			bool hasWeightedSkills = false;
 			foreach (ResourceEntry skill in skills)
 			{
@@ -1893,7 +1893,7 @@ namespace App.Rules
 						// Linked members are marked and registered one by one. Only those accepted
 						// by AddTask join the link, and a link is made only if at least one was
 						// accepted.
-						linkedTask.SetLinked(true);
+						linkedTask.IsLocked = true;
 						if (period.AddTask(linkedTask))
 						{
 							linkedTasks.Add(linkedTask);
@@ -2064,11 +2064,11 @@ namespace App.Rules
 			}
 			TimeBlock block = new TimeBlock(start, end);
 			block.Name = taskId;
-			block.SetUnassignedWeight(unassignedWeight);
-			block.SetAssignedWeight(assignedWeight);
+			block.GetCost = unassignedWeight;
+			block.GetWeight = assignedWeight;
 			block.Tag = label;
-			block.SetWorkTimes(workTimes);
-			block.SetShift(shift);
+			block.Segments = workTimes;
+			block.GetLocation = shift;
 			TimeBlock task = block;
 			task.Indices.AddRange(skillIds);
 			// The task's day index comes from its start date. A task that starts before midnight
@@ -2512,8 +2512,8 @@ namespace App.Rules
 				}
 			}
 			ScheduleContext group = new ScheduleContext(contractIds.ToArray());
-			List<Constraint> startTimes = new List<Constraint>();
-			List<Constraint> endTimes = new List<Constraint>();
+			List<TimeConstraintInput> startTimes = new List<TimeConstraintInput>();
+			List<TimeConstraintInput> endTimes = new List<TimeConstraintInput>();
 			List<ManualAssignment> startEndTimes = new List<ManualAssignment>();
 			List<WeekendRule> weekendRules = new List<WeekendRule>();
 			List<Qualification> shiftLengths = new List<Qualification>();
@@ -2645,7 +2645,7 @@ namespace App.Rules
 			}
 			if (validGroups.Count > 0)
 			{
-				group.Buildings = new MultipleShiftsPerDayConstraint(period, validGroups);
+				group.Buildings = new Constraints.MultipleShiftsPerDayConstraint(period, validGroups);
 			}
 			contractGroups.Add(group);
 			return group;

@@ -261,7 +261,7 @@ namespace App.Rules
 				}
 				else
 				{
-					Log2.Write("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
+					Log.Write("Warning: Unknown StartDayType: " + pattern.StartType.ToString());
 				}
 			}
 			return count;

@@ -336,8 +336,8 @@ namespace App.Rules
         internal List<WorkloadRule> Availabilities = new List<WorkloadRule>();
         internal List<RestPeriodConstraint> TaskTemplates = new List<RestPeriodConstraint>();
         internal List<DayOff> DaysOff = new List<DayOff>();
-        internal List<Constraint> HardConstraints = new List<Constraint>();
-        internal List<Constraint> SoftConstraints = new List<Constraint>();
+        internal List<TimeConstraintInput> HardConstraints = new List<TimeConstraintInput>();
+        internal List<TimeConstraintInput> SoftConstraints = new List<TimeConstraintInput>();
         internal List<ManualAssignment> ManualAssignments = new List<ManualAssignment>();
         internal List<Qualification> Qualifications = new List<Qualification>();
         internal List<LengthConstraint> Skills = new List<LengthConstraint>();
@@ -383,16 +383,16 @@ namespace App.Rules
                 Employee employee = solution.FindEmployee(request.EmployeeId);
                 if (employee == null)
                 {
-                    Logger.Write("Warning: Unable to assign shift. Unknown EmployeeID: " + request.EmployeeId + ".");
+                    Log.Write("Warning: Unable to assign shift. Unknown EmployeeID: " + request.EmployeeId + ".");
                     continue;
                 }
                 string taskId = request.TaskId;
-                TimeBlock task = solution.Problem().FindTask(taskId);
+                TimeBlock task = solution.Problem.FindTask(taskId);
                 if (task == null)
                 {
                     // If someone solution tries to assign a task that doesn't exist, just throw
                     // it out; the input was constructed wrong
-                    Logger.Write("Warning: Unable to assign unknown Task ID: " + taskId + ".");
+                    Log.Write("Warning: Unable to assign unknown Task ID: " + taskId + ".");
                     continue;
                 }
                 // Grouping is by shift key alone; the employee stored is the one from the first
@@ -415,7 +415,7 @@ namespace App.Rules
             {
                 // Starts one past the last day index so that any pending task lowers it; the new
                 // shift's day becomes the earliest day among its unassigned tasks.
-                int make = solution.Problem().LastDayIndex + 1;
+                int make = solution.Problem.DayCount;
                 string date = value.Key;
                 (Employee employee, List<TimeBlock> dateTasks) = value.Value;
                 Employee atom = employee;
@@ -471,7 +471,7 @@ namespace App.Rules
                         // shift cannot start later than its own tasks.
                         if (pendingTask.Index < shift.Index)
                         {
-                            Logger.Write("Warning: Unable to add task " + pendingTask.Name + " to shift " + shift.Label + " because the task's day and the shift's day do not match");
+                            Log.Write("Warning: Unable to add task " + pendingTask.Name + " to shift " + shift.Label + " because the task's day and the shift's day do not match");
                             continue;
                         }
                         AssignTask(atom, shift, pendingTask);
@@ -490,16 +490,16 @@ namespace App.Rules
                 Employee employee = solution.FindEmployee(request.EmployeeId);
                 if (employee == null)
                 {
-                    Logger.Write("Warning: Unable to assign task. Unknown EmployeeID: " + request.EmployeeId + ".");
+                    Log.Write("Warning: Unable to assign task. Unknown EmployeeID: " + request.EmployeeId + ".");
                     continue;
                 }
                 string taskId = request.TaskId;
-                TimeBlock task = solution.Problem().FindTask(taskId);
+                TimeBlock task = solution.Problem.FindTask(taskId);
                 if (task == null)
                 {
                     // If someone solution tries to assign a task that doesn't exist, just throw
                     // it out; the input was constructed wrong
-                    Logger.Write("Warning: Unable to assign unknown Task ID: " + taskId + ".");
+                    Log.Write("Warning: Unable to assign unknown Task ID: " + taskId + ".");
                     continue;
                 }
 
@@ -516,10 +516,10 @@ namespace App.Rules
                     TaskChain shift;
                     // A loose task joins the first shift the employee already has on that day;
                     // otherwise it gets a new shift with no key.
-                    if (employee.ShiftsByDay[task.Index].Count > 0)
+                    if (employee.DayChains[task.Index].Count > 0)
                     {
                         // The employee already has a shift on this day, so the task goes into it.
-                        shift = employee.ShiftsByDay[task.Index][0];
+                        shift = employee.DayChains[task.Index][0];
                         AssignTask(employee, shift, task);
                     }
                     else
@@ -539,10 +539,10 @@ namespace App.Rules
             ScheduleSolution solution = employee.Solution;
             StringBuilder reasons;
             // Shifts outside the planning horizon are refused before any hard constraint check.
-            if (!solution.Problem().IsInHorizon(shift.Index))
+            if (!solution.Problem.IsValidDay(shift.Index))
             {
-                string localDate = solution.Problem().DateOf(shift.Index).ToString("yyyy-MM-dd");
-                Logger.Write("Warning: Unable to assign shift containing tasks " + FormatTaskIds(shift) + ". The shift's date : '" + localDate + "' is outside of the scheduling horizon.");
+                string localDate = solution.Problem.GetDate(shift.Index).ToString("yyyy-MM-dd");
+                Log.Write("Warning: Unable to assign shift containing tasks " + FormatTaskIds(shift) + ". The shift's date : '" + localDate + "' is outside of the scheduling horizon.");
                 return false;
             }
             reasons = new StringBuilder();
@@ -550,11 +550,11 @@ namespace App.Rules
             // warning; a refused shift leaves the solution unchanged.
             if (!employee.CanAssignShift(shift, reasons))
             {
-                string localDate = solution.Problem().DateOf(shift.Index).ToString("yyyy-MM-dd");
-                Logger.Write("Warning: Unable to assign shift (task " + FormatTaskIds(shift) + ") on " + localDate + " to employee " + employee.Definition().Name() + " because it would break one or more hard constraints [" + reasons.ToString() + "].");
+                string localDate = solution.Problem.GetDate(shift.Index).ToString("yyyy-MM-dd");
+                Log.Write("Warning: Unable to assign shift (task " + FormatTaskIds(shift) + ") on " + localDate + " to employee " + employee.Definition.Name + " because it would break one or more hard constraints [" + reasons.ToString() + "].");
                 return false;
             }
-            solution.InsertShiftAt(employee, shift, employee.ShiftInsertIndex(shift.Index));
+            solution.InsertShiftAt(employee, shift, employee.GetInsertIndex(shift.Index));
             return true;
 
         }
@@ -566,7 +566,7 @@ namespace App.Rules
             // its own message without reasons.
             if (!employee.CanTakeTask(task))
             {
-                Logger.Write("Warning: Unable to assign task ID=(" + task.Name + ") to employee " + employee.Definition().Name() + " because it breaks a NoTask or NotTask constraint.");
+                Log.Write("Warning: Unable to assign task ID=(" + task.Name + ") to employee " + employee.Definition.Name + " because it breaks a NoTask or NotTask constraint.");
                 return false;
             }
             StringBuilder reasons = new StringBuilder();
@@ -574,8 +574,8 @@ namespace App.Rules
             {
                 // The date is taken from the shift when there is one, otherwise from the task's
                 // own day.
-                string localDate = solution.Problem().DateOf(shift != null ? shift.Index : task.Index).ToString("yyyy-MM-dd");
-                Logger.Write("Warning: Unable to assign task ID=(" + task.Name + ") to employee " + employee.Definition().Name() + " on " + localDate + " because it would break one or more hard constraints [" + reasons.ToString() + "].");
+                string localDate = solution.Problem.GetDate(shift != null ? shift.Index : task.Index).ToString("yyyy-MM-dd");
+                Log.Write("Warning: Unable to assign task ID=(" + task.Name + ") to employee " + employee.Definition.Name + " on " + localDate + " because it would break one or more hard constraints [" + reasons.ToString() + "].");
                 return false;
             }
             solution.AppendTask(employee, shift, task);
@@ -585,8 +585,8 @@ namespace App.Rules
         {
             // The label is plural only when the shift holds more than one task, for example
             // "IDs='A', 'B'" against "ID='A'".
-            StringBuilder text = shift.Count() > 1 ? new StringBuilder("IDs=") : new StringBuilder("ID=");
-            NORRELIX.ScheduleSolver.Core.Node<TimeBlock> node = shift.FirstNode();
+            StringBuilder text = shift.Count > 1 ? new StringBuilder("IDs=") : new StringBuilder("ID=");
+            NORRELIX.ScheduleSolver.Core.Node<TimeBlock> node = shift.FirstNode;
             while (node != null)
             {
                 TimeBlock task = node.Item;
