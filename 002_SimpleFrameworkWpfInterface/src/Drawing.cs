@@ -8,9 +8,10 @@ using WpfGlyphTypeface = System.Windows.Media.GlyphTypeface;
 using WpfGuidelineSet = System.Windows.Media.GuidelineSet;
 using WpfPoint = System.Windows.Point;
 using WpfTransform = System.Windows.Media.Transform;
-using SimpleFramework.Media;
-using SimpleFramework;
-using SimpleFramework.Media.Effects;
+using RosterViewerLib.SimpleFramework.Media;
+using SPen = RosterViewerLib.SimpleFramework.Media.Pen;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Media.Effects;
 
 namespace SimpleFrameworkWpfInterface
 {

@@ -4,8 +4,8 @@ using System.Windows;
 using System.Windows.Media;
 using WpfVisualCollection = System.Windows.Media.VisualCollection;
 using WpfVector = System.Windows.Vector;
-using SimpleFramework;
-using SimpleFramework.Media;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Media;
 
 namespace SimpleFrameworkWpfInterface
 {

@@ -3,15 +3,17 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using SimpleFramework;
-using SimpleFramework.Controls;
-using SimpleFramework.Input;
-using SimpleFramework.Media;
-using SimpleFramework.Media.Effects;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Input;
+using RosterViewerLib.SimpleFramework.Media;
+using SPen = RosterViewerLib.SimpleFramework.Media.Pen;
+using Pen = System.Windows.Media.Pen;
+using RosterViewerLib.SimpleFramework.Media.Effects;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
-using SPoint = SimpleFramework.SPoint;
-using SRect = SimpleFramework.SRect;
+using SPoint = RosterViewerLib.SimpleFramework.SPoint;
+using SRect = RosterViewerLib.SimpleFramework.SRect;
 
 namespace SimpleFrameworkWpfInterface
 {
@@ -139,7 +141,7 @@ namespace SimpleFrameworkWpfInterface
             return new WpfPoint(point.X, point.Y);
         }
 
-        internal static System.Windows.Size Convert(SimpleFramework.SSize size)
+        internal static System.Windows.Size Convert(RosterViewerLib.SimpleFramework.SSize size)
         {
             return new System.Windows.Size(size.Width, size.Height);
         }
@@ -197,14 +199,14 @@ namespace SimpleFrameworkWpfInterface
         }
 
         /// <summary>
-        /// Base and any unknown cursor map to null, which lets WPF fall back to the inherited
+        /// Default and any unknown cursor map to null, which lets WPF fall back to the inherited
         /// cursor.
         /// </summary>
         public static Cursor? Convert(SCursorType cursor)
         {
             switch (cursor)
             {
-                case SCursorType.Base: return null;
+                case SCursorType.Default: return null;
                 case SCursorType.Hand: return Cursors.Hand;
                 case SCursorType.IBeam: return Cursors.IBeam;
                 case SCursorType.SizeNS: return Cursors.SizeNS;

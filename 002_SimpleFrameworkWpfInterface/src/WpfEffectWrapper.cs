@@ -1,5 +1,5 @@
 using System.Windows.Media.Effects;
-using SimpleFramework.Media.Effects;
+using RosterViewerLib.SimpleFramework.Media.Effects;
 
 namespace SimpleFrameworkWpfInterface
 {

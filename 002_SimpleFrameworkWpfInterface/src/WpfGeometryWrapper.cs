@@ -6,7 +6,7 @@ namespace SimpleFrameworkWpfInterface
     /// <summary>
     /// Holds an already frozen WPF geometry so it can be shared and combined.
     /// </summary>
-    internal class WpfGeometryWrapper : SimpleFramework.Media.SGeometry, IWpfGeometry
+    internal class WpfGeometryWrapper : RosterViewerLib.SimpleFramework.Media.SGeometry, IWpfGeometry
     {
         internal Geometry geometry;
 

@@ -1,5 +1,5 @@
 using System.Windows.Media;
-using SimpleFramework.Media;
+using RosterViewerLib.SimpleFramework.Media;
 
 namespace SimpleFrameworkWpfInterface
 {

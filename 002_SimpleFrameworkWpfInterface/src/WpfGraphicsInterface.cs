@@ -1,8 +1,8 @@
-using SimpleFramework;
-using SimpleFramework.Controls;
-using SimpleFramework.Input;
-using SimpleFramework.Media;
-using SimpleFramework.Media.Effects;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Input;
+using RosterViewerLib.SimpleFramework.Media;
+using RosterViewerLib.SimpleFramework.Media.Effects;
 using System;
 using System.Linq;
 using System.Text;
@@ -11,7 +11,7 @@ using System.Windows.Media;
 using WpfColor = System.Windows.Media.Color;
 using WpfRect = System.Windows.Rect;
 using WpfPoint = System.Windows.Point;
-using SizeChangedEventArgs = SimpleFramework.Controls.SizeChangedEventArgs;
+using SizeChangedEventArgs = RosterViewerLib.SimpleFramework.Controls.SizeChangedEventArgs;
 
 namespace SimpleFrameworkWpfInterface
 {
@@ -74,32 +74,32 @@ namespace SimpleFrameworkWpfInterface
             return new WpfDrawingVisualWrapper();
         }
 
-        public SimpleFramework.Media.STranslateTransform CreateTranslateTransform()
+        public RosterViewerLib.SimpleFramework.Media.STranslateTransform CreateTranslateTransform()
         {
             return CreateTranslateTransform(0, 0);
         }
 
-        public SimpleFramework.Media.STranslateTransform CreateTranslateTransform(double offsetX, double offsetY)
+        public RosterViewerLib.SimpleFramework.Media.STranslateTransform CreateTranslateTransform(double offsetX, double offsetY)
         {
             return new WpfTranslateTransformWrapper(offsetX, offsetY);
         }
 
-        public SimpleFramework.Media.SRotateTransform CreateRotateTransform(double angle, double centerX, double centerY)
+        public RosterViewerLib.SimpleFramework.Media.SRotateTransform CreateRotateTransform(double angle, double centerX, double centerY)
         {
             return new WpfRotateTransformWrapper(angle, centerX, centerY);
         }
 
-        public SimpleFramework.Media.SScaleTransform CreateScaleTransform()
+        public RosterViewerLib.SimpleFramework.Media.SScaleTransform CreateScaleTransform()
         {
             return CreateScaleTransform(1, 1);
         }
 
-        public SimpleFramework.Media.SScaleTransform CreateScaleTransform(double scaleX, double scaleY)
+        public RosterViewerLib.SimpleFramework.Media.SScaleTransform CreateScaleTransform(double scaleX, double scaleY)
         {
             return new WpfScaleTransformWrapper(scaleX, scaleY);
         }
 
-        public SimpleFramework.Media.STransformGroup CreateTransformGroup()
+        public RosterViewerLib.SimpleFramework.Media.STransformGroup CreateTransformGroup()
         {
             return new WpfTransformGroupWrapper();
         }

@@ -1,12 +1,12 @@
-using SimpleFramework;
-using SimpleFramework.Input;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Input;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 
-using SKey = SimpleFramework.Input.SKey;
+using SKey = RosterViewerLib.SimpleFramework.Input.SKey;
 
 namespace SimpleFrameworkWpfInterface
 {

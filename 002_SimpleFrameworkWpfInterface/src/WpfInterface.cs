@@ -1,8 +1,7 @@
-using SimpleFramework;
-using SimpleFramework.Drawing;
-using SimpleFramework.Input;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Input;
 using System.Windows;
-using SMedia = SimpleFramework.Media;
+using SMedia = RosterViewerLib.SimpleFramework.Media;
 using WMedia = System.Windows.Media;
 
 namespace SimpleFrameworkWpfInterface

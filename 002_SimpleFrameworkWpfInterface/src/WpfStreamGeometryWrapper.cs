@@ -2,15 +2,15 @@ using System.Collections.Generic;
 using System.Windows.Media;
 using WpfPoint = System.Windows.Point;
 using WpfSize = System.Windows.Size;
-using SPoint = SimpleFramework.SPoint;
-using SSize = SimpleFramework.SSize;
+using SPoint = RosterViewerLib.SimpleFramework.SPoint;
+using SSize = RosterViewerLib.SimpleFramework.SSize;
 
 namespace SimpleFrameworkWpfInterface
 {
     /// <summary>
     /// Wraps a WPF StreamGeometry that is filled once and then frozen.
     /// </summary>
-    internal class WpfStreamGeometryWrapper : SimpleFramework.Media.SStreamGeometry, IWpfGeometry
+    internal class WpfStreamGeometryWrapper : RosterViewerLib.SimpleFramework.Media.SStreamGeometry, IWpfGeometry
     {
         internal StreamGeometry geometry;
 
@@ -30,7 +30,7 @@ namespace SimpleFrameworkWpfInterface
             geometry.Freeze();
         }
 
-        public override SimpleFramework.Media.SStreamGeometryContext Open()
+        public override RosterViewerLib.SimpleFramework.Media.SStreamGeometryContext Open()
         {
             return new WpfStreamGeometryContextWrapper(geometry.Open());
         }
@@ -40,9 +40,9 @@ namespace SimpleFrameworkWpfInterface
     /// Forwards each drawing command to the WPF context, converting points, sizes and sweep
     /// direction.
     /// </summary>
-    internal class WpfStreamGeometryContextWrapper(StreamGeometryContext streamGeometryContext) : SimpleFramework.Media.SStreamGeometryContext
+    internal class WpfStreamGeometryContextWrapper(StreamGeometryContext streamGeometryContext) : RosterViewerLib.SimpleFramework.Media.SStreamGeometryContext
     {
-        public override void ArcTo(SPoint point, SSize size, double rotationAngle, bool isLargeArc, SimpleFramework.Media.SSweepDirection sweepDirection, bool isStroked, bool isSmoothJoin)
+        public override void ArcTo(SPoint point, SSize size, double rotationAngle, bool isLargeArc, RosterViewerLib.SimpleFramework.Media.SSweepDirection sweepDirection, bool isStroked, bool isSmoothJoin)
         {
             streamGeometryContext.ArcTo(WpfConverter.Convert(point), WpfConverter.Convert(size), rotationAngle, isLargeArc, WpfConverter.Convert(sweepDirection), isStroked, isSmoothJoin);
         }

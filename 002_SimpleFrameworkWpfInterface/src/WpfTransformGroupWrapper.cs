@@ -1,7 +1,7 @@
-using SimpleFramework.Media;
+using RosterViewerLib.SimpleFramework.Media;
 using System.Windows.Media;
 using WpfPoint = System.Windows.Point;
-using SPoint = SimpleFramework.SPoint;
+using SPoint = RosterViewerLib.SimpleFramework.SPoint;
 
 namespace SimpleFrameworkWpfInterface
 {

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
-using SimpleFramework;
-using SimpleFramework.Input;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Input;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

@@ -441,7 +441,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
         internal void TableMouseDown(object sender, SimpleMouseButtonEventArgs e)
         {
             base.SetKeyboardFocus();
-            if (e.ChangedButton != SimpleMouseButton.Left)
+            if (e.ChangedButton != SMouseButton.Left)
             {
                 return;
             }

@@ -674,7 +674,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			{
 				return;
 			}
-			if(e.ScrollEventType == ScrollEventType.Horizontal)
+			if(e.ScrollEventType == ScrollableElementEventType.Horizontal)
 			{
 				ScrollHorizontal(e.Delta);
 			}

@@ -1,0 +1,9 @@
+namespace RosterViewerLib.SimpleFramework.Media
+{
+    /// <summary>
+    /// A shape made by the graphics interface, for filling, outlining or clipping.
+    /// </summary>
+    public abstract class SGeometry
+    {
+    }
+}

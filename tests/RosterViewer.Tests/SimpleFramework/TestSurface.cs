@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Input;
+using RosterViewerLib.SimpleFramework.Media;
+using RosterViewerLib.SimpleFramework.Media.Effects;
+
+namespace RosterViewer.Tests.SimpleFrameworkCore
+{
+    /// <summary>
+    /// A typeface whose advance widths the test gives (in em units); each glyph index is the
+    /// character's code. Unlisted characters are 0.5 em wide.
+    /// </summary>
+    internal class TestTypeface : SGlyphTypeface
+    {
+        internal Dictionary<char, double> Widths = new Dictionary<char, double>();
+        public override double Height => 1.2;
+        public override double Baseline => 0.9;
+        public override double CapsHeight => 0.7;
+        public override AdvanceWidth GetAdvanceWidth(char glyph) => new AdvanceWidth(Widths.TryGetValue(glyph, out double w) ? w : 0.5, glyph);
+    }
+
+    internal class TestVisual : SVisual
+    {
+    }
+
+    internal class TestDrawingVisual : SDrawingVisual
+    {
+        public override IDrawingContext RenderOpen() => new TestDrawingContext();
+    }
+
+    internal class TestDrawingContext : IDrawingContext
+    {
+        public void Close() { }
+        public void DrawGeometry(SBrush brush, Pen pen, SGeometry geometry) { }
+        public void DrawGeometry(SBrush brush, Pen pen, SGeometry geometry, double[] xGuidelines, double[] yGuidelines) { }
+        public void DrawGlyphRun(SBrush brush, SGlyphTypeface glyphTypeface, int bidiLevel, bool isSideways, double renderingEmSize, ushort[] glyphIndices, SPoint baselineOrigin, double[] advanceWidths) { }
+        public void DrawLine(Pen pen, SPoint point1, SPoint point2) { }
+        public void DrawRectangle(SBrush brush, Pen pen, SRect rect) { }
+        public void DrawRoundedRectangle(SBrush brush, Pen pen, SRect rect, double radiusX, double radiusY) { }
+        public void DrawText(SimpleFormattedText formattedText, SBrush foreground, SPoint origin) { }
+        public void Pop() { }
+        public void PushClip(SGeometry clipGeometry) { }
+        public void PushTransform(STransform transform) { }
+    }
+
+    internal class TestGeometry : SGeometry
+    {
+    }
+
+    /// <summary>
+    /// The graphics interface at 96 DPI; it knows the typefaces named in Typefaces.
+    /// </summary>
+    internal class TestGraphics : IGraphicsInterface
+    {
+        internal HashSet<string> Typefaces = new HashSet<string> { "Arial", "Tahoma", "Courier New" };
+        public event EventHandler<SizeChangedEventArgs> SizeChanged { add { } remove { } }
+        public double DpiX => 96;
+        public double DpiY => 96;
+        public void ReleaseMouseCapture() { }
+        public void CaptureMouse() { }
+        public SDrawingVisual CreateDrawingVisual() => new TestDrawingVisual();
+        public SEffect CreateDropShadowEffect(SColor color, double shadowDepth, double opacity, double blurRadius) => throw new NotSupportedException();
+        public SGeometry CreateRectGeometry(SRect rect) => new TestGeometry();
+        public SRotateTransform CreateRotateTransform(double angle, double centerX, double centerY) => throw new NotSupportedException();
+        public SScaleTransform CreateScaleTransform() => throw new NotSupportedException();
+        public SScaleTransform CreateScaleTransform(double scaleX, double scaleY) => throw new NotSupportedException();
+        public SStreamGeometry CreateStreamGeometry() => throw new NotSupportedException();
+        public STransformGroup CreateTransformGroup() => throw new NotSupportedException();
+        public STranslateTransform CreateTranslateTransform() => throw new NotSupportedException();
+        public STranslateTransform CreateTranslateTransform(double offsetX, double offsetY) => throw new NotSupportedException();
+        public SVisual CreateContainerVisual(int zIndexCount) => new TestVisual();
+        public SGeometry GeometryCombine(SGeometry geometry1, SGeometry geometry2, SGeometryCombineMode combineMode) => throw new NotSupportedException();
+        public SGeometry GeometryParse(string geometry) => throw new NotSupportedException();
+        public SGlyphTypeface GetGlyphTypeface(string typefaceName) => Typefaces.Contains(typefaceName) ? new TestTypeface() : null;
+        public void AddMainWindowToCanvas(SimpleFrameworkElement mainWindow) { }
+        public void Invalidate(SimpleFrameworkElement frameworkElement) { }
+    }
+
+    /// <summary>
+    /// Input the test raises at a mouse position it sets.
+    /// </summary>
+    internal class TestInput : IInputInterface
+    {
+        public event EventHandler<SimpleDragEventArgs> Drop { add { } remove { } }
+        public event EventHandler<SimpleMouseButtonEventArgs> MouseDown;
+        public event EventHandler<SimpleMouseButtonEventArgs> MouseUp;
+        public event EventHandler<SimpleMouseEventArgs> MouseMove;
+        public event EventHandler<SimpleMouseWheelEventArgs> MouseWheel { add { } remove { } }
+        public event EventHandler<SimpleMouseEventArgs> MouseLeave;
+        public event EventHandler<SimpleKeyEventArgs> KeyDown;
+        public event EventHandler<SimpleKeyEventArgs> KeyUp { add { } remove { } }
+        public event EventHandler<SimpleTextCompositionEventArgs> TextInput { add { } remove { } }
+
+        internal SPoint Position;
+        public SPoint GetMousePosition() => Position;
+        public SimpleMouseButtonState MouseLeftButtonState => SimpleMouseButtonState.Released;
+
+        internal void Move(double x, double y)
+        {
+            Position = new SPoint(x, y);
+            MouseMove?.Invoke(this, new SimpleMouseEventArgs());
+        }
+
+        internal void Press(double x, double y)
+        {
+            Position = new SPoint(x, y);
+            MouseDown?.Invoke(this, new SimpleMouseButtonEventArgs { ChangedButton = SMouseButton.Left });
+        }
+
+        internal void Release(double x, double y)
+        {
+            Position = new SPoint(x, y);
+            MouseUp?.Invoke(this, new SimpleMouseButtonEventArgs { ChangedButton = SMouseButton.Left });
+        }
+
+        internal void Leave() => MouseLeave?.Invoke(this, new SimpleMouseEventArgs());
+        internal void Key(SKey key) => KeyDown?.Invoke(this, new SimpleKeyEventArgs { Key = key, IsDown = true });
+    }
+
+    internal class TestWindow : IWindowInterface
+    {
+        public event System.ComponentModel.CancelEventHandler Closing { add { } remove { } }
+        public event EventHandler Loaded { add { } remove { } }
+        internal SCursorType LastCursor;
+        public SCursorType Cursor { set => LastCursor = value; }
+        public double MinimumHorizontalDragDistance => 4;
+        public double MinimumVerticalDragDistance => 4;
+        public double WindowTop { get; set; }
+        public double WindowLeft { get; set; }
+        public double WindowWidth { get; private set; } = 800;
+        public double WindowHeight { get; private set; } = 600;
+        public void SetWindowSize(double width, double height) { WindowWidth = width; WindowHeight = height; }
+        public SWindowState WindowState { get; set; }
+        public string Title { get; set; }
+        public ClipboardDataObject ClipboardGetDataObject() => null;
+        public void ClipboardSetDataObject(object data, bool copy) { }
+        public void Close() { }
+        public IFileDialog CreateOpenFileDialog() => null;
+        public IFileDialog CreateSaveFileDialog() => null;
+        public void OpenUrl(string url) { }
+    }
+
+    /// <summary>
+    /// Sets the three interfaces as the program does, then a light theme, and clears what the input manager remembers
+    /// from an earlier test.
+    /// </summary>
+    internal class TestSurface
+    {
+        internal readonly TestGraphics Graphics = new TestGraphics();
+        internal readonly TestInput Input = new TestInput();
+        internal readonly TestWindow Window = new TestWindow();
+
+        internal TestSurface()
+        {
+            FrameworkInterfaces.GraphicsInterface = Graphics;
+            FrameworkInterfaces.WindowInterface = Window;
+            FrameworkInterfaces.InputInterface = Input;
+            SimpleInputManager.Current.SetKeyboardFocus(null);
+            SimpleInputManager.Current.MouseCaptureElement?.ReleaseMouseCapture();
+            Input.Leave();
+            Theme.Current = new DefaultTheme(false);
+        }
+    }
+}
+
+namespace RosterViewer.Tests.SimpleFrameworkCore
+{
+    internal class TestTranslate : STranslateTransform
+    {
+        public override double X { get; set; }
+        public override double Y { get; set; }
+        public override SPoint Transform(SPoint point) => new SPoint(point.X + X, point.Y + Y);
+    }
+
+    internal class TestScale : SScaleTransform
+    {
+        public override double ScaleX { get; set; } = 1;
+        public override double ScaleY { get; set; } = 1;
+        public override double CenterX { get; set; }
+        public override double CenterY { get; set; }
+        public override SPoint Transform(SPoint point) => new SPoint(CenterX + (point.X - CenterX) * ScaleX, CenterY + (point.Y - CenterY) * ScaleY);
+    }
+
+    /// <summary>
+    /// A drawing surface that draws nothing; the canvas keeps the transform.
+    /// </summary>
+    internal class TestCanvas : SCanvas
+    {
+        public override void DrawGeometry(SBrush brush, Pen pen, SGeometry geometry, double[] xGuidelines, double[] yGuidelines) { }
+        public override void DrawLine(Pen pen, SPoint point1, SPoint point2) { }
+        public override void DrawRectangle(SBrush brush, Pen pen, SRect sRect) { }
+        public override void DrawRoundedRectangle(SBrush brush, Pen pen, SRect sRect, double radiusX, double radiusY) { }
+        public override void DrawText(SimpleFormattedText formattedText, SBrush foreground, SPoint sPoint) { }
+        public override void DrawGlyphRun(SBrush brush, SGlyphTypeface glyphTypeface, int bidiLevel, bool isSideways, double renderingEmSize, ushort[] glyphIndices, SPoint baselineOrigin, double[] advanceWidths) { }
+        public override void UpdateCanvasTransform() { }
+        protected override void UpdateCanvasOpacity() { }
+        protected override void AddEffect(SEffect effect) { }
+        protected override void RemoveEffect(SEffect effect) { }
+        protected override void AddClip(SGeometry clip) { }
+        protected override void RemoveClip(SGeometry clip) { }
+    }
+}
