@@ -37,6 +37,12 @@ namespace Rostering {
 		internal CoverRequirement[] BlockRequirements = new CoverRequirement[0];
 		internal CoverRequirement[][] BlockRequirementsByDay;
 		internal bool[][] BlockEligibility;
+		/// <summary>
+		/// [employee][objective]: whether the employee has the skill the cover objective asks for.
+		/// </summary>
+		internal bool[][] CoverEligibility;
+		private List<CoverRequirement> relaxedBlocks = new List<CoverRequirement>();
+		private bool hardRelaxed;
 		internal bool HasFixedAssignments;
 		// Next-day cover needs shift types that reach a time period of the following day; no
 		// table for it is built, so it stays off.
@@ -190,6 +196,10 @@ namespace Rostering {
 			return shiftGroups[index];
 		}
 
+		internal int ShiftGroupCount() {
+			return shiftGroups.Count;
+		}
+
 		/// <summary>
 		/// The group of the listed shift type IDs, created under the joined IDs when new; null
 		/// when an ID is not a shift type.
@@ -328,6 +338,53 @@ namespace Rostering {
 			constraints.Add(constraint);
 		}
 
+		internal List<RosterConstraint> RosterConstraints {
+			get {
+				return constraints;
+			}
+		}
+
+		/// <summary>
+		/// Turns every hard constraint (cover, block cover, pairing, rule) into a soft one of the
+		/// given weight and returns how many were turned; RestoreHardConstraints undoes it. While
+		/// an earlier call's constraints are still relaxed it turns none, so that a nested caller
+		/// (a search inside B&amp;P) neither relaxes twice nor restores early.
+		/// </summary>
+		internal int RelaxHardConstraints(double weight) {
+			if (hardRelaxed) return 0;
+			int count = Cover.CountActive(weight);
+			foreach (CoverRequirement requirement in BlockRequirements) {
+				if (requirement.Function != Objective.FunctionKind.Constraint) continue;
+				requirement.Function = Objective.FunctionKind.Linear;
+				requirement.Weight = weight;
+				relaxedBlocks.Add(requirement);
+				count++;
+			}
+			foreach (Constraint pairing in Pairings) {
+				if (pairing.Soften(weight)) count++;
+			}
+			foreach (RosterConstraint constraint in constraints) {
+				if (constraint.Relax(weight)) count++;
+			}
+			hardRelaxed = count > 0;
+			return count;
+		}
+
+		internal void RestoreHardConstraints() {
+			hardRelaxed = false;
+			Cover.DeactivateAll();
+			foreach (CoverRequirement requirement in relaxedBlocks) {
+				requirement.Function = Objective.FunctionKind.Constraint;
+			}
+			relaxedBlocks.Clear();
+			foreach (Constraint pairing in Pairings) {
+				pairing.RestoreHard();
+			}
+			foreach (RosterConstraint constraint in constraints) {
+				constraint.Restore();
+			}
+		}
+
 		internal void AddRule(Formula rule) {
 			rule.rowCount = Rules.Length;
 			ArrayHelper<Formula>.AppendItem(ref Rules, rule);
@@ -445,7 +502,12 @@ namespace Rostering {
 				}
 			}
 			Objective[] objectives = Cover.Objectives;
+			CoverEligibility = new bool[employees.Count][];
 			foreach (Employee employee in employees) {
+				CoverEligibility[employee.EmployeeIndex] = new bool[objectives.Length];
+				foreach (Objective objective in objectives) {
+					CoverEligibility[employee.EmployeeIndex][objective.Index] = HasObjectiveSkill(objective, employee);
+				}
 				employee.RequiredRows = new Objective[shiftCount][];
 				employee.OptionalRows = new Objective[shiftCount][];
 				for (int shift = 0; shift < shiftCount; shift++) {
@@ -484,22 +546,18 @@ namespace Rostering {
 		/// cover its time period.
 		/// </summary>
 		private bool Counts(Objective objective, Employee employee, int shift) {
-			if (objective.Mode == Objective.Coupling.Shared && !employee.HasSkill(objective.Name)) return false;
-			if (objective.Mode == Objective.Coupling.Exclusive) {
-				SkillGroup group = FindSkillGroup(objective.Name);
-				bool found = false;
-				if (group != null) {
-					foreach (Skill skill in group.Skills) {
-						if (employee.HasSkill(skill.Code)) found = true;
-					}
-				}
-				if (!found) return false;
-			}
+			if (!HasObjectiveSkill(objective, employee)) return false;
 			if (objective.ScopeLevel == Objective.Scope.Global) return objective.ContractIndex == shift;
 			if (objective.ScopeLevel == Objective.Scope.Personal) return IsInGroup(objective.ContractIndex, shift);
 			if (!shiftTypes[shift].Availability[objective.ContractIndex]) return false;
 			if (objective.Source == Objective.ArgumentSource.Variable) return objective.SourceIndex == shift;
 			if (objective.Source == Objective.ArgumentSource.VariableList) return IsInGroup(objective.SourceIndex, shift);
+			return true;
+		}
+
+		private bool HasObjectiveSkill(Objective objective, Employee employee) {
+			if (objective.Mode == Objective.Coupling.Shared) return employee.HasSkill(objective.Name);
+			if (objective.Mode == Objective.Coupling.Exclusive) return HasGroupSkill(employee, objective.Name);
 			return true;
 		}
 

@@ -3024,7 +3024,7 @@ namespace Rostering2
                 // of 0.
                 requirement.MatchMode = RosterConstraint.OptimizationSense.Maximize;
                 requirement.MatchCount = 0;
-                if (sense == RosterConstraint.OptimizationSense.Minimize)
+                if (sense == RosterConstraint.OptimizationSense.Maximize)
                 {
                     // a run of count + 1 days is one too many
                     DayPattern.DayState[] states = new DayPattern.DayState[count + 1];
@@ -3421,7 +3421,7 @@ namespace Rostering2
                     return;
                 }
             }
-            else if (sense == RosterConstraint.OptimizationSense.Minimize)
+            else if (sense == RosterConstraint.OptimizationSense.Maximize)
             {
                 // First day inside the region that falls on the weekday the patterns are anchored
                 // to. The 7-day steps below rely on this alignment.

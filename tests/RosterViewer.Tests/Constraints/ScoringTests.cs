@@ -24,6 +24,10 @@ namespace RosterViewer.Tests.Constraints
         [InlineData(MaxTwoD, "", "E1:0D 1D 2D 3D 4D", 30.0, "<Count minmax=\"Max\" tgt=\"2\">5</Count><WeightFunction weight=\"10\">Linear</WeightFunction><Penalty>30</Penalty>")]
         // Workload: E2 works 1 day against at least 2, weight 4: (2 - 1) * 4; E1 has enough.
         [InlineData(MinTwoOn, "", "E1:0D 1D|E2:3E", 4.0, "<Count minmax=\"Min\" tgt=\"2\">1</Count>")]
+        // Runs: 4 days on in a row against MaxSeq 3 (one run of 4, weight 6), and a run of 1
+        // against MinSeq 2 (weight 5).
+        [InlineData("<MaxSeq value=\"3\" shift=\"$\" weight=\"6\"/>", "", "E1:0D 1D 2D 3D", 6.0, "<Penalty>6</Penalty>")]
+        [InlineData("<MinSeq value=\"2\" shift=\"$\" weight=\"5\"/>", "", "E1:3D", 5.0, "<Penalty>5</Penalty>")]
         // Pattern: "D D" at most 0 times; days 0-1 and 1-2 match, weight 7: 2 * 7.
         [InlineData(NoDD, "", "E1:0D 1D 2D", 14.0, "<Count minmax=\"Max\" tgt=\"0\">2</Count>")]
         // Requests: E1 works its day off (5), E2 misses its E on day 2 (3).
