@@ -4,7 +4,7 @@ namespace BranchAndPrice
     using ELTERO.NRP.Core;
 
     // Branch-and-price solver
-    internal class BranchPriceSolver : A.SolverBase, A.ISolver
+    internal class BranchPriceSolver : Rostering.IFilter, Rostering.IRosterReport
     {
         internal bool UsePresolve                = true;
         internal bool Verbose                    = false;
@@ -21,10 +21,10 @@ namespace BranchAndPrice
         private DateTime deadline ;
         private int maxShiftChanges ;
         private int minShiftChanges ;
-        private A.PatternModel model ;
+        private Rostering.Roster model ;
         private bool stopped ; 
-        private EventHandler<A.ProgressEventArgs> progressHandler ;
-        private A.IProgressListener logger;
+        private EventHandler<Rostering.RosterEventArgs> progressHandler ;
+        private Rostering.IHandler logger;
         private System.Threading.ManualResetEvent stopEvent ;
 
         private int _maxThreads = 1;
@@ -33,18 +33,30 @@ namespace BranchAndPrice
         {
         }
 
+        bool Rostering.IFilter.Matches() => IsTimeLimitReached();
+        bool Rostering.IFilter.Active => IsStopped();
+        event EventHandler<Rostering.RosterEventArgs> Rostering.IRosterReport.Changed { add { AddProgressHandler(value); } remove { RemoveProgressHandler(value); } }
+        string Rostering.IRosterReport.Name => Name();
+        long Rostering.IRosterReport.Version => MaxTicks();
+        bool Rostering.IRosterReport.IsReady { get => IsStopRequested(); set => SetStopRequested(value); }
+        int Rostering.IRosterReport.Count { get => Depth(); set => SetDepth(value); }
+        Rostering.IHandler Rostering.IRosterReport.State { get => Logger(); set => SetLogger(value); }
+        System.Threading.ManualResetEvent Rostering.IRosterReport.Gate { get => StopEvent(); set => SetStopEvent(value); }
+        string Rostering.IRosterReport.Build(Rostering.Roster roster) => Solve(roster);
+        System.Threading.Tasks.Task<string> Rostering.IRosterReport.BuildAsync(Rostering.Roster roster, System.Threading.CancellationToken token) => SolveAsync(roster, token);
+
         /// <summary>
         /// Starts running the algorithm. The incoming specification instance may have 
         /// it's constraints changed (see presolver code).
         /// </summary>
-        public System.Threading.Tasks.Task<string> SolveAsync(A.PatternModel instance, System.Threading.CancellationToken cancellationToken)
+        public System.Threading.Tasks.Task<string> SolveAsync(Rostering.Roster instance, System.Threading.CancellationToken cancellationToken)
         {
             // Cancellation only sets the stop flag; the branch loops see it at their next check.
             cancellationToken.Register(() => this.SetStopRequested(true));
             return System.Threading.Tasks.Task.Run<string>(() => this.Solve(instance));
         }
 
-        public string Solve(A.PatternModel forSpecification)
+        public string Solve(Rostering.Roster forSpecification)
         {
             // Remember the spec and reset temporary variables
             this.model = forSpecification;
@@ -58,21 +70,21 @@ namespace BranchAndPrice
             this.deadline = DateTime.UtcNow.AddMilliseconds(this.TimeLimitMs);
 
             // Nothing to solve
-            if (forSpecification.DX.Length == 0 || forSpecification.Dw.A() == 0 || forSpecification.Dw.dl == 0)
+            if (forSpecification.employees.Length == 0 || forSpecification.problem.ShiftTypeCount() == 0 || forSpecification.problem.DayCount == 0)
             {
                 cleanUp();
                 return "Optimal solution found.";
             }
 
             // Limit applied here is reset again in cleanUp()
-            this.maxShiftChanges = forSpecification.Dw.dp.A((double)this.MaxPivots);
+            this.maxShiftChanges = forSpecification.problem.Cover.CountActive((double)this.MaxPivots);
             if (this.maxShiftChanges > 0)
             {
-                forSpecification.A((System.IO.TextWriter)null);
+                forSpecification.WriteViolationReport(null);
             }
 
             // Check for constraints the column generation cannot handle
-            var errors = ColumnGenerationSolver2.FindMultipleShiftViolations(forSpecification.Dw);
+            var errors = ColumnGenerationSolver2.FindMultipleShiftViolations(forSpecification.problem);
             if (errors != null && errors.Count > 0)
             {
                 System.Console.WriteLine("The following constraints have not yet been implemented in the column generation"
@@ -83,7 +95,7 @@ namespace BranchAndPrice
             } 
 
             // Handler for general forms of constraints
-            var constraintsE = ColumnGenerationSolver2.FindUnsupportedConstraints(forSpecification.Dw);
+            var constraintsE = ColumnGenerationSolver2.FindUnsupportedConstraints(forSpecification.problem);
             if (constraintsE != null && constraintsE.Count > 0)
             {
                 System.Console.WriteLine("The following constraints have not yet been implemented in the column generation"
@@ -94,7 +106,7 @@ namespace BranchAndPrice
             }
 
             // Check for feasibility  
-            if (!forSpecification.F())
+            if (!forSpecification.IsFeasible())
             {
                 System.Console.WriteLine("The current solution is not feasible (i.e. it contains broken hard" + System.Environment.NewLine  
                                        + "constraints) and a feasible initial solution is required by the column" + System.Environment.NewLine
@@ -111,52 +123,52 @@ namespace BranchAndPrice
             {
                 if (this.Verbose) { System.Console.WriteLine("Applying presolver..."); }
                 this.writeUpdate("Applying presolver...");
-                new A.PreSolver().A(forSpecification);
+                new Rostering.PreSolver().Apply(forSpecification);
             }
 
             // Best integer objective function value so far
-            this.bestSolution  = forSpecification.b();
+            this.bestSolution  = forSpecification.GetTotalPenalty();
             this.columnGeneration = new ColumnGenerationSolver(forSpecification, this, null, false, false);
             this.columnGeneration.verbose  = false ;
             if (this.Verbose) { this.columnGeneration.PrintSummary(); }
 
             // Build the initial branching grid from the current roster: per employee and day
             // one slot for each column plus a residual slot.
-            var numOfEmps = forSpecification.DX.Length;
-            initialColCount = forSpecification.Dw.A();
+            var numOfEmps = forSpecification.employees.Length;
+            initialColCount = forSpecification.problem.ShiftTypeCount();
             numberOfCols  = initialColCount + 1;  // add a slot for a residual column
             // Example: 7 days and 3 shifts give numberOfCols = 4 and rows = 28 cells per employee.
-            rows        = forSpecification.Dw.dl * numberOfCols;  
-            var solns = new a.aK.CellState[numOfEmps][];
+            rows        = forSpecification.problem.DayCount * numberOfCols;  
+            var solns = new Rostering2.ConditionExpression.TriState[numOfEmps][];
             for (var e = 0; e < numOfEmps; e++)
             {
-                var employee = forSpecification.DX[e].cC;
-                solns[e] = new a.aK.CellState[rows];
-                for (var day = 0; day < forSpecification.Dw.dl; day++)
+                var employee = forSpecification.employees[e].Person;
+                solns[e] = new Rostering2.ConditionExpression.TriState[rows];
+                for (var day = 0; day < forSpecification.problem.DayCount; day++)
                 {
                     var offset = day * numberOfCols;
                     // For an assigned day the cells are 1 except the one matching the current
                     // shift, which gets 0; an unassigned-shift day falls back to the residual slot
                     // at numberOfCols - 1.
-                    if (employee.cl[day])  // initialize all to 1s then set the assigned column to 0
+                    if (employee.FixedDays[day])  // initialize all to 1s then set the assigned column to 0
                     {
                         int deleteIdx;
                         for (var c = 0; c < numberOfCols; c++)
                         {
-                            solns[e][offset + c] = (a.aK.CellState)1;
+                            solns[e][offset + c] = (Rostering2.ConditionExpression.TriState)1;
                         }
                         // Default to the residual slot so a worked day with no matching shift flag
                         // still gets exactly one 0 cell.
                         deleteIdx = numberOfCols - 1;
-                        for (var c = 0; c < forSpecification.Dw.A(); c++)
+                        for (var c = 0; c < forSpecification.problem.ShiftTypeCount(); c++)
                         {
-                            if (employee.cm[day * forSpecification.Dw.A() + c])
+                            if (employee.FixedShifts[day * forSpecification.problem.ShiftTypeCount() + c])
                             {
                                 deleteIdx = c;
                                 break;
                             }
                         }
-                        solns[e][offset + deleteIdx] = (a.aK.CellState)0;
+                        solns[e][offset + deleteIdx] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     else // otherwise mark matching columns and the residual column as 2, the rest as 1
                     {
@@ -165,13 +177,13 @@ namespace BranchAndPrice
                         // within one day here.
                         for (var c = 0; c < initialColCount; c++)
                         {
-                            if (forSpecification.Dw.a(c).Et && employee.A(c))
-                                solns[e][offset + c] = (a.aK.CellState)2;
+                            if (forSpecification.problem.GetShiftType(c).IsActive && employee.CanWorkDay(c))
+                                solns[e][offset + c] = (Rostering2.ConditionExpression.TriState)2;
                             else
-                                solns[e][offset + c] = (a.aK.CellState)1;
+                                solns[e][offset + c] = (Rostering2.ConditionExpression.TriState)1;
                         }
                         // last col
-                        solns[e][offset + numberOfCols - 1] = (a.aK.CellState)2;
+                        solns[e][offset + numberOfCols - 1] = (Rostering2.ConditionExpression.TriState)2;
                     }
                 }
             }
@@ -286,13 +298,13 @@ namespace BranchAndPrice
         }
 
         // Deep copy of the branching grid; the original stays untouched
-        private a.aK.CellState[][] Clone(a.aK.CellState[][] solution)
+        private Rostering2.ConditionExpression.TriState[][] Clone(Rostering2.ConditionExpression.TriState[][] solution)
         {
-            var clone = new a.aK.CellState[solution.Length][];
+            var clone = new Rostering2.ConditionExpression.TriState[solution.Length][];
             for (var i=0; i<clone.Length; i++)
             {
                 var numOfCols = solution[i].Length;
-                clone[i] = new a.aK.CellState[numOfCols];
+                clone[i] = new Rostering2.ConditionExpression.TriState[numOfCols];
                 for (var j=0; j<numOfCols; j++)
                 {
                     clone[i][j] = solution[i][j];
@@ -302,11 +314,11 @@ namespace BranchAndPrice
         }
 
         // Branch on whole fractional columns
-        bool ECRules(a.aK.CellState[][] solns, int lhs)
+        bool ECRules(Rostering2.ConditionExpression.TriState[][] solns, int lhs)
         {
             // Check for parameter consistency
-            var numOfEmps = this.model.Dx.Length;
-            var numOfCols   = this.model.Dw.A() + 1;   // add 1 for residual column
+            var numOfEmps = this.model.employeesCopy.Length;
+            var numOfCols   = this.model.problem.ShiftTypeCount() + 1;   // add 1 for residual column
             var id       = new bool[numOfEmps];
             var curCount = 0;
 
@@ -338,7 +350,7 @@ namespace BranchAndPrice
                 var offset = this.columnGeneration.artificialColumnStart;
 
                 // Entire node solution (not just overlaps)
-                double[] nodeSol = this.columnGeneration.A();
+                double[] nodeSol = this.columnGeneration.GetColumnSolution();
                 while (iter != null)
                 {
                     // id marks employees whose row is already fixed; their columns are skipped in
@@ -402,11 +414,11 @@ namespace BranchAndPrice
                         var offset1 = d * numOfCols;
                         for (var col1 = 0; col1 < numOfCols; col1++)
                         {
-                            solOne[offset1 + col1] = (a.aK.CellState)1;
+                            solOne[offset1 + col1] = (Rostering2.ConditionExpression.TriState)1;
                         }
                         // Set all overflow cells to zero
                         var col2 = iterOne.ShiftIndices[d];
-                        solOne[offset1 + col2] = (a.aK.CellState)0;
+                        solOne[offset1 + col2] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     id[pos] = true; // signal removed
                     curCount++;
@@ -438,12 +450,12 @@ namespace BranchAndPrice
                         var offset1 = d * numOfCols;
                         for (var col1 = 0; col1 < numOfCols; col1++)
                         {
-                            solOuter[offset1 + col1] = (a.aK.CellState)1;
+                            solOuter[offset1 + col1] = (Rostering2.ConditionExpression.TriState)1;
                         }
 
                         // Set all overflow cells to zero
                         var col2 = iterData.ShiftIndices[d];
-                        solOuter[offset1 + col2] = (a.aK.CellState)0;
+                        solOuter[offset1 + col2] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     initialFracSolution.Grid = changes;
 
@@ -506,11 +518,11 @@ namespace BranchAndPrice
                         var offset1 = d * numOfCols;
                         for (var col1 = 0; col1 < numOfCols; col1++)
                         {
-                            solInner[offset1 + col1] = (a.aK.CellState)1;
+                            solInner[offset1 + col1] = (Rostering2.ConditionExpression.TriState)1;
                         }
                         // Set all overflow cells to zero
                         var col2 = iterRow.ShiftIndices[d];
-                        solInner[offset1 + col2] = (a.aK.CellState)0;
+                        solInner[offset1 + col2] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     id[employee] = true;
                     curCount++;
@@ -551,11 +563,11 @@ namespace BranchAndPrice
         }
 
         // Branch on single employee/day/shift cells of the fractional solution
-        bool BranchOnCells(a.aK.CellState[][] solns, int maxCandidates)
+        bool BranchOnCells(Rostering2.ConditionExpression.TriState[][] solns, int maxCandidates)
         {
-            var numOfCols = this.model.Dw.A() + 1;   // add 1 for residual column
-            var numOfRows = this.model.Dw.dl * numOfCols;
-            var numOfEmps = this.model.DX.Length;
+            var numOfCols = this.model.problem.ShiftTypeCount() + 1;   // add 1 for residual column
+            var numOfRows = this.model.problem.DayCount * numOfCols;
+            var numOfEmps = this.model.employees.Length;
             var bestSolnSoFar = this.columnGeneration.GetObjectiveValue();
             var node = new ScaledGrid(bestSolnSoFar, solns, 1);
             var candidates = new System.Collections.Generic.List<BranchCandidate>(maxCandidates);
@@ -577,7 +589,7 @@ namespace BranchAndPrice
 
                 var iter = this.columnGeneration.listHead.Next;
                 var offset = this.columnGeneration.artificialColumnStart;
-                double[] nodeSol = this.columnGeneration.A();
+                double[] nodeSol = this.columnGeneration.GetColumnSolution();
                 for (var emp = 0; emp < cellValues.Length; emp++)
                 {
                     // The sums are rebuilt from scratch each round because the master solution
@@ -619,16 +631,16 @@ namespace BranchAndPrice
                         if (Dbl.GE(value, 1.0))
                         {
                             // Cells already at 0 are skipped so a fixed day is not rewritten.
-                            if (sol[cell] != (a.aK.CellState)0)
+                            if (sol[cell] != (Rostering2.ConditionExpression.TriState)0)
                             {
                                 // Integer division floors to the start of the day block. Example:
                                 // with 4 columns, cell 9 gives dayStart 8.
                                 var dayStart = cell / numOfCols * numOfCols;
                                 for (var col = 0; col < numOfCols; col++)
                                 {
-                                    sol[dayStart + col] = (a.aK.CellState)1;
+                                    sol[dayStart + col] = (Rostering2.ConditionExpression.TriState)1;
                                 }
-                                sol[cell] = (a.aK.CellState)0;
+                                sol[cell] = (Rostering2.ConditionExpression.TriState)0;
                             }
                         }
                         else if (!Dbl.EQ(value, 0.0))
@@ -686,9 +698,9 @@ namespace BranchAndPrice
                     var dayStart = day * numOfCols;
                     for (var col = 0; col < numOfCols; col++)
                     {
-                        changes[cellSoFar.Employee][dayStart + col] = (a.aK.CellState)1;
+                        changes[cellSoFar.Employee][dayStart + col] = (Rostering2.ConditionExpression.TriState)1;
                     }
-                    changes[cellSoFar.Employee][cellSoFar.SlotIndex] = (a.aK.CellState)0;
+                    changes[cellSoFar.Employee][cellSoFar.SlotIndex] = (Rostering2.ConditionExpression.TriState)0;
                     node.Grid = changes;
                     this.columnGeneration.SolveMasterProblem(oldZ, node, this.MaxRounds, this.ColumnsPerRound, true);
                     bestSolnSoFar = this.columnGeneration.GetObjectiveValue();
@@ -736,9 +748,9 @@ namespace BranchAndPrice
                     var dayStart = day * numOfCols;
                     for (var col = 0; col < numOfCols; col++)
                     {
-                        solns[chosenRow.Employee][dayStart + col] = (a.aK.CellState)1;
+                        solns[chosenRow.Employee][dayStart + col] = (Rostering2.ConditionExpression.TriState)1;
                     }
-                    solns[chosenRow.Employee][chosenRow.SlotIndex] = (a.aK.CellState)0;
+                    solns[chosenRow.Employee][chosenRow.SlotIndex] = (Rostering2.ConditionExpression.TriState)0;
                     node.Grid = solns;
                     this.columnGeneration.SolveMasterProblem(oldZ, node, this.MaxRounds, this.ColumnsPerRound, true);
                     bestSolnSoFar = this.columnGeneration.GetObjectiveValue();
@@ -831,15 +843,15 @@ namespace BranchAndPrice
         {
             if (this.maxShiftChanges > 0)
             {
-                this.model.Dw.dp.a();
-                this.model.A((System.IO.TextWriter)null);
+                this.model.problem.Cover.DeactivateAll();
+                this.model.WriteViolationReport(null);
             }
 
             // Reset min shifts...
             if (this.minShiftChanges > 0)
             {
-                ColumnGenerationSolver.ResetSoftConstraints(this.model.Dw);
-                this.model.A(false);
+                ColumnGenerationSolver.ResetSoftConstraints(this.model.problem);
+                this.model.EvaluateWithDetails(false);
             }
 
             if (this.columnGeneration != null) this.columnGeneration.Dispose();
@@ -857,11 +869,11 @@ namespace BranchAndPrice
                          + "(lower bound=" + this.LowerBound + ", best solution so far=" + this.bestSolution + ")";
             if (this.logger != null)
             {
-                this.logger.A(notifMsg, (A.PatternModel)null);
+                this.logger.Handle(notifMsg, (Rostering.Roster)null);
             }
             if (this.progressHandler != null)
             {
-                this.progressHandler(this, new A.ProgressEventArgs(notifMsg, (A.PatternModel)null));
+                this.progressHandler(this, new Rostering.RosterEventArgs(notifMsg, (Rostering.Roster)null));
             }
         }
 
@@ -905,13 +917,13 @@ namespace BranchAndPrice
         }
 
         // Return observer
-        public A.IProgressListener Logger()
+        public Rostering.IHandler Logger()
         {
             return this.logger;
         }
 
         // Set observer 
-        public void SetLogger(A.IProgressListener a)
+        public void SetLogger(Rostering.IHandler a)
         {
             this.logger = a;
         }
@@ -930,15 +942,15 @@ namespace BranchAndPrice
         /// The compare-exchange loop retries until no other thread changed the handler in between,
         /// so concurrent adds are not lost.
         /// </summary>
-        public void AddProgressHandler(EventHandler<A.ProgressEventArgs> value)
+        public void AddProgressHandler(EventHandler<Rostering.RosterEventArgs> value)
         {
-            EventHandler<A.ProgressEventArgs> eventHandler = this.progressHandler;
-            EventHandler<A.ProgressEventArgs> eventHandler2;
+            EventHandler<Rostering.RosterEventArgs> eventHandler = this.progressHandler;
+            EventHandler<Rostering.RosterEventArgs> eventHandler2;
             do
             {
                 eventHandler2 = eventHandler;
-                EventHandler<A.ProgressEventArgs> value2 = (EventHandler<A.ProgressEventArgs>)System.Delegate.Combine(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<A.ProgressEventArgs>>(ref this.progressHandler, value2, eventHandler2);
+                EventHandler<Rostering.RosterEventArgs> value2 = (EventHandler<Rostering.RosterEventArgs>)System.Delegate.Combine(eventHandler2, value);
+                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<Rostering.RosterEventArgs>>(ref this.progressHandler, value2, eventHandler2);
             }
             while (eventHandler != eventHandler2);
         }
@@ -946,15 +958,15 @@ namespace BranchAndPrice
         /// <summary>
         /// Uses the same lock-free retry as AddProgressHandler.
         /// </summary>
-        public void RemoveProgressHandler(EventHandler<A.ProgressEventArgs> value)
+        public void RemoveProgressHandler(EventHandler<Rostering.RosterEventArgs> value)
         {
-            EventHandler<A.ProgressEventArgs> eventHandler = this.progressHandler;
-            EventHandler<A.ProgressEventArgs> eventHandler2;
+            EventHandler<Rostering.RosterEventArgs> eventHandler = this.progressHandler;
+            EventHandler<Rostering.RosterEventArgs> eventHandler2;
             do
             {
                 eventHandler2 = eventHandler;
-                EventHandler<A.ProgressEventArgs> value2 = (EventHandler<A.ProgressEventArgs>)System.Delegate.Remove(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<A.ProgressEventArgs>>(ref this.progressHandler, value2, eventHandler2);
+                EventHandler<Rostering.RosterEventArgs> value2 = (EventHandler<Rostering.RosterEventArgs>)System.Delegate.Remove(eventHandler2, value);
+                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<Rostering.RosterEventArgs>>(ref this.progressHandler, value2, eventHandler2);
             }
             while (eventHandler != eventHandler2);
         }

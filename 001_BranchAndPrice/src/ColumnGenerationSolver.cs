@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using A;
+using Rostering;
 using LinProg;
 using ELTERO.NRP.Core;
 
@@ -14,13 +14,13 @@ namespace BranchAndPrice
     // ========================================================================
 
     // The source problem.
-    private Problem srcProb;
+    private Calendar srcProb;
 
     // The pricing subproblem solvers (one per employee).
-    private SubproblemSolver[] subproblemSolvers;
+    private PatternSearcher[] subproblemSolvers;
 
     // The solver running the search (polled for a stop request).
-    private SolverBase constraintSchema;
+    private IFilter constraintSchema;
     private ClpSimplex model;
 
     // [dayIx, activityIx, ruleIx]
@@ -47,7 +47,7 @@ namespace BranchAndPrice
     internal int columnsGenerated;
 
     // The employees, grouped where they are interchangeable.
-    internal Employee[][] employeeGroups;
+    internal EmployeeSchedule[][] employeeGroups;
 
     // Column list (a dummy head node followed by the columns in the model).
     internal Column listHead;
@@ -68,7 +68,7 @@ namespace BranchAndPrice
     private IntHashSet patternHashes;
 
     // Allowed assignments for each employee.
-    private a.aK.CellState[][] cellStates;
+    private Rostering2.ConditionExpression.TriState[][] cellStates;
     private const double Tolerance = 1E-06;
     private bool groupEmployees;
     private ColumnGenerationSolver2 owner;
@@ -79,49 +79,49 @@ namespace BranchAndPrice
     // Constructors
     // ========================================================================
 
-    internal ColumnGenerationSolver(PatternModel roster, SolverBase schema, ColumnGenerationSolver2 owner,
+    internal ColumnGenerationSolver(Roster roster, IFilter schema, ColumnGenerationSolver2 owner,
       bool groupEmployees, bool verbose = true)
     {
       this.verbose = verbose;
 
-      this.srcProb = roster.Dw;
+      this.srcProb = roster.problem;
       this.constraintSchema = schema;
       this.owner = owner;
       this.groupEmployees = groupEmployees;
       // Generate a dummy (placeholder) first node.
       this.listHead = new Column(0, null, false, -1);
       this.listTail = this.listHead;
-      this.subproblemSolvers = new SubproblemSolver[this.srcProb.a()];
+      this.subproblemSolvers = new PatternSearcher[this.srcProb.EmployeeCount()];
       for (int empIx = 0; empIx < this.subproblemSolvers.Length; empIx++)
       {
         // Build the subproblem solvers.
-        Constraint emp = this.srcProb.A( empIx );
-        this.subproblemSolvers[empIx] = new SubproblemSolver( emp, schema, SolverMode.Pricing );
-        this.subproblemSolvers[empIx].ba = false;
+        Employee emp = this.srcProb.GetEmployee( empIx );
+        this.subproblemSolvers[empIx] = new PatternSearcher( emp, schema, StatusCode.Four );
+        this.subproblemSolvers[empIx].verbose = false;
       }
 
       // Gather useful variables.
-      int empCount = this.srcProb.A();
-      int skillCount = this.srcProb.dp.CX.Length;
-      int groupCount = this.srcProb.B();
-      int dayCount = this.srcProb.dl;
+      int empCount = this.srcProb.ShiftTypeCount();
+      int skillCount = this.srcProb.Cover.Objectives.Length;
+      int groupCount = this.srcProb.ShiftGroupCount();
+      int dayCount = this.srcProb.DayCount;
 
       // ----------------------------------------------------------------------
       // Build the employee group list
       // ----------------------------------------------------------------------
 
-      this.employeeGroups = new Employee[0][];
-      for (int rmtIx = 0; rmtIx < roster.Dx.Length; rmtIx++)
+      this.employeeGroups = new EmployeeSchedule[0][];
+      for (int rmtIx = 0; rmtIx < roster.employeesCopy.Length; rmtIx++)
       {
-        Employee rmt = roster.Dx[rmtIx];
+        EmployeeSchedule rmt = roster.employeesCopy[rmtIx];
         bool grouped = false;
         // Check to see if the employee group exists or not.
         for (int egIx = 0; egIx < this.employeeGroups.Length; egIx++)
         {
-          Employee empGrp = this.employeeGroups[egIx][0];
+          EmployeeSchedule empGrp = this.employeeGroups[egIx][0];
           // Employees are merged only when grouping is enabled and SameEmployee holds. Each
           // group's first member is the one later used for pricing and restrictions.
-          if (groupEmployees == true && SameEmployee( rmt.cC, empGrp.cC ) == true)
+          if (groupEmployees == true && SameEmployee( rmt.Person, empGrp.Person ) == true)
           {
             // Add to the array.
             int origLen = this.employeeGroups[egIx].Length;
@@ -135,7 +135,7 @@ namespace BranchAndPrice
           continue;
         // Add to the list.
         Array.Resize( ref this.employeeGroups, this.employeeGroups.Length + 1 );
-        this.employeeGroups[this.employeeGroups.Length - 1] = new Employee[1] { rmt };
+        this.employeeGroups[this.employeeGroups.Length - 1] = new EmployeeSchedule[1] { rmt };
       } // rmt
       int groupRowCount = this.employeeGroups.Length;
 
@@ -173,7 +173,7 @@ namespace BranchAndPrice
       {
         // The library name in the message depends on whether the runtime is Mono.
         string libName = Type.GetType( "Mono.Runtime" ) != null ? "Clp.lib" : "Clp.dll";
-        a.Logger.A( "Error: Unable to initialise the Clp library. Is the " + libName + 
+        Rostering2.Logger.Log( "Error: Unable to initialise the Clp library. Is the " + libName + 
           " file missing?" );
       }
       // At first the model holds only the group rows. The other rows are counted first and added
@@ -209,13 +209,13 @@ namespace BranchAndPrice
         }
       }
 
-      for (int eSIx = 0; eSIx < this.srcProb.dp.CX.Length; eSIx++)
+      for (int eSIx = 0; eSIx < this.srcProb.Cover.Objectives.Length; eSIx++)
       {
-        ConstraintRule skillGrp = this.srcProb.dp.CX[eSIx];
-        if (skillGrp.CQ != ConstraintRule.ConstraintKind.Activity)
+        Objective skillGrp = this.srcProb.Cover.Objectives[eSIx];
+        if (skillGrp.ScopeLevel != Objective.Scope.Global)
           continue;
 
-        int activityIx = skillGrp.Cp;
+        int activityIx = skillGrp.ContractIndex;
 
         for (int dayIx = 0; dayIx < dayCount; dayIx++)
         {
@@ -224,22 +224,22 @@ namespace BranchAndPrice
           bool hasMinConstraint = false;
           bool hasMaxConstraint = false;
 
-          if (skillGrp.CN == ConstraintRule.ConstraintBound.Minimum)
+          if (skillGrp.Direction == Objective.Sense.Minimum)
           {
             // A minimum of 0 or less is not modelled, since it cannot bind.
-            if (Dbl.GT( skillGrp.Cn[dayIx], 0 ) == true)
+            if (Dbl.GT( skillGrp.Weights[dayIx], 0 ) == true)
             {
-              minCount = skillGrp.Cn[dayIx];
+              minCount = skillGrp.Weights[dayIx];
               hasMinConstraint = true;
             }
           }
-          else if (skillGrp.CN == ConstraintRule.ConstraintBound.Maximum)
+          else if (skillGrp.Direction == Objective.Sense.Maximum)
           {
             // A maximum of 0 is kept, because it forbids the activity that day. A negative value
             // means no maximum is set.
-            if (Dbl.GE( skillGrp.Cn[dayIx], 0 ) == true)
+            if (Dbl.GE( skillGrp.Weights[dayIx], 0 ) == true)
             {
-              upperBound = skillGrp.Cn[dayIx];
+              upperBound = skillGrp.Weights[dayIx];
               hasMaxConstraint = true;
             }
           }
@@ -255,14 +255,14 @@ namespace BranchAndPrice
 
             // Hard rules get no rule column; the only way to break them is through the slack
             // columns, which are closed until a relaxation opens them.
-            if (hasMinConstraint == true && skillGrp.CT != ConstraintRule.ConstraintSense.Hard)
+            if (hasMinConstraint == true && skillGrp.Function != Objective.FunctionKind.Constraint)
               // Add to the left hand side of the linear constraint.
               ruleColumns.Add( new Interval( nextRow,
-                skillGrp.A(), 1 ) );
-            if (hasMaxConstraint == true && skillGrp.CT != ConstraintRule.ConstraintSense.Hard)
+                skillGrp.Value, 1 ) );
+            if (hasMaxConstraint == true && skillGrp.Function != Objective.FunctionKind.Constraint)
               // Add to the left hand side of the linear constraint.
               ruleColumns.Add( new Interval( nextRow,
-                skillGrp.A(), -1 ) );
+                skillGrp.Value, -1 ) );
 
             nextRow++;
           }
@@ -273,13 +273,13 @@ namespace BranchAndPrice
       // Day/activity group rows
       // ----------------------------------------------------------------------
 
-      for (int eSIx = 0; eSIx < this.srcProb.dp.CX.Length; eSIx++)
+      for (int eSIx = 0; eSIx < this.srcProb.Cover.Objectives.Length; eSIx++)
       {
-        ConstraintRule skillGrp = this.srcProb.dp.CX[eSIx];
-        if (skillGrp.CQ != ConstraintRule.ConstraintKind.ActivityGroup)
+        Objective skillGrp = this.srcProb.Cover.Objectives[eSIx];
+        if (skillGrp.ScopeLevel != Objective.Scope.Personal)
           continue;
 
-        int skillIx = skillGrp.Cp;
+        int skillIx = skillGrp.ContractIndex;
 
         for (int dayIx = 0; dayIx < dayCount; dayIx++)
         {
@@ -288,19 +288,19 @@ namespace BranchAndPrice
           bool hasMinConstraint = false;
           bool hasMaxConstraint = false;
 
-          if (skillGrp.CN == ConstraintRule.ConstraintBound.Minimum)
+          if (skillGrp.Direction == Objective.Sense.Minimum)
           {
-            if (Dbl.GT( skillGrp.Cn[dayIx], 0 ) == true)
+            if (Dbl.GT( skillGrp.Weights[dayIx], 0 ) == true)
             {
-              minCount = skillGrp.Cn[dayIx];
+              minCount = skillGrp.Weights[dayIx];
               hasMinConstraint = true;
             }
           }
-          else if (skillGrp.CN == ConstraintRule.ConstraintBound.Maximum)
+          else if (skillGrp.Direction == Objective.Sense.Maximum)
           {
-            if (Dbl.GE( skillGrp.Cn[dayIx], 0 ) == true)
+            if (Dbl.GE( skillGrp.Weights[dayIx], 0 ) == true)
             {
-              upperBound = skillGrp.Cn[dayIx];
+              upperBound = skillGrp.Weights[dayIx];
               hasMaxConstraint = true;
             }
           }
@@ -312,19 +312,19 @@ namespace BranchAndPrice
               minCount, upperBound ) );
 
             // Associate this row with every activity of the group on this day.
-            foreach (Activity skl in this.srcProb.B( skillIx ).Ej)
+            foreach (Employee2 skl in this.srcProb.GetShiftGroup( skillIx ).ShiftTypes)
             {
-              this.AppendRow( ref this.shiftRows[dayIx][skl.ET][eSIx], nextRow );
+              this.AppendRow( ref this.shiftRows[dayIx][skl.Index][eSIx], nextRow );
             }
 
-            if (hasMinConstraint == true && skillGrp.CT != ConstraintRule.ConstraintSense.Hard)
+            if (hasMinConstraint == true && skillGrp.Function != Objective.FunctionKind.Constraint)
               // Add to the left hand side of the linear constraint.
               ruleColumns.Add( new Interval( nextRow,
-                skillGrp.A(), 1 ) );
-            if (hasMaxConstraint == true && skillGrp.CT != ConstraintRule.ConstraintSense.Hard)
+                skillGrp.Value, 1 ) );
+            if (hasMaxConstraint == true && skillGrp.Function != Objective.FunctionKind.Constraint)
               // Add to the left hand side of the linear constraint.
               ruleColumns.Add( new Interval( nextRow,
-                skillGrp.A(), -1 ) );
+                skillGrp.Value, -1 ) );
             nextRow++;
 
           }
@@ -337,17 +337,17 @@ namespace BranchAndPrice
 
       if (HasPositiveDemand( this.srcProb ))
       {
-        for (int ruleIx = 0; ruleIx < this.srcProb.dp.CX.Length; ruleIx++)
+        for (int ruleIx = 0; ruleIx < this.srcProb.Cover.Objectives.Length; ruleIx++)
         {
-          ConstraintRule skillGrp = this.srcProb.dp.CX[ruleIx];
-          if (skillGrp.CQ != ConstraintRule.ConstraintKind.Continuity)
+          Objective skillGrp = this.srcProb.Cover.Objectives[ruleIx];
+          if (skillGrp.ScopeLevel != Objective.Scope.Daily)
             continue;
 
-          int activityIx = skillGrp.Cp;
+          int activityIx = skillGrp.ContractIndex;
 
           // Lists to prevent recalculation of the covering activities.
-          List<Activity> sameDayActivities = this.SameDayActivities( activityIx, skillGrp );
-          List<Activity> previousDayActivities = this.PreviousDayActivities( activityIx, skillGrp );
+          List<Employee2> sameDayActivities = this.SameDayActivities( activityIx, skillGrp );
+          List<Employee2> previousDayActivities = this.PreviousDayActivities( activityIx, skillGrp );
 
           for (int dayIx = 0; dayIx < dayCount; dayIx++)
           {
@@ -356,19 +356,19 @@ namespace BranchAndPrice
             bool hasMinConstraint = false;
             bool hasMaxConstraint = false;
 
-            if (skillGrp.CN == ConstraintRule.ConstraintBound.Minimum)
+            if (skillGrp.Direction == Objective.Sense.Minimum)
             {
-              if (Dbl.GT( skillGrp.Cn[dayIx], 0 ) == true)
+              if (Dbl.GT( skillGrp.Weights[dayIx], 0 ) == true)
               {
-                minCount = skillGrp.Cn[dayIx];
+                minCount = skillGrp.Weights[dayIx];
                 hasMinConstraint = true;
               }
             }
-            else if (skillGrp.CN == ConstraintRule.ConstraintBound.Maximum)
+            else if (skillGrp.Direction == Objective.Sense.Maximum)
             {
-              if (Dbl.GE( skillGrp.Cn[dayIx], 0 ) == true)
+              if (Dbl.GE( skillGrp.Weights[dayIx], 0 ) == true)
               {
-                upperBound = skillGrp.Cn[dayIx];
+                upperBound = skillGrp.Weights[dayIx];
                 hasMaxConstraint = true;
               }
             }
@@ -379,23 +379,23 @@ namespace BranchAndPrice
               rowBounds.Add( new Bounds( nextRow,
                 minCount, upperBound ) );
 
-              if (hasMinConstraint == true && skillGrp.CT != ConstraintRule.ConstraintSense.Hard)
+              if (hasMinConstraint == true && skillGrp.Function != Objective.FunctionKind.Constraint)
                 // Add to the left hand side of the linear constraint.
                 ruleColumns.Add( new Interval( nextRow,
-                  skillGrp.A(), 1 ) );
-              if (hasMaxConstraint == true && skillGrp.CT != ConstraintRule.ConstraintSense.Hard)
+                  skillGrp.Value, 1 ) );
+              if (hasMaxConstraint == true && skillGrp.Function != Objective.FunctionKind.Constraint)
                 // Add to the left hand side of the linear constraint.
                 ruleColumns.Add( new Interval( nextRow,
-                  skillGrp.A(), -1 ) );
+                  skillGrp.Value, -1 ) );
 
               // Associate this row with the activities covering this day.
-              foreach (Activity skl in sameDayActivities)
-                this.AppendRow( ref this.shiftRows[dayIx][skl.ET][ruleIx], nextRow );
+              foreach (Employee2 skl in sameDayActivities)
+                this.AppendRow( ref this.shiftRows[dayIx][skl.Index][ruleIx], nextRow );
 
               // Activities of the previous day can also cover this day.
               if (dayIx > 0)
-                foreach (Activity skl in previousDayActivities)
-                  this.AppendRow( ref this.shiftRows[dayIx - 1][skl.ET][ruleIx], nextRow );
+                foreach (Employee2 skl in previousDayActivities)
+                  this.AppendRow( ref this.shiftRows[dayIx - 1][skl.Index][ruleIx], nextRow );
 
               nextRow++;
             }
@@ -409,10 +409,10 @@ namespace BranchAndPrice
       int modelledCount = 0;
       int notModelledCount = 0;
       this.pairingRows = null;
-      if (this.srcProb.dS == true)
+      if (this.srcProb.HasPairings == true)
       {
-        pairingRows = new int[this.srcProb.a()][][][];
-        for (int empIx = 0; empIx < this.srcProb.a(); empIx++)
+        pairingRows = new int[this.srcProb.EmployeeCount()][][][];
+        for (int empIx = 0; empIx < this.srcProb.EmployeeCount(); empIx++)
         {
           pairingRows[empIx] = new int[dayCount][][];
           for (int dayIx = 0; dayIx < dayCount; dayIx++)
@@ -425,46 +425,46 @@ namespace BranchAndPrice
           }
         }
 
-        for (int periodIx = 0; periodIx < this.srcProb.Dz.Count; periodIx++)
+        for (int periodIx = 0; periodIx < this.srcProb.Pairings.Count; periodIx++)
         {
-          DutyPeriod period = this.srcProb.Dz[periodIx];
-          if (period.cy.Length == 0)
+          Rostering.Constraint period = this.srcProb.Pairings[periodIx];
+          if (period.Clauses.Length == 0)
             continue;
 
           // Every sequence in the period is given an equal, floored share of the period weight.
           // For example, a weight of 5 over 2 sequences gives 2 each, and 1 over 2 gives 0, which
           // skips the period.
-          double weight = Math.Floor( period.A() / period.cy.Length );
+          double weight = Math.Floor( period.Weight / period.Clauses.Length );
           // Don't model the constraint if the weight is zero.
           if (Dbl.EQ( weight, 0 ) == true)
             continue;
 
-          foreach (DutySequence rule in period.cy)
+          foreach (Rule rule in period.Clauses)
           {
-            if (rule.DF.Count == 0)
+            if (rule.Conditions.Count == 0)
               continue;
 
-            if (period.cx == true)
+            if (period.IsProhibition == true)
             {
               modelledCount++;
 
-              for (int offsetIx = 0; offsetIx < period.DA.Length; offsetIx++)
+              for (int offsetIx = 0; offsetIx < period.Days.Length; offsetIx++)
               {
                 // Day offset.
-                int dayOffset = period.DA[offsetIx];
+                int dayOffset = period.Days[offsetIx];
                 // Last entry in the sequence.
-                int lastIndex = rule.DF.Count - 1;
+                int lastIndex = rule.Conditions.Count - 1;
 
-                for (int tgtIx = 0; tgtIx < rule.DF.Count; tgtIx++)
+                for (int tgtIx = 0; tgtIx < rule.Conditions.Count; tgtIx++)
                 {
-                  PairingLeg tgt = rule.DF[tgtIx];
+                  Condition2 tgt = rule.Conditions[tgtIx];
                   int legDayIx = -1;
-                  Constraint emp = tgt.Dc;
-                  if (tgt.Dd == false)
+                  Employee emp = tgt.Subject;
+                  if (tgt.IsAnyShift == false)
                   {
-                    foreach (ArcRule srcOrd in tgt.DE)
+                    foreach (ShiftTerm srcOrd in tgt.ShiftTerms)
                     {
-                      int ordDdIx = dayOffset + srcOrd.Di;
+                      int ordDdIx = dayOffset + srcOrd.Offset;
                       // Arcs shifted outside the planning horizon by the offset are dropped, not
                       // wrapped.
                       if (ordDdIx < 0 || ordDdIx >= dayCount)
@@ -477,13 +477,13 @@ namespace BranchAndPrice
                       else if (ordDdIx != legDayIx)
                         continue;
 
-                      int skillIx = srcOrd.DI.ET;
-                      this.AppendRow( ref this.pairingRows[emp.cU][ordDdIx][skillIx], nextRow );
+                      int skillIx = srcOrd.ShiftType.Index;
+                      this.AppendRow( ref this.pairingRows[emp.EmployeeIndex][ordDdIx][skillIx], nextRow );
                     }
 
-                    foreach (ArcRuleAlt srcRcg in tgt.De)
+                    foreach (GroupTerm srcRcg in tgt.GroupTerms)
                     {
-                      int rcgDayIx = dayOffset + srcRcg.Dh;
+                      int rcgDayIx = dayOffset + srcRcg.Offset;
                       if (rcgDayIx < 0 || rcgDayIx >= dayCount)
                         continue;
 
@@ -493,11 +493,11 @@ namespace BranchAndPrice
                         continue;
 
                       // For each activity in the group.
-                      foreach (Activity skl in srcRcg.DH.Ej)
+                      foreach (Employee2 skl in srcRcg.Group.ShiftTypes)
                       {
-                        int activityIx = skl.ET;
+                        int activityIx = skl.Index;
 
-                        this.AppendRow( ref this.pairingRows[emp.cU][rcgDayIx][activityIx],
+                        this.AppendRow( ref this.pairingRows[emp.EmployeeIndex][rcgDayIx][activityIx],
                           nextRow );
                       }
                     }
@@ -527,7 +527,7 @@ namespace BranchAndPrice
             }
             else
             {
-              if (rule.DF.Count != 2)
+              if (rule.Conditions.Count != 2)
               {
                 notModelledCount++;
               }
@@ -626,15 +626,15 @@ namespace BranchAndPrice
       // Add the current pattern of every employee in each group.
       for (int egIx = 0; egIx < this.employeeGroups.Length; egIx++)
       {
-        foreach (Employee rmt in this.employeeGroups[egIx])
+        foreach (EmployeeSchedule rmt in this.employeeGroups[egIx])
         {
           // Capture the employee index.
-          int empIx = rmt.cC.cU;
-          double patternCost = rmt.cd;
+          int empIx = rmt.Person.EmployeeIndex;
+          double patternCost = rmt.Cost;
 
           int[] pattern = new int[dayCount];
           for (int dayIx = 0; dayIx < pattern.Length; dayIx++)
-            pattern[dayIx] = rmt.Cy[dayIx];
+            pattern[dayIx] = rmt.Assignments[dayIx];
 
           IndexedValues colValues = this.BuildColumn( egIx, empIx, pattern );
 
@@ -684,29 +684,29 @@ namespace BranchAndPrice
     // ========================================================================
 
     // The activities (of the rule's scope) whose previous-day assignment covers the given activity.
-    private List<Activity> PreviousDayActivities( int activityIx, ConstraintRule skillPair )
+    private List<Employee2> PreviousDayActivities( int activityIx, Objective skillPair )
     {
-      List<Activity> result = new List<Activity>( this.srcProb.A() );
+      List<Employee2> result = new List<Employee2>( this.srcProb.ShiftTypeCount() );
 
-      for (int actIx = 0; actIx < this.srcProb.A(); actIx++)
+      for (int actIx = 0; actIx < this.srcProb.ShiftTypeCount(); actIx++)
       {
-        Activity emp = this.srcProb.a( actIx );
-        if (emp.EU)
+        Employee2 emp = this.srcProb.GetShiftType( actIx );
+        if (emp.IsDirty)
         {
-          if (skillPair.Cq == ConstraintRule.ConstraintScope.Single)
+          if (skillPair.Source == Objective.ArgumentSource.Variable)
           {
-            if (skillPair.CR != emp.ET)
+            if (skillPair.SourceIndex != emp.Index)
               continue;
           }
-          else if (skillPair.Cq == ConstraintRule.ConstraintScope.Group)
+          else if (skillPair.Source == Objective.ArgumentSource.VariableList)
           {
-            if (srcProb.A( skillPair.CR, emp.ET ) == false)
+            if (srcProb.IsInGroup( skillPair.SourceIndex, emp.Index ) == false)
               continue;
           }
 
-          for (int dayIx = 0; dayIx < emp.b().Length; dayIx++)
+          for (int dayIx = 0; dayIx < emp.GetExcludedShiftIds().Length; dayIx++)
           {
-            if (emp.b()[dayIx] == activityIx)
+            if (emp.GetExcludedShiftIds()[dayIx] == activityIx)
             {
               result.Add( emp );
               break;
@@ -719,29 +719,29 @@ namespace BranchAndPrice
     }
 
     // The activities (of the rule's scope) whose same-day assignment covers the given activity.
-    private List<Activity> SameDayActivities( int activityIx, ConstraintRule skillPair )
+    private List<Employee2> SameDayActivities( int activityIx, Objective skillPair )
     {
-      List<Activity> result = new List<Activity>( this.srcProb.A() );
+      List<Employee2> result = new List<Employee2>( this.srcProb.ShiftTypeCount() );
 
-      for (int actIx = 0; actIx < this.srcProb.A(); actIx++)
+      for (int actIx = 0; actIx < this.srcProb.ShiftTypeCount(); actIx++)
       {
-        Activity emp = this.srcProb.a( actIx );
-        if (emp.EU)
+        Employee2 emp = this.srcProb.GetShiftType( actIx );
+        if (emp.IsDirty)
         {
-          if (skillPair.Cq == ConstraintRule.ConstraintScope.Single)
+          if (skillPair.Source == Objective.ArgumentSource.Variable)
           {
-            if (skillPair.CR != emp.ET)
+            if (skillPair.SourceIndex != emp.Index)
               continue;
           }
-          else if (skillPair.Cq == ConstraintRule.ConstraintScope.Group)
+          else if (skillPair.Source == Objective.ArgumentSource.VariableList)
           {
-            if (srcProb.A( skillPair.CR, emp.ET ) == false)
+            if (srcProb.IsInGroup( skillPair.SourceIndex, emp.Index ) == false)
               continue;
           }
 
-          for (int dayIx = 0; dayIx < emp.B().Length; dayIx++)
+          for (int dayIx = 0; dayIx < emp.GetIncludedShiftIds().Length; dayIx++)
           {
-            if (emp.B()[dayIx] == activityIx)
+            if (emp.GetIncludedShiftIds()[dayIx] == activityIx)
             {
               result.Add( emp );
               break;
@@ -771,7 +771,7 @@ namespace BranchAndPrice
     internal void PrintSummary()
     {
       System.Console.WriteLine( "EmployeeGroupsCount=" + this.employeeGroups.Length.ToString() + " (Employees count="
-        + this.srcProb.a().ToString() + ")" );
+        + this.srcProb.EmployeeCount().ToString() + ")" );
     }
 
     // ========================================================================
@@ -823,7 +823,7 @@ namespace BranchAndPrice
     // Add back every known column that is not in the model.
     internal void RestoreColumns()
     {
-      this.srcProb.A();
+      this.srcProb.ShiftTypeCount();
 
       int addedCount = 0;
       if (this.verbose == true)
@@ -838,7 +838,7 @@ namespace BranchAndPrice
         if (col.Selected == false)
         {
           int groupIx = col.ShiftType;
-          int empIx = this.employeeGroups[groupIx][0].cC.cU;
+          int empIx = this.employeeGroups[groupIx][0].Person.EmployeeIndex;
           IndexedValues colValues = this.BuildColumn( groupIx, empIx, col.ShiftIndices );
           this.model.addColumn( colValues.Indices.Length, colValues.Indices, colValues.Values,
             0, 1, col.Cost );
@@ -853,9 +853,9 @@ namespace BranchAndPrice
         // Tick-over time.
         if (--tick <= 0)
         {
-          if (this.constraintSchema.D() == true)
+          if (this.constraintSchema.Matches() == true)
             break;
-          else if (this.constraintSchema.d() == true)
+          else if (this.constraintSchema.Active == true)
             break;
 
           tick = 128;
@@ -982,7 +982,7 @@ namespace BranchAndPrice
                 batchIx++)
               {
                 int groupIx = batchIx + egIx;
-                int empIx = this.employeeGroups[groupIx][0].cC.cU;
+                int empIx = this.employeeGroups[groupIx][0].Person.EmployeeIndex;
 
                 if (this.owner != null)
                 {
@@ -1002,7 +1002,7 @@ namespace BranchAndPrice
                     + objValue.ToString() + " Cols gen'd=" + this.columnsGenerated.ToString() + " RMP count=" +
                     resolveCount.ToString() + " eVal=" + eVal.ToString() );
 
-                SubproblemResult result = this.PriceEmployeeGroup( duals, groupIx, empIx, searchLimit );
+                Individual result = this.PriceEmployeeGroup( duals, groupIx, empIx, searchLimit );
 
                 // No improving pattern for this group.
                 if (result == null)
@@ -1026,11 +1026,11 @@ namespace BranchAndPrice
                   stallCount = 0;
 
                 // Add the columns to the model.
-                for (int pattIx = 0; pattIx < result.bS.Length; pattIx++)
+                for (int pattIx = 0; pattIx < result.Genes.Length; pattIx++)
                 {
-                  ResultColumn newPatt = result.bS[pattIx];
-                  double minCost = newPatt.bu;
-                  int[] newDayRost = newPatt.bt;
+                  Gene newPatt = result.Genes[pattIx];
+                  double minCost = newPatt.Penalty;
+                  int[] newDayRost = newPatt.Indices;
                   IndexedValues colValues = this.BuildColumn( groupIx,
                     empIx, newDayRost );
 
@@ -1085,24 +1085,24 @@ namespace BranchAndPrice
     }
 
     // Price new patterns for an employee group from the row duals.
-    private SubproblemResult PriceEmployeeGroup( double[] duals, int groupIx, int gIndex, int searchLimit )
+    private Individual PriceEmployeeGroup( double[] duals, int groupIx, int gIndex, int searchLimit )
     {
       // The number of days in the planning period.
-      int numDays = this.srcProb.dl;
-      int activityCount = this.srcProb.A();
-      Constraint tgtEmp = this.srcProb.A( gIndex );
+      int numDays = this.srcProb.DayCount;
+      int activityCount = this.srcProb.ShiftTypeCount();
+      Employee tgtEmp = this.srcProb.GetEmployee( gIndex );
       // Dual value of the employee group row.
       double groupDual = duals[groupIx];
 
       // The dual cost of each day/activity assignment, plus a slot for no assignment.
       double[,] gDayProbDist = new double[numDays, activityCount + 1];
 
-      for (int ruleIx = 0; ruleIx < this.srcProb.dp.CX.Length; ruleIx++)
+      for (int ruleIx = 0; ruleIx < this.srcProb.Cover.Objectives.Length; ruleIx++)
       {
-        ConstraintRule skillGrp = this.srcProb.dp.CX[ruleIx];
+        Objective skillGrp = this.srcProb.Cover.Objectives[ruleIx];
 
         // Does the rule apply to this employee?
-        if (this.srcProb.dQ[gIndex][skillGrp.CO] == false)
+        if (this.srcProb.CoverEligibility[gIndex][skillGrp.Index] == false)
           continue;
 
         for (int actIx = 0; actIx < activityCount; actIx++)
@@ -1136,24 +1136,24 @@ namespace BranchAndPrice
 
       // Only this group's first employee is used. Its subproblem solver, allowed cells and the
       // group row dual stand for the whole group.
-      SubproblemResult lagMultipliedPatt = this.subproblemSolvers[gIndex].A( groupDual, gDayProbDist,
+      Individual lagMultipliedPatt = this.subproblemSolvers[gIndex].Search( groupDual, gDayProbDist,
         this.cellStates[gIndex], false, searchLimit );
       // A null result, or one with bT false, means no pattern was found. The caller reads this as
       // a stall for the group.
-      if (lagMultipliedPatt == null || lagMultipliedPatt.bT == false)
+      if (lagMultipliedPatt == null || lagMultipliedPatt.Repeatable == false)
         return null;
 
       // Remove the dual cost of the pattern's assignments from its cost.
-      for (int pattIx = 0; pattIx < lagMultipliedPatt.bS.Length; pattIx++)
+      for (int pattIx = 0; pattIx < lagMultipliedPatt.Genes.Length; pattIx++)
       {
-        ResultColumn pattern = lagMultipliedPatt.bS[pattIx];
+        Gene pattern = lagMultipliedPatt.Genes[pattIx];
         double removeLmVal = 0;
-        int[] assignments = pattern.bt;
-        for (int ruleIx = 0; ruleIx < this.srcProb.dp.CX.Length; ruleIx++)
+        int[] assignments = pattern.Indices;
+        for (int ruleIx = 0; ruleIx < this.srcProb.Cover.Objectives.Length; ruleIx++)
         {
-          ConstraintRule skillGrp = this.srcProb.dp.CX[ruleIx];
+          Objective skillGrp = this.srcProb.Cover.Objectives[ruleIx];
 
-          if (this.srcProb.dQ[gIndex][skillGrp.CO] == false)
+          if (this.srcProb.CoverEligibility[gIndex][skillGrp.Index] == false)
             continue;
 
           for (int dayIx = 0; dayIx < numDays; dayIx++)
@@ -1192,25 +1192,25 @@ namespace BranchAndPrice
         // those same terms, negated. Subtracting it gives back the pattern's own cost, which
         // becomes the column's objective. For example, bU = 7 with duals summing to 3 gives
         // removeLmVal = -3 and bu = 10.
-        pattern.bu = pattern.bU - removeLmVal;
+        pattern.Penalty = pattern.Weight - removeLmVal;
       }
 
       return lagMultipliedPatt;
     }
 
     // The scale of an assignment on a rule (1 unless the rule is scaled by the employee's profile).
-    private double GetScale( ConstraintRule rule, int dayIx, int activityIx,
-      Constraint gEmp )
+    private double GetScale( Objective rule, int dayIx, int activityIx,
+      Employee gEmp )
     {
       // A scaled rule takes its factor from the employee's profile. Missing profile data at any
       // level gives 0, so the assignment counts nothing in that rule's rows.
-      if (rule.Cs == true)
+      if (rule.HasAnnotations == true)
       {
-        ProfileData oEmp = gEmp.cT[rule.CO];
+        CoverWeightMatrix oEmp = gEmp.CoverWeights[rule.Index];
         double eSVal = 0;
         if (oEmp != null)
         {
-          double[][] rM = oEmp.cW;
+          double[][] rM = oEmp.Values;
           if (rM != null)
           {
             double[] cRm = rM[dayIx];
@@ -1237,7 +1237,7 @@ namespace BranchAndPrice
       if (this.verbose == true)
         System.Console.WriteLine( " Adding/removing columns..." );
 
-      int stride = this.srcProb.A() + 1;
+      int stride = this.srcProb.ShiftTypeCount() + 1;
       int addedCount = 0;
       int removedCount = 0;
 
@@ -1291,7 +1291,7 @@ namespace BranchAndPrice
 
           if (included == true)
           {
-            int empIx = this.employeeGroups[groupIx][0].cC.cU;
+            int empIx = this.employeeGroups[groupIx][0].Person.EmployeeIndex;
             IndexedValues colValues = this.BuildColumn( groupIx, empIx, doubleLinkedListIter.ShiftIndices );
             this.model.addColumn( colValues.Indices.Length, colValues.Indices, colValues.Values,
               0, 1, doubleLinkedListIter.Cost );
@@ -1328,7 +1328,7 @@ namespace BranchAndPrice
     }
 
     // Determines if the pattern respects the day restrictions.
-    private bool IsAllowed( int stride, int[] pattern, a.aK.CellState[] states )
+    private bool IsAllowed( int stride, int[] pattern, Rostering2.ConditionExpression.TriState[] states )
     {
       for (int day = 0; day < pattern.Length; day++)
       {
@@ -1339,10 +1339,10 @@ namespace BranchAndPrice
         int offset = day * stride;
         for (int slotIx = 0; slotIx < stride; slotIx++)
         {
-          a.aK.CellState state = states[offset + slotIx];
+          Rostering2.ConditionExpression.TriState state = states[offset + slotIx];
 
           // Compulsory?
-          if (state == a.aK.CellState.Required)
+          if (state == Rostering2.ConditionExpression.TriState.Satisfied)
           {
             // The first Required slot of a day settles that day. The pattern must be assigned
             // exactly that slot, otherwise it is rejected, and later slots of the day are not
@@ -1352,7 +1352,7 @@ namespace BranchAndPrice
             else
               return false;
           }
-          else if (state == a.aK.CellState.Forbidden && assigned == slotIx)
+          else if (state == Rostering2.ConditionExpression.TriState.Violated && assigned == slotIx)
           {
             return false;
           }
@@ -1365,8 +1365,8 @@ namespace BranchAndPrice
     // Build the column of a pattern: the group row followed by the rows of each assignment.
     private IndexedValues BuildColumn( int groupRow, int empIx, int[] pattern )
     {
-      int empCount = this.srcProb.A();
-      int dayCount = this.srcProb.dl;
+      int empCount = this.srcProb.ShiftTypeCount();
+      int dayCount = this.srcProb.DayCount;
 
       List<int> indices = new List<int>( 100 );
       List<double> values = new List<double>( 100 );
@@ -1375,13 +1375,13 @@ namespace BranchAndPrice
       indices.Add( groupRow );
       values.Add( 1 );
 
-      Constraint emp = this.srcProb.A( empIx );
+      Employee emp = this.srcProb.GetEmployee( empIx );
 
-      for (int ruleIx = 0; ruleIx < this.srcProb.dp.CX.Length; ruleIx++)
+      for (int ruleIx = 0; ruleIx < this.srcProb.Cover.Objectives.Length; ruleIx++)
       {
-        ConstraintRule rule = this.srcProb.dp.CX[ruleIx];
+        Objective rule = this.srcProb.Cover.Objectives[ruleIx];
         // Rules that do not apply to the employee add no coefficients.
-        if (this.srcProb.dQ[empIx][rule.CO] == false)
+        if (this.srcProb.CoverEligibility[empIx][rule.Index] == false)
           continue;
 
         for (int dayIx = 0; dayIx < dayCount; dayIx++)
@@ -1445,9 +1445,9 @@ namespace BranchAndPrice
       rows[newLen] = row;
     }
 
-    internal static string JoinNames( Problem problem, int[] indices, string separator )
+    internal static string JoinNames( Calendar problem, int[] indices, string separator )
     {
-      int resourceCount = problem.A();
+      int resourceCount = problem.ShiftTypeCount();
       StringBuilder sB = new StringBuilder();
       for (int wIndex = 0; wIndex < indices.Length; wIndex++)
       {
@@ -1455,7 +1455,7 @@ namespace BranchAndPrice
         string name = " ";
         // Indices out of range print as a blank name, so the output stays aligned.
         if (worker >= 0 && worker < resourceCount)
-          name = problem.a( worker ).ES;
+          name = problem.GetShiftType( worker ).Code;
 
         sB.Append( name + separator );
       }
@@ -1463,27 +1463,27 @@ namespace BranchAndPrice
       return sB.ToString();
     }
 
-    internal static bool HasPositiveDemand( Problem prob )
+    internal static bool HasPositiveDemand( Calendar prob )
     {
-      prob.B();
-      for (int skGIx = 0; skGIx < prob.dp.CX.Length; skGIx++)
+      prob.ShiftGroupCount();
+      for (int skGIx = 0; skGIx < prob.Cover.Objectives.Length; skGIx++)
       {
-        ConstraintRule skG = prob.dp.CX[skGIx];
-        if (skG.CQ != ConstraintRule.ConstraintKind.Continuity)
+        Objective skG = prob.Cover.Objectives[skGIx];
+        if (skG.ScopeLevel != Objective.Scope.Daily)
           continue;
 
-        for (int dayIx = 0; dayIx < prob.dl; dayIx++)
+        for (int dayIx = 0; dayIx < prob.DayCount; dayIx++)
         {
           // Same test as the row builders: a minimum counts when above 0, any other bound when at
           // least 0.
-          if (skG.CN == ConstraintRule.ConstraintBound.Minimum)
+          if (skG.Direction == Objective.Sense.Minimum)
           {
-            if (Dbl.GT( skG.Cn[dayIx], 0 ) == true)
+            if (Dbl.GT( skG.Weights[dayIx], 0 ) == true)
             {
               return true;
             }
           }
-          else if (Dbl.GE( skG.Cn[dayIx], 0 ) == true)
+          else if (Dbl.GE( skG.Weights[dayIx], 0 ) == true)
           {
             return true;
           }
@@ -1499,66 +1499,66 @@ namespace BranchAndPrice
         model.Dispose();
     }
 
-    internal static bool SameEmployee( Constraint first, Constraint second )
+    internal static bool SameEmployee( Employee first, Employee second )
     {
-      if (first.cL != second.cL)
+      if (first.Constraints != second.Constraints)
         return false;
 
       // Profile data must be present on both or on neither.
-      if ((first.cR == null && second.cR != null)
-        || (first.cR != null && second.cR == null))
+      if ((first.GoalTerm == null && second.GoalTerm != null)
+        || (first.GoalTerm != null && second.GoalTerm == null))
         return false;
 
-      if (first.cR != null && second.cR != null)
+      if (first.GoalTerm != null && second.GoalTerm != null)
       {
-        for (int dayIx = 0; dayIx < first.ck.dl; dayIx++)
-          for (int sIx = first.ck.A() + 1,
+        for (int dayIx = 0; dayIx < first.Calendar.DayCount; dayIx++)
+          for (int sIx = first.Calendar.ShiftTypeCount() + 1,
             sCIx = 0; sCIx < sIx; sCIx++)
           {
-            if (Dbl.NE( first.cR.Je[dayIx][sCIx],
-              second.cR.Je[dayIx][sCIx] ) == true)
+            if (Dbl.NE( first.GoalTerm.Penalties[dayIx][sCIx],
+              second.GoalTerm.Penalties[dayIx][sCIx] ) == true)
               return false;
           }
       }
 
-      if (first.cu.Count != second.cu.Count)
+      if (first.SkillNames.Count != second.SkillNames.Count)
         return false;
 
-      for (int ilIx = 0; ilIx < first.cu.Count; ilIx++)
+      for (int ilIx = 0; ilIx < first.SkillNames.Count; ilIx++)
       {
-        string s = first.cu[ilIx];
-        if (second.a( s ) == false)
+        string s = first.SkillNames[ilIx];
+        if (second.HasSkill( s ) == false)
           return false;
       }
 
-      int skillCount = first.ck.A();
+      int skillCount = first.Calendar.ShiftTypeCount();
 
       // Disabled entries are skipped. Enabled entries must match for every skill.
-      for (int rgIx = 0; rgIx < first.cl.Length; rgIx++)
+      for (int rgIx = 0; rgIx < first.FixedDays.Length; rgIx++)
       {
-        bool enabled = first.cl[rgIx];
-        if (enabled != second.cl[rgIx])
+        bool enabled = first.FixedDays[rgIx];
+        if (enabled != second.FixedDays[rgIx])
           return false;
 
         if (enabled == false)
           continue;
 
         for (int skIx = 0; skIx < skillCount; skIx++)
-          if (first.cm[rgIx * skillCount + skIx] !=
-            second.cm[rgIx * skillCount + skIx])
+          if (first.FixedShifts[rgIx * skillCount + skIx] !=
+            second.FixedShifts[rgIx * skillCount + skIx])
             return false;
       }
 
       return true;
     }
 
-    internal static int CountSoftViolations( PatternModel roster, double threshold,
+    internal static int CountSoftViolations( Roster roster, double threshold,
       bool report )
     {
       int count = 0;
-      foreach (a.SoftConstraint softConstraint in roster.Dw.dL)
+      foreach (Rostering2.RosterConstraint softConstraint in roster.problem.RosterConstraints)
       {
-        if (softConstraint.a( threshold ) == true)
+        if (softConstraint.TryTighten( threshold ) == true)
           count++;
       }
 
@@ -1568,10 +1568,10 @@ namespace BranchAndPrice
       return count;
     }
 
-    internal static void ResetSoftConstraints( Problem prob1 )
+    internal static void ResetSoftConstraints( Calendar prob1 )
     {
-      foreach (a.SoftConstraint softConstraint in prob1.dL)
-        softConstraint.a();
+      foreach (Rostering2.RosterConstraint softConstraint in prob1.RosterConstraints)
+        softConstraint.Revert();
     }
 
     internal bool IsIntegral()
@@ -1593,10 +1593,10 @@ namespace BranchAndPrice
       return true;
     }
 
-    internal void ApplySolution( PatternModel roster, bool check = false )
+    internal void ApplySolution( Roster roster, bool check = false )
     {
-      roster.C();
-      int rosterCount = roster.Dw.A();
+      roster.ResetAssignments();
+      int rosterCount = roster.problem.ShiftTypeCount();
       Column iter = this.listHead.Next;
       int colIx = this.artificialColumnStart;
       double[] solution = this.GetColumnSolution();
@@ -1610,7 +1610,7 @@ namespace BranchAndPrice
         if (Dbl.GE( solution[colIx], 1 ) == true)
         {
           // The column's group index is used directly as the index into roster.Dx.
-          Employee empGrp = roster.Dx[groupIx];
+          EmployeeSchedule empGrp = roster.employeesCopy[groupIx];
 
           int[] empRoster = iter.ShiftIndices;
           for (int dayIx = 0; dayIx < empRoster.Length; dayIx++)
@@ -1621,14 +1621,14 @@ namespace BranchAndPrice
             if (sIx >= 0 && sIx < rosterCount)
             {
               single[0] = sIx;
-              roster.A( empGrp, single, dayIx );
+              roster.ApplyAssignments(empGrp, single, dayIx);
             }
           }
 
           if (check == true)
           {
-            empGrp.B();
-            if (Dbl.NE( empGrp.cd, iter.Cost ) == true)
+            empGrp.RescoreAll();
+            if (Dbl.NE( empGrp.Cost, iter.Cost ) == true)
               System.Console.WriteLine( "Warn: @CG.SetSol 1" );
 
             totalCost += iter.Cost;
@@ -1638,12 +1638,12 @@ namespace BranchAndPrice
         iter = iter.Next;
         colIx++;
       }
-      roster.c();
+      roster.Recalculate();
 
       if (check == true)
       {
-        if (Dbl.NE( roster.Do, totalCost ) == true)
-          System.Console.WriteLine( "Warn: @CG.SetSol (" + roster.Do.ToString() + "," +
+        if (Dbl.NE( roster.totalPenalty, totalCost ) == true)
+          System.Console.WriteLine( "Warn: @CG.SetSol (" + roster.totalPenalty.ToString() + "," +
             totalCost.ToString() + ")" );
       }
     }
@@ -1651,21 +1651,21 @@ namespace BranchAndPrice
     // Pass the restriction on to every subproblem solver.
     internal void SetSubproblemRestriction( int[] restriction )
     {
-      foreach (SubproblemSolver solver in this.subproblemSolvers)
-        solver.bR = restriction;
+      foreach (PatternSearcher solver in this.subproblemSolvers)
+        solver.stackLimits = restriction;
     }
 
     // Add the roster's patterns as columns.
-    internal void AddPatternColumns( PatternModel roster )
+    internal void AddPatternColumns( Roster roster )
     {
-      int itemsPerDay = roster.Dw.dl;
-      int stride = this.srcProb.A() + 1;
-      for (int rmtIx = 0; rmtIx < roster.Dx.Length; rmtIx++)
+      int itemsPerDay = roster.problem.DayCount;
+      int stride = this.srcProb.ShiftTypeCount() + 1;
+      for (int rmtIx = 0; rmtIx < roster.employeesCopy.Length; rmtIx++)
       {
-        Employee rmt = roster.Dx[rmtIx];
+        EmployeeSchedule rmt = roster.employeesCopy[rmtIx];
         int[] rmtDrAA = new int[itemsPerDay];
         for (int dayIx = 0; dayIx < rmtDrAA.Length; dayIx++)
-          rmtDrAA[dayIx] = rmt.Cy[dayIx];
+          rmtDrAA[dayIx] = rmt.Assignments[dayIx];
 
         // Ignore any duplicate rosters.
         if (this.IsDuplicate( rmtIx, rmtDrAA ) == true)
@@ -1677,7 +1677,7 @@ namespace BranchAndPrice
         else
           include = this.IsAllowed( stride, rmtDrAA, this.cellStates[rmtIx] );
 
-        Column newCol = new Column( rmt.cd, rmtDrAA, include, rmtIx );
+        Column newCol = new Column( rmt.Cost, rmtDrAA, include, rmtIx );
         this.allColumns.Add( newCol );
         this.columnCount++;
 
@@ -1686,7 +1686,7 @@ namespace BranchAndPrice
           // The roster index serves as both the group row and the employee index here.
           IndexedValues colValues = this.BuildColumn( rmtIx, rmtIx, rmtDrAA );
           this.model.addColumn( colValues.Indices.Length, colValues.Indices, colValues.Values,
-            0, 1, rmt.cd );
+            0, 1, rmt.Cost );
 
           this.AppendColumn( newCol );
         }

@@ -1,4 +1,4 @@
-using A;
+using Rostering;
 using ELTERO.NRP.Core;
 using System;
 using System.Collections.Generic;
@@ -6,11 +6,11 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using headerStructures = a.aK;
+using headerStructures = Rostering2.ConditionExpression;
 
 namespace BranchAndPrice
 {
-  internal class ColumnGenerationSolver2 : SolverBase, IBranchPriceSolver, ISolver
+  internal class ColumnGenerationSolver2 : IFilter, IBranchPriceSolver, IRosterReport
   {
     internal bool Verbose;
     internal bool SaveResults = true;
@@ -21,6 +21,17 @@ namespace BranchAndPrice
     {
     }
 
+    bool IFilter.Matches() => SupportsPausing();
+    bool IFilter.Active => ColumnGeneration;
+    event EventHandler<RosterEventArgs> IRosterReport.Changed { add { SolutionUpdated += value; } remove { SolutionUpdated -= value; } }
+    long IRosterReport.Version => Seed;
+    bool IRosterReport.IsReady { get => IsStopRequested; set => IsStopRequested = value; }
+    int IRosterReport.Count { get => Priority; set => Priority = value; }
+    IHandler IRosterReport.State { get => Reporter; set => Reporter = value; }
+    ManualResetEvent IRosterReport.Gate { get => StopEvent; set => StopEvent = value; }
+    string IRosterReport.Build(Roster roster) => SolveToText(roster);
+    Task<string> IRosterReport.BuildAsync(Roster roster, CancellationToken token) => SolveStringAsync(roster, token);
+
     /// <summary>
     /// This method solves an instance using the column generation method.
     /// The solution stops when the cancellationToken is cancelled.
@@ -29,7 +40,7 @@ namespace BranchAndPrice
     /// <param name="cancellationToken">The cancellationToken. This should be
     /// cancelled if this method should stop finding a solution.</param>
     /// <returns>Returns a string describing the outcome of the solver.</returns>
-    public Task<string> SolveStringAsync(PatternModel model, CancellationToken cancellationToken)
+    public Task<string> SolveStringAsync(Roster model, CancellationToken cancellationToken)
     {
       // The registration only raises the stop flag. The solve loop has to poll IsStopRequested to
       // actually end early.
@@ -42,18 +53,18 @@ namespace BranchAndPrice
     /// </summary>
     /// <param name="model">The instance to solved.</param>
     /// <returns>Returns a string describing the outcome of the solver.</returns>
-    public string SolveToText(PatternModel model)
+    public string SolveToText(Roster model)
     {
       return this.Solve(model).Key;
     }
 
-    internal System.Threading.Tasks.Task<NameValuePair> SolveAsync(PatternModel model, CancellationToken cancellationToken)
+    internal System.Threading.Tasks.Task<NameValuePair> SolveAsync(Roster model, CancellationToken cancellationToken)
     {
       cancellationToken.Register(() => this.IsStopRequested = true);
       return Task.Run(() => this.Solve(model));
     }
 
-    public NameValuePair Solve(PatternModel model)
+    public NameValuePair Solve(Roster model)
     {
       // Cleared on entry so that a stop request left over from an earlier run does not end this
       // one at once.
@@ -68,7 +79,7 @@ namespace BranchAndPrice
 
       // Multiple shifts per day is a hard blocker, because each day slot in a column holds a
       // single shift. Unsupported constraints further down only weaken the bound.
-      outputStr = FindMultipleShiftViolations(model.Problem);
+      outputStr = FindMultipleShiftViolations(model.problem);
       if (outputStr != null && outputStr.Count > 0)
       {
         System.Console.WriteLine("The following constraints have not yet been implemented in the column generation" + Environment.NewLine
@@ -92,7 +103,7 @@ namespace BranchAndPrice
         return new NameValuePair("Unable to start column generation algorithm", "");
       }
 
-      unimplementedFeatureStr = FindUnsupportedConstraints(model.Problem);
+      unimplementedFeatureStr = FindUnsupportedConstraints(model.problem);
 
       if (unimplementedFeatureStr != null && unimplementedFeatureStr.Count > 0)
       {
@@ -105,11 +116,11 @@ namespace BranchAndPrice
         }
       }
 
-      noOfEmployees = model.Employees.Length;
-      noOfShiftTypes = model.Problem.NoOfShiftTypes;
-      noOfDays = model.Problem.NoOfDays;
+      noOfEmployees = model.employees.Length;
+      noOfShiftTypes = model.problem.ShiftTypeCount();
+      noOfDays = model.problem.DayCount;
 
-      if (model.Employees.Length == 0)
+      if (model.employees.Length == 0)
         return new NameValuePair("No employees defined.", "");
       if (noOfShiftTypes == 0)
         return new NameValuePair("No shift types defined.", "");
@@ -131,7 +142,7 @@ namespace BranchAndPrice
       int noManualFixVars = 0;
       // A non-zero count means soft constraints were changed for this solve. They are restored
       // after the solve, together with a model reset.
-      noManualFixVars = ColumnGenerationSolver.CountSoftViolations(model, model.GetManualCoverValue(), Verbose);
+      noManualFixVars = ColumnGenerationSolver.CountSoftViolations(model, model.GetTotalPenalty(), Verbose);
       cgProblem = new ColumnGenerationSolver(model, this, this, true, Verbose);
       if (Verbose)
         cgProblem.PrintSummary();
@@ -139,14 +150,14 @@ namespace BranchAndPrice
       // There is one extra slot per day for the day-off shift, at index noOfShiftTypes. For
       // example, 3 shift types over 7 days gives 4 slots per day and 28 cells per employee.
       int noOfShifts = noOfShiftTypes + 1;
-      int columnLength = model.Problem.NoOfDays * noOfShifts;
-      headerStructures.CellState[][] fixedCovariates = new headerStructures.CellState[noOfEmployees][];
+      int columnLength = model.problem.DayCount * noOfShifts;
+      headerStructures.TriState[][] fixedCovariates = new headerStructures.TriState[noOfEmployees][];
 
 
       for (int i = 0; i < noOfEmployees; i++)
       {
-        Constraint emp = model.Employees[i].Constraint;
-        fixedCovariates[i] = new headerStructures.CellState[columnLength];
+        Employee emp = model.employees[i].Person;
+        fixedCovariates[i] = new headerStructures.TriState[columnLength];
 
         for (int d = 0; d < noOfDays; d++)
         {
@@ -154,28 +165,28 @@ namespace BranchAndPrice
           // On a fixed day off, every slot is first held at the lower bound. Then exactly one slot
           // is freed: the first shift marked as off that day, or the day-off slot when no shift is
           // marked.
-          if (emp.IsDayOff[d])
+          if (emp.FixedDays[d])
           {
             // Day off
             int j;
             for (j = 0; j < noOfShifts; j++)
             {
-              fixedCovariates[i][offset + j] = headerStructures.CellState.CONS_NONBASIC_LOWER;
+              fixedCovariates[i][offset + j] = headerStructures.TriState.Violated;
             }
             // This is the default when no entry in IsShiftOff is set for day d.
             j = noOfShifts - 1; // DO shift
 
             // shift_off
-            for (int k = 0; k < model.Problem.NoOfShiftTypes; k++)
+            for (int k = 0; k < model.problem.ShiftTypeCount(); k++)
             {
-              if (emp.IsShiftOff[d * model.Problem.NoOfShiftTypes + k])
+              if (emp.FixedShifts[d * model.problem.ShiftTypeCount() + k])
               {
                 j = k;
                 break;
               }
             }
 
-            fixedCovariates[i][offset + j] = headerStructures.CellState.CONS_NONBASIC_FREE;
+            fixedCovariates[i][offset + j] = headerStructures.TriState.Satisfied;
           }
           else
           {
@@ -183,12 +194,12 @@ namespace BranchAndPrice
             // work it. The day-off slot is always left open.
             for (int j = 0; j < noOfShiftTypes; j++)
             {
-              if (model.Problem.GetShiftType(j).IsWork && emp.CanWorkShift(j))
-                fixedCovariates[i][offset + j] = headerStructures.CellState.CONS_NONBASIC_UPPER;
+              if (model.problem.GetShiftType(j).IsActive && emp.CanWorkDay(j))
+                fixedCovariates[i][offset + j] = headerStructures.TriState.Undetermined;
               else
-                fixedCovariates[i][offset + j] = headerStructures.CellState.CONS_NONBASIC_LOWER;
+                fixedCovariates[i][offset + j] = headerStructures.TriState.Violated;
             }
-            fixedCovariates[i][offset + (noOfShifts - 1)] = headerStructures.CellState.CONS_NONBASIC_UPPER;
+            fixedCovariates[i][offset + (noOfShifts - 1)] = headerStructures.TriState.Undetermined;
           }
         }
       }
@@ -254,21 +265,21 @@ namespace BranchAndPrice
 
       if (noManualFixVars > 0)
       {
-        ColumnGenerationSolver.ResetSoftConstraints(model.Problem);
+        ColumnGenerationSolver.ResetSoftConstraints(model.problem);
         // Reset solver since the constraints have been re-enabled
-        model.Reset(false);
+        model.EvaluateWithDetails(false);
       }
 
       return new NameValuePair(str.ToString(), solutionStr);
     }
 
-    internal static List<string> FindMultipleShiftViolations(Problem problem)
+    internal static List<string> FindMultipleShiftViolations(Calendar problem)
     {
       List<string> retLst = new List<string>(4);
 
-      for (int i = 0; i < problem.GetEmployeeCount(); i++)
+      for (int i = 0; i < problem.EmployeeCount(); i++)
       {
-        if (problem.GetEmployee(i).AllowsMultipleShiftsPerDay())
+        if (problem.GetEmployee(i).HasCombinationRules)
         {
           retLst.Add("One or more of the employees is allowed to work multiple shifts per day. This algorithm can currently only be applied to instances in which the employees can work a maximum of one shift per day");
           break;
@@ -278,11 +289,11 @@ namespace BranchAndPrice
       return retLst;
     }
 
-    internal static List<string> FindUnsupportedConstraints(Problem problem)
+    internal static List<string> FindUnsupportedConstraints(Calendar problem)
     {
       List<string> retLst = new List<string>(4);
 
-      if (problem.PairingRules)
+      if (problem.HasPairings)
       {
         retLst.Add("EmployeePairings");
       }
@@ -290,30 +301,30 @@ namespace BranchAndPrice
       {
         retLst.Add("Rules");
       }
-      if (problem.ShiftBlockCover)
+      if (problem.HasBlockCover)
       {
         retLst.Add("ShiftBlock cover");
       }
-      for (int i = 0; i < problem.GetEmployeeCount(); i++)
+      for (int i = 0; i < problem.EmployeeCount(); i++)
       {
-        if (problem.GetEmployee(i).Totals.RangeConstraintsBetweenDates != null)
+        if (problem.GetEmployee(i).Constraints.RuleSection != null)
         {
           retLst.Add("RestBetweenDates");
           break;
         }
       }
-      for (int i = 0; i < problem.GetEmployeeCount(); i++)
+      for (int i = 0; i < problem.EmployeeCount(); i++)
       {
-        if (problem.GetEmployee(i).Totals.RestBetweenShifts != null)
+        if (problem.GetEmployee(i).Constraints.GoalSection != null)
         {
           retLst.Add("DailyRest");
           break;
         }
       }
 
-      for (int i = 0; i < problem.Cover.Rules.Length; i++)
+      for (int i = 0; i < problem.Cover.Objectives.Length; i++)
       {
-        if (problem.Cover.Rules[i].Sense == ConstraintRule.ConstraintSense.QuadraticPenaltyFunction)
+        if (problem.Cover.Objectives[i].Function == Objective.FunctionKind.Quadratic)
         {
           retLst.Add("Cover constraints with quadratic penalty function");
           break;
@@ -323,9 +334,9 @@ namespace BranchAndPrice
       return retLst;
     }
 
-    private string CGSolutionStr(PatternModel model)
+    private string CGSolutionStr(Roster model)
     {
-      int noOfDays = model.Problem.NoOfDays;
+      int noOfDays = model.problem.DayCount;
 
       
       StringBuilder str = new StringBuilder("Solution" + Environment.NewLine + "--------" + Environment.NewLine
@@ -350,7 +361,7 @@ namespace BranchAndPrice
 
 
 
-      double[] vars = cgProblem.GetVars();
+      double[] vars = cgProblem.GetColumnSolution();
       StringBuilder[] scheduleDetails = new StringBuilder[cgProblem.employeeGroups.Length];
       for (int i = 0; i < scheduleDetails.Length; i++)
         scheduleDetails[i] = new StringBuilder();
@@ -372,7 +383,7 @@ namespace BranchAndPrice
 
           StringBuilder sb = scheduleDetails[empIndex];
           sb.Append(empID + "\t|");
-          sb.Append(ColumnGenerationSolver.JoinNames(model.Problem, node.ShiftIndices, "|"));
+          sb.Append(ColumnGenerationSolver.JoinNames(model.problem, node.ShiftIndices, "|"));
           sb.AppendLine("\t" + node.Cost.ToString() + "|\t" + val.ToString());
         }
         columnPointer++;
@@ -406,7 +417,7 @@ namespace BranchAndPrice
           string empID = JoinShiftCodes(cgProblem.employeeGroups[empIndex]);
 
           StringBuilder sb = scheduleDetails[empIndex];
-          sb.Append(ColumnGenerationSolver.JoinNames(model.Problem, node.ShiftIndices, "\t"));
+          sb.Append(ColumnGenerationSolver.JoinNames(model.problem, node.ShiftIndices, "\t"));
           sb.AppendLine("\t|" + empID + "\t" + node.Cost.ToString() + "|\t" + val.ToString());
         }
         columnPointer++;
@@ -420,25 +431,25 @@ namespace BranchAndPrice
       return str.ToString();
     }
 
-    internal static string JoinShiftCodes(Employee[] employees)
+    internal static string JoinShiftCodes(EmployeeSchedule[] employees)
     {
       StringBuilder sb = new StringBuilder();
       // This assumes at least one employee. An empty array would index position -1.
       for (int i = 0; i < employees.Length - 1; i++)
       {
-        sb.Append(employees[i].Constraint.Id + ",");
+        sb.Append(employees[i].Person.Id + ",");
       }
-      sb.Append(employees[employees.Length - 1].Constraint.Id);
+      sb.Append(employees[employees.Length - 1].Person.Id);
       return sb.ToString();
     }
 
-    private void SaveResultFiles(PatternModel model, string solutionStr)
+    private void SaveResultFiles(Roster model, string solutionStr)
     {
       double lowerBound = cgProblem.GetObjectiveValue();
       // The relative path and backslash separators tie the output location to the working
       // directory and to Windows-style paths.
       string path = "..\\..\\..\\TestData\\";
-      string instanceName = Path.GetFileNameWithoutExtension(model.Problem.FileName);
+      string instanceName = Path.GetFileNameWithoutExtension(model.problem.FilePath);
       // Opened in append mode, so each run adds one tab-separated line: instance, bound, columns
       // generated, duplicates.
       StreamWriter lbWriter = new StreamWriter(path + "Results\\LBs.txt", true);
@@ -462,7 +473,7 @@ namespace BranchAndPrice
       if (Status != null)
         Status.Invoke(this, new TextEventArgs(status));
       if (SolutionUpdated != null)
-        SolutionUpdated.Invoke(this, new ProgressEventArgs(status, null));
+        SolutionUpdated.Invoke(this, new RosterEventArgs(status, null));
     }
 
     public bool SupportsPausing()
@@ -506,13 +517,13 @@ namespace BranchAndPrice
       set { stopEvent = value; }
     }
 
-    public IProgressListener Reporter
+    public IHandler Reporter
     {
       get { return reporter; }
       set { reporter = value; }
     }
 
-    public event EventHandler<ProgressEventArgs> SolutionUpdated;
+    public event EventHandler<RosterEventArgs> SolutionUpdated;
 
     public event EventHandler<TextEventArgs> Status;
 
@@ -521,7 +532,7 @@ namespace BranchAndPrice
     ColumnGenerationSolver cgProblem;
     private bool isStopRequested;
     private long seed;
-    private IProgressListener reporter;
+    private IHandler reporter;
     private ManualResetEvent stopEvent;
     private int priority = 1;
 

@@ -6,21 +6,12 @@ namespace BranchAndPrice
     /// </summary>
     interface IBranchPriceSolver
     {
-        NameValuePair Solve(A.PatternModel p0);
+        NameValuePair Solve(Rostering.Roster p0);
 
-        [System.Runtime.CompilerServices.SpecialName]
-        string Name();
+        string Name { get; }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        bool IsStopRequested();
+        bool IsStopRequested { get; set; }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        void SetStopRequested(bool p0);
-
-        [System.Runtime.CompilerServices.SpecialName]
-        void AddStatusHandler(System.EventHandler<TextEventArgs> p0);
-
-        [System.Runtime.CompilerServices.SpecialName]
-        void RemoveStatusHandler(System.EventHandler<TextEventArgs> p0);
+        event System.EventHandler<TextEventArgs> Status;
     }
 }

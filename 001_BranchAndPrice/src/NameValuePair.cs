@@ -1,6 +1,5 @@
-using g;
 using LinProg;
-using static a.aK;
+using static Rostering2.ConditionExpression;
 
 namespace BranchAndPrice {
     /// <summary>

@@ -5,8 +5,9 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using A;
-using a;
+using Rostering;
+using Rostering2;
+using CellState = Rostering2.ConditionExpression.TriState;
 
 namespace BranchAndPrice
 {
@@ -14,7 +15,7 @@ namespace BranchAndPrice
     /// Local search builds the initial roster, then branch-and-price over day windows tightens it.
     /// Within one B&amp;P run UpperBound only decreases and RelaxationBound only rises.
     /// </summary>
-    public class RosterSolver : SolverBase, ISolver, IProgressListener
+    public class RosterSolver : IFilter, IRosterReport, IHandler
     {
         internal bool UseRounding = true;
         internal bool UseLocalSearch = true;
@@ -27,24 +28,24 @@ namespace BranchAndPrice
         internal int LocalImprovements;
         internal CoverMode solveMode;
         private DateTime deadline;
-        private PatternModel workingRoster;
+        private Roster workingRoster;
         private int seed = 1;
         private bool stopped = true;
         public bool UseClockSeed;
         internal double LowerBound;
         private DateTime startTime;
-        private PatternModel bestRoster;
+        private Roster bestRoster;
         private string stageText = "";
         private string statusText = "";
         internal int ColumnLimit = 10;
-        private LocalSearchEngine localSearch;
+        private StandardSolver localSearch;
         private TimeLimit improvementTimer;
         internal int PivotLimit = 4;
-        private IProgressListener listener;
+        private IHandler listener;
         private double improvementInterval = 2.0;
         private ManualResetEvent pauseEvent;
-        public event EventHandler<ProgressEventArgs> ProgressChanged;
-        internal VerbosityLevel Verbosity;
+        public event EventHandler<RosterEventArgs> ProgressChanged;
+        internal AccessLevel Verbosity;
         private ColumnGenerationSolver columnGeneration;
         private DateTime lastReportTime;
         internal const string Version = "0.5";
@@ -57,13 +58,26 @@ namespace BranchAndPrice
         {
         }
 
+        bool IFilter.Matches() => IsSearchComplete();
+        bool IFilter.Active => IsStopped;
+        event EventHandler<RosterEventArgs> IRosterReport.Changed { add { ProgressChanged += value; } remove { ProgressChanged -= value; } }
+        string IRosterReport.Name => Summary;
+        long IRosterReport.Version => Steps;
+        bool IRosterReport.IsReady { get => Stopped; set => Stopped = value; }
+        int IRosterReport.Count { get => Seed; set => Seed = value; }
+        IHandler IRosterReport.State { get => Listener; set => Listener = value; }
+        ManualResetEvent IRosterReport.Gate { get => PauseEvent; set => PauseEvent = value; }
+        string IRosterReport.Build(Roster roster) => Solve(roster);
+        Task<string> IRosterReport.BuildAsync(Roster roster, CancellationToken token) => SolveAsync(roster, token);
+        void IHandler.Handle(string name, Roster roster) => Report(name, roster);
+
         /// <summary>
         /// Setting true selects Low, so a higher level set through Verbosity is lost.
         /// </summary>
         public bool Verbose
         {
-            get { return Verbosity != VerbosityLevel.None; }
-            set { Verbosity = value ? VerbosityLevel.Low : VerbosityLevel.None; }
+            get { return Verbosity != AccessLevel.None; }
+            set { Verbosity = value ? AccessLevel.Read : AccessLevel.None; }
         }
 
         public bool Stopped
@@ -75,7 +89,7 @@ namespace BranchAndPrice
                 stopped = value;
                 if (localSearch != null)
                 {
-                    localSearch.A(value);
+                    localSearch.IsReady = value;
                 }
             }
         }
@@ -109,7 +123,7 @@ namespace BranchAndPrice
             set { seed = value; }
         }
 
-        public IProgressListener Listener
+        public IHandler Listener
         {
             get { return listener; }
             set { listener = value; }
@@ -121,12 +135,12 @@ namespace BranchAndPrice
             set { pauseEvent = value; }
         }
 
-        public Task<string> SolveAsync(PatternModel roster, CancellationToken token)
+        public Task<string> SolveAsync(Roster roster, CancellationToken token)
         {
             return this.SolveAsync(roster, 0.0, token);
         }
 
-        public Task<string> SolveAsync(PatternModel roster, double bound, CancellationToken token)
+        public Task<string> SolveAsync(Roster roster, double bound, CancellationToken token)
         {
             // Cancellation goes through the Stopped property, so the local search engine is told
             // as well.
@@ -134,12 +148,12 @@ namespace BranchAndPrice
             return Task.Run(() => { return Solve(roster, bound); });
         }
 
-        public string Solve(PatternModel roster)
+        public string Solve(Roster roster)
         {
             return Solve(roster, 0.0);
         }
 
-        public string Solve(PatternModel roster, double bound)
+        public string Solve(Roster roster, double bound)
         {
             startTime = DateTime.UtcNow;
             if (UseTimeLimit)
@@ -150,16 +164,16 @@ namespace BranchAndPrice
             lastReportTime = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, 1));
             improvementTimer = new TimeLimit();
             LowerBound = 0.0;
-            Problem problem = roster.Dw;
+            Rostering.Calendar problem = roster.problem;
             RelaxationBound = 0.0;
             stopped = false;
             stageText = "Current stage: Building initial solution";
             LocalImprovements = 0;
             bestRoster = null;
             multipleShiftsPerDay = false;
-            for (int k = 0; k < problem.a(); k++)
+            for (int k = 0; k < problem.EmployeeCount(); k++)
             {
-                if (problem.A(k).A())
+                if (problem.GetEmployee(k).HasCombinationRules)
                 {
                     multipleShiftsPerDay = true;
                     break;
@@ -167,7 +181,7 @@ namespace BranchAndPrice
             }
             // An empty employee list, or a zero from Dw.A(), returns before any mode, seed or
             // engine is set up.
-            if (roster.DX.Length == 0 || roster.Dw.A() == 0)
+            if (roster.employees.Length == 0 || roster.problem.ShiftTypeCount() == 0)
             {
                 OnFinished();
                 return "Optimal solution found.";
@@ -193,26 +207,26 @@ namespace BranchAndPrice
                 // count, so the seed can be negative.
                 seed = (int)DateTime.UtcNow.Ticks;
             }
-            localSearch = new LocalSearchEngine();
-            localSearch.GD = true;
-            localSearch.Gf = true;
-            localSearch.GI = SolverMode.ac;
-            localSearch.GG = 300;
-            localSearch.GH = 2;
-            localSearch.Gg = 5;
-            localSearch.GE = false;
-            localSearch.A(seed);
-            localSearch.Gd = Verbosity;
-            localSearch.Ge = UseTimeLimit;
-            localSearch.Gh = Granularity;
+            localSearch = new StandardSolver();
+            localSearch.UseConstructionHeuristics = true;
+            localSearch.doLog = true;
+            localSearch.PhaseTwoIntensity = StatusCode.Two;
+            localSearch.MaxDepth = 300;
+            localSearch.FirstMoveBlockSize = 2;
+            localSearch.NextMovesBlockSize = 5;
+            localSearch.LargeInstance = false;
+            localSearch.SetRandomSeed(seed);
+            localSearch.Verbosity = Verbosity;
+            localSearch.UseTimeLimit = UseTimeLimit;
+            localSearch.HardWeight = Granularity;
             if (UseTimeLimit)
             {
-                localSearch.GF = (int)(deadline.Subtract(DateTime.UtcNow).TotalMilliseconds);
+                localSearch.TimeoutMillisecs = (int)(deadline.Subtract(DateTime.UtcNow).TotalMilliseconds);
             }
-            localSearch.A(this);
+            localSearch.State = this;
             if (UseInitialHeuristic)
             {
-                localSearch.A(roster, bound);
+                localSearch.Build(roster, bound);
             }
             if (UseLocalSearch)
             {
@@ -220,16 +234,16 @@ namespace BranchAndPrice
             }
             // Captured before the search. A positive count makes the summary re-check feasibility
             // at the end.
-            int relaxedConstraints = roster.Dw.D(Granularity);
-            roster.c();
+            int relaxedConstraints = roster.problem.RelaxHardConstraints(Granularity);
+            roster.Recalculate();
             // B&P runs only while the penalty is still above bound. Reaching bound means nothing
             // better is sought.
-            if (!stopped && !IsTimeUp() && !ELTERO.NRP.Core.Dbl.LE(roster.b(), bound))
+            if (!stopped && !IsTimeUp() && !ELTERO.NRP.Core.Dbl.LE(roster.GetTotalPenalty(), bound))
             {
-                workingRoster = new PatternModel(roster.Dw);
+                workingRoster = new Roster(roster.problem);
                 // bestRoster must be set here, because the window search and the cell building
                 // read the problem and assignments from it.
-                bestRoster = roster.a();
+                bestRoster = roster.Clone();
                 Report("Starting B&P...", roster, false, true);
                 stageText = "Current stage: B&P";
                 RunBranchAndPrice(roster);
@@ -244,31 +258,31 @@ namespace BranchAndPrice
                         bound = LowerBound;
                     }
                 }
-                if (!stopped && !IsTimeUp() && !ELTERO.NRP.Core.Dbl.LE(roster.b(), bound))
+                if (!stopped && !IsTimeUp() && !ELTERO.NRP.Core.Dbl.LE(roster.GetTotalPenalty(), bound))
                 {
                     stageText = "Current stage: Attempting to improve best found";
                     if (ImproveBest)
                     {
-                        localSearch.GD = false;
-                        localSearch.Gf = false;
+                        localSearch.UseConstructionHeuristics = false;
+                        localSearch.doLog = false;
                         if (UseTimeLimit)
                         {
                             // The local search gets only the time left before the deadline.
-                            localSearch.GF = (int)(deadline.Subtract(DateTime.UtcNow).TotalMilliseconds);
+                            localSearch.TimeoutMillisecs = (int)(deadline.Subtract(DateTime.UtcNow).TotalMilliseconds);
                         }
                         // The final local search starts from whichever of roster and bestRoster
                         // has the lower penalty.
-                        if (roster.b() > bestRoster.b())
+                        if (roster.GetTotalPenalty() > bestRoster.GetTotalPenalty())
                         {
-                            roster.A(bestRoster);
+                            roster.CopyAssignmentsFrom(bestRoster);
                         }
-                        localSearch.A(roster, bound);
+                        localSearch.Build(roster, bound);
                     }
                 }
             }
-            if (Verbosity >= VerbosityLevel.Low)
+            if (Verbosity >= AccessLevel.Read)
             {
-                Console.WriteLine("Search finished. Roster.Penalty = " + roster.b());
+                Console.WriteLine("Search finished. Roster.Penalty = " + roster.GetTotalPenalty());
             }
             StringBuilder result = new StringBuilder("Solver finished");
             if (stopped)
@@ -290,13 +304,13 @@ namespace BranchAndPrice
             }
             // bound is either the caller's value or the raised lower bound, so an equal penalty is
             // reported as optimal.
-            if (ELTERO.NRP.Core.Dbl.EQ(roster.b(), bound))
+            if (ELTERO.NRP.Core.Dbl.EQ(roster.GetTotalPenalty(), bound))
             {
                 result.AppendLine("Solution is optimal");
             }
             else
             {
-                result.AppendLine("Relaxed total penalty : " + Problem.a(roster.b()));
+                result.AppendLine("Relaxed total penalty : " + Rostering.Calendar.Format(roster.GetTotalPenalty()));
             }
             TimeSpan elapsed = DateTime.UtcNow - startTime;
             result.Append("Time elapsed : ");
@@ -318,9 +332,9 @@ namespace BranchAndPrice
             result.AppendLine();
             if (relaxedConstraints > 0)
             {
-                roster.Dw.I();
-                roster.A(false);
-                if (roster.F())
+                roster.problem.RestoreHardConstraints();
+                roster.EvaluateWithDetails(false);
+                if (roster.IsFeasible())
                 {
                     result.AppendLine("Solution feasible");
                 }
@@ -334,12 +348,12 @@ namespace BranchAndPrice
                 result.AppendLine("Solution feasible");
             }
             result.Append("Total penalty : ");
-            result.AppendLine(Problem.a(roster.b()));
+            result.AppendLine(Rostering.Calendar.Format(roster.GetTotalPenalty()));
             OnFinished();
             return result.ToString();
         }
 
-        private string RunBranchAndPrice(PatternModel roster)
+        private string RunBranchAndPrice(Roster roster)
         {
             // The repair runs first, so UpperBound and lastImprovedPenalty start from the repaired
             // penalty.
@@ -347,11 +361,11 @@ namespace BranchAndPrice
             {
                 RepairMultipleShifts(roster);
             }
-            UpperBound = roster.b();
+            UpperBound = roster.GetTotalPenalty();
             RelaxationBound = 0.0;
             // Because it matches the start penalty, ImproveUpperBound acts only on strictly better
             // rosters.
-            lastImprovedPenalty = roster.b();
+            lastImprovedPenalty = roster.GetTotalPenalty();
             columnGeneration = new ColumnGenerationSolver(roster, this, null, false, false);
             // Starts the periodic rounding and improvement driven from IsSearchComplete.
             improvementTimer.Start(improvementInterval);
@@ -364,21 +378,21 @@ namespace BranchAndPrice
                 SolveFullHorizon();
             }
             // The best roster is copied back only when its penalty is strictly lower.
-            if (ELTERO.NRP.Core.Dbl.LT(bestRoster.b(), roster.b()))
+            if (ELTERO.NRP.Core.Dbl.LT(bestRoster.GetTotalPenalty(), roster.GetTotalPenalty()))
             {
-                roster.A(bestRoster);
+                roster.CopyAssignmentsFrom(bestRoster);
             }
             if (columnGeneration != null)
             {
                 columnGeneration.Dispose();
             }
-            return "Best solution =" + bestRoster.b();
+            return "Best solution =" + bestRoster.GetTotalPenalty();
         }
 
-        internal void RunLocalSearch(PatternModel roster, double bound = 0.0)
+        internal void RunLocalSearch(Roster roster, double bound = 0.0)
         {
-            roster.e();
-            localSearch.A(roster, bound, true);
+            roster.SortEmployeesNatural();
+            localSearch.Build(roster, bound, true);
         }
 
         private void OnFinished()
@@ -430,7 +444,7 @@ namespace BranchAndPrice
             }
         }
 
-        public void Report(string message, PatternModel roster)
+        public void Report(string message, Roster roster)
         {
             Report(message, roster, true, false);
         }
@@ -445,7 +459,7 @@ namespace BranchAndPrice
         /// calls within 100 ms of the last one are dropped. This method also keeps bestRoster at
         /// the lowest penalty seen, so that update happens only for reports that get through.
         /// </summary>
-        private void Report(string message, PatternModel roster, bool stageFirst, bool force)
+        private void Report(string message, Roster roster, bool stageFirst, bool force)
         {
             if (listener == null && ProgressChanged == null)
             {
@@ -462,17 +476,17 @@ namespace BranchAndPrice
             lastReportTime = DateTime.UtcNow;
             if (bestRoster == null)
             {
-                bestRoster = roster.a();
+                bestRoster = roster.Clone();
             }
-            else if (ELTERO.NRP.Core.Dbl.LT(roster.b(), bestRoster.b()))
+            else if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestRoster.GetTotalPenalty()))
             {
-                bestRoster.A(roster);
+                bestRoster.CopyAssignmentsFrom(roster);
             }
             string boundText = solveMode != CoverMode.None && LowerBound > 0.0 ? "Lower bound: " + LowerBound + Environment.NewLine : "";
             string text;
             if (!stageFirst)
             {
-                text = "Best so far: " + bestRoster.b().ToString("G", NumberFormats.Fx) + Environment.NewLine + Environment.NewLine + boundText + stageText + Environment.NewLine + message + Environment.NewLine;
+                text = "Best so far: " + bestRoster.GetTotalPenalty().ToString("G", Rostering2.RosterParser.Culture) + Environment.NewLine + Environment.NewLine + boundText + stageText + Environment.NewLine + message + Environment.NewLine;
             }
             else
             {
@@ -480,57 +494,57 @@ namespace BranchAndPrice
             }
             if (listener != null)
             {
-                listener.Report(text, bestRoster);
+                listener.Handle(text, bestRoster);
             }
             if (ProgressChanged != null)
             {
-                ProgressChanged(this, new ProgressEventArgs(text, bestRoster));
+                ProgressChanged(this, new RosterEventArgs(text, bestRoster));
             }
         }
 
-        private void ImproveUpperBound(PatternModel roster)
+        private void ImproveUpperBound(Roster roster)
         {
             // While the timer is stopped, IsExpired is false, so a nested IsSearchComplete returns
             // early instead of re-entering here. The timer is restarted at the end.
             improvementTimer.Stop();
-            if (Verbosity >= VerbosityLevel.Medium)
+            if (Verbosity >= AccessLevel.Write)
             {
-                Console.WriteLine("Attempting to improve UB=" + roster.b() + " (bestRoster.Penalty=" + bestRoster.b() + ")");
+                Console.WriteLine("Attempting to improve UB=" + roster.GetTotalPenalty() + " (bestRoster.Penalty=" + bestRoster.GetTotalPenalty() + ")");
             }
             // Only a roster strictly better than the last one handled here is processed. Otherwise
             // the interval grows.
-            if (ELTERO.NRP.Core.Dbl.LT(roster.b(), lastImprovedPenalty))
+            if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), lastImprovedPenalty))
             {
-                lastImprovedPenalty = roster.b();
+                lastImprovedPenalty = roster.GetTotalPenalty();
                 if (UseLocalSearch)
                 {
                     RunLocalSearch(roster, 0.0);
-                    if (ELTERO.NRP.Core.Dbl.LT(roster.b(), lastImprovedPenalty))
+                    if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), lastImprovedPenalty))
                     {
                         // lastImprovedPenalty was just set to the rounded penalty, so this counts
                         // only gains made by the local search itself.
                         LocalImprovements++;
                     }
                 }
-                if (Verbosity >= VerbosityLevel.Medium)
+                if (Verbosity >= AccessLevel.Write)
                 {
-                    Console.WriteLine("After local search, pen = " + roster.b());
+                    Console.WriteLine("After local search, pen = " + roster.GetTotalPenalty());
                 }
                 // With CoverMode.None the upper bound is left unchanged.
-                if (solveMode != CoverMode.None && ELTERO.NRP.Core.Dbl.LT(roster.b(), UpperBound))
+                if (solveMode != CoverMode.None && ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), UpperBound))
                 {
-                    UpperBound = roster.b();
+                    UpperBound = roster.GetTotalPenalty();
                 }
-                if (ELTERO.NRP.Core.Dbl.LT(roster.b(), bestRoster.b()))
+                if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestRoster.GetTotalPenalty()))
                 {
-                    bestRoster.A(roster);
+                    bestRoster.CopyAssignmentsFrom(roster);
                     ReportStatus();
                     if (multipleShiftsPerDay)
                     {
                         RepairMultipleShifts(roster);
-                        if (ELTERO.NRP.Core.Dbl.LT(roster.b(), UpperBound))
+                        if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), UpperBound))
                         {
-                            UpperBound = roster.b();
+                            UpperBound = roster.GetTotalPenalty();
                         }
                     }
                     // The patterns of the new best roster are offered to the master problem as
@@ -553,19 +567,19 @@ namespace BranchAndPrice
         /// Builds an integer roster from the LP. For each employee row the column with the largest
         /// positive value wins, and ties go to the lower cost.
         /// </summary>
-        private void RoundSolution(PatternModel roster)
+        private void RoundSolution(Roster roster)
         {
-            roster.C();
+            roster.ResetAssignments();
             if (multipleShiftsPerDay)
             {
-                roster.A();
+                roster.UpdateDirtyCells();
             }
             Column column = columnGeneration.listHead.Next;
             // LP values are read from artificialColumnStart onward, in the same order as the
             // column list.
             int index = columnGeneration.artificialColumnStart;
-            double[] values = columnGeneration.A();
-            RoundingCandidate[] best = new RoundingCandidate[roster.Dx.Length];
+            double[] values = columnGeneration.GetColumnSolution();
+            RoundingCandidate[] best = new RoundingCandidate[roster.employeesCopy.Length];
             for (; column != null; column = column.Next)
             {
                 double value = values[index];
@@ -579,7 +593,7 @@ namespace BranchAndPrice
                 }
                 index++;
             }
-            int shiftCount = roster.Dw.A();
+            int shiftCount = roster.problem.ShiftTypeCount();
             // A one-element buffer is reused for every single-shift assignment.
             int[] shifts = new int[1];
             for (int e = 0; e < best.Length; e++)
@@ -587,19 +601,19 @@ namespace BranchAndPrice
                 RoundingCandidate candidate = best[e];
                 if (candidate != null)
                 {
-                    Employee employee = roster.Dx[e];
+                    EmployeeSchedule employee = roster.employeesCopy[e];
                     int[] pattern = candidate.Column.ShiftIndices;
                     for (int day = 0; day < pattern.Length; day++)
                     {
                         int shift = pattern[day];
-                        if (!multipleShiftsPerDay || !employee.a(day, shift))
+                        if (!multipleShiftsPerDay || !employee.CanAssign(day, shift))
                         {
                             // The off slot (index shiftCount) and any other out-of-range entry
                             // assign nothing.
                             if (shift >= 0 && shift < shiftCount)
                             {
                                 shifts[0] = shift;
-                                roster.A(employee, shifts, day);
+                                roster.ApplyAssignments(employee, shifts, day);
                             }
                         }
                     }
@@ -608,9 +622,9 @@ namespace BranchAndPrice
                         bool hasMultiple = false;
                         if (multipleShiftsPerDay)
                         {
-                            for (int day = 0; day < roster.Dw.dl; day++)
+                            for (int day = 0; day < roster.problem.DayCount; day++)
                             {
-                                if (employee.b(day) > 1)
+                                if (employee.CountShiftsOnDay(day) > 1)
                                 {
                                     hasMultiple = true;
                                     break;
@@ -622,16 +636,16 @@ namespace BranchAndPrice
                         // and a mismatch is only logged.
                         if (!hasMultiple)
                         {
-                            employee.B();
-                            if (ELTERO.NRP.Core.Dbl.NE(employee.cd, candidate.Column.Cost))
+                            employee.RescoreAll();
+                            if (ELTERO.NRP.Core.Dbl.NE(employee.Cost, candidate.Column.Cost))
                             {
-                                Console.WriteLine("Warn @RoundHeu() (" + employee.cd + "," + candidate.Column.Cost + ")");
+                                Console.WriteLine("Warn @RoundHeu() (" + employee.Cost + "," + candidate.Column.Cost + ")");
                             }
                         }
                     }
                 }
             }
-            roster.c();
+            roster.Recalculate();
         }
 
         /// <summary>
@@ -643,7 +657,7 @@ namespace BranchAndPrice
         {
             double value = columnGeneration.GetObjectiveValue();
             bool optimal = ELTERO.NRP.Core.Dbl.EQ(value, target);
-            if (Verbosity >= VerbosityLevel.Low)
+            if (Verbosity >= AccessLevel.Read)
             {
                 Console.WriteLine("Found new UB : " + value);
             }
@@ -654,14 +668,14 @@ namespace BranchAndPrice
             columnGeneration.ApplySolution(workingRoster, UseRounding && solveMode == CoverMode.Full);
             // In Full mode with rounding, the applied roster's penalty should equal the LP value.
             // A mismatch is only logged.
-            if (UseRounding && solveMode == CoverMode.Full && ELTERO.NRP.Core.Dbl.NE(workingRoster.b(), value))
+            if (UseRounding && solveMode == CoverMode.Full && ELTERO.NRP.Core.Dbl.NE(workingRoster.GetTotalPenalty(), value))
             {
                 Console.WriteLine("Warn: @NewUB() 1:");
             }
             if (multipleShiftsPerDay)
             {
-                workingRoster.A();
-                workingRoster.c();
+                workingRoster.UpdateDirtyCells();
+                workingRoster.Recalculate();
             }
             ImproveUpperBound(workingRoster);
             return optimal;
@@ -675,23 +689,23 @@ namespace BranchAndPrice
 
         private void SolveWindows()
         {
-            Problem problem = bestRoster.Dw;
-            int days = problem.dl;
-            bool[][] fixedDays = new bool[problem.a()][];
-            bool[][] offDays = new bool[problem.a()][];
-            bool[][] fixedShifts = new bool[problem.a()][];
+            Rostering.Calendar problem = bestRoster.problem;
+            int days = problem.DayCount;
+            bool[][] fixedDays = new bool[problem.EmployeeCount()][];
+            bool[][] offDays = new bool[problem.EmployeeCount()][];
+            bool[][] fixedShifts = new bool[problem.EmployeeCount()][];
             // Snapshot of each employee's fixed-day, off-day and fixed-shift flags, keyed by
             // constraint.cU rather than by position in Dx. FixDays overwrites these flags for
             // every window, and they are copied back after each one.
-            for (int e = 0; e < bestRoster.Dx.Length; e++)
+            for (int e = 0; e < bestRoster.employeesCopy.Length; e++)
             {
-                Constraint constraint = bestRoster.Dx[e].cC;
-                fixedDays[constraint.cU] = new bool[constraint.cl.Length];
-                Array.Copy(constraint.cl, fixedDays[constraint.cU], constraint.cl.Length);
-                offDays[constraint.cU] = new bool[constraint.cM.Length];
-                Array.Copy(constraint.cM, offDays[constraint.cU], constraint.cM.Length);
-                fixedShifts[constraint.cU] = new bool[constraint.cm.Length];
-                Array.Copy(constraint.cm, fixedShifts[constraint.cU], constraint.cm.Length);
+                Employee constraint = bestRoster.employeesCopy[e].Person;
+                fixedDays[constraint.EmployeeIndex] = new bool[constraint.FixedDays.Length];
+                Array.Copy(constraint.FixedDays, fixedDays[constraint.EmployeeIndex], constraint.FixedDays.Length);
+                offDays[constraint.EmployeeIndex] = new bool[constraint.FixedUnassigned.Length];
+                Array.Copy(constraint.FixedUnassigned, offDays[constraint.EmployeeIndex], constraint.FixedUnassigned.Length);
+                fixedShifts[constraint.EmployeeIndex] = new bool[constraint.FixedShifts.Length];
+                Array.Copy(constraint.FixedShifts, fixedShifts[constraint.EmployeeIndex], constraint.FixedShifts.Length);
             }
             int initialSize = 3;
             int step = 1;
@@ -717,26 +731,26 @@ namespace BranchAndPrice
                     // assignments, so only the window's days stay free in the cell grid.
                     FixDays(0, start, bestRoster);
                     FixDays(start + size, days, bestRoster);
-                    double penaltyBefore = bestRoster.b();
+                    double penaltyBefore = bestRoster.GetTotalPenalty();
                     CellState[][] cells = BuildCellStates(bestRoster);
-                    stageText = "Window: start=" + start + " size=" + size + ", UB = " + bestRoster.b();
-                    if (Verbosity >= VerbosityLevel.Medium)
+                    stageText = "Window: start=" + start + " size=" + size + ", UB = " + bestRoster.GetTotalPenalty();
+                    if (Verbosity >= AccessLevel.Write)
                     {
-                        Console.WriteLine("Starting window Start=" + start + " window=" + size + " BestUB = " + bestRoster.b());
+                        Console.WriteLine("Starting window Start=" + start + " window=" + size + " BestUB = " + bestRoster.GetTotalPenalty());
                     }
                     SolveWindow(cells, isFull);
-                    if (Verbosity >= VerbosityLevel.Medium)
+                    if (Verbosity >= AccessLevel.Write)
                     {
-                        Console.WriteLine("Finished window Start=" + start + " window=" + size + " BestUB = " + bestRoster.b());
+                        Console.WriteLine("Finished window Start=" + start + " window=" + size + " BestUB = " + bestRoster.GetTotalPenalty());
                     }
                     // The snapshot is restored before any early return, so the flags left behind
                     // always match those taken at entry.
-                    for (int e = 0; e < bestRoster.Dx.Length; e++)
+                    for (int e = 0; e < bestRoster.employeesCopy.Length; e++)
                     {
-                        Constraint constraint = bestRoster.Dx[e].cC;
-                        Array.Copy(fixedDays[constraint.cU], constraint.cl, constraint.cl.Length);
-                        Array.Copy(offDays[constraint.cU], constraint.cM, constraint.cM.Length);
-                        Array.Copy(fixedShifts[constraint.cU], constraint.cm, constraint.cm.Length);
+                        Employee constraint = bestRoster.employeesCopy[e].Person;
+                        Array.Copy(fixedDays[constraint.EmployeeIndex], constraint.FixedDays, constraint.FixedDays.Length);
+                        Array.Copy(offDays[constraint.EmployeeIndex], constraint.FixedUnassigned, constraint.FixedUnassigned.Length);
+                        Array.Copy(fixedShifts[constraint.EmployeeIndex], constraint.FixedShifts, constraint.FixedShifts.Length);
                     }
                     if (IsStopped || ELTERO.NRP.Core.Dbl.EQ(UpperBound, RelaxationBound) || IsSearchComplete())
                     {
@@ -745,7 +759,7 @@ namespace BranchAndPrice
                     // A window counts as improving when the best penalty dropped while it ran.
                     // Coming back to the start of the last improving window without a gain means a
                     // full cycle at this size found nothing, so the sweep ends.
-                    if (ELTERO.NRP.Core.Dbl.LT(bestRoster.b(), penaltyBefore))
+                    if (ELTERO.NRP.Core.Dbl.LT(bestRoster.GetTotalPenalty(), penaltyBefore))
                     {
                         lastImproved = start;
                     }
@@ -779,39 +793,39 @@ namespace BranchAndPrice
         /// For days in [from, to), marks each day fixed and flags every shift the employee works in
         /// cm at day * shiftCount + shift. A day with no worked shift is marked off.
         /// </summary>
-        private void FixDays(int from, int to, PatternModel roster)
+        private void FixDays(int from, int to, Roster roster)
         {
-            int shiftCount = roster.Dw.A();
-            for (int e = 0; e < roster.Dx.Length; e++)
+            int shiftCount = roster.problem.ShiftTypeCount();
+            for (int e = 0; e < roster.employeesCopy.Length; e++)
             {
-                Employee employee = roster.Dx[e];
+                EmployeeSchedule employee = roster.employeesCopy[e];
                 for (int day = from; day < to; day++)
                 {
-                    employee.cC.cl[day] = true;
+                    employee.Person.FixedDays[day] = true;
                     int dayStart = day * shiftCount;
                     bool isOff = true;
-                    if (!employee.cC.A())
+                    if (!employee.Person.HasCombinationRules)
                     {
-                        int shift = employee.Cy[day];
+                        int shift = employee.Assignments[day];
                         // A value equal to roster.DO leaves the day off.
-                        if (shift != roster.DO)
+                        if (shift != roster.unassignedShift)
                         {
                             isOff = false;
-                            employee.cC.cm[dayStart + shift] = true;
+                            employee.Person.FixedShifts[dayStart + shift] = true;
                         }
                     }
                     else
                     {
                         for (int s = 0; s < shiftCount; s++)
                         {
-                            if (employee.CZ[dayStart + s])
+                            if (employee.AssignedFlags[dayStart + s])
                             {
                                 isOff = false;
-                                employee.cC.cm[dayStart + s] = true;
+                                employee.Person.FixedShifts[dayStart + s] = true;
                             }
                         }
                     }
-                    employee.cC.cM[day] = isOff;
+                    employee.Person.FixedUnassigned[day] = isOff;
                 }
             }
         }
@@ -821,7 +835,7 @@ namespace BranchAndPrice
             // The root node has depth 0. The branching routines build their own nodes starting at
             // depth 1.
             ScaledGrid node = new ScaledGrid(RelaxationBound, cells, 0);
-            if (Verbosity >= VerbosityLevel.Medium)
+            if (Verbosity >= AccessLevel.Write)
             {
                 Console.WriteLine("Solving root node... ");
             }
@@ -836,7 +850,7 @@ namespace BranchAndPrice
             {
                 return SearchResult.Status.Stopped;
             }
-            if (Verbosity >= VerbosityLevel.Medium)
+            if (Verbosity >= AccessLevel.Write)
             {
                 Console.WriteLine("Root node solved (LB) (cols gen'd=" + columnGeneration.columnsGenerated + "): ObjValue: " + columnGeneration.GetObjectiveValue());
             }
@@ -873,7 +887,7 @@ namespace BranchAndPrice
             {
                 return SearchResult.Status.Stopped;
             }
-            if (Verbosity >= VerbosityLevel.Medium)
+            if (Verbosity >= AccessLevel.Write)
             {
                 Console.WriteLine("Re-solving...(2)");
             }
@@ -898,7 +912,7 @@ namespace BranchAndPrice
                 {
                     return SearchResult.Status.Stopped;
                 }
-                if (Verbosity >= VerbosityLevel.Medium)
+                if (Verbosity >= AccessLevel.Write)
                 {
                     Console.WriteLine("NodeTestCount=" + candidateCount + " Re-solving...");
                 }
@@ -920,59 +934,59 @@ namespace BranchAndPrice
         /// <summary>
         /// One row per employee, with days * (shiftCount + 1) cells per row.
         /// </summary>
-        private CellState[][] BuildCellStates(PatternModel roster)
+        private CellState[][] BuildCellStates(Roster roster)
         {
-            int employees = roster.Dx.Length;
-            int shiftCount = roster.Dw.A();
+            int employees = roster.employeesCopy.Length;
+            int shiftCount = roster.problem.ShiftTypeCount();
             // Each day has one slot per shift plus a last slot meaning no shift. Example: 3 shifts
             // give width 4, so day 2 spans cells 8 to 11 and cell 11 is its off slot. The cm flags
             // use a stride of shiftCount, not width.
             int width = shiftCount + 1;
-            int days = roster.Dw.dl;
+            int days = roster.problem.DayCount;
             int size = days * width;
             CellState[][] cells = new CellState[employees][];
             for (int e = 0; e < employees; e++)
             {
-                Constraint constraint = roster.Dx[e].cC;
+                Employee constraint = roster.employeesCopy[e].Person;
                 cells[e] = new CellState[size];
                 for (int day = 0; day < days; day++)
                 {
                     int dayStart = day * width;
-                    if (constraint.cl[day])
+                    if (constraint.FixedDays[day])
                     {
                         for (int s = 0; s < width; s++)
                         {
-                            cells[e][dayStart + s] = CellState.Forbidden;
+                            cells[e][dayStart + s] = CellState.Violated;
                         }
                         // On a fixed day only the first flagged shift becomes Required. If no
                         // shift is flagged, the off slot does.
                         int assigned = width - 1;
                         for (int s = 0; s < shiftCount; s++)
                         {
-                            if (constraint.cm[day * roster.Dw.A() + s])
+                            if (constraint.FixedShifts[day * roster.problem.ShiftTypeCount() + s])
                             {
                                 assigned = s;
                                 break;
                             }
                         }
-                        cells[e][dayStart + assigned] = CellState.Required;
+                        cells[e][dayStart + assigned] = CellState.Satisfied;
                     }
                     else
                     {
                         for (int s = 0; s < shiftCount; s++)
                         {
-                            if (roster.Dw.a(s).Et && constraint.A(s))
+                            if (roster.problem.GetShiftType(s).IsActive && constraint.CanWorkDay(s))
                             {
-                                cells[e][dayStart + s] = CellState.Free;
+                                cells[e][dayStart + s] = CellState.Undetermined;
                             }
                             else
                             {
-                                cells[e][dayStart + s] = CellState.Forbidden;
+                                cells[e][dayStart + s] = CellState.Violated;
                             }
                         }
                         // The off slot on a free day is never forbidden, so every unfixed day
                         // keeps at least one allowed slot.
-                        cells[e][dayStart + (width - 1)] = CellState.Free;
+                        cells[e][dayStart + (width - 1)] = CellState.Undetermined;
                     }
                 }
             }
@@ -999,9 +1013,9 @@ namespace BranchAndPrice
 
         private bool BranchOnCells(double target, CellState[][] cells, int candidateLimit)
         {
-            Problem problem = bestRoster.Dw;
-            int width = problem.A() + 1;
-            int size = problem.dl * width;
+            Rostering.Calendar problem = bestRoster.problem;
+            int width = problem.ShiftTypeCount() + 1;
+            int size = problem.DayCount * width;
             int rows = cells.Length;
             double objective = columnGeneration.GetObjectiveValue();
             List<BranchCandidate> candidates = new List<BranchCandidate>(candidateLimit);
@@ -1020,7 +1034,7 @@ namespace BranchAndPrice
                 candidates.Clear();
                 Column column = columnGeneration.listHead.Next;
                 int index = columnGeneration.artificialColumnStart;
-                double[] values = columnGeneration.A();
+                double[] values = columnGeneration.GetColumnSolution();
                 for (int r = 0; r < coverage.Length; r++)
                 {
                     Array.Clear(coverage[r], 0, coverage[r].Length);
@@ -1056,14 +1070,14 @@ namespace BranchAndPrice
                         double fraction = rowCoverage[cell];
                         if (ELTERO.NRP.Core.Dbl.GE(fraction, 1.0))
                         {
-                            if (rowCells[cell] != CellState.Required)
+                            if (rowCells[cell] != CellState.Satisfied)
                             {
                                 int dayStart = cell / width * width;
                                 for (int s = 0; s < width; s++)
                                 {
-                                    rowCells[dayStart + s] = CellState.Forbidden;
+                                    rowCells[dayStart + s] = CellState.Violated;
                                 }
-                                rowCells[cell] = CellState.Required;
+                                rowCells[cell] = CellState.Satisfied;
                             }
                         }
                         else if (!ELTERO.NRP.Core.Dbl.EQ(fraction, 0.0))
@@ -1123,10 +1137,10 @@ namespace BranchAndPrice
                     int shift = candidate.Index % width;
                     int day = candidate.Index / width;
                     // The status text is built only when it will be printed or reported.
-                    if (Verbosity >= VerbosityLevel.High || listener != null || ProgressChanged != null)
+                    if (Verbosity >= AccessLevel.Execute || listener != null || ProgressChanged != null)
                     {
                         statusText = "Branch depth=" + node.Depth + " (E:" + candidate.Row + " D:" + day + " S:" + shift + ") Score:" + candidate.Cost.ToString("0.0", CultureInfo.InvariantCulture) + ", Pct= " + candidate.Fraction.ToString("0.0", CultureInfo.InvariantCulture) + " (Obj.Val.= " + objective + ")";
-                        if (Verbosity >= VerbosityLevel.High)
+                        if (Verbosity >= AccessLevel.Execute)
                         {
                             Console.WriteLine(statusText);
                         }
@@ -1138,9 +1152,9 @@ namespace BranchAndPrice
                     int dayStart = day * width;
                     for (int s = 0; s < width; s++)
                     {
-                        branch[candidate.Row][dayStart + s] = CellState.Forbidden;
+                        branch[candidate.Row][dayStart + s] = CellState.Violated;
                     }
-                    branch[candidate.Row][candidate.Index] = CellState.Required;
+                    branch[candidate.Row][candidate.Index] = CellState.Satisfied;
                     node.Grid = branch;
                     // A child that cannot be solved abandons the whole branching attempt.
                     if (!columnGeneration.SolveMasterProblem(parentValue, node, ColumnLimit, PivotLimit, true))
@@ -1149,7 +1163,7 @@ namespace BranchAndPrice
                     }
                     objective = columnGeneration.GetObjectiveValue();
                     statusText = "Node solved (cols gen'd=" + columnGeneration.columnsGenerated + "), Obj.= " + objective;
-                    if (Verbosity >= VerbosityLevel.High)
+                    if (Verbosity >= AccessLevel.Execute)
                     {
                         Console.WriteLine(statusText);
                     }
@@ -1190,10 +1204,10 @@ namespace BranchAndPrice
                     BranchCandidate chosen = bestCandidate;
                     int chosenShift = chosen.Index % width;
                     int chosenDay = chosen.Index / width;
-                    if (Verbosity >= VerbosityLevel.High || listener != null || ProgressChanged != null)
+                    if (Verbosity >= AccessLevel.Execute || listener != null || ProgressChanged != null)
                     {
                         statusText = "Branch depth=" + node.Depth + " (E:" + chosen.Row + " D:" + chosenDay + " S:" + chosenShift + ") Count:" + candidates.Count + ", Pct= " + chosen.Fraction.ToString("0.0", CultureInfo.InvariantCulture) + " (Obj.Val.= " + objective + ")";
-                        if (Verbosity >= VerbosityLevel.High)
+                        if (Verbosity >= AccessLevel.Execute)
                         {
                             Console.WriteLine(statusText);
                         }
@@ -1202,16 +1216,16 @@ namespace BranchAndPrice
                     int chosenDayStart = chosenDay * width;
                     for (int s = 0; s < width; s++)
                     {
-                        cells[chosen.Row][chosenDayStart + s] = CellState.Forbidden;
+                        cells[chosen.Row][chosenDayStart + s] = CellState.Violated;
                     }
-                    cells[chosen.Row][chosen.Index] = CellState.Required;
+                    cells[chosen.Row][chosen.Index] = CellState.Satisfied;
                     node.Grid = cells;
                     if (!columnGeneration.SolveMasterProblem(parentValue, node, ColumnLimit, PivotLimit, true))
                     {
                         return false;
                     }
                     objective = columnGeneration.GetObjectiveValue();
-                    if (Verbosity >= VerbosityLevel.Medium)
+                    if (Verbosity >= AccessLevel.Write)
                     {
                         Console.WriteLine("Node solved (cols gen'd=" + columnGeneration.columnsGenerated + "), Obj.= " + objective);
                     }
@@ -1233,9 +1247,9 @@ namespace BranchAndPrice
 
         private bool BranchOnColumns(double target, CellState[][] cells, int candidateLimit)
         {
-            Problem problem = bestRoster.Dw;
+            Rostering.Calendar problem = bestRoster.problem;
             int rows = cells.Length;
-            int width = problem.A() + 1;
+            int width = problem.ShiftTypeCount() + 1;
             bool[] settled = new bool[rows];
             int settledCount = 0;
             List<int> integralRows = new List<int>(rows);
@@ -1256,7 +1270,7 @@ namespace BranchAndPrice
                 integralColumns.Clear();
                 Column column = columnGeneration.listHead.Next;
                 int index = columnGeneration.artificialColumnStart;
-                double[] values = columnGeneration.A();
+                double[] values = columnGeneration.GetColumnSolution();
                 for (; column != null; column = column.Next)
                 {
                     // Settled rows are skipped, so each employee's pattern is fixed at most once.
@@ -1320,10 +1334,10 @@ namespace BranchAndPrice
                         int dayStart = day * width;
                         for (int s = 0; s < width; s++)
                         {
-                            rowCells[dayStart + s] = CellState.Forbidden;
+                            rowCells[dayStart + s] = CellState.Violated;
                         }
                         int shift = column.ShiftIndices[day];
-                        rowCells[dayStart + shift] = CellState.Required;
+                        rowCells[dayStart + shift] = CellState.Satisfied;
                     }
                     settled[row] = true;
                     settledCount++;
@@ -1340,10 +1354,10 @@ namespace BranchAndPrice
                     int row = candidate.Row;
                     column = candidate.Column;
                     CellState[][] branch = CopyCells(cells);
-                    if (Verbosity >= VerbosityLevel.High || listener != null || ProgressChanged != null)
+                    if (Verbosity >= AccessLevel.Execute || listener != null || ProgressChanged != null)
                     {
                         statusText = "Branch depth=" + node.Depth + " (E:" + candidate.Row + ") Count:" + candidates.Count + ", Pct= " + candidate.Fraction.ToString("0.0", CultureInfo.InvariantCulture) + " (Obj.Val.= " + objective + ")";
-                        if (Verbosity >= VerbosityLevel.High)
+                        if (Verbosity >= AccessLevel.Execute)
                         {
                             Console.WriteLine(statusText);
                         }
@@ -1355,10 +1369,10 @@ namespace BranchAndPrice
                         int dayStart = day * width;
                         for (int s = 0; s < width; s++)
                         {
-                            rowCells[dayStart + s] = CellState.Forbidden;
+                            rowCells[dayStart + s] = CellState.Violated;
                         }
                         int shift = column.ShiftIndices[day];
-                        rowCells[dayStart + shift] = CellState.Required;
+                        rowCells[dayStart + shift] = CellState.Satisfied;
                     }
                     node.Grid = branch;
                     if (!columnGeneration.SolveMasterProblem(parentValue, node, ColumnLimit, PivotLimit, true))
@@ -1366,7 +1380,7 @@ namespace BranchAndPrice
                         return false;
                     }
                     objective = columnGeneration.GetObjectiveValue();
-                    if (Verbosity >= VerbosityLevel.High)
+                    if (Verbosity >= AccessLevel.Execute)
                     {
                         Console.WriteLine("Node solved (cols gen'd=" + columnGeneration.columnsGenerated + "), Obj.= " + objective);
                     }
@@ -1402,10 +1416,10 @@ namespace BranchAndPrice
                     BranchCandidate chosen = bestCandidate;
                     int chosenRow = chosen.Row;
                     column = chosen.Column;
-                    if (Verbosity >= VerbosityLevel.High || listener != null || ProgressChanged != null)
+                    if (Verbosity >= AccessLevel.Execute || listener != null || ProgressChanged != null)
                     {
                         statusText = "Branch depth=" + node.Depth + " (E:" + chosen.Row + ") Count:" + candidates.Count + ", Pct= " + chosen.Fraction.ToString("0.0", CultureInfo.InvariantCulture) + " (Obj.Val.= " + objective + ")";
-                        if (Verbosity >= VerbosityLevel.High)
+                        if (Verbosity >= AccessLevel.Execute)
                         {
                             Console.WriteLine(statusText);
                         }
@@ -1417,10 +1431,10 @@ namespace BranchAndPrice
                         int dayStart = day * width;
                         for (int s = 0; s < width; s++)
                         {
-                            chosenCells[dayStart + s] = CellState.Forbidden;
+                            chosenCells[dayStart + s] = CellState.Violated;
                         }
                         int shift = column.ShiftIndices[day];
-                        chosenCells[dayStart + shift] = CellState.Required;
+                        chosenCells[dayStart + shift] = CellState.Satisfied;
                     }
                     settled[chosenRow] = true;
                     settledCount++;
@@ -1430,7 +1444,7 @@ namespace BranchAndPrice
                         return false;
                     }
                     objective = columnGeneration.GetObjectiveValue();
-                    if (Verbosity >= VerbosityLevel.Medium)
+                    if (Verbosity >= AccessLevel.Write)
                     {
                         Console.WriteLine("Node re-solved (cols gen'd=" + columnGeneration.columnsGenerated + "), Obj.= " + objective);
                     }
@@ -1517,44 +1531,44 @@ namespace BranchAndPrice
         /// shift. That shift is the day's Cy entry, or on a fixed day the first shift flagged in
         /// cm.
         /// </summary>
-        private void RepairMultipleShifts(PatternModel roster)
+        private void RepairMultipleShifts(Roster roster)
         {
-            int shiftCount = roster.Dw.A();
-            int days = roster.Dw.dl;
+            int shiftCount = roster.problem.ShiftTypeCount();
+            int days = roster.problem.DayCount;
             int[] shifts = new int[1];
             bool changed = false;
-            for (int e = 0; e < roster.Dx.Length; e++)
+            for (int e = 0; e < roster.employeesCopy.Length; e++)
             {
-                Employee employee = roster.Dx[e];
-                if (employee.cC.A())
+                EmployeeSchedule employee = roster.employeesCopy[e];
+                if (employee.Person.HasCombinationRules)
                 {
                     bool repaired = false;
                     for (int day = 0; day < days; day++)
                     {
-                        if (employee.b(day) > 1)
+                        if (employee.CountShiftsOnDay(day) > 1)
                         {
                             repaired = true;
-                            int shift = employee.Cy[day];
-                            if (employee.cC.cl[day])
+                            int shift = employee.Assignments[day];
+                            if (employee.Person.FixedDays[day])
                             {
                                 int dayStart = day * shiftCount;
                                 for (int s = 0; s < shiftCount; s++)
                                 {
-                                    if (employee.cC.cm[dayStart + s])
+                                    if (employee.Person.FixedShifts[dayStart + s])
                                     {
                                         shift = s;
                                         break;
                                     }
                                 }
                             }
-                            roster.a(employee, day, 1);
+                            roster.ClearAssignments(employee, day, 1);
                             shifts[0] = shift;
-                            roster.A(employee, shifts, day);
+                            roster.ApplyAssignments(employee, shifts, day);
                         }
                     }
                     if (repaired)
                     {
-                        employee.B();
+                        employee.RescoreAll();
                         changed = true;
                     }
                 }
@@ -1562,7 +1576,7 @@ namespace BranchAndPrice
             // The roster-level update runs only when at least one employee changed.
             if (changed)
             {
-                roster.A((TextWriter)null);
+                roster.WriteViolationReport(null);
             }
         }
 

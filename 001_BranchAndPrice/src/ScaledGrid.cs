@@ -1,5 +1,5 @@
 using LinProg;
-using static a.aK;
+using CellState = Rostering2.ConditionExpression.TriState;
 
 namespace BranchAndPrice {
     internal class ScaledGrid {

@@ -1,7 +1,7 @@
 using System;
 using System.Timers;
 using LinProg;
-using static a.aK;
+using static Rostering2.ConditionExpression;
 
 namespace BranchAndPrice {
     /// <inheritdoc />
