@@ -108,6 +108,14 @@ namespace Optimization
         }
 
         /// <summary>
+        /// An upward triangle (an ascending sort mark) whose bottom-left corner is at location.
+        /// </summary>
+        internal static void DrawUpwardTriangle(IDrawingContext drawingContext, SBrush brush, Pen pen, SPoint location, double width, double height)
+        {
+            DrawTriangle(drawingContext, brush, pen, location, new SPoint(location.X + width, location.Y), new SPoint(location.X + width / 2, location.Y - height));
+        }
+
+        /// <summary>
         /// A right-pointing triangle (a submenu arrow) whose bottom-left corner is at location.
         /// </summary>
         internal static void DrawRightArrow(IDrawingContext drawingContext, SBrush brush, Pen pen, SPoint location, double width, double height)

@@ -160,9 +160,10 @@ namespace RosterViewerLib.SimpleFramework
         }
 
         /// <summary>
-        /// The mouse position relative to the container's location.
+        /// The mouse position relative to the container's location; a scrolled element adds its
+        /// viewport position, so the point is in its content.
         /// </summary>
-        public SPoint GetRelativeMousePosition()
+        public virtual SPoint GetRelativeMousePosition()
         {
             SPoint position = InputInterface.Current.GetMousePosition();
             return new SPoint(position.X - Container.Location.X, position.Y - Container.Location.Y);

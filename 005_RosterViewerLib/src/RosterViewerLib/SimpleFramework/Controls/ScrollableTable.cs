@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using RosterViewerLib.BlockTable;
 using RosterViewerLib.SimpleFramework.Input;
 
 namespace RosterViewerLib.SimpleFramework.Controls;

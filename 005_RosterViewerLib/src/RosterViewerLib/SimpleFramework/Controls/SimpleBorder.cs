@@ -1,5 +1,4 @@
 using Optimization;
-using RosterViewerLib.BlockTable;
 using RosterViewerLib.SimpleFramework.Media;
 using RosterViewerLib.SimpleFramework.Media.Effects;
 using System;
@@ -70,9 +69,9 @@ public class SimpleBorder : SimpleFrameworkElement
 		SBrush leftBrush;
 		SBrush rightBrush;
 		SBrush bottomBrush;
-		// Outset uses dark top and left edges with light right and bottom edges. Any other style
+		// Raised3D uses dark top and left edges with light right and bottom edges. Any other style
 		// uses BorderBrush on all four sides.
-		if (BorderStyle == BorderStyle.Outset)
+		if (BorderStyle == BorderStyle.Raised3D)
 		{
 			topBrush = SBrushes.DarkGray;
 			leftBrush = SBrushes.DarkGray;

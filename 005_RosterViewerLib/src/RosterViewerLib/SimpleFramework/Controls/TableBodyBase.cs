@@ -537,7 +537,7 @@ internal class TableBodyBase : VirtualTable
 
       if (cellVisual is ClickableCell tc)
       {
-        tc.Rect = new SRect(layout.OffsetPoint.X, layout.OffsetPoint.Y, layout.TextWidth, layout.TextHeight);
+        tc.Bounds = new SRect(layout.OffsetPoint.X, layout.OffsetPoint.Y, layout.TextWidth, layout.TextHeight);
       }
     }
     else if (cellContent.CellContentType == CellContent.ContentType.Image)

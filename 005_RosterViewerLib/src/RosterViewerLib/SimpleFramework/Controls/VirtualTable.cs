@@ -511,7 +511,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			// A release with no drag is a click. If a box is shown it clears the selection;
 			// otherwise it selects the cell under the pointer, but only if that cell is inside the
 			// table.
-			if(e.ChangedButton == SimpleMouseButtonState.Released)
+			if(e.ChangedButton == SMouseButton.Left)
 			{
 				if(SelectionBoxManager.Current.IsVisible)
 				{
@@ -802,7 +802,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 		/// </summary>
 		private void DeleteCachedVisual(CellVisual visual)
 		{
-			string key = CreateHashKey(visual.row, visual.col);
+			string key = CreateHashKey(visual.RowIndex, visual.ColumnIndex);
 			if(visualCache.TryGetValue(key, out List<CellVisual>? cache))
 			{
 				if(cache.Remove(visual) && cache.Count == 0)
