@@ -5,17 +5,6 @@ namespace RosterViewer.Tests.Constraints
     [Collection("AutoRoster engine")]
     public class SearchTests
     {
-        /// <summary>
-        /// The searches only ask their LocalSearch for the evaluation count and a resync.
-        /// </summary>
-        private class Resync : LocalSearch
-        {
-            internal override void Recalculate(string caption, Roster roster, bool verbose, double limit = -1, bool force = false)
-            {
-                roster.Recalculate();
-            }
-        }
-
         [Fact]
         public void SwapSearchLowersThePenaltyOfAPoorRoster()
         {
@@ -29,7 +18,7 @@ namespace RosterViewer.Tests.Constraints
             // E1 works all five D against at most 2: 3 * 10 over; E2 is idle.
             Roster roster = RosterFiles.Schedule(RosterFiles.Problem("<MaxTot value=\"2\" shift=\"D\" weight=\"10\"/>", cover), "E1:0D 1D 2D 3D 4D");
             Assert.Equal(30.0, roster.GetTotalPenalty(), 6);
-            SwapOptimizer search = new SwapOptimizer(new Resync(), new SwapFeasibilityChecker(roster.problem), null);
+            SwapOptimizer search = new SwapOptimizer(new StandardSolver(), new SwapFeasibilityChecker(roster.problem), null);
             search.verboseLogging = false;
 
             search.ImproveSimple(roster, "swap", false);
@@ -49,7 +38,7 @@ namespace RosterViewer.Tests.Constraints
                 "<DayOffRequests><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>0</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>1</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>2</Day></DayOff></DayOffRequests>"),
                 "E1:0D 1D 2D");
             Assert.Equal(10.0, roster.GetTotalPenalty(), 6);
-            SwapOptimizer search = new SwapOptimizer(new Resync(), new SwapFeasibilityChecker(roster.problem), null);
+            SwapOptimizer search = new SwapOptimizer(new StandardSolver(), new SwapFeasibilityChecker(roster.problem), null);
             search.verboseLogging = false;
 
             search.ImproveSimple(roster, "swap", false);
