@@ -169,7 +169,7 @@ namespace ConstraintsBrowser
                             C.ExpressionConstraint expressionConstraint = constraintItem as C.ExpressionConstraint;
                             if (expressionConstraint != null)
                             {
-                                RosterViewerWindow.A(expressionConstraint.a(constraintBlock).A());
+                                RosterViewerWindow.FormatNumber(expressionConstraint.a(constraintBlock).A());
                             }
                             constraintItem.a();
                             text = constraintItem.A(constraintBlock);
@@ -187,7 +187,7 @@ namespace ConstraintsBrowser
                             D.RuleExpression ruleExpression = ruleItem as D.RuleExpression;
                             if (ruleExpression != null)
                             {
-                                RosterViewerWindow.A(ruleExpression.a(ruleSet));
+                                RosterViewerWindow.FormatNumber(ruleExpression.a(ruleSet));
                             }
                             ruleItem.a();
                             text = ruleItem.A(ruleSet);
@@ -202,7 +202,7 @@ namespace ConstraintsBrowser
                         a.TeamItem teamItem = constraintGroup.cC.cq[k];
                         if (teamItem.a().Equals(constraintName, StringComparison.Ordinal))
                         {
-                            RosterViewerWindow.A(teamItem.A(constraintGroup));
+                            RosterViewerWindow.FormatNumber(teamItem.A(constraintGroup));
                             text = teamItem.a(constraintGroup);
                             teamItem.a();
                             break;

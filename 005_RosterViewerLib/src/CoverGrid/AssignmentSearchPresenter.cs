@@ -36,7 +36,7 @@ namespace CoverGrid{
             for(int i = 0; i<rows.Length; i++){
                 rows[i] = new CoverRowItem(RoR.oZ[i],i);
             }
-            if(RosterViewerLib.RosterViewerWindow.aiN.SortEmployeesByName){
+            if(RosterViewerLib.RosterViewerWindow.Settings.SortEmployeesByName){
                 Array.Sort(rows,(CoverRowItem X, CoverRowItem Y)=>{ return string.Compare(X.Record.A().OU,Y.Record.A().OU);});
                 for(int i = 0; i<rows.Length; i++){
                     rows[i].Index = i;
@@ -65,10 +65,10 @@ namespace CoverGrid{
         /// int.
         /// </summary>
         protected override void OnClose(){
-            RosterViewerLib.RosterViewerWindow.aiN.ScheduleSolverViewLevel = (int)this.CurrentTab;
+            RosterViewerLib.RosterViewerWindow.Settings.ScheduleSolverViewLevel = (int)this.CurrentTab;
         }
         internal override SearchScopeKind GetDefaultTab(){
-            return (SearchScopeKind)RosterViewerLib.RosterViewerWindow.aiN.ScheduleSolverViewLevel;
+            return (SearchScopeKind)RosterViewerLib.RosterViewerWindow.Settings.ScheduleSolverViewLevel;
         }
 
         internal async void SearchAsync(int x){

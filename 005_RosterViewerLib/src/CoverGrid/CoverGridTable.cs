@@ -102,7 +102,7 @@ namespace CoverGrid
                         }
                     }
                 }
-                return RosterViewerWindow.FormatHours(total);
+                return RosterViewerWindow.FormatNumber(total);
             }
         }
     }

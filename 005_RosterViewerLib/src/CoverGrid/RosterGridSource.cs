@@ -47,7 +47,7 @@ namespace CoverGrid
 
         internal void InitColumns()
         {
-            columns2 = GridBuilder.LoadColumns(RosterViewerLib.RosterViewerWindow.RVWindow.AutoRosterEmployeeGridColumns);
+            columns2 = GridBuilder.LoadColumns(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace CoverGrid
         /// <param name="table"></param>
         internal override void ApplyRow(RowItem table)
         {
-            GridBuilder.ApplyColumns((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.RVWindow.AutoRosterEmployeeGridColumns);
+            GridBuilder.ApplyColumns((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace CoverGrid
 
             public override String ToString()
             {
-                return RosterViewerLib.RosterViewerWindow.FormatValue(cost.Cost);
+                return RosterViewerLib.RosterViewerWindow.FormatNumber(cost.Cost);
             }
         }
 
@@ -418,7 +418,7 @@ namespace CoverGrid
                     totalCost += cr.Cost;
                 }
 
-                return RosterViewerLib.RosterViewerWindow.FormatValue(totalCost);
+                return RosterViewerLib.RosterViewerWindow.FormatNumber(totalCost);
             }
         }
 

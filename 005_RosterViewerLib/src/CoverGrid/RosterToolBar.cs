@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Optimization;
 using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework.Input;
 
@@ -58,7 +59,7 @@ namespace CoverGrid
                 RightPadding = iconRightPadding
             };
             this.reloadButton.Click += new EventHandler<SimpleRoutedEventArgs>(this.OnReloadClick);
-            this.reloadButton.Image = RosterViewerWindow.aiU.A();
+            this.reloadButton.Image = RosterViewerWindow.imageProvider.ReloadIcon();
             this.Items.Add(this.reloadButton);
             this.editSeparator = new ToolBarSeparator(this);
             this.Items.Add(this.editSeparator);
@@ -68,7 +69,7 @@ namespace CoverGrid
                 RightPadding = iconRightPadding
             };
             this.cutButton.Click += (sender, args) => SimpleInputManager.Cut();
-            this.cutButton.Image = RosterViewerWindow.aiU.B();
+            this.cutButton.Image = RosterViewerWindow.imageProvider.CutIcon();
             this.Items.Add(this.cutButton);
             this.copyButton = new ToolBarButton(this)
             {
@@ -76,7 +77,7 @@ namespace CoverGrid
                 RightPadding = iconRightPadding
             };
             this.copyButton.Click += (sender, args) => SimpleInputManager.Copy();
-            this.copyButton.Image = RosterViewerWindow.aiU.b();
+            this.copyButton.Image = RosterViewerWindow.imageProvider.CopyIcon();
             this.Items.Add(this.copyButton);
             this.pasteButton = new ToolBarButton(this)
             {
@@ -84,7 +85,7 @@ namespace CoverGrid
                 RightPadding = iconRightPadding
             };
             this.pasteButton.Click += (sender, args) => SimpleInputManager.Paste();
-            this.pasteButton.Image = RosterViewerWindow.aiU.C();
+            this.pasteButton.Image = RosterViewerWindow.imageProvider.PasteIcon();
             this.Items.Add(this.pasteButton);
             this.viewSeparator = new ToolBarSeparator(this);
             this.Items.Add(this.viewSeparator);
@@ -122,7 +123,7 @@ namespace CoverGrid
                 RightPadding = iconRightPadding
             };
             this.solveButton.Click += new EventHandler<SimpleRoutedEventArgs>(this.OnSolveClick);
-            this.solveButton.Image = RosterViewerWindow.aiU.c();
+            this.solveButton.Image = RosterViewerWindow.imageProvider.SolveIcon();
             this.Items.Add(this.solveButton);
             this.solveMenuButton = new ToolBarMenuButton(this)
             {
@@ -132,7 +133,7 @@ namespace CoverGrid
             this.solveMenuButton.Click += new EventHandler<SimpleRoutedEventArgs>(this.MenuItem_Click);
             // Uses the same image as solveButton. ViewMode keeps only one of the two visible at a
             // time.
-            this.solveMenuButton.Image = RosterViewerWindow.aiU.c();
+            this.solveMenuButton.Image = RosterViewerWindow.imageProvider.SolveIcon();
             this.solveMenuButton.ShowMenuDropDownArrow = true;
             List<SimpleMenuItem> menuItems = new List<SimpleMenuItem>();
             SimpleMenuItem solveItem = new SimpleMenuItem();
@@ -182,8 +183,8 @@ namespace CoverGrid
 
         private void ShowScope(SearchScopeKind c)
         {
-            this.window.aip.GetDocument().ShowTab(c);
-            this.window.aip.SelectBodyTab();
+            this.window.currentRosterPanel.GetDocument().ShowTab(c);
+            this.window.currentRosterPanel.SelectBodyTab();
         }
 
         internal SearchPhaseKind ViewMode
@@ -285,7 +286,7 @@ namespace CoverGrid
         /// </summary>
         private async void OnReloadClick(object c, SimpleRoutedEventArgs f)
         {
-            await this.window.F();
+            await this.window.ReloadRosterAsync();
         }
 
         private void OnActivitiesClick(object c, SimpleRoutedEventArgs f)
@@ -313,7 +314,7 @@ namespace CoverGrid
 
         private void OnSolveClick(object c, SimpleRoutedEventArgs f)
         {
-            this.window.G();
+            this.window.Solve();
         }
 
         private async void OnListImprovementsMenuClick(object c, MenuItemClickedEventArgs f)
@@ -322,12 +323,12 @@ namespace CoverGrid
             SimpleContextMenu.Close();
             // Only a SolutionComparer host handles this item. Any other host, or a null one, makes
             // the click do nothing.
-            if (this.window.aip != null)
+            if (this.window.currentRosterPanel != null)
             {
-                SolutionComparer comparer = this.window.aip as SolutionComparer;
+                SolutionComparer comparer = this.window.currentRosterPanel as SolutionComparer;
                 if (comparer != null)
                 {
-                    await comparer.ClearSelectionBoxes();
+                    await comparer.FindImprovementsAsync();
                 }
             }
         }
@@ -338,7 +339,7 @@ namespace CoverGrid
         private void OnSolveMenuClick(object c, MenuItemClickedEventArgs f)
         {
             SimpleContextMenu.Close();
-            this.window.G();
+            this.window.Solve();
         }
 
         /// <summary>
@@ -347,9 +348,9 @@ namespace CoverGrid
         private async void OnLowerBoundMenuClick(object c, MenuItemClickedEventArgs f)
         {
             SimpleContextMenu.Close();
-            if (this.window.aip != null)
+            if (this.window.currentRosterPanel != null)
             {
-                SolutionComparer comparer = this.window.aip as SolutionComparer;
+                SolutionComparer comparer = this.window.currentRosterPanel as SolutionComparer;
                 if (comparer != null)
                 {
                     await comparer.RunColumnGenerationAsync();

@@ -51,7 +51,7 @@ namespace CoverGrid
 
 		internal void ApplyGridColumns()
 		{
-			columns = GridBuilder.BuildColumnSet(RosterViewerWindow.current.ShiftSolverCoverGridColumns);
+			columns = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 
 		protected override int GetValueColumnIndex()
@@ -205,7 +205,7 @@ namespace CoverGrid
 
 		internal override void ApplyGridSettings(CellSource table)
 		{
-			GridBuilder.ShowColumnPicker(table, RosterViewerWindow.current.ShiftSolverCoverGridColumns);
+			GridBuilder.ShowColumnPicker(table, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 
 	}

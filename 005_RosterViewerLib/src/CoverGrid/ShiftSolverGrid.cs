@@ -38,7 +38,7 @@ namespace CoverGrid
 
         internal void LoadColumns()
         {
-            columns2 = GridBuilder.A(RosterViewerWindow.aiN.ShiftSolverEmployeeGridColumns);
+            columns2 = GridBuilder.A(RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
         }
 
         protected override ITableLayout CreateRows()
@@ -145,7 +145,7 @@ namespace CoverGrid
             public override string ToString()
         {
             // Hours are the sum of Vz and vf, formatted by the window.
-            return RosterViewerWindow.A(this.rule.Vz + this.rule.vf);
+            return RosterViewerWindow.FormatNumber(this.rule.Vz + this.rule.vf);
         }
         }
 
@@ -298,7 +298,7 @@ namespace CoverGrid
                 {
                     res += sej.Vz + sej.vf;
                 }
-                return RosterViewerWindow.A(res);
+                return RosterViewerWindow.FormatNumber(res);
             }
         }
 
@@ -368,7 +368,7 @@ namespace CoverGrid
         internal override void ApplyRow(RowItem reporttable)
         {
             // The column layout comes from the same configured column list used by LoadColumns.
-            GridBuilder.A((ReadOnlyTable)reporttable, RosterViewerWindow.aiN.ShiftSolverEmployeeGridColumns);
+            GridBuilder.A((ReadOnlyTable)reporttable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
         }
 
     }

@@ -74,7 +74,7 @@ namespace CoverGrid
 				itemsById.Add(row.employee.cC.cj, row);
 			}
 
-			if (RosterViewerWindow.aiN.SortEmployeesByName == true)
+			if (RosterViewerWindow.Settings.SortEmployeesByName == true)
 			{
 				Array.Sort(items, delegate(EmployeeRow first, EmployeeRow second) { return string.Compare(first.employee.cC.cK, second.employee.cC.cK); });
 
@@ -107,12 +107,12 @@ namespace CoverGrid
 
 		protected override void OnClose()
 		{
-			RosterViewerWindow.aiN.ShiftSolverViewLevel = (int)CurrentTab;
+			RosterViewerWindow.Settings.ShiftSolverViewLevel = (int)CurrentTab;
 		}
 
 		internal override SearchScopeKind GetDefaultTab()
 		{
-			var tab = (SearchScopeKind)RosterViewerWindow.aiN.ShiftSolverViewLevel;
+			var tab = (SearchScopeKind)RosterViewerWindow.Settings.ShiftSolverViewLevel;
 			return tab;
 		}
 

@@ -526,7 +526,7 @@ namespace CoverGrid
 			}
 		}
 
-		internal async Task ClearSelectionBoxes()
+		internal async Task FindImprovementsAsync()
 		{
 			// Initialise and launch the config window
 

@@ -63,7 +63,7 @@ namespace CoverGrid
             // Only the roster tab gets content up front. The other tabs wait for their Selected
             // handlers.
             rosterPageTabItem.AddChild(((IHost)rosterView).Content());
-            Window.b(true);
+            Window.UpdateDispatcher(true);
         }
 
         private void CoverOnSelected(object sender, SimpleSelectionChangedEventArgs e)
@@ -255,9 +255,9 @@ namespace CoverGrid
             // The menu item is enabled only once something has been recorded, since comparison
             // needs a recorded solution.
             recordedSolution = Refresh2().g();
-            Window.aiS.compareToRecordedSolutionMenuItem.IsEnabled = true;
+            Window.menuStrip.compareToRecordedSolutionMenuItem.IsEnabled = true;
         }
-        internal async Task<bool> ClearSelectionBoxes()
+        internal async Task<bool> CompareToRecordedSolutionAsync()
         {
             // Nothing is compared without a recorded solution. The user is told and false is
             // returned.
@@ -435,8 +435,8 @@ namespace CoverGrid
                 // refreshed views show the solved roster.
                 Reset().c().Schedule.a(solverInput.a());
                 Reset().f();
-                Window.A(GetSettings());
-                Window.aiT.Refresh();
+                Window.SetActiveView(GetSettings());
+                Window.MainPanel.Refresh();
                 Reset().F();
                 progressWindow.Close();
                 Window.Title = windowTitle;
@@ -583,7 +583,7 @@ namespace CoverGrid
                     {
                         DH coverViolation = coverViolations.b()[violationIndex];
                         // A single day shows as "Day 3". A span shows as, for example, "Days 3-5".
-                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.a()), new(coverViolations.a()), new(RosterViewerWindow.A(coverViolations.B())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.A(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.A(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
+                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.a()), new(coverViolations.a()), new(RosterViewerWindow.FormatNumber(coverViolations.B())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.FormatNumber(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
                     }
                 }
             }
@@ -607,7 +607,7 @@ namespace CoverGrid
                     sb.Append("Task: " + violation.c());
                 if (!string.IsNullOrEmpty(violation.D()))
                     sb.Append(", Skill: " + violation.D());
-                ds.bodyRowSet.AddRow(new ContentAndStyle("-"), new(violation.B()), new(RosterViewerWindow.A(violation.g())), new(violation.b().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.C().ToString("yyyy-MM-dd'T'HH:mm:ss")), new(RosterViewerWindow.A(violation.g())), new(violation.F()), new(violation.f()), new(violation.G()), new(sb.ToString()), new(RosterViewerWindow.A(violation.E())), new(violation.d()), new(violation.e()));
+                ds.bodyRowSet.AddRow(new ContentAndStyle("-"), new(violation.B()), new(RosterViewerWindow.FormatNumber(violation.g())), new(violation.b().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.C().ToString("yyyy-MM-dd'T'HH:mm:ss")), new(RosterViewerWindow.FormatNumber(violation.g())), new(violation.F()), new(violation.f()), new(violation.G()), new(sb.ToString()), new(RosterViewerWindow.FormatNumber(violation.E())), new(violation.d()), new(violation.e()));
             }
 
             return (ds, moreRowsExist);

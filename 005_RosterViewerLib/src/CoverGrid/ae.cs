@@ -235,12 +235,12 @@ namespace CoverGrid
 		}
 		/// <summary>
 		/// Returns false with the required size when the icon and margins do not fit; otherwise
-		/// centres it, e.g. width 40 and ail 22 give posx 9.
+		/// centres it, e.g. width 40 and an outline width of 22 give posx 9.
 		/// </summary>
 		public Optimization.CellLayoutResult DrawContent(RosterViewerLib.SimpleFramework.Media.IDrawingContext context, double left, double top, double width, RosterViewerLib.SimpleFramework.Controls.ColumnHorizontalAlignment alignment, double height, double marginLeft, double marginRight, bool measureOnly, double marginTop, double marginBottom, RosterViewerLib.SimpleFramework.Controls.CellStyle style)
 		{
-			var sizeofRowCol = RosterViewerLib.RosterViewerWindow.aiM;
-			var sizeofRowRow = RosterViewerLib.RosterViewerWindow.ail;
+			var sizeofRowCol = RosterViewerLib.RosterViewerWindow.FrozenOutlineHeight;
+			var sizeofRowRow = RosterViewerLib.RosterViewerWindow.FrozenOutlineWidth;
 			var requiredWidth = sizeofRowRow + marginLeft + marginRight;
 			var requiredHeight = sizeofRowCol + marginTop + marginBottom;
 
@@ -288,8 +288,8 @@ namespace CoverGrid
 		}
 		public Optimization.CellLayoutResult DrawContent(RosterViewerLib.SimpleFramework.Media.IDrawingContext context, double left, double top, double width, RosterViewerLib.SimpleFramework.Controls.ColumnHorizontalAlignment alignment, double height, double marginLeft, double marginRight, bool measureOnly, double marginTop, double marginBottom, RosterViewerLib.SimpleFramework.Controls.CellStyle style)
 		{
-			var sizeofRowCol = RosterViewerLib.RosterViewerWindow.aiM;
-			var sizeofRowRow = RosterViewerLib.RosterViewerWindow.ail;
+			var sizeofRowCol = RosterViewerLib.RosterViewerWindow.FrozenOutlineHeight;
+			var sizeofRowRow = RosterViewerLib.RosterViewerWindow.FrozenOutlineWidth;
 			var requiredWidth = sizeofRowRow + marginLeft + marginRight;
 			var requiredHeight = sizeofRowCol + marginTop + marginBottom;
 
@@ -559,8 +559,8 @@ namespace CoverGrid
 		protected override void RefreshLayout()
 		{
 			// Uses the base class's scroll frame, not this class's headerLayout.
-			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame(), RosterViewerLib.RosterViewerWindow.aiN.ShiftSolverEmployeeGridColumns);
-			Optimization.GridBuilder.ApplyColumnWidths(this.GetFixedFrame(), RosterViewerLib.RosterViewerWindow.aiN.ShiftSolverCoverGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame(), RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(this.GetFixedFrame(), RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 		internal override void ApplyRow(RosterViewerLib.SimpleFramework.Controls.RowObject row)
 		{

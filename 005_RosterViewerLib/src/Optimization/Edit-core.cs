@@ -64,7 +64,7 @@ namespace Optimization
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
 			
 			
-			_allGrid.SetColWidth(0, 0, new SimpleGridLength(RosterViewerWindow.Data.LeftColumnWidth));
+			_allGrid.SetColWidth(0, 0, new SimpleGridLength(RosterViewerWindow.Settings.LeftColumnWidth));
 			_allGrid.SetColWidth(1, 0, new SimpleGridLength(SimpleFramework.Theme.Current.GridSplitterThickness));
 			_allGrid.SetColWidth(2, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			// Example: a total height of 60 gives z = 59. Row 0 of sg1 gets exactly z, and its row
@@ -75,7 +75,7 @@ namespace Optimization
 			_allGrid.SetRowHeight(0, z + GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			_allGrid.SetRowHeight(1, 0, new SimpleGridLength(SimpleFramework.Theme.Current.GridSplitterThickness));
 			// The minimum of 20 matches the floor SaveLayout applies when it stores this height.
-			_allGrid.SetRowHeight(2, 20, new SimpleGridLength(RosterViewerWindow.Data.CoverGridHeight));
+			_allGrid.SetRowHeight(2, 20, new SimpleGridLength(RosterViewerWindow.Settings.CoverGridHeight));
 
 			GetPane.MouseWheel += OnRowTracksWheel;
 			
@@ -200,8 +200,8 @@ namespace Optimization
 			{
 				// Sizes are floored at 20 so a pane dragged shut can still be reopened next
 				// session.
-				RosterViewerWindow.Data.CoverGridHeight = Math.Max(20, _allGrid.GetRowHeight(2));
-				RosterViewerWindow.Data.LeftColumnWidth = Math.Max(20, _allGrid.GetColWidth(0));
+				RosterViewerWindow.Settings.CoverGridHeight = Math.Max(20, _allGrid.GetRowHeight(2));
+				RosterViewerWindow.Settings.LeftColumnWidth = Math.Max(20, _allGrid.GetColWidth(0));
 			}
 			GetScrollFrame.SaveLayout();
 			GetFixedFrame.SaveLayout();

@@ -32,7 +32,7 @@ namespace Optimization
         {
             this.grid = new SimpleGrid(1, 3);
             SearchScopeKind defaultTab = this.GetDefaultTab();
-            this.Window.ais.SetCheckedTab(defaultTab);
+            this.Window.toolBar.SetCheckedTab(defaultTab);
             this.SwitchToTab(defaultTab);
         }
 
@@ -58,7 +58,7 @@ namespace Optimization
                 this.grid.SetRowHeight(1, 0.0, new SimpleGridLength(Theme.Current.GridSplitterThickness));
                 // Row 2 starts at the stored height with a floor of 20. Deactivate saves it back
                 // with the same floor.
-                this.grid.SetRowHeight(2, 20.0, new SimpleGridLength(RosterViewerWindow.aiN.EmployeeConstraintGridHeight));
+                this.grid.SetRowHeight(2, 20.0, new SimpleGridLength(RosterViewerWindow.Settings.EmployeeConstraintGridHeight));
                 // A fresh panel is made on every tab change, so its employee selector starts
                 // empty.
                 this.DataPanel = new ConstraintsBrowserPanel();
@@ -97,8 +97,8 @@ namespace Optimization
         internal void RefreshContent()
         {
             this.ActiveView.RedrawAll();
-            this.Window.A(this.Model);
-            this.Window.aiT.Refresh();
+            this.Window.SetActiveView(this.Model);
+            this.Window.MainPanel.Refresh();
             this.DataPanel.Refresh();
         }
 
@@ -130,7 +130,7 @@ namespace Optimization
             {
                 // The grid is null if InitializeLayout never ran. The height is saved with the
                 // same 20 floor used in ShowTab.
-                RosterViewerWindow.aiN.EmployeeConstraintGridHeight = Math.Max(20.0, this.grid.GetRowHeight(2));
+                RosterViewerWindow.Settings.EmployeeConstraintGridHeight = Math.Max(20.0, this.grid.GetRowHeight(2));
             }
             this.OnClose();
         }

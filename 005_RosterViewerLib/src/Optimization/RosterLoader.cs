@@ -64,13 +64,12 @@ namespace Optimization {
    dialog.Show();
   }
   /// <summary>
-  /// Validation runs on a worker thread. Both readers stay open until it finishes, because the
-  /// await sits inside the using blocks.
+  /// Validation runs on a worker thread against the schema file. The reader stays open until it
+  /// finishes, because the await sits inside the using block.
   /// </summary>
   internal async Task<bool> LoadSolutionPairAsync(IFile file, IFile schemaFile) {
-   using (StreamReader reader = file.CreateStreamReader())
-   using (StreamReader schemaReader = schemaFile.CreateStreamReader()) {
-    return await Task.Run(() => XmlValidator.Validate(reader, schemaReader));
+   using (StreamReader reader = file.CreateStreamReader()) {
+    return await Task.Run(() => Rostering2.SchemaValidator.ValidateText(reader.ReadToEnd(), schemaFile.FileName));
    }
   }
   /// <summary>
@@ -490,7 +489,7 @@ namespace Optimization {
   /// Compares two shift solutions picked in the dialog. Each solution locates its own problem file
   /// from the path stored inside it. The second is loaded only if the first succeeds.
   /// </summary>
-  internal async Task<bool> LoadWindowAsync() {
+  internal async Task<bool> CompareSavedSolutionsAsync() {
    CompareSolutionsWindow dialog = new CompareSolutionsWindow(this.window);
    if (await dialog.ShowAwaitClose() != WindowResult.OK) {
     return false;
@@ -509,7 +508,7 @@ namespace Optimization {
   /// Compares the comparison's current data with one more shift solution. That solution is applied
   /// to the problem data returned by comparison.Save() rather than to a problem file.
   /// </summary>
-  internal async Task<bool> OpenSolverWindowAsync(SolutionComparison comparison) {
+  internal async Task<bool> CompareToSavedSolutionAsync(SolutionComparison comparison) {
    CompareSolutionsWindow dialog = new CompareSolutionsWindow(this.window);
    dialog.HideSecondSolution();
    if (await dialog.ShowAwaitClose() != WindowResult.OK) {

@@ -132,11 +132,11 @@ internal abstract class RosterTabBase
             // other tab passes false.
             if (tabControl.SelectedItem.Header.Equals("Roster", StringComparison.OrdinalIgnoreCase))
             {
-                Window.b(true);
+                Window.UpdateDispatcher(true);
             }
             else
             {
-                Window.b(false);
+                Window.UpdateDispatcher(false);
             }
         }
     }
@@ -268,19 +268,19 @@ internal abstract class RosterTabBase
         }
         // The save dialog is created once and kept on the window, so later exports reuse it; title
         // and filter are set again on every call.
-        if (Window.aio == null)
+        if (Window.saveSolutionDialog == null)
         {
-            Window.aio = WindowInterface.Current.CreateSaveFileDialog();
-            Window.aio.FilterIndex = 0;
-            Window.aio.AddExtension = true;
-            Window.aio.RestoreDirectory = false;
+            Window.saveSolutionDialog = WindowInterface.Current.CreateSaveFileDialog();
+            Window.saveSolutionDialog.FilterIndex = 0;
+            Window.saveSolutionDialog.AddExtension = true;
+            Window.saveSolutionDialog.RestoreDirectory = false;
         }
-        Window.aio.Title = "Export solution";
-        Window.aio.Filter = "Solution file (*.roster;*.xml)|*.roster;*.xml|All files (*.*)|*.*";
-        if (await Window.aio.ShowDialog())
+        Window.saveSolutionDialog.Title = "Export solution";
+        Window.saveSolutionDialog.Filter = "Solution file (*.roster;*.xml)|*.roster;*.xml|All files (*.*)|*.*";
+        if (await Window.saveSolutionDialog.ShowDialog())
         {
             // Only the first chosen file is used.
-            string solutionFileName = Window.aio.Files[0].FileName;
+            string solutionFileName = Window.saveSolutionDialog.Files[0].FileName;
             Uri uri = new Uri(solutionFileName);
             Uri relativeTo = new Uri(GetProblemPath());
             // Gives the problem's path relative to the solution file's folder, e.g. solution

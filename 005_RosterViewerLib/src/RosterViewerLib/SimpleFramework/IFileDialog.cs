@@ -13,6 +13,7 @@ namespace RosterViewerLib.SimpleFramework
         int FilterIndex { get; set; }
         bool AddExtension { get; set; }
         bool RestoreDirectory { get; set; }
+        bool Multiselect { get; set; }
         IFile[] Files { get; }
         Task<bool> ShowDialog();
     }

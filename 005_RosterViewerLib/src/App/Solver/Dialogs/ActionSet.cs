@@ -266,7 +266,7 @@ namespace App.Solver.Dialogs {
             double y = this.GetRowTop(rowIndex);
             // The violation colour is used only when the global setting is on and the cell reports
             // a violation.
-            SBrush foregroundBrush = (!RosterViewerWindow.aiN.HighlightRosterViolations || !item2) ? Theme.Current.ForegroundBrush : Theme.Current.CoverTblVioForeground;
+            SBrush foregroundBrush = (!RosterViewerWindow.Settings.HighlightRosterViolations || !item2) ? Theme.Current.ForegroundBrush : Theme.Current.CoverTblVioForeground;
             this.DrawCellText(
                 drawingContext,
                 foregroundBrush,

@@ -48,7 +48,7 @@ internal class AssignmentsWindow : SimpleWindow
         {
             Width = 16,
             Height = 16,
-            Image = RosterViewerWindow.arrowRedRedImage.LoadedImage,
+            Image = RosterViewerWindow.imageProvider.CloseIcon(),
             HorizontalAlignment = SimpleHorizontalAlignment.Right,
             VerticalAlignment = SimpleVerticalAlignment.Top,
             Margin = new SimpleThickness(0, 4, 4, 0),

@@ -61,7 +61,7 @@ namespace App.Solver.Dialogs
 
         internal void InitColumns()
         {
-            columns = GridBuilder.LoadColumns(RosterViewerLib.RosterViewerWindow.RVWindow.AutoRosterCoverGridColumns);
+            columns = GridBuilder.LoadColumns(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
         }
 
         protected override int GetValueColumn()
@@ -224,7 +224,7 @@ namespace App.Solver.Dialogs
         /// <param name="table"></param>
         internal override void ConfigureTable(TableControl table)
         {
-            GridBuilder.ApplyColumns((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.RVWindow.AutoRosterCoverGridColumns);
+            GridBuilder.ApplyColumns((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
         }
 
         private class RequiredTotalCell
@@ -247,7 +247,7 @@ namespace App.Solver.Dialogs
                     }
                 }
 
-                return RosterViewerLib.RosterViewerWindow.FormatValue(req);
+                return RosterViewerLib.RosterViewerWindow.FormatNumber(req);
             }
         }
 
@@ -275,7 +275,7 @@ namespace App.Solver.Dialogs
                     }
                 }
 
-                return RosterViewerLib.RosterViewerWindow.FormatValue(ovt);
+                return RosterViewerLib.RosterViewerWindow.FormatNumber(ovt);
             }
         }
 
@@ -298,7 +298,7 @@ namespace App.Solver.Dialogs
                 {
                     req += row.Required[i];
                 }
-                return RosterViewerLib.RosterViewerWindow.FormatValue(req);
+                return RosterViewerLib.RosterViewerWindow.FormatNumber(req);
             }
         }
 

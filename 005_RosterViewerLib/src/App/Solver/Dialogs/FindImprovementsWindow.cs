@@ -9,7 +9,7 @@ namespace App.Solver.Dialogs
 {
     /// <summary>
     /// Settings dialog for the improvement search; each field round-trips as text through
-    /// RosterViewerWindow.aiN, so nothing here parses or range-checks the values.
+    /// RosterViewerWindow.Settings, so nothing here parses or range-checks the values.
     /// </summary>
     internal class FindImprovementsWindow : DialogWindowBase
     {
@@ -130,11 +130,11 @@ namespace App.Solver.Dialogs
         /// </summary>
         private void LoadSettings()
         {
-            TimeLimitCheckBox.IsChecked = RosterViewerWindow.aiN.Setting8;
-            TimeLimitBox.Text = RosterViewerWindow.aiN.Setting9;
-            MaxChangesBox.Text = RosterViewerWindow.aiN.Setting10;
-            MaxImprovementsBox.Text = RosterViewerWindow.aiN.Setting11;
-            RelaxationWeightBox.Text = RosterViewerWindow.aiN.Setting12;
+            TimeLimitCheckBox.IsChecked = RosterViewerWindow.Settings.Setting8;
+            TimeLimitBox.Text = RosterViewerWindow.Settings.Setting9;
+            MaxChangesBox.Text = RosterViewerWindow.Settings.Setting10;
+            MaxImprovementsBox.Text = RosterViewerWindow.Settings.Setting11;
+            RelaxationWeightBox.Text = RosterViewerWindow.Settings.Setting12;
             // Setting IsChecked above may not raise CheckChanged when the stored value equals the
             // current state, so the enabled state is applied directly here to keep the box in step
             // with the checkbox.
@@ -147,11 +147,11 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected override void SaveSettings()
         {
-            RosterViewerWindow.aiN.Setting8 = TimeLimitCheckBox.IsChecked;
-            RosterViewerWindow.aiN.Setting9 = TimeLimitBox.Text;
-            RosterViewerWindow.aiN.Setting10 = MaxChangesBox.Text;
-            RosterViewerWindow.aiN.Setting11 = MaxImprovementsBox.Text;
-            RosterViewerWindow.aiN.Setting12 = RelaxationWeightBox.Text;
+            RosterViewerWindow.Settings.Setting8 = TimeLimitCheckBox.IsChecked;
+            RosterViewerWindow.Settings.Setting9 = TimeLimitBox.Text;
+            RosterViewerWindow.Settings.Setting10 = MaxChangesBox.Text;
+            RosterViewerWindow.Settings.Setting11 = MaxImprovementsBox.Text;
+            RosterViewerWindow.Settings.Setting12 = RelaxationWeightBox.Text;
         }
     }
 }

@@ -689,8 +689,8 @@ internal partial class ScheduleTableView : ActionQueue
 	private void RedrawChanges(int[] columns, int[] rows, ConstraintBlock record)
 	{
 		((GridBuilder)GetHost()).GetScrollFrame().Body.RedrawCanvas();
-		GetHost().afk.C().A((IRosterProgress)GetHost().afk.c());
-		GetHost().afk.C().aiT.Refresh();
+		GetHost().afk.C().SetActiveView((IRosterProgress)GetHost().afk.c());
+		GetHost().afk.C().MainPanel.Refresh();
 		GetHost().afk.abO.A((object)record, true);
 	}
 
@@ -896,7 +896,7 @@ internal partial class ScheduleTableView : ActionQueue
 					{
 						stringBuilder.Append(" ID : " + rule.a());
 					}
-					stringBuilder.Append(" Penalty : " + RosterViewerWindow.A(rule.G()));
+					stringBuilder.Append(" Penalty : " + RosterViewerWindow.FormatNumber(rule.G()));
 					stringBuilder.AppendLine();
 					if (kind != Header.HeaderKind.Large)
 					{

@@ -125,7 +125,7 @@ namespace App.Solver.Dialogs
 			{
 				Width = 16.0,
 				Height = 16.0,
-				Image = RosterViewerLib.RosterViewerWindow.aiU.a(),
+				Image = RosterViewerLib.RosterViewerWindow.imageProvider.CloseIcon(),
 				HorizontalAlignment = RosterViewerLib.SimpleFramework.SimpleHorizontalAlignment.Right,
 				VerticalAlignment = RosterViewerLib.SimpleFramework.SimpleVerticalAlignment.Top,
 				Margin = new RosterViewerLib.SimpleFramework.SimpleThickness(0.0, 4.0, 4.0, 0.0),

@@ -8,7 +8,7 @@ using RosterViewerLib.SimpleFramework;
 namespace App.Solver.Dialogs
 {
     /// <summary>
-    /// Dialog that edits the stored solver settings. It reads them from RosterViewerWindow.aiN when
+    /// Dialog that edits the stored solver settings. It reads them from RosterViewerWindow.Settings when
     /// opened, and SaveSettings writes every control back to the same fields.
     /// </summary>
     internal class SolverSettingsWindow : DialogWindowBase
@@ -182,19 +182,19 @@ namespace App.Solver.Dialogs
 
         private void LoadSettings()
         {
-            TimeLimitTextBox.Text = RosterViewerWindow.aiN.Setting1;
-            RandomSeedTextBox.Text = RosterViewerWindow.aiN.Setting2;
-            ConstructionHeuristicsCheckBox.IsChecked = RosterViewerWindow.aiN.Setting6;
-            HardWeightTextBox.Text = RosterViewerWindow.aiN.Setting3;
-            MaxDepthTextBox.Text = RosterViewerWindow.aiN.SettingV_3;
-            FirstMoveBlockSizeTextBox.Text = RosterViewerWindow.aiN.SettingV_4;
-            NextMovesBlockSizeTextBox.Text = RosterViewerWindow.aiN.SettingV_5;
+            TimeLimitTextBox.Text = RosterViewerWindow.Settings.Setting1;
+            RandomSeedTextBox.Text = RosterViewerWindow.Settings.Setting2;
+            ConstructionHeuristicsCheckBox.IsChecked = RosterViewerWindow.Settings.Setting6;
+            HardWeightTextBox.Text = RosterViewerWindow.Settings.Setting3;
+            MaxDepthTextBox.Text = RosterViewerWindow.Settings.SettingV_3;
+            FirstMoveBlockSizeTextBox.Text = RosterViewerWindow.Settings.SettingV_4;
+            NextMovesBlockSizeTextBox.Text = RosterViewerWindow.Settings.SettingV_5;
             // The stored value is used as an index into Items. A value outside 0 to 4 throws.
-            PhaseTwoIntensityComboBox.SelectedItem = PhaseTwoIntensityComboBox.Items[RosterViewerWindow.aiN.SettingV_6];
-            LargeInstanceCheckBox.IsChecked = RosterViewerWindow.aiN.SettingV_8;
+            PhaseTwoIntensityComboBox.SelectedItem = PhaseTwoIntensityComboBox.Items[RosterViewerWindow.Settings.SettingV_6];
+            LargeInstanceCheckBox.IsChecked = RosterViewerWindow.Settings.SettingV_8;
             // Any stored value other than the exact text "VDS" selects the second algorithm. The
             // comparison is ordinal, so it is case-sensitive.
-            if (RosterViewerWindow.aiN.SettingV_7.Equals("VDS", StringComparison.Ordinal))
+            if (RosterViewerWindow.Settings.SettingV_7.Equals("VDS", StringComparison.Ordinal))
             {
                 AlgorithmComboBox.SelectedItem = AlgorithmComboBox.Items[0];
             }
@@ -210,24 +210,24 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected override void SaveSettings()
         {
-            RosterViewerWindow.aiN.Setting1 = TimeLimitTextBox.Text;
-            RosterViewerWindow.aiN.Setting2 = RandomSeedTextBox.Text;
-            RosterViewerWindow.aiN.Setting6 = ConstructionHeuristicsCheckBox.IsChecked;
-            RosterViewerWindow.aiN.Setting3 = HardWeightTextBox.Text;
-            RosterViewerWindow.aiN.SettingV_3 = MaxDepthTextBox.Text;
-            RosterViewerWindow.aiN.SettingV_4 = FirstMoveBlockSizeTextBox.Text;
-            RosterViewerWindow.aiN.SettingV_5 = NextMovesBlockSizeTextBox.Text;
+            RosterViewerWindow.Settings.Setting1 = TimeLimitTextBox.Text;
+            RosterViewerWindow.Settings.Setting2 = RandomSeedTextBox.Text;
+            RosterViewerWindow.Settings.Setting6 = ConstructionHeuristicsCheckBox.IsChecked;
+            RosterViewerWindow.Settings.Setting3 = HardWeightTextBox.Text;
+            RosterViewerWindow.Settings.SettingV_3 = MaxDepthTextBox.Text;
+            RosterViewerWindow.Settings.SettingV_4 = FirstMoveBlockSizeTextBox.Text;
+            RosterViewerWindow.Settings.SettingV_5 = NextMovesBlockSizeTextBox.Text;
             // Stored as an index, not as the option text, so it must match
             // PhaseTwoIntensityOptions.
-            RosterViewerWindow.aiN.SettingV_6 = PhaseTwoIntensityComboBox.SelectedIndex;
-            RosterViewerWindow.aiN.SettingV_8 = LargeInstanceCheckBox.IsChecked;
+            RosterViewerWindow.Settings.SettingV_6 = PhaseTwoIntensityComboBox.SelectedIndex;
+            RosterViewerWindow.Settings.SettingV_8 = LargeInstanceCheckBox.IsChecked;
             if (AlgorithmComboBox.SelectedIndex == 0)
             {
-                RosterViewerWindow.aiN.SettingV_7 = "VDS";
+                RosterViewerWindow.Settings.SettingV_7 = "VDS";
             }
             else
             {
-                RosterViewerWindow.aiN.SettingV_7 = "BP";
+                RosterViewerWindow.Settings.SettingV_7 = "BP";
             }
         }
     }

@@ -389,7 +389,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 		/// </summary>
 		internal void UpdateRecentRostersMenuStrip()
 		{
-			if (RosterViewerWindow.settings.RecentRosters.Count != 0)
+			if (RosterViewerWindow.Settings.RecentRosters.Count != 0)
 			{
 				recentRostersMenuItem.IsEnabled = true;
 				recentRostersMenuItem.Items.Clear();
@@ -399,7 +399,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 					// Relative file names in the recent list resolve against the current
 					// directory, so it is set first; a failure is only logged and the loop still
 					// runs.
-					System.IO.Directory.SetCurrentDirectory(RosterViewerWindow.FilePath());
+					System.IO.Directory.SetCurrentDirectory(RosterViewerWindow.AppDataDir());
 				}
 				catch (DirectoryNotFoundException exception)
 				{
@@ -413,7 +413,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 				int recentRosterCount = 1;
 				int index = 0;
 
-				foreach (RecentInstance recentInstance in RosterViewerWindow.settings.RecentRosters)
+				foreach (RecentInstance recentInstance in RosterViewerWindow.Settings.RecentRosters)
 				{
 					// Files that no longer exist are skipped, so the numbering in the headers has
 					// no gaps.
@@ -449,7 +449,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			// The row index refers to the submenu rows, but those skip missing files; once one is
 			// skipped, row indices no longer match RecentRosters positions.
 			int index = e.rowIndex;
-			string roster = RosterViewerWindow.settings.RecentRosters[index].FileName;
+			string roster = RosterViewerWindow.Settings.RecentRosters[index].FileName;
 
 			var diskFile = new DiskFile(roster);
 
@@ -464,7 +464,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 			if (miscRostersPanel != null)
 			{
-				await miscRostersPanel.ComputeLowerBoundAsync();
+				await miscRostersPanel.RunColumnGenerationAsync();
 			}
 		}
 
