@@ -71,15 +71,6 @@ namespace Rostering {
 			}
 		}
 
-		/// <summary>
-		/// Setting it records that an assignment was fixed after loading.
-		/// </summary>
-		internal bool FixedChanged {
-			set {
-				if (value) HasFixedAssignments = true;
-			}
-		}
-
 		internal DateTime GetStartDate() {
 			return startDate;
 		}

@@ -705,7 +705,7 @@ namespace Rostering {
             Person.FixedShifts[dayIndex * qty_shifts + shiftIndex] = true;
           }
         }
-        Context.problem.FixedChanged = true;
+        Context.problem.HasFixedAssignments = true;
       }
       else {
         Person.FixedUnassigned[dayIndex] = false;

@@ -9,10 +9,10 @@ using ConstraintKind = Rostering2.RosterConstraint.ConstraintKind;
 using OptimizationSense = Rostering2.RosterConstraint.OptimizationSense;
 using DayState = Rostering2.DayPattern.DayState;
 using StartDayType = Rostering2.DayPattern.StartDayType;
-using MoveList = Rostering2.PatternCache.MoveList;
-using MoveTarget = Rostering2.PatternCache.MoveTarget;
-using MoveEntry = Rostering2.PatternCache.MoveEntry;
-using MoveBuffer = Rostering2.PatternCache.MoveBuffer;
+using MoveList = Rostering2.PatternCache.State;
+using MoveTarget = Rostering2.PatternCache.Match;
+using MoveEntry = Rostering2.PatternCache.Transition;
+using MoveBuffer = Rostering2.PatternCache.Frontier;
 using CoverageWindow = Rostering2.CoverageConstraint.CoverageWindow;
 using WindowTerm = Rostering2.CoverageConstraint.WindowTerm;
 using FilterMode2 = Constraints.ResourceLimit.FilterMode2;
@@ -184,8 +184,8 @@ namespace Rostering
 			var ruleCount = 0;
 			var variableCount = 0;
 			var cache = this.employee.Constraints.Variables;
-			// Build returns the largest number of move lists a state can hold at once.
-			if (cache != null) moveCapacity = cache.Build();
+			// GetStateCount returns the largest number of move lists a state can hold at once.
+			if (cache != null) moveCapacity = cache.GetStateCount();
 
 			var stackA = new StateStack(64, this.requirementCount, this.coverageCount, dayCount, moveCapacity);
 			var stackB = new StateStack(64, this.requirementCount, this.coverageCount, dayCount, moveCapacity);
@@ -204,7 +204,7 @@ namespace Rostering
 
 			if (this.useRequirements)
 			{
-				root.moves[0] = cache.Root();
+				root.moves[0] = cache.GetRootState();
 				root.moveCount = 1;
 			}
 
@@ -430,11 +430,11 @@ namespace Rostering
 				if (this.useRequirements)
 				{
 					var bufferA = new MoveBuffer(moveCapacity, this.requirementCount);
-					bufferA.Lists[0] = cache.Root();
-					bufferA.Count = 1;
+					bufferA.States[0] = cache.GetRootState();
+					bufferA.Size = 1;
 					var bufferB = new MoveBuffer(moveCapacity, this.requirementCount);
-					bufferB.Lists[0] = cache.Root();
-					bufferB.Count = 1;
+					bufferB.States[0] = cache.GetRootState();
+					bufferB.Size = 1;
 					var toggle = true;
 					var previousBuffer = bufferB;
 					var currentBuffer = bufferA;
@@ -451,7 +451,7 @@ namespace Rostering
 							currentBuffer = bufferB;
 						}
 						toggle = !toggle;
-						currentBuffer.Count = 1;
+						currentBuffer.Size = 1;
 
 						int shiftIndex;
 						var isOff = false;
@@ -473,9 +473,9 @@ namespace Rostering
 							isOpen = true;
 						}
 
-						for (var k = previousBuffer.Count - 1; k >= 0; k--)
+						for (var k = previousBuffer.Size - 1; k >= 0; k--)
 						{
-							var entries = previousBuffer.Lists[k].Entries[day];
+							var entries = previousBuffer.States[k].Transitions[day];
 							if (entries != null)
 							{
 								for (var e = 0; e < entries.Length; e++)
@@ -484,14 +484,14 @@ namespace Rostering
 									var applies = false;
 									if (isOpen)
 									{
-										if (entry.State == DayState.Either)
+										if (entry.DayState == DayState.Either)
 										{
 											applies = true;
 										}
 									}
 									else
 									{
-										switch (entry.State)
+										switch (entry.DayState)
 										{
 											case DayState.Off:
 												if (isOff)
@@ -509,25 +509,25 @@ namespace Rostering
 												applies = true;
 												break;
 											case DayState.Single:
-												if (entry.ShiftIndex == shiftIndex)
+												if (entry.Value == shiftIndex)
 												{
 													applies = true;
 												}
 												break;
 											case DayState.NotSingle:
-												if (entry.ShiftIndex != shiftIndex)
+												if (entry.Value != shiftIndex)
 												{
 													applies = true;
 												}
 												break;
 											case DayState.AnyOf:
-												if (!isOff && calendar.IsInGroup(entry.ShiftIndex, shiftIndex))
+												if (!isOff && calendar.IsInGroup(entry.Value, shiftIndex))
 												{
 													applies = true;
 												}
 												break;
 											case DayState.NoneOf:
-												if (isOff || !calendar.IsInGroup(entry.ShiftIndex, shiftIndex))
+												if (isOff || !calendar.IsInGroup(entry.Value, shiftIndex))
 												{
 													applies = true;
 												}
@@ -537,16 +537,16 @@ namespace Rostering
 
 									if (applies)
 									{
-										var list = entry.Next;
-										if (list.HasTargets)
+										var list = entry.Target;
+										if (list.HasMatches)
 										{
-											var targets = list.Targets[day];
+											var targets = list.Matches[day];
 											if (targets != null)
 											{
 												for (var t = 0; t < targets.Length; t++)
 												{
 													var target = targets[t];
-													var index = target.VariableIndex;
+													var index = target.RequirementIndex;
 													fixedCounts[index]++;
 													fixedTargets[day][index][target.PatternIndex] = true;
 													// As with coverage, a fixed match is counted for
@@ -559,10 +559,10 @@ namespace Rostering
 											}
 										}
 
-										if (!list.IsFinal)
+										if (!list.IsLeaf)
 										{
-											currentBuffer.Lists[currentBuffer.Count] = list;
-											currentBuffer.Count++;
+											currentBuffer.States[currentBuffer.Size] = list;
+											currentBuffer.Size++;
 										}
 									}
 								}
@@ -827,13 +827,13 @@ namespace Rostering
 
 								// The root move list is always present so new patterns can start
 								// on any day.
-								next.moves[0] = cache.Root();
+								next.moves[0] = cache.GetRootState();
 								next.moveCount = 1;
 								next.signature = 0;
 								var hash = 0;
 								for (var m = 0; m < state.moveCount; m++)
 								{
-									var entries = state.moves[m].Entries[day];
+									var entries = state.moves[m].Transitions[day];
 									if (entries == null)
 									{
 										continue;
@@ -842,7 +842,7 @@ namespace Rostering
 									{
 										var entry = entries[e];
 										var applies = false;
-										switch (entry.State)
+										switch (entry.DayState)
 										{
 											case DayState.Off:
 												if (isOff)
@@ -860,25 +860,25 @@ namespace Rostering
 												applies = true;
 												break;
 											case DayState.Single:
-												if (entry.ShiftIndex == shift)
+												if (entry.Value == shift)
 												{
 													applies = true;
 												}
 												break;
 											case DayState.NotSingle:
-												if (entry.ShiftIndex != shift)
+												if (entry.Value != shift)
 												{
 													applies = true;
 												}
 												break;
 											case DayState.AnyOf:
-												if (!isOff && calendar.IsInGroup(entry.ShiftIndex, shift))
+												if (!isOff && calendar.IsInGroup(entry.Value, shift))
 												{
 													applies = true;
 												}
 												break;
 											case DayState.NoneOf:
-												if (isOff || !calendar.IsInGroup(entry.ShiftIndex, shift))
+												if (isOff || !calendar.IsInGroup(entry.Value, shift))
 												{
 													applies = true;
 												}
@@ -887,16 +887,16 @@ namespace Rostering
 
 										if (applies)
 										{
-											var list = entry.Next;
-											if (list.HasTargets)
+											var list = entry.Target;
+											if (list.HasMatches)
 											{
-												var targets = list.Targets[day];
+												var targets = list.Matches[day];
 												if (targets != null)
 												{
 													for (var t = 0; t < targets.Length; t++)
 													{
 														var target = targets[t];
-														var index = target.VariableIndex;
+														var index = target.RequirementIndex;
 														// Matches already counted from fixed days are
 														// skipped so they are not counted twice.
 														if (!fixedTargets[day][index][target.PatternIndex])
@@ -907,7 +907,7 @@ namespace Rostering
 												}
 											}
 
-											if (!list.IsFinal)
+											if (!list.IsLeaf)
 											{
 												next.moves[next.moveCount++] = list;
 												// XOR makes the signature independent of the order
@@ -2468,7 +2468,7 @@ namespace Rostering
 
 			if (this.employee.Constraints.Variables != null)
 			{
-				this.employee.Constraints.Variables.Build();
+				this.employee.Constraints.Variables.GetStateCount();
 			}
 
 			// Each mode sets the stack sizes tried one after another; Four ends with an unlimited

@@ -48,10 +48,6 @@ namespace Rostering
         public double HardWeight = 1000000;
         public ConstraintKind ProcessType = ConstraintKind.B1V1;
         internal AccessLevel Verbosity;
-        /// <summary>
-        /// The caller's stop criterion, polled together with the solver's own.
-        /// </summary>
-        public IFilter StopFilter;
         private int seed = 1;
         private bool stopped = true;
         private CancellationToken token;
@@ -114,11 +110,7 @@ namespace Rostering
             {
                 Gate.WaitOne();
             }
-            if (Active || UseTimeLimit && DateTime.UtcNow > deadline)
-            {
-                return true;
-            }
-            return StopFilter != null && (StopFilter.Active || StopFilter.Matches());
+            return Active || UseTimeLimit && DateTime.UtcNow > deadline;
         }
 
         public string Build(Roster roster)

@@ -286,7 +286,7 @@ namespace CoverGrid
         /// </summary>
         private async void OnReloadClick(object c, SimpleRoutedEventArgs f)
         {
-            await this.window.ReloadRosterAsync();
+            await this.window.F();
         }
 
         private void OnActivitiesClick(object c, SimpleRoutedEventArgs f)

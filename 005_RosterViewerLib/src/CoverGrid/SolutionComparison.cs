@@ -255,7 +255,7 @@ namespace CoverGrid
             // The menu item is enabled only once something has been recorded, since comparison
             // needs a recorded solution.
             recordedSolution = Refresh2().g();
-            Window.menuStrip.compareToRecordedSolutionMenuItem.IsEnabled = true;
+            Window.aiS.compareToRecordedSolutionMenuItem.IsEnabled = true;
         }
         internal async Task<bool> CompareToRecordedSolutionAsync()
         {

@@ -268,19 +268,19 @@ internal abstract class RosterTabBase
         }
         // The save dialog is created once and kept on the window, so later exports reuse it; title
         // and filter are set again on every call.
-        if (Window.saveSolutionDialog == null)
+        if (Window.aio == null)
         {
-            Window.saveSolutionDialog = WindowInterface.Current.CreateSaveFileDialog();
-            Window.saveSolutionDialog.FilterIndex = 0;
-            Window.saveSolutionDialog.AddExtension = true;
-            Window.saveSolutionDialog.RestoreDirectory = false;
+            Window.aio = WindowInterface.Current.CreateSaveFileDialog();
+            Window.aio.FilterIndex = 0;
+            Window.aio.AddExtension = true;
+            Window.aio.RestoreDirectory = false;
         }
-        Window.saveSolutionDialog.Title = "Export solution";
-        Window.saveSolutionDialog.Filter = "Solution file (*.roster;*.xml)|*.roster;*.xml|All files (*.*)|*.*";
-        if (await Window.saveSolutionDialog.ShowDialog())
+        Window.aio.Title = "Export solution";
+        Window.aio.Filter = "Solution file (*.roster;*.xml)|*.roster;*.xml|All files (*.*)|*.*";
+        if (await Window.aio.ShowDialog())
         {
             // Only the first chosen file is used.
-            string solutionFileName = Window.saveSolutionDialog.Files[0].FileName;
+            string solutionFileName = Window.aio.Files[0].FileName;
             Uri uri = new Uri(solutionFileName);
             Uri relativeTo = new Uri(GetProblemPath());
             // Gives the problem's path relative to the solution file's folder, e.g. solution

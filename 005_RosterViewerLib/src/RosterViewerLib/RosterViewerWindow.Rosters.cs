@@ -12,24 +12,24 @@ namespace RosterViewerLib
     /// </summary>
     public partial class RosterViewerWindow
     {
-        internal SimpleMenuStrip menuStrip;
-        internal RosterToolBar toolBar;
+        internal SimpleMenuStrip aiS;
+        internal RosterToolBar ais;
         internal RosterTabBase currentRosterPanel;
         internal RosterLoader solutionComparisonHelper;
 
         partial void AddBars(SimpleGrid layout)
         {
-            menuStrip = new SimpleMenuStrip(this);
-            toolBar = new RosterToolBar(this);
+            aiS = new SimpleMenuStrip(this);
+            ais = new RosterToolBar(this);
             solutionComparisonHelper = new RosterLoader(this);
-            layout.SetCellContent(0, 0, menuStrip);
-            layout.SetCellContent(0, 1, toolBar);
-            menuStrip.UpdateRecentRostersMenuStrip();
+            layout.SetCellContent(0, 0, aiS);
+            layout.SetCellContent(0, 1, ais);
+            aiS.UpdateRecentRostersMenuStrip();
         }
 
         partial void RecentRostersChanged()
         {
-            menuStrip.UpdateRecentRostersMenuStrip();
+            aiS.UpdateRecentRostersMenuStrip();
         }
 
         partial void StartLoad(RosterFileKind kind, IFile file, IFile problemFile, SearchResultKindN resultKind, ref Task<bool> load)
@@ -76,9 +76,9 @@ namespace RosterViewerLib
         {
             currentRosterPanel = panel;
             MainPanel.SetCellContent(0, 0, panel.GetTabControl());
-            menuStrip.RosterSettingsPanelVisible = phase;
-            menuStrip.AllowSolutionExtract(true);
-            toolBar.ViewMode = phase;
+            aiS.RosterSettingsPanelVisible = phase;
+            aiS.AllowSolutionExtract(true);
+            ais.ViewMode = phase;
             SetActiveView(panel.GetSettings());
             Title = ProgramTitle + " - " + panel.GetDisplayName();
             Refresh();
@@ -101,9 +101,9 @@ namespace RosterViewerLib
                 currentRosterPanel.ClearSelectionBoxes();
                 currentRosterPanel = null;
             }
-            menuStrip.RosterSettingsPanelVisible = SearchPhaseKind.Fourth;
-            menuStrip.AllowSolutionExtract(false);
-            toolBar.ViewMode = SearchPhaseKind.Fourth;
+            aiS.RosterSettingsPanelVisible = SearchPhaseKind.Fourth;
+            aiS.AllowSolutionExtract(false);
+            ais.ViewMode = SearchPhaseKind.Fourth;
             if (!openingAnother)
             {
                 ShowStartPage();
@@ -132,8 +132,8 @@ namespace RosterViewerLib
         /// </summary>
         internal void UpdateDispatcher(bool rosterTabShown)
         {
-            menuStrip.RosterVisible = rosterTabShown;
-            toolBar.SetButtonsEnabled(rosterTabShown, rosterTabShown, rosterTabShown);
+            aiS.RosterVisible = rosterTabShown;
+            ais.SetButtonsEnabled(rosterTabShown, rosterTabShown, rosterTabShown);
         }
     }
 }

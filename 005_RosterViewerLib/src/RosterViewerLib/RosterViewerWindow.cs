@@ -61,7 +61,7 @@ namespace RosterViewerLib
         /// <summary>
         /// The save dialog of the solution export, made on first use and kept.
         /// </summary>
-        internal IFileDialog saveSolutionDialog;
+        internal IFileDialog aio;
 
         private readonly SimpleGrid layout = new SimpleGrid(1, 4);
         private readonly SimpleLabel statusLabel = new SimpleLabel { FontSize = 11, Margin = new SimpleThickness(4, 3, 0, 0) };
@@ -109,7 +109,7 @@ namespace RosterViewerLib
         partial void AddBars(SimpleGrid layout);
 
         /// <summary>
-        /// Hands the chosen files to the loader method for their kind.
+        /// Hands the chosen files to the loader method for their kind; an unknown kind starts none.
         /// </summary>
         partial void StartLoad(RosterFileKind kind, IFile file, IFile problemFile, SearchResultKindN resultKind, ref Task<bool> load);
 
@@ -307,24 +307,14 @@ namespace RosterViewerLib
         {
             RosterFileKind kind = ChooseLoad(first, second, out IFile file, out IFile problemFile);
             Task<bool> load = null;
-            if (kind != RosterFileKind.Unknown)
-            {
-                StartLoad(kind, file, problemFile, resultKind, ref load);
-            }
+            StartLoad(kind, file, problemFile, resultKind, ref load);
             if (load == null)
             {
                 MessageDialog dialog = new MessageDialog(MessageDialog.ERROR_WINDOW, 0, 0);
                 dialog.SetTitle("Unable to open " + Path.GetFileName(first.FileName));
-                if (kind != RosterFileKind.Unknown)
-                {
-                    dialog.SetMessage("Files of this kind cannot be opened by this build.");
-                }
-                else
-                {
-                    dialog.SetMessage(second == null
-                        ? "The file is not a roster problem or solution that can be opened here."
-                        : "The two files are not a problem and a solution of the same kind.");
-                }
+                dialog.SetMessage(second == null
+                    ? "The file is not a roster problem or solution that can be opened here."
+                    : "The two files are not a problem and a solution of the same kind.");
                 dialog.CenterOnParent();
                 dialog.Show();
                 return false;
@@ -341,7 +331,7 @@ namespace RosterViewerLib
         /// <summary>
         /// Opens the files of the roster shown again, dropping its unsaved changes.
         /// </summary>
-        internal async Task ReloadRosterAsync()
+        internal async Task F()
         {
             if (openedFile != null)
             {

@@ -198,9 +198,9 @@ namespace Constraints
 		/// </returns>
 		internal override ComputeResult EvaluateRange(Employee sol, int startIndex, int endIndex, bool forceApplyCostChanges, bool earlyExit, double penaltyToExceed, int noOfPenaltiesToExceed)
 		{
-			SkillState costs = sol.SkillCosts;
+			CostAccumulator costs = sol.SkillCosts;
 
-			double cost = costs.TotalCost;
+			double cost = costs.TotalPenalty;
 
 			// Cycle through the shifts grouped by day
 			for (int shiftDutyIndex = startIndex; shiftDutyIndex <= endIndex; ++shiftDutyIndex)
@@ -234,17 +234,17 @@ namespace Constraints
 				}
 
 				// Sum the day costs to find the schedule cost
-				cost -= (costs.DayCosts[shiftDutyIndex] - newDayCost);
+				cost -= (costs.DayPenalties[shiftDutyIndex] - newDayCost);
 				if (forceApplyCostChanges)
 				{
-					costs.DayCosts[shiftDutyIndex] = newDayCost;
+					costs.DayPenalties[shiftDutyIndex] = newDayCost;
 				}
 			}
 
 			// Apply total change
 			if (forceApplyCostChanges)
 			{
-				costs.TotalCost = cost;
+				costs.TotalPenalty = cost;
 			}
 
 			return new ComputeResult(cost, 0, false);

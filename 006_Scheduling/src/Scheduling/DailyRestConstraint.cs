@@ -46,7 +46,7 @@ namespace Scheduling
 			{
 				foreach (TaskChain chain in employee.DayChains[d])
 				{
-					if (chain.LastEnd > windowStart && chain.FirstStart < windowEnd && !IsRestShift(employee, rule.RestShiftTypes, chain))
+					if (chain.LastEnd > windowStart && chain.FirstStart < windowEnd && !employee.IsRest(chain, rule.RestShiftTypes))
 					{
 						work.Add(chain);
 					}
@@ -71,11 +71,6 @@ namespace Scheduling
 				longest = windowEnd - free;
 			}
 			return longest;
-		}
-
-		private static bool IsRestShift(Employee employee, int[] restShiftTypes, TaskChain chain)
-		{
-			return restShiftTypes != null && Array.IndexOf(restShiftTypes, employee.Solution.ResolveShift(chain).Index) >= 0;
 		}
 
 		private static bool IsException(Employee employee, DayOff rule, int nextDay)

@@ -42,7 +42,7 @@ namespace Scheduling
         internal ConstraintState WeekendState;
         internal GroupTable WorkloadTable;
         internal ScoreState WorkTimeState;
-        internal SkillState SkillCosts;
+        internal CostAccumulator SkillCosts;
         internal ScoreCounters Counters;
         internal StateBufferSet StateBuffers;
         internal Tally Totals;
@@ -86,7 +86,7 @@ namespace Scheduling
                 if (c.Campuses != null) { StateBuffers = new StateBufferSet(period, c.Campuses); }
             }
             OnOffCosts = new CostAccumulator(period);
-            SkillCosts = new SkillState(period);
+            SkillCosts = new CostAccumulator(period);
             Counters = new ScoreCounters(period);
             Totals = new Tally(period);
             StartTotals = new Tally(period);
@@ -388,7 +388,7 @@ namespace Scheduling
             return problems.Count == 0;
         }
 
-        private bool IsRest(TaskChain chain, int[] restShiftTypes)
+        internal bool IsRest(TaskChain chain, int[] restShiftTypes)
         {
             return restShiftTypes != null && Array.IndexOf(restShiftTypes, Solution.ResolveShift(chain).Index) >= 0;
         }

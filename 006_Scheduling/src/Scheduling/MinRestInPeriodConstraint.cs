@@ -143,7 +143,7 @@ namespace Scheduling
                     t.SetLabel(Format.Text(TaskLabel.Unassigned));
                     t.SetBuilding(Format.Number(cs.Duration.TotalMinutes));
                     t.SetOrigin(Format.Number(lr / (double)TimeSpan.TicksPerMinute));
-                    t.SetNotes("");
+                    t.SetKey("");
                     t.SetLimit(b.Penalties[pd]);
 
                     l.Add(t);

@@ -119,7 +119,7 @@ namespace Scheduling
                         t.SetLabel(Format.Text(TaskLabel.Unassigned));
                         t.SetBuilding(Format.Number(cs.MinRestHours));
                         t.SetOrigin(Format.Number(tv / (double)TimeSpan.TicksPerMinute));
-                        t.SetNotes("");
+                        t.SetKey("");
                         t.SetLimit(0);
 
                         l.Add(t);

@@ -234,7 +234,7 @@ namespace RosterViewer.Tests.SimpleFrameworkControls
             surface.Input.Release(30, y);
 
             Assert.Equal(click == null ? new string[0] : new[] { click }, clicks);
-            Assert.Equal(staysOpen, menu.IsOpen);
+            Assert.Equal(staysOpen, menu.Parent != null);
         }
 
         [Fact]
@@ -243,7 +243,7 @@ namespace RosterViewer.Tests.SimpleFrameworkControls
             surface.Input.Press(300, 200);
 
             Assert.Empty(clicks);
-            Assert.False(menu.IsOpen);
+            Assert.Null(menu.Parent);
         }
     }
 }

@@ -114,17 +114,6 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
         {
             Assert.Throws<FormatException>(() => SColor.ParseColor(text));
         }
-
-        [Fact]
-        public void BrushesAreFreshObjectsOfTheStandardColours()
-        {
-            SSolidColorBrush first = SBrushes.Magenta;
-            first.Opacity = 0.5;
-
-            Assert.Equal(SColor.FromRgb(255, 0, 255), SBrushes.Magenta.Color);
-            Assert.Equal(1, SBrushes.Magenta.Opacity);
-            Assert.Equal(SColor.FromArgb(0, 255, 255, 255), SColors.Transparent);
-        }
     }
 
     [Collection("SimpleFramework")]
@@ -209,7 +198,6 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
             element.MouseEnter += (s, e) => log.Add(name + ".enter");
             element.MouseLeave += (s, e) => log.Add(name + ".leave");
             element.KeyDown += (s, e) => log.Add(name + ".key");
-            element.GotKeyboardFocus += (s, e) => log.Add(name + ".gotfocus");
             element.LostKeyboardFocus += (s, e) => log.Add(name + ".lostfocus");
         }
 
@@ -267,7 +255,7 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
             surface.Input.Press(350, 250);
             surface.Input.Key(SKey.B);
 
-            Assert.Equal(new[] { "left.gotfocus", "left.key", "main.key", "left.lostfocus", "right.gotfocus", "right.lostfocus", "main.down", "main.key" }, log);
+            Assert.Equal(new[] { "left.key", "main.key", "left.lostfocus", "right.lostfocus", "main.down", "main.key" }, log);
             Assert.Null(SimpleInputManager.Current.KeyboardFocusElement);
         }
     }

@@ -13,9 +13,9 @@ namespace RosterViewerLib.SimpleFramework
         /// </summary>
         internal const double EdgeTolerance = 4;
 
-        internal static (double Left, double Top, double Right, double Bottom) GetRectSides(SPoint point1, SPoint point2)
+        internal static (double Top, double Bottom, double Left, double Right) GetRectSides(SPoint point1, SPoint point2)
         {
-            return (Math.Min(point1.X, point2.X), Math.Min(point1.Y, point2.Y), Math.Max(point1.X, point2.X), Math.Max(point1.Y, point2.Y));
+            return (Math.Min(point1.Y, point2.Y), Math.Max(point1.Y, point2.Y), Math.Min(point1.X, point2.X), Math.Max(point1.X, point2.X));
         }
 
         /// <summary>

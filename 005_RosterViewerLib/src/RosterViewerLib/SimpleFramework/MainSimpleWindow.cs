@@ -23,10 +23,5 @@ namespace RosterViewerLib.SimpleFramework
             get => WindowInterface.Current.Title;
             set => WindowInterface.Current.Title = value;
         }
-
-        public void Close()
-        {
-            WindowInterface.Current.Close();
-        }
     }
 }

@@ -26,7 +26,6 @@ namespace RosterViewerLib.SimpleFramework
         public event EventHandler<SimpleKeyEventArgs> KeyDown;
         public event EventHandler<SimpleKeyEventArgs> KeyUp;
         public event EventHandler<SimpleTextCompositionEventArgs> TextInput;
-        public event EventHandler<SimpleKeyboardFocusChangedEventArgs> GotKeyboardFocus;
         public event EventHandler<SimpleKeyboardFocusChangedEventArgs> LostKeyboardFocus;
 
         protected SimpleFrameworkElement()
@@ -46,7 +45,6 @@ namespace RosterViewerLib.SimpleFramework
             KeyDown += OnKeyDown;
             KeyUp += OnKeyUp;
             TextInput += OnTextInput;
-            GotKeyboardFocus += OnGotKeyboardFocus;
             LostKeyboardFocus += OnLostKeyboardFocus;
         }
 
@@ -216,7 +214,6 @@ namespace RosterViewerLib.SimpleFramework
         internal void RaiseKeyDown(SimpleKeyEventArgs e) => KeyDown?.Invoke(this, e);
         internal void RaiseKeyUp(SimpleKeyEventArgs e) => KeyUp?.Invoke(this, e);
         internal void RaiseTextInput(SimpleTextCompositionEventArgs e) => TextInput?.Invoke(this, e);
-        internal void RaiseGotKeyboardFocus(SimpleKeyboardFocusChangedEventArgs e) => GotKeyboardFocus?.Invoke(this, e);
         internal void RaiseLostKeyboardFocus(SimpleKeyboardFocusChangedEventArgs e) => LostKeyboardFocus?.Invoke(this, e);
 
         protected virtual void OnMouseDown(object sender, SimpleMouseButtonEventArgs e) { }
@@ -228,7 +225,6 @@ namespace RosterViewerLib.SimpleFramework
         protected virtual void OnKeyDown(object sender, SimpleKeyEventArgs e) { }
         protected virtual void OnKeyUp(object sender, SimpleKeyEventArgs e) { }
         protected virtual void OnTextInput(object sender, SimpleTextCompositionEventArgs e) { }
-        protected virtual void OnGotKeyboardFocus(object sender, SimpleKeyboardFocusChangedEventArgs e) { }
         protected virtual void OnLostKeyboardFocus(object sender, SimpleKeyboardFocusChangedEventArgs e) { }
     }
 }

@@ -135,8 +135,7 @@ namespace RosterViewerLib.SimpleFramework
         }
 
         /// <summary>
-        /// Moves the keyboard focus (null clears it): the old element gets LostKeyboardFocus, then
-        /// the new one GotKeyboardFocus.
+        /// Moves the keyboard focus (null clears it): the old element gets LostKeyboardFocus.
         /// </summary>
         public void SetKeyboardFocus(SimpleFrameworkElement element)
         {
@@ -146,7 +145,6 @@ namespace RosterViewerLib.SimpleFramework
             KeyboardFocusElement = element;
             var args = new SimpleKeyboardFocusChangedEventArgs { OldFocus = old, NewFocus = element };
             old?.RaiseLostKeyboardFocus(args);
-            element?.RaiseGotKeyboardFocus(args);
         }
 
         internal void CaptureMouse(SimpleFrameworkElement element)

@@ -15,18 +15,4 @@ namespace App.Rules
             DayViolations = new int[period.DayCount];
         }
     }
-
-    /// <summary>
-    /// Per-day and total costs of the weighted skills.
-    /// </summary>
-    internal class SkillState
-    {
-        internal double[] DayCosts;
-        internal double TotalCost;
-
-        internal SkillState(SchedulingPeriod period)
-        {
-            DayCosts = new double[period.DayCount];
-        }
-    }
 }

@@ -48,8 +48,6 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 		public override SRect BoundingBox => box;
 
-		internal bool IsOpen => openMenus.Contains(this);
-
 		/// <summary>
 		/// Opens at the mouse position.
 		/// </summary>

@@ -446,10 +446,9 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 		private async void RecentRosterMenu_Click(object sender, MenuItemClickedEventArgs e)
 		{
-			// The row index refers to the submenu rows, but those skip missing files; once one is
-			// skipped, row indices no longer match RecentRosters positions.
+			// The row index refers to the submenu rows, which list only the files that exist.
 			int index = e.rowIndex;
-			string roster = RosterViewerWindow.Settings.RecentRosters[index].FileName;
+			string roster = RosterViewerWindow.Settings.RecentRosters.FindAll(r => File.Exists(r.FileName))[index].FileName;
 
 			var diskFile = new DiskFile(roster);
 

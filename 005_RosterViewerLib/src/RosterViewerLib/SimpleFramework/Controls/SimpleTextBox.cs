@@ -548,17 +548,17 @@ namespace RosterViewerLib.SimpleFramework.Controls
 		}
 
 		/// <summary>
-		/// Converts the dragged rectangle into caret indices and rows. GetRectSides gives left, top,
-		/// right and bottom. Rows are always 0 here because
+		/// Converts the dragged rectangle into caret indices and rows. GetRectSides is read as top,
+		/// bottom, left and right, matching how the items are used. Rows are always 0 here because
 		/// GetLinePosition returns row 0.
 		/// </summary>
 		protected virtual void DrawSelectionBox(SPoint contentPt1, SPoint contentPt2, SPoint contentMousePoint)
 		{
 			(double num, double num2, double num3, double num4) tuple = DragFunctions.GetRectSides(contentPt1, contentPt2);
-			double item = tuple.Item2;
-			double item2 = tuple.Item4;
-			double item3 = tuple.Item1;
-			double item4 = tuple.Item3;
+			double item = tuple.Item1;
+			double item2 = tuple.Item2;
+			double item3 = tuple.Item3;
+			double item4 = tuple.Item4;
 			(int item5, double item6) tuple2 = this.GetCaretPosition(new SPoint(item3, item));
 			int item7 = tuple2.Item1;
 			double item8 = tuple2.Item2;

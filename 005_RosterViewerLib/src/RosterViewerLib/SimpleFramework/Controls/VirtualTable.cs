@@ -252,7 +252,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 			double mouseX = mousePoint.X;
 			double mouseY = mousePoint.Y;
-			(double left, double top, double right, double bottom) = DragFunctions.GetRectSides(pt1, pt2);
+			(double top, double bottom, double left, double right) = DragFunctions.GetRectSides(pt1, pt2);
 			if(top < 0)
 			{
 				top = 0;
