@@ -25,6 +25,7 @@ namespace BranchAndPrice
         public bool UseTimeLimit = true;
         public int TimeLimitMs = 30000;
         public double Granularity = 1000.0;
+        public StandardSolver.ConstraintKind ProcessType = StandardSolver.ConstraintKind.B1V1;
         internal int LocalImprovements;
         internal CoverMode solveMode;
         private DateTime deadline;
@@ -219,6 +220,7 @@ namespace BranchAndPrice
             localSearch.Verbosity = Verbosity;
             localSearch.UseTimeLimit = UseTimeLimit;
             localSearch.HardWeight = Granularity;
+            localSearch.ProcessType = ProcessType;
             if (UseTimeLimit)
             {
                 localSearch.TimeoutMillisecs = (int)(deadline.Subtract(DateTime.UtcNow).TotalMilliseconds);

@@ -24,7 +24,12 @@ namespace Rostering {
 		private List<SlotEntry> slots = new List<SlotEntry>();
 		private Dictionary<string, int> coverResources = new Dictionary<string, int>();
 		private List<RosterConstraint> constraints = new List<RosterConstraint>();
-		private double weightTotal;
+		/// <summary>
+		/// Smallest and largest soft weight registered; the minimum stays negative until a weight is
+		/// registered.
+		/// </summary>
+		internal double MinimumWeight = -1;
+		internal double MaximumWeight;
 		internal Dictionary<string, int> Resources = new Dictionary<string, int>();
 		internal ObjectiveBuilder Cover;
 		internal List<Constraint> Pairings = new List<Constraint>();
@@ -41,7 +46,6 @@ namespace Rostering {
 		/// [employee][objective]: whether the employee has the skill the cover objective asks for.
 		/// </summary>
 		internal bool[][] CoverEligibility;
-		private List<CoverRequirement> relaxedBlocks = new List<CoverRequirement>();
 		private bool hardRelaxed;
 		internal bool HasFixedAssignments;
 		// Next-day cover needs shift types that reach a time period of the following day; no
@@ -322,7 +326,8 @@ namespace Rostering {
 		}
 
 		internal void RegisterWeight(double weight) {
-			weightTotal += weight;
+			if (MinimumWeight < 0 || weight < MinimumWeight) MinimumWeight = weight;
+			if (weight > MaximumWeight) MaximumWeight = weight;
 		}
 
 		internal void RegisterConstraint(RosterConstraint constraint) {
@@ -345,11 +350,7 @@ namespace Rostering {
 			if (hardRelaxed) return 0;
 			int count = Cover.CountActive(weight);
 			foreach (CoverRequirement requirement in BlockRequirements) {
-				if (requirement.Function != Objective.FunctionKind.Constraint) continue;
-				requirement.Function = Objective.FunctionKind.Linear;
-				requirement.Weight = weight;
-				relaxedBlocks.Add(requirement);
-				count++;
+				count += requirement.Relax(weight);
 			}
 			foreach (Constraint pairing in Pairings) {
 				if (pairing.Soften(weight)) count++;
@@ -364,10 +365,9 @@ namespace Rostering {
 		internal void RestoreHardConstraints() {
 			hardRelaxed = false;
 			Cover.DeactivateAll();
-			foreach (CoverRequirement requirement in relaxedBlocks) {
-				requirement.Function = Objective.FunctionKind.Constraint;
+			foreach (CoverRequirement requirement in BlockRequirements) {
+				requirement.Restore();
 			}
-			relaxedBlocks.Clear();
 			foreach (Constraint pairing in Pairings) {
 				pairing.RestoreHard();
 			}

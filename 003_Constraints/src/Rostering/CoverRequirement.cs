@@ -13,5 +13,24 @@ namespace Rostering {
 		internal string Label;
 		internal Objective.Coupling Mode;
 		internal string SkillName;
+		private bool relaxed;
+
+		/// <summary>
+		/// Turns a hard requirement into a linear one of the given weight; returns 1 if it was
+		/// turned, else 0. Restore undoes it.
+		/// </summary>
+		internal int Relax(double weight) {
+			if (Function != Objective.FunctionKind.Constraint) return 0;
+			Function = Objective.FunctionKind.Linear;
+			Weight = weight;
+			relaxed = true;
+			return 1;
+		}
+
+		internal void Restore() {
+			if (!relaxed) return;
+			Function = Objective.FunctionKind.Constraint;
+			relaxed = false;
+		}
 	}
 }

@@ -166,6 +166,18 @@ namespace Rostering2
 				Output.Flush();
 			}
 		}
+
+		/// <summary>
+		/// As Log, without ending the line.
+		/// </summary>
+		internal static void Write(string message)
+		{
+			if (Output != null)
+			{
+				Output.Write(message);
+				Output.Flush();
+			}
+		}
 	}
 
 	internal class TextHelper

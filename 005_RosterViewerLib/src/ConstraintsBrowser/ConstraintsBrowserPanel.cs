@@ -83,9 +83,9 @@ namespace ConstraintsBrowser
             // This setter can raise SelectionChanged, which calls back into ShowItem; currentItem
             // is assigned first so the non-forced call returns at once.
             employeeSelector.SelectedItem = item;
-            A.ConstraintGroup constraintGroup = null;
+            Rostering.EmployeeSchedule constraintGroup = null;
             D.RuleSet ruleSet = null;
-            C.ConstraintBlock constraintBlock = null;
+            Scheduling.Employee constraintBlock = null;
             D.RuleSet itemRuleSet = item as D.RuleSet;
             if (itemRuleSet != null)
             {
@@ -93,15 +93,15 @@ namespace ConstraintsBrowser
             }
             else
             {
-                C.ConstraintBlock itemBlock = item as C.ConstraintBlock;
+                Scheduling.Employee itemBlock = item as Scheduling.Employee;
                 if (itemBlock != null)
                 {
                     constraintBlock = itemBlock;
                 }
                 else
                 {
-                    A.ConstraintGroup group;
-                    if ((group = (item as A.ConstraintGroup)) != null)
+                    Rostering.EmployeeSchedule group;
+                    if ((group = (item as Rostering.EmployeeSchedule)) != null)
                     {
                         constraintGroup = group;
                     }
@@ -153,35 +153,35 @@ namespace ConstraintsBrowser
         /// table. The block is checked first, then the rule set, then the group. A null or
         /// unmatched name shows an empty message.
         /// </summary>
-        internal void ShowConstraint(D.RuleSet ruleSet, C.ConstraintBlock constraintBlock, A.ConstraintGroup constraintGroup, string constraintName)
+        internal void ShowConstraint(D.RuleSet ruleSet, Scheduling.Employee constraintBlock, Rostering.EmployeeSchedule constraintGroup, string constraintName)
         {
             currentConstraintName = constraintName;
             string text = "";
             if (constraintName != null)
             {
-                if (constraintBlock != null && constraintBlock.A().OX.Length != 0)
+                if (constraintBlock != null && constraintBlock.Definition.Constraints.Length != 0)
                 {
-                    for (int i = 0; i < constraintBlock.A().OX.Length; i++)
+                    for (int i = 0; i < constraintBlock.Definition.Constraints.Length; i++)
                     {
-                        b.ConstraintItem constraintItem = constraintBlock.A().OX[i];
-                        if (constraintItem.a().Equals(constraintName, StringComparison.Ordinal))
+                        Scheduling.ConstraintDefinitionBase constraintItem = constraintBlock.Definition.Constraints[i];
+                        if (constraintItem.Name().Equals(constraintName, StringComparison.Ordinal))
                         {
-                            C.ExpressionConstraint expressionConstraint = constraintItem as C.ExpressionConstraint;
+                            Scheduling.ConstraintBase expressionConstraint = constraintItem as Scheduling.ConstraintBase;
                             if (expressionConstraint != null)
                             {
-                                RosterViewerWindow.FormatNumber(expressionConstraint.a(constraintBlock).A());
+                                RosterViewerWindow.FormatNumber(expressionConstraint.Evaluate(constraintBlock).GetPenalty());
                             }
-                            constraintItem.a();
-                            text = constraintItem.A(constraintBlock);
+                            constraintItem.Name();
+                            text = constraintItem.GetHtmlReport(constraintBlock);
                             break;
                         }
                     }
                 }
-                else if (ruleSet != null && ruleSet.Vy.vM.Length != 0)
+                else if (ruleSet != null && ruleSet.Flags.vM.Length != 0)
                 {
-                    for (int j = 0; j < ruleSet.Vy.vM.Length; j++)
+                    for (int j = 0; j < ruleSet.Flags.vM.Length; j++)
                     {
-                        c.RuleItem ruleItem = ruleSet.Vy.vM[j];
+                        D.RuleItem ruleItem = ruleSet.Flags.vM[j];
                         if (ruleItem.a().Equals(constraintName, StringComparison.Ordinal))
                         {
                             D.RuleExpression ruleExpression = ruleItem as D.RuleExpression;
@@ -195,16 +195,16 @@ namespace ConstraintsBrowser
                         }
                     }
                 }
-                else if (constraintGroup != null && constraintGroup.cC.cq.Length != 0)
+                else if (constraintGroup != null && constraintGroup.Person.ValidationRules.Length != 0)
                 {
-                    for (int k = 0; k < constraintGroup.cC.cq.Length; k++)
+                    for (int k = 0; k < constraintGroup.Person.ValidationRules.Length; k++)
                     {
-                        a.TeamItem teamItem = constraintGroup.cC.cq[k];
-                        if (teamItem.a().Equals(constraintName, StringComparison.Ordinal))
+                        Rostering2.ConstraintBase teamItem = constraintGroup.Person.ValidationRules[k];
+                        if (teamItem.Name().Equals(constraintName, StringComparison.Ordinal))
                         {
-                            RosterViewerWindow.FormatNumber(teamItem.A(constraintGroup));
-                            text = teamItem.a(constraintGroup);
-                            teamItem.a();
+                            RosterViewerWindow.FormatNumber(teamItem.Penalty(constraintGroup));
+                            text = teamItem.RenderHtml(constraintGroup);
+                            teamItem.Name();
                             break;
                         }
                     }
@@ -212,7 +212,7 @@ namespace ConstraintsBrowser
             }
             if (!string.IsNullOrEmpty(text))
             {
-                ScrollableTable scrollableTable = Optimization.ConstraintParser.A(text);
+                ScrollableTable scrollableTable = Optimization.ConstraintParser.Parse(text);
                 if (scrollableTable != null)
                 {
                     // Spans both rows of column 0 below the selector. The top padding keeps the
@@ -240,7 +240,7 @@ namespace ConstraintsBrowser
         /// </summary>
         internal void ShowConstraintFile(string path)
         {
-            ScrollableTable scrollableTable = Optimization.ConstraintParser.A(File.ReadAllText(path));
+            ScrollableTable scrollableTable = Optimization.ConstraintParser.Parse(File.ReadAllText(path));
             if (scrollableTable != null)
             {
                 grid.SetCellContent(1, 0, scrollableTable, new CellProperties

@@ -10,30 +10,30 @@ namespace CoverGrid{
         private int rank;
         private int index;
         private Optimization.ScanOptions? description;
-        private C.AssignmentChange change;
-        internal AssignmentCandidate(C.AssignmentChange PerShiftMap, double EstimatedFreedom,int Rank, int Index){
+        private Scheduling.Assignment change;
+        internal AssignmentCandidate(Scheduling.Assignment PerShiftMap, double EstimatedFreedom,int Rank, int Index){
             this.change = PerShiftMap;
             freedom = EstimatedFreedom;
             rank = Rank;
             index = Index;
         }
         /// <summary>
-        /// Holds the change in the roster's E() value the move causes, not an absolute value.
+        /// Holds the change in the roster's Score the move causes, not an absolute value.
         /// </summary>
-        internal override double Score(){
+        internal override double GetScore(){
             return freedom;
         }
         /// <summary>
-        /// Holds the change in the roster's ov count, e.g. 14 after the move against 12 now gives
+        /// Holds the change in the roster's ViolationCount, e.g. 14 after the move against 12 now gives
         /// 2.
         /// </summary>
-        internal override int Position(){
+        internal override int GetCategory(){
             return rank;
         }
-        internal override int Weight(){
+        internal override int GetLevel(){
             return index;
         }
-        internal override Optimization.ScanOptions Description(){
+        internal override Optimization.ScanOptions ComputeInfo(){
             // Built once on first request and reused afterwards.
             if(description == null){
                 description = this.BuildDescription();
@@ -41,9 +41,9 @@ namespace CoverGrid{
             return description;
         }
         private Optimization.ScanOptions BuildDescription(){
-            string s = "<b>" + ((B.ScheduledEntry)change).LK.A().OU + "</b><br/>Assign "+change.pe!.H();
+            string s = "<b>" + ((Candidates.EntityBase)change).Calendar.Definition.Name + "</b><br/>Assign "+change.Shift!.GetDisplayName();
             Optimization.ScanOptions EN = new Optimization.ScanOptions(
-                ((B.ScheduledEntry)change).Ll,
+                ((Candidates.EntityBase)change).IsActive,
                 freedom,
                 rank,
                 1,
@@ -57,38 +57,38 @@ namespace CoverGrid{
         /// shift is looked up again in the cloned roster. Changes then go only to the clone.
         /// </summary>
         internal override void Apply(Optimization.IRosterProgress ROB) {
-            C.Roster ROS = ((ClonedRosterState)ROB).c();
-            C.ConstraintBlock PersonOnClonedRoster = ROS.A(((B.ScheduledEntry)change).LK.A().A());
+            Scheduling.ScheduleSolution ROS = ((ClonedRosterState)ROB).GetRoster();
+            Scheduling.Employee PersonOnClonedRoster = ROS.FindEmployee(((Candidates.EntityBase)change).Calendar.Definition.Id);
             // Every failed lookup only warns and returns before anything is edited, so the clone
             // stays unchanged.
             if(PersonOnClonedRoster == null){
                 System.Console.WriteLine("Warning: Cannot find matching person in cloned roster.");
                 return;
             }
-            C.Shift TaskOnCloneRoster = ROS.A().B(change.pe!.Ph);
+            Scheduling.TimeBlock TaskOnCloneRoster = ROS.Problem.FindTask(change.Shift!.Name);
             if(TaskOnCloneRoster == null){
                 System.Console.WriteLine("Warning: Cannot find matching task in cloned roster.");
                 return;
             }
-            C.Shift2 ShiftToAssignOnClonedRoster;
-            // With no existing shift to reuse, a new one is created and filed under its oU slot
+            Scheduling.TaskChain ShiftToAssignOnClonedRoster;
+            // With no existing shift to reuse, a new one is created and filed under its day slot
             // before the edit.
-            if(change.pF == null) {
-                ShiftToAssignOnClonedRoster = new C.Shift2(TaskOnCloneRoster.Pi, null);
-                PersonOnClonedRoster.Ob[ShiftToAssignOnClonedRoster.oU].Add(ShiftToAssignOnClonedRoster);
+            if(change.Worker == null) {
+                ShiftToAssignOnClonedRoster = new Scheduling.TaskChain(TaskOnCloneRoster.Index, null);
+                PersonOnClonedRoster.DayChains[ShiftToAssignOnClonedRoster.Index].Add(ShiftToAssignOnClonedRoster);
             } else {
-                ShiftToAssignOnClonedRoster = PersonOnClonedRoster.C(change.pF);
+                ShiftToAssignOnClonedRoster = PersonOnClonedRoster.FindMatchingChain(change.Worker);
                 if(ShiftToAssignOnClonedRoster == null){
                     System.Console.WriteLine("Warning: Cannot find matching shift in cloned roster.");
                     return;
                 }
             }
-            global::B.ScheduleEditor.A(
+            Candidates.RosterSolver.CommitPlacement(
                 PersonOnClonedRoster,
                 ShiftToAssignOnClonedRoster,
                 TaskOnCloneRoster,
-                ((B.ScheduledEntry)change).Lk,
-                ((B.ScheduledEntry)change).LL);
+                ((Candidates.EntityBase)change).Weight,
+                ((Candidates.EntityBase)change).Priority);
             
         }
     }

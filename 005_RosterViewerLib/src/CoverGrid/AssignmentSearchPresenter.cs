@@ -1,6 +1,8 @@
 using System;
-using C;
-using ScheduleSolver;
+using Roster = Scheduling.ScheduleSolution;
+using ShiftList = Scheduling.SchedulingPeriod;
+using Shift = Scheduling.TimeBlock;
+using AssignmentChange = Scheduling.Assignment;
 using Optimization;
 using System.Threading.Tasks;
 using RosterViewerLib;
@@ -11,15 +13,15 @@ namespace CoverGrid{
         internal CoverRowItem[] rows;
         private readonly ClonedRosterState rosterState;
         internal ClonedRosterState Content(){ return rosterState;}
-        internal override IRosterProgress Model(){
+        internal override IRosterProgress Model{ get{
             return Content();
-        }
+        } }
         internal new Roster InitializeLayout(){
-            return Content().c();
+            return Content().GetRoster();
         }
-        internal override RosterViewerLib.RosterViewerWindow Window() {
-            return host.abL;
-        }
+        internal override RosterViewerLib.RosterViewerWindow Window { get {
+            return host.Window;
+        } }
         internal AssignmentSearchPresenter(AssignmentHost rSS, ClonedRosterState ROB) : base(){
             this.host = rSS;
             this.rosterState = ROB;
@@ -31,19 +33,19 @@ namespace CoverGrid{
         /// position so it matches the list order.
         /// </summary>
         protected override void OnViewLoaded(){
-            Roster RoR = this.Content().aFX.PG;
-            rows = new CoverRowItem[RoR.oZ.Length];
+            Roster RoR = this.Content().Solution.Solver;
+            rows = new CoverRowItem[RoR.Employees.Length];
             for(int i = 0; i<rows.Length; i++){
-                rows[i] = new CoverRowItem(RoR.oZ[i],i);
+                rows[i] = new CoverRowItem(RoR.Employees[i],i);
             }
             if(RosterViewerLib.RosterViewerWindow.Settings.SortEmployeesByName){
-                Array.Sort(rows,(CoverRowItem X, CoverRowItem Y)=>{ return string.Compare(X.Record.A().OU,Y.Record.A().OU);});
+                Array.Sort(rows,(CoverRowItem X, CoverRowItem Y)=>{ return string.Compare(X.Record.Definition.Name,Y.Record.Definition.Name);});
                 for(int i = 0; i<rows.Length; i++){
                     rows[i].Index = i;
                 };
             }
             foreach(CoverRowItem u in rows){
-                this.DataPanel.aaR!.Items.Add(u.Record);
+                this.DataPanel.employeeSelector!.Items.Add(u.Record);
             }
         }       
 
@@ -76,32 +78,32 @@ namespace CoverGrid{
             if(x < 0){
                 return;
             }
-            RosterViewerLib.RosterViewerWindow MainWindow = this.Window();
+            RosterViewerLib.RosterViewerWindow MainWindow = this.Window;
             App.Solver.Dialogs.ProgressDialog WaitFormLocals = new App.Solver.Dialogs.ProgressDialog(MainWindow);
-            WaitFormLocals.aJM = "Searching for assignments...";
+            WaitFormLocals.Message = "Searching for assignments...";
             WaitFormLocals.Show(); 
             AssignmentSearchPresenter qSS = this;
             // The scan runs off the UI thread while the progress dialog stays up.
             TopNCollector PossibleMoves = await Task.Run(()=>{
-                Roster ROS = qSS.Content().c();
-                ShiftList SCH = qSS.Content().c().A();
-                bool NoOptionalStaff = ROS.d();
-                double Sd = ROS.E();
-                int ShD = ROS.ov;
+                Roster ROS = qSS.Content().GetRoster();
+                ShiftList SCH = qSS.Content().GetRoster().Problem;
+                bool NoOptionalStaff = ROS.IsFeasible();
+                double Sd = ROS.Score;
+                int ShD = ROS.ViolationCount;
                 // Each shift and person pair is offered at most once, so people × shifts is enough
                 // capacity.
-                TopNCollector IAs = new TopNCollector(ROS.oZ.Length*SCH.oe.Length);
-                for(int i = 0; i<SCH.oe.Length; i++){
-                    Shift T = SCH.oe[i];
-                    // Only shifts whose Pi matches the requested value and for which B(PK) is
+                TopNCollector IAs = new TopNCollector(ROS.Employees.Length*SCH.Tasks.Length);
+                for(int i = 0; i<SCH.Tasks.Length; i++){
+                    Shift T = SCH.Tasks[i];
+                    // Only shifts whose Index matches the requested value and for which IsAssigned(Rank) is
                     // false are considered.
-                    if(T.Pi == x && !ROS.B(T.PK)){
-                        for(int n = 0; n<ROS.oZ.Length; n++){
-                            AssignmentChange A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(ROS.oZ[n],T);
-                            // When d() is true, only changes with Ll set are kept.
-                            if(((B.ScheduledEntry)A).Ll || !NoOptionalStaff){
-                                int ShiftDifference = ((B.ScheduledEntry)A).LL - ShD;
-                                double SeriousnessDifference = ((B.ScheduledEntry)A).Lk - Sd;
+                    if(T.Index == x && !ROS.IsAssigned(T.Rank)){
+                        for(int n = 0; n<ROS.Employees.Length; n++){
+                            AssignmentChange A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(ROS.Employees[n],T);
+                            // When IsFeasible() is true, only changes with IsActive set are kept.
+                            if(((Candidates.EntityBase)A).IsActive || !NoOptionalStaff){
+                                int ShiftDifference = ((Candidates.EntityBase)A).Priority - ShD;
+                                double SeriousnessDifference = ((Candidates.EntityBase)A).Weight - Sd;
                                 AssignmentCandidate r = new AssignmentCandidate(A,SeriousnessDifference,ShiftDifference,1);
                                 IAs.Offer(r);
                             }
@@ -124,9 +126,9 @@ namespace CoverGrid{
             AssignmentCandidate Candidate = (AssignmentCandidate)q;
             // The move is applied to a fresh clone so the current state stays untouched. Both
             // states then go to the host for comparison.
-            ClonedRosterState Clone = this.Content().C();
+            ClonedRosterState Clone = this.Content().Clone();
             Candidate.Apply(Clone);
-            await AssignmentHost.A(this.Content().aFX,Clone.aFX,this.Window());
+            await AssignmentHost.CompareSolutionsAsync(this.Content().Solution,Clone.Solution,this.Window);
         }
     }
 }

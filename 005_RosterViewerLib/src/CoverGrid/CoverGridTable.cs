@@ -10,19 +10,19 @@ namespace CoverGrid
     {
         private int[] columnSpans;
         private readonly int totalColumnIndex;
-        private readonly CoverGridOwner owner;
+        private readonly ShiftSolverPanel2 owner;
         private readonly RowSet[] rowSets;
 
-        internal override int[] GetColumnSpans() => columnSpans;
+        internal override int[] GetColumnOrder() => columnSpans;
 
-        internal override void SetColumnSpans(int[] spans)
+        internal override void SetColumnOrder(int[] spans)
         {
             columnSpans = spans;
         }
 
-        internal override RowSet[] GetRowSets() => rowSets;
+        internal override RowSet[] RowSets => rowSets;
 
-        internal CoverGridTable(CoverGridOwner owner)
+        internal CoverGridTable(ShiftSolverPanel2 owner)
         {
             // The summary row's first column spans two columns.
             columnSpans = new int[] { 2 };
@@ -32,43 +32,43 @@ namespace CoverGrid
             InitializeColumns();
             // Two row sets: the day header sized by the top margin, then the body rows sized by
             // the row height.
-            rowSets = new RowSet[2] { new DayRowSet(this, owner.Layout.TopMargin), new TileRowSet(this, owner.Layout.RowHeight) };
+            rowSets = new RowSet[2] { new DayRowSet(this, owner.GetMetrics.TopMargin), new TileRowSet(this, owner.GetMetrics.RowHeight) };
         }
 
         internal void InitializeColumns()
         {
-            columnLayout = GridBuilder.CreateColumns(RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+            columns = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
         }
 
-        protected override int GetColumnCount()
+        protected override int GetValueColumn()
         {
             return totalColumnIndex;
         }
 
-        internal override int GetCellIndex(int rowIndex)
+        internal override int GetValue(int rowIndex)
         {
             // The cell index is stored in the slot after the last visible column, so each row
             // array must hold one more element than the column count.
-            return (int)rows[rowIndex][GetColumnCount()];
+            return (int)values[rowIndex][GetValueColumn()];
         }
 
         internal void BuildRows()
         {
-            var mdl = owner.Model.GetDataSet();
+            var mdl = owner.GetScrollFrame().GetSchedule();
 
             // A single summary row: label, empty second column, hour total, then the cell index 0
             // read by GetCellIndex.
-            rows = new object[][] {
-                new object[] { "All", "", new HourTotal(mdl.HourSets), 0 }
+            values = new object[][] {
+                new object[] { "All", "", new HourTotal(mdl.hourSets), 0 }
             };
 
             // One style slot per row, left null for the summary row.
             cellStyles = new CellStyle[1][];
         }
 
-        internal override void ApplyColumnSettings(CellSource grid)
+        internal override void ConfigureTable(CellSource grid)
         {
-            GridBuilder.ApplyColumns(grid, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+            GridBuilder.ShowColumnPicker(grid, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
         }
 
         /// <summary>
@@ -89,9 +89,9 @@ namespace CoverGrid
                 double total = 0;
                 foreach (HourSet hourSet in hourSets)
                 {
-                    for (int j = 0; j < hourSet.Hours.Length; j++)
+                    for (int j = 0; j < hourSet.ReqStaff.Length; j++)
                     {
-                        double[] hours = hourSet.Hours[j];
+                        double[] hours = hourSet.ReqStaff[j];
                         // Days with no hour array are skipped and add nothing to the total.
                         if (hours != null)
                         {

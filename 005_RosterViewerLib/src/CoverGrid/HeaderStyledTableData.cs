@@ -1,6 +1,6 @@
 namespace CoverGrid
 {
-    using A;
+    using Rostering;
     using Optimization;
     using RosterViewerLib.SimpleFramework;
     using RosterViewerLib.SimpleFramework.Controls;

@@ -10,7 +10,7 @@ namespace CoverGrid {
     /// it for stop and time-up, and it collects the improvements they find together with its own
     /// variable-depth search.
     /// </summary>
-    internal class IProgressSink : A.IStopCriterion, Optimization.ISearchSource {
+    internal class IProgressSink : Rostering.IFilter, Optimization.ISearchSource {
         internal bool DebugLogging = false;
         public bool VerboseLogging = false;
         private const bool UseHashTable = true;
@@ -38,9 +38,9 @@ namespace CoverGrid {
         private int[] hashTable = null;
         private long evaluationCount = 0;
         private int[] chainChangeTypes = null;
-        private A.ConstraintGroup[] chainSecondEmployees;
+        private Rostering.EmployeeSchedule[] chainSecondEmployees;
         private int[] chainStartDays = null;
-        private A.ConstraintGroup[] chainEmployees;
+        private Rostering.EmployeeSchedule[] chainEmployees;
         private int[][] chainOldShifts = null;
         private int[][] chainNewShifts = null;
         private int[][] chainSwapShifts = null;
@@ -50,23 +50,23 @@ namespace CoverGrid {
         private bool[][] initialAssignments = null;
         private bool[] shiftAllowed = null;
         private bool[] frozenEmployees = null;
-        private A.Evaluator evaluator = null;
+        private Rostering.SwapFeasibilityChecker evaluator = null;
         private bool hasRestrictedShifts = false;
         private double minimumWeight = 0;
         private double maximumWeight = 0;
         private List<int> recordedHashes = null;
-        private EventHandler<ConstraintsBrowser.RosterEventArgs> progressHandler = null;
+        private EventHandler<Rostering.RosterEventArgs> progressHandler = null;
 
         /// <summary>
         /// This retries until no other thread replaced the delegate between the read and the
         /// CompareExchange. A handler added concurrently is never lost.
         /// </summary>
-        public void AddProgressHandler(EventHandler<ConstraintsBrowser.RosterEventArgs> handler) {
-            EventHandler<ConstraintsBrowser.RosterEventArgs> current = this.progressHandler;
-            EventHandler<ConstraintsBrowser.RosterEventArgs> previous;
+        public void AddProgressHandler(EventHandler<Rostering.RosterEventArgs> handler) {
+            EventHandler<Rostering.RosterEventArgs> current = this.progressHandler;
+            EventHandler<Rostering.RosterEventArgs> previous;
             do {
                 previous = current;
-                EventHandler<ConstraintsBrowser.RosterEventArgs> combined = (EventHandler<ConstraintsBrowser.RosterEventArgs>)Delegate.Combine(previous, handler);
+                EventHandler<Rostering.RosterEventArgs> combined = (EventHandler<Rostering.RosterEventArgs>)Delegate.Combine(previous, handler);
                 current = Interlocked.CompareExchange(ref this.progressHandler, combined, previous);
             }
             while ((object)current != previous);
@@ -76,12 +76,12 @@ namespace CoverGrid {
         /// This uses the same retry loop as adding. Removing a handler that was never added leaves
         /// the delegate unchanged.
         /// </summary>
-        public void RemoveProgressHandler(EventHandler<ConstraintsBrowser.RosterEventArgs> handler) {
-            EventHandler<ConstraintsBrowser.RosterEventArgs> current = this.progressHandler;
-            EventHandler<ConstraintsBrowser.RosterEventArgs> previous;
+        public void RemoveProgressHandler(EventHandler<Rostering.RosterEventArgs> handler) {
+            EventHandler<Rostering.RosterEventArgs> current = this.progressHandler;
+            EventHandler<Rostering.RosterEventArgs> previous;
             do {
                 previous = current;
-                EventHandler<ConstraintsBrowser.RosterEventArgs> combined = (EventHandler<ConstraintsBrowser.RosterEventArgs>)Delegate.Remove(previous, handler);
+                EventHandler<Rostering.RosterEventArgs> combined = (EventHandler<Rostering.RosterEventArgs>)Delegate.Remove(previous, handler);
                 current = Interlocked.CompareExchange(ref this.progressHandler, combined, previous);
             }
             while ((object)current != previous);
@@ -98,6 +98,10 @@ namespace CoverGrid {
         public bool ReadStopped() {
             return this.stopped;
         }
+
+        bool Rostering.IFilter.Active => ReadStopped();
+
+        bool Rostering.IFilter.Matches() => IsTimeUp();
 
         public long GetEvaluationCount() {
             return this.evaluationCount;
@@ -121,12 +125,12 @@ namespace CoverGrid {
         /// Cancellation sets the stopped flag, which every search loop polls. The time limit keeps
         /// applying as well.
         /// </summary>
-        public Task<Optimization.TopNCollector> EvaluateAsync(A.Roster roster, int capacity, CancellationToken cancellationToken) {
+        public Task<Optimization.TopNCollector> EvaluateAsync(Rostering.Roster roster, int capacity, CancellationToken cancellationToken) {
             cancellationToken.Register(() => this.SetEnabled(true));
             return Task.Run<Optimization.TopNCollector>(() => this.Optimize(roster, capacity, 0d));
         }
 
-        public Optimization.TopNCollector Evaluate(A.Roster roster, int capacity) {
+        public Optimization.TopNCollector Evaluate(Rostering.Roster roster, int capacity) {
             return this.Optimize(roster, capacity, 0d);
         }
 
@@ -135,16 +139,16 @@ namespace CoverGrid {
         /// is changed only temporarily during the search, and the collector is sorted before it is
         /// returned.
         /// </summary>
-        internal Optimization.TopNCollector Optimize(A.Roster roster, int capacity, double targetPenalty) {
+        internal Optimization.TopNCollector Optimize(Rostering.Roster roster, int capacity, double targetPenalty) {
             this.searchStart = DateTime.UtcNow;
             if (this.UseTimeLimit)
                 this.deadline = DateTime.UtcNow.AddMilliseconds(Convert.ToDouble(this.TimeLimitMs));
             Optimization.TopNCollector collector = new Optimization.TopNCollector(capacity);
-            int dayCount = roster.Dw.dl;
-            int shiftCount = roster.Dw.A();
+            int dayCount = roster.problem.DayCount;
+            int shiftCount = roster.problem.ShiftTypeCount();
             // With no employees, no shifts or MaxChanges of 0 or less, the result is an empty
             // collector.
-            if (roster.DX.Length == 0 || shiftCount == 0) {
+            if (roster.employees.Length == 0 || shiftCount == 0) {
                 this.Finish();
                 return collector;
             }
@@ -155,28 +159,28 @@ namespace CoverGrid {
             // Capping happens before the target check. Every return after this point restores the
             // caps if anything was capped.
             bool penaltiesCapped = this.CapPenalties(roster, this.PenaltyCap);
-            roster.c();
+            roster.Recalculate();
             // With the default target of 0, a roster already at or below 0 returns without
             // searching.
-            if (ELTERO.NRP.Core.Dbl.LE(roster.b(), targetPenalty)) {
+            if (ELTERO.NRP.Core.Dbl.LE(roster.GetTotalPenalty(), targetPenalty)) {
                 if (penaltiesCapped)
                     this.RestorePenalties(roster);
                 this.Finish();
                 return collector;
             }
             if (this.DebugLogging || this.VerboseLogging) {
-                global::a.Log2.a("Applying presolver...");
+                Rostering2.Logger.Write("Applying presolver...");
             }
             this.ReportProgress("Applying presolver...", collector);
-            new A.Presolver().A(roster);
+            new Rostering.PreSolver().Apply(roster);
             if (this.DebugLogging || this.VerboseLogging) {
-                global::a.Log2.A("  Done.");
+                Rostering2.Logger.Log("  Done.");
             }
             // The weight range is widened to include the cap when capping happened. Example:
             // minimum 5, maximum 200 and cap 1000 become 5 and 1000. A negative minimum is
             // replaced by the cap.
-            this.minimumWeight = roster.Dw.D();
-            this.maximumWeight = roster.Dw.dU;
+            this.minimumWeight = roster.problem.MinimumWeight;
+            this.maximumWeight = roster.problem.MaximumWeight;
             if (penaltiesCapped) {
                 if (this.minimumWeight < 0 || this.PenaltyCap < this.minimumWeight)
                     this.minimumWeight = this.PenaltyCap;
@@ -188,31 +192,31 @@ namespace CoverGrid {
             Random random = new Random((int)DateTime.UtcNow.Ticks);
             this.stopped = false;
             this.evaluationCount = 0;
-            A.Schedule schedule = roster.Dw;
+            Rostering.Calendar schedule = roster.problem;
             // The array is sized shiftCount + 1 so that roster.DO can be used as an index. noShift
             // is always allowed.
             this.shiftAllowed = new bool[shiftCount + 1];
-            this.shiftAllowed[roster.DO] = true;
+            this.shiftAllowed[roster.unassignedShift] = true;
             this.hasRestrictedShifts = false;
             for (int shift = 0; shift < shiftCount; shift = shift + 1) {
-                if (!schedule.a(shift).Et) {
+                if (!schedule.GetShiftType(shift).IsActive) {
                     this.hasRestrictedShifts = true;
                     this.shiftAllowed[shift] = false;
                 } else
                     this.shiftAllowed[shift] = true;
             }
-            this.evaluator = new A.Evaluator(schedule);
-            this.frozenEmployees = this.evaluator.Bv;
+            this.evaluator = new Rostering.SwapFeasibilityChecker(schedule);
+            this.frozenEmployees = this.evaluator.employeeHasLockedDays;
             this.ValidateSettings(roster);
             // These are Zobrist-style keys: one random value per (employee, day, shift). Placing
             // shift s on day d for employee e XORs assignmentKeys[e][d][s] into currentHash.
             // Taking it away XORs the same value again, so a change followed by its reverse leaves
             // the hash unchanged. noShift has no key, so a day with noShift contributes nothing to
             // the hash.
-            this.assignmentKeys = new int[roster.DX.Length][][];
-            this.employeeKeys = new int[roster.DX.Length];
+            this.assignmentKeys = new int[roster.employees.Length][][];
+            this.employeeKeys = new int[roster.employees.Length];
             this.dayKeys = new int[dayCount];
-            for (int employeeIndex = 0; employeeIndex < roster.DX.Length; employeeIndex = employeeIndex + 1) {
+            for (int employeeIndex = 0; employeeIndex < roster.employees.Length; employeeIndex = employeeIndex + 1) {
                 this.assignmentKeys[employeeIndex] = new int[dayCount][];
                 this.employeeKeys[employeeIndex] = random.Next(0, 2147483647);
                 for (int day = 0; day < dayCount; day = day + 1) {
@@ -238,9 +242,9 @@ namespace CoverGrid {
             this.chainChangeTypes = new int[this.MaxChainLength];
             this.chainOldShifts = new int[this.MaxChainLength][];
             this.chainNewShifts = new int[this.MaxChainLength][];
-            this.chainSecondEmployees = new A.ConstraintGroup[this.MaxChainLength];
+            this.chainSecondEmployees = new Rostering.EmployeeSchedule[this.MaxChainLength];
             this.chainStartDays = new int[this.MaxChainLength];
-            this.chainEmployees = new A.ConstraintGroup[this.MaxChainLength];
+            this.chainEmployees = new Rostering.EmployeeSchedule[this.MaxChainLength];
             this.chainSwapShifts = new int[this.MaxChainLength][];
             this.chainSpareShifts = new int[this.MaxChainLength][];
             this.chainChangeCounts = new int[this.MaxChainLength];
@@ -249,9 +253,9 @@ namespace CoverGrid {
             // are not excluded.
             int improvingMoves = this.RunSearch(roster, collector);
             if (this.DebugLogging)
-                global::a.Log2.A("\nVDS stage finished. Total moves tested=" + this.evaluationCount + ", totalImprovingMoves=" + improvingMoves.ToString());
+                Rostering2.Logger.Log("\nVDS stage finished. Total moves tested=" + this.evaluationCount + ", totalImprovingMoves=" + improvingMoves.ToString());
             if (this.DebugLogging || this.VerboseLogging) {
-                global::a.Log2.A("Search finished. Total moves tested = " + this.evaluationCount + " Roster.Penalty = " + roster.b().ToString());
+                Rostering2.Logger.Log("Search finished. Total moves tested = " + this.evaluationCount + " Roster.Penalty = " + roster.GetTotalPenalty().ToString());
             }
             if (penaltiesCapped)
                 this.RestorePenalties(roster);
@@ -264,8 +268,8 @@ namespace CoverGrid {
         /// The table is filled with the recorded hashes before the neighbourhood searches run, so
         /// states they recorded are kept across the later clears.
         /// </summary>
-        private int RunSearch(A.Roster roster, Optimization.TopNCollector collector) {
-            int shiftCount = roster.Dw.A();
+        private int RunSearch(Rostering.Roster roster, Optimization.TopNCollector collector) {
+            int shiftCount = roster.problem.ShiftTypeCount();
             bool rebuildPerEmployee = true;
             // With rebuildPerEmployee, the table is cleared only once per employee, so its size is
             // multiplied by the employee count. Example: 4 shifts, MaxChainLength 300 and 20
@@ -273,10 +277,10 @@ namespace CoverGrid {
             // limit, so the table is cleared per employee. With 30 employees the product is
             // 855030. The size then falls back to 28501, and the table is cleared before every
             // start block instead.
-            int tableSize = (shiftCount + 1) * this.MaxChainLength + roster.DX.Length * this.MaxChainLength * 3 + 1;
-            tableSize = tableSize * roster.DX.Length;
+            int tableSize = (shiftCount + 1) * this.MaxChainLength + roster.employees.Length * this.MaxChainLength * 3 + 1;
+            tableSize = tableSize * roster.employees.Length;
             if (tableSize > 500000) {
-                tableSize = (shiftCount + 1) * this.MaxChainLength + roster.DX.Length * this.MaxChainLength * 3 + 1;
+                tableSize = (shiftCount + 1) * this.MaxChainLength + roster.employees.Length * this.MaxChainLength * 3 + 1;
                 rebuildPerEmployee = false;
             }
             this.CreateHashTable(tableSize);
@@ -288,7 +292,7 @@ namespace CoverGrid {
             if (this.IsTimeUp())
                 improvingMoves = 0;
             else {
-                roster.e();
+                roster.SortEmployeesNatural();
                 this.RunNeighbourhoods(roster, collector);
                 if (this.IsTimeUp())
                     improvingMoves = 0;
@@ -304,7 +308,7 @@ namespace CoverGrid {
             return improvingMoves;
         }
 
-        private void RunNeighbourhoods(A.Roster roster, Optimization.TopNCollector collector) {
+        private void RunNeighbourhoods(Rostering.Roster roster, Optimization.TopNCollector collector) {
             // With a budget of 1 change, only single-day moves fit.
             int maxBlockSize = 6;
             if (this.MaxChanges <= 1)
@@ -332,7 +336,7 @@ namespace CoverGrid {
             depthOneSearch.Search(roster, this.evaluator, collector, this, this.MaxChanges);
             this.evaluationCount += depthOneSearch.movesTested;
             if (this.VerboseLogging)
-                global::a.Log2.A("N1 done. Total = " + collector.Items.Count.ToString());
+                Rostering2.Logger.Log("N1 done. Total = " + collector.Items.Count.ToString());
             // The swap neighbourhoods are skipped at budget 1, since a swap always changes at
             // least two assignments.
             if (this.MaxChanges <= 1)
@@ -343,42 +347,42 @@ namespace CoverGrid {
             swapSearch.Search(roster, this.evaluator, collector, this, this.MaxChanges);
             this.evaluationCount += swapSearch.evaluations;
             if (this.VerboseLogging)
-                global::a.Log2.A("H1 done. Total = " + collector.Items.Count.ToString());
+                Rostering2.Logger.Log("H1 done. Total = " + collector.Items.Count.ToString());
             if (this.stopped || this.IsTimeUp())
                 return;
             twoEmployeeSearch.Search(roster, this.evaluator, collector, this, this.MaxChanges);
             this.evaluationCount += twoEmployeeSearch.movesTested;
             if (this.VerboseLogging)
-                global::a.Log2.A("V1 done. Total = " + collector.Items.Count.ToString());
+                Rostering2.Logger.Log("V1 done. Total = " + collector.Items.Count.ToString());
             return;
         }
 
-        private int RunVariableDepthSearch(A.Roster roster, bool rebuildPerEmployee, Optimization.TopNCollector collector) {
-            int noShift = roster.DO;
-            int dayCount = roster.Dw.dl;
-            int shiftCount = roster.Dw.A();
+        private int RunVariableDepthSearch(Rostering.Roster roster, bool rebuildPerEmployee, Optimization.TopNCollector collector) {
+            int noShift = roster.unassignedShift;
+            int dayCount = roster.problem.DayCount;
+            int shiftCount = roster.problem.ShiftTypeCount();
             int improvingMoves = 0;
             // This snapshot is the baseline for CountChange. Each employee fills exactly one of
             // the two arrays, chosen by cC.A(); CountChange reads the same one, chosen by the same
             // test.
             this.currentHash = this.ComputeHash(roster);
             this.AddHash(this.currentHash);
-            this.initialShifts = new int[roster.DX.Length][];
-            this.initialAssignments = new bool[roster.DX.Length][];
-            for (int index = 0; index < roster.DX.Length; index = index + 1) {
-                A.ConstraintGroup group = roster.DX[index];
-                if (!group.cC.A()) {
-                    this.initialShifts[index] = (int[])group.Cy.Clone();
+            this.initialShifts = new int[roster.employees.Length][];
+            this.initialAssignments = new bool[roster.employees.Length][];
+            for (int index = 0; index < roster.employees.Length; index = index + 1) {
+                Rostering.EmployeeSchedule group = roster.employees[index];
+                if (!group.Person.HasCombinationRules) {
+                    this.initialShifts[index] = (int[])group.Assignments.Clone();
                 } else {
-                    this.initialAssignments[index] = (bool[])group.CZ.Clone();
+                    this.initialAssignments[index] = (bool[])group.AssignedFlags.Clone();
                 }
             }
             int changeCount = 0;
             for (int blockSize = 1; blockSize <= this.MaxBlockSizeAtDepthZero; blockSize = blockSize + 1) {
                 int[] oldShifts = new int[blockSize];
                 int[] newShifts = new int[blockSize];
-                for (int employeeIndex = 0; employeeIndex < roster.DX.Length; employeeIndex = employeeIndex + 1) {
-                    A.ConstraintGroup employee = roster.DX[employeeIndex];
+                for (int employeeIndex = 0; employeeIndex < roster.employees.Length; employeeIndex = employeeIndex + 1) {
+                    Rostering.EmployeeSchedule employee = roster.employees[employeeIndex];
                     // This rebuilds the table per employee, so markers from earlier employees do
                     // not fill it. The recorded hashes and the current state are put back first.
                     if (rebuildPerEmployee) {
@@ -392,10 +396,10 @@ namespace CoverGrid {
                     // Example: 7 days with blockSize 3 gives start days 0 to 4.
                     for (int day = 0; day < dayCount - blockSize + 1; day = day + 1) {
                         if (this.DebugLogging)
-                            global::a.Log2.A("VDSImp: Swp..D1: BlckSze=" + blockSize.ToString() + " E1=" + employee.cC.cK + " Day=" + day.ToString() + " Evals=" + this.evaluationCount + " Pen=" + roster.b().ToString() + " EPen=" + roster.Do.ToString() + " VrtPen=" + roster.DP.ToString());
+                            Rostering2.Logger.Log("VDSImp: Swp..D1: BlckSze=" + blockSize.ToString() + " E1=" + employee.Person.Name + " Day=" + day.ToString() + " Evals=" + this.evaluationCount + " Pen=" + roster.GetTotalPenalty().ToString() + " EPen=" + roster.totalPenalty.ToString() + " VrtPen=" + roster.rulePenalty.ToString());
                         else
                         if (this.VerboseLogging)
-                            global::a.Log2.A("Move count = ");
+                            Rostering2.Logger.Log("Move count = ");
                         this.ReportProgress("Stage : Searching for improvements", collector);
                         if (this.stopped) {
                             return improvingMoves;
@@ -405,19 +409,19 @@ namespace CoverGrid {
                         // partner's cd.
                         bool hasUnderCover = false;
                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                            if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[day + offset], 0d)) {
+                            if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[day + offset], 0d)) {
                                 hasUnderCover = true;
                                 break;
                             }
                         }
-                        if (!hasUnderCover && ELTERO.NRP.Core.Dbl.EQ(employee.cd, 0d))
+                        if (!hasUnderCover && ELTERO.NRP.Core.Dbl.EQ(employee.Cost, 0d))
                             continue;
                         // Blocks whose current shifts include a shift marked not allowed in
                         // shiftAllowed are never moved.
                         if (this.hasRestrictedShifts) {
                             bool restricted = false;
                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                int shift = employee.Cy[day + offset];
+                                int shift = employee.Assignments[day + offset];
                                 if (!this.shiftAllowed[shift]) {
                                     restricted = true;
                                     break;
@@ -429,10 +433,10 @@ namespace CoverGrid {
                         // frozenEmployees is indexed by cC.cU. Only for those entries are the
                         // per-day cl flags checked; any flagged day in the block excludes the
                         // whole block.
-                        if (this.frozenEmployees[employee.cC.cU]) {
+                        if (this.frozenEmployees[employee.Person.EmployeeIndex]) {
                             bool frozen = false;
                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                if (employee.cC.cl[day + offset]) {
+                                if (employee.Person.FixedDays[day + offset]) {
                                     frozen = true;
                                     break;
                                 }
@@ -443,11 +447,11 @@ namespace CoverGrid {
                         // This is a snapshot of the values every trial for this employee, day and
                         // block is compared against. startCoverPenalties lets worsened days be
                         // found later.
-                        double startPenalty = roster.b();
-                        double startVirtualPenalty = roster.DP;
-                        double startEmployeePenalty = roster.Do;
+                        double startPenalty = roster.GetTotalPenalty();
+                        double startVirtualPenalty = roster.rulePenalty;
+                        double startEmployeePenalty = roster.totalPenalty;
                         double[] startCoverPenalties = new double[dayCount];
-                        Array.Copy(roster.Dq, startCoverPenalties, roster.Dq.Length);
+                        Array.Copy(roster.cellPenalties, startCoverPenalties, roster.cellPenalties.Length);
                         // This applies when the table is too small to hold a whole employee's
                         // keys. It is then rebuilt for each start block, from the recorded hashes
                         // plus the current state.
@@ -460,19 +464,19 @@ namespace CoverGrid {
                         }
                         // employee.cd and roster.Do are restored from these copies after the
                         // trials, not recomputed.
-                        double savedEmployeePenalty = employee.cd;
-                        double savedRosterPenalty = roster.Do;
+                        double savedEmployeePenalty = employee.Cost;
+                        double savedRosterPenalty = roster.totalPenalty;
                         // The old block's keys are XORed out before the first call. currentHash
                         // therefore describes the roster with this block emptied, and each
                         // newShift trial XORs only its own keys in and out.
                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                            int shift = employee.Cy[day + offset];
+                            int shift = employee.Assignments[day + offset];
                             oldShifts[offset] = shift;
                             if (shift != noShift)
                                 this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][shift];
                         }
-                        roster.A(employee, day, oldShifts);
-                        roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
+                        roster.ReleaseAssignments(employee, day, oldShifts);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
                         // The loop includes noShift itself, so moving the block to noShift is one
                         // of the trials.
                         for (int newShift = 0; newShift <= noShift; newShift = newShift + 1) {
@@ -481,27 +485,27 @@ namespace CoverGrid {
                             if (
                                 !this.hasRestrictedShifts ||
                                 newShift == noShift ||
-                                roster.Dw.a(newShift).Et
+                                roster.problem.GetShiftType(newShift).IsActive
                             ) {
                                 // A block whose first or last day already holds newShift is
                                 // skipped. That move is the same as a shorter block that is tried
                                 // at a smaller blockSize, so each distinct change is evaluated
                                 // once.
                                 if (
-                                    employee.cC.A(newShift) &&
+                                    employee.Person.CanWorkDay(newShift) &&
                                     oldShifts[0] != newShift &&
                                     oldShifts[blockSize - 1] != newShift
                                 ) {
                                     for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
                                         newShifts[offset] = newShift;
                                     }
-                                    if (!employee.cC.A() || !employee.A(day, newShifts)) {
+                                    if (!employee.Person.HasCombinationRules || !employee.CanAssignAll(day, newShifts)) {
                                         if (newShift != noShift) {
                                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                                 this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][newShift];
                                             }
-                                            roster.A(employee, newShifts, day);
-                                            roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
+                                            roster.ApplyAssignments(employee, newShifts, day);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
                                         }
                                         // moveChanges counts the days of the block whose shift
                                         // really changes. It is added to changeCount for the
@@ -513,7 +517,7 @@ namespace CoverGrid {
                                                 moveChanges = moveChanges + 1;
                                         }
                                         changeCount = changeCount + moveChanges;
-                                        employee.a(day, day + blockSize - 1, false);
+                                        employee.ApplyScore(day, day + blockSize - 1, false);
                                         this.evaluationCount = this.evaluationCount + 1;
                                         // Trials evaluate with the last argument false. Before a
                                         // chain starts, the window is evaluated with true, and
@@ -522,8 +526,8 @@ namespace CoverGrid {
                                         bool reevaluated = false;
                                         // A negative gain is an improvement. Example: startPenalty
                                         // 120 and a new value of 112 give -8.
-                                        double gain = roster.b() - startPenalty;
-                                        bool improves = ELTERO.NRP.Core.Dbl.LT(roster.b(), startPenalty);
+                                        double gain = roster.GetTotalPenalty() - startPenalty;
+                                        bool improves = ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), startPenalty);
                                         // Four conditions must hold. The change budget must not be
                                         // exceeded. The move must improve. The resulting state
                                         // must not match a recorded improvement or the starting
@@ -562,7 +566,7 @@ namespace CoverGrid {
                                         }
                                         else
                                         if (
-                                            ELTERO.NRP.Core.Dbl.LT(roster.DP, startVirtualPenalty) &&
+                                            ELTERO.NRP.Core.Dbl.LT(roster.rulePenalty, startVirtualPenalty) &&
                                             this.MaxChainLength > 1 &&
                                             !this.IsTimeUp()
                                         ) {
@@ -573,16 +577,16 @@ namespace CoverGrid {
                                             // in row 0 stops the chain from trying the same change
                                             // again.
                                             int[] tabu = this.tabuMoves[0];
-                                            tabu[0] = employee.cc;
+                                            tabu[0] = employee.Order;
                                             tabu[2] = day;
                                             tabu[3] = blockSize;
                                             tabu[4] = 3;
                                             tabu[5] = newShift;
                                             // A chain starts only if no earlier chain has already
                                             // continued from this state with this employee.
-                                            int employeeHash = this.currentHash ^ this.employeeKeys[employee.cc];
+                                            int employeeHash = this.currentHash ^ this.employeeKeys[employee.Order];
                                             if (!this.ContainsHash(employeeHash)) {
-                                                employee.a(day, day + blockSize - 1, true);
+                                                employee.ApplyScore(day, day + blockSize - 1, true);
                                                 reevaluated = true;
                                                 // Depth starts at 2 because the start move already
                                                 // occupies tabu row 0. The chain's own steps are
@@ -610,12 +614,12 @@ namespace CoverGrid {
                                         }
                                         else
                                         if (
-                                            ELTERO.NRP.Core.Dbl.LT(roster.Do, startEmployeePenalty) &&
+                                            ELTERO.NRP.Core.Dbl.LT(roster.totalPenalty, startEmployeePenalty) &&
                                             this.MaxChainLength > 1 &&
                                             !this.IsTimeUp()
                                         ) {
                                             int[] tabu = this.tabuMoves[0];
-                                            tabu[0] = employee.cc;
+                                            tabu[0] = employee.Order;
                                             tabu[2] = day;
                                             tabu[3] = blockSize;
                                             tabu[4] = 3;
@@ -629,13 +633,13 @@ namespace CoverGrid {
                                             // blocks that touch them.
                                             bool[] worsenedDays = new bool[dayCount];
                                             for (int coverDay = 0; coverDay < worsenedDays.Length; coverDay = coverDay + 1) {
-                                                if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[coverDay], startCoverPenalties[coverDay])) {
+                                                if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[coverDay], startCoverPenalties[coverDay])) {
                                                     worsenedDays[coverDay] = true;
                                                     coverHash = coverHash ^ this.dayKeys[coverDay];
                                                 }
                                             }
                                             if (!this.ContainsHash(coverHash)) {
-                                                employee.a(day, day + blockSize - 1, true);
+                                                employee.ApplyScore(day, day + blockSize - 1, true);
                                                 reevaluated = true;
                                                 ImprovingMoveRecord chain = this.ExtendChain(null, startPenalty, 2, roster, worsenedDays, true, collector, changeCount);
 
@@ -666,12 +670,12 @@ namespace CoverGrid {
                                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                                 this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][newShift];
                                             }
-                                            roster.A(employee, day, newShifts);
-                                            roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
+                                            roster.ReleaseAssignments(employee, day, newShifts);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
                                         }
                                         changeCount = changeCount - moveChanges;
                                         if (reevaluated) {
-                                            employee.a(day, day + blockSize - 1, true);
+                                            employee.ApplyScore(day, day + blockSize - 1, true);
                                         }
                                     }
                                 }
@@ -684,34 +688,34 @@ namespace CoverGrid {
                             if (shift != noShift)
                                 this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][shift];
                         }
-                        roster.A(employee, oldShifts, day);
-                        roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
-                        employee.cd = savedEmployeePenalty;
-                        roster.Do = savedRosterPenalty;
+                        roster.ApplyAssignments(employee, oldShifts, day);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
+                        employee.Cost = savedEmployeePenalty;
+                        roster.totalPenalty = savedRosterPenalty;
                         // Stop and time-up are checked here between the two trial stages, and
                         // again after each block.
                         if (this.stopped || this.IsTimeUp()) {
                             return improvingMoves;
                         }
-                        savedEmployeePenalty = employee.cd;
-                        savedRosterPenalty = roster.Do;
+                        savedEmployeePenalty = employee.Cost;
+                        savedRosterPenalty = roster.totalPenalty;
                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                            int shift = employee.Cy[day + offset];
+                            int shift = employee.Assignments[day + offset];
                             oldShifts[offset] = shift;
                             if (shift != noShift)
                                 this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][shift];
                         }
-                        roster.A(employee, day, oldShifts);
-                        roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
+                        roster.ReleaseAssignments(employee, day, oldShifts);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
                         // Partners start at employeeIndex + 1. A swap is symmetric, so each
                         // unordered pair is tried once per day and block.
-                        for (int partnerIndex = employeeIndex + 1; partnerIndex < roster.DX.Length; partnerIndex = partnerIndex + 1) {
-                            A.ConstraintGroup partner = roster.DX[partnerIndex];
-                            if (hasUnderCover || !ELTERO.NRP.Core.Dbl.EQ(employee.cd, 0d) || !ELTERO.NRP.Core.Dbl.EQ(partner.cd, 0d)) {
-                                if (this.frozenEmployees[partner.cC.cU]) {
+                        for (int partnerIndex = employeeIndex + 1; partnerIndex < roster.employees.Length; partnerIndex = partnerIndex + 1) {
+                            Rostering.EmployeeSchedule partner = roster.employees[partnerIndex];
+                            if (hasUnderCover || !ELTERO.NRP.Core.Dbl.EQ(employee.Cost, 0d) || !ELTERO.NRP.Core.Dbl.EQ(partner.Cost, 0d)) {
+                                if (this.frozenEmployees[partner.Person.EmployeeIndex]) {
                                     bool frozen = false;
                                     for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                        if (partner.cC.cl[day + offset]) {
+                                        if (partner.Person.FixedDays[day + offset]) {
                                             frozen = true;
                                             break;
                                         }
@@ -719,15 +723,15 @@ namespace CoverGrid {
                                     if (frozen)
                                         continue;
                                 }
-                                if (partner.cC.A(oldShifts)) {
+                                if (partner.Person.CanWorkDays(oldShifts)) {
                                     for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
-                                        newShifts[offset] = partner.Cy[day + offset];
+                                        newShifts[offset] = partner.Assignments[day + offset];
                                     }
                                     // This is the same first/last-day rule applied to swaps. A
                                     // swap block whose end days already match is tried at a
                                     // shorter length.
                                     if (
-                                        employee.cC.A(newShifts) &&
+                                        employee.Person.CanWorkDays(newShifts) &&
                                         oldShifts[0] != newShifts[0] &&
                                         oldShifts[blockSize - 1] != newShifts[blockSize - 1]
                                     ) {
@@ -742,16 +746,16 @@ namespace CoverGrid {
                                             if (restricted)
                                                 continue;
                                         }
-                                        if (employee.cC.A() && employee.A(day, newShifts))
+                                        if (employee.Person.HasCombinationRules && employee.CanAssignAll(day, newShifts))
                                             continue;
                                         // The partner's block is tested with the employee's old
                                         // shifts. If that test rejects it, the matching call right
                                         // away puts the partner's block back and this partner is
                                         // skipped. No hash or penalty bookkeeping has been done
                                         // yet at that point.
-                                        roster.A(partner, day, newShifts);
-                                        if (partner.cC.A() && partner.A(day, oldShifts))
-                                            roster.A(partner, newShifts, day);
+                                        roster.ReleaseAssignments(partner, day, newShifts);
+                                        if (partner.Person.HasCombinationRules && partner.CanAssignAll(day, oldShifts))
+                                            roster.ApplyAssignments(partner, newShifts, day);
                                         else {
                                             // Hash bookkeeping for the swap happens in two passes.
                                             // First the partner's own shifts are XORed out. Then
@@ -759,7 +763,7 @@ namespace CoverGrid {
                                             // and the employee with the partner's shifts. The undo
                                             // below repeats the same XORs in reverse, so every key
                                             // added here is removed again.
-                                            roster.DP = roster.DP + roster.A(newShifts, day, partner, true);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, partner, true);
                                             // Only shifts other than noShift carry keys, so days
                                             // with noShift are left out of every XOR pass.
                                             for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
@@ -767,9 +771,9 @@ namespace CoverGrid {
                                                 if (shift != noShift)
                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[partnerIndex][day + offset][shift];
                                             }
-                                            double employeePenalty = employee.cd;
-                                            double partnerPenalty = partner.cd;
-                                            double rosterEmployeePenalty = roster.Do;
+                                            double employeePenalty = employee.Cost;
+                                            double partnerPenalty = partner.Cost;
+                                            double rosterEmployeePenalty = roster.totalPenalty;
                                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                                 int oldShift = oldShifts[offset];
                                                 int newShift = newShifts[offset];
@@ -778,24 +782,24 @@ namespace CoverGrid {
                                                 if (newShift != noShift)
                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][newShift];
                                             }
-                                            roster.A(partner, oldShifts, day);
-                                            roster.A(employee, newShifts, day);
-                                            roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
-                                            roster.DP = roster.DP + roster.A(oldShifts, day, partner, true);
+                                            roster.ApplyAssignments(partner, oldShifts, day);
+                                            roster.ApplyAssignments(employee, newShifts, day);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, partner, true);
                                             // The two evaluations are measured one after the other
                                             // from the same roster value. employeeDelta and
                                             // partnerDelta therefore split the total change
                                             // between the two employees. Example: 120 before, 117
                                             // after the employee and 121 after the partner gives
                                             // employeeDelta -3 and partnerDelta +4.
-                                            double penaltyBefore = roster.b();
-                                            employee.a(day, day + blockSize - 1, true);
-                                            double employeeDelta = roster.b() - penaltyBefore;
-                                            partner.a(day, day + blockSize - 1, true);
-                                            double partnerDelta = roster.b() - (penaltyBefore + employeeDelta);
-                                            double virtualDelta = roster.DP - startVirtualPenalty;
+                                            double penaltyBefore = roster.GetTotalPenalty();
+                                            employee.ApplyScore(day, day + blockSize - 1, true);
+                                            double employeeDelta = roster.GetTotalPenalty() - penaltyBefore;
+                                            partner.ApplyScore(day, day + blockSize - 1, true);
+                                            double partnerDelta = roster.GetTotalPenalty() - (penaltyBefore + employeeDelta);
+                                            double virtualDelta = roster.rulePenalty - startVirtualPenalty;
                                             this.evaluationCount = this.evaluationCount + 1;
-                                            double gain = roster.b() - startPenalty;
+                                            double gain = roster.GetTotalPenalty() - startPenalty;
                                             // A swap counts 2 per day whose shift differs, one for
                                             // each employee. This is why swaps need MaxChanges of
                                             // at least 2.
@@ -805,7 +809,7 @@ namespace CoverGrid {
                                                     swapChanges = swapChanges + 2;
                                             }
                                             changeCount = changeCount + swapChanges;
-                                            bool improves = ELTERO.NRP.Core.Dbl.LT(roster.b(), startPenalty);
+                                            bool improves = ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), startPenalty);
                                             if (
                                                 changeCount <= this.MaxChanges &&
                                                 improves &&
@@ -833,8 +837,8 @@ namespace CoverGrid {
                                             else
                                             if (this.MaxChainLength > 1 && !this.IsTimeUp()) {
                                                 int[] tabu = this.tabuMoves[0];
-                                                tabu[0] = employee.cc;
-                                                tabu[1] = partner.cc;
+                                                tabu[0] = employee.Order;
+                                                tabu[1] = partner.Order;
                                                 tabu[2] = day;
                                                 tabu[3] = blockSize;
                                                 tabu[4] = 4;
@@ -847,7 +851,7 @@ namespace CoverGrid {
                                                 // together went down. Only the first of these that
                                                 // yields a chain is offered.
                                                 if (ELTERO.NRP.Core.Dbl.LT(partnerDelta + virtualDelta, 0d)) {
-                                                    int employeeHash = this.currentHash ^ this.employeeKeys[employee.cc];
+                                                    int employeeHash = this.currentHash ^ this.employeeKeys[employee.Order];
                                                     if (!this.ContainsHash(employeeHash)) {
                                                         chain = this.ExtendChain(employee, startPenalty, 2, null, null, false, collector, changeCount);
                                                         if (chain != null) {
@@ -872,7 +876,7 @@ namespace CoverGrid {
                                                     }
                                                 }
                                                 if (chain == null && ELTERO.NRP.Core.Dbl.LT(employeeDelta + virtualDelta, 0d) && !this.IsTimeUp()) {
-                                                    int partnerHash = this.currentHash ^ this.employeeKeys[partner.cc];
+                                                    int partnerHash = this.currentHash ^ this.employeeKeys[partner.Order];
                                                     if (!this.ContainsHash(partnerHash)) {
                                                         chain = this.ExtendChain(partner, startPenalty, 2, null, null, false, collector, changeCount);
                                                         if (chain != null) {
@@ -900,7 +904,7 @@ namespace CoverGrid {
                                                     int coverHash = this.currentHash;
                                                     bool[] worsenedDays = new bool[dayCount];
                                                     for (int coverDay = 0; coverDay < worsenedDays.Length; coverDay = coverDay + 1) {
-                                                        if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[coverDay], startCoverPenalties[coverDay])) {
+                                                        if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[coverDay], startCoverPenalties[coverDay])) {
                                                             worsenedDays[coverDay] = true;
                                                             coverHash = coverHash ^ this.dayKeys[coverDay];
                                                         }
@@ -941,22 +945,22 @@ namespace CoverGrid {
                                                 if (newShift != noShift)
                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][newShift];
                                             }
-                                            roster.A(partner, day, oldShifts);
-                                            roster.A(employee, day, newShifts);
-                                            roster.DP = roster.DP + roster.A(oldShifts, day, partner, true);
-                                            roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
-                                            employee.cd = employeePenalty;
-                                            partner.cd = partnerPenalty;
-                                            roster.Do = rosterEmployeePenalty;
-                                            partner.A(day, day + blockSize - 1);
+                                            roster.ReleaseAssignments(partner, day, oldShifts);
+                                            roster.ReleaseAssignments(employee, day, newShifts);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, partner, true);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
+                                            employee.Cost = employeePenalty;
+                                            partner.Cost = partnerPenalty;
+                                            roster.totalPenalty = rosterEmployeePenalty;
+                                            partner.ApplyRange(day, day + blockSize - 1);
                                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                                 int shift = newShifts[offset];
                                                 if (shift != noShift)
                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[partnerIndex][day + offset][shift];
                                             }
-                                            roster.A(partner, newShifts, day);
-                                            roster.DP = roster.DP + roster.A(newShifts, day, partner, true);
-                                            partner.A(day, day + blockSize - 1);
+                                            roster.ApplyAssignments(partner, newShifts, day);
+                                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, partner, true);
+                                            partner.ApplyRange(day, day + blockSize - 1);
                                             changeCount = changeCount - swapChanges;
                                         }
                                     }
@@ -970,21 +974,21 @@ namespace CoverGrid {
                             if (shift != noShift)
                                 this.currentHash = this.currentHash ^ this.assignmentKeys[employeeIndex][day + offset][shift];
                         }
-                        roster.A(employee, oldShifts, day);
-                        roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
-                        employee.cd = savedEmployeePenalty;
-                        roster.Do = savedRosterPenalty;
-                        employee.A(day, day + blockSize - 1);
+                        roster.ApplyAssignments(employee, oldShifts, day);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
+                        employee.Cost = savedEmployeePenalty;
+                        roster.totalPenalty = savedRosterPenalty;
+                        employee.ApplyRange(day, day + blockSize - 1);
                         if (this.stopped || this.IsTimeUp()) {
                             return improvingMoves;
                         }
                     }
                 }
                 if (this.DebugLogging)
-                    global::a.Log2.A("After SSDO (blockSize=" + blockSize.ToString() + ") (" + improvingMoves.ToString() + " moves), roster.Penalty = " + roster.b().ToString());
+                    Rostering2.Logger.Log("After SSDO (blockSize=" + blockSize.ToString() + ") (" + improvingMoves.ToString() + " moves), roster.Penalty = " + roster.GetTotalPenalty().ToString());
                 else
                 if (this.VerboseLogging)
-                    global::a.Log2.A("Roster.Penalty = " + roster.b().ToString());
+                    Rostering2.Logger.Log("Roster.Penalty = " + roster.GetTotalPenalty().ToString());
             }
             return improvingMoves;
         }
@@ -1009,10 +1013,10 @@ namespace CoverGrid {
         /// then undone. The method returns a Composite record with one child per step, or null.
         /// </summary>
         private ImprovingMoveRecord ExtendChain(
-            A.ConstraintGroup employee,
+            Rostering.EmployeeSchedule employee,
             double targetPenalty,
             int depth,
-            A.Roster roster,
+            Rostering.Roster roster,
             bool[] coveredDays,
             bool startWithCover,
             Optimization.TopNCollector collector,
@@ -1024,8 +1028,8 @@ namespace CoverGrid {
             bool found = false;
             double bestPenalty = 0d;
             int bestDay = 0;
-            A.ConstraintGroup bestNext = null;
-            A.ConstraintGroup bestPartner = null;
+            Rostering.EmployeeSchedule bestNext = null;
+            Rostering.EmployeeSchedule bestPartner = null;
             int[] bestOldShifts = null;
             int[] bestNewShifts = null;
             int bestChangeType = -1;
@@ -1039,10 +1043,10 @@ namespace CoverGrid {
             // When the chain starts in the employee phase the roster argument is null, and it is
             // taken from the employee.
             if (!startWithCover)
-                roster = employee.cb;
-            int dayCount = roster.Dw.dl;
-            roster.Dw.A();
-            int noShift = roster.DO;
+                roster = employee.Context;
+            int dayCount = roster.problem.DayCount;
+            roster.problem.ShiftTypeCount();
+            int noShift = roster.unassignedShift;
             bool coverPhase = startWithCover;
             bool aborted = false;
             while (true) {
@@ -1050,7 +1054,7 @@ namespace CoverGrid {
                     // This marks the pair (current state, this employee) as explored. A later
                     // chain that reaches the same state will not continue with the same employee
                     // again.
-                    this.AddHash(this.currentHash ^ this.employeeKeys[employee.cc]);
+                    this.AddHash(this.currentHash ^ this.employeeKeys[employee.Order]);
                     progressCountdown = progressCountdown - 1;
                     if (progressCountdown <= 0) {
                         this.ReportProgress("Stage : Searching for improvements", collector);
@@ -1069,19 +1073,19 @@ namespace CoverGrid {
                     bestChangeType = -1;
                     bestNextType = -1;
                     bestChangeCount = 0;
-                    startPenalty = roster.b();
-                    startVirtualPenalty = roster.DP;
-                    startEmployeePenalty = roster.Do;
+                    startPenalty = roster.GetTotalPenalty();
+                    startVirtualPenalty = roster.rulePenalty;
+                    startEmployeePenalty = roster.totalPenalty;
                     startCoverPenalties = new double[dayCount];
-                    Array.Copy(roster.Dq, startCoverPenalties, roster.Dq.Length);
+                    Array.Copy(roster.cellPenalties, startCoverPenalties, roster.cellPenalties.Length);
                     for (int blockSize = 1; blockSize <= this.NextMoveMaxBlockSize; blockSize = blockSize + 1) {
                         int[] oldShifts = new int[blockSize];
                         int[] newShifts = new int[blockSize];
                         for (int day = 0; day < dayCount - blockSize + 1; day = day + 1) {
-                            if (this.frozenEmployees[employee.cC.cU]) {
+                            if (this.frozenEmployees[employee.Person.EmployeeIndex]) {
                                 bool frozen = false;
                                 for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                    if (employee.cC.cl[day + offset]) {
+                                    if (employee.Person.FixedDays[day + offset]) {
                                         frozen = true;
                                         break;
                                     }
@@ -1092,7 +1096,7 @@ namespace CoverGrid {
                             if (this.hasRestrictedShifts) {
                                 bool restricted = false;
                                 for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                    if (!this.shiftAllowed[employee.Cy[day + offset]]) {
+                                    if (!this.shiftAllowed[employee.Assignments[day + offset]]) {
                                         restricted = true;
                                         break;
                                     }
@@ -1102,7 +1106,7 @@ namespace CoverGrid {
                             }
                             bool hasUnderCover = false;
                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[day + offset], 0d)) {
+                                if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[day + offset], 0d)) {
                                     hasUnderCover = true;
                                     break;
                                 }
@@ -1111,25 +1115,25 @@ namespace CoverGrid {
                             double savedRosterPenalty;
                             // Single changes are tried only where a day in the block has a
                             // positive Dq value or employee.cd is not 0.
-                            if (hasUnderCover || ELTERO.NRP.Core.Dbl.NE(employee.cd, 0d)) {
-                                savedEmployeePenalty = employee.cd;
-                                savedRosterPenalty = roster.Do;
+                            if (hasUnderCover || ELTERO.NRP.Core.Dbl.NE(employee.Cost, 0d)) {
+                                savedEmployeePenalty = employee.Cost;
+                                savedRosterPenalty = roster.totalPenalty;
                                 for (int offset = 0; offset < oldShifts.Length; offset = offset + 1) {
-                                    int shift = employee.Cy[day + offset];
+                                    int shift = employee.Assignments[day + offset];
                                     oldShifts[offset] = shift;
                                     if (shift != noShift)
-                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][shift];
+                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][shift];
                                 }
-                                roster.A(employee, day, oldShifts);
-                                roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
+                                roster.ReleaseAssignments(employee, day, oldShifts);
+                                roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
                                 for (int newShift = 0; newShift <= noShift; newShift = newShift + 1) {
                                     if (
                                         !this.hasRestrictedShifts ||
                                         newShift == noShift ||
-                                        roster.Dw.a(newShift).Et
+                                        roster.problem.GetShiftType(newShift).IsActive
                                     ) {
                                         if (
-                                            employee.cC.A(newShift) &&
+                                            employee.Person.CanWorkDay(newShift) &&
                                             oldShifts[0] != newShift &&
                                             oldShifts[blockSize - 1] != newShift
                                         ) {
@@ -1145,7 +1149,7 @@ namespace CoverGrid {
                                                     tabu[4] == 3 &&
                                                     tabu[2] == day &&
                                                     tabu[3] == blockSize &&
-                                                    tabu[0] == employee.cc &&
+                                                    tabu[0] == employee.Order &&
                                                     tabu[5] == newShift
                                                 ) {
                                                     isTabu = true;
@@ -1157,15 +1161,15 @@ namespace CoverGrid {
                                             for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
                                                 newShifts[offset] = newShift;
                                             }
-                                            double movePenalty = employee.cd;
-                                            double moveRosterPenalty = roster.Do;
-                                            if (!employee.cC.A() || !employee.A(day, newShifts)) {
+                                            double movePenalty = employee.Cost;
+                                            double moveRosterPenalty = roster.totalPenalty;
+                                            if (!employee.Person.HasCombinationRules || !employee.CanAssignAll(day, newShifts)) {
                                                 if (newShift != noShift) {
                                                     for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][newShift];
+                                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][newShift];
                                                     }
-                                                    roster.A(employee, newShifts, day);
-                                                    roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
+                                                    roster.ApplyAssignments(employee, newShifts, day);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
                                                 }
                                                 // This is the bound passed into the evaluation. Once
                                                 // a candidate exists, it is bestPenalty. Before
@@ -1174,21 +1178,21 @@ namespace CoverGrid {
                                                 // used. Otherwise the bound is targetPenalty plus
                                                 // any rise in DP.
                                                 if (found)
-                                                    employee.A(bestPenalty, day, day + blockSize - 1, false);
+                                                    employee.ApplyWithBudget(bestPenalty, day, day + blockSize - 1, false);
                                                 else
-                                                if (ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty))
-                                                    employee.a(day, day + blockSize - 1, false);
+                                                if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty))
+                                                    employee.ApplyScore(day, day + blockSize - 1, false);
                                                 else {
                                                     // Example: targetPenalty 100 with DP up by 7 since
                                                     // the step began gives a bound of 107. If DP fell,
                                                     // the bound stays at 100.
-                                                    double virtualIncrease = roster.DP - startVirtualPenalty;
+                                                    double virtualIncrease = roster.rulePenalty - startVirtualPenalty;
                                                     double bound;
                                                     if (virtualIncrease > 0d)
                                                         bound = targetPenalty + virtualIncrease;
                                                     else
                                                         bound = targetPenalty;
-                                                    employee.A(bound, day, day + blockSize - 1, false);
+                                                    employee.ApplyWithBudget(bound, day, day + blockSize - 1, false);
                                                 }
                                                 this.evaluationCount = this.evaluationCount + 1;
                                                 int moveChanges = 0;
@@ -1196,9 +1200,9 @@ namespace CoverGrid {
                                                     moveChanges = moveChanges + this.CountChange(employee, oldShifts[offset], newShift, day + offset);
                                                 }
                                                 changeCount = changeCount + moveChanges;
-                                                double gain = roster.b() - targetPenalty;
+                                                double gain = roster.GetTotalPenalty() - targetPenalty;
                                                 bool known = this.ContainsHash(this.currentHash);
-                                                bool improves = ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty);
+                                                bool improves = ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty);
                                                 bool candidate = false;
                                                 int nextType = -1;
                                                 // nextType 0 means this move already meets every
@@ -1209,9 +1213,9 @@ namespace CoverGrid {
                                                     nextType = 0;
                                                 }
                                                 else
-                                                if (!found || ELTERO.NRP.Core.Dbl.LT(roster.b(), bestPenalty)) {
-                                                    double employeeDelta = roster.Do - startEmployeePenalty;
-                                                    double virtualDelta = roster.DP - startVirtualPenalty;
+                                                if (!found || ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty)) {
+                                                    double employeeDelta = roster.totalPenalty - startEmployeePenalty;
+                                                    double virtualDelta = roster.rulePenalty - startVirtualPenalty;
                                                     // If the roster.Do change alone would reach the
                                                     // target, the rise left over is in Dq, so the chain
                                                     // goes on as a cover phase. Otherwise, if the DP
@@ -1220,7 +1224,7 @@ namespace CoverGrid {
                                                     if (ELTERO.NRP.Core.Dbl.LT(startPenalty + employeeDelta, targetPenalty)) {
                                                         int coverHash = this.currentHash;
                                                         for (int coverDay = 0; coverDay < startCoverPenalties.Length; coverDay = coverDay + 1) {
-                                                            if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[coverDay], startCoverPenalties[coverDay])) {
+                                                            if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[coverDay], startCoverPenalties[coverDay])) {
                                                                 coverHash = coverHash ^ this.dayKeys[coverDay];
                                                             }
                                                         }
@@ -1231,7 +1235,7 @@ namespace CoverGrid {
                                                     }
                                                     else
                                                     if (ELTERO.NRP.Core.Dbl.LT(startPenalty + virtualDelta, targetPenalty)) {
-                                                        int employeeHash = this.currentHash ^ this.employeeKeys[employee.cc];
+                                                        int employeeHash = this.currentHash ^ this.employeeKeys[employee.Order];
                                                         if (!this.ContainsHash(employeeHash)) {
                                                             candidate = true;
                                                             nextType = 1;
@@ -1242,9 +1246,9 @@ namespace CoverGrid {
                                                 // strictly better. bestChangeType 3 marks it as a
                                                 // single change.
                                                 if (candidate) {
-                                                    if (!found || ELTERO.NRP.Core.Dbl.LT(roster.b(), bestPenalty)) {
+                                                    if (!found || ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty)) {
                                                         found = true;
-                                                        bestPenalty = roster.b();
+                                                        bestPenalty = roster.GetTotalPenalty();
                                                         bestDay = day;
                                                         bestNextType = nextType;
                                                         bestChangeType = 3;
@@ -1265,17 +1269,17 @@ namespace CoverGrid {
                                                 }
                                                 if (newShift != noShift) {
                                                     for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][newShift];
+                                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][newShift];
                                                     }
-                                                    roster.A(employee, day, newShifts);
-                                                    roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
+                                                    roster.ReleaseAssignments(employee, day, newShifts);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
                                                 }
                                                 changeCount = changeCount - moveChanges;
                                                 // employee.cd and roster.Do are restored after every
                                                 // trial, so every newShift is measured from the same
                                                 // values.
-                                                employee.cd = movePenalty;
-                                                roster.Do = moveRosterPenalty;
+                                                employee.Cost = movePenalty;
+                                                roster.totalPenalty = moveRosterPenalty;
                                             }
                                         }
                                     }
@@ -1283,37 +1287,37 @@ namespace CoverGrid {
                                 for (int offset = 0; offset < oldShifts.Length; offset = offset + 1) {
                                     int shift = oldShifts[offset];
                                     if (shift != noShift)
-                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][shift];
+                                        this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][shift];
                                 }
-                                roster.A(employee, oldShifts, day);
-                                roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
-                                employee.cd = savedEmployeePenalty;
-                                roster.Do = savedRosterPenalty;
+                                roster.ApplyAssignments(employee, oldShifts, day);
+                                roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
+                                employee.Cost = savedEmployeePenalty;
+                                roster.totalPenalty = savedRosterPenalty;
                             }
                             // For swaps, the employee's block is emptied again. This happens even
                             // when the single-change section above was skipped because it had
                             // nothing to gain.
-                            savedEmployeePenalty = employee.cd;
-                            savedRosterPenalty = roster.Do;
+                            savedEmployeePenalty = employee.Cost;
+                            savedRosterPenalty = roster.totalPenalty;
                             for (int offset = 0; offset < oldShifts.Length; offset = offset + 1) {
-                                int shift = employee.Cy[day + offset];
+                                int shift = employee.Assignments[day + offset];
                                 oldShifts[offset] = shift;
                                 if (shift != noShift)
-                                    this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][shift];
+                                    this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][shift];
                             }
-                            roster.A(employee, day, oldShifts);
-                            roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
+                            roster.ReleaseAssignments(employee, day, oldShifts);
+                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
                             // Here every other employee is a possible partner, because the chain
                             // is tied to one fixed employee rather than walking over ordered
                             // pairs.
-                            for (int partnerIndex = 0; partnerIndex < roster.DX.Length; partnerIndex = partnerIndex + 1) {
-                                A.ConstraintGroup partner = roster.DX[partnerIndex];
-                                if (employee.cc != partnerIndex) {
-                                    if (hasUnderCover || !ELTERO.NRP.Core.Dbl.EQ(employee.cd, 0d) || !ELTERO.NRP.Core.Dbl.EQ(partner.cd, 0d)) {
-                                        if (this.frozenEmployees[partner.cC.cU]) {
+                            for (int partnerIndex = 0; partnerIndex < roster.employees.Length; partnerIndex = partnerIndex + 1) {
+                                Rostering.EmployeeSchedule partner = roster.employees[partnerIndex];
+                                if (employee.Order != partnerIndex) {
+                                    if (hasUnderCover || !ELTERO.NRP.Core.Dbl.EQ(employee.Cost, 0d) || !ELTERO.NRP.Core.Dbl.EQ(partner.Cost, 0d)) {
+                                        if (this.frozenEmployees[partner.Person.EmployeeIndex]) {
                                             bool frozen = false;
                                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                                if (partner.cC.cl[day + offset]) {
+                                                if (partner.Person.FixedDays[day + offset]) {
                                                     frozen = true;
                                                     break;
                                                 }
@@ -1321,12 +1325,12 @@ namespace CoverGrid {
                                             if (frozen)
                                                 continue;
                                         }
-                                        if (partner.cC.A(oldShifts)) {
+                                        if (partner.Person.CanWorkDays(oldShifts)) {
                                             for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
-                                                newShifts[offset] = partner.Cy[day + offset];
+                                                newShifts[offset] = partner.Assignments[day + offset];
                                             }
                                             if (
-                                                employee.cC.A(newShifts) &&
+                                                employee.Person.CanWorkDays(newShifts) &&
                                                 oldShifts[0] != newShifts[0] &&
                                                 oldShifts[blockSize - 1] != newShifts[blockSize - 1]
                                             ) {
@@ -1340,8 +1344,8 @@ namespace CoverGrid {
                                                         tabu[4] == 4 &&
                                                         tabu[2] == day &&
                                                         tabu[3] == blockSize && (
-                                                            tabu[0] == employee.cc && tabu[1] == partner.cc ||
-                                                            tabu[0] == partner.cc && tabu[1] == employee.cc
+                                                            tabu[0] == employee.Order && tabu[1] == partner.Order ||
+                                                            tabu[0] == partner.Order && tabu[1] == employee.Order
                                                         )
                                                     ) {
                                                         isTabu = true;
@@ -1361,61 +1365,61 @@ namespace CoverGrid {
                                                     if (restricted)
                                                         continue;
                                                 }
-                                                if (employee.cC.A() && employee.A(day, newShifts))
+                                                if (employee.Person.HasCombinationRules && employee.CanAssignAll(day, newShifts))
                                                     continue;
                                                 // The partner is tested the same way as at depth
                                                 // zero. A rejected partner is put back before any
                                                 // bookkeeping is done.
-                                                roster.A(partner, day, newShifts);
-                                                if (partner.cC.A() && partner.A(day, oldShifts))
-                                                    roster.A(partner, newShifts, day);
+                                                roster.ReleaseAssignments(partner, day, newShifts);
+                                                if (partner.Person.HasCombinationRules && partner.CanAssignAll(day, oldShifts))
+                                                    roster.ApplyAssignments(partner, newShifts, day);
                                                 else {
-                                                    roster.DP = roster.DP + roster.A(newShifts, day, partner, true);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, partner, true);
                                                     for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
                                                         int shift = newShifts[offset];
                                                         if (shift != noShift)
                                                             this.currentHash = this.currentHash ^ this.assignmentKeys[partnerIndex][day + offset][shift];
                                                     }
-                                                    double employeePenalty = employee.cd;
-                                                    double partnerPenalty = partner.cd;
-                                                    double rosterEmployeePenalty = roster.Do;
+                                                    double employeePenalty = employee.Cost;
+                                                    double partnerPenalty = partner.Cost;
+                                                    double rosterEmployeePenalty = roster.totalPenalty;
                                                     for (int offset = 0; offset < oldShifts.Length; offset = offset + 1) {
                                                         int oldShift = oldShifts[offset];
                                                         int newShift = newShifts[offset];
                                                         if (oldShift != noShift)
                                                             this.currentHash = this.currentHash ^ this.assignmentKeys[partnerIndex][day + offset][oldShift];
                                                         if (newShift != noShift)
-                                                            this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][newShift];
+                                                            this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][newShift];
                                                     }
-                                                    roster.A(partner, oldShifts, day);
-                                                    roster.A(employee, newShifts, day);
-                                                    roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
-                                                    roster.DP = roster.DP + roster.A(oldShifts, day, partner, true);
-                                                    double virtualDelta = roster.DP - startVirtualPenalty;
-                                                    double beforeEmployee = roster.b();
+                                                    roster.ApplyAssignments(partner, oldShifts, day);
+                                                    roster.ApplyAssignments(employee, newShifts, day);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, partner, true);
+                                                    double virtualDelta = roster.rulePenalty - startVirtualPenalty;
+                                                    double beforeEmployee = roster.GetTotalPenalty();
                                                     // The employee is evaluated before the partner, so
                                                     // the bound adds partner.cd. Example: target 100,
                                                     // partner.cd 5 and virtualDelta 2 give 107.
                                                     if (found)
-                                                        employee.A(bestPenalty + partner.cd, day, day + blockSize - 1, false);
+                                                        employee.ApplyWithBudget(bestPenalty + partner.Cost, day, day + blockSize - 1, false);
                                                     else
-                                                    if (roster.b() - partner.cd < targetPenalty || startPenalty - (employee.cd + partner.cd) < targetPenalty)
-                                                        employee.a(day, day + blockSize - 1, false);
+                                                    if (roster.GetTotalPenalty() - partner.Cost < targetPenalty || startPenalty - (employee.Cost + partner.Cost) < targetPenalty)
+                                                        employee.ApplyScore(day, day + blockSize - 1, false);
                                                     else {
                                                         double bound;
                                                         if (virtualDelta > 0d)
-                                                            bound = targetPenalty + partner.cd + virtualDelta;
+                                                            bound = targetPenalty + partner.Cost + virtualDelta;
                                                         else
-                                                            bound = targetPenalty + partner.cd;
-                                                        employee.A(bound, day, day + blockSize - 1, false);
+                                                            bound = targetPenalty + partner.Cost;
+                                                        employee.ApplyWithBudget(bound, day, day + blockSize - 1, false);
                                                     }
-                                                    double employeeDelta = roster.b() - beforeEmployee;
-                                                    double beforePartner = roster.b();
+                                                    double employeeDelta = roster.GetTotalPenalty() - beforeEmployee;
+                                                    double beforePartner = roster.GetTotalPenalty();
                                                     if (found)
-                                                        partner.A(bestPenalty, day, day + blockSize - 1, false);
+                                                        partner.ApplyWithBudget(bestPenalty, day, day + blockSize - 1, false);
                                                     else
-                                                    if (ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty))
-                                                        partner.a(day, day + blockSize - 1, false);
+                                                    if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty))
+                                                        partner.ApplyScore(day, day + blockSize - 1, false);
                                                     else {
                                                         // The partner's bound allows for the larger of the
                                                         // employee's rise and the DP rise. Example: target
@@ -1431,7 +1435,7 @@ namespace CoverGrid {
                                                             partnerBound = targetPenalty + largestDelta;
                                                         else
                                                             partnerBound = targetPenalty;
-                                                        partner.A(partnerBound, day, day + blockSize - 1, false);
+                                                        partner.ApplyWithBudget(partnerBound, day, day + blockSize - 1, false);
                                                     }
                                                     this.evaluationCount = this.evaluationCount + 1;
                                                     int swapChanges = 0;
@@ -1444,19 +1448,19 @@ namespace CoverGrid {
                                                         swapChanges = swapChanges + this.CountChange(partner, newShifts[offset], oldShifts[offset], day + offset);
                                                     }
                                                     changeCount = changeCount + swapChanges;
-                                                    double partnerDelta = roster.b() - beforePartner;
+                                                    double partnerDelta = roster.GetTotalPenalty() - beforePartner;
                                                     bool candidate = false;
-                                                    A.ConstraintGroup nextEmployee = null;
+                                                    Rostering.EmployeeSchedule nextEmployee = null;
                                                     int nextType = -1;
-                                                    double gain = roster.b() - targetPenalty;
+                                                    double gain = roster.GetTotalPenalty() - targetPenalty;
                                                     bool known = this.ContainsHash(this.currentHash);
-                                                    bool improves = ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty);
+                                                    bool improves = ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty);
                                                     if (changeCount <= this.MaxChanges && !known && collector.CanAccept(gain, 0) && improves) {
                                                         candidate = true;
                                                         nextType = 0;
                                                     }
                                                     else
-                                                    if (!found || ELTERO.NRP.Core.Dbl.LT(roster.b(), bestPenalty)) {
+                                                    if (!found || ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty)) {
                                                         // These are the three estimates for what comes next.
                                                         // Each leaves out the part of the change that the
                                                         // next phase would try to repair. employeeOption
@@ -1470,13 +1474,13 @@ namespace CoverGrid {
                                                         // pass because 57 is not below 50.
                                                         double employeeOption = startPenalty + partnerDelta + virtualDelta;
                                                         double partnerOption = startPenalty + employeeDelta + virtualDelta;
-                                                        double coverOption = roster.b() - virtualDelta;
+                                                        double coverOption = roster.GetTotalPenalty() - virtualDelta;
                                                         double firstValue = 0d;
                                                         double secondValue = 0d;
                                                         double thirdValue = 0d;
-                                                        A.ConstraintGroup firstEmployee = null;
-                                                        A.ConstraintGroup secondEmployee = null;
-                                                        A.ConstraintGroup thirdEmployee = null;
+                                                        Rostering.EmployeeSchedule firstEmployee = null;
+                                                        Rostering.EmployeeSchedule secondEmployee = null;
+                                                        Rostering.EmployeeSchedule thirdEmployee = null;
                                                         int firstType = 0;
                                                         int secondType = 0;
                                                         int thirdType = 0;
@@ -1541,7 +1545,7 @@ namespace CoverGrid {
                                                             }
                                                         }
                                                         else
-                                                            global::a.Log2.A("Warning: Unknown next improvement.");
+                                                            Rostering2.Logger.Log("Warning: Unknown next improvement.");
                                                         // If none of the three estimates is valid, the swap
                                                         // is not kept as a candidate.
                                                         if (this.IsValidNext(firstValue, firstType, firstEmployee, targetPenalty, roster, startCoverPenalties)) {
@@ -1563,9 +1567,9 @@ namespace CoverGrid {
                                                         }
                                                     }
                                                     if (candidate) {
-                                                        if (!found || ELTERO.NRP.Core.Dbl.LT(roster.b(), bestPenalty)) {
+                                                        if (!found || ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty)) {
                                                             found = true;
-                                                            bestPenalty = roster.b();
+                                                            bestPenalty = roster.GetTotalPenalty();
                                                             bestDay = day;
                                                             bestNext = nextEmployee;
                                                             bestPartner = partner;
@@ -1590,22 +1594,22 @@ namespace CoverGrid {
                                                         if (oldShift != noShift)
                                                             this.currentHash = this.currentHash ^ this.assignmentKeys[partnerIndex][day + offset][oldShift];
                                                         if (newShift != noShift)
-                                                            this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][newShift];
+                                                            this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][newShift];
                                                     }
-                                                    roster.A(partner, day, oldShifts);
-                                                    roster.A(employee, day, newShifts);
-                                                    roster.DP = roster.DP + roster.A(oldShifts, day, partner, true);
-                                                    roster.DP = roster.DP + roster.A(newShifts, day, employee, true);
-                                                    employee.cd = employeePenalty;
-                                                    partner.cd = partnerPenalty;
-                                                    roster.Do = rosterEmployeePenalty;
+                                                    roster.ReleaseAssignments(partner, day, oldShifts);
+                                                    roster.ReleaseAssignments(employee, day, newShifts);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, partner, true);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
+                                                    employee.Cost = employeePenalty;
+                                                    partner.Cost = partnerPenalty;
+                                                    roster.totalPenalty = rosterEmployeePenalty;
                                                     for (int offset = 0; offset < newShifts.Length; offset = offset + 1) {
                                                         int shift = newShifts[offset];
                                                         if (shift != noShift)
                                                             this.currentHash = this.currentHash ^ this.assignmentKeys[partnerIndex][day + offset][shift];
                                                     }
-                                                    roster.A(partner, newShifts, day);
-                                                    roster.DP = roster.DP + roster.A(newShifts, day, partner, true);
+                                                    roster.ApplyAssignments(partner, newShifts, day);
+                                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, partner, true);
                                                     changeCount = changeCount - swapChanges;
                                                 }
                                             }
@@ -1618,12 +1622,12 @@ namespace CoverGrid {
                             for (int offset = 0; offset < oldShifts.Length; offset = offset + 1) {
                                 int shift = oldShifts[offset];
                                 if (shift != noShift)
-                                    this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][day + offset][shift];
+                                    this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][day + offset][shift];
                             }
-                            roster.A(employee, oldShifts, day);
-                            roster.DP = roster.DP + roster.A(oldShifts, day, employee, true);
-                            employee.cd = savedEmployeePenalty;
-                            roster.Do = savedRosterPenalty;
+                            roster.ApplyAssignments(employee, oldShifts, day);
+                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, employee, true);
+                            employee.Cost = savedEmployeePenalty;
+                            roster.totalPenalty = savedRosterPenalty;
                             // Stop is checked after every day. Time-up is checked only between
                             // chain steps, so one step always finishes.
                             if (this.stopped) {
@@ -1649,10 +1653,10 @@ namespace CoverGrid {
                         for (int offset = 0; offset < appliedBlockSize; offset = offset + 1) {
                             int shift = bestOldShifts[offset];
                             if (shift != noShift)
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][changeDay + offset][shift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][changeDay + offset][shift];
                         }
-                        roster.A(employee, changeDay, bestOldShifts);
-                        roster.DP = roster.DP + roster.A(bestOldShifts, changeDay, employee, true);
+                        roster.ReleaseAssignments(employee, changeDay, bestOldShifts);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(bestOldShifts, changeDay, employee, true);
                         appliedShifts = new int[appliedBlockSize];
                         // For a move to noShift, only the first call is made. appliedShifts is
                         // filled with noShift, so the undo can test element 0 and leave out the
@@ -1661,23 +1665,23 @@ namespace CoverGrid {
                             appliedShift = bestNewShifts[0];
                             for (int offset = 0; offset < appliedShifts.Length; offset = offset + 1) {
                                 appliedShifts[offset] = appliedShift;
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][changeDay + offset][appliedShift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][changeDay + offset][appliedShift];
                             }
-                            roster.A(employee, appliedShifts, changeDay);
-                            roster.DP = roster.DP + roster.A(appliedShifts, changeDay, employee, true);
-                            employee.a(changeDay, changeDay + appliedBlockSize - 1, true);
+                            roster.ApplyAssignments(employee, appliedShifts, changeDay);
+                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(appliedShifts, changeDay, employee, true);
+                            employee.ApplyScore(changeDay, changeDay + appliedBlockSize - 1, true);
                         }
                         else {
                             for (int offset = 0; offset < appliedShifts.Length; offset = offset + 1) {
                                 appliedShifts[offset] = noShift;
                             }
                             appliedShift = noShift;
-                            employee.a(changeDay, changeDay + appliedBlockSize - 1, true);
+                            employee.ApplyScore(changeDay, changeDay + appliedBlockSize - 1, true);
                         }
                         changeCount = changeCount + bestChangeCount;
                         int[] tabuRow = this.tabuMoves[depth - 1];
                         tabuRow[4] = 3;
-                        tabuRow[0] = employee.cc;
+                        tabuRow[0] = employee.Order;
                         tabuRow[2] = changeDay;
                         tabuRow[3] = appliedBlockSize;
                         tabuRow[5] = appliedShift;
@@ -1688,43 +1692,43 @@ namespace CoverGrid {
                         // partner's. The first XOR pass removes both, and the second pass adds
                         // them back on the opposite employees.
                         int appliedBlockSize = bestOldShifts.Length;
-                        A.ConstraintGroup appliedPartner = bestPartner;
+                        Rostering.EmployeeSchedule appliedPartner = bestPartner;
                         for (int offset = 0; offset < bestOldShifts.Length; offset = offset + 1) {
                             int oldShift = bestOldShifts[offset];
                             int newShift = bestNewShifts[offset];
                             if (oldShift != noShift)
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][changeDay + offset][oldShift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][changeDay + offset][oldShift];
                             if (newShift != noShift)
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedPartner.cc][changeDay + offset][newShift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedPartner.Order][changeDay + offset][newShift];
                         }
-                        roster.A(employee, changeDay, bestOldShifts);
-                        roster.A(appliedPartner, changeDay, bestNewShifts);
-                        roster.DP = roster.DP + roster.A(bestOldShifts, changeDay, employee, true);
-                        roster.DP = roster.DP + roster.A(bestNewShifts, changeDay, appliedPartner, true);
+                        roster.ReleaseAssignments(employee, changeDay, bestOldShifts);
+                        roster.ReleaseAssignments(appliedPartner, changeDay, bestNewShifts);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(bestOldShifts, changeDay, employee, true);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(bestNewShifts, changeDay, appliedPartner, true);
                         for (int offset = 0; offset < bestOldShifts.Length; offset = offset + 1) {
                             int oldShift = bestOldShifts[offset];
                             int newShift = bestNewShifts[offset];
                             if (oldShift != noShift)
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedPartner.cc][changeDay + offset][oldShift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedPartner.Order][changeDay + offset][oldShift];
                             if (newShift != noShift)
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.cc][changeDay + offset][newShift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[employee.Order][changeDay + offset][newShift];
                         }
-                        roster.A(appliedPartner, bestOldShifts, changeDay);
-                        roster.A(employee, bestNewShifts, changeDay);
-                        roster.DP = roster.DP + roster.A(bestOldShifts, changeDay, appliedPartner, true);
-                        roster.DP = roster.DP + roster.A(bestNewShifts, changeDay, employee, true);
-                        employee.a(changeDay, changeDay + appliedBlockSize - 1, true);
-                        appliedPartner.a(changeDay, changeDay + appliedBlockSize - 1, true);
+                        roster.ApplyAssignments(appliedPartner, bestOldShifts, changeDay);
+                        roster.ApplyAssignments(employee, bestNewShifts, changeDay);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(bestOldShifts, changeDay, appliedPartner, true);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(bestNewShifts, changeDay, employee, true);
+                        employee.ApplyScore(changeDay, changeDay + appliedBlockSize - 1, true);
+                        appliedPartner.ApplyScore(changeDay, changeDay + appliedBlockSize - 1, true);
                         int[] tabuRow = this.tabuMoves[depth - 1];
                         tabuRow[4] = 4;
-                        tabuRow[0] = employee.cc;
-                        tabuRow[1] = appliedPartner.cc;
+                        tabuRow[0] = employee.Order;
+                        tabuRow[1] = appliedPartner.Order;
                         tabuRow[2] = changeDay;
                         tabuRow[3] = appliedBlockSize;
                         changeCount = changeCount + bestChangeCount;
                     }
                     else {
-                        global::a.Log2.A("ERROR : Unknown change type!");
+                        Rostering2.Logger.Log("ERROR : Unknown change type!");
                         break;
                     }
                     // The chain arrays keep references, not copies. appliedShifts is newly
@@ -1743,10 +1747,10 @@ namespace CoverGrid {
                     // This is the same acceptance test as for a single move, applied to the whole
                     // chain. changeCount holds the sum of all step counts, measured against the
                     // initial roster.
-                    double chainGain = roster.b() - targetPenalty;
+                    double chainGain = roster.GetTotalPenalty() - targetPenalty;
                     if (
                         changeCount <= this.MaxChanges &&
-                        ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty) &&
+                        ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty) &&
                         !this.ContainsHash(this.currentHash) &&
                         collector.CanAccept(chainGain, 0)
                     ) {
@@ -1763,7 +1767,7 @@ namespace CoverGrid {
                     if (bestNextType == 2) {
                         coveredDays = new bool[dayCount];
                         for (int coverDay = 0; coverDay < coveredDays.Length; coverDay = coverDay + 1) {
-                            if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[coverDay], startCoverPenalties[coverDay])) {
+                            if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[coverDay], startCoverPenalties[coverDay])) {
                                 coveredDays[coverDay] = true;
                             }
                         }
@@ -1778,7 +1782,7 @@ namespace CoverGrid {
                     }
                     // Only types 1 and 2 continue a chain. Any other value ends it without a
                     // result.
-                    global::a.Log2.A("Error: Unknown best next improvement : " + bestNextType.ToString());
+                    Rostering2.Logger.Log("Error: Unknown best next improvement : " + bestNextType.ToString());
                     break;
                 }
                 else {
@@ -1801,9 +1805,9 @@ namespace CoverGrid {
                     bestNewShifts = null;
                     bestNextType = -1;
                     bestChangeCount = 0;
-                    startPenalty = roster.b();
-                    startVirtualPenalty = roster.DP;
-                    startEmployeePenalty = roster.Do;
+                    startPenalty = roster.GetTotalPenalty();
+                    startVirtualPenalty = roster.rulePenalty;
+                    startEmployeePenalty = roster.totalPenalty;
                     // This is the cover-phase equivalent of the employee marker. The current state
                     // plus the set of flagged days is stored, so the same cover phase is not
                     // repeated from this state.
@@ -1819,7 +1823,7 @@ namespace CoverGrid {
                         int[] newShifts = new int[blockSize];
                         // Days run up to dl - blockSize, so a block never extends past the last
                         // day.
-                        for (int day = 0; day < roster.Dw.dl - blockSize + 1; day = day + 1) {
+                        for (int day = 0; day < roster.problem.DayCount - blockSize + 1; day = day + 1) {
                             bool touchesCover = false;
                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                 if (coveredDays[day + offset]) {
@@ -1830,13 +1834,13 @@ namespace CoverGrid {
                             // Only blocks that overlap a day flagged in coveredDays are searched
                             // in the cover phase.
                             if (touchesCover) {
-                                for (int candidateIndex = 0; candidateIndex < roster.DX.Length; candidateIndex = candidateIndex + 1) {
-                                    A.ConstraintGroup candidateEmployee = roster.DX[candidateIndex];
-                                    int candidateId = candidateEmployee.cc;
+                                for (int candidateIndex = 0; candidateIndex < roster.employees.Length; candidateIndex = candidateIndex + 1) {
+                                    Rostering.EmployeeSchedule candidateEmployee = roster.employees[candidateIndex];
+                                    int candidateId = candidateEmployee.Order;
                                     if (this.hasRestrictedShifts) {
                                         bool restricted = false;
                                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                            if (!this.shiftAllowed[candidateEmployee.Cy[day + offset]]) {
+                                            if (!this.shiftAllowed[candidateEmployee.Assignments[day + offset]]) {
                                                 restricted = true;
                                                 break;
                                             }
@@ -1844,10 +1848,10 @@ namespace CoverGrid {
                                         if (restricted)
                                             continue;
                                     }
-                                    if (this.frozenEmployees[candidateEmployee.cC.cU]) {
+                                    if (this.frozenEmployees[candidateEmployee.Person.EmployeeIndex]) {
                                         bool frozen = false;
                                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
-                                            if (candidateEmployee.cC.cl[day + offset]) {
+                                            if (candidateEmployee.Person.FixedDays[day + offset]) {
                                                 frozen = true;
                                                 break;
                                             }
@@ -1855,23 +1859,23 @@ namespace CoverGrid {
                                         if (frozen)
                                             continue;
                                     }
-                                    double savedEmployeePenalty = candidateEmployee.cd;
-                                    double savedRosterPenalty = roster.Do;
+                                    double savedEmployeePenalty = candidateEmployee.Cost;
+                                    double savedRosterPenalty = roster.totalPenalty;
                                     for (int offset = 0; offset < oldShifts.Length; offset = offset + 1) {
-                                        int shift = candidateEmployee.Cy[day + offset];
+                                        int shift = candidateEmployee.Assignments[day + offset];
                                         oldShifts[offset] = shift;
                                         if (shift != noShift)
                                             this.currentHash = this.currentHash ^ this.assignmentKeys[candidateId][day + offset][shift];
                                     }
-                                    roster.A(candidateEmployee, day, oldShifts);
-                                    roster.DP = roster.DP + roster.A(oldShifts, day, candidateEmployee, true);
+                                    roster.ReleaseAssignments(candidateEmployee, day, oldShifts);
+                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, candidateEmployee, true);
                                     for (int newShift = 0; newShift <= noShift; newShift = newShift + 1) {
                                         if (
                                             !this.hasRestrictedShifts ||
                                             newShift == noShift ||
-                                            roster.Dw.a(newShift).Et
+                                            roster.problem.GetShiftType(newShift).IsActive
                                         ) {
-                                            if (candidateEmployee.cC.A(newShift)) {
+                                            if (candidateEmployee.Person.CanWorkDay(newShift)) {
                                                 bool isTabu = false;
                                                 for (int chainStep = 0; chainStep < depth - 1; chainStep = chainStep + 1) {
                                                     int[] tabu = this.tabuMoves[chainStep];
@@ -1897,40 +1901,40 @@ namespace CoverGrid {
                                                             differs = true;
                                                     }
                                                     if (differs) {
-                                                        double movePenalty = candidateEmployee.cd;
-                                                        double moveRosterPenalty = roster.Do;
+                                                        double movePenalty = candidateEmployee.Cost;
+                                                        double moveRosterPenalty = roster.totalPenalty;
                                                         double virtualChange = 0d;
-                                                        if (!candidateEmployee.cC.A() || !candidateEmployee.A(day, newShifts)) {
+                                                        if (!candidateEmployee.Person.HasCombinationRules || !candidateEmployee.CanAssignAll(day, newShifts)) {
                                                             if (newShift != noShift) {
                                                                 for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[candidateId][day + offset][newShift];
                                                                 }
-                                                                roster.A(candidateEmployee, newShifts, day);
+                                                                roster.ApplyAssignments(candidateEmployee, newShifts, day);
                                                                 // Here DP is updated with the value returned by the
                                                                 // call with false. The undo subtracts that same
                                                                 // value instead of making a second call.
                                                                 if (found) {
-                                                                    virtualChange = roster.A(newShifts, day, candidateEmployee, false);
-                                                                    roster.DP = roster.DP + virtualChange;
-                                                                    candidateEmployee.A(bestPenalty, day, day + blockSize - 1, false);
+                                                                    virtualChange = roster.ComputeDelta(newShifts, day, candidateEmployee, false);
+                                                                    roster.rulePenalty = roster.rulePenalty + virtualChange;
+                                                                    candidateEmployee.ApplyWithBudget(bestPenalty, day, day + blockSize - 1, false);
                                                                 }
                                                                 else {
-                                                                    virtualChange = roster.A(newShifts, day, candidateEmployee, false);
-                                                                    roster.DP = roster.DP + virtualChange;
-                                                                    if (ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty))
-                                                                        candidateEmployee.a(day, day + blockSize - 1, false);
+                                                                    virtualChange = roster.ComputeDelta(newShifts, day, candidateEmployee, false);
+                                                                    roster.rulePenalty = roster.rulePenalty + virtualChange;
+                                                                    if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty))
+                                                                        candidateEmployee.ApplyScore(day, day + blockSize - 1, false);
                                                                     else
-                                                                        candidateEmployee.A(targetPenalty, day, day + blockSize - 1, false);
+                                                                        candidateEmployee.ApplyWithBudget(targetPenalty, day, day + blockSize - 1, false);
                                                                 }
                                                             }
                                                             else
                                                             if (found)
-                                                                candidateEmployee.A(bestPenalty, day, day + blockSize - 1, false);
+                                                                candidateEmployee.ApplyWithBudget(bestPenalty, day, day + blockSize - 1, false);
                                                             else
-                                                            if (ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty))
-                                                                candidateEmployee.a(day, day + blockSize - 1, false);
+                                                            if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty))
+                                                                candidateEmployee.ApplyScore(day, day + blockSize - 1, false);
                                                             else
-                                                                candidateEmployee.A(targetPenalty, day, day + blockSize - 1, false);
+                                                                candidateEmployee.ApplyWithBudget(targetPenalty, day, day + blockSize - 1, false);
                                                             this.evaluationCount = this.evaluationCount + 1;
                                                             int moveChanges = 0;
                                                             for (int offset = 0; offset < blockSize; offset = offset + 1) {
@@ -1939,8 +1943,8 @@ namespace CoverGrid {
                                                             changeCount = changeCount + moveChanges;
                                                             bool candidate = false;
                                                             int nextType = -1;
-                                                            double gain = roster.b() - targetPenalty;
-                                                            bool improves = ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty);
+                                                            double gain = roster.GetTotalPenalty() - targetPenalty;
+                                                            bool improves = ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty);
                                                             if (
                                                                 changeCount <= this.MaxChanges &&
                                                                 !this.ContainsHash(this.currentHash) &&
@@ -1951,9 +1955,9 @@ namespace CoverGrid {
                                                                 nextType = 0;
                                                             }
                                                             else {
-                                                                double virtualDelta = roster.DP - startVirtualPenalty;
+                                                                double virtualDelta = roster.rulePenalty - startVirtualPenalty;
                                                                 if (ELTERO.NRP.Core.Dbl.LT(startPenalty + virtualDelta, targetPenalty)) {
-                                                                    int employeeHash = this.currentHash ^ this.employeeKeys[candidateEmployee.cc];
+                                                                    int employeeHash = this.currentHash ^ this.employeeKeys[candidateEmployee.Order];
                                                                     if (!this.ContainsHash(employeeHash)) {
                                                                         candidate = true;
                                                                         nextType = 1;
@@ -1961,9 +1965,9 @@ namespace CoverGrid {
                                                                 }
                                                             }
                                                             if (candidate) {
-                                                                if (!found || ELTERO.NRP.Core.Dbl.LT(roster.b(), bestPenalty)) {
+                                                                if (!found || ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty)) {
                                                                     found = true;
-                                                                    bestPenalty = roster.b();
+                                                                    bestPenalty = roster.GetTotalPenalty();
                                                                     bestDay = day;
                                                                     bestNextType = nextType;
                                                                     bestNext = candidateEmployee;
@@ -1982,14 +1986,14 @@ namespace CoverGrid {
                                                                 for (int offset = 0; offset < blockSize; offset = offset + 1) {
                                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[candidateId][day + offset][newShift];
                                                                 }
-                                                                roster.A(candidateEmployee, day, newShifts);
+                                                                roster.ReleaseAssignments(candidateEmployee, day, newShifts);
                                                                 // This subtracts exactly what was added above, so DP
                                                                 // returns to its value before this trial.
-                                                                roster.DP = roster.DP - virtualChange;
+                                                                roster.rulePenalty = roster.rulePenalty - virtualChange;
                                                             }
                                                             changeCount = changeCount - moveChanges;
-                                                            candidateEmployee.cd = movePenalty;
-                                                            roster.Do = moveRosterPenalty;
+                                                            candidateEmployee.Cost = movePenalty;
+                                                            roster.totalPenalty = moveRosterPenalty;
                                                         }
                                                     }
                                                 }
@@ -2001,10 +2005,10 @@ namespace CoverGrid {
                                         if (shift != noShift)
                                             this.currentHash = this.currentHash ^ this.assignmentKeys[candidateId][day + offset][shift];
                                     }
-                                    roster.A(candidateEmployee, oldShifts, day);
-                                    roster.DP = roster.DP + roster.A(oldShifts, day, candidateEmployee, true);
-                                    candidateEmployee.cd = savedEmployeePenalty;
-                                    roster.Do = savedRosterPenalty;
+                                    roster.ApplyAssignments(candidateEmployee, oldShifts, day);
+                                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(oldShifts, day, candidateEmployee, true);
+                                    candidateEmployee.Cost = savedEmployeePenalty;
+                                    roster.totalPenalty = savedRosterPenalty;
                                     if (this.stopped) {
                                         aborted = true;
                                         break;
@@ -2022,16 +2026,16 @@ namespace CoverGrid {
                     if (found) {
                         int[] appliedShifts = null;
                         int appliedBlockSize = bestOldShifts.Length;
-                        A.ConstraintGroup appliedEmployee = bestNext;
+                        Rostering.EmployeeSchedule appliedEmployee = bestNext;
                         int changeDay = bestDay;
                         for (int offset = 0; offset < bestOldShifts.Length; offset = offset + 1) {
                             int shift = bestOldShifts[offset];
                             if (shift != noShift) {
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedEmployee.cc][changeDay + offset][shift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedEmployee.Order][changeDay + offset][shift];
                             }
                         }
-                        roster.A(appliedEmployee, changeDay, bestOldShifts);
-                        roster.DP = roster.DP + roster.A(bestOldShifts, changeDay, appliedEmployee, true);
+                        roster.ReleaseAssignments(appliedEmployee, changeDay, bestOldShifts);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(bestOldShifts, changeDay, appliedEmployee, true);
                         // The applied shift is taken from element 0, because a cover-phase change
                         // puts one shift on every day of the block.
                         int appliedShift = bestNewShifts[0];
@@ -2039,24 +2043,24 @@ namespace CoverGrid {
                         if (appliedShift != noShift) {
                             for (int offset = 0; offset < appliedShifts.Length; offset = offset + 1) {
                                 appliedShifts[offset] = appliedShift;
-                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedEmployee.cc][changeDay + offset][appliedShift];
+                                this.currentHash = this.currentHash ^ this.assignmentKeys[appliedEmployee.Order][changeDay + offset][appliedShift];
                             }
-                            roster.A(appliedEmployee, appliedShifts, changeDay);
-                            roster.DP = roster.DP + roster.A(appliedShifts, changeDay, appliedEmployee, true);
-                            appliedEmployee.a(changeDay, changeDay + appliedBlockSize - 1, true);
+                            roster.ApplyAssignments(appliedEmployee, appliedShifts, changeDay);
+                            roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(appliedShifts, changeDay, appliedEmployee, true);
+                            appliedEmployee.ApplyScore(changeDay, changeDay + appliedBlockSize - 1, true);
                         }
                         else {
                             for (int offset = 0; offset < appliedShifts.Length; offset = offset + 1) {
                                 appliedShifts[offset] = noShift;
                             }
                             appliedShift = noShift;
-                            appliedEmployee.a(changeDay, changeDay + appliedBlockSize - 1, true);
+                            appliedEmployee.ApplyScore(changeDay, changeDay + appliedBlockSize - 1, true);
                         }
                         // The chosen change is written to row depth-1, so every later step of this
                         // chain treats it as tabu.
                         int[] tabuRow = this.tabuMoves[depth - 1];
                         tabuRow[4] = 3;
-                        tabuRow[0] = appliedEmployee.cc;
+                        tabuRow[0] = appliedEmployee.Order;
                         tabuRow[2] = changeDay;
                         tabuRow[3] = appliedBlockSize;
                         tabuRow[5] = appliedShift;
@@ -2069,10 +2073,10 @@ namespace CoverGrid {
                         this.chainNewShifts[chainIndex] = appliedShifts;
                         this.chainOldShifts[chainIndex] = bestOldShifts;
                         this.chainChangeCounts[chainIndex] = bestChangeCount;
-                        double chainGain = roster.b() - targetPenalty;
+                        double chainGain = roster.GetTotalPenalty() - targetPenalty;
                         if (
                             changeCount <= this.MaxChanges &&
-                            ELTERO.NRP.Core.Dbl.LT(roster.b(), targetPenalty) &&
+                            ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty) &&
                             !this.ContainsHash(this.currentHash) &&
                             collector.CanAccept(chainGain, 0)
                         ) {
@@ -2094,7 +2098,7 @@ namespace CoverGrid {
             // For long chains, employees are re-evaluated once over the whole horizon after every
             // step has been undone, instead of once per step window. The cut-off is 16 steps.
             if (lastChainIndex >= 16)
-                touchedEmployees = new bool[roster.DX.Length];
+                touchedEmployees = new bool[roster.employees.Length];
             // Steps are undone newest first, from lastChainIndex down to 1, so each pair of calls
             // sees the roster exactly as it stood right after that step was applied. Index 0 holds
             // the caller's start move, which the caller undoes itself. If no step was applied,
@@ -2103,22 +2107,22 @@ namespace CoverGrid {
                 int stepDay = this.chainStartDays[step];
                 int stepType = this.chainChangeTypes[step];
                 int stepChanges = this.chainChangeCounts[step];
-                double penaltyBefore = roster.b();
+                double penaltyBefore = roster.GetTotalPenalty();
                 if (stepType == 3) {
                     int[] stepOldShifts = this.chainOldShifts[step];
                     int stepBlockSize = stepOldShifts.Length;
                     int[] stepNewShifts = this.chainNewShifts[step];
-                    A.ConstraintGroup stepEmployee = this.chainEmployees[step];
+                    Rostering.EmployeeSchedule stepEmployee = this.chainEmployees[step];
                     if (stepNewShifts[0] != noShift) {
-                        roster.A(stepEmployee, stepDay, stepNewShifts);
-                        roster.DP = roster.DP + roster.A(stepNewShifts, stepDay, stepEmployee, true);
+                        roster.ReleaseAssignments(stepEmployee, stepDay, stepNewShifts);
+                        roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(stepNewShifts, stepDay, stepEmployee, true);
                     }
-                    roster.A(stepEmployee, stepOldShifts, stepDay);
-                    roster.DP = roster.DP + roster.A(stepOldShifts, stepDay, stepEmployee, true);
+                    roster.ApplyAssignments(stepEmployee, stepOldShifts, stepDay);
+                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(stepOldShifts, stepDay, stepEmployee, true);
                     if (touchedEmployees == null)
-                        stepEmployee.a(stepDay, stepDay + stepBlockSize - 1, true);
+                        stepEmployee.ApplyScore(stepDay, stepDay + stepBlockSize - 1, true);
                     else
-                        touchedEmployees[stepEmployee.cc] = true;
+                        touchedEmployees[stepEmployee.Order] = true;
                     // Child records are built only when the chain succeeded. Each child's gain is
                     // the change measured while undoing that step, so its sign is the opposite of
                     // the step's own effect.
@@ -2131,7 +2135,7 @@ namespace CoverGrid {
                         for (int offset = 0; offset < newCopy.Length; offset = offset + 1) {
                             newCopy[offset] = stepNewShifts[offset];
                         }
-                        ImprovingMoveRecord record = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Single, roster.b() - penaltyBefore, stepChanges);
+                        ImprovingMoveRecord record = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Single, roster.GetTotalPenalty() - penaltyBefore, stepChanges);
                         record.employee = stepEmployee;
                         record.startDay = stepDay;
                         record.newShifts = oldCopy;
@@ -2144,23 +2148,23 @@ namespace CoverGrid {
                     int[] stepOldShifts = this.chainOldShifts[step];
                     int[] stepSwapShifts = this.chainSwapShifts[step];
                     int stepBlockSize = stepOldShifts.Length;
-                    A.ConstraintGroup stepEmployee = this.chainEmployees[step];
-                    A.ConstraintGroup stepPartner = this.chainSecondEmployees[step];
-                    roster.A(stepPartner, stepDay, stepOldShifts);
-                    roster.A(stepEmployee, stepDay, stepSwapShifts);
-                    roster.DP = roster.DP + roster.A(stepOldShifts, stepDay, stepPartner, true);
-                    roster.DP = roster.DP + roster.A(stepSwapShifts, stepDay, stepEmployee, true);
-                    roster.A(stepPartner, stepSwapShifts, stepDay);
-                    roster.A(stepEmployee, stepOldShifts, stepDay);
-                    roster.DP = roster.DP + roster.A(stepOldShifts, stepDay, stepEmployee, true);
-                    roster.DP = roster.DP + roster.A(stepSwapShifts, stepDay, stepPartner, true);
+                    Rostering.EmployeeSchedule stepEmployee = this.chainEmployees[step];
+                    Rostering.EmployeeSchedule stepPartner = this.chainSecondEmployees[step];
+                    roster.ReleaseAssignments(stepPartner, stepDay, stepOldShifts);
+                    roster.ReleaseAssignments(stepEmployee, stepDay, stepSwapShifts);
+                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(stepOldShifts, stepDay, stepPartner, true);
+                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(stepSwapShifts, stepDay, stepEmployee, true);
+                    roster.ApplyAssignments(stepPartner, stepSwapShifts, stepDay);
+                    roster.ApplyAssignments(stepEmployee, stepOldShifts, stepDay);
+                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(stepOldShifts, stepDay, stepEmployee, true);
+                    roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(stepSwapShifts, stepDay, stepPartner, true);
                     if (touchedEmployees == null) {
-                        stepEmployee.a(stepDay, stepDay + stepBlockSize - 1, true);
-                        stepPartner.a(stepDay, stepDay + stepBlockSize - 1, true);
+                        stepEmployee.ApplyScore(stepDay, stepDay + stepBlockSize - 1, true);
+                        stepPartner.ApplyScore(stepDay, stepDay + stepBlockSize - 1, true);
                     }
                     else {
-                        touchedEmployees[stepEmployee.cc] = true;
-                        touchedEmployees[stepPartner.cc] = true;
+                        touchedEmployees[stepEmployee.Order] = true;
+                        touchedEmployees[stepPartner.Order] = true;
                     }
                     if (result != null) {
                         int[] oldCopy = new int[stepOldShifts.Length];
@@ -2171,7 +2175,7 @@ namespace CoverGrid {
                         for (int offset = 0; offset < swapCopy.Length; offset = offset + 1) {
                             swapCopy[offset] = stepSwapShifts[offset];
                         }
-                        ImprovingMoveRecord record = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Swapped, roster.b() - penaltyBefore, stepChanges);
+                        ImprovingMoveRecord record = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Swapped, roster.GetTotalPenalty() - penaltyBefore, stepChanges);
                         record.employee = stepEmployee;
                         record.secondEmployee = stepPartner;
                         record.startDay = stepDay;
@@ -2181,14 +2185,14 @@ namespace CoverGrid {
                     }
                 }
                 else
-                    global::a.Log2.A("Error: Unknown change type : " + stepType.ToString());
+                    Rostering2.Logger.Log("Error: Unknown change type : " + stepType.ToString());
             }
             // Each flagged employee is re-evaluated once over days 0 to dayCount-1, which covers
             // every window skipped above.
             if (touchedEmployees != null) {
                 for (int index = 0; index < touchedEmployees.Length; index = index + 1) {
                     if (touchedEmployees[index])
-                        roster.DX[index].a(0, dayCount - 1, true);
+                        roster.employees[index].ApplyScore(0, dayCount - 1, true);
                 }
             }
             // The undo loop above never touches currentHash. Restoring the value saved on entry is
@@ -2204,39 +2208,39 @@ namespace CoverGrid {
         /// it gives -1, and any other move gives 0. Example: initial shift 2 on day 5; a step 2→3
         /// gives +1, a later step 3→2 gives -1, and 3→1 gives 0.
         /// </summary>
-        private int CountChange(A.ConstraintGroup employee, int oldShift, int newShift, int day) {
+        private int CountChange(Rostering.EmployeeSchedule employee, int oldShift, int newShift, int day) {
             if (oldShift == newShift)
                 return 0;
             int change = 0;
-            if (!employee.cC.A()) {
-                if (this.initialShifts[employee.cc][day] == oldShift)
+            if (!employee.Person.HasCombinationRules) {
+                if (this.initialShifts[employee.Order][day] == oldShift)
                     change = change + 1;
                 else
-                if (this.initialShifts[employee.cc][day] == newShift)
+                if (this.initialShifts[employee.Order][day] == newShift)
                     change = change - 1;
             }
             else {
                 // This branch is called after the move has been applied, so employee.CZ holds the
                 // new row. previous rebuilds the row as it was before the move by setting oldShift
                 // back on and clearing newShift.
-                A.Roster roster = employee.cb;
-                int shiftCount = roster.Dw.A();
-                bool[] initial = this.initialAssignments[employee.cc];
+                Rostering.Roster roster = employee.Context;
+                int shiftCount = roster.problem.ShiftTypeCount();
+                bool[] initial = this.initialAssignments[employee.Order];
                 int dayStart = day * shiftCount;
                 bool[] previous = new bool[shiftCount];
                 for (int shift = 0; shift < shiftCount; shift = shift + 1) {
-                    previous[shift] = employee.CZ[dayStart + shift];
+                    previous[shift] = employee.AssignedFlags[dayStart + shift];
                 }
-                if (oldShift != roster.DO)
+                if (oldShift != roster.unassignedShift)
                     previous[oldShift] = true;
-                if (newShift != roster.DO)
+                if (newShift != roster.unassignedShift)
                     previous[newShift] = false;
                 int matchesPrevious = 0;
                 int matchesCurrent = 0;
                 for (int shift = 0; shift < shiftCount; shift = shift + 1) {
                     if (initial[dayStart + shift] == previous[shift])
                         matchesPrevious = matchesPrevious + 1;
-                    if (initial[dayStart + shift] == employee.CZ[dayStart + shift])
+                    if (initial[dayStart + shift] == employee.AssignedFlags[dayStart + shift])
                         matchesCurrent = matchesCurrent + 1;
                 }
                 // Example with 3 shifts: the initial row is [F,T,F], and a move from shift 1 to
@@ -2260,26 +2264,26 @@ namespace CoverGrid {
         /// recomputed values drift apart. In the CZ layout, day d and shift s are at index
         /// d*shiftCount + s. Example: day 3 with 4 shifts and shift 2 is CZ[14].
         /// </summary>
-        internal int ComputeHash(A.Roster roster) {
+        internal int ComputeHash(Rostering.Roster roster) {
             int hash = 0;
-            int dayCount = roster.Dw.dl;
-            int noShift = roster.DO;
-            for (int employeeIndex = 0; employeeIndex < roster.DX.Length; employeeIndex = employeeIndex + 1) {
-                A.ConstraintGroup employee = roster.DX[employeeIndex];
-                if (!employee.cC.A()) {
+            int dayCount = roster.problem.DayCount;
+            int noShift = roster.unassignedShift;
+            for (int employeeIndex = 0; employeeIndex < roster.employees.Length; employeeIndex = employeeIndex + 1) {
+                Rostering.EmployeeSchedule employee = roster.employees[employeeIndex];
+                if (!employee.Person.HasCombinationRules) {
                     for (int day = 0; day < dayCount; day = day + 1) {
-                        int shift = employee.Cy[day];
+                        int shift = employee.Assignments[day];
                         if (shift != noShift) {
                             hash = hash ^ this.assignmentKeys[employeeIndex][day][shift];
                         }
                     }
                 }
                 else {
-                    int shiftCount = roster.Dw.A();
+                    int shiftCount = roster.problem.ShiftTypeCount();
                     for (int day = 0; day < dayCount; day = day + 1) {
                         int dayStart = day * shiftCount;
                         for (int shift = 0; shift < shiftCount; shift = shift + 1) {
-                            if (employee.CZ[dayStart + shift]) {
+                            if (employee.AssignedFlags[dayStart + shift]) {
                                 hash = hash ^ this.assignmentKeys[employeeIndex][day][shift];
                             }
                         }
@@ -2304,7 +2308,7 @@ namespace CoverGrid {
         private void AddHash(int hash) {
             int slot = this.FindSlot(hash);
             if (slot < 0 || this.hashTable[slot] != 0) {
-                global::a.Log2.A("Warning: Hash table full or trying to add duplicate key.");
+                Rostering2.Logger.Log("Warning: Hash table full or trying to add duplicate key.");
                 return;
             }
             this.hashTable[slot] = hash;
@@ -2348,7 +2352,7 @@ namespace CoverGrid {
         /// every day whose Dq rose above its start value. For an employee phase, the marker is the
         /// state hash XORed with that employee's key.
         /// </summary>
-        private bool IsValidNext(double penalty, int nextType, A.ConstraintGroup employee, double targetPenalty, A.Roster roster, double[] startCoverPenalties) {
+        private bool IsValidNext(double penalty, int nextType, Rostering.EmployeeSchedule employee, double targetPenalty, Rostering.Roster roster, double[] startCoverPenalties) {
             if (ELTERO.NRP.Core.Dbl.GE(penalty, targetPenalty)) {
                 return false;
             }
@@ -2356,7 +2360,7 @@ namespace CoverGrid {
             if (nextType == 2) {
                 int coverHash = this.currentHash;
                 for (int day = 0; day < startCoverPenalties.Length; day = day + 1) {
-                    if (ELTERO.NRP.Core.Dbl.GT(roster.Dq[day], startCoverPenalties[day])) {
+                    if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[day], startCoverPenalties[day])) {
                         coverHash = coverHash ^ this.dayKeys[day];
                     }
                 }
@@ -2364,11 +2368,11 @@ namespace CoverGrid {
             }
             else
             if (nextType == 1) {
-                int employeeHash = this.currentHash ^ this.employeeKeys[employee.cc];
+                int employeeHash = this.currentHash ^ this.employeeKeys[employee.Order];
                 valid = !this.ContainsHash(employeeHash);
             }
             else
-                global::a.Log2.A("Unknown next improvement @ IVM");
+                Rostering2.Logger.Log("Unknown next improvement @ IVM");
             return valid;
         }
 
@@ -2376,22 +2380,22 @@ namespace CoverGrid {
         /// Both block-size settings are clamped to between 1 and the number of days, writing the
         /// public fields. Every day loop relies on this range.
         /// </summary>
-        private void ValidateSettings(A.Roster roster) {
+        private void ValidateSettings(Rostering.Roster roster) {
             if (this.NextMoveMaxBlockSize < 1) {
-                global::a.Log2.A("Warning : NEXT_MOVE_MAX_BLOCK_SIZE is too small. Changing to 1.");
+                Rostering2.Logger.Log("Warning : NEXT_MOVE_MAX_BLOCK_SIZE is too small. Changing to 1.");
                 this.NextMoveMaxBlockSize = 1;
             }
-            if (this.NextMoveMaxBlockSize > roster.Dw.dl) {
-                global::a.Log2.A("Warning : NEXT_MOVE_MAX_BLOCK_SIZE is too large. Changing to " + roster.Dw.dl.ToString() + ".");
-                this.NextMoveMaxBlockSize = roster.Dw.dl;
+            if (this.NextMoveMaxBlockSize > roster.problem.DayCount) {
+                Rostering2.Logger.Log("Warning : NEXT_MOVE_MAX_BLOCK_SIZE is too large. Changing to " + roster.problem.DayCount.ToString() + ".");
+                this.NextMoveMaxBlockSize = roster.problem.DayCount;
             }
             if (this.MaxBlockSizeAtDepthZero < 1) {
-                global::a.Log2.A("Warning : MAX_BLOCK_SIZE_AT_DEPTH_ZERO is too small. Changing to 1.");
+                Rostering2.Logger.Log("Warning : MAX_BLOCK_SIZE_AT_DEPTH_ZERO is too small. Changing to 1.");
                 this.MaxBlockSizeAtDepthZero = 1;
             }
-            if (this.MaxBlockSizeAtDepthZero > roster.Dw.dl) {
-                global::a.Log2.A("Warning : MAX_BLOCK_SIZE_AT_DEPTH_ZERO is too large. Changing to " + roster.Dw.dl.ToString() + ".");
-                this.MaxBlockSizeAtDepthZero = roster.Dw.dl;
+            if (this.MaxBlockSizeAtDepthZero > roster.problem.DayCount) {
+                Rostering2.Logger.Log("Warning : MAX_BLOCK_SIZE_AT_DEPTH_ZERO is too large. Changing to " + roster.problem.DayCount.ToString() + ".");
+                this.MaxBlockSizeAtDepthZero = roster.problem.DayCount;
             }
         }
 
@@ -2399,10 +2403,10 @@ namespace CoverGrid {
         /// Compares the incrementally kept hash with a full recomputation; returns false and logs
         /// context on mismatch.
         /// </summary>
-        internal bool CheckHash(A.Roster roster, int expectedHash, string context) {
+        internal bool CheckHash(Rostering.Roster roster, int expectedHash, string context) {
             int hash = this.ComputeHash(roster);
             if (hash != expectedHash) {
-                global::a.Log2.A("**** hash != currentRosterHash " + hash.ToString() + " != " + expectedHash.ToString() + " " + context);
+                Rostering2.Logger.Log("**** hash != currentRosterHash " + hash.ToString() + " != " + expectedHash.ToString() + " " + context);
                 return false;
             }
             return true;
@@ -2413,25 +2417,25 @@ namespace CoverGrid {
         /// total with the stored value. DP is saved and restored around the recomputation, so the
         /// check leaves the roster as it was.
         /// </summary>
-        internal static bool VerifyPenalty(A.Roster roster, string context) {
-            double originalPenalty = roster.b();
-            double originalEmployeePenalty = roster.Do;
+        internal static bool VerifyPenalty(Rostering.Roster roster, string context) {
+            double originalPenalty = roster.GetTotalPenalty();
+            double originalEmployeePenalty = roster.totalPenalty;
             double totalPenalty = 0;
-            double[] employeePenalties = new double[roster.DX.Length];
-            for (int index = 0; index < roster.DX.Length; index = index + 1) {
-                double penalty = roster.DX[index].A(0, roster.Dw.dl - 1, false);
+            double[] employeePenalties = new double[roster.employees.Length];
+            for (int index = 0; index < roster.employees.Length; index = index + 1) {
+                double penalty = roster.employees[index].ScoreRange(0, roster.problem.DayCount - 1, false);
                 employeePenalties[index] = penalty;
                 totalPenalty = totalPenalty + penalty;
             }
             double newEmployeePenalty = totalPenalty;
-            double savedVirtualPenalty = roster.DP;
-            roster.A((TextWriter)null);
-            double recomputedVirtualPenalty = roster.DP;
+            double savedVirtualPenalty = roster.rulePenalty;
+            roster.WriteViolationReport((TextWriter)null);
+            double recomputedVirtualPenalty = roster.rulePenalty;
             totalPenalty = totalPenalty + recomputedVirtualPenalty;
-            roster.DP = savedVirtualPenalty;
+            roster.rulePenalty = savedVirtualPenalty;
             if (ELTERO.NRP.Core.Dbl.NE(originalPenalty, totalPenalty)) {
-                global::a.Log2.A("origEmpPenalty = " + originalEmployeePenalty.ToString() + " newEmpPenalty = " + newEmployeePenalty.ToString());
-                global::a.Log2.A("p1 != totPenalty " + originalPenalty.ToString() + " != " + totalPenalty.ToString() + " " + context);
+                Rostering2.Logger.Log("origEmpPenalty = " + originalEmployeePenalty.ToString() + " newEmpPenalty = " + newEmployeePenalty.ToString());
+                Rostering2.Logger.Log("p1 != totPenalty " + originalPenalty.ToString() + " != " + totalPenalty.ToString() + " " + context);
                 return false;
             }
             return true;
@@ -2465,32 +2469,32 @@ namespace CoverGrid {
                 rate = this.evaluationCount / elapsedSeconds;
             }
             if (collector == null || collector.Items.Count == 0) {
-                this.progressHandler.Invoke(this, new ConstraintsBrowser.RosterEventArgs(stage + Environment.NewLine + "Improvements found : 0" + Environment.NewLine + "Possible improvements examined : " + this.evaluationCount.ToString("#,#", global::a.aJ.Fx) + Environment.NewLine + "Possible improvements/sec : " + rate.ToString("#,#", global::a.aJ.Fx)));
+                this.progressHandler.Invoke(this, new Rostering.RosterEventArgs(stage + Environment.NewLine + "Improvements found : 0" + Environment.NewLine + "Possible improvements examined : " + this.evaluationCount.ToString("#,#", Rostering2.RosterParser.Culture) + Environment.NewLine + "Possible improvements/sec : " + rate.ToString("#,#", Rostering2.RosterParser.Culture), null));
                 return;
             }
-            this.progressHandler.Invoke(this, new ConstraintsBrowser.RosterEventArgs(stage + Environment.NewLine + "Improvements found : " + collector.Reserved.ToString() + Environment.NewLine + "Best so far : " + collector.BestTie.ToString("G", global::a.aJ.Fx) + Environment.NewLine + "Possible improvements examined : " + this.evaluationCount.ToString("#,#", global::a.aJ.Fx) + Environment.NewLine + "Possible improvements/sec : " + rate.ToString("#,#", global::a.aJ.Fx)));
+            this.progressHandler.Invoke(this, new Rostering.RosterEventArgs(stage + Environment.NewLine + "Improvements found : " + collector.Reserved.ToString() + Environment.NewLine + "Best so far : " + collector.BestTie.ToString("G", Rostering2.RosterParser.Culture) + Environment.NewLine + "Possible improvements examined : " + this.evaluationCount.ToString("#,#", Rostering2.RosterParser.Culture) + Environment.NewLine + "Possible improvements/sec : " + rate.ToString("#,#", Rostering2.RosterParser.Culture), null));
         }
 
         /// <summary>
         /// Returns true if any part of the schedule was capped. RestorePenalties undoes exactly the
         /// same parts, in the same order.
         /// </summary>
-        private bool CapPenalties(A.Roster roster, double cap) {
+        private bool CapPenalties(Rostering.Roster roster, double cap) {
             bool capped = false;
-            int cappedCount = roster.Dw.dp.A(cap);
-            if (roster.Dw.dw && roster.Dw.dw) {
-                for (int index = 0; index < roster.Dw.dv.Length; index = index + 1) {
-                    cappedCount = cappedCount + roster.Dw.dv[index].b(cap);
+            int cappedCount = roster.problem.Cover.CountActive(cap);
+            if (roster.problem.HasBlockCover && roster.problem.HasBlockCover) {
+                for (int index = 0; index < roster.problem.BlockRequirements.Length; index = index + 1) {
+                    cappedCount = cappedCount + roster.problem.BlockRequirements[index].Relax(cap);
                 }
             }
             if (cappedCount > 0)
                 capped = true;
-            for (int index = 0; index < roster.Dw.Dz.Count; index = index + 1) {
-                if (roster.Dw.Dz[index].a(cap))
+            for (int index = 0; index < roster.problem.Pairings.Count; index = index + 1) {
+                if (roster.problem.Pairings[index].Soften(cap))
                     capped = true;
             }
-            foreach (global::a.al rule in roster.Dw.dL) {
-                if (rule.A(cap))
+            foreach (Rostering2.RosterConstraint rule in roster.problem.RosterConstraints) {
+                if (rule.Relax(cap))
                     capped = true;
             }
             return capped;
@@ -2499,20 +2503,20 @@ namespace CoverGrid {
         /// <summary>
         /// Undoes every cap set by CapPenalties, then calls roster.A(false) on the roster.
         /// </summary>
-        private void RestorePenalties(A.Roster roster) {
-            roster.Dw.dp.a();
-            if (roster.Dw.dw && roster.Dw.dw) {
-                for (int index = 0; index < roster.Dw.dv.Length; index = index + 1) {
-                    roster.Dw.dv[index].b();
+        private void RestorePenalties(Rostering.Roster roster) {
+            roster.problem.Cover.DeactivateAll();
+            if (roster.problem.HasBlockCover && roster.problem.HasBlockCover) {
+                for (int index = 0; index < roster.problem.BlockRequirements.Length; index = index + 1) {
+                    roster.problem.BlockRequirements[index].Restore();
                 }
             }
-            for (int index = 0; index < roster.Dw.Dz.Count; index = index + 1) {
-                roster.Dw.Dz[index].B();
+            for (int index = 0; index < roster.problem.Pairings.Count; index = index + 1) {
+                roster.problem.Pairings[index].RestoreHard();
             }
-            foreach (global::a.al rule in roster.Dw.dL) {
-                rule.A();
+            foreach (Rostering2.RosterConstraint rule in roster.problem.RosterConstraints) {
+                rule.Restore();
             }
-            roster.A(false);
+            roster.EvaluateWithDetails(false);
         }
     }
 }

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using A;
-using a;
+using Rostering;
+using Rostering2;
 using Optimization;
 
 namespace CoverGrid
@@ -19,8 +19,8 @@ namespace CoverGrid
 		}
 
 		internal Roster roster;
-		internal ConstraintGroup employee;
-		internal ConstraintGroup secondEmployee;
+		internal EmployeeSchedule employee;
+		internal EmployeeSchedule secondEmployee;
 		internal int[] newShifts;
 		internal int[] oldShifts;
 		internal int startDay;
@@ -84,46 +84,46 @@ namespace CoverGrid
 			}
 			else if (this.kind == ImprovingMoveKind.Single)
 			{
-				ConstraintGroup current = target.A(employee.cC.cj);
+				EmployeeSchedule current = target.FindEmployee(employee.Person.Id);
 
 				if (current != null)
 				{
-					target.A(current, startDay, newShifts);
-					target.A(current, oldShifts, startDay);
-					target.A(current);
+					target.ReleaseAssignments(current, startDay, newShifts);
+					target.ApplyAssignments(current, oldShifts, startDay);
+					target.MarkDirty(current);
 				}
 			}
 			else if (this.kind == ImprovingMoveKind.Shifted)
 			{
-				var current = target.A(employee.cC.cj);
+				var current = target.FindEmployee(employee.Person.Id);
 
 				if (current != null)
 				{
-					target.A(current, startDay, newShifts);
-					target.A(current, altDay, oldShifts);
-					target.A(current, newShifts, altDay);
-					target.A(current, oldShifts, startDay);
-					target.A(current);
+					target.ReleaseAssignments(current, startDay, newShifts);
+					target.ReleaseAssignments(current, altDay, oldShifts);
+					target.ApplyAssignments(current, newShifts, altDay);
+					target.ApplyAssignments(current, oldShifts, startDay);
+					target.MarkDirty(current);
 				}
 			}
 			else if (this.kind == ImprovingMoveKind.Swapped)
 			{
-				ConstraintGroup first = target.A(employee.cC.cj);
-				ConstraintGroup second = target.A(this.secondEmployee.cC.cj);
+				EmployeeSchedule first = target.FindEmployee(employee.Person.Id);
+				EmployeeSchedule second = target.FindEmployee(this.secondEmployee.Person.Id);
 
 				if (first != null && second != null)
 				{
-					target.A(first, startDay, newShifts);
-					target.A(second, startDay, oldShifts);
-					target.A(second, newShifts, startDay);
-					target.A(first, oldShifts, startDay);
-					target.A(first);
-					target.A(second);
+					target.ReleaseAssignments(first, startDay, newShifts);
+					target.ReleaseAssignments(second, startDay, oldShifts);
+					target.ApplyAssignments(second, newShifts, startDay);
+					target.ApplyAssignments(first, oldShifts, startDay);
+					target.MarkDirty(first);
+					target.MarkDirty(second);
 				}
 			}
 			else
 			{
-				Log2.A("Warning: Unknown MType @ M.DoMoveStatic()");
+				Logger.Log("Warning: Unknown MType @ M.DoMoveStatic()");
 			}
 		}
 
@@ -143,30 +143,30 @@ namespace CoverGrid
 			}
 			else if (kind == ImprovingMoveKind.Single)
 			{
-				roster.A(employee, startDay, newShifts);
-				roster.A(employee, oldShifts, startDay);
-				roster.A(employee);
+				roster.ReleaseAssignments(employee, startDay, newShifts);
+				roster.ApplyAssignments(employee, oldShifts, startDay);
+				roster.MarkDirty(employee);
 			}
 			else if (kind == ImprovingMoveKind.Shifted)
 			{
-				roster.A(employee, startDay, newShifts);
-				roster.A(employee, altDay, oldShifts);
-				roster.A(employee, newShifts, altDay);
-				roster.A(employee, oldShifts, startDay);
-				roster.A(employee);
+				roster.ReleaseAssignments(employee, startDay, newShifts);
+				roster.ReleaseAssignments(employee, altDay, oldShifts);
+				roster.ApplyAssignments(employee, newShifts, altDay);
+				roster.ApplyAssignments(employee, oldShifts, startDay);
+				roster.MarkDirty(employee);
 			}
 			else if (kind == ImprovingMoveKind.Swapped)
 			{
-				roster.A(employee, startDay, newShifts);
-				roster.A(this.secondEmployee, this.startDay, this.oldShifts);
-				roster.A(this.secondEmployee, this.newShifts, this.startDay);
-				roster.A(employee, oldShifts, startDay);
-				roster.A(employee);
-				roster.A(secondEmployee);
+				roster.ReleaseAssignments(employee, startDay, newShifts);
+				roster.ReleaseAssignments(this.secondEmployee, this.startDay, this.oldShifts);
+				roster.ApplyAssignments(this.secondEmployee, this.newShifts, this.startDay);
+				roster.ApplyAssignments(employee, oldShifts, startDay);
+				roster.MarkDirty(employee);
+				roster.MarkDirty(secondEmployee);
 			}
 			else
 			{
-				Log2.A("Warning: Unknown MType @ M.DoMove()");
+				Logger.Log("Warning: Unknown MType @ M.DoMove()");
 			}
 		}
 
@@ -196,32 +196,32 @@ namespace CoverGrid
 			else if (kind == ImprovingMoveKind.Single)
 			{
 				// These are the same calls as DoMove with newShifts and oldShifts exchanged.
-				roster.A(employee, startDay, oldShifts);
-				roster.A(employee, newShifts, startDay);
-				roster.A(employee);
+				roster.ReleaseAssignments(employee, startDay, oldShifts);
+				roster.ApplyAssignments(employee, newShifts, startDay);
+				roster.MarkDirty(employee);
 			}
 			else if (kind == ImprovingMoveKind.Shifted)
 			{
-				roster.A(employee, startDay, oldShifts);
-				roster.A(employee, altDay, newShifts);
-				roster.A(employee, oldShifts, altDay);
-				roster.A(employee, newShifts, startDay);
-				roster.A(employee);
+				roster.ReleaseAssignments(employee, startDay, oldShifts);
+				roster.ReleaseAssignments(employee, altDay, newShifts);
+				roster.ApplyAssignments(employee, oldShifts, altDay);
+				roster.ApplyAssignments(employee, newShifts, startDay);
+				roster.MarkDirty(employee);
 			}
 			else if (kind == ImprovingMoveKind.Swapped)
 			{
 				// Relative to DoMove, both the two arrays and the roles of the two employees are
 				// exchanged.
-				roster.A(secondEmployee, startDay, newShifts);
-				roster.A(employee, startDay, oldShifts);
-				roster.A(secondEmployee, oldShifts, startDay);
-				roster.A(employee, newShifts, startDay);
-				roster.A(employee);
-				roster.A(secondEmployee);
+				roster.ReleaseAssignments(secondEmployee, startDay, newShifts);
+				roster.ReleaseAssignments(employee, startDay, oldShifts);
+				roster.ApplyAssignments(secondEmployee, oldShifts, startDay);
+				roster.ApplyAssignments(employee, newShifts, startDay);
+				roster.MarkDirty(employee);
+				roster.MarkDirty(secondEmployee);
 			}
 			else
 			{
-				Log2.A("Warning: Unknown MType @ M.Execute()");
+				Logger.Log("Warning: Unknown MType @ M.Execute()");
 			}
 		}
 
@@ -242,7 +242,7 @@ namespace CoverGrid
 		{
 			if (this.kind == ImprovingMoveKind.Single)
 			{
-				var ans = new StringBuilder("<li><b>" + employee.cC.cK + "</b> (N)");
+				var ans = new StringBuilder("<li><b>" + employee.Person.Name + "</b> (N)");
 
 				for (int i = 0; i < newShifts.Length; i++)
 				{
@@ -252,18 +252,18 @@ namespace CoverGrid
 
 					if (newShift != oldShift)
 					{
-						if (newShift != roster.DO)
+						if (newShift != roster.unassignedShift)
 						{
-							ans.Append("<br/>Unassign " + roster.Dw.a(newShift).ES + " on day " + day);
+							ans.Append("<br/>Unassign " + roster.problem.GetShiftType(newShift).Code + " on day " + day);
 
-							if (oldShift != roster.DO)
+							if (oldShift != roster.unassignedShift)
 							{
-								ans.Append(" and assign " + roster.Dw.a(oldShift).ES);
+								ans.Append(" and assign " + roster.problem.GetShiftType(oldShift).Code);
 							}
 						}
 						else
 						{
-							ans.Append("<br/>Assign " + roster.Dw.a(oldShift).ES + " on day " + day);
+							ans.Append("<br/>Assign " + roster.problem.GetShiftType(oldShift).Code + " on day " + day);
 						}
 					}
 				}
@@ -273,7 +273,7 @@ namespace CoverGrid
 			}
 			else if (this.kind == ImprovingMoveKind.Shifted)
 			{
-				var ans = new StringBuilder("<li><b>" + employee.cC.cK + "</b> (H)");
+				var ans = new StringBuilder("<li><b>" + employee.Person.Name + "</b> (H)");
 
 				for (int i = 0; i < this.newShifts.Length; i++)
 				{
@@ -284,35 +284,35 @@ namespace CoverGrid
 
 					if (newShift != oldShift)
 					{
-						if (newShift != this.roster.DO)
+						if (newShift != this.roster.unassignedShift)
 						{
-							ans.Append("<br/>Unassign " + this.roster.Dw.a(newShift).ES + " on day " + day);
+							ans.Append("<br/>Unassign " + this.roster.problem.GetShiftType(newShift).Code + " on day " + day);
 
-							if (oldShift != this.roster.DO)
+							if (oldShift != this.roster.unassignedShift)
 							{
-								ans.Append(" and assign " + roster.Dw.a(oldShift).ES);
+								ans.Append(" and assign " + roster.problem.GetShiftType(oldShift).Code);
 							}
 						}
 						else
 						{
-							ans.Append("<br/>Assign " + this.roster.Dw.a(oldShift).ES + " on day " + day);
+							ans.Append("<br/>Assign " + this.roster.problem.GetShiftType(oldShift).Code + " on day " + day);
 						}
 
 						// Each changed index also prints a line for altDay + i with the two shifts
 						// in reverse roles. For example, startDay 3, altDay 5 and i 1 print days 4
 						// and 6.
-						if (oldShift != this.roster.DO)
+						if (oldShift != this.roster.unassignedShift)
 						{
-							ans.Append("<br/>Unassign " + this.roster.Dw.a(oldShift).ES + " on day " + otherDay);
+							ans.Append("<br/>Unassign " + this.roster.problem.GetShiftType(oldShift).Code + " on day " + otherDay);
 
-							if (newShift != this.roster.DO)
+							if (newShift != this.roster.unassignedShift)
 							{
-								ans.Append(" and assign " + this.roster.Dw.a(newShift).ES);
+								ans.Append(" and assign " + this.roster.problem.GetShiftType(newShift).Code);
 							}
 						}
 						else
 						{
-							ans.Append("<br/>Assign " + this.roster.Dw.a(newShift).ES + " on day " + otherDay);
+							ans.Append("<br/>Assign " + this.roster.problem.GetShiftType(newShift).Code + " on day " + otherDay);
 						}
 					}
 				}
@@ -322,7 +322,7 @@ namespace CoverGrid
 			}
 			else if (this.kind == ImprovingMoveKind.Swapped)
 			{
-				var ans = new StringBuilder("<li><b>" + this.employee.cC.cK + "</b>  (V)");
+				var ans = new StringBuilder("<li><b>" + this.employee.Person.Name + "</b>  (V)");
 
 				for (int i = 0; i < this.newShifts.Length; i++)
 				{
@@ -332,25 +332,25 @@ namespace CoverGrid
 
 					if (newShift != oldShift)
 					{
-						if (newShift != this.roster.DO)
+						if (newShift != this.roster.unassignedShift)
 						{
-							ans.Append("<br/>Unassign " + this.roster.Dw.a(newShift).ES + " on day " + day);
+							ans.Append("<br/>Unassign " + this.roster.problem.GetShiftType(newShift).Code + " on day " + day);
 
-							if (oldShift != this.roster.DO)
+							if (oldShift != this.roster.unassignedShift)
 							{
-								ans.Append(" and assign " + this.roster.Dw.a(oldShift).ES);
+								ans.Append(" and assign " + this.roster.problem.GetShiftType(oldShift).Code);
 							}
 						}
 						else
 						{
-							ans.Append("<br/>Assign " + this.roster.Dw.a(oldShift).ES + " on day " + day);
+							ans.Append("<br/>Assign " + this.roster.problem.GetShiftType(oldShift).Code + " on day " + day);
 						}
 					}
 				}
 
 				// The second employee gets the reverse of the first employee's lines on the same
 				// days.
-				ans.Append("<br/><b>" + this.secondEmployee.cC.cK + "</b>");
+				ans.Append("<br/><b>" + this.secondEmployee.Person.Name + "</b>");
 
 				for (int i = 0; i < this.newShifts.Length; i++)
 				{
@@ -360,18 +360,18 @@ namespace CoverGrid
 
 					if (newShift != oldShift)
 					{
-						if (oldShift != this.roster.DO)
+						if (oldShift != this.roster.unassignedShift)
 						{
-							ans.Append("<br/>Unassign " + this.roster.Dw.a(oldShift).ES + " on day " + day);
+							ans.Append("<br/>Unassign " + this.roster.problem.GetShiftType(oldShift).Code + " on day " + day);
 
-							if (newShift != this.roster.DO)
+							if (newShift != this.roster.unassignedShift)
 							{
-								ans.Append(" and assign " + this.roster.Dw.a(newShift).ES);
+								ans.Append(" and assign " + this.roster.problem.GetShiftType(newShift).Code);
 							}
 						}
 						else
 						{
-							ans.Append("<br/>Assign " + this.roster.Dw.a(newShift).ES + " on day " + day);
+							ans.Append("<br/>Assign " + this.roster.problem.GetShiftType(newShift).Code + " on day " + day);
 						}
 					}
 				}
@@ -423,11 +423,11 @@ namespace CoverGrid
 		/// </summary>
 		ScanOptions BuildInfo()
 		{
-			double scoreBefore = this.roster.b();
-			List<ConstraintGroup> affected = this.GetEmployees2();
+			double scoreBefore = this.roster.GetTotalPenalty();
+			List<EmployeeSchedule> affected = this.GetEmployees2();
 
 			// Sorting fixes the order in which employees appear in the text.
-			affected.Sort(ConstraintGroup.A);
+			affected.Sort(EmployeeSchedule.CompareByName);
 
 			int[][] savedShifts = new int[affected.Count][];
 			bool[][] savedFlags = new bool[affected.Count][];
@@ -440,19 +440,19 @@ namespace CoverGrid
 				// Employees use one of two layouts. One is Cy, with one value per index. The other
 				// is CZ, with flags laid out as day * shiftCount + shift, plus a per-day count
 				// from b. Only the layout in use is saved.
-				if (!group.cC.A())
+				if (!group.Person.HasCombinationRules)
 				{
-					savedShifts[k] = (int[])group.Cy.Clone();
+					savedShifts[k] = (int[])group.Assignments.Clone();
 				}
 				else
 				{
-					savedFlags[k] = (bool[])group.CZ.Clone();
+					savedFlags[k] = (bool[])group.AssignedFlags.Clone();
 
-					int[] counts = new int[this.roster.Dw.dl];
+					int[] counts = new int[this.roster.problem.DayCount];
 
 					for (int n = 0; n < counts.Length; n++)
 					{
-						counts[n] = group.b(n);
+						counts[n] = group.CountShiftsOnDay(n);
 					}
 
 					savedCounts[k] = counts;
@@ -460,7 +460,7 @@ namespace CoverGrid
 			}
 
 			this.DoMove();
-			this.roster.B(false);
+			this.roster.RefreshCache(false);
 
 			int changes = 0;
 			var text = new StringBuilder();
@@ -469,7 +469,7 @@ namespace CoverGrid
 			{
 				var group = affected[n];
 
-				if (!group.cC.A())
+				if (!group.Person.HasCombinationRules)
 				{
 					int[] before = savedShifts[n];
 					bool headerWritten = false;
@@ -477,7 +477,7 @@ namespace CoverGrid
 					for (int index = 0; index < before.Length; index++)
 					{
 						int oldShift = before[index];
-						int newShift = group.Cy[index];
+						int newShift = group.Assignments[index];
 
 						if (oldShift != newShift)
 						{
@@ -485,31 +485,31 @@ namespace CoverGrid
 
 							if (!headerWritten)
 							{
-								text.Append("<b>" + group.cC.cK + "</b><br/>");
+								text.Append("<b>" + group.Person.Name + "</b><br/>");
 								headerWritten = true;
 							}
 
 							string day = FormatDay(index);
 
-							if (oldShift == this.roster.DO)
+							if (oldShift == this.roster.unassignedShift)
 							{
-								text.Append("Assign " + this.roster.Dw.a(newShift).ES + " on " + day + "<br/>");
+								text.Append("Assign " + this.roster.problem.GetShiftType(newShift).Code + " on " + day + "<br/>");
 							}
-							else if (newShift == this.roster.DO)
+							else if (newShift == this.roster.unassignedShift)
 							{
-								text.Append("Unassign " + this.roster.Dw.a(oldShift).ES + " on " + day + "<br/>");
+								text.Append("Unassign " + this.roster.problem.GetShiftType(oldShift).Code + " on " + day + "<br/>");
 							}
 							else
 							{
-								text.Append("Unassign " + this.roster.Dw.a(oldShift).ES + " on " + day + " and assign " + this.roster.Dw.a(newShift).ES + "<br/>");
+								text.Append("Unassign " + this.roster.problem.GetShiftType(oldShift).Code + " on " + day + " and assign " + this.roster.problem.GetShiftType(newShift).Code + "<br/>");
 							}
 						}
 					}
 				}
 				else
 				{
-					int dayCount = this.roster.Dw.dl;
-					int shiftCount = this.roster.Dw.A();
+					int dayCount = this.roster.problem.DayCount;
+					int shiftCount = this.roster.problem.ShiftTypeCount();
 
 					bool[] before = savedFlags[n];
 					bool headerWritten = false;
@@ -521,13 +521,13 @@ namespace CoverGrid
 
 						for (int shiftIndex = 0; shiftIndex < shiftCount; shiftIndex++)
 						{
-							if (group.CZ[(offset + shiftIndex)] != before[(offset + shiftIndex)])
+							if (group.AssignedFlags[(offset + shiftIndex)] != before[(offset + shiftIndex)])
 							{
 								dayChanged = true;
 								
 								if (!headerWritten)
 								{
-									text.Append("<b>" + group.cC.cK + "</b><br/>");
+									text.Append("<b>" + group.Person.Name + "</b><br/>");
 									headerWritten = true;
 								}
 
@@ -536,11 +536,11 @@ namespace CoverGrid
 
 								if (wasAssigned)
 								{
-									text.Append("Unassign " + this.roster.Dw.a(shiftIndex).ES + " on " + day + "<br/>");
+									text.Append("Unassign " + this.roster.problem.GetShiftType(shiftIndex).Code + " on " + day + "<br/>");
 								}
 								else
 								{
-									text.Append("Assign " + this.roster.Dw.a(shiftIndex).ES + " on " + day + "<br/>");
+									text.Append("Assign " + this.roster.problem.GetShiftType(shiftIndex).Code + " on " + day + "<br/>");
 								}
 							}
 						}
@@ -550,7 +550,7 @@ namespace CoverGrid
 						// yet counts one change, while going from 1 to 3 counts two.
 						if (dayChanged)
 						{
-							int difference = savedCounts[n][dayIndex] - group.b(dayIndex);
+							int difference = savedCounts[n][dayIndex] - group.CountShiftsOnDay(dayIndex);
 
 							if (difference < 0)
 							{
@@ -567,11 +567,11 @@ namespace CoverGrid
 				}
 			}
 
-			bool feasibility = this.roster.F();
-			double objective = this.roster.b();
+			bool feasibility = this.roster.IsFeasible();
+			double objective = this.roster.GetTotalPenalty();
 
 			this.Undo();
-			this.roster.B(false);
+			this.roster.RefreshCache(false);
 
 			// Drops the trailing "<br/>" (five characters) after the last line. Text shorter than
 			// that, including empty text, is left as is.
@@ -585,12 +585,12 @@ namespace CoverGrid
 
 		string FormatDay(int day)
 		{
-			return this.roster.Dw.D(day).ToString("d");
+			return this.roster.problem.GetDate(day).ToString("d");
 		}
 
-		internal List<ConstraintGroup> GetEmployees2()
+		internal List<EmployeeSchedule> GetEmployees2()
 		{
-			var ans = new List<ConstraintGroup>();
+			var ans = new List<EmployeeSchedule>();
 
 			if (kind == ImprovingMoveKind.Composite)
 			{
@@ -598,7 +598,7 @@ namespace CoverGrid
 				{
 					ImprovingMoveRecord child = this.children[i];
 
-					foreach (ConstraintGroup group in child.GetEmployees2())
+					foreach (EmployeeSchedule group in child.GetEmployees2())
 					{
 						if (!ans.Contains(group))
 						{
@@ -622,7 +622,7 @@ namespace CoverGrid
 			}
 			else
 			{
-				Log2.A("Warning: Unknown MType @ GetEmployees()");
+				Logger.Log("Warning: Unknown MType @ GetEmployees()");
 			}
 
 			return ans;

@@ -1,13 +1,13 @@
 using System;
 using System.Text;
-using A;
+using Rostering;
 using ELTERO.NRP.Core;
 using App.Solver.Dialogs;
 using Optimization;
-using RequirementKind = A.Requirement.RequirementKind;
-using SkillSelector = A.Requirement.SkillSelector;
-using RequirementBound = A.Requirement.RequirementBound;
-using RequirementFlag = A.Requirement.RequirementFlag;
+using RequirementKind = Rostering.Objective.Scope;
+using SkillSelector = Rostering.Objective.Coupling;
+using RequirementBound = Rostering.Objective.Sense;
+using RequirementFlag = Rostering.Objective.FunctionKind;
 
 namespace CoverGrid
 {
@@ -26,23 +26,23 @@ namespace CoverGrid
         {
             roster = b;
             Roster setup = b.Roster();
-            Schedule problem = setup.Schedule;
-            int solutionsCount = setup.Schedule.Days;
+            Calendar problem = setup.problem;
+            int solutionsCount = setup.problem.DayCount;
             requirementRows = new System.Collections.Generic.List<RequirementCell[]>();
             // Rows are added in three passes (shift groups, then shifts, then periods) so row
             // order matches the cover table built in CoverGridSource.BuildCells.
-            for (int i = 0; i < problem.Cover.Requirements.Length; i++)
+            for (int i = 0; i < problem.Cover.Objectives.Length; i++)
             {
-                Requirement req = problem.Cover.Requirements[i];
-                if (req.Kind == RequirementKind.ShiftGroup) //on shift groups
+                Objective req = problem.Cover.Objectives[i];
+                if (req.ScopeLevel == RequirementKind.Personal) //on shift groups
                 {
                     // Allocations is indexed in parallel with Cover.Requirements, so index i links
                     // a requirement to its coverage.
-                    Coverage cand = setup.Allocations[i].Coverage;
+                    ObjectiveTerm cand = setup.ruleStates[i].Term;
                     RequirementCell[] rowData = new RequirementCell[solutionsCount];
-                    for (int j = 0; j < setup.Schedule.Days; j++)
+                    for (int j = 0; j < setup.problem.DayCount; j++)
                     {
-                        RequirementCell cell = new RequirementCell(cand, req, j, RequirementKind.ShiftGroup);
+                        RequirementCell cell = new RequirementCell(cand, req, j, RequirementKind.Personal);
                         rowData[j] = cell;
                     }
                     requirementRows.Add(rowData);
@@ -50,16 +50,16 @@ namespace CoverGrid
             }
 
 
-            for (int i = 0; i < problem.Cover.Requirements.Length; i++)
+            for (int i = 0; i < problem.Cover.Objectives.Length; i++)
             {
-                Requirement req = problem.Cover.Requirements[i];
-                if (req.Kind == RequirementKind.Shift) //on shifts
+                Objective req = problem.Cover.Objectives[i];
+                if (req.ScopeLevel == RequirementKind.Global) //on shifts
                 {
-                    Coverage cand = setup.Allocations[i].Coverage;
+                    ObjectiveTerm cand = setup.ruleStates[i].Term;
                     RequirementCell[] rowData = new RequirementCell[solutionsCount];
-                    for (int j = 0; j < setup.Schedule.Days; j++)
+                    for (int j = 0; j < setup.problem.DayCount; j++)
                     {
-                        RequirementCell cell = new RequirementCell(cand, req, j, RequirementKind.Shift);
+                        RequirementCell cell = new RequirementCell(cand, req, j, RequirementKind.Global);
                         rowData[j] = cell;
                     }
                     requirementRows.Add(rowData);
@@ -67,16 +67,16 @@ namespace CoverGrid
             }
 
 
-            for (int i = 0; i < problem.Cover.Requirements.Length; i++)
+            for (int i = 0; i < problem.Cover.Objectives.Length; i++)
             {
-                Requirement r = problem.Cover.Requirements[i];
-                if (r.Kind == RequirementKind.Period) //on Period
+                Objective r = problem.Cover.Objectives[i];
+                if (r.ScopeLevel == RequirementKind.Daily) //on Period
                 {
-                    Coverage cand = setup.Allocations[i].Coverage;
+                    ObjectiveTerm cand = setup.ruleStates[i].Term;
                     RequirementCell[] rowData = new RequirementCell[solutionsCount];
-                    for (int j = 0; j < setup.Schedule.Days; j++)
+                    for (int j = 0; j < setup.problem.DayCount; j++)
                     {
-                        RequirementCell cell = new RequirementCell(cand, r, j, RequirementKind.Period);
+                        RequirementCell cell = new RequirementCell(cand, r, j, RequirementKind.Daily);
                         rowData[j] = cell;
                     }
                     requirementRows.Add(rowData);
@@ -85,9 +85,9 @@ namespace CoverGrid
 
         }
 
-        internal override int Length()
+        internal override int Length
         {
-            return requirementRows.Count;
+            get { return requirementRows.Count; }
         }
 
         /// <summary>
@@ -100,36 +100,36 @@ namespace CoverGrid
             int i = GetOffset(rowIndex);
             RequirementCell c = requirementRows[i][colInd];
             Roster setup = roster.Roster();
-            Schedule currentSolution = setup.Schedule;
+            Calendar currentSolution = setup.problem;
             StringBuilder tooltip = new StringBuilder("Cover requirement on ");
             tooltip.Append(this.roster.ColumnLabels[colInd]);
             tooltip.Append(" " + Environment.NewLine);
             String skillTooltip = "";
-            if (c.Requirement().SkillSelection == SkillSelector.Any) //ANY
+            if (c.Requirement().Mode == SkillSelector.Independent) //ANY
                 skillTooltip = "Skill: Any";
-            else if (c.Requirement().SkillSelection == SkillSelector.Single)
+            else if (c.Requirement().Mode == SkillSelector.Shared)
             {
-                Skill sk = currentSolution.FindSkill(c.Requirement().SkillCode);
+                Skill sk = currentSolution.FindSkill(c.Requirement().Name);
                 if (sk != null)
                     skillTooltip = "Skill: " + sk.Name;
                 else
-                    skillTooltip = "Skill: " + c.Requirement().SkillCode;
+                    skillTooltip = "Skill: " + c.Requirement().Name;
             }
-            else if (c.Requirement().SkillSelection == SkillSelector.Group)
-                skillTooltip = "Skills: " + currentSolution.GetSkillGroup(c.Requirement().SkillCode).Names();
+            else if (c.Requirement().Mode == SkillSelector.Exclusive)
+                skillTooltip = "Skills: " + currentSolution.FindSkillGroup(c.Requirement().Name).SkillNames();
             tooltip.Append("" + skillTooltip + ". ");
-            if (c.Kind() == RequirementKind.Shift)
+            if (c.Kind() == RequirementKind.Global)
             {
-                tooltip.Append("Shift: " + currentSolution.GetShift(c.Requirement().TargetCode).Code + Environment.NewLine);
+                tooltip.Append("Shift: " + currentSolution.GetShiftType(c.Requirement().ContractIndex).Code + Environment.NewLine);
             }
-            else if (c.Kind() == RequirementKind.ShiftGroup)
+            else if (c.Kind() == RequirementKind.Personal)
             {
-                tooltip.Append("Shifts: " + currentSolution.GetShiftGroup(c.Requirement().TargetCode).ShiftNames() + Environment.NewLine);
+                tooltip.Append("Shifts: " + currentSolution.GetShiftGroup(c.Requirement().ContractIndex).Describe() + Environment.NewLine);
             }
-            else if (c.Kind() == RequirementKind.Period)
+            else if (c.Kind() == RequirementKind.Daily)
             {
-                tooltip.Append("Period: " + currentSolution.GetPeriod(c.Requirement().TargetCode).Describe());
-                String periodLimit = c.Requirement().PeriodLimit(currentSolution);
+                tooltip.Append("Period: " + currentSolution.GetTimePeriod(c.Requirement().ContractIndex).Label);
+                String periodLimit = c.Requirement().DescribeArguments(currentSolution);
                 if (!String.IsNullOrEmpty(periodLimit))
                 {
                     tooltip.Append(" from " + periodLimit);
@@ -137,22 +137,22 @@ namespace CoverGrid
                 tooltip.Append(Environment.NewLine);
             }
 
-            double reqOnIt = c.Requirement().Values[c.Index()];
-            double assigned = c.Source().Assigned(c.Index());
+            double reqOnIt = c.Requirement().Weights[c.Index()];
+            double assigned = c.Source().NetValue(c.Index());
 
             // A negative requirement value means no bound is set on that day, so the min/max line
             // is left out.
             if (Dbl.GE(reqOnIt, 0)) //min req is not NA
             {
-                if (c.Requirement().Bound == RequirementBound.Min) //min
-                    tooltip.Append("Min: " + Schedule.FormatNumber(reqOnIt) + " ");
+                if (c.Requirement().Direction == RequirementBound.Minimum) //min
+                    tooltip.Append("Min: " + Calendar.Format(reqOnIt) + " ");
                 else //max
-                    tooltip.Append("Max: " + Schedule.FormatNumber(reqOnIt) + " ");
+                    tooltip.Append("Max: " + Calendar.Format(reqOnIt) + " ");
             }
             // The assigned line is added only for non-negative counts.
             if (Dbl.GE(assigned, 0))
             {
-                tooltip.Append(Environment.NewLine + "Assigned: " + Schedule.FormatNumber(assigned));
+                tooltip.Append(Environment.NewLine + "Assigned: " + Calendar.Format(assigned));
             }
             return tooltip.ToString();
         }
@@ -166,7 +166,7 @@ namespace CoverGrid
             {
                 RequirementCell c = requirementRows[i][colInd];
                 // The cell shows the assigned count, and the flag marks it as out of range.
-                return (Schedule.FormatNumber(c.Value()), c.IsOutOfRange());
+                return (Calendar.Format(c.Value()), c.IsOutOfRange());
             }
             else //should never go here.
                 return (" ", false);
@@ -179,7 +179,7 @@ namespace CoverGrid
                 return index;
             }
 
-            internal Requirement Requirement()
+            internal Objective Requirement()
             {
                 return requirement;
             }
@@ -189,12 +189,12 @@ namespace CoverGrid
                 return kind;
             }
 
-            internal Coverage Source()
+            internal ObjectiveTerm Source()
             {
                 return source;
             }
 
-            internal RequirementCell(Coverage f, Requirement g, int h, RequirementKind i)
+            internal RequirementCell(ObjectiveTerm f, Objective g, int h, RequirementKind i)
             {
                 requirement = g;
                 source = f;
@@ -203,7 +203,7 @@ namespace CoverGrid
             }
             internal double Value()
             {
-                return source.Assigned(index);
+                return source.NetValue(index);
             }
 
             /// <summary>
@@ -213,11 +213,11 @@ namespace CoverGrid
             internal bool IsOutOfRange()
             {
                 bool b = false;
-                if (requirement.Bound == RequirementBound.Min) //min
+                if (requirement.Direction == RequirementBound.Minimum) //min
                 {
-                    if (Dbl.GT(requirement.Values[index], source.Assigned(index)))
+                    if (Dbl.GT(requirement.Weights[index], source.NetValue(index)))
                     {
-                        if (Dbl.GT(requirement.Weight(), 0) || requirement.Flag == RequirementFlag.Hard)
+                        if (Dbl.GT(requirement.Value, 0) || requirement.Function == RequirementFlag.Constraint)
                             b = true;
                     }
                 }
@@ -225,9 +225,9 @@ namespace CoverGrid
                 {   //max
                     // A max with a negative value is treated as unset, so it can never be
                     // breached.
-                    if (Dbl.GE(requirement.Values[index], 0) && Dbl.LT(requirement.Values[index], source.Assigned(index)))
+                    if (Dbl.GE(requirement.Weights[index], 0) && Dbl.LT(requirement.Weights[index], source.NetValue(index)))
                     {
-                        if (Dbl.GT(requirement.Weight(), 0) || requirement.Flag == RequirementFlag.Hard)
+                        if (Dbl.GT(requirement.Value, 0) || requirement.Function == RequirementFlag.Constraint)
                             b = true;
                     }
                 }
@@ -235,9 +235,9 @@ namespace CoverGrid
                 return b;
 
             }
-            internal Requirement requirement;//the requirement
+            internal Objective requirement;//the requirement
 
-            internal Coverage source;//the coverage of the requirement
+            internal ObjectiveTerm source;//the coverage of the requirement
             private RequirementKind kind;
             private int index;
         }

@@ -1,5 +1,5 @@
 using System;
-using A;
+using Rostering;
 using ELTERO.NRP.Core;
 using App.Solver.Dialogs;
 using Optimization;
@@ -19,9 +19,9 @@ namespace CoverGrid
         private RowSet[] rows;
         private ScheduleViewModel source;
 
-        internal override RowSet[] GetRows()
+        internal override RowSet[] RowSets
         {
-            return rows;
+            get { return rows; }
         }
 
         /// <summary>
@@ -36,18 +36,18 @@ namespace CoverGrid
             InitColumns();
             // Layout() is called twice here, so each row set gets whatever that call returns at
             // that moment.
-            rows = new RowSet[] { new HeadRowSet(this, CreateRows().EmployeeTableModel()),
-                new BodyRowSet(this, CreateRows().EmployeeRowLabels) };
+            rows = new RowSet[] { new HeadRowSet(this, CreateRows().RowLabelHeight),
+                new BodyRowSet(this, CreateRows().RowHeight) };
         }
 
         protected override ITableLayout CreateRows()
         {
-            return source.Layout();
+            return source.GetMetrics;
         }
 
         internal void InitColumns()
         {
-            columns2 = GridBuilder.LoadColumns(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
+            columns2 = GridBuilder.BuildColumnSet(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
         }
 
         /// <summary>
@@ -56,20 +56,20 @@ namespace CoverGrid
         /// </summary>
         private void initTableData()
         {
-            Roster app = source.Table().CurrentSolution().Roster;
-            ITableLayout presenter = source.Layout();
+            Roster app = source.Table().Roster();
+            ITableLayout presenter = source.GetMetrics;
             // The extra slot at the end holds the totals row.
-            rowArray = new object[presenter.Rows().Length + 1][];
+            rowArray = new object[presenter.GetRows().Length + 1][];
 
-            for (int i = 0; i < presenter.Rows().Length; i++)
+            for (int i = 0; i < presenter.GetRows().Length; i++)
             {
-                ConstraintGroup contractReq = ((EmployeeRow)presenter.Rows()[i]).employee;
-                String emp = contractReq.Employee.Code;
+                EmployeeSchedule contractReq = ((EmployeeRow)presenter.GetRows()[i]).employee;
+                String emp = contractReq.Person.Id;
                 // An employee with no team shows an empty string rather than null in the team
                 // column.
                 string team = "";
-                if (contractReq.Employee.Team != null)
-                    team = contractReq.Employee.Team.ID;
+                if (contractReq.Person.Constraints != null)
+                    team = contractReq.Person.Constraints.DisplayName;
                 // Cell objects hold the constraint group rather than a computed value, so the text
                 // is worked out each time ToString is called and follows later changes to the
                 // solution.
@@ -79,14 +79,14 @@ namespace CoverGrid
                       new UnfilledCount(contractReq),
                       new ShiftCountCell(contractReq),
                       new HoursCell(contractReq),
-                      contractReq.Employee.FullName(),
+                      contractReq.Person.SkillList,
                       team,
-                      presenter.Rows()[i]
+                      presenter.GetRows()[i]
                   };
             }
             // The totals row keeps the same column order as the employee rows; the last three
             // columns are blank because name, team and row object have no total.
-            rowArray[presenter.Rows().Length] = new object[] { "Totals",
+            rowArray[presenter.GetRows().Length] = new object[] { "Totals",
                     new TotalCostCell(app),
                     new TotalAssignedCell(app),
                     new TotalUnfilledCell(app),
@@ -102,7 +102,7 @@ namespace CoverGrid
         /// <param name="table"></param>
         internal override void ApplyRow(RowItem table)
         {
-            GridBuilder.ApplyColumns((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
+            GridBuilder.ShowColumnPicker((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
         }
 
         /// <summary>
@@ -111,9 +111,9 @@ namespace CoverGrid
         /// </summary>
         private class AssignedCount
         {
-            private readonly ConstraintGroup row;
+            private readonly EmployeeSchedule row;
 
-            internal AssignedCount(ConstraintGroup f)
+            internal AssignedCount(EmployeeSchedule f)
             {
                 row = f;
             }
@@ -123,17 +123,17 @@ namespace CoverGrid
                 int assignedDays = 0;
                 // Shift-pattern employees use a flat boolean array indexed day * ShiftsPerDay +
                 // shift; the others use one assignment code per day.
-                if (row.Employee.HasShiftPattern())
+                if (row.Person.HasCombinationRules)
                 {
-                    int shifts = row.Roster.Schedule.ShiftsPerDay();
-                    for (int i = 0; i < row.Roster.Schedule.Days; i++)
+                    int shifts = row.Context.problem.ShiftTypeCount();
+                    for (int i = 0; i < row.Context.problem.DayCount; i++)
                     {
                         int ind = i * shifts;
                         // Scans the day's shifts from last to first and stops at the first hit, so
                         // each day adds at most one.
                         for (int j = ind + shifts - 1; j >= ind; j--)
                         {
-                            if (row.EmployeeWorkAssignment[j])
+                            if (row.AssignedFlags[j])
                             {
                                 assignedDays++;
                                 break;
@@ -143,11 +143,11 @@ namespace CoverGrid
                 }
                 else
                 {
-                    int offshift = row.Roster.OffShift;
-                    for (int i = 0; i < row.EmployeeWorkAssignmentCode.Length; i++)
+                    int offshift = row.Context.unassignedShift;
+                    for (int i = 0; i < row.Assignments.Length; i++)
                     {
                         // Any code other than the roster's off-shift counts as a worked day.
-                        if (row.EmployeeWorkAssignmentCode[i] != offshift)
+                        if (row.Assignments[i] != offshift)
                             assignedDays++;
                     }
                 }
@@ -162,9 +162,9 @@ namespace CoverGrid
         /// </summary>
         private class UnfilledCount
         {
-            private readonly ConstraintGroup row;
+            private readonly EmployeeSchedule row;
 
-            internal UnfilledCount(ConstraintGroup f)
+            internal UnfilledCount(EmployeeSchedule f)
             {
                 row = f;
             }
@@ -174,16 +174,16 @@ namespace CoverGrid
                 int unfilledDays = 0;
                 // A day with no shift set in its block of ShiftsPerDay entries is counted as
                 // unfilled.
-                if (row.Employee.HasShiftPattern())
+                if (row.Person.HasCombinationRules)
                 {
-                    int shifts = row.Roster.Schedule.ShiftsPerDay();
-                    for (int i = 0; i < row.Roster.Schedule.Days; i++)
+                    int shifts = row.Context.problem.ShiftTypeCount();
+                    for (int i = 0; i < row.Context.problem.DayCount; i++)
                     {
                         int ind = i * shifts;
                         bool assigned = false;
                         for (int j = ind + shifts - 1; j >= ind; j--)
                         {
-                            if (row.EmployeeWorkAssignment[j])
+                            if (row.AssignedFlags[j])
                             {
                                 assigned = true;
                                 break;
@@ -195,10 +195,10 @@ namespace CoverGrid
                 }
                 else
                 {
-                    int offshift = row.Roster.OffShift;
-                    for (int i = 0; i < row.EmployeeWorkAssignmentCode.Length; i++)
+                    int offshift = row.Context.unassignedShift;
+                    for (int i = 0; i < row.Assignments.Length; i++)
                     {
-                        if (row.EmployeeWorkAssignmentCode[i] == offshift)
+                        if (row.Assignments[i] == offshift)
                             unfilledDays++;
                     }
                 }
@@ -208,9 +208,9 @@ namespace CoverGrid
 
         private class CostCell
         {
-            private readonly ConstraintGroup cost;
+            private readonly EmployeeSchedule cost;
 
-            internal CostCell(ConstraintGroup f)
+            internal CostCell(EmployeeSchedule f)
             {
                 cost = f;
             }
@@ -237,17 +237,17 @@ namespace CoverGrid
             public override String ToString()
             {
                 int totalAssigned = 0;
-                foreach (ConstraintGroup cr in table.Groups)
+                foreach (EmployeeSchedule cr in table.employees)
                 {
-                    if (cr.Employee.HasShiftPattern())
+                    if (cr.Person.HasCombinationRules)
                     {
-                        int shifts = cr.Roster.Schedule.ShiftsPerDay();
-                        for (int i = 0; i < cr.Roster.Schedule.Days; i++)
+                        int shifts = cr.Context.problem.ShiftTypeCount();
+                        for (int i = 0; i < cr.Context.problem.DayCount; i++)
                         {
                             int ind = i * shifts;
                             for (int j = ind + shifts - 1; j >= ind; j--)
                             {
-                                if (cr.EmployeeWorkAssignment[j])
+                                if (cr.AssignedFlags[j])
                                 {
                                     totalAssigned++;
                                     break;
@@ -257,10 +257,10 @@ namespace CoverGrid
                     }
                     else
                     {
-                        int offshift = cr.Roster.OffShift;
-                        for (int i = 0; i < cr.EmployeeWorkAssignmentCode.Length; i++)
+                        int offshift = cr.Context.unassignedShift;
+                        for (int i = 0; i < cr.Assignments.Length; i++)
                         {
-                            if (cr.EmployeeWorkAssignmentCode[i] != offshift)
+                            if (cr.Assignments[i] != offshift)
                                 totalAssigned++;
                         }
                     }
@@ -275,9 +275,9 @@ namespace CoverGrid
         /// </summary>
         private class HoursCell
         {
-            private readonly ConstraintGroup row;
+            private readonly EmployeeSchedule row;
 
-            internal HoursCell(ConstraintGroup f)
+            internal HoursCell(EmployeeSchedule f)
             {
                 row = f;
             }
@@ -286,14 +286,14 @@ namespace CoverGrid
             {
                 // ind is the position of "TimeUnits" in the employee's unit list, used to pick the
                 // matching unit slot on each shift.
-                int ind = row.Employee.TimeUnits.IndexOf("TimeUnits");
+                int ind = row.Context.problem.GetResourceIndex("TimeUnits");
                 if (ind < 0)
                     return "-";
                 double u = 0;
-                if (row.Employee.HasShiftPattern())
+                if (row.Person.HasCombinationRules)
                 {
-                    int shifts = row.Roster.Schedule.ShiftsPerDay();
-                    for (int w = 0; w < row.Roster.Schedule.Days; w++)
+                    int shifts = row.Context.problem.ShiftTypeCount();
+                    for (int w = 0; w < row.Context.problem.DayCount; w++)
                     {
                         int wind = w * shifts;
                         // d is the shift's position within the day, and it is passed to GetShift
@@ -301,52 +301,52 @@ namespace CoverGrid
                         for (int d = 0; d < shifts; d++)
                         {
                             int inde = wind + d;
-                            if (row.EmployeeWorkAssignment[inde])
+                            if (row.AssignedFlags[inde])
                             {
-                                Shift s = row.Roster.Schedule.GetShift(d);
-                                int h = s.UnitIndices[ind];
+                                Employee2 s = row.Context.problem.GetShiftType(d);
+                                int h = s.ColumnMap[ind];
                                 // A negative UnitIndices entry means the shift carries no value
                                 // for this unit, so it adds nothing.
                                 if (h >= 0)
-                                    u += s.UnitValues[h][w];
+                                    u += s.SkillDayValues[h][w];
                             }
                         }
                     }
                 }
                 else
                 {
-                    int offshift = row.Roster.OffShift;
-                    for (int i = 0; i < row.EmployeeWorkAssignmentCode.Length; i++)
+                    int offshift = row.Context.unassignedShift;
+                    for (int i = 0; i < row.Assignments.Length; i++)
                     {
-                        int assign = row.EmployeeWorkAssignmentCode[i];
+                        int assign = row.Assignments[i];
                         if (assign != offshift)
                         {
                             // Here the day's assignment code itself is the shift index.
-                            Shift s = row.Roster.Schedule.GetShift(assign);
-                            int h = s.UnitIndices[ind];
+                            Employee2 s = row.Context.problem.GetShiftType(assign);
+                            int h = s.ColumnMap[ind];
                             if (h >= 0)
-                                u += s.UnitValues[h][i];
+                                u += s.SkillDayValues[h][i];
                         }
                     }
                 }
 
 
-                return Schedule.FormatNumber(u);
+                return Calendar.Format(u);
             }
         }
 
         private class ShiftCountCell
         {
-            private readonly ConstraintGroup shift;
+            private readonly EmployeeSchedule shift;
 
-            internal ShiftCountCell(ConstraintGroup f)
+            internal ShiftCountCell(EmployeeSchedule f)
             {
                 shift = f;
             }
 
             public override String ToString()
             {
-                return shift.ShiftCount.ToString();
+                return shift.PenaltyTotal.ToString();
             }
         }
 
@@ -366,18 +366,18 @@ namespace CoverGrid
             public override String ToString()
             {
                 int totalUnfilled = 0;
-                foreach (ConstraintGroup cr in table.Groups)
+                foreach (EmployeeSchedule cr in table.employees)
                 {
-                    if (cr.Employee.HasShiftPattern())
+                    if (cr.Person.HasCombinationRules)
                     {
-                        int shifts = cr.Roster.Schedule.ShiftsPerDay();
-                        for (int i = 0; i < cr.Roster.Schedule.Days; i++)
+                        int shifts = cr.Context.problem.ShiftTypeCount();
+                        for (int i = 0; i < cr.Context.problem.DayCount; i++)
                         {
                             int ind = i * shifts;
                             bool assigned = false;
                             for (int j = ind + shifts - 1; j >= ind; j--)
                             {
-                                if (cr.EmployeeWorkAssignment[j])
+                                if (cr.AssignedFlags[j])
                                 {
                                     assigned = true;
                                     break;
@@ -389,10 +389,10 @@ namespace CoverGrid
                     }
                     else
                     {
-                        int offshift = cr.Roster.OffShift;
-                        for (int i = 0; i < cr.EmployeeWorkAssignmentCode.Length; i++)
+                        int offshift = cr.Context.unassignedShift;
+                        for (int i = 0; i < cr.Assignments.Length; i++)
                         {
-                            if (cr.EmployeeWorkAssignmentCode[i] == offshift)
+                            if (cr.Assignments[i] == offshift)
                                 totalUnfilled++;
                         }
                     }
@@ -413,7 +413,7 @@ namespace CoverGrid
             public override String ToString()
             {
                 double totalCost = 0.0;
-                foreach (ConstraintGroup cr in table.Groups)
+                foreach (EmployeeSchedule cr in table.employees)
                 {
                     totalCost += cr.Cost;
                 }
@@ -438,49 +438,49 @@ namespace CoverGrid
             public override String ToString()
             {
                 double utm = 0;
-                foreach (ConstraintGroup cr in table.Groups)
+                foreach (EmployeeSchedule cr in table.employees)
                 {
-                    int ind = cr.Employee.TimeUnits.IndexOf("TimeUnits");
+                    int ind = cr.Context.problem.GetResourceIndex("TimeUnits");
                     if (ind < 0)
                         continue;
-                    if (cr.Employee.HasShiftPattern())
+                    if (cr.Person.HasCombinationRules)
                     {
-                        int shifts = cr.Roster.Schedule.ShiftsPerDay();
-                        for (int w = 0; w < cr.Roster.Schedule.Days; w++)
+                        int shifts = cr.Context.problem.ShiftTypeCount();
+                        for (int w = 0; w < cr.Context.problem.DayCount; w++)
                         {
                             int wind = w * shifts;
                             for (int d = 0; d < shifts; d++)
                             {
                                 int inde = wind + d;
-                                if (cr.EmployeeWorkAssignment[inde])
+                                if (cr.AssignedFlags[inde])
                                 {
-                                    Shift s = cr.Roster.Schedule.GetShift(d);
-                                    int h = s.UnitIndices[ind];
+                                    Employee2 s = cr.Context.problem.GetShiftType(d);
+                                    int h = s.ColumnMap[ind];
                                     if (h >= 0)
-                                        utm += s.UnitValues[h][w];
+                                        utm += s.SkillDayValues[h][w];
                                 }
                             }
                         }
                     }
                     else
                     {
-                        int offshift = cr.Roster.OffShift;
-                        for (int i = 0; i < cr.EmployeeWorkAssignmentCode.Length; i++)
+                        int offshift = cr.Context.unassignedShift;
+                        for (int i = 0; i < cr.Assignments.Length; i++)
                         {
-                            int assign = cr.EmployeeWorkAssignmentCode[i];
+                            int assign = cr.Assignments[i];
                             if (assign != offshift)
                             {
-                                Shift s = cr.Roster.Schedule.GetShift(assign);
-                                int h = s.UnitIndices[ind];
+                                Employee2 s = cr.Context.problem.GetShiftType(assign);
+                                int h = s.ColumnMap[ind];
                                 if (h >= 0)
-                                    utm += s.UnitValues[h][i];
+                                    utm += s.SkillDayValues[h][i];
                             }
                         }
                     }
                 }
 
 
-                return Schedule.FormatNumber(utm);
+                return Calendar.Format(utm);
             }
         }
 
@@ -499,9 +499,9 @@ namespace CoverGrid
             public override String ToString()
             {
                 int totalShifts = 0;
-                foreach (ConstraintGroup cr in table.Groups)
+                foreach (EmployeeSchedule cr in table.employees)
                 {
-                    totalShifts += cr.ShiftCount;
+                    totalShifts += cr.PenaltyTotal;
                 }
                 return totalShifts.ToString();
             }

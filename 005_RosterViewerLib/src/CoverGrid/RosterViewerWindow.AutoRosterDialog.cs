@@ -6,7 +6,7 @@ using ELTERO.NRP.Core;
 using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework.Media;
 
-using A;
+using Rostering;
 using App.Solver.Dialogs;
 using CoverGrid;
 using Optimization;
@@ -23,24 +23,24 @@ namespace CoverGrid
 		[SpecialName]
 		public double GetTimeLimitSeconds()
 		{
-			return roster.GetPenalty();
+			return roster.GetTotalPenalty();
 		}
 
 		public bool IsStopRequested()
 		{
-			return roster.IsStopRequested();
+			return roster.IsFeasible();
 		}
 
 		public void Reset()
 		{
-			roster.Reset(true);
+			roster.EvaluateWithDetails(true);
 		}
 
 		[SpecialName]
 		public string GetLabel()
 		{
-			int cellCount = roster.Schedule.DayCount * roster.Groups.Length;
-			int optionCount = roster.Schedule.GetShiftCount() + 1;
+			int cellCount = roster.problem.DayCount * roster.employees.Length;
+			int optionCount = roster.problem.ShiftTypeCount() + 1;
 			if (cellCount == 0)
 			{
 				return "Search space size: 0";
@@ -81,24 +81,24 @@ namespace CoverGrid
 
 	internal class EmployeeRow : RowObject
 	{
-		internal EmployeeRow(ConstraintGroup employee, int index)
+		internal EmployeeRow(EmployeeSchedule employee, int index)
 		{
 			this.employee = employee;
 			Index = index;
 		}
 
-		internal ConstraintGroup employee;
+		internal EmployeeSchedule employee;
 	}
 
 	internal partial class ShiftMenuItem : SimpleMenuItem, IDynamicTableImage
 	{
 		[SpecialName]
-		internal override IDynamicTableImage TableImage()
+		internal override IDynamicTableImage IconImageRenderer
 		{
-			return this;
+			get { return this; }
 		}
 
-		internal ShiftMenuItem(Scheduler owner, Shift shift)
+		internal ShiftMenuItem(Scheduler owner, Employee2 shift)
 		{
 			this.shift = shift;
 			this.scheduler = owner;
@@ -111,9 +111,9 @@ namespace CoverGrid
 			}
 			Header = string.Concat(new object[]
 			{
-				shift.Name,
+				shift.Code,
 				" (",
-				shift.GetDescription(),
+				shift.DescribeIntervals(),
 				")"
 			});
 		}
@@ -127,7 +127,7 @@ namespace CoverGrid
 		{
 			List<RowPosition> list = scheduler.GetSelectedCells();
 			Roster roster = this.scheduler.GetRoster();
-			ImprovingMoveRecord batch = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Batch, 0.0, list.Count);
+			ImprovingMoveRecord batch = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Composite, 0.0, list.Count);
 			int targetShift;
 			if (this.shift != null)
 			{
@@ -135,31 +135,31 @@ namespace CoverGrid
 			}
 			else
 			{
-				targetShift = roster.OffShiftIndex;
+				targetShift = roster.unassignedShift;
 			}
 			for (int i = 0; i < list.Count; i++)
 			{
 				RowPosition cell = list[i];
 				int day = cell.index;
-				ConstraintGroup employee = cell.row.employee;
+				EmployeeSchedule employee = cell.row.employee;
 				// Fixed days are never changed. Locked shifts are left alone unless the cell is
 				// currently off.
-				if (!employee.Definition.FixedDays[day])
+				if (!employee.Person.FixedDays[day])
 				{
 					int current = employee.Assignments[day];
-					if (current == roster.OffShiftIndex || !employee.Definition.LockedShifts[employee.Roster.Schedule.GetShiftCount() * day + current])
+					if (current == roster.unassignedShift || !employee.Person.FixedShifts[employee.Context.problem.ShiftTypeCount() * day + current])
 					{
-						if (current != roster.OffShiftIndex)
+						if (current != roster.unassignedShift)
 						{
-							roster.Unassign(employee, day, new int[]
+							roster.ReleaseAssignments(employee, day, new int[]
 							{
 								current
 							});
 						}
-						bool blocked = employee.IsBlocked(day, targetShift);
-						if (current != roster.OffShiftIndex)
+						bool blocked = employee.CanAssign(day, targetShift);
+						if (current != roster.unassignedShift)
 						{
-							roster.Assign(employee, new int[]
+							roster.ApplyAssignments(employee, new int[]
 							{
 								current
 							}, day);
@@ -176,12 +176,12 @@ namespace CoverGrid
 							{
 								targetShift
 							};
-							ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Single2, 0.0, 1);
-							move.Employee = employee;
-							move.Day = day;
-							move.OldShifts = oldShifts;
-							move.NewShifts = newShifts;
-							batch.Add(move);
+							ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Single, 0.0, 1);
+							move.employee = employee;
+							move.startDay = day;
+							move.newShifts = oldShifts;
+							move.oldShifts = newShifts;
+							batch.AddChild(move);
 						}
 					}
 				}
@@ -191,15 +191,15 @@ namespace CoverGrid
 			this.scheduler.GetViewModel().controller.Execute(batch);
 		}
 
-		private Shift shift;
+		private Employee2 shift;
 	}
 
 	internal partial class ActionMenuItem : SimpleMenuItem, IDynamicTableImage
 	{
 		[SpecialName]
-		internal override IDynamicTableImage TableImage()
+		internal override IDynamicTableImage IconImageRenderer
 		{
-			return this;
+			get { return this; }
 		}
 
 		internal ActionMenuItem(string header, Scheduler owner)
@@ -236,50 +236,50 @@ namespace CoverGrid
 
 		internal double GetDayCenterX(int day)
 		{
-			return GetColumnLeft(day) + columnWidth / 2.0;
+			return GetRowTop(day) + RowHeight / 2.0;
 		}
 
 		[SpecialName]
-		internal override int DayCount()
+		internal override int GetRowCount()
 		{
-			return Roster().Schedule.DayCount;
+			return Roster().problem.DayCount;
 		}
 
 		[SpecialName]
-		internal override DateTime StartDate()
+		internal override DateTime GetStartDate()
 		{
-			return Roster().Schedule.GetStartDate();
+			return Roster().problem.GetStartDate();
 		}
 
 		[SpecialName]
-		internal override RowObject[] Rows()
+		internal override RowObject[] GetRows()
 		{
-			RowObject[] rows = controller.Rows;
+			RowObject[] rows = controller.items;
 			return rows;
 		}
 
 		internal double GetDayX(int day)
 		{
-			return GetColumnLeft(day) + (columnWidth - cellWidth) / 2.0;
+			return GetRowTop(day) + (RowHeight - cellWidth) / 2.0;
 		}
 
 		internal double GetRowY(int row)
 		{
-			return GetRowTop(row) + (rowHeight - cellHeight) / 2.0;
+			return GetColumnX(row) + (ColumnWidth - cellHeight) / 2.0;
 		}
 
-		internal ScheduleTableLayout(AutoRosterController controller)
+		internal ScheduleTableLayout(ShiftSolverPresenter controller)
 		{
-			this.columnWidth = SimpleGraphicsInterface.RoundToExactPixelsY(28.0);
-			this.rowHeight = SimpleGraphicsInterface.RoundToExactPixelsX(32.0);
+			this.RowHeight = SimpleGraphicsInterface.RoundToExactPixelsY(28.0);
+			this.ColumnWidth = SimpleGraphicsInterface.RoundToExactPixelsX(32.0);
 			this.cellHeight = 22.0;
 			this.cellWidth = 20.0;
 			this.controller = controller;
-			Schedule schedule = this.SearchSpace().roster.Schedule;
+			Calendar schedule = this.SearchSpace().roster.problem;
 			bool multipleShifts = false;
-			for (int i = 0; i < schedule.GetContractCount(); i++)
+			for (int i = 0; i < schedule.EmployeeCount(); i++)
 			{
-				if (schedule.GetContract(i).AllowsMultipleShifts())
+				if (schedule.GetEmployee(i).HasCombinationRules)
 				{
 					multipleShifts = true;
 					break;
@@ -289,27 +289,27 @@ namespace CoverGrid
 			// stacked cells with spacing.
 			if (multipleShifts)
 			{
-				this.rowHeight = SimpleGraphicsInterface.RoundToExactPixelsX((this.cellHeight + this.CellSpacing) * 3.0 + this.CellSpacing);
+				this.ColumnWidth = SimpleGraphicsInterface.RoundToExactPixelsX((this.cellHeight + this.CellSpacing) * 3.0 + this.CellSpacing);
 			}
-			this.columnHeaders = new string[schedule.DayCount];
+			this.ColumnLabels = new string[schedule.DayCount];
 			for (int j = 0; j < schedule.DayCount; j++)
 			{
-				this.columnHeaders[j] = schedule.GetStartDate().AddDays((double)j).ToString("dd MMM yyyy");
+				this.ColumnLabels[j] = schedule.GetStartDate().AddDays((double)j).ToString("dd MMM yyyy");
 			}
 		}
 
-		internal double GetShiftTop(ShiftSlot2 slot, ConstraintGroup employee)
+		internal double GetShiftTop(ShiftSlot2 slot, EmployeeSchedule employee)
 		{
 			int count = 0;
 			int position = 0;
 			// For multi-shift employees, a cell's vertical slot is its rank among the shifts
 			// assigned that day. Single-shift employees always fill one centred slot.
-			if (employee.Definition.AllowsMultipleShifts())
+			if (employee.Person.HasCombinationRules)
 			{
-				int shiftCount = employee.Roster.Schedule.GetShiftCount();
+				int shiftCount = employee.Context.problem.ShiftTypeCount();
 				for (int i = 0; i < shiftCount; i++)
 				{
-					if (employee.AssignedShifts[slot.shiftIndex * shiftCount + i])
+					if (employee.AssignedFlags[slot.shiftIndex * shiftCount + i])
 					{
 						if (i == slot.Duration())
 						{
@@ -324,21 +324,25 @@ namespace CoverGrid
 				count = 1;
 				position = 0;
 			}
-			double height = Math.Min(this.rowHeight - 2.0, this.cellHeight * (double)count + (double)(count - 1) * this.CellSpacing);
-			double top = this.GetRowTop(slot.shiftIndex) + (this.rowHeight - height) / 2.0;
+			double height = Math.Min(this.ColumnWidth - 2.0, this.cellHeight * (double)count + (double)(count - 1) * this.CellSpacing);
+			double top = this.GetColumnX(slot.shiftIndex) + (this.ColumnWidth - height) / 2.0;
 			double spacing = this.CellSpacing;
 			if (count > 1)
 			{
 				// Spacing shrinks so that count cells fit inside rowHeight, but it never grows
 				// past CellSpacing.
-				spacing = Math.Min((this.rowHeight - (double)count * this.cellHeight) / (double)(count - 1), this.CellSpacing);
+				spacing = Math.Min((this.ColumnWidth - (double)count * this.cellHeight) / (double)(count - 1), this.CellSpacing);
 			}
 			return top + (double)position * (this.cellHeight + spacing);
 		}
 
-		private AutoRosterController controller;
+		private ShiftSolverPresenter controller;
 
 		internal double CellSpacing = 8.0;
+
+		internal double cellHeight;
+
+		internal double cellWidth;
 	}
 
 	internal partial class ScheduleViewModel : GridBuilder
@@ -350,38 +354,38 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override ITableLayout Layout()
+		internal override ITableLayout GetMetrics
 		{
-			return Table();
+			get { return Table(); }
 		}
 
-		internal ScheduleViewModel(AutoRosterController controller, SearchScopeKind settings)
+		internal ScheduleViewModel(ShiftSolverPresenter controller, SearchScopeKind settings)
 		{
 			this.settings = settings;
 			this.table = new ScheduleTableLayout(controller);
 			this.controller = controller;
 			this.scheduler = new Scheduler(this);
 			this.interaction = new InteractionHandler();
-			GetInteraction().Attach(this.GetScheduler(), Table());
+			GetInteraction().Bind(this.GetScheduler(), Table());
 			this.coverGrid = new CoverGridSource(this);
 			this.rosterGrid = new RosterGridSource(this);
 			this.grid = new CellSource(this, coverGrid);
 			this.actionSet = new ActionSet(this, new RequirementGridSource(Table(), this.coverGrid));
-			this.Initialize();
+			this.Build();
 		}
 
-		protected override void ApplyColumns()
+		protected override void RefreshLayout()
 		{
-			GridBuilder.ApplyColumnLayout(base.EmployeeTable(), RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
-			GridBuilder.ApplyColumnLayout(Grid(), RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
+			GridBuilder.ApplyColumnWidths(base.GetScrollFrame, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
+			GridBuilder.ApplyColumnWidths(GetFixedFrame, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
 		}
 
-		internal override void SelectEmployee(RowObject row)
+		internal override void ApplyRow(RowObject row)
 		{
 			if (row != null)
 			{
-				ConstraintGroup employee = ((EmployeeRow)row).employee;
-				controller.EmployeeSelector.Select(employee, false);
+				EmployeeSchedule employee = ((EmployeeRow)row).employee;
+				controller.DataPanel.ShowItem(employee, false);
 			}
 		}
 
@@ -392,9 +396,9 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override ActionQueue Actions()
+		internal override ActionQueue GetPane
 		{
-			return GetScheduler();
+			get { return GetScheduler(); }
 		}
 
 		[SpecialName]
@@ -404,63 +408,63 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override InteractionHandler Selection()
+		internal override InteractionHandler GetCommands
 		{
-			return GetInteraction();
+			get { return GetInteraction(); }
 		}
 
 		[SpecialName]
-		internal override CoverGridBase Filter()
+		internal override CoverGridBase GetSelection
 		{
-			return this.coverGrid;
+			get { return this.coverGrid; }
 		}
 
 		[SpecialName]
-		internal override SortableTableSource Commands()
+		internal override SortableTableSource GetNavigator
 		{
-			return this.rosterGrid;
+			get { return this.rosterGrid; }
 		}
 
 		[SpecialName]
-		internal override ActionSet Export()
+		internal override ActionSet GetPlanBinding
 		{
-			return this.actionSet;
+			get { return this.actionSet; }
 		}
 
 		[SpecialName]
-		internal override CellSource Grid()
+		internal override CellSource GetFixedFrame
 		{
-			return this.grid;
+			get { return this.grid; }
 		}
 
 		[SpecialName]
-		internal override RosterViewerLib.RosterViewerWindow Window()
+		internal override RosterViewerLib.RosterViewerWindow GetWindow
 		{
-			return this.controller.GetWindow();
+			get { return this.controller.Window; }
 		}
 
 		[SpecialName]
-		internal override IHost Host()
+		internal override IHost GetPresenter
 		{
-			return this.controller;
+			get { return this.controller; }
 		}
 
-		internal override int RowCount()
+		internal override int GetOffset()
 		{
 			return this.GetScheduler().GetSelectedCells().Count;
 		}
 
-		internal override void Undo()
+		internal void Undo()
 		{
 			this.GetScheduler().Undo();
 		}
 
-		internal override void Redo()
+		internal void Redo()
 		{
 			this.GetScheduler().Redo();
 		}
 
-		internal AutoRosterController controller;
+		internal ShiftSolverPresenter controller;
 		internal readonly SearchScopeKind settings;
 		private readonly ScheduleTableLayout table;
 		private readonly CellSource grid;
@@ -483,21 +487,21 @@ namespace Optimization
 
 	internal class ShiftAssignment
 	{
-		internal ShiftAssignment(ConstraintGroup employee, int dayIndex, Shift shift)
+		internal ShiftAssignment(EmployeeSchedule employee, int dayIndex, Employee2 shift)
 		{
 			this.employee = employee;
 			this.dayIndex = dayIndex;
 			this.shift = shift;
 		}
 
-		internal ConstraintGroup employee;
+		internal EmployeeSchedule employee;
 		internal int dayIndex;
-		internal Shift shift;
+		internal Employee2 shift;
 	}
 
 	internal class ShiftSlot2
 	{
-		internal ShiftSlot2(Shift shift, int shiftIndex)
+		internal ShiftSlot2(Employee2 shift, int shiftIndex)
 		{
 			this.shift = shift;
 			this.shiftIndex = shiftIndex;
@@ -515,20 +519,20 @@ namespace Optimization
 			return this.shift.Index;
 		}
 
-		internal Shift shift;
+		internal Employee2 shift;
 		internal int shiftIndex;
 	}
 
 	internal class SwapSearch
 	{
-		internal int Search(Roster roster, Evaluator evaluator, SearchStatistics statistics, IProgressSink progress, int maxChanges)
+		internal int Search(Roster roster, SwapFeasibilityChecker evaluator, TopNCollector statistics, IProgressSink progress, int maxChanges)
 		{
-			ConstraintGroup[] groups = roster.Groups;
+			EmployeeSchedule[] groups = roster.employees;
 			if (this.useTimeLimit)
 			{
 				this.deadline = DateTime.UtcNow.AddSeconds(this.timeLimitSeconds);
 			}
-			Schedule schedule = roster.Schedule;
+			Calendar schedule = roster.problem;
 			// Block size cannot exceed the number of days. improvementsByBlock is sized after this
 			// clamp.
 			if (this.maxBlockSize > schedule.DayCount)
@@ -538,14 +542,14 @@ namespace Optimization
 			int total = 0;
 			this.stopped = false;
 			this.improvementsByBlock = new int[this.maxBlockSize];
-			int shiftCount = schedule.GetShiftCount();
+			int shiftCount = schedule.ShiftTypeCount();
 			this.swappableShifts = new bool[shiftCount + 1];
 			// The off index is always swappable. For the other shifts the flag follows
 			// IsSwappable.
-			this.swappableShifts[roster.OffShiftIndex] = true;
+			this.swappableShifts[roster.unassignedShift] = true;
 			for (int i = 0; i < shiftCount; i++)
 			{
-				if (!schedule.GetShift(i).IsSwappable)
+				if (!schedule.GetShiftType(i).IsActive)
 				{
 					this.swappableShifts[i] = false;
 				}
@@ -564,31 +568,31 @@ namespace Optimization
 					found += this.SearchEmployee(roster, groups[k], blockSize, evaluator, statistics, progress, maxChanges);
 				}
 				total += found;
-				statistics.ImprovingMoves += found;
-				progress.Report("Stage : Searching for improvements", statistics);
+				statistics.Reserved += found;
+				progress.ReportProgress("Stage : Searching for improvements", statistics);
 				if (this.verbose)
 				{
-					global::a.Log2.Write(string.Concat(new string[]
+					global::Rostering2.Logger.Log(string.Concat(new string[]
 					{
 						"After SwapShiftsDepthOne (blockSize=",
 						blockSize.ToString(),
 						") (",
 						found.ToString(),
 						" moves), roster.Penalty = ",
-						roster.GetPenalty().ToString()
+						roster.GetTotalPenalty().ToString()
 					}));
 				}
 				// Time and cancel checks between block sizes. A size that has started always
 				// finishes for all employees, apart from the stop check after each day inside
 				// SearchEmployee.
-				if ((this.useTimeLimit && DateTime.UtcNow > this.deadline) || (this.stopCriteria != null && (this.stopCriteria.IsCancelled() || this.stopCriteria.IsTimeUp())))
+				if ((this.useTimeLimit && DateTime.UtcNow > this.deadline) || (this.stopCriteria != null && (this.stopCriteria.Active || this.stopCriteria.Matches())))
 				{
 					break;
 				}
 			}
 			if (this.verbose)
 			{
-				global::a.Log2.Write(string.Concat(new string[]
+				global::Rostering2.Logger.Log(string.Concat(new string[]
 				{
 					"Hrz1Emp1Swp finished. Total moves tested=",
 					this.evaluations.ToString(),
@@ -599,44 +603,44 @@ namespace Optimization
 			return total;
 		}
 
-		private int SearchEmployee(Roster roster, ConstraintGroup employee, int blockSize, Evaluator evaluator, SearchStatistics statistics, IProgressSink progress, int maxChanges)
+		private int SearchEmployee(Roster roster, EmployeeSchedule employee, int blockSize, SwapFeasibilityChecker evaluator, TopNCollector statistics, IProgressSink progress, int maxChanges)
 		{
 			int found = 0;
 			// With skipZeroPenaltyEmployees set, an employee whose penalty is already zero is not
 			// searched.
-			if (this.skipZeroPenaltyEmployees && Dbl.EQ(employee.Penalty, 0.0))
+			if (this.skipZeroPenaltyEmployees && Dbl.EQ(employee.Cost, 0.0))
 			{
 				return 0;
 			}
 			// Each candidate second block starts at least one block after this one, so the first
 			// block must end early enough for a later block to fit; with 14 days and blockSize 2,
 			// day runs 0 to 10.
-			for (int day = 0; day < roster.Schedule.DayCount - blockSize + 1 - blockSize; day++)
+			for (int day = 0; day < roster.problem.DayCount - blockSize + 1 - blockSize; day++)
 			{
 				if (this.verbose)
 				{
-					global::a.Log2.Write(string.Concat(new object[]
+					global::Rostering2.Logger.Log(string.Concat(new object[]
 					{
 						"H/1E/1S: Swap..D1: BlockSize=",
 						blockSize.ToString(),
 						" E1=",
-						employee.Definition.Name,
+						employee.Person.Name,
 						" Day=",
 						day.ToString(),
 						" Evals=",
 						this.evaluations.ToString(),
 						" Pen=",
-						roster.GetPenalty().ToString()
+						roster.GetTotalPenalty().ToString()
 					}));
 				}
 				bool skipDay = false;
 				// Where locks are enforced for this employee's type, any block touching a
 				// protected day is skipped.
-				if (evaluator.EnforceLocks[employee.Definition.TypeIndex])
+				if (evaluator.employeeHasLockedDays[employee.Person.EmployeeIndex])
 				{
 					for (int t = 0; t < blockSize; t++)
 					{
-						if (employee.Definition.ProtectedDays[day + t])
+						if (employee.Person.FixedDays[day + t])
 						{
 							skipDay = true;
 							break;
@@ -647,10 +651,10 @@ namespace Optimization
 				{
 					continue;
 				}
-				double penaltyBefore = roster.GetPenalty();
+				double penaltyBefore = roster.GetTotalPenalty();
 				int[] original = new int[blockSize];
-				double employeePenalty = employee.Penalty;
-				double cachedPenalty = roster.CachedPenalty;
+				double employeePenalty = employee.Cost;
+				double cachedPenalty = roster.totalPenalty;
 				for (int k = 0; k < original.Length; k++)
 				{
 					original[k] = employee.Assignments[day + k];
@@ -666,25 +670,25 @@ namespace Optimization
 				}
 				// Removes the first block and re-evaluates it before any second day is tried. The
 				// loop below always works on the employee with this block unassigned.
-				roster.Unassign(employee, day, original);
-				roster.PendingDelta += roster.EvaluateBlock(original, day, employee, true);
+				roster.ReleaseAssignments(employee, day, original);
+				roster.rulePenalty += roster.ComputeDelta(original, day, employee, true);
 				// The second block starts no more than 42 days after the first, clipped to the
 				// schedule. With DayCount 30, day 20 and blockSize 2, limit becomes 30 - 2 + 1 =
 				// 29, so other runs 22 to 28.
 				int limit = day + 42;
-				if (limit > roster.Schedule.DayCount)
+				if (limit > roster.problem.DayCount)
 				{
-					limit = roster.Schedule.DayCount;
+					limit = roster.problem.DayCount;
 				}
 				limit = limit - blockSize + 1;
 				for (int other = day + blockSize; other < limit; other++)
 				{
 					bool skipOther = false;
-					if (evaluator.EnforceLocks[employee.Definition.TypeIndex])
+					if (evaluator.employeeHasLockedDays[employee.Person.EmployeeIndex])
 					{
 						for (int t = 0; t < blockSize; t++)
 						{
-							if (employee.Definition.ProtectedDays[other + t])
+							if (employee.Person.FixedDays[other + t])
 							{
 								skipOther = true;
 								break;
@@ -729,25 +733,25 @@ namespace Optimization
 						{
 							// For employees who may work several shifts a day, the candidate block
 							// must not conflict with what remains on the first day.
-							if (!employee.Definition.AllowsMultipleShifts() || !employee.ConflictsWith(day, candidate))
+							if (!employee.Person.HasCombinationRules || !employee.CanAssignAll(day, candidate))
 							{
-								roster.Unassign(employee, other, candidate);
+								roster.ReleaseAssignments(employee, other, candidate);
 								// If the original block cannot go onto the second day, the
 								// candidate block is put back and this pair is dropped.
-								if (employee.Definition.AllowsMultipleShifts() && employee.ConflictsWith(other, original))
+								if (employee.Person.HasCombinationRules && employee.CanAssignAll(other, original))
 								{
-									roster.Assign(employee, candidate, other);
+									roster.ApplyAssignments(employee, candidate, other);
 								}
 								else
 								{
-									roster.PendingDelta += roster.EvaluateBlock(candidate, other, employee, true);
+									roster.rulePenalty += roster.ComputeDelta(candidate, other, employee, true);
 									// Saved here because the trial Recalculate below overwrites
 									// both values. They are restored once the trial is over,
 									// whether or not it improved.
-									double savedEmployeePenalty = employee.Penalty;
-									double savedCachedPenalty = roster.CachedPenalty;
-									roster.Assign(employee, original, other);
-									roster.Assign(employee, candidate, day);
+									double savedEmployeePenalty = employee.Cost;
+									double savedCachedPenalty = roster.totalPenalty;
+									roster.ApplyAssignments(employee, original, other);
+									roster.ApplyAssignments(employee, candidate, day);
 									// The span covers every day from the start of the first block
 									// to the end of the second. It is evaluated as one piece
 									// because rules that cross days between the blocks change too.
@@ -757,25 +761,25 @@ namespace Optimization
 									{
 										span[s] = employee.Assignments[day + s];
 									}
-									double spanDelta = roster.EvaluateBlock(span, day, employee, false);
-									roster.PendingDelta += spanDelta;
-									employee.Recalculate(penaltyBefore, day, other + blockSize - 1, false);
+									double spanDelta = roster.ComputeDelta(span, day, employee, false);
+									roster.rulePenalty += spanDelta;
+									employee.ApplyWithBudget(penaltyBefore, day, other + blockSize - 1, false);
 									this.evaluations++;
 									// Only a strictly lower penalty counts. improvement is
 									// negative, the new penalty minus the old.
-									if (Dbl.LT(roster.GetPenalty(), penaltyBefore))
+									if (Dbl.LT(roster.GetTotalPenalty(), penaltyBefore))
 									{
-										double improvement = roster.GetPenalty() - penaltyBefore;
-										if (statistics.Accepts(improvement, 0))
+										double improvement = roster.GetTotalPenalty() - penaltyBefore;
+										if (statistics.CanAccept(improvement, 0))
 										{
-											int hash = progress.GetHash(roster);
+											int hash = progress.ComputeHash(roster);
 											// The roster hash keeps a state reached before from
 											// being recorded twice. Only new states add to found
 											// and to the move list.
-											if (!progress.Contains(hash))
+											if (!progress.ContainsHash(hash))
 											{
 												found++;
-												progress.Remember(hash);
+												progress.RecordHash(hash);
 												int[] oldShifts = new int[original.Length];
 												for (int o = 0; o < oldShifts.Length; o++)
 												{
@@ -786,13 +790,13 @@ namespace Optimization
 												{
 													newShifts[o] = candidate[o];
 												}
-												ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Swap, improvement, changes);
-												move.Employee = employee;
-												move.Day = day;
-												move.SecondDay = other;
-												move.OldShifts = oldShifts;
-												move.NewShifts = newShifts;
-												statistics.Add(move);
+												ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Shifted, improvement, changes);
+												move.employee = employee;
+												move.startDay = day;
+												move.altDay = other;
+												move.newShifts = oldShifts;
+												move.oldShifts = newShifts;
+												statistics.Offer(move);
 												this.improvementsByBlock[blockSize - 1]++;
 											}
 										}
@@ -801,13 +805,13 @@ namespace Optimization
 									// saved penalties and the span delta. The roster then matches
 									// its state before this pair, with the first block still
 									// unassigned.
-									roster.Unassign(employee, day, candidate);
-									roster.Unassign(employee, other, original);
-									employee.Penalty = savedEmployeePenalty;
-									roster.CachedPenalty = savedCachedPenalty;
-									roster.PendingDelta -= spanDelta;
-									roster.Assign(employee, candidate, other);
-									roster.PendingDelta += roster.EvaluateBlock(candidate, other, employee, true);
+									roster.ReleaseAssignments(employee, day, candidate);
+									roster.ReleaseAssignments(employee, other, original);
+									employee.Cost = savedEmployeePenalty;
+									roster.totalPenalty = savedCachedPenalty;
+									roster.rulePenalty -= spanDelta;
+									roster.ApplyAssignments(employee, candidate, other);
+									roster.rulePenalty += roster.ComputeDelta(candidate, other, employee, true);
 								}
 							}
 						}
@@ -815,13 +819,13 @@ namespace Optimization
 				}
 				// Puts the first block back and restores the penalties saved before the loop, so
 				// each day starts from the unmodified roster.
-				roster.Assign(employee, original, day);
-				employee.Penalty = employeePenalty;
-				roster.CachedPenalty = cachedPenalty;
-				roster.PendingDelta += roster.EvaluateBlock(original, day, employee, true);
+				roster.ApplyAssignments(employee, original, day);
+				employee.Cost = employeePenalty;
+				roster.totalPenalty = cachedPenalty;
+				roster.rulePenalty += roster.ComputeDelta(original, day, employee, true);
 				// Stop and time-limit checks run only after a whole first day is finished, so the
 				// roster is never left mid-swap.
-				if (this.stopped || ((this.useTimeLimit && DateTime.UtcNow > this.deadline) || (this.stopCriteria != null && (this.stopCriteria.IsCancelled() || this.stopCriteria.IsTimeUp()))))
+				if (this.stopped || ((this.useTimeLimit && DateTime.UtcNow > this.deadline) || (this.stopCriteria != null && (this.stopCriteria.Active || this.stopCriteria.Matches()))))
 				{
 					return found;
 				}
@@ -847,7 +851,7 @@ namespace Optimization
 
 		internal long evaluations = 0L;
 
-		internal IStopCriterion stopCriteria = null;
+		internal IFilter stopCriteria = null;
 
 		private bool[] swappableShifts;
 	}

@@ -18,9 +18,9 @@ namespace CoverGrid
 		private int dataColumnIndex;
 		private ShiftSolverPanel panel;
 
-		internal override RowSet[] GetRowSets()
+		internal override RowSet[] RowSets
 		{
-			return rowSets;
+			get { return rowSets; }
 		}
 
 		internal ShiftGrid(ShiftSolverPanel parent) : base()
@@ -34,17 +34,17 @@ namespace CoverGrid
 			ApplyGridColumns();
 			rowSets = new RowSet[]
 			{
-				new DayRowSet(this, parent.LayoutModel.ShiftRows),
-				new TileRowSet(this, parent.LayoutModel.DemandGroupRows)
+				new DayRowSet(this, parent.GetMetrics.RowLabelHeight),
+				new TileRowSet(this, parent.GetMetrics.ColumnLabelHeight)
 			};
 		}
 
-		internal override int[] GetColumnSpans()
+		internal override int[] GetColumnOrder()
 		{
 			return columnSorting;
 		}
 
-		internal override void SetColumnSpans(int[] value)
+		internal override void SetColumnOrder(int[] value)
 		{
 			columnSorting = value;
 		}
@@ -54,7 +54,7 @@ namespace CoverGrid
 			columns = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 
-		protected override int GetValueColumnIndex()
+		protected override int GetValueColumn()
 		{
 			return dataColumnIndex;
 		}
@@ -63,9 +63,9 @@ namespace CoverGrid
 		/// Column 3 of every row, including totals, holds that row's index, so this returns the row
 		/// index.
 		/// </summary>
-		internal override int GetRowValue(int row)
+		internal override int GetValue(int row)
 		{
-			return Convert.ToInt32(values[row][GetValueColumnIndex()]);
+			return Convert.ToInt32(values[row][GetValueColumn()]);
 		}
 
 		/// <summary>
@@ -105,13 +105,13 @@ namespace CoverGrid
 
 		internal void BuildRows()
 		{
-			RosterDataSet solverContents = panel.Panel.GetSolver().GetDataSet();
+			RosterDataSet solverContents = panel.Panel.GetSolver().GetSchedule();
 			RosterDays sln = solverContents.GetDays();
 
 			// One slot more than the solver rows; the last slot is the totals row, which gets no
 			// cell styles.
 			values = new object[solverContents.rows.Length + 1][];
-			cellStyle = new CellStyle[solverContents.rows.Length + 1][];
+			cellStyles = new CellStyle[solverContents.rows.Length + 1][];
 
 			// Style rows are three entries long; only index 1, the name cell, gets a colour.
 			int dataColumnIndex = 3;
@@ -134,17 +134,17 @@ namespace CoverGrid
 				if (group.selectionType == CellReference.CellKind.Activity)
 				{
 					Activity dg = sln.GetActivity(group.refIndex);
-					string dgName = dg.name;
+					string dgName = dg.Name;
 
-					if (cellStyle[row] == null)
+					if (cellStyles[row] == null)
 					{
-						cellStyle[row] = new CellStyle[dataColumnIndex];
+						cellStyles[row] = new CellStyle[dataColumnIndex];
 					}
 
 					CellStyle cs = new CellStyle();
-					cs.BackgroundColor = MiscUtilities.ParseColorSafe(dg.colour);
+					cs.BackgroundColor = MiscUtilities.ParseColorSafe(dg.ColorText);
 					cs.BackgroundOpacity = 0.4;
-					cellStyle[row][1] = cs;
+					cellStyles[row][1] = cs;
 
 					values[row] = new object[] { 
 						filterText, 
@@ -156,10 +156,10 @@ namespace CoverGrid
 				{
 					ValueList s = sln.GetShiftList(group.refIndex);
 					// Expects at least one shift in the list; names are joined as "A, B, C".
-					string shiftNames = s.els[0].name;
+					string shiftNames = s.els[0].Name;
 					for (int i = 1; i < s.els.Length; i++)
 					{
-						shiftNames += ", " + s.els[i].name;
+						shiftNames += ", " + s.els[i].Name;
 					}
 					values[row] = new object[] { 
 						filterText, 
@@ -203,7 +203,7 @@ namespace CoverGrid
 			return groupText;
 		}
 
-		internal override void ApplyGridSettings(CellSource table)
+		internal override void ConfigureTable(CellSource table)
 		{
 			GridBuilder.ShowColumnPicker(table, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}

@@ -1,6 +1,5 @@
 namespace CoverGrid
 {
-    using A;
     using RosterViewerLib;
     using RosterViewerLib.SimpleFramework;
     using RosterViewerLib.SimpleFramework.Controls;
@@ -18,8 +17,8 @@ namespace CoverGrid
         private readonly RosterDataSet dataSet;
         private readonly RowSet[] rowSets;
 
-        internal override RowSet[] GetRowSets() {
-            return rowSets;
+        internal override RowSet[] RowSets {
+            get { return rowSets; }
         }
 
         internal ShiftSolverGrid(GridBuilder builder, RosterDataSet dataSet)
@@ -31,49 +30,49 @@ namespace CoverGrid
             this.LoadColumns();
             rowSets = new RowSet[]
             {
-                new w(this, this.CreateRows().A()),
-                new z(this, this.CreateRows().abx)
+                new HeadRowSet(this, this.CreateRows().GetHeaderHeight()),
+                new BodyRowSet(this, this.CreateRows().ColumnWidth)
             };
         }
 
         internal void LoadColumns()
         {
-            columns2 = GridBuilder.A(RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+            columns2 = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
         }
 
         protected override ITableLayout CreateRows()
         {
-            return this.builder.A();
+            return this.builder.GetMetrics;
         }
 
         private void BuildRows()
         {
-            var v = this.builder.A();
+            var v = this.builder.GetMetrics;
             // One slot more than the employee count to hold the totals row.
-            this.rowArray = new object[v.a().Length + 1][];
-            for (int i = 0; i < v.a().Length; i++)
+            this.rowArray = new object[v.GetRows().Length + 1][];
+            for (int i = 0; i < v.GetRows().Length; i++)
             {
-                var emp = ((ShiftRowObject)v.a()[i]).aer;
-                string eid = emp.Vy.vi;
+                var emp = ((EmployeeRow2)v.GetRows()[i]).Employee;
+                string eid = emp.Flags.vi;
                 // Called before reading the group and the last display value, which may depend on
                 // it.
-                emp.Vy.A();
+                emp.Flags.A();
                 string grp = "";
                 // An employee without a group shows an empty group cell.
-                if (emp.Vy.vj != null)
+                if (emp.Flags.vj != null)
                 {
-                    grp = emp.Vy.vj.tD;
+                    grp = emp.Flags.vj.tD;
                 }
 
                 // Cells after the id are objects whose ToString computes the value when shown, so
                 // they reflect the data at display time; the last cell keeps the source row
                 // object.
-                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Vy.k(), grp, v.a()[i] };
+                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Flags.k(), grp, v.GetRows()[i] };
             }
 
             // The totals row goes at the dataset's employee count, which must equal the row count
             // above, or it lands inside or past the array.
-            int j = this.dataSet.Wf.Length;
+            int j = this.dataSet.RuleSets.Length;
             // Columns with no total are blank; the row keeps the nine-cell shape of employee rows.
             this.rowArray[j] = new object[] { "Totals", new TotalHoursText(this.dataSet), new FilledSlotTotalText(this.dataSet), new EmptySlotTotalText(this.dataSet), new TotalCostText(this.dataSet), new TotalCostDetailText(this.dataSet), "", "" ,""};
         }
@@ -95,9 +94,9 @@ namespace CoverGrid
             {
                 int cnt = 0;
                 // For example, Vu of length 5 with 2 nulls shows "2"; an empty Vu shows "0".
-                for (int i = 0; i < rule.Vu.Length; i++)
+                for (int i = 0; i < rule.DayAssignments.Length; i++)
                 {
-                    if (rule.Vu[i] == null)
+                    if (rule.DayAssignments[i] == null)
                     {
                         cnt++;
                     }
@@ -122,9 +121,9 @@ namespace CoverGrid
             public override string ToString()
             {
                 int cnt = 0;
-                for (int i = 0; i < rule.Vu.Length; i++)
+                for (int i = 0; i < rule.DayAssignments.Length; i++)
                 {
-                    if (rule.Vu[i] != null)
+                    if (rule.DayAssignments[i] != null)
                     {
                         cnt++;
                     }
@@ -165,17 +164,17 @@ namespace CoverGrid
             /// </summary>
             public override string ToString()
             {
-                int len = this.rule.A().A().uh;
+                int len = this.rule.GetDataSet().GetDays().SlotMinutes;
                 double res = 0.0;
-                for (int i = 0; i < this.rule.Vu.Length; i++)
+                for (int i = 0; i < this.rule.DayAssignments.Length; i++)
                 {
-                    var sh = this.rule.Vu[i];
+                    var sh = this.rule.DayAssignments[i];
                     if (sh != null)
                     {
-                        res += sh.a() * len;
+                        res += sh.GetColumnCount() * len;
                     }
                 }
-                return Schedule.a(res);
+                return Rostering.Calendar.Format(res);
             }
         }
 
@@ -194,17 +193,17 @@ namespace CoverGrid
             /// </summary>
             public override string ToString()
             {
-                int len = this.rule.A().A().uh;
+                int len = this.rule.GetDataSet().GetDays().SlotMinutes;
                 double res = 0.0;
-                for (int i = 0; i < this.rule.Vu.Length; i++)
+                for (int i = 0; i < this.rule.DayAssignments.Length; i++)
                 {
-                    var sh = this.rule.Vu[i];
+                    var sh = this.rule.DayAssignments[i];
                     if (sh != null)
                     {
-                        res += sh.A(len,this.rule.Vy);
+                        res += sh.A(len,this.rule.Flags);
                     }
                 }
-                return Schedule.a(res);
+                return Rostering.Calendar.Format(res);
             }
         }
         /// <summary>
@@ -240,10 +239,10 @@ namespace CoverGrid
             public override string ToString()
             {
                 int cnt = 0;
-                foreach (var sej in this.data.Wf)
-                {for (int i = 0; i < sej.Vu.Length; i++)
+                foreach (var sej in this.data.RuleSets)
+                {for (int i = 0; i < sej.DayAssignments.Length; i++)
                     {
-                        if (sej.Vu[i] == null)
+                        if (sej.DayAssignments[i] == null)
                         {
                             cnt++;
                         }
@@ -265,11 +264,11 @@ namespace CoverGrid
             public override string ToString()
             {
                 int cnt = 0;
-                foreach (var sej in this.data.Wf)
+                foreach (var sej in this.data.RuleSets)
                 {
-                    for (int i = 0; i < sej.Vu.Length; i++)
+                    for (int i = 0; i < sej.DayAssignments.Length; i++)
                     {
-                        if (sej.Vu[i] != null)
+                        if (sej.DayAssignments[i] != null)
                         {
                             cnt++;
                         }
@@ -294,7 +293,7 @@ namespace CoverGrid
             public override string ToString()
             {
                 double res = 0.0;
-                foreach (var sej in this.data.Wf)
+                foreach (var sej in this.data.RuleSets)
                 {
                     res += sej.Vz + sej.vf;
                 }
@@ -317,20 +316,20 @@ namespace CoverGrid
             /// </summary>
             public override string ToString()
             {
-                int len = this.data.A().uh;
+                int len = this.data.GetDays().SlotMinutes;
                 double res = 0.0;
-                foreach (var sej in this.data.Wf)
+                foreach (var sej in this.data.RuleSets)
                 {
-                    for (int i = 0; i < sej.Vu.Length; i++)
+                    for (int i = 0; i < sej.DayAssignments.Length; i++)
                     {
-                        var sh = sej.Vu[i];
+                        var sh = sej.DayAssignments[i];
                         if (sh != null)
                         {
-                            res += sh.a() * len;
+                            res += sh.GetColumnCount() * len;
                         }
                     }
                 }
-                return Schedule.a(res);
+                return Rostering.Calendar.Format(res);
             }
         }
 
@@ -348,27 +347,27 @@ namespace CoverGrid
             /// </summary>
             public override string ToString()
             {
-                int len = this.data.A().uh;
+                int len = this.data.GetDays().SlotMinutes;
                 double res = 0.0;
-                foreach (var sej in this.data.Wf)
+                foreach (var sej in this.data.RuleSets)
                 {
-                    for (int i = 0; i < sej.Vu.Length; i++)
+                    for (int i = 0; i < sej.DayAssignments.Length; i++)
                     {
-                        var sh = sej.Vu[i];
+                        var sh = sej.DayAssignments[i];
                         if (sh != null)
                         {
-                            res += sh.A(len,sej.Vy);
+                            res += sh.A(len,sej.Flags);
                         }
                     }
                 }
-                return Schedule.a(res);
+                return Rostering.Calendar.Format(res);
             }
         }
 
         internal override void ApplyRow(RowItem reporttable)
         {
             // The column layout comes from the same configured column list used by LoadColumns.
-            GridBuilder.A((ReadOnlyTable)reporttable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+            GridBuilder.ShowColumnPicker((ReadOnlyTable)reporttable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
         }
 
     }

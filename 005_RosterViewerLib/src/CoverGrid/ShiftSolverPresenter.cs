@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using A;
-using a;
+using Rostering;
+using Rostering2;
 using Optimization;
 
 using App.Solver.Dialogs;
@@ -26,7 +26,7 @@ namespace CoverGrid
 		internal EmployeeRow[] items;
 		Dictionary<string, EmployeeRow> itemsById;
 
-		internal SearchSpaceItem Content()
+		internal SearchSpaceItem GetSearchSpace()
 		{
 			return searchItem;
 		}
@@ -36,19 +36,19 @@ namespace CoverGrid
 			searchItem = value;
 		}
 
-		internal override IRosterProgress Model()
+		internal override IRosterProgress Model
 		{
-			return this.Content();
+			get { return this.GetSearchSpace(); }
 		}
 
 		internal new Roster InitializeLayout()
 		{
-			return this.Content().roster;
+			return this.GetSearchSpace().roster;
 		}
 
-		internal override RosterViewerWindow Window()
+		internal override RosterViewerWindow Window
 		{
-			return host.Window;
+			get { return host.Window; }
 		}
 
 		internal ShiftSolverPresenter(SolutionComparer owner, SearchSpaceItem item)
@@ -62,21 +62,21 @@ namespace CoverGrid
 		{
 			// Index starts as the position in Dx and is renumbered after a name sort, so it always
 			// matches the row's place in items.
-			items = new EmployeeRow[this.InitializeLayout().Dx.Length];
-			itemsById = new Dictionary<string, EmployeeRow>(InitializeLayout().Dx.Length);
+			items = new EmployeeRow[this.InitializeLayout().employeesCopy.Length];
+			itemsById = new Dictionary<string, EmployeeRow>(InitializeLayout().employeesCopy.Length);
 
-			for (int h = 0; h < this.InitializeLayout().Dx.Length; h++)
+			for (int h = 0; h < this.InitializeLayout().employeesCopy.Length; h++)
 			{
-				EmployeeRow row = new EmployeeRow(this.InitializeLayout().Dx[h], h);
+				EmployeeRow row = new EmployeeRow(this.InitializeLayout().employeesCopy[h], h);
 
 				items[h] = row;
 				// Add throws on a duplicate cC.cj, so ids must be unique across Dx.
-				itemsById.Add(row.employee.cC.cj, row);
+				itemsById.Add(row.employee.Person.Id, row);
 			}
 
 			if (RosterViewerWindow.Settings.SortEmployeesByName == true)
 			{
-				Array.Sort(items, delegate(EmployeeRow first, EmployeeRow second) { return string.Compare(first.employee.cC.cK, second.employee.cC.cK); });
+				Array.Sort(items, delegate(EmployeeRow first, EmployeeRow second) { return string.Compare(first.employee.Person.Name, second.employee.Person.Name); });
 
 				for (int i = 0; i < items.Length; i++)
 				{
@@ -86,7 +86,7 @@ namespace CoverGrid
 
 			foreach (EmployeeRow row in items)
 			{
-				this.DataPanel.aaR.Items.Add(row.employee);
+				this.DataPanel.employeeSelector.Items.Add(row.employee);
 			}
 		}
 
@@ -94,6 +94,48 @@ namespace CoverGrid
 		{
 			// The requested kind is ignored, and every view is built for SearchScopeKind.One.
 			return new ScheduleViewModel(this, SearchScopeKind.One);
+		}
+
+		readonly Stack<ImprovingMoveRecord> undoMoves = new Stack<ImprovingMoveRecord>();
+		readonly Stack<ImprovingMoveRecord> redoMoves = new Stack<ImprovingMoveRecord>();
+
+		/// <summary>
+		/// An edit from the roster grid: done on the shown roster, kept for Undo, then the roster
+		/// is rescored and the views redrawn.
+		/// </summary>
+		internal void Execute(ImprovingMoveRecord command)
+		{
+			command.DoMove();
+			undoMoves.Push(command);
+			redoMoves.Clear();
+			this.ReloadModel();
+			this.RefreshContent();
+		}
+
+		internal void Undo()
+		{
+			if (undoMoves.Count == 0)
+			{
+				return;
+			}
+			ImprovingMoveRecord command = undoMoves.Pop();
+			command.Undo();
+			redoMoves.Push(command);
+			this.ReloadModel();
+			this.RefreshContent();
+		}
+
+		internal void Redo()
+		{
+			if (redoMoves.Count == 0)
+			{
+				return;
+			}
+			ImprovingMoveRecord command = redoMoves.Pop();
+			command.DoMove();
+			undoMoves.Push(command);
+			this.ReloadModel();
+			this.RefreshContent();
 		}
 
 		internal EmployeeRow FindItem(string id)
@@ -128,30 +170,30 @@ namespace CoverGrid
 				return;
 			}
 
-			bool feasible = this.InitializeLayout().F();
-			double objective = this.InitializeLayout().b();
-			TopNCollector collector = new TopNCollector(this.InitializeLayout().DX.Length);
+			bool feasible = this.InitializeLayout().IsFeasible();
+			double objective = this.InitializeLayout().GetTotalPenalty();
+			TopNCollector collector = new TopNCollector(this.InitializeLayout().employees.Length);
 
-			for (int index = 0; index < this.InitializeLayout().DX.Length; index++)
+			for (int index = 0; index < this.InitializeLayout().employees.Length; index++)
 			{
-				ConstraintGroup group = this.InitializeLayout().DX[index];
+				EmployeeSchedule group = this.InitializeLayout().employees[index];
 			
-				if (group.cC.cM[day] == false)
+				if (group.Person.FixedUnassigned[day] == false)
 				{
-					for (int i = 0; i < this.InitializeLayout().Dw.A(); i++)
+					for (int i = 0; i < this.InitializeLayout().problem.ShiftTypeCount(); i++)
 					{
-						if (group.a(day, i) == false)
+						if (group.CanAssign(day, i) == false)
 						{
-							Shift shift = this.InitializeLayout().Dw.a(i);
+							Employee2 shift = this.InitializeLayout().problem.GetShiftType(i);
 
-							this.InitializeLayout().A(group.cC.cj, shift.ER, day);
-							this.InitializeLayout().g();
+							this.InitializeLayout().PinShift(group.Person.Id, shift.Code, day);
+							this.InitializeLayout().ResetCache();
 
-							bool newFeasible = this.InitializeLayout().F();
-							double newObjective = this.InitializeLayout().b();
+							bool newFeasible = this.InitializeLayout().IsFeasible();
+							double newObjective = this.InitializeLayout().GetTotalPenalty();
 
-							this.InitializeLayout().A(group.cC.cj, day, shift.ET);
-							this.InitializeLayout().g();
+							this.InitializeLayout().SetDay(group.Person.Id, day, shift.Index);
+							this.InitializeLayout().ResetCache();
 
 							// A feasible roster is only offered moves that keep it feasible, while
 							// an infeasible one is offered every candidate.
@@ -163,7 +205,7 @@ namespace CoverGrid
 
 								// Going by Describe, oldShifts holds the shift i to assign and
 								// newShifts holds roster.DO.
-								int[] newShifts = new int[] { this.InitializeLayout().DO };
+								int[] newShifts = new int[] { this.InitializeLayout().unassignedShift };
 								int[] oldShifts = new int[] { i };
 								ImprovingMoveRecord move = new ImprovingMoveRecord(this.InitializeLayout(), ImprovingMoveRecord.ImprovingMoveKind.Single, delta, 1);
 
@@ -179,7 +221,7 @@ namespace CoverGrid
 				}
 			}
 
-			var window = this.Window();
+			var window = this.Window;
 			// The dialog is the container size less 100 in each dimension, capped at 840 by 680
 			// and never under 10. For example, a 600-wide container gives 500.
 			var frm = new AssignmentsWindow(window, this)
@@ -197,48 +239,48 @@ namespace CoverGrid
 		/// doing the move. Items with no equal match on the other side, compared by aA.A, go to
 		/// removed or added.
 		/// </summary>
-		static void CollectChanges(ImprovingMoveRecord move, List<aA> removed, List<aA> added)
+		static void CollectChanges(ImprovingMoveRecord move, List<Violation> removed, List<Violation> added)
 		{
 			Roster roster = move.roster;
-			List<ConstraintGroup> affected = move.GetEmployees2();
+			List<EmployeeSchedule> affected = move.GetEmployees2();
 			// These arrays are indexed by group.cc, so cc must be below DX.Length.
-			List<aA>[] before = new List<aA>[roster.DX.Length];
-			List<aA>[] after = new List<aA>[roster.DX.Length];
-			List<aA> afterTotals, beforeTotals;
+			List<Violation>[] before = new List<Violation>[roster.employees.Length];
+			List<Violation>[] after = new List<Violation>[roster.employees.Length];
+			List<Violation> afterTotals, beforeTotals;
 
-			foreach (ConstraintGroup group in affected)
+			foreach (EmployeeSchedule group in affected)
 			{
-				string name = roster.a(group.cC.cj);
+				string name = roster.GetEmployeeXml(group.Person.Id);
 
-				before[group.cc] = group.A(name, false, true);
+				before[group.Person.EmployeeIndex] = group.ParseViolations(name, false, true);
 			}
 
-			beforeTotals = roster.A(roster.d(), false, true, null);
+			beforeTotals = roster.ParseViolations(roster.GetViolationsXml(), false, true, null);
 
 			move.DoMove();
 
-			foreach (ConstraintGroup group in affected)
+			foreach (EmployeeSchedule group in affected)
 			{
-				string name = roster.a(group.cC.cj);
+				string name = roster.GetEmployeeXml(group.Person.Id);
 
-				after[group.cc] = group.A(name, false, true);
+				after[group.Person.EmployeeIndex] = group.ParseViolations(name, false, true);
 			}
 
-			afterTotals = roster.A(roster.d(), false, true, null);
+			afterTotals = roster.ParseViolations(roster.GetViolationsXml(), false, true, null);
 
 			// The move is undone before diffing, so the roster is left as it was found.
 			move.Undo();
-			roster.g();
+			roster.ResetCache();
 
-			foreach (ConstraintGroup group in affected)
+			foreach (EmployeeSchedule group in affected)
 			{
-				List<aA> oldItems = before[group.cc];
-				List<aA> newItems = after[group.cc];
+				List<Violation> oldItems = before[group.Person.EmployeeIndex];
+				List<Violation> newItems = after[group.Person.EmployeeIndex];
 				// Marks the new items already paired with an old one, and the unmarked remainder
 				// are the additions.
 				bool[] matched = new bool[newItems.Count];
 
-				foreach (aA item in oldItems)
+				foreach (Violation item in oldItems)
 				{
 					int position = IndexOf(item, newItems);
 
@@ -256,7 +298,7 @@ namespace CoverGrid
 				{
 					if (matched[s] == false)
 					{
-						aA item = newItems[s];
+						Violation item = newItems[s];
 
 						added.Add(item);
 					}
@@ -265,7 +307,7 @@ namespace CoverGrid
 
 			bool[] totalsMatched = new bool[afterTotals.Count];
 
-			foreach (aA item in beforeTotals)
+			foreach (Violation item in beforeTotals)
 			{
 				int position = IndexOf(item, afterTotals);
 
@@ -283,20 +325,20 @@ namespace CoverGrid
 			{
 				if (totalsMatched[v] == false)
 				{
-					aA item = afterTotals[v];
+					Violation item = afterTotals[v];
 
 					added.Add(item);
 				}
 			}
 		}
 
-		static int IndexOf(aA item, List<aA> list)
+		static int IndexOf(Violation item, List<Violation> list)
 		{
 			int index = 0;
 
-			foreach (aA other in list)
+			foreach (Violation other in list)
 			{
-				if (item.A(other))
+				if (item.IsEquivalentTo(other))
 				{
 					return index;
 				}
@@ -309,8 +351,8 @@ namespace CoverGrid
 
 		internal override void OnNotified(ICommand command)
 		{
-			var removed = new List<aA>();
-			var added = new List<aA>();
+			var removed = new List<Violation>();
+			var added = new List<Violation>();
 
 			CollectChanges((ImprovingMoveRecord)command, removed, added);
 
@@ -319,9 +361,9 @@ namespace CoverGrid
 
 			for (int k = 0; k < added.Count; k++)
 			{
-				aA item = added[k];
+				Violation item = added[k];
 				
-				addedText.Append(item.A());
+				addedText.Append(item.ToMarkup());
 				
 				// Separators go only between items, so there is no trailing break.
 				if (k + 1 < added.Count)
@@ -332,9 +374,9 @@ namespace CoverGrid
 
 			for (int l = 0; l < removed.Count; l++)
 			{
-				aA item = removed[l];
+				Violation item = removed[l];
 
-				removedText.Append(item.A());
+				removedText.Append(item.ToMarkup());
 
 				if (l + 1 < removed.Count)
 				{
@@ -359,7 +401,7 @@ namespace CoverGrid
 				removedTable.Table.Body.typeface = Theme.Current.FixedWidthGlyphTypeface;
 			}
 
-			var window = this.Window();
+			var window = this.Window;
 			var frm = new SolutionDifferencesWindow(window, info.Weight, summary, addedTable, removedTable);
 
 			frm.WindowSize = new SSize(Math.Max(10, window.Container.Width - 100), Math.Max(10, window.Container.Height - 100));
@@ -369,7 +411,7 @@ namespace CoverGrid
 
 		ScrollableTable ParseTable(string text)
 		{
-			return ConstraintParser.A(text);
+			return ConstraintParser.Parse(text);
 		}
 
 		string PassThrough(string text)

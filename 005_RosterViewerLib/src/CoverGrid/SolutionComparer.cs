@@ -11,8 +11,9 @@ using System.Threading.Tasks;
 using App.Solver.Dialogs;
 using ConstraintsBrowser;
 using Optimization;
-using global::A;
-using global::a;
+using global::Rostering;
+using global::Rostering2;
+using BranchAndPrice;
 
 namespace CoverGrid
 {
@@ -77,7 +78,7 @@ namespace CoverGrid
 			this.Tabs.AddTab(this.mTabPageXml);
 	
 			this.mGrid = new ShiftSolverPresenter(this, stuff);
-			this.GetSelectableTab().AddChild(this.mGrid.Content());
+			this.GetSelectableTab().AddChild(this.mGrid.Content);
 
 			this.Window.UpdateDispatcher(true);
 		}
@@ -96,10 +97,10 @@ namespace CoverGrid
 				new TableColumn( "Label" , 200, 2)
 			);
 
-			for (int i = 0; i < this.GetSchedule().mRules.Length; i++)
+			for (int i = 0; i < this.GetSchedule().Rules.Length; i++)
 			{
-				var rule = this.GetSchedule().mRules[i];
-				tableContent.bodyRowSet.AddRow(new ContentAndStyle[] { new ContentAndStyle(rule.ToString()), new ContentAndStyle(rule.NumericPenalty.ToString()), new ContentAndStyle(rule.mID) });
+				var rule = this.GetSchedule().Rules[i];
+				tableContent.bodyRowSet.AddRow(new ContentAndStyle[] { new ContentAndStyle(rule.ToString()), new ContentAndStyle(rule.currentNumeric.ToString()), new ContentAndStyle(rule.description) });
 			}
 
 			string tip = "Rules can be used to define custom constraints and objectives which cannot be modelled using any of the other constraints such as Patterns, Workload, Cover etc."+Environment.NewLine+Environment.NewLine+"See the online documentation (https://help.example/support) for more information on the syntax and the operators that can be used.";
@@ -127,37 +128,37 @@ namespace CoverGrid
 				new TableColumn( "CoverResourceID" , 100 , 8 ) 
 			);		
 			
-			foreach (CoverGroup work in this.GetSchedule().Cover.Entries)
+			foreach (DayRule work in this.GetSchedule().Cover.Requests)
 			{
 				// Covers whose selection is neither date based nor day of week leave the Index
 				// cell blank.
 				string timestr = "";
-				if (work.mTargetSelection == CoverGroup.TargetDateSelection.DateBased)
+				if (work.Selector == DayRule.Kind.ByIndex)
 				{
 					// mTargetSlot counts days from the earliest rostered day. Slot 0 is that day
 					// and slot 2 is two days after it.
-					var baseDate = this.GetSchedule().mEarliestRosteredDate;
-					var ddd = baseDate.AddDays(work.mTargetSlot);
+					var baseDate = this.GetSchedule().GetStartDate();
+					var ddd = baseDate.AddDays(work.Index);
 					timestr = ddd.ToShortDateString();
 				}
-				else if (work.mTargetSelection == CoverGroup.TargetDateSelection.DayOfWeek)
+				else if (work.Selector == DayRule.Kind.ByWeekday)
 				{
-					timestr = work.mTargetDay.ToString();
+					timestr = work.Weekday.ToString();
 				}
 			
-				foreach (ConstraintItem cover in work.mCovers)
+				foreach (RequirementLine cover in work.Entries)
 				{
 					SColor cl = SColors.White;
 					// Only skill-selected covers are coloured, using the shift type found under
 					// mSkillID. A missing or white colour leaves the cell unstyled.
-					if (cover.mSelector == Requirement.RequirementKind.SkillID)
+					if (cover.TargetSort == Objective.Scope.Global)
 					{
-						if (cover.mSkillID != null)
+						if (cover.TargetName != null)
 						{
-							Shift sft = this.GetSchedule().GetShiftType(cover.mSkillID);
+							Employee2 sft = this.GetSchedule().FindShiftType(cover.TargetName);
 							if (sft != null)
 							{
-								cl = MiscUtilities.ParseColorSafe(sft.mColour);
+								cl = MiscUtilities.ParseColorSafe(sft.Color);
 							}
 						}
 					}
@@ -165,89 +166,89 @@ namespace CoverGrid
 					string penalty;
 					// Covers flagged InViolation have no numeric penalty to show, so the Weight
 					// cell shows "-".
-					if (cover.mCoverPenalty == Requirement.RequirementFlag.InViolation)
+					if (cover.Strategy == Objective.FunctionKind.Constraint)
 					{
 						penalty = "-";
 					}
 					else
 					{
-						penalty = Schedule.FormatNumber(cover.mPenalty);
+						penalty = Calendar.Format(cover.Amount);
 					}
 
 					tableContent.bodyRowSet.AddRow(new[]{
 						new ContentAndStyle( timestr ),
-						new ContentAndStyle( ConstraintItem.Describe( cover.mSkillIDs , cover.mStaffHourlyContractCustomFilter , this.GetSchedule() ) ) ,
-						new ContentAndStyle( cover.DescribeTargetShifts( this.GetSchedule() ) , cl != SColors.White ? new CellStyle(){ BackgroundColor = cl } : null ) ,
-						new ContentAndStyle( Requirement.Describe( cover.mMinMaxSelector ) ) ,
-						new ContentAndStyle( Schedule.FormatNumber(cover.mRequired) ) ,
-						new ContentAndStyle( Requirement.Describe( cover.mCoverPenalty ) ) ,
+						new ContentAndStyle( RequirementLine.DescribeValue( cover.ValueType , cover.LabelText , this.GetSchedule() ) ) ,
+						new ContentAndStyle( cover.Describe( this.GetSchedule() ) , cl != SColors.White ? new CellStyle(){ BackgroundColor = cl } : null ) ,
+						new ContentAndStyle( Objective.SenseName( cover.Classification ) ) ,
+						new ContentAndStyle( Calendar.Format(cover.Threshold) ) ,
+						new ContentAndStyle( Objective.FunctionName( cover.Strategy ) ) ,
 						new ContentAndStyle( penalty ) ,
-						new ContentAndStyle( cover.mLabel ) ,
-						new ContentAndStyle( cover.mResourceID )
+						new ContentAndStyle( cover.Heading ) ,
+						new ContentAndStyle( cover.Note )
 						} );
 				}
 			}
 			
 			
-			if (this.GetSchedule().HasAssignedOnlyCover)
+			if (this.GetSchedule().HasBlockCover)
 			{
 				// An assigned-only cover adds one row per bound it has, so a single cover can
 				// yield two rows or none. Their CoverResourceID cell is left blank.
-				for (int i = 0; i < this.GetSchedule().AssignedOnlyCovers.Length; i++)
+				for (int i = 0; i < this.GetSchedule().BlockRequirements.Length; i++)
 				{
-					var cover = this.GetSchedule().AssignedOnlyCovers[i];
-					var baseDate = this.GetSchedule().mEarliestRosteredDate;
+					var cover = this.GetSchedule().BlockRequirements[i];
+					var baseDate = this.GetSchedule().GetStartDate();
 					// mTargetDay is used as a day offset from the earliest rostered day, the same
 					// way as mTargetSlot above.
-					var ddd = baseDate.AddDays(cover.mTargetDay);
+					var ddd = baseDate.AddDays(cover.Day);
 					string timestr = ddd.ToShortDateString();
 
-					if (cover.mHasMinimum)
+					if (cover.HasMinimum)
 					{
 						string strpenalty;
-						if (cover.mMinCoverPenalty == Requirement.RequirementFlag.InViolation)
+						if (cover.Function == Objective.FunctionKind.Constraint)
 						{
 							strpenalty = "-";
 						}
 						else
 						{
-							strpenalty = Schedule.FormatNumber(cover.MinimumPenalty());
+							strpenalty = Calendar.Format(cover.Weight);
 						}
 
 						tableContent.bodyRowSet.AddRow( new ContentAndStyle[]{
 							new ContentAndStyle( timestr ),
-							new ContentAndStyle( ConstraintItem.Describe( cover.mSkillIDs , cover.mStaffHourlyContractCustomFilter , this.GetSchedule() ) ),
-							new ContentAndStyle( cover.mTarget.mName ) ,
-							new ContentAndStyle( Requirement.Describe( Requirement.RequirementBound.Minimum ) ) ,
-							new ContentAndStyle( Schedule.FormatNumber( cover.mMinRequired ) ) ,
-							new ContentAndStyle( Requirement.Describe( cover.mMinCoverPenalty ) ) ,
+							new ContentAndStyle( RequirementLine.DescribeValue( cover.Mode , cover.SkillName , this.GetSchedule() ) ),
+							new ContentAndStyle( cover.Block.Id ) ,
+							new ContentAndStyle( Objective.SenseName( Objective.Sense.Minimum ) ) ,
+							new ContentAndStyle( Calendar.Format( cover.Minimum ) ) ,
+							new ContentAndStyle( Objective.FunctionName( cover.Function ) ) ,
 							new ContentAndStyle( strpenalty ) ,
-							new ContentAndStyle( cover.mMinLabel ) ,
+							new ContentAndStyle( cover.Label ) ,
 							new ContentAndStyle( "" )
 							} );
 					}
 				
-					if (cover.mHasMaximum)
+					if (!cover.HasMinimum)
 					{
 						string strpenalty;
-						if (cover.mMaxCoverPenalty == Requirement.RequirementFlag.InViolation)
+						if (cover.Function == Objective.FunctionKind.Constraint)
 						{
 							strpenalty = "-";
 						}
 						else
 						{
-							strpenalty = Schedule.FormatNumber(cover.MaximumPenalty());
+							strpenalty = Calendar.Format(cover.Weight);
 						}
 				
 						tableContent.bodyRowSet.AddRow( new ContentAndStyle[]{
 							new ContentAndStyle( timestr ),
-							new ContentAndStyle( ConstraintItem.Describe( cover.mSkillIDs , cover.mStaffHourlyContractCustomFilter , this.GetSchedule() ) ),
-							new ContentAndStyle( cover.mTarget.mName ) ,
-							new ContentAndStyle( Requirement.Describe( Requirement.RequirementBound.Maximum ) ) ,
-							new ContentAndStyle( Schedule.FormatNumber( cover.mMaxRequired ) ) ,
-							new ContentAndStyle( Requirement.Describe( cover.mMaxCoverPenalty ) ) ,
+							new ContentAndStyle( RequirementLine.DescribeValue( cover.Mode , cover.SkillName , this.GetSchedule() ) ),
+							new ContentAndStyle( cover.Block.Id ) ,
+							new ContentAndStyle( Objective.SenseName( Objective.Sense.Maximum ) ) ,
+							new ContentAndStyle( Calendar.Format( cover.Minimum ) ) ,
+							new ContentAndStyle( Objective.FunctionName( cover.Function ) ) ,
 							new ContentAndStyle( strpenalty ) ,
-							new ContentAndStyle( cover.mMaxLabel ) ,
+							new ContentAndStyle( cover.Label ) ,
 							new ContentAndStyle( "" )
 							} );
 					}
@@ -273,13 +274,13 @@ namespace CoverGrid
 				new TableColumn("Time Period(s)", 170, 2) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right },
 				new TableColumn("Resources", 170, 3));
 
-			for (int i = 0; i < this.GetSchedule().ShiftCount(); i++)
+			for (int i = 0; i < this.GetSchedule().ShiftTypeCount(); i++)
 			{
 				var shift = this.GetSchedule().GetShiftType(i);
-				tableContent.bodyRowSet.AddRow(new[] { new ContentAndStyle(shift.mShiftID, new CellStyle() { BackgroundColor = MiscUtilities.ParseColorSafe(shift.mColour) }), new ContentAndStyle(shift.mLabel), new ContentAndStyle(shift.TimePeriodToString()), new ContentAndStyle(shift.ResourceToString()) });
+				tableContent.bodyRowSet.AddRow(new[] { new ContentAndStyle(shift.Code, new CellStyle() { BackgroundColor = MiscUtilities.ParseColorSafe(shift.Color) }), new ContentAndStyle(shift.DisplayName), new ContentAndStyle(shift.DescribeIntervals()), new ContentAndStyle(shift.DescribeAssignments()) });
 			}
 
-			var gridView = this.CreateTableGrid(tableContent, "(Total: "+this.GetSchedule().ShiftCount().ToString()+")" , null);
+			var gridView = this.CreateTableGrid(tableContent, "(Total: "+this.GetSchedule().ShiftTypeCount().ToString()+")" , null);
 			tab.AddChild(gridView);
 		}
 
@@ -296,19 +297,19 @@ namespace CoverGrid
 				new TableColumn("Skill(s)", 220, 1),
 				new TableColumn("Contract", 170, 2));
 			
-			for (int i = 0; i < this.GetSchedule().Count(); i++)
+			for (int i = 0; i < this.GetSchedule().EmployeeCount(); i++)
 			{
-				var sta = this.GetSchedule().GetStaff(i);
+				var sta = this.GetSchedule().GetEmployee(i);
 				// Staff without a contract show an empty Contract cell.
-				var Ctrt = sta.mCtrt == null ? "" : sta.mCtrt.mName;
+				var Ctrt = sta.Constraints == null ? "" : sta.Constraints.DisplayName;
 				tableContent.bodyRowSet.AddRow(new[]{
-					new ContentAndStyle(sta.mName),
-					new ContentAndStyle(sta.SkillsToString()),
+					new ContentAndStyle(sta.Name),
+					new ContentAndStyle(sta.SkillList),
 					new ContentAndStyle(Ctrt)
 				});
 			}
 
-			var gridView = this.CreateTableGrid(tableContent, "(Total: "+this.GetSchedule().Count().ToString()+")", null );
+			var gridView = this.CreateTableGrid(tableContent, "(Total: "+this.GetSchedule().EmployeeCount().ToString()+")", null );
 			tab.AddChild(gridView);
 		}
 
@@ -317,7 +318,7 @@ namespace CoverGrid
 		/// </summary>
 		internal override IRosterProgress GetSettings()
 		{
-			return this.mGrid.Content();
+			return this.mGrid.GetSearchSpace();
 		}
 
 		internal Roster GetTabControl()
@@ -342,13 +343,13 @@ namespace CoverGrid
 		internal Roster Refresh2()
 		{
 			var rosteredStaff = this.Save().InitializeLayout().Clone();
-			rosteredStaff.Validate();
+			rosteredStaff.ResetCache();
 			return rosteredStaff;
 		}
 
-		private Schedule GetSchedule()
+		private Calendar GetSchedule()
 		{
-			return this.GetTabControl().mSchedule;
+			return this.GetTabControl().problem;
 		}
 
 		internal override string GetDisplayName()
@@ -358,13 +359,13 @@ namespace CoverGrid
 			string ret = null;
 			if (this.GetTabControl() != null)
 			{
-				if (this.GetTabControl().mSchedule.mLoadedFileName == null)
+				if (this.GetTabControl().problem.FilePath == null)
 				{
-					ret = "Roster : "+this.GetTabControl().mSchedule.mEarliestRosteredDate.ToString("dd MMM yyyy") + " - " + this.GetTabControl().mSchedule.GetLastRosteredDay().ToString("dd MMM yyyy");
+					ret = "Roster : "+this.GetTabControl().problem.GetStartDate().ToString("dd MMM yyyy") + " - " + this.GetTabControl().problem.GetDate(this.GetTabControl().problem.DayCount - 1).ToString("dd MMM yyyy");
 				}
 				else
 				{
-					ret = "Roster : " + Path.GetFileNameWithoutExtension(this.GetTabControl().mSchedule.mLoadedFileName);
+					ret = "Roster : " + Path.GetFileNameWithoutExtension(this.GetTabControl().problem.FilePath);
 				}
 			}
 			return ret;
@@ -376,7 +377,7 @@ namespace CoverGrid
 			{
 				// Failures come back as the message text, so the XML tab shows the error in place
 				// of the document and does not throw.
-				return this.Save().InitializeLayout().ToEmailString(true, true, true);
+				return this.Save().InitializeLayout().BuildRosterXml(true, true, true);
 			}
 			catch (Exception ex)
 			{
@@ -386,12 +387,12 @@ namespace CoverGrid
 
 		internal override string GetProblemPath()
 		{
-			return this.GetTabControl().mSchedule.mLoadedFileName;
+			return this.GetTabControl().problem.FilePath;
 		}
 
 		internal override void ExportSolution( string fileName , string title )
 		{
-			RosterHelper.SaveToFile(this.GetTabControl() , fileName , title , false);
+			RosterWriter.SaveRoster(this.GetTabControl() , fileName , title , false);
 			// The exported file is added to the recent list as an AutoRoster entry.
 			Window.AddRecentRoster(new DiskFile(fileName) , RecentInstance.InstanceType.AutoRoster);
 		}
@@ -418,7 +419,7 @@ namespace CoverGrid
 				}
 		
 				// Check the roster instance to see if it is suitable for the column generation algorithm
-				List<string> mm = ColumnGenerator.FindErrorsForLBScript(this.GetTabControl().mSchedule);
+				List<string> mm = ColumnGenerationSolver2.FindMultipleShiftViolations(this.GetTabControl().problem);
 				if (mm != null && mm.Count > 0)
 				{
 					var window2 = new MessageDialog(MessageDialog.ERROR_WINDOW, 0 , 0);
@@ -445,7 +446,7 @@ namespace CoverGrid
 					return;
 				}
 
-				List<string> mmLB = ColumnGenerator.FindMissingLBScriptProgramming(this.GetTabControl().mSchedule);
+				List<string> mmLB = ColumnGenerationSolver2.FindUnsupportedConstraints(this.GetTabControl().problem);
 				if (mmLB != null && mmLB.Count > 0)
 				{
 					var windowLB = new MessageDialog(MessageDialog.ERROR_WINDOW , 0 , 0);
@@ -467,15 +468,15 @@ namespace CoverGrid
 				// given to the progress window leaves out garbage already freed.
 				float totMem = GC.GetTotalMemory(true);
 
-				var main = (ColumnGenerator)null;
+				var main = (ColumnGenerationSolver2)null;
 				Close();
 				try
 				{
-					main = new ColumnGenerator();
-					main.doSubProblemLog = false;
-					main.cgPricingProbLog = false;
-					main.MaxColumns = int.Parse(aWindow.MaxColumnsBox.Text);
-					main.MaxPricingProblems = int.Parse(aWindow.MaxPricingProblemsBox.Text);
+					main = new ColumnGenerationSolver2();
+					main.Verbose = false;
+					main.Verbose = false;
+					main.ColumnsPerRound = int.Parse(aWindow.MaxColumnsBox.Text);
+					main.MaxRounds = int.Parse(aWindow.MaxPricingProblemsBox.Text);
 				}
 				catch(Exception)
 				{
@@ -490,9 +491,9 @@ namespace CoverGrid
 				// Progress posts each Report to the context that was current when it was built
 				// here, so solver callbacks update the text on that context; Render forces the new
 				// text to be drawn at once.
-				var progress = new Progress<string>( ( s ) => { window.textTotal.Text = s; window.textTotal.Refresh(); SimpleGraphicsManager.Current.Render(); } );
-				main.AddProgressHandler( ( o , d ) => { progress.Report( d.GetString() ); } );
-				var rosterCG = await main.Run( oldRoster , source.Token );
+				IProgress<string> progress = new Progress<string>( ( s ) => { window.textTotal.Text = s; window.textTotal.Refresh(); SimpleGraphicsManager.Current.Render(); } );
+				main.SolutionUpdated += ( o , d ) => { progress.Report( d.Name ); };
+				var rosterCG = await main.SolveAsync( oldRoster , source.Token );
 				
 				// Disposed only after the run has returned, so the token stays valid for the whole
 				// search.
@@ -507,7 +508,7 @@ namespace CoverGrid
 					var window3 = new MessageDialog(new string[] { "View Solution", "Close" } , 0 , 1);
 
 					window3.SetTitle("Lower bound algorithm finished");
-					window3.SetMessage( rosterCG.mSummary );
+					window3.SetMessage( rosterCG.Key );
 					window3.SetMessageFont( Theme.Current.FixedWidthGlyphTypeface );
 					window3.SetMessageFontSize( 12 );
 					
@@ -516,7 +517,7 @@ namespace CoverGrid
 					{
 						var window4 = new MessageDialog(new string[] { "Close" } , 0 , 0);
 						window4.SetTitle("Lower bound solution");
-						window4.SetMessage( rosterCG.mSolution );
+						window4.SetMessage( rosterCG.Value );
 						window4.SetMessageFont( Theme.Current.FixedWidthGlyphTypeface );
 						window4.SetMessageFontSize( 12 );
 					
@@ -580,8 +581,8 @@ namespace CoverGrid
 				window.InitImprovementHeader();
 				window.Show();
 
-				var progress = new Progress<string>( ( s ) => { window.textTotal.Text = s; window.textTotal.Refresh(); SimpleGraphicsManager.Current.Render(); } );
-				search.AddProgressHandler( ( o , d ) => { progress.Report( d.GetString() ); } );
+				IProgress<string> progress = new Progress<string>( ( s ) => { window.textTotal.Text = s; window.textTotal.Refresh(); SimpleGraphicsManager.Current.Render(); } );
+				search.AddProgressHandler( ( o , d ) => { progress.Report( d.Name ); } );
 				TopNCollector found = await search.EvaluateAsync( oldRoster , maxImprovements , source.Token );
 
 				source.Dispose();
@@ -613,7 +614,7 @@ namespace CoverGrid
 				string oldTitle = this.Window.Title;
 				float totMem = GC.GetTotalMemory(true);
 
-				ISolver mySol = null;
+				IRosterReport mySol = null;
 				// As in the other runs, a parse failure ends this block early, and any later
 				// setting keeps its default.
 				try
@@ -628,20 +629,20 @@ namespace CoverGrid
 						}
 
 						Close();
-						var bpSolver = new BranchPriceSolver();
+						var bpSolver = new RosterSolver();
 						mySol = bpSolver;
-						bpSolver.ProcessType = ConstraintKind.B1V1;
-						bpSolver.doLog = true;
+						bpSolver.ProcessType = StandardSolver.ConstraintKind.B1V1;
+						bpSolver.Verbose = true;
 						// Seconds to milliseconds, as in the improvement search: 30 becomes 30000.
-						bpSolver.TimeoutMillisecs = int.Parse(aWindow.TimeLimitTextBox.Text)*1000;
-						bpSolver.HardWeight = int.Parse(aWindow.HardWeightTextBox.Text);
-						bpSolver.SetRandomSeed(int.Parse(aWindow.RandomSeedTextBox.Text));
+						bpSolver.TimeLimitMs = int.Parse(aWindow.TimeLimitTextBox.Text)*1000;
+						bpSolver.Granularity = int.Parse(aWindow.HardWeightTextBox.Text);
+						bpSolver.Seed = int.Parse(aWindow.RandomSeedTextBox.Text);
 					}
 					else
 					{
 						var stdSolver = new StandardSolver();
 						mySol = stdSolver;
-						stdSolver.ProcessType = ConstraintKind.B1V1;
+						stdSolver.ProcessType = StandardSolver.ConstraintKind.B1V1;
 						stdSolver.SetRandomSeed(int.Parse(aWindow.RandomSeedTextBox.Text));
 						stdSolver.doLog = true;
 						stdSolver.TimeoutMillisecs = int.Parse(aWindow.TimeLimitTextBox.Text)*1000;
@@ -652,7 +653,7 @@ namespace CoverGrid
 						stdSolver.UseConstructionHeuristics = aWindow.ConstructionHeuristicsCheckBox.IsChecked;
 						// This cast needs the combo box items to follow the order of the
 						// SolverMode values.
-						stdSolver.PhaseTwoIntensity = (SolverMode)aWindow.PhaseTwoIntensityComboBox.SelectedIndex;
+						stdSolver.PhaseTwoIntensity = (StatusCode)aWindow.PhaseTwoIntensityComboBox.SelectedIndex;
 						stdSolver.LargeInstance = aWindow.LargeInstanceCheckBox.IsChecked;
 					}
 				}
@@ -665,9 +666,9 @@ namespace CoverGrid
 				var window = new SolverProgressWindow( this.Window , source , totMem );
 				window.Show();
 	
-				var progress = new Progress<string>( ( s ) => { window.textTotal.Text = s; window.textTotal.Refresh(); SimpleGraphicsManager.Current.Render(); } );
-				mySol.AddProgressHandler( (o,d) => { progress.Report( d.GetString() ); } );
-				string summary = await mySol.GetQuickSolution( oldRoster , source.Token);
+				IProgress<string> progress = new Progress<string>( ( s ) => { window.textTotal.Text = s; window.textTotal.Refresh(); SimpleGraphicsManager.Current.Render(); } );
+				mySol.Changed += (o,d) => { progress.Report( d.Name ); };
+				string summary = await mySol.BuildAsync( oldRoster , source.Token);
 
 				source.Dispose();
 
@@ -683,7 +684,7 @@ namespace CoverGrid
 					// The solver ran on the copy from Refresh2; only this call moves its result
 					// into the roster on screen. It comes before ReloadModel and RefreshContent so
 					// that the grid is rebuilt from the copied solution.
-					this.GetTabControl().CopySolutionFrom( oldRoster , true );
+					this.GetTabControl().CopyStateFrom( oldRoster , true );
 					this.Save().ReloadModel();
 					this.Window.SetActiveView( this.GetSettings() );
 					this.Window.MainPanel.Refresh();

@@ -1,6 +1,5 @@
-using A;
+using Rostering;
 using App.Solver.Dialogs;
-using c;
 using ConstraintsBrowser;
 using D;
 using Optimization;
@@ -62,7 +61,7 @@ namespace CoverGrid
             rosterView = new RosterViewModel(this, solverAdapter);
             // Only the roster tab gets content up front. The other tabs wait for their Selected
             // handlers.
-            rosterPageTabItem.AddChild(((IHost)rosterView).Content());
+            rosterPageTabItem.AddChild(((IHost)rosterView).Content);
             Window.UpdateDispatcher(true);
         }
 
@@ -86,9 +85,9 @@ namespace CoverGrid
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
                     string indexText = coverConstraint.xm + "-" + coverConstraint.xN;
-                    string functionText = Schedule.a(((cQ)coverConstraint).SR);
+                    string functionText = Calendar.Format(((cQ)coverConstraint).SR);
                     SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.xL, coverConstraint.xk);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.xM, coverConstraint.xl)), new(Days.A(coverConstraint.xL, coverConstraint.xk), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.xJ)), new(Schedule.a(coverConstraint.xj)), new(RosterDays.A(((cQ)coverConstraint).Sr)), new(functionText), new(coverConstraint.xK));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.xM, coverConstraint.xl)), new(Days.A(coverConstraint.xL, coverConstraint.xk), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.xJ)), new(Calendar.Format(coverConstraint.xj)), new(RosterDays.A(((cQ)coverConstraint).Sr)), new(functionText), new(coverConstraint.xK));
                 }
             }
             foreach (dH staffCoverConstraint in Days.uJ)
@@ -98,10 +97,10 @@ namespace CoverGrid
                 {
                     // A fixed yyyy-MM-dd pattern keeps the date range independent of the user's
                     // regional date format.
-                    string indexText = Days.G(staffCoverConstraint.xr).ToString("yyyy-MM-dd", co.SJ) + " to " + Days.G(staffCoverConstraint.xS).ToString("yyyy-MM-dd", co.SJ);
-                    string functionText = Schedule.a(((cQ)staffCoverConstraint).SR);
+                    string indexText = Days.G(staffCoverConstraint.xr).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.G(staffCoverConstraint.xS).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                    string functionText = Calendar.Format(((cQ)staffCoverConstraint).SR);
                     SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.xQ, staffCoverConstraint.xp);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.xR, staffCoverConstraint.xq)), new(Days.A(staffCoverConstraint.xQ, staffCoverConstraint.xp), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.xO)), new(Schedule.a(staffCoverConstraint.xo)), new(RosterDays.A(((cQ)staffCoverConstraint).Sr)), new(functionText), new(staffCoverConstraint.xP + (staffCoverConstraint.xT ? " [by shift end time]" : "")));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.xR, staffCoverConstraint.xq)), new(Days.A(staffCoverConstraint.xQ, staffCoverConstraint.xp), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.xO)), new(Calendar.Format(staffCoverConstraint.xo)), new(RosterDays.A(((cQ)staffCoverConstraint).Sr)), new(functionText), new(staffCoverConstraint.xP + (staffCoverConstraint.xT ? " [by shift end time]" : "")));
                 }
             }
             foreach (dh skillCoverConstraint in Days.uj)
@@ -110,7 +109,7 @@ namespace CoverGrid
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
                     string indexText = skillCoverConstraint.xX.ToString() + "-" + skillCoverConstraint.xx.ToString();
-                    string functionText = Schedule.a(((cQ)skillCoverConstraint).SR);
+                    string functionText = Calendar.Format(((cQ)skillCoverConstraint).SR);
                     SColor requirementBackColor = GetBackgroundColorForLine(skillCoverConstraint.xv, skillCoverConstraint.xV);
                     string skillsText;
                     // The consecutive marker is always shown, after the skills text when there is
@@ -119,7 +118,7 @@ namespace CoverGrid
                         skillsText = "[Consecutive]";
                     else
                         skillsText = skillCoverConstraint.xu + " [Consecutive]";
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.xw, skillCoverConstraint.xW)), new(Days.A(skillCoverConstraint.xv, skillCoverConstraint.xV), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.xt)), new(Schedule.a(skillCoverConstraint.xU)), new(RosterDays.A(((cQ)skillCoverConstraint).Sr)), new(functionText), new(skillsText));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.xw, skillCoverConstraint.xW)), new(Days.A(skillCoverConstraint.xv, skillCoverConstraint.xV), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.xt)), new(Calendar.Format(skillCoverConstraint.xU)), new(RosterDays.A(((cQ)skillCoverConstraint).Sr)), new(functionText), new(skillsText));
                 }
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
@@ -141,12 +140,12 @@ namespace CoverGrid
                         {
                             ShiftCell? condition = mealConditions[conditionIndex];
                             // Conditions failing this check are neither counted nor listed.
-                            if (condition != null && !DA.B(condition.tv, 0))
+                            if (condition != null && !DoubleTolerance.IsLess(condition.tv, 0))
                             {
                                 numShownConditions++;
                                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                                 {
-                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(condition.tW)), new(Schedule.a(condition.tv)), new(RosterDays.A(condition.tx)), new(Schedule.a(condition.tX)), new(string.Empty));
+                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(condition.tW)), new(Calendar.Format(condition.tv)), new(RosterDays.A(condition.tx)), new(Calendar.Format(condition.tX)), new(string.Empty));
                                 }
                             }
                         }
@@ -174,19 +173,19 @@ namespace CoverGrid
             if (shiftsItem.ChildCount != 0)
                 return; //already added
             TextTableDataSource tableDataSource = new(new TableColumn("ID", 80, 0), new TableColumn("Label", 130, 1), new TableColumn("Min Start", 60, 2), new TableColumn("Max Start", 60, 3), new TableColumn("Min End", 60, 4), new TableColumn("Max End", 60, 5), new TableColumn("Min Length", 80, 6) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right }, new TableColumn("Max Length", 80, 7) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right });
-            for (int shiftIndex = 0; shiftIndex < Days.c(); shiftIndex++)
+            for (int shiftIndex = 0; shiftIndex < Days.ShiftTypeCount; shiftIndex++)
             {
-                ShiftInfo s = Days.g(shiftIndex);
+                ShiftInfo s = Days.GetShiftType(shiftIndex);
                 Dn shiftTimes = null;
                 // Only this shift kind carries time bounds. Other shifts leave all six time
                 // columns blank.
                 if (s is dP timedShift)
                     shiftTimes = timedShift.ZG;
-                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(s.Yh), new(s.Yi, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(s.YI) }), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VF)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vf)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VG)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vg)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.VH)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.Vh)));
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(s.Name), new(s.Yi, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(s.Color) }), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VF)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vf)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VG)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vg)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.VH)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.Vh)));
             }
             // The header total comes from the current roster's count, not from the rows added in
             // the loop.
-            SimpleGrid shiftTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.A().c().ToString() + ")", null);
+            SimpleGrid shiftTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.GetDays().ShiftTypeCount.ToString() + ")", null);
             shiftsItem.AddChild(shiftTableGrid);
         }
 
@@ -196,13 +195,13 @@ namespace CoverGrid
             if (tasksItem.ChildCount != 0)
                 return; //already added
             TextTableDataSource tableDataSource = new(new TableColumn("Task", 60, 0), new TableColumn("Label", 160, 1), new TableColumn("Auto-assign", 170, 2));
-            for (int taskIndex = 0; taskIndex < Days.A(); taskIndex++)
+            for (int taskIndex = 0; taskIndex < Days.GetActivityCount(); taskIndex++)
             {
-                Activity task = Days.a(taskIndex);
+                Activity task = Days.GetActivity(taskIndex);
                 // The auto-assign flag is shown as the literal text True or False.
-                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(task.vU, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(task.vT) }), new(task.vt), new(task.vV ? "True" : "False"));
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(task.Code, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(task.ColorText) }), new(task.Name), new(task.vV ? "True" : "False"));
             }
-            SimpleGrid taskTableGrid = CreateTableGrid(tableDataSource, "(Tasks: " + CurrentRoster.A().A().ToString() + ", Shifts: " + CurrentRoster.A().F().ToString() + ")", null);
+            SimpleGrid taskTableGrid = CreateTableGrid(tableDataSource, "(Tasks: " + CurrentRoster.GetDays().GetActivityCount().ToString() + ", Shifts: " + CurrentRoster.GetDays().ShiftTypeCount.ToString() + ")", null);
             tasksItem.AddChild(taskTableGrid);
         }
 
@@ -213,25 +212,25 @@ namespace CoverGrid
                 return; //already added
             TextTableDataSource tableDataSource = new(new TableColumn("Name", 150, 0), new TableColumn("Skill(s)", 220, 1), new TableColumn("Contract", 170, 2) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Left });
             // The staff list reads through the schedule held by the roster view.
-            RosterDataSet roster = Reset().c().Schedule;
-            for (int employeeIndex = 0; employeeIndex < roster.A().a(); employeeIndex++)
+            RosterDataSet roster = Reset().GetSolver().Schedule;
+            for (int employeeIndex = 0; employeeIndex < roster.GetDays().NurseCount; employeeIndex++)
             {
-                RowFlagSet employee = roster.A().A(employeeIndex);
+                RowFlagSet employee = roster.GetDays().A(employeeIndex);
                 tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(employee.vi), new(employee.k()), new(employee.K()));
             }
-            SimpleGrid staffTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.A().a().ToString() + ")", null);
+            SimpleGrid staffTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.GetDays().NurseCount.ToString() + ")", null);
             staffItem.AddChild(staffTableGrid);
         }
 
-        internal override IRosterProgress GetSettings() => Reset().c();
-        private RosterDataSet CurrentRoster => Reset().D();
+        internal override IRosterProgress GetSettings() => Reset().GetSolver();
+        private RosterDataSet CurrentRoster => Reset().GetSolver().Schedule;
 
-        internal RosterDays Save() => Reset().c().Schedule.A();
-        internal RosterDataSet Refresh2() => Reset().c().Schedule;
+        internal RosterDays Save() => Reset().GetSolver().Schedule.GetDays();
+        internal RosterDataSet Refresh2() => Reset().GetSolver().Schedule;
 
         internal RosterViewModel Reset() => rosterView;
         internal override IHost GetDocument() => Reset();
-        private RosterDays Days => CurrentRoster.A();
+        private RosterDays Days => CurrentRoster.GetDays();
 
         /// <summary>
         /// Returns null when there is no current roster. When this value is null, the name shows
@@ -242,10 +241,10 @@ namespace CoverGrid
             string displayName = null;
             if (CurrentRoster != null)
             {
-                if (CurrentRoster.A().uo == null)
-                    displayName = "Roster : " + CurrentRoster.A().uP.ToString("dd MMM yyyy") + " - " + CurrentRoster.A().up.ToString("dd MMM yyyy");
+                if (CurrentRoster.GetDays().FileName == null)
+                    displayName = "Roster : " + CurrentRoster.GetDays().StartDate.ToString("dd MMM yyyy") + " - " + CurrentRoster.GetDays().EndDate.ToString("dd MMM yyyy");
                 else
-                    displayName = "Roster : " + Path.GetFileNameWithoutExtension(CurrentRoster.A().uo);
+                    displayName = "Roster : " + Path.GetFileNameWithoutExtension(CurrentRoster.GetDays().FileName);
             }
             return displayName;
         }
@@ -263,9 +262,9 @@ namespace CoverGrid
             // returned.
             if (recordedSolution == null)
             {
-                MessageDialog msgStoredSolution1 = new(MessageDialog.aJU, 0, 0);
-                msgStoredSolution1.A("No recorded solution");
-                msgStoredSolution1.a("No recorded solution to compare to. Record a solution to compare to first.");
+                MessageDialog msgStoredSolution1 = new(MessageDialog.ERROR_WINDOW, 0, 0);
+                msgStoredSolution1.SetTitle("No recorded solution");
+                msgStoredSolution1.SetMessage("No recorded solution to compare to. Record a solution to compare to first.");
                 msgStoredSolution1.Show();
                 return false;
             }
@@ -280,7 +279,7 @@ namespace CoverGrid
         internal static async Task<bool> CompareSolutionsAsync(RosterDataSet roster1, RosterDataSet roster2, MainSimpleWindow parent)
         {
             ProgressDialog waitForm = new(parent);
-            waitForm.aJM = "Comparing solutions...";
+            waitForm.Message = "Comparing solutions...";
             waitForm.Show();
             SolverInput left = new SolverInput(roster1), right = new SolverInput(roster2);
 
@@ -324,7 +323,7 @@ namespace CoverGrid
                 string previous = difference.c();
                 string after = difference.D();
                 // An empty shift string on either side is shown as "No shift".
-                ds.bodyRowSet.AddRow(new ContentAndStyle(difference.B()), new ContentAndStyle(difference.C() + " (" + difference.b().ToString("yyyy-MM-dd", co.SJ) + ")"), new ContentAndStyle(previous == string.Empty ? "No shift" : previous), new ContentAndStyle(after == string.Empty ? "No shift" : after));
+                ds.bodyRowSet.AddRow(new ContentAndStyle(difference.B()), new ContentAndStyle(difference.C() + " (" + difference.b().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ")"), new ContentAndStyle(previous == string.Empty ? "No shift" : previous), new ContentAndStyle(after == string.Empty ? "No shift" : after));
             }
             return CreateReadOnlyTable(ds);
         }
@@ -335,11 +334,11 @@ namespace CoverGrid
             // lookups returning null fall back to white.
             if (lineType == CellReference.CellKind.Shift)
                 return SColors.White;
-            if (lineType == CellReference.CellKind.Task)
+            if (lineType == CellReference.CellKind.Activity)
             {
-                Activity task = Days.a(lineIndex);
+                Activity task = Days.GetActivity(lineIndex);
                 if (task != null)
-                    return MiscUtilities.ParseColorSafe(task.vT);
+                    return MiscUtilities.ParseColorSafe(task.ColorText);
             }
             return SColors.White;
         }
@@ -360,14 +359,14 @@ namespace CoverGrid
             float memoryAtStart = GC.GetTotalMemory(true);
             CancellationTokenSource cancellation = new CancellationTokenSource();
             SolverProgressWindow progressWindow = new SolverProgressWindow(Window, cancellation, memoryAtStart);
-            progressWindow.ajI.Text = "Initialising...";
+            progressWindow.textTotal.Text = "Initialising...";
             progressWindow.Show();
 
             // Input preparation and shift validation run off the UI thread, after the progress
             // window is already showing.
             SolverInput solverInput = await Task.Run(() =>
             {
-                SolverInput preparedInput = new SolverInput(Reset().c().Schedule.g());
+                SolverInput preparedInput = new SolverInput(Reset().GetSolver().Schedule.g());
                 RowProvider.ValidateAllShifts(preparedInput);
                 return preparedInput;
             });
@@ -394,8 +393,8 @@ namespace CoverGrid
             // raises the event.
             IProgress<string> reporter = new Progress<string>(status =>
             {
-                progressWindow.ajI.Text = status;
-                progressWindow.ajI.Refresh();
+                progressWindow.textTotal.Text = status;
+                progressWindow.textTotal.Refresh();
                 SimpleGraphicsManager.Current.Render();
             });
             solver.A(new EventHandler<cj>((progressSender, progressArgs) =>
@@ -403,7 +402,7 @@ namespace CoverGrid
                 string status = progressArgs.A();
                 // The summary is only attempted when this label value is non-null. That matches
                 // BuildPenaltySummary, which returns null otherwise.
-                if (progressArgs.a().a().A().Uy != null)
+                if (progressArgs.a().GetDataSet().GetDays().Uy != null)
                 {
                     TimeSpan sinceLastReport = DateTime.UtcNow.Subtract(lastReportTime);
                     // The penalty summary is rebuilt at most once a second, because it walks every
@@ -424,7 +423,7 @@ namespace CoverGrid
             cancellation.Dispose();
             // When this returns true, the solver's result is dropped. The window closes and the
             // title is restored, but nothing is written back to the schedule.
-            if (progressWindow.a())
+            if (progressWindow.IsCancelled())
             {
                 progressWindow.Close();
                 Window.Title = windowTitle;
@@ -433,31 +432,31 @@ namespace CoverGrid
             {
                 // The result is written into the schedule before the views refresh, so the
                 // refreshed views show the solved roster.
-                Reset().c().Schedule.a(solverInput.a());
-                Reset().f();
+                Reset().GetSolver().Schedule.a(solverInput.GetDataSet());
+                Reset().ReloadModel();
                 Window.SetActiveView(GetSettings());
                 Window.MainPanel.Refresh();
-                Reset().F();
+                Reset().RefreshContent();
                 progressWindow.Close();
                 Window.Title = windowTitle;
                 // Built from the schedule after the write-back, so the appended totals describe
                 // the final roster. The summary may be null, which is why the message is extended
                 // only conditionally.
-                ValueLabel finalSummary = BuildPenaltySummary(new SolverInput(Reset().c().Schedule));
+                ValueLabel finalSummary = BuildPenaltySummary(new SolverInput(Reset().GetSolver().Schedule));
                 if (finalSummary != null)
                     resultMessage += finalSummary.label;
                 MessageDialog finishedDialog = new MessageDialog(new string[] { "Close" }, 0, 0);
-                finishedDialog.A("Solver finished");
-                finishedDialog.a(resultMessage);
+                finishedDialog.SetTitle("Solver finished");
+                finishedDialog.SetMessage(resultMessage);
                 // A fixed-width typeface is needed because BuildPenaltySummary lines up its
                 // columns with spaces.
-                finishedDialog.A(Theme.Current.FixedWidthGlyphTypeface);
-                finishedDialog.A(12);
+                finishedDialog.SetMessageFont(Theme.Current.FixedWidthGlyphTypeface);
+                finishedDialog.SetMessageFontSize(12);
                 finishedDialog.Show();
             }
         }
 
-        internal override string GetProblemPath() => CurrentRoster.A().uo;
+        internal override string GetProblemPath() => CurrentRoster.GetDays().FileName;
 
         internal override void ExportSolution(string fileName, string fileFormat)
         {
@@ -467,9 +466,9 @@ namespace CoverGrid
 
         internal static ValueLabel BuildPenaltySummary(SolverInput solverInput)
         {
-            if (solverInput.a().A().Uy == null)
+            if (solverInput.GetDataSet().GetDays().Uy == null)
                 return null;
-            string labelPrefix = solverInput.a().A().Uy;
+            string labelPrefix = solverInput.GetDataSet().GetDays().Uy;
             double totalPenalty = 0;
             StringBuilder summary = new StringBuilder();
             Dictionary<string, double> penaltyByLabel = new Dictionary<string, double>();
@@ -539,7 +538,7 @@ namespace CoverGrid
             // Unlike the other sub-tabs, this is cleared and rebuilt on every selection, so it
             // reflects the schedule as it is now.
             violationsItem.ClearChildren();
-            SolverInput solverInput = new SolverInput(Reset().c().Schedule);
+            SolverInput solverInput = new SolverInput(Reset().GetSolver().Schedule);
             string[] employeeIds = solverInput.E();
             DG[] employeeViolations = new DG[employeeIds.Length];
             for (int i = 0; i < employeeIds.Length; i++)

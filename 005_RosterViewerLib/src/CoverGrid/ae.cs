@@ -17,7 +17,7 @@ namespace CoverGrid
 		}
 		public double GetTimeLimitSeconds()
 		{
-			return this.Schedule.K();
+			return this.Schedule.Penalty;
 		}
 		public bool IsStopRequested()
 		{
@@ -39,9 +39,9 @@ namespace CoverGrid
 			}
 			// The List copy constructor copies the day's entries, so the ShiftSet does not share
 			// rule.vF[day]'s list.
-			D.ShiftSet dobreak = new D.ShiftSet(new List<Int32>(rule.vF[day]));
+			D.ShiftSet dobreak = new D.ShiftSet(new List<Int32>(rule.DayRequests[day]));
 			// With no assignment on this day, D.ShiftSet.Vl is used in its place.
-			D.ShiftSet dofinalBreak = (rule.Vu[day] != null) ? rule.Vu[day].VB : D.ShiftSet.Vl;
+			D.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].VB : D.ShiftSet.Vl;
 			// Returns early whenever D.ShiftSet.A holds for the two sets; otherwise each non-empty
 			// set is processed in turn.
 			if (D.ShiftSet.A(dofinalBreak, dobreak))
@@ -52,16 +52,16 @@ namespace CoverGrid
 			if (dobreak.VM > 0)
 			{
 				D.ShiftSet[] intervals = new D.ShiftSet[] { dobreak };
-				rule.A().A(rule, day, intervals);
-				rule.A().vz += rule.A().A(intervals, day, rule, true);
-				rule.b(day, day, true);
+				rule.GetDataSet().A(rule, day, intervals);
+				rule.GetDataSet().Penalty += rule.GetDataSet().A(intervals, day, rule, true);
+				rule.UpdateRange(day, day, true);
 			}
 			if (dofinalBreak.VM > 0)
 			{
 				D.ShiftSet[] intervals2 = new D.ShiftSet[] { dofinalBreak };
-				rule.A().A(rule, intervals2, day);
-				rule.A().vz += rule.A().A(intervals2, day, rule, true);
-				rule.b(day, day, true);
+				rule.GetDataSet().A(rule, intervals2, day);
+				rule.GetDataSet().Penalty += rule.GetDataSet().A(intervals2, day, rule, true);
+				rule.UpdateRange(day, day, true);
 			}
 		}
 		/// <summary>
@@ -70,28 +70,28 @@ namespace CoverGrid
 		/// </summary>
 		internal static void AssignEmployee(D.RuleSet rule, D.Assignment assignment, Int32 day)
 		{
-			D.RowFlagSet flags = rule.Vy;
-			D.RosterDays days = flags.vJ;
-			if (flags.vK == null)
+			D.RowFlagSet flags = rule.Flags;
+			D.RosterDays days = flags.Days;
+			if (flags.Frozen == null)
 			{
-				flags.vK = new Boolean[days.uI];
+				flags.Frozen = new Boolean[days.ColumnCount];
 			}
-			D.RosterDay rosterDay = days.UZ[day];
-			Int32 end = rosterDay.UA + rosterDay.b();
+			D.RosterDay rosterDay = days.Days[day];
+			Int32 end = rosterDay.FirstColumn + rosterDay.GetColumnCount();
 			// Flags every slot of the day, from UA up to but not including UA + b(), before any
 			// assignment-specific slot.
-			for (Int32 i = rosterDay.UA; i < end; i++)
+			for (Int32 i = rosterDay.FirstColumn; i < end; i++)
 			{
-				flags.vK[i] = true;
+				flags.Frozen[i] = true;
 			}
 			if (assignment != null)
 			{
-				flags.vk[day] = assignment;
-				assignment.Vc = D.AssignmentState.Assigned;
+				flags.FixedDays[day] = assignment;
+				assignment.State = D.AssignmentState.Assigned;
 				assignment.VD = false;
-				for (Int32 j = 0; j < assignment.a(); j++)
+				for (Int32 j = 0; j < assignment.GetColumnCount(); j++)
 				{
-					flags.vK[assignment.A() + j] = true;
+					flags.Frozen[assignment.GetStartColumn() + j] = true;
 				}
 				// Runs only when an assignment is given; a null assignment leaves vk and vL for
 				// the day untouched.
@@ -104,31 +104,31 @@ namespace CoverGrid
 		/// </summary>
 		internal static void UnassignEmployee(D.RuleSet rule, D.Assignment assignment, Int32 day)
 		{
-			D.RowFlagSet flags = rule.Vy;
-			D.RosterDays days = flags.vJ;
-			flags.vk[day] = null;
+			D.RowFlagSet flags = rule.Flags;
+			D.RosterDays days = flags.Days;
+			flags.FixedDays[day] = null;
 			if (assignment != null)
 			{
-				if (flags.vK == null)
+				if (flags.Frozen == null)
 				{
-					flags.vK = new Boolean[days.uI];
+					flags.Frozen = new Boolean[days.ColumnCount];
 				}
-				for (Int32 i = 0; i < assignment.a(); i++)
+				for (Int32 i = 0; i < assignment.GetColumnCount(); i++)
 				{
-					flags.vK[assignment.A() + i] = false;
+					flags.Frozen[assignment.GetStartColumn() + i] = false;
 				}
-				assignment.Vc = D.AssignmentState.Unassigned;
+				assignment.State = D.AssignmentState.Unassigned;
 				assignment.VD = true;
 			}
 			// Runs after the assignment's own slots are cleared, so every slot of this day ends
 			// false even where the two ranges overlap.
-			if (flags.vK != null)
+			if (flags.Frozen != null)
 			{
-				D.RosterDay rosterDay = days.UZ[day];
-				Int32 end = rosterDay.UA + rosterDay.b();
-				for (Int32 i = rosterDay.UA; i < end; i++)
+				D.RosterDay rosterDay = days.Days[day];
+				Int32 end = rosterDay.FirstColumn + rosterDay.GetColumnCount();
+				for (Int32 i = rosterDay.FirstColumn; i < end; i++)
 				{
-					flags.vK[i] = false;
+					flags.Frozen[i] = false;
 				}
 			}
 		}
@@ -139,31 +139,31 @@ namespace CoverGrid
 		internal static void ValidateSolution(SolverAdapter adapter)
 		{
 			D.RosterDataSet dataSet = adapter.GetSchedule();
-			Int32 dayCount = dataSet.A().uQ;
-			for (Int32 i = 0; i < dataSet.Wf.Length; i++)
+			Int32 dayCount = dataSet.GetDays().DayCount;
+			for (Int32 i = 0; i < dataSet.RuleSets.Length; i++)
 			{
-				D.RuleSet rule = dataSet.Wf[i];
+				D.RuleSet rule = dataSet.RuleSets[i];
 				for (Int32 dayIndex = 0; dayIndex < dayCount; dayIndex++)
 				{
-					D.Assignment assignment = rule.Vu[dayIndex];
+					D.Assignment assignment = rule.DayAssignments[dayIndex];
 					if (assignment != null)
 					{
 
-						foreach (D.ShiftRequirements requirements in assignment.VC)
+						foreach (D.ShiftRequirements requirements in assignment.Shifts)
 						{
 							if (requirements != null)
 							{
 								// Covers slots WI through WI + Wi - 1; with WI 10 and Wi 3 that is
 								// slots 10, 11 and 12.
-								for (Int32 offset = 0; offset < requirements.Wi; offset++)
+								for (Int32 offset = 0; offset < requirements.Length; offset++)
 								{
-									Int32 slot = requirements.WI + offset;
+									Int32 slot = requirements.StartColumn + offset;
 									// Calls rule.A only for slots that are not flagged in vK and
 									// whose VU value differs from rule.A().vx; a null vK counts as
 									// nothing flagged.
-									if ((rule.Vy.vK == null || rule.Vy.vK[slot] == false) && rule.VU[slot] != rule.A().vx)
+									if ((rule.Flags.Frozen == null || rule.Flags.Frozen[slot] == false) && rule.ColumnActivities[slot] != rule.GetDataSet().UnassignedIndex)
 									{
-										rule.A(slot, 1, dayIndex);
+										rule.ClearColumns(slot, 1, dayIndex);
 									}
 								}
 							}
@@ -172,12 +172,12 @@ namespace CoverGrid
 				}
 				for (Int32 j = 0; j < dayCount; j++)
 				{
-					if (rule.Vy.vk[j] == null)
+					if (rule.Flags.FixedDays[j] == null)
 					{
-						rule.Vu[j] = null;
-						if (rule.vF[j].Count > 0)
+						rule.DayAssignments[j] = null;
+						if (rule.DayRequests[j].Count > 0)
 						{
-							dataSet.A(rule, j, 1);
+							dataSet.Reschedule(rule, j, 1);
 						}
 					}
 				}
@@ -195,7 +195,7 @@ namespace CoverGrid
 			{
 				return slot;
 			}
-			DateTime sourceTime = days.d(slot);
+			DateTime sourceTime = days.GetColumnTime(slot);
 			DateTime targetDay = days.G(toDay);
 			// The time of day is taken from sourceTime whatever its Kind; only the date comes from
 			// targetDay.
@@ -222,15 +222,16 @@ namespace CoverGrid
 	internal partial class ShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
 		private D.Activity activity;
-		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage AsTableImage()
+		private App.Solver.Dialogs.RowProvider aeS;
+		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage IconImageRenderer
 		{
-			return this;
+			get { return this; }
 		}
 		internal ShiftMenuItem2(App.Solver.Dialogs.RowProvider provider, D.Activity activity)
 		{
 			this.activity = activity;
 			this.aeS = provider;
-			Header = activity.vU;
+			Header = activity.Code;
 			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
 		}
 		/// <summary>
@@ -257,14 +258,14 @@ namespace CoverGrid
 			if (!measureOnly)
 			{
 				var squares = new RosterViewerLib.SimpleFramework.SRect(point, new RosterViewerLib.SimpleFramework.SSize(sizeofRowRow, sizeofRowCol));
-				var gbrush = this.aeS.alY[this.activity.vu];
-				Optimization.DrawingHelper.A(context, gbrush, null, squares, 2, 2);
+				var gbrush = this.aeS.activityBrushes[this.activity.Index];
+				Optimization.DrawingHelper.FillRoundedRectangle(context, gbrush, null, squares, 2, 2);
 				// Each further bar is drawn from the same top at the previous height divided by
 				// 2.5, e.g. 20, then 8, then 3.2.
 				squares.Height = squares.Height / 2.5;
-				Optimization.DrawingHelper.A(context, RosterViewerLib.SimpleFramework.Theme.Current.MenuItemShiftBrush, null, squares, 2, 2);
+				Optimization.DrawingHelper.FillRoundedRectangle(context, RosterViewerLib.SimpleFramework.Theme.Current.MenuItemShiftBrush, null, squares, 2, 2);
 				squares.Height = squares.Height / 2.5;
-				Optimization.DrawingHelper.A(context, RosterViewerLib.SimpleFramework.Theme.Current.MenuItemShiftBrush, null, squares, 2, 2);
+				Optimization.DrawingHelper.FillRoundedRectangle(context, RosterViewerLib.SimpleFramework.Theme.Current.MenuItemShiftBrush, null, squares, 2, 2);
 			}
 			return new Optimization.CellLayoutResult(true, point, sizeofRowRow, requiredWidth, sizeofRowCol, requiredHeight);
 		}
@@ -275,10 +276,10 @@ namespace CoverGrid
 	}
 	internal partial class NoActivityMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
-
-		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage AsTableImage()
+		private App.Solver.Dialogs.RowProvider aeT;
+		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage IconImageRenderer
 		{
-			return this;
+			get { return this; }
 		}
 		internal NoActivityMenuItem(App.Solver.Dialogs.RowProvider provider)
 		{
@@ -307,7 +308,7 @@ namespace CoverGrid
 				var squares = new RosterViewerLib.SimpleFramework.SRect(point, new RosterViewerLib.SimpleFramework.SSize(sizeofRowRow, sizeofRowCol));
 				// Draws a square in the background brush where activity items draw their coloured
 				// square.
-				Optimization.DrawingHelper.A(context, RosterViewerLib.SimpleFramework.Theme.Current.BackgroundBrush, null, squares, 2, 2);
+				Optimization.DrawingHelper.FillRoundedRectangle(context, RosterViewerLib.SimpleFramework.Theme.Current.BackgroundBrush, null, squares, 2, 2);
 			}
 			return new Optimization.CellLayoutResult(true, point, sizeofRowRow, requiredWidth, sizeofRowCol, requiredHeight);
 		}
@@ -318,6 +319,7 @@ namespace CoverGrid
 	}
 	internal partial class RemoveShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
 	{
+		private App.Solver.Dialogs.RowProvider aet;
 		internal RemoveShiftMenuItem2(App.Solver.Dialogs.RowProvider provider)
 		{
 			this.aet = provider;
@@ -334,15 +336,15 @@ namespace CoverGrid
 	{
 		private ShiftTimelineLayout layout;
 		private readonly Int32 length;
-		internal override Int32 Length()
+		internal override Int32 Length
 		{
-			return this.length;
+			get { return this.length; }
 		}
 		internal CoverRequirementRow(ShiftTimelineLayout layout, Optimization.CoverGridBase grid)
 			: base(grid)
 		{
 			this.layout = layout;
-			this.length = layout.GetSource().WE.Length;
+			this.length = layout.GetSource().rows.Length;
 		}
 
 		/// <summary>
@@ -351,45 +353,45 @@ namespace CoverGrid
 		internal override string ReadText(Int32 row, Int32 column)
 		{
 			Int32 offset = this.GetOffset(row);
-			D.RosterRow rosterRow = layout.GetSource().WE[offset];
+			D.RosterRow rosterRow = layout.GetSource().rows[offset];
 			StringBuilder builder = new StringBuilder("Cover requirement on ");
 			builder.Append(this.layout.SlotLabels[column] + " " + Environment.NewLine);
 			string text = "";
 			// A FilterKind other than the three handled leaves text empty, and ". " is still
 			// appended.
-			if (rosterRow.te == D.CellReference.FilterKind.Any)
+			if (rosterRow.groupBy == D.CellReference.FilterKind.All)
 			{
 				text = "Skill: Any";
 			}
-			else if (rosterRow.te == D.CellReference.FilterKind.Single)
+			else if (rosterRow.groupBy == D.CellReference.FilterKind.Group)
 			{
-				D.LookupItem item = this.layout.GetSource().A().C(rosterRow.tF);
+				D.LookupItem item = this.layout.GetSource().GetDays().FindItem(rosterRow.textIdentifier);
 				if (item != null)
 				{
-					text = "Skill: " + item.VP;
+					text = "Skill: " + item.caption;
 				}
 				else
 				{
 					// Falls back to the raw tF value when the lookup finds nothing.
-					text = "Skill: " + rosterRow.tF;
+					text = "Skill: " + rosterRow.textIdentifier;
 				}
 			}
-			else if (rosterRow.te == D.CellReference.FilterKind.Multiple)
+			else if (rosterRow.groupBy == D.CellReference.FilterKind.RoleSet)
 			{
-				text = "Skills: " + this.layout.GetSource().A().c(rosterRow.tF).a();
+				text = "Skills: " + this.layout.GetSource().GetDays().GetRoleSet(rosterRow.textIdentifier).Describe();
 			}
 			builder.Append(text + ". ");
-			if (rosterRow.tE == D.CellReference.CellKind.Single)
+			if (rosterRow.selectionType == D.CellReference.CellKind.Activity)
 			{
-				builder.Append("Task: " + this.layout.GetSource().A().a(rosterRow.tG).vt + Environment.NewLine);
+				builder.Append("Task: " + this.layout.GetSource().GetDays().GetActivity(rosterRow.refIndex).Name + Environment.NewLine);
 			}
-			else if (rosterRow.tE == D.CellReference.CellKind.Multiple)
+			else if (rosterRow.selectionType == D.CellReference.CellKind.Shift)
 			{
-				builder.Append("Tasks: " + this.layout.GetSource().A().B(rosterRow.tG).A() + Environment.NewLine);
+				builder.Append("Tasks: " + this.layout.GetSource().GetDays().GetShiftList(rosterRow.refIndex).A() + Environment.NewLine);
 			}
-			for (Int32 i = 0; i < rosterRow.tg.Length; i++)
+			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
-				D.ShiftCell[] cells = rosterRow.tg[i].to[column];
+				D.ShiftCell[] cells = rosterRow.cells[i].to[column];
 				if (cells != null)
 				{
 					for (Int32 j = 0; j < cells.Length; j++)
@@ -400,11 +402,11 @@ namespace CoverGrid
 						{
 							if (cell.tW == D.TermKind.Min)
 							{
-								builder.AppendLine("Min: " + global::A.Schedule.a(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
+								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
 							}
 							else
 							{
-								builder.AppendLine("Max: " + global::A.Schedule.a(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
+								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
 							}
 						}
 					}
@@ -414,13 +416,13 @@ namespace CoverGrid
 			double assigned = rosterRow.td[column];
 			if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(assigned, 0))
 			{
-				builder.Append(Environment.NewLine + "Assigned: " + global::A.Schedule.a(assigned));
+				builder.Append(Environment.NewLine + "Assigned: " + Rostering.Calendar.Format(assigned));
 			}
 			return builder.ToString();
 		}
 		internal override ValueTuple<string, bool> TryReadText(Int32 row, Int32 column)
 		{
-			return new ValueTuple<string, bool>(global::A.Schedule.a(this.GetAssignedAmount(row, column)), this.IsViolated(row, column));
+			return new ValueTuple<string, bool>(Rostering.Calendar.Format(this.GetAssignedAmount(row, column)), this.IsViolated(row, column));
 		}
 		/// <summary>
 		/// Returns on the first violating cell. A Min term is violated when its value exceeds the
@@ -432,14 +434,14 @@ namespace CoverGrid
 			Int32 offset = this.GetOffset(row);
 			// Offsets past the end of WE count as not violated, matching GetAssignedAmount
 			// returning 0.
-			if (offset >= layout.GetSource().WE.Length)
+			if (offset >= layout.GetSource().rows.Length)
 			{
 				return false;
 			}
-			D.RosterRow rosterRow = layout.GetSource().WE[offset];
-			for (Int32 i = 0; i < rosterRow.tg.Length; i++)
+			D.RosterRow rosterRow = layout.GetSource().rows[offset];
+			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
-				D.ShiftCell[] cells = rosterRow.tg[i].to[column];
+				D.ShiftCell[] cells = rosterRow.cells[i].to[column];
 				if (cells != null)
 				{
 					for (Int32 j = 0; j < cells.Length; j++)
@@ -466,9 +468,9 @@ namespace CoverGrid
 		{
 			Int32 offset = this.GetOffset(row);
 
-			if (offset < layout.GetSource().WE.Length)
+			if (offset < layout.GetSource().rows.Length)
 			{
-				D.RosterRow rosterRow = layout.GetSource().WE[offset];
+				D.RosterRow rosterRow = layout.GetSource().rows[offset];
 				return rosterRow.td[column];
 			}
 
@@ -483,53 +485,58 @@ namespace CoverGrid
 		{
 			return this.headerLayout;
 		}
-		internal override Optimization.ITableLayout GetMetrics()
+		internal override Optimization.ITableLayout GetMetrics
 		{
-			return this.GetScrollFrame();
+			get { return this.GetScrollFrame(); }
 		}
 		internal RosterViewModel SolverView;
 		private App.Solver.Dialogs.ShiftMenuActions GetMenuActions()
 		{
 			return this.aFm;
 		}
-		internal override App.Solver.Dialogs.ActionQueue GetPane()
+		internal override App.Solver.Dialogs.ActionQueue GetPane
 		{
-			return this.GetMenuActions();
+			get { return this.GetMenuActions(); }
 		}
 		private App.Solver.Dialogs.InteractionHandler GetInteraction()
 		{
 			return this.aFN;
 		}
-		internal override App.Solver.Dialogs.InteractionHandler GetCommands()
+		internal override App.Solver.Dialogs.InteractionHandler GetCommands
 		{
-			return this.GetInteraction();
+			get { return this.GetInteraction(); }
 		}
-		internal override Optimization.CoverGridBase GetSelection()
+		internal override Optimization.CoverGridBase GetSelection
 		{
-			return this.aFP;
+			get { return this.aFP; }
 		}
-		internal override Optimization.SortableTableSource GetNavigator()
+		internal override Optimization.SortableTableSource GetNavigator
 		{
-			return this.aFp;
+			get { return this.aFp; }
 		}
-		internal override App.Solver.Dialogs.ActionSet GetPlanBinding()
+		internal override App.Solver.Dialogs.ActionSet GetPlanBinding
 		{
-			return this.aFn;
+			get { return this.aFn; }
 		}
-		internal override App.Solver.Dialogs.CellSource GetFixedFrame()
+		internal override App.Solver.Dialogs.CellSource GetFixedFrame
 		{
-			return this.cellSource;
+			get { return this.cellSource; }
 		}
 		private readonly App.Solver.Dialogs.CellSource cellSource;
-		internal override RosterViewerLib.RosterViewerWindow GetWindow()
+		internal override RosterViewerLib.RosterViewerWindow GetWindow
 		{
-			return this.SolverView.Window();
+			get { return this.SolverView.Window; }
 		}
-		internal override Optimization.IHost GetPresenter()
+		internal override Optimization.IHost GetPresenter
 		{
-			return this.SolverView;
+			get { return this.SolverView; }
 		}
 		internal readonly Optimization.SearchScopeKind Mode;
+		private App.Solver.Dialogs.ShiftMenuActions aFm;
+		private App.Solver.Dialogs.InteractionHandler aFN;
+		private CoverGridTable aFP;
+		private ShiftSolverGrid aFp;
+		private App.Solver.Dialogs.ActionSet aFn;
 		/// <summary>
 		/// Order matters: headerLayout must exist before GetMetrics is used, aFm before Bind, aFP
 		/// before cellSource and aFn take it, and Build runs last once every field is set.
@@ -541,10 +548,10 @@ namespace CoverGrid
 			// Compact sizes are applied only in mode One; other modes keep the layout defaults.
 			if (mode == Optimization.SearchScopeKind.One)
 			{
-				this.GetMetrics().ColumnWidth = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsY(28);
-				this.GetMetrics().RowHeight = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsX(32);
-				this.GetMetrics().MinColumnWidth = 20;
-				this.GetMetrics().MaxLabelWidth = 22;
+				this.GetMetrics.ColumnWidth = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsY(28);
+				this.GetMetrics.RowHeight = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsX(32);
+				this.GetMetrics.MinColumnWidth = 20;
+				this.GetMetrics.MaxLabelWidth = 22;
 			}
 			this.SolverView = model;
 			this.aFm = new App.Solver.Dialogs.ShiftMenuActions(this);
@@ -559,8 +566,8 @@ namespace CoverGrid
 		protected override void RefreshLayout()
 		{
 			// Uses the base class's scroll frame, not this class's headerLayout.
-			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame(), RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
-			Optimization.GridBuilder.ApplyColumnWidths(this.GetFixedFrame(), RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(this.GetFixedFrame, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 		internal override void ApplyRow(RosterViewerLib.SimpleFramework.Controls.RowObject row)
 		{
@@ -568,14 +575,14 @@ namespace CoverGrid
 			{
 				// Any non-null row that is not an EmployeeRow2 throws InvalidCastException here.
 				D.RuleSet rule = ((EmployeeRow2)row).Employee;
-				this.SolverView.DataPanel.A(rule, false);
+				this.SolverView.DataPanel.ShowItem(rule, false);
 			}
 		}
 	}
 	internal class CoverRowItem : RosterViewerLib.SimpleFramework.Controls.RowObject
 	{
-		internal C.ConstraintBlock Record;
-		internal CoverRowItem(C.ConstraintBlock record, Int32 index)
+		internal Scheduling.Employee Record;
+		internal CoverRowItem(Scheduling.Employee record, Int32 index)
 		{
 			this.Record = record;
 			this.Index = index;

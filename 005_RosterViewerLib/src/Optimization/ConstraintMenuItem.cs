@@ -12,14 +12,14 @@ namespace Optimization
     /// </summary>
     public class ConstraintMenuItem : IClickable
     {
-        internal C.ConstraintBlock constraintBlock;
+        internal Scheduling.Employee constraintBlock;
         internal D.RuleSet ruleSet;
-        internal A.ConstraintGroup teamConstraints;
+        internal Rostering.EmployeeSchedule teamConstraints;
         internal string constraintName;
         internal string displayName;
         private ConstraintsBrowser.ConstraintsBrowserPanel browserPanel;
 
-        internal ConstraintMenuItem(D.RuleSet ruleSet, A.ConstraintGroup teamConstraints, C.ConstraintBlock constraintBlock, string constraintName, string displayName, ConstraintsBrowser.ConstraintsBrowserPanel browserPanel)
+        internal ConstraintMenuItem(D.RuleSet ruleSet, Rostering.EmployeeSchedule teamConstraints, Scheduling.Employee constraintBlock, string constraintName, string displayName, ConstraintsBrowser.ConstraintsBrowserPanel browserPanel)
         {
             this.constraintBlock = constraintBlock;
             this.ruleSet = ruleSet;

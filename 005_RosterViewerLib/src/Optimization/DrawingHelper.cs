@@ -102,6 +102,11 @@ namespace Optimization
         /// <summary>
         /// A downward triangle (a drop-down arrow) whose top-left corner is at location.
         /// </summary>
+        internal static void DrawGlyphRun(IDrawingContext drawingContext, SBrush brush, SGlyphTypeface glyphTypeface, int bidiLevel, bool vertical, double renderingEmSize, ushort[] glyphIndices, SPoint baselineOrigin, double[] advanceWidths)
+        {
+            drawingContext.DrawGlyphRun(brush, glyphTypeface, bidiLevel, vertical, renderingEmSize, glyphIndices, baselineOrigin, advanceWidths);
+        }
+
         internal static void DrawEquilateralTriangle(IDrawingContext drawingContext, SBrush brush, Pen pen, SPoint location, double width, double height)
         {
             DrawTriangle(drawingContext, brush, pen, location, new SPoint(location.X + width, location.Y), new SPoint(location.X + width / 2, location.Y + height));

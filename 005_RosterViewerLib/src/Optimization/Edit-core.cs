@@ -40,6 +40,8 @@ namespace Optimization
 		internal abstract IHost GetPresenter { get; }
 		protected abstract void RefreshLayout();
 		internal abstract CellSource GetFixedFrame { get; } 
+		internal abstract InteractionHandler GetCommands { get; }
+		internal abstract ActionSet GetPlanBinding { get; }
 		
 
 
@@ -58,8 +60,8 @@ namespace Optimization
 		protected void Build()
 		{
 			GetScrollFrame = new RowItem(this, GetNavigator);
-			GetRowTracks = new TrackPair(new List<VirtualTable> { GetPane, GetSelection, GetNavigator }, new List<VirtualTable> { GetPane, GetScrollFrame.Body });
-			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetSelection, GetFixedFrame.Body });
+			GetRowTracks = new TrackPair(new List<VirtualTable> { GetPane, GetPlanBinding, GetCommands }, new List<VirtualTable> { GetPane, GetScrollFrame.Body });
+			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetPlanBinding, GetFixedFrame.Body });
 
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
 			
@@ -90,7 +92,7 @@ namespace Optimization
 			adr1.Child = sg1;
 
 
-			sg1.SetCellContent(0, 0, GetNavigator, null);
+			sg1.SetCellContent(0, 0, GetCommands, null);
 			sg1.SetCellContent(0, 1, GetPane, null);
 			sg1.SetCellContent(1, 1, GetRowTracks.HorizontalScrollbar, null);
 			sg1.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);
@@ -104,14 +106,14 @@ namespace Optimization
 			sgC.SetRowHeight(0, GetMetrics.RowLabelHeight, new SimpleGridLength(GetMetrics.RowLabelHeight));
 			sgC.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			
-			GetSelection.MouseWheel += OnColumnTracksWheel;
+			GetPlanBinding.MouseWheel += OnColumnTracksWheel;
 
 
 			SimpleBorder brRosterSB = new SimpleBorder() { Child = sgC };
 			SimpleLabel l = new SimpleLabel() { Text = "Cover", FontSize = 11, Margin = new SimpleThickness(4, 4, 4, 4), Foreground = SimpleFramework.Theme.Current.ForegroundBrush };
 			// The label spans both columns of the top row, which is sized to RowLabelHeight.
 			sgC.SetCellContent(0, 0, l, new CellProperties { ColSpan = 2, RowSpan = 1 });
-			sgC.SetCellContent(0, 1, GetSelection, null);
+			sgC.SetCellContent(0, 1, GetPlanBinding, null);
 			sgC.SetCellContent(1, 1, GetColumnTracks.HorizontalScrollbar, null);
 
 			GetScrollFrame.Body.MouseWheel += OnRowTracksWheel;
@@ -168,14 +170,14 @@ namespace Optimization
 		internal void RedrawAll()
 		{
 			GetPane.RebuildTiles();
-			GetSelection.Redraw();
+			GetPlanBinding.Refresh();
 			GetFixedFrame.Body.RedrawCanvas();
 			GetScrollFrame.Body.RedrawCanvas();
 		}
 
 		internal void ApplySelection()
 		{
-			GetSelection.Apply(GetFixedFrame);
+			GetSelection.ConfigureTable(GetFixedFrame);
 		}
 
 		internal void ApplyNavigation()

@@ -75,7 +75,7 @@ namespace Optimization
                 this.grid.SetCellContent(0, 1, splitter);
                 this.grid.SetCellContent(0, 2, this.border);
                 this.ActiveView = this.CreateView(tab);
-                this.grid.SetCellContent(0, 0, this.ActiveView.GetGrid());
+                this.grid.SetCellContent(0, 0, this.ActiveView.GetGrid);
                 // CurrentTab is set only after the new view is in place.
                 this.CurrentTab = tab;
                 this.grid.Refresh();

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using ConstraintsBrowser;
+using Rostering;
 
 namespace Optimization
 {
@@ -11,8 +11,8 @@ namespace Optimization
     /// </summary>
     internal interface ISearchSource
     {
-        SearchStatistics Evaluate(A.Roster roster, int limit);
-        Task<SearchStatistics> EvaluateAsync(A.Roster roster, int limit, CancellationToken cancellationToken);
+        TopNCollector Evaluate(Roster roster, int limit);
+        Task<TopNCollector> EvaluateAsync(Roster roster, int limit, CancellationToken cancellationToken);
         bool IsEnabled();
         void SetEnabled(bool enabled);
         /// <summary>

@@ -5,9 +5,8 @@ using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
 using App.Solver.Dialogs;
 using CoverGrid;
-using a;
-using b;
-using c;
+using Rostering2;
+using App.Rules;
 using D;
 namespace Optimization {
  /// <summary>
@@ -32,13 +31,13 @@ namespace Optimization {
   /// second capture before a restore would save the shared writer and lose the originals.
   /// </summary>
   private StringWriter CaptureOutput() {
-   this.savedAutoRosterOutput = AutoRosterLog.Output;
+   this.savedAutoRosterOutput = Logger.Output;
    this.savedShiftSolverOutput = ShiftSolverLog.Output;
-   this.savedScheduleSolverOutput = ScheduleSolverLog.Output;
+   this.savedScheduleSolverOutput = App.Rules.Log.Output;
    StringWriter writer = new StringWriter();
-   AutoRosterLog.Output = writer;
+   Logger.Output = writer;
    ShiftSolverLog.Output = writer;
-   ScheduleSolverLog.Output = writer;
+   App.Rules.Log.Output = writer;
    return writer;
   }
   /// <summary>
@@ -46,9 +45,9 @@ namespace Optimization {
   /// reassigns the same saved values.
   /// </summary>
   private void RestoreOutput() {
-   AutoRosterLog.Output = this.savedAutoRosterOutput;
+   Logger.Output = this.savedAutoRosterOutput;
    ShiftSolverLog.Output = this.savedShiftSolverOutput;
-   ScheduleSolverLog.Output = this.savedScheduleSolverOutput;
+   App.Rules.Log.Output = this.savedScheduleSolverOutput;
   }
   /// <summary>
   /// Shows a single-button dialog with the captured log as details. Show is not awaited, so the
@@ -157,10 +156,10 @@ namespace Optimization {
    }
    try {
     this.progress.Message = "Parsing XML...";
-    AutoRosterProblemReader reader = new AutoRosterProblemReader();
-    global::A.Schedule schedule;
+    RosterParser reader = new RosterParser();
+    Rostering.Calendar schedule;
     using (StreamReader stream = file.CreateStreamReader()) {
-     schedule = await Task.Run(() => reader.Read(stream));
+     schedule = await Task.Run(() => reader.ParseRoster(stream));
     }
     if (schedule == null) {
      this.progress.Close();
@@ -168,9 +167,9 @@ namespace Optimization {
      this.RestoreOutput();
      return false;
     }
-    schedule.FileName = file.FileName;
+    schedule.FilePath = file.FileName;
     this.progress.Message = "Initialising problem data...";
-    SearchSpaceItem item = await Task.Run(() => new SearchSpaceItem(new global::A.Roster(schedule)));
+    SearchSpaceItem item = await Task.Run(() => new SearchSpaceItem(new Rostering.Roster(schedule)));
     this.window.CloseRoster(true);
     bool opened = this.window.OpenRoster(item, SearchModeKind.Secondary);
     // Restored before the opened check so both outcomes give back the writers. If a later step
@@ -207,10 +206,10 @@ namespace Optimization {
    }
    try {
     this.progress.Message = "Parsing solution XML...";
-    AutoRosterSolutionReader solutionReader = new AutoRosterSolutionReader();
-    AutoRosterSolution solution;
+    Rostering2.ScheduleReader solutionReader = new Rostering2.ScheduleReader();
+    ScheduleSolution solution;
     using (StreamReader stream = solutionFile.CreateStreamReader()) {
-     solution = await Task.Run(() => solutionReader.Read(stream));
+     solution = await Task.Run(() => solutionReader.Load(stream));
     }
     if (solution == null) {
      this.progress.Close();
@@ -222,7 +221,7 @@ namespace Optimization {
      // GetFullPath resolves against the current directory, so the directory is switched first. The
      // change is process-wide and stays in place after the load.
      Directory.SetCurrentDirectory(Path.GetDirectoryName(solutionFile.FileName));
-     string problemPath = Path.GetFullPath(solution.GetProblemPath());
+     string problemPath = Path.GetFullPath(solution.Identifier());
      problemFile = new DiskFile(problemPath);
     }
     this.progress.Message = "Validating problem XML...";
@@ -230,26 +229,28 @@ namespace Optimization {
      return null;
     }
     this.progress.Message = "Parsing problem XML...";
-    AutoRosterProblemReader problemReader = new AutoRosterProblemReader();
+    RosterParser problemReader = new RosterParser();
     using (StreamReader stream = problemFile.CreateStreamReader()) {
-     global::A.Schedule schedule = await Task.Run(() => problemReader.Read(stream));
+     Rostering.Calendar schedule = await Task.Run(() => problemReader.ParseRoster(stream));
      if (schedule == null) {
       this.progress.Close();
       this.ShowError("Problem loading " + problemFile.FileName, output.ToString());
       return null;
      }
-     schedule.FileName = problemFile.FileName;
+     schedule.FilePath = problemFile.FileName;
      this.progress.Message = "Initialising problem data...";
      // Assignments are applied before the constraint groups are initialised, so the groups start
-     // from the solved roster rather than an empty one.
-     global::A.Roster roster = await Task.Run(() => {
-      global::A.Roster result = new global::A.Roster(schedule);
-      foreach (AutoRosterAssignment assignment in solution.GetAssignments()) {
-       AutoRosterSolution.Apply(result, assignment);
+     // from the solved roster rather than an empty one; placing a shift does not score it, so the
+     // roster is scored again from the solved assignments.
+     Rostering.Roster roster = await Task.Run(() => {
+      Rostering.Roster result = new Rostering.Roster(schedule);
+      foreach (Rostering2.ShiftAssignment assignment in solution.ShiftList()) {
+       ScheduleSolution.AssignShift(result, assignment);
       }
-      foreach (global::A.ConstraintGroup group in result.ConstraintGroups) {
-       group.Initialise();
+      foreach (Rostering.EmployeeSchedule group in result.employees) {
+       group.UnassignInvalidCombos();
       }
+      result.Recalculate();
       return result;
      });
      this.progress.Close();
@@ -394,11 +395,12 @@ namespace Optimization {
    }
    try {
     this.progress.Message = "Parsing XML...";
-    // Parsing is capped at problemLimit, which starts at 10000.
-    ScheduleProblemReader reader = new ScheduleProblemReader() { UseLimit = true, Limit = this.problemLimit };
-    global::C.ShiftList shifts;
+    // The source text of at most problemLimit (10000) rule expressions is kept; obsolete elements
+    // are reported in the log.
+    ScheduleXmlReader reader = new ScheduleXmlReader() { WarnObsolete = true, ExpressionLimit = this.problemLimit };
+    Scheduling.SchedulingPeriod shifts;
     using (StreamReader stream = file.CreateStreamReader()) {
-     shifts = await Task.Run(() => reader.Read(stream));
+     shifts = await Task.Run(() => reader.ReadSchedule(stream));
     }
     if (shifts == null) {
      this.progress.Close();
@@ -406,9 +408,9 @@ namespace Optimization {
      this.RestoreOutput();
      return false;
     }
-    shifts.FileName = file.FileName;
+    shifts.Title = file.FileName;
     this.progress.Message = "Initialising problem data...";
-    ClonedRosterState state = await Task.Run(() => new ClonedRosterState(new global::C.RuleSet(new global::C.Roster(shifts))));
+    ClonedRosterState state = await Task.Run(() => new ClonedRosterState(new Scheduling.Solution(new Scheduling.ScheduleSolution(shifts))));
     this.window.CloseRoster(true);
     bool opened = this.window.OpenRoster(state, SearchModeKind.Secondary);
     this.RestoreOutput();
@@ -437,10 +439,10 @@ namespace Optimization {
    }
    try {
     this.progress.Message = "Parsing solution XML...";
-    ScheduleSolutionReader solutionReader = new ScheduleSolutionReader();
-    ScheduleSolution solution;
+    App.Rules.ScheduleReader solutionReader = new App.Rules.ScheduleReader();
+    ShiftAssigner solution;
     using (StreamReader stream = solutionFile.CreateStreamReader()) {
-     solution = await Task.Run(() => solutionReader.Read(stream));
+     solution = await Task.Run(() => solutionReader.LoadText(stream));
     }
     if (solution == null) {
      this.progress.Close();
@@ -449,7 +451,7 @@ namespace Optimization {
     }
     if (problemFile == null) {
      Directory.SetCurrentDirectory(Path.GetDirectoryName(solutionFile.FileName));
-     string problemPath = Path.GetFullPath(solution.GetProblemPath());
+     string problemPath = Path.GetFullPath(solution.Name);
      problemFile = new DiskFile(problemPath);
     }
     this.progress.Message = "Validating problem XML...";
@@ -457,22 +459,22 @@ namespace Optimization {
      return null;
     }
     this.progress.Message = "Parsing problem XML...";
-    ScheduleProblemReader problemReader = new ScheduleProblemReader() { UseLimit = true, Limit = this.problemLimit };
+    ScheduleXmlReader problemReader = new ScheduleXmlReader() { WarnObsolete = true, ExpressionLimit = this.problemLimit };
     using (StreamReader stream = problemFile.CreateStreamReader()) {
-     global::C.ShiftList shifts = await Task.Run(() => problemReader.Read(stream));
+     Scheduling.SchedulingPeriod shifts = await Task.Run(() => problemReader.ReadSchedule(stream));
      if (shifts == null) {
       this.progress.Close();
       this.ShowError("Problem loading " + problemFile.FileName, output.ToString());
       return null;
      }
-     shifts.FileName = problemFile.FileName;
+     shifts.Title = problemFile.FileName;
      this.progress.Message = "Initialising problem data...";
-     global::C.RuleSet rules = await Task.Run(() => {
-      global::C.Roster roster = new global::C.Roster(shifts);
+     Scheduling.Solution rules = await Task.Run(() => {
+      Scheduling.ScheduleSolution roster = new Scheduling.ScheduleSolution(shifts);
       // The solution is applied before the RuleSet is built, so the rules start from the solved
       // roster.
-      solution.ApplyTo(roster);
-      return new global::C.RuleSet(roster);
+      solution.Assign(roster);
+      return new Scheduling.Solution(roster);
      });
      this.progress.Close();
      return new ClonedRosterState(rules);

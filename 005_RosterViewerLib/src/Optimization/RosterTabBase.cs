@@ -141,11 +141,11 @@ internal abstract class RosterTabBase
         }
     }
 
-    internal void Save()=> this.GetDocument().ActiveView.f();
+    internal void Save()=> this.GetDocument().ActiveView.ApplyNavigation();
 
-    internal void Refresh2() => this.GetDocument().ActiveView.M();
+    internal void Refresh2() => this.GetDocument().ActiveView.ApplySelection();
 
-    internal void Reset()=> this.GetDocument().ActiveView.G();
+    internal void Reset()=> this.GetDocument().ActiveView.ResetPaneOffset();
 
     internal void Close()
     {
@@ -162,7 +162,7 @@ internal abstract class RosterTabBase
         // With no document only the deactivation is skipped; the selection boxes are cleared
         // anyway, and the result is always true.
         this.GetDocument()?.Deactivate();
-        SelectionBoxManager.Current.Clear();
+        SelectionBoxManager.Current.RemoveSelectionBox();
         return true;
     }
 
@@ -175,7 +175,7 @@ internal abstract class RosterTabBase
         {
             return;
         }
-        this.GetDocument().DataPanel.a(filterString);
+        this.GetDocument().DataPanel.ShowConstraintFile(filterString);
     }
 
     /// <summary>Generate the solution XML and show it.</summary>
@@ -184,7 +184,7 @@ internal abstract class RosterTabBase
     protected async void RefreshXmlPreviewAsync(object sender, SimpleSelectionChangedEventArgs e)
     {
         ProgressDialog generatingDialog = new ProgressDialog(Window);
-        generatingDialog.aJM = "Generating XML...";
+        generatingDialog.Message = "Generating XML...";
         generatingDialog.Show();
         string xml;
         try
@@ -261,8 +261,8 @@ internal abstract class RosterTabBase
         if (GetProblemPath() == null)
         {
             MessageDialog messageBox2 = new MessageDialog(new string[1] { "OK" }, 0, 0);
-            messageBox2.A("Problem file path missing");
-            messageBox2.a("The file path to the problem is required for the problem to be saved.");
+            messageBox2.SetTitle("Problem file path missing");
+            messageBox2.SetMessage("The file path to the problem is required for the problem to be saved.");
             messageBox2.Show();
             return;
         }

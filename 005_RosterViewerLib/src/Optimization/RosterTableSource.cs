@@ -2,7 +2,7 @@
 namespace Optimization
 {
     using System;
-    using A;
+    using Rostering;
     using RosterViewerLib.SimpleFramework;
     using RosterViewerLib.SimpleFramework.Controls;
     using RosterViewerLib.SimpleFramework.Media;
@@ -17,9 +17,9 @@ namespace Optimization
         private readonly HeaderRowSet row1;
         private readonly ContentRowSet body;
 
-        internal override RowSet[] GetRowSets() => this.rows;
+        internal override RowSet[] RowSets => this.rows;
 
-        internal override ColumnSet GetColumns() => this.columns;
+        internal override ColumnSet ColumnSet => this.columns;
 
         public RosterTableSource(TableColumn[] columns, double columnheaderheight, double rowheight)
         {
@@ -32,6 +32,14 @@ namespace Optimization
             ];
         }
 
+
+        /// <summary>
+        /// Appends one content row.
+        /// </summary>
+        internal void AddRow(params ContentAndStyle[] cells)
+        {
+            body.AddRow(cells);
+        }
 
         /// <summary>
         /// Sorts the content rows in place, so row indices used by later style and height lookups
@@ -59,9 +67,9 @@ namespace Optimization
             /// <summary>
             /// The header is always exactly one row.
             /// </summary>
-            internal override int CountRows()
+            internal override int RowCount
             {
-                return 1;
+                get { return 1; }
             }
 
             internal override CellContent GetCellContent(int rowindex, int colindex)
@@ -97,15 +105,15 @@ namespace Optimization
             }
 
 
-            internal override bool IsRowHeightFixed()
+            internal override bool FixedRowHeight
             {
-                return false;
+                get { return false; }
             }
 
 
-            internal override int CountRows()
+            internal override int RowCount
             {
-                return this.employeeShiftTreeData.Length;
+                get { return this.employeeShiftTreeData.Length; }
             }
 
             /// <summary>

@@ -54,19 +54,19 @@ namespace Optimization
         internal void Offer(ICommand candidate)
         {
             // The best is tracked whether or not the candidate is stored.
-            if ((this.Items.Count == 0) || (candidate.B() < this.BestScore) || ((candidate.B() == this.BestScore) && (candidate.a() < this.BestTie)))
+            if ((this.Items.Count == 0) || (candidate.GetCategory() < this.BestScore) || ((candidate.GetCategory() == this.BestScore) && (candidate.GetScore() < this.BestTie)))
             {
-                this.BestScore = candidate.B();
-                this.BestTie = candidate.a();
+                this.BestScore = candidate.GetCategory();
+                this.BestTie = candidate.GetScore();
             }
             if (this.Items.Count < this.capacity)
             {
                 this.Items.Add(candidate);
                 // The first entry sets the worst, because worstScore starts at zero.
-                if ((this.Items.Count == 1) || (candidate.B() > this.worstScore) || ((candidate.B() == this.worstScore) && (candidate.a() > this.worstTie)))
+                if ((this.Items.Count == 1) || (candidate.GetCategory() > this.worstScore) || ((candidate.GetCategory() == this.worstScore) && (candidate.GetScore() > this.worstTie)))
                 {
-                    this.worstScore = candidate.B();
-                    this.worstTie = candidate.a();
+                    this.worstScore = candidate.GetCategory();
+                    this.worstTie = candidate.GetScore();
                     this.worstIndex = this.Items.Count - 1;
                 }
             }
@@ -75,18 +75,18 @@ namespace Optimization
                 // Once full, this overwrites the worst entry without comparing it to the
                 // candidate, so callers are expected to check CanAccept first.
                 this.Items[this.worstIndex] = candidate;
-                this.worstTie = candidate.a();
-                this.worstScore = candidate.B();
+                this.worstTie = candidate.GetScore();
+                this.worstScore = candidate.GetCategory();
                 // The new entry may not be the new worst, so every entry is rescanned. The largest
                 // B(), then the largest a() on a tie, becomes the worst.
                 for (int i = 0; i < this.Items.Count; i++)
                 {
                     ICommand item = this.Items[i];
-                    if ((item.B() > this.worstScore) || ((item.B() == this.worstScore) && (item.a() > this.worstTie)))
+                    if ((item.GetCategory() > this.worstScore) || ((item.GetCategory() == this.worstScore) && (item.GetScore() > this.worstTie)))
                     {
                         this.worstIndex = i;
-                        this.worstTie = item.a();
-                        this.worstScore = item.B();
+                        this.worstTie = item.GetScore();
+                        this.worstScore = item.GetCategory();
                     }
                 }
             }

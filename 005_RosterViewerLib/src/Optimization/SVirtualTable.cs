@@ -15,7 +15,7 @@ namespace Optimization
     {
         internal partial class DayRowSet : RowSet
         {
-            internal override int HeaderColumnCount => 1;
+            internal override int RowCount => 1;
 
             internal DayRowSet(CoverGridBase owner, double rowHeight) : base(rowHeight)
             {
@@ -38,14 +38,14 @@ namespace Optimization
                 TableHeight = rowHeight * RowCount;
             }
 
-            internal override int DataRowCount => agM.acM.Length;
+            internal override int RowCount => agM.values.Length;
 
             internal override CellContent GetCellContent(int row, int column)
             {
                 // Out-of-range or ragged positions yield empty text instead of throwing.
-                if (row >= 0 && column >= 0 && row < agM.acM.Length)
+                if (row >= 0 && column >= 0 && row < agM.values.Length)
                 {
-                    var values = agM.acM[row];
+                    var values = agM.values[row];
                     if (column < values.Length)
                     {
                         return new CellContent(CellContent.ContentType.Text, values[column].ToString());
@@ -56,7 +56,7 @@ namespace Optimization
 
             internal override CellStyle GetCellStyle(int row, int column)
             {
-                return agM.A(row, column);
+                return agM.GetCellStyle(row, column);
             }
         }
     }
@@ -65,18 +65,18 @@ namespace App.Solver.Dialogs
 {
     internal partial class InteractionHandler : VirtualTable
     {
-        protected override int FixedRowCount => 1;
-        protected override double ContentExtent => calendar.GetTotalHeight();
+        protected override int RowCount => 1;
+        internal override double TableHeight => calendar.GetTotalHeight();
 
-        internal override double ContentHeight => calendar.GetTotalHeight();
+        public override double ContentHeight => calendar.GetTotalHeight();
 
         /// <summary>
         /// The layout's row measures serve as day columns here: GetRowTop gives a day's left x and
         /// RowHeight its width. For example, 28 days at 20 wide give 560 plus LeftOffset.
         /// </summary>
-        internal override double ContentWidth => calendar.GetRowCount() * calendar.RowHeight + calendar.LeftOffset;
+        internal override double TableWidth => calendar.GetRowCount() * calendar.RowHeight + calendar.LeftOffset;
 
-        protected override int DayCount => calendar.GetRowCount();
+        protected override int ColumnCount => calendar.GetRowCount();
 
         internal void Bind(ActionQueue owner, ITableLayout layout)
         {
@@ -144,12 +144,12 @@ namespace App.Solver.Dialogs
 
         protected override void OnScroll(object sender, ScrollableElementEventArgs args)
         {
-            if (args.ScrollEventType == ScrollEventType.Scroll)
+            if (args.ScrollEventType == ScrollableElementEventType.Horizontal)
             {
-                host.TableContext.h().a(args.Delta);
+                host.TableContext.GetRowTracks.ScrollHorizontalBy(args.Delta);
             }
             // The event is always marked handled, even when it is not forwarded, so it never
-            // reaches other handlers. Only ScrollEventType.Scroll deltas reach the host.
+            // reaches other handlers. Only horizontal deltas reach the host.
             args.Handled = true;
         }
 
@@ -174,13 +174,13 @@ namespace App.Solver.Dialogs
             {
                 var sPoint = new SPoint(x, calendar.TopMargin);
                 var sPoint2 = new SPoint(x + num, calendar.TopMargin);
-                DrawingHelper.A(drawingContext, Theme.Current.ThinDarkPen, sPoint, sPoint2);
+                DrawingHelper.DrawLine(drawingContext, Theme.Current.ThinDarkPen, sPoint, sPoint2);
                 sPoint.Y += calendar.HeaderHeight;
                 sPoint2.Y += calendar.HeaderHeight;
-                DrawingHelper.A(drawingContext, Theme.Current.ThinDarkPen, sPoint, sPoint2);
+                DrawingHelper.DrawLine(drawingContext, Theme.Current.ThinDarkPen, sPoint, sPoint2);
                 sPoint.Y += calendar.FooterHeight;
                 sPoint2.Y += calendar.FooterHeight;
-                DrawingHelper.A(drawingContext, Theme.Current.ThinDarkPen, sPoint, sPoint2);
+                DrawingHelper.DrawLine(drawingContext, Theme.Current.ThinDarkPen, sPoint, sPoint2);
             }
             // Only the first tile draws the left border, and it is drawn at LeftOffset rather than
             // at x.
@@ -235,7 +235,7 @@ namespace App.Solver.Dialogs
             double num2 = calendar.TopMargin + calendar.HeaderHeight;
             double num3 = calendar.TopMargin + calendar.HeaderHeight + calendar.FooterHeight;
             SPoint sPoint = new SPoint(num, top + calendar.LeftMargin);
-            SPoint sPoint2 = new SPoint(num, num2 + calendar.abs);
+            SPoint sPoint2 = new SPoint(num, num2 + calendar.rightMargin);
             int i = week * 7;
             double num4 = calendar.GetRowTop(i);
             int weekNumber = week + 1;
@@ -261,7 +261,7 @@ namespace App.Solver.Dialogs
                 {
                     double xOffset = (num7 - width) / 2.0;
                     double num8 = num4 + xOffset;
-                    DrawingHelper.A(drawingContext, simpleFormattedText, Theme.Current.ForegroundBrush, new SPoint(num8, calendar.Gap));
+                    DrawingHelper.DrawText(drawingContext, simpleFormattedText, Theme.Current.ForegroundBrush, new SPoint(num8, calendar.Gap));
                 }
                 weekNumber++;
                 num4 = num6;
@@ -297,11 +297,11 @@ namespace App.Solver.Dialogs
                 // Centers the text inside the day. With RowHeight 20 and text width 12, it starts
                 // 4 past the day's left edge.
                 sPoint.X = num4 - calendar.RowHeight + xOffset;
-                DrawingHelper.A(drawingContext, simpleFormattedText2, Theme.Current.ForegroundBrush, sPoint);
+                DrawingHelper.DrawText(drawingContext, simpleFormattedText2, Theme.Current.ForegroundBrush, sPoint);
                 var simpleFormattedText3 = new SimpleFormattedText(str2.ToString(), Theme.Current.Culture, Theme.Current.DefaultGlyphTypeface, 10.0, calendar.RowHeight, SimpleTextTrimming.CharacterEllipsis, 1, false);
                 xOffset = (calendar.RowHeight - simpleFormattedText3.Width) / 2.0;
                 sPoint2.X = num4 - calendar.RowHeight + xOffset;
-                DrawingHelper.A(drawingContext, simpleFormattedText3, Theme.Current.ForegroundBrush, sPoint2);
+                DrawingHelper.DrawText(drawingContext, simpleFormattedText3, Theme.Current.ForegroundBrush, sPoint2);
                 num4 += calendar.RowHeight;
                 dateTime = dateTime.AddDays(1.0);
             }
@@ -319,7 +319,7 @@ namespace App.Solver.Dialogs
             return calendar.GetRowTop(column);
         }
 
-        protected override (double startX, double endX) GetCellHorizontalContentBounds(int row, int column)
+        protected override (double, double) GetCellHorizontalContentBounds(int row, int column)
         {
             return GetColumnBounds(column);
         }
@@ -333,7 +333,7 @@ namespace App.Solver.Dialogs
             return (num2, item);
         }
 
-        protected override (double startY, double endY) GetCellVerticalContentBounds(int row, int column)
+        protected override (double, double) GetCellVerticalContentBounds(int row, int column)
         {
             return (0.0, TableHeight);
         }
@@ -343,7 +343,7 @@ namespace App.Solver.Dialogs
             return TableHeight;
         }
 
-        protected override (double cellWidth, double cellHeight) GetCellSize(int row, int column)
+        protected override (double, double) GetCellSize(int row, int column)
         {
             return (calendar.RowHeight, TableHeight);
         }
@@ -430,9 +430,9 @@ namespace App.Solver.Dialogs
             double num = calendar.HeaderHeight + calendar.FooterHeight;
             double top = calendar.TopMargin;
             double num2 = calendar.TopMargin + calendar.HeaderHeight + calendar.FooterHeight;
-            DrawingHelper.A(drawingContext, Theme.Current.HighlightBrush, (Pen)null, new SRect(0.0, top, calendar.RowHeight, num - 1.0));
-            DrawingHelper.A(drawingContext, Theme.Current.HighlightBorderPen, new SPoint(0.0, top), new SPoint(0.0, num2 - 1.0));
-            DrawingHelper.A(drawingContext, Theme.Current.HighlightBorderPen, new SPoint(calendar.RowHeight, top), new SPoint(calendar.RowHeight, num2 - 1.0));
+            DrawingHelper.DrawRectangle(drawingContext, Theme.Current.HighlightBrush, (Pen)null, new SRect(0.0, top, calendar.RowHeight, num - 1.0));
+            DrawingHelper.DrawLine(drawingContext, Theme.Current.HighlightBorderPen, new SPoint(0.0, top), new SPoint(0.0, num2 - 1.0));
+            DrawingHelper.DrawLine(drawingContext, Theme.Current.HighlightBorderPen, new SPoint(calendar.RowHeight, top), new SPoint(calendar.RowHeight, num2 - 1.0));
             highlightVisual.Opacity = opacity;
             drawingContext.Close();
             highlightVisual.Transform = translateTransform;
@@ -457,6 +457,16 @@ namespace App.Solver.Dialogs
                 highlightVisual.Opacity = 0.0;
             }
         }
+
+        private ActionQueue host;
+
+        private ITableLayout calendar;
+
+        protected STranslateTransform translateTransform;
+
+        protected TileVisual highlightVisual;
+
+        private int hoverIndex;
 
         public InteractionHandler()
         {

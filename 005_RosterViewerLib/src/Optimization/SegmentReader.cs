@@ -14,11 +14,11 @@ namespace Optimization
             source = b;
         }
         /// <summary>
-        /// Offset comes from the grid's A, not from this reader.
+        /// Offset comes from the grid's GetValue, not from this reader.
         /// </summary>
         internal int GetOffset(int b)
         {
-            return source.A(b);
+            return source.GetValue(b);
         }
     }
 }

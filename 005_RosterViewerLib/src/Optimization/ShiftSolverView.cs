@@ -7,7 +7,7 @@ using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework;
 using D;
 using App.Solver.Dialogs;
-using A;
+using Rostering;
 using RosterViewerLib;
 using ConstraintsBrowser;
 using Optimization;
@@ -32,30 +32,30 @@ namespace CoverGrid
 {
 	internal class ShiftTimelineLayout : ITableLayout
 	{
-		internal ShiftTimelineLayout(ShiftPanelContext context, ShiftSource source)
+		internal ShiftTimelineLayout(RosterViewModel context, SolverAdapter source)
 		{
 			this.context = context;
 			this.Source = source;
-			RosterDays days = this.GetSource().Days();
-			this.CellHeight = SimpleGraphicsInterface.RoundToExactPixelsY(50.0);
-			this.BoxHeight = 18.0;
-			this.CellWidth = SimpleGraphicsInterface.RoundToExactPixelsX(16.0);
+			RosterDays days = this.GetSource().GetDays();
+			this.ColumnWidth = SimpleGraphicsInterface.RoundToExactPixelsY(50.0);
+			this.MinColumnWidth = 18.0;
+			this.RowHeight = SimpleGraphicsInterface.RoundToExactPixelsX(16.0);
 			this.HeaderIndent = 11.0;
 			this.HeaderHeight = SimpleGraphicsInterface.RoundToExactPixelsY(20.0);
 			this.DayLabelHeight = SimpleGraphicsInterface.RoundToExactPixelsY(16.0);
-			this.RowHeight = SimpleGraphicsInterface.RoundToExactPixelsY(36.0);
+			this.TimeLabelHeight = SimpleGraphicsInterface.RoundToExactPixelsY(36.0);
 			// The 2 extra pixels sit below the header, the day label and one row.
-			this.totalHeight = this.HeaderHeight + this.DayLabelHeight + this.RowHeight + SimpleGraphicsInterface.RoundToExactPixelsY(2.0);
+			this.totalHeight = this.HeaderHeight + this.DayLabelHeight + this.TimeLabelHeight + SimpleGraphicsInterface.RoundToExactPixelsY(2.0);
 			this.LeftAdjust = -4.0;
 			this.RightAdjust = 4.0;
 			this.SeparatorGap = 2.0;
 			this.SeparatorWidth = SimpleGraphicsInterface.RoundToExactPixelsX(20.0);
-			this.TopMargin = SimpleGraphicsInterface.RoundToExactPixelsY(22.0);
-			this.BottomMargin = SimpleGraphicsInterface.RoundToExactPixelsY(22.0);
+			this.RowLabelHeight = SimpleGraphicsInterface.RoundToExactPixelsY(22.0);
+			this.ColumnLabelHeight = SimpleGraphicsInterface.RoundToExactPixelsY(22.0);
 			this.BorderWidth = 2.0;
 			// Centres the box vertically in the cell. With the unrounded values, (50 - 18) / 2 =
 			// 16.
-			this.VerticalInset = (this.CellHeight - this.BoxHeight) / 2.0;
+			this.VerticalInset = (this.ColumnWidth - this.MinColumnWidth) / 2.0;
 			this.LeftMargin = 40.0;
 			List<int> list = new List<int>();
 			this.SeparatorAfter = new bool[days.Days.Length];
@@ -65,44 +65,44 @@ namespace CoverGrid
 			for (int i = 0; i < days.Days.Length - 1; i++)
 			{
 				RosterDay df = days.Days[i];
-				bool flag = df.NextFirstSlot == df.FirstSlot + df.SlotCount();
+				bool flag = df.NextFirstSlot == df.FirstColumn + df.GetColumnCount();
 				if (flag)
 				{
 					this.SeparatorAfter[i] = true;
-					list.Add(df.FirstSlot + df.SlotCount() - 1);
+					list.Add(df.FirstColumn + df.GetColumnCount() - 1);
 				}
 			}
 			this.SeparatorIndices = list.ToArray();
 			List<double> list2 = new List<double>();
 			// The running position starts one cell in. Each separator offset is the day's end,
-			// minus one cell, plus SeparatorWidth. With ContentStart 0, CellWidth 16 and a 4-slot
+			// minus one cell, plus SeparatorWidth. With LeftOffset 0, RowHeight 16 and a 4-slot
 			// day: 16 + 64 = 80, and the offset is 80 - 16 + 20 = 84.
-			double num = this.ContentStart + this.CellWidth;
+			double num = this.LeftOffset + this.RowHeight;
 			for (int j = 0; j < days.DayCount; j++)
 			{
 				RosterDay df2 = days.Days[j];
-				num += this.CellWidth * (double)df2.SlotCount();
+				num += this.RowHeight * (double)df2.GetColumnCount();
 				// SeparatorAfter has one entry per day, so DayCount must not exceed Days.Length.
 				bool flag2 = this.SeparatorAfter[j];
 				if (flag2)
 				{
-					double item = num - this.CellWidth + this.SeparatorWidth;
+					double item = num - this.RowHeight + this.SeparatorWidth;
 					list2.Add(item);
 					num += this.SeparatorWidth;
 				}
 			}
 			this.SeparatorOffsets = list2.ToArray();
-			this.SlotLabels = new string[days.SlotCount];
-			this.SlotStarts = new DateTime[days.SlotCount];
+			this.SlotLabels = new string[days.ColumnCount];
+			this.SlotStarts = new DateTime[days.ColumnCount];
 			// num2 runs across all days, so SlotLabels and SlotStarts are indexed by global slot.
-			// The day slot counts must add up to days.SlotCount, or the index goes out of range.
+			// The day slot counts must add up to days.ColumnCount, or the index goes out of range.
 			int num2 = 0;
 			int slotMinutes = days.SlotMinutes;
 			for (int k = 0; k < days.DayCount; k++)
 			{
 				RosterDay df3 = days.Days[k];
-				DateTime dateTime = df3.Start();
-				for (int l = 0; l < df3.SlotCount(); l++)
+				DateTime dateTime = df3.GetStart();
+				for (int l = 0; l < df3.GetColumnCount(); l++)
 				{
 					this.SlotStarts[num2] = new DateTime(dateTime.Ticks);
 					this.SlotLabels[num2] = dateTime.ToShortDateString() + " at " + dateTime.ToString("HH:mm");
@@ -116,42 +116,42 @@ namespace CoverGrid
 			}
 		}
 
-		internal override double ItemHeight()
+		internal override double GetHeaderHeight()
 		{
-			return this.RowHeight;
+			return this.TimeLabelHeight;
 		}
 
-		internal override double TotalHeight()
+		internal override double GetTotalHeight()
 		{
 			return this.totalHeight;
 		}
 
 		internal RosterDataSet GetSource()
 		{
-			return this.Source.Data();
+			return this.Source.GetSchedule();
 		}
 
-		internal override int DayCount()
+		internal override int GetRowCount()
 		{
-			return this.GetSource().Days().DayCount;
+			return this.GetSource().GetDays().DayCount;
 		}
 
-		internal override DateTime StartDate()
+		internal override DateTime GetStartDate()
 		{
-			return this.GetSource().Days().StartDate;
+			return this.GetSource().GetDays().StartDate;
 		}
 
-		internal override RowObject[] Rows()
+		internal override RowObject[] GetRows()
 		{
 			return this.context.Rows;
 		}
 
-		internal override double GetSlotTop(int slot)
+		internal override double GetRowTop(int slot)
 		{
 			// Every separator that comes after a slot lower than this one pushes the slot along by
-			// SeparatorWidth. For example, with separators after slots 3 and 7, CellWidth 16 and
-			// SeparatorWidth 20, slot 5 starts at ContentStart + 20 + 80.
-			double num = this.ContentStart;
+			// SeparatorWidth. For example, with separators after slots 3 and 7, RowHeight 16 and
+			// SeparatorWidth 20, slot 5 starts at LeftOffset + 20 + 80.
+			double num = this.LeftOffset;
 			for (int i = 0; i < this.SeparatorIndices.Length; i++)
 			{
 				bool flag = slot <= this.SeparatorIndices[i];
@@ -161,15 +161,15 @@ namespace CoverGrid
 				}
 				num += this.SeparatorWidth;
 			}
-			return num + (double)slot * this.CellWidth;
+			return num + (double)slot * this.RowHeight;
 		}
 
-		internal override int GetSlotIndexAt(double position)
+		internal override int GetRowIndexFromY(double position)
 		{
 			// Return codes: -1 means before the content, -2 means at or past the end of the last
 			// slot, and -3 means inside a separator gap. Any value of zero or more is a global
 			// slot index.
-			double num = this.ContentStart;
+			double num = this.LeftOffset;
 			bool flag = position < num;
 			int result;
 			if (flag)
@@ -178,10 +178,10 @@ namespace CoverGrid
 			}
 			else
 			{
-				int slotCount = this.GetSource().Days().SlotCount;
-				// GetSlotTop(slotCount) is the top of the slot just past the last one, so it gives
+				int slotCount = this.GetSource().GetDays().ColumnCount;
+				// GetRowTop(slotCount) is the top of the slot just past the last one, so it gives
 				// the right edge of the content, including all separators.
-				double num2 = this.GetSlotTop(slotCount);
+				double num2 = this.GetRowTop(slotCount);
 				bool flag2 = position >= num2;
 				if (flag2)
 				{
@@ -210,7 +210,7 @@ namespace CoverGrid
 					}
 					// The cast truncates toward zero. The rounding can leave the result at
 					// slotCount, and that case is treated as past the end.
-					int num5 = (int)(num3 / this.CellWidth);
+					int num5 = (int)(num3 / this.RowHeight);
 					bool flag5 = num5 < slotCount;
 					if (flag5)
 					{
@@ -227,7 +227,7 @@ namespace CoverGrid
 
 		internal double GetSlotCenter(int slot)
 		{
-			return this.GetRowTop(slot) + this.CellHeight / 2.0;
+			return this.GetColumnX(slot) + this.ColumnWidth / 2.0;
 		}
 
 		internal ValueTuple<double, double> GetSlotSpan(int day)
@@ -235,13 +235,13 @@ namespace CoverGrid
 			// An empty day has no FirstSlot to place it, so it starts where the previous day ends.
 			// This recurses back through runs of empty days, and day 0 falls back to the top of
 			// slot 0.
-			RosterDay rosterDay = this.GetSource().Days().Days[day];
+			RosterDay rosterDay = this.GetSource().GetDays().Days[day];
 			double start;
-			if (rosterDay.SlotCount() == 0)
+			if (rosterDay.GetColumnCount() == 0)
 			{
 				if (day == 0)
 				{
-					start = this.GetSlotTop(0);
+					start = this.GetRowTop(0);
 				}
 				else
 				{
@@ -250,9 +250,9 @@ namespace CoverGrid
 			}
 			else
 			{
-				start = this.GetSlotTop(rosterDay.FirstSlot);
+				start = this.GetRowTop(rosterDay.FirstColumn);
 			}
-			double end = start + (double)rosterDay.SlotCount() * this.CellWidth;
+			double end = start + (double)rosterDay.GetColumnCount() * this.RowHeight;
 			// The span includes the day's trailing separator, so consecutive spans touch with no
 			// gap.
 			if (this.SeparatorAfter[day])
@@ -262,9 +262,9 @@ namespace CoverGrid
 			return new ValueTuple<double, double>(start, end);
 		}
 
-		internal override int GetDayIndex(int slot)
+		internal override int GetDisplayIndex(int slot)
 		{
-			return RowProvider.GetDayIndex(this.GetSource().Days(), slot);
+			return RowProvider.GetDayIndex(this.GetSource().GetDays(), slot);
 		}
 
 		internal double HeaderIndent;
@@ -273,7 +273,7 @@ namespace CoverGrid
 
 		internal readonly double DayLabelHeight;
 
-		internal readonly double RowHeight;
+		internal readonly double TimeLabelHeight;
 
 		internal double LeftAdjust;
 
@@ -301,34 +301,34 @@ namespace CoverGrid
 
 		internal double[] SeparatorOffsets;
 
-		internal ShiftSource Source;
+		internal SolverAdapter Source;
 
-		private ShiftPanelContext context;
+		private RosterViewModel context;
 	}
 
 	internal partial class ShiftSolverPanel : GridBuilder
 	{
-		internal ShiftSolverPanel(ShiftPanelContext context)
+		internal ShiftSolverPanel(RosterViewModel context)
 		{
 			// Layout has to exist before the presenter and the grids that take it. Initialize runs
 			// last because the overrides it may call return these fields.
-			this.Layout = new ShiftTimelineLayout(context, context.Source());
+			this.Layout = new ShiftTimelineLayout(context, context.GetSolver());
 			this.Panel = context;
 			this.rowProvider = new RowProvider(this);
 			this.presenter = new GridPresenter(this.Layout);
 			// Attach needs rowProvider, so rowProvider is created first.
-			this.Presenter().Attach(this.RowSupplier(), this.Layout);
-			this.store = new RowSource(this);
+			this.Presenter().Bind(this.RowSupplier(), this.Layout);
+			this.store = new ShiftGrid(this);
 			this.columns = new ShiftSolverGrid(this, this.Layout.GetSource());
 			this.cellSource = new CellSource(this, this.store);
-			SelectionModel selection = new SelectionModel(this.Layout, this.store);
+			CoverRequirementRow selection = new CoverRequirementRow(this.Layout, this.store);
 			this.actions = new RosterCanvas(this, selection);
-			this.Initialize();
+			this.Build();
 		}
 
-		internal override ITableLayout LayoutModel()
+		internal override ITableLayout GetMetrics
 		{
-			return this.Layout;
+			get { return this.Layout; }
 		}
 
 		private RowProvider RowSupplier()
@@ -336,9 +336,9 @@ namespace CoverGrid
 			return this.rowProvider;
 		}
 
-		internal override ActionQueue Provider()
+		internal override ActionQueue GetPane
 		{
-			return this.RowSupplier();
+			get { return this.RowSupplier(); }
 		}
 
 		private GridPresenter Presenter()
@@ -346,55 +346,55 @@ namespace CoverGrid
 			return this.presenter;
 		}
 
-		internal override InteractionHandler Coordinator()
+		internal override InteractionHandler GetCommands
 		{
-			return this.Presenter();
+			get { return this.Presenter(); }
 		}
 
-		internal override CoverGridBase Store()
+		internal override CoverGridBase GetSelection
 		{
-			return this.store;
+			get { return this.store; }
 		}
 
-		internal override SortableTableSource Columns()
+		internal override SortableTableSource GetNavigator
 		{
-			return this.columns;
+			get { return this.columns; }
 		}
 
-		internal override ActionSet Actions()
+		internal override ActionSet GetPlanBinding
 		{
-			return this.actions;
+			get { return this.actions; }
 		}
 
-		internal override CellSource CellProvider()
+		internal override CellSource GetFixedFrame
 		{
-			return this.cellSource;
+			get { return this.cellSource; }
 		}
 
-		internal override RosterViewerWindow Window()
+		internal override RosterViewerWindow GetWindow
 		{
-			return this.Panel.Window();
+			get { return this.Panel.Window; }
 		}
 
-		internal override IHost Owner()
+		internal override IHost GetPresenter
 		{
-			return this.Panel;
+			get { return this.Panel; }
 		}
 
-		protected override void ApplyColumns()
+		protected override void RefreshLayout()
 		{
-			GridBuilder.ApplyColumnLayout((ReadOnlyTable)base.EmployeeTable(), RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
-			GridBuilder.ApplyColumnLayout((ReadOnlyTable)this.CellProvider(), RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+			GridBuilder.ApplyColumnWidths((ReadOnlyTable)base.GetScrollFrame, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+			GridBuilder.ApplyColumnWidths(this.GetFixedFrame, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 
-		internal override void SelectRow(RowObject row)
+		internal override void ApplyRow(RowObject row)
 		{
 			// A null row leaves the selection unchanged. Any other row must be a ShiftRowObject,
 			// or the cast throws.
 			if (row != null)
 			{
-				RuleSet ruleSet = ((ShiftRowObject)row).RuleSet;
-				this.Panel.Selection.Select(ruleSet, false);
+				RuleSet ruleSet = ((EmployeeRow2)row).Employee;
+				this.Panel.DataPanel.ShowItem(ruleSet, false);
 			}
 		}
 
@@ -402,7 +402,17 @@ namespace CoverGrid
 
 		private readonly CellSource cellSource;
 
-		internal ShiftPanelContext Panel;
+		private readonly RowProvider rowProvider;
+
+		private readonly GridPresenter presenter;
+
+		private readonly ShiftGrid store;
+
+		private readonly ShiftSolverGrid columns;
+
+		private readonly RosterCanvas actions;
+
+		internal RosterViewModel Panel;
 	}
 
 	internal class RemoveShiftMenuItem : SimpleMenuItem
@@ -413,7 +423,7 @@ namespace CoverGrid
 			this.Header = "Remove shift";
 			this.Click += delegate(object sender, MenuItemClickedEventArgs e)
 			{
-				this.actions.RemoveShift();
+				this.actions.DeleteAssignment();
 			};
 		}
 
@@ -437,7 +447,7 @@ namespace CoverGrid
 			}
 			this.Click += delegate(object sender, MenuItemClickedEventArgs e)
 			{
-				this.actions.RemoveSelectedShifts();
+				this.actions.DeleteSelectedAssignments();
 			};
 		}
 
@@ -452,10 +462,10 @@ namespace CoverGrid
 			RosterDataSet rosterDataSet = layout.GetSchedule();
 			// The cover grid always has a single row. It holds one cell per day in that row.
 			this.rowCount = 1;
-			int dayCount = rosterDataSet.Days().DayCount;
-			this.cells = new CoverCell[this.Length()][];
+			int dayCount = rosterDataSet.GetDays().DayCount;
+			this.cells = new CoverCell[this.Length][];
 			int num = 0;
-			for (int i = 0; i < this.Length(); i++)
+			for (int i = 0; i < this.Length; i++)
 			{
 				this.cells[num] = new CoverCell[dayCount];
 				for (int j = 0; j < dayCount; j++)
@@ -466,9 +476,9 @@ namespace CoverGrid
 			}
 		}
 
-		internal override int Length()
+		internal override int Length
 		{
-			return this.rowCount;
+			get { return this.rowCount; }
 		}
 
 		internal override string ReadText(int row, int column)
@@ -480,7 +490,7 @@ namespace CoverGrid
 			bool flag = DoubleTolerance.IsGreaterOrEqual(num2, 0.0);
 			if (flag)
 			{
-				stringBuilder.Append(Environment.NewLine + "Assigned: " + Schedule.Format(num2));
+				stringBuilder.Append(Environment.NewLine + "Assigned: " + Calendar.Format(num2));
 			}
 			return stringBuilder.ToString();
 		}
@@ -498,7 +508,7 @@ namespace CoverGrid
 			else
 			{
 				CoverCell cell = this.cells[num][column];
-				result = new ValueTuple<string, bool>(Schedule.Format(cell.CountAssigned()), cell.HasWarning());
+				result = new ValueTuple<string, bool>(Calendar.Format(cell.CountAssigned()), cell.HasWarning());
 			}
 			return result;
 		}
@@ -526,7 +536,7 @@ namespace CoverGrid
 				double num = 0.0;
 				foreach (RuleSet dr in this.data.RuleSets)
 				{
-					bool flag = dr.Slots[this.slotIndex] != null;
+					bool flag = dr.DayAssignments[this.slotIndex] != null;
 					if (flag)
 					{
 						num += 1.0;
@@ -549,26 +559,26 @@ namespace CoverGrid
 
 	internal class ShiftHeaderLayout : ITableLayout
 	{
-		internal ShiftHeaderLayout(ShiftPanelContext context)
+		internal ShiftHeaderLayout(RosterViewModel context)
 		{
 			this.context = context;
-			this.CellHeight = SimpleGraphicsInterface.RoundToExactPixelsY(46.0);
-			this.CellWidth = SimpleGraphicsInterface.RoundToExactPixelsX(64.0);
-			this.BoxWidth = 48.0;
-			this.BoxHeight = 34.0;
-			RosterDays days = this.GetDataSource().Data().Days();
+			this.ColumnWidth = SimpleGraphicsInterface.RoundToExactPixelsY(46.0);
+			this.RowHeight = SimpleGraphicsInterface.RoundToExactPixelsX(64.0);
+			this.MaxLabelWidth = 48.0;
+			this.MinColumnWidth = 34.0;
+			RosterDays days = this.GetDataSource().GetSchedule().GetDays();
 			// ColumnLabels has one entry per day. SlotStarts is indexed by global slot, as in
 			// ShiftTimelineLayout.
 			this.ColumnLabels = new string[days.DayCount];
-			this.SlotStarts = new DateTime[days.SlotCount];
+			this.SlotStarts = new DateTime[days.ColumnCount];
 			int num = 0;
 			int slotMinutes = days.SlotMinutes;
 			for (int i = 0; i < days.DayCount; i++)
 			{
 				RosterDay df = days.Days[i];
-				DateTime dateTime = df.Start();
+				DateTime dateTime = df.GetStart();
 				this.ColumnLabels[i] = dateTime.ToString("dd MMM yyyy");
-				for (int j = 0; j < df.SlotCount(); j++)
+				for (int j = 0; j < df.GetColumnCount(); j++)
 				{
 					this.SlotStarts[num] = new DateTime(dateTime.Ticks);
 					dateTime = dateTime.AddMinutes((double)slotMinutes);
@@ -577,51 +587,51 @@ namespace CoverGrid
 			}
 		}
 
-		internal override int DayCount()
+		internal override int GetRowCount()
 		{
-			return this.GetSchedule().Days().DayCount;
+			return this.GetSchedule().GetDays().DayCount;
 		}
 
-		internal override DateTime StartDate()
+		internal override DateTime GetStartDate()
 		{
-			return this.GetSchedule().Days().StartDate;
+			return this.GetSchedule().GetDays().StartDate;
 		}
 
 		internal RosterDataSet GetSchedule()
 		{
-			return this.GetDataSource().Data();
+			return this.GetDataSource().GetSchedule();
 		}
 
 		internal double GetColumnCenter(int column)
 		{
-			return this.GetRowTop(column) + this.CellHeight / 2.0;
+			return this.GetColumnX(column) + this.ColumnWidth / 2.0;
 		}
 
 		internal double GetColumnLabelX(int column)
 		{
 			// Centres the label box within the cell height. With the unrounded values, (46 - 34) /
 			// 2 = 6.
-			return this.GetRowTop(column) + (this.CellHeight - this.BoxHeight) / 2.0;
+			return this.GetColumnX(column) + (this.ColumnWidth - this.MinColumnWidth) / 2.0;
 		}
 
 		internal double GetColumnTop(int column)
 		{
 			// Centres the box within the cell width. With the unrounded values, (64 - 48) / 2 = 8.
-			return this.GetSlotTop(column) + (this.CellWidth - this.BoxWidth) / 2.0;
+			return this.GetRowTop(column) + (this.RowHeight - this.MaxLabelWidth) / 2.0;
 		}
 
-		internal override RowObject[] Rows()
+		internal override RowObject[] GetRows()
 		{
 			return this.context.Rows;
 		}
 
-		internal ShiftSource GetDataSource()
+		internal SolverAdapter GetDataSource()
 		{
-			return this.context.Source();
+			return this.context.GetSolver();
 		}
 
 		internal DateTime[] SlotStarts = new DateTime[0];
 
-		private ShiftPanelContext context;
+		private RosterViewModel context;
 	}
 }

@@ -20,8 +20,39 @@ namespace Optimization {
         // Returns the rows that the data source represents.
         protected abstract ITableLayout CreateRows();
 
-        internal override ColumnSet GetColumnSet() {
-            return this.columns2;
+        internal override ColumnSet ColumnSet => this.columns2;
+
+        // One header row of the column titles.
+        internal class HeadRowSet : RowSet {
+            private readonly SortableTableSource source;
+
+            internal HeadRowSet(SortableTableSource source, double rowHeight) : base(rowHeight) {
+                this.source = source;
+                this.TableHeight = rowHeight;
+            }
+
+            internal override int RowCount => 1;
+
+            internal override CellContent GetCellContent(int row, int column) {
+                return new CellContent(CellContent.ContentType.Header, this.source.ColumnSet.Columns[column].HeaderTitle);
+            }
+        }
+
+        // The rows of 'rowArray', each cell shown as its text at drawing time.
+        internal class BodyRowSet : RowSet {
+            private readonly SortableTableSource source;
+
+            internal BodyRowSet(SortableTableSource source, double rowHeight) : base(rowHeight) {
+                this.source = source;
+                this.TableHeight = rowHeight * this.RowCount;
+            }
+
+            internal override int RowCount => this.source.rowArray.Length;
+
+            internal override CellContent GetCellContent(int row, int column) {
+                object cell = this.source.rowArray[row][column];
+                return new CellContent(CellContent.ContentType.Text, cell == null ? "" : cell.ToString());
+            }
         }
 
         internal override void SortColumn(int aColNumber, TableColumn.SortOrder aSortOrder) {

@@ -9,7 +9,7 @@ namespace Optimization
     /// </summary>
     internal class SwapShiftsDepthOneSearch
     {
-        internal A.IStopCriterion stopCondition;
+        internal Rostering.IFilter stopCondition;
         internal long movesTested;
         internal bool verbose;
         internal bool skipZeroPenaltyMoves;
@@ -33,14 +33,14 @@ namespace Optimization
         /// Tries block sizes 1 up to maxBlockSize over every group and returns the number of
         /// improving moves recorded; the roster is left as it was found.
         /// </summary>
-        internal int Search(A.Roster roster, A.Evaluator evaluator, SearchStatistics statistics, IProgressSink progress, int maxChanges)
+        internal int Search(Rostering.Roster roster, Rostering.SwapFeasibilityChecker evaluator, TopNCollector statistics, IProgressSink progress, int maxChanges)
         {
             if (useTimeLimit)
             {
                 deadline = DateTime.UtcNow.AddSeconds(timeLimitSeconds);
             }
 
-            int dayCount = roster.Dw.dl;
+            int dayCount = roster.problem.DayCount;
             // Clamps the field itself, so a later call on a shorter schedule keeps the smaller
             // value.
             if (maxBlockSize > dayCount)
@@ -51,16 +51,16 @@ namespace Optimization
             int totalImprovingMoves = 0;
             aborted = false;
 
-            A.Schedule schedule = roster.Dw;
-            int shiftCount = schedule.A();
+            Rostering.Calendar schedule = roster.problem;
+            int shiftCount = schedule.ShiftTypeCount();
             // One slot past the shift count is sized for the day-off shift, which is always
             // allowed even if it lies outside the loop's range.
             allowedShifts = new bool[shiftCount + 1];
-            allowedShifts[roster.DO] = true;
+            allowedShifts[roster.unassignedShift] = true;
             shiftRestrictionsPresent = false;
             for (int shift = 0; shift < shiftCount; shift++)
             {
-                if (!schedule.a(shift).Et)
+                if (!schedule.GetShiftType(shift).IsActive)
                 {
                     shiftRestrictionsPresent = true;
                     allowedShifts[shift] = false;
@@ -76,18 +76,18 @@ namespace Optimization
             for (int blockSize = 1; blockSize <= maxBlockSize; blockSize++)
             {
                 int improvingMoves = 0;
-                for (int index = 0; index < roster.DX.Length; index++)
+                for (int index = 0; index < roster.employees.Length; index++)
                 {
-                    improvingMoves += SearchGroup(roster, roster.DX[index], blockSize, evaluator, statistics, progress, maxChanges);
+                    improvingMoves += SearchGroup(roster, roster.employees[index], blockSize, evaluator, statistics, progress, maxChanges);
                 }
 
                 totalImprovingMoves += improvingMoves;
-                statistics.aBV += improvingMoves;
-                progress.A("Stage : Searching for improvements", statistics);
+                statistics.Reserved += improvingMoves;
+                progress.ReportProgress("Stage : Searching for improvements", statistics);
 
                 if (verbose)
                 {
-                    a.Log2.A("After SwapShiftsDepthOne (blockSize=" + blockSize.ToString() + ") (" + improvingMoves.ToString() + " moves), roster.Penalty = " + roster.b().ToString());
+                    Rostering2.Logger.Log("After SwapShiftsDepthOne (blockSize=" + blockSize.ToString() + ") (" + improvingMoves.ToString() + " moves), roster.Penalty = " + roster.GetTotalPenalty().ToString());
                 }
 
                 // Stop is checked only between block sizes here; SearchGroup also checks after
@@ -100,7 +100,7 @@ namespace Optimization
 
             if (verbose)
             {
-                a.Log2.A("New1Emp1Swp finished. Total moves tested=" + movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                Rostering2.Logger.Log("New1Emp1Swp finished. Total moves tested=" + movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
 
             return totalImprovingMoves;
@@ -113,18 +113,18 @@ namespace Optimization
         private bool ShouldStop()
         {
             return useTimeLimit && DateTime.UtcNow > deadline
-                || stopCondition != null && (stopCondition.d() || stopCondition.D());
+                || stopCondition != null && (stopCondition.Active || stopCondition.Matches());
         }
 
         /// <summary>
         /// Reports whether any day in the block from day to day + blockSize - 1 is marked fixed for
         /// the group's employee; the caller keeps day + blockSize within the schedule.
         /// </summary>
-        private static bool HasFixedDay(A.ConstraintGroup group, int day, int blockSize)
+        private static bool HasFixedDay(Rostering.EmployeeSchedule group, int day, int blockSize)
         {
             for (int offset = 0; offset < blockSize; offset++)
             {
-                if (group.cC.cl[day + offset])
+                if (group.Person.FixedDays[day + offset])
                 {
                     return true;
                 }
@@ -137,42 +137,42 @@ namespace Optimization
         /// Tries every block start for one group, setting the block to each candidate shift in
         /// turn, and undoes each trial before the next.
         /// </summary>
-        private int SearchGroup(A.Roster roster, A.ConstraintGroup group, int blockSize, A.Evaluator evaluator, SearchStatistics statistics, IProgressSink progress, int maxChanges)
+        private int SearchGroup(Rostering.Roster roster, Rostering.EmployeeSchedule group, int blockSize, Rostering.SwapFeasibilityChecker evaluator, TopNCollector statistics, IProgressSink progress, int maxChanges)
         {
             int improvingMoves = 0;
-            int dayOffShift = roster.DO;
+            int dayOffShift = roster.unassignedShift;
 
             // With this option a group whose penalty is already zero is not searched.
-            if (skipZeroPenaltyMoves && ELTERO.NRP.Core.Dbl.EQ(group.cd, 0d))
+            if (skipZeroPenaltyMoves && ELTERO.NRP.Core.Dbl.EQ(group.Cost, 0d))
             {
                 return 0;
             }
 
             // The last start is dayCount - blockSize, so the block never runs past the last day;
             // for 7 days and blockSize 2 the starts are 0 to 5.
-            for (int day = 0; day < roster.Dw.dl - blockSize + 1; day++)
+            for (int day = 0; day < roster.problem.DayCount - blockSize + 1; day++)
             {
-                if (evaluator.Bv[group.cC.cU] && HasFixedDay(group, day, blockSize))
+                if (evaluator.employeeHasLockedDays[group.Person.EmployeeIndex] && HasFixedDay(group, day, blockSize))
                 {
                     continue;
                 }
 
                 if (verbose)
                 {
-                    a.Log2.A("N/1E/1S: Swap..D1: BlockSize=" + blockSize.ToString() + " E1=" + group.cC.cK + " Day=" + day.ToString() + " Evals=" + movesTested.ToString() + " Pen=" + roster.b().ToString());
+                    Rostering2.Logger.Log("N/1E/1S: Swap..D1: BlockSize=" + blockSize.ToString() + " E1=" + group.Person.Name + " Day=" + day.ToString() + " Evals=" + movesTested.ToString() + " Pen=" + roster.GetTotalPenalty().ToString());
                 }
 
-                double penaltyBefore = roster.b();
+                double penaltyBefore = roster.GetTotalPenalty();
                 int[] originalShifts = new int[blockSize];
-                double groupPenaltyBefore = group.cd;
-                double rosterDoBefore = roster.Do;
+                double groupPenaltyBefore = group.Cost;
+                double rosterDoBefore = roster.totalPenalty;
 
                 // Any block holding a restricted shift is left alone, because removing it could
                 // not be put back under the same rules.
                 bool blocked = false;
                 for (int offset = 0; offset < originalShifts.Length; offset++)
                 {
-                    originalShifts[offset] = group.Cy[day + offset];
+                    originalShifts[offset] = group.Assignments[day + offset];
                     if (!allowedShifts[originalShifts[offset]])
                     {
                         blocked = true;
@@ -187,20 +187,20 @@ namespace Optimization
 
                 // Takes the original block off the roster and adds back its penalty change; this
                 // is balanced by the restore after the shift loop.
-                roster.A(group, day, originalShifts);
-                roster.DP += roster.A(originalShifts, day, group, true);
+                roster.ReleaseAssignments(group, day, originalShifts);
+                roster.rulePenalty += roster.ComputeDelta(originalShifts, day, group, true);
 
                 // The bound is inclusive so the day-off shift itself is also a candidate.
                 for (int shift = 0; shift <= dayOffShift; shift++)
                 {
-                    if (shiftRestrictionsPresent && shift != dayOffShift && !roster.Dw.a(shift).Et)
+                    if (shiftRestrictionsPresent && shift != dayOffShift && !roster.problem.GetShiftType(shift).IsActive)
                     {
                         continue;
                     }
 
                     // A candidate equal to the first or last original shift is skipped, so at
                     // least the block ends differ from what was there.
-                    if (!group.cC.A(shift) || originalShifts[0] == shift || originalShifts[blockSize - 1] == shift)
+                    if (!group.Person.CanWorkDay(shift) || originalShifts[0] == shift || originalShifts[blockSize - 1] == shift)
                     {
                         continue;
                     }
@@ -227,13 +227,13 @@ namespace Optimization
                         newShifts[offset] = shift;
                     }
 
-                    double groupPenalty = group.cd;
-                    double rosterDo = roster.Do;
+                    double groupPenalty = group.Cost;
+                    double rosterDo = roster.totalPenalty;
                     double addedPenalty = 0d;
 
                     // Rejected before the roster is touched, so nothing needs undoing on this
                     // path.
-                    if (group.cC.A() && group.A(day, newShifts))
+                    if (group.Person.HasCombinationRules && group.CanAssignAll(day, newShifts))
                     {
                         continue;
                     }
@@ -242,30 +242,30 @@ namespace Optimization
                     // removal above.
                     if (shift != dayOffShift)
                     {
-                        roster.A(group, newShifts, day);
-                        addedPenalty = roster.A(newShifts, day, group, false);
-                        roster.DP += addedPenalty;
+                        roster.ApplyAssignments(group, newShifts, day);
+                        addedPenalty = roster.ComputeDelta(newShifts, day, group, false);
+                        roster.rulePenalty += addedPenalty;
                     }
 
                     // Rescores the group over the block's days only, given the roster penalty
                     // before the move.
-                    group.A(penaltyBefore, day, day + blockSize - 1, false);
+                    group.ApplyWithBudget(penaltyBefore, day, day + blockSize - 1, false);
                     movesTested++;
 
-                    if (ELTERO.NRP.Core.Dbl.LT(roster.b(), penaltyBefore))
+                    if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), penaltyBefore))
                     {
                         // Negative by construction here; it is the gain passed on to the
                         // statistics.
-                        double delta = roster.b() - penaltyBefore;
-                        if (statistics.A(delta, 0))
+                        double delta = roster.GetTotalPenalty() - penaltyBefore;
+                        if (statistics.CanAccept(delta, 0))
                         {
-                            int key = progress.B(roster);
+                            int key = progress.ComputeHash(roster);
                             // The roster key filters out a state already seen, so the same roster
                             // is recorded once.
-                            if (!progress.C(key))
+                            if (!progress.ContainsHash(key))
                             {
                                 improvingMoves++;
-                                progress.A(key);
+                                progress.RecordHash(key);
 
                                 // The copies keep the recorded move unchanged when later code
                                 // reuses or changes these arrays.
@@ -274,12 +274,12 @@ namespace Optimization
                                 int[] newShiftsCopy = new int[newShifts.Length];
                                 Array.Copy(newShifts, newShiftsCopy, newShifts.Length);
 
-                                ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Single2, delta, changes);
-                                move.afQ = group;
-                                move.afS = day;
-                                move.afR = oldShiftsCopy;
-                                move.afr = newShiftsCopy;
-                                statistics.A(move);
+                                ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Single, delta, changes);
+                                move.employee = group;
+                                move.startDay = day;
+                                move.newShifts = oldShiftsCopy;
+                                move.oldShifts = newShiftsCopy;
+                                statistics.Offer(move);
                             }
                         }
                     }
@@ -288,20 +288,20 @@ namespace Optimization
                     // back, mirroring how they went on.
                     if (shift != dayOffShift)
                     {
-                        roster.A(group, day, newShifts);
+                        roster.ReleaseAssignments(group, day, newShifts);
                     }
 
-                    group.cd = groupPenalty;
-                    roster.Do = rosterDo;
-                    roster.DP -= addedPenalty;
+                    group.Cost = groupPenalty;
+                    roster.totalPenalty = rosterDo;
+                    roster.rulePenalty -= addedPenalty;
                 }
 
                 // Puts the original block back and restores the saved penalties, so the next day
                 // starts from the untouched roster.
-                roster.A(group, originalShifts, day);
-                group.cd = groupPenaltyBefore;
-                roster.Do = rosterDoBefore;
-                roster.DP += roster.A(originalShifts, day, group, true);
+                roster.ApplyAssignments(group, originalShifts, day);
+                group.Cost = groupPenaltyBefore;
+                roster.totalPenalty = rosterDoBefore;
+                roster.rulePenalty += roster.ComputeDelta(originalShifts, day, group, true);
 
                 // Also stops on an aborted flag raised elsewhere while the search runs.
                 if (aborted || ShouldStop())

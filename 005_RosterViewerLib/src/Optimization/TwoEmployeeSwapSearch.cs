@@ -9,7 +9,7 @@ namespace Optimization
     /// </summary>
     internal class TwoEmployeeSwapSearch
     {
-        internal A.IStopCriterion stopCondition;
+        internal Rostering.IFilter stopCondition;
         internal long movesTested;
         internal int[] blockBuffer;
         internal bool useTimeLimit;
@@ -25,17 +25,17 @@ namespace Optimization
         {
         }
 
-        internal int Search(A.Roster roster, A.Evaluator evaluator, SearchStatistics statistics, IProgressSink progress, int maxChanges)
+        internal int Search(Rostering.Roster roster, Rostering.SwapFeasibilityChecker evaluator, TopNCollector statistics, IProgressSink progress, int maxChanges)
         {
             if (useTimeLimit)
             {
                 deadline = DateTime.UtcNow.AddSeconds(timeLimitSeconds);
             }
 
-            A.Schedule schedule = roster.Dw;
-            if (maxBlockSize > schedule.dl)
+            Rostering.Calendar schedule = roster.problem;
+            if (maxBlockSize > schedule.DayCount)
             {
-                maxBlockSize = schedule.dl;
+                maxBlockSize = schedule.DayCount;
             }
 
             aborted = false;
@@ -45,13 +45,13 @@ namespace Optimization
             // Sized for the largest block after the clamp above.
             blockBuffer = new int[maxBlockSize];
 
-            int shiftCount = schedule.A();
+            int shiftCount = schedule.ShiftTypeCount();
             allowedShifts = new bool[shiftCount + 1];
-            allowedShifts[roster.DO] = true;
+            allowedShifts[roster.unassignedShift] = true;
             shiftRestrictionsPresent = false;
             for (int shift = 0; shift < shiftCount; shift++)
             {
-                if (!schedule.a(shift).Et)
+                if (!schedule.GetShiftType(shift).IsActive)
                 {
                     shiftRestrictionsPresent = true;
                     allowedShifts[shift] = false;
@@ -66,12 +66,12 @@ namespace Optimization
             {
                 int improvingMoves = SearchBlockSize(roster, blockSize, evaluator, statistics, progress, maxChanges);
                 totalImprovingMoves += improvingMoves;
-                statistics.aBV += improvingMoves;
-                progress.A("Stage : Searching for improvements", statistics);
+                statistics.Reserved += improvingMoves;
+                progress.ReportProgress("Stage : Searching for improvements", statistics);
 
                 if (verbose)
                 {
-                    a.Log2.A("After SwapShiftsDepthOne (blockSize=" + blockSize.ToString() + ") (" + improvingMoves.ToString() + " moves), roster.Penalty = " + roster.b().ToString());
+                    Rostering2.Logger.Log("After SwapShiftsDepthOne (blockSize=" + blockSize.ToString() + ") (" + improvingMoves.ToString() + " moves), roster.Penalty = " + roster.GetTotalPenalty().ToString());
                 }
 
                 if (ShouldStop())
@@ -82,7 +82,7 @@ namespace Optimization
 
             if (verbose)
             {
-                a.Log2.A("Vrt2Emp1Swp. Total moves tested=" + movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                Rostering2.Logger.Log("Vrt2Emp1Swp. Total moves tested=" + movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
 
             return totalImprovingMoves;
@@ -93,14 +93,14 @@ namespace Optimization
             // True when the deadline has passed or the stop criterion reports either condition; a
             // null criterion is ignored.
             return useTimeLimit && DateTime.UtcNow > deadline
-                || stopCondition != null && (stopCondition.d() || stopCondition.D());
+                || stopCondition != null && (stopCondition.Active || stopCondition.Matches());
         }
 
-        private static bool HasFixedDay(A.ConstraintGroup group, int day, int blockSize)
+        private static bool HasFixedDay(Rostering.EmployeeSchedule group, int day, int blockSize)
         {
             for (int offset = 0; offset < blockSize; offset++)
             {
-                if (group.cC.cl[day + offset])
+                if (group.Person.FixedDays[day + offset])
                 {
                     return true;
                 }
@@ -128,11 +128,11 @@ namespace Optimization
         /// <summary>
         /// Same test read directly from the group's days day to day + blockSize - 1.
         /// </summary>
-        private bool AreGroupShiftsAllowed(A.ConstraintGroup group, int day, int blockSize)
+        private bool AreGroupShiftsAllowed(Rostering.EmployeeSchedule group, int day, int blockSize)
         {
             for (int offset = 0; offset < blockSize; offset++)
             {
-                if (!allowedShifts[group.Cy[day + offset]])
+                if (!allowedShifts[group.Assignments[day + offset]])
                 {
                     return false;
                 }
@@ -145,26 +145,26 @@ namespace Optimization
         /// For each first employee and block start, tries swapping that block with every other
         /// employee's same-day block; returns improving moves found.
         /// </summary>
-        private int SearchBlockSize(A.Roster roster, int blockSize, A.Evaluator evaluator, SearchStatistics statistics, IProgressSink progress, int maxChanges)
+        private int SearchBlockSize(Rostering.Roster roster, int blockSize, Rostering.SwapFeasibilityChecker evaluator, TopNCollector statistics, IProgressSink progress, int maxChanges)
         {
             // Guards a block size outside 1 to the schedule length, which would otherwise index
             // past the days.
-            if (blockSize < 1 || blockSize > roster.Dw.dl)
+            if (blockSize < 1 || blockSize > roster.problem.DayCount)
             {
                 return 0;
             }
 
             int improvingMoves = 0;
 
-            for (int firstIndex = 0; firstIndex < roster.DX.Length; firstIndex++)
+            for (int firstIndex = 0; firstIndex < roster.employees.Length; firstIndex++)
             {
-                A.ConstraintGroup first = roster.DX[firstIndex];
+                Rostering.EmployeeSchedule first = roster.employees[firstIndex];
 
-                for (int day = 0; day < roster.Dw.dl - blockSize + 1; day++)
+                for (int day = 0; day < roster.problem.DayCount - blockSize + 1; day++)
                 {
                     if (verbose)
                     {
-                        a.Log2.A("V/2E/1S: Swap..D1: BlockSize=" + blockSize.ToString() + " E1=" + first.cC.cK + " Day=" + day.ToString() + " Evals=" + movesTested.ToString() + " Pen=" + roster.b().ToString());
+                        Rostering2.Logger.Log("V/2E/1S: Swap..D1: BlockSize=" + blockSize.ToString() + " E1=" + first.Person.Name + " Day=" + day.ToString() + " Evals=" + movesTested.ToString() + " Pen=" + roster.GetTotalPenalty().ToString());
                     }
 
                     if (shiftRestrictionsPresent && !AreGroupShiftsAllowed(first, day, blockSize))
@@ -172,43 +172,43 @@ namespace Optimization
                         continue;
                     }
 
-                    if (evaluator.Bv[first.cC.cU] && HasFixedDay(first, day, blockSize))
+                    if (evaluator.employeeHasLockedDays[first.Person.EmployeeIndex] && HasFixedDay(first, day, blockSize))
                     {
                         continue;
                     }
 
-                    double penaltyBefore = roster.b();
+                    double penaltyBefore = roster.GetTotalPenalty();
                     int[] firstShifts = new int[blockSize];
-                    double firstPenaltyBefore = first.cd;
-                    double rosterDoBefore = roster.Do;
+                    double firstPenaltyBefore = first.Cost;
+                    double rosterDoBefore = roster.totalPenalty;
 
                     for (int offset = 0; offset < firstShifts.Length; offset++)
                     {
-                        firstShifts[offset] = first.Cy[day + offset];
+                        firstShifts[offset] = first.Assignments[day + offset];
                     }
 
                     // The first block is lifted once per start day and reused for every partner
                     // below.
-                    roster.A(first, day, firstShifts);
-                    roster.DP += roster.A(firstShifts, day, first, true);
+                    roster.ReleaseAssignments(first, day, firstShifts);
+                    roster.rulePenalty += roster.ComputeDelta(firstShifts, day, first, true);
 
-                    for (int secondIndex = 0; secondIndex < roster.DX.Length; secondIndex++)
+                    for (int secondIndex = 0; secondIndex < roster.employees.Length; secondIndex++)
                     {
                         if (firstIndex == secondIndex)
                         {
                             continue;
                         }
 
-                        A.ConstraintGroup second = roster.DX[secondIndex];
+                        Rostering.EmployeeSchedule second = roster.employees[secondIndex];
 
-                        if (evaluator.Bv[second.cC.cU] && HasFixedDay(second, day, blockSize))
+                        if (evaluator.employeeHasLockedDays[second.Person.EmployeeIndex] && HasFixedDay(second, day, blockSize))
                         {
                             continue;
                         }
 
                         // Each side must be able to take the other's shifts; both checks happen
                         // before any roster change.
-                        if (!second.cC.A(firstShifts))
+                        if (!second.Person.CanWorkDays(firstShifts))
                         {
                             continue;
                         }
@@ -216,10 +216,10 @@ namespace Optimization
                         int[] secondShifts = new int[blockSize];
                         for (int offset = 0; offset < secondShifts.Length; offset++)
                         {
-                            secondShifts[offset] = second.Cy[day + offset];
+                            secondShifts[offset] = second.Assignments[day + offset];
                         }
 
-                        if (!first.cC.A(secondShifts))
+                        if (!first.Person.CanWorkDays(secondShifts))
                         {
                             continue;
                         }
@@ -252,49 +252,49 @@ namespace Optimization
                             continue;
                         }
 
-                        if (first.cC.A() && first.A(day, secondShifts))
+                        if (first.Person.HasCombinationRules && first.CanAssignAll(day, secondShifts))
                         {
                             continue;
                         }
 
                         // The second block is lifted before its fixed test, so a rejection must
                         // put it back, as done just below.
-                        roster.A(second, day, secondShifts);
-                        if (second.cC.A() && second.A(day, firstShifts))
+                        roster.ReleaseAssignments(second, day, secondShifts);
+                        if (second.Person.HasCombinationRules && second.CanAssignAll(day, firstShifts))
                         {
-                            roster.A(second, secondShifts, day);
+                            roster.ApplyAssignments(second, secondShifts, day);
                             continue;
                         }
 
-                        roster.DP += roster.A(secondShifts, day, second, true);
-                        double firstPenalty = first.cd;
-                        double secondPenalty = second.cd;
-                        double rosterDo = roster.Do;
+                        roster.rulePenalty += roster.ComputeDelta(secondShifts, day, second, true);
+                        double firstPenalty = first.Cost;
+                        double secondPenalty = second.Cost;
+                        double rosterDo = roster.totalPenalty;
 
                         // Places each employee's shifts on the other; only the second placement's
                         // penalty is kept aside for the undo.
-                        roster.A(second, firstShifts, day);
-                        roster.A(first, secondShifts, day);
-                        roster.DP += roster.A(secondShifts, day, first, true);
-                        double addedPenalty = roster.A(firstShifts, day, second, false);
-                        roster.DP += addedPenalty;
+                        roster.ApplyAssignments(second, firstShifts, day);
+                        roster.ApplyAssignments(first, secondShifts, day);
+                        roster.rulePenalty += roster.ComputeDelta(secondShifts, day, first, true);
+                        double addedPenalty = roster.ComputeDelta(firstShifts, day, second, false);
+                        roster.rulePenalty += addedPenalty;
 
                         // The first group is rescored counting the second's penalty, then the
                         // second on its own, both over the block days.
-                        first.A(penaltyBefore + second.cd, day, day + blockSize - 1, false);
-                        second.A(penaltyBefore, day, day + blockSize - 1, false);
+                        first.ApplyWithBudget(penaltyBefore + second.Cost, day, day + blockSize - 1, false);
+                        second.ApplyWithBudget(penaltyBefore, day, day + blockSize - 1, false);
                         movesTested++;
 
-                        if (ELTERO.NRP.Core.Dbl.LT(roster.b(), penaltyBefore))
+                        if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), penaltyBefore))
                         {
-                            double delta = roster.b() - penaltyBefore;
-                            if (statistics.A(delta, 0))
+                            double delta = roster.GetTotalPenalty() - penaltyBefore;
+                            if (statistics.CanAccept(delta, 0))
                             {
-                                int key = progress.B(roster);
-                                if (!progress.C(key))
+                                int key = progress.ComputeHash(roster);
+                                if (!progress.ContainsHash(key))
                                 {
                                     improvingMoves++;
-                                    progress.A(key);
+                                    progress.RecordHash(key);
 
                                     int[] firstShiftsCopy = new int[firstShifts.Length];
                                     Array.Copy(firstShifts, firstShiftsCopy, firstShifts.Length);
@@ -303,35 +303,35 @@ namespace Optimization
 
                                     // Both groups and both original blocks are recorded so the
                                     // exchange can be replayed later.
-                                    ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.ahy, delta, changes);
-                                    move.afQ = first;
-                                    move.afq = second;
-                                    move.afS = day;
-                                    move.afR = firstShiftsCopy;
-                                    move.afr = secondShiftsCopy;
-                                    statistics.A(move);
+                                    ImprovingMoveRecord move = new ImprovingMoveRecord(roster, ImprovingMoveRecord.ImprovingMoveKind.Swapped, delta, changes);
+                                    move.employee = first;
+                                    move.secondEmployee = second;
+                                    move.startDay = day;
+                                    move.newShifts = firstShiftsCopy;
+                                    move.oldShifts = secondShiftsCopy;
+                                    statistics.Offer(move);
                                 }
                             }
                         }
 
                         // Undo runs in reverse: take off the swapped shifts, restore saved
                         // penalties, then put the second block back.
-                        roster.A(second, day, firstShifts);
-                        roster.A(first, day, secondShifts);
-                        roster.DP -= addedPenalty;
-                        roster.DP += roster.A(secondShifts, day, first, true);
-                        first.cd = firstPenalty;
-                        second.cd = secondPenalty;
-                        roster.Do = rosterDo;
-                        roster.A(second, secondShifts, day);
-                        roster.DP += roster.A(secondShifts, day, second, true);
+                        roster.ReleaseAssignments(second, day, firstShifts);
+                        roster.ReleaseAssignments(first, day, secondShifts);
+                        roster.rulePenalty -= addedPenalty;
+                        roster.rulePenalty += roster.ComputeDelta(secondShifts, day, first, true);
+                        first.Cost = firstPenalty;
+                        second.Cost = secondPenalty;
+                        roster.totalPenalty = rosterDo;
+                        roster.ApplyAssignments(second, secondShifts, day);
+                        roster.rulePenalty += roster.ComputeDelta(secondShifts, day, second, true);
                     }
 
                     // Restores the first employee's block and penalties before the next start day.
-                    roster.A(first, firstShifts, day);
-                    roster.DP += roster.A(firstShifts, day, first, true);
-                    first.cd = firstPenaltyBefore;
-                    roster.Do = rosterDoBefore;
+                    roster.ApplyAssignments(first, firstShifts, day);
+                    roster.rulePenalty += roster.ComputeDelta(firstShifts, day, first, true);
+                    first.Cost = firstPenaltyBefore;
+                    roster.totalPenalty = rosterDoBefore;
 
                     if (aborted || ShouldStop())
                     {

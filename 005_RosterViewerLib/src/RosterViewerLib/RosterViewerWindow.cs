@@ -65,6 +65,8 @@ namespace RosterViewerLib
 
         private readonly SimpleGrid layout = new SimpleGrid(1, 4);
         private readonly SimpleLabel statusLabel = new SimpleLabel { FontSize = 11, Margin = new SimpleThickness(4, 3, 0, 0) };
+        private readonly SimpleLabel pointerLabel = new SimpleLabel { FontSize = 11, Margin = new SimpleThickness(4, 3, 0, 0) };
+        private readonly SimpleGrid statusBar = new SimpleGrid(2, 1);
         private readonly RecentFilesPanel startPage = new RecentFilesPanel(null);
         private IFileDialog openFileDialog;
         private IFile openedFile;
@@ -86,7 +88,11 @@ namespace RosterViewerLib
             MainPanel.SetRowHeight(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
             AddBars(layout);
             layout.SetCellContent(0, 2, MainPanel);
-            layout.SetCellContent(0, 3, statusLabel);
+            statusBar.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+            statusBar.SetColWidth(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+            statusBar.SetCellContent(0, 0, statusLabel);
+            statusBar.SetCellContent(1, 0, pointerLabel);
+            layout.SetCellContent(0, 3, statusBar);
             AddChild(layout);
             ShowStartPage();
 
@@ -397,6 +403,7 @@ namespace RosterViewerLib
         {
             MainPanel.SetCellContent(0, 0, startPage);
             statusLabel.Text = "";
+            pointerLabel.Text = "";
             Title = ProgramTitle;
         }
 
@@ -407,6 +414,15 @@ namespace RosterViewerLib
         {
             statusLabel.Text = "Penalty: " + FormatNumber(model.GetTimeLimitSeconds()) + "    " + model.GetLabel();
             statusLabel.Refresh();
+        }
+
+        /// <summary>
+        /// Shows what the pointer is over in a roster grid beside the penalty; "" clears it.
+        /// </summary>
+        internal void SetStatusText(string text)
+        {
+            pointerLabel.Text = text;
+            pointerLabel.Refresh();
         }
 
         /// <summary>

@@ -341,6 +341,64 @@ namespace Scheduling
             return problems.ToArray();
         }
 
+        /// <summary>
+        /// The chain holding the task: one of the task's day, or of the day before when a chain
+        /// runs past midnight; null when the employee does not hold it.
+        /// </summary>
+        internal TaskChain FindChain(TimeBlock task)
+        {
+            for (int day = Math.Max(0, task.Index - 1); day <= Math.Min(DayChains.Length - 1, task.Index); day++)
+            {
+                foreach (TaskChain chain in DayChains[day])
+                {
+                    for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next)
+                    {
+                        if (node.Item == task) { return chain; }
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The chain of this employee holding the same tasks as other (a chain of another copy of
+        /// the solution), looked up on other's day; null when there is none.
+        /// </summary>
+        internal TaskChain FindMatchingChain(TaskChain other)
+        {
+            foreach (TaskChain chain in DayChains[other.Index])
+            {
+                if (TaskChain.ChainsEqual(chain, other)) { return chain; }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The hard rules the chain's tasks break, one line each; empty when none.
+        /// </summary>
+        internal StringBuilder DescribeViolations(TaskChain chain)
+        {
+            StringBuilder text = new StringBuilder();
+            for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next)
+            {
+                text.Append(DescribeViolations(chain, node.Item));
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// The hard rules the task breaks where it stands in chain, one line each; empty when none.
+        /// </summary>
+        internal StringBuilder DescribeViolations(TaskChain chain, TimeBlock task)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (string problem in GetViolations(chain, task))
+            {
+                text.AppendLine(task.Name + " : " + problem);
+            }
+            return text;
+        }
+
         internal bool IsChainValid(TaskChain chain)
         {
             for (Node<TimeBlock> node = chain.FirstNode; node != null; node = node.Next)

@@ -125,6 +125,23 @@ namespace Scheduling
         }
 
         /// <summary>
+        /// True when a task of the day is fixed to the employee or excluded from the employee, as
+        /// freezing a day does.
+        /// </summary>
+        internal bool IsDayFixed(int day)
+        {
+            foreach (TimeBlock task in FixedAssignments.Keys)
+            {
+                if (task.Index == day) { return true; }
+            }
+            foreach (TimeBlock task in Exclusions)
+            {
+                if (task.Index == day) { return true; }
+            }
+            return false;
+        }
+
+        /// <summary>
         /// True when the employee holds every skill the task requires.
         /// </summary>
         internal bool HasSkillsFor(TimeBlock task)

@@ -24,6 +24,23 @@ namespace Scheduling
 			get { return Tasks.ItemCount; }
 		}
 
+		/// <summary>
+		/// The tasks in chain order, as a new array.
+		/// </summary>
+		internal TimeBlock[] Items
+		{
+			get
+			{
+				TimeBlock[] items = new TimeBlock[Count];
+				int i = 0;
+				for (Node<TimeBlock> node = FirstNode; node != null; node = node.Next)
+				{
+					items[i++] = node.Item;
+				}
+				return items;
+			}
+		}
+
 		internal TaskChain(int index, string label) : this(index, label, null)
 		{
 		}

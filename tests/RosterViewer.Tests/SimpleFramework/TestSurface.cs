@@ -62,18 +62,18 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
         public void ReleaseMouseCapture() { }
         public void CaptureMouse() { }
         public SDrawingVisual CreateDrawingVisual() => new TestDrawingVisual();
-        public SEffect CreateDropShadowEffect(SColor color, double shadowDepth, double opacity, double blurRadius) => throw new NotSupportedException();
+        public SEffect CreateDropShadowEffect(SColor color, double shadowDepth, double opacity, double blurRadius) => new TestEffect();
         public SGeometry CreateRectGeometry(SRect rect) => new TestGeometry();
-        public SRotateTransform CreateRotateTransform(double angle, double centerX, double centerY) => throw new NotSupportedException();
-        public SScaleTransform CreateScaleTransform() => throw new NotSupportedException();
-        public SScaleTransform CreateScaleTransform(double scaleX, double scaleY) => throw new NotSupportedException();
-        public SStreamGeometry CreateStreamGeometry() => throw new NotSupportedException();
-        public STransformGroup CreateTransformGroup() => throw new NotSupportedException();
-        public STranslateTransform CreateTranslateTransform() => throw new NotSupportedException();
-        public STranslateTransform CreateTranslateTransform(double offsetX, double offsetY) => throw new NotSupportedException();
+        public SRotateTransform CreateRotateTransform(double angle, double centerX, double centerY) => new TestRotate { Angle = angle, CenterX = centerX, CenterY = centerY };
+        public SScaleTransform CreateScaleTransform() => new TestScale();
+        public SScaleTransform CreateScaleTransform(double scaleX, double scaleY) => new TestScale { ScaleX = scaleX, ScaleY = scaleY };
+        public SStreamGeometry CreateStreamGeometry() => new TestStreamGeometry();
+        public STransformGroup CreateTransformGroup() => new TestTransformGroup();
+        public STranslateTransform CreateTranslateTransform() => new TestTranslate();
+        public STranslateTransform CreateTranslateTransform(double offsetX, double offsetY) => new TestTranslate { X = offsetX, Y = offsetY };
         public SVisual CreateContainerVisual(int zIndexCount) => new TestVisual();
-        public SGeometry GeometryCombine(SGeometry geometry1, SGeometry geometry2, SGeometryCombineMode combineMode) => throw new NotSupportedException();
-        public SGeometry GeometryParse(string geometry) => throw new NotSupportedException();
+        public SGeometry GeometryCombine(SGeometry geometry1, SGeometry geometry2, SGeometryCombineMode combineMode) => new TestGeometry();
+        public SGeometry GeometryParse(string geometry) => new TestGeometry();
         public SGlyphTypeface GetGlyphTypeface(string typefaceName) => Typefaces.Contains(typefaceName) ? new TestTypeface() : null;
         public void AddMainWindowToCanvas(SimpleFrameworkElement mainWindow) { }
         public void Invalidate(SimpleFrameworkElement frameworkElement) { }
@@ -173,6 +173,60 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
         public override double X { get; set; }
         public override double Y { get; set; }
         public override SPoint Transform(SPoint point) => new SPoint(point.X + X, point.Y + Y);
+    }
+
+    internal class TestEffect : SEffect
+    {
+    }
+
+    internal class TestRotate : SRotateTransform
+    {
+        public override double Angle { get; set; }
+        public override double CenterX { get; set; }
+        public override double CenterY { get; set; }
+        public override SPoint Transform(SPoint point)
+        {
+            double radians = Angle * Math.PI / 180;
+            double x = point.X - CenterX, y = point.Y - CenterY;
+            return new SPoint(CenterX + x * Math.Cos(radians) - y * Math.Sin(radians), CenterY + x * Math.Sin(radians) + y * Math.Cos(radians));
+        }
+    }
+
+    internal class TestTransformGroup : STransformGroup
+    {
+        private readonly List<STransform> children = new List<STransform>();
+        public override void AddChild(STransform transform) => children.Add(transform);
+        public override STransformGroup Clone()
+        {
+            TestTransformGroup clone = new TestTransformGroup();
+            clone.children.AddRange(children);
+            return clone;
+        }
+        public override SPoint Transform(SPoint point)
+        {
+            foreach (STransform child in children)
+            {
+                point = child.Transform(point);
+            }
+            return point;
+        }
+    }
+
+    internal class TestStreamGeometry : SStreamGeometry
+    {
+        public override SStreamGeometryContext Open() => new TestStreamContext();
+        public override void Close() { }
+    }
+
+    internal class TestStreamContext : SStreamGeometryContext
+    {
+        public override void BeginFigure(SPoint startPoint, bool isFilled, bool isClosed) { }
+        public override void LineTo(SPoint point, bool isStroked, bool isSmoothJoin) { }
+        public override void PolyLineTo(IList<SPoint> points, bool isStroked, bool isSmoothJoin) { }
+        public override void ArcTo(SPoint point, SSize size, double rotationAngle, bool isLargeArc, SSweepDirection sweepDirection, bool isStroked, bool isSmoothJoin) { }
+        public override void BezierTo(SPoint point1, SPoint point2, SPoint point3, bool isStroked, bool isSmoothJoin) { }
+        public override void QuadraticBezierTo(SPoint point1, SPoint point2, bool isStroked, bool isSmoothJoin) { }
+        public override void Close() { }
     }
 
     internal class TestScale : SScaleTransform

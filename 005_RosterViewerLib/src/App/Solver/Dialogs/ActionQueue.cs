@@ -72,17 +72,17 @@ namespace App.Solver.Dialogs
             get { return gridBuilder; }
         }
 
-        Optimization.ITableLayout Layout { get { return gridBuilder.GetMetrics(); } }
+        Optimization.ITableLayout Layout { get { return gridBuilder.GetMetrics; } }
 
         /// <summary>
         /// Throughout this class, rows are Layout.ColumnWidth tall and columns are Layout.RowHeight
         /// wide. Example: 10 rows at 24 give a content height of 240.
         /// </summary>
-        internal override double ContentHeight => RowCount * Layout.ColumnWidth;
+        internal override double TableHeight => RowCount * Layout.ColumnWidth;
 
-        internal override double ContentWidth => (ColumnCount * Layout.RowHeight) + Layout.LeftOffset;
+        internal override double TableWidth => (ColumnCount * Layout.RowHeight) + Layout.LeftOffset;
 
-        public override bool CanShowSelectionBox => gridBuilder.GetWindow().b() && IsSelectionBoxVisible();
+        public override bool CanCopy => gridBuilder.GetWindow.aiS.RosterVisible && IsSelectionBoxVisible();
 
         #endregion
 
@@ -111,19 +111,20 @@ namespace App.Solver.Dialogs
 
         protected override void OnScroll(object sender, ScrollableElementEventArgs e)
         {
-            // Vertical deltas go to A and all others to a; the event is always marked handled.
+            // Vertical deltas scroll the row tracks up or down and all others sideways; the event is
+            // always marked handled.
             if (e.ScrollEventType == ScrollableElementEventType.Vertical)
             {
-                this.gridBuilder.GetRowTracks().A(e.Delta);
+                this.gridBuilder.GetRowTracks.ScrollVerticalBy(e.Delta);
             }
             else
             {
-                this.gridBuilder.GetRowTracks().a(e.Delta);
+                this.gridBuilder.GetRowTracks.ScrollHorizontalBy(e.Delta);
             }
             e.Handled = true;
         }
 
-        internal override (int RowIndex, double YCoord) ConvertYCoordToRowIndexAndTopEdge(double y)
+        internal override (int, double) ConvertYCoordToRowIndexAndTopEdge(double y)
         {
             int rowIndex = this.Layout.GetRowIndexAt(y);
             double topEdge = (double) rowIndex * this.Layout.ColumnWidth;
@@ -172,7 +173,7 @@ namespace App.Solver.Dialogs
             return tile;
         }
 
-        protected override (double Left, double Right) GetCellHorizontalContentBounds(int rowIndex, int columnIndex)
+        protected override (double, double) GetCellHorizontalContentBounds(int rowIndex, int columnIndex)
         {
             return this.GetColumnBounds(columnIndex);
         }
@@ -189,7 +190,7 @@ namespace App.Solver.Dialogs
             return (left, right);
         }
 
-        protected override (double Top, double Bottom) GetCellVerticalContentBounds(int rowIndex, int columnIndex)
+        protected override (double, double) GetCellVerticalContentBounds(int rowIndex, int columnIndex)
         {
             double top = this.Layout.GetColumnX(rowIndex);
             return (top, top + this.Layout.ColumnWidth);
@@ -200,7 +201,7 @@ namespace App.Solver.Dialogs
             return this.Layout.ColumnWidth;
         }
 
-        protected override (double X, double Y) GetCellSize(int rowIndex, int columnIndex)
+        protected override (double, double) GetCellSize(int rowIndex, int columnIndex)
         {
             return (this.Layout.RowHeight, this.Layout.ColumnWidth);
         }
@@ -233,7 +234,7 @@ namespace App.Solver.Dialogs
 
         protected override List<CoverGrid.CellVisual> CreateCellVisuals(int rowIndex, int columnIndex)
         {
-            RowObject rowObject = this.gridBuilder.GetMetrics().GetRows()[rowIndex];
+            RowObject rowObject = this.gridBuilder.GetMetrics.GetRows()[rowIndex];
             CoverGrid.CellVisual rowVisual = this.CreateRowVisual(rowObject, columnIndex);
             List<LabeledCell> list = this.GetCellLabels(rowObject, columnIndex);
             List<SplitCell> list2 = this.GetCellItems(rowObject, columnIndex);
@@ -581,12 +582,12 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected virtual double GetRightEdge(ClickableCell fc)
         {
-            return fc.ReadTop() + this.Layout.ColumnWidth + this.Layout.RowSpacing;
+            return fc.ReadTop + this.Layout.ColumnWidth + this.Layout.RowSpacing;
         }
 
         protected virtual double GetLeftEdge(ClickableCell fc)
         {
-            return fc.ReadTop() - this.Layout.RowSpacing;
+            return fc.ReadTop - this.Layout.RowSpacing;
         }
 
         protected virtual bool IsOverDragHandle(RosterViewerLib.SimpleFramework.SPoint position)
@@ -599,11 +600,11 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected override void OnMouseLeave(object sender, SimpleMouseEventArgs e)
         {
-            this.gridBuilder.GetScrollFrame().Body.DeHighlightRow();
+            this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
             this.highlightedRowIndex = -1;
-            this.gridBuilder.E().E();
+            this.gridBuilder.GetPlanBinding.HideHighlight();
             this.hoveredColumnIndex = -1;
-            this.gridBuilder.B().d();
+            this.gridBuilder.GetCommands.HideHighlight();
             this.ClearStatusText();
             this.Cursor = SCursorType.Default;
         }
@@ -729,7 +730,7 @@ namespace App.Solver.Dialogs
                 // The clip starts as the box grown by one unit on each side. Each cell's shine
                 // rectangle is then cut out of it, so the highlight fill and border drawn later
                 // leave the cells unpainted.
-                geometry = DrawingHelper.A(new SRect(boxRect.X - 1.0, boxRect.Y - 1.0, boxRect.Width + 2.0, boxRect.Height + 2.0),
+                geometry = DrawingHelper.CreateRoundedGeometry(new SRect(boxRect.X - 1.0, boxRect.Y - 1.0, boxRect.Width + 2.0, boxRect.Height + 2.0),
                                        cornerRadius, false, true);
             }
             List<SRect> cellRects = new List<SRect>();
@@ -756,7 +757,7 @@ namespace App.Solver.Dialogs
                                                          rowBottom));
                         if (clipCells)
                         {
-                            SGeometry cellGeometry = DrawingHelper.A(shineRect, this.Layout.CornerRadius, false, true);
+                            SGeometry cellGeometry = DrawingHelper.CreateRoundedGeometry(shineRect, this.Layout.CornerRadius, false, true);
                             geometry = GraphicsInterface.Current.GeometryCombine(geometry, cellGeometry,
                                                                                  SGeometryCombineMode.Exclude);
                         }
@@ -766,14 +767,14 @@ namespace App.Solver.Dialogs
                         if (Theme.Current.DarkBackground)
                         {
                             shineRect.Height = shineRect.Height / 1.5;
-                            DrawingHelper.A(rc, Theme.Current.ShinyShiftBrush, null, shineRect, this.Layout.CornerRadius);
+                            DrawingHelper.DrawRectangle(rc, Theme.Current.ShinyShiftBrush, null, shineRect, this.Layout.CornerRadius);
                         }
                         else
                         {
                             shineRect.Height = shineRect.Height / 2.5;
                             shineRect.Y = rowBottom - shineRect.Height;
 
-                            DrawingHelper.A(rc, Theme.Current.ShinyShiftBrush, null, shineRect, this.Layout.CornerRadius);
+                            DrawingHelper.DrawRectangle(rc, Theme.Current.ShinyShiftBrush, null, shineRect, this.Layout.CornerRadius);
                         }
                         cellX += this.Layout.RowHeight;
                     }
@@ -794,11 +795,11 @@ namespace App.Solver.Dialogs
             {
                 rc.PushClip(geometry);
             }
-            DrawingHelper.A(rc, Theme.Current.HighlightBrush, null, boxRect, cornerRadius);
-            DrawingHelper.A(rc, null, Theme.Current.HighlightBorderPen, boxRect, cornerRadius);
+            DrawingHelper.DrawRectangle(rc, Theme.Current.HighlightBrush, null, boxRect, cornerRadius);
+            DrawingHelper.DrawRectangle(rc, null, Theme.Current.HighlightBorderPen, boxRect, cornerRadius);
             foreach (SRect cellBorder in cellRects)
             {
-                DrawingHelper.A(rc, null, Theme.Current.SelectionBoxBorderPen, cellBorder, Layout.CornerRadius);
+                DrawingHelper.DrawRectangle(rc, null, Theme.Current.SelectionBoxBorderPen, cellBorder, Layout.CornerRadius);
             }
             rc.Close();
             SelectionBoxManager.Current.ShowSelectionBox(selectionBox);
@@ -849,8 +850,8 @@ namespace App.Solver.Dialogs
 
         protected void RefreshRows(IEnumerable<int> list)
         {
-            this.gridBuilder.E().d();
-            this.gridBuilder.GetFixedFrame().Redraw(true);
+            this.gridBuilder.GetPlanBinding.Refresh();
+            this.gridBuilder.GetFixedFrame.Redraw(true);
         }
 
         /// <summary>
@@ -867,8 +868,8 @@ namespace App.Solver.Dialogs
                 double x = this.Layout.GetRowTop(columnIndex);
                 double width = this.Layout.RowHeight;
                 double y = this.Layout.GetColumnX(rowIndex);
-                SRect viewport = new SRect(this.gridBuilder.GetPane().ViewportLeft, this.gridBuilder.GetPane().ViewportTop,
-                                          this.gridBuilder.GetPane().ViewportWidth, this.gridBuilder.GetPane().ViewportHeight);
+                SRect viewport = new SRect(this.gridBuilder.GetPane.ViewportLeft, this.gridBuilder.GetPane.ViewportTop,
+                                          this.gridBuilder.GetPane.ViewportWidth, this.gridBuilder.GetPane.ViewportHeight);
                 this.ActivePopupVisuals = ActionQueue.CreateViolationPopup(name, x, y, this.Layout.ColumnWidth, width, viewport);
                 if (this.ActivePopupVisuals != null)
                 {
@@ -928,11 +929,11 @@ namespace App.Solver.Dialogs
                 this.highlightedRowIndex = index;
                 if (index < 0)
                 {
-                    this.gridBuilder.GetScrollFrame().Body.DeHighlightRow();
+                    this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
                     return;
                 }
-                this.gridBuilder.GetScrollFrame().Body.DeHighlightRow();
-                this.gridBuilder.GetScrollFrame().Body.HighlightRow(index);
+                this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
+                this.gridBuilder.GetScrollFrame.Body.HighlightRow(index);
             }
         }
 
@@ -945,15 +946,15 @@ namespace App.Solver.Dialogs
                 this.hoveredColumnIndex = columnIndex;
                 if (columnIndex < 0)
                 {
-                    this.gridBuilder.B().d();
-                    this.gridBuilder.E().E();
+                    this.gridBuilder.GetCommands.HideHighlight();
+                    this.gridBuilder.GetPlanBinding.HideHighlight();
                     this.ClearStatusText();
                     return;
                 }
-                this.gridBuilder.B().d();
-                this.gridBuilder.B().B(columnIndex);
-                this.gridBuilder.E().E();
-                this.gridBuilder.E().a(columnIndex);
+                this.gridBuilder.GetCommands.HideHighlight();
+                this.gridBuilder.GetCommands.MoveHighlight(columnIndex);
+                this.gridBuilder.GetPlanBinding.HideHighlight();
+                this.gridBuilder.GetPlanBinding.HighlightColumn(columnIndex);
                 this.SetStatusText(columnIndex);
             }
         }
@@ -983,11 +984,11 @@ namespace App.Solver.Dialogs
             // Nothing is drawn for tables shorter than one unit, but the visual is still added.
             if (this.TableHeight >= 1.0)
             {
-                DrawingHelper.A(context, Theme.Current.HighlightBrush, null, new SRect(0.0, this.Layout.OriginX, this.Layout.RowHeight,
+                DrawingHelper.DrawRectangle(context, Theme.Current.HighlightBrush, null, new SRect(0.0, this.Layout.OriginX, this.Layout.RowHeight,
                                                                                        this.TableHeight - 1.0));
-                DrawingHelper.A(context, Theme.Current.HighlightBorderPen, new RosterViewerLib.SimpleFramework.SPoint(0.0, this.Layout.OriginX),
+                DrawingHelper.DrawLine(context, Theme.Current.HighlightBorderPen, new RosterViewerLib.SimpleFramework.SPoint(0.0, this.Layout.OriginX),
                                    new RosterViewerLib.SimpleFramework.SPoint(0.0, this.TableHeight - 1.0));
-                DrawingHelper.A(context, Theme.Current.HighlightBorderPen,
+                DrawingHelper.DrawLine(context, Theme.Current.HighlightBorderPen,
                                    new RosterViewerLib.SimpleFramework.SPoint(this.Layout.RowHeight - 0.0, this.Layout.OriginX),
                                    new RosterViewerLib.SimpleFramework.SPoint(this.Layout.RowHeight - 0.0,
                                     this.TableHeight - 1.0));
@@ -1041,14 +1042,14 @@ namespace App.Solver.Dialogs
 
         protected void ClearStatusText()
         {
-            this.gridBuilder.GetWindow().A("");
+            this.gridBuilder.GetWindow.SetStatusText("");
         }
 
         protected virtual void SetStatusText(int columnIndex)
         {
             // Example: label "A" at index 3 gives "A (3)".
             string name = this.Layout.ColumnLabels[columnIndex] + " (" + columnIndex.ToString() + ")";
-            this.gridBuilder.GetWindow().A(name);
+            this.gridBuilder.GetWindow.SetStatusText(name);
         }
 
         internal static Optimization.TilePair CreateViolationPopup(string text, double xCoord, double yCoord, double minHeight, double defWidth, RosterViewerLib.SimpleFramework.SRect bounds)
@@ -1080,7 +1081,7 @@ namespace App.Solver.Dialogs
             RosterViewerLib.SimpleFramework.SPoint position = ActionQueue.ClampPopupPosition(xCoord, alternativeX, belowY, aboveY, popupWidth, popupHeight, bounds);
             xCoord = position.X;
             belowY = position.Y;
-            DrawingHelper.A(textContext, simpleFormattedText, Theme.Current.PopUpForeground,
+            DrawingHelper.DrawText(textContext, simpleFormattedText, Theme.Current.PopUpForeground,
                                new RosterViewerLib.SimpleFramework.SPoint(xCoord + 5.0, belowY + 5.0));
             textContext.Close();
             TileVisual backgroundVisual = new TileVisual(3);
@@ -1088,8 +1089,8 @@ namespace App.Solver.Dialogs
             double height2 = height + 5.0 + 5.0;
             double width2 = width + 5.0 + 5.0;
             SRect rectangle = new SRect(xCoord, belowY, width2, height2);
-            DrawingHelper.A(backgroundVisual, SColors.Black, 3, 0.5);
-            DrawingHelper.A(backgroundContext, Theme.Current.PopupBackgroundBrush, null, rectangle, 3.0, 3.0);
+            DrawingHelper.AddDropShadow(backgroundVisual, SColors.Black, 3, 0.5);
+            DrawingHelper.FillRoundedRectangle(backgroundContext, Theme.Current.PopupBackgroundBrush, null, rectangle, 3.0, 3.0);
 
             backgroundContext.Close();
             return new Optimization.TilePair(textVisual, backgroundVisual);

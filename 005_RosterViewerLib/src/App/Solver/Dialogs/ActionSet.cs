@@ -12,26 +12,26 @@ using CoverGrid;
 namespace App.Solver.Dialogs {
     internal partial class ActionSet : VirtualTable {
         private ITableLayout GetLayout() {
-            return aKK.GetMetrics();
+            return aKK.GetMetrics;
         }
 
-        internal override double GetTotalHeight() {
+        internal override double TableHeight { get {
             // Rows times row height. For example, 24 rows of 18 give 432.
-            return aKO.Length() * this.GetLayout().ColumnLabelHeight;
-        }
+            return aKO.Length * this.GetLayout().ColumnLabelHeight;
+        } }
 
-        internal override double GetTotalWidth() {
+        internal override double TableWidth { get {
             // Columns times column width plus the left offset. For example, 7 × 40 + 20 = 300.
             return this.GetLayout().GetRowCount() * this.GetLayout().RowHeight + this.GetLayout().LeftOffset;
-        }
+        } }
 
-        protected override int GetRowCount() {
-            return aKO.Length();
-        }
+        protected override int RowCount { get {
+            return aKO.Length;
+        } }
 
-        protected override int GetColumnCount() {
+        protected override int ColumnCount { get {
             return this.GetLayout().GetRowCount();
-        }
+        } }
 
         internal ActionSet(GridBuilder applicationSideProvider, SegmentReader table) {
             // -1 means nothing is hovered. This lets the first move over any cell trigger
@@ -62,9 +62,9 @@ namespace App.Solver.Dialogs {
             // Scrolling is also transposed: a vertical delta moves the column tracks and a
             // horizontal one moves the row tracks.
             if (e.ScrollEventType == ScrollableElementEventType.Vertical) {
-                this.aKK.GetColumnTracks().A(e.Delta);
+                this.aKK.GetColumnTracks.ScrollVerticalBy(e.Delta);
             } else {
-                this.aKK.GetRowTracks().a(e.Delta);
+                this.aKK.GetRowTracks.ScrollHorizontalBy(e.Delta);
             }
 
             e.Handled = true;
@@ -74,8 +74,8 @@ namespace App.Solver.Dialogs {
             object sender,
             SimpleMouseEventArgs e) {
             this.RemovePopup();
-            this.aKK.GetPane().l();
-            this.aKK.GetFixedFrame().Body.DeHighlightRow();
+            this.aKK.GetPane.HideRowHighlight();
+            this.aKK.GetFixedFrame.Body.DeHighlightRow();
             // Resetting to -1 makes the next move re-highlight even if it lands on the same cell
             // as before.
             this.aKk = -1;
@@ -97,19 +97,19 @@ namespace App.Solver.Dialogs {
                 int num2 = this.GetLayout().GetRowIndexFromY(point.X);
                 if (this.aKk != num) {
                     if (num < 0) {
-                        this.aKK.GetFixedFrame().Body.DeHighlightRow();
+                        this.aKK.GetFixedFrame.Body.DeHighlightRow();
                     } else {
-                        this.aKK.GetFixedFrame().Body.DeHighlightRow();
-                        this.aKK.GetFixedFrame().Body.HighlightRow(num);
+                        this.aKK.GetFixedFrame.Body.DeHighlightRow();
+                        this.aKK.GetFixedFrame.Body.HighlightRow(num);
                     }
                 }
 
                 if (this.aKL != num2) {
                     if (num2 < 0) {
-                        this.aKK.GetPane().l();
+                        this.aKK.GetPane.HideRowHighlight();
                     } else {
-                        this.aKK.GetPane().l();
-                        this.aKK.GetPane().E(num2);
+                        this.aKK.GetPane.HideRowHighlight();
+                        this.aKK.GetPane.OnRowFocused(num2);
                     }
                 }
 
@@ -121,10 +121,10 @@ namespace App.Solver.Dialogs {
                     if (num >= 0 && num2 >= 0) {
                         string popUpText = this.aKO.ReadText(num, num2);
                         SRect visibleRect = new SRect(
-                                this.aKK.E().ViewportLeft,
-                                this.aKK.E().ViewportTop,
-                                this.aKK.E().ViewportWidth,
-                                this.aKK.E().ViewportHeight);
+                                this.aKK.GetPlanBinding.ViewportLeft,
+                                this.aKK.GetPlanBinding.ViewportTop,
+                                this.aKK.GetPlanBinding.ViewportWidth,
+                                this.aKK.GetPlanBinding.ViewportHeight);
                         ThreeTileSet viewpointPopupVisuals =
                             ActionSet.CreatePopup(
                                 popUpText,
@@ -157,12 +157,12 @@ namespace App.Solver.Dialogs {
             }
         }
 
-        internal override (int rowIndex, double rowTop) ConvertYCoordToRowIndexAndTopEdge(
+        internal override (int, double) ConvertYCoordToRowIndexAndTopEdge(
             double yCoordinate) {
             int num = this.ToRowIndex(yCoordinate);
             // Snaps to the row's top edge. With a row height of 18, y = 50 gives row 2 at top 36.
             double num2 = num * this.GetLayout().ColumnLabelHeight;
-            return (rowIndex: num, rowTop: num2);
+            return (num, num2);
         }
 
         protected override Tile CreateTile(
@@ -185,7 +185,7 @@ namespace App.Solver.Dialogs {
             int item2 = tuple.Item2;
             double num = tileLeft + this.tileWidth;
             double left = this.GetLayout().LeftOffset;
-            double contentWidth = base.TableWidth;
+            double contentWidth = this.TableWidth;
             (int, int) tuple2 = this.DrawColumnBorderLines(
                 drawingContext,
                 left,
@@ -219,7 +219,7 @@ namespace App.Solver.Dialogs {
             return tile;
         }
 
-        protected override (double left, double right) GetCellHorizontalContentBounds(
+        protected override (double, double) GetCellHorizontalContentBounds(
             int rowIndex,
             int columnIndex) {
             return this.GetColumnBounds(columnIndex);
@@ -237,21 +237,21 @@ namespace App.Solver.Dialogs {
             return this.GetLayout().RowHeight;
         }
 
-        protected override (double top, double bottom) GetCellVerticalContentBounds(
+        protected override (double, double) GetCellVerticalContentBounds(
             int rowIndex,
             int columnIndex) {
             double num = this.GetRowTop(rowIndex);
-            return (top: num, bottom: num + this.GetLayout().ColumnLabelHeight);
+            return (num, num + this.GetLayout().ColumnLabelHeight);
         }
 
         protected override double GetRowHeight(int rowIndex) {
             return this.GetLayout().ColumnLabelHeight;
         }
 
-        protected override (double width, double height) GetCellSize(
+        protected override (double, double) GetCellSize(
             int rowIndex,
             int columnIndex) {
-            return (width: this.GetLayout().RowHeight, height: this.GetLayout().ColumnLabelHeight);
+            return (this.GetLayout().RowHeight, this.GetLayout().ColumnLabelHeight);
         }
 
         protected override List<CellVisual> CreateCellVisuals(
@@ -317,7 +317,7 @@ namespace App.Solver.Dialogs {
             }
 
             SPoint location = new SPoint(left + x, top + num4 + renderingEmSize);
-            DrawingHelper.A(
+            DrawingHelper.DrawGlyphRun(
                 drawingContext,
                 brush,
                 typeface,
@@ -372,7 +372,7 @@ namespace App.Solver.Dialogs {
         }
 
         protected override int ConvertYCoordToRowIndex(double yCoordinate) {
-            return !(yCoordinate >= 0.0) || !(yCoordinate <= base.TableHeight)
+            return !(yCoordinate >= 0.0) || !(yCoordinate <= this.TableHeight)
                 ? -1
                 : this.ToRowIndex(yCoordinate);
         }
@@ -391,7 +391,7 @@ namespace App.Solver.Dialogs {
                 return -1;
             }
 
-            int num2 = aKO.Length();
+            int num2 = aKO.Length;
             double num3 = num + num2 * this.GetLayout().ColumnLabelHeight;
             if (yVal >= num3) {
                 return -1;
@@ -419,21 +419,21 @@ namespace App.Solver.Dialogs {
 
             this.aKm = new TileVisual(3);
             IDrawingContext drawingContext = this.aKm.RenderOpen();
-            double num = this.aKO.Length() * this.GetLayout().ColumnLabelHeight;
+            double num = this.aKO.Length * this.GetLayout().ColumnLabelHeight;
             // Nothing is drawn when the roster is empty. The fill and its left and right borders
             // are 1 shorter than the table height.
             if (num >= 1.0) {
-                DrawingHelper.A(
+                DrawingHelper.DrawRectangle(
                     drawingContext,
                     Theme.Current.HighlightBrush,
                     null,
                     new SRect(0.0, 0.0, this.GetLayout().RowHeight, num - 1.0));
-                DrawingHelper.A(
+                DrawingHelper.DrawLine(
                     drawingContext,
                     Theme.Current.HighlightBorderPen,
                     new SPoint(0.0, 0.0),
                     new SPoint(0.0, num - 1.0));
-                DrawingHelper.A(
+                DrawingHelper.DrawLine(
                     drawingContext,
                     Theme.Current.HighlightBorderPen,
                     new SPoint(this.GetLayout().RowHeight - 0.0, 0.0),
@@ -480,7 +480,7 @@ namespace App.Solver.Dialogs {
             SPoint sPoint = ActionQueue.ClampPopupPosition(num, x, num3, y, popupWidth, popupHeight, visibleRect);
             num = sPoint.X;
             num3 = sPoint.Y;
-            DrawingHelper.A(
+            DrawingHelper.DrawText(
                 drawingContext,
                 simpleFormattedText,
                 Theme.Current.PopUpForeground,
@@ -491,12 +491,12 @@ namespace App.Solver.Dialogs {
             double backgroundHeight = height + 3.0 + 3.0;
             double backgroundWidth = width + 3.0 + 3.0;
             SRect backgroundRect = new SRect(num, num3, backgroundWidth, backgroundHeight);
-            DrawingHelper.A(
+            DrawingHelper.AddDropShadow(
                 tileVisual2,
                 SColors.Black,
                 3,
                 0.5);
-            DrawingHelper.A(
+            DrawingHelper.FillRoundedRectangle(
                 drawingContext2,
                 Theme.Current.PopupBackgroundBrush,
                 null,
@@ -528,11 +528,11 @@ namespace App.Solver.Dialogs {
             SPoint to = new SPoint(left + width, top);
             SPoint to2 = new SPoint(left + width, top + height);
             SPoint to3 = new SPoint(left, top + height);
-            DrawingHelper.A(drawingContext, pen, from, to);
+            DrawingHelper.DrawLine(drawingContext, pen, from, to);
             // Four segments close the outline back to the start corner.
-            DrawingHelper.A(drawingContext, pen, to, to2);
-            DrawingHelper.A(drawingContext, pen, to2, to3);
-            DrawingHelper.A(drawingContext, pen, to3, from);
+            DrawingHelper.DrawLine(drawingContext, pen, to, to2);
+            DrawingHelper.DrawLine(drawingContext, pen, to2, to3);
+            DrawingHelper.DrawLine(drawingContext, pen, to3, from);
             drawingContext.Close();
             return tileVisual;
         }
@@ -554,5 +554,24 @@ namespace App.Solver.Dialogs {
                 this.aKK.ResetColumnTracks();
             }
         }
+
+        protected GridBuilder aKK;
+
+        protected SegmentReader aKO;
+
+        // Hovered row and column; -1 for none.
+        private int aKk;
+
+        private int aKL;
+
+        // Em size of the cell text.
+        protected double aKn;
+
+        // Moves the column highlight aKm.
+        private STranslateTransform aKN;
+
+        private TileVisual aKm;
+
+        private ThreeTileSet aKl;
     }
 }

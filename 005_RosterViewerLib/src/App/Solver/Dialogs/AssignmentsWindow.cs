@@ -117,7 +117,7 @@ internal class AssignmentsWindow : SimpleWindow
                     break;
             }
 
-            ScanOptions bd = b.CalculateDetails();
+            ScanOptions bd = b.ComputeInfo();
             double objective = bd.Weight;
             int violations = bd.Limit;
             string feasibilityString;
@@ -143,7 +143,7 @@ internal class AssignmentsWindow : SimpleWindow
             text = text.Replace("<b>", "");
             text = text.Replace("</b>", "");
             resultsTable.AddRow(new ContentAndStyle(text),
-                new ContentAndStyle(b.Changes().ToString()),
+                new ContentAndStyle(b.GetLevel().ToString()),
                 new ContentAndStyle(feasibilityString, new CellStyle { ForegroundPen = color }),
                 new ContentAndStyle(objectiveString),
                 new ContentAndStyle(violationsString),
@@ -226,7 +226,7 @@ internal class AssignmentsWindow : SimpleWindow
                 // The command is applied to the planner's current model before the reload and
                 // refresh, so the roster view shows the new assignment. The dialog closes only
                 // after that.
-                _command.Assign(_window.Planner.Model());
+                _command.Apply(_window.Planner.Model);
                 _window.Planner.ReloadModel();
                 _window.Planner.RefreshContent();
                 _window.Close();

@@ -1,12 +1,12 @@
 using CoverGrid;
 using System;
 using System.Collections.Generic;
-using A;
+using Rostering;
 using Optimization;
 using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework.Media;
-using RequirementKind = A.Requirement.RequirementKind;
-using SkillSelector = A.Requirement.SkillSelector;
+using RequirementKind = Rostering.Objective.Scope;
+using SkillSelector = Rostering.Objective.Coupling;
 
 namespace App.Solver.Dialogs
 {
@@ -20,9 +20,9 @@ namespace App.Solver.Dialogs
         private int valueColumn;
         private ScheduleViewModel source;
 
-        internal override RowSet[] GetRows()
+        internal override RowSet[] RowSets
         {
-            return rows;
+            get { return rows; }
         }
 
         /// <summary>
@@ -43,8 +43,8 @@ namespace App.Solver.Dialogs
             BuildCells();
             InitColumns();
 
-            rows = new RowSet[] { new DayRowSet(this, autoRosterViewWindow.Layout().CoverTableModel),
-                new TileRowSet(this, autoRosterViewWindow.Layout().CoverRowLabels) };
+            rows = new RowSet[] { new DayRowSet(this, autoRosterViewWindow.GetMetrics.RowLabelHeight),
+                new TileRowSet(this, autoRosterViewWindow.GetMetrics.ColumnLabelHeight) };
 
         }
 
@@ -61,7 +61,7 @@ namespace App.Solver.Dialogs
 
         internal void InitColumns()
         {
-            columns = GridBuilder.LoadColumns(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
+            columns = GridBuilder.BuildColumnSet(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
         }
 
         protected override int GetValueColumn()
@@ -72,7 +72,7 @@ namespace App.Solver.Dialogs
         internal override int GetValue(int f)
         {
             // The cast relies on column 4 holding a boxed int, which BuildCells always stores.
-            return (int)cells[f][GetValueColumn()];
+            return (int)values[f][GetValueColumn()];
         }
 
         //Enter the data!
@@ -81,42 +81,42 @@ namespace App.Solver.Dialogs
             List<object[]> b = new List<object[]>();
             List<CellStyle[]> s = new List<CellStyle[]>();
 
-            Roster f = source.controller.CurrentSolution().Roster;
-            Schedule p = f.Schedule;
+            Roster f = source.controller.InitializeLayout();
+            Calendar p = f.problem;
 
             // rowCount runs across all three passes and the totals row, so every row gets a unique
             // and increasing number.
             int rowCount = 0;
 
             //shift groups
-            for (int i = 0; i < p.Cover.Requirements.Length; i++)
+            for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
-                Requirement cFS = p.Cover.Requirements[i];
-                if (cFS.Kind == RequirementKind.ShiftGroup)
+                Objective cFS = p.Cover.Objectives[i];
+                if (cFS.ScopeLevel == RequirementKind.Personal)
                 {
-                    Allocation c = f.Allocations[i];
+                    TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (cFS.SkillSelection == SkillSelector.Any)
+                    if (cFS.Mode == SkillSelector.Independent)
                         skillName = "All";
-                    else if (cFS.SkillSelection == SkillSelector.Single)
+                    else if (cFS.Mode == SkillSelector.Shared)
                     {
-                        Skill sk = f.Schedule.FindSkill(cFS.SkillCode);
+                        Skill sk = f.problem.FindSkill(cFS.Name);
                         if (sk != null)
                             skillName = "Skill: " + sk.Name;
                         else
-                            skillName = "Skill: " + cFS.SkillCode;
+                            skillName = "Skill: " + cFS.Name;
                     }
-                    else if (cFS.SkillSelection == SkillSelector.Group)
-                        skillName = p.GetSkillGroup(cFS.SkillCode).Names();
+                    else if (cFS.Mode == SkillSelector.Exclusive)
+                        skillName = p.FindSkillGroup(cFS.Name).SkillNames();
 
-                    ShiftPeriod grp = p.GetShiftGroup(cFS.TargetCode);
+                    ShiftGroup grp = p.GetShiftGroup(cFS.ContractIndex);
                     // Assumes the shift group has at least one shift; the codes are joined with
                     // commas, for example "E, L, N".
-                    String shiftNames = grp.Shifts[0].Code;
-                    for (int j = 1; j < grp.Shifts.Length; j++)
+                    String shiftNames = grp.ShiftTypes[0].Code;
+                    for (int j = 1; j < grp.ShiftTypes.Length; j++)
                     {
-                        shiftNames += ", " + grp.Shifts[j].Code;
+                        shiftNames += ", " + grp.ShiftTypes[j].Code;
                     }
 
                     b.Add(new object[] { skillName, shiftNames, new RowTotalCell(c), new TargetCell(c), rowCount++ });
@@ -127,30 +127,30 @@ namespace App.Solver.Dialogs
             }
 
             //shifts
-            for (int i = 0; i < p.Cover.Requirements.Length; i++)
+            for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
-                Requirement sFS = p.Cover.Requirements[i];
-                if (sFS.Kind == RequirementKind.Shift) //on shifts
+                Objective sFS = p.Cover.Objectives[i];
+                if (sFS.ScopeLevel == RequirementKind.Global) //on shifts
                 {
-                    Allocation c = f.Allocations[i];
+                    TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (sFS.SkillSelection == SkillSelector.Any)
+                    if (sFS.Mode == SkillSelector.Independent)
                         skillName = "All";
-                    else if (sFS.SkillSelection == SkillSelector.Single)
+                    else if (sFS.Mode == SkillSelector.Shared)
                     {
-                        Skill sk = f.Schedule.FindSkill(sFS.SkillCode);
+                        Skill sk = f.problem.FindSkill(sFS.Name);
                         if (sk != null)
                             skillName = "Skill: " + sk.Name;
                         else
-                            skillName = "Skill: " + sFS.SkillCode;
+                            skillName = "Skill: " + sFS.Name;
                     }
-                    else if (sFS.SkillSelection == SkillSelector.Group)
-                        skillName = p.GetSkillGroup(sFS.SkillCode).Names();
+                    else if (sFS.Mode == SkillSelector.Exclusive)
+                        skillName = p.FindSkillGroup(sFS.Name).SkillNames();
 
 
-                    Shift e = p.GetShift(sFS.TargetCode);
-                    String shiftCode = e.Code + " (" + e.Name() + ")";
+                    Employee2 e = p.GetShiftType(sFS.ContractIndex);
+                    String shiftCode = e.Code + " (" + e.Title + ")";
 
 
                     // Only shift rows colour the shift column with the shift's own colour.
@@ -170,33 +170,33 @@ namespace App.Solver.Dialogs
             }
 
             //Periods
-            for (int i = 0; i < p.Cover.Requirements.Length; i++)
+            for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
-                Requirement pFS = p.Cover.Requirements[i];
-                if (pFS.Kind == RequirementKind.Period) //on Period
+                Objective pFS = p.Cover.Objectives[i];
+                if (pFS.ScopeLevel == RequirementKind.Daily) //on Period
                 {
-                    Allocation c = f.Allocations[i];
+                    TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (pFS.SkillSelection == SkillSelector.Any)
+                    if (pFS.Mode == SkillSelector.Independent)
                         skillName = "All";
-                    else if (pFS.SkillSelection == SkillSelector.Single)
+                    else if (pFS.Mode == SkillSelector.Shared)
                     {
-                        Skill sk = p.FindSkill(pFS.SkillCode);
+                        Skill sk = p.FindSkill(pFS.Name);
                         // Period rows show the bare skill name without the "Skill: " prefix,
                         // unlike the other two kinds.
                         if (sk != null)
                             skillName = sk.Name;
                         else
-                            skillName = pFS.SkillCode;
+                            skillName = pFS.Name;
                     }
-                    else if (pFS.SkillSelection == SkillSelector.Group)
-                        skillName = p.GetSkillGroup(pFS.SkillCode).Names();
+                    else if (pFS.Mode == SkillSelector.Exclusive)
+                        skillName = p.FindSkillGroup(pFS.Name).SkillNames();
 
-                    TimeRange t = p.GetPeriod(pFS.TargetCode);
-                    String pd = " " + TimeFormat.Format(t.Start()) + "-" + TimeFormat.Format(t.End());
+                    SlotEntry t = p.GetTimePeriod(pFS.ContractIndex);
+                    String pd = " " + TimeWindow.FormatTime(t.Start) + "-" + TimeWindow.FormatTime(t.End);
 
-                    String periodLimit = pFS.PeriodLimit(p);
+                    String periodLimit = pFS.DescribeArguments(p);
                     if (!String.IsNullOrEmpty(periodLimit))
                     {
                         pd += " from " + periodLimit;
@@ -209,12 +209,12 @@ namespace App.Solver.Dialogs
 
             // The totals row adds up every allocation, including requirement kinds that were not
             // given a row above.
-            b.Add(new object[] { "Totals", "", new RequiredTotalCell(f.Allocations), new TargetTotalCell(f.Allocations), rowCount++ });
+            b.Add(new object[] { "Totals", "", new RequiredTotalCell(f.ruleStates), new TargetTotalCell(f.ruleStates), rowCount++ });
             s.Add(null);
 
 
-            cells = b.ToArray();
-            styles = s.ToArray();
+            values = b.ToArray();
+            cellStyles = s.ToArray();
         }
 
         /// <summary>
@@ -222,16 +222,16 @@ namespace App.Solver.Dialogs
         /// All we need to do is to format it.
         /// </summary>
         /// <param name="table"></param>
-        internal override void ConfigureTable(TableControl table)
+        internal override void ConfigureTable(CellSource table)
         {
-            GridBuilder.ApplyColumns((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
+            GridBuilder.ShowColumnPicker((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
         }
 
         private class RequiredTotalCell
         {
-            private readonly Allocation[] targets;
+            private readonly TermGroup[] targets;
 
-            internal RequiredTotalCell(Allocation[] f)
+            internal RequiredTotalCell(TermGroup[] f)
             {
                 targets = f;
             }
@@ -239,11 +239,11 @@ namespace App.Solver.Dialogs
             public override String ToString()
             {
                 double req = 0.0;
-                foreach (Allocation cu in targets)
+                foreach (TermGroup cu in targets)
                 {
-                    for (int i = 0; i < cu.Required.Length; i++)
+                    for (int i = 0; i < cu.Totals.Length; i++)
                     {
-                        req += cu.Required[i];
+                        req += cu.Totals[i];
                     }
                 }
 
@@ -257,9 +257,9 @@ namespace App.Solver.Dialogs
         /// </summary>
         private class TargetTotalCell
         {
-            private readonly Allocation[] targets;
+            private readonly TermGroup[] targets;
 
-            internal TargetTotalCell(Allocation[] f)
+            internal TargetTotalCell(TermGroup[] f)
             {
                 targets = f;
             }
@@ -267,11 +267,11 @@ namespace App.Solver.Dialogs
             public override String ToString()
             {
                 double ovt = 0.0;
-                foreach (Allocation cu in targets)
+                foreach (TermGroup cu in targets)
                 {
-                    for (int i = 0; i < cu.Required.Length; i++)
+                    for (int i = 0; i < cu.Totals.Length; i++)
                     {
-                        ovt += cu.Target;
+                        ovt += cu.Size;
                     }
                 }
 
@@ -284,9 +284,9 @@ namespace App.Solver.Dialogs
         /// </summary>
         private class RowTotalCell
         {
-            private readonly Allocation row;
+            private readonly TermGroup row;
 
-            public RowTotalCell(Allocation f)
+            public RowTotalCell(TermGroup f)
             {
                 row = f;
             }
@@ -294,9 +294,9 @@ namespace App.Solver.Dialogs
             public override String ToString()
             {
                 double req = 0.0;
-                for (int i = 0; i < row.Required.Length; i++)
+                for (int i = 0; i < row.Totals.Length; i++)
                 {
-                    req += row.Required[i];
+                    req += row.Totals[i];
                 }
                 return RosterViewerLib.RosterViewerWindow.FormatNumber(req);
             }
@@ -304,16 +304,16 @@ namespace App.Solver.Dialogs
 
         private class TargetCell
         {
-            private readonly Allocation target;
+            private readonly TermGroup target;
 
-            public TargetCell(Allocation f)
+            public TargetCell(TermGroup f)
             {
                 target = f;
             }
 
             public override String ToString()
             {
-                return target.Target.ToString();
+                return target.Size.ToString();
             }
         }
     }

@@ -24,15 +24,15 @@ namespace App.Solver.Dialogs
 
         public FindImprovementsWindow(MainSimpleWindow owner) : base(owner)
         {
-            aJw = 195;
-            double num5 = aJW;
-            double num6 = aJw;
+            CONTROLS_X_VALUE = 195;
+            double num5 = LABEL_X_VALUE;
+            double num6 = CONTROLS_X_VALUE;
             double width = 360;
 
-            SimpleLabel lbl0 = new SimpleLabel() { Text = "Find Improvements", Margin = new SimpleThickness(aJy, aJz, 0, 0), FontSize = 12 };
+            SimpleLabel lbl0 = new SimpleLabel() { Text = "Find Improvements", Margin = new SimpleThickness(LABEL_X_ANCHOR, LABEL_Y_ANCHOR, 0, 0), FontSize = 12 };
             AddChild(lbl0);
 
-            descriptionGroup = new SimpleGroupBox() { Margin = new SimpleThickness(aJy, ajA, aJZ, 0), VerticalAlignment = SimpleVerticalAlignment.Top, Height = 64, Header = "Description" };
+            descriptionGroup = new SimpleGroupBox() { Margin = new SimpleThickness(LABEL_X_ANCHOR, GROUPBOX_Y_ANCHOR, GROUPBOX_RIGHT_ANCHOR, 0), VerticalAlignment = SimpleVerticalAlignment.Top, Height = 64, Header = "Description" };
             AddChild(descriptionGroup);
 
             descriptionText = new SimpleTextBlock()
@@ -50,11 +50,11 @@ namespace App.Solver.Dialogs
             // The top margin places this group 12 below the description group, so changing the
             // description height moves the settings group with it; the bottom margin leaves room
             // for the dialog's bottom row.
-            settingsGroup = new SimpleGroupBox() { Margin = new SimpleThickness(aJy, ajA + descriptionGroup.Height + 12, aJZ, ajb + ajB + ajC), Header = "Settings" };
+            settingsGroup = new SimpleGroupBox() { Margin = new SimpleThickness(LABEL_X_ANCHOR, GROUPBOX_Y_ANCHOR + descriptionGroup.Height + 12, GROUPBOX_RIGHT_ANCHOR, BUTTON_Y_SEPERATION + BUTTON_HEIGHT + BUTTON_BOTTOM_MARGIN), Header = "Settings" };
             AddChild(settingsGroup);
 
-            // Running vertical offset for the setting rows; each row advances it by aJX.
-            double top = ajd;
+            // Running vertical offset for the setting rows; each row advances it by GROUPBOX_ROW_HEIGHT.
+            double top = GROUPBOX_ROW_TOP2;
 
             // The label sits 2 lower than its text box and the help marker 1 lower, so their text
             // lines up with the box.
@@ -62,40 +62,40 @@ namespace App.Solver.Dialogs
             TimeLimitCheckBox.CheckChanged += new System.EventHandler<SimpleRoutedEventArgs>(OnTimeLimitCheckChanged);
             settingsGroup.AddChild(TimeLimitCheckBox);
 
-            TimeLimitBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            TimeLimitBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
             settingsGroup.AddChild(TimeLimitBox);
 
-            // Help marker placed just right of the text box, offset by the box width plus ajD.
-            settingsGroup.AddChild(A(new SimpleThickness(num6 + aJx + ajD, top + 1, 0, 0), "Time limit", "If a time limit is set then the search will finish when the time" + Environment.NewLine +
+            // Help marker placed just right of the text box, offset by the box width plus TEXTBOX_HELPIMAGE_SEPERATION.
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Time limit", "If a time limit is set then the search will finish when the time" + Environment.NewLine +
                                                                                                 "limit is reached otherwise it will finish once a single iteration" + Environment.NewLine +
                                                                                                 "is completed. The time taken for a single iteration can" + Environment.NewLine + 
                                                                                                 "vary significantly depending on the instance being solved."));
-            top += aJX;
+            top += GROUPBOX_ROW_HEIGHT;
             SimpleLabel lbl1 = new SimpleLabel() { Text = "Max assignment changes", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
             settingsGroup.AddChild(lbl1);
 
-            MaxChangesBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            MaxChangesBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
             settingsGroup.AddChild(MaxChangesBox);
 
-            settingsGroup.AddChild(A(new SimpleThickness(num6 + aJx + ajD, top + 1, 0, 0), "Max assignment changes", "This is the maximum number of assignment changes that an" + Environment.NewLine + "improvement can contain."));
-            top += aJX;
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Max assignment changes", "This is the maximum number of assignment changes that an" + Environment.NewLine + "improvement can contain."));
+            top += GROUPBOX_ROW_HEIGHT;
 
             SimpleLabel lbl2 = new SimpleLabel() { Text = "Max improvements to return", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
             settingsGroup.AddChild(lbl2);
 
-            MaxImprovementsBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            MaxImprovementsBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
             settingsGroup.AddChild(MaxImprovementsBox);
 
-            settingsGroup.AddChild(A(new SimpleThickness(num6 + aJx + ajD, top + 1, 0, 0), "Max improvements to return", "This is the maximum number of possible improvements to return."));
-            top += aJX;
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Max improvements to return", "This is the maximum number of possible improvements to return."));
+            top += GROUPBOX_ROW_HEIGHT;
 
             SimpleLabel lbl3 = new SimpleLabel() { Text = "Hard constraint relaxation weight", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
             settingsGroup.AddChild(lbl3);
 
-            RelaxationWeightBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            RelaxationWeightBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
             settingsGroup.AddChild(RelaxationWeightBox);
 
-            settingsGroup.AddChild(A(new SimpleThickness(num6 + aJx + ajD, top + 1, 0, 0), "Hard constraint relaxation weight", "During the solving process, this solver relaxes some hard constraints" + Environment.NewLine +
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Hard constraint relaxation weight", "During the solving process, this solver relaxes some hard constraints" + Environment.NewLine +
                                                                                                                                                      "to soft constraints. To do this safely though it needs to assign these" + Environment.NewLine +
                                                                                                                                                      "new soft constraints a very high weight. The parameter specified here" + Environment.NewLine +
                                                                                                                                                      "is used as that weight. It should be larger than the weight used" + Environment.NewLine +
@@ -103,7 +103,7 @@ namespace App.Solver.Dialogs
 
             // Runs after every control has been added to the groups and before the window is
             // sized, centred and filled with stored values.
-            a();
+            AddDialogButtons();
             WindowSize = new SSize(width, 290);
             CenterOnParent();
             // Loaded last so every text box and the checkbox already exist when their values are

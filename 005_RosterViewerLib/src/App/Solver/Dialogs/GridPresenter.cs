@@ -20,22 +20,22 @@ namespace App.Solver.Dialogs
 		private ShiftTimelineLayout layout;
 		private double horzIntervalD;
 
-		override protected double ContentExtent
+		override internal double TableHeight
 		{
-			get { return layout.TotalHeight; }
+			get { return layout.GetTotalHeight(); }
 		}
 
-		override internal double ContentHeight
+		override public double ContentHeight
 		{
-			get { return layout.TotalHeight; }
+			get { return layout.GetTotalHeight(); }
 		}
 
-		override internal double ContentWidth
+		override internal double TableWidth
 		{
 			get { return horzIntervalD; }
 		}
 
-		override protected int FixedRowCount
+		override protected int RowCount
 		{
 			get { return 1; }
 		}
@@ -44,7 +44,7 @@ namespace App.Solver.Dialogs
 		{
 			layout = parent;
 			RosterDays sln = layout.GetSource().GetDays();
-			double hi = layout.GetSlotTop(sln.timeStepsPerDay);
+			double hi = layout.GetRowTop(sln.ColumnCount);
 			horzIntervalD = hi;
 		}
 		protected override Tile CreateTile(double tileLeft, double row)
@@ -76,8 +76,8 @@ namespace App.Solver.Dialogs
 				right1.Y += layout.DayLabelHeight;
 				DrawingHelper.DrawLine(renderOpen, Theme.Current.ThinDarkPen, left1, right1);
 
-				left1.Y += layout.RowHeight;
-				right1.Y += layout.RowHeight;
+				left1.Y += layout.TimeLabelHeight;
+				right1.Y += layout.TimeLabelHeight;
 				DrawingHelper.DrawLine(renderOpen, Theme.Current.ThinDarkPen, left1, right1);
 			}
 
@@ -85,7 +85,7 @@ namespace App.Solver.Dialogs
 			if (DoubleTolerance.AreEqual(tileLeft, 0))
 			{
 				double height = (layout.HeaderHeight + layout.DayLabelHeight);
-				DrawColumnLeftBorder(renderOpen, Theme.Current.DayColumnPen, new SPoint(layout.labelColumnWidth, 0), new SPoint(layout.labelColumnWidth, height));
+				DrawColumnLeftBorder(renderOpen, Theme.Current.DayColumnPen, new SPoint(layout.LeftOffset, 0), new SPoint(layout.LeftOffset, height));
 			}
 
 			double t = width;
@@ -107,7 +107,7 @@ namespace App.Solver.Dialogs
 
 			// Day spans are taken to grow left to right, so the loop stops at the first day
 			// starting at or past the tile's right edge.
-			for (int c = 0; c < layout.DayCount; c++)
+			for (int c = 0; c < layout.GetRowCount(); c++)
 			{
 				var (headerStart, headerEnd) = GetColumnBounds(c);
 				if (headerStart >= right)
@@ -160,7 +160,7 @@ namespace App.Solver.Dialogs
 					period = ch + "...";
 				}
 
-				DateTime cellStartTime = sln.GetStartTime(i);
+				DateTime cellStartTime = sln.GetColumnTime(i);
 				string time = cellStartTime.ToString("HH:mm");
 
 				sb.Append(period);
@@ -192,10 +192,10 @@ namespace App.Solver.Dialogs
 			IDrawingContext renderOpen = tileMemberVisual.RenderOpen();
 
 			RosterDays sln = layout.GetSource().GetDays();
-			int timeStepSize = sln.timeStepMinutes;
+			int timeStepSize = sln.SlotMinutes;
 
 			double cellLeft = GetColumnBounds(col).Item1;
-			double top = layout.HeaderHeight + layout.DayLabelHeight + layout.RowHeight;
+			double top = layout.HeaderHeight + layout.DayLabelHeight + layout.TimeLabelHeight;
 			// With DayLabelHeight 30 this gives (30 - 8) / 2 - 1 = 10.
 			double lineHeight = (layout.DayLabelHeight - 8) / 2.0 - 1;
 			SPoint topTextPoint = new SPoint(cellLeft, layout.HeaderHeight + lineHeight);
@@ -204,12 +204,12 @@ namespace App.Solver.Dialogs
 			var y2 = layout.HeaderHeight + layout.DayLabelHeight;
 			// w tracks the right edge of the current step, so its left edge is w minus the step
 			// width.
-			double w = (double)(cellLeft + layout.horzIntervalRounded);
-			RosterDay day = sln.dayList[col];
-			int period = day.firstPeriod;
+			double w = (double)(cellLeft + layout.RowHeight);
+			RosterDay day = sln.Days[col];
+			int period = day.FirstColumn;
 			DateTime time = day.GetStart();
 			// This is the whole day's width. For example, 48 steps at 12 give 576.
-			double actualWidth = (double)((long)day.GetStepCount() * layout.horzIntervalRounded);
+			double actualWidth = (double)((long)day.GetColumnCount() * layout.RowHeight);
 
 			SimpleFormattedText dayText = new SimpleFormattedText(
 				time.DayOfWeek.ToString().Substring(0, 3) + " " +
@@ -223,7 +223,7 @@ namespace App.Solver.Dialogs
 			if (dayTextWidth < actualWidth)
 			{
 				double wOffset = ((actualWidth - dayTextWidth) / 2.0);
-				double textLeft = (w - (double)layout.horzIntervalRounded) + wOffset;
+				double textLeft = (w - (double)layout.RowHeight) + wOffset;
 				DrawingHelper.DrawText(renderOpen, dayText, Theme.Current.ForegroundBrush, new SPoint(textLeft, layout.SeparatorGap));
 			}
 			else
@@ -236,22 +236,22 @@ namespace App.Solver.Dialogs
 				if (dayText2Width < actualWidth)
 				{
 					double wOffset = ((actualWidth - dayText2Width) / 2.0);
-					double textLeft = (w - (double)layout.horzIntervalRounded) + wOffset;
+					double textLeft = (w - (double)layout.RowHeight) + wOffset;
 					DrawingHelper.DrawText(renderOpen, dayText2, Theme.Current.ForegroundBrush, new SPoint(textLeft, layout.SeparatorGap));
 				}
 			}
 
-			for (int i = 0; i < day.GetStepCount(); i++)
+			for (int i = 0; i < day.GetColumnCount(); i++)
 			{
 				// Inner step lines span only the day-label band. The day's last step draws a
 				// full-height day line instead, except on the last day.
-				if (i < day.GetStepCount() - 1)
+				if (i < day.GetColumnCount() - 1)
 				{
 					DrawingHelper.DrawLine(renderOpen, Theme.Current.ColumnPen, new SPoint(w, y1), new SPoint(w, y2));
 				}
 				else
 				{
-					if (col < sln.dayCount - 1)
+					if (col < sln.DayCount - 1)
 					{
 						DrawingHelper.DrawLine(renderOpen, Theme.Current.DayColumnPen, new SPoint(w, 0), new SPoint(w, y2));
 					}
@@ -270,12 +270,12 @@ namespace App.Solver.Dialogs
 
 				SimpleFormattedText text1 = new SimpleFormattedText(strTextRow1, Theme.Current.Culture,
 					Theme.Current.DefaultGlyphTypeface, 8);
-				double stepWidthOffset = (layout.horzIntervalRounded - text1.Width) / 2.0;
-				topTextPoint.X = w - (double)layout.horzIntervalRounded + stepWidthOffset;
+				double stepWidthOffset = (layout.RowHeight - text1.Width) / 2.0;
+				topTextPoint.X = w - (double)layout.RowHeight + stepWidthOffset;
 				DrawingHelper.DrawText(renderOpen, text1, Theme.Current.ForegroundBrush, topTextPoint);
 
 				string strTextRow2 = time.ToString("HH:mm");
-				bottomTextPoint.X = w - (double)layout.horzIntervalRounded + 0;
+				bottomTextPoint.X = w - (double)layout.RowHeight + 0;
 				IDrawingContext pDtx = renderOpen;
 				// Rotating by -90 around the anchor makes the time read upward from the step's
 				// left edge.
@@ -290,14 +290,14 @@ namespace App.Solver.Dialogs
 				// is one step past it.
 				time = time.AddMinutes(timeStepSize);
 				period++;
-				w += layout.horzIntervalRounded;
+				w += layout.RowHeight;
 
 				// The day's end time is also shown at its right edge before a separator or after
 				// the last day.
-				if ((i == day.GetStepCount() - 1) && (layout.SeparatorAfter[col] || (col == sln.dayCount - 1)))
+				if ((i == day.GetColumnCount() - 1) && (layout.SeparatorAfter[col] || (col == sln.DayCount - 1)))
 				{
 					string strTextRow2a = time.ToString("HH:mm");
-					bottomTextPoint.X = w - (double)layout.horzIntervalRounded + 0;
+					bottomTextPoint.X = w - (double)layout.RowHeight + 0;
 					renderOpen.PushTransform(GraphicsInterface.Current.CreateRotateTransform(-90, bottomTextPoint.X, bottomTextPoint.Y));
 					SimpleFormattedText text2a = new SimpleFormattedText(strTextRow2a, Theme.Current.Culture,
 						Theme.Current.DefaultGlyphTypeface, 11);
@@ -311,7 +311,7 @@ namespace App.Solver.Dialogs
 			if (layout.SeparatorAfter[col])
 			{
 				// draw border
-				double left2 = w - (double)layout.horzIntervalRounded + layout.SeparatorWidth;
+				double left2 = w - (double)layout.RowHeight + layout.SeparatorWidth;
 				DrawingHelper.DrawLine(renderOpen, Theme.Current.DayColumnPen, new SPoint(left2, 0), new SPoint(left2, y2));
 
 				SRect r = new SRect(left2 - layout.SeparatorWidth, 0, (double)layout.SeparatorWidth, y2);
@@ -327,35 +327,35 @@ namespace App.Solver.Dialogs
 		{
 			double num = 0;
 			// The old cursor's opacity is kept and reapplied, so rebuilding does not reset a fade.
-			if (cursorVisual != null)
+			if (highlightVisual != null)
 			{
-				num = cursorVisual.Opacity;
-				cursorVisual.Transform = null;
-				RemoveVisual(cursorVisual);
+				num = highlightVisual.Opacity;
+				highlightVisual.Transform = null;
+				RemoveVisual(highlightVisual);
 			}
 
-			cursorVisual = new TileVisual(3);
-			IDrawingContext renderOpen = cursorVisual.RenderOpen();
+			highlightVisual = new TileVisual(3);
+			IDrawingContext renderOpen = highlightVisual.RenderOpen();
 
 			double top = layout.HeaderHeight;
 			double bottom = layout.HeaderHeight + layout.DayLabelHeight;
-			double bottom2 = layout.HeaderHeight + layout.DayLabelHeight + layout.RowHeight;
+			double bottom2 = layout.HeaderHeight + layout.DayLabelHeight + layout.TimeLabelHeight;
 
-			double height = layout.DayLabelHeight + layout.RowHeight;
+			double height = layout.DayLabelHeight + layout.TimeLabelHeight;
 
 			// The highlight is one step wide. Its side borders run the day-label band plus 3 and
 			// show short ticks near the bottom.
 			DrawingHelper.DrawRectangle(renderOpen, Theme.Current.HighlightBrush, null,
-					new SRect(0, top, (double)layout.horzIntervalRounded, height - 1));
+					new SRect(0, top, (double)layout.RowHeight, height - 1));
 			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, top), new SPoint(0, bottom + 3));
-			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint((double)layout.horzIntervalRounded, top), new SPoint((double)layout.horzIntervalRounded, bottom + 3));
+			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint((double)layout.RowHeight, top), new SPoint((double)layout.RowHeight, bottom + 3));
 			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, bottom2 - 5), new SPoint(0, bottom2 - 1));
-			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint((double)layout.horzIntervalRounded, bottom2 - 5), new SPoint((double)layout.horzIntervalRounded, bottom2 - 1));
+			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint((double)layout.RowHeight, bottom2 - 5), new SPoint((double)layout.RowHeight, bottom2 - 1));
 
-			cursorVisual.Opacity = num;
+			highlightVisual.Opacity = num;
 			renderOpen.Close();
-			cursorVisual.Transform = cursorTransform;
-			AddVisual(cursorVisual);
+			highlightVisual.Transform = translateTransform;
+			AddVisual(highlightVisual);
 		}
 
 

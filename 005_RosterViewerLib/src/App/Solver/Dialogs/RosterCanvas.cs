@@ -10,7 +10,7 @@ using RosterViewerLib.SimpleFramework.Media;
 
 namespace App.Solver.Dialogs
 {
-    internal class RosterCanvas : RosterCanvasBase
+    internal class RosterCanvas : ActionSet
     {
         private readonly Dictionary<string, SimpleFormattedText> formattedTexts;
         private readonly double firstRowOffset;
@@ -18,22 +18,22 @@ namespace App.Solver.Dialogs
         internal RosterCanvas(ShiftSolverPanel panel, SegmentReader reader) : base(panel, reader)
         {
             formattedTexts = new Dictionary<string, SimpleFormattedText>();
-            int firstSlotIndex = Layout.GetSource().Days.FirstSlotIndex;
-            double offset = Layout.GetSlotTop(firstSlotIndex);
+            int firstSlotIndex = Layout.GetSource().GetDays().Days[0].FirstColumn;
+            double offset = Layout.GetRowTop(firstSlotIndex);
             firstRowOffset = offset;
         }
 
-        private ShiftTimelineLayout Layout => (ShiftTimelineLayout)panel.LayoutModel;
+        private ShiftTimelineLayout Layout => (ShiftTimelineLayout)aKK.GetMetrics;
 
-        internal override double GetFirstRowOffset() => firstRowOffset;
+        internal double GetFirstRowOffset() => firstRowOffset;
 
-        protected override int GetRowCount() => cellSource.RowCount();
+        protected override int RowCount => aKO.Length;
 
         #region Virtual Canvas Tile Management
 
-        internal override (int rowIndex, double rowTop) ConvertYCoordToRowIndexAndTopEdge(double y)
+        internal override (int, double) ConvertYCoordToRowIndexAndTopEdge(double y)
         {
-            int rowIndex = GetRowIndexFromYCoord(y);
+            int rowIndex = ToRowIndex(y);
             double rowTop = rowIndex * Layout.RowHeight;
             return (rowIndex, rowTop);
         }
@@ -55,19 +55,19 @@ namespace App.Solver.Dialogs
             double startX = left;
             double endX = tileRight;
 
-            var days = Layout.GetSource().Days;
-            int numCoverDays = days.Count;
+            var days = Layout.GetSource().GetDays();
+            int numCoverDays = days.DayCount;
 
             #region Column Borders
 
             if (tileBottom > top)
             {
-                double clientX = Layout.ColumnsLeft;
+                double clientX = Layout.LeftOffset;
                 double nextDayX = clientX + Layout.ColumnWidth;
                 for (int i = 0; i < numCoverDays; i++)
                 {
-                    var dayDescriptor = days.Items[i];
-                    int hoursInDay = dayDescriptor.SlotCount;
+                    var dayDescriptor = days.Days[i];
+                    int hoursInDay = dayDescriptor.GetColumnCount();
 
                     for (int j = 0; j < hoursInDay; j++)
                     {
@@ -153,7 +153,7 @@ namespace App.Solver.Dialogs
             // ends at the first day starting at or past the tile's right edge.
             for (int j = 0; j < numCoverDays; j++)
             {
-                var (clientDayStart, clientDayEnd) = GetRowBounds(j);
+                var (clientDayStart, clientDayEnd) = GetColumnBounds(j);
 
                 if (clientDayStart >= tileRight)
                 {
@@ -183,12 +183,12 @@ namespace App.Solver.Dialogs
                 return "";
             }
 
-            var (value, _) = cellSource.GetCellText(bodyRowIndex, colIndex);
+            var (value, _) = aKO.TryReadText(bodyRowIndex, colIndex);
 
             return value;
         }
 
-        protected override (double start, double end) GetRowBounds(int colIndex)
+        protected override (double left, double right) GetColumnBounds(int colIndex)
         {
             return Layout.GetSlotSpan(colIndex);
         }
@@ -201,11 +201,11 @@ namespace App.Solver.Dialogs
 
             var context = visual.RenderOpen();
 
-            var dayDescriptor = Layout.GetSource().Days.Items[colIndex];
-            int maxHourIndex = dayDescriptor.FirstSlot + dayDescriptor.SlotCount;
+            var dayDescriptor = Layout.GetSource().GetDays().Days[colIndex];
+            int maxHourIndex = dayDescriptor.FirstColumn + dayDescriptor.GetColumnCount();
 
             double top = GetRowTop(bodyRowIndex);
-            double fontSize = cellFontSize;
+            double fontSize = aKn;
 
             double cellHeightLessSpace = 11.5;
             // Text is centred vertically against a fixed 11.5 text height, clamped at zero; for
@@ -214,16 +214,16 @@ namespace App.Solver.Dialogs
 
             bool highlightRosterViolations = RosterViewerWindow.Settings.HighlightRosterViolations;
 
-            for (int columnIndex = dayDescriptor.FirstSlot; columnIndex < maxHourIndex; columnIndex++)
+            for (int columnIndex = dayDescriptor.FirstColumn; columnIndex < maxHourIndex; columnIndex++)
             {
                 if (!HasOverlappingShift(bodyRowIndex, columnIndex))
                 {
                     continue;
                 }
 
-                var (description, hasOverlap) = cellSource.GetCellText(bodyRowIndex, columnIndex);
+                var (description, hasOverlap) = aKO.TryReadText(bodyRowIndex, columnIndex);
 
-                var left = Layout.GetSlotTop(columnIndex);
+                var left = Layout.GetRowTop(columnIndex);
 
                 SBrush textColor;
                 // The violation colour is used only when the setting is on and the cell reports an
@@ -244,7 +244,7 @@ namespace App.Solver.Dialogs
             // span so the gap is filled on every row.
             if (Layout.SeparatorAfter[colIndex])
             {
-                double x = GetRowBounds(colIndex).end;
+                double x = GetColumnBounds(colIndex).right;
                 var xSplitRect = new SRect(x - Layout.SeparatorWidth, top, Layout.SeparatorWidth, Layout.RowHeight);
                 DrawingHelper.DrawRectangle(context, Theme.Current.BetweenDaysBrush, null, xSplitRect);
             }
@@ -260,12 +260,12 @@ namespace App.Solver.Dialogs
         /// </summary>
         private bool HasOverlappingShift(int bodyRowIndex, int colIndex)
         {
-            int employeeIndex = cellSource.GetSourceRow(bodyRowIndex);
+            int employeeIndex = aKO.GetOffset(bodyRowIndex);
 
-            var employeeAssignment = Layout.GetSource().Rows[employeeIndex];
-            for (int traineeIndex = 0; traineeIndex < employeeAssignment.Lanes.Length; traineeIndex++)
+            var employeeAssignment = Layout.GetSource().rows[employeeIndex];
+            for (int traineeIndex = 0; traineeIndex < employeeAssignment.cells.Length; traineeIndex++)
             {
-                var assignments = employeeAssignment.Lanes[traineeIndex].Cells[colIndex];
+                var assignments = employeeAssignment.cells[traineeIndex].to[colIndex];
                 if (assignments != null && assignments.Length > 0)
                 {
                     return true;

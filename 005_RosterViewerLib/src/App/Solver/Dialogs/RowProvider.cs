@@ -17,6 +17,13 @@ namespace App.Solver.Dialogs
 /// </summary>
 internal class RowProvider : ActionQueue
 {
+	private ShiftSolverPanel owner;
+	private double durationFontSize;
+	private double timeFontSize;
+	private double cachedContentWidth;
+	internal SBrush[] activityBrushes;
+	private TileVisual scaleVisual;
+
 	/// <summary>
 	/// Slot columns are laid out horizontally by GetSlotTop, and each column is RowHeight wide.
 	/// Rows are laid out vertically by GetColumnX, and each row is ColumnWidth high. The rest of
@@ -24,15 +31,15 @@ internal class RowProvider : ActionQueue
 	/// </summary>
 	internal ShiftTimelineLayout GetLayout() => owner.Layout;
 
-	protected override int GetRowTotal() => GetLayout().GetSource().Rows.Length;
+	protected override int RowCount => GetLayout().GetSource().RuleSets.Length;
 
-	protected override int GetColumnTotal() => GetLayout().GetSource().GetDays().ColumnCount;
+	protected override int ColumnCount => GetLayout().GetSource().GetDays().ColumnCount;
 
 	/// <summary>
 	/// This is cached once in the constructor. It does not follow later changes to the layout's
 	/// slot positions.
 	/// </summary>
-	internal override double ContentWidth() => cachedContentWidth;
+	internal override double TableWidth => cachedContentWidth;
 
 	private RosterDays GetRosterDays() => GetLayout().GetSource().GetDays();
 
@@ -48,7 +55,7 @@ internal class RowProvider : ActionQueue
 
 		// GetSlotTop(ColumnCount) is the x just past the last slot column, so it gives the full
 		// content width.
-		double contentWidth = GetLayout().GetSlotTop(ColumnCount);
+		double contentWidth = GetLayout().GetRowTop(ColumnCount);
 		this.cachedContentWidth = contentWidth;
 
 		RosterDays days = panel.Layout.GetSource().GetDays();
@@ -69,7 +76,7 @@ internal class RowProvider : ActionQueue
 	}
 
 	// Converts a y coordinate to the index of the corresponding row in the table and the y coordinate of its top edge.
-	internal override (int rowIndex, double topEdge) ConvertYCoordToRowIndexAndTopEdge(double y)
+	internal override (int, double) ConvertYCoordToRowIndexAndTopEdge(double y)
 	{
 		int rowIndex = ((ITableLayout)GetLayout()).GetRowIndexAt(y);
 
@@ -241,9 +248,9 @@ internal class RowProvider : ActionQueue
 		double cellRightX = cellBounds.Item2;
 
 		// Is the row a valid index?
-		if (rowIndex >= 0 && rowIndex < this.owner.Panel.EmployeeRows.Length)
+		if (rowIndex >= 0 && rowIndex < this.owner.Panel.Rows.Length)
 		{
-			RuleSet row = this.owner.Panel.EmployeeRows[rowIndex].Employee;
+			RuleSet row = this.owner.Panel.Rows[rowIndex].Employee;
 
 			// Is the day a valid index?
 			if (dayIndex >= 0 && dayIndex < row.DayAssignments.Length)
@@ -254,7 +261,7 @@ internal class RowProvider : ActionQueue
 				{
 					// This is the right edge of the shift's last column, which is that column's
 					// left edge plus one column width.
-					double shiftRight = this.GetLayout().GetSlotTop(shift.GetEndColumn()) + this.GetLayout().RowHeight;
+					double shiftRight = this.GetLayout().GetRowTop(shift.GetEndColumn()) + this.GetLayout().RowHeight;
 
 					if (shiftRight > cellRightX)
 					{
@@ -267,16 +274,16 @@ internal class RowProvider : ActionQueue
 		return (cellLeftX, cellRightX);
 	}
 
-	protected override double GetRightEdge(ClickableCell data) => data.ReadTop() - GetLayout().MinColumnWidth / 2 + this.GetLayout().VerticalInset;
+	protected override double GetRightEdge(ClickableCell data) => data.ReadTop - GetLayout().MinColumnWidth / 2 + this.GetLayout().VerticalInset;
 
-	protected override double GetLeftEdge(ClickableCell data) => data.ReadTop() - GetLayout().MinColumnWidth / 2 - this.GetLayout().VerticalInset;
+	protected override double GetLeftEdge(ClickableCell data) => data.ReadTop - GetLayout().MinColumnWidth / 2 - this.GetLayout().VerticalInset;
 
 	/// <summary>
 	/// A shift is as wide as its slot count times the width of one column.
 	/// </summary>
 	protected override double GetMinimumItemWidth(ClickableCell data) => ((ShiftRequirements)data.Content).Length * GetLayout().RowHeight;
 
-	protected override double GetRowOffset(int colInx) => GetLayout().GetSlotTop(colInx);
+	protected override double GetRowOffset(int colInx) => GetLayout().GetRowTop(colInx);
 
 	/// <summary>
 	/// This handles dragging a boundary of a shift: the start edge, an inner split between
@@ -308,14 +315,14 @@ internal class RowProvider : ActionQueue
 		bool isScrolling = (ScrollTowardsPoint(p, false).X != 0);
 
 		// Get dragged data object.
-		EmployeeRow2 row = owner.Panel.EmployeeRows[this.SourceRowIndex];
+		EmployeeRow2 row = owner.Panel.Rows[this.SourceRowIndex];
 		RuleSet rosteringRow = row.Employee;
 
 		// Reset dragged data row.
 		base.HighlightRow(row);
 
 		// Get column under cursor.
-		int newStart = GetLayout().GetSlotIndexAt(point.X);
+		int newStart = GetLayout().GetRowIndexFromY(point.X);
 
 		// Reset dragged data column.
 		this.SetHoveredColumn(newStart);
@@ -514,7 +521,7 @@ internal class RowProvider : ActionQueue
 		}
 
 		// The edit is applied only if the start or the end of the new range is visible.
-		if (!IsPointVisible(new SPoint(this.GetLayout().GetSlotTop(newColumn + remainColumns), ((ITableLayout)this.GetLayout()).GetColumnX(row.Index))) && !IsPointVisible(new SPoint(this.GetLayout().GetSlotTop(newColumn), ((ITableLayout)this.GetLayout()).GetColumnX(row.Index))))
+		if (!IsPointVisible(new SPoint(this.GetLayout().GetRowTop(newColumn + remainColumns), ((ITableLayout)this.GetLayout()).GetColumnX(row.Index))) && !IsPointVisible(new SPoint(this.GetLayout().GetRowTop(newColumn), ((ITableLayout)this.GetLayout()).GetColumnX(row.Index))))
 		{
 			return isScrolling;
 		}
@@ -560,8 +567,8 @@ internal class RowProvider : ActionQueue
 		// Calculate new position.
 		double dx = point.X - MouseDownPoint.X;
 		double dy = point.Y - MouseDownPoint.Y;
-		double x = PressedItem.ReadLeft() + dx;
-		double y = PressedItem.ReadTop() + dy;
+		double x = PressedItem.ReadLeft + dx;
+		double y = PressedItem.ReadTop + dy;
 
 		ShiftRequirements data = (ShiftRequirements)HitItem.Content;
 
@@ -618,13 +625,13 @@ internal class RowProvider : ActionQueue
 		}
 
 		// Get column under cursor.
-		int newColumn = this.GetLayout().GetSlotIndexAt(x);
+		int newColumn = this.GetLayout().GetRowIndexFromY(x);
 
 		// Get row under cursor.
 		RowObject newRow = this.GetLayout().GetRowAtPosition(y);
 		base.HighlightRow(newRow);
 
-		this.SetHoveredColumn(this.GetLayout().GetSlotIndexAt(point.X));
+		this.SetHoveredColumn(this.GetLayout().GetRowIndexFromY(point.X));
 
 		// Is the point outside the grid?
 		if (newRow == null || newColumn < 0)
@@ -647,7 +654,7 @@ internal class RowProvider : ActionQueue
 		EmployeeRow2 row = (EmployeeRow2)newRow;
 		RuleSet rosteringRow = row.Employee;
 
-		EmployeeRow2 selectedDataRowContainer = owner.Panel.EmployeeRows[this.SourceRowIndex];
+		EmployeeRow2 selectedDataRowContainer = owner.Panel.Rows[this.SourceRowIndex];
 		RuleSet lastEmployeeRosteringRow = selectedDataRowContainer.Employee;
 
 		ShiftRequirements lastGUIShift = (ShiftRequirements)HitItem.Content;
@@ -732,7 +739,7 @@ internal class RowProvider : ActionQueue
 		if (bottom >= maxHeight) bottom = maxHeight - 1;
 
 		// Calculate highlight states.
-		int col = GetLayout().GetSlotIndexAt(clickedPoint.X);
+		int col = GetLayout().GetRowIndexFromY(clickedPoint.X);
 
 		RowObject newRow = GetLayout().GetRowAtPosition(clickedPoint.Y);
 
@@ -746,13 +753,13 @@ internal class RowProvider : ActionQueue
 		// Select horizontal box color.
 		double boxLeft = left;
 
-		int boxFirstCol = GetLayout().GetSlotIndexAt(left);
+		int boxFirstCol = GetLayout().GetRowIndexFromY(left);
 
 		// If the left edge gives −1 it snaps to column 0. If it gives −2 or −3, no box is drawn.
 		if (boxFirstCol == -1)
 		{
 			boxFirstCol = 0;
-			boxLeft = GetLayout().GetSlotTop(boxFirstCol);
+			boxLeft = GetLayout().GetRowTop(boxFirstCol);
 		}
 		else
 		{
@@ -767,12 +774,12 @@ internal class RowProvider : ActionQueue
 
 			if (selectedPermittedHorizontal)
 			{
-				boxLeft = GetLayout().GetSlotTop(boxFirstCol);
+				boxLeft = GetLayout().GetRowTop(boxFirstCol);
 			}
 		}
 
 		double boxRight = right;
-		int boxLastCol = GetLayout().GetSlotIndexAt(right);
+		int boxLastCol = GetLayout().GetRowIndexFromY(right);
 
 		// If the right edge gives −1, no box is drawn. If it gives −2, the box extends to the last
 		// table column. If it gives −3, it extends to the last column of the day where the box
@@ -785,7 +792,7 @@ internal class RowProvider : ActionQueue
 		if (boxLastCol == -2)
 		{
 			boxLastCol = GetLayout().GetSource().GetDays().ColumnCount - 1;
-			boxRight = GetLayout().GetSlotTop(boxLastCol) + GetLayout().RowHeight;
+			boxRight = GetLayout().GetRowTop(boxLastCol) + GetLayout().RowHeight;
 		}
 		else if (boxLastCol == -3)
 		{
@@ -793,11 +800,11 @@ internal class RowProvider : ActionQueue
 			RosterDay shiftDay = GetLayout().GetSource().GetDays().Days[shiftIdx];
 			boxLastCol = shiftDay.EndColumn - 1;
 
-			boxRight = GetLayout().GetSlotTop(boxLastCol) + GetLayout().RowHeight;
+			boxRight = GetLayout().GetRowTop(boxLastCol) + GetLayout().RowHeight;
 		}
 		else if (selectedPermittedHorizontal)
 		{
-			boxRight = GetLayout().GetSlotTop(boxLastCol) + GetLayout().RowHeight;
+			boxRight = GetLayout().GetRowTop(boxLastCol) + GetLayout().RowHeight;
 		}
 
 		// A selection must lie within one day. EndColumn is one past a day's last column, so
@@ -850,7 +857,7 @@ internal class RowProvider : ActionQueue
 
 		// If the time labels above the box would fall above the viewport, they are drawn below the
 		// box instead.
-		if ((top - timeFontSize) < owner.Provider().ViewportTop)
+		if ((top - timeFontSize) < owner.GetPane.ViewportTop)
 		{
 			scrollHitTop = true;
 		}
@@ -975,7 +982,7 @@ internal class RowProvider : ActionQueue
 	}
 
 	// Calculates the y coordinates of the top and bottom of the row with the given index.
-	protected override (double topEdge, double bottomEdge) GetRowVerticalBounds(int rowIndex)
+	protected override (double Top, double Bottom) GetRowVerticalBounds(int rowIndex)
 	{
 		// Calculate y coordinates.
 		double topEdge = GetLayout().GetSlotCenter(rowIndex) - GetLayout().MinColumnWidth / 2;
@@ -1000,13 +1007,13 @@ internal class RowProvider : ActionQueue
 
 		foreach (int index in all)
 		{
-			rows.Add(owner.Store().GetDisplayIndex(index));
+			rows.Add(owner.GetMetrics.GetDisplayIndex(index));
 		}
 
-		owner.Actions().Update();
+		owner.GetPlanBinding.Refresh();
 
 		// Redraw.
-		owner.CellProvider().Redraw(true);
+		owner.GetFixedFrame.Redraw(true);
 	}
 
 	// Draws the duration scale of the hovered shift.
@@ -1051,19 +1058,19 @@ internal class RowProvider : ActionQueue
 			string employeeName = this.FindLabel(shift, rowIndex);
 
 			double shiftWidth = shift.Length * this.GetLayout().RowHeight;
-			double shiftLeft = this.GetLayout().GetSlotTop(shift.StartColumn);
+			double shiftLeft = this.GetLayout().GetRowTop(shift.StartColumn);
 
 			double shiftTop = ((ITableLayout)this.GetLayout()).GetColumnX(rowIndex);
 
-			SRect viewportRect = new SRect(this.owner.Provider().ViewportLeft, this.owner.Provider().ViewportTop, this.owner.Provider().ViewportWidth, this.owner.Provider().ViewportHeight);
+			SRect viewportRect = new SRect(this.owner.GetPane.ViewportLeft, this.owner.GetPane.ViewportTop, this.owner.GetPane.ViewportWidth, this.owner.GetPane.ViewportHeight);
 
 			// Shift is normal size, add name visuals.
 			this.ActivePopupVisuals = ActionQueue.CreateViolationPopup(employeeName, shiftLeft, shiftTop, this.GetLayout().ColumnWidth, shiftWidth, viewportRect);
 
 			if (this.ActivePopupVisuals != null)
 			{
-				this.AddVisual(this.ActivePopupVisuals.Background);
-				this.AddVisual(this.ActivePopupVisuals.Text);
+				this.AddVisual(this.ActivePopupVisuals.Second);
+				this.AddVisual(this.ActivePopupVisuals.First);
 			}
 		}
 	}
@@ -1145,8 +1152,8 @@ internal class RowProvider : ActionQueue
 				}
 				else if (inRange)
 				{
-					double theXFrom = this.GetLayout().GetSlotTop(rangeStart);
-					double xTo = this.GetLayout().GetSlotTop(dayColumnIndex - 1) + this.GetLayout().RowHeight;
+					double theXFrom = this.GetLayout().GetRowTop(rangeStart);
+					double xTo = this.GetLayout().GetRowTop(dayColumnIndex - 1) + this.GetLayout().RowHeight;
 
 					SRect highlightRegion = new SRect(theXFrom, rowY, xTo - theXFrom - 1, this.GetLayout().ColumnWidth - 1);
 
@@ -1159,8 +1166,8 @@ internal class RowProvider : ActionQueue
 			// Final range extends to the end
 			if (inRange)
 			{
-				double startX = this.GetLayout().GetSlotTop(rangeStart);
-				double endX = this.GetLayout().GetSlotTop(endColumn - 1) + this.GetLayout().RowHeight;
+				double startX = this.GetLayout().GetRowTop(rangeStart);
+				double endX = this.GetLayout().GetRowTop(endColumn - 1) + this.GetLayout().RowHeight;
 
 				SRect highlightRegion = new SRect(startX, rowY, endX - startX - 1, this.GetLayout().ColumnWidth - 1);
 
@@ -1206,7 +1213,7 @@ internal class RowProvider : ActionQueue
 		int dayIndex = GetDayIndex(GetLayout().GetSource().GetDays(), shift.StartColumn);
 
 		// Get shape values.
-		double left = GetLayout().GetSlotTop(shift.StartColumn);
+		double left = GetLayout().GetRowTop(shift.StartColumn);
 		double top = ((ITableLayout)GetLayout()).GetColumnX(rowIndex) + GetLayout().VerticalInset;
 		double height = GetLayout().MinColumnWidth;
 
@@ -1359,7 +1366,7 @@ internal class RowProvider : ActionQueue
 			// The shadow is inset 1 px on each side from the whole shift.
 			SRect shadowRect = new SRect(shiftLeft + 1, top + 1, left - shiftLeft - 2, height - 2);
 
-			DrawingHelper.ApplyDropShadow(shadow, SColors.Black, 4, 0.4);
+			DrawingHelper.AddDropShadow(shadow, SColors.Black, 4, 0.4);
 
 			DrawingHelper.DrawRoundedRectangle(shadowDc, SBrushes.Black, (Pen)null, shadowRect, GetLayout().RoundedCorners);
 
@@ -1441,7 +1448,7 @@ internal class RowProvider : ActionQueue
 	private TileVisual CreateStretchScale(ShiftRequirements shift, int rowIndex)
 	{
 		// Get left coordinate of shift.
-		double shiftLeft = this.GetLayout().GetSlotTop(shift.StartColumn);
+		double shiftLeft = this.GetLayout().GetRowTop(shift.StartColumn);
 
 		// Get top coordinate of shift.
 		double topOfRow = ((ITableLayout)this.GetLayout()).GetColumnX(rowIndex);
@@ -2102,14 +2109,14 @@ internal class RowProvider : ActionQueue
 	// Redraws the grid and records the change.
 	private void CommitChange(int start, int next, List<int> all, RuleSet undoRecovery)
 	{
-		((GridBuilder)owner).GetScrollFrame().Body.RedrawCanvas();
+		((GridBuilder)owner).GetScrollFrame.Body.RedrawCanvas();
 
-		this.owner.Panel.GetProgressView().Attach((IRosterProgress)this.owner.Panel.GetSolver());
+		this.owner.Panel.Window.SetActiveView((IRosterProgress)this.owner.Panel.GetSolver());
 
-		this.owner.Panel.GetProgressView().Display.Refresh();
+		this.owner.Panel.Window.MainPanel.Refresh();
 
-		// Only the given row is recorded in history.
-		this.owner.Panel.History.Record(undoRecovery, true);
+		// Only the given row is shown in the constraints panel.
+		this.owner.Panel.DataPanel.ShowItem(undoRecovery, true);
 	}
 
 	private LabeledCell CreateViolationMarker(Assignment shift, EmployeeRow2 row, int index)
@@ -2135,7 +2142,7 @@ internal class RowProvider : ActionQueue
 		IDrawingContext dc = gridElement.RenderOpen();
 
 		// Get shape values.
-		double left = GetLayout().GetSlotTop(stretch.StartColumn);
+		double left = GetLayout().GetRowTop(stretch.StartColumn);
 		double top = rowY + 8;
 		double width = stretch.Length * GetLayout().RowHeight;
 		double height = GetLayout().ColumnWidth - 16;
@@ -2193,14 +2200,14 @@ internal class RowProvider : ActionQueue
 		this.CommitChange(minColumn, maxColumn, all, ((EmployeeRow2)additionalRow).Employee);
 	}
 
-	protected override void SetStatusText(int columnIndex) => owner.Panel.GetProgressView().ShowTime(GetLayout().SlotStarts[columnIndex]);
+	protected override void SetStatusText(int columnIndex) => owner.Panel.Window.SetStatusText(GetLayout().SlotStarts[columnIndex].ToString());
 
 	internal override void ClearDragState()
 	{
 		// Validate the solution.
 		SolverAdapter.ValidateSolution(owner.Panel.GetSolver());
 
-		owner.Panel.RefreshAll();
+		owner.Panel.RefreshContent();
 	}
 
 	/// <summary>
@@ -2211,7 +2218,7 @@ internal class RowProvider : ActionQueue
 	{
 		ShiftRequirements shift = (ShiftRequirements)this.HitItem.Content;
 
-		EmployeeRow2 employeeRow = this.owner.Panel.EmployeeRows[this.HitItem.RowIndex];
+		EmployeeRow2 employeeRow = this.owner.Panel.Rows[this.HitItem.RowIndex];
 		RuleSet rosteringRow = employeeRow.Employee;
 
 		int dayIndex = GetDayIndex(rosteringRow.GetDataSet().GetDays(), shift.StartColumn);
@@ -2245,7 +2252,7 @@ internal class RowProvider : ActionQueue
 	protected override Segment CreateResizeHandle(SPoint point, SplitCell shift)
 	{
 		// Find splitter under point.
-		double relativeX = point.X - shift.ReadLeft();
+		double relativeX = point.X - shift.ReadLeft;
 
 		// Each boundary has a hit zone of ±5 px. The first match in segment order wins, so where
 		// stretches are under 10 px wide the earlier boundary is taken.
@@ -2564,9 +2571,9 @@ internal class RowProvider : ActionQueue
 
 		RosterDataSet dataSet = input.GetDataSet();
 
-		for (int i = 0; i < dataSet.Rows.Length; i++)
+		for (int i = 0; i < dataSet.RuleSets.Length; i++)
 		{
-			RuleSet currentStretch = dataSet.Rows[i];
+			RuleSet currentStretch = dataSet.RuleSets[i];
 
 			for (int j = 0; j < currentStretch.DayAssignments.Length; j++)
 			{

@@ -1,6 +1,17 @@
-using B;
-using b;
-using C;
+using Candidates;
+using ConstraintBlock = Scheduling.Employee;
+using ShiftFilter = Scheduling.ModelContext;
+using ShiftList = Scheduling.SchedulingPeriod;
+using Shift = Scheduling.TimeBlock;
+using Shift2 = Scheduling.TaskChain;
+using ShiftType = Scheduling.Shift;
+using Roster = Scheduling.ScheduleSolution;
+using RuleSet = Scheduling.Solution;
+using RuleGroup = Scheduling.ConstraintSet;
+using RuleRange = Scheduling.SessionRecord;
+using Rule = Scheduling.SectionRecord;
+using AssignmentChange = Scheduling.Assignment;
+using ScheduledEntry = Candidates.EntityBase;
 using CoverGrid;
 using System;
 using System.Collections.Generic;
@@ -24,32 +35,32 @@ internal partial class ScheduleTableView : ActionQueue
 
 	private ScheduleDocument GetDocument()
 	{
-		return GetHost().g();
+		return GetHost().Document;
 	}
 
-	protected override int GetRowCount()
+	protected override int RowCount
 	{
-		return GetDocument().D().oZ.Length;
+		get { return GetDocument().GetSchedule().Employees.Length; }
 	}
 
-	protected override int GetColumnCount()
+	protected override int ColumnCount
 	{
-		return GetDocument().D().A().oQ;
+		get { return GetDocument().GetSchedule().Problem.DayCount; }
 	}
 
 	private ShiftList GetShiftList()
 	{
-		return GetDocument().D().A();
+		return GetDocument().GetSchedule().Problem;
 	}
 
 	internal ScheduleTableView(ScheduleHost scheduleHost)
 	{
 		host = scheduleHost;
-		ShiftList shiftList = scheduleHost.g().D().A();
-		shiftBrushes = new SBrush[shiftList.a()];
+		ShiftList shiftList = scheduleHost.Document.GetSchedule().Problem;
+		shiftBrushes = new SBrush[shiftList.ShiftTypeCount];
 		for (int i = 0; i < shiftBrushes.Length; i++)
 		{
-			SSolidColorBrush brush = new SSolidColorBrush(MiscUtilities.ParseColorSafe(shiftList.B(i).ql));
+			SSolidColorBrush brush = new SSolidColorBrush(MiscUtilities.ParseColorSafe(shiftList.ShiftTypeAt(i).Color));
 			shiftBrushes[i] = brush;
 		}
 		defaultBrush = new SSolidColorBrush(SKnownColor.SkyBlue);
@@ -61,8 +72,8 @@ internal partial class ScheduleTableView : ActionQueue
 		double offsetX = point.X - MouseDownPoint.X;
 		double offsetY = point.Y - MouseDownPoint.Y;
 		SPoint scrollTarget = default(SPoint);
-		double left = PressedItem.ReadLeft() + offsetX;
-		double top = PressedItem.ReadTop() + offsetY;
+		double left = PressedItem.ReadLeft + offsetX;
+		double top = PressedItem.ReadTop + offsetY;
 		// The scroll target is pushed one spacing beyond the dragged item's edge in the direction
 		// of travel, so the neighbouring cell scrolls into view before the item reaches it.
 		if (point.X < LastMousePosition.X)
@@ -105,7 +116,7 @@ internal partial class ScheduleTableView : ActionQueue
 			return result;
 		}
 		int column = ((ITableLayout)GetDocument()).GetRowIndexFromY(point.X);
-		RowObject targetRow = GetDocument().a(point.Y);
+		RowObject targetRow = GetDocument().GetRowAtPosition(point.Y);
 		HighlightRow(targetRow);
 		SetHoveredColumn(((ITableLayout)GetDocument()).GetRowIndexFromY(point.X));
 		if (targetRow == null || column < 0)
@@ -119,7 +130,7 @@ internal partial class ScheduleTableView : ActionQueue
 		}
 		CoverRowItem targetItem = (CoverRowItem)(object)targetRow;
 		ConstraintBlock targetRecord = targetItem.Record;
-		CoverRowItem sourceItem = GetHost().afk.aFu[SourceRowIndex];
+		CoverRowItem sourceItem = GetHost().Presenter.rows[SourceRowIndex];
 		ConstraintBlock sourceRecord = sourceItem.Record;
 		object content = HitItem.Content;
 		Shift shift = null;
@@ -127,7 +138,7 @@ internal partial class ScheduleTableView : ActionQueue
 		if (content is Shift draggedShift)
 		{
 			shift = draggedShift;
-			shiftBlock = sourceRecord.B(shift);
+			shiftBlock = sourceRecord.FindChain(shift);
 			// The shift is in no block of the source record; the drag is left as is.
 			if (shiftBlock == null)
 			{
@@ -139,10 +150,10 @@ internal partial class ScheduleTableView : ActionQueue
 		{
 			shiftBlock = (Shift2)content;
 		}
-		// A move is only applied when the dragged item's Pi (or the block's oU) equals the hovered
+		// A move is only applied when the dragged item's Index (or the block's Index) equals the hovered
 		// column; over any other column the visual follows the mouse but the roster is left
 		// unchanged.
-		if (((shift != null) ? shift.Pi : shiftBlock.oU) != column)
+		if (((shift != null) ? shift.Index : shiftBlock.Index) != column)
 		{
 			return result;
 		}
@@ -177,32 +188,32 @@ internal partial class ScheduleTableView : ActionQueue
 
 	protected override double GetRowOffset(int column)
 	{
-		return GetDocument().b(column);
+		return GetDocument().GetItemLeft(column);
 	}
 
 	protected override (double, double) GetRowVerticalBounds(int index)
 	{
-		double top = GetDocument().B(index);
-		double height = GetDocument().C(index);
+		double top = GetDocument().GetRowY(index);
+		double height = GetDocument().GetRowHeight(index);
 		return (top, height);
 	}
 
 	protected override CellVisual CreateRowVisual(RowObject row, int column)
 	{
-		ShiftFilter filter = ((CoverRowItem)(object)row).Record.A();
+		ShiftFilter filter = ((CoverRowItem)(object)row).Record.Definition;
 		int index = row.Index;
 		bool drawn = false;
 		CellVisual visual = new CellVisual(index, column, 1);
 		IDrawingContext context = visual.RenderOpen();
 		double top = ((ITableLayout)GetDocument()).GetColumnX(index);
-		if (filter.A(column))
+		if (filter.IsDayFixed(column))
 		{
 			double left = ((ITableLayout)GetDocument()).GetRowTop(column);
 			double width = left + GetDocument().RowHeight - left;
 			if (width > 0.0)
 			{
 				SRect rect = new SRect(left, top, width, GetDocument().ColumnWidth - 1.0);
-				DrawingHelper.A(context, Theme.Current.FrozenBrush, null, rect);
+				DrawingHelper.DrawRectangle(context, Theme.Current.FrozenBrush, null, rect);
 				drawn = true;
 			}
 		}
@@ -221,7 +232,7 @@ internal partial class ScheduleTableView : ActionQueue
 		CoverRowItem rowItem = (CoverRowItem)(object)row;
 		// In SearchScopeKind.One items are Shift2 blocks, otherwise single Shift objects; an item
 		// of the other kind fails the cast with InvalidCastException.
-		if (GetHost().afM == SearchScopeKind.One)
+		if (GetHost().Mode == SearchScopeKind.One)
 		{
 			return CreateShiftBlockVisual((Shift2)item, isFrozen, rowItem, isVisible, withAnchor, layer, isPreview);
 		}
@@ -232,29 +243,29 @@ internal partial class ScheduleTableView : ActionQueue
 	{
 		ConstraintBlock record = rowItem.Record;
 		int index = rowItem.Index;
-		double left = GetDocument().b(shift.Pi);
-		var (top, height) = GetDocument().A(index, shift, record);
-		SplitCell cell = new SplitCell(shift, isFrozen, index, shift.Pi, layer);
+		double left = GetDocument().GetItemLeft(shift.Index);
+		var (top, height) = GetDocument().GetItemBounds(index, shift, record);
+		SplitCell cell = new SplitCell(shift, isFrozen, index, shift.Index, layer);
 		IDrawingContext context = cell.RenderOpen();
 		double width = GetDocument().MaxLabelWidth;
 		SRect bounds = new SRect(left, top, width, height);
 		cell.Bounds = bounds;
-		Shift2 shiftBlock = record.B(shift);
+		Shift2 shiftBlock = record.FindChain(shift);
 		if (shiftBlock == null)
 		{
 			Console.WriteLine("Warning: Unexpected null shift @ CTV");
 		}
-		int category = ((shiftBlock != null) ? ((ShiftCategory)(object)GetHost().afk.c().aFX.PG.A(shiftBlock)).A() : (-1));
+		int category = ((shiftBlock != null) ? GetHost().Presenter.Content().Solution.Solver.ResolveShift(shiftBlock).Index : (-1));
 		// A missing block gives category -1; any category outside the brush array falls back to
 		// the default sky-blue brush.
 		SBrush brush = ((category >= 0 && category < shiftBrushes.Length) ? shiftBrushes[category] : defaultBrush);
-		DrawingHelper.A(context, brush, null, bounds, GetDocument().CornerRadius);
+		DrawingHelper.DrawRectangle(context, brush, null, bounds, GetDocument().CornerRadius);
 		// The overlay covers only the top part of the cell: a height of 28 gives an overlay 10
 		// high.
 		bounds.Height /= 2.8;
 		if (!isFrozen)
 		{
-			DrawingHelper.A(context, Theme.Current.ShiftOverlayBrush, null, bounds, GetDocument().CornerRadius);
+			DrawingHelper.DrawRectangle(context, Theme.Current.ShiftOverlayBrush, null, bounds, GetDocument().CornerRadius);
 		}
 		int blockSize = 1;
 		int position = 1;
@@ -263,9 +274,9 @@ internal partial class ScheduleTableView : ActionQueue
 			// GetShiftPosition is zero-based, so one is added for display: the second shift of a
 			// three-shift block reads "2/3".
 			position = GetShiftPosition(shiftBlock, shift) + 1;
-			blockSize = shiftBlock.B();
+			blockSize = shiftBlock.Count;
 		}
-		string text = shift.B().ToString("HHmm") + "-" + shift.b().ToString("HHmm");
+		string text = shift.Start.ToString("HHmm") + "-" + shift.End.ToString("HHmm");
 		if (blockSize > 1)
 		{
 			text = text + " " + position + "/" + blockSize;
@@ -276,15 +287,15 @@ internal partial class ScheduleTableView : ActionQueue
 		double offsetY = (height - textHeight) / 2.0;
 		double offsetX = (width - textWidth) / 2.0;
 		SPoint origin = new SPoint(left + offsetX, top + offsetY);
-		DrawingHelper.A(context, formattedText, SBrushes.Black, origin);
+		DrawingHelper.DrawText(context, formattedText, SBrushes.Black, origin);
 		context.Close();
 		if (withAnchor)
 		{
 			CellVisual anchor = new CellVisual(cell.RowIndex, cell.ColumnIndex, 2);
 			IDrawingContext anchorContext = anchor.RenderOpen();
 			SRect rect = new SRect(left + 1.0, top + 1.0, width - 2.0, height - 2.0);
-			DrawingHelper.A(anchor, SColors.Black, 4, 0.7);
-			DrawingHelper.A(anchorContext, SBrushes.Black, null, rect, GetDocument().CornerRadius);
+			DrawingHelper.AddDropShadow(anchor, SColors.Black, 4, 0.7);
+			DrawingHelper.DrawRectangle(anchorContext, SBrushes.Black, null, rect, GetDocument().CornerRadius);
 			anchorContext.Close();
 			cell.Anchor = anchor;
 		}
@@ -294,7 +305,7 @@ internal partial class ScheduleTableView : ActionQueue
 	private int GetShiftPosition(Shift2 shiftBlock, Shift shift)
 	{
 		int position = 0;
-		for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+		for (Node<Shift> node = shiftBlock.FirstNode; node != null; node = node.Next)
 		{
 			if (node.Item == shift)
 			{
@@ -310,57 +321,57 @@ internal partial class ScheduleTableView : ActionQueue
 	{
 		ConstraintBlock record = rowItem.Record;
 		int index = rowItem.Index;
-		double left = GetDocument().b(shiftBlock.oU);
-		var (top, height) = GetDocument().A(index, (object)shiftBlock, record);
-		SplitCell cell = new SplitCell(shiftBlock, isFrozen, index, shiftBlock.oU, layer);
+		double left = GetDocument().GetItemLeft(shiftBlock.Index);
+		var (top, height) = GetDocument().GetItemBounds(index, (object)shiftBlock, record);
+		SplitCell cell = new SplitCell(shiftBlock, isFrozen, index, shiftBlock.Index, layer);
 		IDrawingContext context = cell.RenderOpen();
 		double width = GetDocument().MaxLabelWidth;
 		SRect bounds = new SRect(left, top, width, height);
 		cell.Bounds = bounds;
-		int category = ((ShiftCategory)(object)GetHost().afk.c().aFX.PG.A(shiftBlock)).A();
+		int category = GetHost().Presenter.Content().Solution.Solver.ResolveShift(shiftBlock).Index;
 		SBrush brush = ((category >= 0 && category < shiftBrushes.Length) ? shiftBrushes[category] : defaultBrush);
-		DrawingHelper.A(context, brush, null, bounds, GetDocument().CornerRadius);
+		DrawingHelper.DrawRectangle(context, brush, null, bounds, GetDocument().CornerRadius);
 		bounds.Height /= 2.8;
 		if (!isFrozen)
 		{
-			DrawingHelper.A(context, Theme.Current.ShiftOverlayBrush, null, bounds, GetDocument().CornerRadius);
+			DrawingHelper.DrawRectangle(context, Theme.Current.ShiftOverlayBrush, null, bounds, GetDocument().CornerRadius);
 		}
 		// Category indexes both shiftBrushes and the shift list, which have the same length; out
 		// of range gives no prefix.
-		ShiftType shiftType = ((category >= 0 && category < GetShiftList().a()) ? GetShiftList().B(category) : null);
+		ShiftType shiftType = ((category >= 0 && category < GetShiftList().ShiftTypeCount) ? GetShiftList().ShiftTypeAt(category) : null);
 		string prefix;
-		// Prefix is the first two characters of qM, or the only one: "Night" gives "Ni". An empty
+		// Prefix is the first two characters of Name, or the only one: "Night" gives "Ni". An empty
 		// prefix still leaves the leading space.
-		if (shiftType == null || string.IsNullOrEmpty(shiftType.qM))
+		if (shiftType == null || string.IsNullOrEmpty(shiftType.Name))
 		{
 			prefix = "";
 		}
-		else if (shiftType.qM.Length > 1)
+		else if (shiftType.Name.Length > 1)
 		{
-			prefix = shiftType.qM.Substring(0, 2);
+			prefix = shiftType.Name.Substring(0, 2);
 		}
 		else
 		{
-			prefix = shiftType.qM.Substring(0, 1);
+			prefix = shiftType.Name.Substring(0, 1);
 		}
-		// c() and C() are passed as ticks to DateTime(long); "HHmm" is 24-hour, so 07:30 to 15:00
+		// FirstStart and LastEnd are passed as ticks to DateTime(long); "HHmm" is 24-hour, so 07:30 to 15:00
 		// reads "0730-1500".
-		string timeRange = new DateTime(shiftBlock.c()).ToString("HHmm") + "-" + new DateTime(shiftBlock.C()).ToString("HHmm");
+		string timeRange = new DateTime(shiftBlock.FirstStart).ToString("HHmm") + "-" + new DateTime(shiftBlock.LastEnd).ToString("HHmm");
 		SimpleFormattedText formattedText = new SimpleFormattedText(prefix + " " + timeRange, Theme.Current.Culture, Theme.Current.DefaultGlyphTypeface, 11.0);
 		double textWidth = formattedText.Width;
 		double textHeight = formattedText.Height;
 		double offsetY = (height - textHeight) / 2.0;
 		double offsetX = (width - textWidth) / 2.0;
 		SPoint origin = new SPoint(left + offsetX, top + offsetY);
-		DrawingHelper.A(context, formattedText, SBrushes.Black, origin);
+		DrawingHelper.DrawText(context, formattedText, SBrushes.Black, origin);
 		context.Close();
 		if (withAnchor)
 		{
 			CellVisual anchor = new CellVisual(cell.RowIndex, cell.ColumnIndex, 2);
 			IDrawingContext anchorContext = anchor.RenderOpen();
 			SRect rect = new SRect(left + 1.0, top + 1.0, width - 2.0, height - 2.0);
-			DrawingHelper.A(anchor, SColors.Black, 4, 0.7);
-			DrawingHelper.A(anchorContext, SBrushes.White, null, rect, GetDocument().CornerRadius);
+			DrawingHelper.AddDropShadow(anchor, SColors.Black, 4, 0.7);
+			DrawingHelper.DrawRectangle(anchorContext, SBrushes.White, null, rect, GetDocument().CornerRadius);
 			anchorContext.Close();
 			cell.Anchor = anchor;
 		}
@@ -369,8 +380,8 @@ internal partial class ScheduleTableView : ActionQueue
 
 	internal override void ClearDragState()
 	{
-		ClonedRosterState.A(GetHost().afk.c());
-		GetHost().afk.F();
+		ClonedRosterState.UnassignAll(GetHost().Presenter.Content());
+		GetHost().Presenter.RefreshContent();
 	}
 
 	/// <summary>
@@ -380,19 +391,19 @@ internal partial class ScheduleTableView : ActionQueue
 	internal void RevertPendingMove()
 	{
 		object content = HitItem.Content;
-		CoverRowItem rowItem = GetHost().afk.aFu[HitItem.RowIndex];
+		CoverRowItem rowItem = GetHost().Presenter.rows[HitItem.RowIndex];
 		Shift shift = null;
 		Shift2 shiftBlock;
 		if (content is Shift draggedShift)
 		{
 			shift = draggedShift;
-			shiftBlock = rowItem.Record.B(shift);
+			shiftBlock = rowItem.Record.FindChain(shift);
 		}
 		else
 		{
 			shiftBlock = (Shift2)content;
 		}
-		int column = ((shift != null) ? shift.Pi : shiftBlock.oU);
+		int column = ((shift != null) ? shift.Index : shiftBlock.Index);
 		if (shift != null)
 		{
 			DetachShift(rowItem.Record, shiftBlock, shift);
@@ -415,7 +426,7 @@ internal partial class ScheduleTableView : ActionQueue
 		ConstraintBlock record = rowItem.Record;
 		bool blockWritten = false;
 		StringBuilder stringBuilder = new StringBuilder();
-		List<Shift2> shiftBlocks = record.Ob[column];
+		List<Shift2> shiftBlocks = record.DayChains[column];
 		// Blocks are joined with ';' and shifts within a block with '|': blocks [a,b] and [c] give
 		// "a|b;c". An empty cell gives "".
 		for (int i = 0; i < shiftBlocks.Count; i++)
@@ -430,7 +441,7 @@ internal partial class ScheduleTableView : ActionQueue
 			}
 			Shift2 shiftBlock = shiftBlocks[i];
 			bool shiftWritten = false;
-			for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+			for (Node<Shift> node = shiftBlock.FirstNode; node != null; node = node.Next)
 			{
 				if (shiftWritten)
 				{
@@ -441,7 +452,7 @@ internal partial class ScheduleTableView : ActionQueue
 					shiftWritten = true;
 				}
 				Shift shift = node.Item;
-				stringBuilder.Append(shift.Ph);
+				stringBuilder.Append(shift.Name);
 			}
 		}
 		return stringBuilder.ToString();
@@ -469,16 +480,16 @@ internal partial class ScheduleTableView : ActionQueue
 			ConstraintBlock record = rowItem.Record;
 			for (int i = firstColumn; i <= lastColumn; i++)
 			{
-				List<Shift2> shiftBlocks = record.Ob[i];
+				List<Shift2> shiftBlocks = record.DayChains[i];
 				for (int j = 0; j < shiftBlocks.Count; j++)
 				{
 					Shift2 shiftBlock = shiftBlocks[j];
-					if (record.B(shiftBlock))
+					if (record.IsRemovable(shiftBlock))
 					{
 						DetachShiftBlock(record, shiftBlock);
 						// Stepping back re-reads slot j, which the next block fills when the
 						// detach removes this one from shiftBlocks; without it every second block
-						// would be skipped. Blocks for which record.B returns false stay and are
+						// would be skipped. Blocks for which record.IsRemovable returns false stay and are
 						// stepped over.
 						j--;
 					}
@@ -515,32 +526,32 @@ internal partial class ScheduleTableView : ActionQueue
 
 	private void FreezeCells(List<int> rows, int firstColumn, int lastColumn)
 	{
-		ShiftList shiftList = GetDocument().c().c().A();
+		ShiftList shiftList = GetDocument().GetState().GetRoster().Problem;
 		foreach (int row in rows)
 		{
 			CoverRowItem rowItem = (CoverRowItem)(object)((ITableLayout)GetDocument()).GetRowByIndex(row);
 			ConstraintBlock record = rowItem.Record;
 			for (int i = firstColumn; i <= lastColumn; i++)
 			{
-				List<Shift2> shiftBlocks = record.Ob[i];
+				List<Shift2> shiftBlocks = record.DayChains[i];
 				for (int j = 0; j < shiftBlocks.Count; j++)
 				{
 					Shift2 shiftBlock = shiftBlocks[j];
-					for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+					for (Node<Shift> node = shiftBlock.FirstNode; node != null; node = node.Next)
 					{
 						Shift shift = node.Item;
-						record.A().A(shift, (string)null);
+						record.Definition.Assign(shift, (string)null);
 					}
 				}
 			}
-			// Second pass: every shift in shiftList whose Pi falls in the range and is not yet a
-			// key of OW is passed to record.A().A as well.
-			Shift[] shifts = shiftList.oe;
+			// Second pass: every shift in shiftList whose Index falls in the range and is not yet a
+			// key of FixedAssignments is passed to record.Definition.Exclude as well.
+			Shift[] shifts = shiftList.Tasks;
 			foreach (Shift candidate in shifts)
 			{
-				if (!record.A().OW.ContainsKey(candidate) && candidate.Pi >= firstColumn && candidate.Pi <= lastColumn)
+				if (!record.Definition.FixedAssignments.ContainsKey(candidate) && candidate.Index >= firstColumn && candidate.Index <= lastColumn)
 				{
-					record.A().A(candidate);
+					record.Definition.Exclude(candidate);
 				}
 			}
 			OnTileRefresh(rowItem.Index);
@@ -572,27 +583,27 @@ internal partial class ScheduleTableView : ActionQueue
 			ConstraintBlock record = rowItem.Record;
 			for (int i = firstColumn; i <= lastColumn; i++)
 			{
-				List<Shift2> shiftBlocks = record.Ob[i];
+				List<Shift2> shiftBlocks = record.DayChains[i];
 				for (int j = 0; j < shiftBlocks.Count; j++)
 				{
 					Shift2 shiftBlock = shiftBlocks[j];
-					for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+					for (Node<Shift> node = shiftBlock.FirstNode; node != null; node = node.Next)
 					{
 						Shift shift = node.Item;
-						// Shifts of the cell's blocks leave OW, and any Ov entry whose Pi lies in
+						// Shifts of the cell's blocks leave FixedAssignments, and any Exclusions entry whose Index lies in
 						// the range is removed below.
-						record.A().OW.Remove(shift);
+						record.Definition.FixedAssignments.Remove(shift);
 					}
 				}
 			}
-			// Copied to an array so Ov can be changed inside the loop; removing from a standard
+			// Copied to an array so Exclusions can be changed inside the loop; removing from a standard
 			// collection while enumerating it throws InvalidOperationException.
-			Shift[] pending = record.A().Ov.ToArray();
+			Shift[] pending = record.Definition.Exclusions.ToArray();
 			foreach (Shift candidate in pending)
 			{
-				if (candidate.Pi >= firstColumn && candidate.Pi <= lastColumn)
+				if (candidate.Index >= firstColumn && candidate.Index <= lastColumn)
 				{
-					record.A().Ov.Remove(candidate);
+					record.Definition.Exclusions.Remove(candidate);
 				}
 			}
 			OnTileRefresh(rowItem.Index);
@@ -604,17 +615,17 @@ internal partial class ScheduleTableView : ActionQueue
 		CoverRowItem rowItem = (CoverRowItem)(object)row;
 		ConstraintBlock record = rowItem.Record;
 		List<SplitCell> list = new List<SplitCell>();
-		if (GetHost().afM == SearchScopeKind.One)
+		if (GetHost().Mode == SearchScopeKind.One)
 		{
-			foreach (Shift2 shiftBlock in record.Ob[column])
+			foreach (Shift2 shiftBlock in record.DayChains[column])
 			{
-				// A block counts as frozen when any one of its shifts is a key of OW; frozen items
+				// A block counts as frozen when any one of its shifts is a key of FixedAssignments; frozen items
 				// get no anchor.
 				bool isFrozen = false;
-				Shift[] shifts = shiftBlock.ot;
+				Shift[] shifts = shiftBlock.Items;
 				foreach (Shift shift in shifts)
 				{
-					if (record.A().OW.ContainsKey(shift))
+					if (record.Definition.FixedAssignments.ContainsKey(shift))
 					{
 						isFrozen = true;
 						break;
@@ -627,17 +638,17 @@ internal partial class ScheduleTableView : ActionQueue
 			return list;
 		}
 		// Walks back from this column to 0 because a block stored under an earlier column can hold
-		// a shift whose Pi is this column; only those matching shifts are drawn here.
+		// a shift whose Index is this column; only those matching shifts are drawn here.
 		for (int i = column; i >= 0; i--)
 		{
-			foreach (Shift2 shiftBlock in record.Ob[i])
+			foreach (Shift2 shiftBlock in record.DayChains[i])
 			{
-				Shift[] shifts = shiftBlock.ot;
+				Shift[] shifts = shiftBlock.Items;
 				foreach (Shift shift in shifts)
 				{
-					if (shift.Pi == column)
+					if (shift.Index == column)
 					{
-						bool isFrozen = record.A().OW.ContainsKey(shift);
+						bool isFrozen = record.Definition.FixedAssignments.ContainsKey(shift);
 						bool withAnchor = !isFrozen && AllowColumnDrag;
 						SplitCell cell = CreateShiftVisual(shift, isFrozen, rowItem, isVisible: true, withAnchor, 2, isPreview: false);
 						list.Add(cell);
@@ -653,9 +664,9 @@ internal partial class ScheduleTableView : ActionQueue
 		CoverRowItem rowItem = (CoverRowItem)(object)row;
 		ConstraintBlock record = rowItem.Record;
 		List<LabeledCell> list = new List<LabeledCell>();
-		if (GetHost().afM == SearchScopeKind.One)
+		if (GetHost().Mode == SearchScopeKind.One)
 		{
-			foreach (Shift2 shiftBlock in record.Ob[column])
+			foreach (Shift2 shiftBlock in record.DayChains[column])
 			{
 				LabeledCell label = CreateViolationCell(shiftBlock, null, rowItem);
 				if (label != null)
@@ -667,12 +678,12 @@ internal partial class ScheduleTableView : ActionQueue
 		}
 		for (int i = column; i >= 0; i--)
 		{
-			foreach (Shift2 shiftBlock in record.Ob[i])
+			foreach (Shift2 shiftBlock in record.DayChains[i])
 			{
-				for (Node<Shift> node = shiftBlock.A(); node != null; node = node.Next)
+				for (Node<Shift> node = shiftBlock.FirstNode; node != null; node = node.Next)
 				{
 					Shift shift = node.Item;
-					if (shift.Pi == column)
+					if (shift.Index == column)
 					{
 						LabeledCell label = CreateViolationCell(shiftBlock, shift, rowItem);
 						if (label != null)
@@ -688,17 +699,17 @@ internal partial class ScheduleTableView : ActionQueue
 
 	private void RedrawChanges(int[] columns, int[] rows, ConstraintBlock record)
 	{
-		((GridBuilder)GetHost()).GetScrollFrame().Body.RedrawCanvas();
-		GetHost().afk.C().SetActiveView((IRosterProgress)GetHost().afk.c());
-		GetHost().afk.C().MainPanel.Refresh();
-		GetHost().afk.abO.A((object)record, true);
+		((GridBuilder)GetHost()).GetScrollFrame.Body.RedrawCanvas();
+		GetHost().Presenter.Window.SetActiveView((IRosterProgress)GetHost().Presenter.Content());
+		GetHost().Presenter.Window.MainPanel.Refresh();
+		GetHost().Presenter.DataPanel.ShowItem((object)record, true);
 	}
 
 	private LabeledCell CreateViolationCell(Shift2 shiftBlock, Shift shift, CoverRowItem rowItem)
 	{
 		ConstraintBlock record = rowItem.Record;
 		StringBuilder tooltip = new StringBuilder();
-		Header header = BuildViolationHeader(GetHost().afk.c().aFX, shiftBlock, shift, record);
+		Header header = BuildViolationHeader(GetHost().Presenter.Content().Solution, shiftBlock, shift, record);
 		if (header != null)
 		{
 			tooltip.Append(header.Title);
@@ -714,20 +725,20 @@ internal partial class ScheduleTableView : ActionQueue
 		double height;
 		int column;
 		object content;
-		if (GetHost().afM == SearchScopeKind.One)
+		if (GetHost().Mode == SearchScopeKind.One)
 		{
-			var (itemTop, itemHeight) = GetDocument().A(index, shiftBlock, record);
+			var (itemTop, itemHeight) = GetDocument().GetItemBounds(index, shiftBlock, record);
 			top = itemTop;
 			height = itemHeight;
-			column = shiftBlock.oU;
+			column = shiftBlock.Index;
 			content = shiftBlock;
 		}
 		else
 		{
-			var (itemTop, itemHeight) = GetDocument().A(index, shift, record);
+			var (itemTop, itemHeight) = GetDocument().GetItemBounds(index, shift, record);
 			top = itemTop;
 			height = itemHeight;
-			column = shift.Pi;
+			column = shift.Index;
 			content = shift;
 		}
 		LabeledCell label = new LabeledCell(tooltip.ToString(), rowItem.Index, column, 2)
@@ -735,7 +746,7 @@ internal partial class ScheduleTableView : ActionQueue
 			Tag = content
 		};
 		IDrawingContext context = label.RenderOpen();
-		double left = GetDocument().b(column);
+		double left = GetDocument().GetItemLeft(column);
 		double width = GetDocument().MaxLabelWidth;
 		// The outline grows by 3 on each side: an item 80 wide and 30 high gets an 86 by 35 rect,
 		// the last pixel trimmed from the height.
@@ -743,7 +754,7 @@ internal partial class ScheduleTableView : ActionQueue
 		// header is non-null here, since a null header leaves the tooltip empty and returns above.
 		// Large gets the violation pen; Small and Medium get the warning pen.
 		Pen pen = ((header.Kind != Header.HeaderKind.Large) ? Theme.Current.WarningHighlightPenTasksView : Theme.Current.ViolationHighlightPenShiftsView);
-		DrawingHelper.A(context, null, pen, rect, GetDocument().CornerRadius);
+		DrawingHelper.DrawRectangle(context, null, pen, rect, GetDocument().CornerRadius);
 		context.Close();
 		return label;
 	}
@@ -752,58 +763,58 @@ internal partial class ScheduleTableView : ActionQueue
 	{
 		ApplyAssignment(change, rowItem.Record, shift);
 		OnTileRefresh(rowItem.Index);
-		int[] columns = new int[1] { shift.Pi };
+		int[] columns = new int[1] { shift.Index };
 		RefreshRows((IEnumerable<int>)columns);
 		RedrawChanges(columns, new int[1] { rowItem.Index }, rowItem.Record);
 	}
 
 	private static void AddShiftBlock(ConstraintBlock record, Shift2 shiftBlock)
 	{
-		record.OD.A(record, shiftBlock, record.D(shiftBlock.oU));
-		record.a(shiftBlock.oU, shiftBlock.oU, true);
-		record.OD.a(record, shiftBlock.oU, shiftBlock.oU, true);
-		RecalculateColumn(record, shiftBlock.oU);
+		record.Solution.InsertShiftAt(record, shiftBlock, record.GetInsertIndex(shiftBlock.Index));
+		record.RefreshDays(shiftBlock.Index, shiftBlock.Index, true);
+		record.Solution.EvaluateDelta(record, shiftBlock.Index, shiftBlock.Index, true);
+		RecalculateColumn(record, shiftBlock.Index);
 	}
 
 	internal static void RemoveAssignment(ConstraintBlock record, Shift shift)
 	{
-		ApplyAssignment(ScheduleEditor.A(record, shift, false, 0.0, 0, false), record, shift);
+		ApplyAssignment(RosterSolver.EvaluateInsertion(record, shift, false, 0.0, 0, false), record, shift);
 	}
 
 	internal static void ApplyAssignment(AssignmentChange change, ConstraintBlock record, Shift shift)
 	{
-		// When Ll is set, the change is applied through ScheduleEditor and the column is taken
-		// from pF's oU, or pe's Pi when pF is null.
-		if (((ScheduledEntry)change).Ll)
+		// When IsActive is set, the change is applied through RosterSolver.CommitCandidate and the column is taken
+		// from Worker's Index, or Shift's Index when Worker is null.
+		if (((ScheduledEntry)change).IsActive)
 		{
-			ScheduleEditor.A(change, ((ScheduledEntry)change).Lk, ((ScheduledEntry)change).LL);
-			RecalculateColumn(((ScheduledEntry)change).LK, (change.pF != null) ? change.pF.oU : change.pe.Pi);
+			RosterSolver.CommitCandidate(change, ((ScheduledEntry)change).Weight, ((ScheduledEntry)change).Priority);
+			RecalculateColumn(((ScheduledEntry)change).Calendar, (change.Worker != null) ? change.Worker.Index : change.Shift.Index);
 			return;
 		}
 		Shift2 shiftBlock;
 		// Otherwise the shift joins the first block in its column, or a new block is created when
 		// the column has none.
-		if (record.Ob[shift.Pi].Count > 0)
+		if (record.DayChains[shift.Index].Count > 0)
 		{
-			shiftBlock = record.Ob[shift.Pi][0];
+			shiftBlock = record.DayChains[shift.Index][0];
 		}
 		else
 		{
-			shiftBlock = new Shift2(shift.Pi, (string)null);
-			record.Ob[shift.Pi].Add(shiftBlock);
+			shiftBlock = new Shift2(shift.Index, (string)null);
+			record.DayChains[shift.Index].Add(shiftBlock);
 		}
-		record.OD.A(record, shiftBlock, shift);
-		record.a(shift.Pi, shift.Pi, true);
-		record.OD.a(record, shift.Pi, shift.Pi, true);
-		RecalculateColumn(record, shiftBlock.oU);
+		record.Solution.AppendTask(record, shiftBlock, shift);
+		record.RefreshDays(shift.Index, shift.Index, true);
+		record.Solution.EvaluateDelta(record, shift.Index, shift.Index, true);
+		RecalculateColumn(record, shiftBlock.Index);
 	}
 
 	internal static void RecalculateRoster(Roster roster)
 	{
-		for (int i = 0; i < roster.oZ.Length; i++)
+		for (int i = 0; i < roster.Employees.Length; i++)
 		{
-			ConstraintBlock record = roster.oZ[i];
-			for (int j = 0; j < record.Ob.Length; j++)
+			ConstraintBlock record = roster.Employees[i];
+			for (int j = 0; j < record.DayChains.Length; j++)
 			{
 				// Every column of every record is recalculated, not only the changed ones.
 				RecalculateColumn(record, j);
@@ -813,21 +824,21 @@ internal partial class ScheduleTableView : ActionQueue
 
 	private static void RecalculateColumn(ConstraintBlock record, int column)
 	{
-		Roster.A(record.Ob[column]);
+		Roster.SortShiftsByStart(record.DayChains[column]);
 	}
 
 	private static void DetachShift(ConstraintBlock record, Shift2 shiftBlock, Shift shift)
 	{
-		record.OD.a(record, shiftBlock, shift);
-		record.a(shiftBlock.oU, shiftBlock.oU, true);
-		record.OD.a(record, shiftBlock.oU, shiftBlock.oU, true);
+		record.Solution.RemoveTask(record, shiftBlock, shift);
+		record.RefreshDays(shiftBlock.Index, shiftBlock.Index, true);
+		record.Solution.EvaluateDelta(record, shiftBlock.Index, shiftBlock.Index, true);
 	}
 
 	private static void DetachShiftBlock(ConstraintBlock record, Shift2 shiftBlock)
 	{
-		record.OD.A(record, shiftBlock);
-		record.a(shiftBlock.oU, shiftBlock.oU, true);
-		record.OD.a(record, shiftBlock.oU, shiftBlock.oU, true);
+		record.Solution.RemoveShift(record, shiftBlock);
+		record.RefreshDays(shiftBlock.Index, shiftBlock.Index, true);
+		record.Solution.EvaluateDelta(record, shiftBlock.Index, shiftBlock.Index, true);
 	}
 
 	private static Header BuildViolationHeader(RuleSet ruleSet, Shift2 shiftBlock, Shift shift, ConstraintBlock record)
@@ -840,38 +851,38 @@ internal partial class ScheduleTableView : ActionQueue
 		int column;
 		if (shift == null)
 		{
-			stringBuilder = record.A(shiftBlock);
-			column = shiftBlock.oU;
+			stringBuilder = record.DescribeViolations(shiftBlock);
+			column = shiftBlock.Index;
 		}
 		else
 		{
-			stringBuilder = record.A(shiftBlock, shift);
-			column = shift.Pi;
+			stringBuilder = record.DescribeViolations(shiftBlock, shift);
+			column = shift.Index;
 		}
 		if (stringBuilder.Length > 0)
 		{
 			kind = Header.HeaderKind.Large;
 		}
-		RuleGroup group = ruleSet.A(record.A().A());
+		RuleGroup group = ruleSet.FindTaskView(record.Definition.Id);
 		if (group != null)
 		{
-			for (int i = 0; i < group.D().Length; i++)
+			for (int i = 0; i < group.GetConstraints().Length; i++)
 			{
-				bz entry = group.D()[i];
-				for (int j = 0; j < entry.b().Length; j++)
+				App.Rules.Constraint entry = group.GetConstraints()[i];
+				for (int j = 0; j < entry.GetItems().Length; j++)
 				{
-					RuleRange range = entry.b()[j];
-					// A range applies only when the column lies within A()..a() inclusive and is
+					RuleRange range = entry.GetItems()[j];
+					// A range applies only when the column lies within GetIndex()..GetSequence() inclusive and is
 					// also listed in B().
-					if (column >= range.A() && column <= range.a() && range.B().Contains(column))
+					if (column >= range.GetIndex() && column <= range.GetSequence() && range.GetDays().Contains(column))
 					{
-						stringBuilder.Append(entry.a() + " : " + range.c());
-						if (double.TryParse(range.E(), out var assigned))
+						stringBuilder.Append(entry.GetName() + " : " + range.GetLabel());
+						if (double.TryParse(range.GetOrigin(), out var assigned))
 						{
-							stringBuilder.Append(". Assigned : " + bm.A(assigned));
+							stringBuilder.Append(". Assigned : " + App.Rules.Format.Number(assigned));
 						}
 						stringBuilder.AppendLine();
-						if (range.b().Equals("Constraint", StringComparison.InvariantCultureIgnoreCase))
+						if (range.GetCode().Equals("Constraint", StringComparison.InvariantCultureIgnoreCase))
 						{
 							kind = Header.HeaderKind.Large;
 						}
@@ -883,20 +894,20 @@ internal partial class ScheduleTableView : ActionQueue
 				}
 			}
 		}
-		Rule[] rules = ruleSet.a(record.A().A());
+		Rule[] rules = ruleSet.FindReports(record.Definition.Id);
 		if (rules != null)
 		{
 			for (int k = 0; k < rules.Length; k++)
 			{
 				Rule rule = rules[k];
-				if (rule.H() != null && rule.H().Contains(column))
+				if (rule.GetDayIndexes() != null && rule.GetDayIndexes().Contains(column))
 				{
-					stringBuilder.Append(rule.B() + " : " + rule.E());
-					if (!string.IsNullOrEmpty(rule.a()))
+					stringBuilder.Append(rule.GetTitle() + " : " + rule.GetSection());
+					if (!string.IsNullOrEmpty(rule.GetDepartment()))
 					{
-						stringBuilder.Append(" ID : " + rule.a());
+						stringBuilder.Append(" ID : " + rule.GetDepartment());
 					}
-					stringBuilder.Append(" Penalty : " + RosterViewerWindow.FormatNumber(rule.G()));
+					stringBuilder.Append(" Penalty : " + RosterViewerWindow.FormatNumber(rule.GetCredits()));
 					stringBuilder.AppendLine();
 					if (kind != Header.HeaderKind.Large)
 					{
@@ -926,18 +937,18 @@ internal partial class ScheduleTableView : ActionQueue
 
 	internal static AssignmentChange BuildAssignmentChange(ConstraintBlock record, Shift shift)
 	{
-		return ScheduleEditor.A(record, shift, false, 0.0, 0, false);
+		return RosterSolver.EvaluateInsertion(record, shift, false, 0.0, 0, false);
 	}
 
 	private static string DescribeChange(RuleSet ruleSet, AssignmentChange change)
 	{
-		// Worked example: Lk 120, ruleSet.B() 100, LL 3, ruleSet.b() 5 gives "Penalty change = +20
+		// Worked example: Weight 120, ruleSet.Penalty 100, Priority 3, ruleSet.Overlaps 5 gives "Penalty change = +20
 		// [Violation change = -2]". Zero has no sign; negatives carry their own minus.
-		if (((ScheduledEntry)change).Ll)
+		if (((ScheduledEntry)change).IsActive)
 		{
-			double penaltyChange = ((ScheduledEntry)change).Lk - ruleSet.B();
+			double penaltyChange = ((ScheduledEntry)change).Weight - ruleSet.Penalty;
 			string penaltySign = ((penaltyChange > 0.0) ? "+" : "");
-			int violationChange = ((ScheduledEntry)change).LL - ruleSet.b();
+			int violationChange = ((ScheduledEntry)change).Priority - ruleSet.Overlaps;
 			string violationSign = ((violationChange > 0) ? "+" : "");
 			return "Penalty change = " + penaltySign + penaltyChange + " [Violation change = " + violationSign + violationChange + "]";
 		}
@@ -962,12 +973,12 @@ internal partial class ScheduleTableView : ActionQueue
 		{
 			Items = 
 			{
-				(SimpleMenuItem)new eL(this),
+				(SimpleMenuItem)new RemoveSelectedTasksMenuItem(this),
 				(SimpleMenuItem)new SimpleMenuSeparator(),
 				(SimpleMenuItem)new FreezeMenuItem(this),
 				(SimpleMenuItem)new UnfreezeMenuItem(this),
 				(SimpleMenuItem)new SimpleMenuSeparator(),
-				(SimpleMenuItem)new en(GetHost().afk, column),
+				(SimpleMenuItem)new FindAssignmentsMenuItem(GetHost().Presenter, column),
 				(SimpleMenuItem)new ClearRosterMenuItem(this)
 			}
 		};
@@ -980,30 +991,30 @@ internal partial class ScheduleTableView : ActionQueue
 		SimpleContextMenu menu = new SimpleContextMenu(this);
 		if (hasSelection)
 		{
-			menu.Items.Add(new eM(this));
+			menu.Items.Add(new RemoveTaskMenuItem(this));
 			menu.Items.Add(new SimpleMenuSeparator());
-			menu.Items.Add(new em(this, column, rowItem));
-			menu.Items.Add(new eN(this, column, rowItem));
+			menu.Items.Add(new FreezeDayMenuItem(this, column, rowItem));
+			menu.Items.Add(new UnfreezeDayMenuItem(this, column, rowItem));
 			menu.Items.Add(new SimpleMenuSeparator());
-			menu.Items.Add(new en(GetHost().afk, column));
+			menu.Items.Add(new FindAssignmentsMenuItem(GetHost().Presenter, column));
 			menu.Items.Add(new ClearRosterMenuItem(this));
 		}
 		else
 		{
-			menu.Items.Add(new em(this, column, rowItem));
-			menu.Items.Add(new eN(this, column, rowItem));
+			menu.Items.Add(new FreezeDayMenuItem(this, column, rowItem));
+			menu.Items.Add(new UnfreezeDayMenuItem(this, column, rowItem));
 			menu.Items.Add(new SimpleMenuSeparator());
-			menu.Items.Add(new en(GetHost().afk, column));
+			menu.Items.Add(new FindAssignmentsMenuItem(GetHost().Presenter, column));
 			menu.Items.Add(new ClearRosterMenuItem(this));
 			bool separatorAdded = false;
-			RuleSet ruleSet = GetHost().afk.c().aFX;
-			ShiftList shiftList = GetHost().afk.c().c().A();
-			for (int i = 0; i < shiftList.oe.Length; i++)
+			RuleSet ruleSet = GetHost().Presenter.Content().Solution;
+			ShiftList shiftList = GetHost().Presenter.Content().GetRoster().Problem;
+			for (int i = 0; i < shiftList.Tasks.Length; i++)
 			{
-				Shift shift = shiftList.oe[i];
-				// Only shifts of this column are offered, skipping those for which OD.B(shift.PK)
+				Shift shift = shiftList.Tasks[i];
+				// Only shifts of this column are offered, skipping those for which Solution.IsAssigned(shift.Rank)
 				// is true.
-				if (shift.Pi != column || rowItem.Record.OD.B(shift.PK))
+				if (shift.Index != column || rowItem.Record.Solution.IsAssigned(shift.Rank))
 				{
 					continue;
 				}
@@ -1017,7 +1028,7 @@ internal partial class ScheduleTableView : ActionQueue
 					menu.Items.Add(new SimpleMenuSeparator());
 					separatorAdded = true;
 				}
-				menu.Items.Add(new el(this, DescribeChange(ruleSet, change), change, rowItem, shift));
+				menu.Items.Add(new AssignTaskMenuItem(this, DescribeChange(ruleSet, change), change, rowItem, shift));
 			}
 		}
 		menu.Open();

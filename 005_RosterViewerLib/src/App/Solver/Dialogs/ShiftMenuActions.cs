@@ -19,6 +19,9 @@ namespace App.Solver.Dialogs
 	/// </summary>
 	internal class ShiftMenuActions : ActionQueue
 	{
+		private ShiftSolverPanel2 Component;
+		private SBrush[] shiftBrushes;
+		private SBrush violationBrush;
 		private ShiftSolverPanel2 RosterContent
 		{
 			get
@@ -33,18 +36,18 @@ namespace App.Solver.Dialogs
                 return this.RosterContent.GetScrollFrame();
             }
         }
-        protected override int GetRowCount
+        protected override int RowCount
         {
             get
             {
-                return this.RosterRep.GetSchedule().LocalShifts.Length;
+                return this.RosterRep.GetSchedule().RuleSets.Length;
             }
         }
-        protected override int GetColumnCount
+        protected override int ColumnCount
         {
             get
             {
-				return this.RosterRep.GetSchedule().GetDays().NurseCount;
+				return this.RosterRep.GetSchedule().GetDays().DayCount;
 			}
         }
         private RosterDays NurseCollection
@@ -87,8 +90,8 @@ namespace App.Solver.Dialogs
 			double diffY = point.Y - this.MouseDownPoint.Y;
 			
 			SPoint newMouse = default(SPoint);
-            double newMouseX = this.PressedItem.ReadLeft() + diffX;
-            double newMouseY = this.PressedItem.ReadTop() + diffY;
+            double newMouseX = this.PressedItem.ReadLeft + diffX;
+            double newMouseY = this.PressedItem.ReadTop + diffY;
 
 			// The scroll probe is pushed past the tile's leading edge in the direction of motion,
 			// so scrolling starts when the tile edge reaches the border, not the pointer. For
@@ -157,16 +160,16 @@ namespace App.Solver.Dialogs
 			int originalPosition = cShift.DayIndex;
             // The result is used as the new start slot, not a day count. A negative value means no
             // placement, and IsShiftDroppable rejects it.
-            int daysToMove = SolverAdapter.ResolveTimeOffset(originalPosition, newColIndex, cShift.GetStartSlot(), cNurseRoster.GetDataSet().GetDays());
+            int daysToMove = SolverAdapter.ResolveTimeOffset(originalPosition, newColIndex, cShift.GetStartColumn(), cNurseRoster.GetDataSet().GetDays());
             if (!this.IsShiftDroppable(originalPosition, newColIndex, cNurseRoster, fNurseRoster, daysToMove))
             {
                 return scrolling;
             }
 
 			// The remove comes before the add, so the add's penalty change is evaluated with the
-			// old slots already freed. The .Value below relies on the drop check having passed.
+			// old slots already freed. The shift below relies on the drop check having passed.
 			this.RemoveShift(cNurseRoster, cShift);
-			Assignment movedShift = RosterDays.GetNextShiftStart(cShift, newColIndex, fNurseRoster, daysToMove).Value;
+			Assignment movedShift = RosterDays.GetNextShiftStart(cShift, newColIndex, fNurseRoster, daysToMove);
 			this.AddShift(fNurseRoster, movedShift);
 
 			int[] columns = (originalPosition == newColIndex) ?
@@ -180,7 +183,7 @@ namespace App.Solver.Dialogs
             this.SourceColumnIndex = newColIndex;
             this.RebuildTiles();
 
-			SplitCell pair = base.FindItemVisual(newRow.Index, newColIndex, fNurseRoster.Shifts[newColIndex]);
+			SplitCell pair = base.FindItemVisual(newRow.Index, newColIndex, fNurseRoster.DayAssignments[newColIndex]);
 			this.HitItem = pair;
 
 			int[] rows = (fr == newRow) ? new int[] { lr.Index } : new int[] { lr.Index, fr.Index };
@@ -198,15 +201,15 @@ namespace App.Solver.Dialogs
 		protected override string GetCellValue(int rowIndex, int columnIndex)
 		{
 			EmployeeRow2 rr = (EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
-			Assignment shiftRoster = rr.Employee.Shifts[columnIndex];
+			Assignment shiftRoster = rr.Employee.DayAssignments[columnIndex];
 
 			if (shiftRoster != null)
 			{
-                int startSlot = shiftRoster.GetStartSlot();
-                int endSlot = shiftRoster.GetStartSlot() + shiftRoster.GetSlotCount() - 1;
+                int startSlot = shiftRoster.GetStartColumn();
+                int endSlot = shiftRoster.GetStartColumn() + shiftRoster.GetColumnCount() - 1;
 
                 string startStr = this.RosterRep.SlotStarts[startSlot].ToString("HH:mm");
-                string endStr = this.RosterRep.SlotStarts[endSlot].AddMinutes(this.RosterRep.GetSchedule().GetDays().ShiftBreakDurationMinutes).ToString("HH:mm");
+                string endStr = this.RosterRep.SlotStarts[endSlot].AddMinutes(this.RosterRep.GetSchedule().GetDays().SlotMinutes).ToString("HH:mm");
                 return (startStr + " - " + endStr);
 			}
 
@@ -241,27 +244,27 @@ namespace App.Solver.Dialogs
             // A frozen day marks all of its slots in FrozenSlots, a change to the shared flags and
             // not just the drawing. Shading, the selection summary and drop checks then all see
             // the whole day as locked.
-            if (flags.FrozenDays[columnIndex] != null)
+            if (flags.FixedDays[columnIndex] != null)
             {
                 RosterDay frozenDay = this.NurseCollection.Days[columnIndex];
-                int frozenEnd = frozenDay.StartSlot + frozenDay.GetSlotCount();
-                for (int slot = frozenDay.StartSlot; slot < frozenEnd; slot++)
+                int frozenEnd = frozenDay.FirstColumn + frozenDay.GetColumnCount();
+                for (int slot = frozenDay.FirstColumn; slot < frozenEnd; slot++)
                 {
-                    flags.FrozenSlots[slot] = true;
+                    flags.Frozen[slot] = true;
                 }
             }
 
-            if (flags.FrozenSlots != null)
+            if (flags.Frozen != null)
             {
                 // Each run of consecutive frozen slots becomes one rectangle. A run that reaches
                 // the end of the day is closed after the loop.
                 int rangeStart = 0;
                 bool inRange = false;
                 RosterDay day = this.NurseCollection.Days[columnIndex];
-                int dayEnd = day.StartSlot + day.GetSlotCount();
-                for (int slot = day.StartSlot; slot < dayEnd; slot++)
+                int dayEnd = day.FirstColumn + day.GetColumnCount();
+                for (int slot = day.FirstColumn; slot < dayEnd; slot++)
                 {
-                    if (flags.FrozenSlots[slot])
+                    if (flags.Frozen[slot])
                     {
                         if (!inRange)
                         {
@@ -271,15 +274,15 @@ namespace App.Solver.Dialogs
                     }
                     else if (inRange)
                     {
-                        double fromOffset = rangeStart - day.StartSlot;
-                        double toOffset = slot - day.StartSlot;
+                        double fromOffset = rangeStart - day.FirstColumn;
+                        double toOffset = slot - day.FirstColumn;
                         double columnX = this.RosterRep.GetRowTop(columnIndex);
                         // The slot offset maps proportionally across the column width, RowHeight.
                         // For example, with 48 slots, a run from offset 12 to 24 and RowHeight 96,
                         // x is columnX + 24 and the width is 24. A height of ColumnWidth - 1
                         // leaves a one-unit gap between rows.
-                        double x = columnX + fromOffset / day.GetSlotCount() * this.RosterRep.RowHeight;
-                        double width = columnX + toOffset / day.GetSlotCount() * this.RosterRep.RowHeight - x;
+                        double x = columnX + fromOffset / day.GetColumnCount() * this.RosterRep.RowHeight;
+                        double width = columnX + toOffset / day.GetColumnCount() * this.RosterRep.RowHeight - x;
                         if (width > 0)
                         {
                             SRect rect = new SRect(x, yOfRow, width, this.RosterRep.ColumnWidth - 1);
@@ -293,10 +296,10 @@ namespace App.Solver.Dialogs
                 if (inRange)
                 {
                     double columnX = this.RosterRep.GetRowTop(columnIndex);
-                    double fromOffset = rangeStart - day.StartSlot;
-                    double toOffset = dayEnd - day.StartSlot;
-                    double x = columnX + fromOffset / day.GetSlotCount() * this.RosterRep.RowHeight;
-                    double width = columnX + toOffset / day.GetSlotCount() * this.RosterRep.RowHeight - x;
+                    double fromOffset = rangeStart - day.FirstColumn;
+                    double toOffset = dayEnd - day.FirstColumn;
+                    double x = columnX + fromOffset / day.GetColumnCount() * this.RosterRep.RowHeight;
+                    double width = columnX + toOffset / day.GetColumnCount() * this.RosterRep.RowHeight - x;
                     if (width > 0)
                     {
                         SRect rect = new SRect(x, yOfRow, width, this.RosterRep.ColumnWidth - 1);
@@ -351,10 +354,10 @@ namespace App.Solver.Dialogs
                 DrawingHelper.DrawRectangle(dc, Theme.Current.ShiftOverlayBrush, null, rect, this.RosterRep.CornerRadius);
             }
 
-            int startSlot = shiftRoster.GetStartSlot();
-            int endSlot = shiftRoster.GetStartSlot() + shiftRoster.GetSlotCount() - 1;
+            int startSlot = shiftRoster.GetStartColumn();
+            int endSlot = shiftRoster.GetStartColumn() + shiftRoster.GetColumnCount() - 1;
             string startStr = this.RosterRep.SlotStarts[startSlot].ToString("HH:mm");
-            string endStr = this.RosterRep.SlotStarts[endSlot].AddMinutes(this.RosterRep.GetSchedule().GetDays().ShiftBreakDurationMinutes).ToString("HH:mm");
+            string endStr = this.RosterRep.SlotStarts[endSlot].AddMinutes(this.RosterRep.GetSchedule().GetDays().SlotMinutes).ToString("HH:mm");
 
             SimpleFormattedText startText = new SimpleFormattedText(startStr, Theme.Current.Culture, Theme.Current.DefaultGlyphTypeface, 11);
             double textWidth = startText.Width;
@@ -383,7 +386,7 @@ namespace App.Solver.Dialogs
 
                 SRect r2 = new SRect(point2 + 1, yOfRow + 1, width - 2, heightOfRow - 2);
 
-                DrawingHelper.MakeShadow(lv, SColors.Black, 4, 0.4);
+                DrawingHelper.AddDropShadow(lv, SColors.Black, 4, 0.4);
                 DrawingHelper.DrawRectangle(dc2, SBrushes.Black, null, r2, this.RosterRep.CornerRadius);
 
                 dc2.Close();
@@ -453,7 +456,7 @@ namespace App.Solver.Dialogs
 
                 SRect r2 = new SRect(point2 + 1, yOfRow + 1, width - 2, heightOfRow - 2);
 
-                DrawingHelper.MakeShadow(lv, SColors.Black, 4, 0.4);
+                DrawingHelper.AddDropShadow(lv, SColors.Black, 4, 0.4);
                 DrawingHelper.DrawRectangle(dc2, SBrushes.Black, null, r2, this.RosterRep.CornerRadius);
 
                 dc2.Close();
@@ -471,7 +474,7 @@ namespace App.Solver.Dialogs
         internal override void ClearDragState()
         {
             SolverAdapter.ValidateSolution(this.RosterContent.SolverView.GetSolver());
-            this.RosterContent.SolverView.UpdateSolution();
+            this.RosterContent.SolverView.RefreshContent();
         }
 
         /// <summary>
@@ -517,26 +520,26 @@ namespace App.Solver.Dialogs
                 RuleSet roster = ((EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex)).Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
-                    if (roster.Flags.FrozenDays[column] != null)
+                    if (roster.Flags.FixedDays[column] != null)
                     {
                         continue;
                     }
-                    Assignment shiftRoster = roster.Shifts[column];
+                    Assignment shiftRoster = roster.DayAssignments[column];
                     if (shiftRoster == null)
                     {
                         continue;
                     }
                     // The penalty is updated per requirement as in RemoveShift. Repack then runs
                     // once per row over the whole column range instead of once per cell.
-                    foreach (ShiftRequirements requirement in shiftRoster.Requirements)
+                    foreach (ShiftRequirements requirement in shiftRoster.Shifts)
                     {
-                        roster.UpdateSlots(requirement.StartSlot, requirement.Length, shiftRoster.DayIndex);
-                        roster.GetDataSet().Penalty += roster.GetDataSet().EvaluateChange(requirement.Value, requirement.StartSlot, roster, shiftRoster.DayIndex, true);
+                        roster.ClearColumns(requirement.StartColumn, requirement.Length, shiftRoster.DayIndex);
+                        roster.GetDataSet().Penalty += roster.GetDataSet().ApplyAssignment(requirement.Stretches, requirement.StartColumn, roster, shiftRoster.DayIndex, true);
                     }
-                    roster.Shifts[column] = null;
+                    roster.DayAssignments[column] = null;
                     SolverAdapter.RebalanceRow(roster, column);
                 }
-                roster.Repack(firstColumn, lastColumn, true);
+                roster.UpdateRange(firstColumn, lastColumn, true);
             }
 
             this.RebuildTiles();
@@ -578,7 +581,7 @@ namespace App.Solver.Dialogs
                 RuleSet roster = row.Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
-                    SolverAdapter.AssignEmployee(roster, roster.Shifts[column], column);
+                    SolverAdapter.AssignEmployee(roster, roster.DayAssignments[column], column);
                 }
                 this.OnTileRefresh(row.Index);
             }
@@ -609,7 +612,7 @@ namespace App.Solver.Dialogs
                 RuleSet roster = row.Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
-                    SolverAdapter.UnassignEmployee(roster, roster.Shifts[column], column);
+                    SolverAdapter.UnassignEmployee(roster, roster.DayAssignments[column], column);
                 }
                 this.OnTileRefresh(row.Index);
             }
@@ -645,25 +648,25 @@ namespace App.Solver.Dialogs
                 {
                     // A frozen day counts only as frozen and never as assigned, even if it holds a
                     // shift.
-                    if (roster.Flags.FrozenDays[column] != null)
+                    if (roster.Flags.FixedDays[column] != null)
                     {
                         frozenCount++;
                         continue;
                     }
-                    if (roster.Shifts[column] != null)
+                    if (roster.DayAssignments[column] != null)
                     {
                         assignedCount++;
                     }
                     bool hasFrozenSlot = false;
-                    if (roster.Flags.FrozenSlots != null)
+                    if (roster.Flags.Frozen != null)
                     {
                         RosterDay day = roster.GetDataSet().GetDays().Days[column];
-                        int dayEnd = day.StartSlot + day.GetSlotCount();
-                        for (int slot = day.StartSlot; slot < dayEnd; slot++)
+                        int dayEnd = day.FirstColumn + day.GetColumnCount();
+                        for (int slot = day.FirstColumn; slot < dayEnd; slot++)
                         {
                             // Only a frozen slot that nobody is assigned to makes the cell count
                             // as frozen.
-                            if (roster.Flags.FrozenSlots[slot] && roster.ShiftAssignment[slot] == roster.GetDataSet().NotAssigned)
+                            if (roster.Flags.Frozen[slot] && roster.ColumnActivities[slot] == roster.GetDataSet().UnassignedIndex)
                             {
                                 hasFrozenSlot = true;
                                 break;
@@ -692,10 +695,10 @@ namespace App.Solver.Dialogs
             EmployeeRow2 row = (EmployeeRow2)rowObj;
             RuleSet roster = row.Employee;
             List<SplitCell> items = new List<SplitCell>(1);
-            Assignment shiftRoster = roster.Shifts[columnIndex];
+            Assignment shiftRoster = roster.DayAssignments[columnIndex];
             if (shiftRoster != null)
             {
-                bool frozen = roster.Flags.FrozenDays[columnIndex] != null;
+                bool frozen = roster.Flags.FixedDays[columnIndex] != null;
                 bool draggable = !frozen && this.AllowColumnDrag;
                 SplitCell item = this.CreateDragVisual(shiftRoster, frozen, row, true, draggable, 2, false);
                 items.Add(item);
@@ -708,7 +711,7 @@ namespace App.Solver.Dialogs
             EmployeeRow2 row = (EmployeeRow2)rowObj;
             RuleSet roster = row.Employee;
             List<LabeledCell> labels = new List<LabeledCell>();
-            Assignment shiftRoster = roster.Shifts[columnIndex];
+            Assignment shiftRoster = roster.DayAssignments[columnIndex];
             if (shiftRoster != null)
             {
                 LabeledCell label = this.CreateViolationLabel(shiftRoster, row);
@@ -726,10 +729,10 @@ namespace App.Solver.Dialogs
         /// </summary>
         private void RefreshPresolvedSolutionConsistency(int[] columns, int[] rows, RuleSet roster)
         {
-            ((GridBuilder)this.RosterContent).GetScrollFrame().Body.RedrawCanvas();
-            this.RosterContent.SolverView.GetStatusPanel().Attach(this.RosterContent.SolverView.GetSolver());
-            this.RosterContent.SolverView.GetStatusPanel().Refresh();
-            this.RosterContent.SolverView.Inspector.Show(roster, true);
+            ((GridBuilder)this.RosterContent).GetScrollFrame.Body.RedrawCanvas();
+            this.RosterContent.SolverView.Window.SetActiveView(this.RosterContent.SolverView.GetSolver());
+            this.RosterContent.SolverView.Window.MainPanel.Refresh();
+            this.RosterContent.SolverView.DataPanel.ShowItem(roster, true);
         }
 
         /// <summary>
@@ -739,7 +742,7 @@ namespace App.Solver.Dialogs
         private LabeledCell CreateViolationLabel(Assignment shiftRoster, EmployeeRow2 row)
         {
             StringBuilder text = new StringBuilder();
-            for (int i = 0; i < shiftRoster.Requirements.Count; i++)
+            for (int i = 0; i < shiftRoster.Shifts.Count; i++)
             {
                 Header violation = RowProvider.ValidateShift(shiftRoster, row.Employee, i);
                 if (violation != null)
@@ -775,14 +778,14 @@ namespace App.Solver.Dialogs
         private void RemoveShift(RuleSet roster, Assignment shiftRoster)
         {
             RosterDataSet dataSet = roster.GetDataSet();
-            foreach (ShiftRequirements requirement in shiftRoster.Requirements)
+            foreach (ShiftRequirements requirement in shiftRoster.Shifts)
             {
-                roster.UpdateSlots(requirement.StartSlot, requirement.Length, shiftRoster.DayIndex);
-                dataSet.Penalty += dataSet.EvaluateChange(requirement.Value, requirement.StartSlot, roster, shiftRoster.DayIndex, true);
+                roster.ClearColumns(requirement.StartColumn, requirement.Length, shiftRoster.DayIndex);
+                dataSet.Penalty += dataSet.ApplyAssignment(requirement.Stretches, requirement.StartColumn, roster, shiftRoster.DayIndex, true);
             }
-            roster.Shifts[shiftRoster.DayIndex] = null;
+            roster.DayAssignments[shiftRoster.DayIndex] = null;
             SolverAdapter.RebalanceRow(roster, shiftRoster.DayIndex);
-            roster.Repack(shiftRoster.DayIndex, shiftRoster.DayIndex, true);
+            roster.UpdateRange(shiftRoster.DayIndex, shiftRoster.DayIndex, true);
         }
 
         /// <summary>
@@ -792,14 +795,14 @@ namespace App.Solver.Dialogs
         private void AddShift(RuleSet roster, Assignment shiftRoster)
         {
             RosterDataSet dataSet = roster.GetDataSet();
-            foreach (ShiftRequirements requirement in shiftRoster.Requirements)
+            foreach (ShiftRequirements requirement in shiftRoster.Shifts)
             {
-                roster.UpdateSlots(requirement.Value, requirement.StartSlot, shiftRoster.DayIndex);
-                dataSet.Penalty += dataSet.EvaluateChange(requirement.Value, requirement.StartSlot, roster, shiftRoster.DayIndex, true);
+                roster.SetColumns(requirement.Stretches, requirement.StartColumn, shiftRoster.DayIndex);
+                dataSet.Penalty += dataSet.ApplyAssignment(requirement.Stretches, requirement.StartColumn, roster, shiftRoster.DayIndex, true);
             }
-            roster.Shifts[shiftRoster.DayIndex] = shiftRoster;
+            roster.DayAssignments[shiftRoster.DayIndex] = shiftRoster;
             SolverAdapter.RebalanceRow(roster, shiftRoster.DayIndex);
-            roster.Repack(shiftRoster.DayIndex, shiftRoster.DayIndex, true);
+            roster.UpdateRange(shiftRoster.DayIndex, shiftRoster.DayIndex, true);
         }
 
         #region IDropTargetListener Members
@@ -817,39 +820,39 @@ namespace App.Solver.Dialogs
             {
                 return false;
             }
-            if (toRoster.Shifts[index] != null)
+            if (toRoster.DayAssignments[index] != null)
             {
                 return false;
             }
-            if (toRoster.Flags.FrozenDays[index] != null)
+            if (toRoster.Flags.FixedDays[index] != null)
             {
                 return false;
             }
 
-			Assignment originalShift = fromRoster.Shifts[fromColumn];
-            int originalDuration = originalShift.GetSlotCount();
-            int originalStart = originalShift.GetStartSlot();
+			Assignment originalShift = fromRoster.DayAssignments[fromColumn];
+            int originalDuration = originalShift.GetColumnCount();
+            int originalStart = originalShift.GetStartColumn();
 
             // The shift must end inside the schedule. For example, with SlotCount 336, a start of
             // 330 and a duration of 8 gives 338, which is rejected.
-            if (daysToMove + originalDuration > days.SlotCount)
+            if (daysToMove + originalDuration > days.ColumnCount)
                 return false;
 
             RosterDay targetDay = days.Days[index];
-            if (daysToMove + originalDuration > targetDay.EndSlot)
+            if (daysToMove + originalDuration > targetDay.EndColumn)
                 return false;
 
-			if (toRoster.Flags.FrozenSlots != null)
+			if (toRoster.Flags.Frozen != null)
 			{
-                foreach (ShiftRequirements requirement in originalShift.Requirements)
+                foreach (ShiftRequirements requirement in originalShift.Shifts)
                 {
                     // Each requirement keeps its offset from the shift start. A requirement 4
                     // slots in, with a new start of 100, is checked from slot 104.
-                    int nStartDay = requirement.StartSlot - originalShift.GetStartSlot() + daysToMove;
+                    int nStartDay = requirement.StartColumn - originalShift.GetStartColumn() + daysToMove;
 
                     for (int i = 0; i < requirement.Length; i++)
 					{
-						if (toRoster.Flags.FrozenSlots[nStartDay + i])
+						if (toRoster.Flags.Frozen[nStartDay + i])
 						{
 							return false;
 						}
@@ -860,7 +863,7 @@ namespace App.Solver.Dialogs
 			for (int i = 0; i < originalDuration; i++)
 			{
 				int index2 = daysToMove + i;
-				if (toRoster.ShiftAssignment[index2] != toRoster.GetDataSet().NotAssigned)
+				if (toRoster.ColumnActivities[index2] != toRoster.GetDataSet().UnassignedIndex)
 				{
 					// Occupied slots are allowed only when they are this shift's own old slots in
 					// the same roster, so a shift can slide over its current position.

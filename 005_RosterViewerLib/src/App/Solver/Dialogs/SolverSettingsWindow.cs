@@ -34,15 +34,15 @@ namespace App.Solver.Dialogs
 
         public SolverSettingsWindow(MainSimpleWindow owner) : base(owner)
         {
-            // Set before aJw is read as inputLeft, so the input column starts at 195.
-            aJw = 195;
-            double labelLeft = aJW;
-            double inputLeft = aJw;
+            // Set before CONTROLS_X_VALUE is read as inputLeft, so the input column starts at 195.
+            CONTROLS_X_VALUE = 195;
+            double labelLeft = LABEL_X_VALUE;
+            double inputLeft = CONTROLS_X_VALUE;
             double windowWidth = 360;
 
-            var titleLabel = new SimpleLabel() { Text = "Start Solver", Margin = new SimpleThickness(aJy, aJz, 0, 0), FontSize = 12 };
+            var titleLabel = new SimpleLabel() { Text = "Start Solver", Margin = new SimpleThickness(LABEL_X_ANCHOR, LABEL_Y_ANCHOR, 0, 0), FontSize = 12 };
             AddChild(titleLabel);
-            AlgorithmGroupBox = new SimpleGroupBox() { Margin = new SimpleThickness(aJy, ajA, aJZ, 0), VerticalAlignment = SimpleVerticalAlignment.Top, Height = 40, Header = "Algorithm" };
+            AlgorithmGroupBox = new SimpleGroupBox() { Margin = new SimpleThickness(LABEL_X_ANCHOR, GROUPBOX_Y_ANCHOR, GROUPBOX_RIGHT_ANCHOR, 0), VerticalAlignment = SimpleVerticalAlignment.Top, Height = 40, Header = "Algorithm" };
             AddChild(AlgorithmGroupBox);
             // The combo box sits at labelLeft, so it lines up with the labels in the groups below.
             AlgorithmComboBox = new SimpleComboBox() { Height = 20, Width = 160, Margin = new SimpleThickness(labelLeft, 2, 0, 0) };
@@ -54,78 +54,78 @@ namespace App.Solver.Dialogs
             AlgorithmComboBox.SelectedItem = AlgorithmComboBox.Items[0];
             AlgorithmComboBox.SelectionChanged += OnAlgorithmSelectionChanged;
             AlgorithmGroupBox.AddChild(AlgorithmComboBox);
-            AlgorithmGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, 1, 0, 0), "Algorithm", "The Branch and Price algorithm is still in beta. Therefore " + Environment.NewLine + "it is recommended that it is only used for testing."));
+            AlgorithmGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, 1, 0, 0), "Algorithm", "The Branch and Price algorithm is still in beta. Therefore " + Environment.NewLine + "it is recommended that it is only used for testing."));
 
             // The top offset stacks this group under the algorithm group with a 12-unit gap.
-            SettingsGroupBox = new SimpleGroupBox() { Margin = new SimpleThickness(aJy, ajA + AlgorithmGroupBox.Height + 12, aJZ, 0), VerticalAlignment = SimpleVerticalAlignment.Top, Height = 96 * 1, Header = "Settings" };
+            SettingsGroupBox = new SimpleGroupBox() { Margin = new SimpleThickness(LABEL_X_ANCHOR, GROUPBOX_Y_ANCHOR + AlgorithmGroupBox.Height + 12, GROUPBOX_RIGHT_ANCHOR, 0), VerticalAlignment = SimpleVerticalAlignment.Top, Height = 96 * 1, Header = "Settings" };
             AddChild(SettingsGroupBox);
-            // y is the running top offset of each row inside the current group. Each row adds aJX
+            // y is the running top offset of each row inside the current group. Each row adds GROUPBOX_ROW_HEIGHT
             // to it.
-            double y = ajd;
+            double y = GROUPBOX_ROW_TOP2;
             SettingsGroupBox.AddChild(new SimpleLabel() { Text = "Time limit (secs)", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
-            TimeLimitTextBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
+            TimeLimitTextBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
             SettingsGroupBox.AddChild(TimeLimitTextBox);
-            SettingsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Time limit", "If a time limit is set then the search will finish when the time" + Environment.NewLine + "limit is reached otherwise it will finish once a single iteration" + Environment.NewLine + "is completed. The time taken for a single iteration can" + Environment.NewLine + "vary significantly depending on the instance being solved."));
-            y += aJX;
+            SettingsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Time limit", "If a time limit is set then the search will finish when the time" + Environment.NewLine + "limit is reached otherwise it will finish once a single iteration" + Environment.NewLine + "is completed. The time taken for a single iteration can" + Environment.NewLine + "vary significantly depending on the instance being solved."));
+            y += GROUPBOX_ROW_HEIGHT;
             SettingsGroupBox.AddChild(new SimpleLabel() { Text = "Random seed", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
-            RandomSeedTextBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
+            RandomSeedTextBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
             SettingsGroupBox.AddChild(RandomSeedTextBox);
-            SettingsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Random seed", "If the same random seed is used each time the solver runs then" + Environment.NewLine + "it will produce the same final solution (if the same amount of time is used)." + Environment.NewLine + "If the system time is used as the random seed then each time the solver" + Environment.NewLine + "runs then it will not guarantee to produce the same solution."));
-            y += aJX;
+            SettingsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Random seed", "If the same random seed is used each time the solver runs then" + Environment.NewLine + "it will produce the same final solution (if the same amount of time is used)." + Environment.NewLine + "If the system time is used as the random seed then each time the solver" + Environment.NewLine + "runs then it will not guarantee to produce the same solution."));
+            y += GROUPBOX_ROW_HEIGHT;
             SettingsGroupBox.AddChild(new SimpleLabel() { Text = "Hard constraint relaxation weight", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
-            HardWeightTextBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
+            HardWeightTextBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
             SettingsGroupBox.AddChild(HardWeightTextBox);
-            SettingsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Hard constraint relaxation weight", "During the solving process, this solver relaxes some hard constraints" + Environment.NewLine + "to soft constraints. To do this safely though it needs to assign these" + Environment.NewLine + "new soft constraints a very high weight. The parameter specified here" + Environment.NewLine + "is used as that weight. It should be larger than the weight used" + Environment.NewLine + "for all other soft constraints." + Environment.NewLine + "After the solver is finished it restores all the original hard constraints."));
+            SettingsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Hard constraint relaxation weight", "During the solving process, this solver relaxes some hard constraints" + Environment.NewLine + "to soft constraints. To do this safely though it needs to assign these" + Environment.NewLine + "new soft constraints a very high weight. The parameter specified here" + Environment.NewLine + "is used as that weight. It should be larger than the weight used" + Environment.NewLine + "for all other soft constraints." + Environment.NewLine + "After the solver is finished it restores all the original hard constraints."));
 
             // The top offset stacks this group below both earlier groups. The bottom margin leaves
             // room for the dialog's bottom strip.
-            HeuristicsGroupBox = new SimpleGroupBox() { Margin = new SimpleThickness(aJy, ajA + AlgorithmGroupBox.Height + SettingsGroupBox.Height + 24, aJZ, ajb + ajB + ajC), Header = "Heuristics" };
+            HeuristicsGroupBox = new SimpleGroupBox() { Margin = new SimpleThickness(LABEL_X_ANCHOR, GROUPBOX_Y_ANCHOR + AlgorithmGroupBox.Height + SettingsGroupBox.Height + 24, GROUPBOX_RIGHT_ANCHOR, BUTTON_Y_SEPERATION + BUTTON_HEIGHT + BUTTON_BOTTOM_MARGIN), Header = "Heuristics" };
             AddChild(HeuristicsGroupBox);
             // Rows in the new group start again from the group's own top.
-            y = ajd;
+            y = GROUPBOX_ROW_TOP2;
             ConstructionHeuristicsCheckBox = new SimpleCheckBox() { Label = "Construction heuristics", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) };
             ConstructionHeuristicsCheckBox.CheckChanged += OnConstructionHeuristicsCheckChanged;
             HeuristicsGroupBox.AddChild(ConstructionHeuristicsCheckBox);
-            HeuristicsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Construction heuristics", "These heuristics can be very effective for some instances but" + Environment.NewLine + "may be less effective on others."));
-            y += aJX;
+            HeuristicsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Construction heuristics", "These heuristics can be very effective for some instances but" + Environment.NewLine + "may be less effective on others."));
+            y += GROUPBOX_ROW_HEIGHT;
             HeuristicsGroupBox.AddChild(new SimpleLabel() { Text = "Phase two intensity", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
             // Starts with the same enabled state as the checkbox. The CheckChanged handler keeps
             // the two in step after that.
-            PhaseTwoIntensityComboBox = new SimpleComboBox() { Height = 20, Width = aJx, Margin = new SimpleThickness(inputLeft, y, 0, 0), IsEnabled = ConstructionHeuristicsCheckBox.IsChecked };
+            PhaseTwoIntensityComboBox = new SimpleComboBox() { Height = 20, Width = TEXTBOX_WIDTH, Margin = new SimpleThickness(inputLeft, y, 0, 0), IsEnabled = ConstructionHeuristicsCheckBox.IsChecked };
             PhaseTwoIntensityComboBox.Items.AddRange(PhaseTwoIntensityOptions);
             HeuristicsGroupBox.AddChild(PhaseTwoIntensityComboBox);
-            HeuristicsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Phase two intensity", "It is recommended to set this as Medium or Low." + Environment.NewLine + "Set as Low if the Phase two construction heuristics are too slow." + Environment.NewLine + "Setting it as High can increase performance on some instances but " + Environment.NewLine + "may be very slow on some instances."));
-            y += aJX;
+            HeuristicsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Phase two intensity", "It is recommended to set this as Medium or Low." + Environment.NewLine + "Set as Low if the Phase two construction heuristics are too slow." + Environment.NewLine + "Setting it as High can increase performance on some instances but " + Environment.NewLine + "may be very slow on some instances."));
+            y += GROUPBOX_ROW_HEIGHT;
             LargeInstanceCheckBox = new SimpleCheckBox() { Label = "Large instance heuristics", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) };
             HeuristicsGroupBox.AddChild(LargeInstanceCheckBox);
-            HeuristicsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Large Instance Heuristics", "Try using this for better performance on instances with" + Environment.NewLine + "long planning horizons and/or many shift types and/or " + Environment.NewLine + "many employees."));
-            y += aJX;
+            HeuristicsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Large Instance Heuristics", "Try using this for better performance on instances with" + Environment.NewLine + "long planning horizons and/or many shift types and/or " + Environment.NewLine + "many employees."));
+            y += GROUPBOX_ROW_HEIGHT;
             HeuristicsGroupBox.AddChild(new SimpleLabel() { Text = "Max depth", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
-            MaxDepthTextBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
+            MaxDepthTextBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
             HeuristicsGroupBox.AddChild(MaxDepthTextBox);
-            HeuristicsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Max depth", "It is recommended not to set this too high." + Environment.NewLine + "300 is the default value."));
-            y += aJX;
+            HeuristicsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Max depth", "It is recommended not to set this too high." + Environment.NewLine + "300 is the default value."));
+            y += GROUPBOX_ROW_HEIGHT;
             HeuristicsGroupBox.AddChild(new SimpleLabel() { Text = "First move max block size", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
-            FirstMoveBlockSizeTextBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
+            FirstMoveBlockSizeTextBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
             HeuristicsGroupBox.AddChild(FirstMoveBlockSizeTextBox);
-            HeuristicsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "First move max block size", "2-3 are the recommended values."));
-            y += aJX;
+            HeuristicsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "First move max block size", "2-3 are the recommended values."));
+            y += GROUPBOX_ROW_HEIGHT;
             HeuristicsGroupBox.AddChild(new SimpleLabel() { Text = "Next moves max block size", Margin = new SimpleThickness(labelLeft, y + 2, 0, 0) });
-            NextMovesBlockSizeTextBox = new SimpleTextBox() { Height = aJY, Width = aJx, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
+            NextMovesBlockSizeTextBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, y, 0, 0) };
             HeuristicsGroupBox.AddChild(NextMovesBlockSizeTextBox);
-            HeuristicsGroupBox.AddChild(A(new SimpleThickness(inputLeft + aJx + ajD, y + 1, 0, 0), "Next moves max block size", "5-7 are the recommended values."));
-            y += aJX;
+            HeuristicsGroupBox.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, y + 1, 0, 0), "Next moves max block size", "5-7 are the recommended values."));
+            y += GROUPBOX_ROW_HEIGHT;
 
-            var restoreDefaultsButton = new SimpleButton() { Width = 100, Height = ajB, Label = "Restore defaults", Margin = new SimpleThickness(labelLeft, y, 0, 0) };
+            var restoreDefaultsButton = new SimpleButton() { Width = 100, Height = BUTTON_HEIGHT, Label = "Restore defaults", Margin = new SimpleThickness(labelLeft, y, 0, 0) };
             restoreDefaultsButton.Click += OnRestoreDefaultsClick;
             HeuristicsGroupBox.AddChild(restoreDefaultsButton);
             // Turns y from the inner offset of the last row into a window height. It adds the
             // group's top margin, one row height and twice the top padding. Padding.Top is used
             // both times.
-            y += HeuristicsGroupBox.Margin.Top + ajd + aJY + HeuristicsGroupBox.Padding.Top + HeuristicsGroupBox.Padding.Top;
+            y += HeuristicsGroupBox.Margin.Top + GROUPBOX_ROW_TOP2 + TEXTBOX_HEIGHT + HeuristicsGroupBox.Padding.Top + HeuristicsGroupBox.Padding.Top;
 
             // Must run before WindowSize is set.
-            a();
+            AddDialogButtons();
 
             // The bottom margin is added so the space kept below the heuristics group is counted
             // in the height.

@@ -22,7 +22,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 		private void MenuItem_Click(object sender, MenuItemClickedEventArgs e)
 		{
-			rosterTable.UnassignAll();
+			rosterTable.ClearDragState();
 		}
 	}
 }

@@ -60,7 +60,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
         private void MenuItem_Click(object sender, MenuItemClickedEventArgs e)
         {
-            rosterTable.Freeze();
+            rosterTable.ResetVisualState();
         }
     }
 }

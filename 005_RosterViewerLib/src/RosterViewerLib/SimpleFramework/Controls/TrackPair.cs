@@ -75,6 +75,22 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			VerticalScrollbar.Refresh();
 		}
 
+		/// <summary>
+		/// Scrolls the vertical group by a delta (a table's scroll event).
+		/// </summary>
+		internal void ScrollVerticalBy(double delta)
+		{
+			ScrollVertical(VerticalScrollbar.Value + delta);
+		}
+
+		/// <summary>
+		/// Scrolls the horizontal group by a delta (a table's scroll event).
+		/// </summary>
+		internal void ScrollHorizontalBy(double delta)
+		{
+			ScrollHorizontal(HorizontalScrollbar.Value + delta);
+		}
+
 		private void ScrollHorizontal(double left)
 		{
 			left = Math.Max(0, Math.Min(left, HorizontalScrollbar.Maximum));

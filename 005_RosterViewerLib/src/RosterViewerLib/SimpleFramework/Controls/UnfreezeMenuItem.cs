@@ -20,7 +20,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 		private void MenuItem_Click(object sender, MenuItemClickedEventArgs e)
 		{
-			rosterTable.Unfreeze();
+			rosterTable.RedrawVisuals();
 		}
 	}
 }

@@ -200,6 +200,36 @@ namespace RosterViewerLib.SimpleFramework.Controls
 		}
 
 		/// <summary>
+		/// The built tile that holds a point of the content, or null.
+		/// </summary>
+		internal Tile GetTile(SPoint point)
+		{
+			for (TileColumn column = firstColumn; column != null; column = column.Next)
+			{
+				if (point.X < column.Left || point.X >= column.Left + tileWidth)
+				{
+					continue;
+				}
+				for (Tile tile = column.First; tile != null; tile = tile.Next)
+				{
+					if (point.Y >= tile.Top && point.Y < tile.Top + tileHeight)
+					{
+						return tile;
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Whether a point of the content lies inside the viewport.
+		/// </summary>
+		protected bool IsPointVisible(SPoint point)
+		{
+			return point.X >= ViewportLeft && point.X <= ViewportLeft + ViewportWidth && point.Y >= ViewportTop && point.Y <= ViewportTop + ViewportHeight;
+		}
+
+		/// <summary>
 		/// Drops every tile, so the next AddRemoveTiles draws the viewport anew.
 		/// </summary>
 		internal void RemoveAllTiles()

@@ -1,0 +1,196 @@
+// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): cover
+// requirements (min/max number of employees on a task or task group, optionally of a skill, over
+// a run of slots of a day) and the cover lines that count them.
+namespace D
+{
+    public enum TermKind { Min, Max }
+
+    /// <summary>A cover requirement and its per-slot min/max conditions.</summary>
+    public class CellReference
+    {
+        /// <summary>What a cover line counts: one task, or a task group.</summary>
+        public enum CellKind { Activity, Shift }
+
+        /// <summary>Which employees a cover line counts: all, those with a skill, those with any skill of a set.</summary>
+        public enum FilterKind { All, Group, RoleSet }
+
+        /// <summary>Index of the requirement (and of its hour set).</summary>
+        public int index;
+        /// <summary>Per slot, the conditions of the requirement on it (null: none).</summary>
+        public ShiftCell[][] to;
+        /// <summary>Cover line of the min term: index and kind.</summary>
+        public int tq;
+        public CellKind tR;
+        /// <summary>Cover line of the max term: index and kind.</summary>
+        public int tp;
+        public CellKind tQ;
+
+        internal CellKind LineKind;
+        internal int LineIndex;
+        internal FilterKind Filter;
+        internal string SkillIds;
+        internal int Day;
+        internal int FromColumn;
+        internal int ToColumn;
+        internal double Min = -1;
+        internal double Max = -1;
+        internal double Weight = 1;
+        internal CostFunction Function;
+        internal string Label = "";
+
+        /// <summary>Builds the per-slot conditions once the requirement is read.</summary>
+        internal void Complete(int columnCount)
+        {
+            tq = tp = LineIndex;
+            tR = tQ = LineKind;
+            to = new ShiftCell[columnCount][];
+            for (int column = FromColumn; column <= ToColumn; column++)
+                to[column] = new[] { new ShiftCell(TermKind.Min, Min, Weight, Function), new ShiftCell(TermKind.Max, Max, Weight, Function) };
+        }
+
+        /// <summary>Name of a term kind.</summary>
+        public static string A(TermKind kind) => kind.ToString();
+    }
+
+    /// <summary>A min or max condition on one slot (value -1: none).</summary>
+    public class ShiftCell
+    {
+        public TermKind tW;
+        public double tv;
+        public double tX;
+        public CostFunction tx;
+
+        internal ShiftCell(TermKind kind, double value, double weight, CostFunction function)
+        {
+            tW = kind;
+            tv = value;
+            tX = weight;
+            tx = function;
+        }
+
+        /// <summary>Penalty of a count against the condition.</summary>
+        internal double Penalty(double count)
+        {
+            if (tv < 0)
+                return 0;
+            double deviation = tW == TermKind.Min ? tv - count : count - tv;
+            if (deviation <= 0)
+                return 0;
+            return tX * (tx == CostFunction.Quadratic ? deviation * deviation : deviation);
+        }
+    }
+
+    /// <summary>A cover line: a task or task group, a skill filter, its requirements and its count per slot.</summary>
+    public class RosterRow
+    {
+        public CellReference.CellKind selectionType;
+        public int refIndex;
+        public CellReference.FilterKind groupBy;
+        public string textIdentifier;
+        public CellReference[] cells;
+        /// <summary>Employees counted per slot.</summary>
+        public double[] td;
+        public int RowIndex;
+
+        internal RosterRow(CellReference.CellKind kind, int index, CellReference.FilterKind filter, string skillIds, CellReference[] requirements, int columnCount, int rowIndex)
+        {
+            selectionType = kind;
+            refIndex = index;
+            groupBy = filter;
+            textIdentifier = skillIds;
+            cells = requirements;
+            td = new double[columnCount];
+            RowIndex = rowIndex;
+        }
+
+        /// <summary>True when an employee doing a task counts for this line.</summary>
+        internal bool Counts(int activityIndex, RowFlagSet employee)
+        {
+            RosterDays days = employee.Days;
+            bool task = selectionType == CellReference.CellKind.Activity ? activityIndex == refIndex : days.GetShiftList(refIndex).els.Any(a => a.Index == activityIndex);
+            if (!task)
+                return false;
+            if (groupBy == CellReference.FilterKind.Group)
+                return employee.Skills.Contains(textIdentifier);
+            if (groupBy == CellReference.FilterKind.RoleSet)
+                return textIdentifier.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(employee.Skills.Contains);
+            return true;
+        }
+    }
+
+    /// <summary>Required staff of a requirement per day and slot of the day.</summary>
+    public class HourSet
+    {
+        public double[][] ReqStaff;
+
+        internal HourSet(RosterDays days, CellReference requirement)
+        {
+            ReqStaff = new double[days.DayCount][];
+            RosterDay day = days.Days[requirement.Day];
+            double[] staff = new double[day.GetColumnCount()];
+            for (int column = requirement.FromColumn; column <= requirement.ToColumn; column++)
+                staff[column - day.FirstColumn] = Math.Max(0, requirement.Min);
+            ReqStaff[requirement.Day] = staff;
+        }
+    }
+
+    /// <summary>The cover requirements of the problem.</summary>
+    public class CoverPeriods
+    {
+        public CellReference[] tU = new CellReference[0];
+    }
+
+    /// <summary>Weight and cost function of a listed cover constraint.</summary>
+    public abstract class cQ
+    {
+        public double SR;
+        public CostFunction Sr;
+    }
+
+    /// <summary>A cover constraint term over a slot range: slots, skill filter, line, min/max, value, label.</summary>
+    public class dg : cQ
+    {
+        public int xm, xN;
+        public CellReference.FilterKind xM;
+        public string xl;
+        public CellReference.CellKind xL;
+        public int xk;
+        public TermKind xJ;
+        public double xj;
+        public string xK;
+    }
+
+    /// <summary>A staff cover term over a range of days.</summary>
+    public class dH : cQ
+    {
+        public int xr, xS;
+        public CellReference.FilterKind xR;
+        public string xq;
+        public CellReference.CellKind xQ;
+        public int xp;
+        public TermKind xO;
+        public double xo;
+        public string xP;
+        public bool xT;
+    }
+
+    /// <summary>A consecutive skill cover term over a slot range.</summary>
+    public class dh : cQ
+    {
+        public int xX, xx;
+        public CellReference.FilterKind xw;
+        public string xW;
+        public CellReference.CellKind xv;
+        public int xV;
+        public TermKind xt;
+        public double xU;
+        public string xu;
+    }
+
+    /// <summary>Texts of cover lines.</summary>
+    public static class Dw
+    {
+        /// <summary>The line's task or task group text.</summary>
+        public static string A(RosterDays days, int lineIndex, CellReference.CellKind kind) => days.A(kind, lineIndex);
+    }
+}

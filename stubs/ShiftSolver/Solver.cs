@@ -1,0 +1,439 @@
+// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): the penalty
+// rules, the violation lists, a greedy solver, and the comparison of two rosters.
+using System.Text;
+
+namespace D
+{
+    /// <summary>One broken rule: who, which rule, when, how far off, and its penalty.</summary>
+    internal class Violation
+    {
+        internal string Employee;
+        internal string ConstraintId;
+        internal int FirstDay, LastDay;
+        internal DateTime Start, End;
+        internal string MinMax = "";
+        internal double Target, Provided;
+        internal string Unit = "";
+        internal double Weight;
+        internal CostFunction Function;
+        internal string Label = "";
+        internal string Task = "", Skill = "";
+        internal double Penalty;
+    }
+
+    internal static class Violations
+    {
+        /// <summary>Cover violations: every slot where a requirement's min or max is missed.</summary>
+        internal static List<Violation> Cover(RosterDataSet roster)
+        {
+            RosterDays days = roster.GetDays();
+            List<Violation> list = new List<Violation>();
+            foreach (RosterRow row in roster.rows)
+                foreach (CellReference requirement in row.cells)
+                    for (int column = requirement.FromColumn; column <= requirement.ToColumn; column++)
+                        foreach (ShiftCell cell in requirement.to[column])
+                        {
+                            double penalty = cell.Penalty(row.td[column]);
+                            if (penalty <= 0)
+                                continue;
+                            list.Add(new Violation
+                            {
+                                ConstraintId = "Cover" + requirement.index,
+                                Start = days.GetColumnTime(column),
+                                End = days.GetColumnEnd(column),
+                                MinMax = cell.tW.ToString(),
+                                Target = cell.tv,
+                                Provided = row.td[column],
+                                Weight = cell.tX,
+                                Function = cell.tx,
+                                Label = requirement.Label,
+                                Task = days.A(row.selectionType, row.refIndex),
+                                Skill = row.groupBy == CellReference.FilterKind.All ? "" : days.A(row.groupBy, row.textIdentifier),
+                                Penalty = penalty,
+                            });
+                        }
+            return list;
+        }
+
+        /// <summary>An employee's violations of the contract rules the stand-in models.</summary>
+        internal static List<Violation> Employee(RuleSet ruleSet)
+        {
+            RowFlagSet employee = ruleSet.Flags;
+            ContractRules contract = employee.Contract;
+            List<Violation> list = new List<Violation>();
+            void Add(string id, int day, string minMax, double target, double provided, string unit)
+            {
+                list.Add(new Violation
+                {
+                    Employee = employee.vi, ConstraintId = id, FirstDay = day, LastDay = day, MinMax = minMax, Target = target,
+                    Provided = provided, Unit = unit, Weight = contract.Weight, Label = id, Penalty = contract.Weight * Math.Abs(target - provided),
+                });
+            }
+            int worked = 0;
+            for (int day = 0; day < ruleSet.DayAssignments.Length; day++)
+            {
+                Assignment assignment = ruleSet.DayAssignments[day];
+                if (assignment == null || assignment.Shifts.Count == 0)
+                    continue;
+                worked++;
+                int length = assignment.GetColumnCount();
+                if (length < contract.MinShiftLength)
+                    Add("MinShiftLength", day, "Min", contract.MinShiftLength, length, "slots");
+                if (length > contract.MaxShiftLength)
+                    Add("MaxShiftLength", day, "Max", contract.MaxShiftLength, length, "slots");
+                if (!employee.IsValidShiftTime(day, assignment.Shifts[0], assignment))
+                    Add("ShiftTime", day, "Min", 1, 0, "matching shift types");
+                if (!ruleSet.HasValidRest(day, assignment))
+                    Add("MinRest", day, "Min", 1, 0, "rest periods");
+                if (assignment.Shifts.Count > 1 && !contract.AllowSplit)
+                    Add("AllowSplit", day, "Max", 1, assignment.Shifts.Count, "shift parts");
+                foreach (ShiftRequirements part in assignment.Shifts)
+                {
+                    int barred = part.Stretches.Count(s => s.ActivityIndex != employee.Days.Unassigned.Index && !employee.IsActivityAllowed(s.ActivityIndex));
+                    if (barred > 0)
+                        Add("AllowedTasks", day, "Max", 0, barred, "task stretches");
+                    if (!BreakPatterns.BreakPatternMatcher.Matches(ruleSet, day, part, employee.Days.Unassigned.Index, false, false))
+                        Add("Break", day, "Min", 1, 0, "breaks");
+                }
+            }
+            if (worked > contract.MaxDays)
+                Add("MaxDays", 0, "Max", contract.MaxDays, worked, "days");
+            if (list.Count > 0 && list.Exists(v => v.ConstraintId == "MaxDays"))
+                list.Find(v => v.ConstraintId == "MaxDays").LastDay = ruleSet.DayAssignments.Length - 1;
+            return list;
+        }
+    }
+
+    /// <summary>A roster handed to the solver, the comparison or the export, with its violation lists.</summary>
+    public class SolverInput
+    {
+        private readonly RosterDataSet dataSet;
+
+        public SolverInput(RosterDataSet dataSet) => this.dataSet = dataSet;
+
+        public RosterDataSet GetDataSet() => dataSet;
+
+        /// <summary>The roster's total penalty.</summary>
+        public double b() => dataSet.Score();
+
+        /// <summary>Ids of the employees.</summary>
+        public string[] E() => dataSet.RuleSets.Select(r => r.Flags.vi).ToArray();
+
+        /// <summary>An employee's violations, grouped by rule.</summary>
+        public DG c(string employeeId)
+        {
+            RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId);
+            Df[] groups = Violations.Employee(ruleSet).GroupBy(v => v.ConstraintId).Select(g => new Df(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
+            return new DG(employeeId, groups);
+        }
+
+        /// <summary>The violations that are no one employee's: cover.</summary>
+        public Dg[] e() => Violations.Cover(dataSet).Select(v => new Dg(v)).ToArray();
+    }
+
+    /// <summary>An employee's violations.</summary>
+    public class DG
+    {
+        private readonly string employee;
+        private readonly Df[] groups;
+
+        internal DG(string employee, Df[] groups)
+        {
+            this.employee = employee;
+            this.groups = groups;
+        }
+
+        public string a() => employee;
+
+        public Df[] D() => groups;
+    }
+
+    /// <summary>An employee's violations of one rule.</summary>
+    public class Df
+    {
+        private readonly string id;
+        private readonly DH[] violations;
+
+        internal Df(string id, DH[] violations)
+        {
+            this.id = id;
+            this.violations = violations;
+        }
+
+        public string a() => id;
+
+        /// <summary>Total penalty.</summary>
+        public double B() => violations.Sum(v => v.e());
+
+        public DH[] b() => violations;
+    }
+
+    /// <summary>One violation of an employee rule.</summary>
+    public class DH
+    {
+        private readonly Violation v;
+
+        internal DH(Violation v) => this.v = v;
+
+        /// <summary>First and last day.</summary>
+        public int A() => v.FirstDay;
+        public int a() => v.LastDay;
+        public double e() => v.Penalty;
+        public string c() => v.MinMax;
+        public string D() => v.Target.ToString();
+        public string d() => v.Provided.ToString();
+        public string E() => v.Unit;
+        public double b() => v.Weight;
+        public string B() => v.Function.ToString();
+        public string C() => v.Label;
+    }
+
+    /// <summary>One cover violation.</summary>
+    public class Dg
+    {
+        private readonly Violation v;
+
+        internal Dg(Violation v) => this.v = v;
+
+        public string B() => v.ConstraintId;
+        public double g() => v.Penalty;
+        public DateTime b() => v.Start;
+        public DateTime C() => v.End;
+        public string F() => v.MinMax;
+        public string f() => v.Target.ToString();
+        public string G() => v.Provided.ToString();
+        public string c() => v.Task;
+        public string D() => v.Skill;
+        public double E() => v.Weight;
+        public string d() => v.Function.ToString();
+        public string e() => v.Label;
+    }
+
+    /// <summary>Progress report of a solver run: a status line and the roster as it stands.</summary>
+    public class cj : EventArgs
+    {
+        private readonly string status;
+        private readonly SolverInput input;
+
+        internal cj(string status, SolverInput input)
+        {
+            this.status = status;
+            this.input = input;
+        }
+
+        public string A() => status;
+
+        public SolverInput a() => input;
+    }
+
+    /// <summary>
+    /// The solver: greedy. It walks the cover requirements in (seeded) random order and, while a
+    /// requirement lacks staff, gives a shift covering it to the employee with the most lowered
+    /// penalty, until nothing improves, the time limit passes or the run is cancelled.
+    /// </summary>
+    public class DW
+    {
+        /// <summary>Writes a line per placed shift to ShiftSolverLog.Output.</summary>
+        public bool Wn;
+        /// <summary>Starts from an empty roster (shifts on days not fixed are removed first).</summary>
+        public bool WO;
+        /// <summary>Time limit in milliseconds.</summary>
+        public int WP = 60000;
+        /// <summary>Longest shift the solver places, in slots.</summary>
+        public int Wp = int.MaxValue;
+        private int maxPasses = -1;
+        private Random random = new Random(0);
+        private EventHandler<cj> progress;
+
+        /// <summary>Most passes over the requirements (negative: no limit).</summary>
+        public void a(int passes) => maxPasses = passes;
+
+        public void A(int seed) => random = new Random(seed);
+
+        public void A(EventHandler<cj> handler) => progress += handler;
+
+        public Task<string> A(SolverInput input, CancellationToken token) => Task.Run(() => Solve(input, token));
+
+        private string Solve(SolverInput input, CancellationToken token)
+        {
+            RosterDataSet roster = input.GetDataSet();
+            RosterDays days = roster.GetDays();
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(WP);
+            if (WO)
+                foreach (RuleSet ruleSet in roster.RuleSets)
+                    for (int day = 0; day < days.DayCount; day++)
+                        if (ruleSet.Flags.FixedDays[day] == null && ruleSet.DayAssignments[day] != null)
+                        {
+                            foreach (ShiftRequirements part in ruleSet.DayAssignments[day].Shifts)
+                                ruleSet.ClearColumns(part.StartColumn, part.Length, day);
+                            ruleSet.DayAssignments[day] = null;
+                        }
+            roster.Initialise();
+            double start = roster.Penalty;
+            int placed = 0, passes = 0;
+            bool improved = true;
+            while (improved && (maxPasses < 0 || passes < maxPasses))
+            {
+                improved = false;
+                passes++;
+                CellReference[] order = days.Requirements.OrderBy(_ => random.Next()).ToArray();
+                foreach (CellReference requirement in order)
+                {
+                    if (token.IsCancellationRequested || DateTime.UtcNow > deadline)
+                        return Finish(input, start, placed, "stopped");
+                    if (TryPlace(roster, requirement))
+                    {
+                        placed++;
+                        improved = true;
+                        progress?.Invoke(this, new cj("Placed " + placed + " shifts, penalty " + roster.Penalty.ToString("0.##"), input));
+                    }
+                }
+            }
+            return Finish(input, start, placed, "finished");
+        }
+
+        private string Finish(SolverInput input, double start, int placed, string how)
+        {
+            RosterDataSet roster = input.GetDataSet();
+            roster.Initialise();
+            return "Solver " + how + ": " + placed + " shifts placed, penalty " + start.ToString("0.##") + " -> " + roster.Penalty.ToString("0.##") + Environment.NewLine;
+        }
+
+        /// <summary>Gives the requirement's slot run to the free employee whose shift lowers the penalty most.</summary>
+        private bool TryPlace(RosterDataSet roster, CellReference requirement)
+        {
+            RosterDays days = roster.GetDays();
+            RosterRow line = roster.rows.First(r => r.cells.Contains(requirement));
+            bool short_ = false;
+            for (int column = requirement.FromColumn; column <= requirement.ToColumn; column++)
+                short_ |= requirement.Min >= 0 && line.td[column] < requirement.Min;
+            if (!short_)
+                return false;
+            int task = requirement.LineKind == CellReference.CellKind.Activity ? requirement.LineIndex : -1;
+            RuleSet best = null;
+            Assignment bestShift = null;
+            double bestPenalty = roster.Penalty;
+            foreach (RuleSet ruleSet in roster.RuleSets)
+            {
+                if (ruleSet.DayAssignments[requirement.Day] != null || ruleSet.Flags.FixedDays[requirement.Day] != null)
+                    continue;
+                int activity = task >= 0 ? task : days.GetShiftList(requirement.LineIndex).els.Select(a => a.Index).FirstOrDefault(a => line.Counts(a, ruleSet.Flags), -1);
+                if (activity < 0 || !days.GetActivity(activity).vV || !line.Counts(activity, ruleSet.Flags) || !ruleSet.Flags.IsActivityAllowed(activity))
+                    continue;
+                if (ruleSet.Flags.Frozen != null && Enumerable.Range(requirement.FromColumn, requirement.ToColumn - requirement.FromColumn + 1).Any(c => ruleSet.Flags.Frozen[c]))
+                    continue;
+                Assignment shift = ShiftFor(days, ruleSet, requirement, activity);
+                ruleSet.Place(shift);
+                roster.UpdateCounts();
+                double penalty = roster.Score();
+                ruleSet.ClearColumns(shift.GetStartColumn(), shift.GetColumnCount(), requirement.Day);
+                ruleSet.DayAssignments[requirement.Day] = null;
+                roster.UpdateCounts();
+                if (penalty < bestPenalty)
+                {
+                    bestPenalty = penalty;
+                    best = ruleSet;
+                    bestShift = shift;
+                }
+            }
+            if (best == null)
+                return false;
+            best.Place(bestShift);
+            best.UpdateRange(requirement.Day, requirement.Day, false);
+            roster.Initialise();
+            if (Wn)
+                ShiftSolverLog.Output.WriteLine("Shift for " + best.Flags.vi + " on day " + requirement.Day + " at slot " + bestShift.GetStartColumn());
+            return true;
+        }
+
+        /// <summary>A shift on the requirement's slots, stretched or cut to the contract's and the solver's length limits within the day.</summary>
+        private Assignment ShiftFor(RosterDays days, RuleSet ruleSet, CellReference requirement, int activity)
+        {
+            RosterDay day = days.Days[requirement.Day];
+            ContractRules contract = ruleSet.Flags.Contract;
+            int length = requirement.ToColumn - requirement.FromColumn + 1;
+            length = Math.Min(Math.Min(length, contract.MaxShiftLength), Wp);
+            length = Math.Min(Math.Max(length, contract.MinShiftLength), day.GetColumnCount());
+            int start = Math.Min(requirement.FromColumn, day.EndColumn - length);
+            ShiftRequirements part = new ShiftRequirements(start, length, activity);
+            BreakPatterns.BreakPatternMatcher.Matches(ruleSet, requirement.Day, part, days.Unassigned.Index, true, false);
+            return Assignment.Create(new List<ShiftRequirements> { part }, requirement.Day, days);
+        }
+    }
+
+    /// <summary>Differences between two rosters of one problem.</summary>
+    public class ComparisonResult
+    {
+        /// <summary>Days whose shift differs.</summary>
+        public List<Dh> Uu = new List<Dh>();
+        /// <summary>Violations of the first roster (employees, cover).</summary>
+        public DG[] UU;
+        public Dg[] UT;
+        /// <summary>Violations of the second roster (employees, cover).</summary>
+        public DG[] Ut;
+        public Dg[] Us;
+    }
+
+    /// <summary>A day whose shift differs between two rosters.</summary>
+    public class Dh
+    {
+        private readonly string employee;
+        private readonly DateTime date;
+        private readonly string before, after;
+
+        internal Dh(string employee, DateTime date, string before, string after)
+        {
+            this.employee = employee;
+            this.date = date;
+            this.before = before;
+            this.after = after;
+        }
+
+        public string B() => employee;
+        /// <summary>The day's name.</summary>
+        public string C() => date.DayOfWeek.ToString();
+        public DateTime b() => date;
+        public string c() => before;
+        public string D() => after;
+    }
+
+    /// <summary>Compares two rosters.</summary>
+    public static class cf
+    {
+        public static ComparisonResult A(SolverInput first, SolverInput second)
+        {
+            RosterDataSet left = first.GetDataSet(), right = second.GetDataSet();
+            RosterDays days = left.GetDays();
+            ComparisonResult result = new ComparisonResult();
+            for (int i = 0; i < left.RuleSets.Length; i++)
+                for (int day = 0; day < days.DayCount; day++)
+                {
+                    string before = ShiftText(days, left.RuleSets[i], day), after = ShiftText(days, right.RuleSets[i], day);
+                    if (before != after)
+                        result.Uu.Add(new Dh(left.RuleSets[i].Flags.vi, days.G(day), before, after));
+                }
+            result.UU = first.E().Select(first.c).ToArray();
+            result.UT = first.e();
+            result.Ut = second.E().Select(second.c).ToArray();
+            result.Us = second.e();
+            return result;
+        }
+
+        /// <summary>A day's shift as text, e.g. "08:00-12:00 Desk, Phone" (empty: no shift).</summary>
+        internal static string ShiftText(RosterDays days, RuleSet ruleSet, int day)
+        {
+            Assignment assignment = ruleSet.DayAssignments[day];
+            if (assignment == null || assignment.Shifts.Count == 0)
+                return string.Empty;
+            StringBuilder text = new StringBuilder();
+            foreach (ShiftRequirements part in assignment.Shifts)
+            {
+                if (text.Length > 0)
+                    text.Append(" / ");
+                text.Append(days.GetColumnTime(part.StartColumn).ToString("HH:mm") + "-" + days.GetColumnEnd(part.GetLastColumn()).ToString("HH:mm") + " ");
+                text.Append(string.Join(", ", part.Stretches.Select(s => days.GetActivity(s.ActivityIndex).Code)));
+            }
+            return text.ToString();
+        }
+    }
+}

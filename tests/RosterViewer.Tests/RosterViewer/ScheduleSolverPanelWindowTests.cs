@@ -1,0 +1,108 @@
+using RosterViewer.Tests.SimpleFrameworkCore;
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using App.Solver.Dialogs;
+using CoverGrid;
+using Optimization;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using Scheduling;
+
+namespace RosterViewer.Tests.Viewer
+{
+    /// <summary>
+    /// The ScheduleSolver roster panel as the window opens it (problem and solution through the
+    /// loader): freezing and unfreezing a day from the cell menu, and Unassign all (ClearDragState).
+    /// </summary>
+    [Collection("SimpleFramework")]
+    public class ScheduleSolverPanelWindowTests : IDisposable
+    {
+        private readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly string savedDirectory = Directory.GetCurrentDirectory();
+        private readonly RosterViewerWindow window;
+
+        public ScheduleSolverPanelWindowTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ViewerFiles.TempDir());
+            new TestSurface();
+            RosterViewerWindow.Settings = new ApplicationUserSettings();
+            window = new RosterViewerWindow();
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(savedDirectory);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
+        }
+
+        /// <summary>
+        /// Monday: T1 07-15 (E1 works it), T2 16-20 unassigned; both cost 1000 when unassigned.
+        /// </summary>
+        private async Task<(ScheduleTableView View, CoverRowItem Row, ScheduleSolution Roster)> OpenAsync()
+        {
+            string dir = ViewerFiles.TempDir();
+            DiskFile problem = ViewerFiles.Write(dir, "p.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ScheduleSolver ID=\"x\" InfoLabel=\"Demo\"><StartDate>2024-01-01</StartDate><EndDate>2024-01-07</EndDate>"
+                + "<ShiftTypes><Shift ID=\"E\"><Color>LightBlue</Color></Shift></ShiftTypes><Tasks>"
+                + "<Task ID=\"T1\"><Start>2024-01-01T07:00:00</Start><End>2024-01-01T15:00:00</End><ShiftType>E</ShiftType><UnassignedWeight>1000</UnassignedWeight></Task>"
+                + "<Task ID=\"T2\"><Start>2024-01-01T16:00:00</Start><End>2024-01-01T20:00:00</End><ShiftType>E</ShiftType><UnassignedWeight>1000</UnassignedWeight></Task>"
+                + "</Tasks><Contracts><Contract ID=\"FT\"><MinRestTime>60</MinRestTime></Contract></Contracts>"
+                + "<Employees><Employee ID=\"E1\"><ContractID>FT</ContractID></Employee></Employees></ScheduleSolver>");
+            DiskFile solution = ViewerFiles.Write(dir, "s.xml", "<Schedule><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift ID=\"T1\" shiftID=\"a\"/></Employee></Schedule>");
+            Assert.True(await window.OpenFileAsync(problem, solution, SearchResultKindN.Default));
+            AssignmentHost host = Assert.IsType<AssignmentHost>(window.currentRosterPanel);
+            AssignmentSearchPresenter presenter = (AssignmentSearchPresenter)host.GetDocument();
+            ScheduleTableView view = Assert.IsType<ScheduleTableView>(presenter.ActiveView.GetPane);
+            return (view, presenter.rows[0], presenter.Content().GetRoster());
+        }
+
+        /// <summary>
+        /// Freezing the day fixes the tasks E1 works on it and keeps the others off E1, so
+        /// neither may be changed; unfreezing gives both back.
+        /// </summary>
+        [Fact]
+        public async Task FreezingADayFixesItsTasks()
+        {
+            var (view, row, roster) = await OpenAsync();
+            TimeBlock worked = roster.Problem.FindTask("T1");
+            TimeBlock open = roster.Problem.FindTask("T2");
+
+            view.ApplyColumnChange(0, row);
+
+            Assert.True(row.Record.Definition.FixedAssignments.ContainsKey(worked));
+            Assert.Contains(open, row.Record.Definition.Exclusions);
+            Assert.True(row.Record.Definition.IsDayFixed(0));
+            Assert.False(row.Record.CanTakeTask(open));
+            Assert.False(row.Record.IsRemovable(row.Record.FindChain(worked)));
+
+            view.ApplyColumnRemoval(0, row);
+
+            Assert.Empty(row.Record.Definition.FixedAssignments);
+            Assert.Empty(row.Record.Definition.Exclusions);
+        }
+
+        /// <summary>
+        /// Unassign all takes every shift off the roster but a frozen one, and the penalty the
+        /// roster keeps is the one it scores from scratch.
+        /// </summary>
+        [Theory]
+        [InlineData(false, 2000)]
+        [InlineData(true, 1000)]
+        public async Task UnassignAllKeepsFrozenShifts(bool frozen, double penalty)
+        {
+            var (view, row, roster) = await OpenAsync();
+            Assert.Equal(1000, roster.Score, 6);
+            if (frozen)
+            {
+                view.ApplyColumnChange(0, row);
+            }
+
+            view.ClearDragState();
+
+            Assert.Equal(frozen, roster.IsAssigned(roster.Problem.FindTask("T1").Rank));
+            Assert.Equal(penalty, roster.Score, 6);
+            roster.Evaluate();
+            Assert.Equal(penalty, roster.Score, 6);
+        }
+    }
+}

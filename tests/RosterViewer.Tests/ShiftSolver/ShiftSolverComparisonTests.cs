@@ -1,0 +1,123 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using CoverGrid;
+using D;
+using Optimization;
+using RosterViewer.Tests.SimpleFrameworkCore;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using Xunit;
+
+namespace RosterViewer.Tests.ShiftSolverFiles
+{
+    /// <summary>
+    /// One day of four one-hour slots from 08:00; the Desk task needs one person in every slot
+    /// (weight 10); a shift is 2 to 3 slots long (weight 5 per slot off). Penalties whose
+    /// label starts with "Max" make up the solver's summary.
+    /// </summary>
+    internal static class ShiftFiles
+    {
+        internal const string Problem = "<ShiftSolverProblem><StartDate>2024-01-01</StartDate><Days>1</Days><DayStart>08:00</DayStart><SlotsPerDay>4</SlotsPerDay><SlotMinutes>60</SlotMinutes>"
+            + "<PenaltyLabelPrefix>Max</PenaltyLabelPrefix><Tasks><Task ID=\"T1\" Label=\"Desk\"/></Tasks>"
+            + "<Contracts><Contract ID=\"C\" MinShiftLength=\"2\" MaxShiftLength=\"3\" Weight=\"5\"/></Contracts>"
+            + "<Employees><Employee ID=\"E1\" Contract=\"C\"/><Employee ID=\"E2\" Contract=\"C\"/></Employees>"
+            + "<Cover><Requirement Task=\"T1\" Day=\"0\" From=\"0\" To=\"3\" Min=\"1\" Weight=\"10\" Label=\"Desk cover\"/></Cover></ShiftSolverProblem>";
+
+        /// <summary>E1 works all four slots: one slot over its shift limit, cover met.</summary>
+        internal const string OneLongShift = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"/></Employee></ShiftSolverSolution>";
+
+        /// <summary>E1 works the first two slots, E2 the last two: no violation.</summary>
+        internal const string TwoShortShifts = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1\"/></Employee>"
+            + "<Employee ID=\"E2\"><Shift Day=\"0\" Start=\"2\" Tasks=\"T1 T1\"/></Employee></ShiftSolverSolution>";
+
+        /// <summary>Nobody works: the Desk is uncovered in all four slots.</summary>
+        internal const string Empty = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile></ShiftSolverSolution>";
+
+        private static StreamReader Reader(string xml) => new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
+
+        /// <summary>The roster as RosterLoader builds it: problem, solution applied, then prepared and initialised.</summary>
+        internal static RosterDataSet Load(string solutionXml)
+        {
+            RosterDays days = new ShiftProblemReader().Read(Reader(Problem));
+            ShiftSolution solution = new ShiftSolutionReader().Read(Reader(solutionXml));
+            RosterDataSet dataSet = new RosterDataSet(days);
+            solution.ApplyTo(dataSet);
+            dataSet.PrepareData();
+            dataSet.Initialise();
+            return dataSet;
+        }
+
+        internal static string Cell(TextTableDataSource table, int row, int column) => TextTableDataSource.BodyRowSet.CellText(table.bodyRowSet.rows[row], column);
+    }
+
+    [Collection("SimpleFramework")]
+    public class ShiftSolverComparisonTests
+    {
+        [Fact]
+        public async Task ComparingTwoSolutionsShowsTheDifferencesWindow()
+        {
+            new TestSurface();
+            MainSimpleWindow main = new MainSimpleWindow();
+            RosterDataSet first = ShiftFiles.Load(ShiftFiles.OneLongShift);
+            RosterDataSet second = ShiftFiles.Load(ShiftFiles.TwoShortShifts);
+
+            Assert.True(await SolutionComparison.CompareSolutionsAsync(first, second, main));
+            // The wait dialog has closed again; the differences window stays open over the main window.
+            Assert.Equal(1, main.ChildCount);
+        }
+
+        [Fact]
+        public void TheViolationsTableListsEmployeeRulesFirstThenCoverWithTaskAndTimes()
+        {
+            SolverInput longShift = new SolverInput(ShiftFiles.Load(ShiftFiles.OneLongShift));
+            SolverInput empty = new SolverInput(ShiftFiles.Load(ShiftFiles.Empty));
+
+            TextTableDataSource employees = SolutionComparison.BuildViolationsTable(longShift.E().Select(longShift.c), longShift.e(), -1).tableDataSource;
+            TextTableDataSource cover = SolutionComparison.BuildViolationsTable(empty.E().Select(empty.c), empty.e(), -1).tableDataSource;
+
+            Assert.Equal(1, employees.bodyRowSet.RowCount);
+            Assert.Equal("E1", ShiftFiles.Cell(employees, 0, 0));
+            Assert.Equal("MaxShiftLength", ShiftFiles.Cell(employees, 0, 1));
+            Assert.Equal("Day 0", ShiftFiles.Cell(employees, 0, 3));
+            Assert.Equal(RosterViewerWindow.FormatNumber(5), ShiftFiles.Cell(employees, 0, 4));
+            Assert.Equal(4, cover.bodyRowSet.RowCount);
+            Assert.Equal("-", ShiftFiles.Cell(cover, 0, 0));
+            Assert.Equal("2024-01-01T08:00:00 to 2024-01-01T09:00:00", ShiftFiles.Cell(cover, 0, 3));
+            Assert.Equal("Task: Desk", ShiftFiles.Cell(cover, 0, 8));
+            Assert.Equal("Desk cover", ShiftFiles.Cell(cover, 0, 11));
+        }
+
+        [Theory]
+        [InlineData(-1, 4, false)]
+        [InlineData(4, 4, false)]
+        [InlineData(3, 3, true)]
+        [InlineData(0, 0, true)]
+        public void TheOtherViolationsStopAtTheLimitAndSayWhenMoreExist(int maxRows, int rows, bool more)
+        {
+            SolverInput empty = new SolverInput(ShiftFiles.Load(ShiftFiles.Empty));
+
+            (TextTableDataSource table, bool hasMore) = SolutionComparison.BuildViolationsTable(empty.E().Select(empty.c), empty.e(), maxRows);
+
+            Assert.Equal(rows, table.bodyRowSet.RowCount);
+            Assert.Equal(more, hasMore);
+        }
+
+        [Fact]
+        public void ThePenaltySummarySumsOnlyPrefixedLabelsAndEndsWithTheTotal()
+        {
+            // E1's four slots break MaxShiftLength (5); E2's one-slot shift breaks MinShiftLength
+            // (5), whose label does not start with "Max".
+            RosterDataSet roster = ShiftFiles.Load("<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"/></Employee>"
+                + "<Employee ID=\"E2\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1\"/></Employee></ShiftSolverSolution>");
+
+            ValueLabel summary = SolutionComparison.BuildPenaltySummary(new SolverInput(roster));
+
+            string amount = "£" + 5.0.ToString("#,##0.00");
+            Assert.Equal(5, summary.weight);
+            Assert.Equal("ShiftLength  " + amount + "\n" + "Total" + new string(' ', 8) + amount + "\n", summary.label.Replace("\r\n", "\n"));
+        }
+    }
+}

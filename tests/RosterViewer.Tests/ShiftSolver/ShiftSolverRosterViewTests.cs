@@ -1,0 +1,210 @@
+using RosterViewer.Tests.SimpleFrameworkCore;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CoverGrid;
+using Optimization;
+using RosterViewer.Tests.Viewer;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+
+namespace RosterViewer.Tests.ShiftSolverEdits
+{
+    /// <summary>
+    /// A ShiftSolver roster opened as the program opens it (window -> RosterLoader -> roster tab),
+    /// shown in each of the three views the toolbar offers.
+    /// </summary>
+    [Collection("SimpleFramework")]
+    public class ShiftSolverRosterViewTests : IDisposable
+    {
+        // Two days of four one-hour slots from 08:00, Desk wanted by one person in every slot
+        // (weight 10); E1 works Desk all of day 0, E2 does not work.
+        private const string Problem = "<ShiftSolverProblem><StartDate>2024-01-01</StartDate><Days>2</Days><DayStart>08:00</DayStart><SlotsPerDay>4</SlotsPerDay><SlotMinutes>60</SlotMinutes>"
+            + "<Tasks><Task ID=\"T1\" Label=\"Desk\"/></Tasks><Contracts><Contract ID=\"C\"/></Contracts><Employees><Employee ID=\"E1\" Contract=\"C\"/><Employee ID=\"E2\" Contract=\"C\"/></Employees>"
+            + "<Cover><Requirement Task=\"T1\" Day=\"0\" From=\"0\" To=\"3\" Min=\"1\" Weight=\"10\"/><Requirement Task=\"T1\" Day=\"1\" From=\"0\" To=\"3\" Min=\"1\" Weight=\"10\"/></Cover></ShiftSolverProblem>";
+
+        private const string Solution = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"/></Employee></ShiftSolverSolution>";
+
+        private readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly string savedDirectory = Directory.GetCurrentDirectory();
+        private readonly RosterViewerWindow window;
+
+        public ShiftSolverRosterViewTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ViewerFiles.TempDir());
+            new TestSurface();
+            RosterViewerWindow.Settings = new ApplicationUserSettings();
+            window = new RosterViewerWindow();
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(savedDirectory);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
+        }
+
+        private async Task<RosterViewModel> OpenAsync(string problem = Problem)
+        {
+            string dir = ViewerFiles.TempDir();
+            ViewerFiles.Write(dir, "p.xml", problem);
+            Assert.True(await window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", Solution), null, SearchResultKindN.Default));
+            return ((SolutionComparison)window.currentRosterPanel).Reset();
+        }
+
+        private static string[] Row(RowSet rows, int row, int columns) => Enumerable.Range(0, columns).Select(c => (string)rows.GetCellContent(row, c).Object).ToArray();
+
+        // Tab 3 = activities per slot, 2 = times per day, 1 = shift types per day. The employee
+        // grid beside every view: id, hours, days worked, days off, paid minutes (twice), then the
+        // totals row; the timeline's cover grid has one line per task (both days' Desk
+        // requirements) plus totals, the day views' cover grid one summary line.
+        [Theory]
+        [InlineData(3, 2)]
+        [InlineData(2, 1)]
+        [InlineData(1, 1)]
+        public async Task EachViewListsTheEmployeesWithTheirTotals(int tab, int coverLines)
+        {
+            RosterViewModel view = await OpenAsync();
+
+            view.ShowTab((SearchScopeKind)tab);
+
+            RowSet employees = view.ActiveView.GetNavigator.RowSets[1];
+            Assert.Equal(3, employees.RowCount);
+            Assert.Equal(new[] { "E1", "4", "1", "1", "240", "240" }, Row(employees, 0, 6));
+            Assert.Equal(new[] { "E2", "0", "0", "2", "0", "0" }, Row(employees, 1, 6));
+            Assert.Equal(new[] { "Totals", "4", "1", "3", "240", "240" }, Row(employees, 2, 6));
+            Assert.Equal(coverLines, view.ActiveView.GetSelection.RowSets[1].RowCount);
+        }
+
+        // The day views have one column per day, whatever the number of employees (three
+        // employees over two days here), and one row per employee.
+        [Theory]
+        [InlineData(2)]
+        [InlineData(1)]
+        public async Task TheDayViewHasAColumnPerDayAndARowPerEmployee(int tab)
+        {
+            RosterViewModel view = await OpenAsync(Problem.Replace("</Employees>", "<Employee ID=\"E3\" Contract=\"C\"/></Employees>"));
+
+            view.ShowTab((SearchScopeKind)tab);
+
+            ITableLayout layout = view.ActiveView.GetMetrics;
+            App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
+            Assert.Equal(2 * layout.RowHeight + layout.LeftOffset, days.TableWidth);
+            Assert.Equal(3 * layout.ColumnWidth, days.TableHeight);
+        }
+
+        // Sorting the timeline's cover grid by its staff-hours column sorts as numbers (16 before
+        // 8, where text would put "8" first) and keeps the totals line last; each shown line still
+        // maps back to its cover line (GetValue, which the cover tooltips read).
+        [Fact]
+        public async Task SortingTheCoverGridByHoursSortsNumbersAndKeepsTheTotalsLast()
+        {
+            string post = "<Requirement Task=\"T2\" Day=\"0\" From=\"0\" To=\"3\" Min=\"2\" Weight=\"10\"/><Requirement Task=\"T2\" Day=\"1\" From=\"0\" To=\"3\" Min=\"2\" Weight=\"10\"/>";
+            RosterViewModel view = await OpenAsync(Problem.Replace("<Task ID=\"T1\" Label=\"Desk\"/>", "<Task ID=\"T1\" Label=\"Desk\"/><Task ID=\"T2\" Label=\"Post\"/>").Replace("</Cover>", post + "</Cover>"));
+            view.ShowTab(SearchScopeKind.Three);
+            CoverGridBase cover = view.ActiveView.GetSelection;
+            RowSet lines = cover.RowSets[1];
+            Assert.Equal(new[] { "Desk", "8", "Post", "16", "", "24" }, Enumerable.Range(0, 3).SelectMany(r => Row(lines, r, 3).Skip(1)).ToArray());
+
+            cover.SortColumn(2, TableColumn.SortOrder.Decscending);
+
+            Assert.Equal(new[] { "Post", "16", "Desk", "8", "", "24" }, Enumerable.Range(0, 3).SelectMany(r => Row(lines, r, 3).Skip(1)).ToArray());
+            Assert.Equal(new[] { 1, 0, 2 }, Enumerable.Range(0, 3).Select(cover.GetValue).ToArray());
+        }
+
+        // Choosing a task in the timeline's context menu (ShiftMenuItem2 -> RowProvider.
+        // AssignActivityToSelection) gives the selected slots that task: E2 then works day 1, the
+        // cover is met and the status penalty drops to 0.
+        [Fact]
+        public async Task AssigningATaskToSelectedSlotsMakesAShift()
+        {
+            RosterViewModel view = await OpenAsync();
+            view.ShowTab(SearchScopeKind.Three);
+            App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.GetPane;
+            D.RuleSet e2 = view.GetSolver().GetSchedule().RuleSets[1];
+            Assert.Equal(40, view.Model.GetTimeLimitSeconds());
+
+            Select(timeline, 4, 7, 1);
+            timeline.AssignActivityToSelection(view.GetSolver().GetSchedule().GetDays().GetActivity(0));
+
+            Assert.Equal(new[] { 0, 0, 0, 0 }, e2.ColumnActivities.Skip(4).ToArray());
+            Assert.NotNull(e2.DayAssignments[1]);
+            Assert.Equal(0, view.Model.GetTimeLimitSeconds());
+            Assert.False(SelectionBoxManager.Current.IsVisible);
+        }
+
+        // "No activity" in the timeline's context menu (NoActivityMenuItem -> RowProvider.
+        // TableContext) unassigns the selected slots only: E1 keeps 08:00 and 11:00 of day 0.
+        [Fact]
+        public async Task NoActivityUnassignsOnlyTheSelectedSlots()
+        {
+            RosterViewModel view = await OpenAsync();
+            view.ShowTab(SearchScopeKind.Three);
+            App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.GetPane;
+            D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
+            int off = view.GetSolver().GetSchedule().UnassignedIndex;
+
+            Select(timeline, 1, 2, 0);
+            timeline.TableContext();
+
+            Assert.Equal(new[] { 0, off, off, 0 }, e1.ColumnActivities.Take(4).ToArray());
+            Assert.NotNull(e1.DayAssignments[0]);
+        }
+
+        private static void Select(RosterViewerLib.SimpleFramework.Controls.VirtualTable table, int firstColumn, int lastColumn, int row)
+        {
+            TableSelectionBox box = new TableSelectionBox(default(SRect), default(SRect), firstColumn, lastColumn, 0, table);
+            box.Rows.Add(row);
+            SelectionBoxManager.Current.ShowSelectionBox(box);
+        }
+
+        // "Unassign all" in the day view (ClearRosterMenuItem -> ShiftMenuActions.ClearDragState)
+        // unassigns every day but those frozen through the Freeze menu item (ResetVisualState);
+        // Unfreeze (RedrawVisuals) lets it go again. The grid and the status penalty follow.
+        [Theory]
+        [InlineData(false, false, 80, "0")]
+        [InlineData(true, false, 40, "4")]
+        [InlineData(true, true, 80, "0")]
+        public async Task UnassignAllInTheDayViewKeepsOnlyFrozenDays(bool freeze, bool unfreeze, double penalty, string hours)
+        {
+            RosterViewModel view = await OpenAsync();
+            view.ShowTab(SearchScopeKind.Two);
+            App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
+            Assert.Equal(40, view.Model.GetTimeLimitSeconds());
+            if (freeze)
+            {
+                Select(days, 0, 0, 0);
+                days.ResetVisualState();
+            }
+            if (unfreeze)
+            {
+                Select(days, 0, 0, 0);
+                days.RedrawVisuals();
+            }
+
+            days.ClearDragState();
+
+            Assert.Equal(penalty, view.Model.GetTimeLimitSeconds());
+            Assert.Equal(new[] { "Totals", hours }, Row(view.ActiveView.GetNavigator.RowSets[1], 2, 2));
+        }
+
+        // Removing the selected shifts in the day view (RemoveShiftsMenuItem ->
+        // DeleteSelectedAssignments) unassigns them, slots and all, and rescores.
+        [Fact]
+        public async Task RemovingTheSelectedShiftFreesItsSlots()
+        {
+            RosterViewModel view = await OpenAsync();
+            view.ShowTab(SearchScopeKind.One);
+            App.Solver.Dialogs.ShiftMenuActions days = (App.Solver.Dialogs.ShiftMenuActions)view.ActiveView.GetPane;
+            D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
+
+            Select(days, 0, 1, 0);
+            days.DeleteSelectedAssignments();
+
+            Assert.Null(e1.DayAssignments[0]);
+            Assert.All(e1.ColumnActivities, task => Assert.Equal(view.GetSolver().GetSchedule().UnassignedIndex, task));
+            Assert.Equal(80, view.Model.GetTimeLimitSeconds());
+        }
+    }
+}
