@@ -65,7 +65,7 @@ namespace D
             days.ColumnCount = dayCount * slotsPerDay;
 
             foreach (XElement e in Items(root, "Skills", "Skill"))
-                days.Skills[Attr(e, "ID")] = new LookupItem { Id = Attr(e, "ID"), caption = (string)e.Attribute("Label") ?? Attr(e, "ID") };
+                days.Skills[Attr(e, "ID")] = new LookupItem { caption = (string)e.Attribute("Label") ?? Attr(e, "ID") };
             foreach (XElement e in Items(root, "Tasks", "Task"))
                 days.Activities.Add(new Activity
                 {

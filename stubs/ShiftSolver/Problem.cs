@@ -223,7 +223,6 @@ namespace D
     /// <summary>A skill.</summary>
     public class LookupItem
     {
-        public string Id;
         public string caption;
     }
 

@@ -4,10 +4,9 @@ using System.Text;
 
 namespace D
 {
-    /// <summary>One broken rule: who, which rule, when, how far off, and its penalty.</summary>
+    /// <summary>One broken rule: which rule, when, how far off, and its penalty.</summary>
     internal class Violation
     {
-        internal string Employee;
         internal string ConstraintId;
         internal int FirstDay, LastDay;
         internal DateTime Start, End;
@@ -65,7 +64,7 @@ namespace D
             {
                 list.Add(new Violation
                 {
-                    Employee = employee.vi, ConstraintId = id, FirstDay = day, LastDay = day, MinMax = minMax, Target = target,
+                    ConstraintId = id, FirstDay = day, LastDay = day, MinMax = minMax, Target = target,
                     Provided = provided, Unit = unit, Weight = contract.Weight, Label = id, Penalty = contract.Weight * Math.Abs(target - provided),
                 });
             }

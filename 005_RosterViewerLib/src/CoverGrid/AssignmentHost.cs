@@ -136,9 +136,9 @@ namespace CoverGrid
 
 		/// <summary>
 		/// Shows what changes from before to after: the tasks of each employee and day that
-		/// differ, and the violations that appear and disappear. True once the window is shown.
+		/// differ, and the violations that appear and disappear.
 		/// </summary>
-		internal static async Task<bool> CompareSolutionsAsync(Solution before, Solution after, MainSimpleWindow parent)
+		internal static async Task CompareSolutionsAsync(Solution before, Solution after, MainSimpleWindow parent)
 		{
 			ProgressDialog waitForm = new ProgressDialog(parent);
 			waitForm.Message = "Comparing solutions...";
@@ -156,7 +156,6 @@ namespace CoverGrid
 			};
 			window.CenterOnParent();
 			window.Show();
-			return true;
 		}
 
 		private static TableColumn[] NumberColumns(TableColumn[] columns)

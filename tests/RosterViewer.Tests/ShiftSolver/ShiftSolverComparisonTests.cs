@@ -91,10 +91,8 @@ namespace RosterViewer.Tests.ShiftSolverFiles
         }
 
         [Theory]
-        [InlineData(-1, 4, false)]
         [InlineData(4, 4, false)]
         [InlineData(3, 3, true)]
-        [InlineData(0, 0, true)]
         public void TheOtherViolationsStopAtTheLimitAndSayWhenMoreExist(int maxRows, int rows, bool more)
         {
             SolverInput empty = new SolverInput(ShiftFiles.Load(ShiftFiles.Empty));

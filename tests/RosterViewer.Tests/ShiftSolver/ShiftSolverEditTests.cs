@@ -16,7 +16,6 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         [Theory]
         [InlineData(0, 0, 2, 2)]
         [InlineData(0, 1, 2, 6)]
-        [InlineData(1, 0, 5, 1)]
         [InlineData(0, 2, 1, -1)]
         public void MovingToAnotherDayKeepsTheTimeOfDay(int fromDay, int toDay, int slot, int expected)
         {

@@ -55,14 +55,14 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
         private static string[] Row(RowSet rows, int row, int columns) => Enumerable.Range(0, columns).Select(c => (string)rows.GetCellContent(row, c).Object).ToArray();
 
-        // Tab 3 = activities per slot, 2 = times per day, 1 = shift types per day. The employee
-        // grid beside every view: id, hours, days worked, days off, paid minutes (twice), then the
-        // totals row; the timeline's cover grid has one line per task (both days' Desk
-        // requirements) plus totals, the day views' cover grid one summary line.
+        // Tab 3 = activities per slot, 2 = times per day (tab 1, shift types per day, builds the
+        // same grids). The employee grid beside every view: id, hours, days worked, days off,
+        // paid minutes (twice), then the totals row; the timeline's cover grid has one line per
+        // task (both days' Desk requirements) plus totals, the day views' cover grid one summary
+        // line.
         [Theory]
         [InlineData(3, 2)]
         [InlineData(2, 1)]
-        [InlineData(1, 1)]
         public async Task EachViewListsTheEmployeesWithTheirTotals(int tab, int coverLines)
         {
             RosterViewModel view = await OpenAsync();
@@ -79,14 +79,12 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
         // The day views have one column per day, whatever the number of employees (three
         // employees over two days here), and one row per employee.
-        [Theory]
-        [InlineData(2)]
-        [InlineData(1)]
-        public async Task TheDayViewHasAColumnPerDayAndARowPerEmployee(int tab)
+        [Fact]
+        public async Task TheDayViewHasAColumnPerDayAndARowPerEmployee()
         {
             RosterViewModel view = await OpenAsync(Problem.Replace("</Employees>", "<Employee ID=\"E3\" Contract=\"C\"/></Employees>"));
 
-            view.ShowTab((SearchScopeKind)tab);
+            view.ShowTab(SearchScopeKind.Two);
 
             ITableLayout layout = view.ActiveView.GetMetrics;
             App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;

@@ -43,6 +43,7 @@ namespace App.Solver.Dialogs
             AddChild(memory);
             AddChild(cancel);
             WindowSize = new SSize(520, 220);
+            CenterOnParent();
             ShowMemory();
         }
 
@@ -62,12 +63,6 @@ namespace App.Solver.Dialogs
         internal bool IsCancelled()
         {
             return cancelled;
-        }
-
-        internal new void Show()
-        {
-            CenterOnParent();
-            base.Show();
         }
 
         private void Cancel()
