@@ -140,16 +140,6 @@ namespace CoverGrid
 			return this.GetRowTop(column) + (this.RowHeight - this.MaxLabelWidth) / 2.0;
 		}
 
-		internal double GetRowY(int index)
-		{
-			return this.GetColumnX(index);
-		}
-
-		internal double GetRowHeight(int index)
-		{
-			return this.ColumnWidth;
-		}
-
 		/// <summary>
 		/// Top and height of an item (a TaskChain in mode One, a TimeBlock otherwise) of the
 		/// employee in row index: the cell's items share the row height in display order.
@@ -181,8 +171,8 @@ namespace CoverGrid
 			}
 			int count = Math.Max(1, items.Count);
 			int position = Math.Max(0, items.IndexOf(item));
-			double slot = (this.GetRowHeight(index) - 2.0 * ItemMargin + ItemGap) / count;
-			double top = this.GetRowY(index) + ItemMargin + position * slot;
+			double slot = (this.ColumnWidth - 2.0 * ItemMargin + ItemGap) / count;
+			double top = this.GetColumnX(index) + ItemMargin + position * slot;
 			return new ValueTuple<double, double>(top, slot - ItemGap);
 		}
 	}

@@ -193,8 +193,8 @@ internal partial class ScheduleTableView : ActionQueue
 
 	protected override (double, double) GetRowVerticalBounds(int index)
 	{
-		double top = GetDocument().GetRowY(index);
-		double height = GetDocument().GetRowHeight(index);
+		double top = GetDocument().GetColumnX(index);
+		double height = GetDocument().ColumnWidth;
 		return (top, height);
 	}
 
