@@ -137,10 +137,7 @@ namespace Constraints
 		/// </summary>
 		internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool commit, bool stopEarly, double penaltyBound, int violationBound)
 		{
-			Tally tally = employee.StartTotals;
-			double totalPenalty = tally.TotalPenalty;
-			int totalHard = tally.TotalHardCount;
-			for (int i = firstDay; i <= lastDay; i++)
+			return employee.StartTotals.Rescore(firstDay, lastDay, commit, i =>
 			{
 				double dayPenalty = 0.0;
 				int dayHard = 0;
@@ -160,20 +157,8 @@ namespace Constraints
 						}
 					}
 				}
-				totalPenalty -= tally.DayPenalties[i] - dayPenalty;
-				totalHard -= tally.DayHardCounts[i] - dayHard;
-				if (commit)
-				{
-					tally.DayPenalties[i] = dayPenalty;
-					tally.DayHardCounts[i] = dayHard;
-				}
-			}
-			if (commit)
-			{
-				tally.TotalPenalty = totalPenalty;
-				tally.TotalHardCount = totalHard;
-			}
-			return new ComputeResult(totalPenalty, totalHard, false);
+				return (dayPenalty, dayHard);
+			});
 		}
 
 		/// <summary>

@@ -179,12 +179,9 @@ namespace Scheduling
 		/// </summary>
 		internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool commit, bool stopEarly, double penaltyBound, int violationBound)
 		{
-			Tally tally = employee.RestTotals;
-			double totalPenalty = tally.TotalPenalty;
-			int totalHard = tally.TotalHardCount;
 			int from = Math.Max(0, firstDay - 1);
 			int to = Math.Min(employee.DayChains.Length - 1, lastDay + 1);
-			for (int day = from; day <= to; day++)
+			return employee.RestTotals.Rescore(from, to, commit, day =>
 			{
 				double dayPenalty = 0.0;
 				int dayHard = 0;
@@ -200,20 +197,8 @@ namespace Scheduling
 						}
 					}
 				}
-				totalPenalty -= tally.DayPenalties[day] - dayPenalty;
-				totalHard -= tally.DayHardCounts[day] - dayHard;
-				if (commit)
-				{
-					tally.DayPenalties[day] = dayPenalty;
-					tally.DayHardCounts[day] = dayHard;
-				}
-			}
-			if (commit)
-			{
-				tally.TotalPenalty = totalPenalty;
-				tally.TotalHardCount = totalHard;
-			}
-			return new ComputeResult(totalPenalty, totalHard, false);
+				return (dayPenalty, dayHard);
+			});
 		}
 
 		internal override string Name()

@@ -153,10 +153,7 @@ namespace Scheduling
 
 		internal override ComputeResult EvaluateRange(Employee employee, int firstDay, int lastDay, bool commit, bool stopEarly, double penaltyBound, int violationBound)
 		{
-			Tally tally = employee.LengthTotals;
-			double totalPenalty = tally.TotalPenalty;
-			int totalHard = tally.TotalHardCount;
-			for (int day = firstDay; day <= lastDay; day++)
+			return employee.LengthTotals.Rescore(firstDay, lastDay, commit, day =>
 			{
 				double dayPenalty = 0.0;
 				int dayHard = 0;
@@ -180,20 +177,8 @@ namespace Scheduling
 						}
 					}
 				}
-				totalPenalty -= tally.DayPenalties[day] - dayPenalty;
-				totalHard -= tally.DayHardCounts[day] - dayHard;
-				if (commit)
-				{
-					tally.DayPenalties[day] = dayPenalty;
-					tally.DayHardCounts[day] = dayHard;
-				}
-			}
-			if (commit)
-			{
-				tally.TotalPenalty = totalPenalty;
-				tally.TotalHardCount = totalHard;
-			}
-			return new ComputeResult(totalPenalty, totalHard, false);
+				return (dayPenalty, dayHard);
+			});
 		}
 
 		internal override string Name()

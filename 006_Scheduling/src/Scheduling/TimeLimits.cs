@@ -78,6 +78,32 @@ namespace Scheduling
             DayPenalties = new double[period.DayCount];
             DayHardCounts = new int[period.DayCount];
         }
+
+        /// <summary>
+        /// Swaps each stored day of firstDay..lastDay for what scoreDay gives (stored when commit).
+        /// </summary>
+        internal ComputeResult Rescore(int firstDay, int lastDay, bool commit, Func<int, (double Penalty, int Hard)> scoreDay)
+        {
+            double totalPenalty = TotalPenalty;
+            int totalHard = TotalHardCount;
+            for (int day = firstDay; day <= lastDay; day++)
+            {
+                (double dayPenalty, int dayHard) = scoreDay(day);
+                totalPenalty -= DayPenalties[day] - dayPenalty;
+                totalHard -= DayHardCounts[day] - dayHard;
+                if (commit)
+                {
+                    DayPenalties[day] = dayPenalty;
+                    DayHardCounts[day] = dayHard;
+                }
+            }
+            if (commit)
+            {
+                TotalPenalty = totalPenalty;
+                TotalHardCount = totalHard;
+            }
+            return new ComputeResult(totalPenalty, totalHard, false);
+        }
     }
 
     /// <summary>
