@@ -48,8 +48,6 @@ namespace Rostering {
 		internal bool[][] CoverEligibility;
 		private bool hardRelaxed;
 		internal bool HasFixedAssignments;
-		// Next-day cover needs shift types that reach a time period of the following day; no
-		// table for it is built, so it stays off.
 		internal bool HasNextDayCover;
 
 		internal Calendar(DateTime firstDay, DateTime lastDay) {
@@ -488,6 +486,12 @@ namespace Rostering {
 						TimeWindow interval = shift.GetInterval(i);
 						if (interval.Start <= slot.Start && slot.End <= interval.End) {
 							shift.Availability[slot.Index] = true;
+							shift.AddIncludedShiftId(slot.Index);
+						}
+						// A shift that runs past midnight also covers the next day's periods it reaches.
+						if (interval.Start <= slot.Start + TimeSpan.FromDays(1) && slot.End + TimeSpan.FromDays(1) <= interval.End) {
+							shift.AddExcludedShiftId(slot.Index);
+							HasNextDayCover = true;
 						}
 					}
 				}
@@ -503,10 +507,13 @@ namespace Rostering {
 				employee.OptionalRows = new Objective[shiftCount][];
 				for (int shift = 0; shift < shiftCount; shift++) {
 					List<Objective> rows = new List<Objective>();
+					List<Objective> nextDayRows = new List<Objective>();
 					foreach (Objective objective in objectives) {
-						if (Counts(objective, employee, shift)) rows.Add(objective);
+						if (Counts(objective, employee, shift, false)) rows.Add(objective);
+						if (Counts(objective, employee, shift, true)) nextDayRows.Add(objective);
 					}
 					if (rows.Count > 0) employee.RequiredRows[shift] = rows.ToArray();
+					if (nextDayRows.Count > 0) employee.OptionalRows[shift] = nextDayRows.ToArray();
 				}
 				employee.CoverWeights = new CoverWeightMatrix[objectives.Length];
 				foreach (Objective objective in objectives) {
@@ -532,15 +539,15 @@ namespace Rostering {
 		}
 
 		/// <summary>
-		/// Whether an employee working shift counts toward the objective: the skill or skill group
-		/// must match, and the shift must be the objective's shift type, lie in its group, or
-		/// cover its time period.
+		/// Whether an employee working shift counts toward the objective (on the next day when
+		/// nextDay): the skill or skill group must match, and the shift must be the objective's
+		/// shift type, lie in its group, or cover its time period.
 		/// </summary>
-		private bool Counts(Objective objective, Employee employee, int shift) {
+		private bool Counts(Objective objective, Employee employee, int shift, bool nextDay) {
 			if (!HasObjectiveSkill(objective, employee)) return false;
-			if (objective.ScopeLevel == Objective.Scope.Global) return objective.ContractIndex == shift;
-			if (objective.ScopeLevel == Objective.Scope.Personal) return IsInGroup(objective.ContractIndex, shift);
-			if (!shiftTypes[shift].Availability[objective.ContractIndex]) return false;
+			if (objective.ScopeLevel == Objective.Scope.Global) return !nextDay && objective.ContractIndex == shift;
+			if (objective.ScopeLevel == Objective.Scope.Personal) return !nextDay && IsInGroup(objective.ContractIndex, shift);
+			if (nextDay ? Array.IndexOf(shiftTypes[shift].GetExcludedShiftIds(), objective.ContractIndex) < 0 : !shiftTypes[shift].Availability[objective.ContractIndex]) return false;
 			if (objective.Source == Objective.ArgumentSource.Variable) return objective.SourceIndex == shift;
 			if (objective.Source == Objective.ArgumentSource.VariableList) return IsInGroup(objective.SourceIndex, shift);
 			return true;

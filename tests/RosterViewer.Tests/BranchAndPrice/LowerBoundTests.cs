@@ -24,6 +24,10 @@ namespace RosterViewer.Tests.BranchAndPrice
             "<DayOffRequests><DayOff weight=\"30\"><EmployeeID>E1</EmployeeID><Day>0</Day></DayOff></DayOffRequests>" +
             "<CoverRequirements><CoverReq><Day>Monday</Day><Cover><Skill>Nurse</Skill><Shift>D</Shift><Min weight=\"100\">2</Min></Cover></CoverReq></CoverRequirements>";
 
+        // 15:00-16:00 lies in D (08-16) and in E (14-22): E1 on D and E2 on E meet the 2.
+        private const string TwoInTheAfternoon =
+            "<CoverRequirements><CoverReq><Day>Monday</Day><Cover><TimePeriod><Start>15:00:00</Start><End>16:00:00</End></TimePeriod><Min weight=\"10\">2</Min></Cover></CoverReq></CoverRequirements>";
+
         internal static string Nurses(string problem)
         {
             return problem.Replace("<Employee ID=\"E1\"><ContractID>C</ContractID>", "<Employee ID=\"E1\"><ContractID>C</ContractID><Skills><Skill>Nurse</Skill></Skills>");
@@ -39,10 +43,12 @@ namespace RosterViewer.Tests.BranchAndPrice
         [Theory]
         [InlineData(ThreeOnMonday, "E1:0D|E2:0D", 130.0)]
         [InlineData(TwoNursesOnMonday, "E1:0D|E2:0D", 130.0)]
+        [InlineData(TwoInTheAfternoon, "E1:0D|E2:0E", 0.0)]
+        [InlineData(ScoringTests.OneInTuesdaysNight, "E1:0N", 0.0)]
         public void LowerBoundIsNeverAboveAKnownSolution(string sections, string known, double optimum)
         {
             RosterFiles.CaptureLog();
-            string problem = Nurses(RosterFiles.Problem("", sections));
+            string problem = Nurses(RosterFiles.Problem("", sections)).Replace("</ShiftTypes>", RosterFiles.NightShift + "</ShiftTypes>");
             Roster solution = RosterFiles.Schedule(problem, known);
             Assert.Equal(optimum, solution.GetTotalPenalty(), 6);
             Roster start = RosterFiles.Schedule(problem, "E2:3E");
@@ -54,7 +60,7 @@ namespace RosterViewer.Tests.BranchAndPrice
             Assert.Contains("LP relaxation solved.", result.Key);
             double bound = BoundOf(result);
             Assert.True(bound <= solution.GetTotalPenalty() + 1e-6);
-            // Both instances are tight: the relaxation meets the best roster.
+            // All instances are tight: the relaxation meets the best roster.
             Assert.Equal(optimum, bound, 6);
             Assert.Contains("E1\t|", result.Value);
             Assert.Contains("E2\t|", result.Value);

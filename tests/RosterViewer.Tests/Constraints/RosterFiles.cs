@@ -15,6 +15,9 @@ namespace RosterViewer.Tests.Constraints
             "<ShiftTypes><Shift ID=\"D\"><StartTime>08:00:00</StartTime><EndTime>16:00:00</EndTime></Shift>" +
             "<Shift ID=\"E\"><StartTime>14:00:00</StartTime><EndTime>22:00:00</EndTime></Shift></ShiftTypes>";
 
+        // A night shift type, 22:00 to 06:00 of the next day, for problems that add it to ShiftTypes.
+        internal const string NightShift = "<Shift ID=\"N\"><StartTime>22:00:00</StartTime><EndTime>06:00:00</EndTime></Shift>";
+
         internal const string Employees =
             "<Employees><Employee ID=\"E1\"><ContractID>C</ContractID></Employee>" +
             "<Employee ID=\"E2\"><ContractID>C</ContractID></Employee></Employees>";

@@ -13,6 +13,8 @@ namespace RosterViewer.Tests.Constraints
         private const string Requests =
             "<DayOffRequests><DayOff weight=\"5\"><EmployeeID>E1</EmployeeID><Day>1</Day></DayOff></DayOffRequests>" +
             "<ShiftOnRequests><ShiftOn weight=\"3\"><Shift>E</Shift><EmployeeID>E2</EmployeeID><Day>2</Day></ShiftOn></ShiftOnRequests>";
+        // Tuesday 02:00-03:00 lies in Monday's night shift N (22-06), not in Tuesday's.
+        internal const string OneInTuesdaysNight = "<CoverRequirements><CoverReq><Day>Tuesday</Day><Cover><TimePeriod><Start>02:00:00</Start><End>03:00:00</End></TimePeriod><Min weight=\"10\">1</Min></Cover></CoverReq></CoverRequirements>";
         private const string FewD = "<Rules><Rule penalty=\"4\" label=\"few\">[E1][0-6][D] &lt;= 1</Rule></Rules>";
 
         [Theory]
@@ -67,6 +69,21 @@ namespace RosterViewer.Tests.Constraints
             Roster roster = RosterFiles.Schedule(problem, assignments);
 
             Assert.Equal(penalty, roster.GetTotalPenalty(), 6);
+        }
+
+        [Fact]
+        public void NightShiftCoversTheNextDaysEarlyPeriod()
+        {
+            RosterFiles.CaptureLog();
+            string problem = RosterFiles.Problem("", OneInTuesdaysNight).Replace("</ShiftTypes>", RosterFiles.NightShift + "</ShiftTypes>");
+            Roster roster = RosterFiles.Schedule(problem, "E1:1N");
+            Assert.Equal(10.0, roster.GetTotalPenalty(), 6);
+            Assert.Equal(0.0, RosterFiles.Schedule(problem, "E1:0N").GetTotalPenalty(), 6);
+
+            roster.PinShift("E2", "N", 0);
+            Assert.Equal(0.0, roster.Recalculate(), 6);
+            roster.ClearDay("E2", 0);
+            Assert.Equal(10.0, roster.Recalculate(), 6);
         }
 
         [Theory]
