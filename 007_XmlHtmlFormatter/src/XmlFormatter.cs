@@ -640,9 +640,9 @@ namespace XmlHtmlFormatter
 				{
 					if (reader.NodeType == XmlNodeType.Element)
 					{
-						// In fragment mode, every start tag after the first node begins on a new
-						// line, because every handled node sets prevElement.
-						if(conformanceLevel == ConformanceLevel.Fragment & prevElement)
+						// Every start tag after the first node begins on a new line, because every
+						// handled node sets prevElement.
+						if(prevElement)
 						{
 							outWriter.WriteLine();
 						}
@@ -657,7 +657,7 @@ namespace XmlHtmlFormatter
 							{
 								outWriter.Write(" " + reader.Name + 
 									"=\"" + 
-									reader.Value + 
+									EscapeXml(reader.Value) + 
 									"\"");
 							}
 							reader.MoveToElement();
@@ -701,7 +701,7 @@ namespace XmlHtmlFormatter
 					} 
 					else if (reader.NodeType == XmlNodeType.Text) 
 					{
-						outWriter.Write(reader.Value.ToString());
+						outWriter.Write(EscapeXml(reader.Value.ToString()));
 						prevElement = true;      //ensures that start elements are written on a new line
 					}
 					else if (reader.NodeType == XmlNodeType.Comment)

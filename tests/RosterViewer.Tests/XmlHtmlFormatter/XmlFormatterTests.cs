@@ -10,10 +10,17 @@ namespace RosterViewer.Tests.XmlHtmlFormatter
         static readonly string NL = Environment.NewLine;
 
         [Fact]
-        public void FormatWithIndentInDocumentModeBreaksOnlyBeforeEndTags()
+        public void FormatWithIndentInDocumentModeStartsEachElementOnANewLine()
         {
-            Assert.Equal("<a x=\"1\">\t<b>t</b>\t<c/>" + NL + "</a>",
+            Assert.Equal("<a x=\"1\">" + NL + "\t<b>t</b>" + NL + "\t<c/>" + NL + "</a>",
                 XmlFormatter.FormatWithIndent(Doc, ConformanceLevel.Document, "\t"));
+        }
+
+        [Fact]
+        public void FormatWithIndentKeepsTextAndAttributeValuesEscaped()
+        {
+            const string Note = "<Note k=\"&quot;1&quot; &lt; 2\">a &amp; b &lt; c</Note>";
+            Assert.Equal(Note, XmlFormatter.FormatWithIndent(Note, ConformanceLevel.Document, "  "));
         }
 
         [Fact]
@@ -102,8 +109,16 @@ namespace RosterViewer.Tests.XmlHtmlFormatter
         [InlineData(125, "2h05.0")]
         public void FormatDurationSplitsOffWholeSixties(double value, string expected)
         {
+            CultureInfo saved = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            Assert.Equal(expected, TimeFormatter.FormatDuration(value));
+            try
+            {
+                Assert.Equal(expected, TimeFormatter.FormatDuration(value));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
     }
 }
