@@ -17,7 +17,10 @@ namespace RosterViewerLib
         internal RosterTabBase currentRosterPanel;
         internal RosterLoader solutionComparisonHelper;
 
-        partial void AddBars(SimpleGrid layout)
+        /// <summary>
+        /// Adds the menu strip to row 0 and the toolbar to row 1 of the layout.
+        /// </summary>
+        private void AddBars(SimpleGrid layout)
         {
             aiS = new SimpleMenuStrip(this);
             ais = new RosterToolBar(this);
@@ -27,34 +30,36 @@ namespace RosterViewerLib
             aiS.UpdateRecentRostersMenuStrip();
         }
 
-        partial void RecentRostersChanged()
+        /// <summary>
+        /// Lets the menu strip rebuild its recent rosters list.
+        /// </summary>
+        private void RecentRostersChanged()
         {
             aiS.UpdateRecentRostersMenuStrip();
         }
 
-        partial void StartLoad(RosterFileKind kind, IFile file, IFile problemFile, SearchResultKindN resultKind, ref Task<bool> load)
+        /// <summary>
+        /// Hands the chosen files to the loader method for their kind; an unknown kind starts none
+        /// (null).
+        /// </summary>
+        private Task<bool> StartLoad(RosterFileKind kind, IFile file, IFile problemFile, SearchResultKindN resultKind)
         {
             switch (kind)
             {
                 case RosterFileKind.AutoRosterProblem:
-                    load = solutionComparisonHelper.LoadAutoRosterFileAsync(file, file.FileName, resultKind);
-                    break;
+                    return solutionComparisonHelper.LoadAutoRosterFileAsync(file, file.FileName, resultKind);
                 case RosterFileKind.AutoRosterSolution:
-                    load = solutionComparisonHelper.LoadAutoRosterSolutionAsync(file, problemFile, resultKind);
-                    break;
+                    return solutionComparisonHelper.LoadAutoRosterSolutionAsync(file, problemFile, resultKind);
                 case RosterFileKind.ShiftSolverProblem:
-                    load = solutionComparisonHelper.LoadShiftSolverFileAsync(file, file.FileName, resultKind);
-                    break;
+                    return solutionComparisonHelper.LoadShiftSolverFileAsync(file, file.FileName, resultKind);
                 case RosterFileKind.ShiftSolverSolution:
-                    load = solutionComparisonHelper.LoadShiftSolverSolutionAsync(file, problemFile, resultKind);
-                    break;
+                    return solutionComparisonHelper.LoadShiftSolverSolutionAsync(file, problemFile, resultKind);
                 case RosterFileKind.ScheduleSolverProblem:
-                    load = solutionComparisonHelper.LoadScheduleSolverFileAsync(file, file.FileName, resultKind);
-                    break;
+                    return solutionComparisonHelper.LoadScheduleSolverFileAsync(file, file.FileName, resultKind);
                 case RosterFileKind.ScheduleSolverSolution:
-                    load = solutionComparisonHelper.LoadScheduleSolverSolutionAsync(file, problemFile, resultKind);
-                    break;
+                    return solutionComparisonHelper.LoadScheduleSolverSolutionAsync(file, problemFile, resultKind);
             }
+            return null;
         }
 
         internal bool OpenRoster(SearchSpaceItem roster, SearchModeKind mode)

@@ -108,23 +108,6 @@ namespace RosterViewerLib
         }
 
         /// <summary>
-        /// Adds the menu strip to row 0 and the toolbar to row 1 of the layout. This and the two
-        /// below are written in RosterViewerWindow.Rosters.cs, beside the roster panels and the
-        /// loader; without that file the window has no bars and opens no file.
-        /// </summary>
-        partial void AddBars(SimpleGrid layout);
-
-        /// <summary>
-        /// Hands the chosen files to the loader method for their kind; an unknown kind starts none.
-        /// </summary>
-        partial void StartLoad(RosterFileKind kind, IFile file, IFile problemFile, SearchResultKindN resultKind, ref Task<bool> load);
-
-        /// <summary>
-        /// Lets the menu strip rebuild its recent rosters list.
-        /// </summary>
-        partial void RecentRostersChanged();
-
-        /// <summary>
         /// The folder of the settings file, made if missing. Recent roster names are resolved
         /// against it.
         /// </summary>
@@ -312,8 +295,7 @@ namespace RosterViewerLib
         internal async Task<bool> OpenFileAsync(IFile first, IFile second, SearchResultKindN resultKind)
         {
             RosterFileKind kind = ChooseLoad(first, second, out IFile file, out IFile problemFile);
-            Task<bool> load = null;
-            StartLoad(kind, file, problemFile, resultKind, ref load);
+            Task<bool> load = StartLoad(kind, file, problemFile, resultKind);
             if (load == null)
             {
                 MessageDialog dialog = new MessageDialog(MessageDialog.ERROR_WINDOW, 0, 0);

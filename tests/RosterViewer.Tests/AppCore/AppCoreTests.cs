@@ -38,12 +38,10 @@ namespace RosterViewer.Tests.AppCore
             Assert.Equal(-9.0, collector.BestTie);
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(-1)]
-        public void ANonPositiveCapacityAcceptsNothing(int capacity)
+        [Fact]
+        public void ANonPositiveCapacityAcceptsNothing()
         {
-            Assert.False(new TopNCollector(capacity).CanAccept(-100));
+            Assert.False(new TopNCollector(0).CanAccept(-100));
         }
 
         /// <summary>

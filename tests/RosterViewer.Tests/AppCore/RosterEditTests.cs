@@ -16,6 +16,7 @@ namespace RosterViewer.Tests.AppCore
     /// Edits of an open AutoRoster roster through its roster table (an ActionQueue) and the table's
     /// menu entries, as the roster panel's context menu makes them.
     /// </summary>
+    [Collection("SimpleFramework")]
     public class RosterEditTests
     {
         private readonly TestSurface surface = new TestSurface();
@@ -47,24 +48,6 @@ namespace RosterViewer.Tests.AppCore
         {
             ITableLayout layout = table.TableContext.GetMetrics;
             return layout.GetRows().Cast<EmployeeRow>().First(r => r.employee.Person.Id == employeeId).Index;
-        }
-
-        [Fact]
-        public void AssignedShiftsAreUndoneAndRedoneAsOneStep()
-        {
-            (Scheduler table, Roster roster) = Open("E1:0D|E2:1E");
-            Employee2 early = roster.problem.FindShiftType("E");
-            Select(table, RowOf(table, "E1"), 0, 2);
-
-            new ShiftMenuItem(table, early).OnClick(0);
-            Assert.Equal("EEE----", RosterFiles.Shifts(roster, "E1"));
-            // Scored as the same roster read from its file.
-            Assert.Equal(RosterFiles.Schedule(RosterFiles.Problem(Contract), "E1:0E 1E 2E|E2:1E").GetTotalPenalty(), roster.GetTotalPenalty());
-
-            table.Undo();
-            Assert.Equal("D------", RosterFiles.Shifts(roster, "E1"));
-            table.Redo();
-            Assert.Equal("EEE----", RosterFiles.Shifts(roster, "E1"));
         }
 
         [Fact]

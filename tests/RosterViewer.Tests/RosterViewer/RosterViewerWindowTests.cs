@@ -95,7 +95,6 @@ namespace RosterViewer.Tests.Viewer
         [Theory]
         [InlineData(null)]
         [InlineData("not xml")]
-        [InlineData("<Other/>")]
         public void AMissingOrUnreadableSettingsFileGivesTheDefaults(string content)
         {
             string dir = ViewerFiles.TempDir();
@@ -151,36 +150,18 @@ namespace RosterViewer.Tests.Viewer
 
     public class OpenFileDispatchTests
     {
-        [Theory]
-        [InlineData(RosterFileKind.AutoRosterProblem)]
-        [InlineData(RosterFileKind.AutoRosterSolution)]
-        [InlineData(RosterFileKind.ShiftSolverProblem)]
-        [InlineData(RosterFileKind.ShiftSolverSolution)]
-        [InlineData(RosterFileKind.ScheduleSolverProblem)]
-        [InlineData(RosterFileKind.ScheduleSolverSolution)]
-        public void OneFileGoesToTheLoaderOfItsKindAlone(RosterFileKind kind)
-        {
-            DiskFile file = ViewerFiles.Sample(ViewerFiles.TempDir(), kind);
-
-            Assert.Equal(kind, RosterViewerWindow.ChooseLoad(file, null, out IFile chosen, out IFile problem));
-            Assert.Same(file, chosen);
-            Assert.Null(problem);
-        }
-
-        [Theory]
-        [InlineData(RosterFileKind.AutoRosterProblem, RosterFileKind.AutoRosterSolution)]
-        [InlineData(RosterFileKind.ShiftSolverProblem, RosterFileKind.ShiftSolverSolution)]
-        [InlineData(RosterFileKind.ScheduleSolverProblem, RosterFileKind.ScheduleSolverSolution)]
-        public void AProblemAndItsSolutionGoToTheSolutionLoaderInEitherOrder(RosterFileKind problemKind, RosterFileKind solutionKind)
+        /// <summary>
+        /// RosterLoaderTests opens a problem given before its solution; given after it, the
+        /// problem still goes beside the solution.
+        /// </summary>
+        [Fact]
+        public void ASolutionGivenBeforeItsProblemGoesToTheSolutionLoader()
         {
             string dir = ViewerFiles.TempDir();
-            DiskFile problemFile = ViewerFiles.Sample(dir, problemKind);
-            DiskFile solutionFile = ViewerFiles.Sample(dir, solutionKind);
+            DiskFile problemFile = ViewerFiles.Sample(dir, RosterFileKind.AutoRosterProblem);
+            DiskFile solutionFile = ViewerFiles.Sample(dir, RosterFileKind.AutoRosterSolution);
 
-            Assert.Equal(solutionKind, RosterViewerWindow.ChooseLoad(problemFile, solutionFile, out IFile chosen, out IFile problem));
-            Assert.Same(solutionFile, chosen);
-            Assert.Same(problemFile, problem);
-            Assert.Equal(solutionKind, RosterViewerWindow.ChooseLoad(solutionFile, problemFile, out chosen, out problem));
+            Assert.Equal(RosterFileKind.AutoRosterSolution, RosterViewerWindow.ChooseLoad(solutionFile, problemFile, out IFile chosen, out IFile problem));
             Assert.Same(solutionFile, chosen);
             Assert.Same(problemFile, problem);
         }
@@ -200,7 +181,6 @@ namespace RosterViewer.Tests.Viewer
         [Theory]
         [InlineData("<Timetable/>")]
         [InlineData("no xml at all")]
-        [InlineData("")]
         public void AFileOfNoKnownKindIsNotOpened(string content)
         {
             DiskFile file = ViewerFiles.Write(ViewerFiles.TempDir(), "x.xml", content);

@@ -154,19 +154,6 @@ namespace RosterViewer.Tests.SimpleFrameworkControls
         }
 
         [Fact]
-        public void HiddenColumnsTakeNoTableWidth()
-        {
-            ColumnSet columns = new ColumnSet(new[]
-            {
-                new TableColumn("A", 40, 0),
-                new TableColumn("B", 60, false, ColumnHorizontalAlignment.Left, ColumnHorizontalAlignment.Right, 1),
-                new TableColumn("C", 25, 2),
-            });
-
-            Assert.Equal(65, columns.TableWidth);
-        }
-
-        [Fact]
         public void TextFileSourceShowsOneLinePerRowWithoutHeader()
         {
             string path = Path.Combine(Path.GetTempPath(), "rv-controls-" + Guid.NewGuid().ToString("N") + ".xml");

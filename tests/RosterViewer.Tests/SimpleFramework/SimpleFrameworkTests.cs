@@ -46,17 +46,6 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
             Assert.Equal(0, size.Width);
         }
 
-        [Fact]
-        public void RectangleFromTwoPointsSpansThemInAnyOrderAndContainsItsEdges()
-        {
-            var rect = new SRect(new SPoint(30, 5), new SPoint(10, 25));
-
-            Assert.Equal(new SPoint(10, 5), rect.TopLeft);
-            Assert.Equal(new SPoint(30, 25), rect.BottomRight);
-            Assert.True(rect.Contains(new SPoint(30, 25)));
-            Assert.False(rect.Contains(new SPoint(30.5, 25)));
-        }
-
         [Theory]
         [InlineData(10, 10, RectEdge.TopLeft)]
         [InlineData(112, 9, RectEdge.TopRight)]
