@@ -8,7 +8,7 @@ namespace D
         public string vi;
         internal string[] Skills = new string[0];
         public EmployeeGroup vj;
-        public ContractRules Contract;
+        internal ContractRules Contract;
         public RosterDays Days;
         /// <summary>Slots the solver must leave as they are (null: none).</summary>
         public bool[] Frozen;
@@ -77,18 +77,18 @@ namespace D
     /// <summary>A contract's limits (lengths in slots, times in minutes) and its penalty weight.</summary>
     public class ContractRules
     {
-        public string Id;
+        internal string Id;
         public int MinShiftLength = 1;
         public int MaxShiftLength = int.MaxValue;
-        public int MinRestMinutes;
-        public int MaxDays = int.MaxValue;
+        internal int MinRestMinutes;
+        internal int MaxDays = int.MaxValue;
         public bool AllowSplit;
-        public int MinSplitMinutes;
-        public int MaxSplitMinutes = int.MaxValue;
+        internal int MinSplitMinutes;
+        internal int MaxSplitMinutes = int.MaxValue;
         /// <summary>Slots after which a shift needs a break, and the break's length in slots (0: no rule).</summary>
-        public int BreakAfter;
-        public int BreakLength;
-        public double Weight = 1;
+        internal int BreakAfter;
+        internal int BreakLength;
+        internal double Weight = 1;
         internal int RequiredTask = -1;
         internal int MaxTaskChanges = -1;
         internal readonly List<int> BarredTasks = new List<int>();

@@ -244,7 +244,7 @@ namespace D
     /// <summary>A group of tasks counted together by a cover line.</summary>
     public class ValueList
     {
-        public string Id;
+        internal string Id;
         public Activity[] els = new Activity[0];
 
         public string A() => string.Join(", ", els.Select(e => e.Name));

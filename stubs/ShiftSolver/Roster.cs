@@ -458,7 +458,7 @@ namespace D
         public int ActivityIndex;
         public int Length;
 
-        public ActivityStretch(int activityIndex, int length)
+        internal ActivityStretch(int activityIndex, int length)
         {
             ActivityIndex = activityIndex;
             Length = length;

@@ -5,7 +5,7 @@ using System.Text;
 namespace D
 {
     /// <summary>One broken rule: which rule, when, how far off, and its penalty.</summary>
-    internal class Violation
+    internal record Violation
     {
         internal string ConstraintId;
         internal int FirstDay, LastDay;
@@ -119,15 +119,26 @@ namespace D
         public string[] E() => dataSet.RuleSets.Select(r => r.Flags.vi).ToArray();
 
         /// <summary>An employee's violations, grouped by rule.</summary>
-        public DG c(string employeeId)
+        public DG c(string employeeId) => c(employeeId, null);
+
+        /// <summary>An employee's violations that the employee of the same id in another roster (null: none) does not have, grouped by rule.</summary>
+        internal DG c(string employeeId, SolverInput other)
         {
-            RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId);
-            Df[] groups = Violations.Employee(ruleSet).GroupBy(v => v.ConstraintId).Select(g => new Df(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
+            RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.vi == employeeId);
+            List<Violation> others = match == null ? new List<Violation>() : Violations.Employee(match);
+            Df[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new Df(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
             return new DG(employeeId, groups);
         }
 
         /// <summary>The violations that are no one employee's: cover.</summary>
-        public Dg[] e() => Violations.Cover(dataSet).Select(v => new Dg(v)).ToArray();
+        public Dg[] e() => e(null);
+
+        /// <summary>The cover violations that another roster (null: none) does not have.</summary>
+        internal Dg[] e(SolverInput other)
+        {
+            List<Violation> others = other == null ? new List<Violation>() : Violations.Cover(other.dataSet);
+            return Violations.Cover(dataSet).Where(v => !others.Contains(v)).Select(v => new Dg(v)).ToArray();
+        }
     }
 
     /// <summary>An employee's violations.</summary>
@@ -238,7 +249,7 @@ namespace D
         public bool WO;
         /// <summary>Time limit in milliseconds.</summary>
         public int WP = 60000;
-        /// <summary>Longest shift the solver places, in slots.</summary>
+        /// <summary>Longest shift the solver places, in minutes.</summary>
         public int Wp = int.MaxValue;
         private int maxPasses = -1;
         private Random random = new Random(0);
@@ -351,7 +362,7 @@ namespace D
             RosterDay day = days.Days[requirement.Day];
             ContractRules contract = ruleSet.Flags.Contract;
             int length = requirement.ToColumn - requirement.FromColumn + 1;
-            length = Math.Min(Math.Min(length, contract.MaxShiftLength), Wp);
+            length = Math.Min(Math.Min(length, contract.MaxShiftLength), Wp / days.SlotMinutes);
             length = Math.Min(Math.Max(length, contract.MinShiftLength), day.GetColumnCount());
             int start = Math.Min(requirement.FromColumn, day.EndColumn - length);
             ShiftRequirements part = new ShiftRequirements(start, length, activity);
@@ -365,10 +376,10 @@ namespace D
     {
         /// <summary>Days whose shift differs.</summary>
         public List<Dh> Uu = new List<Dh>();
-        /// <summary>Violations of the first roster (employees, cover).</summary>
+        /// <summary>Violations added: those of the second roster that the first does not have (employees, cover).</summary>
         public DG[] UU;
         public Dg[] UT;
-        /// <summary>Violations of the second roster (employees, cover).</summary>
+        /// <summary>Violations removed: those of the first roster that the second does not have (employees, cover).</summary>
         public DG[] Ut;
         public Dg[] Us;
     }
@@ -396,7 +407,7 @@ namespace D
         public string D() => after;
     }
 
-    /// <summary>Compares two rosters.</summary>
+    /// <summary>Compares two rosters, pairing employees by id.</summary>
     public static class cf
     {
         public static ComparisonResult A(SolverInput first, SolverInput second)
@@ -404,17 +415,20 @@ namespace D
             RosterDataSet left = first.GetDataSet(), right = second.GetDataSet();
             RosterDays days = left.GetDays();
             ComparisonResult result = new ComparisonResult();
-            for (int i = 0; i < left.RuleSets.Length; i++)
-                for (int day = 0; day < days.DayCount; day++)
+            foreach (RuleSet ruleSet in left.RuleSets)
+            {
+                RuleSet match = right.RuleSets.FirstOrDefault(r => r.Flags.vi == ruleSet.Flags.vi);
+                for (int day = 0; match != null && day < days.DayCount; day++)
                 {
-                    string before = ShiftText(days, left.RuleSets[i], day), after = ShiftText(days, right.RuleSets[i], day);
+                    string before = ShiftText(days, ruleSet, day), after = ShiftText(right.GetDays(), match, day);
                     if (before != after)
-                        result.Uu.Add(new Dh(left.RuleSets[i].Flags.vi, days.G(day), before, after));
+                        result.Uu.Add(new Dh(ruleSet.Flags.vi, days.G(day), before, after));
                 }
-            result.UU = first.E().Select(first.c).ToArray();
-            result.UT = first.e();
-            result.Ut = second.E().Select(second.c).ToArray();
-            result.Us = second.e();
+            }
+            result.UU = second.E().Select(id => second.c(id, first)).ToArray();
+            result.UT = second.e(first);
+            result.Ut = first.E().Select(id => first.c(id, second)).ToArray();
+            result.Us = first.e(second);
             return result;
         }
 

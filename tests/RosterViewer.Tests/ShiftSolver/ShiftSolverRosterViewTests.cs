@@ -187,6 +187,24 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             Assert.Equal(new[] { "Totals", hours }, Row(view.ActiveView.GetNavigator.RowSets[1], 2, 2));
         }
 
+        // The solve dialog's max shift length is in minutes: 60 on half-hour slots lets the solver
+        // cover day 1 with a shift of two slots (not sixty, which the four-slot day would cap at four).
+        [Fact]
+        public async Task TheSolversMaxShiftLengthIsInMinutes()
+        {
+            RosterViewModel view = await OpenAsync(Problem.Replace("<SlotMinutes>60</SlotMinutes>", "<SlotMinutes>30</SlotMinutes>"));
+
+            Task run = ((SolutionComparison)window.currentRosterPanel).ReloadAsync();
+            App.Solver.Dialogs.SolverSettingsDialog settings = window.children.OfType<App.Solver.Dialogs.SolverSettingsDialog>().Last();
+            settings.TimeLimitBox.Text = "10";
+            settings.SeedBox.Text = "1";
+            settings.MaxShiftLengthBox.Text = "60";
+            settings.Close(WindowResult.OK);
+            await run;
+
+            Assert.Equal(2, view.GetSolver().GetSchedule().RuleSets.Single(r => r.DayAssignments[1] != null).DayAssignments[1].GetColumnCount());
+        }
+
         // Removing the selected shifts in the day view (RemoveShiftsMenuItem ->
         // DeleteSelectedAssignments) unassigns them, slots and all, and rescores.
         [Fact]
