@@ -30,10 +30,6 @@ namespace RosterViewer.Tests.ShiftSolverFiles
         /// <summary>E1 works all four slots: one slot over its shift limit, cover met.</summary>
         internal const string OneLongShift = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"/></Employee></ShiftSolverSolution>";
 
-        /// <summary>E1 works the first two slots, E2 the last two: no violation.</summary>
-        internal const string TwoShortShifts = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1\"/></Employee>"
-            + "<Employee ID=\"E2\"><Shift Day=\"0\" Start=\"2\" Tasks=\"T1 T1\"/></Employee></ShiftSolverSolution>";
-
         /// <summary>Nobody works: the Desk is uncovered in all four slots.</summary>
         internal const string Empty = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile></ShiftSolverSolution>";
 
