@@ -474,7 +474,7 @@ namespace CoverGrid
 				{
 					main = new ColumnGenerationSolver2();
 					main.Verbose = false;
-					main.Verbose = false;
+					main.SaveResults = false;
 					main.ColumnsPerRound = int.Parse(aWindow.MaxColumnsBox.Text);
 					main.MaxRounds = int.Parse(aWindow.MaxPricingProblemsBox.Text);
 				}

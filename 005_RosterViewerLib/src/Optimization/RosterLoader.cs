@@ -170,6 +170,8 @@ namespace Optimization {
     schedule.FilePath = file.FileName;
     this.progress.Message = "Initialising problem data...";
     SearchSpaceItem item = await Task.Run(() => new SearchSpaceItem(new Rostering.Roster(schedule)));
+    // The detailed evaluation counts the violations and marks the violated days the grid shows.
+    await Task.Run(item.Reset);
     this.window.CloseRoster(true);
     bool opened = this.window.OpenRoster(item, SearchModeKind.Secondary);
     // Restored before the opened check so both outcomes give back the writers. If a later step
@@ -241,7 +243,7 @@ namespace Optimization {
      this.progress.Message = "Initialising problem data...";
      // Assignments are applied before the constraint groups are initialised, so the groups start
      // from the solved roster rather than an empty one; placing a shift does not score it, so the
-     // roster is scored again from the solved assignments.
+     // roster is scored again from the solved assignments, with the violation details the grid shows.
      Rostering.Roster roster = await Task.Run(() => {
       Rostering.Roster result = new Rostering.Roster(schedule);
       foreach (Rostering2.ShiftAssignment assignment in solution.ShiftList()) {
@@ -250,7 +252,7 @@ namespace Optimization {
       foreach (Rostering.EmployeeSchedule group in result.employees) {
        group.UnassignInvalidCombos();
       }
-      result.Recalculate();
+      result.EvaluateWithDetails(true);
       return result;
      });
      this.progress.Close();

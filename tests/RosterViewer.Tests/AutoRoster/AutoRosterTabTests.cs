@@ -114,6 +114,9 @@ namespace RosterViewer.Tests.AutoRoster
         public async Task LowerBoundDialogReportsTheBoundOfAFeasibleRoster()
         {
             AutoRosterTab tab = new AutoRosterTab(Contract, "E1:0D");
+            string saved = System.IO.Directory.GetCurrentDirectory();
+            string folder = System.IO.Directory.CreateTempSubdirectory().FullName;
+            System.IO.Directory.SetCurrentDirectory(folder);
 
             Task run = tab.Tab.RunColumnGenerationAsync();
             ColumnGenerationDialog dialog = tab.Dialog<ColumnGenerationDialog>();
@@ -121,8 +124,11 @@ namespace RosterViewer.Tests.AutoRoster
             dialog.MaxPricingProblemsBox.Text = "4";
             dialog.Close(WindowResult.OK);
             List<string> messages = await tab.CloseMessages(run);
+            System.IO.Directory.SetCurrentDirectory(saved);
 
             Assert.Contains(messages, m => m.Contains("(lower bound) = 0"));
+            // The viewer's bound writes no result files into the working folder.
+            Assert.Empty(System.IO.Directory.GetFileSystemEntries(folder));
             // The bound leaves the shown roster as it was.
             Assert.Equal(50, tab.Roster.GetTotalPenalty());
         }

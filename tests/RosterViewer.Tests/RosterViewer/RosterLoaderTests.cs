@@ -5,6 +5,7 @@ using CoverGrid;
 using Optimization;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
 
 namespace RosterViewer.Tests.Viewer
 {
@@ -138,6 +139,25 @@ namespace RosterViewer.Tests.Viewer
                 Assert.Equal(Path.GetFullPath(opened.FileName), settings.RecentRosters[0].FileName);
                 Assert.Equal(types[(int)engine], settings.RecentRosters[0].Type);
             }
+        }
+
+        /// <summary>
+        /// A roster that breaks a hard rule (MinTot 2 without weight; the solution has E1 work one
+        /// day, the problem alone none) shows the violation in the employee summary on opening.
+        /// </summary>
+        [Theory]
+        [InlineData(Files.Problem)]
+        [InlineData(Files.ProblemAndSolution)]
+        public async Task AnOpenedAutoRosterShowsItsHardViolations(Files files)
+        {
+            (DiskFile first, DiskFile second, DiskFile _) = Write(Engine.AutoRoster, files);
+            File.WriteAllText(first.FileName, Xml(RosterFileKind.AutoRosterProblem).Replace("<MaxTot value=\"5\" shift=\"$\" weight=\"10\"/>", "<MinTot value=\"2\" shift=\"$\"/>"));
+
+            Assert.True(await window.OpenFileAsync(first, second, SearchResultKindN.Default));
+
+            ShiftSolverPresenter presenter = ((SolutionComparer)window.currentRosterPanel).Save();
+            RowSet employees = ((ScheduleViewModel)presenter.ActiveView).GetNavigator.RowSets[1];
+            Assert.Equal("1", employees.GetCellContent(presenter.FindItem("E1").Index, 4).Object);
         }
 
         /// <summary>
