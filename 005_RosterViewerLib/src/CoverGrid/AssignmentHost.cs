@@ -95,12 +95,13 @@ namespace CoverGrid
 		}
 
 		/// <summary>
-		/// Solves from the roster shown with the time limit and seed of the settings dialog; the
-		/// result replaces the roster's assignments.
+		/// Solves from the roster shown with the time limit and seed of the time limit dialog; the
+		/// progress window's Cancel stops the run early. The result, the best roster found,
+		/// replaces the roster's assignments.
 		/// </summary>
 		internal override async Task ReloadAsync()
 		{
-			SolverSettingsDialog settingsDialog = new SolverSettingsDialog(Window);
+			TimeLimitDialog settingsDialog = new TimeLimitDialog(Window);
 			if (await settingsDialog.ShowAwaitClose() != WindowResult.OK)
 			{
 				return;
@@ -115,15 +116,16 @@ namespace CoverGrid
 			{
 				solver.SetSeed(seed);
 			}
-			ProgressDialog progress = new ProgressDialog(Window);
-			progress.Message = "Solving...";
+			CancellationTokenSource cancellation = new CancellationTokenSource();
+			SolverProgressWindow progress = new SolverProgressWindow(Window, cancellation, GC.GetTotalMemory(true));
 			progress.Show();
 			IProgress<string> reporter = new Progress<string>(status =>
 			{
-				progress.Message = status;
+				progress.textTotal.Text = status;
+				progress.textTotal.Refresh();
 			});
 			solver.AddProgressHandler((sender, e) => reporter.Report(e.Name + Environment.NewLine + "Penalty: " + RosterViewerWindow.FormatNumber(e.End.Penalty)));
-			Solution result = await solver.SolveAsync(state.Solution, CancellationToken.None);
+			Solution result = await solver.SolveAsync(state.Solution, cancellation.Token);
 			state.GetRoster().CopyAssignments(result.Solver);
 			state.Reset();
 			progress.Close();

@@ -1,19 +1,22 @@
 using RosterViewer.Tests.SimpleFrameworkCore;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using App.Solver.Dialogs;
 using CoverGrid;
 using Optimization;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
 using Scheduling;
 
 namespace RosterViewer.Tests.Viewer
 {
     /// <summary>
     /// The ScheduleSolver roster panel as the window opens it (problem and solution through the
-    /// loader): freezing and unfreezing a day from the cell menu, and Unassign all (ClearDragState).
+    /// loader): freezing and unfreezing a day from the cell menu, Unassign all (ClearDragState),
+    /// and solving through the time limit dialog and the progress window.
     /// </summary>
     [Collection("SimpleFramework")]
     public class ScheduleSolverPanelWindowTests : IDisposable
@@ -21,11 +24,12 @@ namespace RosterViewer.Tests.Viewer
         private readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         private readonly string savedDirectory = Directory.GetCurrentDirectory();
         private readonly RosterViewerWindow window;
+        private readonly TestSurface surface;
 
         public ScheduleSolverPanelWindowTests()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ViewerFiles.TempDir());
-            new TestSurface();
+            surface = new TestSurface();
             RosterViewerWindow.Settings = new ApplicationUserSettings();
             window = new RosterViewerWindow();
         }
@@ -37,15 +41,16 @@ namespace RosterViewer.Tests.Viewer
         }
 
         /// <summary>
-        /// Monday: T1 07-15 (E1 works it), T2 16-20 unassigned; both cost 1000 when unassigned.
+        /// Monday: T1 07-15 (E1 works it), T2 16-20 unassigned, on Monday (secondDay 1) or a later
+        /// day; both cost 1000 when unassigned. E1 works one shift a day, one task a shift.
         /// </summary>
-        private async Task<(ScheduleTableView View, CoverRowItem Row, ScheduleSolution Roster)> OpenAsync()
+        private async Task<(ScheduleTableView View, CoverRowItem Row, ScheduleSolution Roster)> OpenAsync(int secondDay = 1)
         {
             string dir = ViewerFiles.TempDir();
             DiskFile problem = ViewerFiles.Write(dir, "p.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ScheduleSolver ID=\"x\" InfoLabel=\"Demo\"><StartDate>2024-01-01</StartDate><EndDate>2024-01-07</EndDate>"
                 + "<ShiftTypes><Shift ID=\"E\"><Color>LightBlue</Color></Shift></ShiftTypes><Tasks>"
                 + "<Task ID=\"T1\"><Start>2024-01-01T07:00:00</Start><End>2024-01-01T15:00:00</End><ShiftType>E</ShiftType><UnassignedWeight>1000</UnassignedWeight></Task>"
-                + "<Task ID=\"T2\"><Start>2024-01-01T16:00:00</Start><End>2024-01-01T20:00:00</End><ShiftType>E</ShiftType><UnassignedWeight>1000</UnassignedWeight></Task>"
+                + "<Task ID=\"T2\"><Start>2024-01-0" + secondDay + "T16:00:00</Start><End>2024-01-0" + secondDay + "T20:00:00</End><ShiftType>E</ShiftType><UnassignedWeight>1000</UnassignedWeight></Task>"
                 + "</Tasks><Contracts><Contract ID=\"FT\"><MinRestTime>60</MinRestTime></Contract></Contracts>"
                 + "<Employees><Employee ID=\"E1\"><ContractID>FT</ContractID></Employee></Employees></ScheduleSolver>");
             DiskFile solution = ViewerFiles.Write(dir, "s.xml", "<Schedule><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift ID=\"T1\" shiftID=\"a\"/></Employee></Schedule>");
@@ -103,6 +108,57 @@ namespace RosterViewer.Tests.Viewer
             Assert.Equal(penalty, roster.Score, 6);
             roster.Evaluate();
             Assert.Equal(penalty, roster.Score, 6);
+        }
+
+        /// <summary>
+        /// Solve asks for the time limit and seed in the time limit dialog; with T2 on Tuesday the
+        /// run ends as soon as nothing is left unassigned, and its result is the roster shown.
+        /// </summary>
+        [Fact]
+        public async Task SolvingThroughTheTimeLimitDialogAssignsTheOpenTask()
+        {
+            var (_, _, roster) = await OpenAsync(2);
+
+            Task run = window.currentRosterPanel.ReloadAsync();
+            TimeLimitDialog dialog = window.children.OfType<TimeLimitDialog>().Single();
+            dialog.TimeLimitBox.Text = "600";
+            dialog.SeedBox.Text = "1";
+            dialog.Close(WindowResult.OK);
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
+
+            Assert.Equal(0, roster.Score, 6);
+            Assert.DoesNotContain(window.children, c => c is SolverProgressWindow);
+            Assert.Single(window.children.OfType<MessageDialog>());
+        }
+
+        /// <summary>
+        /// E1 can work only one of the two Monday tasks, so the run would use its whole time limit;
+        /// Cancel in the progress window stops it, closes the window and keeps the best roster.
+        /// </summary>
+        [Fact]
+        public async Task CancelInTheProgressWindowStopsTheRun()
+        {
+            var (_, _, roster) = await OpenAsync();
+
+            Task run = window.currentRosterPanel.ReloadAsync();
+            TimeLimitDialog dialog = window.children.OfType<TimeLimitDialog>().Single();
+            dialog.TimeLimitBox.Text = "600";
+            dialog.Close(WindowResult.OK);
+            SolverProgressWindow progress = window.children.OfType<SolverProgressWindow>().Single();
+            // A stop asked for before the solver has started is lost; its first status shows it has.
+            for (int i = 0; i < 3000 && progress.textTotal.Text == null; i++)
+            {
+                await Task.Delay(10);
+            }
+            SimpleButton cancel = progress.children.OfType<SimpleButton>().Single();
+            SPoint at = cancel.ConvertOffsetToCanvasPosition(new SPoint(cancel.BoundingBox.X + 5, cancel.BoundingBox.Y + 5));
+            surface.Input.Press(at.X, at.Y);
+            surface.Input.Release(at.X, at.Y);
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
+
+            Assert.True(progress.IsCancelled());
+            Assert.DoesNotContain(window.children, c => c is SolverProgressWindow);
+            Assert.True(roster.Score <= 1000);
         }
     }
 }
