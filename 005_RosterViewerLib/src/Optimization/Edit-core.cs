@@ -134,6 +134,10 @@ namespace Optimization
 			_allGrid.SetCellContent(0, 2, brColCover, null);
 			_allGrid.SetCellContent(2, 2, brRosterSB, null);
 
+			// A sort re-maps the rows, so the roster and the cover body are drawn again in the new order.
+			GetScrollFrame.ColumnSorted += (sender, e) => RedrawAll();
+			GetFixedFrame.ColumnSorted += (sender, e) => RedrawAll();
+
 	
 			
 		}

@@ -118,6 +118,29 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
 
         internal void Leave() => MouseLeave?.Invoke(this, new SimpleMouseEventArgs());
         internal void Key(SKey key) => KeyDown?.Invoke(this, new SimpleKeyEventArgs { Key = key, IsDown = true });
+
+        private bool leftHeld;
+        SimpleMouseButtonState IInputInterface.MouseLeftButtonState => leftHeld ? SimpleMouseButtonState.Pressed : SimpleMouseButtonState.Released;
+
+        /// <summary>
+        /// Press at one point, move to the other with the left button held, release there.
+        /// </summary>
+        internal void Drag(double fromX, double fromY, double toX, double toY)
+        {
+            Press(fromX, fromY);
+            leftHeld = true;
+            Position = new SPoint(toX, toY);
+            MouseMove?.Invoke(this, new SimpleMouseEventArgs { LeftButton = SimpleMouseButtonState.Pressed });
+            leftHeld = false;
+            Release(toX, toY);
+        }
+
+        internal void RightClick(double x, double y)
+        {
+            Position = new SPoint(x, y);
+            MouseDown?.Invoke(this, new SimpleMouseButtonEventArgs { ChangedButton = SMouseButton.Right, RightButton = SimpleMouseButtonState.Pressed });
+            MouseUp?.Invoke(this, new SimpleMouseButtonEventArgs { ChangedButton = SMouseButton.Right });
+        }
     }
 
     internal class TestWindow : IWindowInterface

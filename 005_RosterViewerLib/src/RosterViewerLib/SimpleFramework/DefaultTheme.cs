@@ -89,9 +89,7 @@ namespace RosterViewerLib.SimpleFramework {
 		/// never built without its three glyph typefaces.
 		/// </summary>
 		public DefaultTheme(bool darkBackground) {
-			// DarkBackground stays false whichever branch runs, so it does not follow the
-			// darkBackground argument.
-			DarkBackground = false;
+			DarkBackground = darkBackground;
 
 			if (!darkBackground) {
 				ForegroundBrush = SBrushes.Black;

@@ -1,4 +1,5 @@
 using System;
+using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework.Input;
 using RosterViewerLib.SimpleFramework.Media;
 
@@ -10,7 +11,8 @@ namespace RosterViewerLib.SimpleFramework
     /// events go to the element with keyboard focus, else to the main window. Unhandled mouse
     /// buttons, wheel, key and text events bubble up to the parents. Moving onto another element
     /// raises MouseLeave and MouseEnter and shows that element's cursor; pressing a button on
-    /// another element takes the keyboard focus away from the focused one.
+    /// another element takes the keyboard focus away from the focused one, except on a tool bar
+    /// item or in a context menu, which act on the focused element.
     /// </summary>
     public class SimpleInputManager
     {
@@ -88,7 +90,7 @@ namespace RosterViewerLib.SimpleFramework
         private void InputMouseDown(object sender, SimpleMouseButtonEventArgs e)
         {
             SimpleFrameworkElement target = MouseTarget();
-            if (KeyboardFocusElement != null && target != KeyboardFocusElement)
+            if (KeyboardFocusElement != null && target != KeyboardFocusElement && !(target is ToolBarItem || target is SimpleContextMenu))
                 SetKeyboardFocus(null);
             Bubble(target, e, (element, args) => element.RaiseMouseDown(args));
         }

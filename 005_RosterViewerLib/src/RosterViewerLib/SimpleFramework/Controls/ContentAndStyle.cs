@@ -23,5 +23,13 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			this.Content = content;
 			this.Style = style;
 		}
+
+		/// <summary>
+		/// The content's text, which a sort compares.
+		/// </summary>
+		public override string ToString()
+		{
+			return this.Content.ToString();
+		}
 	}
 }

@@ -72,7 +72,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			SimpleFormattedText text = LabelText;
 			if (text != null)
 			{
-				SBrush foreground = IsEnabled ? Theme.Current.ToolbarForeground : Theme.Current.DisabledControlForegroundBrush;
+				SBrush foreground = IsEnabled ? Theme.Current.ForegroundBrush : Theme.Current.DisabledControlForegroundBrush;
 				DrawingHelper.DrawText(drawingContext, text, foreground, new SPoint(x, (newContainerSize.Height - text.Height) / 2));
 			}
 			DrawExtras(drawingContext, newContainerSize);

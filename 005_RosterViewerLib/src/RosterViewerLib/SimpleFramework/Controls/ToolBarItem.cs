@@ -1,7 +1,7 @@
 namespace RosterViewerLib.SimpleFramework.Controls
 {
 	/// <summary>
-	/// An entry of a tool bar, made for the bar it is added to; a hidden one takes no room.
+	/// An entry of a tool bar, a child of the bar it is made for; a hidden one takes no room.
 	/// </summary>
 	internal abstract class ToolBarItem : SimpleFrameworkElement
 	{
@@ -10,6 +10,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 
 		protected ToolBarItem(ToolBarBase toolBar)
 		{
+			toolBar.AddChild(this);
 		}
 
 		internal abstract double ItemWidth { get; }

@@ -27,7 +27,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 		{
 			if (ShowMenuDropDownArrow)
 			{
-				SBrush brush = IsEnabled ? Theme.Current.ToolbarForeground : Theme.Current.DisabledControlForegroundBrush;
+				SBrush brush = IsEnabled ? Theme.Current.ForegroundBrush : Theme.Current.DisabledControlForegroundBrush;
 				DrawingHelper.DrawEquilateralTriangle(drawingContext, brush, null, new SPoint(size.Width - RightPadding - arrowWidth, (size.Height - arrowHeight) / 2), arrowWidth, arrowHeight);
 			}
 		}

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Solver.Dialogs;
+using CoverGrid;
+using Optimization;
+using RosterViewer.Tests.Constraints;
+using RosterViewer.Tests.SimpleFrameworkCore;
+using RosterViewer.Tests.Viewer;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewerLib.SimpleFramework.Media;
+
+namespace RosterViewer.Tests.MenuToolbar
+{
+    /// <summary>
+    /// The test window, keeping what is put on the clipboard.
+    /// </summary>
+    internal class ClipboardWindow : TestWindow, IWindowInterface
+    {
+        internal object Clipboard;
+        public new void ClipboardSetDataObject(object data, bool copy) => Clipboard = data;
+    }
+
+    /// <summary>
+    /// The main window made and drawn as the program makes it, an AutoRoster solution (week of
+    /// RosterFiles, Monday D wanted with weight 100, Tuesday D with 50) opened through it, and the
+    /// mouse pressed and released where the user clicks.
+    /// </summary>
+    internal class MainWindowUnderMouse : IDisposable
+    {
+        private readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly string savedDirectory = Directory.GetCurrentDirectory();
+        internal readonly TestSurface Surface;
+        internal readonly ClipboardWindow Clipboard = new ClipboardWindow();
+        internal readonly RosterViewerWindow Window;
+
+        internal MainWindowUnderMouse(bool darkBackground = false)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ViewerFiles.TempDir());
+            Surface = new TestSurface();
+            FrameworkInterfaces.WindowInterface = Clipboard;
+            RosterViewerWindow.Settings = new ApplicationUserSettings();
+            Theme.Current = new DefaultTheme(darkBackground);
+            Window = new RosterViewerWindow();
+            Window.Redraw(new SPoint(0, 0), Window.WindowSize);
+        }
+
+        public void Dispose()
+        {
+            SimpleContextMenu.Close();
+            Directory.SetCurrentDirectory(savedDirectory);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
+        }
+
+        internal async Task<GridBuilder> OpenAsync(string assignments)
+        {
+            string dir = ViewerFiles.TempDir();
+            ViewerFiles.Write(dir, "p.xml", RosterFiles.Problem("<MaxTot value=\"5\" shift=\"$\" weight=\"10\"/>", AutoRoster.AutoRosterTab.Cover));
+            Assert.True(await Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", RosterFiles.Solution(assignments)), null, SearchResultKindN.Default));
+            return Window.currentRosterPanel.GetDocument().ActiveView;
+        }
+
+        /// <summary>
+        /// Press and release at a point of the element (relative to where it is drawn).
+        /// </summary>
+        internal void Click(SimpleFrameworkElement element, double x, double y)
+        {
+            Surface.Input.Press(element.Container.X + x, element.Container.Y + y);
+            Surface.Input.Release(element.Container.X + x, element.Container.Y + y);
+        }
+
+        internal void ClickCentre(SimpleFrameworkElement element) => Click(element, element.BoundingBox.X + element.BoundingBox.Width / 2, element.BoundingBox.Y + element.BoundingBox.Height / 2);
+
+        /// <summary>
+        /// Clicks the header cell of a column.
+        /// </summary>
+        internal void ClickHeader(ReadOnlyTable table, int column)
+        {
+            (double left, double right) = table.GetColumnContentBounds(column);
+            Click(table.Header, (left + right) / 2, table.Header.Container.Height / 2);
+        }
+
+        /// <summary>
+        /// Clicks a row of the open menu (menu items are 22 high).
+        /// </summary>
+        internal void ClickMenuRow(int row)
+        {
+            SimpleContextMenu menu = Window.children.OfType<SimpleContextMenu>().Last();
+            Click(menu, menu.BoundingBox.X + 20, menu.BoundingBox.Y + 11 + 22 * row);
+        }
+
+        /// <summary>
+        /// The last window of a kind the main window shows, waited for while a job runs.
+        /// </summary>
+        internal async Task<T> Shown<T>() where T : SimpleFrameworkElement
+        {
+            for (int i = 0; i < 3000; i++)
+            {
+                T shown = Window.children.ToArray().OfType<T>().LastOrDefault();
+                if (shown != null)
+                {
+                    return shown;
+                }
+                await Task.Delay(10);
+            }
+            throw new TimeoutException(typeof(T).Name);
+        }
+
+        internal static IEnumerable<SimpleFrameworkElement> All(SimpleFrameworkElement element) => element.children.SelectMany(All).Prepend(element);
+    }
+
+    [Collection("SimpleFramework")]
+    public class MenuToolbarTests
+    {
+        // A cell of the employee summary clicked, then toolbar Copy: the cell is copied (Ctrl+C's job),
+        // so the press on Copy reached the button and left the grid focused.
+        [Fact]
+        public async Task ToolbarCopyCopiesTheCellsSelectedInTheGrid()
+        {
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            RowItem summary = (await main.OpenAsync("E1:0D|E2:1E")).GetScrollFrame;
+            (double left, double right) = summary.GetColumnContentBounds(0);
+
+            main.Click(summary.Body, (left + right) / 2, summary.Body.GetYCoord(1) + 5);
+            main.ClickCentre(main.Window.ais.Items[3]);
+
+            Assert.Equal("E2", main.Clipboard.Clipboard);
+        }
+
+        // The dark background ticked in Options (the program makes the theme from it at start):
+        // the start page, back after the menu bar's close button, lists the roster under the dark
+        // theme's table header colour.
+        [Fact]
+        public async Task TheStartPageFollowsTheDarkBackgroundSetting()
+        {
+            using MainWindowUnderMouse main = new MainWindowUnderMouse(true);
+            await main.OpenAsync("E1:0D");
+
+            main.ClickCentre(main.Window.aiS.Items[4]);
+
+            ReadOnlyTable recent = MainWindowUnderMouse.All(main.Window).OfType<ReadOnlyTable>().Single();
+            Assert.Equal(Theme.Current.TblHeaderBackgroundColor, ((SSolidColorBrush)recent.Header.BackgroundInternalBrush).Color);
+        }
+
+        // Solver > List Possible Improvements from the menu bar, then a click on the Penalty header
+        // (ascending) and another (descending): the empty roster's improvements (Monday D -100 and
+        // Tuesday D -50, each for E1 and E2, found best first) are listed by their penalty's text.
+        [Fact]
+        public async Task TheImprovementsListSortsOnAHeaderClick()
+        {
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            await main.OpenAsync("");
+
+            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickMenuRow(1);
+            FindImprovementsWindow settings = await main.Shown<FindImprovementsWindow>();
+            settings.MaxChangesBox.Text = "1";
+            settings.Close(WindowResult.OK);
+            ReadOnlyTable list = MainWindowUnderMouse.All(await main.Shown<AssignmentsWindow>()).OfType<ReadOnlyTable>().Single();
+            string[] Penalties() => Enumerable.Range(0, list.tableDataSource.RowSets[1].RowCount).Select(r => list.tableDataSource.RowSets[1].GetCellContent(r, 3).ToString()).ToArray();
+            Assert.Equal(new[] { "-100", "-100", "-50", "-50" }, Penalties());
+
+            main.ClickHeader(list, 3);
+            main.ClickHeader(list, 3);
+
+            Assert.Equal(new[] { "-50", "-50", "-100", "-100" }, Penalties());
+        }
+
+        // The time limit (60) of the solve dialog (toolbar Solve menu) selected with the mouse, then
+        // Cut from its right-click menu: the press inside the menu leaves the box its focus and selection.
+        [Fact]
+        public async Task TextBoxCutFromItsContextMenuCutsTheSelection()
+        {
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            await main.OpenAsync("");
+            main.ClickCentre(main.Window.ais.Items[11]);
+            main.ClickMenuRow(0);
+            SimpleTextBox box = (await main.Shown<SolverSettingsWindow>()).TimeLimitTextBox;
+
+            double left = box.Container.X + box.BoundingBox.X, right = left + box.BoundingBox.Width, y = box.Container.Y + box.BoundingBox.Y + box.BoundingBox.Height / 2;
+
+            main.Surface.Input.Drag(right - 2, y, left + 2, y);
+            main.Surface.Input.RightClick(right - 6, y);
+            main.ClickMenuRow(0);
+
+            Assert.Equal("60", main.Clipboard.Clipboard);
+            Assert.Equal("", box.Text);
+        }
+    }
+}
