@@ -92,7 +92,7 @@ namespace CoverGrid
 		/// <summary>
 		/// Space left free above and below the items of a cell, and between two items.
 		/// </summary>
-		private const double ItemMargin = 4.0;
+		internal const double ItemMargin = 4.0;
 		private const double ItemGap = 2.0;
 
 		internal ScheduleDocument(AssignmentSearchPresenter presenter)
@@ -123,7 +123,7 @@ namespace CoverGrid
 
 		internal override int GetRowCount()
 		{
-			return this.presenter.rows.Length;
+			return this.GetSchedule().Problem.DayCount;
 		}
 
 		internal override DateTime GetStartDate()

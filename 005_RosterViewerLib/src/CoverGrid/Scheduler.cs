@@ -29,6 +29,8 @@ namespace CoverGrid
 			{
 				shiftBrushes[i] = new SSolidColorBrush(MiscUtilities.ParseColorSafe(problem.GetShiftType(i).Color));
 			}
+			// A shift box is not dragged: no AutoRoster move takes it to another cell.
+			IsSelectionDragEnabled = false;
 			Initialize(viewModel);
 		}
 
@@ -255,6 +257,10 @@ namespace CoverGrid
 				menu.Items.Add(new SimpleMenuSeparator());
 			}
 			menu.Items.Add(new ActionMenuItem("Redo", this));
+			// The single-shift moves of the clicked day, scored, in the assignments window.
+			SimpleMenuItem findMoves = new SimpleMenuItem { Header = "Find assignments..." };
+			findMoves.Click += (sender, e) => viewModel.controller.ShowMoveOptions(columnIndex);
+			menu.Items.Add(findMoves);
 			menu.Items.Add(new ClearRosterMenuItem(this));
 			menu.Open();
 		}

@@ -184,6 +184,7 @@ namespace RosterViewer.Tests.MenuToolbar
             double left = box.Container.X + box.BoundingBox.X, right = left + box.BoundingBox.Width, y = box.Container.Y + box.BoundingBox.Y + box.BoundingBox.Height / 2;
 
             main.Surface.Input.Drag(right - 2, y, left + 2, y);
+            main.Surface.Input.Release(left + 2, y);
             main.Surface.Input.RightClick(right - 6, y);
             main.ClickMenuRow(0);
 

@@ -96,7 +96,8 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
 
         internal SPoint Position;
         public SPoint GetMousePosition() => Position;
-        public SimpleMouseButtonState MouseLeftButtonState => SimpleMouseButtonState.Released;
+        private bool leftHeld;
+        public SimpleMouseButtonState MouseLeftButtonState => leftHeld ? SimpleMouseButtonState.Pressed : SimpleMouseButtonState.Released;
 
         internal void Move(double x, double y)
         {
@@ -119,20 +120,17 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
         internal void Leave() => MouseLeave?.Invoke(this, new SimpleMouseEventArgs());
         internal void Key(SKey key) => KeyDown?.Invoke(this, new SimpleKeyEventArgs { Key = key, IsDown = true });
 
-        private bool leftHeld;
-        SimpleMouseButtonState IInputInterface.MouseLeftButtonState => leftHeld ? SimpleMouseButtonState.Pressed : SimpleMouseButtonState.Released;
-
         /// <summary>
-        /// Press at one point, move to the other with the left button held, release there.
+        /// Presses the left button at the first point and moves it, held, to the second; Release ends the drag.
         /// </summary>
-        internal void Drag(double fromX, double fromY, double toX, double toY)
+        internal void Drag(double x1, double y1, double x2, double y2)
         {
-            Press(fromX, fromY);
             leftHeld = true;
-            Position = new SPoint(toX, toY);
+            Position = new SPoint(x1, y1);
+            MouseDown?.Invoke(this, new SimpleMouseButtonEventArgs { ChangedButton = SMouseButton.Left, LeftButton = SimpleMouseButtonState.Pressed });
+            Position = new SPoint(x2, y2);
             MouseMove?.Invoke(this, new SimpleMouseEventArgs { LeftButton = SimpleMouseButtonState.Pressed });
             leftHeld = false;
-            Release(toX, toY);
         }
 
         internal void RightClick(double x, double y)

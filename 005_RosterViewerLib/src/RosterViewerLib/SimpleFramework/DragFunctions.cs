@@ -13,7 +13,12 @@ namespace RosterViewerLib.SimpleFramework
         /// </summary>
         internal const double EdgeTolerance = 4;
 
-        internal static (double Top, double Bottom, double Left, double Right) GetRectSides(SPoint point1, SPoint point2)
+        /// <summary>
+        /// The span of the two points in Y, then in X. Most callers read the items by position; the
+        /// names are those of the one caller that reads them by name, ActionQueue, whose transposed
+        /// layout calls the Y span left and right.
+        /// </summary>
+        internal static (double Left, double Right, double Top, double Bottom) GetRectSides(SPoint point1, SPoint point2)
         {
             return (Math.Min(point1.Y, point2.Y), Math.Max(point1.Y, point2.Y), Math.Min(point1.X, point2.X), Math.Max(point1.X, point2.X));
         }

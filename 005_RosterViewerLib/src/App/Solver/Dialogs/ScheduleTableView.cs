@@ -193,9 +193,10 @@ internal partial class ScheduleTableView : ActionQueue
 
 	protected override (double, double) GetRowVerticalBounds(int index)
 	{
-		double top = GetDocument().GetColumnX(index);
-		double height = GetDocument().ColumnWidth;
-		return (top, height);
+		// The band the row's items take: the row less ItemMargin above and below.
+		double top = GetDocument().GetColumnX(index) + ScheduleDocument.ItemMargin;
+		double bottom = GetDocument().GetColumnX(index) + GetDocument().ColumnWidth - ScheduleDocument.ItemMargin;
+		return (top, bottom);
 	}
 
 	protected override CellVisual CreateRowVisual(RowObject row, int column)

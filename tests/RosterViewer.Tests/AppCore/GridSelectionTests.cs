@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Solver.Dialogs;
+using CoverGrid;
+using Optimization;
+using Rostering;
+using RosterViewer.Tests.Constraints;
+using RosterViewer.Tests.SimpleFrameworkCore;
+using RosterViewer.Tests.Viewer;
+using RosterViewerLib;
+using RosterViewerLib.SimpleFramework;
+using RosterViewerLib.SimpleFramework.Controls;
+
+namespace RosterViewer.Tests.AppCore
+{
+    /// <summary>
+    /// The mouse on the roster grids of a main window 1200 by 800 that opened a week for three
+    /// employees E1..E3 (rows 0..2); days 3 and on lie past the employee count.
+    /// </summary>
+    [Collection("SimpleFramework")]
+    public class GridSelectionTests
+    {
+        private const string Employees = "<Employees><Employee ID=\"E1\"><ContractID>C</ContractID></Employee><Employee ID=\"E2\"><ContractID>C</ContractID></Employee>"
+            + "<Employee ID=\"E3\"><ContractID>C</ContractID></Employee></Employees>";
+
+        private readonly TestSurface surface = new TestSurface();
+        private readonly RosterViewerWindow window;
+
+        public GridSelectionTests()
+        {
+            RosterViewerWindow.Settings = new ApplicationUserSettings();
+            window = new RosterViewerWindow();
+            // a click with a selection shown (one an earlier test left) only clears it
+            SelectionBoxManager.Current.RemoveSelectionBox();
+        }
+
+        private async Task<ActionQueue> OpenAsync(string problem, string solution)
+        {
+            string dir = ViewerFiles.TempDir();
+            Assert.True(await window.OpenFileAsync(ViewerFiles.Write(dir, "p.xml", problem), ViewerFiles.Write(dir, "s.xml", solution), SearchResultKindN.Default));
+            window.Redraw(new SPoint(0, 0), new SSize(1200, 800));
+            return window.currentRosterPanel.GetDocument().ActiveView.GetPane;
+        }
+
+        /// <summary>
+        /// E1 works D on Monday.
+        /// </summary>
+        private Task<ActionQueue> OpenAutoRosterAsync()
+        {
+            return OpenAsync("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<SchedulingPeriod ID=\"t\"><StartDate>2024-01-01</StartDate><EndDate>2024-01-07</EndDate>"
+                + "<ShiftTypes><Shift ID=\"D\"><StartTime>08:00:00</StartTime><EndTime>16:00:00</EndTime></Shift></ShiftTypes>"
+                + "<Contracts><Contract ID=\"C\"></Contract></Contracts>" + Employees + "</SchedulingPeriod>",
+                "<Roster><SchedulingPeriodFile>p.xml</SchedulingPeriodFile><Employee ID=\"E1\"><Assign><Day>0</Day><Shift>D</Shift></Assign></Employee></Roster>");
+        }
+
+        /// <summary>
+        /// A point near the top left corner of a cell, clear of its shift boxes, on the main window.
+        /// </summary>
+        private static SPoint Cell(ActionQueue grid, int row, int day, double dx = 2, double dy = 2)
+        {
+            ITableLayout layout = grid.TableContext.GetMetrics;
+            return new SPoint(grid.Container.X + layout.GetRowTop(day) + dx, grid.Container.Y + layout.GetColumnX(row) + dy);
+        }
+
+        private static string Selected()
+        {
+            TableSelectionBox box = (TableSelectionBox)SelectionBoxManager.Current.Box;
+            return string.Join(",", box.Rows) + " x " + box.FirstColumn + ".." + box.LastColumn;
+        }
+
+        /// <summary>
+        /// A click selects the cell under the mouse; a drag the cells between the press and the mouse.
+        /// </summary>
+        private void ClickAndDrag(ActionQueue grid)
+        {
+            SPoint cell = Cell(grid, 1, 4);
+            surface.Input.Press(cell.X, cell.Y);
+            surface.Input.Release(cell.X, cell.Y);
+            Assert.Equal("1 x 4..4", Selected());
+
+            SPoint from = Cell(grid, 0, 5), to = Cell(grid, 2, 1);
+            surface.Input.Drag(from.X, from.Y, to.X, to.Y);
+            surface.Input.Release(to.X, to.Y);
+            Assert.Equal("0,1,2 x 1..5", Selected());
+        }
+
+        [Fact]
+        public async Task AutoRosterGridSelectsTheCellsUnderTheMouse()
+        {
+            ClickAndDrag(await OpenAutoRosterAsync());
+        }
+
+        [Fact]
+        public async Task ScheduleSolverGridSelectsTheCellsUnderTheMouse()
+        {
+            ClickAndDrag(await OpenAsync("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ScheduleSolver ID=\"x\" InfoLabel=\"Demo\"><StartDate>2024-01-01</StartDate><EndDate>2024-01-07</EndDate>"
+                + "<ShiftTypes><Shift ID=\"E\"><Color>LightBlue</Color></Shift></ShiftTypes><Tasks>"
+                + "<Task ID=\"T1\"><Start>2024-01-01T07:00:00</Start><End>2024-01-01T15:00:00</End><ShiftType>E</ShiftType><UnassignedWeight>1000</UnassignedWeight></Task></Tasks>"
+                + "<Contracts><Contract ID=\"C\"><MinRestTime>60</MinRestTime></Contract></Contracts>" + Employees + "</ScheduleSolver>",
+                "<Schedule><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift ID=\"T1\" shiftID=\"E\"/></Employee></Schedule>"));
+        }
+
+        /// <summary>
+        /// No AutoRoster move takes a shift to another cell, so pressing on E1's Monday shift and
+        /// moving onto E2's Monday starts no drag (the grid does not take the mouse).
+        /// </summary>
+        [Fact]
+        public async Task AutoRosterShiftIsNotDragged()
+        {
+            ActionQueue grid = await OpenAutoRosterAsync();
+            SPoint shift = Cell(grid, 0, 0, 14, 16), target = Cell(grid, 1, 0, 14, 16);
+
+            surface.Input.Drag(shift.X, shift.Y, target.X, target.Y);
+
+            Assert.Null(SimpleInputManager.Current.MouseCaptureElement);
+            surface.Input.Release(target.X, target.Y);
+            Roster roster = ((Scheduler)grid).GetRoster();
+            Assert.Equal("D------", RosterFiles.Shifts(roster, "E1"));
+            Assert.Equal("-------", RosterFiles.Shifts(roster, "E2"));
+        }
+
+        /// <summary>
+        /// The cell menu's "Find assignments..." lists every single-shift move of the clicked day:
+        /// D for each of the three employees, all off on Friday.
+        /// </summary>
+        [Fact]
+        public async Task AutoRosterDayMenuListsTheMovesOfTheDay()
+        {
+            ActionQueue grid = await OpenAutoRosterAsync();
+            SPoint cell = Cell(grid, 1, 4);
+            surface.Input.RightClick(cell.X, cell.Y);
+            SimpleContextMenu menu = window.children.OfType<SimpleContextMenu>().Single();
+            int item = menu.Items.FindIndex(i => i.Header == "Find assignments...");
+            double x = menu.Container.X + menu.BoundingBox.X + 5;
+            double y = Enumerable.Range(0, 800).First(y => menu.GetRowAt(new SPoint(x, y)) == item);
+
+            surface.Input.Press(x, y);
+            surface.Input.Release(x, y);
+
+            AssignmentsWindow found = window.children.OfType<AssignmentsWindow>().Single();
+            RowSet moves = ((ScrollableTable)found.children.OfType<SimpleBorder>().Single().Child).Table.tableDataSource.RowSets[1];
+            string friday = new DateTime(2024, 1, 5).ToString("d");
+            Assert.Equal(new[] { "E1", "E2", "E3" }.Select(e => e + Environment.NewLine + "Assign D on " + friday),
+                Enumerable.Range(0, moves.RowCount).Select(r => (string)moves.GetCellContent(r, 0).Object).OrderBy(t => t));
+        }
+    }
+}
