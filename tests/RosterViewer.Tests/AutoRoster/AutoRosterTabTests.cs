@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using App.Solver.Dialogs;
@@ -7,11 +5,13 @@ using CoverGrid;
 using Optimization;
 using Rostering;
 using RosterViewer.Tests.Constraints;
+using RosterViewer.Tests.MenuToolbar;
 using RosterViewer.Tests.SimpleFrameworkCore;
+using RosterViewer.Tests.Viewer;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
-using RosterViewerLib.SimpleFramework.Media;
+using RosterViewerLib.SimpleFramework.Input;
 
 namespace RosterViewer.Tests.AutoRoster
 {
@@ -37,50 +37,6 @@ namespace RosterViewer.Tests.AutoRoster
         }
 
         internal Roster Roster => Tab.GetTabControl();
-
-        internal T Dialog<T>() where T : SimpleWindow
-        {
-            return Window.children.OfType<T>().Last();
-        }
-
-        /// <summary>
-        /// Answers "Close" to each message the run shows (some of them it awaits) until it ends;
-        /// returns their texts in order. The run adds its windows from a worker thread, so a read
-        /// that meets a change is retried.
-        /// </summary>
-        internal async Task<List<string>> CloseMessages(Task run)
-        {
-            List<string> messages = new List<string>();
-            HashSet<MessageDialog> seen = new HashSet<MessageDialog>();
-            for (int i = 0; i < 6000 && !run.IsCompleted; i++)
-            {
-                MessageDialog open = Open().FirstOrDefault(d => !seen.Contains(d));
-                if (open != null)
-                {
-                    seen.Add(open);
-                    messages.Add(open.GetMessage());
-                    open.Close(WindowResult.Cancel);
-                }
-                await Task.Delay(10);
-            }
-            await run;
-            messages.AddRange(Open().Where(d => !seen.Contains(d)).Select(d => d.GetMessage()));
-            return messages;
-        }
-
-        private MessageDialog[] Open()
-        {
-            while (true)
-            {
-                try
-                {
-                    return Window.children.OfType<MessageDialog>().ToArray();
-                }
-                catch (InvalidOperationException)
-                {
-                }
-            }
-        }
     }
 
     [Collection("SimpleFramework")]
@@ -93,83 +49,83 @@ namespace RosterViewer.Tests.AutoRoster
         [InlineData(1, "Solution is optimal")]
         public async Task SolveDialogRunsTheChosenSolverAndCopiesItsRosterBack(int algorithm, string solverName)
         {
-            AutoRosterTab tab = new AutoRosterTab(Contract, "");
-            Assert.Equal(150, tab.Roster.GetTotalPenalty());
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            Roster roster = ((Scheduler)(await main.OpenAsync("")).GetPane).GetRoster();
+            Assert.Equal(150, roster.GetTotalPenalty());
 
-            Task run = tab.Tab.ReloadAsync();
-            SolverSettingsWindow settings = tab.Dialog<SolverSettingsWindow>();
+            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickMenuItem("Solve");
+            SolverSettingsWindow settings = await main.Shown<SolverSettingsWindow>();
             settings.AlgorithmComboBox.SelectedItem = settings.AlgorithmComboBox.Items[algorithm];
             settings.TimeLimitTextBox.Text = "10";
             settings.RandomSeedTextBox.Text = "1";
             settings.HardWeightTextBox.Text = "1000";
-            settings.Close(WindowResult.OK);
-            await run;
+            main.ClickButton(settings, "OK");
+            MessageDialog finished = await main.Shown<MessageDialog>();
 
-            Assert.Equal(0, tab.Roster.GetTotalPenalty());
-            MessageDialog finished = tab.Dialog<MessageDialog>();
+            Assert.Equal(0, roster.GetTotalPenalty());
             Assert.Contains(solverName, finished.GetMessage());
         }
 
         [Fact]
         public async Task LowerBoundDialogReportsTheBoundOfAFeasibleRoster()
         {
-            AutoRosterTab tab = new AutoRosterTab(Contract, "E1:0D");
-            string saved = System.IO.Directory.GetCurrentDirectory();
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            Roster roster = ((Scheduler)(await main.OpenAsync("E1:0D")).GetPane).GetRoster();
             string folder = System.IO.Directory.CreateTempSubdirectory().FullName;
             System.IO.Directory.SetCurrentDirectory(folder);
 
-            Task run = tab.Tab.RunColumnGenerationAsync();
-            ColumnGenerationDialog dialog = tab.Dialog<ColumnGenerationDialog>();
+            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickMenuItem("Lower Bound");
+            ColumnGenerationDialog dialog = await main.Shown<ColumnGenerationDialog>();
             dialog.MaxColumnsBox.Text = "10";
             dialog.MaxPricingProblemsBox.Text = "4";
-            dialog.Close(WindowResult.OK);
-            List<string> messages = await tab.CloseMessages(run);
-            System.IO.Directory.SetCurrentDirectory(saved);
+            main.ClickButton(dialog, "OK");
+            MessageDialog finished = await main.Shown<MessageDialog>();
 
-            Assert.Contains(messages, m => m.Contains("(lower bound) = 0"));
+            Assert.Contains("(lower bound) = 0", finished.GetMessage());
             // The viewer's bound writes no result files into the working folder.
             Assert.Empty(System.IO.Directory.GetFileSystemEntries(folder));
             // The bound leaves the shown roster as it was.
-            Assert.Equal(50, tab.Roster.GetTotalPenalty());
+            Assert.Equal(50, roster.GetTotalPenalty());
         }
 
         [Fact]
         public async Task LowerBoundIsRefusedForAnInfeasibleRoster()
         {
-            // A MaxTot without weight is hard; the tab's reload counts the hard violations.
-            AutoRosterTab tab = new AutoRosterTab("<MaxTot value=\"0\" shift=\"D\"/>", "E1:0D");
-            tab.Tab.Save().ReloadModel();
-            Assert.False(tab.Roster.IsFeasible());
+            // A MaxTot without weight is hard; the load counts the hard violations.
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            string dir = ViewerFiles.TempDir();
+            ViewerFiles.Write(dir, "p.xml", RosterFiles.Problem("<MaxTot value=\"0\" shift=\"D\"/>", AutoRosterTab.Cover));
+            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", RosterFiles.Solution("E1:0D")), null, SearchResultKindN.Default));
 
-            Task run = tab.Tab.RunColumnGenerationAsync();
-            tab.Dialog<ColumnGenerationDialog>().Close(WindowResult.OK);
-            await run;
+            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickMenuItem("Lower Bound");
+            main.ClickButton(await main.Shown<ColumnGenerationDialog>(), "OK");
 
-            MessageDialog error = tab.Dialog<MessageDialog>();
+            MessageDialog error = await main.Shown<MessageDialog>();
             Assert.Contains("not feasible", error.GetMessage());
-            Assert.DoesNotContain(tab.Window.children, c => c is SolverProgressWindow);
+            Assert.DoesNotContain(main.Window.children, c => c is SolverProgressWindow);
         }
 
         [Fact]
-        public void ShiftMenuAssignsTheSelectedCellsAsOneUndoableEdit()
+        public async Task ShiftMenuAssignsTheSelectedCellsAsOneUndoableEdit()
         {
-            AutoRosterTab tab = new AutoRosterTab(Contract, "");
-            ShiftSolverPresenter presenter = tab.Tab.Save();
-            ScheduleViewModel view = (ScheduleViewModel)presenter.ActiveView;
-            Scheduler grid = (Scheduler)view.GetPane;
-            int e1 = presenter.FindItem("E1").Index;
-            SelectionBoxManager.Current.ShowSelectionBox(new TableSelectionBox(default, default, 0, 1, 0, grid) { Rows = { e1 } });
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            Roster roster = ((Scheduler)(await main.OpenAsync("")).GetPane).GetRoster();
 
-            new ShiftMenuItem(grid, tab.Roster.problem.FindShiftType("D")).OnClick(0);
-            Assert.Equal("DD-----", RosterFiles.Shifts(tab.Roster, "E1"));
-            Assert.Equal(0, tab.Roster.GetTotalPenalty());
+            main.OpenCellMenu(0, 0, 1);
+            main.ClickMenuItem("D");
+            Assert.Equal("DD-----", RosterFiles.Shifts(roster, "E1"));
+            Assert.Equal(0, roster.GetTotalPenalty());
 
-            grid.Undo();
-            Assert.Equal("-------", RosterFiles.Shifts(tab.Roster, "E1"));
-            Assert.Equal(150, tab.Roster.GetTotalPenalty());
+            main.Surface.Input.CtrlKey(SKey.Z);
+            Assert.Equal("-------", RosterFiles.Shifts(roster, "E1"));
+            Assert.Equal(150, roster.GetTotalPenalty());
 
-            new ActionMenuItem("Redo", grid).OnClick(0);
-            Assert.Equal("DD-----", RosterFiles.Shifts(tab.Roster, "E1"));
+            main.OpenCellMenu(0, 0, 1);
+            main.ClickMenuItem("Redo");
+            Assert.Equal("DD-----", RosterFiles.Shifts(roster, "E1"));
         }
 
         [Fact]

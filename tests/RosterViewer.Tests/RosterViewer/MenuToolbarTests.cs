@@ -111,6 +111,37 @@ namespace RosterViewer.Tests.MenuToolbar
         }
 
         internal static IEnumerable<SimpleFrameworkElement> All(SimpleFrameworkElement element) => element.children.SelectMany(All).Prepend(element);
+
+        /// <summary>
+        /// Clicks the item of the open menu whose header starts with the text.
+        /// </summary>
+        internal void ClickMenuItem(string header)
+        {
+            SimpleContextMenu menu = Window.children.OfType<SimpleContextMenu>().Last();
+            int row = menu.Items.Where(i => i.IsVisible).ToList().FindIndex(i => i.Header?.StartsWith(header) == true);
+            double x = menu.Container.X + menu.BoundingBox.X + 20;
+            double y = Enumerable.Range(0, (int)(menu.Container.Y + menu.BoundingBox.Bottom)).First(y => menu.GetRowAt(new SPoint(x, y)) == row);
+            Surface.Input.Press(x, y);
+            Surface.Input.Release(x, y);
+        }
+
+        /// <summary>
+        /// Clicks the button of a window that has the label (a dialog's OK).
+        /// </summary>
+        internal void ClickButton(SimpleFrameworkElement window, string label) => ClickCentre(All(window).OfType<SimpleButton>().First(b => b.Label == label));
+
+        /// <summary>
+        /// Drags over days first..last of a row of the roster grid and right-clicks the selection.
+        /// </summary>
+        internal void OpenCellMenu(int row, int first, int last)
+        {
+            ActionQueue grid = Window.currentRosterPanel.GetDocument().ActiveView.GetPane;
+            ITableLayout layout = grid.TableContext.GetMetrics;
+            double x1 = grid.Container.X + layout.GetRowTop(first) + 2, x2 = grid.Container.X + layout.GetRowTop(last) + 2, y = grid.Container.Y + layout.GetColumnX(row) + 2;
+            Surface.Input.Drag(x1, y, x2, y);
+            Surface.Input.Release(x2, y);
+            Surface.Input.RightClick(x1, y);
+        }
     }
 
     [Collection("SimpleFramework")]

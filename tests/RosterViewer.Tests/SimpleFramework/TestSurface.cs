@@ -91,7 +91,7 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
         public event EventHandler<SimpleMouseWheelEventArgs> MouseWheel { add { } remove { } }
         public event EventHandler<SimpleMouseEventArgs> MouseLeave;
         public event EventHandler<SimpleKeyEventArgs> KeyDown;
-        public event EventHandler<SimpleKeyEventArgs> KeyUp { add { } remove { } }
+        public event EventHandler<SimpleKeyEventArgs> KeyUp;
         public event EventHandler<SimpleTextCompositionEventArgs> TextInput { add { } remove { } }
 
         internal SPoint Position;
@@ -119,6 +119,16 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
 
         internal void Leave() => MouseLeave?.Invoke(this, new SimpleMouseEventArgs());
         internal void Key(SKey key) => KeyDown?.Invoke(this, new SimpleKeyEventArgs { Key = key, IsDown = true });
+
+        /// <summary>
+        /// Presses the key with Ctrl held, then lets Ctrl go.
+        /// </summary>
+        internal void CtrlKey(SKey key)
+        {
+            Key(SKey.LeftCtrl);
+            Key(key);
+            KeyUp?.Invoke(this, new SimpleKeyEventArgs { Key = SKey.LeftCtrl, IsUp = true });
+        }
 
         /// <summary>
         /// Presses the left button at the first point and moves it, held, to the second; Release ends the drag.
@@ -166,7 +176,7 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
 
     /// <summary>
     /// Sets the three interfaces as the program does, then a light theme, and clears what the input manager remembers
-    /// from an earlier test.
+    /// and the selection box an earlier test left.
     /// </summary>
     internal class TestSurface
     {
@@ -185,6 +195,7 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
             FrameworkInterfaces.WindowInterface = Window;
             FrameworkInterfaces.InputInterface = Input;
             SimpleInputManager.Current.SetKeyboardFocus(null);
+            SelectionBoxManager.Current.RemoveSelectionBox();
             SimpleInputManager.Current.MouseCaptureElement?.ReleaseMouseCapture();
             Input.Leave();
             Theme.Current = new DefaultTheme(false);
