@@ -31,8 +31,6 @@ namespace RosterViewer.Tests.AppCore
         {
             RosterViewerWindow.Settings = new ApplicationUserSettings();
             window = new RosterViewerWindow();
-            // a click with a selection shown (one an earlier test left) only clears it
-            SelectionBoxManager.Current.RemoveSelectionBox();
         }
 
         private async Task<ActionQueue> OpenAsync(string problem, string solution)
