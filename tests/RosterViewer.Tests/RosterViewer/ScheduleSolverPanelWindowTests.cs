@@ -1,6 +1,5 @@
-using RosterViewer.Tests.SimpleFrameworkCore;
 using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using App.Solver.Dialogs;
@@ -9,10 +8,68 @@ using Optimization;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewer.Tests.MenuToolbar;
 using Scheduling;
 
 namespace RosterViewer.Tests.Viewer
 {
+    /// <summary>
+    /// The mouse on a roster grid, its cell menu and the dialogs of the jobs started there.
+    /// </summary>
+    internal static class GridMouse
+    {
+        /// <summary>
+        /// A point near the top left corner of a grid cell, clear of its shift boxes, on the main window.
+        /// </summary>
+        internal static SPoint Cell(ActionQueue grid, int row, int column, double dx = 2, double dy = 2)
+        {
+            ITableLayout layout = grid.TableContext.GetMetrics;
+            return new SPoint(grid.Container.X + layout.GetRowTop(column) + dx, grid.Container.Y + layout.GetColumnX(row) + dy);
+        }
+
+        /// <summary>
+        /// Drags over the cells of a row from the first column to the last.
+        /// </summary>
+        internal static void Select(this MainWindowUnderMouse main, ActionQueue grid, int row, int first, int last)
+        {
+            SPoint from = Cell(grid, row, first), to = Cell(grid, row, last);
+            main.Surface.Input.Drag(from.X, from.Y, to.X, to.Y);
+            main.Surface.Input.Release(to.X, to.Y);
+        }
+
+        /// <summary>
+        /// Right-clicks the cell, then clicks the item of its menu whose header starts with the text.
+        /// </summary>
+        internal static void CellMenu(this MainWindowUnderMouse main, ActionQueue grid, int row, int column, string header)
+        {
+            SPoint cell = Cell(grid, row, column);
+            main.Surface.Input.RightClick(cell.X, cell.Y);
+            main.ClickMenuItem(header);
+        }
+
+        /// <summary>
+        /// Clicks the item of the open menu whose header starts with the text.
+        /// </summary>
+        internal static void ClickMenuItem(this MainWindowUnderMouse main, string header)
+        {
+            SimpleContextMenu menu = main.Window.children.OfType<SimpleContextMenu>().Last();
+            List<SimpleMenuItem> shown = menu.Items.Where(i => i.IsVisible).ToList();
+            int item = shown.IndexOf(shown.Single(i => i.Header != null && i.Header.StartsWith(header)));
+            double x = menu.Container.X + menu.BoundingBox.X + 5;
+            double y = Enumerable.Range(0, 2000).First(y => menu.GetRowAt(new SPoint(x, y)) == item) + 5;
+            main.Surface.Input.Press(x, y);
+            main.Surface.Input.Release(x, y);
+        }
+
+        /// <summary>
+        /// Clicks the button of a window that bears the label.
+        /// </summary>
+        internal static void ClickButton(this MainWindowUnderMouse main, SimpleFrameworkElement window, string label)
+        {
+            main.ClickCentre(MainWindowUnderMouse.All(window).OfType<SimpleButton>().Single(b => b.Label == label));
+        }
+    }
+
     /// <summary>
     /// The ScheduleSolver roster panel as the window opens it (problem and solution through the
     /// loader): freezing and unfreezing a day from the cell menu, Unassign all (ClearDragState),
@@ -21,24 +78,10 @@ namespace RosterViewer.Tests.Viewer
     [Collection("SimpleFramework")]
     public class ScheduleSolverPanelWindowTests : IDisposable
     {
-        private readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        private readonly string savedDirectory = Directory.GetCurrentDirectory();
-        private readonly RosterViewerWindow window;
-        private readonly TestSurface surface;
+        private readonly MainWindowUnderMouse main = new MainWindowUnderMouse();
+        private RosterViewerWindow window => main.Window;
 
-        public ScheduleSolverPanelWindowTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ViewerFiles.TempDir());
-            surface = new TestSurface();
-            RosterViewerWindow.Settings = new ApplicationUserSettings();
-            window = new RosterViewerWindow();
-        }
-
-        public void Dispose()
-        {
-            Directory.SetCurrentDirectory(savedDirectory);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
-        }
+        public void Dispose() => main.Dispose();
 
         /// <summary>
         /// Monday: T1 07-15 (E1 works it), T2 16-20 unassigned, on Monday (secondDay 1) or a later
@@ -72,7 +115,7 @@ namespace RosterViewer.Tests.Viewer
             TimeBlock worked = roster.Problem.FindTask("T1");
             TimeBlock open = roster.Problem.FindTask("T2");
 
-            view.ApplyColumnChange(0, row);
+            main.CellMenu(view, 0, 0, "Freeze");
 
             Assert.True(row.Record.Definition.FixedAssignments.ContainsKey(worked));
             Assert.Contains(open, row.Record.Definition.Exclusions);
@@ -80,7 +123,7 @@ namespace RosterViewer.Tests.Viewer
             Assert.False(row.Record.CanTakeTask(open));
             Assert.False(row.Record.IsRemovable(row.Record.FindChain(worked)));
 
-            view.ApplyColumnRemoval(0, row);
+            main.CellMenu(view, 0, 0, "Unfreeze");
 
             Assert.Empty(row.Record.Definition.FixedAssignments);
             Assert.Empty(row.Record.Definition.Exclusions);
@@ -99,10 +142,10 @@ namespace RosterViewer.Tests.Viewer
             Assert.Equal(1000, roster.Score, 6);
             if (frozen)
             {
-                view.ApplyColumnChange(0, row);
+                main.CellMenu(view, 0, 0, "Freeze");
             }
 
-            view.ClearDragState();
+            main.CellMenu(view, 0, 3, "Unassign all");
 
             Assert.Equal(frozen, roster.IsAssigned(roster.Problem.FindTask("T1").Rank));
             Assert.Equal(penalty, roster.Score, 6);
@@ -111,50 +154,48 @@ namespace RosterViewer.Tests.Viewer
         }
 
         /// <summary>
-        /// Solve asks for the time limit and seed in the time limit dialog; with T2 on Tuesday the
-        /// run ends as soon as nothing is left unassigned, and its result is the roster shown.
+        /// Solver > Solve asks for the time limit and seed in the time limit dialog; with T2 on
+        /// Tuesday the run ends as soon as nothing is left unassigned, and its result is the roster shown.
         /// </summary>
         [Fact]
         public async Task SolvingThroughTheTimeLimitDialogAssignsTheOpenTask()
         {
             var (_, _, roster) = await OpenAsync(2);
 
-            Task run = window.currentRosterPanel.ReloadAsync();
-            TimeLimitDialog dialog = window.children.OfType<TimeLimitDialog>().Single();
+            main.ClickCentre(window.aiS.Items[1]);
+            main.ClickMenuItem("Solve");
+            TimeLimitDialog dialog = await main.Shown<TimeLimitDialog>();
             dialog.TimeLimitBox.Text = "600";
             dialog.SeedBox.Text = "1";
-            dialog.Close(WindowResult.OK);
-            Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
+            main.ClickButton(dialog, "OK");
+            await main.Shown<MessageDialog>();
 
             Assert.Equal(0, roster.Score, 6);
             Assert.DoesNotContain(window.children, c => c is SolverProgressWindow);
-            Assert.Single(window.children.OfType<MessageDialog>());
         }
 
         /// <summary>
-        /// E1 can work only one of the two Monday tasks, so the run would use its whole time limit;
-        /// Cancel in the progress window stops it, closes the window and keeps the best roster.
+        /// E1 can work only one of the two Monday tasks, so the run (toolbar Solve) would use its
+        /// whole time limit; Cancel in the progress window stops it, closes the window and keeps
+        /// the best roster.
         /// </summary>
         [Fact]
         public async Task CancelInTheProgressWindowStopsTheRun()
         {
             var (_, _, roster) = await OpenAsync();
 
-            Task run = window.currentRosterPanel.ReloadAsync();
-            TimeLimitDialog dialog = window.children.OfType<TimeLimitDialog>().Single();
+            main.ClickCentre(window.ais.Items[10]);
+            TimeLimitDialog dialog = await main.Shown<TimeLimitDialog>();
             dialog.TimeLimitBox.Text = "600";
-            dialog.Close(WindowResult.OK);
-            SolverProgressWindow progress = window.children.OfType<SolverProgressWindow>().Single();
+            main.ClickButton(dialog, "OK");
+            SolverProgressWindow progress = await main.Shown<SolverProgressWindow>();
             // A stop asked for before the solver has started is lost; its first status shows it has.
             for (int i = 0; i < 3000 && progress.textTotal.Text == null; i++)
             {
                 await Task.Delay(10);
             }
-            SimpleButton cancel = progress.children.OfType<SimpleButton>().Single();
-            SPoint at = cancel.ConvertOffsetToCanvasPosition(new SPoint(cancel.BoundingBox.X + 5, cancel.BoundingBox.Y + 5));
-            surface.Input.Press(at.X, at.Y);
-            surface.Input.Release(at.X, at.Y);
-            Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
+            main.ClickButton(progress, "Cancel");
+            await main.Shown<MessageDialog>();
 
             Assert.True(progress.IsCancelled());
             Assert.DoesNotContain(window.children, c => c is SolverProgressWindow);

@@ -1,10 +1,14 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using App.Rules;
 using App.Solver.Dialogs;
 using CoverGrid;
 using Optimization;
+using RosterViewer.Tests.MenuToolbar;
+using RosterViewer.Tests.Viewer;
 using RosterViewerLib.SimpleFramework.Controls;
 using Scheduling;
 using static RosterViewer.Tests.Scheduling.ProblemFiles;
@@ -12,10 +16,11 @@ using static RosterViewer.Tests.Scheduling.ProblemFiles;
 namespace RosterViewer.Tests.ScheduleSolverApp
 {
     /// <summary>
-    /// The ScheduleSolver roster panel's jobs that run without a window: trying an assignment the
-    /// search found on a copy, assigning a task from the cell menu, exporting and comparing
-    /// solutions.
+    /// The ScheduleSolver roster panel's jobs: trying an assignment the search found on a copy,
+    /// assigning a task from the cell menu and previewing a found assignment (both in the main
+    /// window), exporting a solution.
     /// </summary>
+    [Collection("SimpleFramework")]
     public class ScheduleSolverPanelTests
     {
         private static ClonedRosterState Open(string tasks, string contract = "")
@@ -55,33 +60,35 @@ namespace RosterViewer.Tests.ScheduleSolverApp
         }
 
         /// <summary>
-        /// A feasible assignment goes where the trial found it best; one the employee may not take
-        /// is still made (the user asked for it): into the day's first shift, or a new one.
-        /// Either way the running totals equal those of a copy scored from scratch.
+        /// A feasible assignment chosen in the cell menu goes where the trial found it best; one
+        /// the employee may not take is still made (the user asked for it): into the day's first
+        /// shift, or a new one. Either way the running totals equal those of a copy scored from scratch.
         /// </summary>
         [Theory]
         [InlineData(false, false)]
         [InlineData(true, false)]
         [InlineData(true, true)]
-        public void AssigningFromTheCellMenu(bool excluded, bool dayHasShift)
+        public async Task AssigningFromTheCellMenu(bool excluded, bool dayHasShift)
         {
-            ClonedRosterState state = Open(Task("T1", 0, "08:00", "12:00", 1000) + Task("T2", 0, "13:00", "16:00", 1000));
-            ScheduleSolution roster = state.GetRoster();
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            string problem = Problem("", Task("T1", 0, "08:00", "12:00", 1000) + Task("T2", 0, "13:00", "16:00", 1000), "", "", "", true);
+            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(ViewerFiles.TempDir(), "p.xml", problem), null, SearchResultKindN.Default));
+            AssignmentSearchPresenter presenter = (AssignmentSearchPresenter)main.Window.currentRosterPanel.GetDocument();
+            ScheduleTableView grid = (ScheduleTableView)presenter.ActiveView.GetPane;
+            ScheduleSolution roster = presenter.Content().GetRoster();
             Employee employee = roster.Employees[0];
-            TimeBlock first = roster.Problem.FindTask("T1");
             TimeBlock task = roster.Problem.FindTask("T2");
             if (dayHasShift)
             {
-                ScheduleTableView.ApplyAssignment(ScheduleTableView.BuildAssignmentChange(employee, first), employee, first);
+                main.CellMenu(grid, 0, 0, "T1");
             }
             if (excluded)
             {
                 employee.Definition.Exclude(task);
             }
+            Assert.Equal(!excluded, ScheduleTableView.BuildAssignmentChange(employee, task).IsActive);
 
-            Assignment change = ScheduleTableView.BuildAssignmentChange(employee, task);
-            Assert.Equal(!excluded, change.IsActive);
-            ScheduleTableView.ApplyAssignment(change, employee, task);
+            main.CellMenu(grid, 0, 0, "T2");
 
             Assert.True(roster.IsAssigned(task.Rank));
             TaskChain chain = employee.FindChain(task);
@@ -91,7 +98,7 @@ namespace RosterViewer.Tests.ScheduleSolverApp
                 Assert.Same(employee.DayChains[0][0], chain);
                 Assert.Equal(2, chain.Count);
             }
-            ScheduleSolution scratch = state.Clone().GetRoster();
+            ScheduleSolution scratch = presenter.Content().Clone().GetRoster();
             Assert.Equal(scratch.Score, roster.Score, 6);
             Assert.Equal(scratch.ViolationCount, roster.ViolationCount);
         }
@@ -120,22 +127,28 @@ namespace RosterViewer.Tests.ScheduleSolverApp
         }
 
         /// <summary>
-        /// Comparing lists each employee and day whose tasks differ, both sides named.
+        /// Preview on the assignment that Find assignments... (cell menu) lists compares the roster
+        /// with it: each employee and day whose tasks differ, both sides named; the roster shown
+        /// stays as it was.
         /// </summary>
         [Fact]
-        public void ComparingListsTheChangedDays()
+        public async Task ComparingListsTheChangedDays()
         {
-            ClonedRosterState state = Open(Task("T1", 0, "08:00", "16:00", 1000) + Task("T2", 1, "08:00", "16:00", 1000));
-            ScheduleSolution roster = state.GetRoster();
-            TimeBlock task = roster.Problem.FindTask("T2");
-            ClonedRosterState after = state.Clone();
-            Employee moved = after.GetRoster().Employees[0];
-            ScheduleTableView.ApplyAssignment(ScheduleTableView.BuildAssignmentChange(moved, task), moved, task);
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            string problem = Problem("", Task("T1", 0, "08:00", "16:00", 1000) + Task("T2", 1, "08:00", "16:00", 1000));
+            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(ViewerFiles.TempDir(), "p.xml", problem), null, SearchResultKindN.Default));
+            AssignmentSearchPresenter presenter = (AssignmentSearchPresenter)main.Window.currentRosterPanel.GetDocument();
+            main.CellMenu((ScheduleTableView)presenter.ActiveView.GetPane, 0, 1, "Find assignments");
+            ReadOnlyTable found = MainWindowUnderMouse.All(await main.Shown<AssignmentsWindow>()).OfType<ReadOnlyTable>().Single();
+            (double left, double right) = found.GetColumnContentBounds(5);
 
-            List<string[]> changes = AssignmentHost.FindChanges(roster, after.GetRoster());
+            // the Preview link of the one assignment found (E1 takes T2)
+            main.Click(found.Body, (left + right) / 2, found.Body.GetYCoord(1) / 2);
 
-            string[] row = Assert.Single(changes);
-            Assert.Equal(new[] { "E1", "2024-01-02", "No tasks", "T2" }, row);
+            ReadOnlyTable changes = MainWindowUnderMouse.All(await main.Shown<SolutionDifferencesWindow>()).OfType<ReadOnlyTable>().First();
+            Assert.Equal(1, changes.tableDataSource.RowSets[1].RowCount);
+            Assert.Equal(new[] { "E1", "2024-01-02", "No tasks", "T2" }, Enumerable.Range(0, 4).Select(c => changes.tableDataSource.RowSets[1].GetCellContent(0, c).ToString()));
+            Assert.False(presenter.Content().GetRoster().IsAssigned(presenter.Content().GetRoster().Problem.FindTask("T2").Rank));
         }
     }
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -6,11 +5,13 @@ using System.Threading.Tasks;
 using CoverGrid;
 using D;
 using Optimization;
-using RosterViewer.Tests.SimpleFrameworkCore;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
 using Xunit;
+using App.Solver.Dialogs;
+using RosterViewer.Tests.MenuToolbar;
+using RosterViewer.Tests.Viewer;
 
 namespace RosterViewer.Tests.ShiftSolverFiles
 {
@@ -53,27 +54,35 @@ namespace RosterViewer.Tests.ShiftSolverFiles
     [Collection("SimpleFramework")]
     public class ShiftSolverComparisonTests
     {
-        // E1's shift grows from three slots to four: the Desk at 11:00 is covered (removed) and E1
-        // breaks MaxShiftLength (added); E2's one-slot shift breaks MinShiftLength in both (neither).
+        // Tools > Compare Saved Solutions... on two files: E1's shift grows from three slots to four:
+        // the Desk at 11:00 is covered (removed) and E1 breaks MaxShiftLength (added); E2's
+        // one-slot shift breaks MinShiftLength in both (neither).
         [Fact]
         public async Task ComparingTwoSolutionsListsEachViolationAddedOrRemovedOnce()
         {
-            new TestSurface();
-            MainSimpleWindow main = new MainSimpleWindow();
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            string dir = ViewerFiles.TempDir();
+            ViewerFiles.Write(dir, "p.xml", ShiftFiles.Problem);
             string e2 = "<Employee ID=\"E2\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1\"/></Employee></ShiftSolverSolution>";
-            RosterDataSet first = ShiftFiles.Load(ShiftFiles.OneLongShift.Replace("T1 T1 T1 T1", "T1 T1 T1").Replace("</ShiftSolverSolution>", e2));
-            RosterDataSet second = ShiftFiles.Load(ShiftFiles.OneLongShift.Replace("</ShiftSolverSolution>", e2));
+            DiskFile first = ViewerFiles.Write(dir, "first.xml", ShiftFiles.OneLongShift.Replace("T1 T1 T1 T1", "T1 T1 T1").Replace("</ShiftSolverSolution>", e2));
+            DiskFile second = ViewerFiles.Write(dir, "second.xml", ShiftFiles.OneLongShift.Replace("</ShiftSolverSolution>", e2));
+            Assert.True(await main.Window.OpenFileAsync(first, null, SearchResultKindN.Default));
 
-            Assert.True(await SolutionComparison.CompareSolutionsAsync(first, second, main));
+            main.ClickCentre(main.Window.aiS.Items[2]);
+            main.ClickMenuItem("Compare Saved Solutions");
+            CompareSolutionsWindow dialog = await main.Shown<CompareSolutionsWindow>();
+            dialog.SolutionOneTextBox.Text = first.FileName;
+            dialog.SolutionTwoTextBox.Text = second.FileName;
+            main.ClickButton(dialog, "OK");
+            SolutionDifferencesWindow differences = await main.Shown<SolutionDifferencesWindow>();
+
             // The wait dialog has closed again; the differences window stays open over the main window.
-            Assert.Equal(1, main.ChildCount);
-            TextTableDataSource[] tables = Tree(main).OfType<ReadOnlyTable>().Select(t => (TextTableDataSource)t.tableDataSource).ToArray();
+            Assert.DoesNotContain(main.Window.children, c => c is ProgressDialog);
+            TextTableDataSource[] tables = MainWindowUnderMouse.All(differences).OfType<ReadOnlyTable>().Select(t => (TextTableDataSource)t.tableDataSource).ToArray();
             Assert.Equal(new[] { 1, 1, 1 }, tables.Select(t => t.bodyRowSet.RowCount));
             Assert.Equal(new[] { "E1", "MaxShiftLength" }, new[] { ShiftFiles.Cell(tables[1], 0, 0), ShiftFiles.Cell(tables[1], 0, 1) });
             Assert.Equal("2024-01-01T11:00:00 to 2024-01-01T12:00:00", ShiftFiles.Cell(tables[2], 0, 3));
         }
-
-        private static IEnumerable<SimpleFrameworkElement> Tree(SimpleFrameworkElement element) => element.children.SelectMany(Tree).Prepend(element);
 
         [Fact]
         public void TheViolationsTableListsEmployeeRulesFirstThenCoverWithTaskAndTimes()

@@ -1,6 +1,4 @@
-using RosterViewer.Tests.SimpleFrameworkCore;
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CoverGrid;
@@ -9,6 +7,7 @@ using RosterViewer.Tests.Viewer;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
+using RosterViewer.Tests.MenuToolbar;
 
 namespace RosterViewer.Tests.ShiftSolverEdits
 {
@@ -27,23 +26,10 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
         private const string Solution = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"/></Employee></ShiftSolverSolution>";
 
-        private readonly string savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        private readonly string savedDirectory = Directory.GetCurrentDirectory();
-        private readonly RosterViewerWindow window;
+        private readonly MainWindowUnderMouse main = new MainWindowUnderMouse();
+        private RosterViewerWindow window => main.Window;
 
-        public ShiftSolverRosterViewTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ViewerFiles.TempDir());
-            new TestSurface();
-            RosterViewerWindow.Settings = new ApplicationUserSettings();
-            window = new RosterViewerWindow();
-        }
-
-        public void Dispose()
-        {
-            Directory.SetCurrentDirectory(savedDirectory);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
-        }
+        public void Dispose() => main.Dispose();
 
         private async Task<RosterViewModel> OpenAsync(string problem = Problem)
         {
@@ -53,21 +39,26 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             return ((SolutionComparison)window.currentRosterPanel).Reset();
         }
 
+        /// <summary>
+        /// Shows a view through its toolbar button.
+        /// </summary>
+        private void ShowView(string label) => main.ClickCentre(window.ais.Items.OfType<ToolBarButton>().Single(b => b.Label == label && b.IsVisible));
+
         private static string[] Row(RowSet rows, int row, int columns) => Enumerable.Range(0, columns).Select(c => (string)rows.GetCellContent(row, c).Object).ToArray();
 
-        // Tab 3 = activities per slot, 2 = times per day (tab 1, shift types per day, builds the
-        // same grids). The employee grid beside every view: id, hours, days worked, days off,
+        // Activities per slot, times per day (Shift Types, shift types per day, builds the same
+        // grids). The employee grid beside every view: id, hours, days worked, days off,
         // paid minutes (twice), then the totals row; the timeline's cover grid has one line per
         // task (both days' Desk requirements) plus totals, the day views' cover grid one summary
         // line.
         [Theory]
-        [InlineData(3, 2)]
-        [InlineData(2, 1)]
-        public async Task EachViewListsTheEmployeesWithTheirTotals(int tab, int coverLines)
+        [InlineData("Activities", 2)]
+        [InlineData("Times", 1)]
+        public async Task EachViewListsTheEmployeesWithTheirTotals(string tab, int coverLines)
         {
             RosterViewModel view = await OpenAsync();
 
-            view.ShowTab((SearchScopeKind)tab);
+            ShowView(tab);
 
             RowSet employees = view.ActiveView.GetNavigator.RowSets[1];
             Assert.Equal(3, employees.RowCount);
@@ -84,7 +75,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync(Problem.Replace("</Employees>", "<Employee ID=\"E3\" Contract=\"C\"/></Employees>"));
 
-            view.ShowTab(SearchScopeKind.Two);
+            ShowView("Times");
 
             ITableLayout layout = view.ActiveView.GetMetrics;
             App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
@@ -100,7 +91,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             string post = "<Requirement Task=\"T2\" Day=\"0\" From=\"0\" To=\"3\" Min=\"2\" Weight=\"10\"/><Requirement Task=\"T2\" Day=\"1\" From=\"0\" To=\"3\" Min=\"2\" Weight=\"10\"/>";
             RosterViewModel view = await OpenAsync(Problem.Replace("<Task ID=\"T1\" Label=\"Desk\"/>", "<Task ID=\"T1\" Label=\"Desk\"/><Task ID=\"T2\" Label=\"Post\"/>").Replace("</Cover>", post + "</Cover>"));
-            view.ShowTab(SearchScopeKind.Three);
+            ShowView("Activities");
             CoverGridBase cover = view.ActiveView.GetSelection;
             RowSet lines = cover.RowSets[1];
             Assert.Equal(new[] { "Desk", "8", "Post", "16", "", "24" }, Enumerable.Range(0, 3).SelectMany(r => Row(lines, r, 3).Skip(1)).ToArray());
@@ -118,13 +109,13 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         public async Task AssigningATaskToSelectedSlotsMakesAShift()
         {
             RosterViewModel view = await OpenAsync();
-            view.ShowTab(SearchScopeKind.Three);
+            ShowView("Activities");
             App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.GetPane;
             D.RuleSet e2 = view.GetSolver().GetSchedule().RuleSets[1];
             Assert.Equal(40, view.Model.GetTimeLimitSeconds());
 
-            Select(timeline, 4, 7, 1);
-            timeline.AssignActivityToSelection(view.GetSolver().GetSchedule().GetDays().GetActivity(0));
+            main.Select(timeline, 1, 4, 7);
+            main.CellMenu(timeline, 1, 5, "T1");
 
             Assert.Equal(new[] { 0, 0, 0, 0 }, e2.ColumnActivities.Skip(4).ToArray());
             Assert.NotNull(e2.DayAssignments[1]);
@@ -138,23 +129,16 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         public async Task NoActivityUnassignsOnlyTheSelectedSlots()
         {
             RosterViewModel view = await OpenAsync();
-            view.ShowTab(SearchScopeKind.Three);
+            ShowView("Activities");
             App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.GetPane;
             D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
             int off = view.GetSolver().GetSchedule().UnassignedIndex;
 
-            Select(timeline, 1, 2, 0);
-            timeline.TableContext();
+            main.Select(timeline, 0, 1, 2);
+            main.CellMenu(timeline, 0, 2, "No activity");
 
             Assert.Equal(new[] { 0, off, off, 0 }, e1.ColumnActivities.Take(4).ToArray());
             Assert.NotNull(e1.DayAssignments[0]);
-        }
-
-        private static void Select(RosterViewerLib.SimpleFramework.Controls.VirtualTable table, int firstColumn, int lastColumn, int row)
-        {
-            TableSelectionBox box = new TableSelectionBox(default(SRect), default(SRect), firstColumn, lastColumn, 0, table);
-            box.Rows.Add(row);
-            SelectionBoxManager.Current.ShowSelectionBox(box);
         }
 
         // "Unassign all" in the day view (ClearRosterMenuItem -> ShiftMenuActions.ClearDragState)
@@ -167,21 +151,21 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         public async Task UnassignAllInTheDayViewKeepsOnlyFrozenDays(bool freeze, bool unfreeze, double penalty, string hours)
         {
             RosterViewModel view = await OpenAsync();
-            view.ShowTab(SearchScopeKind.Two);
+            ShowView("Times");
             App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
             Assert.Equal(40, view.Model.GetTimeLimitSeconds());
             if (freeze)
             {
-                Select(days, 0, 0, 0);
-                days.ResetVisualState();
+                main.Select(days, 0, 0, 0);
+                main.CellMenu(days, 0, 0, "Freeze");
             }
             if (unfreeze)
             {
-                Select(days, 0, 0, 0);
-                days.RedrawVisuals();
+                main.Select(days, 0, 0, 0);
+                main.CellMenu(days, 0, 0, "Unfreeze");
             }
 
-            days.ClearDragState();
+            main.CellMenu(days, 1, 1, "Unassign all");
 
             Assert.Equal(penalty, view.Model.GetTimeLimitSeconds());
             Assert.Equal(new[] { "Totals", hours }, Row(view.ActiveView.GetNavigator.RowSets[1], 2, 2));
@@ -194,13 +178,13 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync(Problem.Replace("<SlotMinutes>60</SlotMinutes>", "<SlotMinutes>30</SlotMinutes>"));
 
-            Task run = ((SolutionComparison)window.currentRosterPanel).ReloadAsync();
-            App.Solver.Dialogs.SolverSettingsDialog settings = window.children.OfType<App.Solver.Dialogs.SolverSettingsDialog>().Last();
+            main.ClickCentre(window.ais.Items[10]);
+            App.Solver.Dialogs.SolverSettingsDialog settings = await main.Shown<App.Solver.Dialogs.SolverSettingsDialog>();
             settings.TimeLimitBox.Text = "10";
             settings.SeedBox.Text = "1";
             settings.MaxShiftLengthBox.Text = "60";
-            settings.Close(WindowResult.OK);
-            await run;
+            main.ClickButton(settings, "OK");
+            await main.Shown<MessageDialog>();
 
             Assert.Equal(2, view.GetSolver().GetSchedule().RuleSets.Single(r => r.DayAssignments[1] != null).DayAssignments[1].GetColumnCount());
         }
@@ -211,12 +195,12 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         public async Task RemovingTheSelectedShiftFreesItsSlots()
         {
             RosterViewModel view = await OpenAsync();
-            view.ShowTab(SearchScopeKind.One);
+            ShowView("Shift Types");
             App.Solver.Dialogs.ShiftMenuActions days = (App.Solver.Dialogs.ShiftMenuActions)view.ActiveView.GetPane;
             D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
 
-            Select(days, 0, 1, 0);
-            days.DeleteSelectedAssignments();
+            main.Select(days, 0, 0, 1);
+            main.CellMenu(days, 0, 1, "Remove shift");
 
             Assert.Null(e1.DayAssignments[0]);
             Assert.All(e1.ColumnActivities, task => Assert.Equal(view.GetSolver().GetSchedule().UnassignedIndex, task));
