@@ -6,6 +6,7 @@ using CoverGrid;
 using Optimization;
 using Rostering;
 using RosterViewer.Tests.Constraints;
+using RosterViewer.Tests.MenuToolbar;
 using RosterViewer.Tests.SimpleFrameworkCore;
 using RosterViewer.Tests.Viewer;
 using RosterViewerLib;
@@ -52,15 +53,6 @@ namespace RosterViewer.Tests.AppCore
                 "<Roster><SchedulingPeriodFile>p.xml</SchedulingPeriodFile><Employee ID=\"E1\"><Assign><Day>0</Day><Shift>D</Shift></Assign></Employee></Roster>");
         }
 
-        /// <summary>
-        /// A point near the top left corner of a cell, clear of its shift boxes, on the main window.
-        /// </summary>
-        private static SPoint Cell(ActionQueue grid, int row, int day, double dx = 2, double dy = 2)
-        {
-            ITableLayout layout = grid.TableContext.GetMetrics;
-            return new SPoint(grid.Container.X + layout.GetRowTop(day) + dx, grid.Container.Y + layout.GetColumnX(row) + dy);
-        }
-
         private static string Selected()
         {
             TableSelectionBox box = (TableSelectionBox)SelectionBoxManager.Current.Box;
@@ -72,12 +64,12 @@ namespace RosterViewer.Tests.AppCore
         /// </summary>
         private void ClickAndDrag(ActionQueue grid)
         {
-            SPoint cell = Cell(grid, 1, 4);
+            SPoint cell = MainWindowUnderMouse.Cell(grid, 1, 4);
             surface.Input.Press(cell.X, cell.Y);
             surface.Input.Release(cell.X, cell.Y);
             Assert.Equal("1 x 4..4", Selected());
 
-            SPoint from = Cell(grid, 0, 5), to = Cell(grid, 2, 1);
+            SPoint from = MainWindowUnderMouse.Cell(grid, 0, 5), to = MainWindowUnderMouse.Cell(grid, 2, 1);
             surface.Input.Drag(from.X, from.Y, to.X, to.Y);
             surface.Input.Release(to.X, to.Y);
             Assert.Equal("0,1,2 x 1..5", Selected());
@@ -107,7 +99,7 @@ namespace RosterViewer.Tests.AppCore
         public async Task AutoRosterShiftIsNotDragged()
         {
             ActionQueue grid = await OpenAutoRosterAsync();
-            SPoint shift = Cell(grid, 0, 0, 14, 16), target = Cell(grid, 1, 0, 14, 16);
+            SPoint shift = MainWindowUnderMouse.Cell(grid, 0, 0, 14, 16), target = MainWindowUnderMouse.Cell(grid, 1, 0, 14, 16);
 
             surface.Input.Drag(shift.X, shift.Y, target.X, target.Y);
 
@@ -126,7 +118,7 @@ namespace RosterViewer.Tests.AppCore
         public async Task AutoRosterDayMenuListsTheMovesOfTheDay()
         {
             ActionQueue grid = await OpenAutoRosterAsync();
-            SPoint cell = Cell(grid, 1, 4);
+            SPoint cell = MainWindowUnderMouse.Cell(grid, 1, 4);
             surface.Input.RightClick(cell.X, cell.Y);
             SimpleContextMenu menu = window.children.OfType<SimpleContextMenu>().Single();
             int item = menu.Items.FindIndex(i => i.Header == "Find assignments...");

@@ -118,7 +118,8 @@ namespace RosterViewer.Tests.MenuToolbar
         internal void ClickMenuItem(string header)
         {
             SimpleContextMenu menu = Window.children.OfType<SimpleContextMenu>().Last();
-            int row = menu.Items.Where(i => i.IsVisible).ToList().FindIndex(i => i.Header?.StartsWith(header) == true);
+            List<SimpleMenuItem> shown = menu.Items.Where(i => i.IsVisible).ToList();
+            int row = shown.IndexOf(shown.Single(i => i.Header?.StartsWith(header) == true));
             double x = menu.Container.X + menu.BoundingBox.X + 20;
             double y = Enumerable.Range(0, (int)(menu.Container.Y + menu.BoundingBox.Bottom)).First(y => menu.GetRowAt(new SPoint(x, y)) == row);
             Surface.Input.Press(x, y);
@@ -128,7 +129,36 @@ namespace RosterViewer.Tests.MenuToolbar
         /// <summary>
         /// Clicks the button of a window that has the label (a dialog's OK).
         /// </summary>
-        internal void ClickButton(SimpleFrameworkElement window, string label) => ClickCentre(All(window).OfType<SimpleButton>().First(b => b.Label == label));
+        internal void ClickButton(SimpleFrameworkElement window, string label) => ClickCentre(All(window).OfType<SimpleButton>().Single(b => b.Label == label));
+
+        /// <summary>
+        /// A point near the top left corner of a grid cell, clear of its shift boxes, on the main window.
+        /// </summary>
+        internal static SPoint Cell(ActionQueue grid, int row, int column, double dx = 2, double dy = 2)
+        {
+            ITableLayout layout = grid.TableContext.GetMetrics;
+            return new SPoint(grid.Container.X + layout.GetRowTop(column) + dx, grid.Container.Y + layout.GetColumnX(row) + dy);
+        }
+
+        /// <summary>
+        /// Drags over the cells of a row from the first column to the last.
+        /// </summary>
+        internal void Select(ActionQueue grid, int row, int first, int last)
+        {
+            SPoint from = Cell(grid, row, first), to = Cell(grid, row, last);
+            Surface.Input.Drag(from.X, from.Y, to.X, to.Y);
+            Surface.Input.Release(to.X, to.Y);
+        }
+
+        /// <summary>
+        /// Right-clicks the cell, then clicks the item of its menu whose header starts with the text.
+        /// </summary>
+        internal void CellMenu(ActionQueue grid, int row, int column, string header)
+        {
+            SPoint cell = Cell(grid, row, column);
+            Surface.Input.RightClick(cell.X, cell.Y);
+            ClickMenuItem(header);
+        }
 
         /// <summary>
         /// Drags over days first..last of a row of the roster grid and right-clicks the selection.
@@ -136,11 +166,9 @@ namespace RosterViewer.Tests.MenuToolbar
         internal void OpenCellMenu(int row, int first, int last)
         {
             ActionQueue grid = Window.currentRosterPanel.GetDocument().ActiveView.GetPane;
-            ITableLayout layout = grid.TableContext.GetMetrics;
-            double x1 = grid.Container.X + layout.GetRowTop(first) + 2, x2 = grid.Container.X + layout.GetRowTop(last) + 2, y = grid.Container.Y + layout.GetColumnX(row) + 2;
-            Surface.Input.Drag(x1, y, x2, y);
-            Surface.Input.Release(x2, y);
-            Surface.Input.RightClick(x1, y);
+            Select(grid, row, first, last);
+            SPoint cell = Cell(grid, row, first);
+            Surface.Input.RightClick(cell.X, cell.Y);
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using App.Solver.Dialogs;
@@ -13,63 +12,6 @@ using Scheduling;
 
 namespace RosterViewer.Tests.Viewer
 {
-    /// <summary>
-    /// The mouse on a roster grid, its cell menu and the dialogs of the jobs started there.
-    /// </summary>
-    internal static class GridMouse
-    {
-        /// <summary>
-        /// A point near the top left corner of a grid cell, clear of its shift boxes, on the main window.
-        /// </summary>
-        internal static SPoint Cell(ActionQueue grid, int row, int column, double dx = 2, double dy = 2)
-        {
-            ITableLayout layout = grid.TableContext.GetMetrics;
-            return new SPoint(grid.Container.X + layout.GetRowTop(column) + dx, grid.Container.Y + layout.GetColumnX(row) + dy);
-        }
-
-        /// <summary>
-        /// Drags over the cells of a row from the first column to the last.
-        /// </summary>
-        internal static void Select(this MainWindowUnderMouse main, ActionQueue grid, int row, int first, int last)
-        {
-            SPoint from = Cell(grid, row, first), to = Cell(grid, row, last);
-            main.Surface.Input.Drag(from.X, from.Y, to.X, to.Y);
-            main.Surface.Input.Release(to.X, to.Y);
-        }
-
-        /// <summary>
-        /// Right-clicks the cell, then clicks the item of its menu whose header starts with the text.
-        /// </summary>
-        internal static void CellMenu(this MainWindowUnderMouse main, ActionQueue grid, int row, int column, string header)
-        {
-            SPoint cell = Cell(grid, row, column);
-            main.Surface.Input.RightClick(cell.X, cell.Y);
-            main.ClickMenuItem(header);
-        }
-
-        /// <summary>
-        /// Clicks the item of the open menu whose header starts with the text.
-        /// </summary>
-        internal static void ClickMenuItem(this MainWindowUnderMouse main, string header)
-        {
-            SimpleContextMenu menu = main.Window.children.OfType<SimpleContextMenu>().Last();
-            List<SimpleMenuItem> shown = menu.Items.Where(i => i.IsVisible).ToList();
-            int item = shown.IndexOf(shown.Single(i => i.Header != null && i.Header.StartsWith(header)));
-            double x = menu.Container.X + menu.BoundingBox.X + 5;
-            double y = Enumerable.Range(0, 2000).First(y => menu.GetRowAt(new SPoint(x, y)) == item) + 5;
-            main.Surface.Input.Press(x, y);
-            main.Surface.Input.Release(x, y);
-        }
-
-        /// <summary>
-        /// Clicks the button of a window that bears the label.
-        /// </summary>
-        internal static void ClickButton(this MainWindowUnderMouse main, SimpleFrameworkElement window, string label)
-        {
-            main.ClickCentre(MainWindowUnderMouse.All(window).OfType<SimpleButton>().Single(b => b.Label == label));
-        }
-    }
-
     /// <summary>
     /// The ScheduleSolver roster panel as the window opens it (problem and solution through the
     /// loader): freezing and unfreezing a day from the cell menu, Unassign all (ClearDragState),
