@@ -259,8 +259,7 @@ namespace Rostering2
           double num2 = 0.0;
           if (num != 0)
           {
-            // Hard and Disabled both score 0.0 here. Any kind not listed, such as the Exponential
-            // set by Relax, only logs a warning and stores 0.0.
+            // Hard and Disabled both score 0.0 here. Any kind not listed only logs a warning and stores 0.0.
             if (Function == RosterConstraint.ConstraintKind.Linear)
               num2 = Weight * num;
             else if (Function == RosterConstraint.ConstraintKind.Quadratic)
@@ -311,11 +310,11 @@ namespace Rostering2
       }
       internal override bool Relax(double d)
       {
-        // Only a Hard requirement can be relaxed. It becomes Exponential with weight d, and
+        // Only a Hard requirement can be relaxed. It becomes Linear with weight d, and
         // relaxed records that Restore should return it to Hard.
         if (this.Function == RosterConstraint.ConstraintKind.Constraint)
         {
-          this.Function = RosterConstraint.ConstraintKind.Exponential;
+          this.Function = RosterConstraint.ConstraintKind.Linear;
           this.Weight = d;
           this.relaxed = true;
           this.PreCalculateScores();
@@ -331,7 +330,7 @@ namespace Rostering2
           // The current kind is saved before any change, so Revert can undo this attempt.
           this.previousFunction = this.Function;
           // Tightens to Hard only when the current weight exceeds d and the kind is a soft one.
-          // Exponential, Hard and Disabled are never tightened here.
+          // Hard and Disabled are never tightened here.
           if (Dbl.GT(this.Weight, d))
           {
               if (this.Function == RosterConstraint.ConstraintKind.Linear || Function == RosterConstraint.ConstraintKind.Quadratic || this.Function == RosterConstraint.ConstraintKind.Constant)
@@ -373,12 +372,12 @@ namespace Rostering2
       }
       private static int KindRank(RosterConstraint.ConstraintKind ld)
       {
-        // Gives each kind a rank for ordering. Linear and any unlisted kind rank 0.
+        // Gives each kind a rank for ordering. Any unlisted kind ranks 0.
         switch (ld)
         {
           case RosterConstraint.ConstraintKind.Quadratic:
             return 8;
-          case RosterConstraint.ConstraintKind.Exponential:
+          case RosterConstraint.ConstraintKind.Linear:
             return 6;
           case RosterConstraint.ConstraintKind.Constant:
             return 4;

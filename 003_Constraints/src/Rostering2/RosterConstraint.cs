@@ -63,7 +63,6 @@ namespace Rostering2
       Constant = 2,
       Constraint = 3,
       ConditionalVar = 4,
-      Exponential = 5,
     }
 
     internal enum OptimizationSense

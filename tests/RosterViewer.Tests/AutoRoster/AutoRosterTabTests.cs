@@ -44,14 +44,20 @@ namespace RosterViewer.Tests.AutoRoster
     {
         private const string Contract = "<MaxTot value=\"5\" shift=\"$\" weight=\"10\"/>";
 
+        /// <summary>
+        /// Hard contract rules (no weight) and a D wanted each day: E1 DDD--D-, E2 ---DD-D keeps them all.
+        /// </summary>
         [Theory]
         [InlineData(0, "Algorithm : VDS 3.11")]
         [InlineData(1, "Solution is optimal")]
-        public async Task SolveDialogRunsTheChosenSolverAndCopiesItsRosterBack(int algorithm, string solverName)
+        public async Task SolveDialogRunsTheChosenSolverAndCopiesItsFeasibleRosterBack(int algorithm, string solverName)
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            Roster roster = ((Scheduler)(await main.OpenAsync("")).GetPane).GetRoster();
-            Assert.Equal(150, roster.GetTotalPenalty());
+            string cover = "<CoverRequirements>" + string.Concat(new[] { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" }.Select(day =>
+                "<CoverReq><Day>" + day + "</Day><Cover><Shift>D</Shift><Min weight=\"100\">1</Min></Cover></CoverReq>")) + "</CoverRequirements>";
+            GridBuilder grid = await main.OpenAsync("", "<MaxTot value=\"4\" shift=\"$\"/><MaxSeq value=\"3\" shift=\"$\"/><MinTot value=\"1\" shift=\"$\"/>", cover);
+            Roster roster = ((Scheduler)grid.GetPane).GetRoster();
+            Assert.Equal(700, roster.GetTotalPenalty());
 
             main.ClickCentre(main.Window.aiS.Items[1]);
             main.ClickMenuItem("Solve");
@@ -64,6 +70,7 @@ namespace RosterViewer.Tests.AutoRoster
             MessageDialog finished = await main.Shown<MessageDialog>();
 
             Assert.Equal(0, roster.GetTotalPenalty());
+            Assert.True(roster.IsFeasible());
             Assert.Contains(solverName, finished.GetMessage());
         }
 

@@ -56,10 +56,10 @@ namespace RosterViewer.Tests.MenuToolbar
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", savedConfigHome);
         }
 
-        internal async Task<GridBuilder> OpenAsync(string assignments)
+        internal async Task<GridBuilder> OpenAsync(string assignments, string contract = "<MaxTot value=\"5\" shift=\"$\" weight=\"10\"/>", string cover = AutoRoster.AutoRosterTab.Cover)
         {
             string dir = ViewerFiles.TempDir();
-            ViewerFiles.Write(dir, "p.xml", RosterFiles.Problem("<MaxTot value=\"5\" shift=\"$\" weight=\"10\"/>", AutoRoster.AutoRosterTab.Cover));
+            ViewerFiles.Write(dir, "p.xml", RosterFiles.Problem(contract, cover));
             Assert.True(await Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", RosterFiles.Solution(assignments)), null, SearchResultKindN.Default));
             return Window.currentRosterPanel.GetDocument().ActiveView;
         }
