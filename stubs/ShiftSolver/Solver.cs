@@ -407,7 +407,7 @@ namespace D
         public string D() => after;
     }
 
-    /// <summary>Compares two rosters, pairing employees by id.</summary>
+    /// <summary>Compares two rosters, pairing employees by id, over the days both have.</summary>
     public static class cf
     {
         public static ComparisonResult A(SolverInput first, SolverInput second)
@@ -418,7 +418,7 @@ namespace D
             foreach (RuleSet ruleSet in left.RuleSets)
             {
                 RuleSet match = right.RuleSets.FirstOrDefault(r => r.Flags.vi == ruleSet.Flags.vi);
-                for (int day = 0; match != null && day < days.DayCount; day++)
+                for (int day = 0; match != null && day < Math.Min(days.DayCount, right.GetDays().DayCount); day++)
                 {
                     string before = ShiftText(days, ruleSet, day), after = ShiftText(right.GetDays(), match, day);
                     if (before != after)

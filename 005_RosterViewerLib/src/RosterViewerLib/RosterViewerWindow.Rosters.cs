@@ -111,6 +111,8 @@ namespace RosterViewerLib
             ais.ViewMode = SearchPhaseKind.Fourth;
             if (!openingAnother)
             {
+                openedFile = null;
+                openedProblemFile = null;
                 ShowStartPage();
                 Refresh();
             }

@@ -250,5 +250,32 @@ namespace RosterViewer.Tests.MenuToolbar
             Assert.Equal("60", main.Clipboard.Clipboard);
             Assert.Equal("", box.Text);
         }
+
+        // Toolbar Reload opens the files of the roster shown again (a new panel with the solution's
+        // shift, listed once among the recent rosters); after the menu bar's close button it opens
+        // nothing and the start page stays.
+        [Fact]
+        public async Task ToolbarReloadOpensTheRosterShownAgainAndNothingAfterClose()
+        {
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            await main.OpenAsync("E1:0D");
+            RosterTabBase shown = main.Window.currentRosterPanel;
+
+            main.ClickCentre(main.Window.ais.Items[0]);
+            for (int i = 0; i < 300 && main.Window.currentRosterPanel == shown; i++)
+            {
+                await Task.Delay(10);
+            }
+
+            Assert.NotSame(shown, main.Window.currentRosterPanel);
+            Assert.Equal("D------", RosterFiles.Shifts(((Scheduler)main.Window.currentRosterPanel.GetDocument().ActiveView.GetPane).GetRoster(), "E1"));
+            Assert.Single(RosterViewerWindow.Settings.RecentRosters);
+
+            main.ClickCentre(main.Window.aiS.Items[4]);
+            main.ClickCentre(main.Window.ais.Items[0]);
+            await Task.Delay(500);
+
+            Assert.Null(main.Window.currentRosterPanel);
+        }
     }
 }

@@ -161,29 +161,6 @@ namespace RosterViewer.Tests.Viewer
         }
 
         /// <summary>
-        /// Reload opens the files of the roster shown again (a new panel over the same problem and
-        /// solution); closing brings the start page back.
-        /// </summary>
-        [Fact]
-        public async Task ReloadOpensTheSameFilesAgainAndCloseShowsTheStartPage()
-        {
-            (DiskFile first, DiskFile second, DiskFile opened) = Write(Engine.AutoRoster, Files.ProblemAndSolution);
-            Assert.True(await window.OpenFileAsync(first, second, SearchResultKindN.Default));
-            RosterTabBase shown = window.currentRosterPanel;
-
-            await window.F();
-
-            Assert.NotSame(shown, window.currentRosterPanel);
-            Assert.True(WorksTheSolution(window.currentRosterPanel.GetSettings()));
-            Assert.Single(RosterViewerWindow.Settings.RecentRosters);
-
-            window.CloseRoster();
-
-            Assert.Null(window.currentRosterPanel);
-            Assert.Equal(RosterViewerWindow.ProgramTitle, window.Title);
-        }
-
-        /// <summary>
         /// A solution whose problem file is not there opens nothing, and every engine's log writer
         /// the load redirected is given back.
         /// </summary>

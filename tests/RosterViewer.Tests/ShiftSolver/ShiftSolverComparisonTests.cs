@@ -54,17 +54,19 @@ namespace RosterViewer.Tests.ShiftSolverFiles
     [Collection("SimpleFramework")]
     public class ShiftSolverComparisonTests
     {
-        // Tools > Compare Saved Solutions... on two files: E1's shift grows from three slots to four:
-        // the Desk at 11:00 is covered (removed) and E1 breaks MaxShiftLength (added); E2's
-        // one-slot shift breaks MinShiftLength in both (neither).
+        // Tools > Compare Saved Solutions... on two files, the first of a problem one day longer (the
+        // day both have is compared): E1's shift grows from three slots to four: the Desk at 11:00
+        // is covered (removed) and E1 breaks MaxShiftLength (added); E2's one-slot shift breaks
+        // MinShiftLength in both (neither).
         [Fact]
         public async Task ComparingTwoSolutionsListsEachViolationAddedOrRemovedOnce()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
             string dir = ViewerFiles.TempDir();
             ViewerFiles.Write(dir, "p.xml", ShiftFiles.Problem);
+            ViewerFiles.Write(dir, "p2.xml", ShiftFiles.Problem.Replace("<Days>1</Days>", "<Days>2</Days>"));
             string e2 = "<Employee ID=\"E2\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1\"/></Employee></ShiftSolverSolution>";
-            DiskFile first = ViewerFiles.Write(dir, "first.xml", ShiftFiles.OneLongShift.Replace("T1 T1 T1 T1", "T1 T1 T1").Replace("</ShiftSolverSolution>", e2));
+            DiskFile first = ViewerFiles.Write(dir, "first.xml", ShiftFiles.OneLongShift.Replace("p.xml", "p2.xml").Replace("T1 T1 T1 T1", "T1 T1 T1").Replace("</ShiftSolverSolution>", e2));
             DiskFile second = ViewerFiles.Write(dir, "second.xml", ShiftFiles.OneLongShift.Replace("</ShiftSolverSolution>", e2));
             Assert.True(await main.Window.OpenFileAsync(first, null, SearchResultKindN.Default));
 

@@ -335,9 +335,9 @@ namespace App.Solver.Dialogs
                         this.dragState = ActionQueue.DragState.Moving;
                         this.virtualTableDragAction = VirtualTableDragAction.None;
                     }
-                    // Only a left press is marked handled; other buttons fall through to the base
-                    // table.
-                    if (e.LeftButton == SimpleMouseButtonState.Pressed)
+                    // Only a left press that starts a move is marked handled; others fall through to
+                    // the base table.
+                    if (this.IsSelectionDragEnabled && e.LeftButton == SimpleMouseButtonState.Pressed)
                     {
                         e.Handled = true;
                         return;
