@@ -7,39 +7,31 @@ using Optimization;
 using Rostering;
 using RosterViewer.Tests.Constraints;
 using RosterViewer.Tests.MenuToolbar;
-using RosterViewer.Tests.SimpleFrameworkCore;
 using RosterViewer.Tests.Viewer;
-using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
 
 namespace RosterViewer.Tests.AppCore
 {
     /// <summary>
-    /// The mouse on the roster grids of a main window 1200 by 800 that opened a week for three
+    /// The mouse on the roster grids of the harness's main window that opened a week for three
     /// employees E1..E3 (rows 0..2); days 3 and on lie past the employee count.
     /// </summary>
     [Collection("SimpleFramework")]
-    public class GridSelectionTests
+    public class GridSelectionTests : IDisposable
     {
         private const string Employees = "<Employees><Employee ID=\"E1\"><ContractID>C</ContractID></Employee><Employee ID=\"E2\"><ContractID>C</ContractID></Employee>"
             + "<Employee ID=\"E3\"><ContractID>C</ContractID></Employee></Employees>";
 
-        private readonly TestSurface surface = new TestSurface();
-        private readonly RosterViewerWindow window;
+        private readonly MainWindowUnderMouse main = new MainWindowUnderMouse();
 
-        public GridSelectionTests()
-        {
-            RosterViewerWindow.Settings = new ApplicationUserSettings();
-            window = new RosterViewerWindow();
-        }
+        public void Dispose() => main.Dispose();
 
         private async Task<ActionQueue> OpenAsync(string problem, string solution)
         {
             string dir = ViewerFiles.TempDir();
-            Assert.True(await window.OpenFileAsync(ViewerFiles.Write(dir, "p.xml", problem), ViewerFiles.Write(dir, "s.xml", solution), SearchResultKindN.Default));
-            window.Redraw(new SPoint(0, 0), new SSize(1200, 800));
-            return window.currentRosterPanel.GetDocument().ActiveView.GetPane;
+            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "p.xml", problem), ViewerFiles.Write(dir, "s.xml", solution), SearchResultKindN.Default));
+            return main.Window.currentRosterPanel.GetDocument().ActiveView.GetPane;
         }
 
         /// <summary>
@@ -65,13 +57,13 @@ namespace RosterViewer.Tests.AppCore
         private void ClickAndDrag(ActionQueue grid)
         {
             SPoint cell = MainWindowUnderMouse.Cell(grid, 1, 4);
-            surface.Input.Press(cell.X, cell.Y);
-            surface.Input.Release(cell.X, cell.Y);
+            main.Surface.Input.Press(cell.X, cell.Y);
+            main.Surface.Input.Release(cell.X, cell.Y);
             Assert.Equal("1 x 4..4", Selected());
 
             SPoint from = MainWindowUnderMouse.Cell(grid, 0, 5), to = MainWindowUnderMouse.Cell(grid, 2, 1);
-            surface.Input.Drag(from.X, from.Y, to.X, to.Y);
-            surface.Input.Release(to.X, to.Y);
+            main.Surface.Input.Drag(from.X, from.Y, to.X, to.Y);
+            main.Surface.Input.Release(to.X, to.Y);
             Assert.Equal("0,1,2 x 1..5", Selected());
         }
 
@@ -101,10 +93,10 @@ namespace RosterViewer.Tests.AppCore
             ActionQueue grid = await OpenAutoRosterAsync();
             SPoint shift = MainWindowUnderMouse.Cell(grid, 0, 0, 14, 16), target = MainWindowUnderMouse.Cell(grid, 1, 0, 14, 16);
 
-            surface.Input.Drag(shift.X, shift.Y, target.X, target.Y);
+            main.Surface.Input.Drag(shift.X, shift.Y, target.X, target.Y);
 
             Assert.Null(SimpleInputManager.Current.MouseCaptureElement);
-            surface.Input.Release(target.X, target.Y);
+            main.Surface.Input.Release(target.X, target.Y);
             Roster roster = ((Scheduler)grid).GetRoster();
             Assert.Equal("D------", RosterFiles.Shifts(roster, "E1"));
             Assert.Equal("-------", RosterFiles.Shifts(roster, "E2"));
@@ -118,17 +110,10 @@ namespace RosterViewer.Tests.AppCore
         public async Task AutoRosterDayMenuListsTheMovesOfTheDay()
         {
             ActionQueue grid = await OpenAutoRosterAsync();
-            SPoint cell = MainWindowUnderMouse.Cell(grid, 1, 4);
-            surface.Input.RightClick(cell.X, cell.Y);
-            SimpleContextMenu menu = window.children.OfType<SimpleContextMenu>().Single();
-            int item = menu.Items.FindIndex(i => i.Header == "Find assignments...");
-            double x = menu.Container.X + menu.BoundingBox.X + 5;
-            double y = Enumerable.Range(0, 800).First(y => menu.GetRowAt(new SPoint(x, y)) == item);
 
-            surface.Input.Press(x, y);
-            surface.Input.Release(x, y);
+            main.CellMenu(grid, 1, 4, "Find assignments...");
 
-            AssignmentsWindow found = window.children.OfType<AssignmentsWindow>().Single();
+            AssignmentsWindow found = main.Window.children.OfType<AssignmentsWindow>().Single();
             RowSet moves = ((ScrollableTable)found.children.OfType<SimpleBorder>().Single().Child).Table.tableDataSource.RowSets[1];
             string friday = new DateTime(2024, 1, 5).ToString("d");
             Assert.Equal(new[] { "E1", "E2", "E3" }.Select(e => e + Environment.NewLine + "Assign D on " + friday),

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using App.Solver.Dialogs;
 using CoverGrid;
 using Rostering;
 using RosterViewer.Tests.Constraints;
@@ -17,10 +18,11 @@ namespace RosterViewer.Tests.AppCore
         public async Task OffUnassignsTheSelection()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            Roster roster = ((Scheduler)(await main.OpenAsync("E1:0D 1D 2E")).GetPane).GetRoster();
+            ActionQueue grid = (await main.OpenAsync("E1:0D 1D 2E")).GetPane;
+            Roster roster = ((Scheduler)grid).GetRoster();
 
-            main.OpenCellMenu(0, 1, 2);
-            main.ClickMenuItem("Off");
+            main.Select(grid, 0, 1, 2);
+            main.CellMenu(grid, 0, 1, "Off");
 
             Assert.Equal("D------", RosterFiles.Shifts(roster, "E1"));
         }
@@ -33,23 +35,24 @@ namespace RosterViewer.Tests.AppCore
         public async Task FrozenDaysKeepTheirShifts()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            Roster roster = ((Scheduler)(await main.OpenAsync("E1:0D 1D|E2:0E")).GetPane).GetRoster();
-            main.OpenCellMenu(0, 1, 1);
-            main.ClickMenuItem("Freeze");
+            ActionQueue grid = (await main.OpenAsync("E1:0D 1D|E2:0E")).GetPane;
+            Roster roster = ((Scheduler)grid).GetRoster();
+            main.Select(grid, 0, 1, 1);
+            main.CellMenu(grid, 0, 1, "Freeze");
 
-            main.OpenCellMenu(0, 0, 2);
-            main.ClickMenuItem("E");
+            main.Select(grid, 0, 0, 2);
+            main.CellMenu(grid, 0, 0, "E");
             Assert.Equal("EDE----", RosterFiles.Shifts(roster, "E1"));
 
-            main.OpenCellMenu(0, 0, 2);
-            main.ClickMenuItem("Unassign all");
+            main.Select(grid, 0, 0, 2);
+            main.CellMenu(grid, 0, 0, "Unassign all");
             Assert.Equal("-D-----", RosterFiles.Shifts(roster, "E1"));
             Assert.Equal("-------", RosterFiles.Shifts(roster, "E2"));
 
-            main.OpenCellMenu(0, 1, 1);
-            main.ClickMenuItem("Unfreeze");
-            main.OpenCellMenu(0, 1, 1);
-            main.ClickMenuItem("Unassign all");
+            main.Select(grid, 0, 1, 1);
+            main.CellMenu(grid, 0, 1, "Unfreeze");
+            main.Select(grid, 0, 1, 1);
+            main.CellMenu(grid, 0, 1, "Unassign all");
             Assert.Equal("-------", RosterFiles.Shifts(roster, "E1"));
         }
     }

@@ -119,10 +119,11 @@ namespace RosterViewer.Tests.AutoRoster
         public async Task ShiftMenuAssignsTheSelectedCellsAsOneUndoableEdit()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            Roster roster = ((Scheduler)(await main.OpenAsync("")).GetPane).GetRoster();
+            ActionQueue grid = (await main.OpenAsync("")).GetPane;
+            Roster roster = ((Scheduler)grid).GetRoster();
 
-            main.OpenCellMenu(0, 0, 1);
-            main.ClickMenuItem("D");
+            main.Select(grid, 0, 0, 1);
+            main.CellMenu(grid, 0, 0, "D");
             Assert.Equal("DD-----", RosterFiles.Shifts(roster, "E1"));
             Assert.Equal(0, roster.GetTotalPenalty());
 
@@ -130,8 +131,8 @@ namespace RosterViewer.Tests.AutoRoster
             Assert.Equal("-------", RosterFiles.Shifts(roster, "E1"));
             Assert.Equal(150, roster.GetTotalPenalty());
 
-            main.OpenCellMenu(0, 0, 1);
-            main.ClickMenuItem("Redo");
+            main.Select(grid, 0, 0, 1);
+            main.CellMenu(grid, 0, 0, "Redo");
             Assert.Equal("DD-----", RosterFiles.Shifts(roster, "E1"));
         }
 

@@ -44,11 +44,11 @@ namespace RosterViewer.Tests.BranchAndPrice
         [InlineData(ThreeOnMonday, "E1:0D|E2:0D", 130.0)]
         [InlineData(TwoNursesOnMonday, "E1:0D|E2:0D", 130.0)]
         [InlineData(TwoInTheAfternoon, "E1:0D|E2:0E", 0.0)]
-        [InlineData(ScoringTests.OneInTuesdaysNight, "E1:0N", 0.0)]
-        public void LowerBoundIsNeverAboveAKnownSolution(string sections, string known, double optimum)
+        [InlineData(ScoringTests.OneInTuesdaysNight, "E1:0N", 0.0, RosterFiles.NightShift)]
+        public void LowerBoundIsNeverAboveAKnownSolution(string sections, string known, double optimum, string addedShift = "")
         {
             RosterFiles.CaptureLog();
-            string problem = Nurses(RosterFiles.Problem("", sections)).Replace("</ShiftTypes>", RosterFiles.NightShift + "</ShiftTypes>");
+            string problem = Nurses(RosterFiles.Problem("", sections)).Replace("</ShiftTypes>", addedShift + "</ShiftTypes>");
             Roster solution = RosterFiles.Schedule(problem, known);
             Assert.Equal(optimum, solution.GetTotalPenalty(), 6);
             Roster start = RosterFiles.Schedule(problem, "E2:3E");

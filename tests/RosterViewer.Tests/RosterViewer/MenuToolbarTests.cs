@@ -85,15 +85,6 @@ namespace RosterViewer.Tests.MenuToolbar
         }
 
         /// <summary>
-        /// Clicks a row of the open menu (menu items are 22 high).
-        /// </summary>
-        internal void ClickMenuRow(int row)
-        {
-            SimpleContextMenu menu = Window.children.OfType<SimpleContextMenu>().Last();
-            Click(menu, menu.BoundingBox.X + 20, menu.BoundingBox.Y + 11 + 22 * row);
-        }
-
-        /// <summary>
         /// The last window of a kind the main window shows, waited for while a job runs.
         /// </summary>
         internal async Task<T> Shown<T>() where T : SimpleFrameworkElement
@@ -159,17 +150,6 @@ namespace RosterViewer.Tests.MenuToolbar
             Surface.Input.RightClick(cell.X, cell.Y);
             ClickMenuItem(header);
         }
-
-        /// <summary>
-        /// Drags over days first..last of a row of the roster grid and right-clicks the selection.
-        /// </summary>
-        internal void OpenCellMenu(int row, int first, int last)
-        {
-            ActionQueue grid = Window.currentRosterPanel.GetDocument().ActiveView.GetPane;
-            Select(grid, row, first, last);
-            SPoint cell = Cell(grid, row, first);
-            Surface.Input.RightClick(cell.X, cell.Y);
-        }
     }
 
     [Collection("SimpleFramework")]
@@ -215,7 +195,7 @@ namespace RosterViewer.Tests.MenuToolbar
             await main.OpenAsync("");
 
             main.ClickCentre(main.Window.aiS.Items[1]);
-            main.ClickMenuRow(1);
+            main.ClickMenuItem("List Possible Improvements");
             FindImprovementsWindow settings = await main.Shown<FindImprovementsWindow>();
             settings.MaxChangesBox.Text = "1";
             settings.Close(WindowResult.OK);
@@ -237,7 +217,7 @@ namespace RosterViewer.Tests.MenuToolbar
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
             await main.OpenAsync("");
             main.ClickCentre(main.Window.ais.Items[11]);
-            main.ClickMenuRow(0);
+            main.ClickMenuItem("Solve");
             SimpleTextBox box = (await main.Shown<SolverSettingsWindow>()).TimeLimitTextBox;
 
             double left = box.Container.X + box.BoundingBox.X, right = left + box.BoundingBox.Width, y = box.Container.Y + box.BoundingBox.Y + box.BoundingBox.Height / 2;
@@ -245,7 +225,7 @@ namespace RosterViewer.Tests.MenuToolbar
             main.Surface.Input.Drag(right - 2, y, left + 2, y);
             main.Surface.Input.Release(left + 2, y);
             main.Surface.Input.RightClick(right - 6, y);
-            main.ClickMenuRow(0);
+            main.ClickMenuItem("Cut");
 
             Assert.Equal("60", main.Clipboard.Clipboard);
             Assert.Equal("", box.Text);

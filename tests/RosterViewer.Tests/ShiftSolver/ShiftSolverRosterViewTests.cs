@@ -27,7 +27,6 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         private const string Solution = "<ShiftSolverSolution><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"/></Employee></ShiftSolverSolution>";
 
         private readonly MainWindowUnderMouse main = new MainWindowUnderMouse();
-        private RosterViewerWindow window => main.Window;
 
         public void Dispose() => main.Dispose();
 
@@ -35,14 +34,14 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             string dir = ViewerFiles.TempDir();
             ViewerFiles.Write(dir, "p.xml", problem);
-            Assert.True(await window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", Solution), null, SearchResultKindN.Default));
-            return ((SolutionComparison)window.currentRosterPanel).Reset();
+            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", Solution), null, SearchResultKindN.Default));
+            return ((SolutionComparison)main.Window.currentRosterPanel).Reset();
         }
 
         /// <summary>
         /// Shows a view through its toolbar button.
         /// </summary>
-        private void ShowView(string label) => main.ClickCentre(window.ais.Items.OfType<ToolBarButton>().Single(b => b.Label == label && b.IsVisible));
+        private void ShowView(string label) => main.ClickCentre(main.Window.ais.Items.OfType<ToolBarButton>().Single(b => b.Label == label && b.IsVisible));
 
         private static string[] Row(RowSet rows, int row, int columns) => Enumerable.Range(0, columns).Select(c => (string)rows.GetCellContent(row, c).Object).ToArray();
 
@@ -178,7 +177,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync(Problem.Replace("<SlotMinutes>60</SlotMinutes>", "<SlotMinutes>30</SlotMinutes>"));
 
-            main.ClickCentre(window.ais.Items[10]);
+            main.ClickCentre(main.Window.ais.Items[10]);
             App.Solver.Dialogs.SolverSettingsDialog settings = await main.Shown<App.Solver.Dialogs.SolverSettingsDialog>();
             settings.TimeLimitBox.Text = "10";
             settings.SeedBox.Text = "1";

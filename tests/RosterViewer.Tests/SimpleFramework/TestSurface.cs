@@ -186,7 +186,7 @@ namespace RosterViewer.Tests.SimpleFrameworkCore
 
         internal TestSurface()
         {
-            // the main window keeps its settings (and a lower bound its result files) under XDG_CONFIG_HOME
+            // the main window keeps its settings under XDG_CONFIG_HOME
             if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
             {
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("rv-config").FullName);
