@@ -84,19 +84,19 @@ namespace RosterViewer.Tests.AppCore
         }
 
         /// <summary>
-        /// No AutoRoster move takes a shift to another cell, so pressing on E1's Monday shift and
-        /// moving onto E2's Monday starts no drag (the grid does not take the mouse).
+        /// No AutoRoster move takes a shift to another cell, so a drag that starts on E1's Monday
+        /// shift selects the cells up to E3's Thursday, as one from an empty cell does, and moves nothing.
         /// </summary>
         [Fact]
-        public async Task AutoRosterShiftIsNotDragged()
+        public async Task AutoRosterDragFromAShiftSelectsTheCells()
         {
             ActionQueue grid = await OpenAutoRosterAsync();
-            SPoint shift = MainWindowUnderMouse.Cell(grid, 0, 0, 14, 16), target = MainWindowUnderMouse.Cell(grid, 1, 0, 14, 16);
+            SPoint shift = MainWindowUnderMouse.Cell(grid, 0, 0, 14, 16), target = MainWindowUnderMouse.Cell(grid, 2, 3);
 
             main.Surface.Input.Drag(shift.X, shift.Y, target.X, target.Y);
-
-            Assert.Null(SimpleInputManager.Current.MouseCaptureElement);
             main.Surface.Input.Release(target.X, target.Y);
+
+            Assert.Equal("0,1,2 x 0..3", Selected());
             Roster roster = ((Scheduler)grid).GetRoster();
             Assert.Equal("D------", RosterFiles.Shifts(roster, "E1"));
             Assert.Equal("-------", RosterFiles.Shifts(roster, "E2"));
