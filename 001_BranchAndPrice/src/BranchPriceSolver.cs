@@ -26,6 +26,7 @@ namespace BranchAndPrice
         private EventHandler<Rostering.RosterEventArgs> progressHandler ;
         private Rostering.IHandler logger;
         private System.Threading.ManualResetEvent stopEvent ;
+        private System.Threading.CancellationToken solveToken;
 
         private int _maxThreads = 1;
 
@@ -53,7 +54,18 @@ namespace BranchAndPrice
         {
             // Cancellation only sets the stop flag; the branch loops see it at their next check.
             cancellationToken.Register(() => this.SetStopRequested(true));
-            return System.Threading.Tasks.Task.Run<string>(() => this.Solve(instance));
+            return System.Threading.Tasks.Task.Run<string>(() =>
+            {
+                this.solveToken = cancellationToken;
+                try
+                {
+                    return this.Solve(instance);
+                }
+                finally
+                {
+                    this.solveToken = System.Threading.CancellationToken.None;
+                }
+            });
         }
 
         public string Solve(Rostering.Roster forSpecification)
@@ -61,7 +73,7 @@ namespace BranchAndPrice
             // Remember the spec and reset temporary variables
             this.model = forSpecification;
             this.minShiftChanges = 0;
-            this.stopped = false;
+            this.stopped = this.solveToken.IsCancellationRequested;
             int rows;
             int initialColCount;
             int numberOfCols;
