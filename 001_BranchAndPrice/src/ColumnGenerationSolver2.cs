@@ -226,7 +226,18 @@ namespace BranchAndPrice
       {
         // The saved files also read cgProblem, so they must be written before DeleteModel disposes
         // it.
-        SaveResultFiles(model, solutionStr);
+        try
+        {
+          SaveResultFiles(model, solutionStr);
+        }
+        catch (IOException e)
+        {
+          System.Console.WriteLine("Unable to save results: " + e.Message);
+        }
+        catch (UnauthorizedAccessException e)
+        {
+          System.Console.WriteLine("Unable to save results: " + e.Message);
+        }
       }
 
       DateTime endTime = DateTime.UtcNow;
