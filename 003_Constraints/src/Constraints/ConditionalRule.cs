@@ -65,12 +65,13 @@ namespace Constraints
     }
 
     /// <summary>
-    /// MatchedIndices is computed from VariableIndex values already present on the leaves, before
-    /// this call binds them. The expressions must therefore have been bound earlier for the list to
-    /// reflect the new map.
+    /// MatchedIndices is computed from VariableIndex values on the leaves after this call binds
+    /// them, so the list reflects the new map.
     /// </summary>
     internal bool Bind(Dictionary<string, int> variables)
     {
+      bool bound = Condition.Bind(variables) && Consequence.Bind(variables);
+
       List<int> matched = new List<int>(variables.Count);
       foreach (KeyValuePair<string, int> kp in variables) {
         int index = kp.Value;
@@ -80,10 +81,7 @@ namespace Constraints
       }
       MatchedIndices = matched.ToArray();
 
-      if (!Condition.Bind(variables)) {
-        return false;
-      }
-      return Consequence.Bind(variables);
+      return bound;
     }
 
     public override string ToString()
