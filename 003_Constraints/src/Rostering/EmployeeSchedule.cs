@@ -446,7 +446,7 @@ namespace Rostering {
             // An unknown section stops parsing of the remaining sections; the violations already
             // collected are still returned.
             Rostering2.ConsoleWriter.WriteLine("Warning: Unexpected element '" + xml_reader.Name + "'.");
-            break;
+            return list;
           }
         }
         xml_reader.ReadEndElement();
