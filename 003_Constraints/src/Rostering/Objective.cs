@@ -94,7 +94,7 @@ namespace Rostering {
         /// in the subtraction. Ties are broken by name, then by contract index.
         /// </summary>
         public int CompareTo(Objective other) {
-            int byScope = ScopePriority(ScopeLevel) - ScopePriority(other.ScopeLevel);
+            int byScope = ScopePriority(other.ScopeLevel) - ScopePriority(ScopeLevel);
             if (byScope != 0) {
                 return byScope;
             }
