@@ -445,10 +445,12 @@ namespace Rostering
 						if (toggle)
 						{
 							currentBuffer = bufferA;
+							previousBuffer = bufferB;
 						}
 						else
 						{
 							currentBuffer = bufferB;
+							previousBuffer = bufferA;
 						}
 						toggle = !toggle;
 						currentBuffer.Size = 1;
