@@ -1264,7 +1264,7 @@ namespace Rostering
 							bool hit = evaluator.IsSatisfiedAt(anchor);
 							double previous = evaluator.Scores[anchor];
 							double penalty = 0.0;
-							if (hit)
+							if (hit && !evaluator.Constraint.IsHard)
 							{
 								penalty = evaluator.Constraint.Weight;
 							}
