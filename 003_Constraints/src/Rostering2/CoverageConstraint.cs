@@ -650,9 +650,10 @@ namespace Rostering2
 					}
 				}
 
-				// Stores a full total that later incremental calls to PenaltyUpTo adjust, though
-				// CellValues is not filled here.
-				permObj.WindowTotals[i] = ctVal;
+				// Clears the cached total and cells, so that the full rescoring at the end refills
+				// CellValues, WindowTotals and PendingPenalty for later incremental calls.
+				permObj.WindowTotals[i] = 0.0;
+				Array.Clear(permObj.CellValues[i], 0, permObj.CellValues[i].Length);
 
 				for (int j = 0; j < ctInfo.Terms.Length; ++j)
 				{
@@ -843,6 +844,7 @@ namespace Rostering2
 					}
 				}
 			}
+			this.Penalty(parameter);
 			return report ? sb.ToString() : null;
 		}
 
