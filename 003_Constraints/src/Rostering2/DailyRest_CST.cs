@@ -144,8 +144,9 @@ namespace Rostering2
       Calendar calendar = schedule.Person.Calendar;
       bool multipleShifts = schedule.Person.HasCombinationRules;
 
-      // A day start other than midnight lets a day's rest reach into its neighbours
-      int fromDay = state.UsesDayStart && iFromDI > 0 ? iFromDI - 1 : iFromDI;
+      // The previous day's rest can depend on this day's shifts (next-day exceptions or a day
+      // start other than midnight), so the day before the range is rescored when it exists.
+      int fromDay = iFromDI > 0 ? iFromDI - 1 : iFromDI;
       // A day's rest can depend on the following day's shifts, so one extra day is rescored when
       // it exists.
       int toDay = iToDI + 1 < calendar.DayCount ? iToDI + 1 : iToDI;
