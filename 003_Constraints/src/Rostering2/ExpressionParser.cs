@@ -1378,7 +1378,7 @@ namespace Rostering2 {
                                 {
                                         position++;
                                 }
-                                if (start == position)
+                                if (text[start] == ']')
                                 {
                                         return null;
                                 }
