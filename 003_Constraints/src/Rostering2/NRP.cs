@@ -293,6 +293,7 @@ namespace Rostering2
 			catch (Exception exception)
 			{
 				Logger.Log("Error: " + exception.Message);
+				return null;
 			}
 			return new Roster(problem);
 		}
