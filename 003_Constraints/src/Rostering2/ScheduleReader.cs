@@ -187,14 +187,14 @@ namespace Rostering2
             }
 
             this.readSolution = new ScheduleSolution(schedulingPeriodFile);
-            readSolution.FoundBy = algorithm;
+            readSolution.FoundBy = foundBy;
             readSolution.PeriodFile = penalty;
             readSolution.DateFound = dateTime;
             readSolution.CpuName = cPU;
-            readSolution.Algorithm = system;
+            readSolution.Algorithm = algorithm;
             readSolution.Comment = dateFound;
-            readSolution.CpuTime = foundBy;
-            readSolution.SystemName = cpuTime;
+            readSolution.CpuTime = cpuTime;
+            readSolution.SystemName = system;
 
             // The loop ends at the closing Roster tag or at a Violations element, so anything
             // after Violations is never read.
