@@ -69,7 +69,8 @@ namespace App.Solver.Dialogs
                     var dayDescriptor = days.Days[i];
                     int hoursInDay = dayDescriptor.GetColumnCount();
 
-                    for (int j = 0; j < hoursInDay; j++)
+                    int j;
+                    for (j = 0; j < hoursInDay; j++)
                     {
                         // Only borders at or right of the tile's left edge are drawn; earlier ones
                         // still advance the running x so later positions stay correct.
@@ -98,7 +99,7 @@ namespace App.Solver.Dialogs
 
                     }
 
-                    if (Layout.SeparatorAfter[i])
+                    if (Layout.SeparatorAfter[i] && j >= hoursInDay - 1)
                     {
                         // The separator line sits a separator width right of the day's last hour
                         // boundary, and the running x then skips the separator band.
