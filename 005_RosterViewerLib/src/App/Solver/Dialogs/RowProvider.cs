@@ -1118,6 +1118,11 @@ internal class RowProvider : ActionQueue
 		// Fixed days are frozen over their whole range.
 		if (rowVisuals.FixedDays[columnIndex] != null)
 		{
+			if (rowVisuals.Frozen == null)
+			{
+				rowVisuals.Frozen = new bool[GetRosterDays().ColumnCount];
+			}
+
 			RosterDay dayRange = GetRosterDays().Days[columnIndex];
 			int endCol = dayRange.FirstColumn + dayRange.GetColumnCount();
 			for (int colIdx = dayRange.FirstColumn; colIdx < endCol; colIdx++)
