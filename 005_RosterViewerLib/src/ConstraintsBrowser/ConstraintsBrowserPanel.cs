@@ -72,6 +72,7 @@ namespace ConstraintsBrowser
         {
             if (item == null)
             {
+                currentItem = null;
                 ClearDetails();
                 return;
             }
