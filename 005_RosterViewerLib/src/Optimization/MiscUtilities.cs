@@ -76,16 +76,15 @@ namespace Optimization {
                 aQueryString = aQueryString.Substring(
                     aQueryString.IndexOf('?') + 1
                 );
-            aQueryString = Uri.UnescapeDataString(aQueryString);
 
             string[] parts = Regex.Split(aQueryString, "&");
 
             for (int i = 0; i < parts.Length; i++) {
                 string[] _parts = Regex.Split(parts[i], "=");
                 if (_parts.Length == 2)
-                    _filter.Add(_parts[0], _parts[1]);
+                    _filter.Add(Uri.UnescapeDataString(_parts[0]), Uri.UnescapeDataString(_parts[1]));
                 else
-                    _filter.Add(_parts[0], string.Empty);
+                    _filter.Add(Uri.UnescapeDataString(_parts[0]), string.Empty);
             }
 
             return _filter;
