@@ -64,17 +64,18 @@ internal class SimpleButton : SimpleFrameworkElement
 	}
 
 	/// <summary>
-	/// A click fires on any mouse-up over the button, even when it is disabled. Neither this nor
-	/// the Return key checks IsEnabled.
+	/// A click fires on a mouse-up over the button, but only when it is enabled. The Return key
+	/// behaves the same way.
 	/// </summary>
 	protected override void OnMouseUp(object sender, SimpleMouseButtonEventArgs e)
 	{
-		OnClick(new SimpleRoutedEventArgs());
+		if (IsEnabled)
+			OnClick(new SimpleRoutedEventArgs());
 	}
 
 	protected override void OnKeyUp(object sender, SimpleKeyEventArgs e)
 	{
-		if (e.Key == SKey.Return)
+		if (e.Key == SKey.Return && IsEnabled)
 		{
 			OnClick(new SimpleRoutedEventArgs());
 		}
@@ -87,12 +88,13 @@ internal class SimpleButton : SimpleFrameworkElement
 
 	protected override void OnDraw(SPoint oldOrigin, SSize oldContainerSize, SPoint newOrigin, SSize newContainerSize)
 	{
-		// A hidden button returns before clearing, so visuals from its last draw are left in
-		// place.
-		if (!IsVisible)
-			return;
-
+		// Visuals from the last draw are cleared first, so a hidden button leaves nothing behind.
 		ClearDrawingVisuals();
+		if (!IsVisible)
+		{
+			boundingBox = new SRect(0, 0, 0, 0);
+			return;
+		}
 
 		var drawingVisual = new SDrawingVisualWrapper();
 		IDrawingContext drawingContext = drawingVisual.RenderOpen();
