@@ -113,10 +113,10 @@ namespace RosterViewerLib.SimpleFramework.Controls
                 Console.WriteLine("Warning: Tab to be removed is not in Tabs list.");
             }
 
-            // When the removed tab was first (index 0) or not found (-1), newIdx is negative and
-            // the selection is cleared. It does not move to the next tab. For example, removing
-            // tab 2 of [a,b,c] selects b.
-            int newIdx = index - 1;
+            // When the removed tab was first (index 0), the tab that followed it is selected. When
+            // it was not found (-1), newIdx is negative and the selection is cleared. For example,
+            // removing tab 2 of [a,b,c] selects b.
+            int newIdx = index == 0 ? 0 : index - 1;
 
             // Find another tab that will selected, if current tab is selected and is removed.
             if (SelectedItem == item)
