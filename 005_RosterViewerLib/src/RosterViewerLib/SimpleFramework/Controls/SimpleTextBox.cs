@@ -241,9 +241,11 @@ namespace RosterViewerLib.SimpleFramework.Controls
 		/// </summary>
 		protected override void OnDraw(SPoint oldOrigin, SSize oldContainerSize, SPoint newOrigin, SSize newContainerSize)
 		{
-			// The old height is kept so the caret line, whose length depends on the height, is
-			// rebuilt only when the height actually changes.
+			// The old bounds are kept so the caret line, whose position and length depend on them,
+			// is rebuilt only when they actually change.
 			double actualHeight = this.ActualHeight;
+			double actualLeft = this.ActualLeft;
+			double actualTop = this.ActualTop;
 			(SVector svector, SSize ssize) tuple = LayoutFunctions.CalculateOffsetAndSize(this.Margin, this.HorizontalAlignment, this.Width, base.Container.Width, this.VerticalAlignment, this.Height, base.Container.Height);
 			SVector item = tuple.svector;
 			SSize item2 = tuple.ssize;
@@ -261,7 +263,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			this.UpdateBorderVisual();
 			this.UpdateTextVisual();
 			this.TranslateText(this.CaretPos);
-			if (DoubleTolerance.AreNotEqual(actualHeight, this.ActualHeight))
+			if (DoubleTolerance.AreNotEqual(actualHeight, this.ActualHeight) || DoubleTolerance.AreNotEqual(actualLeft, this.ActualLeft) || DoubleTolerance.AreNotEqual(actualTop, this.ActualTop))
 			{
 				this.CreateCaretVisual();
 			}
@@ -1039,7 +1041,7 @@ namespace RosterViewerLib.SimpleFramework.Controls
 			if (flag)
 			{
 				string text = await iData.GetTextDataAsync();
-				string s = new StringReader(text).ReadLine();
+				string s = new StringReader(text).ReadLine() ?? "";
 				TextSelectionBox selectionBox = this.GetSelectionBox();
 				if (selectionBox != null)
 				{
