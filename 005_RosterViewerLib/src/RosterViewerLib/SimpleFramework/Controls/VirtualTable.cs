@@ -973,9 +973,9 @@ namespace RosterViewerLib.SimpleFramework.Controls
 						{
 							AddCellVisuals(tile, row, col);
 						}
-						// Tiles run top to bottom, so once a tile's bottom is at or above the
+						// Tiles run top to bottom, so once a tile's bottom is at or below the
 						// cell's bottom, no later tile can overlap the cell.
-						if(cellBottomEdge >= tileBottomEdge)
+						if(cellBottomEdge <= tileBottomEdge)
 						{
 							break;
 						}
