@@ -30,11 +30,12 @@ namespace RosterViewerLib.SimpleFramework.Threading {
             // Calling Start again while a loop is running starts a second loop that also ticks,
             // because nothing guards against reentry.
             this.stopped = false;
+            int generation = this.generation;
             do {
                 await Task.Delay(this.Interval);
                 // Checked after the delay so a Stop issued while waiting suppresses the pending
                 // Tick.
-                if (stopped) {
+                if (stopped || generation != this.generation) {
                     break;
                 }
                 Tick?.Invoke(this, EventArgs.Empty);
@@ -44,11 +45,13 @@ namespace RosterViewerLib.SimpleFramework.Threading {
         }
         internal void Stop() {
             this.stopped = true;
+            this.generation++;
         }
         /// <summary>
         /// Starts as true so Stop before Start is harmless.
         /// </summary>
         bool stopped = true;
+        int generation;
         /// <summary>
         /// The default interval is one second. It is read at each iteration, so changes apply to
         /// the next wait.
