@@ -1404,8 +1404,7 @@ namespace App.Rules
 		}
 
 		/// <summary>
-		/// Handles Min, Max and the obsolete Range. Any other element is neither read nor skipped,
-		/// so the caller's loop would see it again.
+		/// Handles Min, Max and the obsolete Range. Any other element is logged and skipped.
 		/// </summary>
 		internal static void ReadTimeRangeElement(XmlReader reader, SchedulingPeriod period, List<TimeConstraintInput> constraints, bool isStart, bool warnObsolete, string parentName)
 		{
@@ -1428,6 +1427,8 @@ namespace App.Rules
 				ReadTimeRange(reader, period, constraints, isStart);
 				return;
 			}
+			Log.Write("Warning: Unknown element <" + reader.Name + "> (" + DescribePosition(reader) + ").");
+			SkipElement(reader);
 		}
 
 		private static void ReadTimeRange(XmlReader reader, SchedulingPeriod period, List<TimeConstraintInput> constraints, bool isStart)
