@@ -372,7 +372,7 @@ namespace App.Rules
         internal void Assign(ScheduleSolution solution)
         {
 
-            Dictionary<string, (Employee employee, List<TimeBlock> dateTasks)> dateMap = new Dictionary<string, (Employee, List<TimeBlock>)>();
+            Dictionary<(Employee, string), (Employee employee, List<TimeBlock> dateTasks)> dateMap = new Dictionary<(Employee, string), (Employee, List<TimeBlock>)>();
             foreach (AssignmentRequest request in this.requests)
             {
                 string date = request.ShiftKey;
@@ -395,10 +395,9 @@ namespace App.Rules
                     Log.Write("Warning: Unable to assign unknown Task ID: " + taskId + ".");
                     continue;
                 }
-                // Grouping is by shift key alone; the employee stored is the one from the first
-                // request with that key, and later requests with the same key only add their
-                // tasks.
-                if (dateMap.TryGetValue(date, out var dateInfo))
+                // Grouping is by employee and shift key; later requests for the same employee
+                // and key only add their tasks.
+                if (dateMap.TryGetValue((employee, date), out var dateInfo))
                 {
                     // A task requested twice for the same shift key is kept only once.
                     if (!dateInfo.Item2.Contains(task))
@@ -408,15 +407,15 @@ namespace App.Rules
                 }
                 else
                 {
-                    dateMap.Add(date, (employee, new List<TimeBlock> { task }));
+                    dateMap.Add((employee, date), (employee, new List<TimeBlock> { task }));
                 }
             }
-            foreach (KeyValuePair<string, (Employee employee, List<TimeBlock> dateTasks)> value in dateMap)
+            foreach (KeyValuePair<(Employee, string), (Employee employee, List<TimeBlock> dateTasks)> value in dateMap)
             {
                 // Starts one past the last day index so that any pending task lowers it; the new
                 // shift's day becomes the earliest day among its unassigned tasks.
                 int make = solution.Problem.DayCount;
-                string date = value.Key;
+                string date = value.Key.Item2;
                 (Employee employee, List<TimeBlock> dateTasks) = value.Value;
                 Employee atom = employee;
                 List<TimeBlock> pendingTasks = new List<TimeBlock>(); // tasks of this shift that are not assigned yet
