@@ -310,7 +310,7 @@ namespace Constraints
 					}
 
 					// Remove the existing values
-					workload -= subTot.Buckets[geIndex][index - ws.FirstDay];
+					workload -= Math.Max(subTot.Buckets[geIndex][index - ws.FirstDay], 0.0);
 
 					// Get the workload contribution for each day
 					double nat;
@@ -322,8 +322,8 @@ namespace Constraints
 					{
 						nat = schedule.GetWorkload(index, ws.ResourceIndex);
 					}
-					// Non-positive workload is not added but is still stored in the bucket, so it
-					// is subtracted again on a later pass.
+					// Non-positive workload is not added but is still stored in the bucket, and it
+					// is not subtracted again on a later pass.
 					if (nat > 0.0)
 					{
 						workload += nat;
