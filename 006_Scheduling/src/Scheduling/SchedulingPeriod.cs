@@ -86,9 +86,9 @@ namespace Scheduling
 
 		internal bool IsInPeriod(DateTime date)
 		{
-			// Both ends are inclusive and compared to the tick, so a time later on EndDate itself
-			// counts as outside.
-			return date.Ticks >= StartDate.Ticks && date.Ticks <= EndDate.Ticks;
+			// The start is inclusive and the whole of EndDate counts as inside, matching the
+			// constructor and day index.
+			return date.Ticks >= StartDate.Ticks && date.Ticks < EndDate.AddHours(24).Ticks;
 		}
 
 		internal bool IsValidDay(int day)
