@@ -8,7 +8,7 @@ namespace XmlHtmlFormatter
             double seconds = millis % 60;
             if (minutes > 0)
             {
-                return minutes + "h" + seconds.ToString("00.0");
+                return minutes + "m" + seconds.ToString("00.0");
             }
             return seconds.ToString("0.0");
         }

@@ -106,7 +106,7 @@ namespace RosterViewer.Tests.XmlHtmlFormatter
 
         [Theory]
         [InlineData(59.5, "59.5")]
-        [InlineData(125, "2h05.0")]
+        [InlineData(125, "2m05.0")]
         public void FormatDurationSplitsOffWholeSixties(double value, string expected)
         {
             CultureInfo saved = CultureInfo.CurrentCulture;
