@@ -146,7 +146,7 @@ namespace BranchAndPrice
             // Cancellation goes through the Stopped property, so the local search engine is told
             // as well.
             token.Register(() => { Stopped = true; });
-            return Task.Run(() => { return Solve(roster, bound); });
+            return Task.Run(() => { return Solve(roster, bound, token); });
         }
 
         public string Solve(Roster roster)
@@ -154,7 +154,7 @@ namespace BranchAndPrice
             return Solve(roster, 0.0);
         }
 
-        public string Solve(Roster roster, double bound)
+        public string Solve(Roster roster, double bound, CancellationToken token = default)
         {
             startTime = DateTime.UtcNow;
             if (UseTimeLimit)
@@ -167,7 +167,7 @@ namespace BranchAndPrice
             LowerBound = 0.0;
             Rostering.Calendar problem = roster.problem;
             RelaxationBound = 0.0;
-            stopped = false;
+            stopped = token.IsCancellationRequested;
             stageText = "Current stage: Building initial solution";
             LocalImprovements = 0;
             bestRoster = null;
