@@ -45,7 +45,7 @@ namespace BranchAndPrice
       // The registration only raises the stop flag. The solve loop has to poll IsStopRequested to
       // actually end early.
       cancellationToken.Register(() => this.IsStopRequested = true);
-      return Task.Run(() => this.SolveToText(model));
+      return Task.Run(() => this.Solve(model, cancellationToken).Key);
     }
 
     /// <summary>
@@ -61,14 +61,19 @@ namespace BranchAndPrice
     internal System.Threading.Tasks.Task<NameValuePair> SolveAsync(Roster model, CancellationToken cancellationToken)
     {
       cancellationToken.Register(() => this.IsStopRequested = true);
-      return Task.Run(() => this.Solve(model));
+      return Task.Run(() => this.Solve(model, cancellationToken));
     }
 
     public NameValuePair Solve(Roster model)
     {
+      return this.Solve(model, CancellationToken.None);
+    }
+
+    internal NameValuePair Solve(Roster model, CancellationToken cancellationToken)
+    {
       // Cleared on entry so that a stop request left over from an earlier run does not end this
       // one at once.
-      this.isStopRequested = false;
+      this.isStopRequested = cancellationToken.IsCancellationRequested;
       List<string> outputStr;
       List<string> unimplementedFeatureStr;
       int noOfEmployees;
