@@ -254,14 +254,13 @@ namespace Candidates
         }
 
         /// <summary>
-        /// A stop is requested when the token is cancelled. SolveWithBudget clears stopRequested
-        /// when it starts. A cancellation before the task body runs is therefore lost. The
+        /// A stop is requested when the token is cancelled, also before the task body runs. The
         /// registration is never disposed.
         /// </summary>
         internal Task<Solution> SolveAsyncWithTimeout(Solution solution, double target, CancellationToken cancellationToken)
         {
             cancellationToken.Register(() => SetStopRequested(true));
-            return Task.Run(() => SolveWithBudget(solution, target));
+            return Task.Run(() => SolveWithBudget(solution, target, cancellationToken));
         }
 
         internal Solution SolveProblem(SchedulingPeriod problem)
@@ -285,7 +284,7 @@ namespace Candidates
         /// loop ends on a stop request, the iteration limit, the time limit, or reaching the
         /// target. The best of the current and best-ever solutions is returned.
         /// </summary>
-        internal Solution SolveWithBudget(Solution input, double target)
+        internal Solution SolveWithBudget(Solution input, double target, CancellationToken cancellationToken = default)
         {
             ScheduleSolution current = input.Solver.Clone();
             startTime = DateTime.UtcNow;
@@ -294,9 +293,9 @@ namespace Candidates
             // ReportProgress lets the first report through at once.
             lastProgressReport = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, 1));
             random = new Random(GetSeed());
-            // stopRequested starts true in the field and is cleared only here. Because of that, a
-            // cancellation registered before this point has no lasting effect.
-            stopRequested = false;
+            // stopRequested starts true in the field and is cleared only here, unless the token is
+            // already cancelled.
+            stopRequested = cancellationToken.IsCancellationRequested;
             movesTested = 0L;
             iterationCount = 0;
             lastMovesTested = 0L;
