@@ -127,7 +127,7 @@ namespace CoverGrid {
         /// </summary>
         public Task<Optimization.TopNCollector> EvaluateAsync(Rostering.Roster roster, int capacity, CancellationToken cancellationToken) {
             cancellationToken.Register(() => this.SetEnabled(true));
-            return Task.Run<Optimization.TopNCollector>(() => this.Optimize(roster, capacity, 0d));
+            return Task.Run<Optimization.TopNCollector>(() => this.Optimize(roster, capacity, 0d, cancellationToken));
         }
 
         public Optimization.TopNCollector Evaluate(Rostering.Roster roster, int capacity) {
@@ -139,7 +139,7 @@ namespace CoverGrid {
         /// is changed only temporarily during the search, and the collector is sorted before it is
         /// returned.
         /// </summary>
-        internal Optimization.TopNCollector Optimize(Rostering.Roster roster, int capacity, double targetPenalty) {
+        internal Optimization.TopNCollector Optimize(Rostering.Roster roster, int capacity, double targetPenalty, CancellationToken cancellationToken = default) {
             this.searchStart = DateTime.UtcNow;
             if (this.UseTimeLimit)
                 this.deadline = DateTime.UtcNow.AddMilliseconds(Convert.ToDouble(this.TimeLimitMs));
@@ -190,7 +190,7 @@ namespace CoverGrid {
             // The seed comes from the clock, so the hash keys differ between runs. recordedHashes
             // is recreated below, so no hash carries over from one Optimize call to the next.
             Random random = new Random((int)DateTime.UtcNow.Ticks);
-            this.stopped = false;
+            this.stopped = cancellationToken.IsCancellationRequested;
             this.evaluationCount = 0;
             Rostering.Calendar schedule = roster.problem;
             // The array is sized shiftCount + 1 so that roster.DO can be used as an index. noShift
