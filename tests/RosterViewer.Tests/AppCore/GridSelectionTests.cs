@@ -119,5 +119,23 @@ namespace RosterViewer.Tests.AppCore
             Assert.Equal(new[] { "E1", "E2", "E3" }.Select(e => e + Environment.NewLine + "Assign D on " + friday),
                 Enumerable.Range(0, moves.RowCount).Select(r => (string)moves.GetCellContent(r, 0).Object).OrderBy(t => t));
         }
+
+        /// <summary>
+        /// Preview on a move that "Find assignments..." lists (a shift on Monday for an empty roster,
+        /// no working time allowed) does the move, reports it and undoes it: the roster keeps its penalty of 0.
+        /// </summary>
+        [Fact]
+        public async Task AutoRosterPreviewOfAMoveLeavesTheRosterItsPenalty()
+        {
+            ActionQueue grid = await OpenAsync(RosterFiles.Problem("<Workload><TimeUnits><Max><Count>0</Count><Weight>1</Weight></Max></TimeUnits></Workload>"), RosterFiles.Solution("E1:"));
+            main.CellMenu(grid, 0, 0, "Find assignments...");
+            ReadOnlyTable moves = MainWindowUnderMouse.All(await main.Shown<AssignmentsWindow>()).OfType<ReadOnlyTable>().Single();
+            (double left, double right) = moves.GetColumnContentBounds(5);
+
+            main.Click(moves.Body, (left + right) / 2, moves.Body.GetYCoord(1) / 2);
+
+            await main.Shown<SolutionDifferencesWindow>();
+            Assert.Equal(0.0, ((Scheduler)grid).GetRoster().GetTotalPenalty(), 6);
+        }
     }
 }
