@@ -29,22 +29,29 @@ namespace RosterViewer.Tests.Constraints
             Assert.Equal(5, (RosterFiles.Shifts(roster, "E1") + RosterFiles.Shifts(roster, "E2")).Replace("-", "").Length);
         }
 
-        [Fact]
-        public void SwapSearchKeepsARosterWithNoBetterSwap()
+        [Theory]
+        // Every swap would give E2 a D on a requested day off or leave E1 over its limit.
+        [InlineData("<MaxTot value=\"2\" shift=\"D\" weight=\"10\"/>",
+            "<DayOffRequests><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>0</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>1</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>2</Day></DayOff></DayOffRequests>",
+            "E1:0D 1D 2D", 10.0, "DDD----")]
+        // 12 hours of rest a day (midnight day start) unless D follows: E1's day 2 breaks it (10)
+        // and is a requested day off (5). Giving day 2 to E2 costs 20, as E1's day 1 then breaks
+        // it too; E2 asks for day 1 off (50).
+        [InlineData("<DailyRest weight=\"10\" nextDayException=\"D\">720</DailyRest>",
+            "<DayOffRequests><DayOff weight=\"5\"><EmployeeID>E1</EmployeeID><Day>2</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>1</Day></DayOff></DayOffRequests>",
+            "E1:1D 2D", 15.0, "-DD----")]
+        public void SwapSearchKeepsARosterWithNoBetterSwap(string contract, string sections, string assignments, double penalty, string shifts)
         {
             RosterFiles.CaptureLog();
-            // Every swap would give E2 a D on a requested day off or leave E1 over its limit.
-            Roster roster = RosterFiles.Schedule(RosterFiles.Problem("<MaxTot value=\"2\" shift=\"D\" weight=\"10\"/>",
-                "<DayOffRequests><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>0</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>1</Day></DayOff><DayOff weight=\"50\"><EmployeeID>E2</EmployeeID><Day>2</Day></DayOff></DayOffRequests>"),
-                "E1:0D 1D 2D");
-            Assert.Equal(10.0, roster.GetTotalPenalty(), 6);
+            Roster roster = RosterFiles.Schedule(RosterFiles.Problem(contract, sections), assignments);
+            Assert.Equal(penalty, roster.GetTotalPenalty(), 6);
             SwapOptimizer search = new SwapOptimizer(new StandardSolver(), new SwapFeasibilityChecker(roster.problem), null);
             search.verboseLogging = false;
 
             search.ImproveSimple(roster, "swap", false);
 
-            Assert.Equal(10.0, roster.GetTotalPenalty(), 6);
-            Assert.Equal("DDD----", RosterFiles.Shifts(roster, "E1"));
+            Assert.Equal(penalty, roster.GetTotalPenalty(), 6);
+            Assert.Equal(shifts, RosterFiles.Shifts(roster, "E1"));
         }
     }
 }
