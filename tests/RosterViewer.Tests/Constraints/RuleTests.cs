@@ -53,6 +53,17 @@ namespace RosterViewer.Tests.Constraints
             Assert.Equal(expected, new Formula((global::Constraints.BoolNode)node, zero).Evaluate(roster));
         }
 
+        [Fact]
+        public void RuleOverAOneLetterResourceIsScored()
+        {
+            RosterFiles.CaptureLog();
+            string problem = RosterFiles.Problem("", "<Rules><Rule penalty=\"4\">[E1][0-6][D][R] &lt;= 4</Rule></Rules>")
+                .Replace("<Shift ID=\"D\">", "<Shift ID=\"D\"><Resources><Resource ID=\"R\">2</Resource></Resources>");
+
+            // Resource R of D is 2 a shift: 3 D give 6, more than 4.
+            Assert.Equal(4.0, RosterFiles.Schedule(problem, "E1:0D 1D 2D").GetTotalPenalty(), 6);
+        }
+
         [Theory]
         [InlineData("[E1][0-6][D] >=", "Problem parsing")]
         [InlineData("IF [E1][0-6][D] > 2 TRUE", "THEN expression not found")]
