@@ -246,6 +246,10 @@ namespace App.Solver.Dialogs
             // the whole day as locked.
             if (flags.FixedDays[columnIndex] != null)
             {
+                if (flags.Frozen == null)
+                {
+                    flags.Frozen = new bool[this.NurseCollection.ColumnCount];
+                }
                 RosterDay frozenDay = this.NurseCollection.Days[columnIndex];
                 int frozenEnd = frozenDay.FirstColumn + frozenDay.GetColumnCount();
                 for (int slot = frozenDay.FirstColumn; slot < frozenEnd; slot++)
