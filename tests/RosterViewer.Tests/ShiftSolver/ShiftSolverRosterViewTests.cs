@@ -30,11 +30,11 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
         public void Dispose() => main.Dispose();
 
-        private async Task<RosterViewModel> OpenAsync(string problem = Problem)
+        private async Task<RosterViewModel> OpenAsync(string problem = Problem, string solution = Solution)
         {
             string dir = ViewerFiles.TempDir();
             ViewerFiles.Write(dir, "p.xml", problem);
-            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", Solution), null, SearchResultKindN.Default));
+            Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", solution), null, SearchResultKindN.Default));
             return ((SolutionComparison)main.Window.currentRosterPanel).Reset();
         }
 
@@ -168,6 +168,25 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
             Assert.Equal(penalty, view.Model.GetTimeLimitSeconds());
             Assert.Equal(new[] { "Totals", hours }, Row(view.ActiveView.GetNavigator.RowSets[1], 2, 2));
+        }
+
+        // A shift saved as fixed in the solution file (E1, day 1) freezes its day: the view draws
+        // it frozen (RowProvider / ShiftMenuActions.CreateRowVisual; with 48-slot days the timeline
+        // drawn at opening does not reach day 1) and "Unassign all" keeps it.
+        [Theory]
+        [InlineData("Activities", 4)]
+        [InlineData("Times", 48)]
+        public async Task AShiftFixedInTheSolutionFileStaysThroughUnassignAll(string tab, int slots)
+        {
+            RosterViewModel view = await OpenAsync(Problem.Replace("<SlotsPerDay>4</SlotsPerDay><SlotMinutes>60</SlotMinutes>", "<SlotsPerDay>" + slots + "</SlotsPerDay><SlotMinutes>15</SlotMinutes>"),
+                Solution.Replace("Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"", "Day=\"1\" Start=\"0\" Tasks=\"T1 T1 T1 T1\" Fixed=\"true\""));
+            ShowView(tab);
+            D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
+
+            main.CellMenu(view.ActiveView.GetPane, 1, 0, "Unassign all");
+
+            Assert.Equal(Enumerable.Range(0, 2 * slots).Select(slot => slot >= slots), e1.Flags.Frozen);
+            Assert.NotNull(e1.DayAssignments[1]);
         }
 
         // The solve dialog's max shift length is in minutes: 60 on half-hour slots lets the solver
