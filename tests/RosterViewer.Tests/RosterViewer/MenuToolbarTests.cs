@@ -23,6 +23,14 @@ namespace RosterViewer.Tests.MenuToolbar
     {
         internal object Clipboard;
         public new void ClipboardSetDataObject(object data, bool copy) => Clipboard = data;
+        public new ClipboardDataObject ClipboardGetDataObject() => new ClipboardText { Text = Clipboard as string };
+    }
+
+    internal class ClipboardText : ClipboardDataObject
+    {
+        internal string Text;
+        public override Task<bool> GetTextDataPresentAsync() => Task.FromResult(Text != null);
+        public override Task<string> GetTextDataAsync() => Task.FromResult(Text);
     }
 
     /// <summary>
@@ -211,10 +219,14 @@ namespace RosterViewer.Tests.MenuToolbar
 
         // The time limit (60) of the solve dialog (toolbar Solve menu) selected with the mouse, then
         // Cut from its right-click menu: the press inside the menu leaves the box its focus and selection.
-        [Fact]
-        public async Task TextBoxCutFromItsContextMenuCutsTheSelection()
+        // Paste of an empty clipboard text replaces the selection with nothing.
+        [Theory]
+        [InlineData("Cut", null, "60")]
+        [InlineData("Paste", "", "")]
+        public async Task TextBoxCutFromItsContextMenuCutsTheSelection(string item, string clipboard, string copied)
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            main.Clipboard.Clipboard = clipboard;
             await main.OpenAsync("");
             main.ClickCentre(main.Window.ais.Items[11]);
             main.ClickMenuItem("Solve");
@@ -225,9 +237,9 @@ namespace RosterViewer.Tests.MenuToolbar
             main.Surface.Input.Drag(right - 2, y, left + 2, y);
             main.Surface.Input.Release(left + 2, y);
             main.Surface.Input.RightClick(right - 6, y);
-            main.ClickMenuItem("Cut");
+            main.ClickMenuItem(item);
 
-            Assert.Equal("60", main.Clipboard.Clipboard);
+            Assert.Equal(copied, main.Clipboard.Clipboard);
             Assert.Equal("", box.Text);
         }
 
