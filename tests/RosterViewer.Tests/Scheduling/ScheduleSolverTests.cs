@@ -32,6 +32,7 @@ namespace RosterViewer.Tests.Scheduling
         [Theory]
         [InlineData("task", "Warning: Unable to add Task: 'T9' because the Task is not within the scheduling period.")]
         [InlineData("element", "Warning: Unknown element <Colour>")]
+        [InlineData("limit", "Warning: Unknown element <Colour>")]
         [InlineData("employee", "Warning: Employee ID: 'E7' in FixedAssignments not defined in Employees")]
         public void HarmlessMistakeIsLoggedAndSkipped(string mistake, string expected)
         {
@@ -45,6 +46,10 @@ namespace RosterViewer.Tests.Scheduling
             else if (mistake == "element")
             {
                 contract = "<Colour>red</Colour>";
+            }
+            else if (mistake == "limit")
+            {
+                contract = "<ShiftEndTimes><Colour>red</Colour></ShiftEndTimes>";
             }
             else
             {
