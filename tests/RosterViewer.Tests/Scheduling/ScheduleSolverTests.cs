@@ -252,7 +252,7 @@ namespace RosterViewer.Tests.Scheduling
             string log;
             SchedulingPeriod period = Load(Problem("", Week, "", extra, "", true), out log);
             string path = Path.Combine(TempDir(), "s.xml");
-            File.WriteAllText(path, "<Schedule><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift ID=\"T0\" shiftID=\"A\"/></Employee><Employee ID=\"E2\"><Shift ID=\"T1\"/></Employee></Schedule>");
+            File.WriteAllText(path, "<Schedule><ProblemFile>p.xml</ProblemFile><Employee ID=\"E1\"><Shift ID=\"T0\" shiftID=\"A\"/></Employee><Employee ID=\"E2\"><Shift ID=\"T1\"/><Shift ID=\"T2\" shiftID=\"A\"/></Employee></Schedule>");
 
             ShiftAssigner assigner = new ScheduleReader().LoadFile(path);
             Assert.Equal("p.xml", assigner.Name);
@@ -261,6 +261,7 @@ namespace RosterViewer.Tests.Scheduling
 
             Assert.Equal(0, roster.EmployeeForTask(period.FindTask("T0")).Index);
             Assert.Equal("E2", roster.EmployeeForTask(period.FindTask("T1")).Definition.Id);
+            Assert.Equal("E2", roster.EmployeeForTask(period.FindTask("T2")).Definition.Id);
             Assert.Equal("A", roster.FindEmployee("E1").FindShift("A").Label);
             Assert.Equal(5, roster.Score, 6);
         }
