@@ -1210,12 +1210,12 @@ namespace BranchAndPrice
         double eSVal = 0;
         if (oEmp != null)
         {
-          double[][] rM = oEmp.Values;
-          if (rM != null)
+          double[][] values = oEmp.Values;
+          if (values != null)
           {
-            double[] cRm = rM[dayIx];
-            if (cRm != null)
-              eSVal = cRm[activityIx];
+            double[] dayValues = values[dayIx];
+            if (dayValues != null)
+              eSVal = dayValues[activityIx];
           }
         }
         return eSVal;
@@ -1448,7 +1448,7 @@ namespace BranchAndPrice
     internal static string JoinNames( Calendar problem, int[] indices, string separator )
     {
       int resourceCount = problem.ShiftTypeCount();
-      StringBuilder sB = new StringBuilder();
+      StringBuilder names = new StringBuilder();
       for (int wIndex = 0; wIndex < indices.Length; wIndex++)
       {
         int worker = indices[wIndex];
@@ -1457,38 +1457,38 @@ namespace BranchAndPrice
         if (worker >= 0 && worker < resourceCount)
           name = problem.GetShiftType( worker ).Code;
 
-        sB.Append( name + separator );
+        names.Append( name + separator );
       }
 
-      return sB.ToString();
+      return names.ToString();
     }
 
     internal static bool HasPositiveDemand( Calendar prob )
     {
       prob.ShiftGroupCount();
-      for (int skGIx = 0; skGIx < prob.Cover.Objectives.Length; skGIx++)
+      for (int objectiveIx = 0; objectiveIx < prob.Cover.Objectives.Length; objectiveIx++)
       {
-        Objective skG = prob.Cover.Objectives[skGIx];
-        if (skG.ScopeLevel != Objective.Scope.Daily)
+        Objective objective = prob.Cover.Objectives[objectiveIx];
+        if (objective.ScopeLevel != Objective.Scope.Daily)
           continue;
 
         for (int dayIx = 0; dayIx < prob.DayCount; dayIx++)
         {
           // Same test as the row builders: a minimum counts when above 0, any other bound when at
           // least 0.
-          if (skG.Direction == Objective.Sense.Minimum)
+          if (objective.Direction == Objective.Sense.Minimum)
           {
-            if (Dbl.GT( skG.Weights[dayIx], 0 ) == true)
+            if (Dbl.GT( objective.Weights[dayIx], 0 ) == true)
             {
               return true;
             }
           }
-          else if (Dbl.GE( skG.Weights[dayIx], 0 ) == true)
+          else if (Dbl.GE( objective.Weights[dayIx], 0 ) == true)
           {
             return true;
           }
         }
-      } // skGIx
+      } // objectiveIx
 
       return false;
     }
@@ -1512,8 +1512,8 @@ namespace BranchAndPrice
       if (first.GoalTerm != null && second.GoalTerm != null)
       {
         for (int dayIx = 0; dayIx < first.Calendar.DayCount; dayIx++)
-          for (int sIx = first.Calendar.ShiftTypeCount() + 1,
-            sCIx = 0; sCIx < sIx; sCIx++)
+          for (int slotCount = first.Calendar.ShiftTypeCount() + 1,
+            sCIx = 0; sCIx < slotCount; sCIx++)
           {
             if (Dbl.NE( first.GoalTerm.Penalties[dayIx][sCIx],
               second.GoalTerm.Penalties[dayIx][sCIx] ) == true)
@@ -1615,12 +1615,12 @@ namespace BranchAndPrice
           int[] empRoster = iter.ShiftIndices;
           for (int dayIx = 0; dayIx < empRoster.Length; dayIx++)
           {
-            int sIx = empRoster[dayIx];
+            int shiftIx = empRoster[dayIx];
             // Indices outside the activity range, such as the no-assignment slot, are not written
             // to the roster.
-            if (sIx >= 0 && sIx < rosterCount)
+            if (shiftIx >= 0 && shiftIx < rosterCount)
             {
-              single[0] = sIx;
+              single[0] = shiftIx;
               roster.ApplyAssignments(empGrp, single, dayIx);
             }
           }
