@@ -17,14 +17,14 @@ namespace Rostering
         internal bool keepState = true;
         internal bool verbose = true;
         private IFilter mConstraints;
-        private LocalSearch ls;
-        private SwapFeasibilityChecker apc;
+        private LocalSearch localSearch;
+        private SwapFeasibilityChecker feasibility;
         private long ls_Time;
 
-        internal BlockChainSearch(LocalSearch para_Ls, SwapFeasibilityChecker para_Apc, IFilter para_c)
+        internal BlockChainSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
         {
-            ls = para_Ls;
-            apc = para_Apc;
+            localSearch = para_LocalSearch;
+            feasibility = para_Feasibility;
             this.mConstraints = para_c;
         }
 
@@ -124,7 +124,7 @@ namespace Rostering
             int blockSize = para_Chunks.Length;
 
             //Days locked as unassigned may not be changed
-            if (apc.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
+            if (feasibility.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
             {
                 // Any day fixed as unassigned rejects the whole pattern.
                 for (int i = 0; i < blockSize; i++)
@@ -194,7 +194,7 @@ namespace Rostering
             bool feasible = true;
 
             //Days fixed to certain shifts must keep them
-            if (apc.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
+            if (feasibility.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
             {
                 for (int d = 0; d < blockSize && feasible; d++)
                 {
@@ -238,7 +238,7 @@ namespace Rostering
                 para_schedule.ApplyWithBudget(oldPenalty, para_startDay, para_startDay + blockSize - 1, false);
 
                 this.ls_Time++;
-                ls.EvaluationCount = ls.EvaluationCount + 1L;
+                localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                 // Strict decrease only; an equal penalty falls through to the restore.
                 if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))

@@ -39,8 +39,8 @@ namespace Rostering
         internal int[] improvementsByBlockSize;
         internal double timeLimitSeconds = 10;
         private IFilter mConstraints;
-        private LocalSearch ls;
-        private SwapFeasibilityChecker apc;
+        private LocalSearch localSearch;
+        private SwapFeasibilityChecker feasibility;
         private long ls_Time;
         private bool didAnImprovingMove;
         private System.DateTime stopTime;
@@ -53,10 +53,10 @@ namespace Rostering
         private int lastBestMove_Target;
         private int lastBestMove_Type;
 
-        internal SwapShiftsSearch(LocalSearch para_Ls, SwapFeasibilityChecker para_Apc, IFilter para_c)
+        internal SwapShiftsSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
         {
-            ls = para_Ls;
-            apc = para_Apc;
+            localSearch = para_LocalSearch;
+            feasibility = para_Feasibility;
             this.mConstraints = para_c;
             activeBlockSizes = new bool[maxBlockSize];
             for (int i = 0; i < activeBlockSizes.Length; i++)
@@ -150,7 +150,7 @@ namespace Rostering
                 {
                     // Recalculate runs before every block size, disabled ones included, and
                     // iterationNum advances for them too.
-                    ls.Recalculate(para_PenaltyType, para_roster, para_CalculatePenaltyFirst, -1d, false);
+                    localSearch.Recalculate(para_PenaltyType, para_roster, para_CalculatePenaltyFirst, -1d, false);
                     this.iterationNum++;
                     if (activeBlockSizes[blockSize_index0 - 1])
                     {
@@ -343,10 +343,10 @@ namespace Rostering
             {
                 // Called for every start day, including blocks skipped below as locked or
                 // inactive.
-                ls.AdaptStep(roster, false);
+                localSearch.AdaptStep(roster, false);
 
                 //Check that the constraints allow swaps on these days.
-                if (apc.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
+                if (feasibility.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
                 {
                     bool locked = false;
                     for (int i = 0; i < para_BlockSize; i++)
@@ -442,7 +442,7 @@ namespace Rostering
                     {
                         int[] resourceSet = shiftGroups[o];
 
-                        if (apc.CanMoveGroup(resourceSet, para_schedule, day, para_BlockSize))
+                        if (feasibility.CanMoveGroup(resourceSet, para_schedule, day, para_BlockSize))
                         {
                             // Values of the emptied block; a rejected group returns to these, not
                             // to the original ones.
@@ -466,7 +466,7 @@ namespace Rostering
 
                             //Count this move
                             this.ls_Time++;
-                            ls.EvaluationCount = ls.EvaluationCount + 1L;
+                            localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                             // Strict decrease only: a move that leaves the penalty equal is rolled
                             // back, so the search cannot wander through rosters of equal penalty.
@@ -523,7 +523,7 @@ namespace Rostering
                     // unassigned nothing is applied, so the block is scored as emptied above.
                     for (int target = 0; target <= unassigned; target++)
                     {
-                        if (apc.CanMoveOne(para_schedule, target, day, para_BlockSize))
+                        if (feasibility.CanMoveOne(para_schedule, target, day, para_BlockSize))
                         {
                             for (int i = 0; i < para_BlockSize; i++)
                             {
@@ -542,7 +542,7 @@ namespace Rostering
 
                             //Count this move
                             this.ls_Time++;
-                            ls.EvaluationCount = ls.EvaluationCount + 1L;
+                            localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                             if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))
                             {

@@ -20,8 +20,8 @@ namespace Rostering
         internal int[] improvementsByBlockSize;
         internal double timeLimitSeconds = 10;
         private IFilter mConstraints;
-        private LocalSearch ls;
-        private SwapFeasibilityChecker apc;
+        private LocalSearch localSearch;
+        private SwapFeasibilityChecker feasibility;
         private long ls_Time;
         private bool didAnImprovingMove;
         private System.DateTime stopTime;
@@ -42,10 +42,10 @@ namespace Rostering
         /// </summary>
         private bool[] shiftIsActive;
 
-        internal SwapShiftsSearchFiltered(LocalSearch para_Ls, SwapFeasibilityChecker para_Apc, IFilter para_c)
+        internal SwapShiftsSearchFiltered(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
         {
-            ls = para_Ls;
-            apc = para_Apc;
+            localSearch = para_LocalSearch;
+            feasibility = para_Feasibility;
             this.mConstraints = para_c;
             activeBlockSizes = new bool[maxBlockSize];
             for (int i = 0; i < activeBlockSizes.Length; i++)
@@ -108,7 +108,7 @@ namespace Rostering
                 for (int blockSize_index0 = 1; blockSize_index0 <= this.maxBlockSize; blockSize_index0++)
                 {
                     // Recalculate runs before every block size, disabled ones included.
-                    ls.Recalculate(para_PenaltyType, para_roster, para_CalculatePenaltyFirst, -1d, false);
+                    localSearch.Recalculate(para_PenaltyType, para_roster, para_CalculatePenaltyFirst, -1d, false);
                     this.iterationNum++;
                     if (activeBlockSizes[blockSize_index0 - 1])
                     {
@@ -303,7 +303,7 @@ namespace Rostering
                     candidateShifts.Add(shift);
                 }
             }
-            ls.ShuffleItems<int>(candidateShifts);
+            localSearch.ShuffleItems<int>(candidateShifts);
             return candidateShifts;
         }
 
@@ -333,10 +333,10 @@ namespace Rostering
 
             for (int day = 0; day < roster.problem.DayCount - para_BlockSize + 1; day++)
             {
-                ls.AdaptStep(roster, false);
+                localSearch.AdaptStep(roster, false);
 
                 //Check that the constraints allow swaps on these days.
-                if (apc.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
+                if (feasibility.employeeHasLockedDays[para_schedule.Person.EmployeeIndex])
                 {
                     bool locked = false;
                     for (int i = 0; i < para_BlockSize; i++)
@@ -424,7 +424,7 @@ namespace Rostering
                                 para_schedule.ApplyWithBudget(oldPenalty, day, day + para_BlockSize - 1, false);
 
                                 this.ls_Time++;
-                                ls.EvaluationCount = ls.EvaluationCount + 1L;
+                                localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                                 // Strict decrease only; an equal penalty is rolled back.
                                 if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))
