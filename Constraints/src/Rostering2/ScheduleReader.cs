@@ -137,7 +137,7 @@ namespace Rostering2
             string dateFound = null;
             string foundBy = null;
             string system = null;
-            string cPU = null;
+            string cpu = null;
             string algorithm = null;
             string cpuTime = null;
             // MoveToContent skips any declaration before the root, so ReadStartElement checks the
@@ -175,7 +175,7 @@ namespace Rostering2
             }
             if (xreader.Name.Equals("CPU", StringComparison.Ordinal))
             {
-                cPU = xreader.ReadElementContentAsString();
+                cpu = xreader.ReadElementContentAsString();
             }
             if (xreader.Name.Equals("Algorithm", StringComparison.Ordinal))
             {
@@ -190,7 +190,7 @@ namespace Rostering2
             readSolution.FoundBy = foundBy;
             readSolution.PeriodFile = penalty;
             readSolution.DateFound = dateTime;
-            readSolution.CpuName = cPU;
+            readSolution.CpuName = cpu;
             readSolution.Algorithm = algorithm;
             readSolution.Comment = dateFound;
             readSolution.CpuTime = cpuTime;
