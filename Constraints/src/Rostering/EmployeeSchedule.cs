@@ -24,7 +24,7 @@ namespace Rostering {
     internal double Cost;
     internal bool[] RuleFlags;
     internal Rostering2.ScoreTracker SpanTracker;
-    internal Rostering2.EvaluationState2 PatternCosts;
+    internal Rostering2.CoverageState PatternCosts;
     internal Rostering2.WorkloadCostTracker WorkloadCosts;
     internal Rostering2.EvaluationState TimeOffCosts;
     internal Rostering2.ConstraintResults CoverCosts;
@@ -54,7 +54,7 @@ namespace Rostering {
         SpanTracker = new Rostering2.ScoreTracker(roster.problem);
       }
       if (employee.Constraints.Shifts != null) {
-        PatternCosts = new Rostering2.EvaluationState2(employee.Constraints.Shifts);
+        PatternCosts = new Rostering2.CoverageState(employee.Constraints.Shifts);
       }
       if (employee.Constraints.Variables != null) {
         WorkloadCosts = new Rostering2.WorkloadCostTracker(employee.Constraints.Variables);

@@ -149,7 +149,7 @@ namespace Rostering2
 				return "";
 			}
 
-			EvaluationState2 permObj = parameter.PatternCosts;
+			CoverageState permObj = parameter.PatternCosts;
 			StringBuilder sb = new StringBuilder();
 			sb.Append("<table cellpadding=\"2\" cellspacing=\"0\" class=\"cnstTbl\" border=\"0\"" + ">");
 			sb.Append("<tr class=\"cnstHdr\">");
@@ -272,7 +272,7 @@ namespace Rostering2
 			// This index marks an unassigned day, which adds nothing to any window.
 			int shiftLength = parameter.Context.unassignedShift;
 			Calendar target = model.Calendar;
-			EvaluationState2 permObj = parameter.PatternCosts;
+			CoverageState permObj = parameter.PatternCosts;
 
 			for (int i = 0; i < Windows.Length; ++i)
 			{
@@ -546,7 +546,7 @@ namespace Rostering2
 		{
 			int shiftLength = parameter.Context.unassignedShift;
 
-			EvaluationState2 permObj = parameter.PatternCosts;
+			CoverageState permObj = parameter.PatternCosts;
 			permObj.ViolationCount = 0;
 
 			Calendar target = model.Calendar;

@@ -2,7 +2,7 @@ using System.Linq.Expressions;
 
 namespace Rostering2
 {
-	class EvaluationState2
+	class CoverageState
 	{
 		internal double[] PendingPenalty, WindowTotals;
 		internal double[][] CellValues;
@@ -12,7 +12,7 @@ namespace Rostering2
 		/// Sizes per-window caches; each CellValues row holds one value per day in the window, so a
 		/// window over days 3-6 gets 4 cells.
 		/// </summary>
-		internal EvaluationState2(CoverageConstraint caller)
+		internal CoverageState(CoverageConstraint caller)
 		{
 			int n = caller.Windows.Length;
 
