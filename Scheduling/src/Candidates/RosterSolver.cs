@@ -1300,7 +1300,7 @@ namespace Candidates
                 }
                 else
                 {
-                    TimeBlock2 block = task.GetCrew;
+                    TaskLink block = task.GetCrew;
                     Grouping best = FindBestEmployeeForBlock(solution, block, employees, allowIdle, !bestFit, ref next);
                     if (best.IsActive && IsImprovement(best.Weight, best.Priority, penalty, violations))
                         CommitBlock(best, best.Weight, best.Priority);
@@ -1351,7 +1351,7 @@ namespace Candidates
         /// This uses the same ring scan and bounding as FindBestEmployee, applied to multi-day crew
         /// blocks.
         /// </summary>
-        private Grouping FindBestEmployeeForBlock(ScheduleSolution solution, TimeBlock2 block, Employee[] employees, bool allowIdle, bool stopAtFirst, ref int next)
+        private Grouping FindBestEmployeeForBlock(ScheduleSolution solution, TaskLink block, Employee[] employees, bool allowIdle, bool stopAtFirst, ref int next)
         {
             bool bounded = false;
             double bestPenalty = 0d;
@@ -1635,7 +1635,7 @@ namespace Candidates
         /// inserted and checked, then removed again. The saved figures are restored, so the roster
         /// is left as it was.
         /// </summary>
-        internal static Grouping EvaluateBlock(Employee employee, TimeBlock2 block, bool bounded, double budget, int budgetViolations)
+        internal static Grouping EvaluateBlock(Employee employee, TaskLink block, bool bounded, double budget, int budgetViolations)
         {
             ScheduleSolution solution = employee.Solution;
             int firstDay = block.StartPeriod;

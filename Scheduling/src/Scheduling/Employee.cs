@@ -30,7 +30,7 @@ namespace Scheduling
         /// <summary>
         /// The crew of a locked task that holds the day, or null.
         /// </summary>
-        internal TimeBlock2[] FixedChains;
+        internal TaskLink[] FixedChains;
 
         internal double Penalty;
         internal int Violations;
@@ -67,7 +67,7 @@ namespace Scheduling
                 DayChains[day] = new List<TaskChain>();
                 ShiftTypesByDay[day] = new List<int>();
             }
-            FixedChains = new TimeBlock2[days];
+            FixedChains = new TaskLink[days];
             List<ConstraintBase> scored = new List<ConstraintBase>();
             foreach (ConstraintDefinitionBase item in definition.Constraints)
             {

@@ -44,7 +44,7 @@ namespace Scheduling
 		}
 		private readonly Dictionary<string, TimeBlock> tasksById = new Dictionary<string, TimeBlock>();
 		internal TimeBlock[] Tasks = new TimeBlock[0];
-		internal TimeBlock2[] Contracts = new TimeBlock2[0];
+		internal TaskLink[] Contracts = new TaskLink[0];
 		private ModelContext[] employees = new ModelContext[0];
 		private readonly Dictionary<string, ModelContext> employeesById = new Dictionary<string, ModelContext>();
 		private Shift[] shiftOptions = new Shift[0];
@@ -489,7 +489,7 @@ namespace Scheduling
 			{
 				if (placement.Task.IsLocked)
 				{
-					TimeBlock2 crew = placement.Task.GetCrew;
+					TaskLink crew = placement.Task.GetCrew;
 					for (int i = 0; i < crew.Blocks.Count; i++)
 					{
 						placement.Scope.Assign(crew.Blocks[i], null);
@@ -872,7 +872,7 @@ namespace Scheduling
 			return employeeWorkPeriods[employee.Index];
 		}
 
-		internal void AddContract(TimeBlock2 contract)
+		internal void AddContract(TaskLink contract)
 		{
 			ArrayHelper.Append(ref Contracts, contract);
 		}

@@ -60,8 +60,8 @@ namespace Scheduling {
             get { return this.locked; }
             set { this.locked = value; }
         }
-        private TimeBlock2 crew;
-        internal TimeBlock2 GetCrew {
+        private TaskLink crew;
+        internal TaskLink GetCrew {
             get { return this.crew; }
             set { this.crew = value; }
         }

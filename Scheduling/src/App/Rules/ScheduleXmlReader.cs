@@ -1907,7 +1907,7 @@ namespace App.Rules
 					reader.ReadEndElement();
 					if (linkedTasks.Count > 0)
 					{
-						TimeBlock2 link = new TimeBlock2(linkedTasks, linkedId);
+						TaskLink link = new TaskLink(linkedTasks, linkedId);
 						period.AddContract(link);
 					}
 				}

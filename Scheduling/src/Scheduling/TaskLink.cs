@@ -7,7 +7,7 @@ namespace Scheduling {
     /// A run of blocks sorted by start time. Each block learns its owner and its position after
     /// sorting.
     /// </summary>
-    internal class TimeBlock2 {
+    internal class TaskLink {
         internal List<TimeBlock> Blocks;
         internal readonly int StartPeriod;
         internal readonly int EndPeriod;
@@ -21,7 +21,7 @@ namespace Scheduling {
             label = value;
         }
 
-        public TimeBlock2(List<TimeBlock> blocks, String label) {
+        public TaskLink(List<TimeBlock> blocks, String label) {
             Blocks = blocks;
             SetLabel(label);
             // Sorts the caller's list in place before positions are handed out, so the positions
