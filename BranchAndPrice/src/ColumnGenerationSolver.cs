@@ -457,7 +457,7 @@ namespace BranchAndPrice
 
                 for (int tgtIx = 0; tgtIx < rule.Conditions.Count; tgtIx++)
                 {
-                  Condition2 tgt = rule.Conditions[tgtIx];
+                  AssignmentCondition tgt = rule.Conditions[tgtIx];
                   int legDayIx = -1;
                   Employee emp = tgt.Subject;
                   if (tgt.IsAnyShift == false)

@@ -47,7 +47,7 @@ namespace Rostering {
       // Each distinct subject appears once, in the order it is first met across the clauses.
       List<Employee> workers = new List<Employee>(2);
       foreach (Rule rule in Clauses) {
-        foreach (Condition2 condition in rule.Conditions) {
+        foreach (AssignmentCondition condition in rule.Conditions) {
           if (!workers.Contains(condition.Subject)) {
             workers.Add(condition.Subject);
           }
@@ -60,7 +60,7 @@ namespace Rostering {
       List<int> offsets = new List<int>(Clauses.Length);
       offsets.Add(0);
       foreach (Rule rule in Clauses) {
-        foreach (Condition2 condition in rule.Conditions) {
+        foreach (AssignmentCondition condition in rule.Conditions) {
           foreach (ShiftTerm term in condition.ShiftTerms) {
             if (!offsets.Contains(term.Offset)) {
               offsets.Add(term.Offset);
@@ -83,7 +83,7 @@ namespace Rostering {
         Rule rule = Clauses[i];
         // The first condition of each rule is its trigger, so every rule needs at least one
         // condition.
-        Condition2 trigger = rule.Conditions[0];
+        AssignmentCondition trigger = rule.Conditions[0];
         sb.Append((i > 0 ? " Or if " : "If ") + trigger.Subject.Name + " works");
         AppendTerms(sb, trigger);
         if (IsProhibition) {
@@ -92,7 +92,7 @@ namespace Rostering {
           sb.Append(", a violation occurs unless ");
         }
         for (int j = 1; j < rule.Conditions.Count; j++) {
-          Condition2 condition = rule.Conditions[j];
+          AssignmentCondition condition = rule.Conditions[j];
           if (j > 1) {
             sb.Append(" and ");
           }
@@ -124,7 +124,7 @@ namespace Rostering {
       return sb.ToString();
     }
 
-    private static void AppendTerms(StringBuilder sb, Condition2 condition) {
+    private static void AppendTerms(StringBuilder sb, AssignmentCondition condition) {
       if (condition.IsAnyShift) {
         sb.Append(" Shift *");
         return;
@@ -182,14 +182,14 @@ namespace Rostering {
     }
   }
 
-  internal class Condition2 {
+  internal class AssignmentCondition {
     internal Employee Subject;
     private Calendar calendar;
     internal bool IsAnyShift;
     internal ShiftTerm[] ShiftTerms = new ShiftTerm[0];
     internal GroupTerm[] GroupTerms = new GroupTerm[0];
 
-    internal Condition2(Employee subject) {
+    internal AssignmentCondition(Employee subject) {
       Subject = subject;
       if (subject != null) {
         calendar = subject.Calendar;
@@ -280,12 +280,12 @@ namespace Rostering {
   }
 
   internal class Rule {
-    internal List<Condition2> Conditions = new List<Condition2>(2);
+    internal List<AssignmentCondition> Conditions = new List<AssignmentCondition>(2);
 
     internal Rule() {
     }
 
-    internal void AddCondition(Condition2 condition) {
+    internal void AddCondition(AssignmentCondition condition) {
       Conditions.Add(condition);
     }
   }
@@ -304,9 +304,9 @@ namespace Rostering {
 
   internal class ConditionCheck {
     internal EmployeeSchedule Schedule;
-    internal Condition2 Condition;
+    internal AssignmentCondition Condition;
 
-    internal ConditionCheck(EmployeeSchedule schedule, Condition2 condition) {
+    internal ConditionCheck(EmployeeSchedule schedule, AssignmentCondition condition) {
       Schedule = schedule;
       Condition = condition;
     }
@@ -349,7 +349,7 @@ namespace Rostering {
       for (int i = 0; i < Constraint.Clauses.Length; i++) {
         Rule rule = Constraint.Clauses[i];
         checkGroups[i] = new CheckGroup();
-        foreach (Condition2 condition in rule.Conditions) {
+        foreach (AssignmentCondition condition in rule.Conditions) {
           checkGroups[i].AddCheck(new ConditionCheck(roster.FindEmployee(condition.Subject.Id), condition));
         }
       }

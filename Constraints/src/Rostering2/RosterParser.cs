@@ -2444,7 +2444,7 @@ namespace Rostering2
                             {
                                 Logger.Log("Warning: Employee '" + employeeId + "', in constraint EmployeePair not defined (" + RosterParser.DescribePosition(reader) + ").");
                             }
-                            Condition2 assignment = new Condition2(employee);
+                            AssignmentCondition assignment = new AssignmentCondition(employee);
                             int termCount = 0;
                             while (!reader.Name.Equals("Assignment"))
                             {
