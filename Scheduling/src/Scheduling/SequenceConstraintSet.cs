@@ -18,7 +18,7 @@ namespace Scheduling
 		/// </summary>
 		private StateBuffer firstBuffer;
 		private StateBuffer secondBuffer;
-		private Node2[] roots;
+		private PatternNode[] roots;
 		/// <summary>
 		/// Node capacity for every StateBuffer: the sum of (pattern length - 1) over all patterns,
 		/// which bounds how many partial matches can be open at once.
@@ -84,7 +84,7 @@ namespace Scheduling
 		{
 			// One trie root per start day. A root stays null when no pattern may start on that
 			// day.
-			this.roots = new Node2[period.DayCount];
+			this.roots = new PatternNode[period.DayCount];
 			this.SetColumnOffset(0);
 			for (int i = 0; i < this.CountSequences(); i++)
 			{
@@ -162,13 +162,13 @@ namespace Scheduling
 		private void AddPath(int constraintIndex, int patternIndex, int day)
 		{
 			StartPattern pattern = this.sequenceConstraints[constraintIndex].Patterns[patternIndex];
-			Node2 root = this.roots[day];
+			PatternNode root = this.roots[day];
 			if (root == null)
 			{
-				root = new Node2(0, StartPattern.CellState.AnyOf, -1);
+				root = new PatternNode(0, StartPattern.CellState.AnyOf, -1);
 				this.roots[day] = root;
 			}
-			Node2 node = root;
+			PatternNode node = root;
 			for (int i = 0; i < pattern.States.Length; i++)
 			{
 				node = this.GetOrAddChild(node, pattern, i);
@@ -190,7 +190,7 @@ namespace Scheduling
 		/// Cells are shared between patterns when both state and parameter index match. The lookup
 		/// is linear, because child lists are short.
 		/// </summary>
-		private Node2 GetOrAddChild(Node2 parent, StartPattern pattern, int offset)
+		private PatternNode GetOrAddChild(PatternNode parent, StartPattern pattern, int offset)
 		{
 			(StartPattern.CellState Item1, int Item2) tuple = this.GetCellKey(pattern, offset);
 			StartPattern.CellState state = tuple.Item1;
@@ -199,17 +199,17 @@ namespace Scheduling
 			{
 				for (int j = 0; j < parent.Children.Length; j++)
 				{
-					Node2 child = parent.Children[j];
+					PatternNode child = parent.Children[j];
 					if (child.State == state && child.Value == value)
 					{
 						return child;
 					}
 				}
 			}
-			Node2 created = new Node2(parent.Depth + 1, state, value);
+			PatternNode created = new PatternNode(parent.Depth + 1, state, value);
 			if (parent.Children == null)
 			{
-				parent.Children = new Node2[]
+				parent.Children = new PatternNode[]
 				{
 					created
 				};
@@ -278,7 +278,7 @@ namespace Scheduling
 					this.useFirstBuffer = !this.useFirstBuffer;
 				}
 				current.NodeCount = 0;
-				Node2 root = this.roots[day];
+				PatternNode root = this.roots[day];
 				if (current.CountArray == null)
 				{
 					// PackedCounts is a struct, so this assignment copies all 256 slots.
@@ -301,7 +301,7 @@ namespace Scheduling
 					// iterations extend matches left open on earlier days.
 					for (int k = -1; k < previousCount; k++)
 					{
-						Node2 node;
+						PatternNode node;
 						if (k < 0)
 						{
 							if (root == null)
@@ -316,7 +316,7 @@ namespace Scheduling
 						}
 						// Every node kept in a buffer has children (see the check below), so
 						// Children is not null here. Root nodes get a child in AddPath.
-						foreach (Node2 child in node.Children)
+						foreach (PatternNode child in node.Children)
 						{
 							StartPattern.CellState state = child.State;
 							bool matched;
@@ -672,14 +672,14 @@ namespace Scheduling
 			internal fixed int Block[256];
 		}
 
-		internal class Node2
+		internal class PatternNode
 		{
 			internal int Depth;
 			internal StartPattern.CellState State;
 			internal int Value;
 			internal int[] MatchedDays;
-			internal Node2[] Children;
-			public Node2(int depth, StartPattern.CellState state, int value)
+			internal PatternNode[] Children;
+			public PatternNode(int depth, StartPattern.CellState state, int value)
 			{
 				this.Depth = depth;
 				this.State = state;
@@ -689,7 +689,7 @@ namespace Scheduling
 
 		internal class StateBuffer
 		{
-			internal Node2[] Nodes;
+			internal PatternNode[] Nodes;
 
 			internal int NodeCount;
 
@@ -701,7 +701,7 @@ namespace Scheduling
 
 			internal StateBuffer(int nodeCapacity, int counterCount)
 			{
-				this.Nodes = new Node2[nodeCapacity];
+				this.Nodes = new PatternNode[nodeCapacity];
 				// Exactly 256 counters still fit the fixed block. Only more than that needs the
 				// heap array.
 				if (counterCount > ArrayThreshold)
