@@ -13,7 +13,7 @@ namespace Constraints
 
 		private bool relaxed;
 
-		internal FilterMode2 FilterMode;
+		internal ShiftFilterMode FilterMode;
 
 		internal ShiftGroup IsRelaxed()
 		{
@@ -26,11 +26,11 @@ namespace Constraints
 
 			if (shiftFilter != null)
 			{
-				FilterMode = FilterMode2.ShiftFiltered;
+				FilterMode = ShiftFilterMode.ShiftFiltered;
 			}
 			else
 			{
-				FilterMode = FilterMode2.AllShifts;
+				FilterMode = ShiftFilterMode.AllShifts;
 			}
 		}
 
@@ -109,7 +109,7 @@ namespace Constraints
 			}
 		}
 
-		internal enum FilterMode2
+		internal enum ShiftFilterMode
 		{
 			AllShifts,
 			ShiftFiltered,

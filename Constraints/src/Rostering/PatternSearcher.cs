@@ -15,7 +15,7 @@ using MoveEntry = Rostering2.PatternCache.Transition;
 using MoveBuffer = Rostering2.PatternCache.Frontier;
 using CoverageWindow = Rostering2.CoverageConstraint.CoverageWindow;
 using WindowTerm = Rostering2.CoverageConstraint.WindowTerm;
-using FilterMode2 = Constraints.ResourceLimit.FilterMode2;
+using ShiftFilterMode = Constraints.ResourceLimit.ShiftFilterMode;
 
 namespace Rostering
 {
@@ -329,7 +329,7 @@ namespace Rostering
 								var window = windows[w];
 								var column = window.ColumnIndex;
 								var amount = 0.0;
-								if (window.Mode == FilterMode2.AllShifts)
+								if (window.Mode == ShiftFilterMode.AllShifts)
 								{
 									var row = shiftInfo.ColumnMap[window.ResourceId];
 									if (row >= 0)
@@ -337,7 +337,7 @@ namespace Rostering
 										amount = shiftInfo.SkillDayValues[row][day];
 									}
 								}
-								else if (window.Mode == FilterMode2.ShiftFiltered && this.windowCoversShift[column][fixedShift])
+								else if (window.Mode == ShiftFilterMode.ShiftFiltered && this.windowCoversShift[column][fixedShift])
 								{
 									var row = shiftInfo.ColumnMap[window.ResourceId];
 									if (row >= 0)
@@ -1117,7 +1117,7 @@ namespace Rostering
 									next.costs[column] = state.costs[column];
 									if (!isFixedDay && !offShift)
 									{
-										if (window.Mode == FilterMode2.AllShifts)
+										if (window.Mode == ShiftFilterMode.AllShifts)
 										{
 											var row = shiftInfo.ColumnMap[window.ResourceId];
 											if (row >= 0)
@@ -1129,7 +1129,7 @@ namespace Rostering
 												}
 											}
 										}
-										else if (window.Mode == FilterMode2.ShiftFiltered && this.windowCoversShift[column][shift])
+										else if (window.Mode == ShiftFilterMode.ShiftFiltered && this.windowCoversShift[column][shift])
 										{
 											var row = shiftInfo.ColumnMap[window.ResourceId];
 											if (row >= 0)
@@ -2427,7 +2427,7 @@ namespace Rostering
 						if (resourceLimit.Comparison == OptimizationSense.Maximize)
 						{
 							var resource = resourceLimit.ResourceId;
-							if (resourceLimit.FilterMode == FilterMode2.AllShifts)
+							if (resourceLimit.FilterMode == ShiftFilterMode.AllShifts)
 							{
 								for (var firstDay = resourceLimit.FromDay; firstDay <= resourceLimit.ToDay; firstDay++)
 								{
@@ -2442,7 +2442,7 @@ namespace Rostering
 									this.remainingCoverBound[termIndex][firstDay] = total;
 								}
 							}
-							else if (resourceLimit.FilterMode == FilterMode2.ShiftFiltered)
+							else if (resourceLimit.FilterMode == ShiftFilterMode.ShiftFiltered)
 							{
 								for (var firstDay = resourceLimit.FromDay; firstDay <= resourceLimit.ToDay; firstDay++)
 								{

@@ -108,7 +108,7 @@ namespace Rostering2
 		/// For AllShifts the shift group is ignored; for ShiftFiltered a match also needs the same
 		/// shift group index, and a null group never matches.
 		/// </summary>
-		CoverageWindow FindWindow(int startDay, int endDay, ShiftGroup group, int resourceId, ResourceLimit.FilterMode2 mode)
+		CoverageWindow FindWindow(int startDay, int endDay, ShiftGroup group, int resourceId, ResourceLimit.ShiftFilterMode mode)
 		{
 			for (int i = 0; i < Windows.Length; ++i)
 			{
@@ -118,11 +118,11 @@ namespace Rostering2
 					&& ctInfo.ResourceId == resourceId
 					&& ctInfo.Mode == mode)
 				{
-					if (mode == ResourceLimit.FilterMode2.AllShifts)
+					if (mode == ResourceLimit.ShiftFilterMode.AllShifts)
 					{
 						return ctInfo;
 					}
-					else if (mode == ResourceLimit.FilterMode2.ShiftFiltered
+					else if (mode == ResourceLimit.ShiftFilterMode.ShiftFiltered
 						&& group != null
 						&& group.Index == ctInfo.ShiftGroup.Index)
 					{
@@ -350,7 +350,7 @@ namespace Rostering2
 					newVal -= permObj.CellValues[i][j - ctInfo.StartDay];
 					double cellValue = 0.0;
 
-					if (ctInfo.Mode == ResourceLimit.FilterMode2.AllShifts)
+					if (ctInfo.Mode == ResourceLimit.ShiftFilterMode.AllShifts)
 					{
 						// With single shifts the day's one assigned shift is read from
 						// Assignments; with multiple shifts each shift's flag is read at
@@ -390,7 +390,7 @@ namespace Rostering2
 							}
 						}
 					}
-					else if (ctInfo.Mode == ResourceLimit.FilterMode2.ShiftFiltered)
+					else if (ctInfo.Mode == ResourceLimit.ShiftFilterMode.ShiftFiltered)
 					{
 						// Only shifts whose mask entry is true for the window's group count toward
 						// the total.
@@ -564,7 +564,7 @@ namespace Rostering2
 
 				int resourceId = ctInfo.ResourceId;
 
-				if (ctInfo.Mode == ResourceLimit.FilterMode2.AllShifts)
+				if (ctInfo.Mode == ResourceLimit.ShiftFilterMode.AllShifts)
 				{
 					if (!parameter.Person.HasCombinationRules)
 					{
@@ -606,7 +606,7 @@ namespace Rostering2
 						}
 					}
 				}
-				else if (ctInfo.Mode == ResourceLimit.FilterMode2.ShiftFiltered)
+				else if (ctInfo.Mode == ResourceLimit.ShiftFilterMode.ShiftFiltered)
 				{
 					bool[] logArray = target.ShiftGroupMasks[ctInfo.ShiftGroup.Index];
 					if (!parameter.Person.HasCombinationRules)
@@ -672,7 +672,7 @@ namespace Rostering2
 								// total up.
 								bool[] logArray = new bool[target.DayCount];
 
-								if (ctInfo.Mode == ResourceLimit.FilterMode2.AllShifts)
+								if (ctInfo.Mode == ResourceLimit.ShiftFilterMode.AllShifts)
 								{
 									if (!parameter.Person.HasCombinationRules)
 									{
@@ -720,7 +720,7 @@ namespace Rostering2
 										}
 									}
 								}
-								else if (ctInfo.Mode == ResourceLimit.FilterMode2.ShiftFiltered)
+								else if (ctInfo.Mode == ResourceLimit.ShiftFilterMode.ShiftFiltered)
 								{
 									bool[] ols = target.ShiftGroupMasks[ctInfo.ShiftGroup.Index];
 									if (!parameter.Person.HasCombinationRules)
@@ -861,9 +861,9 @@ namespace Rostering2
 			internal WindowTerm[] VariableTerms;
 			internal readonly ShiftGroup ShiftGroup;
 			internal readonly int ResourceId;
-			internal readonly ResourceLimit.FilterMode2 Mode;
+			internal readonly ResourceLimit.ShiftFilterMode Mode;
 
-			internal CoverageWindow(int startDay, int endDay, ShiftGroup shiftGroup, int resourceId, ResourceLimit.FilterMode2 mode, int columnIndex)
+			internal CoverageWindow(int startDay, int endDay, ShiftGroup shiftGroup, int resourceId, ResourceLimit.ShiftFilterMode mode, int columnIndex)
 			{
 				StartDay = startDay;
 				EndDay = endDay;

@@ -1933,7 +1933,7 @@ namespace Rostering2
             // With no <Resource> child, the limit applies to TimeUnits, which every shift type is
             // given in ParseShiftType.
             string resource = TimeUnitsElementName;
-            ResourceLimit.FilterMode2 filterMode = ResourceLimit.FilterMode2.AllShifts;
+            ResourceLimit.ShiftFilterMode filterMode = ResourceLimit.ShiftFilterMode.AllShifts;
             if (reader.IsEmptyElement)
             {
                 reader.Read();
@@ -2011,7 +2011,7 @@ namespace Rostering2
                     group = RosterParser.ResolveShiftGroup(reader.ReadElementContentAsString(), roster, reader);
                     if (group != null)
                     {
-                        filterMode = ResourceLimit.FilterMode2.ShiftFiltered;
+                        filterMode = ResourceLimit.ShiftFilterMode.ShiftFiltered;
                     }
                 }
                 else if (reader.Name.Equals("Resource"))
