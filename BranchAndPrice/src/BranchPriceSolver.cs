@@ -96,7 +96,7 @@ namespace BranchAndPrice
             }
 
             // Check for constraints the column generation cannot handle
-            var errors = ColumnGenerationSolver2.FindMultipleShiftViolations(forSpecification.problem);
+            var errors = LowerBoundSolver.FindMultipleShiftViolations(forSpecification.problem);
             if (errors != null && errors.Count > 0)
             {
                 System.Console.WriteLine("The following constraints have not yet been implemented in the column generation"
@@ -107,7 +107,7 @@ namespace BranchAndPrice
             } 
 
             // Handler for general forms of constraints
-            var constraintsE = ColumnGenerationSolver2.FindUnsupportedConstraints(forSpecification.problem);
+            var constraintsE = LowerBoundSolver.FindUnsupportedConstraints(forSpecification.problem);
             if (constraintsE != null && constraintsE.Count > 0)
             {
                 System.Console.WriteLine("The following constraints have not yet been implemented in the column generation"

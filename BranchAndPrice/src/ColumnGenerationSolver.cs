@@ -71,7 +71,7 @@ namespace BranchAndPrice
     private Rostering2.ConditionExpression.TriState[][] cellStates;
     private const double Tolerance = 1E-06;
     private bool groupEmployees;
-    private ColumnGenerationSolver2 owner;
+    private LowerBoundSolver owner;
     private List<Column> allColumns = new List<Column>(1000);
     internal bool verbose = true;
 
@@ -79,7 +79,7 @@ namespace BranchAndPrice
     // Constructors
     // ========================================================================
 
-    internal ColumnGenerationSolver(Roster roster, IFilter schema, ColumnGenerationSolver2 owner,
+    internal ColumnGenerationSolver(Roster roster, IFilter schema, LowerBoundSolver owner,
       bool groupEmployees, bool verbose = true)
     {
       this.verbose = verbose;

@@ -190,11 +190,11 @@ namespace BranchAndPrice
             // The mode decides how bounds are used. With None, the relaxation value never becomes
             // the lower bound, ImproveUpperBound leaves UpperBound alone, and no lower bound is
             // printed.
-            if (ColumnGenerationSolver2.FindMultipleShiftViolations(problem).Count > 0)
+            if (LowerBoundSolver.FindMultipleShiftViolations(problem).Count > 0)
             {
                 solveMode = CoverMode.None;
             }
-            else if (ColumnGenerationSolver2.FindUnsupportedConstraints(problem).Count > 0)
+            else if (LowerBoundSolver.FindUnsupportedConstraints(problem).Count > 0)
             {
                 solveMode = CoverMode.Partial;
             }

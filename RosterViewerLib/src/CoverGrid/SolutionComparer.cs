@@ -419,7 +419,7 @@ namespace CoverGrid
 				}
 		
 				// Check the roster instance to see if it is suitable for the column generation algorithm
-				List<string> mm = ColumnGenerationSolver2.FindMultipleShiftViolations(this.GetTabControl().problem);
+				List<string> mm = LowerBoundSolver.FindMultipleShiftViolations(this.GetTabControl().problem);
 				if (mm != null && mm.Count > 0)
 				{
 					var window2 = new MessageDialog(MessageDialog.ERROR_WINDOW, 0 , 0);
@@ -446,7 +446,7 @@ namespace CoverGrid
 					return;
 				}
 
-				List<string> mmLB = ColumnGenerationSolver2.FindUnsupportedConstraints(this.GetTabControl().problem);
+				List<string> mmLB = LowerBoundSolver.FindUnsupportedConstraints(this.GetTabControl().problem);
 				if (mmLB != null && mmLB.Count > 0)
 				{
 					var windowLB = new MessageDialog(MessageDialog.ERROR_WINDOW , 0 , 0);
@@ -468,11 +468,11 @@ namespace CoverGrid
 				// given to the progress window leaves out garbage already freed.
 				float totMem = GC.GetTotalMemory(true);
 
-				var main = (ColumnGenerationSolver2)null;
+				var main = (LowerBoundSolver)null;
 				Close();
 				try
 				{
-					main = new ColumnGenerationSolver2();
+					main = new LowerBoundSolver();
 					main.Verbose = false;
 					main.SaveResults = false;
 					main.ColumnsPerRound = int.Parse(aWindow.MaxColumnsBox.Text);

@@ -6,7 +6,7 @@ using RosterViewer.Tests.Constraints;
 namespace RosterViewer.Tests.BranchAndPrice
 {
     /// <summary>
-    /// The viewer's lower bound: ColumnGenerationSolver2 solves the root LP of the column
+    /// The viewer's lower bound: LowerBoundSolver solves the root LP of the column
     /// generation over the problem of a roster.
     /// </summary>
     [Collection("AutoRoster engine")]
@@ -52,7 +52,7 @@ namespace RosterViewer.Tests.BranchAndPrice
             Roster solution = RosterFiles.Schedule(problem, known);
             Assert.Equal(optimum, solution.GetTotalPenalty(), 6);
             Roster start = RosterFiles.Schedule(problem, "E2:3E");
-            ColumnGenerationSolver2 solver = new ColumnGenerationSolver2();
+            LowerBoundSolver solver = new LowerBoundSolver();
             solver.SaveResults = false;
 
             NameValuePair result = solver.Solve(start);
@@ -76,8 +76,8 @@ namespace RosterViewer.Tests.BranchAndPrice
             string problem = RosterFiles.Problem("", sections).Replace("<Contracts>", blocks + "<Contracts>");
             Roster roster = RosterFiles.Schedule(problem, "E1:0D");
 
-            Assert.Contains(reported, ColumnGenerationSolver2.FindUnsupportedConstraints(roster.problem));
-            Assert.Empty(ColumnGenerationSolver2.FindMultipleShiftViolations(roster.problem));
+            Assert.Contains(reported, LowerBoundSolver.FindUnsupportedConstraints(roster.problem));
+            Assert.Empty(LowerBoundSolver.FindMultipleShiftViolations(roster.problem));
         }
 
         [Theory]
@@ -90,13 +90,13 @@ namespace RosterViewer.Tests.BranchAndPrice
             RosterFiles.CaptureLog();
             Roster roster = RosterFiles.Schedule(RosterFiles.Problem(contract, sections), assignments);
             roster.EvaluateWithDetails(false);
-            ColumnGenerationSolver2 solver = new ColumnGenerationSolver2();
+            LowerBoundSolver solver = new LowerBoundSolver();
             solver.SaveResults = false;
 
             NameValuePair result = solver.Solve(roster);
 
             Assert.Equal("Unable to start column generation algorithm", result.Key);
-            Assert.Equal(multipleShifts, ColumnGenerationSolver2.FindMultipleShiftViolations(roster.problem).Count > 0);
+            Assert.Equal(multipleShifts, LowerBoundSolver.FindMultipleShiftViolations(roster.problem).Count > 0);
         }
     }
 }

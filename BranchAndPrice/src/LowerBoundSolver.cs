@@ -10,14 +10,14 @@ using headerStructures = Rostering2.ConditionExpression;
 
 namespace BranchAndPrice
 {
-  internal class ColumnGenerationSolver2 : IFilter, IBranchPriceSolver, IRosterReport
+  internal class LowerBoundSolver : IFilter, IBranchPriceSolver, IRosterReport
   {
     internal bool Verbose;
     internal bool SaveResults = true;
     internal int ColumnsPerRound = 10;
     internal int MaxRounds = 4;
 
-    internal ColumnGenerationSolver2()
+    internal LowerBoundSolver()
     {
     }
 
