@@ -47,7 +47,7 @@ namespace Rostering
         private int iterationNum;
         private int[] iterationOfLastImprovingMove_AssignToResource;
         private int[] iterationOfLastImprovingMove_ResourceToDay;
-        private int lastBestMove_E1;
+        private int lastBestMove_Employee;
         private int lastBestMove_BlockSize;
         private int lastBestMove_StartDay;
         private int lastBestMove_Target;
@@ -93,7 +93,7 @@ namespace Rostering
             // Start day -1 never matches a real start day, so no move counts as a repeat until one
             // has been accepted in this run. This also covers lastBestMove_Type, which keeps its
             // value from any earlier run.
-            this.lastBestMove_E1 = -1;
+            this.lastBestMove_Employee = -1;
             this.lastBestMove_BlockSize = -1;
             this.lastBestMove_StartDay = -1;
             this.lastBestMove_Target = -1;
@@ -228,7 +228,7 @@ namespace Rostering
             this.iterationNum = 0;
             this.iterationOfLastImprovingMove_AssignToResource = new int[roster.employees.Length];
             this.iterationOfLastImprovingMove_ResourceToDay = new int[numDays];
-            this.lastBestMove_E1 = -1;
+            this.lastBestMove_Employee = -1;
             this.lastBestMove_BlockSize = -1;
             this.lastBestMove_StartDay = -1;
             this.lastBestMove_Target = -1;
@@ -477,7 +477,7 @@ namespace Rostering
                                 // Commits the score for the block; the original shifts emptied
                                 // above are not put back.
                                 para_schedule.ApplyScore(day, day + para_BlockSize - 1, true);
-                                this.lastBestMove_E1 = para_schedule.Order;
+                                this.lastBestMove_Employee = para_schedule.Order;
                                 this.lastBestMove_BlockSize = para_BlockSize;
                                 this.lastBestMove_StartDay = day;
                                 this.lastBestMove_Target = o;
@@ -503,7 +503,7 @@ namespace Rostering
                             roster.totalPenalty = groupOldTotalPenalty;
 
                             //Same move as the last improving one, so the search has come round again
-                            if ((this.lastBestMove_StartDay == day) && (this.lastBestMove_E1 == para_schedule.Order) && (this.lastBestMove_Target == o) && (this.lastBestMove_BlockSize == para_BlockSize) && (this.lastBestMove_Type == MoveType_Group))
+                            if ((this.lastBestMove_StartDay == day) && (this.lastBestMove_Employee == para_schedule.Order) && (this.lastBestMove_Target == o) && (this.lastBestMove_BlockSize == para_BlockSize) && (this.lastBestMove_Type == MoveType_Group))
                             {
                                 // Only checked after a rejection. Returning to the last accepted
                                 // move ends the run and also stops the single-shift moves for this
@@ -549,7 +549,7 @@ namespace Rostering
                                 movesDone++;
                                 this.improvementsByBlockSize[para_BlockSize - 1]++;
                                 para_schedule.ApplyScore(day, day + para_BlockSize - 1, true);
-                                this.lastBestMove_E1 = para_schedule.Order;
+                                this.lastBestMove_Employee = para_schedule.Order;
                                 this.lastBestMove_BlockSize = para_BlockSize;
                                 this.lastBestMove_StartDay = day;
                                 this.lastBestMove_Target = target;
@@ -565,7 +565,7 @@ namespace Rostering
                                 roster.rulePenalty += roster.ComputeDelta(targets, day, para_schedule, true);
                             }
 
-                            if ((this.lastBestMove_StartDay == day) && (this.lastBestMove_E1 == para_schedule.Order) && (this.lastBestMove_Target == target) && (this.lastBestMove_BlockSize == para_BlockSize) && (this.lastBestMove_Type == MoveType_Single))
+                            if ((this.lastBestMove_StartDay == day) && (this.lastBestMove_Employee == para_schedule.Order) && (this.lastBestMove_Target == target) && (this.lastBestMove_BlockSize == para_BlockSize) && (this.lastBestMove_Type == MoveType_Single))
                             {
                                 this.didAnImprovingMove = true;
                                 // Same repeat rule as for groups; single moves are the last stage,

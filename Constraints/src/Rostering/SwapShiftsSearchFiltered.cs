@@ -28,7 +28,7 @@ namespace Rostering
         private int iterationNum;
         private int[] iterationOfLastImprovingMove_AssignToResource;
         private int[] iterationOfLastImprovingMove_ResourceToDay;
-        private int lastBestMove_E1;
+        private int lastBestMove_Employee;
         private int lastBestMove_BlockSize;
         private int lastBestMove_StartDay;
         private int lastBestMove_Target;
@@ -73,7 +73,7 @@ namespace Rostering
             this.iterationNum = 0;
             this.iterationOfLastImprovingMove_AssignToResource = new int[para_roster.employees.Length];
             this.iterationOfLastImprovingMove_ResourceToDay = new int[numDays];
-            this.lastBestMove_E1 = -1;
+            this.lastBestMove_Employee = -1;
             this.lastBestMove_BlockSize = -1;
             this.lastBestMove_StartDay = -1;
             this.lastBestMove_Target = -2;
@@ -173,7 +173,7 @@ namespace Rostering
             this.iterationNum = 0;
             this.iterationOfLastImprovingMove_AssignToResource = new int[roster.employees.Length];
             this.iterationOfLastImprovingMove_ResourceToDay = new int[numDays];
-            this.lastBestMove_E1 = -1;
+            this.lastBestMove_Employee = -1;
             this.lastBestMove_BlockSize = -1;
             this.lastBestMove_StartDay = -1;
             this.lastBestMove_Target = -2;
@@ -447,7 +447,7 @@ namespace Rostering
                                             this.iterationOfLastImprovingMove_ResourceToDay[day + loopIndex] = this.iterationNum;
                                         }
                                     }
-                                    this.lastBestMove_E1 = para_schedule.Order;
+                                    this.lastBestMove_Employee = para_schedule.Order;
                                     this.lastBestMove_BlockSize = para_BlockSize;
                                     this.lastBestMove_StartDay = day;
                                     this.lastBestMove_Target = target;
@@ -478,7 +478,7 @@ namespace Rostering
                         roster.rulePenalty += roster.ComputeDelta(currentShifts, day, para_schedule, true);
 
                         //Same block as the last improving move, so the search has come round again
-                        if ((this.lastBestMove_StartDay == day) && (this.lastBestMove_E1 == para_schedule.Order) && (this.lastBestMove_BlockSize == para_BlockSize))
+                        if ((this.lastBestMove_StartDay == day) && (this.lastBestMove_Employee == para_schedule.Order) && (this.lastBestMove_BlockSize == para_BlockSize))
                         {
                             // The target is not compared here: any rejected block at the start day
                             // and size of the last accepted move ends the run.
