@@ -1883,7 +1883,7 @@ namespace Rostering
 		[Obsolete("Use GetPenaltyForShiftCover(string ShiftTypeID) (which returns a double) instead.")]
 		public int GetPenaltyForShiftCoverRounded(string shiftTypeId)
 		{
-			double penalty = GetPenaltyForShiftCover2(shiftTypeId);
+			double penalty = GetPenaltyForShiftCover(shiftTypeId);
 			double rounded = Math.Ceiling(penalty);
 			if (Core.Dbl.EQ(rounded - penalty, 1.0))
 			{
@@ -1892,7 +1892,7 @@ namespace Rostering
 			return (int)rounded;
 		}
 
-		public double GetPenaltyForShiftCover2(string shiftTypeId)
+		public double GetPenaltyForShiftCover(string shiftTypeId)
 		{
 			Employee2 shiftType = problem.FindShiftType(shiftTypeId);
 			if (shiftType == null)
