@@ -2,8 +2,6 @@ using System.Text;
 using Rostering;
 using ELTERO.NRP.Core;
 
-using HC = ELTERO.NRP.Core.Dbl;
-
 namespace Rostering2
 {
   /// <summary>
