@@ -630,9 +630,9 @@ namespace Rostering2
 				{
 					VariableBinding binding = this.variableBindings[i];
 					int count = final.GetCount(binding.RequirementIndex);
-					bool satisfied = binding.Requirement.IsCountSatisfied(count);
-					// The flag is set when the requirement's count is not satisfied.
-					schedule.RuleFlags[binding.RuleIndex] = !satisfied;
+					bool violated = binding.Requirement.IsCountViolated(count);
+					// The flag is set when the requirement's count is satisfied.
+					schedule.RuleFlags[binding.RuleIndex] = !violated;
 				}
 			}
 			return total;
@@ -654,7 +654,7 @@ namespace Rostering2
 			int startDay = 0;
 			bool useFirst = true;
 			Frontier current = frontiers[startDay];
-			// IsCountSatisfied returning true is treated as a violation here and in the HTML
+			// IsCountViolated returning true is treated as a violation here and in the HTML
 			// table; a Hard requirement adds one to the count for each such requirement.
 			costs.HardViolations = 0;
 			int requirementCount = this.Source.VariableCount;
@@ -809,7 +809,7 @@ namespace Rostering2
 												// violated, using the final count of the whole
 												// roster.
 												int count = frontiers[frontiers.Length - 1].GetCount(match.RequirementIndex);
-												if (requirement.IsCountSatisfied(count))
+												if (requirement.IsCountViolated(count))
 												{
 													DayPattern pattern = requirement.Patterns[match.PatternIndex];
 													// The covered cells run from the pattern's start day
@@ -851,7 +851,7 @@ namespace Rostering2
 				if (requirement.Function == RosterConstraint.ConstraintKind.Constraint)
 				{
 					int count = final.GetCount(r);
-					if (requirement.IsCountSatisfied(count))
+					if (requirement.IsCountViolated(count))
 					{
 						costs.HardViolations++;
 					}
@@ -866,7 +866,7 @@ namespace Rostering2
 					if (requirement.Function != RosterConstraint.ConstraintKind.ConditionalVar)
 					{
 						int count = final.GetCount(r);
-						if (requirement.IsCountSatisfied(count))
+						if (requirement.IsCountViolated(count))
 						{
 							string minMax = RosterConstraint.DescribeObjective(requirement.MatchMode);
 							stringBuilder.Append("<Violation><Label>" + XmlText.EscapeXml(requirement.Description) + "</Label><Count minmax=\"" + minMax + "\" tgt=\"" + requirement.MatchCount.ToString() + "\">" + count.ToString() + "</Count>");
@@ -934,7 +934,7 @@ namespace Rostering2
 				PatternRequirement requirement = this.Source.GetVariable(i);
 				int patternCount = requirement.Patterns.Count;
 				int count = final.GetCount(i);
-				bool violated = requirement.IsCountSatisfied(count);
+				bool violated = requirement.IsCountViolated(count);
 				string rowSpan = "";
 				if (patternCount > 1)
 				{

@@ -360,7 +360,7 @@ namespace Rostering2
               this.PreCalculateScores();
           }
       }
-      internal bool IsCountSatisfied(int n)
+      internal bool IsCountViolated(int n)
       {
         if (this.MatchMode == RosterConstraint.OptimizationSense.Maximize)
         {
