@@ -489,14 +489,14 @@ namespace Candidates
             {
                 ShiftTimeLimits limits = solution.Problem.ShiftTypeAt(t).TimeLimits;
                 // The limits are read as an offset range from the start of the day. The window
-                // starts between MinLength and MaxLength after midnight and ends between MinRest
-                // and MaxRest. Its span is measured from MinLength to MaxRest.
-                if (limits != null && limits.MaxRestTicks - limits.MinLengthTicks <= MaxWindowTicks)
+                // starts between MinStart and MaxStart after midnight and ends between MinEnd
+                // and MaxEnd. Its span is measured from MinStart to MaxEnd.
+                if (limits != null && limits.MaxEndTicks - limits.MinStartTicks <= MaxWindowTicks)
                 {
                     for (int day = 0; day < solution.Problem.DayCount; day++)
                     {
                         DateTime date = solution.Problem.GetDate(day);
-                        ShiftInterval window = new ShiftInterval(date.AddTicks(limits.MinLengthTicks), date.AddTicks(limits.MaxLengthTicks), date.AddTicks(limits.MinRestTicks), date.AddTicks(limits.MaxRestTicks));
+                        ShiftInterval window = new ShiftInterval(date.AddTicks(limits.MinStartTicks), date.AddTicks(limits.MaxStartTicks), date.AddTicks(limits.MinEndTicks), date.AddTicks(limits.MaxEndTicks));
                         if (!ContainsWindow(windows, window))
                             windows.Add(window);
                     }
