@@ -312,7 +312,7 @@ namespace BranchAndPrice
               minCount, upperBound ) );
 
             // Associate this row with every activity of the group on this day.
-            foreach (Employee2 skl in this.srcProb.GetShiftGroup( skillIx ).ShiftTypes)
+            foreach (ShiftType skl in this.srcProb.GetShiftGroup( skillIx ).ShiftTypes)
             {
               this.AppendRow( ref this.shiftRows[dayIx][skl.Index][eSIx], nextRow );
             }
@@ -346,8 +346,8 @@ namespace BranchAndPrice
           int activityIx = skillGrp.ContractIndex;
 
           // Lists to prevent recalculation of the covering activities.
-          List<Employee2> sameDayActivities = this.SameDayActivities( activityIx, skillGrp );
-          List<Employee2> previousDayActivities = this.PreviousDayActivities( activityIx, skillGrp );
+          List<ShiftType> sameDayActivities = this.SameDayActivities( activityIx, skillGrp );
+          List<ShiftType> previousDayActivities = this.PreviousDayActivities( activityIx, skillGrp );
 
           for (int dayIx = 0; dayIx < dayCount; dayIx++)
           {
@@ -389,12 +389,12 @@ namespace BranchAndPrice
                   skillGrp.Value, -1 ) );
 
               // Associate this row with the activities covering this day.
-              foreach (Employee2 skl in sameDayActivities)
+              foreach (ShiftType skl in sameDayActivities)
                 this.AppendRow( ref this.shiftRows[dayIx][skl.Index][ruleIx], nextRow );
 
               // Activities of the previous day can also cover this day.
               if (dayIx > 0)
-                foreach (Employee2 skl in previousDayActivities)
+                foreach (ShiftType skl in previousDayActivities)
                   this.AppendRow( ref this.shiftRows[dayIx - 1][skl.Index][ruleIx], nextRow );
 
               nextRow++;
@@ -493,7 +493,7 @@ namespace BranchAndPrice
                         continue;
 
                       // For each activity in the group.
-                      foreach (Employee2 skl in srcRcg.Group.ShiftTypes)
+                      foreach (ShiftType skl in srcRcg.Group.ShiftTypes)
                       {
                         int activityIx = skl.Index;
 
@@ -684,13 +684,13 @@ namespace BranchAndPrice
     // ========================================================================
 
     // The activities (of the rule's scope) whose previous-day assignment covers the given activity.
-    private List<Employee2> PreviousDayActivities( int activityIx, Objective skillPair )
+    private List<ShiftType> PreviousDayActivities( int activityIx, Objective skillPair )
     {
-      List<Employee2> result = new List<Employee2>( this.srcProb.ShiftTypeCount() );
+      List<ShiftType> result = new List<ShiftType>( this.srcProb.ShiftTypeCount() );
 
       for (int actIx = 0; actIx < this.srcProb.ShiftTypeCount(); actIx++)
       {
-        Employee2 emp = this.srcProb.GetShiftType( actIx );
+        ShiftType emp = this.srcProb.GetShiftType( actIx );
         if (emp.IsDirty)
         {
           if (skillPair.Source == Objective.ArgumentSource.Variable)
@@ -719,13 +719,13 @@ namespace BranchAndPrice
     }
 
     // The activities (of the rule's scope) whose same-day assignment covers the given activity.
-    private List<Employee2> SameDayActivities( int activityIx, Objective skillPair )
+    private List<ShiftType> SameDayActivities( int activityIx, Objective skillPair )
     {
-      List<Employee2> result = new List<Employee2>( this.srcProb.ShiftTypeCount() );
+      List<ShiftType> result = new List<ShiftType>( this.srcProb.ShiftTypeCount() );
 
       for (int actIx = 0; actIx < this.srcProb.ShiftTypeCount(); actIx++)
       {
-        Employee2 emp = this.srcProb.GetShiftType( actIx );
+        ShiftType emp = this.srcProb.GetShiftType( actIx );
         if (emp.IsDirty)
         {
           if (skillPair.Source == Objective.ArgumentSource.Variable)

@@ -267,11 +267,11 @@ namespace Rostering
             List<int>[] chunks = new List<int>[para_cover.Block.ShiftsByDay.Length];
             for (int d = 0; d < para_cover.Block.ShiftsByDay.Length; d++)
             {
-                Employee2[] shifts = para_cover.Block.ShiftsByDay[d];
+                ShiftType[] shifts = para_cover.Block.ShiftsByDay[d];
                 List<int> shiftIds = new List<int>(shifts.Length);
                 for (int i = 0; i < shifts.Length; i++)
                 {
-                    Employee2 shift = shifts[i];
+                    ShiftType shift = shifts[i];
                     if (shift != null && shift.IsActive)
                     {
                         shiftIds.Add(shift.Index);

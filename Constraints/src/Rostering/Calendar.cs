@@ -15,7 +15,7 @@ namespace Rostering {
 		internal readonly int DayCount;
 		private readonly DateTime startDate;
 		private readonly DateTime endDate;
-		private Employee2[] shiftTypes = new Employee2[0];
+		private ShiftType[] shiftTypes = new ShiftType[0];
 		private List<Employee> employees = new List<Employee>();
 		private List<ShiftGroup> shiftGroups = new List<ShiftGroup>();
 		private Dictionary<string, ShiftBlock> shiftBlocks = new Dictionary<string, ShiftBlock>();
@@ -103,13 +103,13 @@ namespace Rostering {
 			return ((int)day - (int)startDate.DayOfWeek + 7) % 7;
 		}
 
-		internal bool AddShiftType(Employee2 shift) {
+		internal bool AddShiftType(ShiftType shift) {
 			if (shift.Code == null || FindShiftType(shift.Code) != null) {
 				Logger.Log("Warning: Unable to add ShiftType '" + shift.Code + "' because a ShiftType with the same ID already exists.");
 				return false;
 			}
 			shift.Index = shiftTypes.Length;
-			ArrayHelper<Employee2>.AppendItem(ref shiftTypes, shift);
+			ArrayHelper<ShiftType>.AppendItem(ref shiftTypes, shift);
 			return true;
 		}
 
@@ -127,11 +127,11 @@ namespace Rostering {
 			return shiftTypes.Length;
 		}
 
-		internal Employee2 GetShiftType(int index) {
+		internal ShiftType GetShiftType(int index) {
 			return shiftTypes[index];
 		}
 
-		internal Employee2 FindShiftType(string id) {
+		internal ShiftType FindShiftType(string id) {
 			for (int i = 0; i < shiftTypes.Length; i++) {
 				if (shiftTypes[i].Code == id) return shiftTypes[i];
 			}
@@ -171,7 +171,7 @@ namespace Rostering {
 			group.Index = shiftGroups.Count;
 			shiftGroups.Add(group);
 			bool[] mask = new bool[shiftTypes.Length];
-			foreach (Employee2 shift in group.ShiftTypes) {
+			foreach (ShiftType shift in group.ShiftTypes) {
 				mask[shift.Index] = true;
 			}
 			ShiftGroupMasks.Add(mask);
@@ -198,16 +198,16 @@ namespace Rostering {
 		/// when an ID is not a shift type.
 		/// </summary>
 		internal ShiftGroup GetShiftGroup(List<string> ids) {
-			List<Employee2> shifts = new List<Employee2>(ids.Count);
+			List<ShiftType> shifts = new List<ShiftType>(ids.Count);
 			foreach (string id in ids) {
-				Employee2 shift = FindShiftType(id);
+				ShiftType shift = FindShiftType(id);
 				if (shift == null) return null;
 				shifts.Add(shift);
 			}
 			return GetShiftGroup(shifts);
 		}
 
-		internal ShiftGroup GetShiftGroup(List<Employee2> shifts) {
+		internal ShiftGroup GetShiftGroup(List<ShiftType> shifts) {
 			if (shifts.Count == 0) return null;
 			string id = shifts[0].Code;
 			for (int i = 1; i < shifts.Count; i++) {
@@ -216,7 +216,7 @@ namespace Rostering {
 			ShiftGroup group = FindShiftGroup(id);
 			if (group != null) return group;
 			group = new ShiftGroup(id);
-			foreach (Employee2 shift in shifts) {
+			foreach (ShiftType shift in shifts) {
 				group.AddShiftType(shift);
 			}
 			AddShiftGroup(group);
@@ -388,7 +388,7 @@ namespace Rostering {
 		/// A variable over the employees, days and shift types, reading the shift resource or, when
 		/// there is none of that name, the cover resource; an equal variable is shared.
 		/// </summary>
-		internal SchedulePattern AddVariable(List<Employee> employeeList, List<int> days, List<Employee2> shifts, string resource) {
+		internal SchedulePattern AddVariable(List<Employee> employeeList, List<int> days, List<ShiftType> shifts, string resource) {
 			int primary = -1;
 			int secondary = -1;
 			if (resource != null) {
@@ -410,8 +410,8 @@ namespace Rostering {
 			return employee;
 		}
 
-		private Employee2 RequestShift(string shiftId, string request) {
-			Employee2 shift = FindShiftType(shiftId);
+		private ShiftType RequestShift(string shiftId, string request) {
+			ShiftType shift = FindShiftType(shiftId);
 			if (shift == null) {
 				Logger.Log("Warning: ShiftType '" + shiftId + "' in " + request + " request is not defined.");
 			}
@@ -436,7 +436,7 @@ namespace Rostering {
 
 		internal void AddShiftOffRequest(string employeeId, string shiftId, int day, double weight) {
 			Employee employee = RequestEmployee(employeeId, "ShiftOff");
-			Employee2 shift = RequestShift(shiftId, "ShiftOff");
+			ShiftType shift = RequestShift(shiftId, "ShiftOff");
 			if (employee == null || shift == null) return;
 			if (employee.TargetDays == null) employee.TargetDays = new double[DayCount * shiftTypes.Length];
 			employee.TargetDays[day * shiftTypes.Length + shift.Index] += weight;
@@ -445,7 +445,7 @@ namespace Rostering {
 
 		internal void AddShiftOnRequest(string employeeId, string shiftId, int day, double weight) {
 			Employee employee = RequestEmployee(employeeId, "ShiftOn");
-			Employee2 shift = RequestShift(shiftId, "ShiftOn");
+			ShiftType shift = RequestShift(shiftId, "ShiftOn");
 			if (employee == null || shift == null) return;
 			if (employee.MinDays == null) employee.MinDays = new double[DayCount * shiftTypes.Length];
 			employee.MinDays[day * shiftTypes.Length + shift.Index] += weight;
@@ -462,7 +462,7 @@ namespace Rostering {
 			employee.AddShift(new ShiftWeight(group, day, weight));
 		}
 
-		internal void AddShiftGroupRequest(string employeeId, List<Employee2> shifts, int day, double weight) {
+		internal void AddShiftGroupRequest(string employeeId, List<ShiftType> shifts, int day, double weight) {
 			Employee employee = RequestEmployee(employeeId, "ShiftOn");
 			ShiftGroup group = GetShiftGroup(shifts);
 			if (employee == null || group == null) return;
@@ -475,11 +475,11 @@ namespace Rostering {
 		/// </summary>
 		internal void Complete(List<DayRule> blockCover) {
 			int shiftCount = shiftTypes.Length;
-			foreach (Employee2 shift in shiftTypes) {
+			foreach (ShiftType shift in shiftTypes) {
 				shift.BuildMatrix();
 			}
 			Cover.BuildObjectives();
-			foreach (Employee2 shift in shiftTypes) {
+			foreach (ShiftType shift in shiftTypes) {
 				shift.Availability = new bool[slots.Count];
 				foreach (SlotEntry slot in slots) {
 					for (int i = 0; i < shift.GetIntervalCount(); i++) {
@@ -526,7 +526,7 @@ namespace Rostering {
 					CoverResource resource = employee.FindCoverResource(item.Key);
 					if (resource == null) continue;
 					double[] values = new double[shiftCount];
-					foreach (KeyValuePair<Employee2, double> weight in resource.Weights) {
+					foreach (KeyValuePair<ShiftType, double> weight in resource.Weights) {
 						values[weight.Key.Index] = weight.Value;
 					}
 					employee.CoverValues[item.Value] = values;
@@ -622,7 +622,7 @@ namespace Rostering {
 			foreach (SchedulePattern pattern in Variables) {
 				foreach (Employee employee in pattern.Shifts) {
 					foreach (int day in pattern.DayIndexes) {
-						foreach (Employee2 shift in pattern.Employees) {
+						foreach (ShiftType shift in pattern.Employees) {
 							SchedulePattern[] cell = PatternIndex[employee.EmployeeIndex][day][shift.Index];
 							if (cell == null) cell = new SchedulePattern[0];
 							ArrayHelper<SchedulePattern>.AppendItem(ref cell, pattern);

@@ -3,15 +3,15 @@ using System.Collections.Generic;
 namespace Rostering {
   internal class CoverResource {
     internal string ResourceId;
-    internal Dictionary<Employee2, double> Weights;
+    internal Dictionary<ShiftType, double> Weights;
     internal CoverResource(string id) {
       ResourceId = id;
-      Weights = new Dictionary<Employee2, double>();
+      Weights = new Dictionary<ShiftType, double>();
     }
     /// <summary>
     /// The first weight given for a shift is kept and later ones are ignored.
     /// </summary>
-    internal void AddWeight(Employee2 shift, double dbl) {
+    internal void AddWeight(ShiftType shift, double dbl) {
       if (shift == null) {
         return;
       }

@@ -18,7 +18,7 @@ namespace Rostering {
         if (cr_0 != null) {
           CoverResource r = s_0.FindCoverResource(cr_0);
           if (r != null) {
-            foreach (KeyValuePair<Employee2, double> keyValuePair in r.Weights) {
+            foreach (KeyValuePair<ShiftType, double> keyValuePair in r.Weights) {
               double di = keyValuePair.Value;
               // Zero weights are skipped so empty days allocate no row.
               if (Core.Dbl.NE(di, 0)) {

@@ -749,10 +749,10 @@ namespace Rostering {
     /// length within range.
     /// </summary>
     internal bool MatchesPattern(int day, ShiftBlock block) {
-      Employee2[][] array = block.ShiftsByDay;
+      ShiftType[][] array = block.ShiftsByDay;
       if (!Person.HasCombinationRules) {
         for (int j = 0; j < array.Length; j++) {
-          Employee2[] array_0 = array[j];
+          ShiftType[] array_0 = array[j];
           // Without combination rules a day holds one shift, so any multi-shift entry can never
           // match.
           if (array_0.Length > 1) {
@@ -768,7 +768,7 @@ namespace Rostering {
       else {
         int qty_shifts = Context.problem.ShiftTypeCount();
         for (int j = 0; j < array.Length; j++) {
-          Employee2[] array_0 = array[j];
+          ShiftType[] array_0 = array[j];
           int x = day * qty_shifts;
           if (array_0.Length == 1 && array_0[0] == null) {
             if (Assignments[day] != Context.unassignedShift) {

@@ -199,7 +199,7 @@ namespace Rostering {
     /// <summary>
     /// A null shift marks the condition as matching any shift rather than adding a term.
     /// </summary>
-    internal void AddShiftTerm(Employee2 shiftType, int offset) {
+    internal void AddShiftTerm(ShiftType shiftType, int offset) {
       if (shiftType == null) {
         IsAnyShift = true;
         return;
@@ -268,7 +268,7 @@ namespace Rostering {
           }
         } else {
           int shiftCount = schedule.Context.problem.ShiftTypeCount();
-          foreach (Employee2 shift in term.Group.ShiftTypes) {
+          foreach (ShiftType shift in term.Group.ShiftTypes) {
             if (schedule.AssignedFlags[target * shiftCount + shift.Index]) {
               return TriState.Satisfied;
             }
@@ -323,10 +323,10 @@ namespace Rostering {
   }
 
   internal class ShiftTerm {
-    internal Employee2 ShiftType;
+    internal ShiftType ShiftType;
     internal int Offset;
 
-    internal ShiftTerm(Employee2 shiftType, int offset) {
+    internal ShiftTerm(ShiftType shiftType, int offset) {
       ShiftType = shiftType;
       Offset = offset;
     }

@@ -1100,7 +1100,7 @@ namespace Rostering
 								var coverPenalty = 0.0;
 								var windows = this.windowsByDay[day];
 								var offShift = shift == shiftCount - 1;
-								Employee2 shiftInfo = null;
+								ShiftType shiftInfo = null;
 								if (!offShift)
 								{
 									shiftInfo = calendar.GetShiftType(shift);

@@ -159,7 +159,7 @@ namespace Rostering
 				for (int shift = 0; shift < calendar.ShiftTypeCount(); shift++)
 				{
 					List<ObjectiveTerm> list = new List<ObjectiveTerm>(objectiveCount);
-					Employee2 shiftType = calendar.GetShiftType(shift);
+					ShiftType shiftType = calendar.GetShiftType(shift);
 					// Limits are only built for shift types flagged IsDirty. The outer loop
 					// repeats once per excluded shift id, and the Contains check stops the same
 					// term being added more than once.
@@ -432,7 +432,7 @@ namespace Rostering
 						SchedulePattern pattern = patterns[i];
 						if (pattern.PrimaryIndex >= 0)
 						{
-							Employee2 shiftType = problem.GetShiftType(shift);
+							ShiftType shiftType = problem.GetShiftType(shift);
 							int column = shiftType.ColumnMap[pattern.PrimaryIndex];
 							if (column >= 0)
 							{
@@ -628,7 +628,7 @@ namespace Rostering
 						SchedulePattern pattern = patterns[i];
 						if (pattern.PrimaryIndex >= 0)
 						{
-							Employee2 shiftType = problem.GetShiftType(shift);
+							ShiftType shiftType = problem.GetShiftType(shift);
 							int column = shiftType.ColumnMap[pattern.PrimaryIndex];
 							if (column >= 0)
 							{
@@ -697,7 +697,7 @@ namespace Rostering
 			{
 				return;
 			}
-			Employee2 shiftType = problem.FindShiftType(shiftTypeId);
+			ShiftType shiftType = problem.FindShiftType(shiftTypeId);
 			if (shiftType != null && problem.IsValidDay(day))
 			{
 				int[] shifts = new int[1] { shiftType.Index };
@@ -737,7 +737,7 @@ namespace Rostering
 			{
 				return;
 			}
-			Employee2 shiftType = problem.FindShiftType(shiftTypeId);
+			ShiftType shiftType = problem.FindShiftType(shiftTypeId);
 			if (shiftType != null && problem.IsValidDay(day))
 			{
 				int[] shifts = new int[1] { shiftType.Index };
@@ -786,8 +786,8 @@ namespace Rostering
 				for (int offset = 0; offset < requirement.Block.ShiftsByDay.Length && !overlaps; offset++)
 				{
 					int day = requirement.Day + offset;
-					Employee2[] dayShifts = requirement.Block.ShiftsByDay[offset];
-					foreach (Employee2 shiftType in dayShifts)
+					ShiftType[] dayShifts = requirement.Block.ShiftsByDay[offset];
+					foreach (ShiftType shiftType in dayShifts)
 					{
 						if (shiftType != null && used[day * shiftCount + shiftType.Index])
 						{
@@ -804,8 +804,8 @@ namespace Rostering
 				for (int offset = 0; offset < requirement.Block.ShiftsByDay.Length; offset++)
 				{
 					int day = requirement.Day + offset;
-					Employee2[] dayShifts = requirement.Block.ShiftsByDay[offset];
-					foreach (Employee2 shiftType in dayShifts)
+					ShiftType[] dayShifts = requirement.Block.ShiftsByDay[offset];
+					foreach (ShiftType shiftType in dayShifts)
 					{
 						if (shiftType != null)
 						{
@@ -852,8 +852,8 @@ namespace Rostering
 			for (int offset = 0; offset < requirement.Block.ShiftsByDay.Length; offset++)
 			{
 				int day = requirement.Day + offset;
-				Employee2[] dayShifts = requirement.Block.ShiftsByDay[offset];
-				foreach (Employee2 shiftType in dayShifts)
+				ShiftType[] dayShifts = requirement.Block.ShiftsByDay[offset];
+				foreach (ShiftType shiftType in dayShifts)
 				{
 					if (shiftType == null)
 					{
@@ -1043,7 +1043,7 @@ namespace Rostering
 					continue;
 				}
 				int nextDay = day + 1;
-				Employee2 nextShiftType = null;
+				ShiftType nextShiftType = null;
 				int nextShift = 0;
 				// The next-day shift is only known when it lies inside this move. At the end of
 				// the move nextShiftType stays null and the objective is rescored.
@@ -1894,7 +1894,7 @@ namespace Rostering
 
 		public double GetPenaltyForShiftCover(string shiftTypeId)
 		{
-			Employee2 shiftType = problem.FindShiftType(shiftTypeId);
+			ShiftType shiftType = problem.FindShiftType(shiftTypeId);
 			if (shiftType == null)
 			{
 				return 0.0;

@@ -345,10 +345,10 @@ ResourceAssignment[] assignments) {
             for (int first = 0; first < count; first++) {
                 ResourceAssignment assignment = assignments[first];
                 if (assignment != null) {
-                    Employee2 firstEmployee = Calendar.GetShiftType(first);
+                    ShiftType firstEmployee = Calendar.GetShiftType(first);
                     double minimumGap = assignment.Cost;
                     for (int second = first + 1; second < count; second++) {
-                        Employee2 secondEmployee = Calendar.GetShiftType(second);
+                        ShiftType secondEmployee = Calendar.GetShiftType(second);
                         if (HasEnoughGap(firstEmployee, secondEmployee, minimumGap)) {
                             matrix[first][second] = true;
                             matrix[second][first] = true;
@@ -370,7 +370,7 @@ ResourceAssignment[] assignments) {
             for (int index = 0; index < Calendar.ShiftTypeCount(); index++) {
                 ResourceAssignment assignment = assignments[index];
                 if (assignment != null) {
-                    Employee2 employee = Calendar.GetShiftType(index);
+                    ShiftType employee = Calendar.GetShiftType(index);
                     TimeSpan lastEnd = employee.GetLastEnd();
                     PatternRequirement variable = new PatternRequirement(0, Calendar.DayCount - 1);
                     // Default weight used unless the assignment's Title supplies one as a number.
@@ -390,7 +390,7 @@ assignment.Title, RosterParser.Culture);
                     }
                     List<DayPattern> patterns = new List<DayPattern>();
                     for (int next = 0; next < Calendar.ShiftTypeCount(); next++) {
-                        Employee2 nextEmployee = Calendar.GetShiftType(next);
+                        ShiftType nextEmployee = Calendar.GetShiftType(next);
                         TimeSpan start;
                         TimeSpan firstStart = nextEmployee.GetFirstStart();
                         // The next shift starts one day later. For example, a last end of 22:00
@@ -407,7 +407,7 @@ ELTERO.NRP.Core.Dbl
                             // them: gap 0 gives 2 days, gap 1 gives 3.
                             int length = 2 + gap;
                             DayPattern.DayState[] states = new DayPattern.DayState[length];
-                            Employee2[] employees = new Employee2[length];
+                            ShiftType[] employees = new ShiftType[length];
                             ShiftGroup[] groups = new ShiftGroup[length];
                             states[0] = DayPattern.DayState.Single;
                             states[states.Length - 1] = DayPattern.DayState.Single;
@@ -440,7 +440,7 @@ groups);
         /// Returns true when the second employee's first start is at least minimumGap minutes after
         /// the first employee's last end, within Dbl tolerance.
         /// </summary>
-        private static bool HasEnoughGap(Employee2 first, Employee2 second, double minimumGap) {
+        private static bool HasEnoughGap(ShiftType first, ShiftType second, double minimumGap) {
             TimeSpan gap = second.GetFirstStart().Subtract(first.GetLastEnd());
             if (
 ELTERO.NRP.Core.Dbl
@@ -453,14 +453,14 @@ ELTERO.NRP.Core.Dbl
         /// Include-only allows just the listed employees; exclude allows all but the listed ones.
         /// If both flags are set, include-only wins.
         /// </summary>
-        internal void SetFilter(bool includeOnly, List<Employee2> included, bool exclude, List<Employee2> excluded) {
+        internal void SetFilter(bool includeOnly, List<ShiftType> included, bool exclude, List<ShiftType> excluded) {
             FilterActive = includeOnly | exclude;
             if (includeOnly) {
                 for (int index = 0; index < Allowed.Length; index++) {
                     Allowed[index] = false;
                 }
                 Allowed[Calendar.ShiftTypeCount()] = true;
-                foreach (Employee2 employee in included) {
+                foreach (ShiftType employee in included) {
                     Allowed[employee.Index] = true;
                 }
             } else if (exclude) {
@@ -468,7 +468,7 @@ ELTERO.NRP.Core.Dbl
                     Allowed[index] = true;
                 }
                 Allowed[Calendar.ShiftTypeCount()] = true;
-                foreach (Employee2 employee in excluded) {
+                foreach (ShiftType employee in excluded) {
                     Allowed[employee.Index] = false;
                 }
             } else {

@@ -7,14 +7,14 @@ namespace Rostering {
 	/// </summary>
 	internal class ShiftBlock {
 		internal readonly string Id = "";
-		internal Employee2[][] ShiftsByDay = new Employee2[0][];
+		internal ShiftType[][] ShiftsByDay = new ShiftType[0][];
 
 		internal ShiftBlock(string id) {
 			Id = id;
 		}
 
-		internal void SetDays(List<List<Employee2>> days) {
-			ShiftsByDay = new Employee2[days.Count][];
+		internal void SetDays(List<List<ShiftType>> days) {
+			ShiftsByDay = new ShiftType[days.Count][];
 			for (int i = 0; i < days.Count; ++i) {
 				ShiftsByDay[i] = days[i].ToArray();
 			}

@@ -8,18 +8,18 @@ namespace Rostering {
 	internal class ShiftGroup {
 		internal readonly string Id = "";
 		internal int Index = -1;
-		internal Employee2[] ShiftTypes = new Employee2[0];
+		internal ShiftType[] ShiftTypes = new ShiftType[0];
 
 		internal ShiftGroup(string id) {
 			Id = id;
 		}
 
-		internal void AddShiftType(Employee2 shift) {
+		internal void AddShiftType(ShiftType shift) {
 			if (shift == null || ContainsShift(shift)) return;
-			ArrayHelper<Employee2>.AppendItem(ref ShiftTypes, shift);
+			ArrayHelper<ShiftType>.AppendItem(ref ShiftTypes, shift);
 		}
 
-		internal bool ContainsShift(Employee2 shift) {
+		internal bool ContainsShift(ShiftType shift) {
 			return Array.IndexOf(ShiftTypes, shift) >= 0;
 		}
 

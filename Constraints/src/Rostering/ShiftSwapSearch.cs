@@ -502,7 +502,7 @@ namespace Rostering {
 					List<int> candidates = new List<int>( group.ShiftTypes.Length );
 
 					for ( int g = 0; g < group.ShiftTypes.Length; ++g ) {
-						Employee2 member = group.ShiftTypes[g];
+						ShiftType member = group.ShiftTypes[g];
 
 						if ( member.IsActive && schedule.Person.CanWorkDay( member.Index ) ) {
 							candidates.Add( member.Index );

@@ -23,7 +23,7 @@ namespace Rostering {
 	/// Orders employees by first start time, then by code; the skill-by-day matrix has to be
 	/// rebuilt with BuildMatrix after assignments change.
 	/// </summary>
-	public class Employee2 : IComparable<Employee2> {
+	public class ShiftType : IComparable<ShiftType> {
 		private int[] includedShiftIds = new int[0];
 		private int[] excludedShiftIds = new int[0];
 		internal Dictionary<string, int> SkillIndex = new Dictionary<string, int>();
@@ -42,7 +42,7 @@ namespace Rostering {
 		internal int Index = -1;
 		internal bool IsActive = true;
 
-		internal Employee2(string code,
+		internal ShiftType(string code,
 		        Calendar calendar
 		        ) {
 			Code = code;
@@ -54,7 +54,7 @@ namespace Rostering {
 		/// Employees with no intervals have a first start of zero, so they sort first; other must
 		/// not be null.
 		/// </summary>
-		public int CompareTo(Employee2 other) {
+		public int CompareTo(ShiftType other) {
 			TimeSpan start = GetFirstStart();
 			TimeSpan otherStart = other.GetFirstStart();
 			if (start != otherStart) return TimeSpan.Compare(start, otherStart);
@@ -376,7 +376,7 @@ namespace Rostering {
 		internal class SchedulePattern {
 			internal Employee[] Shifts;
 			internal int[] DayIndexes;
-			internal Employee2[] Employees;
+			internal ShiftType[] Employees;
 			internal readonly int Id;
 			internal readonly int PrimaryIndex;
 			internal readonly int SecondaryIndex;
@@ -385,7 +385,7 @@ namespace Rostering {
 
 			internal SchedulePattern(Employee[] shifts,
 			        int[] dayIndexes,
-			        Employee2[] employees,
+			        ShiftType[] employees,
 			        int primaryIndex,
 			        int secondaryIndex,
 			        string label,
@@ -492,7 +492,7 @@ namespace Rostering {
 					return false;
 				if (!ArrayHelper<Employee>.ContainsSameItems(other.Shifts, Shifts))
 					return false;
-				if (!ArrayHelper<Employee2>.ContainsSameItems(other.Employees, Employees))
+				if (!ArrayHelper<ShiftType>.ContainsSameItems(other.Employees, Employees))
 					return false;
 				return true;
 			}

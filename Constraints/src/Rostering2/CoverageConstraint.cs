@@ -360,7 +360,7 @@ namespace Rostering2
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength)
 							{
-								Employee2 tsk = target.GetShiftType(shift);
+								ShiftType tsk = target.GetShiftType(shift);
 								// A negative column index means the shift carries none of this
 								// resource, so the day adds nothing.
 								int ind = tsk.ColumnMap[resourceId];
@@ -379,7 +379,7 @@ namespace Rostering2
 								{
 									if (parameter.AssignedFlags[j * sch + k])
 									{
-										Employee2 tsk = target.GetShiftType(k);
+										ShiftType tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -402,7 +402,7 @@ namespace Rostering2
 							if (shift != shiftLength
 								&& logArray[shift])
 							{
-								Employee2 tsk = target.GetShiftType(shift);
+								ShiftType tsk = target.GetShiftType(shift);
 								int ind = tsk.ColumnMap[resourceId];
 								if (ind >= 0)
 								{
@@ -420,7 +420,7 @@ namespace Rostering2
 									if (logArray[k]
 										&& parameter.AssignedFlags[j * sch + k])
 									{
-										Employee2 tsk = target.GetShiftType(k);
+										ShiftType tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -573,7 +573,7 @@ namespace Rostering2
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength)
 							{
-								Employee2 tsk = target.GetShiftType(shift);
+								ShiftType tsk = target.GetShiftType(shift);
 								int ind = tsk.ColumnMap[resourceId];
 								if (ind >= 0)
 								{
@@ -594,7 +594,7 @@ namespace Rostering2
 								{
 									if (parameter.AssignedFlags[sch + k])
 									{
-										Employee2 tsk = target.GetShiftType(k);
+										ShiftType tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -616,7 +616,7 @@ namespace Rostering2
 							int shift = parameter.Assignments[j];
 							if (shift != shiftLength && logArray[shift])
 							{
-								Employee2 tsk = target.GetShiftType(shift);
+								ShiftType tsk = target.GetShiftType(shift);
 								int ind = tsk.ColumnMap[resourceId];
 								if (ind >= 0)
 								{
@@ -637,7 +637,7 @@ namespace Rostering2
 								{
 									if (logArray[k] && parameter.AssignedFlags[sch + k])
 									{
-										Employee2 tsk = target.GetShiftType(k);
+										ShiftType tsk = target.GetShiftType(k);
 										int ind = tsk.ColumnMap[resourceId];
 										if (ind >= 0)
 										{
@@ -681,7 +681,7 @@ namespace Rostering2
 											int shift = parameter.Assignments[j2];
 											if (shift != shiftLength)
 											{
-												Employee2 tsk = target.GetShiftType(shift);
+												ShiftType tsk = target.GetShiftType(shift);
 												int ind = tsk.ColumnMap[resourceId];
 												if (ind >= 0)
 												{
@@ -705,7 +705,7 @@ namespace Rostering2
 												{
 													if (parameter.AssignedFlags[sch + k])
 													{
-														Employee2 tsk = target.GetShiftType(k);
+														ShiftType tsk = target.GetShiftType(k);
 														int ind = tsk.ColumnMap[resourceId];
 														if (ind >= 0)
 														{
@@ -731,7 +731,7 @@ namespace Rostering2
 											if (shift != shiftLength
 												&& ols[shift])
 											{
-												Employee2 tsk = target.GetShiftType(shift);
+												ShiftType tsk = target.GetShiftType(shift);
 												int ind = tsk.ColumnMap[resourceId];
 												if (ind >= 0)
 												{
@@ -756,7 +756,7 @@ namespace Rostering2
 													if (ols[k]
 														&& parameter.AssignedFlags[sch + k])
 													{
-														Employee2 tsk = target.GetShiftType(k);
+														ShiftType tsk = target.GetShiftType(k);
 														int ind = tsk.ColumnMap[resourceId];
 														if (ind >= 0)
 														{

@@ -774,7 +774,7 @@ namespace Rostering2 {
                 {
                         List<Employee> employees = new List<Employee>();
                         List<int> days = new List<int>();
-                        List<Employee2> shiftTypes = new List<Employee2>();
+                        List<ShiftType> shiftTypes = new List<ShiftType>();
                         for (int i = 0; i < spec.Employees.Count; i++)
                         {
                                 string item = spec.Employees[i];
@@ -831,7 +831,7 @@ namespace Rostering2 {
                                 // A name is tried as a shift type first and only then as a shift
                                 // group. A group expands to each of its members, without
                                 // duplicates.
-                                Employee2 shiftType = model.FindShiftType(item);
+                                ShiftType shiftType = model.FindShiftType(item);
                                 if (shiftType == null)
                                 {
                                         ShiftGroup group = model.FindShiftGroup(item);

@@ -1241,7 +1241,7 @@ namespace Rostering2
 			{
 				return "";
 			}
-			Employee2 shiftType = problem.FindShiftType(key);
+			ShiftType shiftType = problem.FindShiftType(key);
 			if (shiftType == null)
 			{
 				return key;
@@ -1313,9 +1313,9 @@ namespace Rostering2
 
 		internal string Description = "";
 
-		internal List<Employee2> ShiftTypes = new List<Employee2>();
+		internal List<ShiftType> ShiftTypes = new List<ShiftType>();
 
-		internal List<Employee2> AllowedShiftTypes = new List<Employee2>();
+		internal List<ShiftType> AllowedShiftTypes = new List<ShiftType>();
 
 		internal List<DailyRestRule> PatternRequirements = new List<DailyRestRule>();
 
@@ -1517,10 +1517,10 @@ namespace Rostering2
 				for (i = 0; i < block.ShiftsByDay.Length; i++)
 				{
 					int day = assignment.Day + i;
-					Employee2[] shiftTypes = block.ShiftsByDay[i];
+					ShiftType[] shiftTypes = block.ShiftsByDay[i];
 					for (int j = 0; j < shiftTypes.Length; j++)
 					{
-						Employee2 shiftType = shiftTypes[j];
+						ShiftType shiftType = shiftTypes[j];
 						if (shiftType != null && !ScheduleSolution.AssignShiftOnDay(schedule, shiftType, day))
 						{
 							allAssigned = false;
@@ -1531,7 +1531,7 @@ namespace Rostering2
 			}
 			else
 			{
-				Employee2 shiftType = roster.problem.FindShiftType(assignment.ShiftId);
+				ShiftType shiftType = roster.problem.FindShiftType(assignment.ShiftId);
 				if (shiftType == null)
 				{
 					Logger.Log(string.Concat("Warning: Unable to assign shift. Unknown ShiftTypeID: ", assignment.ShiftId));
@@ -1544,7 +1544,7 @@ namespace Rostering2
 			}
 		}
 
-		private static bool AssignShiftOnDay(EmployeeSchedule schedule, Employee2 shiftType, int day)
+		private static bool AssignShiftOnDay(EmployeeSchedule schedule, ShiftType shiftType, int day)
 		{
 			Roster roster = schedule.Context;
 			// The range check must come first, because the later checks index per-day arrays with

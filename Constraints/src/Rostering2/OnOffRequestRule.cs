@@ -77,7 +77,7 @@ namespace Rostering2 {
                 double weight = employee.Shifts[request].Weight;
 
                 for (int shift = 0; shift < shiftCount; shift++) {
-                    Employee2 shiftType = employee.Calendar.GetShiftType(shift);
+                    ShiftType shiftType = employee.Calendar.GetShiftType(shift);
                     if (!group.ContainsShift(shiftType)) {
                         this.Penalties[day][shift] += weight;
                     }

@@ -18,7 +18,7 @@ namespace Rostering2
         }
         internal int StartValue;
         internal DayState[] Days;
-        internal Employee2[] Singles;
+        internal ShiftType[] Singles;
         internal ShiftGroup[] Groups;
         internal StartDayType StartType;
         internal int DayCount;
@@ -29,7 +29,7 @@ namespace Rostering2
         /// by the same day position, so they are expected to be at least as long wherever a day
         /// needs them.
         /// </summary>
-        internal DayPattern(int day, StartDayType startType, DayState[] type, System.DayOfWeek dayOfWeek, Employee2[] singles, ShiftGroup[] groups)
+        internal DayPattern(int day, StartDayType startType, DayState[] type, System.DayOfWeek dayOfWeek, ShiftType[] singles, ShiftGroup[] groups)
         {
             this.StartValue = day;
             this.StartType = startType;
@@ -47,7 +47,7 @@ namespace Rostering2
         {
             DayState[] type = new DayState[this.Days.Length];
             System.Array.Copy(this.Days, type, type.Length);
-            Employee2[] singles = new Employee2[this.Singles.Length];
+            ShiftType[] singles = new ShiftType[this.Singles.Length];
             System.Array.Copy(this.Singles, singles, singles.Length);
             ShiftGroup[] groups = new ShiftGroup[this.Groups.Length];
             System.Array.Copy(this.Groups, groups, groups.Length);
@@ -77,12 +77,12 @@ namespace Rostering2
                 }
                 else if (type == DayState.Single)
                 {
-                    Employee2 r = this.Singles[Day];
+                    ShiftType r = this.Singles[Day];
                     numRowsHTML.Append(r.DisplayName);
                 }
                 else if (type == DayState.NotSingle)
                 {
-                    Employee2 r = this.Singles[Day];
+                    ShiftType r = this.Singles[Day];
                     numRowsHTML.Append("<nobr>Not " + r.DisplayName + "</nobr>");
                 }
                 else if (type == DayState.AnyOf)
@@ -174,13 +174,13 @@ namespace Rostering2
                 }
                 else if (type == DayState.Single)
                 {
-                    Employee2 rea = this.Singles[x];
+                    ShiftType rea = this.Singles[x];
                     defn.Append(rea.DisplayName);
 
                 }
                 else if (type == DayState.NotSingle)
                 {
-                    Employee2 rea = this.Singles[x];
+                    ShiftType rea = this.Singles[x];
                     defn.Append("Not " + rea.DisplayName);
                 }
                 else if (type == DayState.AnyOf)

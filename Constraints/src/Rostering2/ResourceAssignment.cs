@@ -8,11 +8,11 @@ namespace Rostering2
     internal string Title;
     internal string Key;
     internal double Cost;
-    internal Employee2 Primary;
-    internal List<Employee2> Alternatives;
+    internal ShiftType Primary;
+    internal List<ShiftType> Alternatives;
 
-    internal ResourceAssignment(string title, string key, Employee2 primary,
-                                List<Employee2> alternatives, double cost)
+    internal ResourceAssignment(string title, string key, ShiftType primary,
+                                List<ShiftType> alternatives, double cost)
     {
       Title = title;
       Key = key;

@@ -70,9 +70,9 @@ namespace Rostering2
             return result;
         }
 
-        private static bool ContainsShift(List<Employee2> shifts, Employee2 shift)
+        private static bool ContainsShift(List<ShiftType> shifts, ShiftType shift)
         {
-            foreach (Employee2 current in shifts)
+            foreach (ShiftType current in shifts)
             {
                 if (ReferenceEquals(current, shift))
                 {
@@ -147,9 +147,9 @@ namespace Rostering2
             List<ResourceAssignment> restRules = new List<ResourceAssignment>();
             List<ResourceAssignment> sameDayRestRules = new List<ResourceAssignment>();
             StringBuilder description = new StringBuilder();
-            List<Employee2> validShifts = new List<Employee2>();
+            List<ShiftType> validShifts = new List<ShiftType>();
             bool hasValidShifts = false;
-            List<Employee2> nonValidShifts = new List<Employee2>();
+            List<ShiftType> nonValidShifts = new List<ShiftType>();
             bool hasNonValidShifts = false;
             for (int i = 0; i < contractIds.Count; i++)
             {
@@ -324,7 +324,7 @@ namespace Rostering2
         /// group's shifts. With several IDs, only shift types are accepted; unknown and repeated
         /// IDs are warned about and dropped. Returns null when nothing is left.
         /// </summary>
-        internal static List<Employee2> ResolveShiftTypes(List<string> ids, Calendar roster, XmlReader reader)
+        internal static List<ShiftType> ResolveShiftTypes(List<string> ids, Calendar roster, XmlReader reader)
         {
             if (ids.Count == 0)
             {
@@ -336,12 +336,12 @@ namespace Rostering2
                 ShiftGroup group = roster.FindShiftGroup(id);
                 if (group != null)
                 {
-                    return new List<Employee2>(group.ShiftTypes);
+                    return new List<ShiftType>(group.ShiftTypes);
                 }
-                Employee2 shift = roster.FindShiftType(id);
+                ShiftType shift = roster.FindShiftType(id);
                 if (shift != null)
                 {
-                    return new List<Employee2>
+                    return new List<ShiftType>
                     {
                         shift
                     };
@@ -351,11 +351,11 @@ namespace Rostering2
             }
             else
             {
-                List<Employee2> list = new List<Employee2>(ids.Count);
+                List<ShiftType> list = new List<ShiftType>(ids.Count);
                 foreach (string id in ids)
                 {
-                    Employee2 shift = roster.FindShiftType(id);
-                    // Repeats are detected with List.Contains on Employee2, so "E,E" keeps one
+                    ShiftType shift = roster.FindShiftType(id);
+                    // Repeats are detected with List.Contains on ShiftType, so "E,E" keeps one
                     // entry and logs the second.
                     if (shift != null && !list.Contains(shift))
                     {
@@ -729,8 +729,8 @@ namespace Rostering2
                         string labelAttribute = reader.GetAttribute("label");
                         string shiftAttribute = reader.GetAttribute("shift");
                         string shiftGroupAttribute = reader.GetAttribute("shiftGroup");
-                        Employee2 shift = null;
-                        List<Employee2> shifts = null;
+                        ShiftType shift = null;
+                        List<ShiftType> shifts = null;
                         bool valid = true;
                         // When both shift and shiftGroup are given, the shiftGroup result replaces
                         // any list taken from shift. A single shift found through shift is still
@@ -740,7 +740,7 @@ namespace Rostering2
                             List<string> ids = RosterParser.SplitList(shiftAttribute);
                             if (ids.Count == 1)
                             {
-                                Employee2 found = roster.FindShiftType(ids[0]);
+                                ShiftType found = roster.FindShiftType(ids[0]);
                                 if (found == null)
                                 {
                                     Logger.Log("Warning: ShiftType '" + shiftAttribute + "' in constraint MinRestTime is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -786,7 +786,7 @@ namespace Rostering2
                         string restShiftsAttribute = reader.GetAttribute("restShifts");
                         string dayStartAttribute = reader.GetAttribute("dayStart");
                         string nextDayExceptionAttribute = reader.GetAttribute("nextDayException");
-                        List<Employee2> restShifts = null;
+                        List<ShiftType> restShifts = null;
                         bool valid = true;
                         TimeSpan dayStart;
                         // dayStart uses TimeSpan.Parse without a culture, so it follows the
@@ -818,10 +818,10 @@ namespace Rostering2
                             if (ids.Count == 1)
                             {
                                 string restShiftId = ids[0];
-                                Employee2 restShift = roster.FindShiftType(restShiftId);
+                                ShiftType restShift = roster.FindShiftType(restShiftId);
                                 if (restShift != null)
                                 {
-                                    restShifts = new List<Employee2>
+                                    restShifts = new List<ShiftType>
                                     {
                                         restShift
                                     };
@@ -831,7 +831,7 @@ namespace Rostering2
                                     ShiftGroup restGroup = roster.FindShiftGroup(restShiftId);
                                     if (restGroup != null)
                                     {
-                                        restShifts = new List<Employee2>(restGroup.ShiftTypes);
+                                        restShifts = new List<ShiftType>(restGroup.ShiftTypes);
                                     }
                                     else
                                     {
@@ -865,10 +865,10 @@ namespace Rostering2
                             // An unresolvable name here only produces the warning from
                             // ResolveShiftTypes. Unlike restShifts, it does not invalidate the
                             // DailyRest rule.
-                            List<Employee2> exceptionShifts = RosterParser.ResolveShiftTypes(exceptionNames, roster, reader);
+                            List<ShiftType> exceptionShifts = RosterParser.ResolveShiftTypes(exceptionNames, roster, reader);
                             if (exceptionShifts != null)
                             {
-                                foreach (Employee2 exceptionShift in exceptionShifts)
+                                foreach (ShiftType exceptionShift in exceptionShifts)
                                 {
                                     exceptionIds.Add(exceptionShift.Index);
                                 }
@@ -927,7 +927,7 @@ namespace Rostering2
                             autoWeight = false;
                         }
 
-                        List<Employee2> restShifts = null;
+                        List<ShiftType> restShifts = null;
                         bool valid = true;
                         if (restShiftsAttribute != null)
                         {
@@ -935,10 +935,10 @@ namespace Rostering2
                             if (ids.Count == 1)
                             {
                                 string restShiftId = ids[0];
-                                Employee2 restShift = roster.FindShiftType(restShiftId);
+                                ShiftType restShift = roster.FindShiftType(restShiftId);
                                 if (restShift != null)
                                 {
-                                    restShifts = new List<Employee2>
+                                    restShifts = new List<ShiftType>
                                     {
                                         restShift
                                     };
@@ -948,7 +948,7 @@ namespace Rostering2
                                     ShiftGroup restGroup = roster.FindShiftGroup(restShiftId);
                                     if (restGroup != null)
                                     {
-                                        restShifts = new List<Employee2>(restGroup.ShiftTypes);
+                                        restShifts = new List<ShiftType>(restGroup.ShiftTypes);
                                     }
                                     else
                                     {
@@ -1032,15 +1032,15 @@ namespace Rostering2
                                 {
                                     string shiftAttribute = reader.GetAttribute("shift");
                                     string shiftGroupAttribute = reader.GetAttribute("shiftGroup");
-                                    Employee2 shift = null;
-                                    List<Employee2> shifts = null;
+                                    ShiftType shift = null;
+                                    List<ShiftType> shifts = null;
                                     bool valid = true;
                                     if (shiftAttribute != null)
                                     {
                                         List<string> ids = RosterParser.SplitList(shiftAttribute);
                                         if (ids.Count == 1)
                                         {
-                                            Employee2 found = roster.FindShiftType(ids[0]);
+                                            ShiftType found = roster.FindShiftType(ids[0]);
                                             if (found == null)
                                             {
                                                 Logger.Log("Warning: ShiftType '" + shiftAttribute + "' in constraint MinRestTime (MultipleShiftsPerDay) is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -1087,7 +1087,7 @@ namespace Rostering2
                                     while (!reader.Name.Equals("ValidGroup"))
                                     {
                                         string name = reader.ReadElementContentAsString("Shift", "");
-                                        Employee2 shift = roster.FindShiftType(name);
+                                        ShiftType shift = roster.FindShiftType(name);
                                         if (shift == null)
                                         {
                                             Logger.Log("Warning: Undefined ShiftType: '" + name + "' in ValidGroup (" + RosterParser.DescribePosition(reader) + ").");
@@ -1160,7 +1160,7 @@ namespace Rostering2
                         {
                             foreach (string shiftId in RosterParser.SplitList(shiftAttribute))
                             {
-                                Employee2 shift = roster.FindShiftType(shiftId);
+                                ShiftType shift = roster.FindShiftType(shiftId);
                                 if (shift != null)
                                 {
                                     contract.ShiftTypes.Add(shift);
@@ -1181,7 +1181,7 @@ namespace Rostering2
                                         {
                                             for (int i = 0; i < block.ShiftsByDay.Length; i++)
                                             {
-                                                foreach (Employee2 blockShift in block.ShiftsByDay[i])
+                                                foreach (ShiftType blockShift in block.ShiftsByDay[i])
                                                 {
                                                     if (blockShift != null && !contract.ShiftTypes.Contains(blockShift))
                                                     {
@@ -1217,7 +1217,7 @@ namespace Rostering2
                         {
                             foreach (string shiftId in RosterParser.SplitList(shiftAttribute))
                             {
-                                Employee2 shift = roster.FindShiftType(shiftId);
+                                ShiftType shift = roster.FindShiftType(shiftId);
                                 if (shift != null)
                                 {
                                     contract.AllowedShiftTypes.Add(shift);
@@ -1236,7 +1236,7 @@ namespace Rostering2
                                         {
                                             for (int j = 0; j < block.ShiftsByDay.Length; j++)
                                             {
-                                                foreach (Employee2 blockShift in block.ShiftsByDay[j])
+                                                foreach (ShiftType blockShift in block.ShiftsByDay[j])
                                                 {
                                                     if (blockShift != null && !contract.AllowedShiftTypes.Contains(blockShift))
                                                     {
@@ -1289,7 +1289,7 @@ namespace Rostering2
             {
                 if (rule.Alternatives != null)
                 {
-                    foreach (Employee2 shift in rule.Alternatives)
+                    foreach (ShiftType shift in rule.Alternatives)
                     {
                         table[shift.Index] = rule;
                     }
@@ -2251,7 +2251,7 @@ namespace Rostering2
                                         else
                                         {
                                             double value = double.Parse(reader.ReadElementContentAsString("Shift", ""), RosterParser.Culture);
-                                            Employee2 shift = roster.FindShiftType(shiftId);
+                                            ShiftType shift = roster.FindShiftType(shiftId);
                                             if (shift == null)
                                             {
                                                 Logger.Log("Warning: Shift '" + shiftId + "', in CoverResource not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -2469,7 +2469,7 @@ namespace Rostering2
                                         List<string> ids = RosterParser.SplitList(value);
                                         if (ids.Count == 1)
                                         {
-                                            Employee2 shift = roster.FindShiftType(ids[0]);
+                                            ShiftType shift = roster.FindShiftType(ids[0]);
                                             if (shift == null)
                                             {
                                                 Logger.Log("Warning: Shift '" + value + "', in constraint EmployeePair not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -2516,7 +2516,7 @@ namespace Rostering2
                                             }
                                             else
                                             {
-                                                Employee2 shift = roster.FindShiftType(id);
+                                                ShiftType shift = roster.FindShiftType(id);
                                                 if (shift == null)
                                                 {
                                                     Logger.Log("Warning: '" + value + "' is not a defined ShiftType or ShiftGroup in constraint EmployeePair (" + RosterParser.DescribePosition(reader) + ").");
@@ -2895,7 +2895,7 @@ namespace Rostering2
             int regionStart = 0;
             int regionEnd = roster.DayCount - 1;
             DayPattern.DayState state = DayPattern.DayState.On;
-            Employee2 shift = null;
+            ShiftType shift = null;
             ShiftGroup group = null;
             bool valid = true;
             if (valueAttribute != null)
@@ -3006,7 +3006,7 @@ namespace Rostering2
                 DayPattern pattern = new DayPattern(0, DayPattern.StartDayType.AnyDay, new DayPattern.DayState[]
                 {
                     state
-                }, DayOfWeek.Sunday, new Employee2[]
+                }, DayOfWeek.Sunday, new ShiftType[]
                 {
                     shift
                 }, new ShiftGroup[]
@@ -3032,7 +3032,7 @@ namespace Rostering2
                     {
                         states[i] = state;
                     }
-                    Employee2[] shifts = new Employee2[count + 1];
+                    ShiftType[] shifts = new ShiftType[count + 1];
                     if (shift != null)
                     {
                         for (int i = 0; i < shifts.Length; i++)
@@ -3085,7 +3085,7 @@ namespace Rostering2
                         }
                         states[0] = boundary;
                         states[states.Length - 1] = boundary;
-                        Employee2[] shifts = new Employee2[size];
+                        ShiftType[] shifts = new ShiftType[size];
                         if (shift != null)
                         {
                             for (int i = 0; i < shifts.Length; i++)
@@ -3156,7 +3156,7 @@ namespace Rostering2
             TimeSpan startTime = new TimeSpan(0, 0, 0);
             DayOfWeek endDay = DayOfWeek.Monday;
             TimeSpan endTime = new TimeSpan(0, 0, 0);
-            List<Employee2> ignoredShifts = new List<Employee2>();
+            List<ShiftType> ignoredShifts = new List<ShiftType>();
             bool countShifts = false;
             bool shiftStartOnly = false;
             bool isSequence = false;
@@ -3259,10 +3259,10 @@ namespace Rostering2
             }
             // Every shift type known to the roster, except those ignored, is tested against the
             // window.
-            List<Employee2> consideredShifts = new List<Employee2>(roster.ShiftTypeCount());
+            List<ShiftType> consideredShifts = new List<ShiftType>(roster.ShiftTypeCount());
             for (int i = 0; i < roster.ShiftTypeCount(); i++)
             {
-                Employee2 shift = roster.GetShiftType(i);
+                ShiftType shift = roster.GetShiftType(i);
                 if (!RosterParser.ContainsShift(ignoredShifts, shift))
                 {
                     consideredShifts.Add(shift);
@@ -3297,8 +3297,8 @@ namespace Rostering2
                 // previous day plus every day of the window.
                 for (int day = 0; day <= spanDays; day++)
                 {
-                    List<Employee2> dayShifts = new List<Employee2>(roster.ShiftTypeCount());
-                    foreach (Employee2 shift in consideredShifts)
+                    List<ShiftType> dayShifts = new List<ShiftType>(roster.ShiftTypeCount());
+                    foreach (ShiftType shift in consideredShifts)
                     {
                         TimeSpan shiftStart = shift.GetFirstStart() + new TimeSpan(day * 24, 0, 0);
                         TimeSpan shiftEnd = shift.GetLastEnd() + new TimeSpan(day * 24, 0, 0);
@@ -3352,7 +3352,7 @@ namespace Rostering2
                         states[last] = DayPattern.DayState.AnyOf;
                         // Every pattern is anchored on firstWeekday, not on its own last day, so
                         // all patterns of one window start on the same weekday.
-                        DayPattern pattern = new DayPattern(roster.FirstDayIndex(firstWeekday), DayPattern.StartDayType.Weekday, states, firstWeekday, new Employee2[length], groups);
+                        DayPattern pattern = new DayPattern(roster.FirstDayIndex(firstWeekday), DayPattern.StartDayType.Weekday, states, firstWeekday, new ShiftType[length], groups);
                         patterns.Add(pattern);
                         if (length > longestPattern)
                         {
@@ -3370,7 +3370,7 @@ namespace Rostering2
                 // single-day pattern. A weekend with two shifts worked then matches twice.
                 for (int day = 0; day <= spanDays; day++)
                 {
-                    foreach (Employee2 shift in consideredShifts)
+                    foreach (ShiftType shift in consideredShifts)
                     {
                         TimeSpan shiftStart = shift.GetFirstStart() + new TimeSpan(day * 24, 0, 0);
                         TimeSpan shiftEnd = shift.GetLastEnd() + new TimeSpan(day * 24, 0, 0);
@@ -3391,7 +3391,7 @@ namespace Rostering2
                             DayPattern pattern = new DayPattern(roster.FirstDayIndex(weekday), DayPattern.StartDayType.Weekday, new DayPattern.DayState[]
                             {
                                 DayPattern.DayState.Single
-                            }, weekday, new Employee2[]
+                            }, weekday, new ShiftType[]
                             {
                                 shift
                             }, new ShiftGroup[0]);
@@ -3531,7 +3531,7 @@ namespace Rostering2
         /// </summary>
         private static ShiftFilterResult ParseShiftFilter(string text, Calendar roster, XmlReader reader)
         {
-            List<Employee2> shifts = null;
+            List<ShiftType> shifts = null;
             bool valid = true;
             if (text != null)
             {
@@ -3539,10 +3539,10 @@ namespace Rostering2
                 if (ids.Count == 1)
                 {
                     string id = ids[0];
-                    Employee2 shift = roster.FindShiftType(id);
+                    ShiftType shift = roster.FindShiftType(id);
                     if (shift != null)
                     {
-                        shifts = new List<Employee2>
+                        shifts = new List<ShiftType>
                         {
                             shift
                         };
@@ -3552,7 +3552,7 @@ namespace Rostering2
                         ShiftGroup group = roster.FindShiftGroup(id);
                         if (group != null)
                         {
-                            shifts = new List<Employee2>(group.ShiftTypes);
+                            shifts = new List<ShiftType>(group.ShiftTypes);
                         }
                         else
                         {
@@ -3563,7 +3563,7 @@ namespace Rostering2
                 }
                 else if (ids.Count > 1)
                 {
-                    List<Employee2> resolved = RosterParser.ResolveShiftTypes(ids, roster, reader);
+                    List<ShiftType> resolved = RosterParser.ResolveShiftTypes(ids, roster, reader);
                     if (resolved != null)
                     {
                         shifts = resolved;
@@ -3724,7 +3724,7 @@ namespace Rostering2
             while (!reader.Name.Equals("ShiftGroup"))
             {
                 string shiftId = reader.ReadElementContentAsString("Shift", "");
-                Employee2 shift = roster.FindShiftType(shiftId);
+                ShiftType shift = roster.FindShiftType(shiftId);
                 if (shift == null)
                 {
                     Logger.Log("Warning: Unable to add ShiftType: '" + shiftId + "' to ShiftGroup '" + id + "' because the ShiftType is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -3749,18 +3749,18 @@ namespace Rostering2
             string id = reader.GetAttribute("ID");
             reader.ReadStartElement("ShiftBlock");
             ShiftBlock block = new ShiftBlock(id);
-            List<List<Employee2>> days = new List<List<Employee2>>(8);
+            List<List<ShiftType>> days = new List<List<ShiftType>>(8);
             bool valid = true;
             while (!reader.Name.Equals("ShiftBlock"))
             {
                 List<string> shiftIds = RosterParser.SplitList(reader.ReadElementContentAsString("Shift", ""));
-                List<Employee2> dayShifts = new List<Employee2>(4);
+                List<ShiftType> dayShifts = new List<ShiftType>(4);
                 bool dayValid = true;
                 foreach (string shiftId in shiftIds)
                 {
                     if (!shiftId.Equals("-"))
                     {
-                        Employee2 shift = roster.FindShiftType(shiftId);
+                        ShiftType shift = roster.FindShiftType(shiftId);
                         if (shift == null)
                         {
                             Logger.Log("Warning: ShiftType: '" + shiftId + "' in ShiftBlock '" + id + "' is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4202,7 +4202,7 @@ namespace Rostering2
             }
             reader.ReadEndElement();
             DayPattern.DayState[] dayStates = states.ToArray();
-            Employee2[] shifts = new Employee2[dayStates.Length];
+            ShiftType[] shifts = new ShiftType[dayStates.Length];
             ShiftGroup[] groups = new ShiftGroup[dayStates.Length];
             // Shift IDs are resolved only after the whole element is read. Each state is corrected
             // to fit what the ID turns out to be: a list or a group changes Single/NotSingle to
@@ -4245,7 +4245,7 @@ namespace Rostering2
                         string id = ids[0];
                         if (state == DayPattern.DayState.Single || state == DayPattern.DayState.NotSingle)
                         {
-                            Employee2 shift = roster.FindShiftType(id);
+                            ShiftType shift = roster.FindShiftType(id);
                             if (shift != null)
                             {
                                 shifts[l] = shift;
@@ -4281,7 +4281,7 @@ namespace Rostering2
                             }
                             else
                             {
-                                Employee2 shift = roster.FindShiftType(id);
+                                ShiftType shift = roster.FindShiftType(id);
                                 if (shift != null)
                                 {
                                     shifts[l] = shift;
@@ -4480,14 +4480,14 @@ namespace Rostering2
             }
             bool valid = true;
             DayPattern.DayState[] states = new DayPattern.DayState[1];
-            Employee2[] shifts = new Employee2[1];
+            ShiftType[] shifts = new ShiftType[1];
             ShiftGroup[] groups = new ShiftGroup[1];
             if (shiftAttribute != null)
             {
                 List<string> ids = RosterParser.SplitList(shiftAttribute);
                 if (ids.Count == 1)
                 {
-                    Employee2 shift = roster.FindShiftType(ids[0]);
+                    ShiftType shift = roster.FindShiftType(ids[0]);
                     if (shift == null)
                     {
                         Logger.Log("Warning: ShiftType '" + shiftAttribute + "', in constraint UseIfNeeded is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4534,7 +4534,7 @@ namespace Rostering2
                     }
                     else
                     {
-                        Employee2 shift = roster.FindShiftType(id);
+                        ShiftType shift = roster.FindShiftType(id);
                         if (shift == null)
                         {
                             Logger.Log("Warning: ShiftType or ShiftGroup '" + shiftGroupAttribute + "', in constraint UseIfNeeded is not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4861,7 +4861,7 @@ namespace Rostering2
             bool inRange = true;
             string requestType = null;
             string shiftId = null;
-            List<Employee2> shifts = new List<Employee2>();
+            List<ShiftType> shifts = new List<ShiftType>();
             reader.ReadStartElement("ShiftOn");
             while (!reader.Name.Equals("ShiftOn"))
             {
@@ -4881,7 +4881,7 @@ namespace Rostering2
                     while (!reader.Name.Equals("ShiftGroup"))
                     {
                         string name = reader.ReadElementContentAsString("Shift", "");
-                        Employee2 shift = roster.FindShiftType(name);
+                        ShiftType shift = roster.FindShiftType(name);
                         if (shift == null)
                         {
                             Logger.Log("Warning: ShiftType: '" + name + " not defined (" + RosterParser.DescribePosition(reader) + ").");
@@ -4958,7 +4958,7 @@ namespace Rostering2
             while (!reader.Name.Equals("Employee"))
             {
                 bool valid = true;
-                Employee2 shift = null;
+                ShiftType shift = null;
                 int day = -1;
                 string shiftId = null;
                 reader.ReadStartElement("Assign");
@@ -5114,7 +5114,7 @@ namespace Rostering2
             reader.ReadStartElement("ShiftTypes");
             while (!reader.Name.Equals("ShiftTypes"))
             {
-                Employee2 shift = RosterParser.ParseShiftType(reader, roster, warnObsolete);
+                ShiftType shift = RosterParser.ParseShiftType(reader, roster, warnObsolete);
                 if (shift != null && roster.AddShiftType(shift))
                 {
                     added = true;
@@ -5133,10 +5133,10 @@ namespace Rostering2
         /// StartTime to EndTime. A shift type without its own TimeUnits gets one equal to its total
         /// interval length in minutes.
         /// </summary>
-        private static Employee2 ParseShiftType(XmlReader reader, Calendar roster, bool warnObsolete)
+        private static ShiftType ParseShiftType(XmlReader reader, Calendar roster, bool warnObsolete)
         {
             string id = reader.GetAttribute("ID");
-            Employee2 shift = new Employee2(id, roster);
+            ShiftType shift = new ShiftType(id, roster);
             TimeSpan startTime = new TimeSpan(0, 0, 0, 0);
             TimeSpan endTime = new TimeSpan(0, 0, 0, 0);
             List<TimeWindow> periods = new List<TimeWindow>(2);
@@ -5276,7 +5276,7 @@ namespace Rostering2
         /// several entries. Only a Resource with none of them applies to all days. An out-of-range
         /// day is warned about, and that entry is skipped.
         /// </summary>
-        internal static void ParseResources(XmlReader reader, Calendar roster, Employee2 shift, bool warnObsolete)
+        internal static void ParseResources(XmlReader reader, Calendar roster, ShiftType shift, bool warnObsolete)
         {
             while (!reader.Name.Equals("Resources"))
             {
@@ -5551,11 +5551,11 @@ namespace Rostering2
         /// </summary>
         private class ShiftFilterResult
         {
-            internal List<Employee2> Shifts;
+            internal List<ShiftType> Shifts;
 
             internal bool IsValid;
 
-            internal ShiftFilterResult(bool isValid, List<Employee2> shifts)
+            internal ShiftFilterResult(bool isValid, List<ShiftType> shifts)
             {
                 this.IsValid = isValid;
                 this.Shifts = shifts;

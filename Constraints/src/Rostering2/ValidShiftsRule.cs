@@ -41,7 +41,7 @@ namespace Rostering2 {
                 // matching the shiftCount + 1 layout used elsewhere.
                 for (int shift = 0; shift < schedule.Person.Constraints.Allowed.Length - 1; ++shift) {
                     if (schedule.Person.Constraints.Allowed[shift]) {
-                        Rostering.Employee2 shiftType = schedule.Context.problem.GetShiftType(shift);
+                        Rostering.ShiftType shiftType = schedule.Context.problem.GetShiftType(shift);
                         if (!first) {
                             stringBuilder.Append(", ");
                         }

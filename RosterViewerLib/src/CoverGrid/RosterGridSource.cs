@@ -303,7 +303,7 @@ namespace CoverGrid
                             int inde = wind + d;
                             if (row.AssignedFlags[inde])
                             {
-                                Employee2 s = row.Context.problem.GetShiftType(d);
+                                ShiftType s = row.Context.problem.GetShiftType(d);
                                 int h = s.ColumnMap[ind];
                                 // A negative UnitIndices entry means the shift carries no value
                                 // for this unit, so it adds nothing.
@@ -322,7 +322,7 @@ namespace CoverGrid
                         if (assign != offshift)
                         {
                             // Here the day's assignment code itself is the shift index.
-                            Employee2 s = row.Context.problem.GetShiftType(assign);
+                            ShiftType s = row.Context.problem.GetShiftType(assign);
                             int h = s.ColumnMap[ind];
                             if (h >= 0)
                                 u += s.SkillDayValues[h][i];
@@ -454,7 +454,7 @@ namespace CoverGrid
                                 int inde = wind + d;
                                 if (cr.AssignedFlags[inde])
                                 {
-                                    Employee2 s = cr.Context.problem.GetShiftType(d);
+                                    ShiftType s = cr.Context.problem.GetShiftType(d);
                                     int h = s.ColumnMap[ind];
                                     if (h >= 0)
                                         utm += s.SkillDayValues[h][w];
@@ -470,7 +470,7 @@ namespace CoverGrid
                             int assign = cr.Assignments[i];
                             if (assign != offshift)
                             {
-                                Employee2 s = cr.Context.problem.GetShiftType(assign);
+                                ShiftType s = cr.Context.problem.GetShiftType(assign);
                                 int h = s.ColumnMap[ind];
                                 if (h >= 0)
                                     utm += s.SkillDayValues[h][i];

@@ -98,7 +98,7 @@ namespace CoverGrid
 			get { return this; }
 		}
 
-		internal ShiftMenuItem(Scheduler owner, Employee2 shift)
+		internal ShiftMenuItem(Scheduler owner, ShiftType shift)
 		{
 			this.shift = shift;
 			this.scheduler = owner;
@@ -191,7 +191,7 @@ namespace CoverGrid
 			this.scheduler.GetViewModel().controller.Execute(batch);
 		}
 
-		private Employee2 shift;
+		private ShiftType shift;
 	}
 
 	internal partial class ActionMenuItem : SimpleMenuItem, IDynamicTableImage
@@ -487,7 +487,7 @@ namespace Optimization
 
 	internal class ShiftAssignment
 	{
-		internal ShiftAssignment(EmployeeSchedule employee, int dayIndex, Employee2 shift)
+		internal ShiftAssignment(EmployeeSchedule employee, int dayIndex, ShiftType shift)
 		{
 			this.employee = employee;
 			this.dayIndex = dayIndex;
@@ -496,12 +496,12 @@ namespace Optimization
 
 		internal EmployeeSchedule employee;
 		internal int dayIndex;
-		internal Employee2 shift;
+		internal ShiftType shift;
 	}
 
 	internal class ShiftSlot2
 	{
-		internal ShiftSlot2(Employee2 shift, int shiftIndex)
+		internal ShiftSlot2(ShiftType shift, int shiftIndex)
 		{
 			this.shift = shift;
 			this.shiftIndex = shiftIndex;
@@ -519,7 +519,7 @@ namespace Optimization
 			return this.shift.Index;
 		}
 
-		internal Employee2 shift;
+		internal ShiftType shift;
 		internal int shiftIndex;
 	}
 

@@ -107,7 +107,7 @@ namespace CoverGrid
 		/// The menu icon of a shift (null = Off): a box in the shift's colour, or in the background
 		/// colour for Off, centred in the space given; too little space returns the size it needs.
 		/// </summary>
-		internal CellLayoutResult DrawShift(Employee2 shift, IDrawingContext context, double left, double top, double width, ColumnHorizontalAlignment alignment, double height, double marginLeft, double marginRight, bool measureOnly, double marginTop, double marginBottom)
+		internal CellLayoutResult DrawShift(ShiftType shift, IDrawingContext context, double left, double top, double width, ColumnHorizontalAlignment alignment, double height, double marginLeft, double marginRight, bool measureOnly, double marginTop, double marginBottom)
 		{
 			double boxHeight = RosterViewerLib.RosterViewerWindow.FrozenOutlineHeight;
 			double boxWidth = RosterViewerLib.RosterViewerWindow.FrozenOutlineWidth;
@@ -236,7 +236,7 @@ namespace CoverGrid
 		protected override SplitCell CreateDragVisual(object content, bool isCollapsed, RowObject row, bool first, bool second, int layer, bool preview)
 		{
 			EmployeeSchedule employee = ((EmployeeRow)row).employee;
-			Employee2 shift = (Employee2)content;
+			ShiftType shift = (ShiftType)content;
 			return CreateShiftVisual(employee, row.Index, LastDragColumnIndex, shift.Index, isCollapsed);
 		}
 
@@ -297,7 +297,7 @@ namespace CoverGrid
 		private SplitCell CreateShiftVisual(EmployeeSchedule employee, int row, int day, int shift, bool frozen)
 		{
 			ScheduleTableLayout layout = viewModel.Table();
-			Employee2 shiftType = GetRoster().problem.GetShiftType(shift);
+			ShiftType shiftType = GetRoster().problem.GetShiftType(shift);
 			SplitCell cell = new SplitCell(shiftType, frozen, row, day, 2);
 			IDrawingContext context = cell.RenderOpen();
 			double top = layout.GetShiftTop(new ShiftSlot2(shiftType, row), employee);

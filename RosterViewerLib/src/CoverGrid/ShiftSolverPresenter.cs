@@ -184,7 +184,7 @@ namespace CoverGrid
 					{
 						if (group.CanAssign(day, i) == false)
 						{
-							Employee2 shift = this.InitializeLayout().problem.GetShiftType(i);
+							ShiftType shift = this.InitializeLayout().problem.GetShiftType(i);
 
 							this.InitializeLayout().PinShift(group.Person.Id, shift.Code, day);
 							this.InitializeLayout().ResetCache();

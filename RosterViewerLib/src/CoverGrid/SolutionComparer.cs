@@ -155,7 +155,7 @@ namespace CoverGrid
 					{
 						if (cover.TargetName != null)
 						{
-							Employee2 sft = this.GetSchedule().FindShiftType(cover.TargetName);
+							ShiftType sft = this.GetSchedule().FindShiftType(cover.TargetName);
 							if (sft != null)
 							{
 								cl = MiscUtilities.ParseColorSafe(sft.Color);

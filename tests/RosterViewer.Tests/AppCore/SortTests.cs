@@ -22,7 +22,7 @@ namespace RosterViewer.Tests.AppCore
             {
                 Tile tile = view.GetPane.GetTile(new SPoint(layout.GetRowTop(day) + layout.RowHeight / 2, view.GetPane.GetYCoord(0) + layout.ColumnWidth / 2));
                 SplitCell cell = tile.Visuals.OfType<SplitCell>().FirstOrDefault(c => c.RowIndex == 0 && c.ColumnIndex == day);
-                return cell == null ? "-" : ((Employee2)cell.Content).Code;
+                return cell == null ? "-" : ((ShiftType)cell.Content).Code;
             }));
         }
 

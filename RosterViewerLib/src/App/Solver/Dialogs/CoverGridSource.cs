@@ -149,7 +149,7 @@ namespace App.Solver.Dialogs
                         skillName = p.FindSkillGroup(sFS.Name).SkillNames();
 
 
-                    Employee2 e = p.GetShiftType(sFS.ContractIndex);
+                    ShiftType e = p.GetShiftType(sFS.ContractIndex);
                     String shiftCode = e.Code + " (" + e.Title + ")";
 
 
