@@ -91,26 +91,26 @@ namespace App.Solver.Dialogs
             //shift groups
             for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
-                Objective cFS = p.Cover.Objectives[i];
-                if (cFS.ScopeLevel == RequirementKind.Personal)
+                Objective requirement = p.Cover.Objectives[i];
+                if (requirement.ScopeLevel == RequirementKind.Personal)
                 {
                     TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (cFS.Mode == SkillSelector.Independent)
+                    if (requirement.Mode == SkillSelector.Independent)
                         skillName = "All";
-                    else if (cFS.Mode == SkillSelector.Shared)
+                    else if (requirement.Mode == SkillSelector.Shared)
                     {
-                        Skill sk = f.problem.FindSkill(cFS.Name);
+                        Skill sk = f.problem.FindSkill(requirement.Name);
                         if (sk != null)
                             skillName = "Skill: " + sk.Name;
                         else
-                            skillName = "Skill: " + cFS.Name;
+                            skillName = "Skill: " + requirement.Name;
                     }
-                    else if (cFS.Mode == SkillSelector.Exclusive)
-                        skillName = p.FindSkillGroup(cFS.Name).SkillNames();
+                    else if (requirement.Mode == SkillSelector.Exclusive)
+                        skillName = p.FindSkillGroup(requirement.Name).SkillNames();
 
-                    ShiftGroup grp = p.GetShiftGroup(cFS.ContractIndex);
+                    ShiftGroup grp = p.GetShiftGroup(requirement.ContractIndex);
                     // Assumes the shift group has at least one shift; the codes are joined with
                     // commas, for example "E, L, N".
                     String shiftNames = grp.ShiftTypes[0].Code;
@@ -129,27 +129,27 @@ namespace App.Solver.Dialogs
             //shifts
             for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
-                Objective sFS = p.Cover.Objectives[i];
-                if (sFS.ScopeLevel == RequirementKind.Global) //on shifts
+                Objective requirement = p.Cover.Objectives[i];
+                if (requirement.ScopeLevel == RequirementKind.Global) //on shifts
                 {
                     TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (sFS.Mode == SkillSelector.Independent)
+                    if (requirement.Mode == SkillSelector.Independent)
                         skillName = "All";
-                    else if (sFS.Mode == SkillSelector.Shared)
+                    else if (requirement.Mode == SkillSelector.Shared)
                     {
-                        Skill sk = f.problem.FindSkill(sFS.Name);
+                        Skill sk = f.problem.FindSkill(requirement.Name);
                         if (sk != null)
                             skillName = "Skill: " + sk.Name;
                         else
-                            skillName = "Skill: " + sFS.Name;
+                            skillName = "Skill: " + requirement.Name;
                     }
-                    else if (sFS.Mode == SkillSelector.Exclusive)
-                        skillName = p.FindSkillGroup(sFS.Name).SkillNames();
+                    else if (requirement.Mode == SkillSelector.Exclusive)
+                        skillName = p.FindSkillGroup(requirement.Name).SkillNames();
 
 
-                    ShiftType e = p.GetShiftType(sFS.ContractIndex);
+                    ShiftType e = p.GetShiftType(requirement.ContractIndex);
                     String shiftCode = e.Code + " (" + e.Title + ")";
 
 
@@ -172,31 +172,31 @@ namespace App.Solver.Dialogs
             //Periods
             for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
-                Objective pFS = p.Cover.Objectives[i];
-                if (pFS.ScopeLevel == RequirementKind.Daily) //on Period
+                Objective requirement = p.Cover.Objectives[i];
+                if (requirement.ScopeLevel == RequirementKind.Daily) //on Period
                 {
                     TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (pFS.Mode == SkillSelector.Independent)
+                    if (requirement.Mode == SkillSelector.Independent)
                         skillName = "All";
-                    else if (pFS.Mode == SkillSelector.Shared)
+                    else if (requirement.Mode == SkillSelector.Shared)
                     {
-                        Skill sk = p.FindSkill(pFS.Name);
+                        Skill sk = p.FindSkill(requirement.Name);
                         // Period rows show the bare skill name without the "Skill: " prefix,
                         // unlike the other two kinds.
                         if (sk != null)
                             skillName = sk.Name;
                         else
-                            skillName = pFS.Name;
+                            skillName = requirement.Name;
                     }
-                    else if (pFS.Mode == SkillSelector.Exclusive)
-                        skillName = p.FindSkillGroup(pFS.Name).SkillNames();
+                    else if (requirement.Mode == SkillSelector.Exclusive)
+                        skillName = p.FindSkillGroup(requirement.Name).SkillNames();
 
-                    SlotEntry t = p.GetTimePeriod(pFS.ContractIndex);
+                    SlotEntry t = p.GetTimePeriod(requirement.ContractIndex);
                     String pd = " " + TimeWindow.FormatTime(t.Start) + "-" + TimeWindow.FormatTime(t.End);
 
-                    String periodLimit = pFS.DescribeArguments(p);
+                    String periodLimit = requirement.DescribeArguments(p);
                     if (!String.IsNullOrEmpty(periodLimit))
                     {
                         pd += " from " + periodLimit;
