@@ -22,9 +22,9 @@ namespace CoverGrid{
         internal override RosterViewerLib.RosterViewerWindow Window { get {
             return host.Window;
         } }
-        internal AssignmentSearchPresenter(AssignmentHost rSS, ClonedRosterState ROB) : base(){
-            this.host = rSS;
-            this.rosterState = ROB;
+        internal AssignmentSearchPresenter(AssignmentHost host, ClonedRosterState rosterState) : base(){
+            this.host = host;
+            this.rosterState = rosterState;
             base.InitializeLayout();
         }
 
@@ -33,10 +33,10 @@ namespace CoverGrid{
         /// position so it matches the list order.
         /// </summary>
         protected override void OnViewLoaded(){
-            Roster RoR = this.Content().Solution.Solver;
-            rows = new CoverRowItem[RoR.Employees.Length];
+            Roster roster = this.Content().Solution.Solver;
+            rows = new CoverRowItem[roster.Employees.Length];
             for(int i = 0; i<rows.Length; i++){
-                rows[i] = new CoverRowItem(RoR.Employees[i],i);
+                rows[i] = new CoverRowItem(roster.Employees[i],i);
             }
             if(RosterViewerLib.RosterViewerWindow.Settings.SortEmployeesByName){
                 Array.Sort(rows,(CoverRowItem X, CoverRowItem Y)=>{ return string.Compare(X.Record.Definition.Name,Y.Record.Definition.Name);});
@@ -52,8 +52,8 @@ namespace CoverGrid{
         /// <summary>
         /// Only Two gets its own view; every other scope falls back to One.
         /// </summary>
-        internal override GridBuilder CreateView(SearchScopeKind ES){
-            if(ES == SearchScopeKind.Two){
+        internal override GridBuilder CreateView(SearchScopeKind scope){
+            if(scope == SearchScopeKind.Two){
                 GridBuilder r = new ScheduleHost(this,SearchScopeKind.Two);
                 return r;
             } else {
@@ -85,32 +85,32 @@ namespace CoverGrid{
             AssignmentSearchPresenter qSS = this;
             // The scan runs off the UI thread while the progress dialog stays up.
             TopNCollector PossibleMoves = await Task.Run(()=>{
-                Roster ROS = qSS.Content().GetRoster();
-                ShiftList SCH = qSS.Content().GetRoster().Problem;
-                bool NoOptionalStaff = ROS.IsFeasible();
-                double Sd = ROS.Score;
-                int ShD = ROS.ViolationCount;
+                Roster roster = qSS.Content().GetRoster();
+                ShiftList problem = qSS.Content().GetRoster().Problem;
+                bool NoOptionalStaff = roster.IsFeasible();
+                double score = roster.Score;
+                int violationCount = roster.ViolationCount;
                 // Each shift and person pair is offered at most once, so people × shifts is enough
                 // capacity.
-                TopNCollector IAs = new TopNCollector(ROS.Employees.Length*SCH.Tasks.Length);
-                for(int i = 0; i<SCH.Tasks.Length; i++){
-                    Shift T = SCH.Tasks[i];
+                TopNCollector collector = new TopNCollector(roster.Employees.Length*problem.Tasks.Length);
+                for(int i = 0; i<problem.Tasks.Length; i++){
+                    Shift T = problem.Tasks[i];
                     // Only shifts whose Index matches the requested value and for which IsAssigned(Rank) is
                     // false are considered.
-                    if(T.Index == x && !ROS.IsAssigned(T.Rank)){
-                        for(int n = 0; n<ROS.Employees.Length; n++){
-                            AssignmentChange A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(ROS.Employees[n],T);
+                    if(T.Index == x && !roster.IsAssigned(T.Rank)){
+                        for(int n = 0; n<roster.Employees.Length; n++){
+                            AssignmentChange A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
                             // When IsFeasible() is true, only changes with IsActive set are kept.
                             if(((Candidates.EntityBase)A).IsActive || !NoOptionalStaff){
-                                int ShiftDifference = ((Candidates.EntityBase)A).Priority - ShD;
-                                double SeriousnessDifference = ((Candidates.EntityBase)A).Weight - Sd;
+                                int ShiftDifference = ((Candidates.EntityBase)A).Priority - violationCount;
+                                double SeriousnessDifference = ((Candidates.EntityBase)A).Weight - score;
                                 AssignmentCandidate r = new AssignmentCandidate(A,SeriousnessDifference,ShiftDifference,1);
-                                IAs.Offer(r);
+                                collector.Offer(r);
                             }
                         }
                     }
                 }
-                return IAs;
+                return collector;
             });
             WaitFormLocals.Close();
             // Window size is kept within 10 and 840×680, leaving 100 of margin: a width of 1000
