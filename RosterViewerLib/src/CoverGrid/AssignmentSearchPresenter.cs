@@ -82,11 +82,10 @@ namespace CoverGrid{
             App.Solver.Dialogs.ProgressDialog WaitFormLocals = new App.Solver.Dialogs.ProgressDialog(MainWindow);
             WaitFormLocals.Message = "Searching for assignments...";
             WaitFormLocals.Show(); 
-            AssignmentSearchPresenter qSS = this;
             // The scan runs off the UI thread while the progress dialog stays up.
             TopNCollector PossibleMoves = await Task.Run(()=>{
-                Roster roster = qSS.Content().GetRoster();
-                ShiftList problem = qSS.Content().GetRoster().Problem;
+                Roster roster = this.Content().GetRoster();
+                ShiftList problem = this.Content().GetRoster().Problem;
                 bool NoOptionalStaff = roster.IsFeasible();
                 double score = roster.Score;
                 int violationCount = roster.ViolationCount;
