@@ -42,30 +42,30 @@ namespace CoverGrid{
         }
         private Optimization.ScanOptions BuildDescription(){
             string s = "<b>" + ((Candidates.EntityBase)change).Calendar.Definition.Name + "</b><br/>Assign "+change.Shift!.GetDisplayName();
-            Optimization.ScanOptions EN = new Optimization.ScanOptions(
+            Optimization.ScanOptions options = new Optimization.ScanOptions(
                 ((Candidates.EntityBase)change).IsActive,
                 freedom,
                 rank,
                 1,
                 s
                 );
-            return EN;
+            return options;
         }
 
         /// <summary>
         /// The change refers to objects of the roster it was computed on, so each person, task and
         /// shift is looked up again in the cloned roster. Changes then go only to the clone.
         /// </summary>
-        internal override void Apply(Optimization.IRosterProgress ROB) {
-            Scheduling.ScheduleSolution ROS = ((ClonedRosterState)ROB).GetRoster();
-            Scheduling.Employee PersonOnClonedRoster = ROS.FindEmployee(((Candidates.EntityBase)change).Calendar.Definition.Id);
+        internal override void Apply(Optimization.IRosterProgress progress) {
+            Scheduling.ScheduleSolution roster = ((ClonedRosterState)progress).GetRoster();
+            Scheduling.Employee PersonOnClonedRoster = roster.FindEmployee(((Candidates.EntityBase)change).Calendar.Definition.Id);
             // Every failed lookup only warns and returns before anything is edited, so the clone
             // stays unchanged.
             if(PersonOnClonedRoster == null){
                 System.Console.WriteLine("Warning: Cannot find matching person in cloned roster.");
                 return;
             }
-            Scheduling.TimeBlock TaskOnCloneRoster = ROS.Problem.FindTask(change.Shift!.Name);
+            Scheduling.TimeBlock TaskOnCloneRoster = roster.Problem.FindTask(change.Shift!.Name);
             if(TaskOnCloneRoster == null){
                 System.Console.WriteLine("Warning: Cannot find matching task in cloned roster.");
                 return;
