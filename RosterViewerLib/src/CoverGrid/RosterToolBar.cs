@@ -281,12 +281,12 @@ namespace CoverGrid
         }
 
         /// <summary>
-        /// Because this is async void, an exception from F is raised on the synchronization context
+        /// Because this is async void, an exception from ReloadAsync is raised on the synchronization context
         /// rather than returned to the caller.
         /// </summary>
         private async void OnReloadClick(object c, SimpleRoutedEventArgs f)
         {
-            await this.window.F();
+            await this.window.ReloadAsync();
         }
 
         private void OnActivitiesClick(object c, SimpleRoutedEventArgs f)

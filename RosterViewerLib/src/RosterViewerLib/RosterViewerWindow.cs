@@ -319,7 +319,7 @@ namespace RosterViewerLib
         /// <summary>
         /// Opens the files of the roster shown again, dropping its unsaved changes.
         /// </summary>
-        internal async Task F()
+        internal async Task ReloadAsync()
         {
             if (openedFile != null)
             {
