@@ -23,7 +23,7 @@ namespace Optimization
         /// <summary>
         /// Sort order: category, then score, ascending.
         /// </summary>
-        internal static int A(ICommand a, ICommand b)
+        internal static int Compare(ICommand a, ICommand b)
         {
             int result = a.GetCategory().CompareTo(b.GetCategory());
             return result != 0 ? result : a.GetScore().CompareTo(b.GetScore());

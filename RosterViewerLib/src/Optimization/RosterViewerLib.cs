@@ -39,7 +39,7 @@ namespace Optimization
         {
             this.Items.Sort(delegate(ICommand a, ICommand b)
             {
-                return ICommand.A(a, b);
+                return ICommand.Compare(a, b);
             });
         }
         internal bool CanAccept(double tie, int score = 0)
