@@ -78,7 +78,7 @@ namespace Optimization
                 this.worstTie = candidate.GetScore();
                 this.worstScore = candidate.GetCategory();
                 // The new entry may not be the new worst, so every entry is rescanned. The largest
-                // B(), then the largest a() on a tie, becomes the worst.
+                // GetCategory(), then the largest GetScore() on a tie, becomes the worst.
                 for (int i = 0; i < this.Items.Count; i++)
                 {
                     ICommand item = this.Items[i];
