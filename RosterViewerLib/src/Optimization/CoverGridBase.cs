@@ -100,12 +100,12 @@ namespace Optimization
 
         internal partial class DayRowSet
         {
-            private readonly CoverGridBase agl;
+            private readonly CoverGridBase owner;
         }
 
         internal partial class TileRowSet
         {
-            private readonly CoverGridBase agM;
+            private readonly CoverGridBase owner;
         }
     }
 }

@@ -19,14 +19,14 @@ namespace Optimization
 
             internal DayRowSet(CoverGridBase owner, double rowHeight) : base(rowHeight)
             {
-                agl = owner;
+                this.owner = owner;
                 TableHeight = rowHeight * RowCount;
             }
 
             internal override CellContent GetCellContent(int row, int column)
             {
                 // The title depends only on the column; every row shows the same header.
-                return new CellContent(CellContent.ContentType.Header, agl.ColumnSet.Columns[column].HeaderTitle);
+                return new CellContent(CellContent.ContentType.Header, owner.ColumnSet.Columns[column].HeaderTitle);
             }
         }
 
@@ -34,18 +34,18 @@ namespace Optimization
         {
             internal TileRowSet(CoverGridBase owner, double rowHeight) : base(rowHeight)
             {
-                agM = owner;
+                this.owner = owner;
                 TableHeight = rowHeight * RowCount;
             }
 
-            internal override int RowCount => agM.values.Length;
+            internal override int RowCount => owner.values.Length;
 
             internal override CellContent GetCellContent(int row, int column)
             {
                 // Out-of-range or ragged positions yield empty text instead of throwing.
-                if (row >= 0 && column >= 0 && row < agM.values.Length)
+                if (row >= 0 && column >= 0 && row < owner.values.Length)
                 {
-                    var values = agM.values[row];
+                    var values = owner.values[row];
                     if (column < values.Length)
                     {
                         return new CellContent(CellContent.ContentType.Text, values[column].ToString());
@@ -56,7 +56,7 @@ namespace Optimization
 
             internal override CellStyle GetCellStyle(int row, int column)
             {
-                return agM.GetCellStyle(row, column);
+                return owner.GetCellStyle(row, column);
             }
         }
     }
