@@ -254,7 +254,7 @@ namespace CoverGrid
             // The menu item is enabled only once something has been recorded, since comparison
             // needs a recorded solution.
             recordedSolution = Refresh2().g();
-            Window.aiS.compareToRecordedSolutionMenuItem.IsEnabled = true;
+            Window.menuStrip.compareToRecordedSolutionMenuItem.IsEnabled = true;
         }
         internal async Task<bool> CompareToRecordedSolutionAsync()
         {

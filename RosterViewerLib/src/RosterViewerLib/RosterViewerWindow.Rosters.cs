@@ -12,7 +12,7 @@ namespace RosterViewerLib
     /// </summary>
     public partial class RosterViewerWindow
     {
-        internal SimpleMenuStrip aiS;
+        internal SimpleMenuStrip menuStrip;
         internal RosterToolBar ais;
         internal RosterTabBase currentRosterPanel;
         internal RosterLoader solutionComparisonHelper;
@@ -22,12 +22,12 @@ namespace RosterViewerLib
         /// </summary>
         private void AddBars(SimpleGrid layout)
         {
-            aiS = new SimpleMenuStrip(this);
+            menuStrip = new SimpleMenuStrip(this);
             ais = new RosterToolBar(this);
             solutionComparisonHelper = new RosterLoader(this);
-            layout.SetCellContent(0, 0, aiS);
+            layout.SetCellContent(0, 0, menuStrip);
             layout.SetCellContent(0, 1, ais);
-            aiS.UpdateRecentRostersMenuStrip();
+            menuStrip.UpdateRecentRostersMenuStrip();
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace RosterViewerLib
         /// </summary>
         private void RecentRostersChanged()
         {
-            aiS.UpdateRecentRostersMenuStrip();
+            menuStrip.UpdateRecentRostersMenuStrip();
         }
 
         /// <summary>
@@ -81,8 +81,8 @@ namespace RosterViewerLib
         {
             currentRosterPanel = panel;
             MainPanel.SetCellContent(0, 0, panel.GetTabControl());
-            aiS.RosterSettingsPanelVisible = phase;
-            aiS.AllowSolutionExtract(true);
+            menuStrip.RosterSettingsPanelVisible = phase;
+            menuStrip.AllowSolutionExtract(true);
             ais.ViewMode = phase;
             SetActiveView(panel.GetSettings());
             Title = ProgramTitle + " - " + panel.GetDisplayName();
@@ -106,8 +106,8 @@ namespace RosterViewerLib
                 currentRosterPanel.ClearSelectionBoxes();
                 currentRosterPanel = null;
             }
-            aiS.RosterSettingsPanelVisible = SearchPhaseKind.Fourth;
-            aiS.AllowSolutionExtract(false);
+            menuStrip.RosterSettingsPanelVisible = SearchPhaseKind.Fourth;
+            menuStrip.AllowSolutionExtract(false);
             ais.ViewMode = SearchPhaseKind.Fourth;
             if (!openingAnother)
             {
@@ -139,7 +139,7 @@ namespace RosterViewerLib
         /// </summary>
         internal void UpdateDispatcher(bool rosterTabShown)
         {
-            aiS.RosterVisible = rosterTabShown;
+            menuStrip.RosterVisible = rosterTabShown;
             ais.SetButtonsEnabled(rosterTabShown, rosterTabShown, rosterTabShown);
         }
     }

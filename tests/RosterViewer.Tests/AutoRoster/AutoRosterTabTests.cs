@@ -59,7 +59,7 @@ namespace RosterViewer.Tests.AutoRoster
             Roster roster = ((Scheduler)grid.GetPane).GetRoster();
             Assert.Equal(700, roster.GetTotalPenalty());
 
-            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickCentre(main.Window.menuStrip.Items[1]);
             main.ClickMenuItem("Solve");
             SolverSettingsWindow settings = await main.Shown<SolverSettingsWindow>();
             settings.AlgorithmComboBox.SelectedItem = settings.AlgorithmComboBox.Items[algorithm];
@@ -82,7 +82,7 @@ namespace RosterViewer.Tests.AutoRoster
             string folder = System.IO.Directory.CreateTempSubdirectory().FullName;
             System.IO.Directory.SetCurrentDirectory(folder);
 
-            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickCentre(main.Window.menuStrip.Items[1]);
             main.ClickMenuItem("Lower Bound");
             ColumnGenerationDialog dialog = await main.Shown<ColumnGenerationDialog>();
             dialog.MaxColumnsBox.Text = "10";
@@ -106,7 +106,7 @@ namespace RosterViewer.Tests.AutoRoster
             ViewerFiles.Write(dir, "p.xml", RosterFiles.Problem("<MaxTot value=\"0\" shift=\"D\"/>", AutoRosterTab.Cover));
             Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", RosterFiles.Solution("E1:0D")), null, SearchResultKindN.Default));
 
-            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickCentre(main.Window.menuStrip.Items[1]);
             main.ClickMenuItem("Lower Bound");
             main.ClickButton(await main.Shown<ColumnGenerationDialog>(), "OK");
 

@@ -187,7 +187,7 @@ namespace RosterViewer.Tests.MenuToolbar
             using MainWindowUnderMouse main = new MainWindowUnderMouse(true);
             await main.OpenAsync("E1:0D");
 
-            main.ClickCentre(main.Window.aiS.Items[4]);
+            main.ClickCentre(main.Window.menuStrip.Items[4]);
 
             ReadOnlyTable recent = MainWindowUnderMouse.All(main.Window).OfType<ReadOnlyTable>().Single();
             Assert.Equal(Theme.Current.TblHeaderBackgroundColor, ((SSolidColorBrush)recent.Header.BackgroundInternalBrush).Color);
@@ -202,7 +202,7 @@ namespace RosterViewer.Tests.MenuToolbar
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
             await main.OpenAsync("");
 
-            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickCentre(main.Window.menuStrip.Items[1]);
             main.ClickMenuItem("List Possible Improvements");
             FindImprovementsWindow settings = await main.Shown<FindImprovementsWindow>();
             settings.MaxChangesBox.Text = "1";
@@ -263,7 +263,7 @@ namespace RosterViewer.Tests.MenuToolbar
             Assert.Equal("D------", RosterFiles.Shifts(((Scheduler)main.Window.currentRosterPanel.GetDocument().ActiveView.GetPane).GetRoster(), "E1"));
             Assert.Single(RosterViewerWindow.Settings.RecentRosters);
 
-            main.ClickCentre(main.Window.aiS.Items[4]);
+            main.ClickCentre(main.Window.menuStrip.Items[4]);
             main.ClickCentre(main.Window.ais.Items[0]);
             await Task.Delay(500);
 

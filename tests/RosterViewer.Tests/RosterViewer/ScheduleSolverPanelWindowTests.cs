@@ -103,7 +103,7 @@ namespace RosterViewer.Tests.Viewer
         {
             var (_, _, roster) = await OpenAsync(2);
 
-            main.ClickCentre(main.Window.aiS.Items[1]);
+            main.ClickCentre(main.Window.menuStrip.Items[1]);
             main.ClickMenuItem("Solve");
             TimeLimitDialog dialog = await main.Shown<TimeLimitDialog>();
             dialog.TimeLimitBox.Text = "600";

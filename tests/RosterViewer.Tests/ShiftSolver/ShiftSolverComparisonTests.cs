@@ -70,7 +70,7 @@ namespace RosterViewer.Tests.ShiftSolverFiles
             DiskFile second = ViewerFiles.Write(dir, "second.xml", ShiftFiles.OneLongShift.Replace("</ShiftSolverSolution>", e2));
             Assert.True(await main.Window.OpenFileAsync(first, null, SearchResultKindN.Default));
 
-            main.ClickCentre(main.Window.aiS.Items[2]);
+            main.ClickCentre(main.Window.menuStrip.Items[2]);
             main.ClickMenuItem("Compare Saved Solutions");
             CompareSolutionsWindow dialog = await main.Shown<CompareSolutionsWindow>();
             dialog.SolutionOneTextBox.Text = first.FileName;

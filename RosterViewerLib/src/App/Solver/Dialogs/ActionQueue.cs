@@ -82,7 +82,7 @@ namespace App.Solver.Dialogs
 
         internal override double TableWidth => (ColumnCount * Layout.RowHeight) + Layout.LeftOffset;
 
-        public override bool CanCopy => gridBuilder.GetWindow.aiS.RosterVisible && IsSelectionBoxVisible();
+        public override bool CanCopy => gridBuilder.GetWindow.menuStrip.RosterVisible && IsSelectionBoxVisible();
 
         #endregion
 
