@@ -32,7 +32,7 @@ namespace Optimization
         {
             this.grid = new SimpleGrid(1, 3);
             SearchScopeKind defaultTab = this.GetDefaultTab();
-            this.Window.ais.SetCheckedTab(defaultTab);
+            this.Window.toolBar.SetCheckedTab(defaultTab);
             this.SwitchToTab(defaultTab);
         }
 

@@ -13,7 +13,7 @@ namespace RosterViewerLib
     public partial class RosterViewerWindow
     {
         internal SimpleMenuStrip menuStrip;
-        internal RosterToolBar ais;
+        internal RosterToolBar toolBar;
         internal RosterTabBase currentRosterPanel;
         internal RosterLoader solutionComparisonHelper;
 
@@ -23,10 +23,10 @@ namespace RosterViewerLib
         private void AddBars(SimpleGrid layout)
         {
             menuStrip = new SimpleMenuStrip(this);
-            ais = new RosterToolBar(this);
+            toolBar = new RosterToolBar(this);
             solutionComparisonHelper = new RosterLoader(this);
             layout.SetCellContent(0, 0, menuStrip);
-            layout.SetCellContent(0, 1, ais);
+            layout.SetCellContent(0, 1, toolBar);
             menuStrip.UpdateRecentRostersMenuStrip();
         }
 
@@ -83,7 +83,7 @@ namespace RosterViewerLib
             MainPanel.SetCellContent(0, 0, panel.GetTabControl());
             menuStrip.RosterSettingsPanelVisible = phase;
             menuStrip.AllowSolutionExtract(true);
-            ais.ViewMode = phase;
+            toolBar.ViewMode = phase;
             SetActiveView(panel.GetSettings());
             Title = ProgramTitle + " - " + panel.GetDisplayName();
             Refresh();
@@ -108,7 +108,7 @@ namespace RosterViewerLib
             }
             menuStrip.RosterSettingsPanelVisible = SearchPhaseKind.Fourth;
             menuStrip.AllowSolutionExtract(false);
-            ais.ViewMode = SearchPhaseKind.Fourth;
+            toolBar.ViewMode = SearchPhaseKind.Fourth;
             if (!openingAnother)
             {
                 openedFile = null;
@@ -140,7 +140,7 @@ namespace RosterViewerLib
         internal void UpdateDispatcher(bool rosterTabShown)
         {
             menuStrip.RosterVisible = rosterTabShown;
-            ais.SetButtonsEnabled(rosterTabShown, rosterTabShown, rosterTabShown);
+            toolBar.SetButtonsEnabled(rosterTabShown, rosterTabShown, rosterTabShown);
         }
     }
 }

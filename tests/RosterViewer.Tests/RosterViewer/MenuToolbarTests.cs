@@ -173,7 +173,7 @@ namespace RosterViewer.Tests.MenuToolbar
             (double left, double right) = summary.GetColumnContentBounds(0);
 
             main.Click(summary.Body, (left + right) / 2, summary.Body.GetYCoord(1) + 5);
-            main.ClickCentre(main.Window.ais.Items[3]);
+            main.ClickCentre(main.Window.toolBar.Items[3]);
 
             Assert.Equal("E2", main.Clipboard.Clipboard);
         }
@@ -228,7 +228,7 @@ namespace RosterViewer.Tests.MenuToolbar
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
             main.Clipboard.Clipboard = clipboard;
             await main.OpenAsync("");
-            main.ClickCentre(main.Window.ais.Items[11]);
+            main.ClickCentre(main.Window.toolBar.Items[11]);
             main.ClickMenuItem("Solve");
             SimpleTextBox box = (await main.Shown<SolverSettingsWindow>()).TimeLimitTextBox;
 
@@ -253,7 +253,7 @@ namespace RosterViewer.Tests.MenuToolbar
             await main.OpenAsync("E1:0D");
             RosterTabBase shown = main.Window.currentRosterPanel;
 
-            main.ClickCentre(main.Window.ais.Items[0]);
+            main.ClickCentre(main.Window.toolBar.Items[0]);
             for (int i = 0; i < 300 && main.Window.currentRosterPanel == shown; i++)
             {
                 await Task.Delay(10);
@@ -264,7 +264,7 @@ namespace RosterViewer.Tests.MenuToolbar
             Assert.Single(RosterViewerWindow.Settings.RecentRosters);
 
             main.ClickCentre(main.Window.menuStrip.Items[4]);
-            main.ClickCentre(main.Window.ais.Items[0]);
+            main.ClickCentre(main.Window.toolBar.Items[0]);
             await Task.Delay(500);
 
             Assert.Null(main.Window.currentRosterPanel);

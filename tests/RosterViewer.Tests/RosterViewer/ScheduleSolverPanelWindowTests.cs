@@ -125,7 +125,7 @@ namespace RosterViewer.Tests.Viewer
         {
             await OpenAsync();
 
-            main.ClickCentre(main.Window.ais.Items[10]);
+            main.ClickCentre(main.Window.toolBar.Items[10]);
             TimeLimitDialog dialog = await main.Shown<TimeLimitDialog>();
             dialog.TimeLimitBox.Text = "600";
             main.ClickButton(dialog, "OK");

@@ -41,7 +41,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         /// <summary>
         /// Shows a view through its toolbar button.
         /// </summary>
-        private void ShowView(string label) => main.ClickCentre(main.Window.ais.Items.OfType<ToolBarButton>().Single(b => b.Label == label && b.IsVisible));
+        private void ShowView(string label) => main.ClickCentre(main.Window.toolBar.Items.OfType<ToolBarButton>().Single(b => b.Label == label && b.IsVisible));
 
         private static string[] Row(RowSet rows, int row, int columns) => Enumerable.Range(0, columns).Select(c => (string)rows.GetCellContent(row, c).Object).ToArray();
 
@@ -196,7 +196,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync(Problem.Replace("<SlotMinutes>60</SlotMinutes>", "<SlotMinutes>30</SlotMinutes>"));
 
-            main.ClickCentre(main.Window.ais.Items[10]);
+            main.ClickCentre(main.Window.toolBar.Items[10]);
             App.Solver.Dialogs.SolverSettingsDialog settings = await main.Shown<App.Solver.Dialogs.SolverSettingsDialog>();
             settings.TimeLimitBox.Text = "10";
             settings.SeedBox.Text = "1";
