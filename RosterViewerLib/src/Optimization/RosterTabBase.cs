@@ -268,19 +268,19 @@ internal abstract class RosterTabBase
         }
         // The save dialog is created once and kept on the window, so later exports reuse it; title
         // and filter are set again on every call.
-        if (Window.aio == null)
+        if (Window.exportDialog == null)
         {
-            Window.aio = WindowInterface.Current.CreateSaveFileDialog();
-            Window.aio.FilterIndex = 0;
-            Window.aio.AddExtension = true;
-            Window.aio.RestoreDirectory = false;
+            Window.exportDialog = WindowInterface.Current.CreateSaveFileDialog();
+            Window.exportDialog.FilterIndex = 0;
+            Window.exportDialog.AddExtension = true;
+            Window.exportDialog.RestoreDirectory = false;
         }
-        Window.aio.Title = "Export solution";
-        Window.aio.Filter = "Solution file (*.roster;*.xml)|*.roster;*.xml|All files (*.*)|*.*";
-        if (await Window.aio.ShowDialog())
+        Window.exportDialog.Title = "Export solution";
+        Window.exportDialog.Filter = "Solution file (*.roster;*.xml)|*.roster;*.xml|All files (*.*)|*.*";
+        if (await Window.exportDialog.ShowDialog())
         {
             // Only the first chosen file is used.
-            string solutionFileName = Window.aio.Files[0].FileName;
+            string solutionFileName = Window.exportDialog.Files[0].FileName;
             Uri uri = new Uri(solutionFileName);
             Uri relativeTo = new Uri(GetProblemPath());
             // Gives the problem's path relative to the solution file's folder, e.g. solution

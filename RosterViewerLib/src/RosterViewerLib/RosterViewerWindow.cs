@@ -61,7 +61,7 @@ namespace RosterViewerLib
         /// <summary>
         /// The save dialog of the solution export, made on first use and kept.
         /// </summary>
-        internal IFileDialog aio;
+        internal IFileDialog exportDialog;
 
         private readonly SimpleGrid layout = new SimpleGrid(1, 4);
         private readonly SimpleLabel statusLabel = new SimpleLabel { FontSize = 11, Margin = new SimpleThickness(4, 3, 0, 0) };
