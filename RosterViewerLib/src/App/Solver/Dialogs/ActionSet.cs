@@ -12,12 +12,12 @@ using CoverGrid;
 namespace App.Solver.Dialogs {
     internal partial class ActionSet : VirtualTable {
         private ITableLayout GetLayout() {
-            return aKK.GetMetrics;
+            return builder.GetMetrics;
         }
 
         internal override double TableHeight { get {
             // Rows times row height. For example, 24 rows of 18 give 432.
-            return aKO.Length * this.GetLayout().ColumnLabelHeight;
+            return reader.Length * this.GetLayout().ColumnLabelHeight;
         } }
 
         internal override double TableWidth { get {
@@ -26,7 +26,7 @@ namespace App.Solver.Dialogs {
         } }
 
         protected override int RowCount { get {
-            return aKO.Length;
+            return reader.Length;
         } }
 
         protected override int ColumnCount { get {
@@ -36,24 +36,24 @@ namespace App.Solver.Dialogs {
         internal ActionSet(GridBuilder applicationSideProvider, SegmentReader table) {
             // -1 means nothing is hovered. This lets the first move over any cell trigger
             // highlighting.
-            this.aKk = -1;
-            this.aKL = -1;
+            this.hoveredRow = -1;
+            this.hoveredColumn = -1;
             // Em size used for cell text.
-            this.aKn = 10.0;
-            this.aKK = applicationSideProvider;
+            this.emSize = 10.0;
+            this.builder = applicationSideProvider;
             this.BackgroundExternalBrush =
                 Theme.Current.BackgroundBrush;
-            this.aKO = table;
-            this.aKN = GraphicsInterface.Current.CreateTranslateTransform();
-            // This must run after aKO and aKN are set, because it reads the row count and attaches
-            // aKN as the highlight's transform.
+            this.reader = table;
+            this.highlightTransform = GraphicsInterface.Current.CreateTranslateTransform();
+            // This must run after reader and highlightTransform are set, because it reads the row count and attaches
+            // highlightTransform as the highlight's transform.
             this.BuildHighlightVisual();
         }
 
         protected override string GetCellValue(
             int rowIndex,
             int columnIndex) {
-            return this.aKO.TryReadText(rowIndex, columnIndex).Item1;
+            return this.reader.TryReadText(rowIndex, columnIndex).Item1;
         }
 
         protected override void OnScroll(
@@ -62,9 +62,9 @@ namespace App.Solver.Dialogs {
             // Scrolling is also transposed: a vertical delta moves the column tracks and a
             // horizontal one moves the row tracks.
             if (e.ScrollEventType == ScrollableElementEventType.Vertical) {
-                this.aKK.GetColumnTracks.ScrollVerticalBy(e.Delta);
+                this.builder.GetColumnTracks.ScrollVerticalBy(e.Delta);
             } else {
-                this.aKK.GetRowTracks.ScrollHorizontalBy(e.Delta);
+                this.builder.GetRowTracks.ScrollHorizontalBy(e.Delta);
             }
 
             e.Handled = true;
@@ -74,12 +74,12 @@ namespace App.Solver.Dialogs {
             object sender,
             SimpleMouseEventArgs e) {
             this.RemovePopup();
-            this.aKK.GetPane.HideRowHighlight();
-            this.aKK.GetFixedFrame.Body.DeHighlightRow();
+            this.builder.GetPane.HideRowHighlight();
+            this.builder.GetFixedFrame.Body.DeHighlightRow();
             // Resetting to -1 makes the next move re-highlight even if it lands on the same cell
             // as before.
-            this.aKk = -1;
-            this.aKL = -1;
+            this.hoveredRow = -1;
+            this.hoveredColumn = -1;
             this.Cursor = SCursorType.Default;
         }
 
@@ -95,36 +95,36 @@ namespace App.Solver.Dialogs {
                 // X is passed to the layout's row lookup because layout rows are this table's
                 // columns; a negative result means no column is hovered.
                 int num2 = this.GetLayout().GetRowIndexFromY(point.X);
-                if (this.aKk != num) {
+                if (this.hoveredRow != num) {
                     if (num < 0) {
-                        this.aKK.GetFixedFrame.Body.DeHighlightRow();
+                        this.builder.GetFixedFrame.Body.DeHighlightRow();
                     } else {
-                        this.aKK.GetFixedFrame.Body.DeHighlightRow();
-                        this.aKK.GetFixedFrame.Body.HighlightRow(num);
+                        this.builder.GetFixedFrame.Body.DeHighlightRow();
+                        this.builder.GetFixedFrame.Body.HighlightRow(num);
                     }
                 }
 
-                if (this.aKL != num2) {
+                if (this.hoveredColumn != num2) {
                     if (num2 < 0) {
-                        this.aKK.GetPane.HideRowHighlight();
+                        this.builder.GetPane.HideRowHighlight();
                     } else {
-                        this.aKK.GetPane.HideRowHighlight();
-                        this.aKK.GetPane.OnRowFocused(num2);
+                        this.builder.GetPane.HideRowHighlight();
+                        this.builder.GetPane.OnRowFocused(num2);
                     }
                 }
 
                 // The popup is rebuilt only when the row or column changes, not on every move
                 // within a cell.
-                if (this.aKk != num || this.aKL != num2) {
-                    this.aKk = num;
-                    this.aKL = num2;
+                if (this.hoveredRow != num || this.hoveredColumn != num2) {
+                    this.hoveredRow = num;
+                    this.hoveredColumn = num2;
                     if (num >= 0 && num2 >= 0) {
-                        string popUpText = this.aKO.ReadText(num, num2);
+                        string popUpText = this.reader.ReadText(num, num2);
                         SRect visibleRect = new SRect(
-                                this.aKK.GetPlanBinding.ViewportLeft,
-                                this.aKK.GetPlanBinding.ViewportTop,
-                                this.aKK.GetPlanBinding.ViewportWidth,
-                                this.aKK.GetPlanBinding.ViewportHeight);
+                                this.builder.GetPlanBinding.ViewportLeft,
+                                this.builder.GetPlanBinding.ViewportTop,
+                                this.builder.GetPlanBinding.ViewportWidth,
+                                this.builder.GetPlanBinding.ViewportHeight);
                         ThreeTileSet viewpointPopupVisuals =
                             ActionSet.CreatePopup(
                                 popUpText,
@@ -138,7 +138,7 @@ namespace App.Solver.Dialogs {
                         this.AddVisual(viewpointPopupVisuals.secondTile);
                         this.AddVisual(viewpointPopupVisuals.thirdTile);
                         this.AddVisual(viewpointPopupVisuals.firstTile);
-                        this.aKl = viewpointPopupVisuals;
+                        this.popupTiles = viewpointPopupVisuals;
                     } else {
                         this.RemovePopup();
                     }
@@ -149,11 +149,11 @@ namespace App.Solver.Dialogs {
         private void RemovePopup() {
             // The null check makes this safe to call when no popup exists, as OnMouseLeave and
             // OnMouseMove both do.
-            if (this.aKl != null) {
-                this.RemoveVisual(this.aKl.secondTile);
-                this.RemoveVisual(this.aKl.thirdTile);
-                this.RemoveVisual(this.aKl.firstTile);
-                this.aKl = null;
+            if (this.popupTiles != null) {
+                this.RemoveVisual(this.popupTiles.secondTile);
+                this.RemoveVisual(this.popupTiles.thirdTile);
+                this.RemoveVisual(this.popupTiles.firstTile);
+                this.popupTiles = null;
             }
         }
 
@@ -257,7 +257,7 @@ namespace App.Solver.Dialogs {
         protected override List<CellVisual> CreateCellVisuals(
             int rowIndex,
             int columnIndex) {
-            (string Item1, bool Item2) valueOfCell = this.aKO.TryReadText(rowIndex, columnIndex);
+            (string Item1, bool Item2) valueOfCell = this.reader.TryReadText(rowIndex, columnIndex);
             string item = valueOfCell.Item1;
             bool item2 = valueOfCell.Item2;
             CacheEntry fa = new CacheEntry(rowIndex, columnIndex, item, 2);
@@ -287,7 +287,7 @@ namespace App.Solver.Dialogs {
             double top,
             string text,
             SGlyphTypeface typeface) {
-            double renderingEmSize = aKn;
+            double renderingEmSize = emSize;
             ushort[] array = new ushort[text.Length];
             double[] array2 = new double[text.Length];
             double num = 0.0;
@@ -341,19 +341,19 @@ namespace App.Solver.Dialogs {
         internal void HighlightColumn(int columnIndex) {
             double num = this.GetLayout().GetRowTop(columnIndex);
             // Assigns only on change to avoid redundant transform updates.
-            if (this.aKN.X != num) {
-                this.aKN.X = num;
+            if (this.highlightTransform.X != num) {
+                this.highlightTransform.X = num;
             }
 
-            if (this.aKm != null) {
-                this.aKm.Opacity = 1.0;
+            if (this.columnHighlight != null) {
+                this.columnHighlight.Opacity = 1.0;
             }
         }
 
         internal void HideHighlight() {
             // Opacity is only set when the highlight is visible.
-            if (this.aKm != null && this.aKm.Opacity > 0) {
-                this.aKm.Opacity = 0.0;
+            if (this.columnHighlight != null && this.columnHighlight.Opacity > 0) {
+                this.columnHighlight.Opacity = 0.0;
             }
         }
 
@@ -391,7 +391,7 @@ namespace App.Solver.Dialogs {
                 return -1;
             }
 
-            int num2 = aKO.Length;
+            int num2 = reader.Length;
             double num3 = num + num2 * this.GetLayout().ColumnLabelHeight;
             if (yVal >= num3) {
                 return -1;
@@ -411,15 +411,15 @@ namespace App.Solver.Dialogs {
             double opacity = 0.0;
             // On rebuild, the old visual's opacity is kept and its transform is detached before
             // removal, so the shared transform is never on two visuals.
-            if (this.aKm != null) {
-                opacity = this.aKm.Opacity;
-                this.aKm.Transform = null;
-                this.RemoveVisual(this.aKm);
+            if (this.columnHighlight != null) {
+                opacity = this.columnHighlight.Opacity;
+                this.columnHighlight.Transform = null;
+                this.RemoveVisual(this.columnHighlight);
             }
 
-            this.aKm = new TileVisual(3);
-            IDrawingContext drawingContext = this.aKm.RenderOpen();
-            double num = this.aKO.Length * this.GetLayout().ColumnLabelHeight;
+            this.columnHighlight = new TileVisual(3);
+            IDrawingContext drawingContext = this.columnHighlight.RenderOpen();
+            double num = this.reader.Length * this.GetLayout().ColumnLabelHeight;
             // Nothing is drawn when the roster is empty. The fill and its left and right borders
             // are 1 shorter than the table height.
             if (num >= 1.0) {
@@ -440,12 +440,12 @@ namespace App.Solver.Dialogs {
                     new SPoint(this.GetLayout().RowHeight - 0.0, num - 1.0));
             }
 
-            this.aKm.Opacity = opacity;
+            this.columnHighlight.Opacity = opacity;
             drawingContext.Close();
-            // The highlight is drawn at x = 0 and positioned only through aKN. HighlightColumn
-            // moves it by setting aKN.X.
-            this.aKm.Transform = this.aKN;
-            this.AddVisual(this.aKm);
+            // The highlight is drawn at x = 0 and positioned only through highlightTransform. HighlightColumn
+            // moves it by setting highlightTransform.X.
+            this.columnHighlight.Transform = this.highlightTransform;
+            this.AddVisual(this.columnHighlight);
         }
 
         internal static ThreeTileSet CreatePopup(
@@ -551,27 +551,27 @@ namespace App.Solver.Dialogs {
             // tracks are reset.
             if (DoubleTolerance.AreNotEqual(adornerSize.Width, modelSize.Width)
               || DoubleTolerance.AreNotEqual(adornerSize.Height, modelSize.Height)) {
-                this.aKK.ResetColumnTracks();
+                this.builder.ResetColumnTracks();
             }
         }
 
-        protected GridBuilder aKK;
+        protected GridBuilder builder;
 
-        protected SegmentReader aKO;
+        protected SegmentReader reader;
 
         // Hovered row and column; -1 for none.
-        private int aKk;
+        private int hoveredRow;
 
-        private int aKL;
+        private int hoveredColumn;
 
         // Em size of the cell text.
-        protected double aKn;
+        protected double emSize;
 
-        // Moves the column highlight aKm.
-        private STranslateTransform aKN;
+        // Moves the column highlight columnHighlight.
+        private STranslateTransform highlightTransform;
 
-        private TileVisual aKm;
+        private TileVisual columnHighlight;
 
-        private ThreeTileSet aKl;
+        private ThreeTileSet popupTiles;
     }
 }

@@ -23,11 +23,11 @@ namespace App.Solver.Dialogs
             firstRowOffset = offset;
         }
 
-        private ShiftTimelineLayout Layout => (ShiftTimelineLayout)aKK.GetMetrics;
+        private ShiftTimelineLayout Layout => (ShiftTimelineLayout)builder.GetMetrics;
 
         internal double GetFirstRowOffset() => firstRowOffset;
 
-        protected override int RowCount => aKO.Length;
+        protected override int RowCount => reader.Length;
 
         #region Virtual Canvas Tile Management
 
@@ -184,7 +184,7 @@ namespace App.Solver.Dialogs
                 return "";
             }
 
-            var (value, _) = aKO.TryReadText(bodyRowIndex, colIndex);
+            var (value, _) = reader.TryReadText(bodyRowIndex, colIndex);
 
             return value;
         }
@@ -206,7 +206,7 @@ namespace App.Solver.Dialogs
             int maxHourIndex = dayDescriptor.FirstColumn + dayDescriptor.GetColumnCount();
 
             double top = GetRowTop(bodyRowIndex);
-            double fontSize = aKn;
+            double fontSize = emSize;
 
             double cellHeightLessSpace = 11.5;
             // Text is centred vertically against a fixed 11.5 text height, clamped at zero; for
@@ -222,7 +222,7 @@ namespace App.Solver.Dialogs
                     continue;
                 }
 
-                var (description, hasOverlap) = aKO.TryReadText(bodyRowIndex, columnIndex);
+                var (description, hasOverlap) = reader.TryReadText(bodyRowIndex, columnIndex);
 
                 var left = Layout.GetRowTop(columnIndex);
 
@@ -261,7 +261,7 @@ namespace App.Solver.Dialogs
         /// </summary>
         private bool HasOverlappingShift(int bodyRowIndex, int colIndex)
         {
-            int employeeIndex = aKO.GetOffset(bodyRowIndex);
+            int employeeIndex = reader.GetOffset(bodyRowIndex);
 
             var employeeAssignment = Layout.GetSource().rows[employeeIndex];
             for (int traineeIndex = 0; traineeIndex < employeeAssignment.cells.Length; traineeIndex++)
