@@ -32,7 +32,7 @@ namespace CoverGrid
             InitializeColumns();
             // Two row sets: the day header sized by the top margin, then the body rows sized by
             // the row height.
-            rowSets = new RowSet[2] { new DayRowSet(this, owner.GetMetrics.TopMargin), new TileRowSet(this, owner.GetMetrics.RowHeight) };
+            rowSets = new RowSet[2] { new DayRowSet(this, owner.TableLayout.TopMargin), new TileRowSet(this, owner.TableLayout.RowHeight) };
         }
 
         internal void InitializeColumns()

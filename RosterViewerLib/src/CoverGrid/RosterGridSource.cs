@@ -42,7 +42,7 @@ namespace CoverGrid
 
         protected override ITableLayout CreateRows()
         {
-            return source.GetMetrics;
+            return source.TableLayout;
         }
 
         internal void InitColumns()
@@ -57,7 +57,7 @@ namespace CoverGrid
         private void initTableData()
         {
             Roster app = source.Table().Roster();
-            ITableLayout presenter = source.GetMetrics;
+            ITableLayout presenter = source.TableLayout;
             // The extra slot at the end holds the totals row.
             rowArray = new object[presenter.GetRows().Length + 1][];
 

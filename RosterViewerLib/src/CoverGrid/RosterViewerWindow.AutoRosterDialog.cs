@@ -354,7 +354,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override ITableLayout GetMetrics
+		internal override ITableLayout TableLayout
 		{
 			get { return Table(); }
 		}

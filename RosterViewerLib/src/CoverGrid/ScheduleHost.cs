@@ -45,7 +45,7 @@ namespace CoverGrid
 			this.Build();
 		}
 
-		internal override ITableLayout GetMetrics => this.Document;
+		internal override ITableLayout TableLayout => this.Document;
 
 		internal override ActionQueue GetPane => this.view;
 
@@ -201,7 +201,7 @@ namespace CoverGrid
 
 		protected override ITableLayout CreateRows()
 		{
-			return this.host.GetMetrics;
+			return this.host.TableLayout;
 		}
 
 		/// <summary>
@@ -337,7 +337,7 @@ namespace CoverGrid
 			this.values = new object[][] { new object[] { "Tasks", new TaskCount(solution, true), new TaskCount(solution, false), 0 } };
 			this.cellStyles = new CellStyle[1][];
 			this.columns = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ScheduleSolverCoverGridColumns);
-			this.rowSets = new RowSet[] { new DayRowSet(this, host.GetMetrics.TopMargin), new TileRowSet(this, host.GetMetrics.ColumnWidth) };
+			this.rowSets = new RowSet[] { new DayRowSet(this, host.TableLayout.TopMargin), new TileRowSet(this, host.TableLayout.ColumnWidth) };
 		}
 
 		protected override int GetValueColumn()

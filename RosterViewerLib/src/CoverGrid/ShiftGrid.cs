@@ -34,8 +34,8 @@ namespace CoverGrid
 			ApplyGridColumns();
 			rowSets = new RowSet[]
 			{
-				new DayRowSet(this, parent.GetMetrics.RowLabelHeight),
-				new TileRowSet(this, parent.GetMetrics.ColumnLabelHeight)
+				new DayRowSet(this, parent.TableLayout.RowLabelHeight),
+				new TileRowSet(this, parent.TableLayout.ColumnLabelHeight)
 			};
 		}
 

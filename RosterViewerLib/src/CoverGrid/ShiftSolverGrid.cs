@@ -42,12 +42,12 @@ namespace CoverGrid
 
         protected override ITableLayout CreateRows()
         {
-            return this.builder.GetMetrics;
+            return this.builder.TableLayout;
         }
 
         private void BuildRows()
         {
-            var v = this.builder.GetMetrics;
+            var v = this.builder.TableLayout;
             // One slot more than the employee count to hold the totals row.
             this.rowArray = new object[v.GetRows().Length + 1][];
             for (int i = 0; i < v.GetRows().Length; i++)

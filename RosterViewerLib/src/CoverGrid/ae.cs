@@ -485,7 +485,7 @@ namespace CoverGrid
 		{
 			return this.headerLayout;
 		}
-		internal override Optimization.ITableLayout GetMetrics
+		internal override Optimization.ITableLayout TableLayout
 		{
 			get { return this.GetScrollFrame(); }
 		}
@@ -538,7 +538,7 @@ namespace CoverGrid
 		private ShiftSolverGrid aFp;
 		private App.Solver.Dialogs.ActionSet aFn;
 		/// <summary>
-		/// Order matters: headerLayout must exist before GetMetrics is used, aFm before Bind, aFP
+		/// Order matters: headerLayout must exist before TableLayout is used, aFm before Bind, aFP
 		/// before cellSource and aFn take it, and Build runs last once every field is set.
 		/// </summary>
 		internal ShiftSolverPanel2(RosterViewModel model, Optimization.SearchScopeKind mode)
@@ -548,10 +548,10 @@ namespace CoverGrid
 			// Compact sizes are applied only in mode One; other modes keep the layout defaults.
 			if (mode == Optimization.SearchScopeKind.One)
 			{
-				this.GetMetrics.ColumnWidth = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsY(28);
-				this.GetMetrics.RowHeight = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsX(32);
-				this.GetMetrics.MinColumnWidth = 20;
-				this.GetMetrics.MaxLabelWidth = 22;
+				this.TableLayout.ColumnWidth = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsY(28);
+				this.TableLayout.RowHeight = RosterViewerLib.SimpleFramework.Media.SimpleGraphicsInterface.RoundToExactPixelsX(32);
+				this.TableLayout.MinColumnWidth = 20;
+				this.TableLayout.MaxLabelWidth = 22;
 			}
 			this.SolverView = model;
 			this.aFm = new App.Solver.Dialogs.ShiftMenuActions(this);

@@ -31,7 +31,7 @@ namespace Optimization
 		
 		
 		
-		internal abstract ITableLayout GetMetrics { get; }
+		internal abstract ITableLayout TableLayout { get; }
 		internal abstract ActionQueue GetPane { get; }
 		
 		internal abstract CoverGridBase GetSelection { get; }
@@ -71,7 +71,7 @@ namespace Optimization
 			_allGrid.SetColWidth(2, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			// Example: a total height of 60 gives z = 59. Row 0 of sg1 gets exactly z, and its row
 			// 2 gets the scrollbar thickness.
-			double z = GetMetrics.GetTotalHeight() - 1;
+			double z = TableLayout.GetTotalHeight() - 1;
 			// The minimum equals sg1's two fixed rows (z plus the scrollbar thickness), so the
 			// splitter cannot shrink this row below the fixed band and the scrollbar.
 			_allGrid.SetRowHeight(0, z + GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(1, SimpleGridUnitType.Star));
@@ -103,7 +103,7 @@ namespace Optimization
 			SimpleGrid sgC = new SimpleGrid(2, 2) { ShowGridLines = ShowGridLines };
 			sgC.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			sgC.SetColWidth(1, 0, new SimpleGridLength(GetColumnTracks.HorizontalScrollbar.TrackThickness));
-			sgC.SetRowHeight(0, GetMetrics.RowLabelHeight, new SimpleGridLength(GetMetrics.RowLabelHeight));
+			sgC.SetRowHeight(0, TableLayout.RowLabelHeight, new SimpleGridLength(TableLayout.RowLabelHeight));
 			sgC.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			
 			GetPlanBinding.MouseWheel += OnColumnTracksWheel;
@@ -121,7 +121,7 @@ namespace Optimization
 			// The top padding lines the scroll frame's header up with the end of sg1's fixed row.
 			// Example: a total of 60 and a header of 20 give a padding of 39, so the header spans
 			// 39 to 59, which is z.
-			SimpleBorder brStatus = new SimpleBorder { Child = GetScrollFrame, Padding = new SimpleThickness(0, GetMetrics.GetTotalHeight() - GetMetrics.GetHeaderHeight() - 1, 0, 0) };
+			SimpleBorder brStatus = new SimpleBorder { Child = GetScrollFrame, Padding = new SimpleThickness(0, TableLayout.GetTotalHeight() - TableLayout.GetHeaderHeight() - 1, 0, 0) };
 			VerticalGridSplitter vgs = new VerticalGridSplitter(SimpleFramework.Theme.Current.GridSplitterBrush, SimpleFramework.Theme.Current.GridSplitterThickness);
 			// Cell arguments here are column first, then row. Column 1 is the splitter column, so
 			// this splitter spans all three rows.
@@ -191,7 +191,7 @@ namespace Optimization
 
 		internal virtual object ScaleValue(double p)
 		{
-			return GetMetrics.GetRowAtPosition(p);
+			return TableLayout.GetRowAtPosition(p);
 		}
 
 		internal virtual int GetOffset() { return 0; }

@@ -326,7 +326,7 @@ namespace CoverGrid
 			this.Build();
 		}
 
-		internal override ITableLayout GetMetrics
+		internal override ITableLayout TableLayout
 		{
 			get { return this.Layout; }
 		}

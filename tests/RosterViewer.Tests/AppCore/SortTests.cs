@@ -17,7 +17,7 @@ namespace RosterViewer.Tests.AppCore
         /// </summary>
         private static string FirstRowDrawn(GridBuilder view)
         {
-            ITableLayout layout = view.GetMetrics;
+            ITableLayout layout = view.TableLayout;
             return string.Concat(Enumerable.Range(0, 7).Select(day =>
             {
                 Tile tile = view.GetPane.GetTile(new SPoint(layout.GetRowTop(day) + layout.RowHeight / 2, view.GetPane.GetYCoord(0) + layout.ColumnWidth / 2));

@@ -135,7 +135,7 @@ namespace RosterViewer.Tests.MenuToolbar
         /// </summary>
         internal static SPoint Cell(ActionQueue grid, int row, int column, double dx = 2, double dy = 2)
         {
-            ITableLayout layout = grid.TableContext.GetMetrics;
+            ITableLayout layout = grid.TableContext.TableLayout;
             return new SPoint(grid.Container.X + layout.GetRowTop(column) + dx, grid.Container.Y + layout.GetColumnX(row) + dy);
         }
 

@@ -76,7 +76,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
             ShowView("Times");
 
-            ITableLayout layout = view.ActiveView.GetMetrics;
+            ITableLayout layout = view.ActiveView.TableLayout;
             App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
             Assert.Equal(2 * layout.RowHeight + layout.LeftOffset, days.TableWidth);
             Assert.Equal(3 * layout.ColumnWidth, days.TableHeight);

@@ -72,7 +72,7 @@ namespace App.Solver.Dialogs
             get { return gridBuilder; }
         }
 
-        Optimization.ITableLayout Layout { get { return gridBuilder.GetMetrics; } }
+        Optimization.ITableLayout Layout { get { return gridBuilder.TableLayout; } }
 
         /// <summary>
         /// Throughout this class, rows are Layout.ColumnWidth tall and columns are Layout.RowHeight
@@ -234,7 +234,7 @@ namespace App.Solver.Dialogs
 
         protected override List<CoverGrid.CellVisual> CreateCellVisuals(int rowIndex, int columnIndex)
         {
-            RowObject rowObject = this.gridBuilder.GetMetrics.GetRows()[rowIndex];
+            RowObject rowObject = this.gridBuilder.TableLayout.GetRows()[rowIndex];
             CoverGrid.CellVisual rowVisual = this.CreateRowVisual(rowObject, columnIndex);
             List<LabeledCell> list = this.GetCellLabels(rowObject, columnIndex);
             List<SplitCell> list2 = this.GetCellItems(rowObject, columnIndex);

@@ -12,7 +12,7 @@ using CoverGrid;
 namespace App.Solver.Dialogs {
     internal partial class ActionSet : VirtualTable {
         private ITableLayout GetLayout() {
-            return builder.GetMetrics;
+            return builder.TableLayout;
         }
 
         internal override double TableHeight { get {

@@ -43,8 +43,8 @@ namespace App.Solver.Dialogs
             BuildCells();
             InitColumns();
 
-            rows = new RowSet[] { new DayRowSet(this, autoRosterViewWindow.GetMetrics.RowLabelHeight),
-                new TileRowSet(this, autoRosterViewWindow.GetMetrics.ColumnLabelHeight) };
+            rows = new RowSet[] { new DayRowSet(this, autoRosterViewWindow.TableLayout.RowLabelHeight),
+                new TileRowSet(this, autoRosterViewWindow.TableLayout.ColumnLabelHeight) };
 
         }
 

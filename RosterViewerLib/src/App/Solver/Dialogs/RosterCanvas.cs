@@ -23,7 +23,7 @@ namespace App.Solver.Dialogs
             firstRowOffset = offset;
         }
 
-        private ShiftTimelineLayout Layout => (ShiftTimelineLayout)builder.GetMetrics;
+        private ShiftTimelineLayout Layout => (ShiftTimelineLayout)builder.TableLayout;
 
         internal double GetFirstRowOffset() => firstRowOffset;
 

@@ -1007,7 +1007,7 @@ internal class RowProvider : ActionQueue
 
 		foreach (int index in all)
 		{
-			rows.Add(owner.GetMetrics.GetDisplayIndex(index));
+			rows.Add(owner.TableLayout.GetDisplayIndex(index));
 		}
 
 		owner.GetPlanBinding.Refresh();
