@@ -396,7 +396,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override ActionQueue GetPane
+		internal override ActionQueue RosterBody
 		{
 			get { return GetScheduler(); }
 		}

@@ -47,7 +47,7 @@ namespace CoverGrid
 
 		internal override ITableLayout TableLayout => this.Document;
 
-		internal override ActionQueue GetPane => this.view;
+		internal override ActionQueue RosterBody => this.view;
 
 		internal override CoverGridBase GetSelection => this.coverGrid;
 

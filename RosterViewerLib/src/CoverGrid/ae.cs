@@ -494,7 +494,7 @@ namespace CoverGrid
 		{
 			return this.aFm;
 		}
-		internal override App.Solver.Dialogs.ActionQueue GetPane
+		internal override App.Solver.Dialogs.ActionQueue RosterBody
 		{
 			get { return this.GetMenuActions(); }
 		}

@@ -32,7 +32,7 @@ namespace Optimization
 		
 		
 		internal abstract ITableLayout TableLayout { get; }
-		internal abstract ActionQueue GetPane { get; }
+		internal abstract ActionQueue RosterBody { get; }
 		
 		internal abstract CoverGridBase GetSelection { get; }
 		internal abstract SortableTableSource GetNavigator { get; }
@@ -60,7 +60,7 @@ namespace Optimization
 		protected void Build()
 		{
 			GetScrollFrame = new RowItem(this, GetNavigator);
-			GetRowTracks = new TrackPair(new List<VirtualTable> { GetPane, GetPlanBinding, GetCommands }, new List<VirtualTable> { GetPane, GetScrollFrame.Body });
+			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, GetPlanBinding, GetCommands }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
 			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetPlanBinding, GetFixedFrame.Body });
 
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
@@ -79,7 +79,7 @@ namespace Optimization
 			// The minimum of 20 matches the floor SaveLayout applies when it stores this height.
 			_allGrid.SetRowHeight(2, 20, new SimpleGridLength(RosterViewerWindow.Settings.CoverGridHeight));
 
-			GetPane.MouseWheel += OnRowTracksWheel;
+			RosterBody.MouseWheel += OnRowTracksWheel;
 			
 			SimpleGrid sg1 = new SimpleGrid(2, 3) { ShowGridLines = ShowGridLines };
             
@@ -93,7 +93,7 @@ namespace Optimization
 
 
 			sg1.SetCellContent(0, 0, GetCommands, null);
-			sg1.SetCellContent(0, 1, GetPane, null);
+			sg1.SetCellContent(0, 1, RosterBody, null);
 			sg1.SetCellContent(1, 1, GetRowTracks.HorizontalScrollbar, null);
 			sg1.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);
 
@@ -173,7 +173,7 @@ namespace Optimization
 
 		internal void RedrawAll()
 		{
-			GetPane.RebuildTiles();
+			RosterBody.RebuildTiles();
 			GetPlanBinding.Refresh();
 			GetFixedFrame.Body.RedrawCanvas();
 			GetScrollFrame.Body.RedrawCanvas();
@@ -216,7 +216,7 @@ namespace Optimization
 
 		internal void ResetPaneOffset()
 		{
-			GetPane.ClearDragState();
+			RosterBody.ClearDragState();
 		}
 
 		/// <summary>

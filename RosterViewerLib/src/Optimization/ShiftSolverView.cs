@@ -336,7 +336,7 @@ namespace CoverGrid
 			return this.rowProvider;
 		}
 
-		internal override ActionQueue GetPane
+		internal override ActionQueue RosterBody
 		{
 			get { return this.RowSupplier(); }
 		}

@@ -31,7 +31,7 @@ namespace RosterViewer.Tests.AppCore
         {
             string dir = ViewerFiles.TempDir();
             Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "p.xml", problem), ViewerFiles.Write(dir, "s.xml", solution), SearchResultKindN.Default));
-            return main.Window.currentRosterPanel.GetDocument().ActiveView.GetPane;
+            return main.Window.currentRosterPanel.GetDocument().ActiveView.RosterBody;
         }
 
         /// <summary>

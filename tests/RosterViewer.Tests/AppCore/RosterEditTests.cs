@@ -18,7 +18,7 @@ namespace RosterViewer.Tests.AppCore
         public async Task OffUnassignsTheSelection()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            ActionQueue grid = (await main.OpenAsync("E1:0D 1D 2E")).GetPane;
+            ActionQueue grid = (await main.OpenAsync("E1:0D 1D 2E")).RosterBody;
             Roster roster = ((Scheduler)grid).GetRoster();
 
             main.Select(grid, 0, 1, 2);
@@ -35,7 +35,7 @@ namespace RosterViewer.Tests.AppCore
         public async Task FrozenDaysKeepTheirShifts()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            ActionQueue grid = (await main.OpenAsync("E1:0D 1D|E2:0E")).GetPane;
+            ActionQueue grid = (await main.OpenAsync("E1:0D 1D|E2:0E")).RosterBody;
             Roster roster = ((Scheduler)grid).GetRoster();
             main.Select(grid, 0, 1, 1);
             main.CellMenu(grid, 0, 1, "Freeze");

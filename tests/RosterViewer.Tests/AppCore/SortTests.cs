@@ -20,7 +20,7 @@ namespace RosterViewer.Tests.AppCore
             ITableLayout layout = view.TableLayout;
             return string.Concat(Enumerable.Range(0, 7).Select(day =>
             {
-                Tile tile = view.GetPane.GetTile(new SPoint(layout.GetRowTop(day) + layout.RowHeight / 2, view.GetPane.GetYCoord(0) + layout.ColumnWidth / 2));
+                Tile tile = view.RosterBody.GetTile(new SPoint(layout.GetRowTop(day) + layout.RowHeight / 2, view.RosterBody.GetYCoord(0) + layout.ColumnWidth / 2));
                 SplitCell cell = tile.Visuals.OfType<SplitCell>().FirstOrDefault(c => c.RowIndex == 0 && c.ColumnIndex == day);
                 return cell == null ? "-" : ((ShiftType)cell.Content).Code;
             }));

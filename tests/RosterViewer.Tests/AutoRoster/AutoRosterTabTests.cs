@@ -56,7 +56,7 @@ namespace RosterViewer.Tests.AutoRoster
             string cover = "<CoverRequirements>" + string.Concat(new[] { "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday" }.Select(day =>
                 "<CoverReq><Day>" + day + "</Day><Cover><Shift>D</Shift><Min weight=\"100\">1</Min></Cover></CoverReq>")) + "</CoverRequirements>";
             GridBuilder grid = await main.OpenAsync("", "<MaxTot value=\"4\" shift=\"$\"/><MaxSeq value=\"3\" shift=\"$\"/><MinTot value=\"1\" shift=\"$\"/>", cover);
-            Roster roster = ((Scheduler)grid.GetPane).GetRoster();
+            Roster roster = ((Scheduler)grid.RosterBody).GetRoster();
             Assert.Equal(700, roster.GetTotalPenalty());
 
             main.ClickCentre(main.Window.menuStrip.Items[1]);
@@ -78,7 +78,7 @@ namespace RosterViewer.Tests.AutoRoster
         public async Task LowerBoundDialogReportsTheBoundOfAFeasibleRoster()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            Roster roster = ((Scheduler)(await main.OpenAsync("E1:0D")).GetPane).GetRoster();
+            Roster roster = ((Scheduler)(await main.OpenAsync("E1:0D")).RosterBody).GetRoster();
             string folder = System.IO.Directory.CreateTempSubdirectory().FullName;
             System.IO.Directory.SetCurrentDirectory(folder);
 
@@ -119,7 +119,7 @@ namespace RosterViewer.Tests.AutoRoster
         public async Task ShiftMenuAssignsTheSelectedCellsAsOneUndoableEdit()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            ActionQueue grid = (await main.OpenAsync("")).GetPane;
+            ActionQueue grid = (await main.OpenAsync("")).RosterBody;
             Roster roster = ((Scheduler)grid).GetRoster();
 
             main.Select(grid, 0, 0, 1);

@@ -260,7 +260,7 @@ namespace RosterViewer.Tests.MenuToolbar
             }
 
             Assert.NotSame(shown, main.Window.currentRosterPanel);
-            Assert.Equal("D------", RosterFiles.Shifts(((Scheduler)main.Window.currentRosterPanel.GetDocument().ActiveView.GetPane).GetRoster(), "E1"));
+            Assert.Equal("D------", RosterFiles.Shifts(((Scheduler)main.Window.currentRosterPanel.GetDocument().ActiveView.RosterBody).GetRoster(), "E1"));
             Assert.Single(RosterViewerWindow.Settings.RecentRosters);
 
             main.ClickCentre(main.Window.menuStrip.Items[4]);

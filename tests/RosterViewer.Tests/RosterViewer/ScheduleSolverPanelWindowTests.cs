@@ -41,7 +41,7 @@ namespace RosterViewer.Tests.Viewer
             Assert.True(await main.Window.OpenFileAsync(problem, solution, SearchResultKindN.Default));
             AssignmentHost host = Assert.IsType<AssignmentHost>(main.Window.currentRosterPanel);
             AssignmentSearchPresenter presenter = (AssignmentSearchPresenter)host.GetDocument();
-            ScheduleTableView view = Assert.IsType<ScheduleTableView>(presenter.ActiveView.GetPane);
+            ScheduleTableView view = Assert.IsType<ScheduleTableView>(presenter.ActiveView.RosterBody);
             return (view, presenter.rows[0], presenter.Content().GetRoster());
         }
 

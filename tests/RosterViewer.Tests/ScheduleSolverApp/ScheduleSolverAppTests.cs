@@ -74,7 +74,7 @@ namespace RosterViewer.Tests.ScheduleSolverApp
             string problem = Problem("", Task("T1", 0, "08:00", "12:00", 1000) + Task("T2", 0, "13:00", "16:00", 1000), "", "", "", true);
             Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(ViewerFiles.TempDir(), "p.xml", problem), null, SearchResultKindN.Default));
             AssignmentSearchPresenter presenter = (AssignmentSearchPresenter)main.Window.currentRosterPanel.GetDocument();
-            ScheduleTableView grid = (ScheduleTableView)presenter.ActiveView.GetPane;
+            ScheduleTableView grid = (ScheduleTableView)presenter.ActiveView.RosterBody;
             ScheduleSolution roster = presenter.Content().GetRoster();
             Employee employee = roster.Employees[0];
             TimeBlock task = roster.Problem.FindTask("T2");
@@ -138,7 +138,7 @@ namespace RosterViewer.Tests.ScheduleSolverApp
             string problem = Problem("", Task("T1", 0, "08:00", "16:00", 1000) + Task("T2", 1, "08:00", "16:00", 1000));
             Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(ViewerFiles.TempDir(), "p.xml", problem), null, SearchResultKindN.Default));
             AssignmentSearchPresenter presenter = (AssignmentSearchPresenter)main.Window.currentRosterPanel.GetDocument();
-            main.CellMenu((ScheduleTableView)presenter.ActiveView.GetPane, 0, 1, "Find assignments");
+            main.CellMenu((ScheduleTableView)presenter.ActiveView.RosterBody, 0, 1, "Find assignments");
             ReadOnlyTable found = MainWindowUnderMouse.All(await main.Shown<AssignmentsWindow>()).OfType<ReadOnlyTable>().Single();
             (double left, double right) = found.GetColumnContentBounds(5);
 

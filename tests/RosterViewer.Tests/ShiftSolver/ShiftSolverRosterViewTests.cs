@@ -77,7 +77,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             ShowView("Times");
 
             ITableLayout layout = view.ActiveView.TableLayout;
-            App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
+            App.Solver.Dialogs.ActionQueue days = view.ActiveView.RosterBody;
             Assert.Equal(2 * layout.RowHeight + layout.LeftOffset, days.TableWidth);
             Assert.Equal(3 * layout.ColumnWidth, days.TableHeight);
         }
@@ -109,7 +109,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync();
             ShowView("Activities");
-            App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.GetPane;
+            App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.RosterBody;
             D.RuleSet e2 = view.GetSolver().GetSchedule().RuleSets[1];
             Assert.Equal(40, view.Model.GetTimeLimitSeconds());
 
@@ -129,7 +129,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync();
             ShowView("Activities");
-            App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.GetPane;
+            App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.RosterBody;
             D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
             int off = view.GetSolver().GetSchedule().UnassignedIndex;
 
@@ -151,7 +151,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync();
             ShowView("Times");
-            App.Solver.Dialogs.ActionQueue days = view.ActiveView.GetPane;
+            App.Solver.Dialogs.ActionQueue days = view.ActiveView.RosterBody;
             Assert.Equal(40, view.Model.GetTimeLimitSeconds());
             if (freeze)
             {
@@ -183,7 +183,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             ShowView(tab);
             D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
 
-            main.CellMenu(view.ActiveView.GetPane, 1, 0, "Unassign all");
+            main.CellMenu(view.ActiveView.RosterBody, 1, 0, "Unassign all");
 
             Assert.Equal(Enumerable.Range(0, 2 * slots).Select(slot => slot >= slots), e1.Flags.Frozen);
             Assert.NotNull(e1.DayAssignments[1]);
@@ -214,7 +214,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         {
             RosterViewModel view = await OpenAsync();
             ShowView("Shift Types");
-            App.Solver.Dialogs.ShiftMenuActions days = (App.Solver.Dialogs.ShiftMenuActions)view.ActiveView.GetPane;
+            App.Solver.Dialogs.ShiftMenuActions days = (App.Solver.Dialogs.ShiftMenuActions)view.ActiveView.RosterBody;
             D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
 
             main.Select(days, 0, 0, 1);

@@ -868,8 +868,8 @@ namespace App.Solver.Dialogs
                 double x = this.Layout.GetRowTop(columnIndex);
                 double width = this.Layout.RowHeight;
                 double y = this.Layout.GetColumnX(rowIndex);
-                SRect viewport = new SRect(this.gridBuilder.GetPane.ViewportLeft, this.gridBuilder.GetPane.ViewportTop,
-                                          this.gridBuilder.GetPane.ViewportWidth, this.gridBuilder.GetPane.ViewportHeight);
+                SRect viewport = new SRect(this.gridBuilder.RosterBody.ViewportLeft, this.gridBuilder.RosterBody.ViewportTop,
+                                          this.gridBuilder.RosterBody.ViewportWidth, this.gridBuilder.RosterBody.ViewportHeight);
                 this.ActivePopupVisuals = ActionQueue.CreateViolationPopup(name, x, y, this.Layout.ColumnWidth, width, viewport);
                 if (this.ActivePopupVisuals != null)
                 {

@@ -74,7 +74,7 @@ namespace App.Solver.Dialogs {
             object sender,
             SimpleMouseEventArgs e) {
             this.RemovePopup();
-            this.builder.GetPane.HideRowHighlight();
+            this.builder.RosterBody.HideRowHighlight();
             this.builder.GetFixedFrame.Body.DeHighlightRow();
             // Resetting to -1 makes the next move re-highlight even if it lands on the same cell
             // as before.
@@ -106,10 +106,10 @@ namespace App.Solver.Dialogs {
 
                 if (this.hoveredColumn != num2) {
                     if (num2 < 0) {
-                        this.builder.GetPane.HideRowHighlight();
+                        this.builder.RosterBody.HideRowHighlight();
                     } else {
-                        this.builder.GetPane.HideRowHighlight();
-                        this.builder.GetPane.OnRowFocused(num2);
+                        this.builder.RosterBody.HideRowHighlight();
+                        this.builder.RosterBody.OnRowFocused(num2);
                     }
                 }
 

@@ -857,7 +857,7 @@ internal class RowProvider : ActionQueue
 
 		// If the time labels above the box would fall above the viewport, they are drawn below the
 		// box instead.
-		if ((top - timeFontSize) < owner.GetPane.ViewportTop)
+		if ((top - timeFontSize) < owner.RosterBody.ViewportTop)
 		{
 			scrollHitTop = true;
 		}
@@ -1062,7 +1062,7 @@ internal class RowProvider : ActionQueue
 
 			double shiftTop = ((ITableLayout)this.GetLayout()).GetColumnX(rowIndex);
 
-			SRect viewportRect = new SRect(this.owner.GetPane.ViewportLeft, this.owner.GetPane.ViewportTop, this.owner.GetPane.ViewportWidth, this.owner.GetPane.ViewportHeight);
+			SRect viewportRect = new SRect(this.owner.RosterBody.ViewportLeft, this.owner.RosterBody.ViewportTop, this.owner.RosterBody.ViewportWidth, this.owner.RosterBody.ViewportHeight);
 
 			// Shift is normal size, add name visuals.
 			this.ActivePopupVisuals = ActionQueue.CreateViolationPopup(employeeName, shiftLeft, shiftTop, this.GetLayout().ColumnWidth, shiftWidth, viewportRect);
