@@ -408,7 +408,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override InteractionHandler GetCommands
+		internal override InteractionHandler DayHeader
 		{
 			get { return GetInteraction(); }
 		}

@@ -59,7 +59,7 @@ namespace CoverGrid
 
 		internal override CellSource GetFixedFrame => this.cellSource;
 
-		internal override InteractionHandler GetCommands => this.interaction;
+		internal override InteractionHandler DayHeader => this.interaction;
 
 		internal override ActionSet GetPlanBinding => this.coverBody;
 

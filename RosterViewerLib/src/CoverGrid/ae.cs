@@ -502,7 +502,7 @@ namespace CoverGrid
 		{
 			return this.aFN;
 		}
-		internal override App.Solver.Dialogs.InteractionHandler GetCommands
+		internal override App.Solver.Dialogs.InteractionHandler DayHeader
 		{
 			get { return this.GetInteraction(); }
 		}

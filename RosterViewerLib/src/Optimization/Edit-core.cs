@@ -40,7 +40,7 @@ namespace Optimization
 		internal abstract IHost GetPresenter { get; }
 		protected abstract void RefreshLayout();
 		internal abstract CellSource GetFixedFrame { get; } 
-		internal abstract InteractionHandler GetCommands { get; }
+		internal abstract InteractionHandler DayHeader { get; }
 		internal abstract ActionSet GetPlanBinding { get; }
 		
 
@@ -60,7 +60,7 @@ namespace Optimization
 		protected void Build()
 		{
 			GetScrollFrame = new RowItem(this, GetNavigator);
-			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, GetPlanBinding, GetCommands }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
+			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, GetPlanBinding, DayHeader }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
 			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetPlanBinding, GetFixedFrame.Body });
 
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
@@ -92,7 +92,7 @@ namespace Optimization
 			adr1.Child = sg1;
 
 
-			sg1.SetCellContent(0, 0, GetCommands, null);
+			sg1.SetCellContent(0, 0, DayHeader, null);
 			sg1.SetCellContent(0, 1, RosterBody, null);
 			sg1.SetCellContent(1, 1, GetRowTracks.HorizontalScrollbar, null);
 			sg1.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);

@@ -346,7 +346,7 @@ namespace CoverGrid
 			return this.presenter;
 		}
 
-		internal override InteractionHandler GetCommands
+		internal override InteractionHandler DayHeader
 		{
 			get { return this.Presenter(); }
 		}

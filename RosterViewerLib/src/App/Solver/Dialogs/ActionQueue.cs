@@ -604,7 +604,7 @@ namespace App.Solver.Dialogs
             this.highlightedRowIndex = -1;
             this.gridBuilder.GetPlanBinding.HideHighlight();
             this.hoveredColumnIndex = -1;
-            this.gridBuilder.GetCommands.HideHighlight();
+            this.gridBuilder.DayHeader.HideHighlight();
             this.ClearStatusText();
             this.Cursor = SCursorType.Default;
         }
@@ -946,13 +946,13 @@ namespace App.Solver.Dialogs
                 this.hoveredColumnIndex = columnIndex;
                 if (columnIndex < 0)
                 {
-                    this.gridBuilder.GetCommands.HideHighlight();
+                    this.gridBuilder.DayHeader.HideHighlight();
                     this.gridBuilder.GetPlanBinding.HideHighlight();
                     this.ClearStatusText();
                     return;
                 }
-                this.gridBuilder.GetCommands.HideHighlight();
-                this.gridBuilder.GetCommands.MoveHighlight(columnIndex);
+                this.gridBuilder.DayHeader.HideHighlight();
+                this.gridBuilder.DayHeader.MoveHighlight(columnIndex);
                 this.gridBuilder.GetPlanBinding.HideHighlight();
                 this.gridBuilder.GetPlanBinding.HighlightColumn(columnIndex);
                 this.SetStatusText(columnIndex);
