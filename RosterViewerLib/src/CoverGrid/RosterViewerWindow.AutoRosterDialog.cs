@@ -414,7 +414,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override CoverGridBase GetSelection
+		internal override CoverGridBase CoverData
 		{
 			get { return this.coverGrid; }
 		}

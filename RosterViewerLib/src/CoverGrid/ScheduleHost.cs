@@ -49,7 +49,7 @@ namespace CoverGrid
 
 		internal override ActionQueue RosterBody => this.view;
 
-		internal override CoverGridBase GetSelection => this.coverGrid;
+		internal override CoverGridBase CoverData => this.coverGrid;
 
 		internal override SortableTableSource GetNavigator => this.employeeGrid;
 

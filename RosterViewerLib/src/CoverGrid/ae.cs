@@ -506,7 +506,7 @@ namespace CoverGrid
 		{
 			get { return this.GetInteraction(); }
 		}
-		internal override Optimization.CoverGridBase GetSelection
+		internal override Optimization.CoverGridBase CoverData
 		{
 			get { return this.aFP; }
 		}

@@ -34,7 +34,7 @@ namespace Optimization
 		internal abstract ITableLayout TableLayout { get; }
 		internal abstract ActionQueue RosterBody { get; }
 		
-		internal abstract CoverGridBase GetSelection { get; }
+		internal abstract CoverGridBase CoverData { get; }
 		internal abstract SortableTableSource GetNavigator { get; }
 		internal abstract RosterViewerWindow GetWindow { get; }
 		internal abstract IHost GetPresenter { get; }
@@ -181,7 +181,7 @@ namespace Optimization
 
 		internal void ApplySelection()
 		{
-			GetSelection.ConfigureTable(GetFixedFrame);
+			CoverData.ConfigureTable(GetFixedFrame);
 		}
 
 		internal void ApplyNavigation()

@@ -351,7 +351,7 @@ namespace CoverGrid
 			get { return this.Presenter(); }
 		}
 
-		internal override CoverGridBase GetSelection
+		internal override CoverGridBase CoverData
 		{
 			get { return this.store; }
 		}

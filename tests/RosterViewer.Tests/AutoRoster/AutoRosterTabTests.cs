@@ -150,7 +150,7 @@ namespace RosterViewer.Tests.AutoRoster
             Assert.Equal(new[] { "Totals", "1", "13" }, new[] { employees.GetCellContent(2, 0).Object, employees.GetCellContent(2, 2).Object, employees.GetCellContent(2, 3).Object });
 
             // Cover rows: Monday's D is met, Tuesday's is one short and flagged.
-            CoverGridSource cover = (CoverGridSource)view.GetSelection;
+            CoverGridSource cover = (CoverGridSource)view.CoverData;
             RequirementGridSource cells = new RequirementGridSource(view.Table(), cover);
             Assert.Equal(2, cells.Length);
             Assert.All(Enumerable.Range(0, 2).Select(r => cells.TryReadText(r, 0)), c => Assert.Equal(("1", false), c));

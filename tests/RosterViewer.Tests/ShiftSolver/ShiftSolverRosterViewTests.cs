@@ -64,7 +64,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             Assert.Equal(new[] { "E1", "4", "1", "1", "240", "240" }, Row(employees, 0, 6));
             Assert.Equal(new[] { "E2", "0", "0", "2", "0", "0" }, Row(employees, 1, 6));
             Assert.Equal(new[] { "Totals", "4", "1", "3", "240", "240" }, Row(employees, 2, 6));
-            Assert.Equal(coverLines, view.ActiveView.GetSelection.RowSets[1].RowCount);
+            Assert.Equal(coverLines, view.ActiveView.CoverData.RowSets[1].RowCount);
         }
 
         // The day views have one column per day, whatever the number of employees (three
@@ -91,7 +91,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             string post = "<Requirement Task=\"T2\" Day=\"0\" From=\"0\" To=\"3\" Min=\"2\" Weight=\"10\"/><Requirement Task=\"T2\" Day=\"1\" From=\"0\" To=\"3\" Min=\"2\" Weight=\"10\"/>";
             RosterViewModel view = await OpenAsync(Problem.Replace("<Task ID=\"T1\" Label=\"Desk\"/>", "<Task ID=\"T1\" Label=\"Desk\"/><Task ID=\"T2\" Label=\"Post\"/>").Replace("</Cover>", post + "</Cover>"));
             ShowView("Activities");
-            CoverGridBase cover = view.ActiveView.GetSelection;
+            CoverGridBase cover = view.ActiveView.CoverData;
             RowSet lines = cover.RowSets[1];
             Assert.Equal(new[] { "Desk", "8", "Post", "16", "", "24" }, Enumerable.Range(0, 3).SelectMany(r => Row(lines, r, 3).Skip(1)).ToArray());
 
