@@ -420,7 +420,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override SortableTableSource GetNavigator
+		internal override SortableTableSource EmployeeData
 		{
 			get { return this.rosterGrid; }
 		}

@@ -51,7 +51,7 @@ namespace CoverGrid
 
 		internal override CoverGridBase CoverData => this.coverGrid;
 
-		internal override SortableTableSource GetNavigator => this.employeeGrid;
+		internal override SortableTableSource EmployeeData => this.employeeGrid;
 
 		internal override RosterViewerWindow GetWindow => this.Presenter.Window;
 

@@ -510,7 +510,7 @@ namespace CoverGrid
 		{
 			get { return this.aFP; }
 		}
-		internal override Optimization.SortableTableSource GetNavigator
+		internal override Optimization.SortableTableSource EmployeeData
 		{
 			get { return this.aFp; }
 		}

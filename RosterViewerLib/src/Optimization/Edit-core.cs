@@ -35,7 +35,7 @@ namespace Optimization
 		internal abstract ActionQueue RosterBody { get; }
 		
 		internal abstract CoverGridBase CoverData { get; }
-		internal abstract SortableTableSource GetNavigator { get; }
+		internal abstract SortableTableSource EmployeeData { get; }
 		internal abstract RosterViewerWindow GetWindow { get; }
 		internal abstract IHost GetPresenter { get; }
 		protected abstract void RefreshLayout();
@@ -59,7 +59,7 @@ namespace Optimization
 		/// </summary>
 		protected void Build()
 		{
-			GetScrollFrame = new RowItem(this, GetNavigator);
+			GetScrollFrame = new RowItem(this, EmployeeData);
 			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, GetPlanBinding, DayHeader }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
 			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetPlanBinding, GetFixedFrame.Body });
 
@@ -186,7 +186,7 @@ namespace Optimization
 
 		internal void ApplyNavigation()
 		{
-			GetNavigator.ApplyRow(GetScrollFrame);
+			EmployeeData.ApplyRow(GetScrollFrame);
 		}
 
 		internal virtual object ScaleValue(double p)

@@ -356,7 +356,7 @@ namespace CoverGrid
 			get { return this.store; }
 		}
 
-		internal override SortableTableSource GetNavigator
+		internal override SortableTableSource EmployeeData
 		{
 			get { return this.columns; }
 		}

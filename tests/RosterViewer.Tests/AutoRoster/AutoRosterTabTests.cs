@@ -142,7 +142,7 @@ namespace RosterViewer.Tests.AutoRoster
             AutoRosterTab tab = new AutoRosterTab(Contract, "E1:0D");
             ShiftSolverPresenter presenter = tab.Tab.Save();
             ScheduleViewModel view = (ScheduleViewModel)presenter.ActiveView;
-            RowSet employees = view.GetNavigator.RowSets[1];
+            RowSet employees = view.EmployeeData.RowSets[1];
             int e1 = presenter.FindItem("E1").Index;
 
             // Days on, days off: per employee and in the totals row after the two employees.

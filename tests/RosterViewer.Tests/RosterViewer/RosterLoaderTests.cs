@@ -156,7 +156,7 @@ namespace RosterViewer.Tests.Viewer
             Assert.True(await window.OpenFileAsync(first, second, SearchResultKindN.Default));
 
             ShiftSolverPresenter presenter = ((SolutionComparer)window.currentRosterPanel).Save();
-            RowSet employees = ((ScheduleViewModel)presenter.ActiveView).GetNavigator.RowSets[1];
+            RowSet employees = ((ScheduleViewModel)presenter.ActiveView).EmployeeData.RowSets[1];
             Assert.Equal("1", employees.GetCellContent(presenter.FindItem("E1").Index, 4).Object);
         }
 

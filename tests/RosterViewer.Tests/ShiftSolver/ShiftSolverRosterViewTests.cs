@@ -59,7 +59,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
 
             ShowView(tab);
 
-            RowSet employees = view.ActiveView.GetNavigator.RowSets[1];
+            RowSet employees = view.ActiveView.EmployeeData.RowSets[1];
             Assert.Equal(3, employees.RowCount);
             Assert.Equal(new[] { "E1", "4", "1", "1", "240", "240" }, Row(employees, 0, 6));
             Assert.Equal(new[] { "E2", "0", "0", "2", "0", "0" }, Row(employees, 1, 6));
@@ -167,7 +167,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             main.CellMenu(days, 1, 1, "Unassign all");
 
             Assert.Equal(penalty, view.Model.GetTimeLimitSeconds());
-            Assert.Equal(new[] { "Totals", hours }, Row(view.ActiveView.GetNavigator.RowSets[1], 2, 2));
+            Assert.Equal(new[] { "Totals", hours }, Row(view.ActiveView.EmployeeData.RowSets[1], 2, 2));
         }
 
         // A shift saved as fixed in the solution file (E1, day 1) freezes its day: the view draws
