@@ -426,7 +426,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override ActionSet GetPlanBinding
+		internal override ActionSet CoverBody
 		{
 			get { return this.actionSet; }
 		}

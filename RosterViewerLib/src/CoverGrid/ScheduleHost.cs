@@ -61,7 +61,7 @@ namespace CoverGrid
 
 		internal override InteractionHandler DayHeader => this.interaction;
 
-		internal override ActionSet GetPlanBinding => this.coverBody;
+		internal override ActionSet CoverBody => this.coverBody;
 
 		protected override void RefreshLayout()
 		{

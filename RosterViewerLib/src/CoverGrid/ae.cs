@@ -514,7 +514,7 @@ namespace CoverGrid
 		{
 			get { return this.aFp; }
 		}
-		internal override App.Solver.Dialogs.ActionSet GetPlanBinding
+		internal override App.Solver.Dialogs.ActionSet CoverBody
 		{
 			get { return this.aFn; }
 		}

@@ -41,7 +41,7 @@ namespace Optimization
 		protected abstract void RefreshLayout();
 		internal abstract CellSource GetFixedFrame { get; } 
 		internal abstract InteractionHandler DayHeader { get; }
-		internal abstract ActionSet GetPlanBinding { get; }
+		internal abstract ActionSet CoverBody { get; }
 		
 
 
@@ -60,8 +60,8 @@ namespace Optimization
 		protected void Build()
 		{
 			GetScrollFrame = new RowItem(this, EmployeeData);
-			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, GetPlanBinding, DayHeader }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
-			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { GetPlanBinding, GetFixedFrame.Body });
+			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, CoverBody, DayHeader }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
+			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { CoverBody, GetFixedFrame.Body });
 
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
 			
@@ -106,14 +106,14 @@ namespace Optimization
 			sgC.SetRowHeight(0, TableLayout.RowLabelHeight, new SimpleGridLength(TableLayout.RowLabelHeight));
 			sgC.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			
-			GetPlanBinding.MouseWheel += OnColumnTracksWheel;
+			CoverBody.MouseWheel += OnColumnTracksWheel;
 
 
 			SimpleBorder brRosterSB = new SimpleBorder() { Child = sgC };
 			SimpleLabel l = new SimpleLabel() { Text = "Cover", FontSize = 11, Margin = new SimpleThickness(4, 4, 4, 4), Foreground = SimpleFramework.Theme.Current.ForegroundBrush };
 			// The label spans both columns of the top row, which is sized to RowLabelHeight.
 			sgC.SetCellContent(0, 0, l, new CellProperties { ColSpan = 2, RowSpan = 1 });
-			sgC.SetCellContent(0, 1, GetPlanBinding, null);
+			sgC.SetCellContent(0, 1, CoverBody, null);
 			sgC.SetCellContent(1, 1, GetColumnTracks.HorizontalScrollbar, null);
 
 			GetScrollFrame.Body.MouseWheel += OnRowTracksWheel;
@@ -174,7 +174,7 @@ namespace Optimization
 		internal void RedrawAll()
 		{
 			RosterBody.RebuildTiles();
-			GetPlanBinding.Refresh();
+			CoverBody.Refresh();
 			GetFixedFrame.Body.RedrawCanvas();
 			GetScrollFrame.Body.RedrawCanvas();
 		}

@@ -361,7 +361,7 @@ namespace CoverGrid
 			get { return this.columns; }
 		}
 
-		internal override ActionSet GetPlanBinding
+		internal override ActionSet CoverBody
 		{
 			get { return this.actions; }
 		}

@@ -602,7 +602,7 @@ namespace App.Solver.Dialogs
         {
             this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
             this.highlightedRowIndex = -1;
-            this.gridBuilder.GetPlanBinding.HideHighlight();
+            this.gridBuilder.CoverBody.HideHighlight();
             this.hoveredColumnIndex = -1;
             this.gridBuilder.DayHeader.HideHighlight();
             this.ClearStatusText();
@@ -850,7 +850,7 @@ namespace App.Solver.Dialogs
 
         protected void RefreshRows(IEnumerable<int> list)
         {
-            this.gridBuilder.GetPlanBinding.Refresh();
+            this.gridBuilder.CoverBody.Refresh();
             this.gridBuilder.GetFixedFrame.Redraw(true);
         }
 
@@ -947,14 +947,14 @@ namespace App.Solver.Dialogs
                 if (columnIndex < 0)
                 {
                     this.gridBuilder.DayHeader.HideHighlight();
-                    this.gridBuilder.GetPlanBinding.HideHighlight();
+                    this.gridBuilder.CoverBody.HideHighlight();
                     this.ClearStatusText();
                     return;
                 }
                 this.gridBuilder.DayHeader.HideHighlight();
                 this.gridBuilder.DayHeader.MoveHighlight(columnIndex);
-                this.gridBuilder.GetPlanBinding.HideHighlight();
-                this.gridBuilder.GetPlanBinding.HighlightColumn(columnIndex);
+                this.gridBuilder.CoverBody.HideHighlight();
+                this.gridBuilder.CoverBody.HighlightColumn(columnIndex);
                 this.SetStatusText(columnIndex);
             }
         }

@@ -121,10 +121,10 @@ namespace App.Solver.Dialogs {
                     if (num >= 0 && num2 >= 0) {
                         string popUpText = this.reader.ReadText(num, num2);
                         SRect visibleRect = new SRect(
-                                this.builder.GetPlanBinding.ViewportLeft,
-                                this.builder.GetPlanBinding.ViewportTop,
-                                this.builder.GetPlanBinding.ViewportWidth,
-                                this.builder.GetPlanBinding.ViewportHeight);
+                                this.builder.CoverBody.ViewportLeft,
+                                this.builder.CoverBody.ViewportTop,
+                                this.builder.CoverBody.ViewportWidth,
+                                this.builder.CoverBody.ViewportHeight);
                         ThreeTileSet viewpointPopupVisuals =
                             ActionSet.CreatePopup(
                                 popUpText,

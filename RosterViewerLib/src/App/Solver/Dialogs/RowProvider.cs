@@ -1010,7 +1010,7 @@ internal class RowProvider : ActionQueue
 			rows.Add(owner.TableLayout.GetDisplayIndex(index));
 		}
 
-		owner.GetPlanBinding.Refresh();
+		owner.CoverBody.Refresh();
 
 		// Redraw.
 		owner.GetFixedFrame.Redraw(true);
