@@ -377,7 +377,7 @@ namespace CoverGrid
 		protected override void RefreshLayout()
 		{
 			GridBuilder.ApplyColumnWidths(base.GetScrollFrame, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
-			GridBuilder.ApplyColumnWidths(GetFixedFrame, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
+			GridBuilder.ApplyColumnWidths(CoverTable, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
 		}
 
 		internal override void ApplyRow(RowObject row)
@@ -432,7 +432,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override CellSource GetFixedFrame
+		internal override CellSource CoverTable
 		{
 			get { return this.grid; }
 		}

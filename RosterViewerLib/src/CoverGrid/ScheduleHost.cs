@@ -57,7 +57,7 @@ namespace CoverGrid
 
 		internal override IHost GetPresenter => this.Presenter;
 
-		internal override CellSource GetFixedFrame => this.cellSource;
+		internal override CellSource CoverTable => this.cellSource;
 
 		internal override InteractionHandler DayHeader => this.interaction;
 
@@ -66,7 +66,7 @@ namespace CoverGrid
 		protected override void RefreshLayout()
 		{
 			GridBuilder.ApplyColumnWidths(this.GetScrollFrame, RosterViewerWindow.Settings.ScheduleSolverEmployeeGridColumns);
-			GridBuilder.ApplyColumnWidths(this.GetFixedFrame, RosterViewerWindow.Settings.ScheduleSolverCoverGridColumns);
+			GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerWindow.Settings.ScheduleSolverCoverGridColumns);
 		}
 
 		/// <summary>

@@ -518,7 +518,7 @@ namespace CoverGrid
 		{
 			get { return this.aFn; }
 		}
-		internal override App.Solver.Dialogs.CellSource GetFixedFrame
+		internal override App.Solver.Dialogs.CellSource CoverTable
 		{
 			get { return this.cellSource; }
 		}
@@ -567,7 +567,7 @@ namespace CoverGrid
 		{
 			// Uses the base class's scroll frame, not this class's headerLayout.
 			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
-			Optimization.GridBuilder.ApplyColumnWidths(this.GetFixedFrame, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 		internal override void ApplyRow(RosterViewerLib.SimpleFramework.Controls.RowObject row)
 		{

@@ -39,7 +39,7 @@ namespace Optimization
 		internal abstract RosterViewerWindow GetWindow { get; }
 		internal abstract IHost GetPresenter { get; }
 		protected abstract void RefreshLayout();
-		internal abstract CellSource GetFixedFrame { get; } 
+		internal abstract CellSource CoverTable { get; } 
 		internal abstract InteractionHandler DayHeader { get; }
 		internal abstract ActionSet CoverBody { get; }
 		
@@ -61,7 +61,7 @@ namespace Optimization
 		{
 			GetScrollFrame = new RowItem(this, EmployeeData);
 			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, CoverBody, DayHeader }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
-			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { CoverBody, GetFixedFrame.Body });
+			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { CoverBody, CoverTable.Body });
 
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
 			
@@ -98,8 +98,8 @@ namespace Optimization
 			sg1.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);
 
 
-			GetFixedFrame.Body.MouseWheel += OnColumnTracksWheel;
-			SimpleBorder brColCover = new SimpleBorder() { Child = GetFixedFrame };
+			CoverTable.Body.MouseWheel += OnColumnTracksWheel;
+			SimpleBorder brColCover = new SimpleBorder() { Child = CoverTable };
 			SimpleGrid sgC = new SimpleGrid(2, 2) { ShowGridLines = ShowGridLines };
 			sgC.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			sgC.SetColWidth(1, 0, new SimpleGridLength(GetColumnTracks.HorizontalScrollbar.TrackThickness));
@@ -136,7 +136,7 @@ namespace Optimization
 
 			// A sort re-maps the rows, so the roster and the cover body are drawn again in the new order.
 			GetScrollFrame.ColumnSorted += (sender, e) => RedrawAll();
-			GetFixedFrame.ColumnSorted += (sender, e) => RedrawAll();
+			CoverTable.ColumnSorted += (sender, e) => RedrawAll();
 
 	
 			
@@ -175,13 +175,13 @@ namespace Optimization
 		{
 			RosterBody.RebuildTiles();
 			CoverBody.Refresh();
-			GetFixedFrame.Body.RedrawCanvas();
+			CoverTable.Body.RedrawCanvas();
 			GetScrollFrame.Body.RedrawCanvas();
 		}
 
 		internal void ApplySelection()
 		{
-			CoverData.ConfigureTable(GetFixedFrame);
+			CoverData.ConfigureTable(CoverTable);
 		}
 
 		internal void ApplyNavigation()
@@ -210,7 +210,7 @@ namespace Optimization
 				RosterViewerWindow.Settings.LeftColumnWidth = Math.Max(20, _allGrid.GetColWidth(0));
 			}
 			GetScrollFrame.SaveLayout();
-			GetFixedFrame.SaveLayout();
+			CoverTable.SaveLayout();
 			RefreshLayout();
 		}
 

@@ -366,7 +366,7 @@ namespace CoverGrid
 			get { return this.actions; }
 		}
 
-		internal override CellSource GetFixedFrame
+		internal override CellSource CoverTable
 		{
 			get { return this.cellSource; }
 		}
@@ -384,7 +384,7 @@ namespace CoverGrid
 		protected override void RefreshLayout()
 		{
 			GridBuilder.ApplyColumnWidths((ReadOnlyTable)base.GetScrollFrame, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
-			GridBuilder.ApplyColumnWidths(this.GetFixedFrame, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
+			GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 
 		internal override void ApplyRow(RowObject row)

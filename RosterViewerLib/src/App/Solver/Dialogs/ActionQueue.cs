@@ -851,7 +851,7 @@ namespace App.Solver.Dialogs
         protected void RefreshRows(IEnumerable<int> list)
         {
             this.gridBuilder.CoverBody.Refresh();
-            this.gridBuilder.GetFixedFrame.Redraw(true);
+            this.gridBuilder.CoverTable.Redraw(true);
         }
 
         /// <summary>

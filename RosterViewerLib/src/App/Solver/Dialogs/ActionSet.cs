@@ -75,7 +75,7 @@ namespace App.Solver.Dialogs {
             SimpleMouseEventArgs e) {
             this.RemovePopup();
             this.builder.RosterBody.HideRowHighlight();
-            this.builder.GetFixedFrame.Body.DeHighlightRow();
+            this.builder.CoverTable.Body.DeHighlightRow();
             // Resetting to -1 makes the next move re-highlight even if it lands on the same cell
             // as before.
             this.hoveredRow = -1;
@@ -97,10 +97,10 @@ namespace App.Solver.Dialogs {
                 int num2 = this.GetLayout().GetRowIndexFromY(point.X);
                 if (this.hoveredRow != num) {
                     if (num < 0) {
-                        this.builder.GetFixedFrame.Body.DeHighlightRow();
+                        this.builder.CoverTable.Body.DeHighlightRow();
                     } else {
-                        this.builder.GetFixedFrame.Body.DeHighlightRow();
-                        this.builder.GetFixedFrame.Body.HighlightRow(num);
+                        this.builder.CoverTable.Body.DeHighlightRow();
+                        this.builder.CoverTable.Body.HighlightRow(num);
                     }
                 }
 

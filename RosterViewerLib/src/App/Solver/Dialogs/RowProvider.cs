@@ -1013,7 +1013,7 @@ internal class RowProvider : ActionQueue
 		owner.CoverBody.Refresh();
 
 		// Redraw.
-		owner.GetFixedFrame.Redraw(true);
+		owner.CoverTable.Redraw(true);
 	}
 
 	// Draws the duration scale of the hovered shift.
