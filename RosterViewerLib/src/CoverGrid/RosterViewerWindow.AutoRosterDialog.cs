@@ -438,7 +438,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override RosterViewerLib.RosterViewerWindow GetWindow
+		internal override RosterViewerLib.RosterViewerWindow Window
 		{
 			get { return this.controller.Window; }
 		}

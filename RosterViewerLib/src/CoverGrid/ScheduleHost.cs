@@ -53,7 +53,7 @@ namespace CoverGrid
 
 		internal override SortableTableSource EmployeeData => this.employeeGrid;
 
-		internal override RosterViewerWindow GetWindow => this.Presenter.Window;
+		internal override RosterViewerWindow Window => this.Presenter.Window;
 
 		internal override IHost GetPresenter => this.Presenter;
 

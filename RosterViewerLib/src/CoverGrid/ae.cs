@@ -523,7 +523,7 @@ namespace CoverGrid
 			get { return this.cellSource; }
 		}
 		private readonly App.Solver.Dialogs.CellSource cellSource;
-		internal override RosterViewerLib.RosterViewerWindow GetWindow
+		internal override RosterViewerLib.RosterViewerWindow Window
 		{
 			get { return this.SolverView.Window; }
 		}

@@ -36,7 +36,7 @@ namespace Optimization
 		
 		internal abstract CoverGridBase CoverData { get; }
 		internal abstract SortableTableSource EmployeeData { get; }
-		internal abstract RosterViewerWindow GetWindow { get; }
+		internal abstract RosterViewerWindow Window { get; }
 		internal abstract IHost GetPresenter { get; }
 		protected abstract void RefreshLayout();
 		internal abstract CellSource CoverTable { get; } 

@@ -371,7 +371,7 @@ namespace CoverGrid
 			get { return this.cellSource; }
 		}
 
-		internal override RosterViewerWindow GetWindow
+		internal override RosterViewerWindow Window
 		{
 			get { return this.Panel.Window; }
 		}

@@ -82,7 +82,7 @@ namespace App.Solver.Dialogs
 
         internal override double TableWidth => (ColumnCount * Layout.RowHeight) + Layout.LeftOffset;
 
-        public override bool CanCopy => gridBuilder.GetWindow.menuStrip.RosterVisible && IsSelectionBoxVisible();
+        public override bool CanCopy => gridBuilder.Window.menuStrip.RosterVisible && IsSelectionBoxVisible();
 
         #endregion
 
@@ -1042,14 +1042,14 @@ namespace App.Solver.Dialogs
 
         protected void ClearStatusText()
         {
-            this.gridBuilder.GetWindow.SetStatusText("");
+            this.gridBuilder.Window.SetStatusText("");
         }
 
         protected virtual void SetStatusText(int columnIndex)
         {
             // Example: label "A" at index 3 gives "A (3)".
             string name = this.Layout.ColumnLabels[columnIndex] + " (" + columnIndex.ToString() + ")";
-            this.gridBuilder.GetWindow.SetStatusText(name);
+            this.gridBuilder.Window.SetStatusText(name);
         }
 
         internal static Optimization.TilePair CreateViolationPopup(string text, double xCoord, double yCoord, double minHeight, double defWidth, RosterViewerLib.SimpleFramework.SRect bounds)
