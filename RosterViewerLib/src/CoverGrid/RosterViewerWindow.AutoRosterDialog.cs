@@ -444,7 +444,7 @@ namespace CoverGrid
 		}
 
 		[SpecialName]
-		internal override IHost GetPresenter
+		internal override IHost Host
 		{
 			get { return this.controller; }
 		}

@@ -55,7 +55,7 @@ namespace CoverGrid
 
 		internal override RosterViewerWindow Window => this.Presenter.Window;
 
-		internal override IHost GetPresenter => this.Presenter;
+		internal override IHost Host => this.Presenter;
 
 		internal override CellSource CoverTable => this.cellSource;
 

@@ -527,7 +527,7 @@ namespace CoverGrid
 		{
 			get { return this.SolverView.Window; }
 		}
-		internal override Optimization.IHost GetPresenter
+		internal override Optimization.IHost Host
 		{
 			get { return this.SolverView; }
 		}

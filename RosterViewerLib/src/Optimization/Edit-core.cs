@@ -37,7 +37,7 @@ namespace Optimization
 		internal abstract CoverGridBase CoverData { get; }
 		internal abstract SortableTableSource EmployeeData { get; }
 		internal abstract RosterViewerWindow Window { get; }
-		internal abstract IHost GetPresenter { get; }
+		internal abstract IHost Host { get; }
 		protected abstract void RefreshLayout();
 		internal abstract CellSource CoverTable { get; } 
 		internal abstract InteractionHandler DayHeader { get; }

@@ -376,7 +376,7 @@ namespace CoverGrid
 			get { return this.Panel.Window; }
 		}
 
-		internal override IHost GetPresenter
+		internal override IHost Host
 		{
 			get { return this.Panel; }
 		}
