@@ -376,7 +376,7 @@ namespace CoverGrid
 
 		protected override void RefreshLayout()
 		{
-			GridBuilder.ApplyColumnWidths(base.GetScrollFrame, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
+			GridBuilder.ApplyColumnWidths(base.EmployeeTable, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
 			GridBuilder.ApplyColumnWidths(CoverTable, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
 		}
 

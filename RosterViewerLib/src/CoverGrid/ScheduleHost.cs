@@ -65,7 +65,7 @@ namespace CoverGrid
 
 		protected override void RefreshLayout()
 		{
-			GridBuilder.ApplyColumnWidths(this.GetScrollFrame, RosterViewerWindow.Settings.ScheduleSolverEmployeeGridColumns);
+			GridBuilder.ApplyColumnWidths(this.EmployeeTable, RosterViewerWindow.Settings.ScheduleSolverEmployeeGridColumns);
 			GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerWindow.Settings.ScheduleSolverCoverGridColumns);
 		}
 

@@ -566,7 +566,7 @@ namespace CoverGrid
 		protected override void RefreshLayout()
 		{
 			// Uses the base class's scroll frame, not this class's headerLayout.
-			Optimization.GridBuilder.ApplyColumnWidths(base.GetScrollFrame, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+			Optimization.GridBuilder.ApplyColumnWidths(base.EmployeeTable, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
 			Optimization.GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 		internal override void ApplyRow(RosterViewerLib.SimpleFramework.Controls.RowObject row)

@@ -47,7 +47,7 @@ namespace Optimization
 
 
 
-		internal RowItem GetScrollFrame { get { return _tileControl; } private set { _tileControl = value; } }
+		internal RowItem EmployeeTable { get { return _tileControl; } private set { _tileControl = value; } }
 		internal TrackPair GetColumnTracks { get { return _statusGrid; } private set { _statusGrid = value; } }
 		internal TrackPair GetRowTracks { get { return _rosterTable; } private set { _rosterTable = value; } }
 		internal SimpleGrid GetGrid { get { return _allGrid; } }
@@ -59,8 +59,8 @@ namespace Optimization
 		/// </summary>
 		protected void Build()
 		{
-			GetScrollFrame = new RowItem(this, EmployeeData);
-			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, CoverBody, DayHeader }, new List<VirtualTable> { RosterBody, GetScrollFrame.Body });
+			EmployeeTable = new RowItem(this, EmployeeData);
+			GetRowTracks = new TrackPair(new List<VirtualTable> { RosterBody, CoverBody, DayHeader }, new List<VirtualTable> { RosterBody, EmployeeTable.Body });
 			GetColumnTracks = new TrackPair(null, new List<VirtualTable> { CoverBody, CoverTable.Body });
 
 			_allGrid = new SimpleGrid(3, 3) { ShowGridLines = ShowGridLines };
@@ -116,12 +116,12 @@ namespace Optimization
 			sgC.SetCellContent(0, 1, CoverBody, null);
 			sgC.SetCellContent(1, 1, GetColumnTracks.HorizontalScrollbar, null);
 
-			GetScrollFrame.Body.MouseWheel += OnRowTracksWheel;
+			EmployeeTable.Body.MouseWheel += OnRowTracksWheel;
 
 			// The top padding lines the scroll frame's header up with the end of sg1's fixed row.
 			// Example: a total of 60 and a header of 20 give a padding of 39, so the header spans
 			// 39 to 59, which is z.
-			SimpleBorder brStatus = new SimpleBorder { Child = GetScrollFrame, Padding = new SimpleThickness(0, TableLayout.GetTotalHeight() - TableLayout.GetHeaderHeight() - 1, 0, 0) };
+			SimpleBorder brStatus = new SimpleBorder { Child = EmployeeTable, Padding = new SimpleThickness(0, TableLayout.GetTotalHeight() - TableLayout.GetHeaderHeight() - 1, 0, 0) };
 			VerticalGridSplitter vgs = new VerticalGridSplitter(SimpleFramework.Theme.Current.GridSplitterBrush, SimpleFramework.Theme.Current.GridSplitterThickness);
 			// Cell arguments here are column first, then row. Column 1 is the splitter column, so
 			// this splitter spans all three rows.
@@ -135,7 +135,7 @@ namespace Optimization
 			_allGrid.SetCellContent(2, 2, brRosterSB, null);
 
 			// A sort re-maps the rows, so the roster and the cover body are drawn again in the new order.
-			GetScrollFrame.ColumnSorted += (sender, e) => RedrawAll();
+			EmployeeTable.ColumnSorted += (sender, e) => RedrawAll();
 			CoverTable.ColumnSorted += (sender, e) => RedrawAll();
 
 	
@@ -176,7 +176,7 @@ namespace Optimization
 			RosterBody.RebuildTiles();
 			CoverBody.Refresh();
 			CoverTable.Body.RedrawCanvas();
-			GetScrollFrame.Body.RedrawCanvas();
+			EmployeeTable.Body.RedrawCanvas();
 		}
 
 		internal void ApplySelection()
@@ -186,7 +186,7 @@ namespace Optimization
 
 		internal void ApplyNavigation()
 		{
-			EmployeeData.ApplyRow(GetScrollFrame);
+			EmployeeData.ApplyRow(EmployeeTable);
 		}
 
 		internal virtual object ScaleValue(double p)
@@ -209,7 +209,7 @@ namespace Optimization
 				RosterViewerWindow.Settings.CoverGridHeight = Math.Max(20, _allGrid.GetRowHeight(2));
 				RosterViewerWindow.Settings.LeftColumnWidth = Math.Max(20, _allGrid.GetColWidth(0));
 			}
-			GetScrollFrame.SaveLayout();
+			EmployeeTable.SaveLayout();
 			CoverTable.SaveLayout();
 			RefreshLayout();
 		}

@@ -35,10 +35,10 @@ namespace RosterViewer.Tests.AppCore
             GridBuilder view = await main.OpenAsync("E1:0D|E2:1E");
             Assert.Equal("D------", FirstRowDrawn(view));
 
-            main.ClickHeader(view.GetScrollFrame, 0);
-            main.ClickHeader(view.GetScrollFrame, 0);
+            main.ClickHeader(view.EmployeeTable, 0);
+            main.ClickHeader(view.EmployeeTable, 0);
 
-            Assert.Equal("E2", view.GetScrollFrame.tableDataSource.RowSets[1].GetCellContent(0, 0).ToString());
+            Assert.Equal("E2", view.EmployeeTable.tableDataSource.RowSets[1].GetCellContent(0, 0).ToString());
             Assert.Equal("-E-----", FirstRowDrawn(view));
         }
     }

@@ -169,7 +169,7 @@ namespace RosterViewer.Tests.MenuToolbar
         public async Task ToolbarCopyCopiesTheCellsSelectedInTheGrid()
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
-            RowItem summary = (await main.OpenAsync("E1:0D|E2:1E")).GetScrollFrame;
+            RowItem summary = (await main.OpenAsync("E1:0D|E2:1E")).EmployeeTable;
             (double left, double right) = summary.GetColumnContentBounds(0);
 
             main.Click(summary.Body, (left + right) / 2, summary.Body.GetYCoord(1) + 5);

@@ -600,7 +600,7 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected override void OnMouseLeave(object sender, SimpleMouseEventArgs e)
         {
-            this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
+            this.gridBuilder.EmployeeTable.Body.DeHighlightRow();
             this.highlightedRowIndex = -1;
             this.gridBuilder.CoverBody.HideHighlight();
             this.hoveredColumnIndex = -1;
@@ -929,11 +929,11 @@ namespace App.Solver.Dialogs
                 this.highlightedRowIndex = index;
                 if (index < 0)
                 {
-                    this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
+                    this.gridBuilder.EmployeeTable.Body.DeHighlightRow();
                     return;
                 }
-                this.gridBuilder.GetScrollFrame.Body.DeHighlightRow();
-                this.gridBuilder.GetScrollFrame.Body.HighlightRow(index);
+                this.gridBuilder.EmployeeTable.Body.DeHighlightRow();
+                this.gridBuilder.EmployeeTable.Body.HighlightRow(index);
             }
         }
 

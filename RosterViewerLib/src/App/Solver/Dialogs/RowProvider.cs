@@ -2114,7 +2114,7 @@ internal class RowProvider : ActionQueue
 	// Redraws the grid and records the change.
 	private void CommitChange(int start, int next, List<int> all, RuleSet undoRecovery)
 	{
-		((GridBuilder)owner).GetScrollFrame.Body.RedrawCanvas();
+		((GridBuilder)owner).EmployeeTable.Body.RedrawCanvas();
 
 		this.owner.Panel.Window.SetActiveView((IRosterProgress)this.owner.Panel.GetSolver());
 

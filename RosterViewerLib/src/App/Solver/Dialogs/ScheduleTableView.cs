@@ -700,7 +700,7 @@ internal partial class ScheduleTableView : ActionQueue
 
 	private void RedrawChanges(int[] columns, int[] rows, ConstraintBlock record)
 	{
-		((GridBuilder)GetHost()).GetScrollFrame.Body.RedrawCanvas();
+		((GridBuilder)GetHost()).EmployeeTable.Body.RedrawCanvas();
 		GetHost().Presenter.Window.SetActiveView((IRosterProgress)GetHost().Presenter.Content());
 		GetHost().Presenter.Window.MainPanel.Refresh();
 		GetHost().Presenter.DataPanel.ShowItem((object)record, true);
