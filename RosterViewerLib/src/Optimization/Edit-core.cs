@@ -69,10 +69,10 @@ namespace Optimization
 			_allGrid.SetColWidth(0, 0, new SimpleGridLength(RosterViewerWindow.Settings.LeftColumnWidth));
 			_allGrid.SetColWidth(1, 0, new SimpleGridLength(SimpleFramework.Theme.Current.GridSplitterThickness));
 			_allGrid.SetColWidth(2, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
-			// Example: a total height of 60 gives z = 59. Row 0 of sg1 gets exactly z, and its row
+			// Example: a total height of 60 gives z = 59. Row 0 of rosterGrid gets exactly z, and its row
 			// 2 gets the scrollbar thickness.
 			double z = TableLayout.GetTotalHeight() - 1;
-			// The minimum equals sg1's two fixed rows (z plus the scrollbar thickness), so the
+			// The minimum equals rosterGrid's two fixed rows (z plus the scrollbar thickness), so the
 			// splitter cannot shrink this row below the fixed band and the scrollbar.
 			_allGrid.SetRowHeight(0, z + GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			_allGrid.SetRowHeight(1, 0, new SimpleGridLength(SimpleFramework.Theme.Current.GridSplitterThickness));
@@ -81,44 +81,44 @@ namespace Optimization
 
 			RosterBody.MouseWheel += OnRowTracksWheel;
 			
-			SimpleGrid sg1 = new SimpleGrid(2, 3) { ShowGridLines = ShowGridLines };
+			SimpleGrid rosterGrid = new SimpleGrid(2, 3) { ShowGridLines = ShowGridLines };
             
-			sg1.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
-			sg1.SetColWidth(1, GetRowTracks.HorizontalScrollbar.TrackThickness, new SimpleGridLength(GetRowTracks.HorizontalScrollbar.TrackThickness));
-			sg1.SetRowHeight(0, z, new SimpleGridLength(z));
-			sg1.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
-			sg1.SetRowHeight(2, GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(GetRowTracks.VerticalScrollbar.TrackThickness));
+			rosterGrid.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			rosterGrid.SetColWidth(1, GetRowTracks.HorizontalScrollbar.TrackThickness, new SimpleGridLength(GetRowTracks.HorizontalScrollbar.TrackThickness));
+			rosterGrid.SetRowHeight(0, z, new SimpleGridLength(z));
+			rosterGrid.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			rosterGrid.SetRowHeight(2, GetRowTracks.VerticalScrollbar.TrackThickness, new SimpleGridLength(GetRowTracks.VerticalScrollbar.TrackThickness));
 			SimpleBorder adr1 = new SimpleBorder();
-			adr1.Child = sg1;
+			adr1.Child = rosterGrid;
 
 
-			sg1.SetCellContent(0, 0, DayHeader, null);
-			sg1.SetCellContent(0, 1, RosterBody, null);
-			sg1.SetCellContent(1, 1, GetRowTracks.HorizontalScrollbar, null);
-			sg1.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);
+			rosterGrid.SetCellContent(0, 0, DayHeader, null);
+			rosterGrid.SetCellContent(0, 1, RosterBody, null);
+			rosterGrid.SetCellContent(1, 1, GetRowTracks.HorizontalScrollbar, null);
+			rosterGrid.SetCellContent(0, 2, GetRowTracks.VerticalScrollbar, null);
 
 
 			CoverTable.Body.MouseWheel += OnColumnTracksWheel;
 			SimpleBorder brColCover = new SimpleBorder() { Child = CoverTable };
-			SimpleGrid sgC = new SimpleGrid(2, 2) { ShowGridLines = ShowGridLines };
-			sgC.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
-			sgC.SetColWidth(1, 0, new SimpleGridLength(GetColumnTracks.HorizontalScrollbar.TrackThickness));
-			sgC.SetRowHeight(0, TableLayout.RowLabelHeight, new SimpleGridLength(TableLayout.RowLabelHeight));
-			sgC.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			SimpleGrid coverGrid = new SimpleGrid(2, 2) { ShowGridLines = ShowGridLines };
+			coverGrid.SetColWidth(0, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
+			coverGrid.SetColWidth(1, 0, new SimpleGridLength(GetColumnTracks.HorizontalScrollbar.TrackThickness));
+			coverGrid.SetRowHeight(0, TableLayout.RowLabelHeight, new SimpleGridLength(TableLayout.RowLabelHeight));
+			coverGrid.SetRowHeight(1, 0, new SimpleGridLength(1, SimpleGridUnitType.Star));
 			
 			CoverBody.MouseWheel += OnColumnTracksWheel;
 
 
-			SimpleBorder brRosterSB = new SimpleBorder() { Child = sgC };
+			SimpleBorder brRosterSB = new SimpleBorder() { Child = coverGrid };
 			SimpleLabel l = new SimpleLabel() { Text = "Cover", FontSize = 11, Margin = new SimpleThickness(4, 4, 4, 4), Foreground = SimpleFramework.Theme.Current.ForegroundBrush };
 			// The label spans both columns of the top row, which is sized to RowLabelHeight.
-			sgC.SetCellContent(0, 0, l, new CellProperties { ColSpan = 2, RowSpan = 1 });
-			sgC.SetCellContent(0, 1, CoverBody, null);
-			sgC.SetCellContent(1, 1, GetColumnTracks.HorizontalScrollbar, null);
+			coverGrid.SetCellContent(0, 0, l, new CellProperties { ColSpan = 2, RowSpan = 1 });
+			coverGrid.SetCellContent(0, 1, CoverBody, null);
+			coverGrid.SetCellContent(1, 1, GetColumnTracks.HorizontalScrollbar, null);
 
 			EmployeeTable.Body.MouseWheel += OnRowTracksWheel;
 
-			// The top padding lines the scroll frame's header up with the end of sg1's fixed row.
+			// The top padding lines the scroll frame's header up with the end of rosterGrid's fixed row.
 			// Example: a total of 60 and a header of 20 give a padding of 39, so the header spans
 			// 39 to 59, which is z.
 			SimpleBorder brStatus = new SimpleBorder { Child = EmployeeTable, Padding = new SimpleThickness(0, TableLayout.GetTotalHeight() - TableLayout.GetHeaderHeight() - 1, 0, 0) };
