@@ -565,7 +565,7 @@ namespace CoverGrid
 		}
 		protected override void RefreshLayout()
 		{
-			// Uses the base class's scroll frame, not this class's headerLayout.
+			// Uses the base class's employee table, not this class's headerLayout.
 			Optimization.GridBuilder.ApplyColumnWidths(base.EmployeeTable, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
 			Optimization.GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerLib.RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}

@@ -53,8 +53,8 @@ namespace Optimization
 		internal SimpleGrid GetGrid { get { return _allGrid; } }
 
 		/// <summary>
-		/// Derived classes must have every abstract getter ready before calling this. The scroll
-		/// frame is created first because the row tracks take its Body. ShowGridLines is read only
+		/// Derived classes must have every abstract getter ready before calling this. The employee
+		/// table is created first because the row tracks take its Body. ShowGridLines is read only
 		/// here, so setting it later has no effect.
 		/// </summary>
 		protected void Build()
@@ -118,7 +118,7 @@ namespace Optimization
 
 			EmployeeTable.Body.MouseWheel += OnRowTracksWheel;
 
-			// The top padding lines the scroll frame's header up with the end of rosterGrid's fixed row.
+			// The top padding lines the employee table's header up with the end of rosterGrid's fixed row.
 			// Example: a total of 60 and a header of 20 give a padding of 39, so the header spans
 			// 39 to 59, which is z.
 			SimpleBorder brStatus = new SimpleBorder { Child = EmployeeTable, Padding = new SimpleThickness(0, TableLayout.GetTotalHeight() - TableLayout.GetHeaderHeight() - 1, 0, 0) };
