@@ -143,7 +143,7 @@ internal abstract class RosterTabBase
 
     internal void Save()=> this.GetDocument().ActiveView.ApplyNavigation();
 
-    internal void Refresh2() => this.GetDocument().ActiveView.ApplySelection();
+    internal void ApplySelection() => this.GetDocument().ActiveView.ApplySelection();
 
     internal void Reset()=> this.GetDocument().ActiveView.ResetPaneOffset();
 
