@@ -226,7 +226,7 @@ namespace CoverGrid
         private RosterDataSet CurrentRoster => Reset().GetSolver().Schedule;
 
         internal RosterDays Save() => Reset().GetSolver().Schedule.GetDays();
-        internal RosterDataSet Refresh2() => Reset().GetSolver().Schedule;
+        internal RosterDataSet CurrentDataSet() => Reset().GetSolver().Schedule;
 
         internal RosterViewModel Reset() => rosterView;
         internal override IHost GetDocument() => Reset();
@@ -253,7 +253,7 @@ namespace CoverGrid
         {
             // The menu item is enabled only once something has been recorded, since comparison
             // needs a recorded solution.
-            recordedSolution = Refresh2().g();
+            recordedSolution = CurrentDataSet().g();
             Window.menuStrip.compareToRecordedSolutionMenuItem.IsEnabled = true;
         }
         internal async Task<bool> CompareToRecordedSolutionAsync()
@@ -269,7 +269,7 @@ namespace CoverGrid
                 return false;
             }
 
-            return await CompareSolutionsAsync(recordedSolution, Refresh2(), Window);
+            return await CompareSolutionsAsync(recordedSolution, CurrentDataSet(), Window);
         }
 
         /// <summary>
@@ -460,7 +460,7 @@ namespace CoverGrid
 
         internal override void ExportSolution(string fileName, string fileFormat)
         {
-            cI.A(new SolverInput(Refresh2()), fileName, fileFormat);
+            cI.A(new SolverInput(CurrentDataSet()), fileName, fileFormat);
             Window.AddRecentRoster(new DiskFile(fileName), RecentInstance.InstanceType.ShiftSolver);
         }
 

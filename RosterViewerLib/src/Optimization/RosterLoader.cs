@@ -520,7 +520,7 @@ namespace Optimization {
    }
    this.progress.Message = "Validating XML...";
    this.progress.Show();
-   RosterDataSet first = comparison.Refresh2();
+   RosterDataSet first = comparison.CurrentDataSet();
    RosterDataSet second = null;
    DiskFile file = new DiskFile(dialog.SolutionOneTextBox.Text);
    // Capture starts after progress is shown, so the log holds only the validation and parsing of
