@@ -340,7 +340,7 @@ namespace CoverGrid
 		/// Hands every run a Clone of the displayed roster, validated first, so the solvers never
 		/// work on the roster the grid shows.
 		/// </summary>
-		internal Roster Refresh2()
+		internal Roster CloneRoster()
 		{
 			var rosteredStaff = this.Save().InitializeLayout().Clone();
 			rosteredStaff.ResetCache();
@@ -462,7 +462,7 @@ namespace CoverGrid
 					await windowLB.ShowAwaitClose();
 				}
 
-				var oldRoster = this.Refresh2();
+				var oldRoster = this.CloneRoster();
 				string oldTitle = this.Window.Title;
 				// Passing true makes GetTotalMemory run a collection before reading, so the figure
 				// given to the progress window leaves out garbage already freed.
@@ -536,7 +536,7 @@ namespace CoverGrid
 			var result = await aWindow.ShowAwaitClose();
 			if (result == WindowResult.OK)
 			{
-				var oldRoster = this.Refresh2();
+				var oldRoster = this.CloneRoster();
 				string oldTitle = this.Window.Title;
 				float totMem = GC.GetTotalMemory(true);
 
@@ -610,7 +610,7 @@ namespace CoverGrid
 			var result = await aWindow.ShowAwaitClose();
 			if (result == WindowResult.OK)
 			{
-				var oldRoster = this.Refresh2();
+				var oldRoster = this.CloneRoster();
 				string oldTitle = this.Window.Title;
 				float totMem = GC.GetTotalMemory(true);
 
@@ -681,7 +681,7 @@ namespace CoverGrid
 				}
 				else
 				{
-					// The solver ran on the copy from Refresh2; only this call moves its result
+					// The solver ran on the copy from CloneRoster; only this call moves its result
 					// into the roster on screen. It comes before ReloadModel and RefreshContent so
 					// that the grid is rebuilt from the copied solution.
 					this.GetTabControl().CopyStateFrom( oldRoster , true );
