@@ -424,7 +424,7 @@ namespace CoverGrid
 		ScanOptions BuildInfo()
 		{
 			double scoreBefore = this.roster.GetTotalPenalty();
-			List<EmployeeSchedule> affected = this.GetEmployees2();
+			List<EmployeeSchedule> affected = this.GetEmployees();
 
 			// Sorting fixes the order in which employees appear in the text.
 			affected.Sort(EmployeeSchedule.CompareByName);
@@ -588,7 +588,7 @@ namespace CoverGrid
 			return this.roster.problem.GetDate(day).ToString("d");
 		}
 
-		internal List<EmployeeSchedule> GetEmployees2()
+		internal List<EmployeeSchedule> GetEmployees()
 		{
 			var ans = new List<EmployeeSchedule>();
 
@@ -598,7 +598,7 @@ namespace CoverGrid
 				{
 					ImprovingMoveRecord child = this.children[i];
 
-					foreach (EmployeeSchedule group in child.GetEmployees2())
+					foreach (EmployeeSchedule group in child.GetEmployees())
 					{
 						if (!ans.Contains(group))
 						{

@@ -242,7 +242,7 @@ namespace CoverGrid
 		static void CollectChanges(ImprovingMoveRecord move, List<Violation> removed, List<Violation> added)
 		{
 			Roster roster = move.roster;
-			List<EmployeeSchedule> affected = move.GetEmployees2();
+			List<EmployeeSchedule> affected = move.GetEmployees();
 			// These arrays are indexed by group.cc, so cc must be below DX.Length.
 			List<Violation>[] before = new List<Violation>[roster.employees.Length];
 			List<Violation>[] after = new List<Violation>[roster.employees.Length];
