@@ -298,7 +298,7 @@ namespace CoverGrid
 			}
 		}
 
-		internal double GetShiftTop(ShiftSlot2 slot, EmployeeSchedule employee)
+		internal double GetShiftTop(ShiftTypeSlot slot, EmployeeSchedule employee)
 		{
 			int count = 0;
 			int position = 0;
@@ -499,9 +499,9 @@ namespace Optimization
 		internal ShiftType shift;
 	}
 
-	internal class ShiftSlot2
+	internal class ShiftTypeSlot
 	{
-		internal ShiftSlot2(ShiftType shift, int shiftIndex)
+		internal ShiftTypeSlot(ShiftType shift, int shiftIndex)
 		{
 			this.shift = shift;
 			this.shiftIndex = shiftIndex;

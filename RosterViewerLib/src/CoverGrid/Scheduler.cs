@@ -300,7 +300,7 @@ namespace CoverGrid
 			ShiftType shiftType = GetRoster().problem.GetShiftType(shift);
 			SplitCell cell = new SplitCell(shiftType, frozen, row, day, 2);
 			IDrawingContext context = cell.RenderOpen();
-			double top = layout.GetShiftTop(new ShiftSlot2(shiftType, row), employee);
+			double top = layout.GetShiftTop(new ShiftTypeSlot(shiftType, row), employee);
 			SRect bounds = new SRect(layout.GetDayX(day), top, layout.cellWidth, layout.cellHeight);
 			cell.Bounds = bounds;
 			DrawingHelper.DrawRectangle(context, shiftBrushes[shift], null, bounds, layout.CornerRadius);
