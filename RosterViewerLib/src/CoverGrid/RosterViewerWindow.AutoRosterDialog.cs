@@ -311,7 +311,7 @@ namespace CoverGrid
 				{
 					if (employee.AssignedFlags[slot.shiftIndex * shiftCount + i])
 					{
-						if (i == slot.Duration())
+						if (i == slot.ShiftTypeIndex())
 						{
 							position = count;
 						}
@@ -508,7 +508,7 @@ namespace Optimization
 		}
 
 		[SpecialName]
-		internal int Duration()
+		internal int ShiftTypeIndex()
 		{
 			return this.shift.Index;
 		}
