@@ -6,7 +6,6 @@ using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework.Input;
 using SimpleFramework = RosterViewerLib.SimpleFramework;
-using FW3 = RosterViewerLib.SimpleFramework.Controls;
 using System.Xml.Serialization;
 using App.Solver.Dialogs;
 using CoverGrid;
