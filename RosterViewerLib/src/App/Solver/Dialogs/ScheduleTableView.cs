@@ -1,14 +1,10 @@
 using Candidates;
 using ConstraintBlock = Scheduling.Employee;
-using ShiftFilter = Scheduling.ModelContext;
 using ShiftList = Scheduling.SchedulingPeriod;
 using Shift = Scheduling.TimeBlock;
 using Shift2 = Scheduling.TaskChain;
-using ShiftType = Scheduling.Shift;
 using Roster = Scheduling.ScheduleSolution;
 using RuleSet = Scheduling.Solution;
-using RuleGroup = Scheduling.ConstraintSet;
-using RuleRange = Scheduling.SessionRecord;
 using Rule = Scheduling.SectionRecord;
 using AssignmentChange = Scheduling.Assignment;
 using ScheduledEntry = Candidates.EntityBase;
@@ -201,7 +197,7 @@ internal partial class ScheduleTableView : ActionQueue
 
 	protected override CellVisual CreateRowVisual(RowObject row, int column)
 	{
-		ShiftFilter filter = ((CoverRowItem)(object)row).Record.Definition;
+		Scheduling.ModelContext filter = ((CoverRowItem)(object)row).Record.Definition;
 		int index = row.Index;
 		bool drawn = false;
 		CellVisual visual = new CellVisual(index, column, 1);
@@ -339,7 +335,7 @@ internal partial class ScheduleTableView : ActionQueue
 		}
 		// Category indexes both shiftBrushes and the shift list, which have the same length; out
 		// of range gives no prefix.
-		ShiftType shiftType = ((category >= 0 && category < GetShiftList().ShiftTypeCount) ? GetShiftList().ShiftTypeAt(category) : null);
+		Scheduling.Shift shiftType = ((category >= 0 && category < GetShiftList().ShiftTypeCount) ? GetShiftList().ShiftTypeAt(category) : null);
 		string prefix;
 		// Prefix is the first two characters of Name, or the only one: "Night" gives "Ni". An empty
 		// prefix still leaves the leading space.
@@ -864,7 +860,7 @@ internal partial class ScheduleTableView : ActionQueue
 		{
 			kind = Header.HeaderKind.Large;
 		}
-		RuleGroup group = ruleSet.FindTaskView(record.Definition.Id);
+		Scheduling.ConstraintSet group = ruleSet.FindTaskView(record.Definition.Id);
 		if (group != null)
 		{
 			for (int i = 0; i < group.GetConstraints().Length; i++)
@@ -872,7 +868,7 @@ internal partial class ScheduleTableView : ActionQueue
 				App.Rules.Constraint entry = group.GetConstraints()[i];
 				for (int j = 0; j < entry.GetItems().Length; j++)
 				{
-					RuleRange range = entry.GetItems()[j];
+					Scheduling.SessionRecord range = entry.GetItems()[j];
 					// A range applies only when the column lies within GetIndex()..GetSequence() inclusive and is
 					// also listed in B().
 					if (column >= range.GetIndex() && column <= range.GetSequence() && range.GetDays().Contains(column))
