@@ -7,7 +7,6 @@ using Roster = Scheduling.ScheduleSolution;
 using RuleSet = Scheduling.Solution;
 using Rule = Scheduling.SectionRecord;
 using AssignmentChange = Scheduling.Assignment;
-using ScheduledEntry = Candidates.EntityBase;
 using CoverGrid;
 using System;
 using System.Collections.Generic;
@@ -782,10 +781,10 @@ internal partial class ScheduleTableView : ActionQueue
 	{
 		// When IsActive is set, the change is applied through RosterSolver.CommitCandidate and the column is taken
 		// from Worker's Index, or Shift's Index when Worker is null.
-		if (((ScheduledEntry)change).IsActive)
+		if (change.IsActive)
 		{
-			RosterSolver.CommitCandidate(change, ((ScheduledEntry)change).Weight, ((ScheduledEntry)change).Priority);
-			RecalculateColumn(((ScheduledEntry)change).Calendar, (change.Worker != null) ? change.Worker.Index : change.Shift.Index);
+			RosterSolver.CommitCandidate(change, change.Weight, change.Priority);
+			RecalculateColumn(change.Calendar, (change.Worker != null) ? change.Worker.Index : change.Shift.Index);
 			return;
 		}
 		Shift2 shiftBlock;
@@ -941,11 +940,11 @@ internal partial class ScheduleTableView : ActionQueue
 	{
 		// Worked example: Weight 120, ruleSet.Penalty 100, Priority 3, ruleSet.Overlaps 5 gives "Penalty change = +20
 		// [Violation change = -2]". Zero has no sign; negatives carry their own minus.
-		if (((ScheduledEntry)change).IsActive)
+		if (change.IsActive)
 		{
-			double penaltyChange = ((ScheduledEntry)change).Weight - ruleSet.Penalty;
+			double penaltyChange = change.Weight - ruleSet.Penalty;
 			string penaltySign = ((penaltyChange > 0.0) ? "+" : "");
-			int violationChange = ((ScheduledEntry)change).Priority - ruleSet.Overlaps;
+			int violationChange = change.Priority - ruleSet.Overlaps;
 			string violationSign = ((violationChange > 0) ? "+" : "");
 			return "Penalty change = " + penaltySign + penaltyChange + " [Violation change = " + violationSign + violationChange + "]";
 		}
