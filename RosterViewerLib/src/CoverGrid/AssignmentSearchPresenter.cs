@@ -1,8 +1,5 @@
 using System;
 using Roster = Scheduling.ScheduleSolution;
-using ShiftList = Scheduling.SchedulingPeriod;
-using Shift = Scheduling.TimeBlock;
-using AssignmentChange = Scheduling.Assignment;
 using Optimization;
 using System.Threading.Tasks;
 using RosterViewerLib;
@@ -85,7 +82,7 @@ namespace CoverGrid{
             // The scan runs off the UI thread while the progress dialog stays up.
             TopNCollector PossibleMoves = await Task.Run(()=>{
                 Roster roster = this.Content().GetRoster();
-                ShiftList problem = this.Content().GetRoster().Problem;
+                Scheduling.SchedulingPeriod problem = this.Content().GetRoster().Problem;
                 bool NoOptionalStaff = roster.IsFeasible();
                 double score = roster.Score;
                 int violationCount = roster.ViolationCount;
@@ -93,12 +90,12 @@ namespace CoverGrid{
                 // capacity.
                 TopNCollector collector = new TopNCollector(roster.Employees.Length*problem.Tasks.Length);
                 for(int i = 0; i<problem.Tasks.Length; i++){
-                    Shift T = problem.Tasks[i];
+                    Scheduling.TimeBlock T = problem.Tasks[i];
                     // Only shifts whose Index matches the requested value and for which IsAssigned(Rank) is
                     // false are considered.
                     if(T.Index == x && !roster.IsAssigned(T.Rank)){
                         for(int n = 0; n<roster.Employees.Length; n++){
-                            AssignmentChange A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
+                            Scheduling.Assignment A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
                             // When IsFeasible() is true, only changes with IsActive set are kept.
                             if(((Candidates.EntityBase)A).IsActive || !NoOptionalStaff){
                                 int ShiftDifference = ((Candidates.EntityBase)A).Priority - violationCount;
