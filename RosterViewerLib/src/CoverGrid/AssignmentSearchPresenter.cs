@@ -97,9 +97,9 @@ namespace CoverGrid{
                         for(int n = 0; n<roster.Employees.Length; n++){
                             Scheduling.Assignment A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
                             // When IsFeasible() is true, only changes with IsActive set are kept.
-                            if(((Candidates.EntityBase)A).IsActive || !NoOptionalStaff){
-                                int ShiftDifference = ((Candidates.EntityBase)A).Priority - violationCount;
-                                double SeriousnessDifference = ((Candidates.EntityBase)A).Weight - score;
+                            if(A.IsActive || !NoOptionalStaff){
+                                int ShiftDifference = A.Priority - violationCount;
+                                double SeriousnessDifference = A.Weight - score;
                                 AssignmentCandidate r = new AssignmentCandidate(A,SeriousnessDifference,ShiftDifference,1);
                                 collector.Offer(r);
                             }
