@@ -41,9 +41,9 @@ namespace CoverGrid{
             return description;
         }
         private Optimization.ScanOptions BuildDescription(){
-            string s = "<b>" + ((Candidates.EntityBase)change).Calendar.Definition.Name + "</b><br/>Assign "+change.Shift!.GetDisplayName();
+            string s = "<b>" + change.Calendar.Definition.Name + "</b><br/>Assign "+change.Shift!.GetDisplayName();
             Optimization.ScanOptions options = new Optimization.ScanOptions(
-                ((Candidates.EntityBase)change).IsActive,
+                change.IsActive,
                 freedom,
                 rank,
                 1,
@@ -58,7 +58,7 @@ namespace CoverGrid{
         /// </summary>
         internal override void Apply(Optimization.IRosterProgress progress) {
             Scheduling.ScheduleSolution roster = ((ClonedRosterState)progress).GetRoster();
-            Scheduling.Employee PersonOnClonedRoster = roster.FindEmployee(((Candidates.EntityBase)change).Calendar.Definition.Id);
+            Scheduling.Employee PersonOnClonedRoster = roster.FindEmployee(change.Calendar.Definition.Id);
             // Every failed lookup only warns and returns before anything is edited, so the clone
             // stays unchanged.
             if(PersonOnClonedRoster == null){
@@ -87,8 +87,8 @@ namespace CoverGrid{
                 PersonOnClonedRoster,
                 ShiftToAssignOnClonedRoster,
                 TaskOnCloneRoster,
-                ((Candidates.EntityBase)change).Weight,
-                ((Candidates.EntityBase)change).Priority);
+                change.Weight,
+                change.Priority);
             
         }
     }
