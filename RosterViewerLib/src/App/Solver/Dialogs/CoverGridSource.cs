@@ -5,8 +5,6 @@ using Rostering;
 using Optimization;
 using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework.Media;
-using RequirementKind = Rostering.Objective.Scope;
-using SkillSelector = Rostering.Objective.Coupling;
 
 namespace App.Solver.Dialogs
 {
@@ -92,14 +90,14 @@ namespace App.Solver.Dialogs
             for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
                 Objective requirement = p.Cover.Objectives[i];
-                if (requirement.ScopeLevel == RequirementKind.Personal)
+                if (requirement.ScopeLevel == Objective.Scope.Personal)
                 {
                     TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (requirement.Mode == SkillSelector.Independent)
+                    if (requirement.Mode == Objective.Coupling.Independent)
                         skillName = "All";
-                    else if (requirement.Mode == SkillSelector.Shared)
+                    else if (requirement.Mode == Objective.Coupling.Shared)
                     {
                         Skill sk = f.problem.FindSkill(requirement.Name);
                         if (sk != null)
@@ -107,7 +105,7 @@ namespace App.Solver.Dialogs
                         else
                             skillName = "Skill: " + requirement.Name;
                     }
-                    else if (requirement.Mode == SkillSelector.Exclusive)
+                    else if (requirement.Mode == Objective.Coupling.Exclusive)
                         skillName = p.FindSkillGroup(requirement.Name).SkillNames();
 
                     ShiftGroup grp = p.GetShiftGroup(requirement.ContractIndex);
@@ -130,14 +128,14 @@ namespace App.Solver.Dialogs
             for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
                 Objective requirement = p.Cover.Objectives[i];
-                if (requirement.ScopeLevel == RequirementKind.Global) //on shifts
+                if (requirement.ScopeLevel == Objective.Scope.Global) //on shifts
                 {
                     TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (requirement.Mode == SkillSelector.Independent)
+                    if (requirement.Mode == Objective.Coupling.Independent)
                         skillName = "All";
-                    else if (requirement.Mode == SkillSelector.Shared)
+                    else if (requirement.Mode == Objective.Coupling.Shared)
                     {
                         Skill sk = f.problem.FindSkill(requirement.Name);
                         if (sk != null)
@@ -145,7 +143,7 @@ namespace App.Solver.Dialogs
                         else
                             skillName = "Skill: " + requirement.Name;
                     }
-                    else if (requirement.Mode == SkillSelector.Exclusive)
+                    else if (requirement.Mode == Objective.Coupling.Exclusive)
                         skillName = p.FindSkillGroup(requirement.Name).SkillNames();
 
 
@@ -173,14 +171,14 @@ namespace App.Solver.Dialogs
             for (int i = 0; i < p.Cover.Objectives.Length; i++)
             {
                 Objective requirement = p.Cover.Objectives[i];
-                if (requirement.ScopeLevel == RequirementKind.Daily) //on Period
+                if (requirement.ScopeLevel == Objective.Scope.Daily) //on Period
                 {
                     TermGroup c = f.ruleStates[i];
 
                     String skillName = "-";
-                    if (requirement.Mode == SkillSelector.Independent)
+                    if (requirement.Mode == Objective.Coupling.Independent)
                         skillName = "All";
-                    else if (requirement.Mode == SkillSelector.Shared)
+                    else if (requirement.Mode == Objective.Coupling.Shared)
                     {
                         Skill sk = p.FindSkill(requirement.Name);
                         // Period rows show the bare skill name without the "Skill: " prefix,
@@ -190,7 +188,7 @@ namespace App.Solver.Dialogs
                         else
                             skillName = requirement.Name;
                     }
-                    else if (requirement.Mode == SkillSelector.Exclusive)
+                    else if (requirement.Mode == Objective.Coupling.Exclusive)
                         skillName = p.FindSkillGroup(requirement.Name).SkillNames();
 
                     SlotEntry t = p.GetTimePeriod(requirement.ContractIndex);
