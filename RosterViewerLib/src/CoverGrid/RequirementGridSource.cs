@@ -5,9 +5,6 @@ using ELTERO.NRP.Core;
 using App.Solver.Dialogs;
 using Optimization;
 using RequirementKind = Rostering.Objective.Scope;
-using SkillSelector = Rostering.Objective.Coupling;
-using RequirementBound = Rostering.Objective.Sense;
-using RequirementFlag = Rostering.Objective.FunctionKind;
 
 namespace CoverGrid
 {
@@ -105,9 +102,9 @@ namespace CoverGrid
             tooltip.Append(this.roster.ColumnLabels[colInd]);
             tooltip.Append(" " + Environment.NewLine);
             String skillTooltip = "";
-            if (c.Requirement().Mode == SkillSelector.Independent) //ANY
+            if (c.Requirement().Mode == Objective.Coupling.Independent) //ANY
                 skillTooltip = "Skill: Any";
-            else if (c.Requirement().Mode == SkillSelector.Shared)
+            else if (c.Requirement().Mode == Objective.Coupling.Shared)
             {
                 Skill sk = currentSolution.FindSkill(c.Requirement().Name);
                 if (sk != null)
@@ -115,7 +112,7 @@ namespace CoverGrid
                 else
                     skillTooltip = "Skill: " + c.Requirement().Name;
             }
-            else if (c.Requirement().Mode == SkillSelector.Exclusive)
+            else if (c.Requirement().Mode == Objective.Coupling.Exclusive)
                 skillTooltip = "Skills: " + currentSolution.FindSkillGroup(c.Requirement().Name).SkillNames();
             tooltip.Append("" + skillTooltip + ". ");
             if (c.Kind() == RequirementKind.Global)
@@ -144,7 +141,7 @@ namespace CoverGrid
             // is left out.
             if (Dbl.GE(reqOnIt, 0)) //min req is not NA
             {
-                if (c.Requirement().Direction == RequirementBound.Minimum) //min
+                if (c.Requirement().Direction == Objective.Sense.Minimum) //min
                     tooltip.Append("Min: " + Calendar.Format(reqOnIt) + " ");
                 else //max
                     tooltip.Append("Max: " + Calendar.Format(reqOnIt) + " ");
@@ -213,11 +210,11 @@ namespace CoverGrid
             internal bool IsOutOfRange()
             {
                 bool b = false;
-                if (requirement.Direction == RequirementBound.Minimum) //min
+                if (requirement.Direction == Objective.Sense.Minimum) //min
                 {
                     if (Dbl.GT(requirement.Weights[index], source.NetValue(index)))
                     {
-                        if (Dbl.GT(requirement.Value, 0) || requirement.Function == RequirementFlag.Constraint)
+                        if (Dbl.GT(requirement.Value, 0) || requirement.Function == Objective.FunctionKind.Constraint)
                             b = true;
                     }
                 }
@@ -227,7 +224,7 @@ namespace CoverGrid
                     // breached.
                     if (Dbl.GE(requirement.Weights[index], 0) && Dbl.LT(requirement.Weights[index], source.NetValue(index)))
                     {
-                        if (Dbl.GT(requirement.Value, 0) || requirement.Function == RequirementFlag.Constraint)
+                        if (Dbl.GT(requirement.Value, 0) || requirement.Function == Objective.FunctionKind.Constraint)
                             b = true;
                     }
                 }
