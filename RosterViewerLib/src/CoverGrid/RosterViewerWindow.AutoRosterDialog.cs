@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 using ELTERO.NRP.Core;
 using RosterViewerLib.SimpleFramework.Controls;
@@ -20,7 +19,6 @@ namespace CoverGrid
 			this.roster = roster;
 		}
 
-		[SpecialName]
 		public double GetTimeLimitSeconds()
 		{
 			return roster.GetTotalPenalty();
@@ -36,7 +34,6 @@ namespace CoverGrid
 			roster.EvaluateWithDetails(true);
 		}
 
-		[SpecialName]
 		public string GetLabel()
 		{
 			int cellCount = roster.problem.DayCount * roster.employees.Length;
@@ -92,7 +89,6 @@ namespace CoverGrid
 
 	internal partial class ShiftMenuItem : SimpleMenuItem, IDynamicTableImage
 	{
-		[SpecialName]
 		internal override IDynamicTableImage IconImageRenderer
 		{
 			get { return this; }
@@ -196,7 +192,6 @@ namespace CoverGrid
 
 	internal partial class ActionMenuItem : SimpleMenuItem, IDynamicTableImage
 	{
-		[SpecialName]
 		internal override IDynamicTableImage IconImageRenderer
 		{
 			get { return this; }
@@ -222,13 +217,11 @@ namespace CoverGrid
 
 	internal class ScheduleTableLayout : ITableLayout
 	{
-		[SpecialName]
 		internal SearchSpaceItem SearchSpace()
 		{
 			return this.controller.GetSearchSpace();
 		}
 
-		[SpecialName]
 		internal Roster Roster()
 		{
 			return this.SearchSpace().roster;
@@ -239,19 +232,16 @@ namespace CoverGrid
 			return GetRowTop(day) + RowHeight / 2.0;
 		}
 
-		[SpecialName]
 		internal override int GetRowCount()
 		{
 			return Roster().problem.DayCount;
 		}
 
-		[SpecialName]
 		internal override DateTime GetStartDate()
 		{
 			return Roster().problem.GetStartDate();
 		}
 
-		[SpecialName]
 		internal override RowObject[] GetRows()
 		{
 			RowObject[] rows = controller.items;
@@ -347,13 +337,11 @@ namespace CoverGrid
 
 	internal partial class ScheduleViewModel : GridBuilder
 	{
-		[SpecialName]
 		internal ScheduleTableLayout Table()
 		{
 			return this.table;
 		}
 
-		[SpecialName]
 		internal override ITableLayout TableLayout
 		{
 			get { return Table(); }
@@ -389,61 +377,51 @@ namespace CoverGrid
 			}
 		}
 
-		[SpecialName]
 		private Scheduler GetScheduler()
 		{
 			return this.scheduler;
 		}
 
-		[SpecialName]
 		internal override ActionQueue RosterBody
 		{
 			get { return GetScheduler(); }
 		}
 
-		[SpecialName]
 		private InteractionHandler GetInteraction()
 		{
 			return this.interaction;
 		}
 
-		[SpecialName]
 		internal override InteractionHandler DayHeader
 		{
 			get { return GetInteraction(); }
 		}
 
-		[SpecialName]
 		internal override CoverGridBase CoverData
 		{
 			get { return this.coverGrid; }
 		}
 
-		[SpecialName]
 		internal override SortableTableSource EmployeeData
 		{
 			get { return this.rosterGrid; }
 		}
 
-		[SpecialName]
 		internal override ActionSet CoverBody
 		{
 			get { return this.actionSet; }
 		}
 
-		[SpecialName]
 		internal override CellSource CoverTable
 		{
 			get { return this.grid; }
 		}
 
-		[SpecialName]
 		internal override RosterViewerLib.RosterViewerWindow Window
 		{
 			get { return this.controller.Window; }
 		}
 
-		[SpecialName]
 		internal override IHost Host
 		{
 			get { return this.controller; }
@@ -507,13 +485,11 @@ namespace Optimization
 			this.shiftIndex = shiftIndex;
 		}
 
-		[SpecialName]
 		internal int ShiftTypeIndex()
 		{
 			return this.shift.Index;
 		}
 
-		[SpecialName]
 		internal int Span()
 		{
 			return this.shift.Index;
