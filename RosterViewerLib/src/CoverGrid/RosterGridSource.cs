@@ -102,7 +102,7 @@ namespace CoverGrid
         /// <param name="table"></param>
         internal override void ApplyRow(RowItem table)
         {
-            GridBuilder.ShowColumnPicker((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
+            GridBuilder.ShowColumnPicker(table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
         }
 
         /// <summary>

@@ -367,7 +367,7 @@ namespace CoverGrid
         internal override void ApplyRow(RowItem reporttable)
         {
             // The column layout comes from the same configured column list used by LoadColumns.
-            GridBuilder.ShowColumnPicker((ReadOnlyTable)reporttable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+            GridBuilder.ShowColumnPicker(reporttable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
         }
 
     }

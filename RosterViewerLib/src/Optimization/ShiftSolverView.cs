@@ -383,7 +383,7 @@ namespace CoverGrid
 
 		protected override void RefreshLayout()
 		{
-			GridBuilder.ApplyColumnWidths((ReadOnlyTable)base.EmployeeTable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+			GridBuilder.ApplyColumnWidths(base.EmployeeTable, RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
 			GridBuilder.ApplyColumnWidths(this.CoverTable, RosterViewerWindow.Settings.ShiftSolverCoverGridColumns);
 		}
 

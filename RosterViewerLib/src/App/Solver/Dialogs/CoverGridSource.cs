@@ -222,7 +222,7 @@ namespace App.Solver.Dialogs
         /// <param name="table"></param>
         internal override void ConfigureTable(CellSource table)
         {
-            GridBuilder.ShowColumnPicker((ReadOnlyTable)table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
+            GridBuilder.ShowColumnPicker(table, RosterViewerLib.RosterViewerWindow.Settings.AutoRosterCoverGridColumns);
         }
 
         private class RequiredTotalCell
