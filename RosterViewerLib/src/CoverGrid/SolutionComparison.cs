@@ -61,7 +61,7 @@ namespace CoverGrid
             rosterView = new RosterViewModel(this, solverAdapter);
             // Only the roster tab gets content up front. The other tabs wait for their Selected
             // handlers.
-            rosterPageTabItem.AddChild(((IHost)rosterView).Content);
+            rosterPageTabItem.AddChild(rosterView.Content);
             Window.UpdateDispatcher(true);
         }
 
