@@ -209,7 +209,7 @@ namespace App.Solver.Dialogs
 			int period = day.FirstColumn;
 			DateTime time = day.GetStart();
 			// This is the whole day's width. For example, 48 steps at 12 give 576.
-			double actualWidth = (double)((long)day.GetColumnCount() * layout.RowHeight);
+			double actualWidth = (long)day.GetColumnCount() * layout.RowHeight;
 
 			SimpleFormattedText dayText = new SimpleFormattedText(
 				time.DayOfWeek.ToString().Substring(0, 3) + " " +
@@ -223,7 +223,7 @@ namespace App.Solver.Dialogs
 			if (dayTextWidth < actualWidth)
 			{
 				double wOffset = ((actualWidth - dayTextWidth) / 2.0);
-				double textLeft = (w - (double)layout.RowHeight) + wOffset;
+				double textLeft = (w - layout.RowHeight) + wOffset;
 				DrawingHelper.DrawText(renderOpen, dayText, Theme.Current.ForegroundBrush, new SPoint(textLeft, layout.SeparatorGap));
 			}
 			else
@@ -236,7 +236,7 @@ namespace App.Solver.Dialogs
 				if (dayText2Width < actualWidth)
 				{
 					double wOffset = ((actualWidth - dayText2Width) / 2.0);
-					double textLeft = (w - (double)layout.RowHeight) + wOffset;
+					double textLeft = (w - layout.RowHeight) + wOffset;
 					DrawingHelper.DrawText(renderOpen, dayText2, Theme.Current.ForegroundBrush, new SPoint(textLeft, layout.SeparatorGap));
 				}
 			}
@@ -271,11 +271,11 @@ namespace App.Solver.Dialogs
 				SimpleFormattedText text1 = new SimpleFormattedText(strTextRow1, Theme.Current.Culture,
 					Theme.Current.DefaultGlyphTypeface, 8);
 				double stepWidthOffset = (layout.RowHeight - text1.Width) / 2.0;
-				topTextPoint.X = w - (double)layout.RowHeight + stepWidthOffset;
+				topTextPoint.X = w - layout.RowHeight + stepWidthOffset;
 				DrawingHelper.DrawText(renderOpen, text1, Theme.Current.ForegroundBrush, topTextPoint);
 
 				string strTextRow2 = time.ToString("HH:mm");
-				bottomTextPoint.X = w - (double)layout.RowHeight + 0;
+				bottomTextPoint.X = w - layout.RowHeight + 0;
 				IDrawingContext pDtx = renderOpen;
 				// Rotating by -90 around the anchor makes the time read upward from the step's
 				// left edge.
@@ -297,7 +297,7 @@ namespace App.Solver.Dialogs
 				if ((i == day.GetColumnCount() - 1) && (layout.SeparatorAfter[col] || (col == sln.DayCount - 1)))
 				{
 					string strTextRow2a = time.ToString("HH:mm");
-					bottomTextPoint.X = w - (double)layout.RowHeight + 0;
+					bottomTextPoint.X = w - layout.RowHeight + 0;
 					renderOpen.PushTransform(GraphicsInterface.Current.CreateRotateTransform(-90, bottomTextPoint.X, bottomTextPoint.Y));
 					SimpleFormattedText text2a = new SimpleFormattedText(strTextRow2a, Theme.Current.Culture,
 						Theme.Current.DefaultGlyphTypeface, 11);
@@ -311,7 +311,7 @@ namespace App.Solver.Dialogs
 			if (layout.SeparatorAfter[col])
 			{
 				// draw border
-				double left2 = w - (double)layout.RowHeight + layout.SeparatorWidth;
+				double left2 = w - layout.RowHeight + layout.SeparatorWidth;
 				DrawingHelper.DrawLine(renderOpen, Theme.Current.DayColumnPen, new SPoint(left2, 0), new SPoint(left2, y2));
 
 				SRect r = new SRect(left2 - layout.SeparatorWidth, 0, (double)layout.SeparatorWidth, y2);
@@ -346,11 +346,11 @@ namespace App.Solver.Dialogs
 			// The highlight is one step wide. Its side borders run the day-label band plus 3 and
 			// show short ticks near the bottom.
 			DrawingHelper.DrawRectangle(renderOpen, Theme.Current.HighlightBrush, null,
-					new SRect(0, top, (double)layout.RowHeight, height - 1));
+					new SRect(0, top, layout.RowHeight, height - 1));
 			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, top), new SPoint(0, bottom + 3));
-			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint((double)layout.RowHeight, top), new SPoint((double)layout.RowHeight, bottom + 3));
+			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(layout.RowHeight, top), new SPoint(layout.RowHeight, bottom + 3));
 			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, bottom2 - 5), new SPoint(0, bottom2 - 1));
-			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint((double)layout.RowHeight, bottom2 - 5), new SPoint((double)layout.RowHeight, bottom2 - 1));
+			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(layout.RowHeight, bottom2 - 5), new SPoint(layout.RowHeight, bottom2 - 1));
 
 			highlightVisual.Opacity = num;
 			renderOpen.Close();
