@@ -318,7 +318,7 @@ internal partial class ScheduleTableView : ActionQueue
 		ConstraintBlock record = rowItem.Record;
 		int index = rowItem.Index;
 		double left = GetDocument().GetItemLeft(shiftBlock.Index);
-		var (top, height) = GetDocument().GetItemBounds(index, (object)shiftBlock, record);
+		var (top, height) = GetDocument().GetItemBounds(index, shiftBlock, record);
 		SplitCell cell = new SplitCell(shiftBlock, isFrozen, index, shiftBlock.Index, layer);
 		IDrawingContext context = cell.RenderOpen();
 		double width = GetDocument().MaxLabelWidth;
@@ -536,7 +536,7 @@ internal partial class ScheduleTableView : ActionQueue
 					for (Node<Shift> node = shiftBlock.FirstNode; node != null; node = node.Next)
 					{
 						Shift shift = node.Item;
-						record.Definition.Assign(shift, (string)null);
+						record.Definition.Assign(shift, null);
 					}
 				}
 			}
@@ -695,10 +695,10 @@ internal partial class ScheduleTableView : ActionQueue
 
 	private void RedrawChanges(int[] columns, int[] rows, ConstraintBlock record)
 	{
-		((GridBuilder)GetHost()).EmployeeTable.Body.RedrawCanvas();
-		GetHost().Presenter.Window.SetActiveView((IRosterProgress)GetHost().Presenter.Content());
+		GetHost().EmployeeTable.Body.RedrawCanvas();
+		GetHost().Presenter.Window.SetActiveView(GetHost().Presenter.Content());
 		GetHost().Presenter.Window.MainPanel.Refresh();
-		GetHost().Presenter.DataPanel.ShowItem((object)record, true);
+		GetHost().Presenter.DataPanel.ShowItem(record, true);
 	}
 
 	private LabeledCell CreateViolationCell(Shift2 shiftBlock, Shift shift, CoverRowItem rowItem)
@@ -796,7 +796,7 @@ internal partial class ScheduleTableView : ActionQueue
 		}
 		else
 		{
-			shiftBlock = new Shift2(shift.Index, (string)null);
+			shiftBlock = new Shift2(shift.Index, null);
 			record.DayChains[shift.Index].Add(shiftBlock);
 		}
 		record.Solution.AppendTask(record, shiftBlock, shift);
@@ -969,12 +969,12 @@ internal partial class ScheduleTableView : ActionQueue
 		{
 			Items = 
 			{
-				(SimpleMenuItem)new RemoveSelectedTasksMenuItem(this),
+				new RemoveSelectedTasksMenuItem(this),
 				(SimpleMenuItem)new SimpleMenuSeparator(),
 				(SimpleMenuItem)new FreezeMenuItem(this),
 				(SimpleMenuItem)new UnfreezeMenuItem(this),
 				(SimpleMenuItem)new SimpleMenuSeparator(),
-				(SimpleMenuItem)new FindAssignmentsMenuItem(GetHost().Presenter, column),
+				new FindAssignmentsMenuItem(GetHost().Presenter, column),
 				(SimpleMenuItem)new ClearRosterMenuItem(this)
 			}
 		};
