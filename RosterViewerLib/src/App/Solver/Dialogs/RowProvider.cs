@@ -521,7 +521,7 @@ internal class RowProvider : ActionQueue
 		}
 
 		// The edit is applied only if the start or the end of the new range is visible.
-		if (!IsPointVisible(new SPoint(this.GetLayout().GetRowTop(newColumn + remainColumns), ((ITableLayout)this.GetLayout()).GetColumnX(row.Index))) && !IsPointVisible(new SPoint(this.GetLayout().GetRowTop(newColumn), ((ITableLayout)this.GetLayout()).GetColumnX(row.Index))))
+		if (!IsPointVisible(new SPoint(this.GetLayout().GetRowTop(newColumn + remainColumns), this.GetLayout().GetColumnX(row.Index))) && !IsPointVisible(new SPoint(this.GetLayout().GetRowTop(newColumn), this.GetLayout().GetColumnX(row.Index))))
 		{
 			return isScrolling;
 		}
@@ -2114,9 +2114,9 @@ internal class RowProvider : ActionQueue
 	// Redraws the grid and records the change.
 	private void CommitChange(int start, int next, List<int> all, RuleSet undoRecovery)
 	{
-		((GridBuilder)owner).EmployeeTable.Body.RedrawCanvas();
+		owner.EmployeeTable.Body.RedrawCanvas();
 
-		this.owner.Panel.Window.SetActiveView((IRosterProgress)this.owner.Panel.GetSolver());
+		this.owner.Panel.Window.SetActiveView(this.owner.Panel.GetSolver());
 
 		this.owner.Panel.Window.MainPanel.Refresh();
 
