@@ -2429,7 +2429,7 @@ namespace CoverGrid {
             }
             double newEmployeePenalty = totalPenalty;
             double savedVirtualPenalty = roster.rulePenalty;
-            roster.WriteViolationReport((TextWriter)null);
+            roster.WriteViolationReport(null);
             double recomputedVirtualPenalty = roster.rulePenalty;
             totalPenalty = totalPenalty + recomputedVirtualPenalty;
             roster.rulePenalty = savedVirtualPenalty;

@@ -284,7 +284,7 @@ namespace CoverGrid
 			this.ColumnLabels = new string[schedule.DayCount];
 			for (int j = 0; j < schedule.DayCount; j++)
 			{
-				this.ColumnLabels[j] = schedule.GetStartDate().AddDays((double)j).ToString("dd MMM yyyy");
+				this.ColumnLabels[j] = schedule.GetStartDate().AddDays(j).ToString("dd MMM yyyy");
 			}
 		}
 
@@ -314,14 +314,14 @@ namespace CoverGrid
 				count = 1;
 				position = 0;
 			}
-			double height = Math.Min(this.ColumnWidth - 2.0, this.cellHeight * (double)count + (double)(count - 1) * this.CellSpacing);
+			double height = Math.Min(this.ColumnWidth - 2.0, this.cellHeight * count + (count - 1) * this.CellSpacing);
 			double top = this.GetColumnX(slot.shiftIndex) + (this.ColumnWidth - height) / 2.0;
 			double spacing = this.CellSpacing;
 			if (count > 1)
 			{
 				// Spacing shrinks so that count cells fit inside rowHeight, but it never grows
 				// past CellSpacing.
-				spacing = Math.Min((this.ColumnWidth - (double)count * this.cellHeight) / (double)(count - 1), this.CellSpacing);
+				spacing = Math.Min((this.ColumnWidth - count * this.cellHeight) / (count - 1), this.CellSpacing);
 			}
 			return top + (double)position * (this.cellHeight + spacing);
 		}

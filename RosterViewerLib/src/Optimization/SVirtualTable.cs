@@ -430,7 +430,7 @@ namespace App.Solver.Dialogs
             double num = calendar.HeaderHeight + calendar.FooterHeight;
             double top = calendar.TopMargin;
             double num2 = calendar.TopMargin + calendar.HeaderHeight + calendar.FooterHeight;
-            DrawingHelper.DrawRectangle(drawingContext, Theme.Current.HighlightBrush, (Pen)null, new SRect(0.0, top, calendar.RowHeight, num - 1.0));
+            DrawingHelper.DrawRectangle(drawingContext, Theme.Current.HighlightBrush, null, new SRect(0.0, top, calendar.RowHeight, num - 1.0));
             DrawingHelper.DrawLine(drawingContext, Theme.Current.HighlightBorderPen, new SPoint(0.0, top), new SPoint(0.0, num2 - 1.0));
             DrawingHelper.DrawLine(drawingContext, Theme.Current.HighlightBorderPen, new SPoint(calendar.RowHeight, top), new SPoint(calendar.RowHeight, num2 - 1.0));
             highlightVisual.Opacity = opacity;

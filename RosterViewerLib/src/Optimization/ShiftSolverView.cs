@@ -81,7 +81,7 @@ namespace CoverGrid
 			for (int j = 0; j < days.DayCount; j++)
 			{
 				RosterDay df2 = days.Days[j];
-				num += this.RowHeight * (double)df2.GetColumnCount();
+				num += this.RowHeight * df2.GetColumnCount();
 				// SeparatorAfter has one entry per day, so DayCount must not exceed Days.Length.
 				bool flag2 = this.SeparatorAfter[j];
 				if (flag2)
@@ -161,7 +161,7 @@ namespace CoverGrid
 				}
 				num += this.SeparatorWidth;
 			}
-			return num + (double)slot * this.RowHeight;
+			return num + slot * this.RowHeight;
 		}
 
 		internal override int GetRowIndexFromY(double position)
@@ -252,7 +252,7 @@ namespace CoverGrid
 			{
 				start = this.GetRowTop(rosterDay.FirstColumn);
 			}
-			double end = start + (double)rosterDay.GetColumnCount() * this.RowHeight;
+			double end = start + rosterDay.GetColumnCount() * this.RowHeight;
 			// The span includes the day's trailing separator, so consecutive spans touch with no
 			// gap.
 			if (this.SeparatorAfter[day])

@@ -733,7 +733,7 @@ namespace App.Solver.Dialogs
         /// </summary>
         private void RefreshPresolvedSolutionConsistency(int[] columns, int[] rows, RuleSet roster)
         {
-            ((GridBuilder)this.RosterContent).EmployeeTable.Body.RedrawCanvas();
+            this.RosterContent.EmployeeTable.Body.RedrawCanvas();
             this.RosterContent.SolverView.Window.SetActiveView(this.RosterContent.SolverView.GetSolver());
             this.RosterContent.SolverView.Window.MainPanel.Refresh();
             this.RosterContent.SolverView.DataPanel.ShowItem(roster, true);
