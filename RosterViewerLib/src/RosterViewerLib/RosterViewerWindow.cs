@@ -187,8 +187,7 @@ namespace RosterViewerLib
         /// </summary>
         internal static bool CheckSolvingOrFixing(string algorithm)
         {
-            MainSimpleWindow window = MainSimpleWindow.Current;
-            foreach (SimpleFrameworkElement child in window.children)
+            foreach (SimpleFrameworkElement child in MainSimpleWindow.Current.children)
             {
                 if (child is SimpleWindow && !(child is MessageDialog) && !(child is DialogWindowBase))
                 {
