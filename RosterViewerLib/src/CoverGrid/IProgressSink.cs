@@ -363,7 +363,7 @@ namespace CoverGrid {
             int shiftCount = roster.problem.ShiftTypeCount();
             int improvingMoves = 0;
             // This snapshot is the baseline for CountChange. Each employee fills exactly one of
-            // the two arrays, chosen by cC.A(); CountChange reads the same one, chosen by the same
+            // the two arrays, chosen by Person.HasCombinationRules; CountChange reads the same one, chosen by the same
             // test.
             this.currentHash = this.ComputeHash(roster);
             this.AddHash(this.currentHash);

@@ -869,7 +869,7 @@ internal partial class ScheduleTableView : ActionQueue
 				{
 					Scheduling.SessionRecord range = entry.GetItems()[j];
 					// A range applies only when the column lies within GetIndex()..GetSequence() inclusive and is
-					// also listed in B().
+					// also listed in GetDays().
 					if (column >= range.GetIndex() && column <= range.GetSequence() && range.GetDays().Contains(column))
 					{
 						stringBuilder.Append(entry.GetName() + " : " + range.GetLabel());
