@@ -19,7 +19,7 @@ namespace Rostering
         private IFilter mConstraints;
         private LocalSearch localSearch;
         private SwapFeasibilityChecker feasibility;
-        private long ls_Time;
+        private long movesTested;
 
         internal BlockChainSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
         {
@@ -31,7 +31,7 @@ namespace Rostering
         internal void RunChain(Roster para_roster)
         {
             int totalImprovingMoves = 0;
-            this.ls_Time = 0;
+            this.movesTested = 0;
             this.keepState = false;
             int numImprovingMovesThisIteration;
             // Repeats whole passes until one accepts nothing or the filter reports Active or
@@ -58,7 +58,7 @@ namespace Rostering
 
             if (verbose)
             {
-                ConsoleWriter.WriteLine("SBCA finished. Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                ConsoleWriter.WriteLine("SBCA finished. Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
         }
 
@@ -66,7 +66,7 @@ namespace Rostering
         {
             Roster roster = para_schedule.Context;
             int totalImprovingMoves = 0;
-            this.ls_Time = 0;
+            this.movesTested = 0;
             this.keepState = false;
             int numImprovingMovesThisIteration;
             do
@@ -88,7 +88,7 @@ namespace Rostering
 
             if (verbose)
             {
-                ConsoleWriter.WriteLine("Swaps finished. Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                ConsoleWriter.WriteLine("Swaps finished. Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
         }
 
@@ -237,7 +237,7 @@ namespace Rostering
                 double oldTotalPenalty = roster.totalPenalty;
                 para_schedule.ApplyWithBudget(oldPenalty, para_startDay, para_startDay + blockSize - 1, false);
 
-                this.ls_Time++;
+                this.movesTested++;
                 localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                 // Strict decrease only; an equal penalty falls through to the restore.

@@ -41,7 +41,7 @@ namespace Rostering
         private IFilter mConstraints;
         private LocalSearch localSearch;
         private SwapFeasibilityChecker feasibility;
-        private long ls_Time;
+        private long movesTested;
         private bool didAnImprovingMove;
         private System.DateTime stopTime;
         private int iterationNum;
@@ -84,7 +84,7 @@ namespace Rostering
             int totalConsecutiveNonImprovingMoves_SameBlockSize = 0;
             bool keepGoing = true;
 
-            this.ls_Time = 0;
+            this.movesTested = 0;
             this.searchComplete = false;
             this.didAnImprovingMove = false;
             this.iterationNum = 0;
@@ -189,13 +189,13 @@ namespace Rostering
 
                 if (verbose)
                 {
-                    ConsoleWriter.WriteLine("Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                    ConsoleWriter.WriteLine("Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
                 }
             }
 
             if (verbose)
             {
-                ConsoleWriter.WriteLine("New1Emp1SwpLS_MSPD finished. Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                ConsoleWriter.WriteLine("New1Emp1SwpLS_MSPD finished. Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
         }
 
@@ -222,7 +222,7 @@ namespace Rostering
             int totalConsecutiveNonImprovingMoves_SameBlockSize = 0;
             bool keepGoing = true;
 
-            this.ls_Time = 0;
+            this.movesTested = 0;
             this.searchComplete = false;
             this.didAnImprovingMove = false;
             this.iterationNum = 0;
@@ -305,13 +305,13 @@ namespace Rostering
                 }
                 if (verbose)
                 {
-                    ConsoleWriter.WriteLine("Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                    ConsoleWriter.WriteLine("Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
                 }
             }
 
             if (verbose)
             {
-                ConsoleWriter.WriteLine("Swaps finished. Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                ConsoleWriter.WriteLine("Swaps finished. Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
         }
 
@@ -363,7 +363,7 @@ namespace Rostering
 
                 if (this.verbose)
                 {
-                    ConsoleWriter.WriteLine("N/1E/1S_M: Swap..D1: BlockSize=" + para_BlockSize.ToString() + " E1=" + para_schedule.Person.Name + " Day=" + day.ToString() + " Evals=" + this.ls_Time.ToString() + " Pen=" + roster.GetTotalPenalty().ToString());
+                    ConsoleWriter.WriteLine("N/1E/1S_M: Swap..D1: BlockSize=" + para_BlockSize.ToString() + " E1=" + para_schedule.Person.Name + " Day=" + day.ToString() + " Evals=" + this.movesTested.ToString() + " Pen=" + roster.GetTotalPenalty().ToString());
                 }
 
                 // Snapshots taken before the block is emptied. Every move is measured against
@@ -465,7 +465,7 @@ namespace Rostering
                             para_schedule.ApplyWithBudget(oldPenalty, day, day + para_BlockSize - 1, false);
 
                             //Count this move
-                            this.ls_Time++;
+                            this.movesTested++;
                             localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                             // Strict decrease only: a move that leaves the penalty equal is rolled
@@ -541,7 +541,7 @@ namespace Rostering
                             para_schedule.ApplyScore(day, day + para_BlockSize - 1, false);
 
                             //Count this move
-                            this.ls_Time++;
+                            this.movesTested++;
                             localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                             if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), oldPenalty))

@@ -22,7 +22,7 @@ namespace Rostering
         private IFilter mConstraints;
         private LocalSearch localSearch;
         private SwapFeasibilityChecker feasibility;
-        private long ls_Time;
+        private long movesTested;
         private bool didAnImprovingMove;
         private System.DateTime stopTime;
         private int iterationNum;
@@ -67,7 +67,7 @@ namespace Rostering
             int totalConsecutiveNonImprovingMoves_SameBlockSize = 0;
             bool keepGoing = true;
 
-            this.ls_Time = 0;
+            this.movesTested = 0;
             this.searchComplete = false;
             this.didAnImprovingMove = false;
             this.iterationNum = 0;
@@ -141,13 +141,13 @@ namespace Rostering
 
                 if (verbose)
                 {
-                    ConsoleWriter.WriteLine("Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                    ConsoleWriter.WriteLine("Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
                 }
             }
 
             if (verbose)
             {
-                ConsoleWriter.WriteLine("New1Emp1Swp finished. Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                ConsoleWriter.WriteLine("New1Emp1Swp finished. Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
         }
 
@@ -167,7 +167,7 @@ namespace Rostering
             int totalConsecutiveNonImprovingMoves_SameBlockSize = 0;
             bool keepGoing = true;
 
-            this.ls_Time = 0;
+            this.movesTested = 0;
             this.searchComplete = false;
             this.didAnImprovingMove = false;
             this.iterationNum = 0;
@@ -232,13 +232,13 @@ namespace Rostering
                 }
                 if (verbose)
                 {
-                    ConsoleWriter.WriteLine("Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                    ConsoleWriter.WriteLine("Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
                 }
             }
 
             if (verbose)
             {
-                ConsoleWriter.WriteLine("Swaps finished. Total moves tested=" + this.ls_Time.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
+                ConsoleWriter.WriteLine("Swaps finished. Total moves tested=" + this.movesTested.ToString() + ", totalImprovingMoves=" + totalImprovingMoves.ToString());
             }
         }
 
@@ -354,7 +354,7 @@ namespace Rostering
 
                 if (this.verbose)
                 {
-                    ConsoleWriter.WriteLine("N/1E/1S: Swap..D1: BlockSize=" + para_BlockSize.ToString() + " E1=" + para_schedule.Person.Name + " Day=" + day.ToString() + " Evals=" + this.ls_Time.ToString() + " Pen=" + roster.GetTotalPenalty().ToString());
+                    ConsoleWriter.WriteLine("N/1E/1S: Swap..D1: BlockSize=" + para_BlockSize.ToString() + " E1=" + para_schedule.Person.Name + " Day=" + day.ToString() + " Evals=" + this.movesTested.ToString() + " Pen=" + roster.GetTotalPenalty().ToString());
                 }
 
                 bool moveAccepted = false;
@@ -423,7 +423,7 @@ namespace Rostering
 
                                 para_schedule.ApplyWithBudget(oldPenalty, day, day + para_BlockSize - 1, false);
 
-                                this.ls_Time++;
+                                this.movesTested++;
                                 localSearch.EvaluationCount = localSearch.EvaluationCount + 1L;
 
                                 // Strict decrease only; an equal penalty is rolled back.
