@@ -44,7 +44,7 @@ namespace Scheduling
 		}
 		private readonly Dictionary<string, TimeBlock> tasksById = new Dictionary<string, TimeBlock>();
 		internal TimeBlock[] Tasks = new TimeBlock[0];
-		internal TaskLink[] Contracts = new TaskLink[0];
+		internal TaskLink[] TaskLinks = new TaskLink[0];
 		private ModelContext[] employees = new ModelContext[0];
 		private readonly Dictionary<string, ModelContext> employeesById = new Dictionary<string, ModelContext>();
 		private Shift[] shiftOptions = new Shift[0];
@@ -872,9 +872,9 @@ namespace Scheduling
 			return employeeWorkPeriods[employee.Index];
 		}
 
-		internal void AddContract(TaskLink contract)
+		internal void AddTaskLink(TaskLink link)
 		{
-			ArrayHelper.Append(ref Contracts, contract);
+			ArrayHelper.Append(ref TaskLinks, link);
 		}
 	}
 

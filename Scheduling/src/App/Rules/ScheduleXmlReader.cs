@@ -1908,7 +1908,7 @@ namespace App.Rules
 					if (linkedTasks.Count > 0)
 					{
 						TaskLink link = new TaskLink(linkedTasks, linkedId);
-						period.AddContract(link);
+						period.AddTaskLink(link);
 					}
 				}
 				else
