@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using headerStructures = Rostering2.ConditionExpression;
 
 namespace BranchAndPrice
 {
@@ -156,13 +155,13 @@ namespace BranchAndPrice
       // example, 3 shift types over 7 days gives 4 slots per day and 28 cells per employee.
       int noOfShifts = noOfShiftTypes + 1;
       int columnLength = model.problem.DayCount * noOfShifts;
-      headerStructures.TriState[][] fixedCovariates = new headerStructures.TriState[noOfEmployees][];
+      Rostering2.ConditionExpression.TriState[][] fixedCovariates = new Rostering2.ConditionExpression.TriState[noOfEmployees][];
 
 
       for (int i = 0; i < noOfEmployees; i++)
       {
         Employee emp = model.employees[i].Person;
-        fixedCovariates[i] = new headerStructures.TriState[columnLength];
+        fixedCovariates[i] = new Rostering2.ConditionExpression.TriState[columnLength];
 
         for (int d = 0; d < noOfDays; d++)
         {
@@ -176,7 +175,7 @@ namespace BranchAndPrice
             int j;
             for (j = 0; j < noOfShifts; j++)
             {
-              fixedCovariates[i][offset + j] = headerStructures.TriState.Violated;
+              fixedCovariates[i][offset + j] = Rostering2.ConditionExpression.TriState.Violated;
             }
             // This is the default when no entry in IsShiftOff is set for day d.
             j = noOfShifts - 1; // DO shift
@@ -191,7 +190,7 @@ namespace BranchAndPrice
               }
             }
 
-            fixedCovariates[i][offset + j] = headerStructures.TriState.Satisfied;
+            fixedCovariates[i][offset + j] = Rostering2.ConditionExpression.TriState.Satisfied;
           }
           else
           {
@@ -200,11 +199,11 @@ namespace BranchAndPrice
             for (int j = 0; j < noOfShiftTypes; j++)
             {
               if (model.problem.GetShiftType(j).IsActive && emp.CanWorkDay(j))
-                fixedCovariates[i][offset + j] = headerStructures.TriState.Undetermined;
+                fixedCovariates[i][offset + j] = Rostering2.ConditionExpression.TriState.Undetermined;
               else
-                fixedCovariates[i][offset + j] = headerStructures.TriState.Violated;
+                fixedCovariates[i][offset + j] = Rostering2.ConditionExpression.TriState.Violated;
             }
-            fixedCovariates[i][offset + (noOfShifts - 1)] = headerStructures.TriState.Undetermined;
+            fixedCovariates[i][offset + (noOfShifts - 1)] = Rostering2.ConditionExpression.TriState.Undetermined;
           }
         }
       }
