@@ -1200,25 +1200,25 @@ namespace BranchAndPrice
 
     // The scale of an assignment on a rule (1 unless the rule is scaled by the employee's profile).
     private double GetScale( Objective rule, int dayIx, int activityIx,
-      Employee gEmp )
+      Employee employee )
     {
       // A scaled rule takes its factor from the employee's profile. Missing profile data at any
       // level gives 0, so the assignment counts nothing in that rule's rows.
       if (rule.HasAnnotations == true)
       {
-        CoverWeightMatrix oEmp = gEmp.CoverWeights[rule.Index];
-        double eSVal = 0;
-        if (oEmp != null)
+        CoverWeightMatrix matrix = employee.CoverWeights[rule.Index];
+        double scale = 0;
+        if (matrix != null)
         {
-          double[][] values = oEmp.Values;
+          double[][] values = matrix.Values;
           if (values != null)
           {
             double[] dayValues = values[dayIx];
             if (dayValues != null)
-              eSVal = dayValues[activityIx];
+              scale = dayValues[activityIx];
           }
         }
-        return eSVal;
+        return scale;
       }
       else
       {
