@@ -21,11 +21,11 @@ namespace Rostering
         private SwapFeasibilityChecker feasibility;
         private long movesTested;
 
-        internal BlockChainSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
+        internal BlockChainSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_StopCheck)
         {
             localSearch = para_LocalSearch;
             feasibility = para_Feasibility;
-            this.mConstraints = para_c;
+            this.mConstraints = para_StopCheck;
         }
 
         internal void RunChain(Roster para_roster)

@@ -53,11 +53,11 @@ namespace Rostering
         private int lastBestMove_Target;
         private int lastBestMove_Type;
 
-        internal SwapShiftsSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
+        internal SwapShiftsSearch(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_StopCheck)
         {
             localSearch = para_LocalSearch;
             feasibility = para_Feasibility;
-            this.mConstraints = para_c;
+            this.mConstraints = para_StopCheck;
             activeBlockSizes = new bool[maxBlockSize];
             for (int i = 0; i < activeBlockSizes.Length; i++)
                 activeBlockSizes[i] = true;

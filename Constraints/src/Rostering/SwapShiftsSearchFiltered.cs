@@ -42,11 +42,11 @@ namespace Rostering
         /// </summary>
         private bool[] shiftIsActive;
 
-        internal SwapShiftsSearchFiltered(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_c)
+        internal SwapShiftsSearchFiltered(LocalSearch para_LocalSearch, SwapFeasibilityChecker para_Feasibility, IFilter para_StopCheck)
         {
             localSearch = para_LocalSearch;
             feasibility = para_Feasibility;
-            this.mConstraints = para_c;
+            this.mConstraints = para_StopCheck;
             activeBlockSizes = new bool[maxBlockSize];
             for (int i = 0; i < activeBlockSizes.Length; i++)
                 activeBlockSizes[i] = true;
