@@ -1568,9 +1568,9 @@ namespace BranchAndPrice
       return count;
     }
 
-    internal static void ResetSoftConstraints( Calendar prob1 )
+    internal static void ResetSoftConstraints( Calendar problem )
     {
-      foreach (Rostering2.RosterConstraint softConstraint in prob1.RosterConstraints)
+      foreach (Rostering2.RosterConstraint softConstraint in problem.RosterConstraints)
         softConstraint.Revert();
     }
 
