@@ -1908,10 +1908,10 @@ namespace Candidates
                                 CheckpointRoster(solution);
                                 if (!CanLiftDays(first, day, size))
                                     continue;
-                                // Days on the edge of a contract-bound period are not touched. day
-                                // - 1 can be -1 here, so IsContractBound is expected to handle
+                                // Days on the edge of a link-bound period are not touched. day
+                                // - 1 can be -1 here, so IsLinkBound is expected to handle
                                 // days outside the range.
-                                if (problem.TaskLinks.Length != 0 && (first.IsContractBound(day - 1) || first.IsContractBound(day + size - 1)))
+                                if (problem.TaskLinks.Length != 0 && (first.IsLinkBound(day - 1) || first.IsLinkBound(day + size - 1)))
                                     continue;
                                 removed.Clear();
                                 for (int k = 0; k < size; k++)
@@ -1930,7 +1930,7 @@ namespace Candidates
                                     Employee second = employees[b];
                                     if (!CanLiftDays(second, day, size))
                                         continue;
-                                    if (problem.TaskLinks.Length != 0 && (second.IsContractBound(day - 1) || second.IsContractBound(day + size - 1)))
+                                    if (problem.TaskLinks.Length != 0 && (second.IsLinkBound(day - 1) || second.IsLinkBound(day + size - 1)))
                                         continue;
                                     incoming.Clear();
                                     for (int k = 0; k < size; k++)
@@ -2041,7 +2041,7 @@ namespace Candidates
                                 CheckpointRoster(solution);
                                 if (!CanLiftDays(employee, day, size))
                                     continue;
-                                if (problem.TaskLinks.Length != 0 && (employee.IsContractBound(day - 1) || employee.IsContractBound(day + size - 1)))
+                                if (problem.TaskLinks.Length != 0 && (employee.IsLinkBound(day - 1) || employee.IsLinkBound(day + size - 1)))
                                     continue;
                                 removed.Clear();
                                 for (int k = 0; k < size; k++)
@@ -2187,7 +2187,7 @@ namespace Candidates
                                     // a check that also covers the following day. If that is
                                     // rejected, the original chains go back.
                                     if (employee.DayChains[day].Count != 0 && CanLiftDays(employee, day, 1)
-                                        && (problem.TaskLinks.Length == 0 || (!employee.IsContractBound(day - 1) && !employee.IsContractBound(day))))
+                                        && (problem.TaskLinks.Length == 0 || (!employee.IsLinkBound(day - 1) && !employee.IsLinkBound(day))))
                                     {
                                         removed.Clear();
                                         removed.AddRange(employee.DayChains[day]);
@@ -2426,7 +2426,7 @@ namespace Candidates
                                     break;
                                 }
                                 if (employee.DayChains[day].Count != 0 && CanLiftDays(employee, day, 1)
-                                    && (problem.TaskLinks.Length == 0 || (!employee.IsContractBound(day - 1) && !employee.IsContractBound(day))))
+                                    && (problem.TaskLinks.Length == 0 || (!employee.IsLinkBound(day - 1) && !employee.IsLinkBound(day))))
                                 {
                                     removed.Clear();
                                     removed.AddRange(employee.DayChains[day]);
@@ -2825,7 +2825,7 @@ namespace Candidates
                             CheckpointRoster(solution);
                             if (!CanLiftDays(employee, day, size))
                                 continue;
-                            if (problem.TaskLinks.Length != 0 && (employee.IsContractBound(day - 1) || employee.IsContractBound(day + size - 1)))
+                            if (problem.TaskLinks.Length != 0 && (employee.IsLinkBound(day - 1) || employee.IsLinkBound(day + size - 1)))
                                 continue;
                             double penalty = solution.Score;
                             int violations = solution.ViolationCount;
@@ -2997,7 +2997,7 @@ namespace Candidates
                             CheckpointRoster(solution);
                             if (!CanLiftDays(first, day, size))
                                 continue;
-                            if (problem.TaskLinks.Length != 0 && (first.IsContractBound(day - 1) || first.IsContractBound(day + size - 1)))
+                            if (problem.TaskLinks.Length != 0 && (first.IsLinkBound(day - 1) || first.IsLinkBound(day + size - 1)))
                                 continue;
                             double penalty = solution.Score;
                             int violations = solution.ViolationCount;
@@ -3026,7 +3026,7 @@ namespace Candidates
                                     continue;
                                 if (!CanLiftDays(second, day, size))
                                     continue;
-                                if (problem.TaskLinks.Length != 0 && (second.IsContractBound(day - 1) || second.IsContractBound(day + size - 1)))
+                                if (problem.TaskLinks.Length != 0 && (second.IsLinkBound(day - 1) || second.IsLinkBound(day + size - 1)))
                                     continue;
                                 incoming.Clear();
                                 for (int k = 0; k < size; k++)

@@ -123,7 +123,7 @@ namespace Scheduling
         /// <summary>
         /// False for days outside the period.
         /// </summary>
-        internal bool IsContractBound(int day)
+        internal bool IsLinkBound(int day)
         {
             return day >= 0 && day < FixedChains.Length && FixedChains[day] != null;
         }
