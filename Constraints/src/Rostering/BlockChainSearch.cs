@@ -12,11 +12,11 @@ namespace Rostering
     {
         /// <summary>
         /// Both run methods set this to false. While it is false, Optimize_ResourceSwap calls
-        /// mConstraints.Matches after its pass and ignores the result.
+        /// stopCheck.Matches after its pass and ignores the result.
         /// </summary>
         internal bool keepState = true;
         internal bool verbose = true;
-        private IFilter mConstraints;
+        private IFilter stopCheck;
         private LocalSearch localSearch;
         private SwapFeasibilityChecker feasibility;
         private long movesTested;
@@ -25,7 +25,7 @@ namespace Rostering
         {
             localSearch = para_LocalSearch;
             feasibility = para_Feasibility;
-            this.mConstraints = para_StopCheck;
+            this.stopCheck = para_StopCheck;
         }
 
         internal void RunChain(Roster para_roster)
@@ -40,7 +40,7 @@ namespace Rostering
             {
                 numImprovingMovesThisIteration = 0;
 
-                if ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches()))
+                if ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches()))
                 {
                     break;
                 }
@@ -73,7 +73,7 @@ namespace Rostering
             {
                 numImprovingMovesThisIteration = 0;
 
-                if ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches()))
+                if ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches()))
                 {
                     break;
                 }
@@ -110,9 +110,9 @@ namespace Rostering
                         movesDone += this.Optimize_Chunk(cover.Day, chunks, para_schedule);
                     }
                 }
-                if (!this.keepState && this.mConstraints != null && !this.mConstraints.Active)
+                if (!this.keepState && this.stopCheck != null && !this.stopCheck.Active)
                 {
-                    this.mConstraints.Matches();
+                    this.stopCheck.Matches();
                 }
             }
             return movesDone;

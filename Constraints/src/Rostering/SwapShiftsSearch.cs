@@ -38,7 +38,7 @@ namespace Rostering
         internal bool[] activeBlockSizes;
         internal int[] improvementsByBlockSize;
         internal double timeLimitSeconds = 10;
-        private IFilter mConstraints;
+        private IFilter stopCheck;
         private LocalSearch localSearch;
         private SwapFeasibilityChecker feasibility;
         private long movesTested;
@@ -57,7 +57,7 @@ namespace Rostering
         {
             localSearch = para_LocalSearch;
             feasibility = para_Feasibility;
-            this.mConstraints = para_StopCheck;
+            this.stopCheck = para_StopCheck;
             activeBlockSizes = new bool[maxBlockSize];
             for (int i = 0; i < activeBlockSizes.Length; i++)
                 activeBlockSizes[i] = true;
@@ -139,7 +139,7 @@ namespace Rostering
 
                 // Checked at the start of each pass; within a pass, Optimize_ResourceSwap checks
                 // the same conditions after each rolled-back block.
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches())))
                 {
                     break;
                 }
@@ -268,7 +268,7 @@ namespace Rostering
             {
                 int numImprovingMovesThisIteration = 0;
 
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches())))
                 {
                     break;
                 }
@@ -603,7 +603,7 @@ namespace Rostering
 
                 // Reached only for rolled-back blocks, so locked, skipped and accepted blocks move
                 // on without checking the time limit or the filter.
-                if (this.didAnImprovingMove || this.searchComplete || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
+                if (this.didAnImprovingMove || this.searchComplete || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches())))
                 {
                     return movesDone;
                 }

@@ -19,7 +19,7 @@ namespace Rostering
         internal bool[] activeBlockSizes;
         internal int[] improvementsByBlockSize;
         internal double timeLimitSeconds = 10;
-        private IFilter mConstraints;
+        private IFilter stopCheck;
         private LocalSearch localSearch;
         private SwapFeasibilityChecker feasibility;
         private long movesTested;
@@ -46,7 +46,7 @@ namespace Rostering
         {
             localSearch = para_LocalSearch;
             feasibility = para_Feasibility;
-            this.mConstraints = para_StopCheck;
+            this.stopCheck = para_StopCheck;
             activeBlockSizes = new bool[maxBlockSize];
             for (int i = 0; i < activeBlockSizes.Length; i++)
                 activeBlockSizes[i] = true;
@@ -100,7 +100,7 @@ namespace Rostering
             {
                 int numImprovingMovesThisIteration = 0;
 
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches())))
                 {
                     break;
                 }
@@ -197,7 +197,7 @@ namespace Rostering
             {
                 int numImprovingMovesThisIteration = 0;
 
-                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
+                if ((this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches())))
                 {
                     break;
                 }
@@ -487,7 +487,7 @@ namespace Rostering
                     }
 
                     // Checked only for blocks that passed the recency filter.
-                    if (this.searchComplete || this.didAnImprovingMove || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.mConstraints != null) && (this.mConstraints.Active || this.mConstraints.Matches())))
+                    if (this.searchComplete || this.didAnImprovingMove || (this.useTimeLimit && System.DateTime.UtcNow > this.stopTime) || ((this.stopCheck != null) && (this.stopCheck.Active || this.stopCheck.Matches())))
                     {
                         return movesDone;
                     }
