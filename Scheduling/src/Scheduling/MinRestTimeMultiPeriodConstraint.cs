@@ -246,16 +246,16 @@ namespace Scheduling
             {
                 System.ValueTuple<long, long> valsTuple = employee.GetRestWindow(j, period.RestShiftTypes, null);
 
-                long ee = valsTuple.Item1;
-                long st = valsTuple.Item2;
+                long start = valsTuple.Item1;
+                long end = valsTuple.Item2;
 
-                if (st < 0)
+                if (end < 0)
                 {
                     continue;
                 }
 
                 // Only positive gaps add to the total; overlapping work contributes nothing.
-                long vali = ee - restStart;
+                long vali = start - restStart;
                 if (vali > 0)
                 {
                     val += vali;
@@ -275,9 +275,9 @@ namespace Scheduling
 
                 // The next gap is measured from the later work end, so time is never counted
                 // twice.
-                if (st > restStart)
+                if (end > restStart)
                 {
-                    restStart = st;
+                    restStart = end;
                 }
             }
 
