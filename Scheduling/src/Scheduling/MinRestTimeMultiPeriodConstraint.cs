@@ -45,15 +45,15 @@ namespace Scheduling
 
             for (int pd = 0; pd < MinRestPeriods.Length; pd++)
             {
-                MinRestTimeMultiPeriodParams ct = MinRestPeriods[pd];
+                MinRestTimeMultiPeriodParams period = MinRestPeriods[pd];
                 s.Append("<tr>");
 
                 // "satisfied" is true when any day is violated, so the cross and tick cells follow
                 // that inverted meaning.
                 bool satisfied = false;
-                for (int cd = 0; cd < employee.DayChains.Length; cd++)
+                for (int day = 0; day < employee.DayChains.Length; day++)
                 {
-                    if (bds.ViolationGrid[pd, cd])
+                    if (bds.ViolationGrid[pd, day])
                     {
                         satisfied = true;
                         break;
@@ -70,7 +70,7 @@ namespace Scheduling
                 }
 
                 s.Append("<td class=\"ptrnTblCell\">");
-                s.Append(ct.Describe(employee.Solution.Problem));
+                s.Append(period.Describe(employee.Solution.Problem));
                 s.Append("</td>");
 
                 s.Append("</tr>");
@@ -101,7 +101,7 @@ namespace Scheduling
                         long s = employee.GetRestWindow(day, cs.RestShiftTypes, cs.AppliesToShifts).Item2;
 
                         System.ValueTuple<long, bool> valsTuple = EvaluateFrom(s, day, cs, employee);
-                        long tv = valsTuple.Item1;
+                        long rest = valsTuple.Item1;
                         if (valsTuple.Item2 == false)
                         {
                             // The recomputed result should match the stored grid; a mismatch is
@@ -118,7 +118,7 @@ namespace Scheduling
                         t.SetNotes("");
                         t.SetLabel(Format.Text(TaskLabel.Unassigned));
                         t.SetBuilding(Format.Number(cs.MinRestHours));
-                        t.SetOrigin(Format.Number(tv / (double)TimeSpan.TicksPerMinute));
+                        t.SetOrigin(Format.Number(rest / (double)TimeSpan.TicksPerMinute));
                         t.SetKey("");
                         t.SetLimit(0);
 
