@@ -423,14 +423,14 @@ namespace BranchAndPrice
                     for (var d = 0; d < iterOne.ShiftIndices.Length; d++)
                     {
                         // Clear down the daily sections
-                        var offset1 = d * numOfCols;
-                        for (var col1 = 0; col1 < numOfCols; col1++)
+                        var dayOffset = d * numOfCols;
+                        for (var c = 0; c < numOfCols; c++)
                         {
-                            solOne[offset1 + col1] = (Rostering2.ConditionExpression.TriState)1;
+                            solOne[dayOffset + c] = (Rostering2.ConditionExpression.TriState)1;
                         }
                         // Set all overflow cells to zero
-                        var col2 = iterOne.ShiftIndices[d];
-                        solOne[offset1 + col2] = (Rostering2.ConditionExpression.TriState)0;
+                        var shiftIx = iterOne.ShiftIndices[d];
+                        solOne[dayOffset + shiftIx] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     id[pos] = true; // signal removed
                     curCount++;
@@ -459,15 +459,15 @@ namespace BranchAndPrice
                     for (var d = 0; d < iterData.ShiftIndices.Length; d++)
                     {
                         // Clear down the daily employee sections
-                        var offset1 = d * numOfCols;
-                        for (var col1 = 0; col1 < numOfCols; col1++)
+                        var dayOffset = d * numOfCols;
+                        for (var c = 0; c < numOfCols; c++)
                         {
-                            solOuter[offset1 + col1] = (Rostering2.ConditionExpression.TriState)1;
+                            solOuter[dayOffset + c] = (Rostering2.ConditionExpression.TriState)1;
                         }
 
                         // Set all overflow cells to zero
-                        var col2 = iterData.ShiftIndices[d];
-                        solOuter[offset1 + col2] = (Rostering2.ConditionExpression.TriState)0;
+                        var shiftIx = iterData.ShiftIndices[d];
+                        solOuter[dayOffset + shiftIx] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     initialFracSolution.Grid = changes;
 
@@ -527,14 +527,14 @@ namespace BranchAndPrice
                     for (var d = 0; d < iterRow.ShiftIndices.Length; d++)
                     {
                         // Clear down the daily sections
-                        var offset1 = d * numOfCols;
-                        for (var col1 = 0; col1 < numOfCols; col1++)
+                        var dayOffset = d * numOfCols;
+                        for (var c = 0; c < numOfCols; c++)
                         {
-                            solInner[offset1 + col1] = (Rostering2.ConditionExpression.TriState)1;
+                            solInner[dayOffset + c] = (Rostering2.ConditionExpression.TriState)1;
                         }
                         // Set all overflow cells to zero
-                        var col2 = iterRow.ShiftIndices[d];
-                        solInner[offset1 + col2] = (Rostering2.ConditionExpression.TriState)0;
+                        var shiftIx = iterRow.ShiftIndices[d];
+                        solInner[dayOffset + shiftIx] = (Rostering2.ConditionExpression.TriState)0;
                     }
                     id[employee] = true;
                     curCount++;
