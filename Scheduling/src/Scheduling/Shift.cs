@@ -52,19 +52,19 @@ namespace Scheduling {
         /// </summary>
         /// <param name="cp"></param>
         /// <param name="emp"></param>
-        /// <param name="emp2"></param>
+        /// <param name="day"></param>
         /// <param name="val"></param>
-        internal void SetValue(SchedulingPeriod cp, int emp, int emp2, double val) {
+        internal void SetValue(SchedulingPeriod cp, int emp, int day, double val) {
             if (this.dayValues == null) {
                 this.dayValues = new Dictionary<int, double[]>();
             }
             if (this.dayValues.TryGetValue(emp, out var array)) {
-                array[emp2] = val;
+                array[day] = val;
                 return;
             }
             double[] array2 = new double[cp.DayCount];
             // The other days of a new array stay 0.
-            array2[emp2] = val;
+            array2[day] = val;
             this.dayValues.Add(emp, array2);
         }
 
@@ -72,9 +72,9 @@ namespace Scheduling {
         /// Returns false only when the key was never set. An unset day of a known key returns true
         /// with 0.
         /// </summary>
-        internal bool TryGetValue(int emp, int emp2, out double val) {
+        internal bool TryGetValue(int emp, int day, out double val) {
             if (this.dayValues != null && this.dayValues.TryGetValue(emp, out var array)) {
-                val = array[emp2];
+                val = array[day];
                 return true;
             }
             val = 0;
