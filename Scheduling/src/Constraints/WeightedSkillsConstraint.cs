@@ -83,12 +83,12 @@ namespace Constraints
 			List<SessionRecord> items = new List<SessionRecord>();
 
 			// Cycle through shifts ...
-			int ts = sol.Definition.Period.DayCount;
+			int dayCount = sol.Definition.Period.DayCount;
 			// Scans every day and ignores the stored day costs, so the records come straight from
 			// the current chains.
-			for (int shiftDutyIndex = 0; shiftDutyIndex < ts; shiftDutyIndex++)
+			for (int day = 0; day < dayCount; day++)
 			{
-				List<TaskChain> shiftList = sol.DayChains[shiftDutyIndex];
+				List<TaskChain> shiftList = sol.DayChains[day];
 				for (int shiftIndex = 0; shiftIndex < shiftList.Count; shiftIndex++)
 				{
 					TaskChain shift = shiftList[shiftIndex];
@@ -105,9 +105,9 @@ namespace Constraints
 
 							// Generate a cost item
 							SessionRecord item = new SessionRecord();
-							item.SetIndex(shiftDutyIndex);
-							item.SetSequence(shiftDutyIndex);
-							item.SetDays(new int[] { shiftDutyIndex });
+							item.SetIndex(day);
+							item.SetSequence(day);
+							item.SetDays(new int[] { day });
 							item.SetWeight(cst);
 							item.SetCode("Constant");
 							item.SetLabel("Penalty for using skill " + skillDef.ResourceName);
@@ -138,9 +138,9 @@ namespace Constraints
 
 							// Generate a cost item
 							SessionRecord item = new SessionRecord();
-							item.SetIndex(shiftDutyIndex);
-							item.SetSequence(shiftDutyIndex);
-							item.SetDays(new int[] { shiftDutyIndex });
+							item.SetIndex(day);
+							item.SetSequence(day);
+							item.SetDays(new int[] { day });
 							item.SetWeight(cst);
 							item.SetCode("Constant");
 							item.SetLabel("Penalty for not using skill " + skillDef.ResourceName);
@@ -203,9 +203,9 @@ namespace Constraints
 			double cost = costs.TotalPenalty;
 
 			// Cycle through the shifts grouped by day
-			for (int shiftDutyIndex = startIndex; shiftDutyIndex <= endIndex; ++shiftDutyIndex)
+			for (int day = startIndex; day <= endIndex; ++day)
 			{
-				List<TaskChain> shiftList = sol.DayChains[shiftDutyIndex];
+				List<TaskChain> shiftList = sol.DayChains[day];
 				double newDayCost = 0.0;
 				for (int shiftIndex = 0; shiftIndex < shiftList.Count; shiftIndex++)
 				{
@@ -234,10 +234,10 @@ namespace Constraints
 				}
 
 				// Sum the day costs to find the schedule cost
-				cost -= (costs.DayPenalties[shiftDutyIndex] - newDayCost);
+				cost -= (costs.DayPenalties[day] - newDayCost);
 				if (forceApplyCostChanges)
 				{
-					costs.DayPenalties[shiftDutyIndex] = newDayCost;
+					costs.DayPenalties[day] = newDayCost;
 				}
 			}
 
