@@ -32,12 +32,12 @@ namespace Rostering2
      originalNumeric = numericNode;
 
      List<SchedulePattern> lsVarList = new List<SchedulePattern>();
-     List<SchedulePattern> lsVarList2 = new List<SchedulePattern>();
+     List<SchedulePattern> lsNumericVarList = new List<SchedulePattern>();
      List<Employee> lsFuncList = new List<Employee>();
      // Only the condition's patterns feed dimensions; the numeric patterns are kept apart in
      // numericVariables.
      conditionNode.CollectTerms(lsVarList);
-     currentNumeric.CollectTerms(lsVarList2);
+     currentNumeric.CollectTerms(lsNumericVarList);
 
      for (int i = 0; i < lsVarList.Count; i++)
      {
@@ -55,7 +55,7 @@ namespace Rostering2
      // Sorted by Id, so the order of dimensions does not depend on how the tree is laid out.
      lsFuncList.Sort(Employee.CompareById);
      variables = lsVarList.ToArray();
-     numericVariables = lsVarList2.ToArray();
+     numericVariables = lsNumericVarList.ToArray();
      dimensions = lsFuncList.ToArray();
 
      ParameterExpression roster;
