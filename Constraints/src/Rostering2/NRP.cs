@@ -697,10 +697,10 @@ namespace Rostering2
 		private static string DescribeLocation(ValidationEventArgs validationEventArg)
 		{
 			string str = "line ";
-			string str1 = validationEventArg.Exception.LineNumber.ToString();
-			string[] strArrays = new string[] { str, str1, ", pos ", null, null };
-			string str2 = validationEventArg.Exception.LinePosition.ToString();
-			strArrays[3] = str2;
+			string lineNumber = validationEventArg.Exception.LineNumber.ToString();
+			string[] strArrays = new string[] { str, lineNumber, ", pos ", null, null };
+			string linePosition = validationEventArg.Exception.LinePosition.ToString();
+			strArrays[3] = linePosition;
 			strArrays[4] = "";
 			return string.Concat(strArrays);
 		}
