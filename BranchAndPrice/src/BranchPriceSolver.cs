@@ -991,13 +991,13 @@ namespace BranchAndPrice
             internal int Employee;
             internal int SlotIndex;
             internal Column Column;
-            internal BranchCandidate (int emp, int col, double ov, double pov, Column pred)
+            internal BranchCandidate (int emp, int col, double fraction, double score, Column column)
             {
-                this.Fraction  = ov;
-                this.Score = pov;
+                this.Fraction  = fraction;
+                this.Score = score;
                 this.Employee  = emp;
                 this.SlotIndex  = col;
-                this.Column  = pred;
+                this.Column  = column;
             }
         }
     }
