@@ -192,7 +192,7 @@ namespace Scheduling
                 // violation count are reused in the else branch.
                 if (firstDay <= cs.EndDay)
                 {
-                    bool fail = false;
+                    bool restFound = false;
                     long vlr = 0;
                     double cval = 0;
                     int cvio = 0;
@@ -210,7 +210,7 @@ namespace Scheduling
                     // Days before EndDay are scanned in full; EndDay itself is handled separately
                     // below because only work starting before EndTime counts there.
                     int end = (cs.EndDay < schedulingPeriod.DayCount) ? cs.EndDay : schedulingPeriod.DayCount;
-                    for (int c = start; c < end && !fail; c++)
+                    for (int c = start; c < end && !restFound; c++)
                     {
                         List<TaskChain> sa = employee.DayChains[c];
                         if (sa.Count == 0) { continue; }
@@ -224,7 +224,7 @@ namespace Scheduling
                             ScheduleSolution.SortShiftsByStart(sa);
                         }
 
-                        for (int j = 0; j < sa.Count && !fail; j++)
+                        for (int j = 0; j < sa.Count && !restFound; j++)
                         {
                             TaskChain ss = sa[j];
                             if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index))
@@ -240,7 +240,7 @@ namespace Scheduling
                                 long s = ss.FirstStart - ac;
                                 if (s >= cs.Duration.Ticks)
                                 {
-                                    fail = true;
+                                    restFound = true;
                                     break;
                                 }
                                 if (s > vlr) { vlr = s; }
@@ -256,7 +256,7 @@ namespace Scheduling
                                     long s = w.Item.startTicks - ac;
                                     if (s >= cs.Duration.Ticks)
                                     {
-                                        fail = true;
+                                        restFound = true;
                                         break;
                                     }
                                     if (s > vlr) { vlr = s; }
@@ -270,7 +270,7 @@ namespace Scheduling
 
                     // Skipped when EndDay lies beyond the scheduling period, since there are no
                     // day chains to read.
-                    if (!fail && cs.EndDay < schedulingPeriod.DayCount && employee.DayChains[cs.EndDay].Count > 0)
+                    if (!restFound && cs.EndDay < schedulingPeriod.DayCount && employee.DayChains[cs.EndDay].Count > 0)
                     {
                         List<TaskChain> sa = employee.DayChains[cs.EndDay];
 
@@ -281,7 +281,7 @@ namespace Scheduling
                             ScheduleSolution.SortShiftsByStart(sa);
                         }
 
-                        for (int j = 0; j < sa.Count && !fail; j++)
+                        for (int j = 0; j < sa.Count && !restFound; j++)
                         {
                             TaskChain ss = sa[j];
                             if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index))
@@ -297,7 +297,7 @@ namespace Scheduling
                                     long s = sst - ac;
                                     if (s >= cs.Duration.Ticks)
                                     {
-                                        fail = true;
+                                        restFound = true;
                                         break;
                                     }
                                     if (s > vlr) { vlr = s; }
@@ -317,7 +317,7 @@ namespace Scheduling
                                     long s = sz - ac;
                                     if (s >= cs.Duration.Ticks)
                                     {
-                                        fail = true;
+                                        restFound = true;
                                         break;
                                     }
                                     if (s > vlr) { vlr = s; }
@@ -329,14 +329,14 @@ namespace Scheduling
                         }
                     }
 
-                    if (!fail)
+                    if (!restFound)
                     {
                         // Also counts the rest from the last work end up to EndTime, for example
                         // EndTime 18:00 and ac 10:00 give an 8 hour final gap.
                         long le = cs.EndTime.Ticks - ac;
                         if (le >= cs.Duration.Ticks)
                         {
-                            fail = true;
+                            restFound = true;
                         }
                         else
                         {
@@ -362,7 +362,7 @@ namespace Scheduling
                         b.ViolationCounts[pd] = cvio;
                         // Storing Duration on success lets reports and violations treat any value
                         // below Duration as a shortfall.
-                        b.RestTicks[pd] = fail ? cs.Duration.Ticks : vlr;
+                        b.RestTicks[pd] = restFound ? cs.Duration.Ticks : vlr;
                     }
                 }
                 else
