@@ -186,7 +186,7 @@ namespace Scheduling
 
                 // When set, each linked time block in a chain is checked on its own, so gaps
                 // between blocks inside one shift also count as rest.
-                bool hc = cs.UsesLinkedTasks;
+                bool usesLinkedTasks = cs.UsesLinkedTasks;
 
                 // Periods ending before firstDay cannot change, so their stored penalty and
                 // violation count are reused in the else branch.
@@ -200,10 +200,10 @@ namespace Scheduling
                     // last work before StartDay, so work running into the window shortens the
                     // first gap.
                     long ac = cs.StartTime.Ticks;
-                    long ac1 = employee.GetLastWorkEnd(cs.StartDay, cs.AllowedShiftTypes);
-                    if (ac1 > ac)
+                    long lastWorkEnd = employee.GetLastWorkEnd(cs.StartDay, cs.AllowedShiftTypes);
+                    if (lastWorkEnd > ac)
                     {
-                        ac = ac1;
+                        ac = lastWorkEnd;
                     }
 
                     int start = (cs.StartDay >= 0) ? cs.StartDay : 0;
@@ -226,18 +226,18 @@ namespace Scheduling
 
                         for (int j = 0; j < sa.Count && !restFound; j++)
                         {
-                            TaskChain ss = sa[j];
-                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index))
+                            TaskChain chain = sa[j];
+                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(chain).Index))
                             {
                                 continue; // ignore shift, as it is a rest shift
                             }
 
-                            if (!hc)
+                            if (!usesLinkedTasks)
                             {
                                 // The gap is the time from the latest work end seen so far to this
                                 // shift's start; reaching Duration means the rest rule is met and
                                 // scanning stops.
-                                long s = ss.FirstStart - ac;
+                                long s = chain.FirstStart - ac;
                                 if (s >= cs.Duration.Ticks)
                                 {
                                     restFound = true;
@@ -246,11 +246,11 @@ namespace Scheduling
                                 if (s > vlr) { vlr = s; }
                                 // ac only moves forward, so overlapping or nested shifts never
                                 // shorten the next gap.
-                                if (ss.LastEnd > ac) { ac = ss.LastEnd; }
+                                if (chain.LastEnd > ac) { ac = chain.LastEnd; }
                             }
                             else
                             {
-                                Node<TimeBlock> w = ss.FirstNode;
+                                Node<TimeBlock> w = chain.FirstNode;
                                 do
                                 {
                                     long s = w.Item.startTicks - ac;
@@ -283,15 +283,15 @@ namespace Scheduling
 
                         for (int j = 0; j < sa.Count && !restFound; j++)
                         {
-                            TaskChain ss = sa[j];
-                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(ss).Index))
+                            TaskChain chain = sa[j];
+                            if (cs.AllowedShiftTypes != null && cs.AllowedShiftTypes.Contains(employee.Solution.ResolveShift(chain).Index))
                             {
                                 continue; // ignore shift, as it is a rest shift
                             }
 
-                            if (!hc)
+                            if (!usesLinkedTasks)
                             {
-                                long sst = ss.FirstStart;
+                                long sst = chain.FirstStart;
                                 if (sst < cs.EndTime.Ticks)
                                 {
                                     long s = sst - ac;
@@ -301,20 +301,20 @@ namespace Scheduling
                                         break;
                                     }
                                     if (s > vlr) { vlr = s; }
-                                    if (ss.LastEnd > ac) { ac = ss.LastEnd; }
+                                    if (chain.LastEnd > ac) { ac = chain.LastEnd; }
                                 }
                             }
                             else
                             {
-                                Node<TimeBlock> w = ss.FirstNode;
+                                Node<TimeBlock> w = chain.FirstNode;
                                 do
                                 {
-                                    long sz = w.Item.startTicks;
+                                    long blockStart = w.Item.startTicks;
                                     // Blocks are assumed to be in start order, so the first block
                                     // at or after EndTime ends the scan for this chain.
-                                    if (sz >= cs.EndTime.Ticks) { break; }
+                                    if (blockStart >= cs.EndTime.Ticks) { break; }
 
-                                    long s = sz - ac;
+                                    long s = blockStart - ac;
                                     if (s >= cs.Duration.Ticks)
                                     {
                                         restFound = true;
@@ -333,14 +333,14 @@ namespace Scheduling
                     {
                         // Also counts the rest from the last work end up to EndTime, for example
                         // EndTime 18:00 and ac 10:00 give an 8 hour final gap.
-                        long le = cs.EndTime.Ticks - ac;
-                        if (le >= cs.Duration.Ticks)
+                        long finalGap = cs.EndTime.Ticks - ac;
+                        if (finalGap >= cs.Duration.Ticks)
                         {
                             restFound = true;
                         }
                         else
                         {
-                            if (le > vlr) { vlr = le; }
+                            if (finalGap > vlr) { vlr = finalGap; }
 
                             // The penalty is based on the shortfall in minutes, for example
                             // Duration 11 hours and best gap 9 hours give 120.
