@@ -674,14 +674,14 @@ namespace Scheduling {
             // A new stamp so ComputeDelta later sees every group as not yet visited.
             stamp++;
             this.GroupPenalty = 0;
-            RuleTemplate[] j = this.Problem.WorkPeriods;
-            for (int i = 0; i < j.Length; i++) {
-                var k = j[i];
-                double v = TermValue(k);
+            RuleTemplate[] periods = this.Problem.WorkPeriods;
+            for (int i = 0; i < periods.Length; i++) {
+                var period = periods[i];
+                double v = TermValue(period);
                 this.GroupPenalty = this.GroupPenalty + v;
-                GroupState j1 = groupStates[i];
-                j1.Cost = v;
-                j1.Stamp = stamp;
+                GroupState state = groupStates[i];
+                state.Cost = v;
+                state.Stamp = stamp;
             }
         }
 
