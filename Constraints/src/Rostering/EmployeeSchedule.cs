@@ -588,9 +588,9 @@ namespace Rostering {
       // Otherwise the new shift must be compatible with every shift already on the day; with no
       // compatibility table the addition is refused.
       if (Person.Constraints.CompatibilityReady) {
-        bool[] _value = Person.Constraints.Compatibility[shift];
+        bool[] compatible = Person.Constraints.Compatibility[shift];
         for (int end = t + qty_shifts, j = t; j < end; j++) {
-          if (AssignedFlags[j] && !_value[j - t]) {
+          if (AssignedFlags[j] && !compatible[j - t]) {
             return false;
           }
         }
@@ -638,12 +638,12 @@ namespace Rostering {
         int t = day * qty_shifts;
         for (int end = t + qty_shifts, x = t; x < end; x++) {
           if (AssignedFlags[x]) {
-            int s1 = x - t;
-            bool[] _value = Person.Constraints.Compatibility[s1];
+            int shift = x - t;
+            bool[] compatible = Person.Constraints.Compatibility[shift];
             // Only pairs with i after x are checked, so each pair of shifts is tested once using
             // the lower shift's compatibility row.
             for (int i = x + 1; i < end; i++) {
-              if (AssignedFlags[i] && !_value[i - t]) {
+              if (AssignedFlags[i] && !compatible[i - t]) {
                 return false;
               }
             }
