@@ -158,7 +158,7 @@ namespace Scheduling
             {
                 MinRestTimeMultiPeriodParams cs = csa[pd];
 
-                int c1 = firstDay;
+                int recheckFrom = firstDay;
                 int vioIdx = 0;
                 // Walks back up to RequiredPeriodCount working days before firstDay, because a
                 // change in range can alter whether those earlier days meet the rule.
@@ -174,7 +174,7 @@ namespace Scheduling
                         continue;	// ignore shift, as it is a rest shift
                     }
 
-                    c1 = c;
+                    recheckFrom = c;
 
                     if (++vioIdx == cs.RequiredPeriodCount)
                     {
@@ -182,7 +182,7 @@ namespace Scheduling
                     }
                 }
 
-                for (int c = c1; c <= lastDay; c++)
+                for (int c = recheckFrom; c <= lastDay; c++)
                 {
                     long s = employee.GetRestWindow(c, cs.RestShiftTypes, cs.AppliesToShifts).Item2;
 
@@ -222,13 +222,13 @@ namespace Scheduling
 
             // When store is false, the stored count stays unchanged and only the projected total
             // is returned.
-            int vio1 = bds.ViolationCount + vio;
+            int violations = bds.ViolationCount + vio;
             if (store)
             {
-                bds.ViolationCount = vio1;
+                bds.ViolationCount = violations;
             }
 
-            return new ComputeResult(0, vio1, false);
+            return new ComputeResult(0, violations, false);
         }
 
         /// <summary>
