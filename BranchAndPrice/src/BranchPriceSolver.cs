@@ -957,14 +957,14 @@ namespace BranchAndPrice
         public void AddProgressHandler(EventHandler<Rostering.RosterEventArgs> value)
         {
             EventHandler<Rostering.RosterEventArgs> eventHandler = this.progressHandler;
-            EventHandler<Rostering.RosterEventArgs> eventHandler2;
+            EventHandler<Rostering.RosterEventArgs> expected;
             do
             {
-                eventHandler2 = eventHandler;
-                EventHandler<Rostering.RosterEventArgs> value2 = (EventHandler<Rostering.RosterEventArgs>)System.Delegate.Combine(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<Rostering.RosterEventArgs>>(ref this.progressHandler, value2, eventHandler2);
+                expected = eventHandler;
+                EventHandler<Rostering.RosterEventArgs> updated = (EventHandler<Rostering.RosterEventArgs>)System.Delegate.Combine(expected, value);
+                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<Rostering.RosterEventArgs>>(ref this.progressHandler, updated, expected);
             }
-            while (eventHandler != eventHandler2);
+            while (eventHandler != expected);
         }
 
         /// <summary>
@@ -973,14 +973,14 @@ namespace BranchAndPrice
         public void RemoveProgressHandler(EventHandler<Rostering.RosterEventArgs> value)
         {
             EventHandler<Rostering.RosterEventArgs> eventHandler = this.progressHandler;
-            EventHandler<Rostering.RosterEventArgs> eventHandler2;
+            EventHandler<Rostering.RosterEventArgs> expected;
             do
             {
-                eventHandler2 = eventHandler;
-                EventHandler<Rostering.RosterEventArgs> value2 = (EventHandler<Rostering.RosterEventArgs>)System.Delegate.Remove(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<Rostering.RosterEventArgs>>(ref this.progressHandler, value2, eventHandler2);
+                expected = eventHandler;
+                EventHandler<Rostering.RosterEventArgs> updated = (EventHandler<Rostering.RosterEventArgs>)System.Delegate.Remove(expected, value);
+                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<Rostering.RosterEventArgs>>(ref this.progressHandler, updated, expected);
             }
-            while (eventHandler != eventHandler2);
+            while (eventHandler != expected);
         }
 
         // Internal class for holding information needed to calc overflows...
