@@ -1258,7 +1258,7 @@ namespace Candidates
 
         /// <summary>
         /// Greedy construction visits the open tasks in random order. A task is open if it is
-        /// unlocked, or locked with priority 0, and unassigned. Unlocked tasks go to the best or
+        /// unlocked, or locked at link position 0, and unassigned. Unlocked tasks go to the best or
         /// the first fitting employee. Locked ones are placed as a whole crew block through their
         /// group. A placement is committed only if it improves the current penalty and violations.
         /// </summary>
@@ -1269,7 +1269,7 @@ namespace Candidates
             for (int t = 0; t < problem.Tasks.Length; t++)
             {
                 TimeBlock task = problem.Tasks[t];
-                if ((!task.IsLocked || task.GetPriority == 0) && !solution.IsAssigned(task.Rank))
+                if ((!task.IsLocked || task.LinkPosition == 0) && !solution.IsAssigned(task.Rank))
                     open.Add(task);
             }
             Shuffle(open, random);

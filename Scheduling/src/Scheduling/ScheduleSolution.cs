@@ -620,9 +620,9 @@ namespace Scheduling {
             this.UnassignedHours = this.UnassignedHours - task.GetCost;
             this.AssignedHours = this.AssignedHours + task.GetWeight;
             emp.TaskCount++;
-            // A locked task with priority 0 marks its crew on every index in the crew's range.
+            // A locked task at link position 0 marks its crew on every index in the crew's range.
             // UnassignTask clears the same range.
-            if (task.IsLocked && task.GetPriority == 0) {
+            if (task.IsLocked && task.LinkPosition == 0) {
                 for (int i = task.GetCrew.StartPeriod; i <= task.GetCrew.EndPeriod; i++) { emp.FixedChains[i] = task.GetCrew; }
             }
         }
@@ -634,7 +634,7 @@ namespace Scheduling {
             this.UnassignedHours = this.UnassignedHours + task.GetCost;
             this.AssignedHours = this.AssignedHours - task.GetWeight;
             emp.TaskCount--;
-            if (task.IsLocked && task.GetPriority == 0) {
+            if (task.IsLocked && task.LinkPosition == 0) {
                 for (int i = task.GetCrew.StartPeriod; i <= task.GetCrew.EndPeriod; i++) { emp.FixedChains[i] = null; }
             }
         }

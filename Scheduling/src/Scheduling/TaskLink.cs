@@ -30,7 +30,7 @@ namespace Scheduling {
             for (int position = 0; position < blocks.Count; position++) {
                 TimeBlock block = blocks[position];
                 block.GetCrew = this;
-                block.GetPriority = position;
+                block.LinkPosition = position;
             }
 
             // blocks[0] requires at least one block; an empty list throws here after the earlier

@@ -66,12 +66,12 @@ namespace Scheduling {
             set { this.crew = value; }
         }
         /// <summary>
-        /// -1 is the initial priority.
+        /// -1 is the initial position.
         /// </summary>
-        private int priority = -1;
-        internal int GetPriority {
-            get { return this.priority; }
-            set { this.priority = value; }
+        private int linkPosition = -1;
+        internal int LinkPosition {
+            get { return this.linkPosition; }
+            set { this.linkPosition = value; }
         }
         internal TimeBlock(System.DateTime start, System.DateTime end) {
             this.startTicks = start.Ticks;
