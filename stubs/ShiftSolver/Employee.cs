@@ -1,4 +1,4 @@
-// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): an employee,
+// Stand-in for the ShiftSolver engine: an employee,
 // the contract rules the stand-in models, and the rule checks the application's shift editor asks.
 namespace D
 {

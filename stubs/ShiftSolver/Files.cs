@@ -1,4 +1,4 @@
-// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): its own
+// Stand-in for the ShiftSolver engine: its own
 // plain XML problem and solution files, their readers and writer, and its log.
 //
 // Problem (all times of day HH:mm; From/To/Start are slots of the day, lengths in slots):

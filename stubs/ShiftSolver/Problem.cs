@@ -1,4 +1,4 @@
-// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): the problem
+// Stand-in for the ShiftSolver engine: the problem
 // model that the application reads through its D.* names: days cut into time slots (columns),
 // tasks (activities), shift types, skills, employees with their contract rules, cover requirements.
 using System.Text;

@@ -1,4 +1,4 @@
-// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): a roster
+// Stand-in for the ShiftSolver engine: a roster
 // (solution) over a problem: one line per employee holding the task of every slot and the shifts of
 // every day, the cover counts, and the penalty.
 namespace D

@@ -1,4 +1,4 @@
-// Stand-in for the ShiftSolver engine (the engine is in no part of the first commit): the penalty
+// Stand-in for the ShiftSolver engine: the penalty
 // rules, the violation lists, a greedy solver, and the comparison of two rosters.
 using System.Text;
 
