@@ -113,16 +113,16 @@ namespace D
         public RosterDataSet GetDataSet() => dataSet;
 
         /// <summary>The roster's total penalty.</summary>
-        public double b() => dataSet.Score();
+        public double GetPenalty() => dataSet.Score();
 
         /// <summary>Ids of the employees.</summary>
-        public string[] E() => dataSet.RuleSets.Select(r => r.Flags.vi).ToArray();
+        public string[] GetEmployeeIds() => dataSet.RuleSets.Select(r => r.Flags.vi).ToArray();
 
         /// <summary>An employee's violations, grouped by rule.</summary>
-        public DG c(string employeeId) => c(employeeId, null);
+        public DG GetEmployeeViolations(string employeeId) => GetEmployeeViolations(employeeId, null);
 
         /// <summary>An employee's violations that the employee of the same id in another roster (null: none) does not have, grouped by rule.</summary>
-        internal DG c(string employeeId, SolverInput other)
+        internal DG GetEmployeeViolations(string employeeId, SolverInput other)
         {
             RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.vi == employeeId);
             List<Violation> others = match == null ? new List<Violation>() : Violations.Employee(match);
@@ -131,10 +131,10 @@ namespace D
         }
 
         /// <summary>The violations that are no one employee's: cover.</summary>
-        public Dg[] e() => e(null);
+        public Dg[] GetCoverViolations() => GetCoverViolations(null);
 
         /// <summary>The cover violations that another roster (null: none) does not have.</summary>
-        internal Dg[] e(SolverInput other)
+        internal Dg[] GetCoverViolations(SolverInput other)
         {
             List<Violation> others = other == null ? new List<Violation>() : Violations.Cover(other.dataSet);
             return Violations.Cover(dataSet).Where(v => !others.Contains(v)).Select(v => new Dg(v)).ToArray();
@@ -425,10 +425,10 @@ namespace D
                         result.Uu.Add(new Dh(ruleSet.Flags.vi, days.G(day), before, after));
                 }
             }
-            result.UU = second.E().Select(id => second.c(id, first)).ToArray();
-            result.UT = second.e(first);
-            result.Ut = first.E().Select(id => first.c(id, second)).ToArray();
-            result.Us = first.e(second);
+            result.UU = second.GetEmployeeIds().Select(id => second.GetEmployeeViolations(id, first)).ToArray();
+            result.UT = second.GetCoverViolations(first);
+            result.Ut = first.GetEmployeeIds().Select(id => first.GetEmployeeViolations(id, second)).ToArray();
+            result.Us = first.GetCoverViolations(second);
             return result;
         }
 

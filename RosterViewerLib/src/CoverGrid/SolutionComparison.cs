@@ -296,7 +296,7 @@ namespace CoverGrid
             SimpleFrameworkElement secondViolations = CreateReadOnlyTable(BuildViolationsTable(differences.Ut, differences.Us, -1).tableDataSource);
 
             // The value passed is right minus left, that is, current minus recorded.
-            SolutionDifferencesWindow splitForm = new(parent, right.b() - left.b(), shiftChanges, firstViolations, secondViolations)
+            SolutionDifferencesWindow splitForm = new(parent, right.GetPenalty() - left.GetPenalty(), shiftChanges, firstViolations, secondViolations)
             {
                 WindowSize = new SSize(Math.Max(10, parent.Container.Width - 100), Math.Max(10, parent.Container.Height - 100))
             };
@@ -472,10 +472,10 @@ namespace CoverGrid
             double totalPenalty = 0;
             StringBuilder summary = new StringBuilder();
             Dictionary<string, double> penaltyByLabel = new Dictionary<string, double>();
-            string[] employeeIds = solverInput.E();
+            string[] employeeIds = solverInput.GetEmployeeIds();
             foreach (string employeeId in employeeIds)
             {
-                DG lineAndViolations = solverInput.c(employeeId);
+                DG lineAndViolations = solverInput.GetEmployeeViolations(employeeId);
                 foreach (Df coverViolations in lineAndViolations.D())
                 {
                     foreach (DH coverViolation in coverViolations.b())
@@ -539,11 +539,11 @@ namespace CoverGrid
             // reflects the schedule as it is now.
             violationsItem.ClearChildren();
             SolverInput solverInput = new SolverInput(Reset().GetSolver().Schedule);
-            string[] employeeIds = solverInput.E();
+            string[] employeeIds = solverInput.GetEmployeeIds();
             DG[] employeeViolations = new DG[employeeIds.Length];
             for (int i = 0; i < employeeIds.Length; i++)
-                employeeViolations[i] = solverInput.c(employeeIds[i]);
-            Dg[] otherViolations = solverInput.e();
+                employeeViolations[i] = solverInput.GetEmployeeViolations(employeeIds[i]);
+            Dg[] otherViolations = solverInput.GetCoverViolations();
             // The limit applies only to the 'Other' violations. Employee violations are always
             // listed in full.
             int maxOtherViolations = 10000;

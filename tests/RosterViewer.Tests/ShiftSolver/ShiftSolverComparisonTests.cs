@@ -92,8 +92,8 @@ namespace RosterViewer.Tests.ShiftSolverFiles
             SolverInput longShift = new SolverInput(ShiftFiles.Load(ShiftFiles.OneLongShift));
             SolverInput empty = new SolverInput(ShiftFiles.Load(ShiftFiles.Empty));
 
-            TextTableDataSource employees = SolutionComparison.BuildViolationsTable(longShift.E().Select(longShift.c), longShift.e(), -1).tableDataSource;
-            TextTableDataSource cover = SolutionComparison.BuildViolationsTable(empty.E().Select(empty.c), empty.e(), -1).tableDataSource;
+            TextTableDataSource employees = SolutionComparison.BuildViolationsTable(longShift.GetEmployeeIds().Select(longShift.GetEmployeeViolations), longShift.GetCoverViolations(), -1).tableDataSource;
+            TextTableDataSource cover = SolutionComparison.BuildViolationsTable(empty.GetEmployeeIds().Select(empty.GetEmployeeViolations), empty.GetCoverViolations(), -1).tableDataSource;
 
             Assert.Equal(1, employees.bodyRowSet.RowCount);
             Assert.Equal("E1", ShiftFiles.Cell(employees, 0, 0));
@@ -114,7 +114,7 @@ namespace RosterViewer.Tests.ShiftSolverFiles
         {
             SolverInput empty = new SolverInput(ShiftFiles.Load(ShiftFiles.Empty));
 
-            (TextTableDataSource table, bool hasMore) = SolutionComparison.BuildViolationsTable(empty.E().Select(empty.c), empty.e(), maxRows);
+            (TextTableDataSource table, bool hasMore) = SolutionComparison.BuildViolationsTable(empty.GetEmployeeIds().Select(empty.GetEmployeeViolations), empty.GetCoverViolations(), maxRows);
 
             Assert.Equal(rows, table.bodyRowSet.RowCount);
             Assert.Equal(more, hasMore);
