@@ -119,15 +119,15 @@ namespace D
         public string[] GetEmployeeIds() => dataSet.RuleSets.Select(r => r.Flags.vi).ToArray();
 
         /// <summary>An employee's violations, grouped by rule.</summary>
-        public DG GetEmployeeViolations(string employeeId) => GetEmployeeViolations(employeeId, null);
+        public EmployeeViolations GetEmployeeViolations(string employeeId) => GetEmployeeViolations(employeeId, null);
 
         /// <summary>An employee's violations that the employee of the same id in another roster (null: none) does not have, grouped by rule.</summary>
-        internal DG GetEmployeeViolations(string employeeId, SolverInput other)
+        internal EmployeeViolations GetEmployeeViolations(string employeeId, SolverInput other)
         {
             RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.vi == employeeId);
             List<Violation> others = match == null ? new List<Violation>() : Violations.Employee(match);
             Df[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new Df(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
-            return new DG(employeeId, groups);
+            return new EmployeeViolations(employeeId, groups);
         }
 
         /// <summary>The violations that are no one employee's: cover.</summary>
@@ -142,20 +142,20 @@ namespace D
     }
 
     /// <summary>An employee's violations.</summary>
-    public class DG
+    public class EmployeeViolations
     {
         private readonly string employee;
         private readonly Df[] groups;
 
-        internal DG(string employee, Df[] groups)
+        internal EmployeeViolations(string employee, Df[] groups)
         {
             this.employee = employee;
             this.groups = groups;
         }
 
-        public string a() => employee;
+        public string EmployeeId() => employee;
 
-        public Df[] D() => groups;
+        public Df[] ByRule() => groups;
     }
 
     /// <summary>An employee's violations of one rule.</summary>
@@ -377,10 +377,10 @@ namespace D
         /// <summary>Days whose shift differs.</summary>
         public List<Dh> Uu = new List<Dh>();
         /// <summary>Violations added: those of the second roster that the first does not have (employees, cover).</summary>
-        public DG[] UU;
+        public EmployeeViolations[] UU;
         public Dg[] UT;
         /// <summary>Violations removed: those of the first roster that the second does not have (employees, cover).</summary>
-        public DG[] Ut;
+        public EmployeeViolations[] Ut;
         public Dg[] Us;
     }
 

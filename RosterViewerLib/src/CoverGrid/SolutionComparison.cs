@@ -475,8 +475,8 @@ namespace CoverGrid
             string[] employeeIds = solverInput.GetEmployeeIds();
             foreach (string employeeId in employeeIds)
             {
-                DG lineAndViolations = solverInput.GetEmployeeViolations(employeeId);
-                foreach (Df coverViolations in lineAndViolations.D())
+                EmployeeViolations lineAndViolations = solverInput.GetEmployeeViolations(employeeId);
+                foreach (Df coverViolations in lineAndViolations.ByRule())
                 {
                     foreach (DH coverViolation in coverViolations.b())
                     {
@@ -540,7 +540,7 @@ namespace CoverGrid
             violationsItem.ClearChildren();
             SolverInput solverInput = new SolverInput(Reset().GetSolver().Schedule);
             string[] employeeIds = solverInput.GetEmployeeIds();
-            DG[] employeeViolations = new DG[employeeIds.Length];
+            EmployeeViolations[] employeeViolations = new EmployeeViolations[employeeIds.Length];
             for (int i = 0; i < employeeIds.Length; i++)
                 employeeViolations[i] = solverInput.GetEmployeeViolations(employeeIds[i]);
             Dg[] otherViolations = solverInput.GetCoverViolations();
@@ -554,7 +554,7 @@ namespace CoverGrid
             violationsItem.AddChild(violationsGrid);
         }
 
-        internal static (TextTableDataSource tableDataSource, bool more) BuildViolationsTable(IEnumerable<DG> employeeViolations, IEnumerable<Dg> otherViolations, int maxRows = -1)
+        internal static (TextTableDataSource tableDataSource, bool more) BuildViolationsTable(IEnumerable<EmployeeViolations> employeeViolations, IEnumerable<Dg> otherViolations, int maxRows = -1)
         {
             TableColumn[] columns = [new TableColumn("Employee(s)", 90, 0)
                         , new TableColumn("Constraint ID", 115, 0)
@@ -575,14 +575,14 @@ namespace CoverGrid
             TextTableDataSource ds = new TextTableDataSource(columns);
             foreach (var lineAndViolations in employeeViolations)
             {
-                for (int lineTypeIndex = 0; lineTypeIndex < lineAndViolations.D().Length; lineTypeIndex++)
+                for (int lineTypeIndex = 0; lineTypeIndex < lineAndViolations.ByRule().Length; lineTypeIndex++)
                 {
-                    Df coverViolations = lineAndViolations.D()[lineTypeIndex];
+                    Df coverViolations = lineAndViolations.ByRule()[lineTypeIndex];
                     for (int violationIndex = 0; violationIndex < coverViolations.b().Length; violationIndex++)
                     {
                         DH coverViolation = coverViolations.b()[violationIndex];
                         // A single day shows as "Day 3". A span shows as, for example, "Days 3-5".
-                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.a()), new(coverViolations.a()), new(RosterViewerWindow.FormatNumber(coverViolations.B())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.FormatNumber(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
+                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(coverViolations.a()), new(RosterViewerWindow.FormatNumber(coverViolations.B())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.FormatNumber(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
                     }
                 }
             }
