@@ -126,7 +126,7 @@ namespace D
         {
             RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.vi == employeeId);
             List<Violation> others = match == null ? new List<Violation>() : Violations.Employee(match);
-            Df[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new Df(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
+            RuleViolations[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new RuleViolations(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
             return new EmployeeViolations(employeeId, groups);
         }
 
@@ -145,9 +145,9 @@ namespace D
     public class EmployeeViolations
     {
         private readonly string employee;
-        private readonly Df[] groups;
+        private readonly RuleViolations[] groups;
 
-        internal EmployeeViolations(string employee, Df[] groups)
+        internal EmployeeViolations(string employee, RuleViolations[] groups)
         {
             this.employee = employee;
             this.groups = groups;
@@ -155,27 +155,27 @@ namespace D
 
         public string EmployeeId() => employee;
 
-        public Df[] ByRule() => groups;
+        public RuleViolations[] ByRule() => groups;
     }
 
     /// <summary>An employee's violations of one rule.</summary>
-    public class Df
+    public class RuleViolations
     {
         private readonly string id;
         private readonly DH[] violations;
 
-        internal Df(string id, DH[] violations)
+        internal RuleViolations(string id, DH[] violations)
         {
             this.id = id;
             this.violations = violations;
         }
 
-        public string a() => id;
+        public string ConstraintId() => id;
 
         /// <summary>Total penalty.</summary>
-        public double B() => violations.Sum(v => v.e());
+        public double Penalty() => violations.Sum(v => v.e());
 
-        public DH[] b() => violations;
+        public DH[] Violations() => violations;
     }
 
     /// <summary>One violation of an employee rule.</summary>

@@ -476,9 +476,9 @@ namespace CoverGrid
             foreach (string employeeId in employeeIds)
             {
                 EmployeeViolations lineAndViolations = solverInput.GetEmployeeViolations(employeeId);
-                foreach (Df coverViolations in lineAndViolations.ByRule())
+                foreach (RuleViolations coverViolations in lineAndViolations.ByRule())
                 {
-                    foreach (DH coverViolation in coverViolations.b())
+                    foreach (DH coverViolation in coverViolations.Violations())
                     {
                         // Only violations whose label starts with the prefix are counted. The
                         // prefix is stripped, and penalties are summed per remaining label.
@@ -577,12 +577,12 @@ namespace CoverGrid
             {
                 for (int lineTypeIndex = 0; lineTypeIndex < lineAndViolations.ByRule().Length; lineTypeIndex++)
                 {
-                    Df coverViolations = lineAndViolations.ByRule()[lineTypeIndex];
-                    for (int violationIndex = 0; violationIndex < coverViolations.b().Length; violationIndex++)
+                    RuleViolations coverViolations = lineAndViolations.ByRule()[lineTypeIndex];
+                    for (int violationIndex = 0; violationIndex < coverViolations.Violations().Length; violationIndex++)
                     {
-                        DH coverViolation = coverViolations.b()[violationIndex];
+                        DH coverViolation = coverViolations.Violations()[violationIndex];
                         // A single day shows as "Day 3". A span shows as, for example, "Days 3-5".
-                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(coverViolations.a()), new(RosterViewerWindow.FormatNumber(coverViolations.B())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.FormatNumber(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
+                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(coverViolations.ConstraintId()), new(RosterViewerWindow.FormatNumber(coverViolations.Penalty())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.FormatNumber(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
                     }
                 }
             }
