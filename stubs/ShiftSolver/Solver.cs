@@ -126,7 +126,7 @@ namespace D
         {
             RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.vi == employeeId);
             List<Violation> others = match == null ? new List<Violation>() : Violations.Employee(match);
-            RuleViolations[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new RuleViolations(g.Key, g.Select(v => new DH(v)).ToArray())).ToArray();
+            RuleViolations[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new RuleViolations(g.Key, g.Select(v => new EmployeeViolation(v)).ToArray())).ToArray();
             return new EmployeeViolations(employeeId, groups);
         }
 
@@ -162,9 +162,9 @@ namespace D
     public class RuleViolations
     {
         private readonly string id;
-        private readonly DH[] violations;
+        private readonly EmployeeViolation[] violations;
 
-        internal RuleViolations(string id, DH[] violations)
+        internal RuleViolations(string id, EmployeeViolation[] violations)
         {
             this.id = id;
             this.violations = violations;
@@ -173,29 +173,29 @@ namespace D
         public string ConstraintId() => id;
 
         /// <summary>Total penalty.</summary>
-        public double Penalty() => violations.Sum(v => v.e());
+        public double Penalty() => violations.Sum(v => v.Penalty());
 
-        public DH[] Violations() => violations;
+        public EmployeeViolation[] Violations() => violations;
     }
 
     /// <summary>One violation of an employee rule.</summary>
-    public class DH
+    public class EmployeeViolation
     {
         private readonly Violation v;
 
-        internal DH(Violation v) => this.v = v;
+        internal EmployeeViolation(Violation v) => this.v = v;
 
         /// <summary>First and last day.</summary>
-        public int A() => v.FirstDay;
-        public int a() => v.LastDay;
-        public double e() => v.Penalty;
-        public string c() => v.MinMax;
-        public string D() => v.Target.ToString();
-        public string d() => v.Provided.ToString();
-        public string E() => v.Unit;
-        public double b() => v.Weight;
-        public string B() => v.Function.ToString();
-        public string C() => v.Label;
+        public int FirstDay() => v.FirstDay;
+        public int LastDay() => v.LastDay;
+        public double Penalty() => v.Penalty;
+        public string MinMax() => v.MinMax;
+        public string Target() => v.Target.ToString();
+        public string Provided() => v.Provided.ToString();
+        public string Unit() => v.Unit;
+        public double Weight() => v.Weight;
+        public string Function() => v.Function.ToString();
+        public string Label() => v.Label;
     }
 
     /// <summary>One cover violation.</summary>

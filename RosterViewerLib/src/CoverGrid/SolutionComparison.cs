@@ -478,18 +478,18 @@ namespace CoverGrid
                 EmployeeViolations lineAndViolations = solverInput.GetEmployeeViolations(employeeId);
                 foreach (RuleViolations coverViolations in lineAndViolations.ByRule())
                 {
-                    foreach (DH coverViolation in coverViolations.Violations())
+                    foreach (EmployeeViolation coverViolation in coverViolations.Violations())
                     {
                         // Only violations whose label starts with the prefix are counted. The
                         // prefix is stripped, and penalties are summed per remaining label.
-                        if (!coverViolation.C().StartsWith(labelPrefix))
+                        if (!coverViolation.Label().StartsWith(labelPrefix))
                             continue;
-                        totalPenalty += coverViolation.e();
-                        string label = coverViolation.C().Substring(labelPrefix.Length);
+                        totalPenalty += coverViolation.Penalty();
+                        string label = coverViolation.Label().Substring(labelPrefix.Length);
                         if (penaltyByLabel.ContainsKey(label))
-                            penaltyByLabel[label] += coverViolation.e();
+                            penaltyByLabel[label] += coverViolation.Penalty();
                         else
-                            penaltyByLabel.Add(label, coverViolation.e());
+                            penaltyByLabel.Add(label, coverViolation.Penalty());
                     }
                 }
             }
@@ -580,9 +580,9 @@ namespace CoverGrid
                     RuleViolations coverViolations = lineAndViolations.ByRule()[lineTypeIndex];
                     for (int violationIndex = 0; violationIndex < coverViolations.Violations().Length; violationIndex++)
                     {
-                        DH coverViolation = coverViolations.Violations()[violationIndex];
+                        EmployeeViolation coverViolation = coverViolations.Violations()[violationIndex];
                         // A single day shows as "Day 3". A span shows as, for example, "Days 3-5".
-                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(coverViolations.ConstraintId()), new(RosterViewerWindow.FormatNumber(coverViolations.Penalty())), new(coverViolation.A() == coverViolation.a() ? ("Day " + coverViolation.A().ToString()) : ("Days " + coverViolation.A().ToString() + "-" + coverViolation.a().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.e())), new(coverViolation.c()), new(coverViolation.D()), new(coverViolation.d()), new(string.IsNullOrEmpty(coverViolation.E()) ? "" : coverViolation.E()), new(RosterViewerWindow.FormatNumber(coverViolation.b())), new(coverViolation.B()), new(coverViolation.C()));
+                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(coverViolations.ConstraintId()), new(RosterViewerWindow.FormatNumber(coverViolations.Penalty())), new(coverViolation.FirstDay() == coverViolation.LastDay() ? ("Day " + coverViolation.FirstDay().ToString()) : ("Days " + coverViolation.FirstDay().ToString() + "-" + coverViolation.LastDay().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.Penalty())), new(coverViolation.MinMax()), new(coverViolation.Target()), new(coverViolation.Provided()), new(string.IsNullOrEmpty(coverViolation.Unit()) ? "" : coverViolation.Unit()), new(RosterViewerWindow.FormatNumber(coverViolation.Weight())), new(coverViolation.Function()), new(coverViolation.Label()));
                     }
                 }
             }
