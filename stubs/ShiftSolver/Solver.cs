@@ -131,13 +131,13 @@ namespace D
         }
 
         /// <summary>The violations that are no one employee's: cover.</summary>
-        public Dg[] GetCoverViolations() => GetCoverViolations(null);
+        public CoverViolation[] GetCoverViolations() => GetCoverViolations(null);
 
         /// <summary>The cover violations that another roster (null: none) does not have.</summary>
-        internal Dg[] GetCoverViolations(SolverInput other)
+        internal CoverViolation[] GetCoverViolations(SolverInput other)
         {
             List<Violation> others = other == null ? new List<Violation>() : Violations.Cover(other.dataSet);
-            return Violations.Cover(dataSet).Where(v => !others.Contains(v)).Select(v => new Dg(v)).ToArray();
+            return Violations.Cover(dataSet).Where(v => !others.Contains(v)).Select(v => new CoverViolation(v)).ToArray();
         }
     }
 
@@ -199,24 +199,24 @@ namespace D
     }
 
     /// <summary>One cover violation.</summary>
-    public class Dg
+    public class CoverViolation
     {
         private readonly Violation v;
 
-        internal Dg(Violation v) => this.v = v;
+        internal CoverViolation(Violation v) => this.v = v;
 
-        public string B() => v.ConstraintId;
-        public double g() => v.Penalty;
-        public DateTime b() => v.Start;
-        public DateTime C() => v.End;
-        public string F() => v.MinMax;
-        public string f() => v.Target.ToString();
-        public string G() => v.Provided.ToString();
-        public string c() => v.Task;
-        public string D() => v.Skill;
-        public double E() => v.Weight;
-        public string d() => v.Function.ToString();
-        public string e() => v.Label;
+        public string ConstraintId() => v.ConstraintId;
+        public double Penalty() => v.Penalty;
+        public DateTime Start() => v.Start;
+        public DateTime End() => v.End;
+        public string MinMax() => v.MinMax;
+        public string Target() => v.Target.ToString();
+        public string Provided() => v.Provided.ToString();
+        public string Task() => v.Task;
+        public string Skill() => v.Skill;
+        public double Weight() => v.Weight;
+        public string Function() => v.Function.ToString();
+        public string Label() => v.Label;
     }
 
     /// <summary>Progress report of a solver run: a status line and the roster as it stands.</summary>
@@ -378,10 +378,10 @@ namespace D
         public List<Dh> Uu = new List<Dh>();
         /// <summary>Violations added: those of the second roster that the first does not have (employees, cover).</summary>
         public EmployeeViolations[] UU;
-        public Dg[] UT;
+        public CoverViolation[] UT;
         /// <summary>Violations removed: those of the first roster that the second does not have (employees, cover).</summary>
         public EmployeeViolations[] Ut;
-        public Dg[] Us;
+        public CoverViolation[] Us;
     }
 
     /// <summary>A day whose shift differs between two rosters.</summary>

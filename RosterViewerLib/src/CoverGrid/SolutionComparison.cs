@@ -543,7 +543,7 @@ namespace CoverGrid
             EmployeeViolations[] employeeViolations = new EmployeeViolations[employeeIds.Length];
             for (int i = 0; i < employeeIds.Length; i++)
                 employeeViolations[i] = solverInput.GetEmployeeViolations(employeeIds[i]);
-            Dg[] otherViolations = solverInput.GetCoverViolations();
+            CoverViolation[] otherViolations = solverInput.GetCoverViolations();
             // The limit applies only to the 'Other' violations. Employee violations are always
             // listed in full.
             int maxOtherViolations = 10000;
@@ -554,7 +554,7 @@ namespace CoverGrid
             violationsItem.AddChild(violationsGrid);
         }
 
-        internal static (TextTableDataSource tableDataSource, bool more) BuildViolationsTable(IEnumerable<EmployeeViolations> employeeViolations, IEnumerable<Dg> otherViolations, int maxRows = -1)
+        internal static (TextTableDataSource tableDataSource, bool more) BuildViolationsTable(IEnumerable<EmployeeViolations> employeeViolations, IEnumerable<CoverViolation> otherViolations, int maxRows = -1)
         {
             TableColumn[] columns = [new TableColumn("Employee(s)", 90, 0)
                         , new TableColumn("Constraint ID", 115, 0)
@@ -602,11 +602,11 @@ namespace CoverGrid
                 }
                 StringBuilder sb = new();
                 // Task and skill parts are added only when non-empty.
-                if (!string.IsNullOrEmpty(violation.c()))
-                    sb.Append("Task: " + violation.c());
-                if (!string.IsNullOrEmpty(violation.D()))
-                    sb.Append(", Skill: " + violation.D());
-                ds.bodyRowSet.AddRow(new ContentAndStyle("-"), new(violation.B()), new(RosterViewerWindow.FormatNumber(violation.g())), new(violation.b().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.C().ToString("yyyy-MM-dd'T'HH:mm:ss")), new(RosterViewerWindow.FormatNumber(violation.g())), new(violation.F()), new(violation.f()), new(violation.G()), new(sb.ToString()), new(RosterViewerWindow.FormatNumber(violation.E())), new(violation.d()), new(violation.e()));
+                if (!string.IsNullOrEmpty(violation.Task()))
+                    sb.Append("Task: " + violation.Task());
+                if (!string.IsNullOrEmpty(violation.Skill()))
+                    sb.Append(", Skill: " + violation.Skill());
+                ds.bodyRowSet.AddRow(new ContentAndStyle("-"), new(violation.ConstraintId()), new(RosterViewerWindow.FormatNumber(violation.Penalty())), new(violation.Start().ToString("yyyy-MM-dd'T'HH:mm:ss") + " to " + violation.End().ToString("yyyy-MM-dd'T'HH:mm:ss")), new(RosterViewerWindow.FormatNumber(violation.Penalty())), new(violation.MinMax()), new(violation.Target()), new(violation.Provided()), new(sb.ToString()), new(RosterViewerWindow.FormatNumber(violation.Weight())), new(violation.Function()), new(violation.Label()));
             }
 
             return (ds, moreRowsExist);
