@@ -375,13 +375,13 @@ namespace D
     public class ComparisonResult
     {
         /// <summary>Days whose shift differs.</summary>
-        public List<Dh> Uu = new List<Dh>();
+        public List<Dh> ChangedDays = new List<Dh>();
         /// <summary>Violations added: those of the second roster that the first does not have (employees, cover).</summary>
-        public EmployeeViolations[] UU;
-        public CoverViolation[] UT;
+        public EmployeeViolations[] AddedEmployeeViolations;
+        public CoverViolation[] AddedCoverViolations;
         /// <summary>Violations removed: those of the first roster that the second does not have (employees, cover).</summary>
-        public EmployeeViolations[] Ut;
-        public CoverViolation[] Us;
+        public EmployeeViolations[] RemovedEmployeeViolations;
+        public CoverViolation[] RemovedCoverViolations;
     }
 
     /// <summary>A day whose shift differs between two rosters.</summary>
@@ -422,13 +422,13 @@ namespace D
                 {
                     string before = ShiftText(days, ruleSet, day), after = ShiftText(right.GetDays(), match, day);
                     if (before != after)
-                        result.Uu.Add(new Dh(ruleSet.Flags.vi, days.G(day), before, after));
+                        result.ChangedDays.Add(new Dh(ruleSet.Flags.vi, days.G(day), before, after));
                 }
             }
-            result.UU = second.GetEmployeeIds().Select(id => second.GetEmployeeViolations(id, first)).ToArray();
-            result.UT = second.GetCoverViolations(first);
-            result.Ut = first.GetEmployeeIds().Select(id => first.GetEmployeeViolations(id, second)).ToArray();
-            result.Us = first.GetCoverViolations(second);
+            result.AddedEmployeeViolations = second.GetEmployeeIds().Select(id => second.GetEmployeeViolations(id, first)).ToArray();
+            result.AddedCoverViolations = second.GetCoverViolations(first);
+            result.RemovedEmployeeViolations = first.GetEmployeeIds().Select(id => first.GetEmployeeViolations(id, second)).ToArray();
+            result.RemovedCoverViolations = first.GetCoverViolations(second);
             return result;
         }
 

@@ -292,8 +292,8 @@ namespace CoverGrid
             //update display solutions to show the differences
             SimpleFrameworkElement shiftChanges = GetDifferencesSimpleUI(differences);
             // -1 lifts the row limit, so both violation lists in the comparison are complete.
-            SimpleFrameworkElement firstViolations = CreateReadOnlyTable(BuildViolationsTable(differences.UU, differences.UT, -1).tableDataSource);
-            SimpleFrameworkElement secondViolations = CreateReadOnlyTable(BuildViolationsTable(differences.Ut, differences.Us, -1).tableDataSource);
+            SimpleFrameworkElement firstViolations = CreateReadOnlyTable(BuildViolationsTable(differences.AddedEmployeeViolations, differences.AddedCoverViolations, -1).tableDataSource);
+            SimpleFrameworkElement secondViolations = CreateReadOnlyTable(BuildViolationsTable(differences.RemovedEmployeeViolations, differences.RemovedCoverViolations, -1).tableDataSource);
 
             // The value passed is right minus left, that is, current minus recorded.
             SolutionDifferencesWindow splitForm = new(parent, right.GetPenalty() - left.GetPenalty(), shiftChanges, firstViolations, secondViolations)
@@ -318,7 +318,7 @@ namespace CoverGrid
 
             TextTableDataSource ds = new TextTableDataSource(columns);
 
-            foreach (Dh difference in differences.Uu)
+            foreach (Dh difference in differences.ChangedDays)
             {
                 string previous = difference.c();
                 string after = difference.D();
