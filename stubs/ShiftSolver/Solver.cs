@@ -375,7 +375,7 @@ namespace D
     public class ComparisonResult
     {
         /// <summary>Days whose shift differs.</summary>
-        public List<Dh> ChangedDays = new List<Dh>();
+        public List<DayDifference> ChangedDays = new List<DayDifference>();
         /// <summary>Violations added: those of the second roster that the first does not have (employees, cover).</summary>
         public EmployeeViolations[] AddedEmployeeViolations;
         public CoverViolation[] AddedCoverViolations;
@@ -385,13 +385,13 @@ namespace D
     }
 
     /// <summary>A day whose shift differs between two rosters.</summary>
-    public class Dh
+    public class DayDifference
     {
         private readonly string employee;
         private readonly DateTime date;
         private readonly string before, after;
 
-        internal Dh(string employee, DateTime date, string before, string after)
+        internal DayDifference(string employee, DateTime date, string before, string after)
         {
             this.employee = employee;
             this.date = date;
@@ -399,12 +399,12 @@ namespace D
             this.after = after;
         }
 
-        public string B() => employee;
+        public string Employee() => employee;
         /// <summary>The day's name.</summary>
-        public string C() => date.DayOfWeek.ToString();
-        public DateTime b() => date;
-        public string c() => before;
-        public string D() => after;
+        public string DayName() => date.DayOfWeek.ToString();
+        public DateTime Date() => date;
+        public string Before() => before;
+        public string After() => after;
     }
 
     /// <summary>Compares two rosters, pairing employees by id, over the days both have.</summary>
@@ -422,7 +422,7 @@ namespace D
                 {
                     string before = ShiftText(days, ruleSet, day), after = ShiftText(right.GetDays(), match, day);
                     if (before != after)
-                        result.ChangedDays.Add(new Dh(ruleSet.Flags.vi, days.G(day), before, after));
+                        result.ChangedDays.Add(new DayDifference(ruleSet.Flags.vi, days.G(day), before, after));
                 }
             }
             result.AddedEmployeeViolations = second.GetEmployeeIds().Select(id => second.GetEmployeeViolations(id, first)).ToArray();

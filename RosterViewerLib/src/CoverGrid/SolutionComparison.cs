@@ -318,12 +318,12 @@ namespace CoverGrid
 
             TextTableDataSource ds = new TextTableDataSource(columns);
 
-            foreach (Dh difference in differences.ChangedDays)
+            foreach (DayDifference difference in differences.ChangedDays)
             {
-                string previous = difference.c();
-                string after = difference.D();
+                string previous = difference.Before();
+                string after = difference.After();
                 // An empty shift string on either side is shown as "No shift".
-                ds.bodyRowSet.AddRow(new ContentAndStyle(difference.B()), new ContentAndStyle(difference.C() + " (" + difference.b().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ")"), new ContentAndStyle(previous == string.Empty ? "No shift" : previous), new ContentAndStyle(after == string.Empty ? "No shift" : after));
+                ds.bodyRowSet.AddRow(new ContentAndStyle(difference.Employee()), new ContentAndStyle(difference.DayName() + " (" + difference.Date().ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ")"), new ContentAndStyle(previous == string.Empty ? "No shift" : previous), new ContentAndStyle(after == string.Empty ? "No shift" : after));
             }
             return CreateReadOnlyTable(ds);
         }
