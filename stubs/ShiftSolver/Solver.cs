@@ -408,9 +408,9 @@ namespace D
     }
 
     /// <summary>Compares two rosters, pairing employees by id, over the days both have.</summary>
-    public static class cf
+    public static class RosterComparer
     {
-        public static ComparisonResult A(SolverInput first, SolverInput second)
+        public static ComparisonResult Compare(SolverInput first, SolverInput second)
         {
             RosterDataSet left = first.GetDataSet(), right = second.GetDataSet();
             RosterDays days = left.GetDays();

@@ -285,7 +285,7 @@ namespace CoverGrid
 
             // The comparison runs off the UI thread while the wait dialog stays up. The dialog
             // closes once it completes.
-            ComparisonResult differences = await Task.Run(() => cf.A(left, right));
+            ComparisonResult differences = await Task.Run(() => RosterComparer.Compare(left, right));
 
             waitForm.Close();
 
