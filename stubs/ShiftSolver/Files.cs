@@ -312,10 +312,10 @@ namespace D
     }
 
     /// <summary>Exports a roster.</summary>
-    public static class cI
+    public static class SolutionExport
     {
         /// <summary>Writes the roster as a solution file naming the given problem path.</summary>
-        public static void A(SolverInput input, string fileName, string problemPath)
+        public static void Write(SolverInput input, string fileName, string problemPath)
         {
             using StreamWriter writer = new StreamWriter(fileName);
             ShiftSolution.Write(input.GetDataSet(), writer, problemPath);

@@ -460,7 +460,7 @@ namespace CoverGrid
 
         internal override void ExportSolution(string fileName, string fileFormat)
         {
-            cI.A(new SolverInput(CurrentDataSet()), fileName, fileFormat);
+            SolutionExport.Write(new SolverInput(CurrentDataSet()), fileName, fileFormat);
             Window.AddRecentRoster(new DiskFile(fileName), RecentInstance.InstanceType.ShiftSolver);
         }
 
