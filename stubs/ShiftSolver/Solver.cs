@@ -220,20 +220,20 @@ namespace D
     }
 
     /// <summary>Progress report of a solver run: a status line and the roster as it stands.</summary>
-    public class cj : EventArgs
+    public class SolverProgressEventArgs : EventArgs
     {
         private readonly string status;
         private readonly SolverInput input;
 
-        internal cj(string status, SolverInput input)
+        internal SolverProgressEventArgs(string status, SolverInput input)
         {
             this.status = status;
             this.input = input;
         }
 
-        public string A() => status;
+        public string Status() => status;
 
-        public SolverInput a() => input;
+        public SolverInput Input() => input;
     }
 
     /// <summary>
@@ -253,14 +253,14 @@ namespace D
         public int Wp = int.MaxValue;
         private int maxPasses = -1;
         private Random random = new Random(0);
-        private EventHandler<cj> progress;
+        private EventHandler<SolverProgressEventArgs> progress;
 
         /// <summary>Most passes over the requirements (negative: no limit).</summary>
         public void a(int passes) => maxPasses = passes;
 
         public void A(int seed) => random = new Random(seed);
 
-        public void A(EventHandler<cj> handler) => progress += handler;
+        public void A(EventHandler<SolverProgressEventArgs> handler) => progress += handler;
 
         public Task<string> A(SolverInput input, CancellationToken token) => Task.Run(() => Solve(input, token));
 
@@ -295,7 +295,7 @@ namespace D
                     {
                         placed++;
                         improved = true;
-                        progress?.Invoke(this, new cj("Placed " + placed + " shifts, penalty " + roster.Penalty.ToString("0.##"), input));
+                        progress?.Invoke(this, new SolverProgressEventArgs("Placed " + placed + " shifts, penalty " + roster.Penalty.ToString("0.##"), input));
                     }
                 }
             }

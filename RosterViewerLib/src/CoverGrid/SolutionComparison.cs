@@ -397,12 +397,12 @@ namespace CoverGrid
                 progressWindow.textTotal.Refresh();
                 SimpleGraphicsManager.Current.Render();
             });
-            solver.A(new EventHandler<cj>((progressSender, progressArgs) =>
+            solver.A(new EventHandler<SolverProgressEventArgs>((progressSender, progressArgs) =>
             {
-                string status = progressArgs.A();
+                string status = progressArgs.Status();
                 // The summary is only attempted when this label value is non-null. That matches
                 // BuildPenaltySummary, which returns null otherwise.
-                if (progressArgs.a().GetDataSet().GetDays().Uy != null)
+                if (progressArgs.Input().GetDataSet().GetDays().Uy != null)
                 {
                     TimeSpan sinceLastReport = DateTime.UtcNow.Subtract(lastReportTime);
                     // The penalty summary is rebuilt at most once a second, because it walks every
@@ -411,7 +411,7 @@ namespace CoverGrid
                     if (sinceLastReport.TotalMilliseconds >= 1000)
                     {
                         lastReportTime = DateTime.UtcNow;
-                        ValueLabel penaltySummary = BuildPenaltySummary(progressArgs.a());
+                        ValueLabel penaltySummary = BuildPenaltySummary(progressArgs.Input());
                         lastSummary = penaltySummary.label;
                     }
                     status = status + "\n" + lastSummary;
