@@ -241,35 +241,35 @@ namespace D
     /// requirement lacks staff, gives a shift covering it to the employee with the most lowered
     /// penalty, until nothing improves, the time limit passes or the run is cancelled.
     /// </summary>
-    public class DW
+    public class GreedySolver
     {
         /// <summary>Writes a line per placed shift to ShiftSolverLog.Output.</summary>
-        public bool Wn;
+        public bool LogPlacements;
         /// <summary>Starts from an empty roster (shifts on days not fixed are removed first).</summary>
-        public bool WO;
+        public bool StartEmpty;
         /// <summary>Time limit in milliseconds.</summary>
-        public int WP = 60000;
+        public int TimeLimitMs = 60000;
         /// <summary>Longest shift the solver places, in minutes.</summary>
-        public int Wp = int.MaxValue;
+        public int MaxShiftMinutes = int.MaxValue;
         private int maxPasses = -1;
         private Random random = new Random(0);
         private EventHandler<SolverProgressEventArgs> progress;
 
         /// <summary>Most passes over the requirements (negative: no limit).</summary>
-        public void a(int passes) => maxPasses = passes;
+        public void SetMaxPasses(int passes) => maxPasses = passes;
 
-        public void A(int seed) => random = new Random(seed);
+        public void SetRandomSeed(int seed) => random = new Random(seed);
 
-        public void A(EventHandler<SolverProgressEventArgs> handler) => progress += handler;
+        public void AddProgressHandler(EventHandler<SolverProgressEventArgs> handler) => progress += handler;
 
-        public Task<string> A(SolverInput input, CancellationToken token) => Task.Run(() => Solve(input, token));
+        public Task<string> SolveAsync(SolverInput input, CancellationToken token) => Task.Run(() => Solve(input, token));
 
         private string Solve(SolverInput input, CancellationToken token)
         {
             RosterDataSet roster = input.GetDataSet();
             RosterDays days = roster.GetDays();
-            DateTime deadline = DateTime.UtcNow.AddMilliseconds(WP);
-            if (WO)
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(TimeLimitMs);
+            if (StartEmpty)
                 foreach (RuleSet ruleSet in roster.RuleSets)
                     for (int day = 0; day < days.DayCount; day++)
                         if (ruleSet.Flags.FixedDays[day] == null && ruleSet.DayAssignments[day] != null)
@@ -351,7 +351,7 @@ namespace D
             best.Place(bestShift);
             best.UpdateRange(requirement.Day, requirement.Day, false);
             roster.Initialise();
-            if (Wn)
+            if (LogPlacements)
                 ShiftSolverLog.Output.WriteLine("Shift for " + best.Flags.vi + " on day " + requirement.Day + " at slot " + bestShift.GetStartColumn());
             return true;
         }
@@ -362,7 +362,7 @@ namespace D
             RosterDay day = days.Days[requirement.Day];
             ContractRules contract = ruleSet.Flags.Contract;
             int length = requirement.ToColumn - requirement.FromColumn + 1;
-            length = Math.Min(Math.Min(length, contract.MaxShiftLength), Wp / days.SlotMinutes);
+            length = Math.Min(Math.Min(length, contract.MaxShiftLength), MaxShiftMinutes / days.SlotMinutes);
             length = Math.Min(Math.Max(length, contract.MinShiftLength), day.GetColumnCount());
             int start = Math.Min(requirement.FromColumn, day.EndColumn - length);
             ShiftRequirements part = new ShiftRequirements(start, length, activity);

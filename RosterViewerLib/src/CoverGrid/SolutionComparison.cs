@@ -371,18 +371,18 @@ namespace CoverGrid
                 return preparedInput;
             });
 
-            DW solver = null;
+            GreedySolver solver = null;
             try
             {
-                solver = new DW();
-                solver.Wn = false;
-                solver.WO = false;
-                solver.a(-1);
+                solver = new GreedySolver();
+                solver.LogPlacements = false;
+                solver.StartEmpty = false;
+                solver.SetMaxPasses(-1);
                 // The box holds seconds and the solver takes milliseconds. For example, 30 becomes
                 // 30000.
-                solver.WP = int.Parse(settingsDialog.TimeLimitBox.Text) * 1000;
-                solver.Wp = int.Parse(settingsDialog.MaxShiftLengthBox.Text);
-                solver.A(int.Parse(settingsDialog.SeedBox.Text));
+                solver.TimeLimitMs = int.Parse(settingsDialog.TimeLimitBox.Text) * 1000;
+                solver.MaxShiftMinutes = int.Parse(settingsDialog.MaxShiftLengthBox.Text);
+                solver.SetRandomSeed(int.Parse(settingsDialog.SeedBox.Text));
             }
             catch (Exception)
             {
@@ -397,7 +397,7 @@ namespace CoverGrid
                 progressWindow.textTotal.Refresh();
                 SimpleGraphicsManager.Current.Render();
             });
-            solver.A(new EventHandler<SolverProgressEventArgs>((progressSender, progressArgs) =>
+            solver.AddProgressHandler(new EventHandler<SolverProgressEventArgs>((progressSender, progressArgs) =>
             {
                 string status = progressArgs.Status();
                 // The summary is only attempted when this label value is non-null. That matches
@@ -419,7 +419,7 @@ namespace CoverGrid
                 reporter.Report(status);
             }));
 
-            string resultMessage = await solver.A(solverInput, cancellation.Token);
+            string resultMessage = await solver.SolveAsync(solverInput, cancellation.Token);
             cancellation.Dispose();
             // When this returns true, the solver's result is dropped. The window closes and the
             // title is restored, but nothing is written back to the schedule.
