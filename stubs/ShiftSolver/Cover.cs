@@ -141,14 +141,14 @@ namespace D
     }
 
     /// <summary>Weight and cost function of a listed cover constraint.</summary>
-    public abstract class cQ
+    public abstract class CoverTerm
     {
-        public double SR;
-        public CostFunction Sr;
+        public double Weight;
+        public CostFunction Function;
     }
 
     /// <summary>A cover constraint term over a slot range: slots, skill filter, line, min/max, value, label.</summary>
-    public class dg : cQ
+    public class dg : CoverTerm
     {
         public int xm, xN;
         public CellReference.FilterKind xM;
@@ -161,7 +161,7 @@ namespace D
     }
 
     /// <summary>A staff cover term over a range of days.</summary>
-    public class dH : cQ
+    public class dH : CoverTerm
     {
         public int xr, xS;
         public CellReference.FilterKind xR;
@@ -175,7 +175,7 @@ namespace D
     }
 
     /// <summary>A consecutive skill cover term over a slot range.</summary>
-    public class dh : cQ
+    public class dh : CoverTerm
     {
         public int xX, xx;
         public CellReference.FilterKind xw;

@@ -187,7 +187,7 @@ namespace D
                     days.ui.Add(new dg
                     {
                         xm = from, xN = to, xM = requirement.Filter, xl = requirement.SkillIds, xL = requirement.LineKind, xk = requirement.LineIndex,
-                        xJ = kind, xj = value, xK = requirement.Label, SR = requirement.Weight, Sr = requirement.Function,
+                        xJ = kind, xj = value, xK = requirement.Label, Weight = requirement.Weight, Function = requirement.Function,
                     });
         }
 
