@@ -85,9 +85,9 @@ namespace CoverGrid
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
                     string indexText = coverConstraint.xm + "-" + coverConstraint.xN;
-                    string functionText = Calendar.Format(coverConstraint.Weight);
+                    string weightText = Calendar.Format(coverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.xL, coverConstraint.xk);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.xM, coverConstraint.xl)), new(Days.A(coverConstraint.xL, coverConstraint.xk), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.xJ)), new(Calendar.Format(coverConstraint.xj)), new(RosterDays.A(coverConstraint.Function)), new(functionText), new(coverConstraint.xK));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.xM, coverConstraint.xl)), new(Days.A(coverConstraint.xL, coverConstraint.xk), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.xJ)), new(Calendar.Format(coverConstraint.xj)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.xK));
                 }
             }
             foreach (dH staffCoverConstraint in Days.uJ)
@@ -98,9 +98,9 @@ namespace CoverGrid
                     // A fixed yyyy-MM-dd pattern keeps the date range independent of the user's
                     // regional date format.
                     string indexText = Days.G(staffCoverConstraint.xr).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.G(staffCoverConstraint.xS).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                    string functionText = Calendar.Format(staffCoverConstraint.Weight);
+                    string weightText = Calendar.Format(staffCoverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.xQ, staffCoverConstraint.xp);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.xR, staffCoverConstraint.xq)), new(Days.A(staffCoverConstraint.xQ, staffCoverConstraint.xp), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.xO)), new(Calendar.Format(staffCoverConstraint.xo)), new(RosterDays.A(staffCoverConstraint.Function)), new(functionText), new(staffCoverConstraint.xP + (staffCoverConstraint.xT ? " [by shift end time]" : "")));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.xR, staffCoverConstraint.xq)), new(Days.A(staffCoverConstraint.xQ, staffCoverConstraint.xp), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.xO)), new(Calendar.Format(staffCoverConstraint.xo)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.xP + (staffCoverConstraint.xT ? " [by shift end time]" : "")));
                 }
             }
             foreach (dh skillCoverConstraint in Days.uj)
@@ -109,7 +109,7 @@ namespace CoverGrid
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
                     string indexText = skillCoverConstraint.xX.ToString() + "-" + skillCoverConstraint.xx.ToString();
-                    string functionText = Calendar.Format(skillCoverConstraint.Weight);
+                    string weightText = Calendar.Format(skillCoverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(skillCoverConstraint.xv, skillCoverConstraint.xV);
                     string skillsText;
                     // The consecutive marker is always shown, after the skills text when there is
@@ -118,7 +118,7 @@ namespace CoverGrid
                         skillsText = "[Consecutive]";
                     else
                         skillsText = skillCoverConstraint.xu + " [Consecutive]";
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.xw, skillCoverConstraint.xW)), new(Days.A(skillCoverConstraint.xv, skillCoverConstraint.xV), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.xt)), new(Calendar.Format(skillCoverConstraint.xU)), new(RosterDays.A(skillCoverConstraint.Function)), new(functionText), new(skillsText));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.xw, skillCoverConstraint.xW)), new(Days.A(skillCoverConstraint.xv, skillCoverConstraint.xV), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.xt)), new(Calendar.Format(skillCoverConstraint.xU)), new(RosterDays.A(skillCoverConstraint.Function)), new(weightText), new(skillsText));
                 }
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
