@@ -148,16 +148,16 @@ namespace D
     }
 
     /// <summary>A cover constraint term over a slot range: slots, skill filter, line, min/max, value, label.</summary>
-    public class dg : CoverTerm
+    public class SlotCoverTerm : CoverTerm
     {
-        public int xm, xN;
-        public CellReference.FilterKind xM;
-        public string xl;
-        public CellReference.CellKind xL;
-        public int xk;
-        public TermKind xJ;
-        public double xj;
-        public string xK;
+        public int FromSlot, ToSlot;
+        public CellReference.FilterKind Filter;
+        public string SkillIds;
+        public CellReference.CellKind LineKind;
+        public int LineIndex;
+        public TermKind Kind;
+        public double Value;
+        public string Label;
     }
 
     /// <summary>A staff cover term over a range of days.</summary>

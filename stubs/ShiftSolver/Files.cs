@@ -184,10 +184,10 @@ namespace D
             days.Requirements.Add(requirement);
             foreach ((TermKind kind, double value) in new[] { (TermKind.Min, requirement.Min), (TermKind.Max, requirement.Max) })
                 if (value >= 0)
-                    days.ui.Add(new dg
+                    days.ui.Add(new SlotCoverTerm
                     {
-                        xm = from, xN = to, xM = requirement.Filter, xl = requirement.SkillIds, xL = requirement.LineKind, xk = requirement.LineIndex,
-                        xJ = kind, xj = value, xK = requirement.Label, Weight = requirement.Weight, Function = requirement.Function,
+                        FromSlot = from, ToSlot = to, Filter = requirement.Filter, SkillIds = requirement.SkillIds, LineKind = requirement.LineKind, LineIndex = requirement.LineIndex,
+                        Kind = kind, Value = value, Label = requirement.Label, Weight = requirement.Weight, Function = requirement.Function,
                     });
         }
 

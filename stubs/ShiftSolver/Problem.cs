@@ -29,7 +29,7 @@ namespace D
         internal readonly List<ValueList> TaskGroups = new List<ValueList>();
         internal readonly List<TaskDependency> TaskDependencies = new List<TaskDependency>();
         /// <summary>Cover requirements, one line each (min and max terms).</summary>
-        public List<dg> ui = new List<dg>();
+        public List<SlotCoverTerm> ui = new List<SlotCoverTerm>();
         /// <summary>Day-range staff cover; the stand-in's file format has none, so this stays empty.</summary>
         public List<dH> uJ = new List<dH>();
         /// <summary>Consecutive skill cover; the stand-in's file format has none, so this stays empty.</summary>

@@ -75,7 +75,7 @@ namespace CoverGrid
             TextTableDataSource tableDataSource = new(new TableColumn("Index", 70, 0), new TableColumn("Skill(s)", 100, 1), new TableColumn("Tasks", 110, 2), new TableColumn("Requirement", 70, 3), new TableColumn(string.Empty, 20, 4), new TableColumn("Function", 70, 5), new TableColumn("Weight", 60, 6) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right }, new TableColumn("Label", 100, 7));
             int numShownConditions = 0;
             int maxShownConditions = 10000;
-            foreach (dg coverConstraint in Days.ui)
+            foreach (SlotCoverTerm coverConstraint in Days.ui)
             {
                 numShownConditions++;
                 // The cap is checked against the rows actually added, but the counter above keeps
@@ -84,10 +84,10 @@ namespace CoverGrid
                 // hidden.
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
-                    string indexText = coverConstraint.xm + "-" + coverConstraint.xN;
+                    string indexText = coverConstraint.FromSlot + "-" + coverConstraint.ToSlot;
                     string weightText = Calendar.Format(coverConstraint.Weight);
-                    SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.xL, coverConstraint.xk);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.xM, coverConstraint.xl)), new(Days.A(coverConstraint.xL, coverConstraint.xk), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.xJ)), new(Calendar.Format(coverConstraint.xj)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.xK));
+                    SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.LineKind, coverConstraint.LineIndex);
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.A(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
                 }
             }
             foreach (dH staffCoverConstraint in Days.uJ)
