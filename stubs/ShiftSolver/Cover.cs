@@ -161,17 +161,17 @@ namespace D
     }
 
     /// <summary>A staff cover term over a range of days.</summary>
-    public class dH : CoverTerm
+    public class StaffCoverTerm : CoverTerm
     {
-        public int xr, xS;
-        public CellReference.FilterKind xR;
-        public string xq;
-        public CellReference.CellKind xQ;
-        public int xp;
-        public TermKind xO;
-        public double xo;
-        public string xP;
-        public bool xT;
+        public int FromDay, ToDay;
+        public CellReference.FilterKind Filter;
+        public string SkillIds;
+        public CellReference.CellKind LineKind;
+        public int LineIndex;
+        public TermKind Kind;
+        public double Value;
+        public string Label;
+        public bool ByShiftEnd;
     }
 
     /// <summary>A consecutive skill cover term over a slot range.</summary>

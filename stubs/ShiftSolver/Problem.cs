@@ -31,7 +31,7 @@ namespace D
         /// <summary>Cover requirements, one line each (min and max terms).</summary>
         public List<SlotCoverTerm> ui = new List<SlotCoverTerm>();
         /// <summary>Day-range staff cover; the stand-in's file format has none, so this stays empty.</summary>
-        public List<dH> uJ = new List<dH>();
+        public List<StaffCoverTerm> uJ = new List<StaffCoverTerm>();
         /// <summary>Consecutive skill cover; the stand-in's file format has none, so this stays empty.</summary>
         public List<dh> uj = new List<dh>();
         /// <summary>The cover requirements as per-slot conditions.</summary>

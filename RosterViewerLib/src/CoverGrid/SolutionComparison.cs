@@ -90,17 +90,17 @@ namespace CoverGrid
                     tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.A(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
                 }
             }
-            foreach (dH staffCoverConstraint in Days.uJ)
+            foreach (StaffCoverTerm staffCoverConstraint in Days.uJ)
             {
                 numShownConditions++;
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
                     // A fixed yyyy-MM-dd pattern keeps the date range independent of the user's
                     // regional date format.
-                    string indexText = Days.G(staffCoverConstraint.xr).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.G(staffCoverConstraint.xS).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                    string indexText = Days.G(staffCoverConstraint.FromDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.G(staffCoverConstraint.ToDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     string weightText = Calendar.Format(staffCoverConstraint.Weight);
-                    SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.xQ, staffCoverConstraint.xp);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.xR, staffCoverConstraint.xq)), new(Days.A(staffCoverConstraint.xQ, staffCoverConstraint.xp), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.xO)), new(Calendar.Format(staffCoverConstraint.xo)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.xP + (staffCoverConstraint.xT ? " [by shift end time]" : "")));
+                    SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex);
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.A(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
                 }
             }
             foreach (dh skillCoverConstraint in Days.uj)
