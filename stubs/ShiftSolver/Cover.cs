@@ -175,16 +175,16 @@ namespace D
     }
 
     /// <summary>A consecutive skill cover term over a slot range.</summary>
-    public class dh : CoverTerm
+    public class SkillCoverTerm : CoverTerm
     {
-        public int xX, xx;
-        public CellReference.FilterKind xw;
-        public string xW;
-        public CellReference.CellKind xv;
-        public int xV;
-        public TermKind xt;
-        public double xU;
-        public string xu;
+        public int FromSlot, ToSlot;
+        public CellReference.FilterKind Filter;
+        public string SkillIds;
+        public CellReference.CellKind LineKind;
+        public int LineIndex;
+        public TermKind Kind;
+        public double Value;
+        public string Label;
     }
 
     /// <summary>Texts of cover lines.</summary>

@@ -33,7 +33,7 @@ namespace D
         /// <summary>Day-range staff cover; the stand-in's file format has none, so this stays empty.</summary>
         public List<StaffCoverTerm> uJ = new List<StaffCoverTerm>();
         /// <summary>Consecutive skill cover; the stand-in's file format has none, so this stays empty.</summary>
-        public List<dh> uj = new List<dh>();
+        public List<SkillCoverTerm> uj = new List<SkillCoverTerm>();
         /// <summary>The cover requirements as per-slot conditions.</summary>
         public CoverPeriods uK = new CoverPeriods();
 

@@ -103,22 +103,22 @@ namespace CoverGrid
                     tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.A(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
                 }
             }
-            foreach (dh skillCoverConstraint in Days.uj)
+            foreach (SkillCoverTerm skillCoverConstraint in Days.uj)
             {
                 numShownConditions++;
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                 {
-                    string indexText = skillCoverConstraint.xX.ToString() + "-" + skillCoverConstraint.xx.ToString();
+                    string indexText = skillCoverConstraint.FromSlot.ToString() + "-" + skillCoverConstraint.ToSlot.ToString();
                     string weightText = Calendar.Format(skillCoverConstraint.Weight);
-                    SColor requirementBackColor = GetBackgroundColorForLine(skillCoverConstraint.xv, skillCoverConstraint.xV);
+                    SColor requirementBackColor = GetBackgroundColorForLine(skillCoverConstraint.LineKind, skillCoverConstraint.LineIndex);
                     string skillsText;
                     // The consecutive marker is always shown, after the skills text when there is
                     // one.
-                    if (string.IsNullOrEmpty(skillCoverConstraint.xu))
+                    if (string.IsNullOrEmpty(skillCoverConstraint.Label))
                         skillsText = "[Consecutive]";
                     else
-                        skillsText = skillCoverConstraint.xu + " [Consecutive]";
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.xw, skillCoverConstraint.xW)), new(Days.A(skillCoverConstraint.xv, skillCoverConstraint.xV), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.xt)), new(Calendar.Format(skillCoverConstraint.xU)), new(RosterDays.A(skillCoverConstraint.Function)), new(weightText), new(skillsText));
+                        skillsText = skillCoverConstraint.Label + " [Consecutive]";
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.Filter, skillCoverConstraint.SkillIds)), new(Days.A(skillCoverConstraint.LineKind, skillCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.Kind)), new(Calendar.Format(skillCoverConstraint.Value)), new(RosterDays.A(skillCoverConstraint.Function)), new(weightText), new(skillsText));
                 }
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
