@@ -55,28 +55,28 @@ namespace D
     /// <summary>A min or max condition on one slot (value -1: none).</summary>
     public class ShiftCell
     {
-        public TermKind tW;
-        public double tv;
-        public double tX;
-        public CostFunction tx;
+        public TermKind Kind;
+        public double Value;
+        public double Weight;
+        public CostFunction Function;
 
         internal ShiftCell(TermKind kind, double value, double weight, CostFunction function)
         {
-            tW = kind;
-            tv = value;
-            tX = weight;
-            tx = function;
+            Kind = kind;
+            Value = value;
+            Weight = weight;
+            Function = function;
         }
 
         /// <summary>Penalty of a count against the condition.</summary>
         internal double Penalty(double count)
         {
-            if (tv < 0)
+            if (Value < 0)
                 return 0;
-            double deviation = tW == TermKind.Min ? tv - count : count - tv;
+            double deviation = Kind == TermKind.Min ? Value - count : count - Value;
             if (deviation <= 0)
                 return 0;
-            return tX * (tx == CostFunction.Quadratic ? deviation * deviation : deviation);
+            return Weight * (Function == CostFunction.Quadratic ? deviation * deviation : deviation);
         }
     }
 

@@ -140,12 +140,12 @@ namespace CoverGrid
                         {
                             ShiftCell? condition = mealConditions[conditionIndex];
                             // Conditions failing this check are neither counted nor listed.
-                            if (condition != null && !DoubleTolerance.IsLess(condition.tv, 0))
+                            if (condition != null && !DoubleTolerance.IsLess(condition.Value, 0))
                             {
                                 numShownConditions++;
                                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                                 {
-                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(condition.tW)), new(Calendar.Format(condition.tv)), new(RosterDays.A(condition.tx)), new(Calendar.Format(condition.tX)), new(string.Empty));
+                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.A(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
                                 }
                             }
                         }

@@ -398,15 +398,15 @@ namespace CoverGrid
 					{
 						D.ShiftCell cell = cells[j];
 						// Cells with a negative value are left out of the tooltip.
-						if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.tv, 0))
+						if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.Value, 0))
 						{
-							if (cell.tW == D.TermKind.Min)
+							if (cell.Kind == D.TermKind.Min)
 							{
-								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
+								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.A(cell.Function) + ") ");
 							}
 							else
 							{
-								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.tv) + " (weight=" + cell.tX + ", func=" + D.RosterDays.A(cell.tx) + ") ");
+								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.A(cell.Function) + ") ");
 							}
 						}
 					}
@@ -448,14 +448,14 @@ namespace CoverGrid
 					{
 						D.ShiftCell cell = cells[j];
 						double assigned = rosterRow.td[column];
-						if (cell.tW == D.TermKind.Min)
+						if (cell.Kind == D.TermKind.Min)
 						{
-							if (ConstraintsBrowser.DoubleTolerance.IsGreater(cell.tv, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.tX, 0))
+							if (ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Value, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Weight, 0))
 							{
 								return true;
 							}
 						}
-						else if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.tv, 0) && ConstraintsBrowser.DoubleTolerance.IsLess(cell.tv, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.tX, 0))
+						else if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.Value, 0) && ConstraintsBrowser.DoubleTolerance.IsLess(cell.Value, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Weight, 0))
 						{
 							return true;
 						}
