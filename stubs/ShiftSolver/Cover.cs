@@ -17,13 +17,13 @@ namespace D
         /// <summary>Index of the requirement (and of its hour set).</summary>
         public int index;
         /// <summary>Per slot, the conditions of the requirement on it (null: none).</summary>
-        public ShiftCell[][] to;
+        public ShiftCell[][] Conditions;
         /// <summary>Cover line of the min term: index and kind.</summary>
-        public int tq;
-        public CellKind tR;
+        public int MinLine;
+        public CellKind MinLineKind;
         /// <summary>Cover line of the max term: index and kind.</summary>
-        public int tp;
-        public CellKind tQ;
+        public int MaxLine;
+        public CellKind MaxLineKind;
 
         internal CellKind LineKind;
         internal int LineIndex;
@@ -41,15 +41,15 @@ namespace D
         /// <summary>Builds the per-slot conditions once the requirement is read.</summary>
         internal void Complete(int columnCount)
         {
-            tq = tp = LineIndex;
-            tR = tQ = LineKind;
-            to = new ShiftCell[columnCount][];
+            MinLine = MaxLine = LineIndex;
+            MinLineKind = MaxLineKind = LineKind;
+            Conditions = new ShiftCell[columnCount][];
             for (int column = FromColumn; column <= ToColumn; column++)
-                to[column] = new[] { new ShiftCell(TermKind.Min, Min, Weight, Function), new ShiftCell(TermKind.Max, Max, Weight, Function) };
+                Conditions[column] = new[] { new ShiftCell(TermKind.Min, Min, Weight, Function), new ShiftCell(TermKind.Max, Max, Weight, Function) };
         }
 
         /// <summary>Name of a term kind.</summary>
-        public static string A(TermKind kind) => kind.ToString();
+        public static string KindName(TermKind kind) => kind.ToString();
     }
 
     /// <summary>A min or max condition on one slot (value -1: none).</summary>

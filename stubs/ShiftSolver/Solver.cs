@@ -30,7 +30,7 @@ namespace D
             foreach (RosterRow row in roster.rows)
                 foreach (CellReference requirement in row.cells)
                     for (int column = requirement.FromColumn; column <= requirement.ToColumn; column++)
-                        foreach (ShiftCell cell in requirement.to[column])
+                        foreach (ShiftCell cell in requirement.Conditions[column])
                         {
                             double penalty = cell.Penalty(row.td[column]);
                             if (penalty <= 0)

@@ -87,7 +87,7 @@ namespace CoverGrid
                     string indexText = coverConstraint.FromSlot + "-" + coverConstraint.ToSlot;
                     string weightText = Calendar.Format(coverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.LineKind, coverConstraint.LineIndex);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.A(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.A(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
                 }
             }
             foreach (StaffCoverTerm staffCoverConstraint in Days.uJ)
@@ -100,7 +100,7 @@ namespace CoverGrid
                     string indexText = Days.G(staffCoverConstraint.FromDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.G(staffCoverConstraint.ToDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     string weightText = Calendar.Format(staffCoverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.A(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.A(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
                 }
             }
             foreach (SkillCoverTerm skillCoverConstraint in Days.uj)
@@ -118,7 +118,7 @@ namespace CoverGrid
                         skillsText = "[Consecutive]";
                     else
                         skillsText = skillCoverConstraint.Label + " [Consecutive]";
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.Filter, skillCoverConstraint.SkillIds)), new(Days.A(skillCoverConstraint.LineKind, skillCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(skillCoverConstraint.Kind)), new(Calendar.Format(skillCoverConstraint.Value)), new(RosterDays.A(skillCoverConstraint.Function)), new(weightText), new(skillsText));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.Filter, skillCoverConstraint.SkillIds)), new(Days.A(skillCoverConstraint.LineKind, skillCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(skillCoverConstraint.Kind)), new(Calendar.Format(skillCoverConstraint.Value)), new(RosterDays.A(skillCoverConstraint.Function)), new(weightText), new(skillsText));
                 }
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
@@ -126,12 +126,12 @@ namespace CoverGrid
             for (int dateIndex = 0; dateIndex < Days.uK.tU.Length; dateIndex++)
             {
                 CellReference timePeriod = Days.uK.tU[dateIndex];
-                string requiredMinText = Dw.A(Days, timePeriod.tq, timePeriod.tR);
-                string requiredMaxText = Dw.A(Days, timePeriod.tp, timePeriod.tQ);
-                SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.tQ, timePeriod.tp);
-                for (int mealIndex = 0; mealIndex < timePeriod.to.Length; mealIndex++)
+                string requiredMinText = Dw.A(Days, timePeriod.MinLine, timePeriod.MinLineKind);
+                string requiredMaxText = Dw.A(Days, timePeriod.MaxLine, timePeriod.MaxLineKind);
+                SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
+                for (int mealIndex = 0; mealIndex < timePeriod.Conditions.Length; mealIndex++)
                 {
-                    ShiftCell[]? mealConditions = timePeriod.to[mealIndex];
+                    ShiftCell[]? mealConditions = timePeriod.Conditions[mealIndex];
                     // Null slots are skipped, both in the outer array and inside it, and are not
                     // counted.
                     if (mealConditions != null)
@@ -145,7 +145,7 @@ namespace CoverGrid
                                 numShownConditions++;
                                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                                 {
-                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.A(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.A(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
+                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.A(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
                                 }
                             }
                         }

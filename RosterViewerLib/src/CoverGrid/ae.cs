@@ -391,7 +391,7 @@ namespace CoverGrid
 			}
 			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
-				D.ShiftCell[] cells = rosterRow.cells[i].to[column];
+				D.ShiftCell[] cells = rosterRow.cells[i].Conditions[column];
 				if (cells != null)
 				{
 					for (Int32 j = 0; j < cells.Length; j++)
@@ -441,7 +441,7 @@ namespace CoverGrid
 			D.RosterRow rosterRow = layout.GetSource().rows[offset];
 			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
-				D.ShiftCell[] cells = rosterRow.cells[i].to[column];
+				D.ShiftCell[] cells = rosterRow.cells[i].Conditions[column];
 				if (cells != null)
 				{
 					for (Int32 j = 0; j < cells.Length; j++)

@@ -266,7 +266,7 @@ namespace App.Solver.Dialogs
             var employeeAssignment = Layout.GetSource().rows[employeeIndex];
             for (int traineeIndex = 0; traineeIndex < employeeAssignment.cells.Length; traineeIndex++)
             {
-                var assignments = employeeAssignment.cells[traineeIndex].to[colIndex];
+                var assignments = employeeAssignment.cells[traineeIndex].Conditions[colIndex];
                 if (assignments != null && assignments.Length > 0)
                 {
                     return true;
