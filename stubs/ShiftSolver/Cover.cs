@@ -137,7 +137,7 @@ namespace D
     /// <summary>The cover requirements of the problem.</summary>
     public class CoverPeriods
     {
-        public CellReference[] tU = new CellReference[0];
+        public CellReference[] Requirements = new CellReference[0];
     }
 
     /// <summary>Weight and cost function of a listed cover constraint.</summary>

@@ -156,7 +156,7 @@ namespace D
         internal void Complete()
         {
             Unassigned.Index = Activities.Count;
-            uK.tU = Requirements.ToArray();
+            uK.Requirements = Requirements.ToArray();
             for (int i = 0; i < Requirements.Count; i++)
                 Requirements[i].index = i;
         }

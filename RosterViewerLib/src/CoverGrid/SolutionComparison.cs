@@ -123,9 +123,9 @@ namespace CoverGrid
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
             // all its condition rows.
-            for (int dateIndex = 0; dateIndex < Days.uK.tU.Length; dateIndex++)
+            for (int dateIndex = 0; dateIndex < Days.uK.Requirements.Length; dateIndex++)
             {
-                CellReference timePeriod = Days.uK.tU[dateIndex];
+                CellReference timePeriod = Days.uK.Requirements[dateIndex];
                 string requiredMinText = Dw.A(Days, timePeriod.MinLine, timePeriod.MinLineKind);
                 string requiredMaxText = Dw.A(Days, timePeriod.MaxLine, timePeriod.MaxLineKind);
                 SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
