@@ -89,7 +89,7 @@ namespace D
         public string textIdentifier;
         public CellReference[] cells;
         /// <summary>Employees counted per slot.</summary>
-        public double[] td;
+        public double[] SlotCounts;
         public int RowIndex;
 
         internal RosterRow(CellReference.CellKind kind, int index, CellReference.FilterKind filter, string skillIds, CellReference[] requirements, int columnCount, int rowIndex)
@@ -99,7 +99,7 @@ namespace D
             groupBy = filter;
             textIdentifier = skillIds;
             cells = requirements;
-            td = new double[columnCount];
+            SlotCounts = new double[columnCount];
             RowIndex = rowIndex;
         }
 

@@ -64,7 +64,7 @@ namespace D
         public void UpdateCounts()
         {
             foreach (RosterRow row in rows)
-                Array.Clear(row.td);
+                Array.Clear(row.SlotCounts);
             foreach (RuleSet ruleSet in RuleSets)
                 for (int column = 0; column < days.ColumnCount; column++)
                 {
@@ -72,7 +72,7 @@ namespace D
                     if (activity == UnassignedIndex)
                         continue;
                     foreach (RosterRow row in ruleSet.ActivityRows[activity])
-                        row.td[column]++;
+                        row.SlotCounts[column]++;
                 }
         }
 

@@ -32,7 +32,7 @@ namespace D
                     for (int column = requirement.FromColumn; column <= requirement.ToColumn; column++)
                         foreach (ShiftCell cell in requirement.Conditions[column])
                         {
-                            double penalty = cell.Penalty(row.td[column]);
+                            double penalty = cell.Penalty(row.SlotCounts[column]);
                             if (penalty <= 0)
                                 continue;
                             list.Add(new Violation
@@ -42,7 +42,7 @@ namespace D
                                 End = days.GetColumnEnd(column),
                                 MinMax = cell.Kind.ToString(),
                                 Target = cell.Value,
-                                Provided = row.td[column],
+                                Provided = row.SlotCounts[column],
                                 Weight = cell.Weight,
                                 Function = cell.Function,
                                 Label = requirement.Label,
@@ -316,7 +316,7 @@ namespace D
             RosterRow line = roster.rows.First(r => r.cells.Contains(requirement));
             bool short_ = false;
             for (int column = requirement.FromColumn; column <= requirement.ToColumn; column++)
-                short_ |= requirement.Min >= 0 && line.td[column] < requirement.Min;
+                short_ |= requirement.Min >= 0 && line.SlotCounts[column] < requirement.Min;
             if (!short_)
                 return false;
             int task = requirement.LineKind == CellReference.CellKind.Activity ? requirement.LineIndex : -1;

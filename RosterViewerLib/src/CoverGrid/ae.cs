@@ -413,7 +413,7 @@ namespace CoverGrid
 				}
 			}
 			// The Assigned line appears only when the amount is zero or more.
-			double assigned = rosterRow.td[column];
+			double assigned = rosterRow.SlotCounts[column];
 			if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(assigned, 0))
 			{
 				builder.Append(Environment.NewLine + "Assigned: " + Rostering.Calendar.Format(assigned));
@@ -447,7 +447,7 @@ namespace CoverGrid
 					for (Int32 j = 0; j < cells.Length; j++)
 					{
 						D.ShiftCell cell = cells[j];
-						double assigned = rosterRow.td[column];
+						double assigned = rosterRow.SlotCounts[column];
 						if (cell.Kind == D.TermKind.Min)
 						{
 							if (ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Value, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Weight, 0))
@@ -471,7 +471,7 @@ namespace CoverGrid
 			if (offset < layout.GetSource().rows.Length)
 			{
 				D.RosterRow rosterRow = layout.GetSource().rows[offset];
-				return rosterRow.td[column];
+				return rosterRow.SlotCounts[column];
 			}
 
 			return 0;
