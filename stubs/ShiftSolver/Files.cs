@@ -58,7 +58,7 @@ namespace D
             TimeSpan dayStart = Time((string)root.Element("DayStart") ?? "00:00");
             int slotsPerDay = int.Parse(Required(root, "SlotsPerDay"), CultureInfo.InvariantCulture);
             days.SlotMinutes = int.Parse((string)root.Element("SlotMinutes") ?? "30", CultureInfo.InvariantCulture);
-            days.Uy = (string)root.Element("PenaltyLabelPrefix");
+            days.PenaltyLabelPrefix = (string)root.Element("PenaltyLabelPrefix");
             days.Days = new RosterDay[dayCount];
             for (int i = 0; i < dayCount; i++)
                 days.Days[i] = new RosterDay { start = days.StartDate.AddDays(i).Add(dayStart), count = slotsPerDay, FirstColumn = i * slotsPerDay, NextFirstSlot = (i + 1) * slotsPerDay };

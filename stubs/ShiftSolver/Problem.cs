@@ -19,7 +19,7 @@ namespace D
         public int ColumnCount;
         public int SlotMinutes = 30;
         /// <summary>Label prefix of the penalties summed in the solver's summary (null: no summary).</summary>
-        public string Uy;
+        public string PenaltyLabelPrefix;
         /// <summary>The pseudo-activity of an unassigned slot; its index is one past the last task.</summary>
         public Activity Unassigned = new Activity { Code = "-", Name = "Unassigned", ColorText = "White" };
         internal readonly List<Activity> Activities = new List<Activity>();

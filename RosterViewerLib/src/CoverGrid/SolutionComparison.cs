@@ -402,7 +402,7 @@ namespace CoverGrid
                 string status = progressArgs.Status();
                 // The summary is only attempted when this label value is non-null. That matches
                 // BuildPenaltySummary, which returns null otherwise.
-                if (progressArgs.Input().GetDataSet().GetDays().Uy != null)
+                if (progressArgs.Input().GetDataSet().GetDays().PenaltyLabelPrefix != null)
                 {
                     TimeSpan sinceLastReport = DateTime.UtcNow.Subtract(lastReportTime);
                     // The penalty summary is rebuilt at most once a second, because it walks every
@@ -466,9 +466,9 @@ namespace CoverGrid
 
         internal static ValueLabel BuildPenaltySummary(SolverInput solverInput)
         {
-            if (solverInput.GetDataSet().GetDays().Uy == null)
+            if (solverInput.GetDataSet().GetDays().PenaltyLabelPrefix == null)
                 return null;
-            string labelPrefix = solverInput.GetDataSet().GetDays().Uy;
+            string labelPrefix = solverInput.GetDataSet().GetDays().PenaltyLabelPrefix;
             double totalPenalty = 0;
             StringBuilder summary = new StringBuilder();
             Dictionary<string, double> penaltyByLabel = new Dictionary<string, double>();
