@@ -184,7 +184,7 @@ namespace D
             days.Requirements.Add(requirement);
             foreach ((TermKind kind, double value) in new[] { (TermKind.Min, requirement.Min), (TermKind.Max, requirement.Max) })
                 if (value >= 0)
-                    days.ui.Add(new SlotCoverTerm
+                    days.CoverTerms.Add(new SlotCoverTerm
                     {
                         FromSlot = from, ToSlot = to, Filter = requirement.Filter, SkillIds = requirement.SkillIds, LineKind = requirement.LineKind, LineIndex = requirement.LineIndex,
                         Kind = kind, Value = value, Label = requirement.Label, Weight = requirement.Weight, Function = requirement.Function,

@@ -29,13 +29,13 @@ namespace D
         internal readonly List<ValueList> TaskGroups = new List<ValueList>();
         internal readonly List<TaskDependency> TaskDependencies = new List<TaskDependency>();
         /// <summary>Cover requirements, one line each (min and max terms).</summary>
-        public List<SlotCoverTerm> ui = new List<SlotCoverTerm>();
+        public List<SlotCoverTerm> CoverTerms = new List<SlotCoverTerm>();
         /// <summary>Day-range staff cover; the stand-in's file format has none, so this stays empty.</summary>
-        public List<StaffCoverTerm> uJ = new List<StaffCoverTerm>();
+        public List<StaffCoverTerm> StaffCoverTerms = new List<StaffCoverTerm>();
         /// <summary>Consecutive skill cover; the stand-in's file format has none, so this stays empty.</summary>
-        public List<SkillCoverTerm> uj = new List<SkillCoverTerm>();
+        public List<SkillCoverTerm> SkillCoverTerms = new List<SkillCoverTerm>();
         /// <summary>The cover requirements as per-slot conditions.</summary>
-        public CoverPeriods uK = new CoverPeriods();
+        public CoverPeriods CoverPeriods = new CoverPeriods();
 
         public Activity GetActivity(int index)
         {
@@ -156,7 +156,7 @@ namespace D
         internal void Complete()
         {
             Unassigned.Index = Activities.Count;
-            uK.Requirements = Requirements.ToArray();
+            CoverPeriods.Requirements = Requirements.ToArray();
             for (int i = 0; i < Requirements.Count; i++)
                 Requirements[i].index = i;
         }

@@ -75,7 +75,7 @@ namespace CoverGrid
             TextTableDataSource tableDataSource = new(new TableColumn("Index", 70, 0), new TableColumn("Skill(s)", 100, 1), new TableColumn("Tasks", 110, 2), new TableColumn("Requirement", 70, 3), new TableColumn(string.Empty, 20, 4), new TableColumn("Function", 70, 5), new TableColumn("Weight", 60, 6) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Center, DefaultAlignment = ColumnHorizontalAlignment.Right }, new TableColumn("Label", 100, 7));
             int numShownConditions = 0;
             int maxShownConditions = 10000;
-            foreach (SlotCoverTerm coverConstraint in Days.ui)
+            foreach (SlotCoverTerm coverConstraint in Days.CoverTerms)
             {
                 numShownConditions++;
                 // The cap is checked against the rows actually added, but the counter above keeps
@@ -90,7 +90,7 @@ namespace CoverGrid
                     tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.A(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
                 }
             }
-            foreach (StaffCoverTerm staffCoverConstraint in Days.uJ)
+            foreach (StaffCoverTerm staffCoverConstraint in Days.StaffCoverTerms)
             {
                 numShownConditions++;
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
@@ -103,7 +103,7 @@ namespace CoverGrid
                     tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.A(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
                 }
             }
-            foreach (SkillCoverTerm skillCoverConstraint in Days.uj)
+            foreach (SkillCoverTerm skillCoverConstraint in Days.SkillCoverTerms)
             {
                 numShownConditions++;
                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
@@ -123,9 +123,9 @@ namespace CoverGrid
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
             // all its condition rows.
-            for (int dateIndex = 0; dateIndex < Days.uK.Requirements.Length; dateIndex++)
+            for (int dateIndex = 0; dateIndex < Days.CoverPeriods.Requirements.Length; dateIndex++)
             {
-                CellReference timePeriod = Days.uK.Requirements[dateIndex];
+                CellReference timePeriod = Days.CoverPeriods.Requirements[dateIndex];
                 string requiredMinText = Dw.A(Days, timePeriod.MinLine, timePeriod.MinLineKind);
                 string requiredMaxText = Dw.A(Days, timePeriod.MaxLine, timePeriod.MaxLineKind);
                 SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
