@@ -191,6 +191,6 @@ namespace D
     public static class Dw
     {
         /// <summary>The line's task or task group text.</summary>
-        public static string A(RosterDays days, int lineIndex, CellReference.CellKind kind) => days.A(kind, lineIndex);
+        public static string A(RosterDays days, int lineIndex, CellReference.CellKind kind) => days.DescribeLine(kind, lineIndex);
     }
 }

@@ -53,7 +53,7 @@ namespace D
         public int NurseCount => Employees.Count;
 
         /// <summary>The employee at an index.</summary>
-        public RowFlagSet A(int employeeIndex) => Employees[employeeIndex];
+        public RowFlagSet GetEmployee(int employeeIndex) => Employees[employeeIndex];
 
         public LookupItem FindItem(string skillId) => skillId != null && Skills.TryGetValue(skillId, out LookupItem item) ? item : null;
 
@@ -85,10 +85,10 @@ namespace D
         }
 
         /// <summary>The date of a day.</summary>
-        public DateTime G(int day) => StartDate.AddDays(day);
+        public DateTime GetDate(int day) => StartDate.AddDays(day);
 
         /// <summary>The slot starting at a time.</summary>
-        public ShiftResult A(DateTime time)
+        public ShiftResult FindSlot(DateTime time)
         {
             for (int column = 0; column < ColumnCount; column++)
                 if (GetColumnTime(column) == time)
@@ -97,7 +97,7 @@ namespace D
         }
 
         /// <summary>Text of a skill filter.</summary>
-        public string A(CellReference.FilterKind kind, string skillIds)
+        public string DescribeFilter(CellReference.FilterKind kind, string skillIds)
         {
             if (kind == CellReference.FilterKind.Group)
                 return FindItem(skillIds)?.caption ?? skillIds;
@@ -107,14 +107,14 @@ namespace D
         }
 
         /// <summary>Text of a cover line: a task's label or a task group's labels.</summary>
-        public string A(CellReference.CellKind kind, int index)
+        public string DescribeLine(CellReference.CellKind kind, int index)
         {
             if (kind == CellReference.CellKind.Activity)
                 return GetActivity(index)?.Name ?? "";
             return GetShiftList(index).A();
         }
 
-        public static string A(CostFunction function) => function.ToString();
+        public static string FunctionName(CostFunction function) => function.ToString();
 
         /// <summary>True when every slot of the stretch lies in the shift's day and the employee may do its task.</summary>
         public static bool CanAssignStretch(ActivityStretch stretch, Assignment shift, RowFlagSet employee, int shiftIndex, int column)

@@ -22,7 +22,7 @@ namespace D
             this.days = days;
             RuleSets = new RuleSet[days.NurseCount];
             for (int i = 0; i < RuleSets.Length; i++)
-                RuleSets[i] = new RuleSet(this, days.A(i));
+                RuleSets[i] = new RuleSet(this, days.GetEmployee(i));
         }
 
         public RosterDays GetDays() => days;

@@ -46,8 +46,8 @@ namespace D
                                 Weight = cell.Weight,
                                 Function = cell.Function,
                                 Label = requirement.Label,
-                                Task = days.A(row.selectionType, row.refIndex),
-                                Skill = row.groupBy == CellReference.FilterKind.All ? "" : days.A(row.groupBy, row.textIdentifier),
+                                Task = days.DescribeLine(row.selectionType, row.refIndex),
+                                Skill = row.groupBy == CellReference.FilterKind.All ? "" : days.DescribeFilter(row.groupBy, row.textIdentifier),
                                 Penalty = penalty,
                             });
                         }
@@ -422,7 +422,7 @@ namespace D
                 {
                     string before = ShiftText(days, ruleSet, day), after = ShiftText(right.GetDays(), match, day);
                     if (before != after)
-                        result.ChangedDays.Add(new DayDifference(ruleSet.Flags.vi, days.G(day), before, after));
+                        result.ChangedDays.Add(new DayDifference(ruleSet.Flags.vi, days.GetDate(day), before, after));
                 }
             }
             result.AddedEmployeeViolations = second.GetEmployeeIds().Select(id => second.GetEmployeeViolations(id, first)).ToArray();

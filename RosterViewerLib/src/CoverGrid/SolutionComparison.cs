@@ -87,7 +87,7 @@ namespace CoverGrid
                     string indexText = coverConstraint.FromSlot + "-" + coverConstraint.ToSlot;
                     string weightText = Calendar.Format(coverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(coverConstraint.LineKind, coverConstraint.LineIndex);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.A(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.A(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.A(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new ContentAndStyle(Days.DescribeFilter(coverConstraint.Filter, coverConstraint.SkillIds)), new(Days.DescribeLine(coverConstraint.LineKind, coverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(coverConstraint.Kind)), new(Calendar.Format(coverConstraint.Value)), new(RosterDays.FunctionName(coverConstraint.Function)), new(weightText), new(coverConstraint.Label));
                 }
             }
             foreach (StaffCoverTerm staffCoverConstraint in Days.StaffCoverTerms)
@@ -97,10 +97,10 @@ namespace CoverGrid
                 {
                     // A fixed yyyy-MM-dd pattern keeps the date range independent of the user's
                     // regional date format.
-                    string indexText = Days.G(staffCoverConstraint.FromDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.G(staffCoverConstraint.ToDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                    string indexText = Days.GetDate(staffCoverConstraint.FromDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + " to " + Days.GetDate(staffCoverConstraint.ToDay).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
                     string weightText = Calendar.Format(staffCoverConstraint.Weight);
                     SColor requirementBackColor = GetBackgroundColorForLine(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex);
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.A(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.A(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.DescribeFilter(staffCoverConstraint.Filter, staffCoverConstraint.SkillIds)), new(Days.DescribeLine(staffCoverConstraint.LineKind, staffCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(staffCoverConstraint.Kind)), new(Calendar.Format(staffCoverConstraint.Value)), new(RosterDays.FunctionName(staffCoverConstraint.Function)), new(weightText), new(staffCoverConstraint.Label + (staffCoverConstraint.ByShiftEnd ? " [by shift end time]" : "")));
                 }
             }
             foreach (SkillCoverTerm skillCoverConstraint in Days.SkillCoverTerms)
@@ -118,7 +118,7 @@ namespace CoverGrid
                         skillsText = "[Consecutive]";
                     else
                         skillsText = skillCoverConstraint.Label + " [Consecutive]";
-                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.A(skillCoverConstraint.Filter, skillCoverConstraint.SkillIds)), new(Days.A(skillCoverConstraint.LineKind, skillCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(skillCoverConstraint.Kind)), new(Calendar.Format(skillCoverConstraint.Value)), new(RosterDays.A(skillCoverConstraint.Function)), new(weightText), new(skillsText));
+                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(indexText), new(Days.DescribeFilter(skillCoverConstraint.Filter, skillCoverConstraint.SkillIds)), new(Days.DescribeLine(skillCoverConstraint.LineKind, skillCoverConstraint.LineIndex), new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(skillCoverConstraint.Kind)), new(Calendar.Format(skillCoverConstraint.Value)), new(RosterDays.FunctionName(skillCoverConstraint.Function)), new(weightText), new(skillsText));
                 }
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
@@ -145,7 +145,7 @@ namespace CoverGrid
                                 numShownConditions++;
                                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                                 {
-                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.A(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
+                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.FunctionName(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
                                 }
                             }
                         }
@@ -215,7 +215,7 @@ namespace CoverGrid
             RosterDataSet roster = Reset().GetSolver().Schedule;
             for (int employeeIndex = 0; employeeIndex < roster.GetDays().NurseCount; employeeIndex++)
             {
-                RowFlagSet employee = roster.GetDays().A(employeeIndex);
+                RowFlagSet employee = roster.GetDays().GetEmployee(employeeIndex);
                 tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(employee.vi), new(employee.k()), new(employee.K()));
             }
             SimpleGrid staffTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.GetDays().NurseCount.ToString() + ")", null);

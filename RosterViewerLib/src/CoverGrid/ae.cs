@@ -196,12 +196,12 @@ namespace CoverGrid
 				return slot;
 			}
 			DateTime sourceTime = days.GetColumnTime(slot);
-			DateTime targetDay = days.G(toDay);
+			DateTime targetDay = days.GetDate(toDay);
 			// The time of day is taken from sourceTime whatever its Kind; only the date comes from
 			// targetDay.
 			DateTime targetDate = new DateTime(targetDay.Year, targetDay.Month, targetDay.Day, 0, 0, 0, 0, DateTimeKind.Utc);
 			DateTime time = targetDate.Add(sourceTime.TimeOfDay);
-			D.ShiftResult result = days.A(time);
+			D.ShiftResult result = days.FindSlot(time);
 			if (result.uu != D.ShiftResult.ResultCode.Success)
 			{
 				return -1;
@@ -402,11 +402,11 @@ namespace CoverGrid
 						{
 							if (cell.Kind == D.TermKind.Min)
 							{
-								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.A(cell.Function) + ") ");
+								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.FunctionName(cell.Function) + ") ");
 							}
 							else
 							{
-								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.A(cell.Function) + ") ");
+								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.FunctionName(cell.Function) + ") ");
 							}
 						}
 					}
