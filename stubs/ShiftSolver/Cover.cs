@@ -186,11 +186,4 @@ namespace D
         public double Value;
         public string Label;
     }
-
-    /// <summary>Texts of cover lines.</summary>
-    public static class Dw
-    {
-        /// <summary>The line's task or task group text.</summary>
-        public static string A(RosterDays days, int lineIndex, CellReference.CellKind kind) => days.DescribeLine(kind, lineIndex);
-    }
 }

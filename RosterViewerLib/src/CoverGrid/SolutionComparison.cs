@@ -126,8 +126,8 @@ namespace CoverGrid
             for (int dateIndex = 0; dateIndex < Days.CoverPeriods.Requirements.Length; dateIndex++)
             {
                 CellReference timePeriod = Days.CoverPeriods.Requirements[dateIndex];
-                string requiredMinText = Dw.A(Days, timePeriod.MinLine, timePeriod.MinLineKind);
-                string requiredMaxText = Dw.A(Days, timePeriod.MaxLine, timePeriod.MaxLineKind);
+                string requiredMinText = Days.DescribeLine(timePeriod.MinLineKind, timePeriod.MinLine);
+                string requiredMaxText = Days.DescribeLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
                 SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
                 for (int mealIndex = 0; mealIndex < timePeriod.Conditions.Length; mealIndex++)
                 {
