@@ -71,7 +71,7 @@ namespace D
                 {
                     Index = days.Activities.Count, Code = Attr(e, "ID"), Name = (string)e.Attribute("Label") ?? Attr(e, "ID"),
                     ColorText = (string)e.Attribute("Color") ?? "LightGray", Skill = Skill(days, (string)e.Attribute("Skill")),
-                    vV = (bool?)e.Attribute("AutoAssign") ?? true,
+                    AutoAssign = (bool?)e.Attribute("AutoAssign") ?? true,
                 });
             days.Unassigned.Index = days.Activities.Count;
             foreach (XElement e in Items(root, "TaskGroups", "TaskGroup"))

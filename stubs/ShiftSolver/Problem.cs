@@ -185,7 +185,7 @@ namespace D
         public string Name;
         public string ColorText;
         /// <summary>Whether the solver may assign this task.</summary>
-        public bool vV = true;
+        public bool AutoAssign = true;
         /// <summary>Skill an employee needs for the task (null: none).</summary>
         internal string Skill;
     }

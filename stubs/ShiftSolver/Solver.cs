@@ -328,7 +328,7 @@ namespace D
                 if (ruleSet.DayAssignments[requirement.Day] != null || ruleSet.Flags.FixedDays[requirement.Day] != null)
                     continue;
                 int activity = task >= 0 ? task : days.GetShiftList(requirement.LineIndex).els.Select(a => a.Index).FirstOrDefault(a => line.Counts(a, ruleSet.Flags), -1);
-                if (activity < 0 || !days.GetActivity(activity).vV || !line.Counts(activity, ruleSet.Flags) || !ruleSet.Flags.IsActivityAllowed(activity))
+                if (activity < 0 || !days.GetActivity(activity).AutoAssign || !line.Counts(activity, ruleSet.Flags) || !ruleSet.Flags.IsActivityAllowed(activity))
                     continue;
                 if (ruleSet.Flags.Frozen != null && Enumerable.Range(requirement.FromColumn, requirement.ToColumn - requirement.FromColumn + 1).Any(c => ruleSet.Flags.Frozen[c]))
                     continue;

@@ -199,7 +199,7 @@ namespace CoverGrid
             {
                 Activity task = Days.GetActivity(taskIndex);
                 // The auto-assign flag is shown as the literal text True or False.
-                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(task.Code, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(task.ColorText) }), new(task.Name), new(task.vV ? "True" : "False"));
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(task.Code, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(task.ColorText) }), new(task.Name), new(task.AutoAssign ? "True" : "False"));
             }
             SimpleGrid taskTableGrid = CreateTableGrid(tableDataSource, "(Tasks: " + CurrentRoster.GetDays().GetActivityCount().ToString() + ", Shifts: " + CurrentRoster.GetDays().ShiftTypeCount.ToString() + ")", null);
             tasksItem.AddChild(taskTableGrid);
