@@ -87,7 +87,7 @@ namespace D
                     },
                 };
                 shiftType.Name = Attr(e, "ID");
-                shiftType.Yi = (string)e.Attribute("Label") ?? shiftType.Name;
+                shiftType.Label = (string)e.Attribute("Label") ?? shiftType.Name;
                 shiftType.Color = (string)e.Attribute("Color") ?? "LightGray";
                 days.ShiftTypes.Add(shiftType);
             }

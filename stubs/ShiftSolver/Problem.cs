@@ -194,7 +194,7 @@ namespace D
     public class ShiftInfo
     {
         public string Name;
-        public string Yi;
+        public string Label;
         public string Color;
 
         internal virtual bool Matches(DateTime start, DateTime end) => true;
