@@ -78,9 +78,9 @@ namespace D
                 days.TaskGroups.Add(new ValueList { Id = Attr(e, "ID"), els = Attr(e, "Tasks").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(t => Task(days, t)).ToArray() });
             foreach (XElement e in Items(root, "ShiftTypes", "ShiftType"))
             {
-                ShiftInfo shiftType = e.Attribute("MinStart") == null && e.Attribute("MinLength") == null ? new ShiftInfo() : new dP
+                ShiftInfo shiftType = e.Attribute("MinStart") == null && e.Attribute("MinLength") == null ? new ShiftInfo() : new BoundedShiftType
                 {
-                    ZG = new Dn
+                    Bounds = new Dn
                     {
                         VF = Ticks(e, "MinStart", 0), Vf = Ticks(e, "MaxStart", TimeSpan.TicksPerDay), VG = Ticks(e, "MinEnd", 0),
                         Vg = Ticks(e, "MaxEnd", 2 * TimeSpan.TicksPerDay), VH = Ticks(e, "MinLength", 0), Vh = Ticks(e, "MaxLength", TimeSpan.TicksPerDay),

@@ -201,16 +201,16 @@ namespace D
     }
 
     /// <summary>A shift type with start/end/length bounds.</summary>
-    public class dP : ShiftInfo
+    public class BoundedShiftType : ShiftInfo
     {
-        public Dn ZG = new Dn();
+        public Dn Bounds = new Dn();
 
         internal override bool Matches(DateTime start, DateTime end)
         {
             long s = start.TimeOfDay.Ticks, e = end.TimeOfDay.Ticks, length = (end - start).Ticks;
             if (e <= s && end > start)
                 e += TimeSpan.TicksPerDay;
-            return s >= ZG.VF && s <= ZG.Vf && e >= ZG.VG && e <= ZG.Vg && length >= ZG.VH && length <= ZG.Vh;
+            return s >= Bounds.VF && s <= Bounds.Vf && e >= Bounds.VG && e <= Bounds.Vg && length >= Bounds.VH && length <= Bounds.Vh;
         }
     }
 

@@ -179,8 +179,8 @@ namespace CoverGrid
                 Dn shiftTimes = null;
                 // Only this shift kind carries time bounds. Other shifts leave all six time
                 // columns blank.
-                if (s is dP timedShift)
-                    shiftTimes = timedShift.ZG;
+                if (s is BoundedShiftType timedShift)
+                    shiftTimes = timedShift.Bounds;
                 tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(s.Name), new(s.Label, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(s.Color) }), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VF)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vf)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VG)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vg)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.VH)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.Vh)));
             }
             // The header total comes from the current roster's count, not from the rows added in
