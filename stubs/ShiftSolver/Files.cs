@@ -80,10 +80,10 @@ namespace D
             {
                 ShiftInfo shiftType = e.Attribute("MinStart") == null && e.Attribute("MinLength") == null ? new ShiftInfo() : new BoundedShiftType
                 {
-                    Bounds = new Dn
+                    Bounds = new ShiftBounds
                     {
-                        VF = Ticks(e, "MinStart", 0), Vf = Ticks(e, "MaxStart", TimeSpan.TicksPerDay), VG = Ticks(e, "MinEnd", 0),
-                        Vg = Ticks(e, "MaxEnd", 2 * TimeSpan.TicksPerDay), VH = Ticks(e, "MinLength", 0), Vh = Ticks(e, "MaxLength", TimeSpan.TicksPerDay),
+                        MinStart = Ticks(e, "MinStart", 0), MaxStart = Ticks(e, "MaxStart", TimeSpan.TicksPerDay), MinEnd = Ticks(e, "MinEnd", 0),
+                        MaxEnd = Ticks(e, "MaxEnd", 2 * TimeSpan.TicksPerDay), MinLength = Ticks(e, "MinLength", 0), MaxLength = Ticks(e, "MaxLength", TimeSpan.TicksPerDay),
                     },
                 };
                 shiftType.Name = Attr(e, "ID");

@@ -203,21 +203,21 @@ namespace D
     /// <summary>A shift type with start/end/length bounds.</summary>
     public class BoundedShiftType : ShiftInfo
     {
-        public Dn Bounds = new Dn();
+        public ShiftBounds Bounds = new ShiftBounds();
 
         internal override bool Matches(DateTime start, DateTime end)
         {
             long s = start.TimeOfDay.Ticks, e = end.TimeOfDay.Ticks, length = (end - start).Ticks;
             if (e <= s && end > start)
                 e += TimeSpan.TicksPerDay;
-            return s >= Bounds.VF && s <= Bounds.Vf && e >= Bounds.VG && e <= Bounds.Vg && length >= Bounds.VH && length <= Bounds.Vh;
+            return s >= Bounds.MinStart && s <= Bounds.MaxStart && e >= Bounds.MinEnd && e <= Bounds.MaxEnd && length >= Bounds.MinLength && length <= Bounds.MaxLength;
         }
     }
 
     /// <summary>Bounds of a shift type, in ticks: min/max start, min/max end (time of day), min/max length.</summary>
-    public class Dn
+    public class ShiftBounds
     {
-        public long VF, Vf = TimeSpan.TicksPerDay, VG, Vg = 2 * TimeSpan.TicksPerDay, VH, Vh = TimeSpan.TicksPerDay;
+        public long MinStart, MaxStart = TimeSpan.TicksPerDay, MinEnd, MaxEnd = 2 * TimeSpan.TicksPerDay, MinLength, MaxLength = TimeSpan.TicksPerDay;
     }
 
     /// <summary>A skill.</summary>

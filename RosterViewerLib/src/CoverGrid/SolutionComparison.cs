@@ -176,12 +176,12 @@ namespace CoverGrid
             for (int shiftIndex = 0; shiftIndex < Days.ShiftTypeCount; shiftIndex++)
             {
                 ShiftInfo s = Days.GetShiftType(shiftIndex);
-                Dn shiftTimes = null;
+                ShiftBounds shiftTimes = null;
                 // Only this shift kind carries time bounds. Other shifts leave all six time
                 // columns blank.
                 if (s is BoundedShiftType timedShift)
                     shiftTimes = timedShift.Bounds;
-                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(s.Name), new(s.Label, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(s.Color) }), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VF)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vf)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.VG)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.Vg)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.VH)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.Vh)));
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(s.Name), new(s.Label, new CellStyle { BackgroundColor = MiscUtilities.ParseColorSafe(s.Color) }), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.MinStart)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.MaxStart)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.MinEnd)), new(shiftTimes == null ? "" : MiscUtilities.FormatClock(shiftTimes.MaxEnd)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.MinLength)), new(shiftTimes == null ? "" : MiscUtilities.FormatDuration(shiftTimes.MaxLength)));
             }
             // The header total comes from the current roster's count, not from the rows added in
             // the loop.
