@@ -111,7 +111,7 @@ namespace D
         {
             if (kind == CellReference.CellKind.Activity)
                 return GetActivity(index)?.Name ?? "";
-            return GetShiftList(index).A();
+            return GetShiftList(index).Names();
         }
 
         public static string FunctionName(CostFunction function) => function.ToString();
@@ -247,7 +247,7 @@ namespace D
         internal string Id;
         public Activity[] els = new Activity[0];
 
-        public string A() => string.Join(", ", els.Select(e => e.Name));
+        public string Names() => string.Join(", ", els.Select(e => e.Name));
     }
 
     /// <summary>Result of looking up the slot at a time.</summary>

@@ -387,7 +387,7 @@ namespace CoverGrid
 			}
 			else if (rosterRow.selectionType == D.CellReference.CellKind.Shift)
 			{
-				builder.Append("Tasks: " + this.layout.GetSource().GetDays().GetShiftList(rosterRow.refIndex).A() + Environment.NewLine);
+				builder.Append("Tasks: " + this.layout.GetSource().GetDays().GetShiftList(rosterRow.refIndex).Names() + Environment.NewLine);
 			}
 			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
