@@ -255,13 +255,13 @@ namespace D
     {
         public enum ResultCode { Success, NotFound }
 
-        public ResultCode uu;
-        public int uV;
+        public ResultCode Code;
+        public int Column;
 
         internal ShiftResult(ResultCode code, int column)
         {
-            uu = code;
-            uV = column;
+            Code = code;
+            Column = column;
         }
     }
 }

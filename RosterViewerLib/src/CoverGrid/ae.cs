@@ -202,11 +202,11 @@ namespace CoverGrid
 			DateTime targetDate = new DateTime(targetDay.Year, targetDay.Month, targetDay.Day, 0, 0, 0, 0, DateTimeKind.Utc);
 			DateTime time = targetDate.Add(sourceTime.TimeOfDay);
 			D.ShiftResult result = days.FindSlot(time);
-			if (result.uu != D.ShiftResult.ResultCode.Success)
+			if (result.Code != D.ShiftResult.ResultCode.Success)
 			{
 				return -1;
 			}
-			return result.uV;
+			return result.Column;
 		}
 	}
 	internal class EmployeeRow2 : RosterViewerLib.SimpleFramework.Controls.RowObject
