@@ -5,9 +5,9 @@ namespace D
     /// <summary>An employee: id, skills, group, contract, and the slots/days fixed on the roster.</summary>
     public class RowFlagSet
     {
-        public string vi;
+        public string Id;
         internal string[] Skills = new string[0];
-        public EmployeeGroup vj;
+        public EmployeeGroup Group;
         internal ContractRules Contract;
         public RosterDays Days;
         /// <summary>Slots the solver must leave as they are (null: none).</summary>
@@ -15,9 +15,9 @@ namespace D
         /// <summary>Per day, the assignment fixed on that day (null: not fixed).</summary>
         public Assignment[] FixedDays;
         /// <summary>Per day, the assignment the employee asked for; cleared once a day is fixed.</summary>
-        public Assignment[] vL;
+        public Assignment[] Requests;
         /// <summary>The employee's rules, as the constraints browser lists them.</summary>
-        public RuleItem[] vM = new RuleItem[0];
+        public RuleItem[] Rules = new RuleItem[0];
         /// <summary>Task dependencies of the problem (null: none).</summary>
         public TaskDependencies Dependencies;
         public TransferRules TransferRules;
@@ -25,26 +25,26 @@ namespace D
         internal RowFlagSet(RosterDays days, string id)
         {
             Days = days;
-            vi = id;
+            Id = id;
         }
 
         internal void Complete()
         {
             FixedDays = new Assignment[Days.DayCount];
-            vL = new Assignment[Days.DayCount];
+            Requests = new Assignment[Days.DayCount];
             Dependencies = Days.TaskDependencies.Count == 0 ? null : new TaskDependencies(Days.TaskDependencies);
             TransferRules = Contract.MaxTaskChanges < 0 ? null : new TransferRules(Contract.MaxTaskChanges);
-            vM = Contract.Rules();
+            Rules = Contract.Rules();
         }
 
         /// <summary>The employee's skills, comma separated.</summary>
-        public string k() => string.Join(", ", Skills.Select(s => Days.FindItem(s)?.caption ?? s));
+        public string SkillsText() => string.Join(", ", Skills.Select(s => Days.FindItem(s)?.caption ?? s));
 
         /// <summary>The employee's contract id.</summary>
-        public string K() => Contract.Id;
+        public string ContractId() => Contract.Id;
 
         /// <summary>The employee's contract.</summary>
-        public ContractRules A() => Contract;
+        public ContractRules GetContract() => Contract;
 
         /// <summary>True when the task needs no skill or the employee has it.</summary>
         public bool HasActivity(int activityIndex)

@@ -126,10 +126,10 @@ namespace D
             {
                 RowFlagSet employee = new RowFlagSet(days, Attr(e, "ID"));
                 if (!contracts.TryGetValue(Attr(e, "Contract"), out employee.Contract))
-                    throw new InvalidDataException("Employee " + employee.vi + ": unknown contract '" + Attr(e, "Contract") + "'.");
+                    throw new InvalidDataException("Employee " + employee.Id + ": unknown contract '" + Attr(e, "Contract") + "'.");
                 employee.Skills = ((string)e.Attribute("Skills") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => Skill(days, s)).ToArray();
                 if (e.Attribute("Group") != null)
-                    employee.vj = new EmployeeGroup { tD = Attr(e, "Group") };
+                    employee.Group = new EmployeeGroup { tD = Attr(e, "Group") };
                 days.Employees.Add(employee);
             }
             foreach (XElement e in Items(root, "Cover", "Requirement"))
@@ -236,7 +236,7 @@ namespace D
             foreach (XElement e in root.Elements("Employee"))
             {
                 string id = (string)e.Attribute("ID");
-                RuleSet ruleSet = roster.RuleSets.FirstOrDefault(r => r.Flags.vi == id) ?? throw new InvalidDataException("Unknown employee '" + id + "'.");
+                RuleSet ruleSet = roster.RuleSets.FirstOrDefault(r => r.Flags.Id == id) ?? throw new InvalidDataException("Unknown employee '" + id + "'.");
                 foreach (IGrouping<int, XElement> shifts in e.Elements("Shift").GroupBy(s => (int)s.Attribute("Day")))
                 {
                     int day = shifts.Key;
@@ -274,7 +274,7 @@ namespace D
                 root.Add(new XElement("ProblemFile", problemFile));
             foreach (RuleSet ruleSet in roster.RuleSets)
             {
-                XElement employee = new XElement("Employee", new XAttribute("ID", ruleSet.Flags.vi));
+                XElement employee = new XElement("Employee", new XAttribute("ID", ruleSet.Flags.Id));
                 foreach (Assignment assignment in ruleSet.DayAssignments)
                     if (assignment != null)
                         foreach (ShiftRequirements part in assignment.Shifts)

@@ -116,7 +116,7 @@ namespace D
         public double GetPenalty() => dataSet.Score();
 
         /// <summary>Ids of the employees.</summary>
-        public string[] GetEmployeeIds() => dataSet.RuleSets.Select(r => r.Flags.vi).ToArray();
+        public string[] GetEmployeeIds() => dataSet.RuleSets.Select(r => r.Flags.Id).ToArray();
 
         /// <summary>An employee's violations, grouped by rule.</summary>
         public EmployeeViolations GetEmployeeViolations(string employeeId) => GetEmployeeViolations(employeeId, null);
@@ -124,7 +124,7 @@ namespace D
         /// <summary>An employee's violations that the employee of the same id in another roster (null: none) does not have, grouped by rule.</summary>
         internal EmployeeViolations GetEmployeeViolations(string employeeId, SolverInput other)
         {
-            RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.vi == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.vi == employeeId);
+            RuleSet ruleSet = dataSet.RuleSets.First(r => r.Flags.Id == employeeId), match = other?.dataSet.RuleSets.FirstOrDefault(r => r.Flags.Id == employeeId);
             List<Violation> others = match == null ? new List<Violation>() : Violations.Employee(match);
             RuleViolations[] groups = Violations.Employee(ruleSet).Where(v => !others.Contains(v)).GroupBy(v => v.ConstraintId).Select(g => new RuleViolations(g.Key, g.Select(v => new EmployeeViolation(v)).ToArray())).ToArray();
             return new EmployeeViolations(employeeId, groups);
@@ -352,7 +352,7 @@ namespace D
             best.UpdateRange(requirement.Day, requirement.Day, false);
             roster.Initialise();
             if (LogPlacements)
-                ShiftSolverLog.Output.WriteLine("Shift for " + best.Flags.vi + " on day " + requirement.Day + " at slot " + bestShift.GetStartColumn());
+                ShiftSolverLog.Output.WriteLine("Shift for " + best.Flags.Id + " on day " + requirement.Day + " at slot " + bestShift.GetStartColumn());
             return true;
         }
 
@@ -417,12 +417,12 @@ namespace D
             ComparisonResult result = new ComparisonResult();
             foreach (RuleSet ruleSet in left.RuleSets)
             {
-                RuleSet match = right.RuleSets.FirstOrDefault(r => r.Flags.vi == ruleSet.Flags.vi);
+                RuleSet match = right.RuleSets.FirstOrDefault(r => r.Flags.Id == ruleSet.Flags.Id);
                 for (int day = 0; match != null && day < Math.Min(days.DayCount, right.GetDays().DayCount); day++)
                 {
                     string before = ShiftText(days, ruleSet, day), after = ShiftText(right.GetDays(), match, day);
                     if (before != after)
-                        result.ChangedDays.Add(new DayDifference(ruleSet.Flags.vi, days.GetDate(day), before, after));
+                        result.ChangedDays.Add(new DayDifference(ruleSet.Flags.Id, days.GetDate(day), before, after));
                 }
             }
             result.AddedEmployeeViolations = second.GetEmployeeIds().Select(id => second.GetEmployeeViolations(id, first)).ToArray();

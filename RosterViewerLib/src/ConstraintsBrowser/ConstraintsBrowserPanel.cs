@@ -178,11 +178,11 @@ namespace ConstraintsBrowser
                         }
                     }
                 }
-                else if (ruleSet != null && ruleSet.Flags.vM.Length != 0)
+                else if (ruleSet != null && ruleSet.Flags.Rules.Length != 0)
                 {
-                    for (int j = 0; j < ruleSet.Flags.vM.Length; j++)
+                    for (int j = 0; j < ruleSet.Flags.Rules.Length; j++)
                     {
-                        D.RuleItem ruleItem = ruleSet.Flags.vM[j];
+                        D.RuleItem ruleItem = ruleSet.Flags.Rules[j];
                         if (ruleItem.a().Equals(constraintName, StringComparison.Ordinal))
                         {
                             D.RuleExpression ruleExpression = ruleItem as D.RuleExpression;

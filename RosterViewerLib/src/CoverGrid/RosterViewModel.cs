@@ -51,7 +51,7 @@ namespace CoverGrid
 			}
 			if (RosterViewerWindow.Settings.SortEmployeesByName)
 			{
-				Array.Sort(Rows, (first, second) => string.Compare(first.Employee.Flags.vi, second.Employee.Flags.vi));
+				Array.Sort(Rows, (first, second) => string.Compare(first.Employee.Flags.Id, second.Employee.Flags.Id));
 				for (int i = 0; i < Rows.Length; i++)
 				{
 					Rows[i].Index = i;

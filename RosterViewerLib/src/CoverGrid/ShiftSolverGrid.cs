@@ -53,21 +53,21 @@ namespace CoverGrid
             for (int i = 0; i < v.GetRows().Length; i++)
             {
                 var emp = ((EmployeeRow2)v.GetRows()[i]).Employee;
-                string eid = emp.Flags.vi;
+                string eid = emp.Flags.Id;
                 // Called before reading the group and the last display value, which may depend on
                 // it.
-                emp.Flags.A();
+                emp.Flags.GetContract();
                 string grp = "";
                 // An employee without a group shows an empty group cell.
-                if (emp.Flags.vj != null)
+                if (emp.Flags.Group != null)
                 {
-                    grp = emp.Flags.vj.tD;
+                    grp = emp.Flags.Group.tD;
                 }
 
                 // Cells after the id are objects whose ToString computes the value when shown, so
                 // they reflect the data at display time; the last cell keeps the source row
                 // object.
-                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Flags.k(), grp, v.GetRows()[i] };
+                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Flags.SkillsText(), grp, v.GetRows()[i] };
             }
 
             // The totals row goes at the dataset's employee count, which must equal the row count

@@ -216,7 +216,7 @@ namespace CoverGrid
             for (int employeeIndex = 0; employeeIndex < roster.GetDays().NurseCount; employeeIndex++)
             {
                 RowFlagSet employee = roster.GetDays().GetEmployee(employeeIndex);
-                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(employee.vi), new(employee.k()), new(employee.K()));
+                tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(employee.Id), new(employee.SkillsText()), new(employee.ContractId()));
             }
             SimpleGrid staffTableGrid = CreateTableGrid(tableDataSource, "(Total: " + CurrentRoster.GetDays().NurseCount.ToString() + ")", null);
             staffItem.AddChild(staffTableGrid);

@@ -95,7 +95,7 @@ namespace CoverGrid
 				}
 				// Runs only when an assignment is given; a null assignment leaves vk and vL for
 				// the day untouched.
-				flags.vL[day] = null;
+				flags.Requests[day] = null;
 			}
 		}
 		/// <summary>

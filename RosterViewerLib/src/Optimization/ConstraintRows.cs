@@ -24,7 +24,7 @@ namespace Optimization
             }
             if (ruleSet != null)
             {
-                foreach (D.RuleItem rule in ruleSet.Flags.vM)
+                foreach (D.RuleItem rule in ruleSet.Flags.Rules)
                 {
                     D.RuleExpression expression = rule as D.RuleExpression;
                     string text = expression == null ? rule.a() : rule.a() + " (" + RosterViewerWindow.FormatNumber(expression.a(ruleSet)) + ")";
