@@ -71,7 +71,7 @@ namespace D
     /// <summary>An employee group.</summary>
     public class EmployeeGroup
     {
-        public string tD;
+        public string Name;
     }
 
     /// <summary>A contract's limits (lengths in slots, times in minutes) and its penalty weight.</summary>

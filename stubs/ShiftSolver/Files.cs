@@ -129,7 +129,7 @@ namespace D
                     throw new InvalidDataException("Employee " + employee.Id + ": unknown contract '" + Attr(e, "Contract") + "'.");
                 employee.Skills = ((string)e.Attribute("Skills") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => Skill(days, s)).ToArray();
                 if (e.Attribute("Group") != null)
-                    employee.Group = new EmployeeGroup { tD = Attr(e, "Group") };
+                    employee.Group = new EmployeeGroup { Name = Attr(e, "Group") };
                 days.Employees.Add(employee);
             }
             foreach (XElement e in Items(root, "Cover", "Requirement"))

@@ -61,7 +61,7 @@ namespace CoverGrid
                 // An employee without a group shows an empty group cell.
                 if (emp.Flags.Group != null)
                 {
-                    grp = emp.Flags.Group.tD;
+                    grp = emp.Flags.Group.Name;
                 }
 
                 // Cells after the id are objects whose ToString computes the value when shown, so
