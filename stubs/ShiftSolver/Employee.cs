@@ -171,10 +171,10 @@ namespace D
     public abstract class RuleItem
     {
         /// <summary>The rule's name.</summary>
-        public abstract string a();
+        public abstract string Name();
 
         /// <summary>The rule's state on a roster line, as text.</summary>
-        public abstract string A(RuleSet ruleSet);
+        public abstract string Describe(RuleSet ruleSet);
     }
 
     /// <summary>A rule whose value is a number compared with a limit.</summary>
@@ -191,12 +191,12 @@ namespace D
             this.limit = limit;
         }
 
-        public override string a() => name;
+        public override string Name() => name;
 
         /// <summary>The rule's value on a roster line.</summary>
-        public double a(RuleSet ruleSet) => value(ruleSet);
+        public double Value(RuleSet ruleSet) => value(ruleSet);
 
-        public override string A(RuleSet ruleSet) => name + ": " + a(ruleSet) + (limit == int.MaxValue ? "" : " (limit " + limit + ")");
+        public override string Describe(RuleSet ruleSet) => name + ": " + Value(ruleSet) + (limit == int.MaxValue ? "" : " (limit " + limit + ")");
     }
 }
 

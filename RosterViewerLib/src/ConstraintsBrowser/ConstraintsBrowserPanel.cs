@@ -183,15 +183,15 @@ namespace ConstraintsBrowser
                     for (int j = 0; j < ruleSet.Flags.Rules.Length; j++)
                     {
                         D.RuleItem ruleItem = ruleSet.Flags.Rules[j];
-                        if (ruleItem.a().Equals(constraintName, StringComparison.Ordinal))
+                        if (ruleItem.Name().Equals(constraintName, StringComparison.Ordinal))
                         {
                             D.RuleExpression ruleExpression = ruleItem as D.RuleExpression;
                             if (ruleExpression != null)
                             {
-                                RosterViewerWindow.FormatNumber(ruleExpression.a(ruleSet));
+                                RosterViewerWindow.FormatNumber(ruleExpression.Value(ruleSet));
                             }
-                            ruleItem.a();
-                            text = ruleItem.A(ruleSet);
+                            ruleItem.Name();
+                            text = ruleItem.Describe(ruleSet);
                             break;
                         }
                     }

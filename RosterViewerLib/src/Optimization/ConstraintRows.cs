@@ -27,8 +27,8 @@ namespace Optimization
                 foreach (D.RuleItem rule in ruleSet.Flags.Rules)
                 {
                     D.RuleExpression expression = rule as D.RuleExpression;
-                    string text = expression == null ? rule.a() : rule.a() + " (" + RosterViewerWindow.FormatNumber(expression.a(ruleSet)) + ")";
-                    Add(new ConstraintMenuItem(ruleSet, null, null, rule.a(), text, browserPanel));
+                    string text = expression == null ? rule.Name() : rule.Name() + " (" + RosterViewerWindow.FormatNumber(expression.Value(ruleSet)) + ")";
+                    Add(new ConstraintMenuItem(ruleSet, null, null, rule.Name(), text, browserPanel));
                 }
             }
             if (teamConstraints != null)
