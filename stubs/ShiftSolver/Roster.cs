@@ -97,7 +97,7 @@ namespace D
         public double A(ShiftSet[] changedSlots, int day, RuleSet ruleSet, bool recount) => Rescore(recount);
 
         /// <summary>Takes the given slots of a line's day out of its work (they become unassigned).</summary>
-        public void A(RuleSet ruleSet, int day, ShiftSet[] slotSets)
+        public void ClearSlots(RuleSet ruleSet, int day, ShiftSet[] slotSets)
         {
             foreach (ShiftSet slots in slotSets)
                 foreach (int column in slots.Slots)
@@ -105,7 +105,7 @@ namespace D
         }
 
         /// <summary>Writes the tasks of the line's shift on a day into the given slots.</summary>
-        public void A(RuleSet ruleSet, ShiftSet[] slotSets, int day)
+        public void WriteSlots(RuleSet ruleSet, ShiftSet[] slotSets, int day)
         {
             Assignment assignment = ruleSet.DayAssignments[day];
             if (assignment == null)
@@ -156,16 +156,16 @@ namespace D
         }
 
         /// <summary>A copy of the roster with its own lines, shifts and counts.</summary>
-        public RosterDataSet g()
+        public RosterDataSet Clone()
         {
             RosterDataSet copy = new RosterDataSet(days);
             copy.PrepareData();
-            copy.a(this);
+            copy.CopyFrom(this);
             return copy;
         }
 
         /// <summary>Takes over every line's slots and shifts from another roster of the same problem, then rescores.</summary>
-        public void a(RosterDataSet other)
+        public void CopyFrom(RosterDataSet other)
         {
             for (int i = 0; i < RuleSets.Length; i++)
                 RuleSets[i].CopyFrom(other.RuleSets[i]);
@@ -173,7 +173,7 @@ namespace D
         }
 
         /// <summary>The roster as solution XML (with the problem file it belongs to when asked).</summary>
-        public string a(bool withProblemFile)
+        public string ToXml(bool withProblemFile)
         {
             StringWriter writer = new StringWriter();
             ShiftSolution.Write(this, writer, withProblemFile ? days.FileName : null);

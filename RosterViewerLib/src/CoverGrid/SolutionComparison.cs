@@ -253,7 +253,7 @@ namespace CoverGrid
         {
             // The menu item is enabled only once something has been recorded, since comparison
             // needs a recorded solution.
-            recordedSolution = CurrentDataSet().g();
+            recordedSolution = CurrentDataSet().Clone();
             Window.menuStrip.compareToRecordedSolutionMenuItem.IsEnabled = true;
         }
         internal async Task<bool> CompareToRecordedSolutionAsync()
@@ -366,7 +366,7 @@ namespace CoverGrid
             // window is already showing.
             SolverInput solverInput = await Task.Run(() =>
             {
-                SolverInput preparedInput = new SolverInput(Reset().GetSolver().Schedule.g());
+                SolverInput preparedInput = new SolverInput(Reset().GetSolver().Schedule.Clone());
                 RowProvider.ValidateAllShifts(preparedInput);
                 return preparedInput;
             });
@@ -432,7 +432,7 @@ namespace CoverGrid
             {
                 // The result is written into the schedule before the views refresh, so the
                 // refreshed views show the solved roster.
-                Reset().GetSolver().Schedule.a(solverInput.GetDataSet());
+                Reset().GetSolver().Schedule.CopyFrom(solverInput.GetDataSet());
                 Reset().ReloadModel();
                 Window.SetActiveView(GetSettings());
                 Window.MainPanel.Refresh();
@@ -618,7 +618,7 @@ namespace CoverGrid
             {
                 // Any failure while building the XML is shown as the exception message in its
                 // place, so the XML tab still has text to display.
-                return CurrentRoster.a(true);
+                return CurrentRoster.ToXml(true);
             }
             catch (Exception exc)
             {
