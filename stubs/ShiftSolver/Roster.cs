@@ -57,9 +57,6 @@ namespace D
             Penalty = scored;
         }
 
-        /// <summary>Same as Initialise: recounts and rescores after outside changes.</summary>
-        public void J() => Initialise();
-
         /// <summary>Recounts how many employees do each cover line in each slot.</summary>
         public void UpdateCounts()
         {

@@ -25,7 +25,7 @@ namespace CoverGrid
 		}
 		public void Reset()
 		{
-			this.Schedule.J();
+			this.Schedule.Initialise();
 		}
 		public string GetLabel()
 		{
@@ -182,7 +182,7 @@ namespace CoverGrid
 					}
 				}
 			}
-			// Runs once, after every rule has been handled, and calls Schedule.J().
+			// Runs once, after every rule has been handled, and calls Schedule.Initialise().
 			adapter.Reset();
 		}
 		/// <summary>
