@@ -90,9 +90,6 @@ namespace D
 
         public double ApplyAssignment(List<ActivityStretch> stretches, int startColumn, RuleSet ruleSet, int day, bool recount) => Rescore(recount);
 
-        /// <summary>Penalty change after the slot sets of a line's day changed (see ApplyAssignment).</summary>
-        public double A(ShiftSet[] changedSlots, int day, RuleSet ruleSet, bool recount) => Rescore(recount);
-
         /// <summary>Takes the given slots of a line's day out of its work (they become unassigned).</summary>
         public void ClearSlots(RuleSet ruleSet, int day, ShiftSet[] slotSets)
         {
@@ -130,7 +127,8 @@ namespace D
             return Rescore(recount > 0);
         }
 
-        private double Rescore(bool recount)
+        /// <summary>Penalty change after outside changes: recounts the cover when asked and returns the new total minus the total last scored.</summary>
+        public double Rescore(bool recount)
         {
             if (recount)
                 UpdateCounts();

@@ -53,14 +53,14 @@ namespace CoverGrid
 			{
 				D.ShiftSet[] intervals = new D.ShiftSet[] { dobreak };
 				rule.GetDataSet().ClearSlots(rule, day, intervals);
-				rule.GetDataSet().Penalty += rule.GetDataSet().A(intervals, day, rule, true);
+				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
 			if (dofinalBreak.VM > 0)
 			{
 				D.ShiftSet[] intervals2 = new D.ShiftSet[] { dofinalBreak };
 				rule.GetDataSet().WriteSlots(rule, intervals2, day);
-				rule.GetDataSet().Penalty += rule.GetDataSet().A(intervals2, day, rule, true);
+				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
 		}
