@@ -190,9 +190,9 @@ namespace D
         /// <summary>Per task index, the cover lines the task counts for when this employee does it.</summary>
         public RosterRow[][] ActivityRows;
         /// <summary>Hours worked on tasks.</summary>
-        public double Vz;
+        public double WorkedHours;
         /// <summary>Hours of unassigned slots (breaks) inside shifts.</summary>
-        public double vf;
+        public double BreakHours;
 
         internal RuleSet(RosterDataSet dataSet, RowFlagSet employee)
         {
@@ -273,8 +273,8 @@ namespace D
                                 idle += stretch.Length;
                             else
                                 worked += stretch.Length;
-            Vz = worked * days.SlotMinutes / 60.0;
-            vf = idle * days.SlotMinutes / 60.0;
+            WorkedHours = worked * days.SlotMinutes / 60.0;
+            BreakHours = idle * days.SlotMinutes / 60.0;
             if (rescore)
                 dataSet.Penalty += dataSet.ApplyAssignment((int[])null, 0, this, fromDay, true);
         }

@@ -144,7 +144,7 @@ namespace CoverGrid
             public override string ToString()
         {
             // Hours are the sum of Vz and vf, formatted by the window.
-            return RosterViewerWindow.FormatNumber(this.rule.Vz + this.rule.vf);
+            return RosterViewerWindow.FormatNumber(this.rule.WorkedHours + this.rule.BreakHours);
         }
         }
 
@@ -295,7 +295,7 @@ namespace CoverGrid
                 double res = 0.0;
                 foreach (var sej in this.data.RuleSets)
                 {
-                    res += sej.Vz + sej.vf;
+                    res += sej.WorkedHours + sej.BreakHours;
                 }
                 return RosterViewerWindow.FormatNumber(res);
             }
