@@ -122,7 +122,7 @@ namespace D
         {
             Assignment assignment = ruleSet.DayAssignments[day];
             foreach (int column in ruleSet.DayRequests[day].ToArray())
-                if (assignment == null || !assignment.VB.Contains(column))
+                if (assignment == null || !assignment.Slots.Contains(column))
                     ruleSet.ClearColumns(column, 1, day);
             return Rescore(recount > 0);
         }
@@ -335,7 +335,7 @@ namespace D
         public List<ShiftRequirements> Shifts = new List<ShiftRequirements>();
         public AssignmentState State = AssignmentState.Open;
         /// <summary>True while the shift is left to the solver (not fixed by the user).</summary>
-        public bool VD = true;
+        public bool LeftToSolver = true;
         /// <summary>The shift types whose bounds the shift meets.</summary>
         public ShiftTypeMatch Info;
 
@@ -355,10 +355,10 @@ namespace D
         public int GetColumnCount() => GetEndColumn() - GetStartColumn() + 1;
 
         /// <summary>The set of slots the shift works.</summary>
-        public ShiftSet VB => new ShiftSet(Shifts.SelectMany(p => Enumerable.Range(p.StartColumn, p.Length)).ToList());
+        public ShiftSet Slots => new ShiftSet(Shifts.SelectMany(p => Enumerable.Range(p.StartColumn, p.Length)).ToList());
 
         /// <summary>Paid minutes: the shift's slots times the slot length, less its breaks (unassigned slots) on a contract with a break rule.</summary>
-        public double A(int slotMinutes, RowFlagSet employee)
+        public double PaidMinutes(int slotMinutes, RowFlagSet employee)
         {
             int slots = 0;
             foreach (ShiftRequirements part in Shifts)
@@ -372,7 +372,7 @@ namespace D
         {
             Assignment copy = Create(Shifts.Select(p => p.MovedBy(0)).ToList(), DayIndex, null);
             copy.State = State;
-            copy.VD = VD;
+            copy.LeftToSolver = LeftToSolver;
             copy.Info = Info;
             return copy;
         }

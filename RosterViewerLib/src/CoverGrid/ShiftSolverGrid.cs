@@ -200,7 +200,7 @@ namespace CoverGrid
                     var sh = this.rule.DayAssignments[i];
                     if (sh != null)
                     {
-                        res += sh.A(len,this.rule.Flags);
+                        res += sh.PaidMinutes(len,this.rule.Flags);
                     }
                 }
                 return Rostering.Calendar.Format(res);
@@ -356,7 +356,7 @@ namespace CoverGrid
                         var sh = sej.DayAssignments[i];
                         if (sh != null)
                         {
-                            res += sh.A(len,sej.Flags);
+                            res += sh.PaidMinutes(len,sej.Flags);
                         }
                     }
                 }

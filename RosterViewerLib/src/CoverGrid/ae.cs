@@ -41,7 +41,7 @@ namespace CoverGrid
 			// rule.vF[day]'s list.
 			D.ShiftSet dobreak = new D.ShiftSet(new List<Int32>(rule.DayRequests[day]));
 			// With no assignment on this day, D.ShiftSet.Vl is used in its place.
-			D.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].VB : D.ShiftSet.Vl;
+			D.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : D.ShiftSet.Vl;
 			// Returns early whenever D.ShiftSet.A holds for the two sets; otherwise each non-empty
 			// set is processed in turn.
 			if (D.ShiftSet.A(dofinalBreak, dobreak))
@@ -88,7 +88,7 @@ namespace CoverGrid
 			{
 				flags.FixedDays[day] = assignment;
 				assignment.State = D.AssignmentState.Assigned;
-				assignment.VD = false;
+				assignment.LeftToSolver = false;
 				for (Int32 j = 0; j < assignment.GetColumnCount(); j++)
 				{
 					flags.Frozen[assignment.GetStartColumn() + j] = true;
@@ -118,7 +118,7 @@ namespace CoverGrid
 					flags.Frozen[assignment.GetStartColumn() + i] = false;
 				}
 				assignment.State = D.AssignmentState.Unassigned;
-				assignment.VD = true;
+				assignment.LeftToSolver = true;
 			}
 			// Runs after the assignment's own slots are cleared, so every slot of this day ends
 			// false even where the two ranges overlap.
