@@ -468,16 +468,16 @@ namespace D
         public ShiftSet(List<int> slots) => this.slots = new HashSet<int>(slots);
 
         /// <summary>The empty set.</summary>
-        public static ShiftSet Vl => new ShiftSet(new List<int>());
+        public static ShiftSet Empty => new ShiftSet(new List<int>());
 
         /// <summary>Number of slots.</summary>
-        public int VM => slots.Count;
+        public int Count => slots.Count;
 
         internal bool Contains(int slot) => slots.Contains(slot);
 
         internal IEnumerable<int> Slots => slots;
 
         /// <summary>True when both sets hold the same slots.</summary>
-        public static bool A(ShiftSet first, ShiftSet second) => first.slots.SetEquals(second.slots);
+        public static bool SameSlots(ShiftSet first, ShiftSet second) => first.slots.SetEquals(second.slots);
     }
 }

@@ -40,23 +40,23 @@ namespace CoverGrid
 			// The List copy constructor copies the day's entries, so the ShiftSet does not share
 			// rule.vF[day]'s list.
 			D.ShiftSet dobreak = new D.ShiftSet(new List<Int32>(rule.DayRequests[day]));
-			// With no assignment on this day, D.ShiftSet.Vl is used in its place.
-			D.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : D.ShiftSet.Vl;
-			// Returns early whenever D.ShiftSet.A holds for the two sets; otherwise each non-empty
+			// With no assignment on this day, D.ShiftSet.Empty is used in its place.
+			D.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : D.ShiftSet.Empty;
+			// Returns early whenever D.ShiftSet.SameSlots holds for the two sets; otherwise each non-empty
 			// set is processed in turn.
-			if (D.ShiftSet.A(dofinalBreak, dobreak))
+			if (D.ShiftSet.SameSlots(dofinalBreak, dobreak))
 			{
 				return;
 			}
 			
-			if (dobreak.VM > 0)
+			if (dobreak.Count > 0)
 			{
 				D.ShiftSet[] intervals = new D.ShiftSet[] { dobreak };
 				rule.GetDataSet().ClearSlots(rule, day, intervals);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
-			if (dofinalBreak.VM > 0)
+			if (dofinalBreak.Count > 0)
 			{
 				D.ShiftSet[] intervals2 = new D.ShiftSet[] { dofinalBreak };
 				rule.GetDataSet().WriteSlots(rule, intervals2, day);
