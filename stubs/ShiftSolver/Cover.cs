@@ -1,7 +1,7 @@
 // Stand-in for the ShiftSolver engine: cover
 // requirements (min/max number of employees on a task or task group, optionally of a skill, over
 // a run of slots of a day) and the cover lines that count them.
-namespace D
+namespace ShiftSolver
 {
     public enum TermKind { Min, Max }
 

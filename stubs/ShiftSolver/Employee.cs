@@ -1,6 +1,6 @@
 // Stand-in for the ShiftSolver engine: an employee,
 // the contract rules the stand-in models, and the rule checks the application's shift editor asks.
-namespace D
+namespace ShiftSolver
 {
     /// <summary>An employee: id, skills, group, contract, and the slots/days fixed on the roster.</summary>
     public class RowFlagSet
@@ -202,7 +202,7 @@ namespace D
 
 namespace BreakPatterns
 {
-    using D;
+    using ShiftSolver;
 
     /// <summary>The contract's break rule: a shift longer than BreakAfter slots holds a break of BreakLength slots.</summary>
     public static class BreakPatternMatcher

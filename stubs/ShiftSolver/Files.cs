@@ -24,7 +24,7 @@ using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
 
-namespace D
+namespace ShiftSolver
 {
     /// <summary>Where the engine's readers write their messages.</summary>
     public static class ShiftSolverLog

@@ -1,9 +1,9 @@
 // Stand-in for the ShiftSolver engine: the problem
-// model that the application reads through its D.* names: days cut into time slots (columns),
+// model that the application reads through its ShiftSolver.* names: days cut into time slots (columns),
 // tasks (activities), shift types, skills, employees with their contract rules, cover requirements.
 using System.Text;
 
-namespace D
+namespace ShiftSolver
 {
     public enum CostFunction { Linear, Quadratic }
 

@@ -1,7 +1,7 @@
 // Stand-in for the ShiftSolver engine: a roster
 // (solution) over a problem: one line per employee holding the task of every slot and the shifts of
 // every day, the cover counts, and the penalty.
-namespace D
+namespace ShiftSolver
 {
     /// <summary>A roster over a problem: the employees' lines, the cover lines and the penalty.</summary>
     public class RosterDataSet

@@ -2,7 +2,7 @@
 // rules, the violation lists, a greedy solver, and the comparison of two rosters.
 using System.Text;
 
-namespace D
+namespace ShiftSolver
 {
     /// <summary>One broken rule: which rule, when, how far off, and its penalty.</summary>
     internal record Violation

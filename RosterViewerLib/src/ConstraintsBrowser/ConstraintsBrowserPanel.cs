@@ -85,9 +85,9 @@ namespace ConstraintsBrowser
             // is assigned first so the non-forced call returns at once.
             employeeSelector.SelectedItem = item;
             Rostering.EmployeeSchedule constraintGroup = null;
-            D.RuleSet ruleSet = null;
+            ShiftSolver.RuleSet ruleSet = null;
             Scheduling.Employee constraintBlock = null;
-            D.RuleSet itemRuleSet = item as D.RuleSet;
+            ShiftSolver.RuleSet itemRuleSet = item as ShiftSolver.RuleSet;
             if (itemRuleSet != null)
             {
                 ruleSet = itemRuleSet;
@@ -154,7 +154,7 @@ namespace ConstraintsBrowser
         /// table. The block is checked first, then the rule set, then the group. A null or
         /// unmatched name shows an empty message.
         /// </summary>
-        internal void ShowConstraint(D.RuleSet ruleSet, Scheduling.Employee constraintBlock, Rostering.EmployeeSchedule constraintGroup, string constraintName)
+        internal void ShowConstraint(ShiftSolver.RuleSet ruleSet, Scheduling.Employee constraintBlock, Rostering.EmployeeSchedule constraintGroup, string constraintName)
         {
             currentConstraintName = constraintName;
             string text = "";
@@ -182,10 +182,10 @@ namespace ConstraintsBrowser
                 {
                     for (int j = 0; j < ruleSet.Flags.Rules.Length; j++)
                     {
-                        D.RuleItem ruleItem = ruleSet.Flags.Rules[j];
+                        ShiftSolver.RuleItem ruleItem = ruleSet.Flags.Rules[j];
                         if (ruleItem.Name().Equals(constraintName, StringComparison.Ordinal))
                         {
-                            D.RuleExpression ruleExpression = ruleItem as D.RuleExpression;
+                            ShiftSolver.RuleExpression ruleExpression = ruleItem as ShiftSolver.RuleExpression;
                             if (ruleExpression != null)
                             {
                                 RosterViewerWindow.FormatNumber(ruleExpression.Value(ruleSet));

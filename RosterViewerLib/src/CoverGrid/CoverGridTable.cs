@@ -1,5 +1,5 @@
 using App.Solver.Dialogs;
-using D;
+using ShiftSolver;
 using Optimization;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework.Controls;

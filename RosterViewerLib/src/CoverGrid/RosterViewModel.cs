@@ -43,7 +43,7 @@ namespace CoverGrid
 		/// </summary>
 		protected override void OnViewLoaded()
 		{
-			D.RuleSet[] ruleSets = solver.GetSchedule().RuleSets;
+			ShiftSolver.RuleSet[] ruleSets = solver.GetSchedule().RuleSets;
 			Rows = new EmployeeRow2[ruleSets.Length];
 			for (int i = 0; i < Rows.Length; i++)
 			{

@@ -1,4 +1,4 @@
-using D;
+using ShiftSolver;
 using App.Solver.Dialogs;
 using Optimization;
 using RosterViewerLib;

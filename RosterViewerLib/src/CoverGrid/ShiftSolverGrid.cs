@@ -5,7 +5,7 @@ namespace CoverGrid
     using RosterViewerLib.SimpleFramework.Controls;
     using RosterViewerLib.SimpleFramework.Media;
     using Optimization;
-    using D;
+    using ShiftSolver;
     using App.Solver.Dialogs;
 
     /// <summary>

@@ -1,7 +1,7 @@
 using Rostering;
 using App.Solver.Dialogs;
 using ConstraintsBrowser;
-using D;
+using ShiftSolver;
 using Optimization;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;

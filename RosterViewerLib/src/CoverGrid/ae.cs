@@ -6,12 +6,12 @@ namespace CoverGrid
 {
 	internal class SolverAdapter : Optimization.IRosterProgress
 	{
-		internal D.RosterDataSet Schedule;
-		internal SolverAdapter(D.RosterDataSet dataSet)
+		internal ShiftSolver.RosterDataSet Schedule;
+		internal SolverAdapter(ShiftSolver.RosterDataSet dataSet)
 		{
 			this.Schedule = dataSet;
 		}
-		internal D.RosterDataSet GetSchedule()
+		internal ShiftSolver.RosterDataSet GetSchedule()
 		{
 			return this.Schedule;
 		}
@@ -31,7 +31,7 @@ namespace CoverGrid
 		{
 			return "";
 		}
-		internal static void RebalanceRow(D.RuleSet rule, Int32 day)
+		internal static void RebalanceRow(ShiftSolver.RuleSet rule, Int32 day)
 		{
 			if (rule == null)
 			{
@@ -39,26 +39,26 @@ namespace CoverGrid
 			}
 			// The List copy constructor copies the day's entries, so the ShiftSet does not share
 			// rule.vF[day]'s list.
-			D.ShiftSet dobreak = new D.ShiftSet(new List<Int32>(rule.DayRequests[day]));
-			// With no assignment on this day, D.ShiftSet.Empty is used in its place.
-			D.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : D.ShiftSet.Empty;
-			// Returns early whenever D.ShiftSet.SameSlots holds for the two sets; otherwise each non-empty
+			ShiftSolver.ShiftSet dobreak = new ShiftSolver.ShiftSet(new List<Int32>(rule.DayRequests[day]));
+			// With no assignment on this day, ShiftSolver.ShiftSet.Empty is used in its place.
+			ShiftSolver.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : ShiftSolver.ShiftSet.Empty;
+			// Returns early whenever ShiftSolver.ShiftSet.SameSlots holds for the two sets; otherwise each non-empty
 			// set is processed in turn.
-			if (D.ShiftSet.SameSlots(dofinalBreak, dobreak))
+			if (ShiftSolver.ShiftSet.SameSlots(dofinalBreak, dobreak))
 			{
 				return;
 			}
 			
 			if (dobreak.Count > 0)
 			{
-				D.ShiftSet[] intervals = new D.ShiftSet[] { dobreak };
+				ShiftSolver.ShiftSet[] intervals = new ShiftSolver.ShiftSet[] { dobreak };
 				rule.GetDataSet().ClearSlots(rule, day, intervals);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
 			if (dofinalBreak.Count > 0)
 			{
-				D.ShiftSet[] intervals2 = new D.ShiftSet[] { dofinalBreak };
+				ShiftSolver.ShiftSet[] intervals2 = new ShiftSolver.ShiftSet[] { dofinalBreak };
 				rule.GetDataSet().WriteSlots(rule, intervals2, day);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
@@ -68,15 +68,15 @@ namespace CoverGrid
 		/// vK is allocated on first use with days.uI entries, and every write below relies on that
 		/// length.
 		/// </summary>
-		internal static void AssignEmployee(D.RuleSet rule, D.Assignment assignment, Int32 day)
+		internal static void AssignEmployee(ShiftSolver.RuleSet rule, ShiftSolver.Assignment assignment, Int32 day)
 		{
-			D.RowFlagSet flags = rule.Flags;
-			D.RosterDays days = flags.Days;
+			ShiftSolver.RowFlagSet flags = rule.Flags;
+			ShiftSolver.RosterDays days = flags.Days;
 			if (flags.Frozen == null)
 			{
 				flags.Frozen = new Boolean[days.ColumnCount];
 			}
-			D.RosterDay rosterDay = days.Days[day];
+			ShiftSolver.RosterDay rosterDay = days.Days[day];
 			Int32 end = rosterDay.FirstColumn + rosterDay.GetColumnCount();
 			// Flags every slot of the day, from UA up to but not including UA + b(), before any
 			// assignment-specific slot.
@@ -87,7 +87,7 @@ namespace CoverGrid
 			if (assignment != null)
 			{
 				flags.FixedDays[day] = assignment;
-				assignment.State = D.AssignmentState.Assigned;
+				assignment.State = ShiftSolver.AssignmentState.Assigned;
 				assignment.LeftToSolver = false;
 				for (Int32 j = 0; j < assignment.GetColumnCount(); j++)
 				{
@@ -102,10 +102,10 @@ namespace CoverGrid
 		/// vk[day] is cleared even when assignment is null; the day's slot range is then cleared
 		/// only if vK already exists.
 		/// </summary>
-		internal static void UnassignEmployee(D.RuleSet rule, D.Assignment assignment, Int32 day)
+		internal static void UnassignEmployee(ShiftSolver.RuleSet rule, ShiftSolver.Assignment assignment, Int32 day)
 		{
-			D.RowFlagSet flags = rule.Flags;
-			D.RosterDays days = flags.Days;
+			ShiftSolver.RowFlagSet flags = rule.Flags;
+			ShiftSolver.RosterDays days = flags.Days;
 			flags.FixedDays[day] = null;
 			if (assignment != null)
 			{
@@ -117,14 +117,14 @@ namespace CoverGrid
 				{
 					flags.Frozen[assignment.GetStartColumn() + i] = false;
 				}
-				assignment.State = D.AssignmentState.Unassigned;
+				assignment.State = ShiftSolver.AssignmentState.Unassigned;
 				assignment.LeftToSolver = true;
 			}
 			// Runs after the assignment's own slots are cleared, so every slot of this day ends
 			// false even where the two ranges overlap.
 			if (flags.Frozen != null)
 			{
-				D.RosterDay rosterDay = days.Days[day];
+				ShiftSolver.RosterDay rosterDay = days.Days[day];
 				Int32 end = rosterDay.FirstColumn + rosterDay.GetColumnCount();
 				for (Int32 i = rosterDay.FirstColumn; i < end; i++)
 				{
@@ -138,18 +138,18 @@ namespace CoverGrid
 		/// </summary>
 		internal static void ValidateSolution(SolverAdapter adapter)
 		{
-			D.RosterDataSet dataSet = adapter.GetSchedule();
+			ShiftSolver.RosterDataSet dataSet = adapter.GetSchedule();
 			Int32 dayCount = dataSet.GetDays().DayCount;
 			for (Int32 i = 0; i < dataSet.RuleSets.Length; i++)
 			{
-				D.RuleSet rule = dataSet.RuleSets[i];
+				ShiftSolver.RuleSet rule = dataSet.RuleSets[i];
 				for (Int32 dayIndex = 0; dayIndex < dayCount; dayIndex++)
 				{
-					D.Assignment assignment = rule.DayAssignments[dayIndex];
+					ShiftSolver.Assignment assignment = rule.DayAssignments[dayIndex];
 					if (assignment != null)
 					{
 
-						foreach (D.ShiftRequirements requirements in assignment.Shifts)
+						foreach (ShiftSolver.ShiftRequirements requirements in assignment.Shifts)
 						{
 							if (requirements != null)
 							{
@@ -189,7 +189,7 @@ namespace CoverGrid
 		/// Keeps the time of day and moves it to toDay's date, e.g. a slot at 09:30 maps to
 		/// whichever slot holds 09:30 on toDay. Returns -1 when that time cannot be resolved.
 		/// </summary>
-		internal static Int32 ResolveTimeOffset(Int32 fromDay, Int32 toDay, Int32 slot, D.RosterDays days)
+		internal static Int32 ResolveTimeOffset(Int32 fromDay, Int32 toDay, Int32 slot, ShiftSolver.RosterDays days)
 		{
 			if (toDay == fromDay)
 			{
@@ -201,8 +201,8 @@ namespace CoverGrid
 			// targetDay.
 			DateTime targetDate = new DateTime(targetDay.Year, targetDay.Month, targetDay.Day, 0, 0, 0, 0, DateTimeKind.Utc);
 			DateTime time = targetDate.Add(sourceTime.TimeOfDay);
-			D.ShiftResult result = days.FindSlot(time);
-			if (result.Code != D.ShiftResult.ResultCode.Success)
+			ShiftSolver.ShiftResult result = days.FindSlot(time);
+			if (result.Code != ShiftSolver.ShiftResult.ResultCode.Success)
 			{
 				return -1;
 			}
@@ -212,8 +212,8 @@ namespace CoverGrid
 	internal class EmployeeRow2 : RosterViewerLib.SimpleFramework.Controls.RowObject
 	{
 
-		internal D.RuleSet Employee;
-		internal EmployeeRow2(D.RuleSet employee, Int32 index)
+		internal ShiftSolver.RuleSet Employee;
+		internal EmployeeRow2(ShiftSolver.RuleSet employee, Int32 index)
 		{
 			this.Employee = employee;
 			this.Index = index;
@@ -221,13 +221,13 @@ namespace CoverGrid
 	}
 	internal partial class ShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
-		private D.Activity activity;
+		private ShiftSolver.Activity activity;
 		private App.Solver.Dialogs.RowProvider aeS;
 		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage IconImageRenderer
 		{
 			get { return this; }
 		}
-		internal ShiftMenuItem2(App.Solver.Dialogs.RowProvider provider, D.Activity activity)
+		internal ShiftMenuItem2(App.Solver.Dialogs.RowProvider provider, ShiftSolver.Activity activity)
 		{
 			this.activity = activity;
 			this.aeS = provider;
@@ -353,19 +353,19 @@ namespace CoverGrid
 		internal override string ReadText(Int32 row, Int32 column)
 		{
 			Int32 offset = this.GetOffset(row);
-			D.RosterRow rosterRow = layout.GetSource().rows[offset];
+			ShiftSolver.RosterRow rosterRow = layout.GetSource().rows[offset];
 			StringBuilder builder = new StringBuilder("Cover requirement on ");
 			builder.Append(this.layout.SlotLabels[column] + " " + Environment.NewLine);
 			string text = "";
 			// A FilterKind other than the three handled leaves text empty, and ". " is still
 			// appended.
-			if (rosterRow.groupBy == D.CellReference.FilterKind.All)
+			if (rosterRow.groupBy == ShiftSolver.CellReference.FilterKind.All)
 			{
 				text = "Skill: Any";
 			}
-			else if (rosterRow.groupBy == D.CellReference.FilterKind.Group)
+			else if (rosterRow.groupBy == ShiftSolver.CellReference.FilterKind.Group)
 			{
-				D.LookupItem item = this.layout.GetSource().GetDays().FindItem(rosterRow.textIdentifier);
+				ShiftSolver.LookupItem item = this.layout.GetSource().GetDays().FindItem(rosterRow.textIdentifier);
 				if (item != null)
 				{
 					text = "Skill: " + item.caption;
@@ -376,37 +376,37 @@ namespace CoverGrid
 					text = "Skill: " + rosterRow.textIdentifier;
 				}
 			}
-			else if (rosterRow.groupBy == D.CellReference.FilterKind.RoleSet)
+			else if (rosterRow.groupBy == ShiftSolver.CellReference.FilterKind.RoleSet)
 			{
 				text = "Skills: " + this.layout.GetSource().GetDays().GetRoleSet(rosterRow.textIdentifier).Describe();
 			}
 			builder.Append(text + ". ");
-			if (rosterRow.selectionType == D.CellReference.CellKind.Activity)
+			if (rosterRow.selectionType == ShiftSolver.CellReference.CellKind.Activity)
 			{
 				builder.Append("Task: " + this.layout.GetSource().GetDays().GetActivity(rosterRow.refIndex).Name + Environment.NewLine);
 			}
-			else if (rosterRow.selectionType == D.CellReference.CellKind.Shift)
+			else if (rosterRow.selectionType == ShiftSolver.CellReference.CellKind.Shift)
 			{
 				builder.Append("Tasks: " + this.layout.GetSource().GetDays().GetShiftList(rosterRow.refIndex).Names() + Environment.NewLine);
 			}
 			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
-				D.ShiftCell[] cells = rosterRow.cells[i].Conditions[column];
+				ShiftSolver.ShiftCell[] cells = rosterRow.cells[i].Conditions[column];
 				if (cells != null)
 				{
 					for (Int32 j = 0; j < cells.Length; j++)
 					{
-						D.ShiftCell cell = cells[j];
+						ShiftSolver.ShiftCell cell = cells[j];
 						// Cells with a negative value are left out of the tooltip.
 						if (ConstraintsBrowser.DoubleTolerance.IsGreaterOrEqual(cell.Value, 0))
 						{
-							if (cell.Kind == D.TermKind.Min)
+							if (cell.Kind == ShiftSolver.TermKind.Min)
 							{
-								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.FunctionName(cell.Function) + ") ");
+								builder.AppendLine("Min: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + ShiftSolver.RosterDays.FunctionName(cell.Function) + ") ");
 							}
 							else
 							{
-								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + D.RosterDays.FunctionName(cell.Function) + ") ");
+								builder.AppendLine("Max: " + Rostering.Calendar.Format(cell.Value) + " (weight=" + cell.Weight + ", func=" + ShiftSolver.RosterDays.FunctionName(cell.Function) + ") ");
 							}
 						}
 					}
@@ -438,17 +438,17 @@ namespace CoverGrid
 			{
 				return false;
 			}
-			D.RosterRow rosterRow = layout.GetSource().rows[offset];
+			ShiftSolver.RosterRow rosterRow = layout.GetSource().rows[offset];
 			for (Int32 i = 0; i < rosterRow.cells.Length; i++)
 			{
-				D.ShiftCell[] cells = rosterRow.cells[i].Conditions[column];
+				ShiftSolver.ShiftCell[] cells = rosterRow.cells[i].Conditions[column];
 				if (cells != null)
 				{
 					for (Int32 j = 0; j < cells.Length; j++)
 					{
-						D.ShiftCell cell = cells[j];
+						ShiftSolver.ShiftCell cell = cells[j];
 						double assigned = rosterRow.SlotCounts[column];
-						if (cell.Kind == D.TermKind.Min)
+						if (cell.Kind == ShiftSolver.TermKind.Min)
 						{
 							if (ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Value, assigned) && ConstraintsBrowser.DoubleTolerance.IsGreater(cell.Weight, 0))
 							{
@@ -470,7 +470,7 @@ namespace CoverGrid
 
 			if (offset < layout.GetSource().rows.Length)
 			{
-				D.RosterRow rosterRow = layout.GetSource().rows[offset];
+				ShiftSolver.RosterRow rosterRow = layout.GetSource().rows[offset];
 				return rosterRow.SlotCounts[column];
 			}
 
@@ -574,7 +574,7 @@ namespace CoverGrid
 			if (row != null)
 			{
 				// Any non-null row that is not an EmployeeRow2 throws InvalidCastException here.
-				D.RuleSet rule = ((EmployeeRow2)row).Employee;
+				ShiftSolver.RuleSet rule = ((EmployeeRow2)row).Employee;
 				this.SolverView.DataPanel.ShowItem(rule, false);
 			}
 		}

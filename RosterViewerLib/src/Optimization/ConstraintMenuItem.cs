@@ -13,13 +13,13 @@ namespace Optimization
     public class ConstraintMenuItem : IClickable
     {
         internal Scheduling.Employee constraintBlock;
-        internal D.RuleSet ruleSet;
+        internal ShiftSolver.RuleSet ruleSet;
         internal Rostering.EmployeeSchedule teamConstraints;
         internal string constraintName;
         internal string displayName;
         private ConstraintsBrowser.ConstraintsBrowserPanel browserPanel;
 
-        internal ConstraintMenuItem(D.RuleSet ruleSet, Rostering.EmployeeSchedule teamConstraints, Scheduling.Employee constraintBlock, string constraintName, string displayName, ConstraintsBrowser.ConstraintsBrowserPanel browserPanel)
+        internal ConstraintMenuItem(ShiftSolver.RuleSet ruleSet, Rostering.EmployeeSchedule teamConstraints, Scheduling.Employee constraintBlock, string constraintName, string displayName, ConstraintsBrowser.ConstraintsBrowserPanel browserPanel)
         {
             this.constraintBlock = constraintBlock;
             this.ruleSet = ruleSet;

@@ -10,7 +10,7 @@ namespace Optimization
     /// </summary>
     internal class ConstraintRows : TextTableDataSource
     {
-        internal ConstraintRows(D.RuleSet ruleSet, Rostering.EmployeeSchedule teamConstraints, Scheduling.Employee constraintBlock, ConstraintsBrowser.ConstraintsBrowserPanel browserPanel)
+        internal ConstraintRows(ShiftSolver.RuleSet ruleSet, Rostering.EmployeeSchedule teamConstraints, Scheduling.Employee constraintBlock, ConstraintsBrowser.ConstraintsBrowserPanel browserPanel)
             : base(new TableColumn("Constraint", 300, 0))
         {
             if (constraintBlock != null)
@@ -24,9 +24,9 @@ namespace Optimization
             }
             if (ruleSet != null)
             {
-                foreach (D.RuleItem rule in ruleSet.Flags.Rules)
+                foreach (ShiftSolver.RuleItem rule in ruleSet.Flags.Rules)
                 {
-                    D.RuleExpression expression = rule as D.RuleExpression;
+                    ShiftSolver.RuleExpression expression = rule as ShiftSolver.RuleExpression;
                     string text = expression == null ? rule.Name() : rule.Name() + " (" + RosterViewerWindow.FormatNumber(expression.Value(ruleSet)) + ")";
                     Add(new ConstraintMenuItem(ruleSet, null, null, rule.Name(), text, browserPanel));
                 }

@@ -7,7 +7,7 @@ using App.Solver.Dialogs;
 using CoverGrid;
 using Rostering2;
 using App.Rules;
-using D;
+using ShiftSolver;
 namespace Optimization {
  /// <summary>
  /// Loads problem and solution files for three solver formats into the window. Each entry point

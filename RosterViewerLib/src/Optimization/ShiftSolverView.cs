@@ -5,7 +5,7 @@ using System.Text;
 using RosterViewerLib.SimpleFramework.Media;
 using RosterViewerLib.SimpleFramework.Controls;
 using RosterViewerLib.SimpleFramework;
-using D;
+using ShiftSolver;
 using App.Solver.Dialogs;
 using Rostering;
 using RosterViewerLib;

@@ -172,14 +172,14 @@ namespace RosterViewer.Tests.Viewer
         {
             string dir = ViewerFiles.TempDir();
             DiskFile solution = ViewerFiles.Write(dir, "s.xml", Xml(ProblemKind(engine) + 1));
-            TextWriter autoRoster = Rostering2.Logger.Output, shiftSolver = D.ShiftSolverLog.Output, scheduleSolver = App.Rules.Log.Output;
+            TextWriter autoRoster = Rostering2.Logger.Output, shiftSolver = ShiftSolver.ShiftSolverLog.Output, scheduleSolver = App.Rules.Log.Output;
 
             Assert.False(await window.OpenFileAsync(solution, null, SearchResultKindN.Default));
 
             Assert.Null(window.currentRosterPanel);
             Assert.Empty(RosterViewerWindow.Settings.RecentRosters);
             Assert.Same(autoRoster, Rostering2.Logger.Output);
-            Assert.Same(shiftSolver, D.ShiftSolverLog.Output);
+            Assert.Same(shiftSolver, ShiftSolver.ShiftSolverLog.Output);
             Assert.Same(scheduleSolver, App.Rules.Log.Output);
         }
     }

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using CoverGrid;
-using D;
+using ShiftSolver;
 using Optimization;
 using RosterViewerLib;
 using RosterViewerLib.SimpleFramework;

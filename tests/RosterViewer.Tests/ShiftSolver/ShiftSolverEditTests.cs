@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text;
 using CoverGrid;
-using D;
+using ShiftSolver;
 
 namespace RosterViewer.Tests.ShiftSolverEdits
 {

@@ -110,7 +110,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             RosterViewModel view = await OpenAsync();
             ShowView("Activities");
             App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.RosterBody;
-            D.RuleSet e2 = view.GetSolver().GetSchedule().RuleSets[1];
+            ShiftSolver.RuleSet e2 = view.GetSolver().GetSchedule().RuleSets[1];
             Assert.Equal(40, view.Model.GetTimeLimitSeconds());
 
             main.Select(timeline, 1, 4, 7);
@@ -130,7 +130,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             RosterViewModel view = await OpenAsync();
             ShowView("Activities");
             App.Solver.Dialogs.RowProvider timeline = (App.Solver.Dialogs.RowProvider)view.ActiveView.RosterBody;
-            D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
+            ShiftSolver.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
             int off = view.GetSolver().GetSchedule().UnassignedIndex;
 
             main.Select(timeline, 0, 1, 2);
@@ -181,7 +181,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             RosterViewModel view = await OpenAsync(Problem.Replace("<SlotsPerDay>4</SlotsPerDay><SlotMinutes>60</SlotMinutes>", "<SlotsPerDay>" + slots + "</SlotsPerDay><SlotMinutes>15</SlotMinutes>"),
                 Solution.Replace("Day=\"0\" Start=\"0\" Tasks=\"T1 T1 T1 T1\"", "Day=\"1\" Start=\"0\" Tasks=\"T1 T1 T1 T1\" Fixed=\"true\""));
             ShowView(tab);
-            D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
+            ShiftSolver.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
 
             main.CellMenu(view.ActiveView.RosterBody, 1, 0, "Unassign all");
 
@@ -215,7 +215,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             RosterViewModel view = await OpenAsync();
             ShowView("Shift Types");
             App.Solver.Dialogs.ShiftMenuActions days = (App.Solver.Dialogs.ShiftMenuActions)view.ActiveView.RosterBody;
-            D.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
+            ShiftSolver.RuleSet e1 = view.GetSolver().GetSchedule().RuleSets[0];
 
             main.Select(days, 0, 0, 1);
             main.CellMenu(days, 0, 1, "Remove shift");

@@ -1,6 +1,6 @@
 using ConstraintsBrowser;
 using CoverGrid;
-using D;
+using ShiftSolver;
 using Optimization;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;

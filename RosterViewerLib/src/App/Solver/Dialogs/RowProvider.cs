@@ -1,4 +1,4 @@
-using D;
+using ShiftSolver;
 using ConstraintsBrowser;
 using Optimization;
 using CoverGrid;

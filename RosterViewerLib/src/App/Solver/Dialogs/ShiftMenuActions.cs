@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using ConstraintsBrowser;
 using CoverGrid;
-using D;
+using ShiftSolver;
 using Optimization;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
