@@ -222,7 +222,7 @@ namespace CoverGrid
 	internal partial class ShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
 		private ShiftSolver.Activity activity;
-		private App.Solver.Dialogs.RowProvider aeS;
+		private App.Solver.Dialogs.RowProvider rowProvider;
 		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage IconImageRenderer
 		{
 			get { return this; }
@@ -230,7 +230,7 @@ namespace CoverGrid
 		internal ShiftMenuItem2(App.Solver.Dialogs.RowProvider provider, ShiftSolver.Activity activity)
 		{
 			this.activity = activity;
-			this.aeS = provider;
+			this.rowProvider = provider;
 			Header = activity.Code;
 			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
 		}
@@ -258,7 +258,7 @@ namespace CoverGrid
 			if (!measureOnly)
 			{
 				var squares = new RosterViewerLib.SimpleFramework.SRect(point, new RosterViewerLib.SimpleFramework.SSize(sizeofRowRow, sizeofRowCol));
-				var gbrush = this.aeS.activityBrushes[this.activity.Index];
+				var gbrush = this.rowProvider.activityBrushes[this.activity.Index];
 				Optimization.DrawingHelper.FillRoundedRectangle(context, gbrush, null, squares, 2, 2);
 				// Each further bar is drawn from the same top at the previous height divided by
 				// 2.5, e.g. 20, then 8, then 3.2.
@@ -271,19 +271,19 @@ namespace CoverGrid
 		}
 		private void OnClick(object sender, RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs e)
 		{
-			this.aeS.AssignActivityToSelection(this.activity);
+			this.rowProvider.AssignActivityToSelection(this.activity);
 		}
 	}
 	internal partial class NoActivityMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
-		private App.Solver.Dialogs.RowProvider aeT;
+		private App.Solver.Dialogs.RowProvider rowProvider;
 		internal override RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage IconImageRenderer
 		{
 			get { return this; }
 		}
 		internal NoActivityMenuItem(App.Solver.Dialogs.RowProvider provider)
 		{
-			this.aeT = provider;
+			this.rowProvider = provider;
 			Header = "No activity";
 			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
 		}
@@ -314,21 +314,21 @@ namespace CoverGrid
 		}
 		private void OnClick(object sender, RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs e)
 		{
-			this.aeT.TableContext();
+			this.rowProvider.TableContext();
 		}
 	}
 	internal partial class RemoveShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
 	{
-		private App.Solver.Dialogs.RowProvider aet;
+		private App.Solver.Dialogs.RowProvider rowProvider;
 		internal RemoveShiftMenuItem2(App.Solver.Dialogs.RowProvider provider)
 		{
-			this.aet = provider;
+			this.rowProvider = provider;
 			Header = "Remove shift";
 			this.Click += new EventHandler<RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs>(this.OnClick);
 		}
 		private void OnClick(object sender, RosterViewerLib.SimpleFramework.Controls.MenuItemClickedEventArgs e)
 		{
-			this.aet.CancelDrag();
+			this.rowProvider.CancelDrag();
 		}
 	}
 
