@@ -492,7 +492,7 @@ namespace CoverGrid
 		internal RosterViewModel SolverView;
 		private App.Solver.Dialogs.ShiftMenuActions GetMenuActions()
 		{
-			return this.aFm;
+			return this.rosterBody;
 		}
 		internal override App.Solver.Dialogs.ActionQueue RosterBody
 		{
@@ -500,7 +500,7 @@ namespace CoverGrid
 		}
 		private App.Solver.Dialogs.InteractionHandler GetInteraction()
 		{
-			return this.aFN;
+			return this.dayHeader;
 		}
 		internal override App.Solver.Dialogs.InteractionHandler DayHeader
 		{
@@ -508,15 +508,15 @@ namespace CoverGrid
 		}
 		internal override Optimization.CoverGridBase CoverData
 		{
-			get { return this.aFP; }
+			get { return this.coverData; }
 		}
 		internal override Optimization.SortableTableSource EmployeeData
 		{
-			get { return this.aFp; }
+			get { return this.employeeData; }
 		}
 		internal override App.Solver.Dialogs.ActionSet CoverBody
 		{
-			get { return this.aFn; }
+			get { return this.coverBody; }
 		}
 		internal override App.Solver.Dialogs.CellSource CoverTable
 		{
@@ -532,14 +532,14 @@ namespace CoverGrid
 			get { return this.SolverView; }
 		}
 		internal readonly Optimization.SearchScopeKind Mode;
-		private App.Solver.Dialogs.ShiftMenuActions aFm;
-		private App.Solver.Dialogs.InteractionHandler aFN;
-		private CoverGridTable aFP;
-		private ShiftSolverGrid aFp;
-		private App.Solver.Dialogs.ActionSet aFn;
+		private App.Solver.Dialogs.ShiftMenuActions rosterBody;
+		private App.Solver.Dialogs.InteractionHandler dayHeader;
+		private CoverGridTable coverData;
+		private ShiftSolverGrid employeeData;
+		private App.Solver.Dialogs.ActionSet coverBody;
 		/// <summary>
-		/// Order matters: headerLayout must exist before TableLayout is used, aFm before Bind, aFP
-		/// before cellSource and aFn take it, and Build runs last once every field is set.
+		/// Order matters: headerLayout must exist before TableLayout is used, rosterBody before Bind, coverData
+		/// before cellSource and coverBody take it, and Build runs last once every field is set.
 		/// </summary>
 		internal ShiftSolverPanel2(RosterViewModel model, Optimization.SearchScopeKind mode)
 		{
@@ -554,13 +554,13 @@ namespace CoverGrid
 				this.TableLayout.MaxLabelWidth = 22;
 			}
 			this.SolverView = model;
-			this.aFm = new App.Solver.Dialogs.ShiftMenuActions(this);
-			this.aFN = new App.Solver.Dialogs.InteractionHandler();
+			this.rosterBody = new App.Solver.Dialogs.ShiftMenuActions(this);
+			this.dayHeader = new App.Solver.Dialogs.InteractionHandler();
 			this.GetInteraction().Bind(this.GetMenuActions(), this.GetScrollFrame());
-			this.aFP = new CoverGridTable(this);
-			this.aFp = new ShiftSolverGrid(this, this.GetScrollFrame().GetSchedule());
-			this.cellSource = new App.Solver.Dialogs.CellSource(this, this.aFP);
-			this.aFn = new App.Solver.Dialogs.ActionSet(this, new CoverGridModel(this.GetScrollFrame(), this.aFP));
+			this.coverData = new CoverGridTable(this);
+			this.employeeData = new ShiftSolverGrid(this, this.GetScrollFrame().GetSchedule());
+			this.cellSource = new App.Solver.Dialogs.CellSource(this, this.coverData);
+			this.coverBody = new App.Solver.Dialogs.ActionSet(this, new CoverGridModel(this.GetScrollFrame(), this.coverData));
 			this.Build();
 		}
 		protected override void RefreshLayout()
