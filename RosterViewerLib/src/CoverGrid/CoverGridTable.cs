@@ -10,7 +10,7 @@ namespace CoverGrid
     {
         private int[] columnSpans;
         private readonly int totalColumnIndex;
-        private readonly ShiftSolverPanel2 owner;
+        private readonly ShiftSolverDayPanel owner;
         private readonly RowSet[] rowSets;
 
         internal override int[] GetColumnOrder() => columnSpans;
@@ -22,7 +22,7 @@ namespace CoverGrid
 
         internal override RowSet[] RowSets => rowSets;
 
-        internal CoverGridTable(ShiftSolverPanel2 owner)
+        internal CoverGridTable(ShiftSolverDayPanel owner)
         {
             // The summary row's first column spans two columns.
             columnSpans = new int[] { 2 };

@@ -73,7 +73,7 @@ namespace CoverGrid
 			{
 				return new ShiftSolverPanel(this);
 			}
-			return new ShiftSolverPanel2(this, tab == SearchScopeKind.One ? SearchScopeKind.One : SearchScopeKind.Two);
+			return new ShiftSolverDayPanel(this, tab == SearchScopeKind.One ? SearchScopeKind.One : SearchScopeKind.Two);
 		}
 
 		protected override void OnClose()

@@ -478,7 +478,7 @@ namespace CoverGrid
 		}
 	}
 
-	internal partial class ShiftSolverPanel2 : Optimization.GridBuilder
+	internal partial class ShiftSolverDayPanel : Optimization.GridBuilder
 	{
 		private readonly ShiftHeaderLayout headerLayout;
 		internal ShiftHeaderLayout GetScrollFrame()
@@ -541,7 +541,7 @@ namespace CoverGrid
 		/// Order matters: headerLayout must exist before TableLayout is used, rosterBody before Bind, coverData
 		/// before cellSource and coverBody take it, and Build runs last once every field is set.
 		/// </summary>
-		internal ShiftSolverPanel2(RosterViewModel model, Optimization.SearchScopeKind mode)
+		internal ShiftSolverDayPanel(RosterViewModel model, Optimization.SearchScopeKind mode)
 		{
 			this.Mode = mode;
 			this.headerLayout = new ShiftHeaderLayout(model);

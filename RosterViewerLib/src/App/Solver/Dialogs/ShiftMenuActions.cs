@@ -19,10 +19,10 @@ namespace App.Solver.Dialogs
 	/// </summary>
 	internal class ShiftMenuActions : ActionQueue
 	{
-		private ShiftSolverPanel2 Component;
+		private ShiftSolverDayPanel Component;
 		private SBrush[] shiftBrushes;
 		private SBrush violationBrush;
-		private ShiftSolverPanel2 RosterContent
+		private ShiftSolverDayPanel RosterContent
 		{
 			get
 			{
@@ -62,7 +62,7 @@ namespace App.Solver.Dialogs
         /// Brushes are indexed by shift type index. They are filled before Initialize, so anything
         /// it triggers already finds them set.
         /// </summary>
-        internal ShiftMenuActions(ShiftSolverPanel2 m)
+        internal ShiftMenuActions(ShiftSolverDayPanel m)
         {
             this.Component = m;
             RosterDays ml = m.GetScrollFrame().GetSchedule().GetDays();
