@@ -219,7 +219,7 @@ namespace CoverGrid
 			this.Index = index;
 		}
 	}
-	internal partial class ShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
+	internal partial class ActivityMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
 		private ShiftSolver.Activity activity;
 		private App.Solver.Dialogs.RowProvider rowProvider;
@@ -227,7 +227,7 @@ namespace CoverGrid
 		{
 			get { return this; }
 		}
-		internal ShiftMenuItem2(App.Solver.Dialogs.RowProvider provider, ShiftSolver.Activity activity)
+		internal ActivityMenuItem(App.Solver.Dialogs.RowProvider provider, ShiftSolver.Activity activity)
 		{
 			this.activity = activity;
 			this.rowProvider = provider;

@@ -101,7 +101,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             Assert.Equal(new[] { 1, 0, 2 }, Enumerable.Range(0, 3).Select(cover.GetValue).ToArray());
         }
 
-        // Choosing a task in the timeline's context menu (ShiftMenuItem2 -> RowProvider.
+        // Choosing a task in the timeline's context menu (ActivityMenuItem -> RowProvider.
         // AssignActivityToSelection) gives the selected slots that task: E2 then works day 1, the
         // cover is met and the status penalty drops to 0.
         [Fact]

@@ -2894,7 +2894,7 @@ internal class RowProvider : ActionQueue
 				{
 					Activity task = this.GetLayout().GetSource().GetDays().GetActivity(i);
 
-					contextMenu.Items.Add(new ShiftMenuItem2(this, task));
+					contextMenu.Items.Add(new ActivityMenuItem(this, task));
 				}
 			}
 		}
@@ -2904,7 +2904,7 @@ internal class RowProvider : ActionQueue
 			{
 				Activity task = this.GetLayout().GetSource().GetDays().GetActivity(i);
 
-				contextMenu.Items.Add(new ShiftMenuItem2(this, task));
+				contextMenu.Items.Add(new ActivityMenuItem(this, task));
 			}
 		}
 
