@@ -317,10 +317,10 @@ namespace CoverGrid
 			this.rowProvider.TableContext();
 		}
 	}
-	internal partial class RemoveShiftMenuItem2 : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
+	internal partial class RemoveTimelineShiftMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
 	{
 		private App.Solver.Dialogs.RowProvider rowProvider;
-		internal RemoveShiftMenuItem2(App.Solver.Dialogs.RowProvider provider)
+		internal RemoveTimelineShiftMenuItem(App.Solver.Dialogs.RowProvider provider)
 		{
 			this.rowProvider = provider;
 			Header = "Remove shift";

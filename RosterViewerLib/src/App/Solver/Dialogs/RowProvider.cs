@@ -2926,7 +2926,7 @@ internal class RowProvider : ActionQueue
 		// first selects the remove-shift item; otherwise the clear item is shown.
 		if (first)
 		{
-			contextMenu.Items.Add(new RemoveShiftMenuItem2(this));
+			contextMenu.Items.Add(new RemoveTimelineShiftMenuItem(this));
 		}
 		else
 		{
