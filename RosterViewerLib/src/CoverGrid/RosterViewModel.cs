@@ -13,7 +13,7 @@ namespace CoverGrid
 		private readonly SolutionComparison owner;
 		private readonly SolverAdapter solver;
 
-		internal EmployeeRow2[] Rows;
+		internal ShiftSolverEmployeeRow[] Rows;
 
 		internal RosterViewModel(SolutionComparison owner, SolverAdapter solver)
 		{
@@ -44,10 +44,10 @@ namespace CoverGrid
 		protected override void OnViewLoaded()
 		{
 			ShiftSolver.RuleSet[] ruleSets = solver.GetSchedule().RuleSets;
-			Rows = new EmployeeRow2[ruleSets.Length];
+			Rows = new ShiftSolverEmployeeRow[ruleSets.Length];
 			for (int i = 0; i < Rows.Length; i++)
 			{
-				Rows[i] = new EmployeeRow2(ruleSets[i], i);
+				Rows[i] = new ShiftSolverEmployeeRow(ruleSets[i], i);
 			}
 			if (RosterViewerWindow.Settings.SortEmployeesByName)
 			{
@@ -57,7 +57,7 @@ namespace CoverGrid
 					Rows[i].Index = i;
 				}
 			}
-			foreach (EmployeeRow2 row in Rows)
+			foreach (ShiftSolverEmployeeRow row in Rows)
 			{
 				this.DataPanel.employeeSelector.Items.Add(row.Employee);
 			}

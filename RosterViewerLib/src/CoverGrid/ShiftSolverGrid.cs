@@ -52,7 +52,7 @@ namespace CoverGrid
             this.rowArray = new object[v.GetRows().Length + 1][];
             for (int i = 0; i < v.GetRows().Length; i++)
             {
-                var emp = ((EmployeeRow2)v.GetRows()[i]).Employee;
+                var emp = ((ShiftSolverEmployeeRow)v.GetRows()[i]).Employee;
                 string eid = emp.Flags.Id;
                 // Called before reading the group and the last display value, which may depend on
                 // it.

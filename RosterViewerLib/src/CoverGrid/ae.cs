@@ -209,11 +209,11 @@ namespace CoverGrid
 			return result.Column;
 		}
 	}
-	internal class EmployeeRow2 : RosterViewerLib.SimpleFramework.Controls.RowObject
+	internal class ShiftSolverEmployeeRow : RosterViewerLib.SimpleFramework.Controls.RowObject
 	{
 
 		internal ShiftSolver.RuleSet Employee;
-		internal EmployeeRow2(ShiftSolver.RuleSet employee, Int32 index)
+		internal ShiftSolverEmployeeRow(ShiftSolver.RuleSet employee, Int32 index)
 		{
 			this.Employee = employee;
 			this.Index = index;
@@ -573,8 +573,8 @@ namespace CoverGrid
 		{
 			if (row != null)
 			{
-				// Any non-null row that is not an EmployeeRow2 throws InvalidCastException here.
-				ShiftSolver.RuleSet rule = ((EmployeeRow2)row).Employee;
+				// Any non-null row that is not a ShiftSolverEmployeeRow throws InvalidCastException here.
+				ShiftSolver.RuleSet rule = ((ShiftSolverEmployeeRow)row).Employee;
 				this.SolverView.DataPanel.ShowItem(rule, false);
 			}
 		}

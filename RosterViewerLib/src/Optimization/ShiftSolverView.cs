@@ -389,11 +389,11 @@ namespace CoverGrid
 
 		internal override void ApplyRow(RowObject row)
 		{
-			// A null row leaves the selection unchanged. Any other row must be a ShiftRowObject,
+			// A null row leaves the selection unchanged. Any other row must be a ShiftSolverEmployeeRow,
 			// or the cast throws.
 			if (row != null)
 			{
-				RuleSet ruleSet = ((EmployeeRow2)row).Employee;
+				RuleSet ruleSet = ((ShiftSolverEmployeeRow)row).Employee;
 				this.Panel.DataPanel.ShowItem(ruleSet, false);
 			}
 		}

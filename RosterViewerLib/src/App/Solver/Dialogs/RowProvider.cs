@@ -219,7 +219,7 @@ internal class RowProvider : ActionQueue
 	/// </summary>
 	protected override string GetCellValue(int rowIndex, int columnIndex)
 	{
-		RuleSet rosteringRow = ((EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(rowIndex)).Employee;
+		RuleSet rosteringRow = ((ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(rowIndex)).Employee;
 
 		int taskIndex = rosteringRow.ColumnActivities[columnIndex];
 
@@ -315,7 +315,7 @@ internal class RowProvider : ActionQueue
 		bool isScrolling = (ScrollTowardsPoint(p, false).X != 0);
 
 		// Get dragged data object.
-		EmployeeRow2 row = owner.Panel.Rows[this.SourceRowIndex];
+		ShiftSolverEmployeeRow row = owner.Panel.Rows[this.SourceRowIndex];
 		RuleSet rosteringRow = row.Employee;
 
 		// Reset dragged data row.
@@ -651,10 +651,10 @@ internal class RowProvider : ActionQueue
 		}
 
 		// Get new row data.
-		EmployeeRow2 row = (EmployeeRow2)newRow;
+		ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)newRow;
 		RuleSet rosteringRow = row.Employee;
 
-		EmployeeRow2 selectedDataRowContainer = owner.Panel.Rows[this.SourceRowIndex];
+		ShiftSolverEmployeeRow selectedDataRowContainer = owner.Panel.Rows[this.SourceRowIndex];
 		RuleSet lastEmployeeRosteringRow = selectedDataRowContainer.Employee;
 
 		ShiftRequirements lastGUIShift = (ShiftRequirements)HitItem.Content;
@@ -1098,7 +1098,7 @@ internal class RowProvider : ActionQueue
 	protected override CellVisual CreateRowVisual(RowObject rowObject, int columnIndex)
 	{
 		// Visuals for invalid assignments
-		RowFlagSet rowVisuals = ((EmployeeRow2)rowObject).Employee.Flags;
+		RowFlagSet rowVisuals = ((ShiftSolverEmployeeRow)rowObject).Employee.Flags;
 
 		// Get row index.
 		int rowIndex = rowObject.Index;
@@ -1214,7 +1214,7 @@ internal class RowProvider : ActionQueue
 	{
 		ShiftRequirements shift = (ShiftRequirements)shiftObject;
 
-		int rowIndex = ((EmployeeRow2)rowObject).Index;
+		int rowIndex = ((ShiftSolverEmployeeRow)rowObject).Index;
 		int dayIndex = GetDayIndex(GetLayout().GetSource().GetDays(), shift.StartColumn);
 
 		// Get shape values.
@@ -1577,7 +1577,7 @@ internal class RowProvider : ActionQueue
 		foreach (int rowIndex in selBox.Rows)
 		{
 			// Get container for employee.
-			RuleSet rRow = ((EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(rowIndex)).Employee;
+			RuleSet rRow = ((ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(rowIndex)).Employee;
 
 			// From the start of the selection box extend left over the assigned columns of the same day.
 			int columnsIterator = selBox.FirstColumn;
@@ -1726,7 +1726,7 @@ internal class RowProvider : ActionQueue
 		this.RebuildTiles();
 
 		// Draw labels.
-		this.CommitChange(firstInvalidColumnMinIndex, lastInvalidColumnMaxIndex, selBox.Rows, ((EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(selBox.Rows[0])).Employee);
+		this.CommitChange(firstInvalidColumnMinIndex, lastInvalidColumnMaxIndex, selBox.Rows, ((ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(selBox.Rows[0])).Employee);
 	}
 
 	// Clearing task assignment.
@@ -1751,7 +1751,7 @@ internal class RowProvider : ActionQueue
 		foreach (int rowIndex in selBox.Rows)
 		{
 			// Get container for employee.
-			RuleSet rRow = ((EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(rowIndex)).Employee;
+			RuleSet rRow = ((ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(rowIndex)).Employee;
 
 			// Find range.
 			// From the start of the selection box extend left while the shift is continuous.
@@ -1928,7 +1928,7 @@ internal class RowProvider : ActionQueue
 		this.RebuildTiles();
 
 		// Draw labels.
-		this.CommitChange(firstInvalidColumnIndexMin, lastInvalidColumnMaxIndex, selBox.Rows, ((EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(selBox.Rows[0])).Employee);
+		this.CommitChange(firstInvalidColumnIndexMin, lastInvalidColumnMaxIndex, selBox.Rows, ((ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(selBox.Rows[0])).Employee);
 	}
 
 	// Freezes the selected area.
@@ -1955,7 +1955,7 @@ internal class RowProvider : ActionQueue
 		foreach (int index in selBox.Rows)
 		{
 			// Get data row.
-			EmployeeRow2 dataRow = (EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(index);
+			ShiftSolverEmployeeRow dataRow = (ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(index);
 
 			// Get table row.
 			RuleSet tableRow = dataRow.Employee;
@@ -2013,7 +2013,7 @@ internal class RowProvider : ActionQueue
 		foreach (int index in selBox.Rows)
 		{
 			// Get data row.
-			EmployeeRow2 dataRow = (EmployeeRow2)((ITableLayout)this.GetLayout()).GetRowByIndex(index);
+			ShiftSolverEmployeeRow dataRow = (ShiftSolverEmployeeRow)((ITableLayout)this.GetLayout()).GetRowByIndex(index);
 
 			// Get table row.
 			RuleSet tableRow = dataRow.Employee;
@@ -2049,7 +2049,7 @@ internal class RowProvider : ActionQueue
 	// Returns the shift visuals for the given row and day.
 	protected override List<SplitCell> GetCellItems(RowObject rowObject, int columnIndex)
 	{
-		EmployeeRow2 row = (EmployeeRow2)rowObject;
+		ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)rowObject;
 
 		RuleSet rowShifts = row.Employee;
 
@@ -2079,7 +2079,7 @@ internal class RowProvider : ActionQueue
 	// Returns the violation markers for the given row and day.
 	protected override List<LabeledCell> GetCellLabels(RowObject rowObject, int columnIndex)
 	{
-		EmployeeRow2 row = (EmployeeRow2)rowObject;
+		ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)rowObject;
 
 		RuleSet rosteringRow = row.Employee;
 
@@ -2124,7 +2124,7 @@ internal class RowProvider : ActionQueue
 		this.owner.Panel.DataPanel.ShowItem(undoRecovery, true);
 	}
 
-	private LabeledCell CreateViolationMarker(Assignment shift, EmployeeRow2 row, int index)
+	private LabeledCell CreateViolationMarker(Assignment shift, ShiftSolverEmployeeRow row, int index)
 	{
 		// Validate.
 		Header validity = ValidateShift(shift, row.Employee, index);
@@ -2202,7 +2202,7 @@ internal class RowProvider : ActionQueue
 			all.Add(employeeRowObject.Index);
 		}
 
-		this.CommitChange(minColumn, maxColumn, all, ((EmployeeRow2)additionalRow).Employee);
+		this.CommitChange(minColumn, maxColumn, all, ((ShiftSolverEmployeeRow)additionalRow).Employee);
 	}
 
 	protected override void SetStatusText(int columnIndex) => owner.Panel.Window.SetStatusText(GetLayout().SlotStarts[columnIndex].ToString());
@@ -2223,7 +2223,7 @@ internal class RowProvider : ActionQueue
 	{
 		ShiftRequirements shift = (ShiftRequirements)this.HitItem.Content;
 
-		EmployeeRow2 employeeRow = this.owner.Panel.Rows[this.HitItem.RowIndex];
+		ShiftSolverEmployeeRow employeeRow = this.owner.Panel.Rows[this.HitItem.RowIndex];
 		RuleSet rosteringRow = employeeRow.Employee;
 
 		int dayIndex = GetDayIndex(rosteringRow.GetDataSet().GetDays(), shift.StartColumn);
@@ -2875,7 +2875,7 @@ internal class RowProvider : ActionQueue
 
 	protected void ShowFullContextMenu(bool first, int columnCount, RowObject rowObject)
 	{
-		EmployeeRow2 selectedDataRow = (EmployeeRow2)rowObject;
+		ShiftSolverEmployeeRow selectedDataRow = (ShiftSolverEmployeeRow)rowObject;
 		RuleSet rosteringRow = selectedDataRow.Employee;
 
 		int numberOfTasks = GetLayout().GetSource().GetDays().GetActivityCount();

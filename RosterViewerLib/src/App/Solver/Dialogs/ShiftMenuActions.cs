@@ -152,9 +152,9 @@ namespace App.Solver.Dialogs
             if (newRow.Index == this.SourceRowIndex && newColIndex == this.SourceColumnIndex)
                 return scrolling;
 
-            EmployeeRow2 lr = (EmployeeRow2)newRow;
+            ShiftSolverEmployeeRow lr = (ShiftSolverEmployeeRow)newRow;
 			RuleSet fNurseRoster = lr.Employee;
-			EmployeeRow2 fr = this.RosterContent.SolverView.Rows[this.SourceRowIndex];
+			ShiftSolverEmployeeRow fr = this.RosterContent.SolverView.Rows[this.SourceRowIndex];
 			RuleSet cNurseRoster = fr.Employee;
 			Assignment cShift = (Assignment)this.HitItem.Content;
 			int originalPosition = cShift.DayIndex;
@@ -200,7 +200,7 @@ namespace App.Solver.Dialogs
 		/// </summary>
 		protected override string GetCellValue(int rowIndex, int columnIndex)
 		{
-			EmployeeRow2 rr = (EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
+			ShiftSolverEmployeeRow rr = (ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
 			Assignment shiftRoster = rr.Employee.DayAssignments[columnIndex];
 
 			if (shiftRoster != null)
@@ -234,7 +234,7 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected override CellVisual CreateRowVisual(RowObject rowObj, int columnIndex)
         {
-            RowFlagSet flags = ((EmployeeRow2)rowObj).Employee.Flags;
+            RowFlagSet flags = ((ShiftSolverEmployeeRow)rowObj).Employee.Flags;
             int rowIndex = rowObj.Index;
             bool drawn = false;
             CellVisual visual = new CellVisual(rowIndex, columnIndex, 1);
@@ -327,12 +327,12 @@ namespace App.Solver.Dialogs
             // times.
             if (this.RosterContent.Mode == SearchScopeKind.One)
             {
-                return this.CreateShiftTypeBox((Assignment)val, built, (EmployeeRow2)rowObj, dropping, draggable, columnIndex);
+                return this.CreateShiftTypeBox((Assignment)val, built, (ShiftSolverEmployeeRow)rowObj, dropping, draggable, columnIndex);
             }
-			return this.CreateShiftBox((Assignment)val, built, (EmployeeRow2)rowObj, dropping, draggable, columnIndex);
+			return this.CreateShiftBox((Assignment)val, built, (ShiftSolverEmployeeRow)rowObj, dropping, draggable, columnIndex);
 		}
 
-        private SplitCell CreateShiftBox(Assignment shiftRoster, bool built, EmployeeRow2 rowObj, bool dropping, bool draggable, int columnIndex)
+        private SplitCell CreateShiftBox(Assignment shiftRoster, bool built, ShiftSolverEmployeeRow rowObj, bool dropping, bool draggable, int columnIndex)
         {
             int index = rowObj.Index;
             double point2 = this.RosterRep.GetColumnTop(shiftRoster.DayIndex);
@@ -401,7 +401,7 @@ namespace App.Solver.Dialogs
             return shiftBox;
         }
 
-        private SplitCell CreateShiftTypeBox(Assignment shiftRoster, bool built, EmployeeRow2 rowObj, bool dropping, bool draggable, int columnIndex)
+        private SplitCell CreateShiftTypeBox(Assignment shiftRoster, bool built, ShiftSolverEmployeeRow rowObj, bool dropping, bool draggable, int columnIndex)
         {
             int index = rowObj.Index;
             double point2 = this.RosterRep.GetColumnTop(shiftRoster.DayIndex);
@@ -488,7 +488,7 @@ namespace App.Solver.Dialogs
         internal void DeleteAssignment()
         {
             Assignment shiftRoster = (Assignment)this.HitItem.Content;
-            EmployeeRow2 row = this.RosterContent.SolverView.Rows[this.HitItem.RowIndex];
+            ShiftSolverEmployeeRow row = this.RosterContent.SolverView.Rows[this.HitItem.RowIndex];
             RuleSet roster = row.Employee;
             int column = shiftRoster.DayIndex;
             this.RemoveShift(roster, shiftRoster);
@@ -521,7 +521,7 @@ namespace App.Solver.Dialogs
             int lastColumn = box.LastColumn;
             foreach (int rowIndex in box.Rows)
             {
-                RuleSet roster = ((EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex)).Employee;
+                RuleSet roster = ((ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex)).Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
                     if (roster.Flags.FixedDays[column] != null)
@@ -555,7 +555,7 @@ namespace App.Solver.Dialogs
             }
             this.RefreshRows(columns);
             // The inspector shows only the first selected row's roster.
-            RuleSet firstRoster = ((EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(box.Rows[0])).Employee;
+            RuleSet firstRoster = ((ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(box.Rows[0])).Employee;
             this.RefreshPresolvedSolutionConsistency(columns, box.Rows.ToArray(), firstRoster);
         }
 
@@ -581,7 +581,7 @@ namespace App.Solver.Dialogs
             int lastColumn = box.LastColumn;
             foreach (int rowIndex in box.Rows)
             {
-                EmployeeRow2 row = (EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
+                ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
                 RuleSet roster = row.Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
@@ -612,7 +612,7 @@ namespace App.Solver.Dialogs
             int lastColumn = box.LastColumn;
             foreach (int rowIndex in box.Rows)
             {
-                EmployeeRow2 row = (EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
+                ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
                 RuleSet roster = row.Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
@@ -647,7 +647,7 @@ namespace App.Solver.Dialogs
             int frozenCount = 0;
             foreach (int rowIndex in box.Rows)
             {
-                RuleSet roster = ((EmployeeRow2)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex)).Employee;
+                RuleSet roster = ((ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex)).Employee;
                 for (int column = firstColumn; column <= lastColumn; column++)
                 {
                     // A frozen day counts only as frozen and never as assigned, even if it holds a
@@ -696,7 +696,7 @@ namespace App.Solver.Dialogs
         /// </summary>
         protected override List<SplitCell> GetCellItems(RowObject rowObj, int columnIndex)
         {
-            EmployeeRow2 row = (EmployeeRow2)rowObj;
+            ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)rowObj;
             RuleSet roster = row.Employee;
             List<SplitCell> items = new List<SplitCell>(1);
             Assignment shiftRoster = roster.DayAssignments[columnIndex];
@@ -712,7 +712,7 @@ namespace App.Solver.Dialogs
 
         protected override List<LabeledCell> GetCellLabels(RowObject rowObj, int columnIndex)
         {
-            EmployeeRow2 row = (EmployeeRow2)rowObj;
+            ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)rowObj;
             RuleSet roster = row.Employee;
             List<LabeledCell> labels = new List<LabeledCell>();
             Assignment shiftRoster = roster.DayAssignments[columnIndex];
@@ -743,7 +743,7 @@ namespace App.Solver.Dialogs
         /// Joins the titles of all failing requirements without a separator. It returns null when
         /// none fail, so valid shifts get no outline.
         /// </summary>
-        private LabeledCell CreateViolationLabel(Assignment shiftRoster, EmployeeRow2 row)
+        private LabeledCell CreateViolationLabel(Assignment shiftRoster, ShiftSolverEmployeeRow row)
         {
             StringBuilder text = new StringBuilder();
             for (int i = 0; i < shiftRoster.Shifts.Count; i++)
