@@ -476,20 +476,20 @@ namespace CoverGrid
             foreach (string employeeId in employeeIds)
             {
                 EmployeeViolations lineAndViolations = solverInput.GetEmployeeViolations(employeeId);
-                foreach (RuleViolations coverViolations in lineAndViolations.ByRule())
+                foreach (RuleViolations ruleViolations in lineAndViolations.ByRule())
                 {
-                    foreach (EmployeeViolation coverViolation in coverViolations.Violations())
+                    foreach (EmployeeViolation employeeViolation in ruleViolations.Violations())
                     {
                         // Only violations whose label starts with the prefix are counted. The
                         // prefix is stripped, and penalties are summed per remaining label.
-                        if (!coverViolation.Label().StartsWith(labelPrefix))
+                        if (!employeeViolation.Label().StartsWith(labelPrefix))
                             continue;
-                        totalPenalty += coverViolation.Penalty();
-                        string label = coverViolation.Label().Substring(labelPrefix.Length);
+                        totalPenalty += employeeViolation.Penalty();
+                        string label = employeeViolation.Label().Substring(labelPrefix.Length);
                         if (penaltyByLabel.ContainsKey(label))
-                            penaltyByLabel[label] += coverViolation.Penalty();
+                            penaltyByLabel[label] += employeeViolation.Penalty();
                         else
-                            penaltyByLabel.Add(label, coverViolation.Penalty());
+                            penaltyByLabel.Add(label, employeeViolation.Penalty());
                     }
                 }
             }
@@ -577,12 +577,12 @@ namespace CoverGrid
             {
                 for (int lineTypeIndex = 0; lineTypeIndex < lineAndViolations.ByRule().Length; lineTypeIndex++)
                 {
-                    RuleViolations coverViolations = lineAndViolations.ByRule()[lineTypeIndex];
-                    for (int violationIndex = 0; violationIndex < coverViolations.Violations().Length; violationIndex++)
+                    RuleViolations ruleViolations = lineAndViolations.ByRule()[lineTypeIndex];
+                    for (int violationIndex = 0; violationIndex < ruleViolations.Violations().Length; violationIndex++)
                     {
-                        EmployeeViolation coverViolation = coverViolations.Violations()[violationIndex];
+                        EmployeeViolation employeeViolation = ruleViolations.Violations()[violationIndex];
                         // A single day shows as "Day 3". A span shows as, for example, "Days 3-5".
-                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(coverViolations.ConstraintId()), new(RosterViewerWindow.FormatNumber(coverViolations.Penalty())), new(coverViolation.FirstDay() == coverViolation.LastDay() ? ("Day " + coverViolation.FirstDay().ToString()) : ("Days " + coverViolation.FirstDay().ToString() + "-" + coverViolation.LastDay().ToString())), new(RosterViewerWindow.FormatNumber(coverViolation.Penalty())), new(coverViolation.MinMax()), new(coverViolation.Target()), new(coverViolation.Provided()), new(string.IsNullOrEmpty(coverViolation.Unit()) ? "" : coverViolation.Unit()), new(RosterViewerWindow.FormatNumber(coverViolation.Weight())), new(coverViolation.Function()), new(coverViolation.Label()));
+                        ds.bodyRowSet.AddRow(new ContentAndStyle(lineAndViolations.EmployeeId()), new(ruleViolations.ConstraintId()), new(RosterViewerWindow.FormatNumber(ruleViolations.Penalty())), new(employeeViolation.FirstDay() == employeeViolation.LastDay() ? ("Day " + employeeViolation.FirstDay().ToString()) : ("Days " + employeeViolation.FirstDay().ToString() + "-" + employeeViolation.LastDay().ToString())), new(RosterViewerWindow.FormatNumber(employeeViolation.Penalty())), new(employeeViolation.MinMax()), new(employeeViolation.Target()), new(employeeViolation.Provided()), new(string.IsNullOrEmpty(employeeViolation.Unit()) ? "" : employeeViolation.Unit()), new(RosterViewerWindow.FormatNumber(employeeViolation.Weight())), new(employeeViolation.Function()), new(employeeViolation.Label()));
                     }
                 }
             }
