@@ -129,23 +129,23 @@ namespace CoverGrid
                 string requiredMinText = Days.DescribeLine(timePeriod.MinLineKind, timePeriod.MinLine);
                 string requiredMaxText = Days.DescribeLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
                 SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
-                for (int mealIndex = 0; mealIndex < timePeriod.Conditions.Length; mealIndex++)
+                for (int slot = 0; slot < timePeriod.Conditions.Length; slot++)
                 {
-                    ShiftCell[]? mealConditions = timePeriod.Conditions[mealIndex];
+                    ShiftCell[]? slotConditions = timePeriod.Conditions[slot];
                     // Null slots are skipped, both in the outer array and inside it, and are not
                     // counted.
-                    if (mealConditions != null)
+                    if (slotConditions != null)
                     {
-                        for (int conditionIndex = 0; conditionIndex < mealConditions.Length; conditionIndex++)
+                        for (int conditionIndex = 0; conditionIndex < slotConditions.Length; conditionIndex++)
                         {
-                            ShiftCell? condition = mealConditions[conditionIndex];
+                            ShiftCell? condition = slotConditions[conditionIndex];
                             // Conditions failing this check are neither counted nor listed.
                             if (condition != null && !DoubleTolerance.IsLess(condition.Value, 0))
                             {
                                 numShownConditions++;
                                 if (tableDataSource.bodyRowSet.RowCount < maxShownConditions)
                                 {
-                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(mealIndex.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.FunctionName(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
+                                    tableDataSource.bodyRowSet.AddRow(new ContentAndStyle(slot.ToString()), new(requiredMinText), new(requiredMaxText, new CellStyle { BackgroundColor = requirementBackColor }), new(CellReference.KindName(condition.Kind)), new(Calendar.Format(condition.Value)), new(RosterDays.FunctionName(condition.Function)), new(Calendar.Format(condition.Weight)), new(string.Empty));
                                 }
                             }
                         }
