@@ -123,9 +123,9 @@ namespace CoverGrid
             }
             // Min/max texts and the row colour are worked out once per time period and shared by
             // all its condition rows.
-            for (int dateIndex = 0; dateIndex < Days.CoverPeriods.Requirements.Length; dateIndex++)
+            for (int periodIndex = 0; periodIndex < Days.CoverPeriods.Requirements.Length; periodIndex++)
             {
-                CellReference timePeriod = Days.CoverPeriods.Requirements[dateIndex];
+                CellReference timePeriod = Days.CoverPeriods.Requirements[periodIndex];
                 string requiredMinText = Days.DescribeLine(timePeriod.MinLineKind, timePeriod.MinLine);
                 string requiredMaxText = Days.DescribeLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
                 SColor requirementBackColor = GetBackgroundColorForLine(timePeriod.MaxLineKind, timePeriod.MaxLine);
