@@ -38,7 +38,7 @@ namespace CoverGrid
 				return;
 			}
 			// The List copy constructor copies the day's entries, so the ShiftSet does not share
-			// rule.vF[day]'s list.
+			// rule.DayRequests[day]'s list.
 			ShiftSolver.ShiftSet dobreak = new ShiftSolver.ShiftSet(new List<Int32>(rule.DayRequests[day]));
 			// With no assignment on this day, ShiftSolver.ShiftSet.Empty is used in its place.
 			ShiftSolver.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : ShiftSolver.ShiftSet.Empty;
@@ -65,7 +65,7 @@ namespace CoverGrid
 			}
 		}
 		/// <summary>
-		/// vK is allocated on first use with days.uI entries, and every write below relies on that
+		/// Frozen is allocated on first use with days.ColumnCount entries, and every write below relies on that
 		/// length.
 		/// </summary>
 		internal static void AssignEmployee(ShiftSolver.RuleSet rule, ShiftSolver.Assignment assignment, Int32 day)
@@ -78,7 +78,7 @@ namespace CoverGrid
 			}
 			ShiftSolver.RosterDay rosterDay = days.Days[day];
 			Int32 end = rosterDay.FirstColumn + rosterDay.GetColumnCount();
-			// Flags every slot of the day, from UA up to but not including UA + b(), before any
+			// Flags every slot of the day, from FirstColumn up to but not including FirstColumn + GetColumnCount(), before any
 			// assignment-specific slot.
 			for (Int32 i = rosterDay.FirstColumn; i < end; i++)
 			{
@@ -93,14 +93,14 @@ namespace CoverGrid
 				{
 					flags.Frozen[assignment.GetStartColumn() + j] = true;
 				}
-				// Runs only when an assignment is given; a null assignment leaves vk and vL for
+				// Runs only when an assignment is given; a null assignment leaves FixedDays and Requests for
 				// the day untouched.
 				flags.Requests[day] = null;
 			}
 		}
 		/// <summary>
-		/// vk[day] is cleared even when assignment is null; the day's slot range is then cleared
-		/// only if vK already exists.
+		/// FixedDays[day] is cleared even when assignment is null; the day's slot range is then cleared
+		/// only if Frozen already exists.
 		/// </summary>
 		internal static void UnassignEmployee(ShiftSolver.RuleSet rule, ShiftSolver.Assignment assignment, Int32 day)
 		{
@@ -133,8 +133,8 @@ namespace CoverGrid
 			}
 		}
 		/// <summary>
-		/// Two passes per rule: the first reads Vu for every day before the second nulls Vu on days
-		/// with no vk entry, so those days are still walked with their old assignment.
+		/// Two passes per rule: the first reads DayAssignments for every day before the second nulls it on days
+		/// with no FixedDays entry, so those days are still walked with their old assignment.
 		/// </summary>
 		internal static void ValidateSolution(SolverAdapter adapter)
 		{
@@ -153,13 +153,13 @@ namespace CoverGrid
 						{
 							if (requirements != null)
 							{
-								// Covers slots WI through WI + Wi - 1; with WI 10 and Wi 3 that is
+								// Covers slots StartColumn through StartColumn + Length - 1; with StartColumn 10 and Length 3 that is
 								// slots 10, 11 and 12.
 								for (Int32 offset = 0; offset < requirements.Length; offset++)
 								{
 									Int32 slot = requirements.StartColumn + offset;
-									// Calls rule.A only for slots that are not flagged in vK and
-									// whose VU value differs from rule.A().vx; a null vK counts as
+									// Calls rule.ClearColumns only for slots that are not flagged in Frozen and
+									// whose ColumnActivities value differs from UnassignedIndex; a null Frozen counts as
 									// nothing flagged.
 									if ((rule.Flags.Frozen == null || rule.Flags.Frozen[slot] == false) && rule.ColumnActivities[slot] != rule.GetDataSet().UnassignedIndex)
 									{
@@ -348,7 +348,7 @@ namespace CoverGrid
 		}
 
 		/// <summary>
-		/// Indexes WE with no range check on the offset, so row must map to an entry that exists.
+		/// Indexes rows with no range check on the offset, so row must map to an entry that exists.
 		/// </summary>
 		internal override string ReadText(Int32 row, Int32 column)
 		{
@@ -372,7 +372,7 @@ namespace CoverGrid
 				}
 				else
 				{
-					// Falls back to the raw tF value when the lookup finds nothing.
+					// Falls back to the raw textIdentifier value when the lookup finds nothing.
 					text = "Skill: " + rosterRow.textIdentifier;
 				}
 			}
@@ -432,7 +432,7 @@ namespace CoverGrid
 		private Boolean IsViolated(Int32 row, Int32 column)
 		{
 			Int32 offset = this.GetOffset(row);
-			// Offsets past the end of WE count as not violated, matching GetAssignedAmount
+			// Offsets past the end of rows count as not violated, matching GetAssignedAmount
 			// returning 0.
 			if (offset >= layout.GetSource().rows.Length)
 			{
