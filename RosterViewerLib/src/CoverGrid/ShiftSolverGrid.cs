@@ -78,7 +78,7 @@ namespace CoverGrid
         }
 
         /// <summary>
-        /// Counts slots in Vu that are null.
+        /// Counts slots in DayAssignments that are null.
         /// </summary>
         class EmptySlotCountText
         {
@@ -93,7 +93,7 @@ namespace CoverGrid
             public override string ToString()
             {
                 int cnt = 0;
-                // For example, Vu of length 5 with 2 nulls shows "2"; an empty Vu shows "0".
+                // For example, DayAssignments of length 5 with 2 nulls shows "2"; an empty DayAssignments shows "0".
                 for (int i = 0; i < rule.DayAssignments.Length; i++)
                 {
                     if (rule.DayAssignments[i] == null)
@@ -106,7 +106,7 @@ namespace CoverGrid
         }
 
         /// <summary>
-        /// Counts slots in Vu that are not null; with EmptySlotCountText it adds up to Vu.Length.
+        /// Counts slots in DayAssignments that are not null; with EmptySlotCountText it adds up to DayAssignments.Length.
         /// </summary>
         class FilledSlotCountText
         {
@@ -143,7 +143,7 @@ namespace CoverGrid
 
             public override string ToString()
         {
-            // Hours are the sum of Vz and vf, formatted by the window.
+            // Hours are the sum of WorkedHours and BreakHours, formatted by the window.
             return RosterViewerWindow.FormatNumber(this.rule.WorkedHours + this.rule.BreakHours);
         }
         }
@@ -159,8 +159,8 @@ namespace CoverGrid
             }
 
             /// <summary>
-            /// Adds each filled slot's a() times the shared length uh; for example, two slots with
-            /// a() 10 and 12 and uh 4 give 88.
+            /// Adds each filled slot's GetColumnCount() times the shared length SlotMinutes; for example, two slots with
+            /// GetColumnCount() 10 and 12 and SlotMinutes 4 give 88.
             /// </summary>
             public override string ToString()
             {
@@ -189,7 +189,7 @@ namespace CoverGrid
 
             /// <summary>
             /// Like CostText, but each slot works out its own amount from the length and the
-            /// employee's Vy.
+            /// employee's Flags.
             /// </summary>
             public override string ToString()
             {
@@ -225,7 +225,7 @@ namespace CoverGrid
         }
 
         /// <summary>
-        /// Same count as EmptySlotCountText, over every employee in Wf.
+        /// Same count as EmptySlotCountText, over every employee in RuleSets.
         /// </summary>
         class EmptySlotTotalText
         {
@@ -288,7 +288,7 @@ namespace CoverGrid
         }
 
             /// <summary>
-            /// Sum of Vz and vf over all employees; an empty Wf shows the formatted value of zero.
+            /// Sum of WorkedHours and BreakHours over all employees; an empty RuleSets shows the formatted value of zero.
             /// </summary>
             public override string ToString()
             {
@@ -343,7 +343,7 @@ namespace CoverGrid
             }
 
             /// <summary>
-            /// Passes each employee's own Vy, matching the per-row CostDetailText values.
+            /// Passes each employee's own Flags, matching the per-row CostDetailText values.
             /// </summary>
             public override string ToString()
             {
