@@ -219,7 +219,7 @@ namespace CoverGrid
 			this.Index = index;
 		}
 	}
-	internal partial class ActivityMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
+	internal class ActivityMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem, RosterViewerLib.SimpleFramework.Controls.IDynamicTableImage
 	{
 		private ShiftSolver.Activity activity;
 		private App.Solver.Dialogs.RowProvider rowProvider;
@@ -317,7 +317,7 @@ namespace CoverGrid
 			this.rowProvider.TableContext();
 		}
 	}
-	internal partial class RemoveTimelineShiftMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
+	internal class RemoveTimelineShiftMenuItem : RosterViewerLib.SimpleFramework.Controls.SimpleMenuItem
 	{
 		private App.Solver.Dialogs.RowProvider rowProvider;
 		internal RemoveTimelineShiftMenuItem(App.Solver.Dialogs.RowProvider provider)
@@ -478,7 +478,7 @@ namespace CoverGrid
 		}
 	}
 
-	internal partial class ShiftSolverDayPanel : Optimization.GridBuilder
+	internal class ShiftSolverDayPanel : Optimization.GridBuilder
 	{
 		private readonly ShiftHeaderLayout headerLayout;
 		internal ShiftHeaderLayout GetScrollFrame()
