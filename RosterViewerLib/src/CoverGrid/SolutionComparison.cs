@@ -458,9 +458,9 @@ namespace CoverGrid
 
         internal override string GetProblemPath() => CurrentRoster.GetDays().FileName;
 
-        internal override void ExportSolution(string fileName, string fileFormat)
+        internal override void ExportSolution(string fileName, string prbName)
         {
-            SolutionExport.Write(new SolverInput(CurrentDataSet()), fileName, fileFormat);
+            SolutionExport.Write(new SolverInput(CurrentDataSet()), fileName, prbName);
             Window.AddRecentRoster(new DiskFile(fileName), RecentInstance.InstanceType.ShiftSolver);
         }
 
