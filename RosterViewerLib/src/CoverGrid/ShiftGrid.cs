@@ -123,8 +123,8 @@ namespace CoverGrid
 
 				for (int j = 0; j < group.cells.Length; j++)
 				{
-					CellReference r1 = group.cells[j];
-					hours[j] = solverContents.hourSets[r1.index];
+					CellReference cell = group.cells[j];
+					hours[j] = solverContents.hourSets[cell.index];
 				}
 
 				string filterText = GetFilterText(group, sln);
