@@ -133,8 +133,8 @@ namespace CoverGrid
 				// style row null.
 				if (group.selectionType == CellReference.CellKind.Activity)
 				{
-					Activity dg = sln.GetActivity(group.refIndex);
-					string dgName = dg.Name;
+					Activity activity = sln.GetActivity(group.refIndex);
+					string activityName = activity.Name;
 
 					if (cellStyles[row] == null)
 					{
@@ -142,13 +142,13 @@ namespace CoverGrid
 					}
 
 					CellStyle cs = new CellStyle();
-					cs.BackgroundColor = MiscUtilities.ParseColorSafe(dg.ColorText);
+					cs.BackgroundColor = MiscUtilities.ParseColorSafe(activity.ColorText);
 					cs.BackgroundOpacity = 0.4;
 					cellStyles[row][1] = cs;
 
 					values[row] = new object[] { 
 						filterText, 
-						dgName, 
+						activityName, 
 						new HoursSummary(hours), 
 						row };
 				}
