@@ -134,7 +134,6 @@ namespace CoverGrid
 				if (group.selectionType == CellReference.CellKind.Activity)
 				{
 					Activity activity = sln.GetActivity(group.refIndex);
-					string activityName = activity.Name;
 
 					if (cellStyles[row] == null)
 					{
@@ -148,7 +147,7 @@ namespace CoverGrid
 
 					values[row] = new object[] { 
 						filterText, 
-						activityName, 
+						activity.Name, 
 						new HoursSummary(hours), 
 						row };
 				}
