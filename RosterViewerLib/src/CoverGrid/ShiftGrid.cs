@@ -184,10 +184,10 @@ namespace CoverGrid
 			}
 			else if (group.groupBy == CellReference.FilterKind.Group)
 			{
-				LookupItem g1 = sln.FindItem(group.textIdentifier);
-				if (g1 != null)
+				LookupItem skill = sln.FindItem(group.textIdentifier);
+				if (skill != null)
 				{
-					groupText = g1.caption;
+					groupText = skill.caption;
 				}
 				else
 				{
