@@ -430,8 +430,8 @@ namespace CoverGrid {
                             if (restricted)
                                 continue;
                         }
-                        // frozenEmployees is indexed by cC.cU. Only for those entries are the
-                        // per-day cl flags checked; any flagged day in the block excludes the
+                        // frozenEmployees is indexed by Person.EmployeeIndex. Only for those entries are the
+                        // per-day FixedDays flags checked; any flagged day in the block excludes the
                         // whole block.
                         if (this.frozenEmployees[employee.Person.EmployeeIndex]) {
                             bool frozen = false;

@@ -63,7 +63,7 @@ namespace CoverGrid
 
 		/// <summary>
 		/// Works on the roster held by progress rather than this.roster, so employees are looked up
-		/// there by cC.cj. If an employee is missing there, the change is skipped without error.
+		/// there by Person.Id. If an employee is missing there, the change is skipped without error.
 		/// The done flag is left untouched.
 		/// </summary>
 		internal override void Apply(IRosterProgress progress)

@@ -60,7 +60,7 @@ namespace CoverGrid
 
 		protected override void OnViewLoaded()
 		{
-			// Index starts as the position in Dx and is renumbered after a name sort, so it always
+			// Index starts as the position in employeesCopy and is renumbered after a name sort, so it always
 			// matches the row's place in items.
 			items = new EmployeeRow[this.InitializeLayout().employeesCopy.Length];
 			itemsById = new Dictionary<string, EmployeeRow>(InitializeLayout().employeesCopy.Length);
@@ -70,7 +70,7 @@ namespace CoverGrid
 				EmployeeRow row = new EmployeeRow(this.InitializeLayout().employeesCopy[h], h);
 
 				items[h] = row;
-				// Add throws on a duplicate cC.cj, so ids must be unique across Dx.
+				// Add throws on a duplicate Person.Id, so ids must be unique across employeesCopy.
 				itemsById.Add(row.employee.Person.Id, row);
 			}
 
