@@ -54,7 +54,7 @@ namespace CoverGrid
 
         internal void BuildRows()
         {
-            var mdl = owner.GetScrollFrame().GetSchedule();
+            var mdl = owner.GetHeaderLayout().GetSchedule();
 
             // A single summary row: label, empty second column, hour total, then the cell index 0
             // read by GetCellIndex.

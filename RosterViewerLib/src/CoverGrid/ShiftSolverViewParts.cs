@@ -481,13 +481,13 @@ namespace CoverGrid
 	internal class ShiftSolverDayPanel : Optimization.GridBuilder
 	{
 		private readonly ShiftHeaderLayout headerLayout;
-		internal ShiftHeaderLayout GetScrollFrame()
+		internal ShiftHeaderLayout GetHeaderLayout()
 		{
 			return this.headerLayout;
 		}
 		internal override Optimization.ITableLayout TableLayout
 		{
-			get { return this.GetScrollFrame(); }
+			get { return this.GetHeaderLayout(); }
 		}
 		internal RosterViewModel SolverView;
 		private App.Solver.Dialogs.ShiftMenuActions GetMenuActions()
@@ -556,11 +556,11 @@ namespace CoverGrid
 			this.SolverView = model;
 			this.rosterBody = new App.Solver.Dialogs.ShiftMenuActions(this);
 			this.dayHeader = new App.Solver.Dialogs.InteractionHandler();
-			this.GetInteraction().Bind(this.GetMenuActions(), this.GetScrollFrame());
+			this.GetInteraction().Bind(this.GetMenuActions(), this.GetHeaderLayout());
 			this.coverData = new CoverGridTable(this);
-			this.employeeData = new ShiftSolverGrid(this, this.GetScrollFrame().GetSchedule());
+			this.employeeData = new ShiftSolverGrid(this, this.GetHeaderLayout().GetSchedule());
 			this.cellSource = new App.Solver.Dialogs.CellSource(this, this.coverData);
-			this.coverBody = new App.Solver.Dialogs.ActionSet(this, new CoverGridModel(this.GetScrollFrame(), this.coverData));
+			this.coverBody = new App.Solver.Dialogs.ActionSet(this, new CoverGridModel(this.GetHeaderLayout(), this.coverData));
 			this.Build();
 		}
 		protected override void RefreshLayout()

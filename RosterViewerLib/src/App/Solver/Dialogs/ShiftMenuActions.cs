@@ -33,7 +33,7 @@ namespace App.Solver.Dialogs
         {
             get
             {
-                return this.RosterContent.GetScrollFrame();
+                return this.RosterContent.GetHeaderLayout();
             }
         }
         protected override int RowCount
@@ -65,7 +65,7 @@ namespace App.Solver.Dialogs
         internal ShiftMenuActions(ShiftSolverDayPanel m)
         {
             this.Component = m;
-            RosterDays ml = m.GetScrollFrame().GetSchedule().GetDays();
+            RosterDays ml = m.GetHeaderLayout().GetSchedule().GetDays();
             this.shiftBrushes = new SBrush[ml.ShiftTypeCount];
             for (int i = 0; i < this.shiftBrushes.Length; i++)
             {
