@@ -141,7 +141,7 @@ internal abstract class RosterTabBase
         }
     }
 
-    internal void Save()=> this.GetDocument().ActiveView.ApplyNavigation();
+    internal void ApplyNavigation()=> this.GetDocument().ActiveView.ApplyNavigation();
 
     internal void ApplySelection() => this.GetDocument().ActiveView.ApplySelection();
 
