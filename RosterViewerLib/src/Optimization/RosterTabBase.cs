@@ -145,7 +145,7 @@ internal abstract class RosterTabBase
 
     internal void ApplySelection() => this.GetDocument().ActiveView.ApplySelection();
 
-    internal void Reset()=> this.GetDocument().ActiveView.ResetPaneOffset();
+    internal void ResetPaneOffset()=> this.GetDocument().ActiveView.ResetPaneOffset();
 
     internal void Close()
     {
