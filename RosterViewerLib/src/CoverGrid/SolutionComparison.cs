@@ -212,7 +212,7 @@ namespace CoverGrid
                 return; //already added
             TextTableDataSource tableDataSource = new(new TableColumn("Name", 150, 0), new TableColumn("Skill(s)", 220, 1), new TableColumn("Contract", 170, 2) { DefaultHeaderAlignment = ColumnHorizontalAlignment.Left });
             // The staff list reads through the schedule held by the roster view.
-            RosterDataSet roster = Reset().GetSolver().Schedule;
+            RosterDataSet roster = GetRosterView().GetSolver().Schedule;
             for (int employeeIndex = 0; employeeIndex < roster.GetDays().NurseCount; employeeIndex++)
             {
                 RowFlagSet employee = roster.GetDays().GetEmployee(employeeIndex);
@@ -222,14 +222,14 @@ namespace CoverGrid
             staffItem.AddChild(staffTableGrid);
         }
 
-        internal override IRosterProgress GetSettings() => Reset().GetSolver();
-        private RosterDataSet CurrentRoster => Reset().GetSolver().Schedule;
+        internal override IRosterProgress GetSettings() => GetRosterView().GetSolver();
+        private RosterDataSet CurrentRoster => GetRosterView().GetSolver().Schedule;
 
-        internal RosterDays Save() => Reset().GetSolver().Schedule.GetDays();
-        internal RosterDataSet CurrentDataSet() => Reset().GetSolver().Schedule;
+        internal RosterDays Save() => GetRosterView().GetSolver().Schedule.GetDays();
+        internal RosterDataSet CurrentDataSet() => GetRosterView().GetSolver().Schedule;
 
-        internal RosterViewModel Reset() => rosterView;
-        internal override IHost GetDocument() => Reset();
+        internal RosterViewModel GetRosterView() => rosterView;
+        internal override IHost GetDocument() => GetRosterView();
         private RosterDays Days => CurrentRoster.GetDays();
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace CoverGrid
             // window is already showing.
             SolverInput solverInput = await Task.Run(() =>
             {
-                SolverInput preparedInput = new SolverInput(Reset().GetSolver().Schedule.Clone());
+                SolverInput preparedInput = new SolverInput(GetRosterView().GetSolver().Schedule.Clone());
                 RowProvider.ValidateAllShifts(preparedInput);
                 return preparedInput;
             });
@@ -432,17 +432,17 @@ namespace CoverGrid
             {
                 // The result is written into the schedule before the views refresh, so the
                 // refreshed views show the solved roster.
-                Reset().GetSolver().Schedule.CopyFrom(solverInput.GetDataSet());
-                Reset().ReloadModel();
+                GetRosterView().GetSolver().Schedule.CopyFrom(solverInput.GetDataSet());
+                GetRosterView().ReloadModel();
                 Window.SetActiveView(GetSettings());
                 Window.MainPanel.Refresh();
-                Reset().RefreshContent();
+                GetRosterView().RefreshContent();
                 progressWindow.Close();
                 Window.Title = windowTitle;
                 // Built from the schedule after the write-back, so the appended totals describe
                 // the final roster. The summary may be null, which is why the message is extended
                 // only conditionally.
-                ValueLabel finalSummary = BuildPenaltySummary(new SolverInput(Reset().GetSolver().Schedule));
+                ValueLabel finalSummary = BuildPenaltySummary(new SolverInput(GetRosterView().GetSolver().Schedule));
                 if (finalSummary != null)
                     resultMessage += finalSummary.label;
                 MessageDialog finishedDialog = new MessageDialog(new string[] { "Close" }, 0, 0);
@@ -538,7 +538,7 @@ namespace CoverGrid
             // Unlike the other sub-tabs, this is cleared and rebuilt on every selection, so it
             // reflects the schedule as it is now.
             violationsItem.ClearChildren();
-            SolverInput solverInput = new SolverInput(Reset().GetSolver().Schedule);
+            SolverInput solverInput = new SolverInput(GetRosterView().GetSolver().Schedule);
             string[] employeeIds = solverInput.GetEmployeeIds();
             EmployeeViolations[] employeeViolations = new EmployeeViolations[employeeIds.Length];
             for (int i = 0; i < employeeIds.Length; i++)

@@ -35,7 +35,7 @@ namespace RosterViewer.Tests.ShiftSolverEdits
             string dir = ViewerFiles.TempDir();
             ViewerFiles.Write(dir, "p.xml", problem);
             Assert.True(await main.Window.OpenFileAsync(ViewerFiles.Write(dir, "s.xml", solution), null, SearchResultKindN.Default));
-            return ((SolutionComparison)main.Window.currentRosterPanel).Reset();
+            return ((SolutionComparison)main.Window.currentRosterPanel).GetRosterView();
         }
 
         /// <summary>
