@@ -225,7 +225,7 @@ namespace CoverGrid
         internal override IRosterProgress GetSettings() => GetRosterView().GetSolver();
         private RosterDataSet CurrentRoster => GetRosterView().GetSolver().Schedule;
 
-        internal RosterDays Save() => GetRosterView().GetSolver().Schedule.GetDays();
+        internal RosterDays GetDays() => GetRosterView().GetSolver().Schedule.GetDays();
         internal RosterDataSet CurrentDataSet() => GetRosterView().GetSolver().Schedule;
 
         internal RosterViewModel GetRosterView() => rosterView;

@@ -510,7 +510,7 @@ namespace Optimization {
   }
   /// <summary>
   /// Compares the comparison's current data with one more shift solution. That solution is applied
-  /// to the problem data returned by comparison.Save() rather than to a problem file.
+  /// to the problem data returned by comparison.GetDays() rather than to a problem file.
   /// </summary>
   internal async Task<bool> CompareToSavedSolutionAsync(SolutionComparison comparison) {
    CompareSolutionsWindow dialog = new CompareSolutionsWindow(this.window);
@@ -545,7 +545,7 @@ namespace Optimization {
     }
     this.progress.Message = "Initialising problem data...";
     second = await Task.Run(() => {
-     RosterDataSet dataSet = new RosterDataSet(comparison.Save());
+     RosterDataSet dataSet = new RosterDataSet(comparison.GetDays());
      solution.ApplyTo(dataSet);
      dataSet.PrepareData();
      dataSet.Initialise();
