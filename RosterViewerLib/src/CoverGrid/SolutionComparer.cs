@@ -326,14 +326,14 @@ namespace CoverGrid
 			return this.mGrid.InitializeLayout();
 		}
 
-		internal ShiftSolverPresenter Save()
+		internal ShiftSolverPresenter GetPresenter()
 		{
 			return this.mGrid;
 		}
 
 		internal override IHost GetDocument()
 		{
-			return this.Save();
+			return this.GetPresenter();
 		}
 
 		/// <summary>
@@ -342,7 +342,7 @@ namespace CoverGrid
 		/// </summary>
 		internal Roster CloneRoster()
 		{
-			var rosteredStaff = this.Save().InitializeLayout().Clone();
+			var rosteredStaff = this.GetPresenter().InitializeLayout().Clone();
 			rosteredStaff.ResetCache();
 			return rosteredStaff;
 		}
@@ -377,7 +377,7 @@ namespace CoverGrid
 			{
 				// Failures come back as the message text, so the XML tab shows the error in place
 				// of the document and does not throw.
-				return this.Save().InitializeLayout().BuildRosterXml(true, true, true);
+				return this.GetPresenter().InitializeLayout().BuildRosterXml(true, true, true);
 			}
 			catch (Exception ex)
 			{
@@ -591,7 +591,7 @@ namespace CoverGrid
 				this.Window.Title = oldTitle;
 
 				var owner = this.Window;
-				var assignments = new AssignmentsWindow(owner, this.Save())
+				var assignments = new AssignmentsWindow(owner, this.GetPresenter())
 				{
 					WindowSize = new SSize(Math.Max(10d, Math.Min(840d, owner.Container.Width - 100d)), Math.Max(10d, Math.Min(680d, owner.Container.Height - 100d)))
 				};
@@ -685,10 +685,10 @@ namespace CoverGrid
 					// into the roster on screen. It comes before ReloadModel and RefreshContent so
 					// that the grid is rebuilt from the copied solution.
 					this.GetTabControl().CopyStateFrom( oldRoster , true );
-					this.Save().ReloadModel();
+					this.GetPresenter().ReloadModel();
 					this.Window.SetActiveView( this.GetSettings() );
 					this.Window.MainPanel.Refresh();
-					this.Save().RefreshContent();
+					this.GetPresenter().RefreshContent();
 					window.Close();
 					this.Window.Title = oldTitle;
 

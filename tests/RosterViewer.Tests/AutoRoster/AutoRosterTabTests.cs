@@ -140,7 +140,7 @@ namespace RosterViewer.Tests.AutoRoster
         public void SummaryGridsCountTheShownRoster()
         {
             AutoRosterTab tab = new AutoRosterTab(Contract, "E1:0D");
-            ShiftSolverPresenter presenter = tab.Tab.Save();
+            ShiftSolverPresenter presenter = tab.Tab.GetPresenter();
             ScheduleViewModel view = (ScheduleViewModel)presenter.ActiveView;
             RowSet employees = view.EmployeeData.RowSets[1];
             int e1 = presenter.FindItem("E1").Index;

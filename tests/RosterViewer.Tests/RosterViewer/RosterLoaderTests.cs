@@ -155,7 +155,7 @@ namespace RosterViewer.Tests.Viewer
 
             Assert.True(await window.OpenFileAsync(first, second, SearchResultKindN.Default));
 
-            ShiftSolverPresenter presenter = ((SolutionComparer)window.currentRosterPanel).Save();
+            ShiftSolverPresenter presenter = ((SolutionComparer)window.currentRosterPanel).GetPresenter();
             RowSet employees = ((ScheduleViewModel)presenter.ActiveView).EmployeeData.RowSets[1];
             Assert.Equal("1", employees.GetCellContent(presenter.FindItem("E1").Index, 4).Object);
         }
