@@ -239,10 +239,10 @@ namespace CoverGrid
             public override string ToString()
             {
                 int cnt = 0;
-                foreach (var sej in this.data.RuleSets)
-                {for (int i = 0; i < sej.DayAssignments.Length; i++)
+                foreach (var ruleSet in this.data.RuleSets)
+                {for (int i = 0; i < ruleSet.DayAssignments.Length; i++)
                     {
-                        if (sej.DayAssignments[i] == null)
+                        if (ruleSet.DayAssignments[i] == null)
                         {
                             cnt++;
                         }
@@ -264,11 +264,11 @@ namespace CoverGrid
             public override string ToString()
             {
                 int cnt = 0;
-                foreach (var sej in this.data.RuleSets)
+                foreach (var ruleSet in this.data.RuleSets)
                 {
-                    for (int i = 0; i < sej.DayAssignments.Length; i++)
+                    for (int i = 0; i < ruleSet.DayAssignments.Length; i++)
                     {
-                        if (sej.DayAssignments[i] != null)
+                        if (ruleSet.DayAssignments[i] != null)
                         {
                             cnt++;
                         }
@@ -293,9 +293,9 @@ namespace CoverGrid
             public override string ToString()
             {
                 double res = 0.0;
-                foreach (var sej in this.data.RuleSets)
+                foreach (var ruleSet in this.data.RuleSets)
                 {
-                    res += sej.WorkedHours + sej.BreakHours;
+                    res += ruleSet.WorkedHours + ruleSet.BreakHours;
                 }
                 return RosterViewerWindow.FormatNumber(res);
             }
@@ -318,11 +318,11 @@ namespace CoverGrid
             {
                 int len = this.data.GetDays().SlotMinutes;
                 double res = 0.0;
-                foreach (var sej in this.data.RuleSets)
+                foreach (var ruleSet in this.data.RuleSets)
                 {
-                    for (int i = 0; i < sej.DayAssignments.Length; i++)
+                    for (int i = 0; i < ruleSet.DayAssignments.Length; i++)
                     {
-                        var sh = sej.DayAssignments[i];
+                        var sh = ruleSet.DayAssignments[i];
                         if (sh != null)
                         {
                             res += sh.GetColumnCount() * len;
@@ -349,14 +349,14 @@ namespace CoverGrid
             {
                 int len = this.data.GetDays().SlotMinutes;
                 double res = 0.0;
-                foreach (var sej in this.data.RuleSets)
+                foreach (var ruleSet in this.data.RuleSets)
                 {
-                    for (int i = 0; i < sej.DayAssignments.Length; i++)
+                    for (int i = 0; i < ruleSet.DayAssignments.Length; i++)
                     {
-                        var sh = sej.DayAssignments[i];
+                        var sh = ruleSet.DayAssignments[i];
                         if (sh != null)
                         {
-                            res += sh.PaidMinutes(len,sej.Flags);
+                            res += sh.PaidMinutes(len,ruleSet.Flags);
                         }
                     }
                 }
