@@ -47,7 +47,7 @@ namespace CoverGrid
 
         internal void InitColumns()
         {
-            columns2 = GridBuilder.BuildColumnSet(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
+            columns = GridBuilder.BuildColumnSet(RosterViewerLib.RosterViewerWindow.Settings.AutoRosterEmployeeGridColumns);
         }
 
         /// <summary>

@@ -191,7 +191,7 @@ namespace CoverGrid
 		{
 			this.host = host;
 			this.BuildRows();
-			this.columns2 = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ScheduleSolverEmployeeGridColumns);
+			this.columns = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ScheduleSolverEmployeeGridColumns);
 			this.rowSets = new RowSet[]
 			{
 				new HeadRowSet(this, this.CreateRows().GetHeaderHeight()),

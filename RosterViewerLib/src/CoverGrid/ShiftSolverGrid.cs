@@ -37,7 +37,7 @@ namespace CoverGrid
 
         internal void LoadColumns()
         {
-            columns2 = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
+            columns = GridBuilder.BuildColumnSet(RosterViewerWindow.Settings.ShiftSolverEmployeeGridColumns);
         }
 
         protected override ITableLayout CreateRows()

@@ -13,14 +13,14 @@ namespace Optimization {
     internal abstract class SortableTableSource : TableDataSource {
         // The foundation of the data source - the actual data, organised as 'rows of cells'
         protected object[][] rowArray;
-        protected ColumnSet columns2;
+        protected ColumnSet columns;
 
         internal abstract void ApplyRow(RowItem aRowItem);
 
         // Returns the rows that the data source represents.
         protected abstract ITableLayout CreateRows();
 
-        internal override ColumnSet ColumnSet => this.columns2;
+        internal override ColumnSet ColumnSet => this.columns;
 
         // One header row of the column titles.
         internal class HeadRowSet : RowSet {
