@@ -39,26 +39,26 @@ namespace CoverGrid
 			}
 			// The List copy constructor copies the day's entries, so the ShiftSet does not share
 			// rule.DayRequests[day]'s list.
-			ShiftSolver.ShiftSet dobreak = new ShiftSolver.ShiftSet(new List<Int32>(rule.DayRequests[day]));
+			ShiftSolver.ShiftSet workedSlots = new ShiftSolver.ShiftSet(new List<Int32>(rule.DayRequests[day]));
 			// With no assignment on this day, ShiftSolver.ShiftSet.Empty is used in its place.
-			ShiftSolver.ShiftSet dofinalBreak = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : ShiftSolver.ShiftSet.Empty;
+			ShiftSolver.ShiftSet shiftSlots = (rule.DayAssignments[day] != null) ? rule.DayAssignments[day].Slots : ShiftSolver.ShiftSet.Empty;
 			// Returns early whenever ShiftSolver.ShiftSet.SameSlots holds for the two sets; otherwise each non-empty
 			// set is processed in turn.
-			if (ShiftSolver.ShiftSet.SameSlots(dofinalBreak, dobreak))
+			if (ShiftSolver.ShiftSet.SameSlots(shiftSlots, workedSlots))
 			{
 				return;
 			}
 			
-			if (dobreak.Count > 0)
+			if (workedSlots.Count > 0)
 			{
-				ShiftSolver.ShiftSet[] intervals = new ShiftSolver.ShiftSet[] { dobreak };
+				ShiftSolver.ShiftSet[] intervals = new ShiftSolver.ShiftSet[] { workedSlots };
 				rule.GetDataSet().ClearSlots(rule, day, intervals);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
-			if (dofinalBreak.Count > 0)
+			if (shiftSlots.Count > 0)
 			{
-				ShiftSolver.ShiftSet[] intervals2 = new ShiftSolver.ShiftSet[] { dofinalBreak };
+				ShiftSolver.ShiftSet[] intervals2 = new ShiftSolver.ShiftSet[] { shiftSlots };
 				rule.GetDataSet().WriteSlots(rule, intervals2, day);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
