@@ -51,15 +51,15 @@ namespace CoverGrid
 			
 			if (workedSlots.Count > 0)
 			{
-				ShiftSolver.ShiftSet[] intervals = new ShiftSolver.ShiftSet[] { workedSlots };
-				rule.GetDataSet().ClearSlots(rule, day, intervals);
+				ShiftSolver.ShiftSet[] workedSets = new ShiftSolver.ShiftSet[] { workedSlots };
+				rule.GetDataSet().ClearSlots(rule, day, workedSets);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
 			if (shiftSlots.Count > 0)
 			{
-				ShiftSolver.ShiftSet[] intervals2 = new ShiftSolver.ShiftSet[] { shiftSlots };
-				rule.GetDataSet().WriteSlots(rule, intervals2, day);
+				ShiftSolver.ShiftSet[] shiftSets = new ShiftSolver.ShiftSet[] { shiftSlots };
+				rule.GetDataSet().WriteSlots(rule, shiftSets, day);
 				rule.GetDataSet().Penalty += rule.GetDataSet().Rescore(true);
 				rule.UpdateRange(day, day, true);
 			}
