@@ -237,11 +237,11 @@ namespace App.Solver.Dialogs
             public override String ToString()
             {
                 double req = 0.0;
-                foreach (TermGroup cu in targets)
+                foreach (TermGroup target in targets)
                 {
-                    for (int i = 0; i < cu.Totals.Length; i++)
+                    for (int i = 0; i < target.Totals.Length; i++)
                     {
-                        req += cu.Totals[i];
+                        req += target.Totals[i];
                     }
                 }
 
@@ -265,11 +265,11 @@ namespace App.Solver.Dialogs
             public override String ToString()
             {
                 double ovt = 0.0;
-                foreach (TermGroup cu in targets)
+                foreach (TermGroup target in targets)
                 {
-                    for (int i = 0; i < cu.Totals.Length; i++)
+                    for (int i = 0; i < target.Totals.Length; i++)
                     {
-                        ovt += cu.Size;
+                        ovt += target.Size;
                     }
                 }
 
