@@ -264,16 +264,16 @@ namespace App.Solver.Dialogs
 
             public override String ToString()
             {
-                double ovt = 0.0;
+                double total = 0.0;
                 foreach (TermGroup target in targets)
                 {
                     for (int i = 0; i < target.Totals.Length; i++)
                     {
-                        ovt += target.Size;
+                        total += target.Size;
                     }
                 }
 
-                return RosterViewerLib.RosterViewerWindow.FormatNumber(ovt);
+                return RosterViewerLib.RosterViewerWindow.FormatNumber(total);
             }
         }
 
