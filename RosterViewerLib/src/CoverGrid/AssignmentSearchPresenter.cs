@@ -95,12 +95,12 @@ namespace CoverGrid{
                     // false are considered.
                     if(T.Index == x && !roster.IsAssigned(T.Rank)){
                         for(int n = 0; n<roster.Employees.Length; n++){
-                            Scheduling.Assignment A = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
+                            Scheduling.Assignment change = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
                             // When IsFeasible() is true, only changes with IsActive set are kept.
-                            if(A.IsActive || !NoOptionalStaff){
-                                int ShiftDifference = A.Priority - violationCount;
-                                double SeriousnessDifference = A.Weight - score;
-                                AssignmentCandidate r = new AssignmentCandidate(A,SeriousnessDifference,ShiftDifference,1);
+                            if(change.IsActive || !NoOptionalStaff){
+                                int ShiftDifference = change.Priority - violationCount;
+                                double SeriousnessDifference = change.Weight - score;
+                                AssignmentCandidate r = new AssignmentCandidate(change,SeriousnessDifference,ShiftDifference,1);
                                 collector.Offer(r);
                             }
                         }
