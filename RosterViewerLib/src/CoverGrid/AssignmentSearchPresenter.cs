@@ -90,12 +90,12 @@ namespace CoverGrid{
                 // capacity.
                 TopNCollector collector = new TopNCollector(roster.Employees.Length*problem.Tasks.Length);
                 for(int i = 0; i<problem.Tasks.Length; i++){
-                    Scheduling.TimeBlock T = problem.Tasks[i];
+                    Scheduling.TimeBlock task = problem.Tasks[i];
                     // Only shifts whose Index matches the requested value and for which IsAssigned(Rank) is
                     // false are considered.
-                    if(T.Index == x && !roster.IsAssigned(T.Rank)){
+                    if(task.Index == x && !roster.IsAssigned(task.Rank)){
                         for(int n = 0; n<roster.Employees.Length; n++){
-                            Scheduling.Assignment change = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],T);
+                            Scheduling.Assignment change = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],task);
                             // When IsFeasible() is true, only changes with IsActive set are kept.
                             if(change.IsActive || !NoOptionalStaff){
                                 int ShiftDifference = change.Priority - violationCount;
