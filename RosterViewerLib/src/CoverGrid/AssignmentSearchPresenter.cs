@@ -83,7 +83,7 @@ namespace CoverGrid{
             TopNCollector PossibleMoves = await Task.Run(()=>{
                 Roster roster = this.Content().GetRoster();
                 Scheduling.SchedulingPeriod problem = this.Content().GetRoster().Problem;
-                bool NoOptionalStaff = roster.IsFeasible();
+                bool feasible = roster.IsFeasible();
                 double score = roster.Score;
                 int violationCount = roster.ViolationCount;
                 // Each shift and person pair is offered at most once, so people × shifts is enough
@@ -97,7 +97,7 @@ namespace CoverGrid{
                         for(int n = 0; n<roster.Employees.Length; n++){
                             Scheduling.Assignment change = App.Solver.Dialogs.ScheduleTableView.BuildAssignmentChange(roster.Employees[n],task);
                             // When IsFeasible() is true, only changes with IsActive set are kept.
-                            if(change.IsActive || !NoOptionalStaff){
+                            if(change.IsActive || !feasible){
                                 int ShiftDifference = change.Priority - violationCount;
                                 double SeriousnessDifference = change.Weight - score;
                                 AssignmentCandidate r = new AssignmentCandidate(change,SeriousnessDifference,ShiftDifference,1);
