@@ -64,12 +64,12 @@ namespace CoverGrid
 			// last slot, so each entry is a global slot index.
 			for (int i = 0; i < days.Days.Length - 1; i++)
 			{
-				RosterDay df = days.Days[i];
-				bool flag = df.NextFirstSlot == df.FirstColumn + df.GetColumnCount();
+				RosterDay day = days.Days[i];
+				bool flag = day.NextFirstSlot == day.FirstColumn + day.GetColumnCount();
 				if (flag)
 				{
 					this.SeparatorAfter[i] = true;
-					list.Add(df.FirstColumn + df.GetColumnCount() - 1);
+					list.Add(day.FirstColumn + day.GetColumnCount() - 1);
 				}
 			}
 			this.SeparatorIndices = list.ToArray();
@@ -80,8 +80,8 @@ namespace CoverGrid
 			double num = this.LeftOffset + this.RowHeight;
 			for (int j = 0; j < days.DayCount; j++)
 			{
-				RosterDay df2 = days.Days[j];
-				num += this.RowHeight * df2.GetColumnCount();
+				RosterDay day = days.Days[j];
+				num += this.RowHeight * day.GetColumnCount();
 				// SeparatorAfter has one entry per day, so DayCount must not exceed Days.Length.
 				bool flag2 = this.SeparatorAfter[j];
 				if (flag2)
@@ -100,9 +100,9 @@ namespace CoverGrid
 			int slotMinutes = days.SlotMinutes;
 			for (int k = 0; k < days.DayCount; k++)
 			{
-				RosterDay df3 = days.Days[k];
-				DateTime dateTime = df3.GetStart();
-				for (int l = 0; l < df3.GetColumnCount(); l++)
+				RosterDay day = days.Days[k];
+				DateTime dateTime = day.GetStart();
+				for (int l = 0; l < day.GetColumnCount(); l++)
 				{
 					this.SlotStarts[num2] = new DateTime(dateTime.Ticks);
 					this.SlotLabels[num2] = dateTime.ToShortDateString() + " at " + dateTime.ToString("HH:mm");
@@ -575,10 +575,10 @@ namespace CoverGrid
 			int slotMinutes = days.SlotMinutes;
 			for (int i = 0; i < days.DayCount; i++)
 			{
-				RosterDay df = days.Days[i];
-				DateTime dateTime = df.GetStart();
+				RosterDay day = days.Days[i];
+				DateTime dateTime = day.GetStart();
 				this.ColumnLabels[i] = dateTime.ToString("dd MMM yyyy");
-				for (int j = 0; j < df.GetColumnCount(); j++)
+				for (int j = 0; j < day.GetColumnCount(); j++)
 				{
 					this.SlotStarts[num] = new DateTime(dateTime.Ticks);
 					dateTime = dateTime.AddMinutes((double)slotMinutes);
