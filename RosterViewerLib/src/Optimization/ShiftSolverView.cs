@@ -534,9 +534,9 @@ namespace CoverGrid
 			internal double CountAssigned()
 			{
 				double num = 0.0;
-				foreach (RuleSet dr in this.data.RuleSets)
+				foreach (RuleSet ruleSet in this.data.RuleSets)
 				{
-					bool flag = dr.DayAssignments[this.slotIndex] != null;
+					bool flag = ruleSet.DayAssignments[this.slotIndex] != null;
 					if (flag)
 					{
 						num += 1.0;
