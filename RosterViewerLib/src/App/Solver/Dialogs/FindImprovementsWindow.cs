@@ -25,8 +25,8 @@ namespace App.Solver.Dialogs
         public FindImprovementsWindow(MainSimpleWindow owner) : base(owner)
         {
             CONTROLS_X_VALUE = 195;
-            double num5 = LABEL_X_VALUE;
-            double num6 = CONTROLS_X_VALUE;
+            double labelLeft = LABEL_X_VALUE;
+            double inputLeft = CONTROLS_X_VALUE;
             double width = 360;
 
             SimpleLabel lbl0 = new SimpleLabel() { Text = "Find Improvements", Margin = new SimpleThickness(LABEL_X_ANCHOR, LABEL_Y_ANCHOR, 0, 0), FontSize = 12 };
@@ -58,44 +58,44 @@ namespace App.Solver.Dialogs
 
             // The label sits 2 lower than its text box and the help marker 1 lower, so their text
             // lines up with the box.
-            TimeLimitCheckBox = new SimpleCheckBox() { Label = "Time limit (secs)", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
+            TimeLimitCheckBox = new SimpleCheckBox() { Label = "Time limit (secs)", Margin = new SimpleThickness(labelLeft, top + 2, 0, 0) };
             TimeLimitCheckBox.CheckChanged += new System.EventHandler<SimpleRoutedEventArgs>(OnTimeLimitCheckChanged);
             settingsGroup.AddChild(TimeLimitCheckBox);
 
-            TimeLimitBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            TimeLimitBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, top, 0, 0) };
             settingsGroup.AddChild(TimeLimitBox);
 
             // Help marker placed just right of the text box, offset by the box width plus TEXTBOX_HELPIMAGE_SEPERATION.
-            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Time limit", "If a time limit is set then the search will finish when the time" + Environment.NewLine +
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Time limit", "If a time limit is set then the search will finish when the time" + Environment.NewLine +
                                                                                                 "limit is reached otherwise it will finish once a single iteration" + Environment.NewLine +
                                                                                                 "is completed. The time taken for a single iteration can" + Environment.NewLine + 
                                                                                                 "vary significantly depending on the instance being solved."));
             top += GROUPBOX_ROW_HEIGHT;
-            SimpleLabel lbl1 = new SimpleLabel() { Text = "Max assignment changes", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
+            SimpleLabel lbl1 = new SimpleLabel() { Text = "Max assignment changes", Margin = new SimpleThickness(labelLeft, top + 2, 0, 0) };
             settingsGroup.AddChild(lbl1);
 
-            MaxChangesBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            MaxChangesBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, top, 0, 0) };
             settingsGroup.AddChild(MaxChangesBox);
 
-            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Max assignment changes", "This is the maximum number of assignment changes that an" + Environment.NewLine + "improvement can contain."));
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Max assignment changes", "This is the maximum number of assignment changes that an" + Environment.NewLine + "improvement can contain."));
             top += GROUPBOX_ROW_HEIGHT;
 
-            SimpleLabel lbl2 = new SimpleLabel() { Text = "Max improvements to return", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
+            SimpleLabel lbl2 = new SimpleLabel() { Text = "Max improvements to return", Margin = new SimpleThickness(labelLeft, top + 2, 0, 0) };
             settingsGroup.AddChild(lbl2);
 
-            MaxImprovementsBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            MaxImprovementsBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, top, 0, 0) };
             settingsGroup.AddChild(MaxImprovementsBox);
 
-            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Max improvements to return", "This is the maximum number of possible improvements to return."));
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Max improvements to return", "This is the maximum number of possible improvements to return."));
             top += GROUPBOX_ROW_HEIGHT;
 
-            SimpleLabel lbl3 = new SimpleLabel() { Text = "Hard constraint relaxation weight", Margin = new SimpleThickness(num5, top + 2, 0, 0) };
+            SimpleLabel lbl3 = new SimpleLabel() { Text = "Hard constraint relaxation weight", Margin = new SimpleThickness(labelLeft, top + 2, 0, 0) };
             settingsGroup.AddChild(lbl3);
 
-            RelaxationWeightBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(num6, top, 0, 0) };
+            RelaxationWeightBox = new SimpleTextBox() { Height = TEXTBOX_HEIGHT, Width = TEXTBOX_WIDTH, TextAlignment = SimpleHorizontalAlignment.Right, Margin = new SimpleThickness(inputLeft, top, 0, 0) };
             settingsGroup.AddChild(RelaxationWeightBox);
 
-            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(num6 + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Hard constraint relaxation weight", "During the solving process, this solver relaxes some hard constraints" + Environment.NewLine +
+            settingsGroup.AddChild(CreateHelpIcon(new SimpleThickness(inputLeft + TEXTBOX_WIDTH + TEXTBOX_HELPIMAGE_SEPERATION, top + 1, 0, 0), "Hard constraint relaxation weight", "During the solving process, this solver relaxes some hard constraints" + Environment.NewLine +
                                                                                                                                                      "to soft constraints. To do this safely though it needs to assign these" + Environment.NewLine +
                                                                                                                                                      "new soft constraints a very high weight. The parameter specified here" + Environment.NewLine +
                                                                                                                                                      "is used as that weight. It should be larger than the weight used" + Environment.NewLine +
