@@ -155,10 +155,10 @@ namespace CoverGrid
 					{
 						if (cover.TargetName != null)
 						{
-							ShiftType sft = this.GetSchedule().FindShiftType(cover.TargetName);
-							if (sft != null)
+							ShiftType shiftType = this.GetSchedule().FindShiftType(cover.TargetName);
+							if (shiftType != null)
 							{
-								cl = MiscUtilities.ParseColorSafe(sft.Color);
+								cl = MiscUtilities.ParseColorSafe(shiftType.Color);
 							}
 						}
 					}
