@@ -299,12 +299,12 @@ namespace CoverGrid
 			
 			for (int i = 0; i < this.GetSchedule().EmployeeCount(); i++)
 			{
-				var sta = this.GetSchedule().GetEmployee(i);
+				var employee = this.GetSchedule().GetEmployee(i);
 				// Staff without a contract show an empty Contract cell.
-				var Ctrt = sta.Constraints == null ? "" : sta.Constraints.DisplayName;
+				var Ctrt = employee.Constraints == null ? "" : employee.Constraints.DisplayName;
 				tableContent.bodyRowSet.AddRow(new[]{
-					new ContentAndStyle(sta.Name),
-					new ContentAndStyle(sta.SkillList),
+					new ContentAndStyle(employee.Name),
+					new ContentAndStyle(employee.SkillList),
 					new ContentAndStyle(Ctrt)
 				});
 			}
