@@ -301,11 +301,11 @@ namespace CoverGrid
 			{
 				var employee = this.GetSchedule().GetEmployee(i);
 				// Staff without a contract show an empty Contract cell.
-				var Ctrt = employee.Constraints == null ? "" : employee.Constraints.DisplayName;
+				var contract = employee.Constraints == null ? "" : employee.Constraints.DisplayName;
 				tableContent.bodyRowSet.AddRow(new[]{
 					new ContentAndStyle(employee.Name),
 					new ContentAndStyle(employee.SkillList),
-					new ContentAndStyle(Ctrt)
+					new ContentAndStyle(contract)
 				});
 			}
 
