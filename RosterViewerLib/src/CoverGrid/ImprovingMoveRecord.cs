@@ -236,7 +236,7 @@ namespace CoverGrid
 
 		/// <summary>
 		/// Entries of newShifts are reported as unassigned and entries of oldShifts as assigned,
-		/// each compared against roster.DO. Indexes where both values are equal print nothing.
+		/// each compared against roster.unassignedShift. Indexes where both values are equal print nothing.
 		/// </summary>
 		internal string Describe()
 		{
@@ -437,9 +437,9 @@ namespace CoverGrid
 			{
 				var group = affected[k];
 			
-				// Employees use one of two layouts. One is Cy, with one value per index. The other
-				// is CZ, with flags laid out as day * shiftCount + shift, plus a per-day count
-				// from b. Only the layout in use is saved.
+				// Employees use one of two layouts. One is Assignments, with one value per index. The other
+				// is AssignedFlags, with flags laid out as day * shiftCount + shift, plus a per-day count
+				// from CountShiftsOnDay. Only the layout in use is saved.
 				if (!group.Person.HasCombinationRules)
 				{
 					savedShifts[k] = (int[])group.Assignments.Clone();

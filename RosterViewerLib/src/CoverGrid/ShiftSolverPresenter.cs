@@ -159,8 +159,8 @@ namespace CoverGrid
 		}
 
 		/// <summary>
-		/// Checks each employee whose cM[day] is false, and tries every shift i for which
-		/// group.a(day, i) is false. Each trial is reverted before the next, so every candidate is
+		/// Checks each employee whose Person.FixedUnassigned[day] is false, and tries every shift i for which
+		/// group.CanAssign(day, i) is false. Each trial is reverted before the next, so every candidate is
 		/// scored against the same starting roster.
 		/// </summary>
 		internal void ShowMoveOptions(int day)
@@ -204,7 +204,7 @@ namespace CoverGrid
 								double delta = newObjective - objective;
 
 								// Going by Describe, oldShifts holds the shift i to assign and
-								// newShifts holds roster.DO.
+								// newShifts holds roster.unassignedShift.
 								int[] newShifts = new int[] { this.InitializeLayout().unassignedShift };
 								int[] oldShifts = new int[] { i };
 								ImprovingMoveRecord move = new ImprovingMoveRecord(this.InitializeLayout(), ImprovingMoveRecord.ImprovingMoveKind.Single, delta, 1);
@@ -235,15 +235,15 @@ namespace CoverGrid
 		}
 
 		/// <summary>
-		/// Diffs the aA lists of each affected employee, and the roster totals, before and after
-		/// doing the move. Items with no equal match on the other side, compared by aA.A, go to
+		/// Diffs the Violation lists of each affected employee, and the roster totals, before and after
+		/// doing the move. Items with no equal match on the other side, compared by IsEquivalentTo, go to
 		/// removed or added.
 		/// </summary>
 		static void CollectChanges(ImprovingMoveRecord move, List<Violation> removed, List<Violation> added)
 		{
 			Roster roster = move.roster;
 			List<EmployeeSchedule> affected = move.GetEmployees();
-			// These arrays are indexed by group.cc, so cc must be below DX.Length.
+			// These arrays are indexed by group.Person.EmployeeIndex, so it must be below roster.employees.Length.
 			List<Violation>[] before = new List<Violation>[roster.employees.Length];
 			List<Violation>[] after = new List<Violation>[roster.employees.Length];
 			List<Violation> afterTotals, beforeTotals;
