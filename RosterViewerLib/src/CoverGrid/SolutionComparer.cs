@@ -135,7 +135,7 @@ namespace CoverGrid
 				string timestr = "";
 				if (work.Selector == DayRule.Kind.ByIndex)
 				{
-					// mTargetSlot counts days from the earliest rostered day. Slot 0 is that day
+					// work.Index counts days from the earliest rostered day. Slot 0 is that day
 					// and slot 2 is two days after it.
 					var baseDate = this.GetSchedule().GetStartDate();
 					var ddd = baseDate.AddDays(work.Index);
@@ -150,7 +150,7 @@ namespace CoverGrid
 				{
 					SColor cl = SColors.White;
 					// Only skill-selected covers are coloured, using the shift type found under
-					// mSkillID. A missing or white colour leaves the cell unstyled.
+					// TargetName. A missing or white colour leaves the cell unstyled.
 					if (cover.TargetSort == Objective.Scope.Global)
 					{
 						if (cover.TargetName != null)
@@ -164,7 +164,7 @@ namespace CoverGrid
 					}
 				
 					string penalty;
-					// Covers flagged InViolation have no numeric penalty to show, so the Weight
+					// Covers whose Strategy is Constraint have no numeric penalty to show, so the Weight
 					// cell shows "-".
 					if (cover.Strategy == Objective.FunctionKind.Constraint)
 					{
@@ -198,8 +198,8 @@ namespace CoverGrid
 				{
 					var cover = this.GetSchedule().BlockRequirements[i];
 					var baseDate = this.GetSchedule().GetStartDate();
-					// mTargetDay is used as a day offset from the earliest rostered day, the same
-					// way as mTargetSlot above.
+					// cover.Day is used as a day offset from the earliest rostered day, the same
+					// way as work.Index above.
 					var ddd = baseDate.AddDays(cover.Day);
 					string timestr = ddd.ToShortDateString();
 
@@ -652,7 +652,7 @@ namespace CoverGrid
 						stdSolver.FirstMoveBlockSize = int.Parse(aWindow.FirstMoveBlockSizeTextBox.Text);
 						stdSolver.UseConstructionHeuristics = aWindow.ConstructionHeuristicsCheckBox.IsChecked;
 						// This cast needs the combo box items to follow the order of the
-						// SolverMode values.
+						// StatusCode values.
 						stdSolver.PhaseTwoIntensity = (StatusCode)aWindow.PhaseTwoIntensityComboBox.SelectedIndex;
 						stdSolver.LargeInstance = aWindow.LargeInstanceCheckBox.IsChecked;
 					}
