@@ -54,12 +54,12 @@ namespace CoverGrid
 
         internal void BuildRows()
         {
-            var mdl = owner.GetHeaderLayout().GetSchedule();
+            var dataSet = owner.GetHeaderLayout().GetSchedule();
 
             // A single summary row: label, empty second column, hour total, then the cell index 0
             // read by GetCellIndex.
             values = new object[][] {
-                new object[] { "All", "", new HourTotal(mdl.hourSets), 0 }
+                new object[] { "All", "", new HourTotal(dataSet.hourSets), 0 }
             };
 
             // One style slot per row, left null for the summary row.
