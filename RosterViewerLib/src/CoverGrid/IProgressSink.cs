@@ -193,7 +193,7 @@ namespace CoverGrid {
             this.stopped = cancellationToken.IsCancellationRequested;
             this.evaluationCount = 0;
             Rostering.Calendar schedule = roster.problem;
-            // The array is sized shiftCount + 1 so that roster.DO can be used as an index. noShift
+            // The array is sized shiftCount + 1 so that roster.unassignedShift can be used as an index. noShift
             // is always allowed.
             this.shiftAllowed = new bool[shiftCount + 1];
             this.shiftAllowed[roster.unassignedShift] = true;
@@ -392,7 +392,7 @@ namespace CoverGrid {
                         }
                         this.AddHash(this.currentHash);
                     }
-                    // ValidateSettings caps blockSize at dl, so this range is never empty.
+                    // ValidateSettings caps blockSize at DayCount, so this range is never empty.
                     // Example: 7 days with blockSize 3 gives start days 0 to 4.
                     for (int day = 0; day < dayCount - blockSize + 1; day = day + 1) {
                         if (this.DebugLogging)
@@ -404,9 +404,9 @@ namespace CoverGrid {
                         if (this.stopped) {
                             return improvingMoves;
                         }
-                        // A block is skipped when no day in it has a positive Dq value and
-                        // employee.cd is 0. The partner loop below widens the test to the
-                        // partner's cd.
+                        // A block is skipped when no day in it has a positive cellPenalties value and
+                        // employee.Cost is 0. The partner loop below widens the test to the
+                        // partner's Cost.
                         bool hasUnderCover = false;
                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
                             if (ELTERO.NRP.Core.Dbl.GT(roster.cellPenalties[day + offset], 0d)) {
@@ -462,7 +462,7 @@ namespace CoverGrid {
                             }
                             this.AddHash(this.currentHash);
                         }
-                        // employee.cd and roster.Do are restored from these copies after the
+                        // employee.Cost and roster.totalPenalty are restored from these copies after the
                         // trials, not recomputed.
                         double savedEmployeePenalty = employee.Cost;
                         double savedRosterPenalty = roster.totalPenalty;
@@ -624,11 +624,11 @@ namespace CoverGrid {
                                             tabu[3] = blockSize;
                                             tabu[4] = 3;
                                             tabu[5] = newShift;
-                                            // The marker combines the state with the days whose Dq
+                                            // The marker combines the state with the days whose cellPenalties
                                             // rose during the start move. That set is also what
                                             // the cover phase will search.
                                             int coverHash = this.currentHash;
-                                            // These are the days whose Dq rose above their value
+                                            // These are the days whose cellPenalties rose above their value
                                             // before the move. The cover phase searches only
                                             // blocks that touch them.
                                             bool[] worsenedDays = new bool[dayCount];
@@ -845,8 +845,8 @@ namespace CoverGrid {
                                                 ImprovingMoveRecord chain = null;
                                                 // An unaccepted swap can still start a chain. It
                                                 // continues with the employee if the partner's part
-                                                // plus the DP change went down, with the partner if
-                                                // the employee's part plus the DP change went down,
+                                                // plus the rulePenalty change went down, with the partner if
+                                                // the employee's part plus the rulePenalty change went down,
                                                 // or as a cover phase if both employee parts
                                                 // together went down. Only the first of these that
                                                 // yields a chain is offered.
@@ -967,7 +967,7 @@ namespace CoverGrid {
                                 }
                             }
                         }
-                        // This restores the block, hash, employee.cd and roster.Do to their values
+                        // This restores the block, hash, employee.Cost and roster.totalPenalty to their values
                         // before this day was tried.
                         for (int offset = 0; offset < blockSize; offset = offset + 1) {
                             int shift = oldShifts[offset];
@@ -1114,7 +1114,7 @@ namespace CoverGrid {
                             double savedEmployeePenalty;
                             double savedRosterPenalty;
                             // Single changes are tried only where a day in the block has a
-                            // positive Dq value or employee.cd is not 0.
+                            // positive cellPenalties value or employee.Cost is not 0.
                             if (hasUnderCover || ELTERO.NRP.Core.Dbl.NE(employee.Cost, 0d)) {
                                 savedEmployeePenalty = employee.Cost;
                                 savedRosterPenalty = roster.totalPenalty;
@@ -1176,15 +1176,15 @@ namespace CoverGrid {
                                                 // that, if the roster value is already below
                                                 // targetPenalty, the evaluation without a bound is
                                                 // used. Otherwise the bound is targetPenalty plus
-                                                // any rise in DP.
+                                                // any rise in rulePenalty.
                                                 if (found)
                                                     employee.ApplyWithBudget(bestPenalty, day, day + blockSize - 1, false);
                                                 else
                                                 if (ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), targetPenalty))
                                                     employee.ApplyScore(day, day + blockSize - 1, false);
                                                 else {
-                                                    // Example: targetPenalty 100 with DP up by 7 since
-                                                    // the step began gives a bound of 107. If DP fell,
+                                                    // Example: targetPenalty 100 with rulePenalty up by 7 since
+                                                    // the step began gives a bound of 107. If rulePenalty fell,
                                                     // the bound stays at 100.
                                                     double virtualIncrease = roster.rulePenalty - startVirtualPenalty;
                                                     double bound;
@@ -1216,9 +1216,9 @@ namespace CoverGrid {
                                                 if (!found || ELTERO.NRP.Core.Dbl.LT(roster.GetTotalPenalty(), bestPenalty)) {
                                                     double employeeDelta = roster.totalPenalty - startEmployeePenalty;
                                                     double virtualDelta = roster.rulePenalty - startVirtualPenalty;
-                                                    // If the roster.Do change alone would reach the
-                                                    // target, the rise left over is in Dq, so the chain
-                                                    // goes on as a cover phase. Otherwise, if the DP
+                                                    // If the roster.totalPenalty change alone would reach the
+                                                    // target, the rise left over is in cellPenalties, so the chain
+                                                    // goes on as a cover phase. Otherwise, if the rulePenalty
                                                     // change alone would reach it, the chain goes on
                                                     // with this employee.
                                                     if (ELTERO.NRP.Core.Dbl.LT(startPenalty + employeeDelta, targetPenalty)) {
@@ -1275,7 +1275,7 @@ namespace CoverGrid {
                                                     roster.rulePenalty = roster.rulePenalty + roster.ComputeDelta(newShifts, day, employee, true);
                                                 }
                                                 changeCount = changeCount - moveChanges;
-                                                // employee.cd and roster.Do are restored after every
+                                                // employee.Cost and roster.totalPenalty are restored after every
                                                 // trial, so every newShift is measured from the same
                                                 // values.
                                                 employee.Cost = movePenalty;
@@ -1398,8 +1398,8 @@ namespace CoverGrid {
                                                     double virtualDelta = roster.rulePenalty - startVirtualPenalty;
                                                     double beforeEmployee = roster.GetTotalPenalty();
                                                     // The employee is evaluated before the partner, so
-                                                    // the bound adds partner.cd. Example: target 100,
-                                                    // partner.cd 5 and virtualDelta 2 give 107.
+                                                    // the bound adds partner.Cost. Example: target 100,
+                                                    // partner.Cost 5 and virtualDelta 2 give 107.
                                                     if (found)
                                                         employee.ApplyWithBudget(bestPenalty + partner.Cost, day, day + blockSize - 1, false);
                                                     else
@@ -1422,7 +1422,7 @@ namespace CoverGrid {
                                                         partner.ApplyScore(day, day + blockSize - 1, false);
                                                     else {
                                                         // The partner's bound allows for the larger of the
-                                                        // employee's rise and the DP rise. Example: target
+                                                        // employee's rise and the rulePenalty rise. Example: target
                                                         // 100, employeeDelta 3 and virtualDelta 1 give 103.
                                                         // If neither is positive, the bound stays at 100.
                                                         double largestDelta;
@@ -1466,7 +1466,7 @@ namespace CoverGrid {
                                                         // next phase would try to repair. employeeOption
                                                         // leaves out the employee's own delta, partnerOption
                                                         // leaves out the partner's delta, and coverOption
-                                                        // removes the DP change. They are ranked ascending,
+                                                        // removes the rulePenalty change. They are ranked ascending,
                                                         // and the first one that IsValidNext accepts is
                                                         // used. Example: target 50, employeeOption 47,
                                                         // coverOption 49 and partnerOption 57 give the order
@@ -1763,7 +1763,7 @@ namespace CoverGrid {
                     if (depth >= this.MaxChainLength || this.IsTimeUp())
                         break;
                     // The flagged days for the cover phase are recomputed against this step's own
-                    // starting Dq values, not the ones the chain started with.
+                    // starting cellPenalties values, not the ones the chain started with.
                     if (bestNextType == 2) {
                         coveredDays = new bool[dayCount];
                         for (int coverDay = 0; coverDay < coveredDays.Length; coverDay = coverDay + 1) {
@@ -1821,7 +1821,7 @@ namespace CoverGrid {
                     for (int blockSize = 1; blockSize <= this.NextMoveMaxBlockSize; blockSize = blockSize + 1) {
                         int[] oldShifts = new int[blockSize];
                         int[] newShifts = new int[blockSize];
-                        // Days run up to dl - blockSize, so a block never extends past the last
+                        // Days run up to DayCount - blockSize, so a block never extends past the last
                         // day.
                         for (int day = 0; day < roster.problem.DayCount - blockSize + 1; day = day + 1) {
                             bool touchesCover = false;
@@ -1910,7 +1910,7 @@ namespace CoverGrid {
                                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[candidateId][day + offset][newShift];
                                                                 }
                                                                 roster.ApplyAssignments(candidateEmployee, newShifts, day);
-                                                                // Here DP is updated with the value returned by the
+                                                                // Here rulePenalty is updated with the value returned by the
                                                                 // call with false. The undo subtracts that same
                                                                 // value instead of making a second call.
                                                                 if (found) {
@@ -1987,7 +1987,7 @@ namespace CoverGrid {
                                                                     this.currentHash = this.currentHash ^ this.assignmentKeys[candidateId][day + offset][newShift];
                                                                 }
                                                                 roster.ReleaseAssignments(candidateEmployee, day, newShifts);
-                                                                // This subtracts exactly what was added above, so DP
+                                                                // This subtracts exactly what was added above, so rulePenalty
                                                                 // returns to its value before this trial.
                                                                 roster.rulePenalty = roster.rulePenalty - virtualChange;
                                                             }
@@ -2220,7 +2220,7 @@ namespace CoverGrid {
                     change = change - 1;
             }
             else {
-                // This branch is called after the move has been applied, so employee.CZ holds the
+                // This branch is called after the move has been applied, so employee.AssignedFlags holds the
                 // new row. previous rebuilds the row as it was before the move by setting oldShift
                 // back on and clearing newShift.
                 Rostering.Roster roster = employee.Context;
@@ -2261,8 +2261,8 @@ namespace CoverGrid {
         /// <summary>
         /// This builds from scratch the same hash that the search keeps up to date incrementally.
         /// Both must use the same keys and skip noShift in the same way, or the incremental and
-        /// recomputed values drift apart. In the CZ layout, day d and shift s are at index
-        /// d*shiftCount + s. Example: day 3 with 4 shifts and shift 2 is CZ[14].
+        /// recomputed values drift apart. In the AssignedFlags layout, day d and shift s are at index
+        /// d*shiftCount + s. Example: day 3 with 4 shifts and shift 2 is AssignedFlags[14].
         /// </summary>
         internal int ComputeHash(Rostering.Roster roster) {
             int hash = 0;
@@ -2349,7 +2349,7 @@ namespace CoverGrid {
         /// <summary>
         /// A next phase is valid only if its estimate is below targetPenalty and its marker key has
         /// not been stored. For a cover phase, the marker is the state hash XORed with the key of
-        /// every day whose Dq rose above its start value. For an employee phase, the marker is the
+        /// every day whose cellPenalties rose above its start value. For an employee phase, the marker is the
         /// state hash XORed with that employee's key.
         /// </summary>
         private bool IsValidNext(double penalty, int nextType, Rostering.EmployeeSchedule employee, double targetPenalty, Rostering.Roster roster, double[] startCoverPenalties) {
@@ -2413,8 +2413,8 @@ namespace CoverGrid {
         }
 
         /// <summary>
-        /// Recomputes every employee over the full horizon and recomputes DP, then compares the
-        /// total with the stored value. DP is saved and restored around the recomputation, so the
+        /// Recomputes every employee over the full horizon and recomputes rulePenalty, then compares the
+        /// total with the stored value. rulePenalty is saved and restored around the recomputation, so the
         /// check leaves the roster as it was.
         /// </summary>
         internal static bool VerifyPenalty(Rostering.Roster roster, string context) {
