@@ -521,7 +521,7 @@ namespace Optimization
 			int shiftCount = schedule.ShiftTypeCount();
 			this.swappableShifts = new bool[shiftCount + 1];
 			// The off index is always swappable. For the other shifts the flag follows
-			// IsSwappable.
+			// IsActive.
 			this.swappableShifts[roster.unassignedShift] = true;
 			for (int i = 0; i < shiftCount; i++)
 			{

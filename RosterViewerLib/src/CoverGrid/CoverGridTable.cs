@@ -57,7 +57,7 @@ namespace CoverGrid
             var dataSet = owner.GetHeaderLayout().GetSchedule();
 
             // A single summary row: label, empty second column, hour total, then the cell index 0
-            // read by GetCellIndex.
+            // read by GetValue.
             values = new object[][] {
                 new object[] { "All", "", new HourTotal(dataSet.hourSets), 0 }
             };

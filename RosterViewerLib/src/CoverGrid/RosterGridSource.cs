@@ -121,7 +121,7 @@ namespace CoverGrid
             public override String ToString()
             {
                 int assignedDays = 0;
-                // Shift-pattern employees use a flat boolean array indexed day * ShiftsPerDay +
+                // Shift-pattern employees use a flat boolean array indexed day * ShiftTypeCount() +
                 // shift; the others use one assignment code per day.
                 if (row.Person.HasCombinationRules)
                 {
@@ -172,7 +172,7 @@ namespace CoverGrid
             public override String ToString()
             {
                 int unfilledDays = 0;
-                // A day with no shift set in its block of ShiftsPerDay entries is counted as
+                // A day with no shift set in its block of ShiftTypeCount() entries is counted as
                 // unfilled.
                 if (row.Person.HasCombinationRules)
                 {
@@ -296,7 +296,7 @@ namespace CoverGrid
                     for (int w = 0; w < row.Context.problem.DayCount; w++)
                     {
                         int wind = w * shifts;
-                        // d is the shift's position within the day, and it is passed to GetShift
+                        // d is the shift's position within the day, and it is passed to GetShiftType
                         // as the shift index.
                         for (int d = 0; d < shifts; d++)
                         {
@@ -305,7 +305,7 @@ namespace CoverGrid
                             {
                                 ShiftType s = row.Context.problem.GetShiftType(d);
                                 int h = s.ColumnMap[ind];
-                                // A negative UnitIndices entry means the shift carries no value
+                                // A negative ColumnMap entry means the shift carries no value
                                 // for this unit, so it adds nothing.
                                 if (h >= 0)
                                     u += s.SkillDayValues[h][w];
@@ -485,7 +485,7 @@ namespace CoverGrid
         }
 
         /// <summary>
-        /// Totals the shift column by adding each group's ShiftCount.
+        /// Totals the shift column by adding each group's PenaltyTotal.
         /// </summary>
         private class RosterGrids
         {

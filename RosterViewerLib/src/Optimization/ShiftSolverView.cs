@@ -232,7 +232,7 @@ namespace CoverGrid
 
 		internal ValueTuple<double, double> GetSlotSpan(int day)
 		{
-			// An empty day has no FirstSlot to place it, so it starts where the previous day ends.
+			// An empty day has no FirstColumn to place it, so it starts where the previous day ends.
 			// This recurses back through runs of empty days, and day 0 falls back to the top of
 			// slot 0.
 			RosterDay rosterDay = this.GetSource().GetDays().Days[day];

@@ -25,7 +25,7 @@ internal class RowProvider : ActionQueue
 	private TileVisual scaleVisual;
 
 	/// <summary>
-	/// Slot columns are laid out horizontally by GetSlotTop, and each column is RowHeight wide.
+	/// Slot columns are laid out horizontally by GetRowTop, and each column is RowHeight wide.
 	/// Rows are laid out vertically by GetColumnX, and each row is ColumnWidth high. The rest of
 	/// the class uses the layout names this way.
 	/// </summary>
@@ -53,7 +53,7 @@ internal class RowProvider : ActionQueue
 		this.IsRowHighlightEnabled = true;
 		this.IsDragPreviewHidden = true;
 
-		// GetSlotTop(ColumnCount) is the x just past the last slot column, so it gives the full
+		// GetRowTop(ColumnCount) is the x just past the last slot column, so it gives the full
 		// content width.
 		double contentWidth = GetLayout().GetRowTop(ColumnCount);
 		this.cachedContentWidth = contentWidth;

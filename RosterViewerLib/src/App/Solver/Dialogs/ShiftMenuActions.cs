@@ -195,7 +195,7 @@ namespace App.Solver.Dialogs
 
 		/// <summary>
 		/// Tooltip text is "HH:mm - HH:mm", where the end is the start of the last slot plus
-		/// ShiftBreakDurationMinutes. For example, a last slot at 14:30 with a 30-minute break
+		/// SlotMinutes. For example, a last slot at 14:30 with a 30-minute break
 		/// shows 15:00. An empty cell gives "".
 		/// </summary>
 		protected override string GetCellValue(int rowIndex, int columnIndex)
@@ -241,7 +241,7 @@ namespace App.Solver.Dialogs
             IDrawingContext dc = visual.RenderOpen();
             double yOfRow = ((ITableLayout)this.RosterRep).GetColumnX(rowIndex);
 
-            // A frozen day marks all of its slots in FrozenSlots, a change to the shared flags and
+            // A frozen day marks all of its slots in Frozen, a change to the shared flags and
             // not just the drawing. Shading, the selection summary and drop checks then all see
             // the whole day as locked.
             if (flags.FixedDays[columnIndex] != null)
@@ -837,7 +837,7 @@ namespace App.Solver.Dialogs
             int originalDuration = originalShift.GetColumnCount();
             int originalStart = originalShift.GetStartColumn();
 
-            // The shift must end inside the schedule. For example, with SlotCount 336, a start of
+            // The shift must end inside the schedule. For example, with ColumnCount 336, a start of
             // 330 and a duration of 8 gives 338, which is rejected.
             if (daysToMove + originalDuration > days.ColumnCount)
                 return false;
