@@ -200,8 +200,8 @@ namespace App.Solver.Dialogs
 		/// </summary>
 		protected override string GetCellValue(int rowIndex, int columnIndex)
 		{
-			ShiftSolverEmployeeRow rr = (ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
-			Assignment shiftRoster = rr.Employee.DayAssignments[columnIndex];
+			ShiftSolverEmployeeRow row = (ShiftSolverEmployeeRow)((ITableLayout)this.RosterRep).GetRowByIndex(rowIndex);
+			Assignment shiftRoster = row.Employee.DayAssignments[columnIndex];
 
 			if (shiftRoster != null)
 			{
