@@ -446,15 +446,15 @@ namespace CoverGrid
 					return;
 				}
 
-				List<string> mmLB = LowerBoundSolver.FindUnsupportedConstraints(this.GetTabControl().problem);
-				if (mmLB != null && mmLB.Count > 0)
+				List<string> unsupported = LowerBoundSolver.FindUnsupportedConstraints(this.GetTabControl().problem);
+				if (unsupported != null && unsupported.Count > 0)
 				{
 					var windowLB = new MessageDialog(MessageDialog.ERROR_WINDOW , 0 , 0);
 					windowLB.SetTitle("Lower bound info");
 					windowLB.SetMessage("The following constraints have not yet been implemented in the column generation"+Environment.NewLine+"algorithms and so the lower bound (although valid) may be a lot lower than the"+Environment.NewLine+"optimal solution value: "+Environment.NewLine+Environment.NewLine);
 					
 					//Examine the matches and write it to the message window
-					foreach( string s in mmLB )
+					foreach( string s in unsupported )
 					{
 						windowLB.SetMessage( windowLB.GetMessage() + s + Environment.NewLine);
 					}
