@@ -138,8 +138,8 @@ namespace CoverGrid
 					// work.Index counts days from the earliest rostered day. Slot 0 is that day
 					// and slot 2 is two days after it.
 					var baseDate = this.GetSchedule().GetStartDate();
-					var ddd = baseDate.AddDays(work.Index);
-					timestr = ddd.ToShortDateString();
+					var date = baseDate.AddDays(work.Index);
+					timestr = date.ToShortDateString();
 				}
 				else if (work.Selector == DayRule.Kind.ByWeekday)
 				{
@@ -200,8 +200,8 @@ namespace CoverGrid
 					var baseDate = this.GetSchedule().GetStartDate();
 					// cover.Day is used as a day offset from the earliest rostered day, the same
 					// way as work.Index above.
-					var ddd = baseDate.AddDays(cover.Day);
-					string timestr = ddd.ToShortDateString();
+					var date = baseDate.AddDays(cover.Day);
+					string timestr = date.ToShortDateString();
 
 					if (cover.HasMinimum)
 					{
