@@ -29,9 +29,9 @@ namespace RosterViewerLib
         /// Two entries match when their file names are equal, ignoring Type, so one file never
         /// appears twice under different solver kinds.
         /// </summary>
-        public bool IsEqualTo(RecentInstance ri2)
+        public bool IsEqualTo(RecentInstance other)
         {
-            return ri2.FileName == FileName;   
+            return other.FileName == FileName;   
         }
     }
 }
