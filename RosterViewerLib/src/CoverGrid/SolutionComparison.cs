@@ -262,10 +262,10 @@ namespace CoverGrid
             // returned.
             if (recordedSolution == null)
             {
-                MessageDialog msgStoredSolution1 = new(MessageDialog.ERROR_WINDOW, 0, 0);
-                msgStoredSolution1.SetTitle("No recorded solution");
-                msgStoredSolution1.SetMessage("No recorded solution to compare to. Record a solution to compare to first.");
-                msgStoredSolution1.Show();
+                MessageDialog msgStoredSolution = new(MessageDialog.ERROR_WINDOW, 0, 0);
+                msgStoredSolution.SetTitle("No recorded solution");
+                msgStoredSolution.SetMessage("No recorded solution to compare to. Record a solution to compare to first.");
+                msgStoredSolution.Show();
                 return false;
             }
 
