@@ -339,7 +339,7 @@ namespace App.Solver.Dialogs
 
 			double top = layout.HeaderHeight;
 			double bottom = layout.HeaderHeight + layout.DayLabelHeight;
-			double bottom2 = layout.HeaderHeight + layout.DayLabelHeight + layout.TimeLabelHeight;
+			double timeLabelBottom = layout.HeaderHeight + layout.DayLabelHeight + layout.TimeLabelHeight;
 
 			double height = layout.DayLabelHeight + layout.TimeLabelHeight;
 
@@ -349,8 +349,8 @@ namespace App.Solver.Dialogs
 					new SRect(0, top, layout.RowHeight, height - 1));
 			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, top), new SPoint(0, bottom + 3));
 			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(layout.RowHeight, top), new SPoint(layout.RowHeight, bottom + 3));
-			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, bottom2 - 5), new SPoint(0, bottom2 - 1));
-			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(layout.RowHeight, bottom2 - 5), new SPoint(layout.RowHeight, bottom2 - 1));
+			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(0, timeLabelBottom - 5), new SPoint(0, timeLabelBottom - 1));
+			DrawingHelper.DrawLine(renderOpen, Theme.Current.HighlightBorderPen, new SPoint(layout.RowHeight, timeLabelBottom - 5), new SPoint(layout.RowHeight, timeLabelBottom - 1));
 
 			highlightVisual.Opacity = num;
 			renderOpen.Close();
