@@ -43,14 +43,14 @@ namespace App.Solver.Dialogs
             var theme = Theme.Current;
             // The link starts 20 units past the combo box's right edge: left = c1 + 130 + 20, top
             // = 2 + 2.
-            var tt2 = new SimpleTextHyperlink(new SimpleFormattedText("What is a lower bound?", theme.Culture, theme.DefaultGlyphTypeface,
+            var lowerBoundLink = new SimpleTextHyperlink(new SimpleFormattedText("What is a lower bound?", theme.Culture, theme.DefaultGlyphTypeface,
                     11, 0, SimpleTextTrimming.CharacterEllipsis, 1, false), "nrpp://aboutDialog", theme.HyperlinkPen.Brush)
             {
                 Margin = new SimpleThickness(comboItems.Margin.Left + comboItems.Width + 20, comboItems.Margin.Top + 2, 0, 0)
             };
 
             // Clicking the link shows the explanation in a message box with a single OK button.
-            tt2.MouseDown += delegate (object s, SimpleMouseButtonEventArgs a)
+            lowerBoundLink.MouseDown += delegate (object s, SimpleMouseButtonEventArgs a)
             {
                 var box = new MessageDialog(new[] { "OK" }, 0, 0);
                 box.SetTitle("What is a lower bound?");
@@ -72,7 +72,7 @@ namespace App.Solver.Dialogs
                 box.Show();
             };
 
-            algorithmGroupBox.AddChild(tt2);
+            algorithmGroupBox.AddChild(lowerBoundLink);
 
             // Sits 12 below the algorithm box (top = GROUPBOX_Y_ANCHOR + 40 + 12); the bottom
             // margin keeps the dialog buttons clear of the box.
