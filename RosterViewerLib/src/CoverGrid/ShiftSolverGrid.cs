@@ -47,12 +47,12 @@ namespace CoverGrid
 
         private void BuildRows()
         {
-            var v = this.builder.TableLayout;
+            var layout = this.builder.TableLayout;
             // One slot more than the employee count to hold the totals row.
-            this.rowArray = new object[v.GetRows().Length + 1][];
-            for (int i = 0; i < v.GetRows().Length; i++)
+            this.rowArray = new object[layout.GetRows().Length + 1][];
+            for (int i = 0; i < layout.GetRows().Length; i++)
             {
-                var emp = ((ShiftSolverEmployeeRow)v.GetRows()[i]).Employee;
+                var emp = ((ShiftSolverEmployeeRow)layout.GetRows()[i]).Employee;
                 string eid = emp.Flags.Id;
                 // Called before reading the group and the last display value, which may depend on
                 // it.
@@ -67,7 +67,7 @@ namespace CoverGrid
                 // Cells after the id are objects whose ToString computes the value when shown, so
                 // they reflect the data at display time; the last cell keeps the source row
                 // object.
-                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Flags.SkillsText(), grp, v.GetRows()[i] };
+                this.rowArray[i] = new object[] { eid, new HoursText(emp),new FilledSlotCountText(emp),new EmptySlotCountText(emp), new CostText(emp), new CostDetailText(emp), emp.Flags.SkillsText(), grp, layout.GetRows()[i] };
             }
 
             // The totals row goes at the dataset's employee count, which must equal the row count
