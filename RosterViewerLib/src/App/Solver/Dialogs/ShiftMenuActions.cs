@@ -65,11 +65,11 @@ namespace App.Solver.Dialogs
         internal ShiftMenuActions(ShiftSolverDayPanel m)
         {
             this.Component = m;
-            RosterDays ml = m.GetHeaderLayout().GetSchedule().GetDays();
-            this.shiftBrushes = new SBrush[ml.ShiftTypeCount];
+            RosterDays days = m.GetHeaderLayout().GetSchedule().GetDays();
+            this.shiftBrushes = new SBrush[days.ShiftTypeCount];
             for (int i = 0; i < this.shiftBrushes.Length; i++)
             {
-                SSolidColorBrush b = new SSolidColorBrush(MiscUtilities.ParseColorSafe(ml.GetShiftType(i).Color));
+                SSolidColorBrush b = new SSolidColorBrush(MiscUtilities.ParseColorSafe(days.GetShiftType(i).Color));
                 this.shiftBrushes[i] = b;
             }
             this.violationBrush = new SSolidColorBrush(SKnownColor.Orange);
