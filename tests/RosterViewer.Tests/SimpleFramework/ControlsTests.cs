@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using App.Solver.Dialogs;
 using RosterViewer.Tests.SimpleFrameworkCore;
 using RosterViewerLib.SimpleFramework;
 using RosterViewerLib.SimpleFramework.Controls;
@@ -151,6 +152,29 @@ namespace RosterViewer.Tests.SimpleFrameworkControls
             source.SortColumn(1, descending ? TableColumn.SortOrder.Decscending : TableColumn.SortOrder.Ascending);
 
             Assert.Equal(names, Column(source, 0));
+        }
+
+        /// <summary>
+        /// Name spans the hidden middle column: the right-aligned cell ends at Name's right edge,
+        /// growing to its text takes Name alone wider, and the hidden column keeps its width.
+        /// </summary>
+        [Theory]
+        [InlineData(false, "38")]
+        [InlineData(true, "a text wider than both columns")]
+        public void SpanOverAHiddenColumnDrawsAndGrowsOnlyTheVisibleColumns(bool expand, string text)
+        {
+            TextTableDataSource source = new TextTableDataSource(new TableColumn("Name", 80, 0) { ExpandToContentWidth = expand }, new TableColumn("Hidden", 50, 1) { Visible = false }, new TableColumn("Hours", 50, 2));
+            CellStyle right = new CellStyle { TextHorizontalAlignment = ColumnHorizontalAlignment.Right, RightPadding = 0 };
+            source.bodyRowSet.AddRow(new ContentAndStyle(new CellContent(CellContent.ContentType.ClickableText, text) { colspan = 2 }, right), new ContentAndStyle(CellContent.LeftSpannedEmpty, null), new ContentAndStyle("38"));
+            ReadOnlyTable table = new ReadOnlyTable(source) { ResizeColumnsToFillContainer = false };
+
+            table.Redraw(new SPoint(0, 0), new SSize(400, 100));
+
+            TableColumn[] columns = source.ColumnSet.Columns;
+            Assert.Equal(expand, columns[0].Width > 80);
+            Assert.Equal(50, columns[1].Width);
+            Assert.Equal(columns[0].Width + columns[2].Width, table.TableWidth);
+            Assert.Equal(columns[0].Width, ((ClickableCell)table.Body.GetCachedVisuals(0, 0).Single()).Bounds.Right);
         }
 
         [Fact]

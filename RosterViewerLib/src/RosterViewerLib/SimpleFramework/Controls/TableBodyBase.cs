@@ -586,16 +586,22 @@ internal class TableBodyBase : VirtualTable
         {
           table.TableWidth += expandedWidth - width;
 
-          // Spreads the extra width over the spanned columns in whole pixels. Example: 7 extra
-          // pixels over 3 columns gives perCell 2 and lastCellExtra 1, so the widths grow by 3, 2
-          // and 2 pixels.
+          // Spreads the extra width over the visible spanned columns in whole pixels. Example: 7
+          // extra pixels over 3 columns gives perCell 2 and lastCellExtra 1, so the widths grow by
+          // 3, 2 and 2 pixels.
           double pixelWidth = SimpleGraphicsInterface.PixelWidth;
-          (int perCell, int lastCellExtra) = Math.DivRem(
-            (int)Math.Round((expandedWidth - width) / pixelWidth, MidpointRounding.AwayFromZero), cellContent.colspan);
-
+          int visibleColspan = 0;
           for (int i = 0; i < cellContent.colspan; i++)
+            if (table.ColumnSet.Columns[col + i].Visible)
+              visibleColspan++;
+          (int perCell, int lastCellExtra) = Math.DivRem(
+            (int)Math.Round((expandedWidth - width) / pixelWidth, MidpointRounding.AwayFromZero), visibleColspan);
+
+          for (int i = 0, v = 0; i < cellContent.colspan; i++)
           {
-            double cellextra = (i < lastCellExtra ? perCell + 1 : perCell) * pixelWidth;
+            if (!table.ColumnSet.Columns[col + i].Visible)
+              continue;
+            double cellextra = (v++ < lastCellExtra ? perCell + 1 : perCell) * pixelWidth;
             table.ColumnSet.Columns[col + i].Width += cellextra;
             table.UpdateColumnPositionCache(col + i, cellextra);
           }
@@ -695,7 +701,8 @@ internal class TableBodyBase : VirtualTable
     double width = 0;
     for (int i = 0; i < colspan; i++)
     {
-      width += table.ColumnSet.Columns[i + startcol].Width;
+      if (table.ColumnSet.Columns[i + startcol].Visible)
+        width += table.ColumnSet.Columns[i + startcol].Width;
     }
 
     return width;
