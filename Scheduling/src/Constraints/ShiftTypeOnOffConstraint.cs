@@ -447,8 +447,8 @@ namespace Constraints
                             record.SetCode(Format.Text(TaskCategory.Highlight));
                             record.SetKind("ShiftOn");
                             record.SetLabel(Format.Text(TaskLabel.Unassigned));
-                            record.SetBuilding("0");
-                            record.SetOrigin("1");
+                            record.SetBuilding("1");
+                            record.SetOrigin("0");
                             record.SetNotes("");
                             record.SetLimit(penalty);
                             diagnosisCommon.Add(record);

@@ -111,6 +111,26 @@ namespace RosterViewer.Tests.Scheduling
         }
 
         /// <summary>
+        /// E1 works T0 on day 0; each broken request reports what was asked (building) and what
+        /// was assigned (origin), which the violation label shows as "Assigned".
+        /// </summary>
+        [Theory]
+        [InlineData("<OffDay date=\"2024-01-01\" weight=\"5\" employee=\"E1\"/>", "DayOff", "0", "1")]
+        [InlineData("<OnDay date=\"2024-01-04\" weight=\"5\" employee=\"E1\"/>", "DayOn", "1", "0")]
+        [InlineData("<OffShiftType date=\"2024-01-01\" shift=\"D\" weight=\"5\" employee=\"E1\"/>", "ShiftOff", "0", "1")]
+        [InlineData("<OnShiftType date=\"2024-01-04\" shift=\"D\" weight=\"5\" employee=\"E1\"/>", "ShiftOn", "1", "0")]
+        public void BrokenRequestReportsAskedAndAssigned(string request, string kind, string asked, string assigned)
+        {
+            string log;
+            SchedulingPeriod period = Load(Problem("", Week, "T0", "<Requests>" + request + "</Requests>"), out log);
+            Solution solution = new Solution(new ScheduleSolution(period));
+            SessionRecord item = Assert.Single(Assert.Single(solution.FindTaskView("E1").GetConstraints()).GetItems());
+            Assert.Equal(kind, item.GetKind());
+            Assert.Equal(asked, item.GetBuilding());
+            Assert.Equal(assigned, item.GetOrigin());
+        }
+
+        /// <summary>
         /// One roster per constraint family, E1 fixed to the listed tasks; the penalties are worked
         /// out in the comments.
         /// </summary>
