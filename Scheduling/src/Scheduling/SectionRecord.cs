@@ -25,7 +25,7 @@ namespace Scheduling {
         }
 
         [Obsolete("This field is no longer used and may be removed in future versions. Use ConstraintName instead.")]
-        public string LegacyTitle => GetDepartment();
+        public string LegacyTitle => GetTitle();
 
 
         public String GetTitle() {
