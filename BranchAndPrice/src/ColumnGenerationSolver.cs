@@ -1601,6 +1601,8 @@ namespace BranchAndPrice
       int colIx = this.artificialColumnStart;
       double[] solution = this.GetColumnSolution();
       int[] single = new int[1];
+      // Number of members of each group already given a pattern.
+      int[] groupFilled = new int[this.employeeGroups.Length];
       double totalCost = 0;
       while (iter != null)
       {
@@ -1609,8 +1611,8 @@ namespace BranchAndPrice
         // The column is part of the solution.
         if (Dbl.GE( solution[colIx], 1 ) == true)
         {
-          // The column's group index is used directly as the index into roster.Dx.
-          EmployeeSchedule empGrp = roster.employeesCopy[groupIx];
+          // Each selected column of a group goes to the group's next member in the given roster.
+          EmployeeSchedule empGrp = roster.employeesCopy[this.employeeGroups[groupIx][groupFilled[groupIx]++].Person.EmployeeIndex];
 
           int[] empRoster = iter.ShiftIndices;
           for (int dayIx = 0; dayIx < empRoster.Length; dayIx++)
