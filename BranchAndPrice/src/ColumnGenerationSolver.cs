@@ -1665,12 +1665,15 @@ namespace BranchAndPrice
       for (int rmtIx = 0; rmtIx < roster.employeesCopy.Length; rmtIx++)
       {
         EmployeeSchedule rmt = roster.employeesCopy[rmtIx];
+        // The group of the employee: its row, and the index its columns carry.
+        int groupIx = Array.FindIndex( this.employeeGroups, group => Array.Exists( group,
+          member => member.Person.EmployeeIndex == rmt.Person.EmployeeIndex ) );
         int[] rmtDrAA = new int[itemsPerDay];
         for (int dayIx = 0; dayIx < rmtDrAA.Length; dayIx++)
           rmtDrAA[dayIx] = rmt.Assignments[dayIx];
 
         // Ignore any duplicate rosters.
-        if (this.IsDuplicate( rmtIx, rmtDrAA ) == true)
+        if (this.IsDuplicate( groupIx, rmtDrAA ) == true)
           continue;
 
         bool include;
@@ -1679,14 +1682,14 @@ namespace BranchAndPrice
         else
           include = this.IsAllowed( stride, rmtDrAA, this.cellStates[rmtIx] );
 
-        Column newCol = new Column( rmt.Cost, rmtDrAA, include, rmtIx );
+        Column newCol = new Column( rmt.Cost, rmtDrAA, include, groupIx );
         this.allColumns.Add( newCol );
         this.columnCount++;
 
         if (include == true)
         {
-          // The roster index serves as both the group row and the employee index here.
-          IndexedValues colValues = this.BuildColumn( rmtIx, rmtIx, rmtDrAA );
+          // The roster index is the employee index; the group row is the employee's group.
+          IndexedValues colValues = this.BuildColumn( groupIx, rmtIx, rmtDrAA );
           this.model.addColumn( colValues.Indices.Length, colValues.Indices, colValues.Values,
             0, 1, rmt.Cost );
 
