@@ -93,7 +93,7 @@ namespace Rostering2 {
 			/// </summary>
 			internal static Operator Multiply = new Operator(9, Operator.OpCode.Multiply, Operator.Fixity.Binary, 2, Operator.OperandKind.Numeric, "*");
 			
-			internal static Operator Divide = new Operator(9, Operator.OpCode.Divide, Operator.Fixity.Binary, 2, Operator.OperandKind.Numeric, "\\");
+			internal static Operator Divide = new Operator(9, Operator.OpCode.Divide, Operator.Fixity.Binary, 2, Operator.OperandKind.Numeric, "/");
 			
 			internal static Operator Subtract = new Operator(8, Operator.OpCode.Subtract, Operator.Fixity.Binary, 2, Operator.OperandKind.Numeric, "-");
 			

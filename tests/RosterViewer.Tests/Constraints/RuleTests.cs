@@ -69,6 +69,7 @@ namespace RosterViewer.Tests.Constraints
         [InlineData("IF [E1][0-6][D] > 2 TRUE", "THEN expression not found")]
         [InlineData("[E9][0-6][D] >= 1", "No valid employees in var")]
         [InlineData("[E1][0-6][X] >= 1", "No valid shifts in var")]
+        [InlineData("[E1][0-6][D] / TRUE >= 1", "Use of boolean operands with '/' operator")]
         public void FaultyRuleIsReportedAndLeftOut(string text, string message)
         {
             StringWriter log = RosterFiles.CaptureLog();
