@@ -433,6 +433,11 @@ namespace Rostering2
 
         internal Calendar ParseRoster(StreamReader streamReader)
         {
+            // A parser used again starts without the previous file's contracts, groups and cover.
+            this.coverWeights = null;
+            this.contracts.Clear();
+            this.contractGroups.Clear();
+            this.shiftBlockCover.Clear();
             XmlReader reader = null;
             try
             {

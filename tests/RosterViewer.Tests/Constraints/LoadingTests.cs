@@ -61,6 +61,20 @@ namespace RosterViewer.Tests.Constraints
         }
 
         [Fact]
+        public void ParserLoadsASecondFileWithItsOwnContracts()
+        {
+            RosterFiles.CaptureLog();
+            RosterParser parser = new RosterParser();
+            parser.LoadFromFile(RosterFiles.WriteTemp("first.xml", RosterFiles.Problem("<MaxTot value=\"2\" shift=\"D\" weight=\"10\"/>")));
+            ScheduleSolution solution = new ScheduleReader().Load(System.Xml.XmlReader.Create(new StringReader(RosterFiles.Solution("E1:0D 1D 2D 3D 4D"))));
+
+            solution.Apply(parser.LoadFromFile(RosterFiles.WriteTemp("second.xml", RosterFiles.Problem(""))));
+
+            // The second file's contract C has no limit, so the 5 D cost nothing.
+            Assert.Equal(0.0, solution.Roster().GetTotalPenalty());
+        }
+
+        [Fact]
         public void SolutionFileLoadsOntoTheProblem()
         {
             RosterFiles.CaptureLog();
