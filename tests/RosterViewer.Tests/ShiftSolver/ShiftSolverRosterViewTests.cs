@@ -49,13 +49,15 @@ namespace RosterViewer.Tests.ShiftSolverEdits
         // grids). The employee grid beside every view: id, hours, days worked, days off,
         // paid minutes (twice), then the totals row; the timeline's cover grid has one line per
         // task (both days' Desk requirements) plus totals, the day views' cover grid one summary
-        // line.
+        // line. A shift with a break ("-", a stretch of the unassigned pseudo-activity that the
+        // timeline drawn at opening draws too) lists the same: its hours count the break.
         [Theory]
         [InlineData("Activities", 2)]
         [InlineData("Times", 1)]
-        public async Task EachViewListsTheEmployeesWithTheirTotals(string tab, int coverLines)
+        [InlineData("Times", 1, "T1 - T1 T1")]
+        public async Task EachViewListsTheEmployeesWithTheirTotals(string tab, int coverLines, string tasks = "T1 T1 T1 T1")
         {
-            RosterViewModel view = await OpenAsync();
+            RosterViewModel view = await OpenAsync(Problem, Solution.Replace("T1 T1 T1 T1", tasks));
 
             ShowView(tab);
 

@@ -60,9 +60,9 @@ internal class RowProvider : ActionQueue
 
 		RosterDays days = panel.Layout.GetSource().GetDays();
 		// There is one brush per activity index, built once here. CreateDragVisual indexes this
-		// array by ActivityIndex, so every activity index must be below the count read at this
-		// point.
-		this.activityBrushes = new SBrush[days.GetActivityCount()];
+		// array by ActivityIndex, and a break inside a shift is a stretch of the unassigned
+		// pseudo-activity, one past the last task, so the array holds one brush more.
+		this.activityBrushes = new SBrush[days.GetActivityCount() + 1];
 
 		for (int i = 0; i < this.activityBrushes.Length; ++i)
 		{
