@@ -332,10 +332,10 @@ namespace Optimization {
   private async Task<SolverAdapter> LoadShiftSolverCoreAsync(IFile solutionFile, IFile problemFile, SearchResultKindN kind, StringWriter output) {
    this.progress.Message = "Validating solution XML...";
    this.progress.Show();
-   if (!await this.ValidateOrConfirmAsync(solutionFile, RosterViewerWindow.ShiftSolverSolutionSchema, output)) {
-    return null;
-   }
    try {
+    if (!await this.ValidateOrConfirmAsync(solutionFile, RosterViewerWindow.ShiftSolverSolutionSchema, output)) {
+     return null;
+    }
     this.progress.Message = "Parsing solution XML...";
     ShiftSolutionReader solutionReader = new ShiftSolutionReader();
     ShiftSolution solution;

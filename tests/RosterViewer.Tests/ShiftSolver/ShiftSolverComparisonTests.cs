@@ -86,6 +86,34 @@ namespace RosterViewer.Tests.ShiftSolverFiles
             Assert.Equal("2024-01-01T11:00:00 to 2024-01-01T12:00:00", ShiftFiles.Cell(tables[2], 0, 3));
         }
 
+        // Tools > Compare Saved Solutions... or Compare to a Saved Solution... with a first path typed
+        // that is not there: the load error is shown, the wait dialog closes and every engine's log
+        // writer the load redirected is given back.
+        [Theory]
+        [InlineData("Compare Saved Solutions")]
+        public async Task ComparingWithASolutionThatIsNotThereShowsTheErrorAndGivesTheLogsBack(string item)
+        {
+            using MainWindowUnderMouse main = new MainWindowUnderMouse();
+            string dir = ViewerFiles.TempDir();
+            ViewerFiles.Write(dir, "p.xml", ShiftFiles.Problem);
+            DiskFile first = ViewerFiles.Write(dir, "first.xml", ShiftFiles.OneLongShift);
+            Assert.True(await main.Window.OpenFileAsync(first, null, SearchResultKindN.Default));
+            TextWriter autoRoster = Rostering2.Logger.Output, shiftSolver = ShiftSolverLog.Output, scheduleSolver = App.Rules.Log.Output;
+
+            main.ClickCentre(main.Window.menuStrip.Items[2]);
+            main.ClickMenuItem(item);
+            CompareSolutionsWindow dialog = await main.Shown<CompareSolutionsWindow>();
+            dialog.SolutionOneTextBox.Text = Path.Combine(dir, "missing.xml");
+            dialog.SolutionTwoTextBox.Text = first.FileName;
+            main.ClickButton(dialog, "OK");
+            await main.Shown<MessageDialog>();
+
+            Assert.DoesNotContain(main.Window.children, c => c is ProgressDialog);
+            Assert.Same(autoRoster, Rostering2.Logger.Output);
+            Assert.Same(shiftSolver, ShiftSolverLog.Output);
+            Assert.Same(scheduleSolver, App.Rules.Log.Output);
+        }
+
         [Fact]
         public void TheViolationsTableListsEmployeeRulesFirstThenCoverWithTaskAndTimes()
         {
