@@ -526,11 +526,11 @@ namespace Optimization {
    // Capture starts after progress is shown, so the log holds only the validation and parsing of
    // this one file.
    StringWriter output = this.CaptureOutput();
-   if (!await this.ValidateOrConfirmAsync(file, RosterViewerWindow.ShiftSolverSolutionSchema, output)) {
-    this.RestoreOutput();
-    return false;
-   }
    try {
+    if (!await this.ValidateOrConfirmAsync(file, RosterViewerWindow.ShiftSolverSolutionSchema, output)) {
+     this.RestoreOutput();
+     return false;
+    }
     this.progress.Message = "Parsing XML...";
     ShiftSolutionReader reader = new ShiftSolutionReader();
     ShiftSolution solution;

@@ -91,6 +91,7 @@ namespace RosterViewer.Tests.ShiftSolverFiles
         // writer the load redirected is given back.
         [Theory]
         [InlineData("Compare Saved Solutions")]
+        [InlineData("Compare to a Saved Solution")]
         public async Task ComparingWithASolutionThatIsNotThereShowsTheErrorAndGivesTheLogsBack(string item)
         {
             using MainWindowUnderMouse main = new MainWindowUnderMouse();
